@@ -1,0 +1,50 @@
+using System;
+
+namespace BusinessLayer.MsiParser
+{
+    /// <summary>
+    /// Splits an installer directory name of the form "source:target" into its two parts; without a
+    /// colon both parts are the same name.
+    /// </summary>
+    public class MsiDirectoryName
+    {
+        public MsiDirectoryName(string fullMsiName)
+        {
+            this.FullMsiName = fullMsiName;
+            if (this.FullMsiName.Contains(":"))
+            {
+                // Split without a limit keeps only the first two pieces, so "a:b:c" gives source
+                // "a" and target "b".
+                this.Target = (MsiName)this.FullMsiName.Split(':')[1];
+                this.Source = (MsiName)this.FullMsiName.Split(':')[0];
+            }
+            else
+            {
+                this.Target = (MsiName)this.FullMsiName;
+                this.Source = (MsiName)this.FullMsiName;
+            }
+        }
+
+        public MsiName Target { get; private set; }
+        public MsiName Source { get; private set; }
+        public string FullMsiName { get; private set; }
+
+        public static implicit operator MsiDirectoryName(String msiFullName)
+        {
+            return new MsiDirectoryName(msiFullName);
+        }
+
+        /// <summary>
+        /// Converting to a string yields the target long name, the same text ToString returns.
+        /// </summary>
+        public static implicit operator String(MsiDirectoryName msiDirectory)
+        {
+            return msiDirectory.Target;
+        }
+
+        public override string ToString()
+        {
+            return this.Target.Long;
+        }
+    }
+}

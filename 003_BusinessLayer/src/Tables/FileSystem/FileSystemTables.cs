@@ -1,0 +1,3 @@
+namespace BusinessLayer.Tables.FileSystem
+{
+}

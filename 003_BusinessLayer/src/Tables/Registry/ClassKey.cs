@@ -1,0 +1,60 @@
+using System;
+using MSILayer.ColumnDataTypes;
+
+namespace BusinessLayer.Tables.Registry
+{
+    /// <summary>
+    /// Key of a class record made from CLSID, context and component.
+    /// </summary>
+    internal class ClassKey: IEquatable<ClassKey>
+    {
+        private readonly string clsid;
+        private readonly Identifier component;
+        private readonly Identifier context;
+
+        public ClassKey(string clsidGuid, Identifier contextId, Identifier componentId)
+        {
+            clsid = clsidGuid;
+            context = contextId;
+            component = componentId;
+        }
+
+        public ClassKey(ClassRecord record)
+        {
+            clsid = record.CLSID;
+            context = record.Context;
+            component = record.Component_;
+        }
+
+        /// <summary>
+        /// Expects exactly three space-separated parts in the order clsid, context, component; any
+        /// other count throws.
+        /// </summary>
+        public ClassKey(string id)
+        {
+            var items = id.Split(' ');
+            if (items.Length != 3)
+            {
+                throw new ArgumentException("ID should be in format \"clsid context component\"", nameof(id));
+            }
+
+            clsid = items[0];
+            context = new Identifier(items[1]);
+            component = new Identifier(items[2]);
+        }
+
+        /// <summary>
+        /// Equality compares only XOR hash codes, so different keys with equal hashes count as
+        /// equal, and a null argument throws.
+        /// </summary>
+        public bool Equals(ClassKey other)
+        {
+            return GetHashCode() == other.GetHashCode();
+        }
+
+        public override int GetHashCode()
+        {
+            return clsid.GetHashCode() ^ context.GetHashCode() ^ component.GetHashCode();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using BusinessLayer.SA_Classes;
+using System.Xml.Linq;
+
+namespace BusinessLayer.Tables.Services.ParseStrategies
+{
+    internal class AppDeployEnvironmentParseStrategy : EnvironmentBase, IEnvironmentParseStrategy
+    {
+        public void Parse(XDocument document)
+        {
+            // Not supported
+        }
+    }
+}

@@ -1,0 +1,79 @@
+using System.Diagnostics;
+using BusinessLayer.Common.Configurations;
+using BusinessLayer.Common.Constants;
+using BusinessLayer.Common.Events;
+using BusinessLayer.Common.Messaging;
+using BusinessLayer.Configurations;
+using BusinessLayer.Configurations.Base;
+using BusinessLayer.Tables.Base;
+using BusinessLayer.Tables.Binary;
+using BusinessLayer.Tables.Core;
+using BusinessLayer.Tables.NET;
+using BusinessLayer.Tables.Windows;
+using BusinessLayer.Utils;
+using DataLayer;
+using GalaSoft.MvvmLight.Messaging;
+using MSILayer.ColumnDataTypes;
+using VALVINEX.Common.Logging;
+using VALVINEX.Common.MsiDllWrapper;
+
+namespace BusinessLayer.Tables.Wise
+{
+    /// <summary>
+    /// Rows of the WiseReleaseMedia table, keyed by release and media name.
+    /// </summary>
+    internal class WiseReleaseMedia : CompositeIdentifierTable<WiseReleaseMediaRecord, string>, IFillable
+    {
+        public override string TableName
+        {
+            get { return "WiseReleaseMedia"; }
+        }
+
+        /// <summary>
+        /// Adds one media entry, "Basic" on disk 1 with size 0, to the "Default" release; its flags
+        /// come from the active profile.
+        /// </summary>
+        public void Fill()
+        {
+            var timeOuter = new Stopwatch();
+            Logger.Log(LogLevel.Benchmark, PerfomanceTag.GetStartTag("[FillTable]", "Table: " + TableName));
+            Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.SubHead, string.Format("Processing data for the {0} table", TableName)));
+
+            timeOuter.Start();
+
+            // IsVBScript is always kept except in the uncompressed case, where the plain
+            // assignment drops it.
+            var att = WiseMediaAttributes.IsVBScript; 
+            if (ProfileConfiguration.CurrentProfile.IsUncompressedFiles)
+            {
+                att = WiseMediaAttributes.UncompressedFiles;
+            }
+            else if (ProfileConfiguration.CurrentProfile.IsCompress2ExternalCab)
+            {
+                att |= WiseMediaAttributes.Compress2ExternalCab;
+            }
+            else
+            {
+                att |= WiseMediaAttributes.Compress2InternalCab;
+            }
+            var release = new Identifier("Default", false);
+            AddRecord(release, "Basic", 1, 0, att);
+
+            timeOuter.Stop();
+            Logger.Log(LogLevel.Benchmark, PerfomanceTag.GetCompletedTag("[FillTable]", timeOuter.Elapsed, "Table: " + TableName));
+        }
+
+        public Utils.Pair<Identifier, string> AddRecord(Identifier release, string name, int diskId, int size, WiseMediaAttributes attr)
+        {
+            // Only Wsi packages get media rows; for others null is returned.
+            if (DB.PackageType != PackageType.Wsi)
+            {
+                return null;
+            }
+
+            var uniqueKey = NewCompositeUniqueKey(release.ToString(), name);
+            this[uniqueKey] = new WiseReleaseMediaRecord(release, name, diskId, size, attr);
+            return uniqueKey;
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using System.Xml;
+using Lorvevo.LibV;
+using Lorvevo.LibV.IntegrationSubsystems;
+
+namespace Helpers
+{
+    /// <summary>
+    /// Writes the shortcut extensions of a package into its manifest.
+    /// </summary>
+    internal static class ShortcutSectionWriter
+    {
+        #region Encoding
+        /// <summary>
+        /// Each shortcut gets its own AppV.Shortcut extension element, appended to rootNode in list
+        /// order.
+        /// </summary>
+        internal static void WriteShortcuts(XmlNode rootNode, XmlNamespaceManager nmgr,
+           AppVPackage container, ShortcutsSubsystem shortcuts, ApplicationsSubsystem applications)
+        {
+            foreach (ShortcutExtension shortcut in shortcuts.Shortcuts)
+            {
+                XmlElement shortcutExtensionElement =
+                    ManifestExtensionBase.CreateExtensionElement(nmgr, container, "AppV.Shortcut", AppVFormatVersion.Version50, "appv");
+
+                XmlNode ourShortcut = shortcut.ToXmlNode("appv");
+
+                // Transfer the properties of the AppV shortcut to the result
+                XmlHelper.ApplyTransferNode(shortcutExtensionElement, ourShortcut, null, true);
+
+                XmlHelper.ApplyTransferNode(rootNode, shortcutExtensionElement, null, true);
+            }
+        }
+
+        internal static void WriteShortcutsSection(XmlNode rootNode, XmlNamespaceManager nmgr,
+          AppVPackage container, ShortcutsSubsystem shortcuts, ApplicationsSubsystem applications)
+        {
+            XmlNode prevExtensionsNode = rootNode.SelectSingleNode("appv:Shortcuts", nmgr);
+
+            // When both subsystems are empty, any existing Shortcuts element is removed and
+            // nothing is written.
+            if (container.IntegrationSubsystems.ShortcutsSubsystem.Internal.Shortcuts.Count == 0 && shortcuts.Shortcuts.Count == 0
+                && prevExtensionsNode != null)
+            {
+                // Remove the shortcuts element
+                rootNode.RemoveChild(prevExtensionsNode);
+
+                return;
+            }
+
+
+            // If we are not using internal subsystem, we are done here
+            if (!shortcuts.UseInternalSubsystemExtensionsOnEncoding)
+            {
+                // Create the extensions XML graph
+                XmlElement shortcutsNode =
+                    container.AppendElement("Extensions", null, nmgr.LookupNamespace("appv"), string.Empty);
+
+                // The graph is built in a detached Extensions element, then stripped of the appv
+                // namespace and copied into prevExtensionsNode.
+                WriteShortcuts(shortcutsNode, nmgr, container, shortcuts, applications);
+
+                // Transfer the properties of the extension node to the active xml
+                XmlHelper.ApplyTransferNode(prevExtensionsNode,
+                    XmlHelper.Strip(shortcutsNode, string.Empty, nmgr.LookupNamespace("appv")), null, true);
+
+                return;
+            }
+
+            // In internal mode nothing is written when the internal list is empty, and the
+            // existing node is left as it is.
+            if (container.IntegrationSubsystems.ShortcutsSubsystem.Internal.Shortcuts.Count > 0)
+            {
+                // Create the extensions XML graph
+                XmlElement shortcutsNode =
+                    container.AppendElement("Extensions", null, nmgr.LookupNamespace("appv"), string.Empty);
+
+
+                WriteShortcuts(shortcutsNode, nmgr, container, container.IntegrationSubsystems.ShortcutsSubsystem.Internal, 
+                    container.IntegrationSubsystems.ApplicationsSubsystem.Internal);
+
+                // Transfer the properties of the extension node to the active xml
+                XmlHelper.ApplyTransferNode(prevExtensionsNode,
+                    XmlHelper.Strip(shortcutsNode, string.Empty, nmgr.LookupNamespace("appv")), null, true);
+            }
+
+        }
+
+        #endregion
+    }
+
+}

@@ -1,0 +1,49 @@
+using System.Xml;
+using Lorvevo.LibV;
+using Lorvevo.LibV.IntegrationSubsystems;
+
+namespace Helpers
+{
+    internal static class UrlProtocolXmlWriter
+    {
+        internal static void WriteUrlProtocols(XmlNode dom, XmlNamespaceManager ns, AppVPackage owner, UrlProtocolHandlerSubsystem ss, ApplicationsSubsystem appsub)
+        {
+            foreach (var vurl in ss.UrlProtocols)
+            {
+                var xappvurlAssocSubsys = ManifestExtensionBase.CreateExtensionElement(ns, owner, "AppV.URLProtocol", Lorvevo.LibV.AppVFormatVersion.Version50, "appv");
+                var vurlNode = vurl.ToXmlNode("appv");
+
+                XmlHelper.AppendImportedChild(xappvurlAssocSubsys, vurlNode, null, true);
+                XmlHelper.AppendImportedChild(dom, xappvurlAssocSubsys, null, true);
+            }
+        }
+
+        internal static void WriteOrRemoveUrlProtocols(XmlNode dom, XmlNamespaceManager ns, AppVPackage owner, UrlProtocolHandlerSubsystem ss, ApplicationsSubsystem appsub)
+        {
+            var urlProtNode = dom.SelectSingleNode("appv:URLProtocols", ns);
+
+            if (owner.IntegrationSubsystems.UrlProtocolHandlerSubsystem.Internal.UrlProtocols.Count == 0 && ss.UrlProtocols.Count == 0 && urlProtNode != null)
+            {
+                dom.RemoveChild(urlProtNode);
+                return;
+            }
+
+            if (!ss.UseInternalSubsystemExtensionsOnEncoding)
+            {
+                var xextensions = owner.AppendElement("Extensions", null, ns.LookupNamespace("appv"), string.Empty);
+
+                WriteUrlProtocols(xextensions, ns, owner, ss, appsub);
+                XmlHelper.AppendImportedChild(urlProtNode, XmlHelper.ChangeNamespace(xextensions, string.Empty, ns.LookupNamespace("appv")), null, true);
+                return;
+            }
+
+            if (owner.IntegrationSubsystems.UrlProtocolHandlerSubsystem.Internal.UrlProtocols.Count > 0)
+            {
+                var xextensions = owner.AppendElement("Extensions", null, ns.LookupNamespace("appv"), string.Empty);
+
+                WriteUrlProtocols(xextensions, ns, owner, owner.IntegrationSubsystems.UrlProtocolHandlerSubsystem.Internal, owner.IntegrationSubsystems.ApplicationsSubsystem.Internal);
+                XmlHelper.AppendImportedChild(urlProtNode, XmlHelper.ChangeNamespace(xextensions, string.Empty, ns.LookupNamespace("appv")), null, true);
+            }
+        }
+    }
+}

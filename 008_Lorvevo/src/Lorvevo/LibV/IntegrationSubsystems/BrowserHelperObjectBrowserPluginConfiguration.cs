@@ -1,0 +1,108 @@
+namespace Lorvevo.LibV.IntegrationSubsystems {
+    #region Using
+    using System.Xml;
+    using global::Helpers;
+    using Lorvevo.LibV.Data;
+    using Lorvevo.LibV.Exceptions;
+    #endregion
+
+
+    public class BrowserHelperObjectBrowserPluginConfiguration : AppVPackageObjectBase {
+        // Fields
+
+        private string name;
+        private bool register;
+        private bool? doNotRunInExplorer;
+        private bool useStringFormat;
+
+        // Properties
+        public string Name {
+            get {
+                return this.name;
+            }
+            set {
+                this.name = value;
+            }
+        }
+
+        public bool Register {
+            get {
+                return this.register;
+            }
+            set {
+                this.register = value;
+            }
+        }
+
+        public bool? DoNotRunInExplorer {
+            get {
+                return this.doNotRunInExplorer;
+            }
+            set {
+                this.doNotRunInExplorer = value;
+            }
+        }
+
+        // Methods
+        public BrowserHelperObjectBrowserPluginConfiguration(AppVPackage package) {
+            base.SetPackage(package);
+            this.Register = true;
+        }
+
+        internal BrowserHelperObjectBrowserPluginConfiguration(AppVPackage pkg, XmlNode node, XmlNamespaceManager manager) : this(pkg) {
+            XmlNode node2 = node.SelectSingleNode("appv1.1:Name", manager);
+            if (node2 != null) {
+                this.Name = node2.InnerText;
+            }
+            XmlNode node3 = node.SelectSingleNode("appv1.1:NoExplorerDword", manager);
+            if (node3 != null) {
+                uint num = 0;
+                if (!uint.TryParse(node3.InnerText, out num)) {
+                    throw new InvalidAppxManifestElementDataException("NoExplorerDword", node3.InnerText);
+                }
+                this.DoNotRunInExplorer = new bool? (num == 1);
+            }
+            XmlNode node4 = node.SelectSingleNode("appv1.1:NoExplorerStr", manager);
+            if (node4 != null) {
+                uint num2 = 0;
+                if (!uint.TryParse(node4.InnerText, out num2)) {
+                    throw new InvalidAppxManifestElementDataException("NoExplorerStr", node4.InnerText);
+                }
+                this.DoNotRunInExplorer = new bool? (num2 == 1);
+                this.SetUseStringFormat(true);
+            }
+            if (XmlHelper.HasAttribute(node, "Register")) {
+                bool result = false;
+                if (!bool.TryParse(XmlHelper.GetAttribute(node, "Register", null), out result)) {
+                    throw new InvalidAppxManifestAttributeDataException("Register", XmlHelper.GetAttribute(node, "Register", null));
+                }
+                this.Register = result;
+            }
+        }
+
+        internal XmlNode ToXmlNode(BrowserPluginBitness b, string e = "appvsp2") {
+            XmlElement child = this.GetPackage().AppendElement((b == BrowserPluginBitness.Bitness32) ? "x86" : "x64", null, this.GetPackage().GetNamespaceMap()[e], "appv");
+            XmlHelper.SetAttribute(child, "Register", this.Register ? "true" : "false", null);
+            if (this.Name != null) {
+                this.GetPackage().AppendElement("Name", child, null, "appv").InnerText = this.Name;
+            }
+            if (this.DoNotRunInExplorer.HasValue) {
+                if (this.GetUseStringFormat()) {
+                    this.GetPackage().AppendElement("NoExplorerStr", child, null, "appv").InnerText = (this.DoNotRunInExplorer.Value == true) ? "1" : "0";
+                }
+                else {
+                    this.GetPackage().AppendElement("NoExplorerDword", child, null, "appv").InnerText = (this.DoNotRunInExplorer.Value == true) ? "1" : "0";
+                }
+            }
+            return child;
+        }
+
+        internal bool GetUseStringFormat() {
+            return this.useStringFormat;
+        }
+
+        internal void SetUseStringFormat(bool v) {
+            this.useStringFormat = v;
+        }
+    }
+}

@@ -1,0 +1,114 @@
+using System;
+using System.Xml;
+using Lorvevo.LibV.Exceptions;
+
+namespace Lorvevo.LibV.IntegrationSubsystems
+{
+    public class CopyhookHandlerShellExtension : ShellExtensionHandler, IComparable<CopyhookHandlerShellExtension>, IEquatable<CopyhookHandlerShellExtension>, ICloneable
+    {
+		[System.Runtime.CompilerServices.SpecialName]
+		internal string SerializedXml()
+		{
+			return ToXml("").OuterXml;
+		}
+
+		internal override System.Xml.XmlNode ToXml(string namespaceAlias = "appvsp2")
+		{
+			System.Xml.XmlElement element = (System.Xml.XmlElement)base.ToXml(namespaceAlias);
+
+			return element;
+		}
+
+        #region Constructors
+
+        /// <summary>
+        /// Creates a new instance of an CopyhookHandlerShellExtension class with the specified parent package.
+        /// </summary>
+        /// <param name="package">The parent <see cref="AppVPackage"/> for this file type association handler.</param>
+        public CopyhookHandlerShellExtension(AppVPackage package) : base(package, ShellExtensionHandlerType.CopyHook)
+        {
+        }
+
+        internal CopyhookHandlerShellExtension(XmlNode element, XmlNamespaceManager namespaceManager, AppVPackage package, string currentConfiguration = null) :
+            base(ShellExtensionHandlerType.CopyHook, element, namespaceManager, package, currentConfiguration)
+        {
+        }
+
+        #endregion
+
+
+        #region Equality operations
+
+        #region CompareTo
+
+		public bool Equals(CopyhookHandlerShellExtension other)
+		{
+			return this.CompareTo(other) == 0;
+		}
+
+		/// <summary>
+		/// Compares the current <see cref="CopyhookHandlerShellExtension"/> against another one, returning an integer comparison result.
+		/// </summary>
+		/// <param name="other">The extension to compare against.</param>
+		/// <returns><see cref="int"/> indicating the result of the comparison.</returns>
+        public int CompareTo(CopyhookHandlerShellExtension other)
+        {
+            return String.Compare(this.SerializedXml(),
+                other.SerializedXml(), StringComparison.InvariantCulture);
+        }
+
+        #endregion
+
+        #region Cloning
+
+		/// <summary>
+		/// Creates a clone of the current <see cref="CopyhookHandlerShellExtension"/> for use in the specified configuration.
+		/// </summary>
+		/// <param name="targetConfiguration">The configuration the clone is going to be in. Must be already loaded in the parent <see cref="AppVPackage"/>.</param>
+		/// <returns>A clone of the current <see cref="CopyhookHandlerShellExtension"/>.</returns>
+		/// <exception cref="ArgumentException">Specified configuration is not loaded</exception>
+		public CopyhookHandlerShellExtension Clone(string targetConfiguration)
+		{
+			if (!string.IsNullOrEmpty(targetConfiguration) &&
+				!this.GetPackage().Sources.HasLoadedConfiguration(targetConfiguration))
+				throw new ArgumentException("Specified configuration is not loaded", nameof(targetConfiguration));
+
+			var result = (this as ICloneable).Clone() as CopyhookHandlerShellExtension;
+			result.SourceConfiguration = targetConfiguration;
+			return result;
+		}
+
+		object ICloneable.Clone()
+		{
+			XmlNode element = this.ToXml("");
+
+			return new CopyhookHandlerShellExtension(element, this.GetPackage().GetAttachedData(), this.GetPackage(), this.SourceConfiguration);
+		}
+
+		#endregion
+
+		#region GetHashCode
+
+		public override int GetHashCode()
+		{
+			return this.SerializedXml().
+				GetHashCode();
+		}
+
+		#endregion
+
+		#region Equals/operator ==
+
+		public override bool Equals(object obj)
+		{
+			if (!(obj is CopyhookHandlerShellExtension))
+				return false;
+
+			return this.Equals((CopyhookHandlerShellExtension)obj);
+		}
+
+		#endregion
+
+        #endregion
+    }
+}

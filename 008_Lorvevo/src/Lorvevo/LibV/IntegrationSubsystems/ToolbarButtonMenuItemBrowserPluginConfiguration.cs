@@ -1,0 +1,322 @@
+namespace Lorvevo.LibV.IntegrationSubsystems {
+    #region Using
+    using System;
+    using System.Xml;
+    using global::Helpers;
+    using Lorvevo.LibV.Data;
+    using Lorvevo.LibV.Exceptions;
+    #endregion
+
+
+    public class ToolbarButtonMenuItemBrowserPluginConfiguration : AppVPackageObjectBase {
+        // Fields
+        private static readonly ComGuid CommandButtonClassId = new ComGuid("{1FBA04EE-3024-11d2-8F1F-0000F87ABD16}");
+        private static readonly ComGuid ExplorerBarButtonClassId = new ComGuid("{E0DD6CAB-2D10-11D2-8F1A-0000F87ABD16}");
+
+        private string customMenuPlacement;
+        private string name;
+        private string buttonText;
+        private ParseableString icon;
+        private ParseableString hotIcon;
+        private bool? isVisibleByDefault;
+        private string toolTipText;
+        private string menuItemText;
+        private MenuItemPlacement? menuItemPlacement;
+        private string menuStatusText;
+        private bool register;
+        private ToolbarButtonMenuItemActionType action;
+        private ComGuid comObjectId;
+        private ComGuid explorerBarClassId;
+        private ParseableString target;
+        // Properties
+        public string Name {
+            get {
+                return this.name;
+            }
+            set {
+                this.name = value;
+            }
+        }
+
+        public string ButtonText {
+            get {
+                return this.buttonText;
+            }
+            set {
+                this.buttonText = value;
+            }
+        }
+
+        public ParseableString Icon {
+            get {
+                return this.icon;
+            }
+            set {
+                this.icon = value;
+            }
+        }
+
+        public ParseableString HotIcon {
+            get {
+                return this.hotIcon;
+            }
+            set {
+                this.hotIcon = value;
+            }
+        }
+
+        public bool? IsVisibleByDefault {
+            get {
+                return this.isVisibleByDefault;
+            }
+            set {
+                this.isVisibleByDefault = value;
+            }
+        }
+
+        public string ToolTipText {
+            get {
+                return this.toolTipText;
+            }
+            set {
+                this.toolTipText = value;
+            }
+        }
+
+        public string MenuItemText {
+            get {
+                return this.menuItemText;
+            }
+            set {
+                this.menuItemText = value;
+            }
+        }
+
+        public MenuItemPlacement? MenuItemPlacement {
+            get {
+                return this.menuItemPlacement;
+            }
+            set {
+                this.menuItemPlacement = value;
+            }
+        }
+
+        public string MenuStatusText {
+            get {
+                return this.menuStatusText;
+            }
+            set {
+                this.menuStatusText = value;
+            }
+        }
+
+        public bool Register {
+            get {
+                return this.register;
+            }
+            set {
+                this.register = value;
+            }
+        }
+
+        public ToolbarButtonMenuItemActionType Action {
+            get {
+                return this.action;
+            }
+            set {
+                this.action = value;
+            }
+        }
+
+        public ComGuid ComObjectId {
+            get {
+                return this.comObjectId;
+            }
+            set {
+                this.comObjectId = value;
+            }
+        }
+
+        public ComGuid ExplorerBarClassId {
+            get {
+                return this.explorerBarClassId;
+            }
+            set {
+                this.explorerBarClassId = value;
+            }
+        }
+
+        public ParseableString Target {
+            get {
+                return this.target;
+            }
+            set {
+                this.target = value;
+            }
+        }
+
+        public ToolbarButtonMenuItemBrowserPluginConfiguration(AppVPackage package) {
+            base.SetPackage(package);
+            this.Register = true;
+            this.Target = new ParseableString(null, true, package, ParseContext.VirtualFilesystem);
+            this.Icon = new ParseableString(null, true, package, ParseContext.VirtualFilesystem);
+            this.HotIcon = new ParseableString(null, true, package, ParseContext.VirtualFilesystem);
+        }
+
+        internal ToolbarButtonMenuItemBrowserPluginConfiguration(AppVPackage pkg, XmlNode node, XmlNamespaceManager manager) : this(pkg) {
+            XmlNode node2 = node.SelectSingleNode("appv1.1:Name", manager);
+            if (node2 != null) {
+                this.Name = node2.InnerText;
+            }
+            XmlNode node3 = node.SelectSingleNode("appv1.1:ButtonText", manager);
+            if (node3 != null) {
+                this.ButtonText = node3.InnerText;
+            }
+            XmlNode node4 = node.SelectSingleNode("appv1.1:HotIcon", manager);
+            if (node4 != null) {
+                this.HotIcon.Encoded = node4.InnerText;
+            }
+            XmlNode node5 = node.SelectSingleNode("appv1.1:Icon", manager);
+            if (node5 != null) {
+                this.Icon.Encoded = node5.InnerText;
+            }
+            XmlNode node6 = node.SelectSingleNode("appv1.1:DefaultVisible", manager);
+            if (node6 != null) {
+                string str;
+                if ((str = node6.InnerText.ToLowerInvariant()) != null) {
+                    if (!(str == "yes")) {
+                        if (str == "no") {
+                            this.IsVisibleByDefault = false;
+                        }
+                    }
+                    else {
+                        this.IsVisibleByDefault = true;
+                    }
+                }
+            }
+            XmlNode node7 = node.SelectSingleNode("appv1.1:ToolTip", manager);
+            if (node7 != null) {
+                this.ToolTipText = node7.InnerText;
+            }
+            XmlNode node8 = node.SelectSingleNode("appv1.1:MenuText", manager);
+            if (node8 != null) {
+                this.MenuItemText = node8.InnerText;
+            }
+            XmlNode node9 = node.SelectSingleNode("appv1.1:MenuStatusBar", manager);
+            if (node9 != null) {
+                this.MenuStatusText = node9.InnerText;
+            }
+            XmlNode node10 = node.SelectSingleNode("appv1.1:MenuCustomize", manager);
+            if (node10 != null) {
+                string str2;
+                if ((str2 = node10.InnerText) != null) {
+                    if (str2 == "help") {
+                        this.MenuItemPlacement = new MenuItemPlacement? (Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.HelpMenu);
+                    }
+                    else {
+                        this.MenuItemPlacement = new MenuItemPlacement? (Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.ToolsMenu);
+                        this.customMenuPlacement = node10.InnerText;
+                    }
+                }
+                else {
+                    this.MenuItemPlacement = new MenuItemPlacement? (Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.ToolsMenu);
+                    this.customMenuPlacement = node10.InnerText;
+                }
+            }
+            XmlNode node11 = node.SelectSingleNode("appv1.1:ClassId", manager);
+            if (node11 != null) {
+                ComGuid guid = ComGuid.Empty;
+                try {
+                    guid = new ComGuid(node11.InnerText);
+                }
+                catch (Exception) {
+                    throw new InvalidAppxManifestElementDataException("ClassId", node11.InnerText);
+                }
+                if (guid.Equals(CommandButtonClassId)) {
+                    XmlNode node12 = node.SelectSingleNode("appv1.1:ClassIdExtension", manager);
+                    XmlNode node13 = node.SelectSingleNode("appv1.1:Script", manager);
+                    XmlNode node14 = node.SelectSingleNode("appv1.1:Exec", manager);
+                    if (node12 != null) {
+                        this.Action = ToolbarButtonMenuItemActionType.InvokeCom;
+                        this.ComObjectId = new ComGuid(node12.InnerText);
+                    }
+                    if (node13 != null) {
+                        this.Action = ToolbarButtonMenuItemActionType.RunScript;
+                        this.Target.Encoded = node13.InnerText;
+                    }
+                    if (node14 != null) {
+                        this.Action = ToolbarButtonMenuItemActionType.RunExecutable;
+                        this.Target.Encoded = node14.InnerText;
+                    }
+                }
+                if (guid.Equals(ExplorerBarButtonClassId)) {
+                    XmlNode node15 = node.SelectSingleNode("appv1.1:BandClassId", manager);
+                    if (node15 != null) {
+                        this.Action = ToolbarButtonMenuItemActionType.OpenExplorerBar;
+                        this.ExplorerBarClassId = new ComGuid(node15.InnerText);
+                    }
+                }
+            }
+            if (XmlHelper.HasAttribute(node, "Register")) {
+                bool result = false;
+                if (!bool.TryParse(XmlHelper.GetAttribute(node, "Register", null), out result)) {
+                    throw new InvalidAppxManifestAttributeDataException("Register", XmlHelper.GetAttribute(node, "Register", null));
+                }
+                this.Register = result;
+            }
+        }
+
+        internal XmlNode ToXmlNode(BrowserPluginBitness b, string e = "appvsp2") {
+            XmlElement child = this.GetPackage().AppendElement((b == BrowserPluginBitness.Bitness32) ? "x86" : "x64", null, this.GetPackage().GetNamespaceMap()[e], "appv");
+            XmlHelper.SetAttribute(child, "Register", this.Register ? "true" : "false", null);
+            if (this.Name != null) {
+                this.GetPackage().AppendElement("Name", child, null, "appv").InnerText = this.Name;
+            }
+            switch (this.Action) {
+                case ToolbarButtonMenuItemActionType.OpenExplorerBar:
+                    this.GetPackage().AppendElement("ClassId", child, null, "appv").InnerText = ExplorerBarButtonClassId.ToString();
+                    this.GetPackage().AppendElement("BandClassId", child, null, "appv").InnerText = this.ExplorerBarClassId.ToString();
+                    break;
+                case ToolbarButtonMenuItemActionType.RunScript:
+                    this.GetPackage().AppendElement("ClassId", child, null, "appv").InnerText = CommandButtonClassId.ToString();
+                    this.GetPackage().AppendElement("Script", child, null, "appv").InnerText = this.Target.Encoded ?? string.Empty;
+                    break;
+                case ToolbarButtonMenuItemActionType.RunExecutable:
+                    this.GetPackage().AppendElement("ClassId", child, null, "appv").InnerText = CommandButtonClassId.ToString();
+                    this.GetPackage().AppendElement("Exec", child, null, "appv").InnerText = this.Target.Encoded ?? string.Empty;
+                    break;
+                case ToolbarButtonMenuItemActionType.InvokeCom:
+                    this.GetPackage().AppendElement("ClassId", child, null, "appv").InnerText = CommandButtonClassId.ToString();
+                    this.GetPackage().AppendElement("ClassIdExtension", child, null, "appv").InnerText = this.ComObjectId.ToString();
+                    break;
+            }
+            if (!string.IsNullOrEmpty(this.ButtonText)) {
+                this.GetPackage().AppendElement("ButtonText", child, null, "appv").InnerText = this.ButtonText;
+            }
+            if (this.IsVisibleByDefault.HasValue) {
+                this.GetPackage().AppendElement("DefaultVisible", child, null, "appv").InnerText = this.IsVisibleByDefault.Value ? "Yes" : "No";
+            }
+            if (!string.IsNullOrEmpty(this.Icon.Encoded)) {
+                this.GetPackage().AppendElement("Icon", child, null, "appv").InnerText = this.Icon.Encoded;
+            }
+            if (!string.IsNullOrEmpty(this.HotIcon.Encoded)) {
+                this.GetPackage().AppendElement("HotIcon", child, null, "appv").InnerText = this.HotIcon.Encoded;
+            }
+            if (!string.IsNullOrEmpty(this.MenuItemText)) {
+                this.GetPackage().AppendElement("MenuText", child, null, "appv").InnerText = this.MenuItemText;
+            }
+            if (!string.IsNullOrEmpty(this.MenuStatusText)) {
+                this.GetPackage().AppendElement("MenuStatusBar", child, null, "appv").InnerText = this.MenuStatusText;
+            }
+            if (this.MenuItemPlacement.HasValue) {
+                if (this.MenuItemPlacement.Value == Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.HelpMenu) {
+                    this.GetPackage().AppendElement("MenuCustomize", child, null, "appv").InnerText = "help";
+                }
+                else if (!string.IsNullOrEmpty(this.customMenuPlacement)) {
+                    this.GetPackage().AppendElement("MenuCustomize", child, null, "appv").InnerText = this.customMenuPlacement;
+                }
+            }
+            return child;
+        }
+    }
+}

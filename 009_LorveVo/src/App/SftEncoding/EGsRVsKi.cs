@@ -1,0 +1,9 @@
+using ICSharpCode.SharpZipLib.Zip;
+
+namespace App.SftEncoding {
+	/// <summary>
+	/// Same signature as DirectoryFoundHandler but a distinct type. A method fits both, yet an
+	/// instance of one does not convert to the other.
+	/// </summary>
+	internal delegate void FileFoundHandler(object sender, PathEventArgs e);
+}

@@ -1,0 +1,7 @@
+using ICSharpCode.SharpZipLib.Zip;
+
+namespace App.SftEncoding {
+	internal interface IPathFilter {
+		bool Matches(string name);
+	}
+}

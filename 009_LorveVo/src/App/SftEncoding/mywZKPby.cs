@@ -1,0 +1,3 @@
+namespace App.SftEncoding {
+	internal delegate void EntryProcessingHandler(CharTableC sender, ArchiveContext e, string data);
+}

@@ -1,0 +1,32 @@
+using System.Globalization;
+using System.Security.Principal;
+using System.Windows.Controls;
+
+namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules
+{
+    /// <summary>
+    /// Passes only when the value converts to a SecurityIdentifier in string form.
+    /// </summary>
+    class SidValidationRule : ValidationRule
+    {
+        #region Public Methods
+
+        public override ValidationResult Validate(object value, CultureInfo cultureInfo)
+        {
+            try
+            {
+                // A null, non-string or malformed value throws here; the exception is swallowed
+                // and the result falls through to the failure below.
+                SecurityIdentifier securityIdentifier = new SecurityIdentifier((string)value);
+                var type = securityIdentifier.ToString();
+                if (type.Length > 0)
+                    return new ValidationResult(true, "");
+            }
+            catch (System.Exception)
+            {
+            }
+            return new ValidationResult(false, TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource(nameof(Resources.WrongSid)));
+        }
+        #endregion Public Methods
+    }
+}

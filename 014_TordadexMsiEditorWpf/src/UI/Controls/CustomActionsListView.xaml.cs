@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Tordadex.MsiEditor.Wpf.UI.Controls
+{
+    public partial class CustomActionsListView : UserControl
+    {
+        /// <summary>
+        /// Builds the element tree from the matching XAML; the code-behind holds no logic.
+        /// </summary>
+        public CustomActionsListView()
+        {
+            InitializeComponent();
+        }
+    }
+}

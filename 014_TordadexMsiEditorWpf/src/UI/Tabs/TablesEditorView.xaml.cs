@@ -1,0 +1,122 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using DevExpress.Xpf.Grid;
+using Tordadex.MsiEditor.Wpf.Events;
+using Tordadex.MsiEditor.Wpf.ViewModels;
+using Tordadex.MsiEditor.Wpf.ViewModels.Tabs;
+using Tordadex.MsiEditor.Wpf.ViewModels.TablesTab;
+using Tordadex.MsiEditor.MsiDataModel.Helpers;
+using GridControl = DevExpress.Xpf.Grid.GridControl;
+
+namespace Tordadex.MsiEditor.Wpf.UI.Tabs
+{
+    /// <summary>
+    /// Interaction logic for TablesEditorView.xaml
+    /// </summary>
+    public partial class TablesEditorView : IMainTabItemControl
+    {
+        public TablesEditorView()
+        {
+            InitializeComponent();
+        }
+
+        #region IMainTabItem Members
+
+        public IMainTabItemViewModel GetMainTabItemViewModel()
+        {
+            if (DataContext == null)
+            GetBindingExpression(DataContextProperty).UpdateTarget();
+            return DataContext as IMainTabItemViewModel;
+        }
+
+        #endregion
+
+
+        /// <summary>
+        /// Keeps the selected table in view and publishes a table change; a cleared selection
+        /// returns early and publishes nothing.
+        /// </summary>
+        private void ListViewTables_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var listView = (ListView)sender;
+            var selectedTableName = listView.SelectedItem;
+            if (selectedTableName == null)
+                return;
+            if (ListViewTables.Items.Contains(selectedTableName))
+            {
+                // A KeyNotFoundException from the first scroll gets one retry; a second one
+                // propagates to the caller.
+                try
+                {
+                    ListViewTables.ScrollIntoView(selectedTableName);
+                }
+                catch (System.Collections.Generic.KeyNotFoundException)
+                {
+                    ListViewTables.ScrollIntoView(selectedTableName);
+                }
+            }
+
+            // Published with a null payload, so subscribers get no table name from the event
+            // itself.
+            CoreHelper.EventAggregator.GetEvent<CurrentTableChangeEvent>().Publish(null);
+        }
+
+        /// <summary>
+        /// A double-click on a column header is swallowed; a double-click on a row sends the
+        /// focused row to the validation-source command.
+        /// </summary>
+        private void MouseDoubleClickHandler(object sender, MouseButtonEventArgs e)
+        {
+            var view = sender as TableView;
+
+            if (view == null)
+            {
+                return;
+            }
+            DependencyObject originalSource = e.OriginalSource as DependencyObject;
+            TableViewHitInfo hitInfo = view.CalcHitInfo(originalSource);
+            if ((hitInfo.InColumnHeader) && (e.ClickCount == 2))
+            {
+                // Marking it handled stops the header double-click from routing further.
+                e.Handled = true;
+            }
+
+            if ((hitInfo.InRow) && (e.ClickCount == 2))
+            {
+                TablesEditorViewModel viewModel = view.DataContext as TablesEditorViewModel;
+                if (viewModel != null)
+                {
+                    // The focused row is passed, not a row taken from the hit info.
+                    var row = view.FocusedRowData.Row;
+                    viewModel.SelectValidationResultSourceCommand.Execute(row);
+                }
+            }
+        }
+
+
+
+
+        /// <summary>
+        /// Suppresses the context menu over column headers only; rows and cells keep theirs.
+        /// </summary>
+        private void OnContextMenuOpening(object sender, ContextMenuEventArgs e)
+        {
+            var view = sender as TableView;
+
+            if (view == null)
+            {
+                return;
+            }
+            DependencyObject originalSource = e.OriginalSource as DependencyObject;
+            TableViewHitInfo hitInfo = view.CalcHitInfo(originalSource);
+            if (hitInfo.InColumnHeader)
+            {
+                e.Handled = true;
+            }
+        }
+
+
+    }
+}

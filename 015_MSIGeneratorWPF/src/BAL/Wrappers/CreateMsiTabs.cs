@@ -1,0 +1,11 @@
+namespace MSIGeneratorWPF.BAL.Wrappers
+{
+    /// <summary>
+    /// Tabs of the create-package view; File precedes Registry in declaration order.
+    /// </summary>
+    public enum CreateMsiTabs
+    {
+        File,   
+        Registry
+    }
+}

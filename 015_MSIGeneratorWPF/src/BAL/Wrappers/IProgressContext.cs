@@ -1,0 +1,10 @@
+namespace MSIGeneratorWPF.BAL.Wrappers
+{
+    /// <summary>
+    /// Receives progress updates from long-running steps.
+    /// </summary>
+    public interface IProgressContext
+    {
+        void UpdateProgress(double progress);
+    }
+}

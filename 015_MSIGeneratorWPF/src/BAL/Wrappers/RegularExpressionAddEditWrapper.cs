@@ -1,0 +1,119 @@
+using System;
+using System.ComponentModel;
+using BusinessLayer.Common;
+using VALVINEX.Common.Logging;
+
+namespace MSIGeneratorWPF.BAL.Wrappers
+{
+    /// <summary>
+    /// Backs the add or edit dialog for filter rules; defaults depend on which rule list opened it.
+    /// </summary>
+    public class RegularExpressionAddEditWrapper : BasicWrapper
+    {
+        private int selectedRegExpType;
+        private int selectedAppliedTo;
+        private int selectedIncl;
+        public int SelectedRegExpType
+        {
+            get { return selectedRegExpType; }
+            set { selectedRegExpType = value; OnPropertyChanged(new PropertyChangedEventArgs("SelectedRegExpType")); }
+        }
+        public int SelectedAppliedTo
+        {
+            get { return selectedAppliedTo; }
+            set { selectedAppliedTo = value; OnPropertyChanged(new PropertyChangedEventArgs("SelectedAppliedTo")); }
+        }
+        public int SelectedIncl
+        {
+            get { return selectedIncl; }
+            set { selectedIncl = value; OnPropertyChanged(new PropertyChangedEventArgs("SelectedIncl")); }
+        }
+        /// <summary>
+        /// Selected indexes are enum values cast to int, so they line up with these names only
+        /// while each enum's values run 0, 1, 2 in declaration order.
+        /// </summary>
+        public String[] RegExpTypes { get { return Enum.GetNames(typeof(RegExpType)); } }
+        public string[] AppliedToTypes { get; set; }
+        public string[] Incl { get; set; }
+        public string RegExp { get; set; }
+        public string Description { get; set; }
+        public RegularExpressionAddEditWrapper()
+        {
+            try
+            {
+                var RegularExpressionListWrapper = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
+                if (RegularExpressionListWrapper != null)
+                {
+                    switch (RegularExpressionListWrapper.FormType)
+                    {
+                        case RegExpType.AppSettingsToSave:
+                            SelectedRegExpType = (int)RegExpType.AppSettingsToSave;
+                            AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForAppSetting));
+                            Incl = Enum.GetNames(typeof(ActionType));
+                            SelectedIncl = (int)ActionType.Include;
+                            break;
+                        // File-extension rules have no include or exclude choice, so Incl stays
+                        // null and SelectedIncl keeps 0.
+                        case RegExpType.FileExtensionToSave:
+                            SelectedRegExpType = (int)RegExpType.FileExtensionToSave;
+                            AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForFileExtension));
+                            break;
+                        // Shortcut rules default to Exclude; the other list types default to
+                        // Include.
+                        case RegExpType.Shortcuts:
+                            SelectedRegExpType = (int)RegExpType.Shortcuts;
+                            AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForShotcuts));
+                            Incl = Enum.GetNames(typeof(ActionType));
+                            SelectedIncl = (int)ActionType.Exclude;
+                            break;
+                        case RegExpType.SnapFiles:
+                            SelectedRegExpType = (int)RegExpType.SnapFiles;
+                            AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForSnapFiles));
+                            Incl = Enum.GetNames(typeof(ActionType));
+                            SelectedIncl = (int)ActionType.Include;
+                            break;
+                        case RegExpType.NonSnapFiles:
+                            SelectedRegExpType = (int)RegExpType.NonSnapFiles;
+                            AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForSnapFiles));
+                            Incl = Enum.GetNames(typeof(ActionType));
+                            SelectedIncl = (int)ActionType.Include;
+                            break;
+                    }
+                    // Editing an existing rule overrides the defaults above with its stored
+                    // values.
+                    if (RegularExpressionListWrapper.SelectedRegExp != null)
+                    {
+                        SelectedRegExpType = (int)RegularExpressionListWrapper.SelectedRegExp.Type;
+                        switch (RegularExpressionListWrapper.FormType)
+                        {
+                            case RegExpType.AppSettingsToSave:
+                                // Enum.Parse throws on a stored name that no longer matches the
+                                // enum; the catch below logs it, leaving the later fields unset.
+                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForAppSetting), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
+                                break;
+                            case RegExpType.FileExtensionToSave:
+                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForFileExtension), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
+                                break;
+                            case RegExpType.Shortcuts:
+                                SelectedIncl = (int)Enum.Parse(typeof(ActionType), RegularExpressionListWrapper.SelectedRegExp.Incl);
+                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForShotcuts), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
+                                break;
+                            // Snap and non-snap rules share the same applied-to enum.
+                            case RegExpType.SnapFiles:
+                            case RegExpType.NonSnapFiles:
+                                SelectedIncl = (int)Enum.Parse(typeof(ActionType), RegularExpressionListWrapper.SelectedRegExp.Incl);
+                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForSnapFiles), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
+                                break;
+                        }
+                        RegExp = RegularExpressionListWrapper.SelectedRegExp.RegExp;
+                        Description = RegularExpressionListWrapper.SelectedRegExp.Description;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(LogLevel.ERROR, BusinessLayer.Common.Messaging.Messages.GetText("EXCEPTION_FORMATED"), Environment.NewLine, ex.Message, ex.StackTrace);
+            }
+        }
+    }
+}

@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using BusinessLayer.DiffModel.Service;
+using MSIGenerator.Configuration;
+using MSIGeneratorWPF.BAL.Wrappers.Shared;
+using MSIGeneratorWPF.Collections;
+using MSIGeneratorWPF.Events;
+using MSIGeneratorWPF.UI.MainTabs.SysResources;
+using BusinessLayer.Common.Messaging;
+
+namespace MSIGeneratorWPF.BAL.Wrappers
+{
+  /// <summary>
+  /// View model for a multi-choice list of service control actions combined into one flags value.
+  /// Auto cannot be checked together with any other action.
+  /// </summary>
+  public class ServiceControlEventValueComboBoxWrapper : BasicWrapper
+  {
+    private string displayedValue;
+    private ServiceControlEvent value;
+    private readonly ServiceControlEventValueComboBox element;
+
+    public ServiceControlEventValueComboBoxWrapper(ServiceControlEventValueComboBox element)
+    {
+      this.element = element;
+      ItemsList = new DispatchedObservableCollection<Item>
+      {
+        new Item(this) {Name = Messages.GetText("Auto"), Value = ServiceControlEvent.Auto},
+        new Item(this) {Name = Messages.GetText("Start"), Value = ServiceControlEvent.Start},
+        new Item(this) {Name = Messages.GetText("Stop"), Value = ServiceControlEvent.Stop},
+        new Item(this) {Name = Messages.GetText("Delete"), Value = ServiceControlEvent.Delete},
+        new Item(this) {Name = Messages.GetText("UninstallStart"), Value = ServiceControlEvent.UninstallStart},
+        new Item(this) {Name = Messages.GetText("UninstallStop"), Value = ServiceControlEvent.UninstallStop},
+        new Item(this) {Name = Messages.GetText("UninstallDelete"), Value = ServiceControlEvent.UninstallDelete}
+      };
+
+      UpdateValue();
+    }
+
+    public DispatchedObservableCollection<Item> ItemsList { get; set; }
+
+    public string DisplayedValue
+    {
+      get => displayedValue;
+      set
+      {
+        displayedValue = value;
+        OnPropertyChanged("DisplayedValue");
+      }
+    }
+
+    public ServiceControlEvent Value
+    {
+      get => value;
+      set
+      {
+        if (this.value == value)
+          return;
+        this.value = value;
+        // Pushes the new value to the owning control only when it actually changes.
+        element.Value = value;
+        OnPropertyChanged("Value");
+      }
+    }
+    
+    public void ResetAllExceptAuto(bool val)
+    {
+      foreach (var item in ItemsList)
+      {
+        // Matches the displayed name against "Auto", so this only works while the localized text
+        // for Auto is the word "Auto" itself.
+        if (!item.Name.Equals("Auto", StringComparison.Ordinal))
+          item.IsChecked = val;
+      }
+    }
+
+    public void ResetAuto(bool val)
+    {
+      var item = ItemsList.FirstOrDefault(el => el.Name.Equals("Auto", StringComparison.Ordinal));
+      if (item != null)
+        item.IsChecked = val;
+    }
+
+    public void UpdateValue()
+    {
+      // Starts with NoAction and ORs in each checked action; for example Start and Stop together
+      // give Start | Stop.
+      var tempVal = ServiceControlEvent.NoAction;
+      var tempName = new List<string>();
+
+      foreach (var item in ItemsList.Where(item => item.IsChecked))
+      {
+        tempName.Add(item.Name);
+        tempVal |= item.Value;
+      }
+
+      Value = tempVal;
+      // The display joins the checked names in list order with " ; ", or shows the NoAction text
+      // when nothing is checked.
+      DisplayedValue = tempName.Count == 0 ? Messages.GetText("NoAction") : string.Join(" ; ", tempName);
+    }
+
+    public void UpdateItemsList(ServiceControlEvent val)
+    {
+      foreach (var item in ItemsList)
+        item.IsChecked = val.HasFlag(item.Value);
+    }
+
+    public class Item : System.ComponentModel.INotifyPropertyChanged
+    {
+      private string name;
+      private ServiceControlEvent value;
+      private bool isChecked;
+      private bool isSelected;
+      private ServiceControlEventValueComboBoxWrapper parentWrapper;
+
+      public Item(ServiceControlEventValueComboBoxWrapper parWrapper)
+      {
+        this.parentWrapper = parWrapper;
+      }
+
+      #region INotifyPropertyChanged
+
+      public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+      #endregion
+      
+      public bool IsSelected
+      {
+        get => isSelected;
+        set
+        {
+          if (isSelected == value)
+            return;
+          // Any change request stores false, so an item never stays selected.
+          isSelected = false;
+          OnPropertyChanged("IsSelected");
+        }
+      }
+
+      public string Name
+      {
+        get => name;
+        set
+        {
+          if (name == value)
+            return;
+          name = value;
+          OnPropertyChanged("Name");
+        }
+      }
+
+      public ServiceControlEvent Value
+      {
+        get => value;
+        set
+        {
+          if (this.value == value)
+            return;
+          this.value = value;
+          OnPropertyChanged("Value");
+        }
+      }
+
+      public bool IsChecked
+      {
+        get => isChecked;
+        set
+        {
+          if (isChecked == value)
+            return;
+          isChecked = value;
+          if (isChecked)
+          {
+            if (Value == ServiceControlEvent.Auto)
+              parentWrapper.ResetAllExceptAuto(false);
+            else
+              parentWrapper.ResetAuto(false);
+          }
+
+          // The parent recomputes its value on both check and uncheck, and this also happens while
+          // UpdateItemsList sets the items one by one.
+          parentWrapper.UpdateValue();
+          OnPropertyChanged("IsChecked");
+        }
+      }
+
+      public void OnPropertyChanged(string propertyName)
+      {
+        if (PropertyChanged != null)
+          PropertyChanged.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+      }
+    }
+  }
+
+}

@@ -1,0 +1,175 @@
+using System;
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Navigation;
+using BusinessLayer.Common;
+using MSIGeneratorWPF.BAL;
+using MSIGeneratorWPF.BAL.Wrappers;
+using VALVINEX.Common.Logging;
+using VALVINEX.Common.MessageBox;
+using BusinessLayer.Common.Messaging;
+
+namespace MSIGeneratorWPF.UI.Settings
+{
+	public partial class RegularExpressionAddEditWindow : Window
+	{
+		/// <summary>
+		/// Takes its data context from the pool, so edits go into the shared add/edit wrapper.
+		/// </summary>
+		public RegularExpressionAddEditWindow()
+		{
+			try
+			{
+				InitializeComponent();
+				DataContext = Pools.GetWrapper(FormName.RegularExpressionAddEdit);
+				var r = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
+				// If no list wrapper is pooled, the Action panel stays collapsed.
+				if (r == null)
+				{
+					return;
+				}
+				// File-type rules carry no action, so the Action panel is shown for every other
+				// rule type.
+				if (r.FormType != RegExpType.AppInstallerFiles)
+				{
+					spInclusion.Visibility = Visibility.Visible;
+				}
+			}
+			catch (Exception e)
+			{
+				Logger.Log(LogLevel.Error, e, e.Message);
+				ValvinexMessageBox.Show("Error", e.Message, ValvinexMessageBoxImage.Error);
+			}
+		}
+
+		private void btnCancel_Click(object sender, RoutedEventArgs e)
+		{
+			Pools.Close(FormName.RegularExpressionAddEdit);
+		}
+
+		/// <summary>
+		/// Any early return leaves the dialog open so the user can correct the input.
+		/// </summary>
+		private void btnSave_Click(object sender, RoutedEventArgs e)
+		{
+			if (RegexpTextBox.HasError)
+				return;
+			var psWrapper = Pools.GetWrapper(FormName.ProfileSettings) as ProfileSettingsWrapper;
+			var configurationWrapper = Pools.GetWrapper(FormName.Configuration) as ConfigurationWrapper;
+			var rule = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
+			if (rule != null)
+			{
+				var addRule = Pools.GetWrapper(FormName.RegularExpressionAddEdit) as RegularExpressionAddEditWrapper;
+				// Whitespace-only patterns are refused as well as empty ones.
+				if (addRule != null && (String.IsNullOrEmpty(addRule.RegExp) || string.IsNullOrEmpty(addRule.RegExp.Trim())))
+				{
+					MsgBoxWPFWrapper.ShowMessage("No value name for RegExp", Messages.GetText("No_value_for_RegExp"));
+					return;
+				}
+				// Editing is a remove followed by an add. The selected rule is taken out of the
+				// collection for the current form type, and a new rule is built below.
+				if (rule.SelectedRegExp != null)
+				{
+					switch (rule.FormType)
+					{
+						case RegExpType.AppSetting:
+							if (configurationWrapper != null) configurationWrapper.ConfigModel.AppSettingRegExps.Remove(rule.SelectedRegExp);
+							break;
+						case RegExpType.AppInstallerFiles:
+							if (psWrapper != null) psWrapper.FileTypesRegExp.Remove(rule.SelectedRegExp);
+							break;
+						case RegExpType.Shortcuts:
+							if (psWrapper != null) psWrapper.ShortcutRegExps.Remove(rule.SelectedRegExp);
+							break;
+						case RegExpType.IniFile:
+							if (configurationWrapper != null) configurationWrapper.ConfigModel.IniFileRegExps.Remove(rule.SelectedRegExp);
+							break;
+						case RegExpType.FileAppend:
+							if (configurationWrapper != null)
+							{
+								configurationWrapper.ConfigModel.AppendedFileRegExps.Remove(rule.SelectedRegExp);
+							}
+							break;
+					}
+				}
+
+				if (addRule != null)
+				{
+					// Each combo's index is turned into the enum member name by value, so the
+					// combo order must match the enum values.
+					switch (rule.FormType)
+					{
+						case RegExpType.AppSetting:
+							if (configurationWrapper != null)
+							{
+								configurationWrapper.ConfigModel.AppSettingRegExps.Add(
+									new RegularExpression((RegExpType)addRule.SelectedRegExpType,
+										Enum.GetName(typeof(ActionType), addRule.SelectedIncl),
+										Enum.GetName(typeof(AppliedToTypeForAppSetting), addRule.SelectedAppliedTo),
+										addRule.RegExp, addRule.Description));
+							}
+							break;
+						case RegExpType.AppInstallerFiles:
+							if (psWrapper != null)
+							{
+								// This uses the overload without an action name, matching the
+								// hidden Action panel.
+								psWrapper.FileTypesRegExp.Add(
+									new RegularExpression((RegExpType)addRule.SelectedRegExpType,
+										Enum.GetName(typeof(AppliedToTypeForFileExtension), addRule.SelectedAppliedTo),
+										addRule.RegExp, addRule.Description));
+							}
+							break;
+						case RegExpType.Shortcuts:
+							if (psWrapper != null)
+							{
+								psWrapper.ShortcutRegExps.Add(
+									new RegularExpression((RegExpType)addRule.SelectedRegExpType,
+										Enum.GetName(typeof(ActionType), addRule.SelectedIncl),
+										Enum.GetName(typeof(AppliedToTypeForShotcuts), addRule.SelectedAppliedTo),
+										addRule.RegExp, addRule.Description));
+							}
+							break;
+						// INI and appended-file rules share the snap-file target enum.
+						case RegExpType.IniFile:
+							if (configurationWrapper != null)
+							{
+								configurationWrapper.ConfigModel.IniFileRegExps.Add(
+									new RegularExpression((RegExpType)addRule.SelectedRegExpType,
+										Enum.GetName(typeof(ActionType), addRule.SelectedIncl),
+										Enum.GetName(typeof(AppliedToTypeForSnapFiles), addRule.SelectedAppliedTo),
+										addRule.RegExp, addRule.Description));
+							}
+							break;
+						case RegExpType.FileAppend:
+							if (configurationWrapper != null)
+							{
+								configurationWrapper.ConfigModel.AppendedFileRegExps.Add(
+									new RegularExpression((RegExpType)addRule.SelectedRegExpType,
+										Enum.GetName(typeof(ActionType), addRule.SelectedIncl),
+										Enum.GetName(typeof(AppliedToTypeForSnapFiles), addRule.SelectedAppliedTo),
+										addRule.RegExp, addRule.Description));
+							}
+							break;
+					}
+					// Only reached when the rule was built, not on a refused save.
+					Pools.Close(FormName.RegularExpressionAddEdit);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Also releases the pooled form when the window is closed from the title bar.
+		/// </summary>
+		private void Window_Closed(object sender, EventArgs e)
+		{
+			Pools.Close(FormName.RegularExpressionAddEdit);
+		}
+
+		private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
+		{
+			Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri));
+			e.Handled = true;
+		}
+	}
+}

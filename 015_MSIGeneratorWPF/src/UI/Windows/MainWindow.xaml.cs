@@ -1,0 +1,42 @@
+using MSIGeneratorWPF.BAL;
+using MSIGeneratorWPF.BAL.Wrappers;
+using System;
+using System.Windows;
+
+namespace MSIGeneratorWPF.UI.Windows
+{
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            
+            // A missing pooled wrapper, or one of another type, yields null and stops
+            // construction.
+            var wrapp = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
+            if(wrapp == null)
+            {
+                throw new ArgumentNullException(nameof(wrapp));
+            }
+            this.DataContext = wrapp;
+
+            // Both show and hide transitions reach the wrapper.
+            this.IsVisibleChanged += (object sender, DependencyPropertyChangedEventArgs args) =>
+            {
+                wrapp.VisibleChange(args);
+            };
+
+            Closing += (sender, args) =>
+            {
+                if(IsVisible)
+                {
+                    wrapp.Closing(args);
+                }
+            };
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace VALVINEX.Common.Configuration
+{
+    public interface ICommonConfigLoader
+    {
+        ICommonConfiguration LoadCommonConfiguration();
+    }
+}

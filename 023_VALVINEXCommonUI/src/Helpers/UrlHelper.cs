@@ -1,0 +1,106 @@
+using VALVINEX.Common.MessageBox;
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+
+namespace VALVINEX.Common.UI.Helpers
+{
+    /// <summary>
+    /// Perform urls calling
+    /// </summary>
+    static public class UrlHelper
+    {
+        #region Methods
+
+        /// <summary>
+        /// Open links
+        /// </summary>
+        /// <param name="url">link or path</param>
+        static public void OpenLink(string url)
+        {
+            // Does nothing for null, empty, or a local path that does not exist.
+            if (!CheckUri(ref url)) { return; }
+
+            // Shell execute lets Windows choose the browser, mail client or file handler.
+            var processStartInfo = new ProcessStartInfo(url) { UseShellExecute = true };
+            try
+            {
+                var process = Process.Start(processStartInfo);
+                if (process != null)
+                {
+                    // Frees only this handle; the started program keeps running.
+                    process.Close();
+                }
+            }
+            catch (Win32Exception ex)
+            {
+                // Raised when no application is registered for the link or file type.
+                ValvinexMessageBox.Show("Install application", ex.Message + "\n" + url);
+            }
+        }
+
+        /// <summary>
+        /// Checking url link on emptiness and availability
+        /// </summary>
+        /// <param name="url">link or path</param>
+        /// <returns>Result of checking</returns>
+        static private bool CheckUri(ref string url)
+        {
+            if (string.IsNullOrEmpty(url))
+            {
+                return false;
+            }
+
+            // Anything not http, https or mailto is treated as a file system path.
+            if (!url.StartsWith(@"http://") && !url.StartsWith(@"https://") && !url.StartsWith(@"mailto:"))
+            {
+                // Relative paths resolve against the application folder, not the current working
+                // directory.
+                url = NormilizePath(url, string.Empty, AppDomain.CurrentDomain.BaseDirectory);
+                if (!File.Exists(url) && !Directory.Exists(url))
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Transformation of links in paths
+        /// </summary>
+        /// <param name="path">url</param>
+        /// <param name="defaultRelative">default relative path</param>
+        /// <param name="defaultRoot">deafult default root path</param>
+        /// <returns></returns>
+        static private string NormilizePath(string path, string defaultRelative, string defaultRoot)
+        {
+            if (string.IsNullOrEmpty(path))
+            {
+                if (!string.IsNullOrEmpty(defaultRoot) && (Path.IsPathRooted(defaultRoot) || defaultRoot.StartsWith(@"\\")))
+                {
+                    path = Path.Combine(defaultRoot, defaultRelative);
+                }
+                else
+                {
+                    path = Environment.CurrentDirectory;
+                }
+            }
+            else if (!Path.IsPathRooted(path) && !path.StartsWith(@"\\"))
+            {
+                // Path.GetFullPath resolves against the process working directory, so it is
+                // switched to the root for the call and restored afterwards. A throw from
+                // GetFullPath leaves the working directory changed.
+                var savedCurrentDir = Environment.CurrentDirectory;
+                if (!string.IsNullOrEmpty(defaultRoot) && (Path.IsPathRooted(defaultRoot) || defaultRoot.StartsWith(@"\\")))
+                {
+                    Environment.CurrentDirectory = defaultRoot;
+                }
+                path = Path.GetFullPath(path);
+                Environment.CurrentDirectory = savedCurrentDir;
+            }
+            return path;
+        }
+        #endregion
+    }
+}
