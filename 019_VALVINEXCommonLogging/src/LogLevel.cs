@@ -13,5 +13,25 @@ namespace VALVINEX.Common.Logging
         Perfomance,
         DebugPerfomance,
         Operation,
+
+        // Names the callers of the other parts use for the same levels.
+        Trace = Debug,
+        TRACE = Debug,
+        Verbose = Debug,
+        LowVerbose = Debug,
+        DEBUG = Debug,
+        Diagnostic = Debug,
+        INFO = Info,
+        Information = Info,
+        NOTE = Info,
+        WARN = Warn,
+        Warning = Warn,
+        ERROR = Error,
+        Errors = Error,
+        Exception = Error,
+        EXCEPTION = Error,
+        Performance = Perfomance,
+        Benchmark = Perfomance,
+        Profile = Perfomance,
     }
 }

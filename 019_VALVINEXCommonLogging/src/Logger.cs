@@ -259,7 +259,7 @@ namespace VALVINEX.Common.Logging
                 case LogLevel.Error:
                     if (LoggerInstance.IsErrorEnabled)
                     {
-                        LoggerInstance.FatalFormat(provider, format, args);
+                        LoggerInstance.ErrorFormat(provider, format, args);
                     }
                     break;
 

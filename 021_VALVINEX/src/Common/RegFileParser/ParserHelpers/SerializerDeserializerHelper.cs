@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Xml;
 using System.Xml.Serialization;
+using VALVINEX.Common.RegistryFileParser;
 
 namespace VALVINEX.Common.RegFileParser.ParserHelpers
 {

@@ -1,6 +1,7 @@
 using VALVINEX.Common.RegistryFileParser.Abstraction.Repository;
 using VALVINEX.Common.RegistryFileParser.Abstraction.IValueChecker;
 using VALVINEX.Common.RegistryParser.DataModel.RegistryKeyBase;
+using VALVINEX.Common.RegistryParser.DataModel.RegistryKeyValue;
 using VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser;
 using System;
 using System.Collections.Concurrent;

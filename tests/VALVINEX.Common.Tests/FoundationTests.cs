@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using log4net;
+using log4net.Appender;
+using log4net.Layout;
+using Hierarchy = log4net.Repository.Hierarchy.Hierarchy;
+using VALVINEX.Common.Configuration;
+using VALVINEX.Common.Logging;
+using VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser;
+using VALVINEX.CommonRegistryFileParser.BaseRealization.Exceptions;
+using VALVINEX.CommonRegistryFileParser.BaseRealization.Repository;
+using Xunit;
+
+namespace VALVINEX.Common.Tests
+{
+    public class ConfigurationTests
+    {
+        [Fact]
+        public void LoadsTheShippedCommonConfiguration()
+        {
+            var configuration = new CommonConfigLoader().LoadCommonConfiguration();
+
+            Assert.NotNull(configuration);
+            Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "license.lic"), configuration.LicensePath);
+            Assert.StartsWith("http://localhost", configuration.ZendeskApiUrl);
+        }
+    }
+
+    public class LoggerTests
+    {
+        [Fact]
+        public void WritesALineAtItsLevel()
+        {
+            var appender = new MemoryAppender { Layout = new PatternLayout("%level %message") };
+            Logger.Initialize();
+            ((Hierarchy)LogManager.GetRepository()).Root.AddAppender(appender);
+            ((Hierarchy)LogManager.GetRepository()).Root.Level = log4net.Core.Level.All;
+            ((Hierarchy)LogManager.GetRepository()).Configured = true;
+
+            Logger.Log(LogLevel.Error, "disk {0} is full", "C");
+            Logger.Log(LogLevel.WARN, "alias level");
+
+            var events = appender.GetEvents();
+            var error = events.Single(e => e.RenderedMessage == "disk C is full");
+            Assert.Equal(log4net.Core.Level.Error, error.Level);
+            Assert.Equal(log4net.Core.Level.Warn, events.Single(e => e.RenderedMessage == "alias level").Level);
+        }
+    }
+
+    public class RegistryFileParserTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "regtests-" + Guid.NewGuid().ToString("N"));
+
+        public RegistryFileParserTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        private CommonRegistryRepository Parse(string content)
+        {
+            var file = Path.Combine(dir, "test.reg");
+            File.WriteAllText(file, content);
+            var repository = new CommonRegistryRepository();
+            var parser = new BaseRegistryFileParser(repository, CancellationToken.None);
+            parser.SetAndCheckRegistryFile(file);
+            parser.ParseRegistryFile();
+            return repository;
+        }
+
+        // Keys are split on the platform's directory separator, as the parser does.
+        private static string Key(params string[] parts) => string.Join(Path.DirectorySeparatorChar.ToString(), parts);
+
+        [Fact]
+        public void ParsesKeysAndValuesIntoTheTree()
+        {
+            var repository = Parse("Windows Registry Editor Version 5.00\r\n\r\n[" + Key("HKEY_LOCAL_MACHINE", "SOFTWARE", "Vendor") + "]\r\n\"Name\"=\"App\"\r\n\"Count\"=dword:0000000a\r\n\r\n[-" + Key("HKEY_CURRENT_USER", "Old") + "]\r\n");
+
+            var keys = repository.GetCollection().ToList();
+            var vendor = keys.Single(k => k.Name == "Vendor");
+            Assert.Equal(@"HKEY_LOCAL_MACHINE\SOFTWARE", vendor.ParentRegistryKey);
+            Assert.Equal(new[] { "Count", "Name" }, vendor.GetValues().Select(v => v.Name).OrderBy(n => n));
+            Assert.True(keys.Single(k => k.Name == "Old").IsRemove);
+
+            var roots = repository.GetTreeCollection().ToList();
+            Assert.Contains(roots, r => r.FullPath.StartsWith("HKEY_LOCAL_MACHINE"));
+        }
+
+        [Fact]
+        public void RejectsAFileWithoutHeader()
+        {
+            Assert.Throws<WrongRegistryEditorVersionException>(() => Parse("[HKEY_LOCAL_MACHINE]\r\n\"a\"=\"b\"\r\n"));
+        }
+
+        [Fact]
+        public void RejectsAnEmptyFileAndAFileWithoutKeys()
+        {
+            Assert.Throws<RegistryFileIsClearException>(() => Parse("   "));
+            Assert.Throws<RegistryFileNotParsedException>(() => Parse("REGEDIT4\r\n\"a\"=\"b\"\r\n"));
+        }
+
+        [Fact]
+        public void RefusesAMissingFile()
+        {
+            var parser = new BaseRegistryFileParser(new CommonRegistryRepository(), CancellationToken.None);
+            Assert.Throws<FileNotFoundException>(() => parser.SetAndCheckRegistryFile(Path.Combine(dir, "none.reg")));
+        }
+    }
+}
