@@ -1,0 +1,63 @@
+// Stand-in for ZetaLongPaths.ZlpFileInfo: a file path with its facts, handed on to System.IO.FileInfo.
+using System;
+using System.IO;
+using Microsoft.Win32.SafeHandles;
+
+namespace ZetaLongPaths
+{
+    public class ZlpFileInfo
+    {
+        public ZlpFileInfo(string path)
+        {
+            OriginalPath = path;
+        }
+
+        public string OriginalPath { get; }
+
+        private FileInfo Info => new FileInfo(OriginalPath);
+
+        public bool Exists => File.Exists(OriginalPath);
+
+        public long Length => Info.Length;
+
+        public string Name => Path.GetFileName(OriginalPath);
+
+        public string NameWithoutExtension => Path.GetFileNameWithoutExtension(OriginalPath);
+
+        public string FullName => Path.GetFullPath(OriginalPath);
+
+        public string Extension => Path.GetExtension(OriginalPath);
+
+        public DateTime LastWriteTime => File.GetLastWriteTime(OriginalPath);
+
+        public string DirectoryName => Path.GetDirectoryName(OriginalPath);
+
+        public ZlpDirectoryInfo Directory => new ZlpDirectoryInfo(DirectoryName);
+
+        public void Delete() => File.Delete(OriginalPath);
+
+        public void CopyTo(string destinationFilePath, bool overwriteExisting) => File.Copy(OriginalPath, destinationFilePath, overwriteExisting);
+
+        public void MoveTo(string destinationFilePath) => File.Move(OriginalPath, destinationFilePath);
+
+        public FileStream OpenCreate() => new FileStream(OriginalPath, FileMode.Create, FileAccess.ReadWrite);
+
+        /// <summary>Creates the file when missing, else sets its last write time to now.</summary>
+        public void Touch()
+        {
+            if (Exists)
+            {
+                File.SetLastWriteTime(OriginalPath, DateTime.Now);
+            }
+            else
+            {
+                File.WriteAllBytes(OriginalPath, new byte[0]);
+            }
+        }
+
+        public SafeFileHandle CreateHandle(Native.CreationDisposition creationDisposition, Native.FileAccess fileAccess, Native.FileShare fileShare) =>
+            ZlpIOHelper.CreateFileHandle(OriginalPath, creationDisposition, fileAccess, fileShare);
+
+        public override string ToString() => OriginalPath;
+    }
+}
