@@ -65,6 +65,9 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
 
             thinAppProject = project;
 
+            // the folder-macro map of the capture's bitness and the current user's profile folders
+            RelativePathRepository.CreateDictionary(project.ThinAppParams.Is64Bit, Environment.UserName);
+
             this.finishMsg = string.Empty;
 
             this.worker = worker;

@@ -14,6 +14,7 @@ namespace VALVINEX.Common.ThinAppBuilder.Core
     {
         Success,
         Error,
+        Fail = Error,
         Warning,
         Building,
         Finish
