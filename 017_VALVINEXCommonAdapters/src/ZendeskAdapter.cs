@@ -119,7 +119,7 @@ namespace VALVINEX.Common.Adapters
                     Comment = comment,
                     Requester = new Requester
                     {
-                        Name = email,
+                        Name = name,
                         Email = email,
                         LocaleId = 1
                     }
