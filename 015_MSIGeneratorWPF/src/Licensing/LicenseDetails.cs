@@ -3,8 +3,8 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text;
 using Tordadex.VALVINEX.LicenseChecking;
-using BusinessLayer.Common.Messaging;
-using BusinessLayer.Configurations;
+using Messages = VALVINEX.Common.Utils.LicenseChecking.LicensingContext;
+using GeneralConfiguration = VALVINEX.Common.Utils.LicenseChecking.LicensingContext;
 
 namespace MSIGeneratorWPF.Licensing
 {
@@ -205,6 +205,11 @@ namespace MSIGeneratorWPF.Licensing
         {
             get { return restoredLicenseInfo != null; }
         }
+
+        /// <summary>
+        /// Set while the licence form is shown at start; the editor shows its main window when it closes.
+        /// </summary>
+        public bool IsShowingOnStart { get; set; }
 
         public event PropertyChangedEventHandler PropertyChanged;
 

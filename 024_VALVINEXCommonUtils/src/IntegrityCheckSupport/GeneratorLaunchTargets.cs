@@ -17,5 +17,8 @@ namespace VALVINEX.Common.Utils.IntegrityCheckSupport
         CreateSnapshot = 8,
         CreateProjectWithWizard = 9,
         SetDate = 10,
+        ShveyaWrapper = 11,
+        OpenPackage = 12,
+        CaptureInstallationStepByStep = 13,
     }
 }

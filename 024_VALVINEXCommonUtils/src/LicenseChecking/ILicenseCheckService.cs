@@ -1,3 +1,5 @@
+using MSIGeneratorWPF.Licensing;
+
 namespace VALVINEX.Common.Utils.LicenseChecking
 {
     /// <summary>
