@@ -9,8 +9,6 @@ namespace WindowsInstaller
     /// Installer automation interface for late-bound calls to reach the right member.
     /// </summary>
     [Guid("000C1090-0000-0000-C000-000000000046")]
-    [CompilerGenerated]
-    [TypeIdentifier]
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface Installer
@@ -21,11 +19,14 @@ namespace WindowsInstaller
         Database OpenDatabase(
             [In] [MarshalAs(UnmanagedType.BStr)] string DatabasePath,
             [In] [MarshalAs(UnmanagedType.Struct)] object OpenMode);
+
+        [DispId(1)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        Record CreateRecord([In] int Count);
     }
 
     [Guid("000C109D-0000-0000-C000-000000000046")]
-    [CompilerGenerated]
-    [TypeIdentifier]
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface Database
@@ -46,11 +47,26 @@ namespace WindowsInstaller
             [DispId(12)]
             [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)] get;
         }
+
+        [DispId(4)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+        void Commit();
+
+        [DispId(6)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+        void Import([In] [MarshalAs(UnmanagedType.BStr)] string Folder, [In] [MarshalAs(UnmanagedType.BStr)] string File);
+
+        [DispId(7)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+        void Export([In] [MarshalAs(UnmanagedType.BStr)] string Table, [In] [MarshalAs(UnmanagedType.BStr)] string Folder, [In] [MarshalAs(UnmanagedType.BStr)] string File);
+
+        [DispId(2)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+        [return: MarshalAs(UnmanagedType.Interface)]
+        SummaryInfo get_SummaryInformation([In] int UpdateCount = 0);
     }
 
     [Guid("000C109C-0000-0000-C000-000000000046")]
-    [CompilerGenerated]
-    [TypeIdentifier]
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface View
@@ -75,11 +91,19 @@ namespace WindowsInstaller
         [DispId(4)]
         [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
         void Close();
+
+        [IndexerName("ColumnInfo")]
+        [DispId(5)]
+        Record this[[In] MsiColumnInfo Info]
+        {
+            [DispId(5)]
+            [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+            [return: MarshalAs(UnmanagedType.Interface)]
+            get;
+        }
     }
 
     [Guid("000C1093-0000-0000-C000-000000000046")]
-    [CompilerGenerated]
-    [TypeIdentifier]
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface Record
@@ -88,7 +112,6 @@ namespace WindowsInstaller
         /// Fields are numbered from 1; string and integer access share DispId 1 and 2 respectively
         /// through property-style methods.
         /// </summary>
-        [IndexerName("StringData")]
         [DispId(1)]
         string this[[In] int Field]
         {
@@ -101,6 +124,19 @@ namespace WindowsInstaller
             [param: In] [param: MarshalAs(UnmanagedType.BStr)]
             set;
         }
+
+        [DispId(1)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+        [return: MarshalAs(UnmanagedType.BStr)]
+        string get_StringData([In] int Field);
+
+        [DispId(1)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+        void set_StringData([In] int Field, [In] [MarshalAs(UnmanagedType.BStr)] string p1);
+
+        [DispId(6)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+        bool get_IsNull([In] int Field);
 
         [DispId(2)]
         [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
@@ -119,7 +155,23 @@ namespace WindowsInstaller
         }
     }
 
-    [TypeIdentifier("000c1092-0000-0000-c000-000000000046", "WindowsInstaller.MsiOpenDatabaseMode")]
+    [Guid("000C109B-0000-0000-C000-000000000046")]
+    [ComImport]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
+    public interface SummaryInfo
+    {
+        [DispId(1)]
+        [MethodImpl(MethodImplOptions.InternalCall | MethodImplOptions.PreserveSig)]
+        [return: MarshalAs(UnmanagedType.Struct)]
+        object get_Property([In] int Pid);
+    }
+
+    public enum MsiColumnInfo
+    {
+        msiColumnInfoNames,
+        msiColumnInfoTypes
+    }
+
     public enum MsiOpenDatabaseMode
     {
         /// <summary>
@@ -133,7 +185,6 @@ namespace WindowsInstaller
         msiOpenDatabaseModePatchFile = 32
     }
 
-    [TypeIdentifier("000c1092-0000-0000-c000-000000000046", "WindowsInstaller.MsiEvaluateCondition")]
     public enum MsiEvaluateCondition
     {
         msiEvaluateConditionFalse,
