@@ -113,7 +113,7 @@ namespace BusinessLayer.Configurations
 
         public static DateTime TimeDateFromInternet { get; set; }
 
-        public static DateTime DateForLicensing { get; set; }
+        public static DateTime DateForLicensing { get { return VALVINEX.Common.Utils.LicenseChecking.LicensingContext.DateForLicensing; } set { VALVINEX.Common.Utils.LicenseChecking.LicensingContext.DateForLicensing = value; } }
 
         public static string NewVersionString { get; set; }
 
@@ -844,6 +844,21 @@ namespace BusinessLayer.Configurations
                 return string.Empty;
             }
             return list.FirstOrDefault().Value;
+        }
+
+        /// <summary>
+        /// Switches the UI culture and reloads the text table from that culture's folder ("de"
+        /// for German, "en-US" otherwise), falling back to "en-US" when the folder has no table.
+        /// </summary>
+        public static void SetTextCulture(CultureInfo culture)
+        {
+            Thread.CurrentThread.CurrentUICulture = culture;
+            textFields.Clear();
+            string folder = culture.TwoLetterISOLanguageName == "de" ? "de" : "en-US";
+            if (!FillTextFields(ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, folder)))
+            {
+                FillTextFields(ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, "en-US"));
+            }
         }
 
         /// <summary>
