@@ -44,7 +44,7 @@ namespace MSILayer
 
 			IntPtr hDatabase;
 			// Transact mode keeps edits pending until Commit or Dispose.
-			if (MSIAPI.MsiOpenDatabase(file, readOnly ? MSIDBOPEN.ReadOnly : MSIDBOPEN.Transact, out hDatabase) != MSIERROR.Success)
+			if (MSIAPI.MsiOpenDatabase(file, readOnly ? MSIDBOPEN.MSIDBOPEN_READONLY : MSIDBOPEN.MSIDBOPEN_TRANSACT, out hDatabase) != MSIERROR.Success)
 			{
 				// CreateFacade catches this and returns null instead.
 				throw new FileLoadException();
@@ -369,7 +369,7 @@ namespace MSILayer
 		{
 			// Only True counts. False (temporary table), None (no such table) and Error all give
 			// false.
-			return MSICONDITION.True == MSIAPI.MsiDatabaseIsTablePersistent(Handle, table);
+			return MSICONDITION.MSICONDITION_TRUE == MSIAPI.MsiDatabaseIsTablePersistent(Handle, table);
 		}
 
 		/// <summary>
@@ -733,7 +733,7 @@ namespace MSILayer
 				// Columns of any other type are left unchanged.
 				switch (record[field].ColumnInfo.Type)
 				{
-					case MSIColumnInfo.ColumnType.Char:
+					case MSIColumnInfo.ColumnType.StringLocalizable:
 					case MSIColumnInfo.ColumnType.String:
 						MSIAPI.MsiRecordSetString(hRecord, (uint)(fields.IndexOf(field) + 1), record[field].StringData);
 						break;
@@ -754,7 +754,7 @@ namespace MSILayer
 
 			// This call returns a database error code, so any failure is reported as
 			// FunctionFailed.
-			if (MSIAPI.MsiViewModify(hView, MSIMODIFY.MSIMODIFY_UPDATE, hRecord) != MSIDBERROR.Success)
+			if (MSIAPI.MsiViewModify(hView, MSIMODIFY.MSIMODIFY_UPDATE, hRecord) != MSIDBERROR.MSIDBERROR_NOERROR)
 			{
 				MSIAPI.MsiCloseHandle(hRecord);
 				MSIAPI.MsiViewClose(hView);

@@ -184,8 +184,11 @@ namespace MSILayer.ColumnDataTypes {
     private static readonly Identifier _null = new Identifier((string) null);
     private static readonly Identifier _installdir = new Identifier("INSTALLDIR");
 
-    public Identifier(string id, bool noNormalize = false)
-      : this(id, "id", noNormalize) {
+    /// <summary>
+    /// A reference to an existing key is kept as it is; a new id is normalized.
+    /// </summary>
+    public Identifier(string id, bool isReference = false)
+      : this(id, "id", isReference) {
     }
 
     public Identifier(string id, string defaultId, bool noNormalize = false) {
