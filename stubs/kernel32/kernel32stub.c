@@ -4,6 +4,7 @@
  * WritePrivateProfileString. Each comes as ...W (UTF-16, CharSet.Unicode) and ...A (UTF-8: Mono's
  * marshalling of CharSet.Ansi/Auto and LPTStr strings). A file system without 8.3 names gives the
  * path back as it is; the profile functions read and write the INI file.
+ * LoadLibraryExW and FormatMessageW, which DTF calls for its error messages, find nothing.
  */
 #include <glib.h>
 #include <stdint.h>
@@ -253,4 +254,16 @@ long WritePrivateProfileStringW(const WCHAR *section, const WCHAR *key, const WC
     long ret = profile_write(s, k, v, f);
     g_free(s); g_free(k); g_free(v); g_free(f);
     return ret;
+}
+
+/* ---- DTF's error messages: no Windows module or system message table is here ---- */
+
+void *LoadLibraryExW(const WCHAR *file, void *reserved, uint32_t flags)
+{
+    return NULL;
+}
+
+uint32_t FormatMessageW(uint32_t flags, const void *source, uint32_t id, uint32_t lang, WCHAR *buf, uint32_t size, void *args)
+{
+    return 0;
 }
