@@ -140,7 +140,7 @@ namespace MsiDataModel
                 string tableName = record[1];
                 string lowerCaseTableName = tableName.ToLower(CultureInfo.InvariantCulture);
 
-                MsiColumn column = new MsiColumn { Order = record.IntegerData[2], Name = record[3] };
+                MsiColumn column = new MsiColumn { Order = record.get_IntegerData(2), Name = record[3] };
 
                 if (!tables.ContainsKey(lowerCaseTableName))
                 {
@@ -181,7 +181,7 @@ namespace MsiDataModel
                 {
                     var index = i + 1;
                     // A null field stays null whatever the column type.
-                    if (record.IsNull[index])
+                    if (record.get_IsNull(index))
                     {
                         row[i] = null;
                     }
@@ -191,12 +191,12 @@ namespace MsiDataModel
                     }
                     else if (table.Columns[i].DataType.Type == typeof(int))
                     {
-                        row[i] = record.IntegerData[index];
+                        row[i] = record.get_IntegerData(index);
                     }
                     else if (table.Columns[i].DataType.Type == typeof(short))
                     {
                         // Short columns are read as int and narrowed.
-                        row[i] = (short)record.IntegerData[index];
+                        row[i] = (short)record.get_IntegerData(index);
                     }
                     else if (table.Columns[i].DataType.Type == typeof(Stream))
                     {
@@ -231,7 +231,7 @@ namespace MsiDataModel
 
             if (this.installerObject != null)
             {
-                Marshal.ReleaseComObject(this.installerObject);
+                InstallerFactory.Release(this.installerObject);
             }
 
             this.installerObject = null;
@@ -240,9 +240,9 @@ namespace MsiDataModel
 
         private static Installer CreateInstallerObject()
         {
-            // The installer is reached through COM by ProgID, with no compile-time reference to a
-            // class.
-            return Activator.CreateInstance(Type.GetTypeFromProgID("WindowsInstaller.Installer")) as Installer;
+            // The installer is reached through COM by ProgID; where there is no COM, the stand-in
+            // over msi.dll is created.
+            return InstallerFactory.Create();
         }
 
         private static string CreateSelectAllView(MsiTable table)
