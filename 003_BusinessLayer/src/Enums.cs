@@ -11,6 +11,8 @@ namespace BusinessLayer {
         Exclude = 0,
         [XmlEnumAttribute("2")]
         TemporaryExclude = 2,
+        [XmlIgnore] Incl = Include, [XmlIgnore] Included = Include, [XmlIgnore] INCLUDED = Include,
+        [XmlIgnore] Excl = Exclude, [XmlIgnore] Excluded = Exclude,
     }
 
     /// <summary>
@@ -30,6 +32,17 @@ namespace BusinessLayer {
         Appended = 4,
 		[XmlEnumAttribute("10")]
 		Any = 10,
+        [XmlEnumAttribute("5")]
+        Missing = 5,
+        [XmlEnumAttribute("6")]
+        Unsifted = 6,
+        [XmlEnumAttribute("7")]
+        Disabled = 7,
+        [XmlEnumAttribute("11")]
+        Total = 11,
+        [XmlIgnore] Deleted = Removed, [XmlIgnore] Created = Added, [XmlIgnore] New = Added,
+        [XmlIgnore] Modified = Changed, [XmlIgnore] TextChanged = Changed,
+        [XmlIgnore] ModifiedAdded = Appended, [XmlIgnore] ModifiedVirtual = Appended, [XmlIgnore] Unmodified = NA,
     }
 
     /// <summary>
@@ -91,14 +104,19 @@ namespace BusinessLayer {
         Mst,
         Appv5,
         ThinApp,
-        AppX
+        AppX,
+        [XmlIgnore] Basic = Msi,
+        [XmlIgnore] AppV = Appv5,
+        [XmlIgnore] AppV5 = Appv5
     }
 
     public enum MachineArchitecture : int {
         [XmlEnumAttribute("x86")]
         x86,
         [XmlEnumAttribute("x64")]
-        x64
+        x64,
+        [XmlEnumAttribute("BitIndependent")]
+        BitIndependent
     }
 
     public enum SnapshotUnpackResult {

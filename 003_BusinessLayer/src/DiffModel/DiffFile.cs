@@ -6,18 +6,12 @@ using System.Linq;
 using System.Xml.Serialization;
 using BusinessLayer.Common.Events;
 using BusinessLayer.Configurations;
-using BusinessLayer.DiffModel.AppD;
-using BusinessLayer.DiffModel.AppDeploy;
 using BusinessLayer.DiffModel.AppSettings;
 using BusinessLayer.DiffModel.AppV;
 using BusinessLayer.DiffModel.AppX;
 using BusinessLayer.DiffModel.EnvVars;
-using BusinessLayer.DiffModel.IntuneModel;
-using BusinessLayer.DiffModel.J2xModel;
 using BusinessLayer.DiffModel.NetConn;
-using BusinessLayer.DiffModel.Pins;
 using BusinessLayer.DiffModel.Printers;
-using BusinessLayer.DiffModel.PseModel;
 using BusinessLayer.DiffModel.ThinApp;
 using BusinessLayer.Permissions;
 using BusinessLayer.TreeProcessing.ImportExport;
@@ -44,7 +38,7 @@ namespace BusinessLayer.DiffModel
         /// </summary>
         public DiffFile()
         {
-            AppSettings = new AppSettings();
+            AppSettings = new AppSettings.AppSettings();
             NetworkConnectionsAndAdapters = new NetworkConnectionsAndAdapters();
             MappedNetworkDrives = new List<NetworkDrive>();
             EnvironmentVariables = new EnvironmentVariables();
@@ -150,7 +144,7 @@ namespace BusinessLayer.DiffModel
         }
 
         [XmlElement("AppSettings")]
-        public AppSettings AppSettings { get; set; }
+        public AppSettings.AppSettings AppSettings { get; set; }
 
         [XmlElement("targetconfig")]
         public MachineConfiguration MachineConfig { get; set; }
@@ -209,7 +203,7 @@ namespace BusinessLayer.DiffModel
         /// </summary>
         public void FillAppSettings(ProfileConfiguration profile, IEnumerable<Dictionary<string, string>> msiLogs)
         {
-            AppSettings = new AppSettings();
+            AppSettings = new AppSettings.AppSettings();
             AppSettings.Fill(profile, this.Registry, this.LocalDrives, msiLogs);
         }
 

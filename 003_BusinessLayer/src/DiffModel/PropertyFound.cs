@@ -1,5 +1,4 @@
 using BusinessLayer.Configurations;
-using BusinessLayer.DiffModel.AppD;
 using BusinessLayer.DiffModel.AppSettings;
 using BusinessLayer.Utils;
 using VALVINEX.Common.Logging;
@@ -38,7 +37,7 @@ namespace BusinessLayer.DiffModel
         /// Takes an ID from appSettings, so appSettings must not be null. A null group overwrites
         /// the "UserDefined" default.
         /// </summary>
-        public PropertyFound(AppSettings appSettings, string name, string value, PropertyFoundType type, string group = null) : this()
+        public PropertyFound(AppSettings.AppSettings appSettings, string name, string value, PropertyFoundType type, string group = null) : this()
         {
             ID = appSettings.GeneratePropertyID();
             Name = name;
@@ -209,7 +208,7 @@ namespace BusinessLayer.DiffModel
         }
 
         [XmlIgnore]
-        public AppSettings AppSettings { get; set; }
+        public AppSettings.AppSettings AppSettings { get; set; }
 
         /// <summary>
         /// Vendor MSI properties apply only when building a transform and when the vendor MSI file

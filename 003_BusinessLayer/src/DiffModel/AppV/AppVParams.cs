@@ -36,7 +36,9 @@ namespace BusinessLayer.DiffModel.AppV {
         [XmlEnum("Windows10_32bit")]
         Windows10_32bit = 512,
         [XmlEnum("Windows10_64bit")]
-        Windows10_64bit = 1024
+        Windows10_64bit = 1024,
+        [XmlIgnore]
+        Any = All
     }
 
     /// <summary>
@@ -61,7 +63,17 @@ namespace BusinessLayer.DiffModel.AppV {
         Version50Sp2,
 
         [Description("App-V 5.2 (1607) package format version")]
-        Version1607
+        Version1607,
+
+        Unknown,
+        Version2,
+        Version4,
+        Version4_6,
+        Version5,
+        Version6,
+
+        [XmlIgnore] Appv5_1 = Version51, [XmlIgnore] Appv4_2 = Version50Sp3, [XmlIgnore] Appv4_6 = Version50Sp2Hf4,
+        [XmlIgnore] Appv5 = Version50, [XmlIgnore] Appv5_0_1407 = Version50Sp2, [XmlIgnore] Appv5_0_1511 = Version1607
     }
 
     #pragma warning restore 1591

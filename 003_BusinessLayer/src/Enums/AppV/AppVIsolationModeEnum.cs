@@ -13,7 +13,10 @@ namespace BusinessLayer.Enums.AppV {
         [XmlEnum("1")]
         MergeLocal,
         [XmlEnum("2")]
-        OverrideLocal
+        OverrideLocal,
+        [XmlIgnore] NA = Default, [XmlIgnore] Undefined = Default,
+        [XmlIgnore] Merge = MergeLocal, [XmlIgnore] Mixed = MergeLocal, [XmlIgnore] CopyLocal = MergeLocal,
+        [XmlIgnore] FullyIsolated = OverrideLocal
     }
 
     /// <summary>

@@ -89,9 +89,9 @@ namespace BusinessLayer.TreeProcessing.ImportExport
 			}
 			switch (type)
 			{
-				case RegistryDataType.RegDword:
-				case RegistryDataType.RegQword:
-				case RegistryDataType.RegDwordBig:
+				case RegistryDataType.REG_DWORD:
+				case RegistryDataType.REG_QWORD:
+				case RegistryDataType.REG_DWORD_BIG_ENDIAN:
 					{
 						ulong tmp;
 						// Numeric text that is not a valid unsigned 64-bit number, including
@@ -102,12 +102,12 @@ namespace BusinessLayer.TreeProcessing.ImportExport
 						}
 						return ulong.TryParse(stringval, out tmp) ? new RegValueNum(tmp) : new RegValueNum(0);
 					}
-				case RegistryDataType.RegExpandString:
-				case RegistryDataType.RegMultiString:
-				case RegistryDataType.RegLink:
-				case RegistryDataType.RegSzOld:
+				case RegistryDataType.REG_EXPAND_SZ:
+				case RegistryDataType.REG_MULTI_SZ:
+				case RegistryDataType.REG_LINK:
+				case RegistryDataType.REG_SZ:
 					return new RegValueString(stringval);
-				// Any type not listed, plain string included, is stored as the UTF-16 bytes of the
+				// Any type not listed is stored as the UTF-16 bytes of the
 				// text.
 				default:
 					return new RegValueBinary(StringToBytes(stringval));

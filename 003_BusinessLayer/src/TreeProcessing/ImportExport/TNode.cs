@@ -26,7 +26,15 @@ namespace BusinessLayer.TreeProcessing.ImportExport
             Directory = 1,
             File = 2,
             RegKey = 3,
-            RegValue = 4
+            RegValue = 4,
+            Section = 5,
+            Key = 6,
+            HKLMdef = 7,
+            HKCUdef = 8,
+            TDirectory = Directory, Folder = Directory, FilesFolder = Directory,
+            TFile = File, Files = File,
+            TRegKey = RegKey, RegistryKey = RegKey, Registry = RegKey,
+            TRegValue = RegValue, RegistryValue = RegValue
         }
         
         #region properties

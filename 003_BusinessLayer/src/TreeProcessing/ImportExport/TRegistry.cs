@@ -243,7 +243,7 @@ namespace BusinessLayer.TreeProcessing.ImportExport
             result[State.Added] = 0;
             result[State.Changed] = 0;
             result[State.Deleted] = 0;
-            result[State.Equal] = 0;
+            result[State.Total] = 0;
             foreach (TRegKey k in RootKeys)
             {
                 k.IncrementRegistryValuesInfo(ref result, type);
