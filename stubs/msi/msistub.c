@@ -156,33 +156,33 @@ static UINT put_narrow(const char *value, char *buf, UINT *pcch)
 
 /* ---- database ---- */
 
+/* libmsi writes a commit back to the file it opened; given an output path (persist), it deletes
+   that file when the database is closed without a commit, so only a new output file is given. */
 static UINT open_database(char *path, uintptr_t persist, int persist_is_text, const char *outpath, MSIHANDLE *out)
 {
     GError *err = NULL;
     guint flags = 0;
     int mode = MSIDBOPEN_TRANSACT;
-    const char *target = local_path(path);
     if (!path || !out)
         return ERROR_INVALID_PARAMETER;
+    local_path(path);
     if (!persist_is_text) {
         mode = (int)(persist & ~32u);   /* 32: MSIDBOPEN_PATCHFILE */
         if (persist & 32u)
             flags |= LIBMSI_DB_FLAGS_PATCH;
         if (mode == MSIDBOPEN_READONLY)
-            flags |= LIBMSI_DB_FLAGS_READONLY, target = NULL;
+            flags |= LIBMSI_DB_FLAGS_READONLY;
         else if (mode == MSIDBOPEN_TRANSACT)
             flags |= LIBMSI_DB_FLAGS_TRANSACT;
         else if (mode == MSIDBOPEN_CREATE || mode == MSIDBOPEN_CREATEDIRECT)
             flags |= LIBMSI_DB_FLAGS_CREATE;
         else if (mode != MSIDBOPEN_DIRECT)
             return ERROR_INVALID_PARAMETER;
-    } else {
+    } else
         flags |= LIBMSI_DB_FLAGS_TRANSACT;
-        target = outpath;
-    }
     if (!(flags & LIBMSI_DB_FLAGS_CREATE) && !g_file_test(path, G_FILE_TEST_EXISTS))
         return fail(NULL, 110);   /* ERROR_OPEN_FAILED */
-    LibmsiDatabase *db = libmsi_database_new(path, flags, target, &err);
+    LibmsiDatabase *db = libmsi_database_new(path, flags, persist_is_text ? outpath : NULL, &err);
     if (!db)
         return fail(err, 110);
     *out = new_handle(K_DB, db);
@@ -660,8 +660,8 @@ static UINT view_modify(MSIHANDLE hview, int mode, MSIHANDLE hrec)
         run_sql(v, sql->str, params);
         last_error = 0;
     }
-    if (mode == 1 || mode == 7 || (nkeys == nk && (mode == 3 || mode == 4))) {
-        /* INSERT, INSERT_TEMPORARY: the record's fields in the view's column order */
+    if (mode == 1 || (nkeys == nk && (mode == 3 || mode == 4))) {
+        /* INSERT: the record's fields in the view's column order */
         g_string_printf(sql, "INSERT INTO `%s` (", v->table);
         for (guint i = 1; i <= n; i++) {
             char *col = libmsi_record_get_string(names, i);
@@ -671,7 +671,7 @@ static UINT view_modify(MSIHANDLE hview, int mode, MSIHANDLE hrec)
         g_string_append(sql, ") VALUES (");
         for (guint i = 1; i <= n; i++)
             g_string_append(sql, i > 1 ? ", ?" : "?");
-        g_string_append(sql, mode == 7 ? ") TEMPORARY" : ")");
+        g_string_append_c(sql, ')');
         ret = run_sql(v, sql->str, r->obj);
     } else if (nkeys == nk && mode == 2) {
         /* UPDATE: the non-key columns of the row with these keys */
@@ -715,7 +715,8 @@ static UINT view_modify(MSIHANDLE hview, int mode, MSIHANDLE hrec)
             ret = fail(err, ERROR_FUNCTION_FAILED);
         g_clear_object(&q);
     }
-    /* MERGE and the VALIDATE modes (which need the _Validation rules) answer ERROR_FUNCTION_FAILED */
+    /* MERGE, INSERT_TEMPORARY (libmsi's commit garbles a table holding temporary rows) and the
+       VALIDATE modes (which need the _Validation rules) answer ERROR_FUNCTION_FAILED */
     g_free(is_key);
     g_string_free(sql, TRUE);
     g_object_unref(params);
@@ -907,8 +908,7 @@ static UINT summary_info(MSIHANDLE hdb, char *path, UINT updates, MSIHANDLE *out
     if (!h) {
         if (!path || !g_file_test(local_path(path), G_FILE_TEST_EXISTS))
             return fail(NULL, 110);
-        own = libmsi_database_new(path, updates ? LIBMSI_DB_FLAGS_TRANSACT : LIBMSI_DB_FLAGS_READONLY,
-                                  updates ? path : NULL, &err);
+        own = libmsi_database_new(path, updates ? LIBMSI_DB_FLAGS_TRANSACT : LIBMSI_DB_FLAGS_READONLY, NULL, &err);
         if (!own)
             return fail(err, 110);
     }

@@ -135,6 +135,24 @@ namespace VALVINEX.Common.MsiDllWrapper.Tests
         }
 
         [Fact]
+        public void ChangesWithoutCommitLeaveThePackageAsItWas()
+        {
+            CreateMsi(("Readme", 12, "first"));
+
+            Ok(MSIAPI.MsiOpenDatabase(msi, MSIDBOPEN.MSIDBOPEN_TRANSACT, out IntPtr db));
+            Ok(MSIAPI.MsiDatabaseOpenView(db, "DELETE FROM `Item`", out IntPtr view));
+            Ok(MSIAPI.MsiViewExecute(view, IntPtr.Zero));
+            MSIAPI.MsiCloseHandle(view);
+            MSIAPI.MsiCloseHandle(db);
+
+            Database reopened = InstallerFactory.Create().OpenDatabase(msi, MsiOpenDatabaseMode.msiOpenDatabaseModeReadOnly);
+            View check = reopened.OpenView("SELECT `Id` FROM `Item`");
+            check.Execute();
+            Assert.Equal("Readme", check.Fetch()[1]);
+            InstallerFactory.Release(reopened);
+        }
+
+        [Fact]
         public void ABadQueryGivesTheSyntaxErrorAndAMissingFileDoesNotOpen()
         {
             CreateMsi();
