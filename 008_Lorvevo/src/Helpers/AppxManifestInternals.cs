@@ -10,6 +10,8 @@ namespace Helpers
   {
     internal static readonly LicenseInfo Instance = new LicenseInfo();
 
+    internal static LicenseInfo LicenseGate { get { return Instance; } }
+
     internal sealed class LicenseInfo
     {
       private LicenseHeader cachedHeader;
@@ -214,6 +216,18 @@ namespace Helpers
 
         return true;
       }
+
+      public byte[] GetLicense() { return LicenseData; }
+
+      public void SetLicense(byte[] data) { LicenseData = data; cachedHeader = null; }
+
+      public int GetLicenseLevel() { return KeyVersion; }
+
+      public bool VerifyKey() { return ProductKey != null; }
+
+      public bool VerifySignature() { return KeyVersion >= 3 && GetHeader().IsAuthentic(); }
+
+      public bool IsValid() { return LicenseData != null && VerifyKey() && IsSupported() && IsHeaderValid() && IsActive(); }
 
       public bool IsSupported()
       {

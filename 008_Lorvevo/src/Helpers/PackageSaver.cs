@@ -2,13 +2,9 @@ using System;
 using System.Security.Cryptography;
 using Lorvevo.LibV;
 using Lorvevo.LibV.Data;
-using Lorvevo.LibV.Packages.Xml;
-using Lorvevo.LibV.Registry;
 using Lorvevo.LibV.PackageFiles;
 using Lorvevo.LibV.Exceptions;
-using Lorvevo.LibV.Native;
 using System.Runtime.InteropServices;
-using Lorvevo.LibV.Extensibility;
 
 namespace Helpers
 {

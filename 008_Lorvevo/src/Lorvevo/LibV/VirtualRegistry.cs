@@ -1,4 +1,3 @@
-using Lorvevo.LibV.Virtualization;
 using Lorvevo.LibV.Data;
 using Helpers;
 

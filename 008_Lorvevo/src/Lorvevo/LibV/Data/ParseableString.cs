@@ -1,4 +1,3 @@
-using Lorvevo.LibV.Config.Xml; //for ParseContext
 using System;
 namespace Lorvevo.LibV.Data
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Lorvevo.LibV.Utility;
 
 namespace Lorvevo.LibV.Data
 {

@@ -299,10 +299,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
       {
         if (GetAttachedData() == null)
         {
-          SetAttachedData(new ComGuidPair());
+          SetAttachedData(new ComGuidPair2());
         }
 
-        ((ComGuidPair)GetAttachedData()).FirstClassId = new ComGuid(x86ClassIdNode.InnerText);
+        ((ComGuidPair2)GetAttachedData()).FirstId = new ComGuid(x86ClassIdNode.InnerText);
       }
 
       var x64ClassIdNode = moduleItemNode.SelectSingleNode("appv1.1:COM/appv1.1:x64/appv1.1:Class/appv1.1:ClassId",
@@ -311,10 +311,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
       {
         if (GetAttachedData() == null)
         {
-          SetAttachedData(new ComGuidPair());
+          SetAttachedData(new ComGuidPair2());
         }
 
-        ((ComGuidPair)GetAttachedData()).SecondClassId = new ComGuid(x64ClassIdNode.InnerText);
+        ((ComGuidPair2)GetAttachedData()).SecondId = new ComGuid(x64ClassIdNode.InnerText);
       }
 
       var appNode = moduleItemNode.SelectSingleNode("appv1.1:ApplicationId", namespaceManager);

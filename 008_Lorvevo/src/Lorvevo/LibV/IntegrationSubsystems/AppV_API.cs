@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using System.Xml;
-using Lorvevo.LibV.Common.Logging;
 using Lorvevo.LibV.Data;
-using Lorvevo.LibV.EntityModel;
 using Lorvevo.LibV.Exceptions;
-using Lorvevo.LibV.Extensions;
-using Lorvevo.LibV.Support.DataStructures;
 using System.Globalization;
 using System;
 

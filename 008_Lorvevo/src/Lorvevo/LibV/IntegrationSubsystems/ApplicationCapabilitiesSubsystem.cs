@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Xml;
 
 using Lorvevo.LibV.Exceptions;
-using Lorvevo.LibV.Platform;
 using Helpers;
 
 namespace Lorvevo.LibV.IntegrationSubsystems

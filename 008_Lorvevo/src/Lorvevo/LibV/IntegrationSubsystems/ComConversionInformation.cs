@@ -3,7 +3,6 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 	using System;
 	using System.Collections.Generic;
 	using System.Xml;
-	using Common;
 	using Exceptions;
 
     /// <summary>

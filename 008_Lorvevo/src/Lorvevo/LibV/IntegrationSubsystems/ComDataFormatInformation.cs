@@ -4,7 +4,6 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 	using System.Collections.Generic;
 	using System.Xml;
 	using System.Globalization;
-	using Common;
 	using Exceptions;
 
     /// <summary>

@@ -4,7 +4,6 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 	using System.Xml;
 	using System.Linq;
 	using System.Globalization;
-	using Common;
 	using Exceptions;
 	using Data;
 

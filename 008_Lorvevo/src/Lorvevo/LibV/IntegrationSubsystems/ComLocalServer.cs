@@ -2,7 +2,6 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 {
 	using System;
 	using System.Xml;
-	using Common;
 	using Exceptions;
 	using Data;
 

@@ -4,7 +4,6 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 {
     using System;
     using System.Xml;
-    using LibV;
 
     /// <summary>
     /// Represents a simple FileType association mapping entity

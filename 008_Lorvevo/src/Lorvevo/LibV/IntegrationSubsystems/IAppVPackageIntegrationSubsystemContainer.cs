@@ -256,18 +256,18 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     ci.SetAttachedData(null);
 
                     // If missing the TypeLibrary record it if possible
-                    if (ci.TypeLibrary == null && builder.TypeLibId.IsEmptyGuid == false)
+                    if (ci.TypeLibrary == null && builder.TypeLibraryId.IsEmptyGuid == false)
                     {
-                        if (comSub.Typelibs.ContainsKey(builder.TypeLibId) == true)
+                        if (comSub.Typelibs.ContainsKey(builder.TypeLibraryId) == true)
                         {
-                            ci.TypeLibrary = comSub.Typelibs[builder.TypeLibId];
+                            ci.TypeLibrary = comSub.Typelibs[builder.TypeLibraryId];
                         }
                         else
                         {
                             // This placeholder type library is not added to comSub.Typelibs.
                             // Another interface with the same unknown id gets a separate object.
                             ci.TypeLibrary = new ComTypeLibrary(base.GetPackage());
-                            ci.TypeLibrary.Id = builder.TypeLibId;
+                            ci.TypeLibrary.Id = builder.TypeLibraryId;
                             ci.TypeLibrary.IsExternalToAppVPackage = true;
                         }
                     }
@@ -438,21 +438,21 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     {
                         if (((AppVPackageObjectBase)ax).GetAttachedData() != null)
                         {
-                            ComGuidPair builder = (ComGuidPair)((AppVPackageObjectBase)ax).GetAttachedData();
+                            ComGuidPair2 builder = (ComGuidPair2)((AppVPackageObjectBase)ax).GetAttachedData();
                             ((AppVPackageObjectBase)ax).SetAttachedData(null);
 
                             // ActiveX controls carry separate ids, the first for the 32-bit class
                             // and the second for the 64-bit one.
-                            if (builder.FirstClassId.IsEmptyGuid == false)
+                            if (builder.FirstId.IsEmptyGuid == false)
                             {
-                                if (comSub.Classes32.ContainsKey(builder.FirstClassId) == true)
-                                    ax.ImplementingClass32 = comSub.Classes32[builder.FirstClassId];
+                                if (comSub.Classes32.ContainsKey(builder.FirstId) == true)
+                                    ax.ImplementingClass32 = comSub.Classes32[builder.FirstId];
                             }
 
-                            if (builder.SecondClassId.IsEmptyGuid == false)
+                            if (builder.SecondId.IsEmptyGuid == false)
                             {
-                                if (comSub.Classes64.ContainsKey(builder.SecondClassId) == true)
-                                    ax.ImplementingClass64 = comSub.Classes64[builder.SecondClassId];
+                                if (comSub.Classes64.ContainsKey(builder.SecondId) == true)
+                                    ax.ImplementingClass64 = comSub.Classes64[builder.SecondId];
                             }
                         }
                     }

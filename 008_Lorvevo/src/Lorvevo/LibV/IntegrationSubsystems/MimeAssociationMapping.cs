@@ -4,7 +4,6 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 {
     using System;
     using System.Xml;
-    using LibV;
 
     /// <summary>
     /// Represents a Mime Association Mapping object in Xml of format

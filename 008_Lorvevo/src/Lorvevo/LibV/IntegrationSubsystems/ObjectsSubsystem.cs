@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 
-using Lorvevo.LibV.Attributes;
 using Lorvevo.LibV.Exceptions;
-using Lorvevo.LibV.Platform;
 using Helpers;
 
 namespace Lorvevo.LibV.IntegrationSubsystems

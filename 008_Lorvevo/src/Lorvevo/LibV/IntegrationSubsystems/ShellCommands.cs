@@ -79,9 +79,9 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
         }
 
-        internal virtual string SerializedXml()
+        internal virtual string SerializedXml
         {
-            return this.BuildXml("appv").OuterXml;
+            get { return this.BuildXml("appv").OuterXml; }
         }
 
         internal virtual XmlNode BuildXml(string appvNamespaceAlias = "appv")
@@ -109,7 +109,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         #region Comparison and related
         int IComparable<ShellCommands>.CompareTo(ShellCommands other)
         {
-            return String.Compare(this.SerializedXml(), other.SerializedXml(), StringComparison.InvariantCulture);
+            return String.Compare(this.SerializedXml, other.SerializedXml, StringComparison.InvariantCulture);
         }
         bool IEquatable<ShellCommands>.Equals(ShellCommands other)
         {
@@ -144,7 +144,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// <returns>The Hash code for the object.</returns>
         public override int GetHashCode()
         {
-            return this.SerializedXml().GetHashCode();
+            return this.SerializedXml.GetHashCode();
         }
 
         /// <summary>

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Xml;
 
-using Lorvevo.LibV.Attributes;
 using Lorvevo.LibV.Exceptions;
-using Lorvevo.LibV.Platform;
 using Lorvevo.LibV.PackageFiles;
 using Helpers;
 

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Xml;
 
-using Lorvevo.LibV.Attributes;
 using Lorvevo.LibV.Exceptions;
-using Lorvevo.LibV.Platform;
 using Helpers;
 
 namespace Lorvevo.LibV.IntegrationSubsystems

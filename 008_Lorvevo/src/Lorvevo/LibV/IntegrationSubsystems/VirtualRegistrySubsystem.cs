@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 
-using Lorvevo.LibV.Attributes;
 using Lorvevo.LibV.Data;
 using Lorvevo.LibV.PackageFiles;
 using Helpers;
