@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
+using MsmMergeEngine;
 using MsmMergeTypeLib;
 using VALVINEX.Common.MessageBox;
 using WindowsInstaller;
@@ -220,7 +221,7 @@ namespace MsmApply
 
         private static IMsmMerge2 CreateMergeObject(string log = null)
         {
-            var obj = new MsmMerge2Class();
+            var obj = MsmMergeFactory.Create();
             if (log != null)
                 obj.OpenLog(log);
             return obj;
@@ -233,7 +234,7 @@ namespace MsmApply
 
             // The log is closed even when none was opened, so CloseLog must tolerate that case.
             obj.CloseLog();
-            Marshal.ReleaseComObject(obj);
+            MsmMergeFactory.Release(obj);
         }
 
         /// <summary>
@@ -319,7 +320,7 @@ namespace MsmApply
             // one is created.
             if (installerObject != null)
                 CloseDb();
-            installerObject = Activator.CreateInstance(Type.GetTypeFromProgID("WindowsInstaller.Installer")) as Installer;
+            installerObject = InstallerFactory.Create();
             if (installerObject == null)
                 throw new NullReferenceException("Can not create Installer object");
             // Read-only mode leaves the module file unchanged when it is inspected.
@@ -333,7 +334,7 @@ namespace MsmApply
         {
             // Releasing twice is possible if CloseDb runs again without a new OpenDb, because the
             // field is not cleared.
-            Marshal.ReleaseComObject(installerObject);
+            InstallerFactory.Release(installerObject);
         }
 
         private static short? GetMsmLanguage(Database db)
