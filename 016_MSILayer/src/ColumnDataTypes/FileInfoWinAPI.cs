@@ -22,7 +22,8 @@ namespace MSILayer.ColumnDataTypes {
     /// </summary>
     public static string GetFileVersion(string path) {
       FileVersionInfo info = FileVersionInfo.GetVersionInfo(path);
-      if (string.IsNullOrEmpty(info.FileVersion)) {
+      // The version string may be missing while the binary version is there.
+      if (string.IsNullOrEmpty(info.FileVersion) && info.FileMajorPart == 0 && info.FileMinorPart == 0 && info.FileBuildPart == 0 && info.FilePrivatePart == 0) {
         return string.Empty;
       }
 
