@@ -16,7 +16,7 @@ using VALVINEX.Common.Adapters;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
-using VALVINEX.Common.UI.Localization;
+using TranslationByMarkupExtension;
 
 namespace VALVINEX.Common.UI.Feedback
 {
@@ -158,6 +158,8 @@ namespace VALVINEX.Common.UI.Feedback
                                                           (sendFeedbackOptionClickCommand = new Command(SendFeedbackOptionClick));
 
         public string Subject { get; set; }
+
+        public string Description { get; set; }
 
         public string SubmitButtonCaption
         {

@@ -1,5 +1,5 @@
 using VALVINEX.Common.Logging;
-using VALVINEX.Common.UI.Localization;
+using TranslationByMarkupExtension;
 using VALVINEX.Common.UI.Core;
 using VALVINEX.Common.Adapters;
 using System;

@@ -1,5 +1,5 @@
 using VALVINEX.Common.Logging;
-using VALVINEX.Common.UI.Localization;
+using TranslationByMarkupExtension;
 using VALVINEX.Common.Adapters;
 using System;
 

@@ -159,6 +159,8 @@ namespace VALVINEX.Common.UI.TreeListSupport
 
 		public virtual object ItemObject => this;
 
+		public virtual object GetItem() => this;
+
 		public bool ExpandDefault { get; set; }
 
 		public virtual void ExpandedChanged(bool newValue)

@@ -1,0 +1,10 @@
+namespace VALVINEX.Common.UI.AboutWindow
+{
+    public partial class AboutWindowView
+    {
+        public AboutWindowView()
+        {
+            InitializeComponent();
+        }
+    }
+}
