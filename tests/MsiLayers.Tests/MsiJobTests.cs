@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using DataLayer;
 using MsiDataModel;
@@ -102,6 +103,29 @@ namespace MsiLayers.Tests
 
             Assert.Null(package.GetTable("Registry"));
             Assert.Throws<MsiOpenDatabaseException>(() => new Msi().Load(msi + ".missing"));
+        }
+
+        [Fact]
+        public void ExecuteBinaryStoresTheFileAsTheRowsStream()
+        {
+            string icon = Path.GetTempFileName();
+            File.WriteAllBytes(icon, new byte[] { 0, 0, 1, 0, 42, 7, 9 });
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiOpenDatabase(msi, MSIDBOPEN.MSIDBOPEN_TRANSACT, out IntPtr db));
+            Exec(db, "CREATE TABLE `Icon` (`Name` CHAR(72) NOT NULL, `Data` OBJECT NOT NULL PRIMARY KEY `Name`)");
+            // As IconRecord does; ExecuteBinary commits.
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, DataHelper.ExecuteBinary(db, "SELECT * FROM Icon", "App.ico", icon));
+            MSIAPI.MsiCloseHandle(db);
+            File.Delete(icon);
+
+            // The stream as msitools extracts it from the package (table "Icon", key "App.ico").
+            var extract = new ProcessStartInfo("msiinfo", $"extract \"{msi}\" Icon.App.ico") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var process = Process.Start(extract))
+            using (var bytes = new MemoryStream())
+            {
+                process.StandardOutput.BaseStream.CopyTo(bytes);
+                process.WaitForExit();
+                Assert.Equal(new byte[] { 0, 0, 1, 0, 42, 7, 9 }, bytes.ToArray());
+            }
         }
 
         [Fact]
