@@ -14,7 +14,17 @@ namespace DataLayer
         Insert = 0,
         Update = 1,
         Delete = 2,
-        Ignore = 3
+        Ignore = 3,
+        // Names the BusinessLayer tables use: a row to add, a row changed, a row to delete,
+        // and a row read from the package that is not written again.
+        Add = Insert, ADD = Insert, New = Insert, Create = Insert, Detect = Insert, Default = Insert,
+        Modified = Update, Modify = Update, ModifyRow = Update, MakeChanges = Update, Change = Update,
+        Replace = Update, UpSert = Update, UPDATE = Update, update = Update,
+        Remove = Delete, Removed = Delete, REMOVE = Delete, Drop = Delete, delete = Delete,
+        Transform = Ignore, None = Ignore, NoAction = Ignore, Undefined = Ignore, Unchanged = Ignore,
+        NoChange = Ignore, Original = Ignore, Preserve = Ignore, Persist = Ignore, Persistent = Ignore,
+        FromMsiDb = Ignore, Read = Ignore, ReadOnly = Ignore, Reload = Ignore, VerifyInsert = Ignore,
+        NA = Ignore, ignore = Ignore
     };
 
     /// <summary>
