@@ -507,7 +507,7 @@ namespace Helpers
                     case AppVFormatVersion.Version50:
                         using (var fs = File.Open(wrapperMsi.OriginalPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                         {
-                            fs.Write(ResourceStrings2.ResourceBytes3(), 0, ResourceStrings2.ResourceBytes3().Length);
+                            fs.Write(ResourceStrings2.ResourceBytes3, 0, ResourceStrings2.ResourceBytes3.Length);
                             fs.Close();
                         }
                         break;
@@ -516,7 +516,7 @@ namespace Helpers
                     case AppVFormatVersion.Version50Sp2Hf4:
                         using (var fs = File.Open(wrapperMsi.OriginalPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                         {
-                            fs.Write(ResourceStrings2.ResourceBytes4(), 0, ResourceStrings2.ResourceBytes4().Length);
+                            fs.Write(ResourceStrings2.ResourceBytes4, 0, ResourceStrings2.ResourceBytes4.Length);
                             fs.Close();
                         }
                         break;
@@ -524,7 +524,7 @@ namespace Helpers
                     case AppVFormatVersion.Version50Sp3:
                         using (var fs = File.Open(wrapperMsi.OriginalPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                         {
-                            fs.Write(ResourceStrings2.ResourceBytes5(), 0, ResourceStrings2.ResourceBytes5().Length);
+                            fs.Write(ResourceStrings2.ResourceBytes5, 0, ResourceStrings2.ResourceBytes5.Length);
                             fs.Close();
                         }
                         break;
@@ -532,7 +532,7 @@ namespace Helpers
                     case AppVFormatVersion.Version51:
                         using (var fs = File.Open(wrapperMsi.OriginalPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                         {
-                            fs.Write(ResourceStrings2.ResourceBytes6(), 0, ResourceStrings2.ResourceBytes6().Length);
+                            fs.Write(ResourceStrings2.ResourceBytes6, 0, ResourceStrings2.ResourceBytes6.Length);
                             fs.Close();
                         }
                         break;
@@ -542,12 +542,12 @@ namespace Helpers
                         {
                             if (package.Properties.Is64BitPackage)
                             {
-                                fs.Write(ResourceStrings2.ResourceBytes1(), 0, ResourceStrings2.ResourceBytes1().Length);
+                                fs.Write(ResourceStrings2.ResourceBytes1, 0, ResourceStrings2.ResourceBytes1.Length);
                                 fs.Close();
                             }
                             else
                             {
-                                fs.Write(ResourceStrings2.ResourceBytes2(), 0, ResourceStrings2.ResourceBytes2().Length);
+                                fs.Write(ResourceStrings2.ResourceBytes2, 0, ResourceStrings2.ResourceBytes2.Length);
                                 fs.Close();
                             }
                         }
@@ -556,7 +556,7 @@ namespace Helpers
                     default:
                         using (var fs = File.Open(wrapperMsi.OriginalPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                         {
-                            fs.Write(ResourceStrings2.ResourceBytes6(), 0, ResourceStrings2.ResourceBytes6().Length);
+                            fs.Write(ResourceStrings2.ResourceBytes6, 0, ResourceStrings2.ResourceBytes6.Length);
                             fs.Close();
                         }
                         break;

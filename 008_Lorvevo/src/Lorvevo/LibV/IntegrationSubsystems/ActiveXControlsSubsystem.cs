@@ -38,7 +38,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             activeXControls = new List<ActiveXControlExtension>(10);
         }
 
-        internal void WriteActiveXElement(XmlNode node, XmlNamespaceManager ns) {
+        internal void EncodeManifest(XmlNode node, XmlNamespaceManager ns) {
             // Enabled always returns true, so this branch is never taken.
             if (!Enabled)
             {

@@ -42,7 +42,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         #region Private/Internal Methods
 
-        internal void DecodeSubsystemNode(XmlNode subsystemNode, XmlNamespaceManager nsmgr)
+        internal void ReadConfiguration(XmlNode subsystemNode, XmlNamespaceManager nsmgr)
         {
             this.DecodeConfiguration(subsystemNode, nsmgr);
         }
@@ -51,7 +51,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// An element is written only for a disabled subsystem. An enabled one writes nothing here,
         /// so its default stays implied.
         /// </summary>
-        internal void WriteDisabledNode(XmlNode packageNode, XmlNamespaceManager nsmgr)
+        internal void EncodeManifest(XmlNode packageNode, XmlNamespaceManager nsmgr)
         {
             if (!this.Enabled)
             {
@@ -62,7 +62,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
         }
 
-        internal void EncodeExistingNode(XmlNode subsystemNode, XmlNamespaceManager nsmgr)
+        internal void EncodeDynamicConfiguration(XmlNode subsystemNode, XmlNamespaceManager nsmgr)
         {
             // SelectSingleNode returns null when the node has no appv:AppPaths child, and that
             // null is then passed on to EncodeConfiguration.

@@ -33,7 +33,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             ApplicationCapabilityList = new List<ApplicationCapabilitiesExtension>();
         }
 
-        internal void ParseConfiguration(XmlNode appVNode, XmlNamespaceManager manager)
+        internal void ReadConfiguration(XmlNode appVNode, XmlNamespaceManager manager)
         {
             DecodeConfiguration(appVNode, manager);
         }
@@ -41,7 +41,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// <summary>
         /// The node is written only for a disabled subsystem; an enabled one writes nothing here.
         /// </summary>
-        internal void WriteConfiguration(XmlNode package, XmlNamespaceManager manager)
+        internal void EncodeManifest(XmlNode package, XmlNamespaceManager manager)
         {
             if (!Enabled)
             {
@@ -53,7 +53,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
         }
 
-        internal void UpdateConfiguration(XmlNode packageNode, XmlNamespaceManager manager)
+        internal void EncodeDynamicConfiguration(XmlNode packageNode, XmlNamespaceManager manager)
         {
             XmlNode objectsNode = packageNode.SelectSingleNode("appv:ApplicationCapabilities", manager);
             EncodeConfiguration(objectsNode, manager);

@@ -39,7 +39,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             browserPlugins = new List<BrowserPluginExtension>(10);
         }
 
-        internal void WriteBrowserPluginsElement(XmlNode node, XmlNamespaceManager ns) {
+        internal void EncodeManifest(XmlNode node, XmlNamespaceManager ns) {
             // Enabled always returns true, so no BrowserPlugins element is produced here.
             if (!Enabled)
             {

@@ -24,11 +24,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// <summary>
         /// Only the enabled state is decoded here. The Fonts list is not filled by this method.
         /// </summary>
-        internal void LoadConfiguration(XmlNode node, XmlNamespaceManager ns) {
+        internal void ReadConfiguration(XmlNode node, XmlNamespaceManager ns) {
             base.DecodeConfiguration(node, ns);
         }
 
-        internal void WriteFontsElement(XmlNode node, XmlNamespaceManager ns) {
+        internal void EncodeManifest(XmlNode node, XmlNamespaceManager ns) {
             // As with the other subsystems, an element is emitted only when the subsystem is
             // disabled.
             if (!Enabled)
@@ -43,7 +43,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// This assumes appV:Fonts already exists under the template node. If it is missing, the
         /// null result is passed on to EncodeConfiguration.
         /// </summary>
-        internal void EncodeExistingFonts(XmlNode packageTemplateNode, XmlNamespaceManager ns)
+        internal void EncodeDynamicConfiguration(XmlNode packageTemplateNode, XmlNamespaceManager ns)
         {
             var node = packageTemplateNode.SelectSingleNode("appv:Fonts", ns);
             base.EncodeConfiguration(node, ns);

@@ -111,7 +111,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         // Do final processing on the package once everything two files has been loaded
         // This allows the built in links and helper links to be created once all of the objects have been inflated
-        internal void ResolveAllProgIds(String groupname = null)
+        internal void ResolveReferences(String groupname = null)
         {
             // Every ProgId lookup below uses the lowercased name as its key. Anything added to
             // programmaticIdentifiers must use ToLowerInvariant on the key, or later ContainsKey

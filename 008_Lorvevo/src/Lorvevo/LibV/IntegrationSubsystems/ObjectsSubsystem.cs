@@ -94,12 +94,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             _nonIsolatedObjects = new List<string>(10);
         }
 
-        internal void ParseConfiguration(XmlNode packageNode, XmlNamespaceManager manager)
+        internal void ReadConfiguration(XmlNode packageNode, XmlNamespaceManager manager)
         {
             DecodeConfiguration(packageNode, manager);
         }
 
-        internal void WriteConfiguration(XmlNode package, XmlNamespaceManager manager)
+        internal void EncodeManifest(XmlNode package, XmlNamespaceManager manager)
         {
             if (!Enabled)
             {
@@ -111,7 +111,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
         }
 
-        internal void UpdateConfiguration(XmlNode packageNode, XmlNamespaceManager manager)
+        internal void EncodeDynamicConfiguration(XmlNode packageNode, XmlNamespaceManager manager)
         {
             XmlNode objectsNode = packageNode.SelectSingleNode("appv:Objects", manager);
             EncodeConfiguration(objectsNode, manager);

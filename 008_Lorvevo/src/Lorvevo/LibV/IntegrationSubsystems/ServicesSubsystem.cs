@@ -41,12 +41,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 services = new List<WindowsServiceExtension>(4);
         }
 
-        internal void LoadConfiguration(XmlNode node, XmlNamespaceManager ns)
+        internal void ReadConfiguration(XmlNode node, XmlNamespaceManager ns)
         {
             base.DecodeConfiguration(node, ns);
         }
 
-        internal void WriteServicesElement(XmlNode node, XmlNamespaceManager ns)
+        internal void EncodeManifest(XmlNode node, XmlNamespaceManager ns)
         {
             // The element is written only when the subsystem is disabled. An enabled subsystem
             // produces no Services element.
@@ -64,7 +64,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// This re-encodes an appv:Services element that already exists. SelectSingleNode returns
         /// null when it is absent, and that null goes straight to EncodeConfiguration.
         /// </summary>
-        internal void EncodeExistingServices(XmlNode packageTemplateNode, XmlNamespaceManager ns)
+        internal void EncodeDynamicConfiguration(XmlNode packageTemplateNode, XmlNamespaceManager ns)
         {
             var node = packageTemplateNode.SelectSingleNode("appv:Services", ns);
             base.EncodeConfiguration(node, ns);

@@ -51,12 +51,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             shellExtensions = new List<ShellExtension>(10);
         }
 
-        internal void LoadConfiguration(XmlNode node, XmlNamespaceManager ns)
+        internal void ReadConfiguration(XmlNode node, XmlNamespaceManager ns)
         {
             base.DecodeConfiguration(node, ns);
         }
 
-        internal void WriteShellExtensionsElement(XmlNode node, XmlNamespaceManager ns)
+        internal void EncodeManifest(XmlNode node, XmlNamespaceManager ns)
         {
             // Enabled here always returns true, so this branch never writes an element.
             if (!Enabled)

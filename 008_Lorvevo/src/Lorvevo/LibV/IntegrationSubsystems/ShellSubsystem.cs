@@ -19,7 +19,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             FileMappingEnabled = null;
         }
 
-        internal void LoadConfiguration(XmlNode node, XmlNamespaceManager ns) {
+        internal void ReadConfiguration(XmlNode node, XmlNamespaceManager ns) {
             base.DecodeConfiguration(node, ns);
 
             /* FileMappingEnabled, optional attribute */
@@ -36,7 +36,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
         }
 
-        internal void WriteShellElement(XmlNode node, XmlNamespaceManager ns) {
+        internal void EncodeDynamicConfiguration(XmlNode node, XmlNamespaceManager ns) {
             // A Shell element is also written while enabled whenever FileMappingEnabled is set, so
             // an explicit value survives the round trip.
             if (!Enabled || FileMappingEnabled.HasValue)

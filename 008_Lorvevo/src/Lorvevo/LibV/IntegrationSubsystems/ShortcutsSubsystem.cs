@@ -98,12 +98,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             shortcutList.Remove(toRemove);
         }
 
-        internal void DecodeSubsystemNode(XmlNode subsystemNode, XmlNamespaceManager nsmgr)
+        internal void ReadConfiguration(XmlNode subsystemNode, XmlNamespaceManager nsmgr)
         {
             this.DecodeConfiguration(subsystemNode, nsmgr);
         }
 
-        internal void WriteDisabledNode(XmlNode packageNode, XmlNamespaceManager nsmgr)
+        internal void EncodeManifest(XmlNode packageNode, XmlNamespaceManager nsmgr)
         {
             if (!this.Enabled)
             {
@@ -116,7 +116,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
         }
 
-        internal void EncodeExistingNode(XmlNode subsystemNode, XmlNamespaceManager nsmgr)
+        internal void EncodeDynamicConfiguration(XmlNode subsystemNode, XmlNamespaceManager nsmgr)
         {
             // The node found here can be null when there is no appv:Shortcuts child.
             XmlNode shortcutsNode = subsystemNode.SelectSingleNode("appv:Shortcuts", nsmgr);

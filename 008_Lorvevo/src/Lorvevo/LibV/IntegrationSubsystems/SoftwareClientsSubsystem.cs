@@ -68,7 +68,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         }
 
         /// <summary>
-        /// Null means the package data gave no EmailEnabled setting; WriteConfiguration and
+        /// Null means the package data gave no EmailEnabled setting; EncodeManifest and
         /// UpdateConfiguration emit the ClientConfiguration element only when this has a value.
         /// </summary>
         private bool? _emailClientEnabled = null;
@@ -99,7 +99,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// The EmailEnabled attribute is optional, and EmailClientEnabled stays null when it is
         /// absent, but a present value that is not "true" or "false" (any case) throws.
         /// </summary>
-        internal void ParseConfiguration(XmlNode appVNode, XmlNamespaceManager manager)
+        internal void ReadConfiguration(XmlNode appVNode, XmlNamespaceManager manager)
         {
             DecodeConfiguration(appVNode, manager);
 
@@ -117,7 +117,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
         }
 
-        internal void WriteConfiguration(XmlNode package, XmlNamespaceManager manager)
+        internal void EncodeManifest(XmlNode package, XmlNamespaceManager manager)
         {
             // The element is written when the subsystem is disabled or when an email setting must
             // be kept; an enabled subsystem with no email setting writes nothing.
@@ -138,10 +138,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         }
 
         /// <summary>
-        /// Unlike WriteConfiguration, this expects an existing SoftwareClients node and changes it
+        /// Unlike EncodeManifest, this expects an existing SoftwareClients node and changes it
         /// in place.
         /// </summary>
-        internal void UpdateConfiguration(XmlNode connectionGroupNode, XmlNamespaceManager manager)
+        internal void EncodeDynamicConfiguration(XmlNode connectionGroupNode, XmlNamespaceManager manager)
         {
             XmlNode softwareClientsNode = connectionGroupNode.SelectSingleNode("appv:SoftwareClients", manager);
 
@@ -152,7 +152,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             if (EmailClientEnabled.HasValue)
             {
                 // The element uses the manager's default namespace rather than the appv namespace
-                // used in WriteConfiguration.
+                // used in EncodeManifest.
                 XmlElement clientConfigNode = GetPackage().AppendElement("ClientConfiguration", null, manager.LookupNamespace(String.Empty), String.Empty);
                 GetPackage().AppendAttribute("EmailEnabled", clientConfigNode).InnerText = EmailClientEnabled.HasValue ? (EmailClientEnabled.Value ? "true" : "false") : "true";
 

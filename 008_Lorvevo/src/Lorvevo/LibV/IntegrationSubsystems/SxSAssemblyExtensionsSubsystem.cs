@@ -38,7 +38,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             sxsAssemblies = new List<SxSAssemblyExtension>(10);
         }
 
-        internal void WriteSxSAssembliesElement(XmlNode node, XmlNamespaceManager ns) {
+        internal void EncodeManifest(XmlNode node, XmlNamespaceManager ns) {
             // Enabled is fixed at true, so no SxSAssemblies element is written through this path.
             if (!Enabled)
             {

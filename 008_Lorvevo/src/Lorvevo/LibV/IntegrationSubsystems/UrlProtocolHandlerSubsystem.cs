@@ -34,12 +34,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             UrlProtocolList = new List<UrlProtocolExtension>(4);
         }
 
-        internal void ParseConfiguration(XmlNode appVNode, XmlNamespaceManager manager)
+        internal void ReadConfiguration(XmlNode appVNode, XmlNamespaceManager manager)
         {
             DecodeConfiguration(appVNode, manager);
         }
 
-        internal void WriteConfiguration(XmlNode package, XmlNamespaceManager manager)
+        internal void EncodeManifest(XmlNode package, XmlNamespaceManager manager)
         {
             if (!Enabled)
             {
@@ -51,7 +51,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
         }
 
-        internal void UpdateConfiguration(XmlNode appVNode, XmlNamespaceManager manager)
+        internal void EncodeDynamicConfiguration(XmlNode appVNode, XmlNamespaceManager manager)
         {
             XmlNode urlProtoNode = appVNode.SelectSingleNode("appv:URLProtocols", manager);
             EncodeConfiguration(urlProtoNode, manager);

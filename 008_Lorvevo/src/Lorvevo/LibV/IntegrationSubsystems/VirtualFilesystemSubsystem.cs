@@ -13,7 +13,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             base.DecodeConfiguration(configurationsNode, for_xmlNamespaceManagerNamespace);
         }
 
-        internal void CreateFileSystemConfiguration(XmlNode configurationsNode, XmlNamespaceManager for_xmlNamespaceManagerNamespace)
+        internal void EncodeManifest(XmlNode configurationsNode, XmlNamespaceManager for_xmlNamespaceManagerNamespace)
         {
             // FileSystem element is built and attached only while the subsystem is disabled; when
             // enabled, nothing is written here and any existing element is left to
@@ -30,7 +30,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
         }
 
-        internal void EncodeExistingFileSystem(XmlNode moduleNode, XmlNamespaceManager for_xmlNamespaceManagerNamespace)
+        internal void EncodeDynamicConfiguration(XmlNode moduleNode, XmlNamespaceManager for_xmlNamespaceManagerNamespace)
         {
             // Returns null when the module has no appv:FileSystem child; that null goes straight
             // to EncodeConfiguration.

@@ -109,7 +109,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
         }
 
-        internal void ParseConfiguration(XmlNode packageNode, XmlNamespaceManager manager, DynamicConfigurationContext? context = null)
+        internal void ReadConfiguration(XmlNode packageNode, XmlNamespaceManager manager, DynamicConfigurationContext? context = null)
         {
             // The internal subsystem has no context, so nothing is parsed for it.
             if (_configurationContext == null) return;
@@ -117,7 +117,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             DecodeConfiguration(packageNode, manager);
         }
 
-        internal void WriteConfiguration(XmlNode package, XmlNamespaceManager manager)
+        internal void EncodeManifest(XmlNode package, XmlNamespaceManager manager)
         {
             if (!Enabled)
             {
@@ -131,7 +131,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
         }
 
-        internal void UpdateConfiguration(XmlNode package, XmlNamespaceManager manager, DynamicConfigurationContext context)
+        internal void EncodeDynamicConfiguration(XmlNode package, XmlNamespaceManager manager, DynamicConfigurationContext context)
         {
             XmlNode registryNode = package.SelectSingleNode("appv:Registry", manager);
 
