@@ -10,7 +10,14 @@ namespace VALVINEX.Common.MsiDllWrapper
         msidbRegistryRootClassesRoot,
         msidbRegistryRootCurrentUser,
         msidbRegistryRootLocalMachine,
-        msidbRegistryRootUsers
+        msidbRegistryRootUsers,
+        // Names the BusinessLayer tables use for the same roots.
+        Unknown = msidbRegistryRootNone,
+        HKCR = msidbRegistryRootClassesRoot, HKEY_CLASSES_ROOT = HKCR, ClassesRoot = HKCR, MsidbRegistryRootClassesRoot = HKCR, InstallerClassesRootHklm = HKCR,
+        HKCU = msidbRegistryRootCurrentUser, HKEY_CURRENT_USER = HKCU, HKeyCurrentUser = HKCU, CurrentUser = HKCU, HklmHkcu = HKCU,
+        HKLM = msidbRegistryRootLocalMachine, HKEY_LOCAL_MACHINE = HKLM, LocalMachine = HKLM, MsidbRegistryRootLocalMachine = HKLM,
+        RegistryLocalMachine = HKLM, Hklm = HKLM, HKeyMachine = HKLM, PerMachine = HKLM, HkrmHkmu = HKLM,
+        HKEY_USERS = msidbRegistryRootUsers, Users = HKEY_USERS
     }
 
     /// <summary>
@@ -61,7 +68,9 @@ namespace VALVINEX.Common.MsiDllWrapper
     {
         // From msidefs.h
         msidbODBCDataSourceRegistrationPerMachine = 0x00000000,
-        msidbODBCDataSourceRegistrationPerUser = 0x00000001       
+        msidbODBCDataSourceRegistrationPerUser = 0x00000001,
+        Machine = msidbODBCDataSourceRegistrationPerMachine,
+        User = msidbODBCDataSourceRegistrationPerUser, user = User, perUser = User
     }
 
     public enum RemoveFileInstallMode
@@ -72,14 +81,19 @@ namespace VALVINEX.Common.MsiDllWrapper
         /// <summary>
         /// OnBoth is the bitwise union of OnInstall and OnRemove, 1 | 2 = 3.
         /// </summary>
-        msidbRemoveFileInstallModeOnBoth = 0x00000003        
+        msidbRemoveFileInstallModeOnBoth = 0x00000003,
+        // Remove the file or the folder when the product is uninstalled.
+        PRF_RMV_FILE_UNINSTALL = msidbRemoveFileInstallModeOnRemove,
+        PRF_RMV_DIRECTORY_UNINSTALL = msidbRemoveFileInstallModeOnRemove
     }
 
     public enum ShortCutShowCmd
     {
         SW_SHOWNORMAL = 1,
         SW_SHOWMAXIMIZED = 3,
-        SW_SHOWMINNOACTIVE = 7
+        SW_SHOWMINNOACTIVE = 7,
+        msiShowCmdNormal = SW_SHOWNORMAL, MsiShowNormal = SW_SHOWNORMAL,
+        msiShowCmdMaximized = SW_SHOWMAXIMIZED, msiShowCmdMinimized = SW_SHOWMINNOACTIVE
     }
     
     /// <summary>

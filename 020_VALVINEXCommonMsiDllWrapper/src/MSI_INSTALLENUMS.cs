@@ -6,7 +6,9 @@ namespace VALVINEX.Common.MsiDllWrapper
         msidbIniFileActionCreateLine = 1,
         msidbIniFileActionRemoveLine = 2,
         msidbIniFileActionAddTag = 3,
-        msidbIniFileActionRemoveTag = 4
+        msidbIniFileActionRemoveTag = 4,
+        AddLine = msidbIniFileActionAddLine, CreateLine = msidbIniFileActionCreateLine, RemoveLine = msidbIniFileActionRemoveLine,
+        AddTag = msidbIniFileActionAddTag, RemoveTag = msidbIniFileActionRemoveTag
     }
 
     public enum CustomActionExecutionSchedulingOptions
@@ -74,6 +76,16 @@ namespace VALVINEX.Common.MsiDllWrapper
         msidbComponentAttributesTransitive = 0x40,
         msidbComponentAttributesNeverOverwrite = 0x80,
         msidbComponentAttributes64bit = 0x100,
+        msidbComponentAttributesDisableRegistryReflection = 0x200,
+        // Names the BusinessLayer tables use for the same bits.
+        LocalOnly = msidbComponentAttributesLocalOnly,
+        RegistryKeyPath = msidbComponentAttributesRegistryKeyPath, Registry_KeyPath = RegistryKeyPath, REGISTRY_KEY_PATH = RegistryKeyPath,
+        SharedDllRefCount = msidbComponentAttributesSharedDllRefCount,
+        Permanent = msidbComponentAttributesPermanent, ComponentPermanent = Permanent,
+        OdbcDataSource = msidbComponentAttributesODBCDataSource, ODBCDataSource = OdbcDataSource,
+        NeverOverwrite = msidbComponentAttributesNeverOverwrite, Never_Overwrite_File = NeverOverwrite,
+        X64 = msidbComponentAttributes64bit, Is64Bit = X64, SixtyFourBit = X64, Is64BitComponent = X64, KEY_PATH_REGISTRY_X64 = X64,
+        DisableRegistryReflection = msidbComponentAttributesDisableRegistryReflection,
     }
 
     public enum FeatureAttributes
@@ -103,6 +115,8 @@ namespace VALVINEX.Common.MsiDllWrapper
         msidbFileAttributesPatchAdded = 0x1000,
         msidbFileAttributesNoncompressed = 0x2000,
         msidbFileAttributesCompressed = 0x4000,
+        ReadOnly = msidbFileAttributesReadOnly, Hidden = msidbFileAttributesHidden, System = msidbFileAttributesSystem,
+        Vital = msidbFileAttributesVital, NonCompressed = msidbFileAttributesNoncompressed, Compressed = msidbFileAttributesCompressed,
     }
 
     [System.Flags]
