@@ -170,13 +170,13 @@ namespace BusinessLayer
 
 
                 if (registries[0].Equals("hkcu", StringComparison.InvariantCultureIgnoreCase))
-                    root = RegistryRoots.HKEY_CURRENT_USER;
+                    root = RegistryRoots.msidbRegistryRootCurrentUser;
                 else if (registries[0].Equals("hklm", StringComparison.InvariantCultureIgnoreCase))
-                    root = RegistryRoots.HKEY_LOCAL_MACHINE_1;
+                    root = RegistryRoots.msidbRegistryRootLocalMachine;
                 else if (registries[0].Equals("hku", StringComparison.InvariantCultureIgnoreCase))
-                    root = RegistryRoots.HKEY_USERS;
+                    root = RegistryRoots.msidbRegistryRootUsers;
                 else if (registries[0].Equals("hkcr", StringComparison.InvariantCultureIgnoreCase))
-                    root = RegistryRoots.HKEY_CLASSES_ROOT;
+                    root = RegistryRoots.msidbRegistryRootClassesRoot;
 
 
 
@@ -188,7 +188,7 @@ namespace BusinessLayer
                     // For "HKLM\Software\X" the expression becomes
                     // registry/key[@incl=1]/key[@incl=1 and @id='Software']/key[@incl=1 and
                     // @id='X'].
-                    xpathexpr += "/key[@incl=1 and @id=" + ToXPathLiteral(registries[i]) + "]";//each key is included and it has the id
+                    xpathexpr += "/key[@incl=1 and @id=" + ToXPathLiteral(registries[i].ToLowerInvariant()) + "]";//each key is included and it has the id
                 }
 
                 if (msmRegistry is MsmPool.Interfaces.IRegistryValueItem)
@@ -196,7 +196,7 @@ namespace BusinessLayer
                     regValue = (msmRegistry as MsmPool.Interfaces.IRegistryValueItem).Value;//need this to construct the MsiParser.MsiRegistryItem
                     regId = (msmRegistry as MsmPool.Interfaces.IRegistryValueItem).Name;
                     xpathexpr +=
-                        "/value[@incl=1 and @id=" + ToXPathLiteral(regId) + "]";
+                        "/value[@incl=1 and @id=" + ToXPathLiteral(regId.ToLowerInvariant()) + "]";
                 }
                 else
                 {

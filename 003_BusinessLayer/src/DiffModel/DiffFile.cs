@@ -15,7 +15,6 @@ using BusinessLayer.DiffModel.Printers;
 using BusinessLayer.DiffModel.ThinApp;
 using BusinessLayer.Permissions;
 using BusinessLayer.TreeProcessing.ImportExport;
-using BusinessLayer.Utils;
 using BusinessLayer.Utils.Interfaces;
 using BusinessLayer.Utils.MachineConfiguration;
 

@@ -16,7 +16,6 @@ using ZetaLongPaths.Native;
 using File = System.IO.File;
 using Path = System.IO.Path;
 using Record = WindowsInstaller.Record;
-using BusinessLayer.MsiParser.Cabinet;
 using BusinessLayer.MsiParser.Formatted;
 using BusinessLayer.MsiParser.Interfaces;
 using BusinessLayer.Utils;
@@ -101,7 +100,7 @@ namespace BusinessLayer.MsiParser
             {
                 string tfile = Path.GetTempFileName();
                 string CP = String.Empty;
-                var msiDB = Activator.CreateInstance(Type.GetTypeFromProgID("WindowsInstaller.Installer")) as WindowsInstaller.Installer;
+                var msiDB = WindowsInstaller.InstallerFactory.Create();
 
                 if (msiDB == null)
                 {
@@ -134,8 +133,8 @@ namespace BusinessLayer.MsiParser
                     }
                 }
 
-                Marshal.ReleaseComObject(db);
-                Marshal.ReleaseComObject(msiDB);
+                WindowsInstaller.InstallerFactory.Release(db);
+                WindowsInstaller.InstallerFactory.Release(msiDB);
 
                 // A missing or non-numeric value throws here and the catch below returns -1.
                 int codePage = Int32.Parse(CP);
@@ -166,7 +165,7 @@ namespace BusinessLayer.MsiParser
             string tfile = Path.GetTempPath() + "codepage.idt";
             try
             {
-                var msiDB = Activator.CreateInstance(Type.GetTypeFromProgID("WindowsInstaller.Installer")) as WindowsInstaller.Installer;
+                var msiDB = WindowsInstaller.InstallerFactory.Create();
                 if (msiDB == null)
                 {
                     return false;
@@ -207,13 +206,13 @@ namespace BusinessLayer.MsiParser
                 }
                 catch
                 {
-                    Marshal.ReleaseComObject(db);
-                    Marshal.ReleaseComObject(msiDB);
+                    WindowsInstaller.InstallerFactory.Release(db);
+                    WindowsInstaller.InstallerFactory.Release(msiDB);
                     return false;
                 }
 
-                Marshal.ReleaseComObject(db);
-                Marshal.ReleaseComObject(msiDB);
+                WindowsInstaller.InstallerFactory.Release(db);
+                WindowsInstaller.InstallerFactory.Release(msiDB);
 
                 return true;
             }
@@ -784,8 +783,8 @@ namespace BusinessLayer.MsiParser
 
                     string component = msiRow["Component_"].ToString();
                     string regId = msiRow["Registry"].ToString();
-                    RegistryRoots root = RegistryRoots.Unknown;
-                    // An unparsable root keeps RegistryRoots.Unknown, since Enum.TryParse sets the
+                    RegistryRoots root = RegistryRoots.msidbRegistryRootNone;
+                    // An unparsable root keeps RegistryRoots.msidbRegistryRootNone, since Enum.TryParse sets the
                     // default on failure.
                     Enum.TryParse(msiRow["Root"].ToString(), out root);
                     string key = msiRow["Key"].ToString();
@@ -844,13 +843,13 @@ namespace BusinessLayer.MsiParser
                 if (!String.IsNullOrEmpty(extension))
                 {
                     string regPath = "MIME\\Database\\Content Type\\" + contentType;
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, "Extension", "." + extension, componentId));
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, "Extension", "." + extension, componentId));
                 }
 
                 if (!String.IsNullOrEmpty(CLSID))
                 {
                     string regPath = "MIME\\Database\\Content Type\\" + contentType;
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, "CLSID", CLSID, componentId));
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, "CLSID", CLSID, componentId));
                 }
             }
         }
@@ -879,7 +878,7 @@ namespace BusinessLayer.MsiParser
                 if (!String.IsNullOrEmpty(AppID))
                 {
                     string regPath = "AppID\\" + AppID;
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, String.Empty, String.Empty, ComponentId));
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, String.Empty, ComponentId));
                 }
             }
         }
@@ -906,19 +905,19 @@ namespace BusinessLayer.MsiParser
                 if (!String.IsNullOrEmpty(progIdDefault))
                 {
                     string regPath = "CLSID\\" + CLSID + "\\ProgID";
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, String.Empty, progIdDefault, componentId));
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, progIdDefault, componentId));
                 }
 
                 if (!String.IsNullOrEmpty(description))
                 {
                     string regPath = "CLSID\\" + CLSID;
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, String.Empty, description, componentId));
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, description, componentId));
                 }
 
                 if (!String.IsNullOrEmpty(appId))
                 {
                     string regPath = "CLSID\\" + CLSID;
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, "AppId", appId, componentId));
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, "AppId", appId, componentId));
                 }
             }
         }
@@ -958,19 +957,19 @@ namespace BusinessLayer.MsiParser
                 if (!String.IsNullOrEmpty(Class))
                 {
                     var regPath = ProgId + "\\" + "CLSID";
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, String.Empty, Class, componentId));
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, Class, componentId));
                 }
 
                 if (!String.IsNullOrEmpty(Description))
                 {
                     string regPath = ProgId;
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, String.Empty, Description, componentId));
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, Description, componentId));
                 }
 
                 if (!String.IsNullOrEmpty(ProgId_Parent))
                 {
                     string regPath = ProgId + "\\" + "CurVer";
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, String.Empty, ProgId_Parent, componentId));
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, ProgId_Parent, componentId));
                 }
             }
         }
@@ -1002,13 +1001,13 @@ namespace BusinessLayer.MsiParser
                 {
                     return;
                 }
-                regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, "TypeLib\\" + LibID, String.Empty,
+                regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, "TypeLib\\" + LibID, String.Empty,
                                              String.Empty, component));
 
                 if (!String.IsNullOrEmpty(description))
                 {
                     string regPath = "TypeLib\\" + LibID + "\\" + versionVal;
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, String.Empty, description,
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, description,
                                                  component));
                 }
                 // Type library and verb resolution read Components and Files, so both must already
@@ -1026,7 +1025,7 @@ namespace BusinessLayer.MsiParser
                         fileKeyPath = keyPathFile.MsiFullPath;
                     }
                     string regPath = "TypeLib\\" + LibID + "\\" + versionVal + "\\" + Language + "\\win32";
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, String.Empty, fileKeyPath,
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, fileKeyPath,
                                                  component));
                 }
 
@@ -1040,7 +1039,7 @@ namespace BusinessLayer.MsiParser
                     {
                         helpDir = dir.MsiPath;
                     }
-                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.HKCR, regPath, String.Empty, helpDir,
+                    regs.Add(new MsiRegistryItem(registryOrigin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, helpDir,
                                                  component));
                 }
             }
@@ -1067,13 +1066,13 @@ namespace BusinessLayer.MsiParser
                     string regPath;
 
                     regPath = "." + extension;
-                    regs.Add(new MsiRegistryItem(origin, RegistryRoots.HKCR, regPath, string.Empty, progId, component));
+                    regs.Add(new MsiRegistryItem(origin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, string.Empty, progId, component));
 
                     regPath = "." + extension + "\\" + progId;
-                    regs.Add(new MsiRegistryItem(origin, RegistryRoots.HKCR, regPath, string.Empty, string.Empty, component));
+                    regs.Add(new MsiRegistryItem(origin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, string.Empty, string.Empty, component));
 
                     regPath = "." + extension + "\\" + progId + "\\ShellNew";
-                    regs.Add(new MsiRegistryItem(origin, RegistryRoots.HKCR, regPath, String.Empty, String.Empty, component));
+                    regs.Add(new MsiRegistryItem(origin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, String.Empty, component));
                 }
             }
         }
@@ -1128,12 +1127,12 @@ namespace BusinessLayer.MsiParser
                                 value += " " + arg;
                             }
 
-                            regs.Add(new MsiRegistryItem(origin, RegistryRoots.HKCR, regPath, String.Empty, value, component));
+                            regs.Add(new MsiRegistryItem(origin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, value, component));
 
                             if (!String.IsNullOrEmpty(cmd))
                             {
                                 regPath = progId + "\\shell\\" + verb;
-                                regs.Add(new MsiRegistryItem(origin, RegistryRoots.HKCR, regPath, String.Empty, cmd, component));
+                                regs.Add(new MsiRegistryItem(origin, RegistryRoots.msidbRegistryRootClassesRoot, regPath, String.Empty, cmd, component));
                             }
                         }
                     }
@@ -1144,7 +1143,7 @@ namespace BusinessLayer.MsiParser
 
         private void GetPackageCode(string msiPath)
         {
-            var msiDB = Activator.CreateInstance(Type.GetTypeFromProgID("WindowsInstaller.Installer")) as WindowsInstaller.Installer;
+            var msiDB = WindowsInstaller.InstallerFactory.Create();
             if (msiDB == null)
             {
                 return;
@@ -1166,7 +1165,7 @@ namespace BusinessLayer.MsiParser
                 // the usual GUID layout.
                 Formatter.SetProp("PackageCode", "{" + _packageCode.ToString().ToUpper() + "}");
             }
-            Marshal.ReleaseComObject(msiDB);
+            WindowsInstaller.InstallerFactory.Release(msiDB);
         }
     }
 }

@@ -1,5 +1,4 @@
 using BusinessLayer.MsmPool.Interfaces;
-using BusinessLayer.Extensions;
 using System.Collections.Generic;
 
 namespace BusinessLayer.MsmPool

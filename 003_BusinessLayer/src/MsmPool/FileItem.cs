@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BusinessLayer.Extensions;
 using BusinessLayer.MsiParser;
 using BusinessLayer.MsmPool.Interfaces;
 

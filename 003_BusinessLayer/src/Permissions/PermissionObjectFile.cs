@@ -1,4 +1,3 @@
-using BusinessLayer.Extensions;
 using BusinessLayer.Permissions.Interfaces;
 using System;
 

@@ -1,4 +1,3 @@
-using BusinessLayer.Cabinets;
 using VALVINEX.Common.CabCompressor;
 using System.Security.Cryptography;
 using ZetaLongPaths;

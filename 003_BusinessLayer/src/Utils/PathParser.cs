@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using MsiDataModel.Tables.Core;
 using MSILayer.ColumnDataTypes;
 using VALVINEX.Common.Configuration;
 

@@ -9,7 +9,9 @@ namespace BusinessLayer.DiffModel.ThinApp {
     /// </summary>
     public enum CompressionState : int {
         None,
-        Fast
+        Fast,
+        [XmlIgnore] No = None,
+        [XmlIgnore] Yes = Fast
     }
 
     /// <summary>
