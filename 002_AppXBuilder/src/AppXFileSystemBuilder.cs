@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AppXBuilder.DataObjects;
-using AppXBuilder.Extensions;
 using AppXBuilder.Interfaces;
 using BusinessLayer.Common.BaseConverter;
 using BusinessLayer.DiffModel;

@@ -8,14 +8,14 @@ using BusinessLayer.DiffModel;
 using BusinessLayer.TreeProcessing.ImportExport;
 using Microsoft.Win32;
 using VALVINEX.Common.Logging;
-using VALVINEX.Common.RegistryFileParser.Abstraction;
+using EnumDataType = VALVINEX.Common.RegistryFileParser.Abstraction.EnumDataType;
 
 namespace AppXBuilder
 {
     /// <summary>
     /// Converts captured registry data to an APPX registry hive
     /// </summary>
-    public class RegistryConverter : IDisposable
+    public abstract class RegistryConverter : IDisposable
     {
         #region Public members
 
@@ -30,6 +30,21 @@ namespace AppXBuilder
             tmpFolderName = Path.GetTempPath() + Guid.NewGuid() + @"\";
             this.onConversionProgressChanged = onConversionProgressChanged;
         }
+
+        /// <summary>
+        /// Creates the converter for the diff file, with its temporary working folder made at once
+        /// </summary>
+        protected RegistryConverter(Action<String, ProgressMessageType> onConversionProgressChanged, DiffFile diffFile)
+            : this(onConversionProgressChanged)
+        {
+            this.diffFile = diffFile ?? throw new ArgumentNullException("diffFile");
+            Directory.CreateDirectory(tmpFolderName);
+        }
+
+        /// <summary>
+        /// Writes the included registry of the diff file into the hive file(s) of the target folder
+        /// </summary>
+        public abstract void Convert(string targetFileFullPath);
 
         /// <summary>
         /// Initializes the converter with the diff file and prepares an empty registry hive
@@ -129,7 +144,7 @@ namespace AppXBuilder
 
         #region Supplementatory methods 
         
-        private void CopyMgpToRegistryKey(TRegKey mgpKey, RegistryKey regKey)
+        protected void CopyMgpToRegistryKey(TRegKey mgpKey, RegistryKey regKey, string excludedKeyPath = null)
         {
             CopyMgpToRegistryValues(mgpKey, regKey);
 
@@ -140,10 +155,12 @@ namespace AppXBuilder
                     // The try covers each subkey on its own, so a failing subtree is reported and
                     // its siblings are still written.
                     if (!subKey.IsIncluded) continue;
+                    // The subtree named by excludedKeyPath is left out (its hive is written apart).
+                    if (!string.IsNullOrEmpty(excludedKeyPath) && subKey.FullPath.StartsWith(excludedKeyPath, StringComparison.InvariantCultureIgnoreCase)) continue;
 
                     using (RegistryKey newKey = regKey.CreateSubKey(subKey.Name))
                     {
-                        CopyMgpToRegistryKey(subKey, newKey);
+                        CopyMgpToRegistryKey(subKey, newKey, excludedKeyPath);
                     }
                 }
                 catch (Exception)
@@ -155,7 +172,7 @@ namespace AppXBuilder
             }
         }
 
-        private void CopyMgpToRegistryValues(TRegKey mgpKey, RegistryKey regKey)
+        protected void CopyMgpToRegistryValues(TRegKey mgpKey, RegistryKey regKey)
         {
             foreach (TRegValue regValue in mgpKey.Values)
             {
@@ -165,12 +182,11 @@ namespace AppXBuilder
                 {
                     switch (regValue.RegType)
                     {
-                        case EnumDataType.RegistryDataType.BINARY:
+                        case EnumDataType.RegistryDataType.REG_BINARY:
                             regKey.SetValue(regValue.Name, ConvertValueData(regValue.RegType, regValue.Text),
                                 RegistryValueKind.Binary);
                             break;
-                        case EnumDataType.RegistryDataType.DWORD:
-                        case EnumDataType.RegistryDataType.DWORD_LITTLE_ENDIAN:
+                        case EnumDataType.RegistryDataType.REG_DWORD:
                             // The parsed value is a UInt32, but a DWord write needs a value that
                             // fits an Int32. So the same four bytes are reinterpreted as signed
                             // rather than converted, which would overflow. For example, 4294967295
@@ -178,23 +194,23 @@ namespace AppXBuilder
                             regKey.SetValue(regValue.Name, BitConverter.ToInt32(BitConverter.GetBytes((UInt32)ConvertValueData(regValue.RegType, regValue.Text)), 0),
                                 RegistryValueKind.DWord);
                             break;
-                        case EnumDataType.RegistryDataType.EXPAND_SZ:
+                        case EnumDataType.RegistryDataType.REG_EXPAND_SZ:
                             regKey.SetValue(regValue.Name, ConvertValueData(regValue.RegType, regValue.Text),
                                 RegistryValueKind.ExpandString);
                             break;
-                        case EnumDataType.RegistryDataType.MULTI_SZ:
+                        case EnumDataType.RegistryDataType.REG_MULTI_SZ:
                             regKey.SetValue(regValue.Name, ConvertValueData(regValue.RegType, regValue.Text),
                                 RegistryValueKind.MultiString);
                             break;
-                        case EnumDataType.RegistryDataType.NONE:
+                        case EnumDataType.RegistryDataType.REG_NONE:
                             regKey.SetValue(regValue.Name, ConvertValueData(regValue.RegType, regValue.Text),
                                 RegistryValueKind.None);
                             break;
-                        case EnumDataType.RegistryDataType.QWORD_LITTLE_ENDIAN:
+                        case EnumDataType.RegistryDataType.REG_QWORD:
                             regKey.SetValue(regValue.Name, ConvertValueData(regValue.RegType, regValue.Text),
                                 RegistryValueKind.QWord);
                             break;
-                        case EnumDataType.RegistryDataType.SZ:
+                        case EnumDataType.RegistryDataType.REG_SZ:
                             regKey.SetValue(regValue.Name, ConvertValueData(regValue.RegType, regValue.Text),
                                 RegistryValueKind.String);
                             break;
@@ -220,27 +236,26 @@ namespace AppXBuilder
         {
             switch (regType)
             {
-                case EnumDataType.RegistryDataType.SZ:
-                case EnumDataType.RegistryDataType.EXPAND_SZ:
+                case EnumDataType.RegistryDataType.REG_SZ:
+                case EnumDataType.RegistryDataType.REG_EXPAND_SZ:
                     return regData;
-                case EnumDataType.RegistryDataType.DWORD:
-                case EnumDataType.RegistryDataType.DWORD_LITTLE_ENDIAN:
+                case EnumDataType.RegistryDataType.REG_DWORD:
                     // Text that is not a decimal number, or is outside the UInt32 range, throws
                     // and is reported by the caller for this value only.
-                    return Convert.ToUInt32(regData);
-                case EnumDataType.RegistryDataType.QWORD_LITTLE_ENDIAN:
-                    return Convert.ToUInt64(regData);
-                case EnumDataType.RegistryDataType.BINARY:
-                case EnumDataType.RegistryDataType.NONE:
-                case EnumDataType.RegistryDataType.LINK:
-                case EnumDataType.RegistryDataType.RESOURCE_LIST:
-                case EnumDataType.RegistryDataType.FULL_RESOURCE_DESCRIPTOR:
-                case EnumDataType.RegistryDataType.RESOURCE_REQUIREMENTS_LIST:
+                    return System.Convert.ToUInt32(regData);
+                case EnumDataType.RegistryDataType.REG_QWORD:
+                    return System.Convert.ToUInt64(regData);
+                case EnumDataType.RegistryDataType.REG_BINARY:
+                case EnumDataType.RegistryDataType.REG_NONE:
+                case EnumDataType.RegistryDataType.REG_LINK:
+                case EnumDataType.RegistryDataType.REG_RESOURCE_LIST:
+                case EnumDataType.RegistryDataType.REG_FULL_RESOURCE_DESCRIPTOR:
+                case EnumDataType.RegistryDataType.REG_RESOURCE_REQUIREMENTS_LIST:
                     // Binary-like types are stored as Base64 text. Text that is not valid Base64
                     // throws here, and the caller reports it as a value write error.
-                    return Convert.FromBase64String(regData);
+                    return System.Convert.FromBase64String(regData);
 
-                case EnumDataType.RegistryDataType.MULTI_SZ:
+                case EnumDataType.RegistryDataType.REG_MULTI_SZ:
                     // Multi-string text uses "[~]" as the separator, so "a[~]b" becomes {"a","b"}.
                     // Empty entries are kept, so "a[~][~]b" gives three strings.
                     return regData.Split(new string[] { "[~]" }, StringSplitOptions.None);
@@ -268,17 +283,17 @@ namespace AppXBuilder
         /// </summary>
         private static readonly string FilledHiveName = "Registry.dat";
 
-        private DiffFile diffFile;
+        protected DiffFile diffFile;
 
         /// <summary>
         /// Converion progress call back
         /// </summary>
-        private Action<String, ProgressMessageType> onConversionProgressChanged;
+        protected Action<String, ProgressMessageType> onConversionProgressChanged;
 
         /// <summary>
         /// Temporal folder name
         /// </summary>
-        private String tmpFolderName;
+        protected String tmpFolderName;
 
         #endregion
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BusinessLayer.Common;
+using BaseConverter = BusinessLayer.Common.BaseConverter;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;

@@ -5,6 +5,7 @@ using System.Xml;
 using System.Xml.Serialization;
 
 using BusinessLayer.Common;
+using BaseConverter = BusinessLayer.Common.BaseConverter;
 using BusinessLayer.DiffModel;
 
 using BusinessLayer.Common.AppX.AppInstallerSupport;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using BusinessLayer.Common;
+using BaseConverter = BusinessLayer.Common.BaseConverter;
 using BusinessLayer.Common.Messaging;
 
 using VALVINEX.Common.Logging;

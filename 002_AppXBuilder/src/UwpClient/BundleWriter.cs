@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 using BusinessLayer.Common;
+using BaseConverter = BusinessLayer.Common.BaseConverter;
 using BusinessLayer.Common.Messaging;
 
 using VALVINEX.Common.Logging;
