@@ -102,9 +102,9 @@ namespace BusinessLayer.Tables
         /// Reads the recorded diff XML, sets up strategies and tables for the package type, parses
         /// every table from it, then saves the possibly changed document back over the same file.
         /// </summary>
-        public void Parse(string xmlFile, IApplicationStrategy applicationStrategy, BackgroundWorker bw)
+        public void Parse(string xmlFile, IApplicationStrategy applicationStrategy, BackgroundWorker backgroundWorker)
         {
-            _backgroundWorker = bw;
+            _backgroundWorker = backgroundWorker;
             // The package type must be copied into DB first because every branch below depends on
             // it.
             SetPackageType();
@@ -152,12 +152,12 @@ namespace BusinessLayer.Tables
             FileSystem.ShortNamesHelper.ResetShortFileNamesCounter();
             if (DB.PackageType == PackageType.Mst)
             {
-                // For a transform, new file rows continue after the highest sequence among New
-                // records. For example, New sequences 3 and 7 make the next file sequence 8. Max
-                // throws if there are files but none of them is New.
-                if (DB.File.Any())
+                // For a transform, new file rows continue after the highest sequence among the
+                // rows read from the vendor package. For example, sequences 3 and 7 make the next
+                // file sequence 8.
+                if (DB.File.Values.Any(item => item.PersistAction == RecordAction.Transform))
                 {
-                    FileSystem.File.Counter = DB.File.Values.Where(item => item.PersistAction == RecordAction.New).Max(item => item.Sequence) + 1;
+                    FileSystem.File.Counter = DB.File.Values.Where(item => item.PersistAction == RecordAction.Transform).Max(item => item.Sequence) + 1;
                 }
             }
 
@@ -194,7 +194,7 @@ namespace BusinessLayer.Tables
             {
                 // A basic package first loads the profile's template so the diff rows are added on
                 // top of its tables.
-                ParseMsi(ProfileConfiguration.CurrentProfile.BasicMSIPath, null, bw);
+                ParseMsi(ProfileConfiguration.CurrentProfile.BasicMSIPath, null, backgroundWorker);
             }
             if (_backgroundWorker != null && _backgroundWorker.CancellationPending)
             {
@@ -292,7 +292,7 @@ namespace BusinessLayer.Tables
             SystemData.MsiTemplate = null;
         }
         /// <summary>
-        /// For a 32-bit ("Intel") transform, clears the registry reflection flag on kept components
+        /// For a 32-bit ("Intel") transform, clears the registry reflection flag on added components
         /// whose only content is registry rows. A component that has any file, shortcut, INI,
         /// folder, remove file or remove INI row, or that has no registry row, is left alone.
         /// </summary>
@@ -303,7 +303,7 @@ namespace BusinessLayer.Tables
             if (GeneralConfiguration.ActualSummaryInfo == null || !string.Equals(GeneralConfiguration.ActualSummaryInfo.Platform, "Intel")) return;
                 
             
-            foreach (var item in DB.Component.Values.Where(el => (el.PersistAction == RecordAction.Keep && el.Attributes.HasFlag(ComponentAttributes.DisableRegistryReflection)))
+            foreach (var item in DB.Component.Values.Where(el => (el.PersistAction == RecordAction.Insert && el.Attributes.HasFlag(ComponentAttributes.DisableRegistryReflection)))
                                                                                          .Select(component => new { component, recordInFileTable = DB.File.Values.FirstOrDefault(el => string.Equals(el.Component_, component.Component)) })
                                                                                          .Where(a => a.recordInFileTable == null)
                                                                                          .Select(a => new { a, recordInShortCutTable = DB.Shortcut.Values.FirstOrDefault(el => string.Equals(el.Component, a.component.Component)) })
@@ -341,7 +341,7 @@ namespace BusinessLayer.Tables
             Persist(tmpMsiFile, bw, originalMsiPath, true);
             
             IntPtr view;
-            var err = MSIAPI.MsiOpenDatabase(FileSystemHelper.GetShortPathName(originalMsiPath), MSIDBOPEN.ReadOnly, out view);
+            var err = MSIAPI.MsiOpenDatabase(FileSystemHelper.GetShortPathName(originalMsiPath), MSIDBOPEN.MSIDBOPEN_READONLY, out view);
 
             if (err != MSIERROR.ERROR_SUCCESS)
             {
@@ -351,7 +351,7 @@ namespace BusinessLayer.Tables
             }
 
             IntPtr tmpMsiView;
-            err = MSIAPI.MsiOpenDatabase(FileSystemHelper.GetShortPathName(tmpMsiFile), MSIDBOPEN.ReadOnly, out tmpMsiView);
+            err = MSIAPI.MsiOpenDatabase(FileSystemHelper.GetShortPathName(tmpMsiFile), MSIDBOPEN.MSIDBOPEN_READONLY, out tmpMsiView);
             if (err != MSIERROR.ERROR_SUCCESS)
             {
                 Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Error, string.Format(Messages.GetText("CAN_NOT_OPEN_FILE"), tmpMsiFile), "", null));

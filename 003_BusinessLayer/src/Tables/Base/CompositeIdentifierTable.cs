@@ -1,7 +1,6 @@
 using BusinessLayer.Tables.Factories;
 using BusinessLayer.Utils;
 using MSILayer.ColumnDataTypes;
-using MSILayer.SqlElements;
 
 namespace BusinessLayer.Tables.Base
 {

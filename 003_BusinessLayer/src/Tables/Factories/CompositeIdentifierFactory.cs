@@ -15,12 +15,9 @@ namespace BusinessLayer.Tables.Factories
 			throw new NotSupportedException();
 		}
 
-		/// <summary>
-		/// Returns a default pair; neither argument is stored in it.
-		/// </summary>
 		public Utils.Pair<MSILayer.ColumnDataTypes.Identifier, TKey2> CreateKey(MSILayer.ColumnDataTypes.Identifier first, TKey2 second)
 		{
-			return new Utils.Pair<MSILayer.ColumnDataTypes.Identifier, TKey2>();
+			return new Utils.Pair<MSILayer.ColumnDataTypes.Identifier, TKey2>(first, second);
 		}
 	}
 }

@@ -93,7 +93,7 @@ namespace BusinessLayer.Tables.FileSystem
         /// <summary>
         /// Get new short and long name for a directory
         /// </summary>
-        public static DefaultDir GetComplexDirectoryName(string longDirectoryName, string parentDirID)
+        public static DefaultDir GetComplexDirectoryName(this string longDirectoryName, string parentDirID)
         {
             string newFileName = GetComplexName(parentDirID, longDirectoryName, true);
             return new DefaultDir(newFileName, true);

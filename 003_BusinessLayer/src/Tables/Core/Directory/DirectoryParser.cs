@@ -14,13 +14,18 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using ZetaLongPaths;
-using FileInfo = BusinessLayer.Tables.Core.File.FileInfo;
+using FileInfo = BusinessLayer.Tables.Core.Directory.FileInfo;
 using File = ZetaLongPaths.ZlpFile;
 
 namespace BusinessLayer.Tables.Core.Directory
 {
     internal static class DirectoryParser
     {
+        private static void RemoveAttribute(this XElement element, XName name)
+        {
+            element.Attribute(name)?.Remove();
+        }
+
         /// <summary>
         /// Characters that are not allowed in a short (8.3) folder name.
         /// </summary>

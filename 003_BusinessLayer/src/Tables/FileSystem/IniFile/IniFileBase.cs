@@ -259,7 +259,7 @@ namespace BusinessLayer.Tables.FileSystem.IniFile
 
                     IniFileRecord newRecord = new IniFileRecord(new Identifier(iniFileIdStr, false), fileName, new Identifier(dirPropeprtyStr, false), section.Name, section.Key, section.Value, section.Action, new Identifier(componentStr, false))
                     {
-                        PersistAction = DataLayer.RecordAction.Create
+                        PersistAction = DataLayer.RecordAction.Ignore
                     };
 
                     MsiIniFileItem parsedIniFileItem = msi.ParsedIniFiles.FirstOrDefault(item => item.IniFile == iniFileIdStr);

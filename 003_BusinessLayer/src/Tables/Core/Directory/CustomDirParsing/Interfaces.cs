@@ -1,4 +1,3 @@
-using BusinessLayer.Tables.BaseClasses;
 using System.Xml.Linq;
 
 namespace BusinessLayer.Tables.Core.Directory.CustomDirParsing {
