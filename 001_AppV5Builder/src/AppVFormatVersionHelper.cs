@@ -20,16 +20,18 @@ namespace AppV5Builder
                 // passes through unchanged.
                 case AppVPackageVersion.Unknown:
                     return AppVFormatVersion.Unknown;
-                case AppVPackageVersion.Version2:
-                    return AppVFormatVersion.Version2;
-                case AppVPackageVersion.Version4:
-                    return AppVFormatVersion.Version4;
-                case AppVPackageVersion.Version5:
-                    return AppVFormatVersion.Version5;
-                case AppVPackageVersion.Version4_6:
-                    return AppVFormatVersion.Version4_6;
-                case AppVPackageVersion.Version6:
-                    return AppVFormatVersion.Version6;
+                case AppVPackageVersion.Version50:
+                    return AppVFormatVersion.Version50;
+                case AppVPackageVersion.Version50Sp2:
+                    return AppVFormatVersion.Version50Sp2;
+                case AppVPackageVersion.Version50Sp2Hf4:
+                    return AppVFormatVersion.Version50Sp2Hf4;
+                case AppVPackageVersion.Version50Sp3:
+                    return AppVFormatVersion.Version50Sp3;
+                case AppVPackageVersion.Version51:
+                    return AppVFormatVersion.Version51;
+                case AppVPackageVersion.Version1607:
+                    return AppVFormatVersion.Version1607;
                 default:
                     // Any value without a case, such as a number cast to the enum or a member
                     // added to AppVPackageVersion later, lands here, so a new version must get a
@@ -45,16 +47,18 @@ namespace AppV5Builder
             {
                 case AppVFormatVersion.Unknown:
                     return AppVPackageVersion.Unknown;
-                case AppVFormatVersion.Version2:
-                    return AppVPackageVersion.Version2;
-                case AppVFormatVersion.Version4:
-                    return AppVPackageVersion.Version4;
-                case AppVFormatVersion.Version5:
-                    return AppVPackageVersion.Version5;
-                case AppVFormatVersion.Version4_6:
-                    return AppVPackageVersion.Version4_6;
-                case AppVFormatVersion.Version6:
-                    return AppVPackageVersion.Version6;
+                case AppVFormatVersion.Version50:
+                    return AppVPackageVersion.Version50;
+                case AppVFormatVersion.Version50Sp2:
+                    return AppVPackageVersion.Version50Sp2;
+                case AppVFormatVersion.Version50Sp2Hf4:
+                    return AppVPackageVersion.Version50Sp2Hf4;
+                case AppVFormatVersion.Version50Sp3:
+                    return AppVPackageVersion.Version50Sp3;
+                case AppVFormatVersion.Version51:
+                    return AppVPackageVersion.Version51;
+                case AppVFormatVersion.Version1607:
+                    return AppVPackageVersion.Version1607;
                 // Same rule as the other direction: Lib-V values with no case throw instead of
                 // guessing a version.
                 default:

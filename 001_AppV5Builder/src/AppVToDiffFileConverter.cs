@@ -24,7 +24,6 @@ namespace AppV5Builder
     using BusinessLayer;
     using BusinessLayer.Common;
     using BusinessLayer.Common.Messaging;
-    using BusinessLayer.CommonModules.Updating;
     using BusinessLayer.Configurations;
     using BusinessLayer.DiffModel;
     using BusinessLayer.DiffModel.AppV;
@@ -122,7 +121,7 @@ namespace AppV5Builder
         /// </summary>
         private void ImportFta(AppVPackage package, DiffFile diff)
         {
-            ReadOnlyCollection<ProgrammaticIdentifier> progIDs = package.IntegrationSubsystems.FileTypeAssociationsSubsystem.Internal.ProgIds;
+            IList<ProgrammaticIdentifier> progIDs = package.IntegrationSubsystems.FileTypeAssociationsSubsystem.Internal.ProgIds;
             ReadOnlyCollection<FileExtension> fileExtensions = package.IntegrationSubsystems.FileTypeAssociationsSubsystem.Internal.FileExtensions;
 
             diff.AppVGenerator.ProgIds = ProgIDMapper.ConnvertToListOfMgpProgID(progIDs);
@@ -191,7 +190,7 @@ namespace AppV5Builder
             diff.AppVGenerator.PackageDescription = package.Properties.Description;
             diff.AppVGenerator.AppVFormatVersion = AppVFormatVersionHelper.LibVToMgp(package.Properties.FormatVersion);
             diff.AppVGenerator.FullStreaming = package.VirtualEnvironment.Filesystem.EnableFullLoad;
-            diff.AppVGenerator.OperatingSystemVersions = package.Prerequisites.TargetOperatingSystems;
+            diff.AppVGenerator.OperatingSystemVersions = (OperatingSystemVersionEnum)package.Prerequisites.TargetOperatingSystems;
             diff.AppVGenerator.AllowAllNamed = package.IntegrationSubsystems != null && package.IntegrationSubsystems.ObjectsSubsystem != null &&
                                                package.IntegrationSubsystems.ObjectsSubsystem.Count() > 0;
             if (diff.AppVGenerator.AllowAllNamed)
@@ -388,7 +387,7 @@ namespace AppV5Builder
             if (string.Equals(drivePath, path.Replace(@"\", string.Empty), StringComparison.OrdinalIgnoreCase))
             {
                 //we are drive directory
-                currentDir.AppvIsolationMode = virtualDir.VfsMode;
+                currentDir.AppvIsolationMode = (AppVIsolationModeEnum)virtualDir.VfsMode;
                 ImportFiles(virtualDir, currentDir, package);
             }
             else
@@ -402,7 +401,7 @@ namespace AppV5Builder
                 // is copied as it is.
                 if (virtualDir.VfsMode != VirtualFilesystemMode.FullyLocal)
                 {
-                    localDir.AppvIsolationMode = virtualDir.VfsMode;
+                    localDir.AppvIsolationMode = (AppVIsolationModeEnum)virtualDir.VfsMode;
                 }
                 else
                 {
@@ -643,20 +642,20 @@ namespace AppV5Builder
         {
             switch (regType)
             {
-                case VirtualizedRegistryValueKind.RegSZ:
-                case VirtualizedRegistryValueKind.RegDWord:
-                case VirtualizedRegistryValueKind.RegBigEndianDWord:
-                case VirtualizedRegistryValueKind.RegExpandSZ:
-                case VirtualizedRegistryValueKind.RegQWord:
+                case VirtualizedRegistryValueKind.REG_SZ:
+                case VirtualizedRegistryValueKind.REG_DWORD:
+                case VirtualizedRegistryValueKind.REG_DWORD_BIG_ENDIAN:
+                case VirtualizedRegistryValueKind.REG_EXPAND_SZ:
+                case VirtualizedRegistryValueKind.REG_QWORD:
                 {
                     return regData.ToString();
                 }
-                case VirtualizedRegistryValueKind.RegNone:
-                case VirtualizedRegistryValueKind.RegBinary:
-                case VirtualizedRegistryValueKind.RegLink:
-                case VirtualizedRegistryValueKind.RegResourceList:
-                case VirtualizedRegistryValueKind.RegFullResourceDescriptor:
-                case VirtualizedRegistryValueKind.RegResourceRequirementsList:
+                case VirtualizedRegistryValueKind.REG_NONE:
+                case VirtualizedRegistryValueKind.REG_BINARY:
+                case VirtualizedRegistryValueKind.REG_LINK:
+                case VirtualizedRegistryValueKind.REG_RESOURCE_LIST:
+                case VirtualizedRegistryValueKind.REG_FULL_RESOURCE_DESCRIPTOR:
+                case VirtualizedRegistryValueKind.REG_RESOURCE_REQUIREMENTS_LIST:
                 {
                     // Binary-like kinds whose data is not a byte array become an empty string.
                     if (!(regData is byte[]))
@@ -666,7 +665,7 @@ namespace AppV5Builder
 
                     return Encoding.ASCII.GetString((byte[]) regData);
                 }
-                case VirtualizedRegistryValueKind.RegMultiSZ:
+                case VirtualizedRegistryValueKind.REG_MULTI_SZ:
                 {
                     if (regData is string[])
                     {
@@ -698,29 +697,29 @@ namespace AppV5Builder
         {
             switch (regType)
             {
-                case VirtualizedRegistryValueKind.RegBigEndianDWord:
+                case VirtualizedRegistryValueKind.REG_DWORD_BIG_ENDIAN:
                     return RegistryDataType.REG_DWORD_BIG_ENDIAN;
-                case VirtualizedRegistryValueKind.RegNone:
+                case VirtualizedRegistryValueKind.REG_NONE:
                     return RegistryDataType.REG_NONE;
-                case VirtualizedRegistryValueKind.RegSZ:
+                case VirtualizedRegistryValueKind.REG_SZ:
                     return RegistryDataType.REG_SZ;
-                case VirtualizedRegistryValueKind.RegExpandSZ:
+                case VirtualizedRegistryValueKind.REG_EXPAND_SZ:
                     return RegistryDataType.REG_EXPAND_SZ;
-                case VirtualizedRegistryValueKind.RegBinary:
+                case VirtualizedRegistryValueKind.REG_BINARY:
                     return RegistryDataType.REG_BINARY;
-                case VirtualizedRegistryValueKind.RegDWord:
+                case VirtualizedRegistryValueKind.REG_DWORD:
                     return RegistryDataType.REG_DWORD;
-                case VirtualizedRegistryValueKind.RegLink:
+                case VirtualizedRegistryValueKind.REG_LINK:
                     return RegistryDataType.REG_LINK;
-                case VirtualizedRegistryValueKind.RegMultiSZ:
+                case VirtualizedRegistryValueKind.REG_MULTI_SZ:
                     return RegistryDataType.REG_MULTI_SZ;
-                case VirtualizedRegistryValueKind.RegResourceList:
+                case VirtualizedRegistryValueKind.REG_RESOURCE_LIST:
                     return RegistryDataType.REG_RESOURCE_LIST;
-                case VirtualizedRegistryValueKind.RegFullResourceDescriptor:
+                case VirtualizedRegistryValueKind.REG_FULL_RESOURCE_DESCRIPTOR:
                     return RegistryDataType.REG_FULL_RESOURCE_DESCRIPTOR;
-                case VirtualizedRegistryValueKind.RegResourceRequirementsList:
+                case VirtualizedRegistryValueKind.REG_RESOURCE_REQUIREMENTS_LIST:
                     return RegistryDataType.REG_RESOURCE_REQUIREMENTS_LIST;
-                case VirtualizedRegistryValueKind.RegQWord:
+                case VirtualizedRegistryValueKind.REG_QWORD:
                     return RegistryDataType.REG_QWORD;
                 default:
                     Logger.Log(LogLevel.Warning, $"Unknown registry value type: {regType}");
@@ -1048,7 +1047,7 @@ namespace AppV5Builder
                 service.Description = virtualService.Description;
                 service.DisplayName = virtualService.DisplayName;
                 service.StartName = virtualService.LogonAccount;
-                service.StartMode = virtualService.StartupType;
+                service.StartMode = (Service.StartModeType)virtualService.StartupType;
                 service.Path = virtualService.ImagePath.Unencoded;
                 // Every imported service starts as included.
                 service.Included = IncExcl.INCLUDED;

@@ -14,10 +14,10 @@ using ZetaLongPaths;
     using BusinessLayer.Configurations;
     using BusinessLayer.Enums.AppV;
     using BusinessLayer.TreeProcessing.ImportExport;
-    using Lorvevo.LibV.Enums.Optimization;    
     using System.Linq;
     using System.Text;
     using BusinessLayer.Common;
+    using BaseConverter = BusinessLayer.Common.BaseConverter;
     using DiffModel = BusinessLayer.DiffModel;
 
     partial class DiffFileLibVPackageBuilder : ILibVPackageBuilder
@@ -197,7 +197,8 @@ using ZetaLongPaths;
             // Merge is the default mode, so only other isolation modes are written explicitly.
             if (directory.AppvIsolationMode != AppVIsolationModeEnum.Merge)
             {                
-                dirInMasterImage.VfsMode = directory.AppvIsolationMode;
+                // The two enums number the same modes alike: Default/None, MergeLocal/Merge, OverrideLocal/Override.
+                dirInMasterImage.VfsMode = (VirtualFilesystemMode)directory.AppvIsolationMode;
             }
 
             // Files are added before the recursion into subdirectories. A parent folder therefore
@@ -728,7 +729,7 @@ using ZetaLongPaths;
 
         public void InitAdvancedOptions(AppVPackage package)
         {
-            package.Prerequisites.TargetOperatingSystems = diffFile.AppVGenerator.OperatingSystemVersions;
+            package.Prerequisites.TargetOperatingSystems = (OperatingSystemVersions)diffFile.AppVGenerator.OperatingSystemVersions;
             if (diffFile.AppVGenerator.AllowAllNamed)
             {
                 foreach (var objSubsystem in package.IntegrationSubsystems.ObjectsSubsystem)
@@ -786,7 +787,7 @@ using ZetaLongPaths;
                         DisplayName = sw.DisplayName,
                         LogonAccount = sw.StartName,
                         ServiceType = ServiceType.Process32Bit,
-                        StartupType = sw.StartMode
+                        StartupType = (ServiceStartupType)sw.StartMode
                     };
                     appVServiceFile.ImagePath.Unencoded = sw.Path;
                     libVServices.Add(appVServiceFile);
@@ -837,11 +838,11 @@ using ZetaLongPaths;
             {
                 helper.InitComTypeLibs(wow.SubKeys.FirstOrDefault(t => t.Name.Equals("TypeLib", StringComparison.OrdinalIgnoreCase)), package);
                 helper.InitComInterfaces(wow.SubKeys.FirstOrDefault(t => t.Name.Equals("Interface", StringComparison.OrdinalIgnoreCase)), package);
-                helper.InitClsIds(wow.SubKeys.FirstOrDefault(t => t.Name.Equals("CLSID", StringComparison.OrdinalIgnoreCase)), package, ComPlatform.Bit32, progIds);
+                helper.InitClsIds(wow.SubKeys.FirstOrDefault(t => t.Name.Equals("CLSID", StringComparison.OrdinalIgnoreCase)), package, ComPlatform.Win32, progIds);
             }
 
             // Classes\CLSID
-            helper.InitClsIds(classes.SubKeys.FirstOrDefault(t => t.Name.Equals("CLSID", StringComparison.OrdinalIgnoreCase)), package, diffFile.Is64Bit ? ComPlatform.Bit64 : ComPlatform.Bit32, progIds);            
+            helper.InitClsIds(classes.SubKeys.FirstOrDefault(t => t.Name.Equals("CLSID", StringComparison.OrdinalIgnoreCase)), package, diffFile.Is64Bit ? ComPlatform.Win64 : ComPlatform.Win32, progIds);            
         }
 
         public void InitBrowserPlugin(AppVPackage package)
@@ -1114,38 +1115,38 @@ using ZetaLongPaths;
         {
             switch (regType)
             {
-                case RegistryDataType.SZ:
-                case RegistryDataType.ExpandSZ:
+                case RegistryDataType.REG_SZ:
+                case RegistryDataType.REG_EXPAND_SZ:
                 {
                     return regData;
                 }
 
-                case RegistryDataType.DWordLittleEndian:
-                case RegistryDataType.DWordBigEndian:
+                case RegistryDataType.REG_DWORD:
+                case RegistryDataType.REG_DWORD_BIG_ENDIAN:
                 {
                     // Convert throws on text that is not numeric, or that is negative or out of
                     // range for the type. A null string gives 0.
                     return Convert.ToUInt32(regData);
                 }
 
-                case RegistryDataType.QWORD:
+                case RegistryDataType.REG_QWORD:
                 {
                     return Convert.ToUInt64(regData);
                 }
 
-                case RegistryDataType.BINARY:
-                case RegistryDataType.None:
-                case RegistryDataType.Link:
-                case RegistryDataType.ResourceList:
-                case RegistryDataType.FullResourceDescriptor:
-                case RegistryDataType.ResourceRequirementsList:
+                case RegistryDataType.REG_BINARY:
+                case RegistryDataType.REG_NONE:
+                case RegistryDataType.REG_LINK:
+                case RegistryDataType.REG_RESOURCE_LIST:
+                case RegistryDataType.REG_FULL_RESOURCE_DESCRIPTOR:
+                case RegistryDataType.REG_RESOURCE_REQUIREMENTS_LIST:
                 {
                     // The text is converted to bytes by its ASCII characters, one byte per
                     // character; characters outside ASCII become '?'.
                     return Encoding.ASCII.GetBytes(regData);
                 }
 
-                case RegistryDataType.MultiSZ:
+                case RegistryDataType.REG_MULTI_SZ:
                 {
                     // Multi-string values are stored as a single string joined by "[~]". Empty
                     // parts are kept, so "a[~][~]b" yields three entries.
@@ -1164,70 +1165,70 @@ using ZetaLongPaths;
         {
             switch (regType)
             {
-                case RegistryDataType.None:
+                case RegistryDataType.REG_NONE:
                 {
-                    return VirtualizedRegistryValueKind.None;
+                    return VirtualizedRegistryValueKind.REG_NONE;
                 }
 
-                case RegistryDataType.SZ:
+                case RegistryDataType.REG_SZ:
                 {
-                    return VirtualizedRegistryValueKind.String;
+                    return VirtualizedRegistryValueKind.REG_SZ;
                 }
 
-                case RegistryDataType.ExpandSZ:
+                case RegistryDataType.REG_EXPAND_SZ:
                 {
-                    return VirtualizedRegistryValueKind.Expand;
+                    return VirtualizedRegistryValueKind.REG_EXPAND_SZ;
                 }
 
-                case RegistryDataType.BINARY:
+                case RegistryDataType.REG_BINARY:
                 {
-                    return VirtualizedRegistryValueKind.Binary;
+                    return VirtualizedRegistryValueKind.REG_BINARY;
                 }
 
-                case RegistryDataType.DWordLittleEndian:
+                case RegistryDataType.REG_DWORD:
                 {
-                    return VirtualizedRegistryValueKind.Dword;
+                    return VirtualizedRegistryValueKind.REG_DWORD;
                 }
 
-                case RegistryDataType.DWordBigEndian:
+                case RegistryDataType.REG_DWORD_BIG_ENDIAN:
                 {
-                    return VirtualizedRegistryValueKind.BigEndian;
+                    return VirtualizedRegistryValueKind.REG_DWORD_BIG_ENDIAN;
                 }
 
-                case RegistryDataType.Link:
+                case RegistryDataType.REG_LINK:
                 {
-                    return VirtualizedRegistryValueKind.Link;
+                    return VirtualizedRegistryValueKind.REG_LINK;
                 }
 
-                case RegistryDataType.MultiSZ:
+                case RegistryDataType.REG_MULTI_SZ:
                 {
-                    return VirtualizedRegistryValueKind.MultipleStrings;
+                    return VirtualizedRegistryValueKind.REG_MULTI_SZ;
                 }
 
-                case RegistryDataType.ResourceList:
+                case RegistryDataType.REG_RESOURCE_LIST:
                 {
-                    return VirtualizedRegistryValueKind.ResourceList;
+                    return VirtualizedRegistryValueKind.REG_RESOURCE_LIST;
                 }
 
-                case RegistryDataType.FullResourceDescriptor:
+                case RegistryDataType.REG_FULL_RESOURCE_DESCRIPTOR:
                 {
-                    return VirtualizedRegistryValueKind.FullResourceDescriptor;
+                    return VirtualizedRegistryValueKind.REG_FULL_RESOURCE_DESCRIPTOR;
                 }
 
-                case RegistryDataType.ResourceRequirementsList:
+                case RegistryDataType.REG_RESOURCE_REQUIREMENTS_LIST:
                 {
-                    return VirtualizedRegistryValueKind.ResourceRequirementsList;
+                    return VirtualizedRegistryValueKind.REG_RESOURCE_REQUIREMENTS_LIST;
                 }
 
-                case RegistryDataType.QWORD:
+                case RegistryDataType.REG_QWORD:
                 {
-                    return VirtualizedRegistryValueKind.QWord;
+                    return VirtualizedRegistryValueKind.REG_QWORD;
                 }
 
                 default:
                 {
                     Logger.Log(LogLevel.Warn, string.Format("Unknown registry value type: {0}", regType));
-                    return VirtualizedRegistryValueKind.None;
+                    return VirtualizedRegistryValueKind.REG_NONE;
                 }
             }
         }

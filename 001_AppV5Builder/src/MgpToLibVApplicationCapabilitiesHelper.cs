@@ -7,7 +7,6 @@ using BusinessLayer.DiffModel;
 using BusinessLayer.TreeProcessing.ImportExport;
 using Lorvevo.LibV;
 using Lorvevo.LibV.IntegrationSubsystems;
-using BusinessLayer.Common.DiffModel.Extensions;
 using VALVINEX.Common.Logging;
 
 namespace AppV5Builder

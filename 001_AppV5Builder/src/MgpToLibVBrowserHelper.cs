@@ -2,7 +2,6 @@ using BusinessLayer.TreeProcessing.ImportExport;
 using Lorvevo.LibV;
 using Lorvevo.LibV.Data;
 using Lorvevo.LibV.IntegrationSubsystems;
-using BusinessLayer.Common.DiffModel.Extensions;
 using System.Linq;
 
 namespace AppV5Builder
