@@ -477,7 +477,7 @@ namespace Helpers
 
             // Only the Machine type produces a deployment configuration. Every other type is
             // written as a user configuration.
-            if (configurationFile.ConfigurationType == DynamicConfigurationContext.Machine)
+            if (configurationFile.ConfigurationType == DynamicConfigurationFileType.Machine)
             {
                 result = package.SaveDynamicDeploymentConfiguration(configurationFile, options, callback);
             }

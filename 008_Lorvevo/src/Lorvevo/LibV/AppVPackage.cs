@@ -1042,6 +1042,16 @@ namespace Lorvevo.LibV
             return createdElement;
         }
 
+        internal XmlElement CreateElementNode(string elementName, XmlNode node = null, string namespaceName = null, string prefix = "appv")
+        {
+            return AppendElement(elementName, node, namespaceName, prefix);
+        }
+
+        internal IDictionary<string, string> GetNamespaces()
+        {
+            return GetNamespaceMap();
+        }
+
         /// <summary>
         ///     Creates an attribute in the element
         /// </summary>

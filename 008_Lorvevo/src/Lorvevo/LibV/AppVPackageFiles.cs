@@ -14,6 +14,8 @@ namespace Lorvevo.LibV
     {
         internal readonly IDictionary<string, DynamicConfigurationFile> dynamicConfigurations;
 
+        internal IDictionary<string, DynamicConfigurationFile> LoadedConfigurations { get { return dynamicConfigurations; } }
+
         private AppVFile _appvFile;
         public AppVFile PackageFile { get { return _appvFile; } internal set { _appvFile = value; } }
 

@@ -38,10 +38,13 @@ namespace Lorvevo.LibV
 
         bool? _HasWrapperMsiFile;
         /// <summary>
-        /// Tri-state: null means the wrapper MSI's presence has not been decided.
+        /// The manifest's AppVInProcExt flag; null means the manifest does not give it.
         /// </summary>
-        internal bool? GetFlag() { return _HasWrapperMsiFile; }
-        internal void SetFlag(bool? value) { _HasWrapperMsiFile = value; }
+        internal bool? GetAppVInProcExt() { return _HasWrapperMsiFile; }
+        internal void SetInProcExtension(bool? value) { _HasWrapperMsiFile = value; }
+
+        /// <summary>Whether the package is in the 5.0 SP2 (or later) format.</summary>
+        internal bool IsFormatVersion2 { get { return FormatVersion >= AppVPackageFormatVersion.v5_Dash_2; } }
 
         internal AppVPackageProperties(AppVPackage package)
         {

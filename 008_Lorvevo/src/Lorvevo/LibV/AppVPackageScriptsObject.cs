@@ -37,6 +37,10 @@ namespace Lorvevo.LibV
 
         internal Dictionary<string, PackageScripts> scriptsByConfiguration = new Dictionary<string, PackageScripts>();
 
+        internal Dictionary<string, PackageScripts> ConfigurationXmlsInternal { get { return scriptsByConfiguration; } }
+
+        internal Dictionary<string, PackageScripts> UserScripts { get { return scriptsByConfiguration; } }
+
         public PackageScripts this[string configurationName]
         {
             get {

@@ -14,12 +14,11 @@ namespace Lorvevo.LibV
         Version1607
     }
 
-    /// <summary>Manifest schema generations, comparable with <see cref="AppVFormatVersion"/> through its numbers.</summary>
-    public enum AppVPackageFormatVersion
+    /// <summary>Manifest schema generations by the format version that brought them.</summary>
+    public static class AppVPackageFormatVersion
     {
-        v5_Dash_0 = AppVFormatVersion.Version50,
-        v5_Dash_1 = AppVFormatVersion.Version50Sp2,
-        v5_Dash_2 = AppVFormatVersion.Version50Sp2Hf4
+        /// <summary>The 5.0 SP2 schema (appv1.1 namespace): shell extensions, ActiveX, browser plugins.</summary>
+        public const AppVFormatVersion v5_Dash_2 = AppVFormatVersion.Version50Sp2;
     }
 
     [Flags]
@@ -109,7 +108,6 @@ namespace Lorvevo.LibV
     [Flags]
     public enum OperatingSystemVersions
     {
-        None = 0,
         Windows7_32bit = 1,
         Windows7_64bit = 2,
         WindowsServer2008R2_64bit = 4,
@@ -177,9 +175,10 @@ namespace Lorvevo.LibV
             return (Convert.ToInt64(value) & f) == f;
         }
 
-        internal static bool HasFlag<T>(T value, T flag) where T : struct
+        internal static bool HasFlag<T>(T value, Enum flag) where T : struct
         {
-            return IsSet(value, flag);
+            long f = Convert.ToInt64(flag);
+            return (Convert.ToInt64(value) & f) == f;
         }
     }
 }

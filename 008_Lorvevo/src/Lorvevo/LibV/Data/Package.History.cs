@@ -256,9 +256,6 @@ namespace Lorvevo.LibV.Data
             historyItem.SystemFolderPath = package.Parser.DecodeString("[{System}]");
             historyItem.UserProfilePath = package.Parser.DecodeString("[{Profile}]");
             NativeMethods.NativeSystemInfo nativeInfo = new NativeMethods.NativeSystemInfo();
-            // cbSize must be set before the call, and Marshal.SizeOf gives the unmanaged size of
-            // the struct.
-            nativeInfo.cbSize = Marshal.SizeOf(nativeInfo);
             NativeMethods.GetNativeSystemInfo(ref nativeInfo);
             // The processor architecture code from the native call is cast straight to
             // WindowsSystemType, so the enum values must match those codes.

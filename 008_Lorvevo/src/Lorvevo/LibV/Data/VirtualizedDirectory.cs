@@ -365,6 +365,11 @@ namespace Lorvevo.LibV.Data
             return GetStoredPart().Open();
         }
 
+        internal Stream GetRawStream(FileAccess access)
+        {
+            return GetStream(access);
+        }
+
         internal Stream OpenStream(FileAccess access)
         {
             return GetStream(access);

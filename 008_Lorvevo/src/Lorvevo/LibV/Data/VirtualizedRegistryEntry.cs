@@ -62,6 +62,12 @@ namespace Lorvevo.LibV.Data
         }
 
         public abstract bool IsDeleted { get; set; }
+
+        /// <summary>The package's parser (a parser of this machine without a package).</summary>
+        internal VariableParser GetParser(bool is64Bit)
+        {
+            return Package != null && Package.Parser != null ? Package.Parser : VariableParser.CreateParser(null);
+        }
     }
 
     /// <summary>

@@ -19,6 +19,7 @@ namespace Lorvevo.LibV.Data
         private Object _data;
         private bool disposed;
         private VirtualizedRegistryValueKind _valueType;
+        internal ushort Attributes { get; set; }
 
         #region Constructors
 
@@ -244,7 +245,7 @@ namespace Lorvevo.LibV.Data
         /// Gets the native data to be saved to the manifest composition table (type + attrs).
         /// </summary>
         /// <returns>The type + attrs.</returns>
-        internal uint PackTypeAndAttributes()
+        internal uint GetRawValueKind()
         {
             // This is the reverse of the table-entry constructor. For example, type 1 with
             // attributes 0x0042 packs to 0x00420001. Only the low 8 bits of the type survive

@@ -88,7 +88,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         var managedData = comClass.ToXmlNode("appv");
 
-        if (comClass.Bitness == ProcessorArchitectures.X86)
+        if (comClass.Bitness == ComPlatform.Win32)
         {
           var xmlNode = XmlHelper.ConvertNamespace(managedData, "appv", package.GetNamespaceMap()["appvsp2"]);
           var x86 = package.AppendElement("x86", null, package.GetNamespaceMap()["appvsp2"], "appv");

@@ -77,6 +77,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             return toReturn;
         }
 
+        // the same key under the names the manifest writers use
+        internal string GetManifestId() { return GetAttachedData(); }
+        internal string GetNormalizedId() { return GetAttachedData(); }
+        internal string GetName() { return GetAttachedData(); }
+
         #endregion
 
 

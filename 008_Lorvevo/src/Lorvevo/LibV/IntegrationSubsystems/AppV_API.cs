@@ -420,8 +420,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		internal System.Xml.XmlNode WriteXml(string appvsp2 = ("appvsp2"))
 		{
 			System.Xml.XmlElement a = GetPackage().AppendElement("Instance", null, GetPackage().GetNamespaceMap()[appvsp2], "appv");
-			// A null or empty ClassId writes no ClassId element.
-			if (ClassId != null && !ClassId.IsEmptyGuid)
+			// An empty ClassId writes no ClassId element.
+			if (!ClassId.IsEmptyGuid)
 			{
 				GetPackage().AppendElement("ClassId", a, null, "appv").InnerText = ClassId.ToString();
 			}

@@ -47,7 +47,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     XmlNode singleClassNode = XmlHelper.SetNamespace(clsid.ToXmlNode("appv"), "appv", package.GetNamespaceMap()["appvsp2"]);
                     switch (clsid.Bitness)
                     {
-                        case ComBitness.Bitness32:
+                        case ComPlatform.Win32:
                             {
                                 XmlNode x86SingleCLassNode = package.AppendElement("x86", null, package.GetNamespaceMap()["appvsp2"], "appv");
                                 XmlHelper.InsertChild(x86SingleCLassNode, singleClassNode, null, true);

@@ -59,6 +59,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             return ToXml().OuterXml;
         }
 
+        internal XmlNode ToXmlNode(string targetNamespacePrefix = "appv")
+        {
+            return ToXml(targetNamespacePrefix);
+        }
+
         internal XmlNode ToXml(string targetNamespacePrefix = "appv")
         {
             XmlElement typeLibraryNode = GetPackage().AppendElement("TypeLibrary", null, GetPackage().GetNamespaceMap()[targetNamespacePrefix], "appv");

@@ -46,6 +46,14 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             return progIdsSubsystems;
         }
 
+        // The ProgId/AppId registries per configuration, under the names their users give them
+        internal SubsystemsCollection<ClassRegistrationSubsystem> GetSubsystemRegistry() { return progIdsSubsystems; }
+        internal SubsystemsCollection<ClassRegistrationSubsystem> GetSubsystems() { return progIdsSubsystems; }
+        internal SubsystemsCollection<ClassRegistrationSubsystem> GetInternal() { return progIdsSubsystems; }
+        internal SubsystemsCollection<ClassRegistrationSubsystem> GetChildPackageData() { return progIdsSubsystems; }
+        internal SubsystemsCollection<ClassRegistrationSubsystem> GetConfigurations() { return progIdsSubsystems; }
+        internal SubsystemsCollection<ClassRegistrationSubsystem> GetClassRegistrationSubsystem() { return progIdsSubsystems; }
+
         internal void SetProgIdsSubsystems(SubsystemsCollection<ClassRegistrationSubsystem> value)
         {
             progIdsSubsystems = value;
@@ -283,7 +291,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
                     // AutoConvertTo, AutoTreatAs and TreatAs are looked up only among classes of
                     // the same bitness as cc.
-                    IDictionary<ComGuid, ComClass> Classes = cc.Bitness == ProcessBitness.ThirtyTwoBit ? comSub.Classes32 : comSub.Classes64;
+                    IDictionary<ComGuid, ComClass> Classes = cc.Bitness == ComPlatform.Win32 ? comSub.Classes32 : comSub.Classes64;
 
                     // A ProgId found by Title that is not in the package becomes a placeholder and
                     // is added to the dictionary. Later lookups for the same name then reuse it.

@@ -408,9 +408,9 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
             // This placeholder name stays in effect until an XML load replaces it.
             Name = "MyApplication.MyProgId";
-            DefaultIcon = new ParseableString(decodedString: null, fromVirtualEnvironment: true, enclosingPackage: package, ParseContext.VirtualFilesystem);
-            InfoTip = new ParseableString(decodedString: null, fromVirtualEnvironment: true, enclosingPackage: package, ParseContext.VirtualFilesystem);
-            FriendlyTypeName = new ParseableString(decodedString: null, fromVirtualEnvironment: true, enclosingPackage: package, ParseContext.VirtualFilesystem);
+            DefaultIcon = new ParseableString(null, true, package, ParseContext.VirtualFilesystem);
+            InfoTip = new ParseableString(null, true, package, ParseContext.VirtualFilesystem);
+            FriendlyTypeName = new ParseableString(null, true, package, ParseContext.VirtualFilesystem);
         }
 
         /// <summary>

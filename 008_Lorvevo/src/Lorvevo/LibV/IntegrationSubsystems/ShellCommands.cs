@@ -54,7 +54,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         {
             SetPackage(package);
 
-            Command = new ParseableString(decodedString: null, fromVirtualEnvironment: true, enclosingPackage: package, ParseContext.VirtualFilesystem);
+            Command = new ParseableString(null, true, package, ParseContext.VirtualFilesystem);
         }
 
         /// <summary>

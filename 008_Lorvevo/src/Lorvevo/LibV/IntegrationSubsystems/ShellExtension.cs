@@ -90,7 +90,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                     }
                     XmlNode comClassNode = XmlHelper.ChangeNamespace(cc.ToXmlNode("appv"), "appv",
                             package.GetNamespaceMap()["appvsp2"]);
-                    if (cc.Bitness == IntegrationItemBitness.I386) {
+                    if (cc.Bitness == ComPlatform.Win32) {
                         XmlNode n = package.AppendElement("x86", null, package.GetNamespaceMap()["appvsp2"], "appv");
                         XmlHelper.InsertNode(n, comClassNode, null, true);
                         if (isNewContainer) {

@@ -82,5 +82,9 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         }
 
         internal Dictionary<String, T> subsystemsByName = new Dictionary<String, T>();
+
+        internal Dictionary<String, T> InternalSubsystems { get { return subsystemsByName; } }
+
+        internal Dictionary<String, T> ConfigurationXmlsInternal { get { return subsystemsByName; } }
     }
 }
