@@ -87,8 +87,8 @@ namespace AppXBuilder.Mapper
             }
 
             // Other paths keep their place below the drive root: C:\Tools\x gives VFS\AppVPackageDrive\Tools\x.
-            int driveEnd = path.IndexOf(@":\", StringComparison.Ordinal);
-            relative = driveEnd >= 0 ? path.Substring(driveEnd + 2) : path.TrimStart('\\');
+            int driveEnd = path.IndexOf(':');
+            relative = path.Substring(driveEnd + 1).TrimStart('\\');
             return ZlpPathHelper.Combine(projectFolder, Vfs, PackageDrive, relative);
         }
 
