@@ -1158,7 +1158,7 @@ namespace BusinessLayer.MsiParser
 
             // Summary information property 9 holds the package code GUID; a value that does not
             // parse leaves PackageCode as Guid.Empty and the property unset.
-            if (Guid.TryParse(db.SummaryInformation[0].Property[9].ToString(), out Guid _packageCode))
+            if (Guid.TryParse(db.get_SummaryInformation(0).get_Property(9).ToString(), out Guid _packageCode))
             {
                 PackageCode = _packageCode;
                 // Stored in the braced upper-case form so formatted strings referencing it match

@@ -4,11 +4,11 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
-using BusinessLayer.Common;
+using BusinessLayer.Common.Utils;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Utils.Interfaces;
 using ZetaLongPaths;
-
+using Native = ZetaLongPaths.Native;
 using VALVINEX.Common.Logging;
 
 namespace BusinessLayer.Utils

@@ -9,7 +9,7 @@ using BusinessLayer.Common.Configurations;
 using BusinessLayer.DiffModel.AppSettings;
 using BusinessLayer.Utils;
 using BusinessLayer.Utils.Interfaces;
-
+using Native = ZetaLongPaths.Native;
 using ZetaLongPaths;
 
 namespace BusinessLayer.TreeProcessing.ImportExport

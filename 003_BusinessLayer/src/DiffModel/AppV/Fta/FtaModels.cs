@@ -9,6 +9,7 @@ namespace BusinessLayer.DiffModel.AppV.Fta
     /// opens with. Only ProgIDName is stored; ProgID is linked again after loading.
     /// </summary>
     [XmlRoot("fta")]
+    [XmlType("AppvFileTypeAssociation")]
     public class FileTypeAssociation
     {
         public FileTypeAssociation()
