@@ -66,7 +66,7 @@ namespace BusinessLayer.Tables.Misc
                 {
                     action = row["Action"] as string;
                     condition = row["Condition"] as string;
-                    sequence = row.GetNullableInteger(table.Columns["Sequence"]);
+                    sequence = ParseMsiHelper.GetNullableInteger(row, table.Columns["Sequence"]);
                 }
                 catch (KeyNotFoundException ex)
                 {
@@ -85,14 +85,14 @@ namespace BusinessLayer.Tables.Misc
         public void Fill()
         {
             var stopwatch = new Stopwatch();
-            Logger.Log(LogLevel.Perfomance, Constants.PerfomanceTag.GetStartTag("[FillTable]", $"Table: {TableName}"));
+            Logger.Log(LogLevel.Perfomance, Common.Constants.PerfomanceTag.GetStartTag("[FillTable]", $"Table: {TableName}"));
             Messenger.Default.Send(new CreateMsiLogEvent(CreateMsiLogEvent.LogType.Basic, $"Processing data for the {TableName} table"));
             stopwatch.Start();
 
             CheckMsiAssemblyTable();
 
             stopwatch.Stop();
-            Logger.Log(LogLevel.Perfomance, Constants.PerfomanceTag.GetCompletedTag("[FillTable]", stopwatch.Elapsed, $"Table: {TableName}"));
+            Logger.Log(LogLevel.Perfomance, Common.Constants.PerfomanceTag.GetCompletedTag("[FillTable]", stopwatch.Elapsed, $"Table: {TableName}"));
         }
 
         private void CheckMsiAssemblyTable()

@@ -19,9 +19,9 @@ namespace BusinessLayer.Tables.Misc
             return string.Format("{0}", Name);
         }
 
-        public override bool IsCorrectConvert(int codePage)
+        public override string GetString()
         {
-            return true;
+            return string.Empty;
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using BusinessLayer.MsiParser.StringPacking;
 using BusinessLayer.Tables.Interfaces;
 using BusinessLayer.Utils;
 using DataLayer;

@@ -5,7 +5,6 @@ using System.Linq;
 using BusinessLayer.Common;
 using BusinessLayer.Common.Constants;
 using BusinessLayer.Common.Events;
-using BusinessLayer.Common.Events.Verbosity;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.MsiParser;
 using BusinessLayer.Tables.Exceptions;

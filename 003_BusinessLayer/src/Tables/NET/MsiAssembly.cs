@@ -8,7 +8,6 @@ using BusinessLayer.Common.Events;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using BusinessLayer.Tables.Core;
-using BusinessLayer.Tables.Windows;
 using BusinessLayer.Utils;
 using DataLayer;
 using GalaSoft.MvvmLight.Messaging;
@@ -115,7 +114,7 @@ namespace BusinessLayer.Tables.NET
             // that key path is a file and not a registry key.
             record.File_Manifest = fileManifest == null && !DB.Component[component].IsRegistryKeyPath ? DB.Component[component].KeyPath : fileManifest;
 
-            record.Attributes = MsiAssemblyAttributes.None;
+            record.Attributes = MsiAssemblyAttributes.msidbNETFramework;
 
             this[component] = record;
 
@@ -153,7 +152,7 @@ namespace BusinessLayer.Tables.NET
             {
                 Component_ = component,
                 File_Manifest = fileManifest,
-                Attributes = MsiAssemblyAttributes.Win32Assembly
+                Attributes = MsiAssemblyAttributes.msidbWin32Assembly
             };
 
             this[component] = record;

@@ -2,16 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using BusinessLayer.Behaviors.BusinessLayer.Tables;
 using BusinessLayer.Common;
 using BusinessLayer.Common.Events;
 using BusinessLayer.Configurations;
-using BusinessLayer.FlowControl;
 using BusinessLayer.Helpers;
 using BusinessLayer.Tables.Interfaces;
-using BusinessLayer.Tables.Providers;
-using BusinessLayer.WiX;
-using DataLayer.DataHelper;
+using DataLayer;
 using GalaSoft.MvvmLight.Messaging;
 using MSILayer.ColumnDataTypes;
 using VALVINEX.Common;
@@ -35,7 +31,7 @@ namespace BusinessLayer.Tables.Registry
         {
             Stopwatch sw = new Stopwatch();
 
-            Logger.Log(LogLevel.Debug, Constants.PerfomanceTag.GetStartTag("[FillTable]", "Table: " + TableName));
+            Logger.Log(LogLevel.Debug, Common.Constants.PerfomanceTag.GetStartTag("[FillTable]", "Table: " + TableName));
             Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.INFO, "Processing data for the " + TableName + " table"));
 
             sw.Start();
@@ -59,7 +55,7 @@ namespace BusinessLayer.Tables.Registry
                 // Selects the AppID value written directly under a CLSID key, e.g. CLSID\{...},
                 // but not under CLSID\{...}\InprocServer32.
                 foreach (RegistryRecord record in DB.Registry.Values.Where(record => record.Root == 0 &&
-                                                                                            record.PersistAction == RecordAction.None &&
+                                                                                            record.PersistAction == RecordAction.Add &&
                                                                                             record.ToRemove == false &&
                                                                                             record.Key.ToString().ToUpper().StartsWith(@"CLSID\{") &&
                                                                                             !record.Key.ToString().Substring(@"CLSID\".Length).Contains(@"\") &&
@@ -81,7 +77,7 @@ namespace BusinessLayer.Tables.Registry
             }
 
             sw.Stop();
-            Logger.Log(LogLevel.Debug, Constants.PerfomanceTag.GetCompletedTag("[FillTable]", sw.Elapsed, "Table: " + TableName));
+            Logger.Log(LogLevel.Debug, Common.Constants.PerfomanceTag.GetCompletedTag("[FillTable]", sw.Elapsed, "Table: " + TableName));
         }
 
         /// <summary>
@@ -310,7 +306,7 @@ namespace BusinessLayer.Tables.Registry
             var records = DB.Registry.Values.Where(record =>
                                                     {
                                                         string keyWork = record.Key.ToString().ToLower();
-                                                        return (record.PersistAction == RecordAction.None &&
+                                                        return (record.PersistAction == RecordAction.Add &&
                                                                record.Root == 0 &&
                                                                (keyWork.StartsWith("appid\\") && RegistryBase.TestGuid.Match(keyWork.Replace("appid\\", string.Empty)).Success));
                                                     });

@@ -1,10 +1,9 @@
 using System;
-using BusinessLayer.Cleaners;
 using BusinessLayer.Common;
 using BusinessLayer.Common.Events;
-using BusinessLayer.RiskDictionaries;
 using BusinessLayer.Utils;
-using DataLayer.DataHelper;
+using DataLayer;
+using static DataLayer.DataHelper;
 using GalaSoft.MvvmLight.Messaging;
 using MSILayer.ColumnDataTypes;
 using VALVINEX.Common.MsiDllWrapper;

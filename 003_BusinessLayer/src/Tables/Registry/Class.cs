@@ -19,7 +19,6 @@ using BusinessLayer.Utils;
 using DataLayer;
 using GalaSoft.MvvmLight.Messaging;
 using MSILayer.ColumnDataTypes;
-using MSILayer.Formatters;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.MsiDllWrapper;
 
@@ -66,7 +65,7 @@ namespace BusinessLayer.Tables.Registry
 			// registry entry are left alone, since moving the entry would change the component's
 			// key path.
 			foreach (RegistryRecord registryRecord in from record in DB.Registry.Values
-				where record.PersistAction == RecordAction.None && !record.ToRemove && record.Root == RegistryRoots.HKCR && record.Key.ToString().ToLower().StartsWith("clsid\\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace("clsid\\", string.Empty)).Success && DB.Component[record.Component_].Attributes != ComponentAttributes.RegistryKeyPath && DB.Component[record.Component_].Attributes != (ComponentAttributes.Permanent | ComponentAttributes.RegistryKeyPath)
+				where record.PersistAction == RecordAction.Add && !record.ToRemove && record.Root == RegistryRoots.HKCR && record.Key.ToString().ToLower().StartsWith("clsid\\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace("clsid\\", string.Empty)).Success && DB.Component[record.Component_].Attributes != ComponentAttributes.RegistryKeyPath && DB.Component[record.Component_].Attributes != (ComponentAttributes.Permanent | ComponentAttributes.RegistryKeyPath)
 				select record)
 			{
 				// Substring(6) drops the "clsid\" prefix, leaving only the guid.
@@ -79,7 +78,7 @@ namespace BusinessLayer.Tables.Registry
 			// Second pass catches server subkeys whose bare clsid key had no entry; the sample
 			// guid string only supplies the fixed length of "clsid\{guid}\".
 			foreach (RegistryRecord registryRecord2 in from record in DB.Registry.Values
-				where record.PersistAction == RecordAction.None && !record.ToRemove && record.Root == RegistryRoots.HKCR && (record.Key.ToString().ToLower().StartsWith("clsid\\{") && record.Key.ToString().ToLower().Length > "clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length) && (record.Key.ToString().ToLower().Substring("clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length).StartsWith("localserver") || record.Key.ToString().ToLower().Substring("clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length).StartsWith("inprocserver")) && DB.Component[record.Component_].Attributes != ComponentAttributes.RegistryKeyPath && DB.Component[record.Component_].Attributes != (ComponentAttributes.Permanent | ComponentAttributes.RegistryKeyPath)
+				where record.PersistAction == RecordAction.Add && !record.ToRemove && record.Root == RegistryRoots.HKCR && (record.Key.ToString().ToLower().StartsWith("clsid\\{") && record.Key.ToString().ToLower().Length > "clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length) && (record.Key.ToString().ToLower().Substring("clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length).StartsWith("localserver") || record.Key.ToString().ToLower().Substring("clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length).StartsWith("inprocserver")) && DB.Component[record.Component_].Attributes != ComponentAttributes.RegistryKeyPath && DB.Component[record.Component_].Attributes != (ComponentAttributes.Permanent | ComponentAttributes.RegistryKeyPath)
 				select record)
 			{
 				string classGuid = registryRecord2.Key.ToString().Substring(6);
@@ -125,7 +124,7 @@ namespace BusinessLayer.Tables.Registry
 				// Only the first matching server subkey is used; it sets the context and the
 				// component, preferring HKLM_component when present.
 				foreach (RegistryRecord registryRecord in from @record in DB.Registry.Values
-					where @record.PersistAction == RecordAction.None && @record.Root == RegistryRoots.HKCR && (@record.Key.ToString().ToLower().Equals("clsid\\" + classGuid + "\\localserver", StringComparison.OrdinalIgnoreCase) || @record.Key.ToString().ToLower().Equals("clsid\\" + classGuid + "\\localserver32", StringComparison.OrdinalIgnoreCase) || @record.Key.ToString().ToLower().Equals("clsid\\" + classGuid + "\\inprocserver", StringComparison.OrdinalIgnoreCase) || @record.Key.ToString().ToLower().Equals("clsid\\" + classGuid + "\\inprocserver32", StringComparison.OrdinalIgnoreCase)) && string.IsNullOrEmpty(@record.Name.ToString()) && !string.IsNullOrEmpty(@record.Value.ToString())
+					where @record.PersistAction == RecordAction.Add && @record.Root == RegistryRoots.HKCR && (@record.Key.ToString().ToLower().Equals("clsid\\" + classGuid + "\\localserver", StringComparison.OrdinalIgnoreCase) || @record.Key.ToString().ToLower().Equals("clsid\\" + classGuid + "\\localserver32", StringComparison.OrdinalIgnoreCase) || @record.Key.ToString().ToLower().Equals("clsid\\" + classGuid + "\\inprocserver", StringComparison.OrdinalIgnoreCase) || @record.Key.ToString().ToLower().Equals("clsid\\" + classGuid + "\\inprocserver32", StringComparison.OrdinalIgnoreCase)) && string.IsNullOrEmpty(@record.Name.ToString()) && !string.IsNullOrEmpty(@record.Value.ToString())
 					select @record)
 				{
 					contextType = GetContextType(classGuid, registryRecord);
@@ -139,7 +138,7 @@ namespace BusinessLayer.Tables.Registry
 					// The prefix match also takes subkeys of the guid, so ProgID,
 					// VersionIndependentProgID, AppID and the description are all gathered here.
 					foreach (RegistryRecord registryRecord2 in from @record in DB.Registry.Values
-						where @record.PersistAction == RecordAction.None && @record.Root == RegistryRoots.HKCR && @record.Key.ToString().ToLower().StartsWith("clsid\\" + classGuid)
+						where @record.PersistAction == RecordAction.Add && @record.Root == RegistryRoots.HKCR && @record.Key.ToString().ToLower().StartsWith("clsid\\" + classGuid)
 						select @record)
 					{
 						string key = registryRecord2.Key.ToString().ToLower();
@@ -405,7 +404,7 @@ namespace BusinessLayer.Tables.Registry
 		private void UpdateClasses()
 		{
 			foreach (RegistryRecord registryRecord in from @record in DB.Registry.Values
-				where @record.PersistAction == RecordAction.None && @record.Root == RegistryRoots.HKCR && (@record.Key.ToString().ToLower().StartsWith("clsid\\") && RegistryBase.TestGuid.Match(@record.Key.ToString().ToLower().Replace("clsid\\", string.Empty)).Success)
+				where @record.PersistAction == RecordAction.Add && @record.Root == RegistryRoots.HKCR && (@record.Key.ToString().ToLower().StartsWith("clsid\\") && RegistryBase.TestGuid.Match(@record.Key.ToString().ToLower().Replace("clsid\\", string.Empty)).Success)
 				select @record)
 			{
 				// Takes the 38 characters of a braced guid after "clsid\".

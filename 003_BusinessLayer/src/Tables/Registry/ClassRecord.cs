@@ -2,7 +2,6 @@ using System;
 using BusinessLayer.Utils;
 using DataLayer;
 using MSILayer.ColumnDataTypes;
-using MSILayer.Formatters;
 using VALVINEX.Common.MsiDllWrapper;
 using SqlConstructor = DataLayer.DataHelper.SqlConstructor;
 

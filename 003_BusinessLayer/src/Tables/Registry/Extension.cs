@@ -71,7 +71,7 @@ namespace BusinessLayer.Tables.Registry
                 DB.Registry.Values.Where(
                     record =>
                         record.Root == RegistryRoots.ClassesRoot &&
-                        record.PersistAction == RecordAction.None && !record.ToRemove &&
+                        record.PersistAction == RecordAction.Add && !record.ToRemove &&
                         record.Key.ToString().StartsWith(".") &&
                         !DB.Component[record.Component_].KeyPath.ToString()
                             .StartsWith(defReg) /*El registro no es del componente del defaulreg*/&&

@@ -8,9 +8,10 @@ namespace BusinessLayer.Tables.Registry
     using BusinessLayer.Common;
     using BusinessLayer.Common.Events;
     using BusinessLayer.Configurations;
-    using BusinessLayer.Interfaces;
     using BusinessLayer.Tables.Interfaces;
     using BusinessLayer.Utils;
+
+    using DataLayer;
 
     using GalaSoft.MvvmLight.Messaging;
 

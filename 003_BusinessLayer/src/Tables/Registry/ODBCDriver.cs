@@ -9,14 +9,13 @@ using BusinessLayer.Configurations;
 using BusinessLayer.MsiParser;
 using BusinessLayer.Tables.FileSystem;
 using BusinessLayer.Tables.Interfaces;
-using BusinessLayer.Tables.Records;
 using DataLayer;
 using GalaSoft.MvvmLight.Messaging;
 using MSILayer.ColumnDataTypes;
 using MsiDataModel;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.MessageBox;
-using RegistryRecord = BusinessLayer.Tables.Records.RegistryRecord;
+using RegistryRecord = BusinessLayer.Tables.Registry.RegistryRecord;
 
 namespace BusinessLayer.Tables.Registry
 {

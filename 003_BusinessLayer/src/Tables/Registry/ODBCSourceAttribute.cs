@@ -7,11 +7,10 @@ using BusinessLayer.Configurations;
 using BusinessLayer.MsiParser;
 using BusinessLayer.Tables.Factories;
 using BusinessLayer.Tables.Interfaces;
-using BusinessLayer.Tables.Records;
 using DataLayer;
 using GalaSoft.MvvmLight.Messaging;
 using MsiDataModel;
-using RegistryRecord = BusinessLayer.Tables.Records.RegistryRecord;
+using RegistryRecord = BusinessLayer.Tables.Registry.RegistryRecord;
 using MSILayer.ColumnDataTypes;
 
 namespace BusinessLayer.Tables.Registry

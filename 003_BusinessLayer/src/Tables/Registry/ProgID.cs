@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using BusinessLayer.Configurations;
 using BusinessLayer.MsiParser;
 using BusinessLayer.Tables.Interfaces;
 using DataLayer;

@@ -1,7 +1,6 @@
 using System;
 using VALVINEX.Common.MsiDllWrapper;
 using MSILayer.ColumnDataTypes;
-using BusinessLayer.RecordBases.Interfaces;
 using BusinessLayer.Utils;
 using DataLayer;
 

@@ -7,7 +7,6 @@ using BusinessLayer.Configurations;
 using BusinessLayer.MsiParser;
 using BusinessLayer.MsiParser.Interfaces;
 using BusinessLayer.Tables.Core;
-using BusinessLayer.Tables.Core.CreateFolder;
 using BusinessLayer.Tables.Core.Directory;
 using BusinessLayer.Tables.Exceptions;
 using BusinessLayer.Tables.FileSystem;
@@ -118,7 +117,7 @@ namespace BusinessLayer.Tables.Registry
                 }
                 else 
                 {
-                    var _component = msi.Components.FirstOrDefault(item => item.ID.Equals(component, StringComparison.InvariantCultureIgnoreCase));
+                    var _component = msi.Components.FirstOrDefault(item => item.Name.Equals(component, StringComparison.InvariantCultureIgnoreCase));
                     if (_component != null)
                     {
                         componentAttributes = (ComponentAttributes)_component.Attributes;
@@ -282,7 +281,7 @@ namespace BusinessLayer.Tables.Registry
             bool unSupported = value.ToCharArray().Any(symbol => (symbol < 32) || (symbol >= 55296));
             if (unSupported)
             {
-                if (behaviour == UnsupportedRegistryBehaviour.AsBinaryHex)
+                if (behaviour == UnsupportedRegistryBehaviour.AddAsBinary)
                 {
                     if (isMultiString)
                     {

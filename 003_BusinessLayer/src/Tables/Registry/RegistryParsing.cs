@@ -64,12 +64,12 @@ namespace BusinessLayer.Tables.Registry
 
                 var compAttibute = ComponentAttributes.REGISTRY_KEY_PATH;
                 // When the source is 64-bit, native (non-WOW6432Node) machine keys get the
-                // PROTECTED attribute. SetComponents later reads this flag to decide whether the
+                // X64 attribute. SetComponents later reads this flag to decide whether the
                 // WOW6432Node or the native records match.
                 if (DB.IsSourceX64 && !record.IsUnderWow6432Node &&
                     record.Root != RegistryRoots.HKCU)
                 {
-                    compAttibute |= ComponentAttributes.PROTECTED;
+                    compAttibute |= ComponentAttributes.X64;
                 }
 
                 // The component's key path is this record's registry entry, so the component is
@@ -922,11 +922,11 @@ namespace BusinessLayer.Tables.Registry
                                 keyComp = key;
                             }
 
-                            // When both bitnesses are captured, protected (native) records get a
+                            // When both bitnesses are captured, X64 (native) records get a
                             // separate "_x64" component, so 32-bit and 64-bit keys never share
                             // one.
                             if (GeneralConfiguration.IsDiff64Bit &&
-                                record.Value.ComponentAttributes.HasFlag(ComponentAttributes.PROTECTED))
+                                record.Value.ComponentAttributes.HasFlag(ComponentAttributes.X64))
                             {
                                 software = string.Format("{0}_x64", software);
                             }
@@ -1508,14 +1508,14 @@ namespace BusinessLayer.Tables.Registry
 
         /// <summary>
         /// Claims unassigned records at the key or below it; a boundary is required, so "Foo" does
-        /// not claim "Foo2". The side is chosen from the component's PROTECTED flag: non-protected
+        /// not claim "Foo2". The side is chosen from the component's X64 flag: non-X64
         /// components take WOW6432Node records when both bitnesses are captured. Shared records
         /// always match. First() throws if compSet is not in the Component table.
         /// </summary>
         public static void SetComponents(RegistryRoots rootLike, string regkeyLike, Identifier compSet)
         {
             bool isWow6432 = GeneralConfiguration.IsDiff64Bit && !DB.Component.First(x => x.Key == compSet).Value.Attributes
-                                                       .HasFlag(ComponentAttributes.PROTECTED);
+                                                       .HasFlag(ComponentAttributes.X64);
 
             foreach (var record in DB.Registry.Values.Where(record => record.Root == rootLike
                                                                     && record.Component_ == RegistryBase.DefaultComponentId && ((record.IsUnderWow6432Node == isWow6432) || record.IsShared)

@@ -1,7 +1,6 @@
-using BusinessLayer.Managers;
 using BusinessLayer.Utils;
 using DataLayer;
-using DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using VALVINEX.Common.Logging;

@@ -1,9 +1,8 @@
 using BusinessLayer.Utils;
-using DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 using MSILayer.ColumnDataTypes;
 using VALVINEX.Common.MsiDllWrapper;
 using System;
-using BusinessLayer.Managers;
 using DataLayer;
 
 namespace BusinessLayer.Tables.Registry

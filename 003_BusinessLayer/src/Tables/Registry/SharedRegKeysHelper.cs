@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using VALVINEX.Common.Logging;
 using BusinessLayer.Common.Utils;
 using System.Linq;
-using VALVINEX.Common.Utils.Attributes;
 
 namespace BusinessLayer.Tables.Registry
 {

@@ -62,7 +62,7 @@ namespace BusinessLayer.Tables.Registry
             // GUID, not only on a bare one.
             _testGUID = new Regex(ValidGUID, RegexOptions.IgnorePatternWhitespace);
             string defReg = DB.Registry.GetDefaultRegistry();
-            foreach (var record in DB.Registry.Values.Where(record => record.PersistAction == RecordAction.NoAction && !record.ToRemove && record.Root == RegistryRoots.MsidbRegistryRootClassesRoot
+            foreach (var record in DB.Registry.Values.Where(record => record.PersistAction == RecordAction.Add && !record.ToRemove && record.Root == RegistryRoots.MsidbRegistryRootClassesRoot
                                                                       && ((record.Key.ToString().ToLower().StartsWith(@"clsid\{") && record.Key.ToString().ToLower().EndsWith(@"}\typelib"))
                                                                           || (record.Key.ToString().ToLower().StartsWith(@"typelib\{") && (!record.Key.ToString().Substring(8).Contains(@"\") && record.Key.ToString().Substring(8).EndsWith("}")
                                                                                 || (record.Key.ToString().Substring(8).Contains(@"\") &&
@@ -351,7 +351,7 @@ namespace BusinessLayer.Tables.Registry
                     libId = row["LibID"] as string;
                     // GetInteger is used because Language is a key column and cannot be null here,
                     // unlike Version and Cost.
-                    language = row.GetInteger(table.Columns["Language"]);
+                    language = ParseMsiHelper.GetInteger(row, table.Columns["Language"]);
                     componentId = row["Component_"] as string;
                     version = row["Version"] as int?;
                     description = row["Description"] as string;
@@ -382,7 +382,7 @@ namespace BusinessLayer.Tables.Registry
 
         private void UpdateTypeLibs()
         {
-            var list = DB.Registry.Values.Where(record => record.PersistAction == RecordAction.NoAction && record.Root == RegistryRoots.MsidbRegistryRootClassesRoot && record.Key.ToString().ToLower().StartsWith(@"typelib\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace(@"typelib\", string.Empty)).Success);
+            var list = DB.Registry.Values.Where(record => record.PersistAction == RecordAction.Add && record.Root == RegistryRoots.MsidbRegistryRootClassesRoot && record.Key.ToString().ToLower().StartsWith(@"typelib\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace(@"typelib\", string.Empty)).Success);
             foreach (var registryRecord in list)
             {
                 // Characters 8 to 45 are the 38-character braced GUID after "typelib\"; a length

@@ -12,7 +12,6 @@ using BusinessLayer.Tables.Exceptions;
 using BusinessLayer.Tables.Factories;
 using BusinessLayer.Tables.Interfaces;
 using DataLayer;
-using DataLayer.Common;
 using GalaSoft.MvvmLight.Messaging;
 using MSILayer.ColumnDataTypes;
 using MsiDataModel;
@@ -37,10 +36,10 @@ namespace BusinessLayer.Tables.Registry
                 if (!ProfileConfiguration.CurrentProfile.IsFillVerb)
                     return;
 
-                if (DB.IsOptionApplied<TransformUpdate>(TransformUpdate.UpdateRegistry))
+                if (DB.IsOptionApplied(TransformUpdate.UpdateRegistry))
                     UpdateVerbs();
 
-                if (!DB.IsOptionApplied<TransformUpdate>(TransformUpdate.AddRegistry))
+                if (!DB.IsOptionApplied(TransformUpdate.AddRegistry))
                     return;
 
                 // First pass: extension keys under the installer classes root. Records already

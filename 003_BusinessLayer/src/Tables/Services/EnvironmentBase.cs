@@ -28,7 +28,7 @@ namespace BusinessLayer.Tables.Services
             var sw = new Stopwatch();
             // The start tag is logged before the strategy check, so the early returns leave a
             // start tag with no completed tag.
-            Logger.Log(LogLevel.Performance, Constants.PerfomanceTag.GetStartTag("[FillTable]", $"Table: {TableName}"));
+            Logger.Log(LogLevel.Performance, Common.Constants.PerfomanceTag.GetStartTag("[FillTable]", $"Table: {TableName}"));
             Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Debug, $@"Processing data for the {TableName} table", string.Empty, null));
             sw.Start();
             // Only for AppDeploy registry parse strategy.
@@ -51,7 +51,7 @@ namespace BusinessLayer.Tables.Services
                 record.ToRemove = true;
             }
             sw.Stop();
-            Logger.Log(LogLevel.Performance, Constants.PerfomanceTag.GetCompletedTag("[FillTable]", sw.Elapsed, $"Table: {TableName}"));
+            Logger.Log(LogLevel.Performance, Common.Constants.PerfomanceTag.GetCompletedTag("[FillTable]", sw.Elapsed, $"Table: {TableName}"));
         }
 
         /// <summary>

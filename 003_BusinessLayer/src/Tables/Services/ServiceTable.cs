@@ -16,7 +16,7 @@ using BusinessLayer.Tables.Registry;
 using BusinessLayer.Tables.Registry.ParseStrategies;
 using BusinessLayer.Utils;
 using DataLayer;
-using DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 using GalaSoft.MvvmLight.Messaging;
 using MSILayer;
 using MSILayer.ColumnDataTypes;

@@ -1,5 +1,4 @@
 using BusinessLayer.Common.Constants;
-using BusinessLayer.Common.Enumerations;
 using BusinessLayer.Common.Events;
 using BusinessLayer.Tables.Core;
 using BusinessLayer.Utils;

@@ -4,12 +4,10 @@ using BusinessLayer.Common.Constants;
 using BusinessLayer.Common.Events;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
-using BusinessLayer.Configurations.Base;
 using BusinessLayer.Tables.Base;
-using BusinessLayer.Tables.Binary;
+using BusinessLayer.Tables.Misc;
 using BusinessLayer.Tables.Core;
 using BusinessLayer.Tables.NET;
-using BusinessLayer.Tables.Windows;
 using BusinessLayer.Utils;
 using DataLayer;
 using GalaSoft.MvvmLight.Messaging;
@@ -41,20 +39,20 @@ namespace BusinessLayer.Tables.Wise
 
             timeOuter.Start();
 
-            // IsVBScript is always kept except in the uncompressed case, where the plain
+            // OneCab is always kept except in the uncompressed case, where the plain
             // assignment drops it.
-            var att = WiseMediaAttributes.IsVBScript; 
+            var att = WiseMediaAttributes.OneCab; 
             if (ProfileConfiguration.CurrentProfile.IsUncompressedFiles)
             {
-                att = WiseMediaAttributes.UncompressedFiles;
+                att = WiseMediaAttributes.Uncompressed;
             }
             else if (ProfileConfiguration.CurrentProfile.IsCompress2ExternalCab)
             {
-                att |= WiseMediaAttributes.Compress2ExternalCab;
+                att |= WiseMediaAttributes.ExternalCab;
             }
             else
             {
-                att |= WiseMediaAttributes.Compress2InternalCab;
+                att |= WiseMediaAttributes.ToMsi;
             }
             var release = new Identifier("Default", false);
             AddRecord(release, "Basic", 1, 0, att);

@@ -2,7 +2,7 @@ using System;
 using BusinessLayer.Common.Constants;
 using BusinessLayer.Utils;
 using DataLayer;
-using DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 using MSILayer.ColumnDataTypes;
 using VALVINEX.Common.MsiDllWrapper;
 
@@ -42,9 +42,8 @@ namespace BusinessLayer.Tables.Wise
         public WiseReleaseRecord(Identifier release)
         {
             Release = release;
-            // Every new release starts with the Has_Password attribute, whether or not Password is
-            // ever set.
-            Attributes = WiseReleaseAttributes.Has_Password;
+            // Every new release starts with the Build attribute.
+            Attributes = WiseReleaseAttributes.Build;
         }
 
         public override string GetString()

@@ -6,7 +6,7 @@ using BusinessLayer.Common.Events;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Utils;
 using DataLayer;
-using DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 using GalaSoft.MvvmLight.Messaging;
 using MSILayer.ColumnDataTypes;
 using VALVINEX.Common.Logging;

@@ -1,5 +1,6 @@
 using BusinessLayer.Configurations;
 using BusinessLayer.Tables.Core;
+using System.Collections.Generic;
 using System.Linq;
 namespace BusinessLayer.Tables.Registry.ComponentRules
 {
@@ -38,6 +39,18 @@ namespace BusinessLayer.Tables.Registry.ComponentRules
                 }
 
                 reg.Component_ = component;
+            }
+        }
+
+        /// <summary>
+        /// Marks the component a rule chose as 64-bit when the source is x64 and any of its
+        /// entries lies outside Wow6432Node.
+        /// </summary>
+        public static void SetX64Component(MSILayer.ColumnDataTypes.Identifier component, IEnumerable<RegistryRecord> records)
+        {
+            if (DB.IsSourceX64 && component != null && DB.Component.ContainsKey(component) && records != null && records.Any(reg => !reg.IsUnderWow6432Node))
+            {
+                DB.Component[component].Attributes |= VALVINEX.Common.MsiDllWrapper.ComponentAttributes.Is64Bit;
             }
         }
 

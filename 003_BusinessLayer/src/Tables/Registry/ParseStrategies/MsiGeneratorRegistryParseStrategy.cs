@@ -15,7 +15,6 @@ using DataLayer;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
 using MSILayer.ColumnDataTypes;
-using MSILayer.Interfaces;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.MsiDllWrapper;
 
@@ -239,9 +238,9 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
 
                     #region Component Attributes
 
-                    // Registry64BitInteger is the default here; "si" values 3 and 4 add
+                    // RegistryKeyPath is the default here; "si" values 3 and 4 add
                     // ComponentPermanent, and 1 drops the value.
-                    var compAttr = ComponentAttributes.Registry64BitInteger;
+                    var compAttr = ComponentAttributes.RegistryKeyPath;
 
                     // set component attributes
                     var valSi = value.Attribute("si");
@@ -251,7 +250,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                         {
                             case "3":
                             case "4":
-                                compAttr = ComponentAttributes.ComponentPermanent | ComponentAttributes.Registry64BitInteger;
+                                compAttr = ComponentAttributes.ComponentPermanent | ComponentAttributes.RegistryKeyPath;
                                 break;
 
                             case "1":
@@ -497,7 +496,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
 
                 var regKeyID = NewUniqueKey(sid);
 
-                var keyComponentAttributes = ComponentAttributes.Registry64BitInteger;
+                var keyComponentAttributes = ComponentAttributes.RegistryKeyPath;
                 var valSi = regKey.Attribute("si");
                 if (valSi != null)
                 {
@@ -505,7 +504,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                     {
                         case "3":
                         case "4":
-                            keyComponentAttributes = ComponentAttributes.ComponentPermanent | ComponentAttributes.Registry64BitInteger;
+                            keyComponentAttributes = ComponentAttributes.ComponentPermanent | ComponentAttributes.RegistryKeyPath;
                             break;
 
                         case "1":

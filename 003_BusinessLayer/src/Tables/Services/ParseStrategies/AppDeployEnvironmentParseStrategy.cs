@@ -1,4 +1,3 @@
-using BusinessLayer.SA_Classes;
 using System.Xml.Linq;
 
 namespace BusinessLayer.Tables.Services.ParseStrategies

@@ -55,7 +55,7 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                         record.Name.ToString().CompareTo(nodeId) == 0))
                     {
                         registryRecord = DB.Registry.AddRecord(RegistryRoots.HKeyCurrentUser,
-                            @"Software\[Manufacturer]\[ProductName]\Environment", variable.Attribute("id").Value, "1");
+                            @"Software\[Manufacturer]\[ProductName]\Environment", variable.Attribute("id").Value, "1", null);
                     }
 
                     if (!DB.Component.ContainsKey(componentId))
@@ -182,7 +182,7 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
             // The string was not changed, means that we have to parse it
             if (resultString.CompareTo(val) == 0) 
             {
-                resultString = PathParser.SetEnvToPath(resultString, ref enVar);
+                resultString = PathParser.SetEnvToPath(resultString, ref enVar, false);
                 if (!enVar)
                 {
                     // Only values without a drive path are compared with the current computer and

@@ -1,6 +1,5 @@
 using BusinessLayer.Common;
 using BusinessLayer.Common.Events;
-using BusinessLayer.Common.Helpers;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;
@@ -91,7 +90,7 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                     ServiceControl.IsServiceStarted = isStarted;
                     // Takes only a source control row whose Event has the Start bit, since its
                     // arguments and wait are the ones for starting the service.
-                    var serviceControl = srcMsiServiceControl.Where(rec => rec.Name.ToString().Equals(name) && (rec.Event & (short)ServiceControlEvent.Start) == (short)ServiceControlEvent.Start)
+                    var serviceControl = srcMsiServiceControl.Where(rec => rec.Name.ToString().Equals(name) && (rec.Event & (short)Service.ServiceControlEvent.Start) == (short)Service.ServiceControlEvent.Start)
                                                                         .FirstOrDefault();
                     string argument = null;
                     short? wait = null;
@@ -292,13 +291,13 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
             switch (value)
             {
                 case "Own Process":
-                    return (int)ServiceType.Win32OwnProcess;
+                    return (int)ServiceTypes.SERVICE_WIN32_OWN_PROCESS;
 
                 case "Share Process":
-                    return (int)ServiceType.Win32ShareProcess;
+                    return (int)ServiceTypes.SERVICE_WIN32_SHARE_PROCESS;
 
                 case "Interactive Process":
-                    return (int)ServiceType.InteractiveProcess;
+                    return (int)ServiceTypes.SERVICE_INTERACTIVE_PROCESS;
 
                 default:
                     return -1;
@@ -310,13 +309,13 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
             switch (value)
             {
                 case "Auto":
-                    return (int)StartType.Auto;
+                    return (int)StartTypes.SERVICE_AUTO_START;
 
                 case "Manual":
-                    return (int)StartType.Manual;
+                    return (int)StartTypes.SERVICE_DEMAND_START;
 
                 case "Disabled":
-                    return (int)StartType.Disabled;
+                    return (int)StartTypes.SERVICE_DISABLED;
 
                 default:
                     return -1;
@@ -328,11 +327,11 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
             switch (value)
             {
                 case "Normal":
-                    return (int)ErrorControlValue.Normal;
+                    return (int)ErrorControlActions.SERVICE_ERROR_NORMAL;
                 case "Ignore":
-                    return (int)ErrorControlValue.Ignore;
+                    return (int)ErrorControlActions.SERVICE_ERROR_IGNORE;
                 case "Critical":
-                    return (int)ErrorControlValue.Critical;
+                    return (int)ErrorControlActions.SERVICE_ERROR_CRITICAL;
                 default:
                     return -1;
             }

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Xml.Linq;
-using BusinessLayer.Tables.Registry.RegistryEncodingStrategies;
 using BusinessLayer.Configurations;
 using MSILayer.ColumnDataTypes;
 using VALVINEX.Common.MsiDllWrapper;
