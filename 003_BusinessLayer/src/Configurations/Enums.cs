@@ -15,7 +15,9 @@ namespace BusinessLayer.Configurations {
         UpdateFiles = 0x4,
         AddFiles = 0x8,
         AddRegistry = 0x10,
-        UpdateRegistry = 0x20
+        UpdateRegistry = 0x20,
+        AddOrDropFiles = AddFiles,
+        AddOrDropRegistry = AddRegistry
     }
 
     public enum UnsupportedRegistryBehaviour {

@@ -1,0 +1,108 @@
+namespace BusinessLayer.Common
+{
+    /// <summary>
+    /// The kinds of regular expression lists. The code names some lists in several ways (screen,
+    /// settings, profile); those names are aliases of one value.
+    /// </summary>
+    public enum RegExpType
+    {
+        AppSetting,
+        IniFile,
+        FileAppend,
+        Shortcuts,
+        AppInstallerFiles,
+        SnapFiles,
+        NonSnapFiles,
+        AppSettingsToSave = AppSetting,
+        mspathExcludeStartMenu = AppSetting,
+        IniFiles = IniFile,
+        OverWritten = IniFile,
+        mspathIni = IniFile,
+        Appended = FileAppend,
+        mspathAppend = FileAppend,
+        wptioPathShortcutRegex = Shortcuts,
+        FileExtensionToSave = AppInstallerFiles,
+        wptioFileType = AppInstallerFiles
+    }
+
+    /// <summary>
+    /// Whether a rule takes things in or leaves them out (the other names are aliases).
+    /// </summary>
+    public enum ActionType
+    {
+        Inclusion,
+        Exclusion,
+        Include = Inclusion,
+        Exclude = Exclusion,
+        Included = Inclusion,
+        Excluded = Exclusion
+    }
+
+    /// <summary>
+    /// The kinds of captured resources an exclusion list names.
+    /// </summary>
+    public enum ResourceType
+    {
+        File,
+        Directory,
+        Registry,
+        Service,
+        Variable,
+        Printer,
+        NetworkDrive,
+        NetworkConnection
+    }
+
+    public enum AppliedToTypeForShotcuts
+    {
+        Desktop,
+        QuickLaunch,
+        Uninstall,
+        EndUserDesktopShortcutName = Desktop,
+        QuickLaunchShortcutName = QuickLaunch,
+        UninstallShortcutName = Uninstall
+    }
+
+    public enum AppliedToTypeForSnapFiles
+    {
+        FileName,
+        FileExtention
+    }
+
+    /// <summary>
+    /// Name: a registry value name; Key: an INI key; Value: the value text.
+    /// </summary>
+    public enum AppliedToTypeForAppSetting
+    {
+        Name,
+        Value,
+        Key
+    }
+
+    public enum AppliedToTypeForFileExtension
+    {
+        FileExtention
+    }
+
+    /// <summary>
+    /// A rule of a regular expression list as the settings keep it.
+    /// </summary>
+    public class RegExpData
+    {
+        public RegExpData(bool isInclusion, string appliedTo, string value, string description)
+        {
+            IsInclusion = isInclusion;
+            AppliedTo = appliedTo;
+            Value = value;
+            Description = description;
+        }
+
+        public bool IsInclusion { get; set; }
+
+        public string AppliedTo { get; set; }
+
+        public string Value { get; set; }
+
+        public string Description { get; set; }
+    }
+}
