@@ -14,6 +14,7 @@ namespace BusinessLayer.MsiParser.Formatted
     public class FormattedResolveHelper
     {
         private static readonly Regex Innermost = new Regex(@"\[(?<token>[^\[\]]*)\]", RegexOptions.Compiled);
+        private static readonly Regex Escaped = new Regex(@"\[\\(?<char>.)\]", RegexOptions.Compiled);
 
         private const char OpenMark = '\uE000';
         private const char CloseMark = '\uE001';
@@ -59,7 +60,7 @@ namespace BusinessLayer.MsiParser.Formatted
                 return string.Empty;
             }
 
-            var result = formatted;
+            var result = Escaped.Replace(formatted, match => match.Groups["char"].Value.Replace('[', OpenMark).Replace(']', CloseMark));
             string previous;
             do
             {
@@ -73,10 +74,6 @@ namespace BusinessLayer.MsiParser.Formatted
 
         private string ResolveToken(string token)
         {
-            if (token.StartsWith("\\") && token.Length > 1)
-            {
-                return token.Substring(1, 1).Replace('[', OpenMark).Replace(']', CloseMark);
-            }
             if (token == "~")
             {
                 return "\0";
