@@ -27,7 +27,9 @@ namespace Lorvevo.LibV
         Defaults = 0,
         LenientDecode = 1,
         DoBlockScan = 2,
-        SkipMismatchedConfigurationFiles = 4
+        SkipMismatchedConfigurationFiles = 4,
+        /// <summary>Reads the manifest and metadata only, without the block map and stream map.</summary>
+        MetadataOnly = 8
     }
 
     [Flags]
@@ -94,14 +96,17 @@ namespace Lorvevo.LibV
     {
         VirtualFilesystem,
         VirtualRegistry,
-        VFS = VirtualFilesystem
+        VFS = VirtualFilesystem,
+        FileAdded = VirtualFilesystem
     }
 
     public enum VirtualFilesystemMode
     {
         None,
         Merge,
-        Override
+        Override,
+        /// <summary>A folder of the package root itself (no VFS mapping).</summary>
+        FullyLocal = None
     }
 
     /// <summary>Target operating systems (manifest TargetOS values).</summary>
@@ -157,13 +162,17 @@ namespace Lorvevo.LibV
     {
         Primary,
         Publishing,
-        StreamFaulted
+        StreamFaulted,
+        PackageFile = Publishing
     }
 
     public enum VirtualApplicationOrigin
     {
-        Application,
-        User
+        User,
+        /// <summary>The application's program is a file of the package's VFS.</summary>
+        VFS,
+        /// <summary>The application's program is not in the package.</summary>
+        Local
     }
 
     /// <summary>Flag tests on enum values.</summary>
@@ -232,6 +241,7 @@ namespace Lorvevo.LibV
         KernelDriver = 0x1,
         FileSystemDriver = 0x2,
         Win32OwnProcess = 0x10,
+        Process32Bit = Win32OwnProcess,
         Win32ShareProcess = 0x20,
         InteractiveProcess = 0x100
     }

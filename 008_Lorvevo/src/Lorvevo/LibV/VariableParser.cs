@@ -56,6 +56,7 @@ namespace Lorvevo.LibV
 
         private readonly AppVPackage package;
         private readonly List<KeyValuePair<string, ResolvedFolderPath>> variables = new List<KeyValuePair<string, ResolvedFolderPath>>();
+        private readonly List<KeyValuePair<string, string>> resolved = new List<KeyValuePair<string, string>>();
 
         private VariableParser(AppVPackage package)
         {
@@ -105,6 +106,9 @@ namespace Lorvevo.LibV
                 variables.Add(new KeyValuePair<string, ResolvedFolderPath>(Tokens[i, 0],
                     new ResolvedFolderPath(Tokens[i, 0], Tokens[i, 1], ParseContext.VirtualFilesystem)));
             }
+            resolved.Clear();
+            foreach (var variable in variables)
+                resolved.Add(new KeyValuePair<string, string>(variable.Key, Resolve(variable.Value)));
             ApplyPackageStructure(packageRootPath);
         }
 
@@ -120,17 +124,17 @@ namespace Lorvevo.LibV
         {
             if (packageRootPath == null && package != null && package.VirtualEnvironment != null && package.VirtualEnvironment.Filesystem != null)
                 packageRootPath = package.VirtualEnvironment.Filesystem.RootPath;
-            if (!string.IsNullOrEmpty(packageRootPath))
-                variables[0].Value.FullPath = packageRootPath.TrimEnd('\\');
+            if (string.IsNullOrEmpty(packageRootPath))
+                return;
+            variables[0].Value.FullPath = packageRootPath.TrimEnd('\\');
+            resolved[0] = new KeyValuePair<string, string>(variables[0].Key, Resolve(variables[0].Value));
         }
 
         /// <summary>
         /// The path a token stands for on this machine, or null where it cannot be resolved.
         /// </summary>
-        private static string Resolve(ResolvedFolderPath variable, ParseContext context, string token)
+        private static string Resolve(ResolvedFolderPath variable)
         {
-            if (token == "[{AppVCurrentUserSID}]" && context != ParseContext.VirtualRegistry)
-                return null;
             string path;
             try
             {
@@ -147,6 +151,28 @@ namespace Lorvevo.LibV
             return path.TrimEnd('\\');
         }
 
+        /// <summary>The tokens that resolve on this machine, with the paths they stand for.</summary>
+        public IDictionary<string, string> ActiveMappings
+        {
+            get
+            {
+                var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var pair in Resolved(ParseContext.VirtualFilesystem))
+                    result[pair.Key] = pair.Value;
+                return result;
+            }
+        }
+
+        /// <summary>The tokens that resolve here, with their paths; the user SID only in the registry.</summary>
+        private List<KeyValuePair<string, string>> Resolved(ParseContext context)
+        {
+            var result = new List<KeyValuePair<string, string>>(resolved.Count);
+            foreach (var pair in resolved)
+                if (pair.Value != null && (pair.Key != "[{AppVCurrentUserSID}]" || context == ParseContext.VirtualRegistry))
+                    result.Add(pair);
+            return result;
+        }
+
         /// <summary>
         /// Replaces each machine path in the text by its token; where paths nest, the longest wins.
         /// </summary>
@@ -154,16 +180,10 @@ namespace Lorvevo.LibV
         {
             if (string.IsNullOrEmpty(unencoded))
                 return unencoded;
-            var resolved = new List<KeyValuePair<string, string>>();
-            foreach (var variable in variables)
-            {
-                string path = Resolve(variable.Value, context, variable.Key);
-                if (path != null)
-                    resolved.Add(new KeyValuePair<string, string>(variable.Key, path));
-            }
+            var candidates = Resolved(context);
             // stable sort: longest path first, list order between equal paths
-            var ordered = new List<KeyValuePair<string, string>>(resolved);
-            ordered.Sort((a, b) => b.Value.Length != a.Value.Length ? b.Value.Length.CompareTo(a.Value.Length) : resolved.IndexOf(a).CompareTo(resolved.IndexOf(b)));
+            var ordered = new List<KeyValuePair<string, string>>(candidates);
+            ordered.Sort((a, b) => b.Value.Length != a.Value.Length ? b.Value.Length.CompareTo(a.Value.Length) : candidates.IndexOf(a).CompareTo(candidates.IndexOf(b)));
             string result = unencoded;
             foreach (var pair in ordered)
             {
@@ -182,13 +202,10 @@ namespace Lorvevo.LibV
             if (string.IsNullOrEmpty(encoded) || encoded.IndexOf("[{", StringComparison.Ordinal) < 0)
                 return encoded;
             string result = encoded;
-            foreach (var variable in variables)
+            foreach (var pair in Resolved(context))
             {
-                if (result.IndexOf(variable.Key, StringComparison.OrdinalIgnoreCase) < 0)
-                    continue;
-                string path = Resolve(variable.Value, context, variable.Key);
-                if (path != null)
-                    result = Regex.Replace(result, Regex.Escape(variable.Key), path.Replace("$", "$$"),
+                if (result.IndexOf(pair.Key, StringComparison.OrdinalIgnoreCase) >= 0)
+                    result = Regex.Replace(result, Regex.Escape(pair.Key), pair.Value.Replace("$", "$$"),
                         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             }
             return result;

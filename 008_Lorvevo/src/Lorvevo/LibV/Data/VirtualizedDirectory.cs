@@ -123,6 +123,27 @@ namespace Lorvevo.LibV.Data
 
         public VirtualFilesystemMode VfsMode { get; set; }
 
+        /// <summary>
+        /// The path this folder stands for on a client, as tokens: Root\VFS\ProgramFilesX86\App is
+        /// [{ProgramFilesX86}]\App, Root\Bin is [{AppVPackageRoot}]\Bin.
+        /// </summary>
+        public ParseableString VfsMapsTo
+        {
+            get
+            {
+                string path = Path, mapped = null;
+                if (path.StartsWith(VirtualizedFolders.RootVfs + "\\", StringComparison.OrdinalIgnoreCase))
+                {
+                    string rest = path.Substring(VirtualizedFolders.RootVfs.Length + 1);
+                    int separator = rest.IndexOf('\\');
+                    mapped = "[{" + (separator < 0 ? rest : rest.Substring(0, separator)) + "}]" + (separator < 0 ? string.Empty : rest.Substring(separator));
+                }
+                else if (path.Equals(VirtualizedFolders.Root, StringComparison.OrdinalIgnoreCase) || path.StartsWith(VirtualizedFolders.Root + "\\", StringComparison.OrdinalIgnoreCase))
+                    mapped = "[{AppVPackageRoot}]" + path.Substring(VirtualizedFolders.Root.Length);
+                return new ReadOnlyParseableString(mapped, true, GetPackage(), ParseContext.VirtualFilesystem);
+            }
+        }
+
         public ReadOnlyCollection<VirtualizedDirectory> Directories
         {
             get { return directories.AsReadOnly(); }
@@ -296,6 +317,7 @@ namespace Lorvevo.LibV.Data
         internal const int BlockSize = 65536;
 
         private string contentPath;
+        private FeatureBlockType? featureBlock;
 
         public VirtualizedFile(string name, AppVPackage package)
             : this(name, null, package)
@@ -332,6 +354,14 @@ namespace Lorvevo.LibV.Data
         }
 
         public IList<StaticDependency> StaticDependencies { get; private set; }
+
+        /// <summary>Streams the whole file in the given feature block (also the blocks it gets when saved).</summary>
+        public void SetFileToFeatureBlock(FeatureBlockType block)
+        {
+            featureBlock = block;
+            foreach (var fileBlock in Blocks)
+                fileBlock.FeatureBlock = block;
+        }
 
         public bool HasStaticDependencyOnFile(VirtualizedFile file)
         {
@@ -388,10 +418,12 @@ namespace Lorvevo.LibV.Data
         }
 
         /// <summary>
-        /// Reads the content once, filling Length and the block hashes (64 KiB blocks).
+        /// Reads the content once, filling Length and the block hashes (64 KiB blocks); a block
+        /// keeps the feature block it had, else the file's.
         /// </summary>
         internal void ComputeBlocks(HashAlgorithm hasher, Stream copyTo)
         {
+            var previous = new List<VirtualFileBlock>(Blocks);
             Blocks.Clear();
             long length = 0;
             var buffer = new byte[BlockSize];
@@ -400,7 +432,9 @@ namespace Lorvevo.LibV.Data
                 int read;
                 while ((read = FillBlock(source, buffer)) > 0)
                 {
-                    Blocks.Add(new VirtualFileBlock(hasher.ComputeHash(buffer, 0, read), read));
+                    var block = new VirtualFileBlock(hasher.ComputeHash(buffer, 0, read), read);
+                    block.FeatureBlock = featureBlock ?? (Blocks.Count < previous.Count ? previous[Blocks.Count].FeatureBlock : FeatureBlockType.StreamFaulted);
+                    Blocks.Add(block);
                     if (copyTo != null)
                         copyTo.Write(buffer, 0, read);
                     length += read;

@@ -19,7 +19,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             Isolated,
             Integrated,
             Off,
-            IntegrateAll = Integrated
+            IntegrateAll = Integrated,
+            Manual = Integrated
         }
 
         /// <summary>
@@ -65,9 +66,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         public ComSubsystemMode Mode { get; set; }
 
-        public bool? IntegrateInProcessCom { get; set; }
+        /// <summary>Integrated mode: in-process servers are integrated too (off by default).</summary>
+        public bool IntegrateInProcessCom { get; set; }
 
-        public bool? IntegrateOutOfProcessCom { get; set; }
+        /// <summary>Integrated mode: out-of-process servers are integrated (on by default).</summary>
+        public bool IntegrateOutOfProcessCom { get; set; }
 
         public IList<ComClass> Classes { get { return _classList; } }
 
@@ -101,6 +104,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         {
             typeLibraries = new TypeLibraryCollection(this);
             Mode = ComSubsystemMode.Isolated;
+            IntegrateOutOfProcessCom = true;
         }
 
         /// <summary>
@@ -119,8 +123,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             XmlNode attributesNode = subsystemNode.SelectSingleNode("appv:IntegratedCOMAttributes", nsmgr);
             if (attributesNode != null)
             {
-                IntegrateOutOfProcessCom = ReadFlag(attributesNode, "OutOfProcessEnabled");
-                IntegrateInProcessCom = ReadFlag(attributesNode, "InProcessEnabled");
+                IntegrateOutOfProcessCom = ReadFlag(attributesNode, "OutOfProcessEnabled") ?? IntegrateOutOfProcessCom;
+                IntegrateInProcessCom = ReadFlag(attributesNode, "InProcessEnabled") ?? IntegrateInProcessCom;
             }
         }
 
@@ -137,13 +141,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         private void WriteSettings(XmlElement comNode, ComSubsystem settings)
         {
             XmlHelper.SetAttribute(comNode, "Mode", settings.Mode.ToString(), null);
-            if (settings.Mode == ComSubsystemMode.Integrated && (settings.IntegrateInProcessCom.HasValue || settings.IntegrateOutOfProcessCom.HasValue))
+            if (settings.Mode == ComSubsystemMode.Integrated)
             {
                 XmlElement attributes = GetPackage().AppendElement("IntegratedCOMAttributes", comNode, null, "appv");
-                if (settings.IntegrateOutOfProcessCom.HasValue)
-                    XmlHelper.SetAttribute(attributes, "OutOfProcessEnabled", settings.IntegrateOutOfProcessCom.Value ? "true" : "false", null);
-                if (settings.IntegrateInProcessCom.HasValue)
-                    XmlHelper.SetAttribute(attributes, "InProcessEnabled", settings.IntegrateInProcessCom.Value ? "true" : "false", null);
+                XmlHelper.SetAttribute(attributes, "OutOfProcessEnabled", settings.IntegrateOutOfProcessCom ? "true" : "false", null);
+                XmlHelper.SetAttribute(attributes, "InProcessEnabled", settings.IntegrateInProcessCom ? "true" : "false", null);
             }
         }
 
@@ -176,6 +178,35 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             map.Add(comClass.Id, comClass);
             _classList.Add(comClass);
             return comClass;
+        }
+
+        public ComTypeLibrary Add(ComTypeLibrary typeLibrary)
+        {
+            if (typeLibrary == null)
+                return null;
+            if (_typeLibraryMap.ContainsKey(typeLibrary.Id))
+                return _typeLibraryMap[typeLibrary.Id];
+            typeLibraries.Add(typeLibrary.Id, typeLibrary);
+            return typeLibrary;
+        }
+
+        public ComInterface Add(ComInterface comInterface)
+        {
+            if (comInterface == null)
+                return null;
+            IDictionary<ComGuid, ComInterface> map = comInterface.Platform == ComPlatform.Win64 ? _interfaceMapWin64 : _interfaceMapWin32;
+            if (map.ContainsKey(comInterface.Id))
+                return map[comInterface.Id];
+            map.Add(comInterface.Id, comInterface);
+            _interfaceList.Add(comInterface);
+            return comInterface;
+        }
+
+        public ProgrammaticIdentifier Add(ProgrammaticIdentifier progId)
+        {
+            if (progId != null && !_progIdList.Contains(progId))
+                _progIdList.Add(progId);
+            return progId;
         }
 
         public override void Remove(ComClass comClass)

@@ -73,6 +73,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             return extension;
         }
 
+        public ProgrammaticIdentifier Add(ProgrammaticIdentifier progId)
+        {
+            if (progId != null && !_ProgIds.Contains(progId))
+                _ProgIds.Add(progId);
+            return progId;
+        }
+
         public override void Remove(FileExtension extension)
         {
             if (extension == null)

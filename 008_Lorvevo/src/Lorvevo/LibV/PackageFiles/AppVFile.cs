@@ -180,11 +180,8 @@ namespace Lorvevo.LibV.PackageFiles
                 {
                     VirtualizedFile file = files[i];
                     string partName = EncodePartName(file.Path);
-                    var previousBlocks = new List<VirtualFileBlock>(file.Blocks);
                     using (Stream entryStream = writer.CreateEntry(partName, CompressionLevel.Optimal).Open())
                         file.ComputeBlocks(hasher, entryStream);
-                    for (int b = 0; b < previousBlocks.Count && b < file.Blocks.Count; b++)
-                        file.Blocks[b].FeatureBlock = previousBlocks[b].FeatureBlock;
                     file.SetAttachedData(partName);
                     extensions.Add(Path.GetExtension(file.Name).TrimStart('.'));
 
@@ -308,11 +305,34 @@ namespace Lorvevo.LibV.PackageFiles
         /// </summary>
         internal static AppVPackage LoadPackage(Stream stream, AppVLoadOptions loadOptions, AppVPackageLoadProgressCallback progressCallback)
         {
+            AppVPackage package;
+            try
+            {
+                package = new AppVPackage();
+            }
+            catch
+            {
+                stream.Dispose();
+                throw;
+            }
             var file = new AppVFile(stream, true);
-            AppVPackage package = new AppVPackage();
+            package.Sources.PackageFile = file;
+            try
+            {
+                ReadPackage(package, file, loadOptions, progressCallback);
+            }
+            catch
+            {
+                package.Close();
+                throw;
+            }
+            return package;
+        }
+
+        private static void ReadPackage(AppVPackage package, AppVFile file, AppVLoadOptions loadOptions, AppVPackageLoadProgressCallback progressCallback)
+        {
             bool lenient = EnumFlagHelper.IsSet(loadOptions, AppVLoadOptions.LenientDecode);
             var reporter = new LoadProgressReporter(progressCallback);
-            package.Sources.PackageFile = file;
             package.Parser = VariableParser.CreateParser(package);
             package.VirtualEnvironment.Filesystem.Root = file.ReadContents(package);
             package.VirtualEnvironment.Filesystem.SetHashAlgorithm(SHA256.Create());
@@ -322,9 +342,10 @@ namespace Lorvevo.LibV.PackageFiles
                 package.LoadFilesystemMetadata(root.GetFile("FilesystemMetadata.xml"), lenient);
             if (!root.ContainsFile("AppxManifest.xml") || !package.LoadAppxManifest(root.GetFile("AppxManifest.xml"), reporter, lenient))
                 throw new AppxManifestDecodingException("The package has no readable AppxManifest.xml");
-            if (root.ContainsFile(BlockMapPartName))
+            bool metadataOnly = EnumFlagHelper.IsSet(loadOptions, AppVLoadOptions.MetadataOnly);
+            if (!metadataOnly && root.ContainsFile(BlockMapPartName))
                 package.LoadBlockMap(root.GetFile(BlockMapPartName), loadOptions);
-            if (root.ContainsFile("StreamMap.xml"))
+            if (!metadataOnly && root.ContainsFile("StreamMap.xml"))
                 package.LoadStreamMap(root.GetFile("StreamMap.xml"), lenient);
             if (root.ContainsFile("PackageHistory.xml"))
                 package.LoadPackageHistory(root.GetFile("PackageHistory.xml"), lenient);
@@ -333,7 +354,6 @@ namespace Lorvevo.LibV.PackageFiles
             package.VirtualEnvironment.Registry = registryRoot != null
                 ? new VirtualRegistry { RegistryRoot = registryRoot } : VirtualRegistry.Create(package);
             package.Parser.Refresh(null);
-            return package;
         }
     }
 }
