@@ -85,6 +85,7 @@ namespace BusinessLayer.Configurations
             try
             {
                 LoadConfiguration();
+                VALVINEX.Common.Utils.LicenseChecking.LicensingContext.TextSource = GetText;
             }
             catch (Exception ex)
             {
@@ -1595,7 +1596,13 @@ namespace BusinessLayer.Configurations
             CmeFileCreated,
             MsmChecked,
             SysTracerSnapShotCreated,
-            MstCreated
+            MstCreated,
+            // Modes the command line starts the program in.
+            Snapshot,
+            AutoCompare,
+            AutoCreateMsi,
+            SysTracer,
+            CheckMsm
         }
 
         private class TextField

@@ -1,0 +1,59 @@
+<?xml version="1.0" encoding="utf-8"?>
+<!-- The default profile: settings of package generation. A setting left out keeps its default. -->
+<Profile>
+  <BasicMSIPath>Templates\Basic.msi</BasicMSIPath>
+  <CodePage>1252</CodePage>
+  <IsCompress2InternalCab>True</IsCompress2InternalCab>
+  <IsCompress2ExternalCab>False</IsCompress2ExternalCab>
+  <IsUncompressedFiles>False</IsUncompressedFiles>
+  <IsAdministrativeImage>False</IsAdministrativeImage>
+  <IsUseMsiFileHash>True</IsUseMsiFileHash>
+  <IsCheckForAssemblies>True</IsCheckForAssemblies>
+  <CheckFileLanguageForUpdate>False</CheckFileLanguageForUpdate>
+  <ShowPersistingPercentage>False</ShowPersistingPercentage>
+  <IsFillService>True</IsFillService>
+  <IsFillVerb>True</IsFillVerb>
+  <IsFillTypeLib>True</IsFillTypeLib>
+  <IsFillOdbcDataSource>True</IsFillOdbcDataSource>
+  <IsFillMIME>True</IsFillMIME>
+  <IsFillExtension>True</IsFillExtension>
+  <IsFillClass>True</IsFillClass>
+  <IsFillAppId>True</IsFillAppId>
+  <AddActiveSetup>True</AddActiveSetup>
+  <ExcludeUserFolderFromRemoveFileTable>False</ExcludeUserFolderFromRemoveFileTable>
+  <ExcludeEmptyUserFolder>False</ExcludeEmptyUserFolder>
+  <IsCreateNewFeatureForTransform>True</IsCreateNewFeatureForTransform>
+  <IsExcludeDesktopShortcuts>False</IsExcludeDesktopShortcuts>
+  <IsExcludeQuickLaunchShortcuts>False</IsExcludeQuickLaunchShortcuts>
+  <IsExcludeUninstallShortcuts>False</IsExcludeUninstallShortcuts>
+  <UserPartFeatureName>UserPart</UserPartFeatureName>
+  <UserPartComponentName>UserPart</UserPartComponentName>
+  <UserPartX64ComponentName>UserPartX64</UserPartX64ComponentName>
+  <TransformFeaturePerMachineName>TransformPerMachine</TransformFeaturePerMachineName>
+  <TransformFeaturePerUserName>TransformPerUser</TransformFeaturePerUserName>
+  <AppSettingsPrefix>APPSET_</AppSettingsPrefix>
+  <PermissionInfFileName>permissions.inf</PermissionInfFileName>
+  <PermissionComponentName>Permissions</PermissionComponentName>
+  <PermissionCAName>VALVINEX_SetPermissions</PermissionCAName>
+  <PermissionCAPosition>BeforeInstallFinalize</PermissionCAPosition>
+  <UseIniFileGeneration>False</UseIniFileGeneration>
+  <ApplyToMsiType>Always</ApplyToMsiType>
+  <IniFileMode>Parse</IniFileMode>
+  <AdvertizingShortcuts>IsAdvertized</AdvertizingShortcuts>
+  <UnsupportedRegistryBehaviour>AddAsBinary</UnsupportedRegistryBehaviour>
+  <TransformUpdateProperties>True</TransformUpdateProperties>
+  <TransformUpdateFeatures>True</TransformUpdateFeatures>
+  <TransformUpdateUpdateFiles>True</TransformUpdateUpdateFiles>
+  <TransformUpdateAddFiles>True</TransformUpdateAddFiles>
+  <TransformUpdateAddRegistry>True</TransformUpdateAddRegistry>
+  <TransformUpdateUpdateRegistry>True</TransformUpdateUpdateRegistry>
+  <Properties>
+    <Property Name="ALLUSERS" Value="1" />
+  </Properties>
+  <ShortcutRegExps>
+    <RegExp AppliedTo="Uninstall" Incl="Exclusion" RegExp="uninst" />
+  </ShortcutRegExps>
+  <SummaryInfo>
+    <msiiSummaryInfoComments>Made with MSI Generator</msiiSummaryInfoComments>
+  </SummaryInfo>
+</Profile>
