@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Xml;
+using Lorvevo.LibV;
+using Lorvevo.LibV.Data;
+using Lorvevo.LibV.Exceptions;
+using Lorvevo.LibV.PackageFiles;
+using Xunit;
+
+namespace Lorvevo.Tests
+{
+    public class LibVTests
+    {
+        // The licence stays in force: the placeholder key 001 supplies is refused, and nothing
+        // makes or opens a package.
+        [Fact]
+        public void PlaceholderKeyIsRefusedOnCreateAndLoad()
+        {
+            LibV.LibV.SupplyLicense("LIBV-LICENSE-KEY-PLACEHOLDER");
+            Assert.Throws<LicenseException>(() => AppVPackage.Create("Tool", @"C:\Tool", false, AppVFormatVersion.Version51));
+
+            string appv = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".appv");
+            try
+            {
+                using (var stream = new FileStream(appv, FileMode.Create, FileAccess.ReadWrite))
+                    new AppVFile(stream, false).WriteContents(BuildTree(), null, AppVSaveOptions.Defaults, null);
+                Assert.Throws<LicenseException>(() => AppVPackage.Load(appv, false, AppVLoadOptions.Defaults, null));
+            }
+            finally
+            {
+                File.Delete(appv);
+            }
+        }
+
+        [Fact]
+        public void PathsAreEncodedToTokensAndDecodedBack()
+        {
+            var saved = new Dictionary<string, string>();
+            foreach (string name in new[] { "USERPROFILE", "APPDATA", "LOCALAPPDATA" })
+                saved[name] = Environment.GetEnvironmentVariable(name);
+            try
+            {
+                Environment.SetEnvironmentVariable("USERPROFILE", @"C:\Users\pat");
+                Environment.SetEnvironmentVariable("APPDATA", @"C:\Users\pat\AppData\Roaming");
+                Environment.SetEnvironmentVariable("LOCALAPPDATA", @"C:\Users\pat\AppData\Local");
+                VariableParser parser = VariableParser.CreateParser(null);
+
+                string plain = "\"C:\\Users\\pat\\AppData\\Local\\Vendor\\tool.exe\" /log C:\\Users\\pat\\notes.txt";
+                string encoded = parser.EncodeString(plain);
+                // the longest folder wins; a path that only shares a prefix (pat2) stays
+                Assert.Equal("\"[{LocalAppData}]\\Vendor\\tool.exe\" /log [{Profile}]\\notes.txt", encoded);
+                Assert.Equal(@"C:\Users\pat2\x", parser.EncodeString(@"C:\Users\pat2\x"));
+                Assert.Equal(plain, parser.DecodeString(encoded));
+                Assert.Equal(@"C:\Users\pat\AppData\Roaming\x.ini",
+                    new ParseableString(@"[{AppData}]\x.ini", true, parser, ParseContext.VirtualFilesystem).Unencoded);
+                // a token with no folder here stays as it is
+                Assert.Equal(@"[{NoSuchFolder}]\a", parser.DecodeString(@"[{NoSuchFolder}]\a"));
+            }
+            finally
+            {
+                foreach (var pair in saved)
+                    Environment.SetEnvironmentVariable(pair.Key, pair.Value);
+            }
+        }
+
+        private static readonly byte[] Big = Enumerable.Range(0, 70000).Select(i => (byte)(i * 7)).ToArray();
+        private const string Manifest = "<Package xmlns=\"http://schemas.microsoft.com/appx/2010/manifest\"><Identity Name=\"Tool\" /></Package>";
+
+        private static void AddFile(VirtualizedDirectory directory, string name, byte[] content)
+        {
+            var file = new VirtualizedFile(name, null);
+            using (Stream stream = file.GetStream(FileAccess.ReadWrite))
+                stream.Write(content, 0, content.Length);
+            directory.Add(file);
+        }
+
+        // The container's top holds the manifest; Root\VFS\ProgramFilesX86\My App holds two files.
+        private static VirtualizedDirectory BuildTree()
+        {
+            var top = new VirtualizedDirectory(null, null);
+            var app = new VirtualizedDirectory("My App", null);
+            top.Add(new VirtualizedDirectory("Root", null));
+            top.GetDirectory("Root").Add(new VirtualizedDirectory("VFS", null));
+            top.GetDirectory(@"Root\VFS").Add(new VirtualizedDirectory("ProgramFilesX86", null));
+            top.GetDirectory(@"Root\VFS\ProgramFilesX86").Add(app);
+            AddFile(app, "read me 100%.txt", Encoding.UTF8.GetBytes("hello"));
+            AddFile(app, "data.bin", Big);
+            AddFile(top, "AppxManifest.xml", Encoding.UTF8.GetBytes(Manifest));
+            return top;
+        }
+
+        private static byte[] Read(VirtualizedFile file)
+        {
+            using (Stream stream = file.GetStream(FileAccess.Read))
+            using (var copy = new MemoryStream())
+            {
+                stream.CopyTo(copy);
+                return copy.ToArray();
+            }
+        }
+
+        [Fact]
+        public void FileTreeIsSavedToContainerAndLoadedBack()
+        {
+            var stream = new MemoryStream();
+            new AppVFile(stream, false).WriteContents(BuildTree(), null, AppVSaveOptions.Defaults, null);
+
+            VirtualizedDirectory loaded = new AppVFile(stream, false).ReadContents(null);
+            VirtualizedDirectory app = loaded.GetDirectory(@"Root\VFS\ProgramFilesX86\My App");
+            Assert.Equal(new[] { "data.bin", "read me 100%.txt" }, app.Files.Select(f => f.Name).OrderBy(n => n));
+            Assert.Equal("hello", Encoding.UTF8.GetString(Read(app.GetFile("READ ME 100%.TXT"))));
+            Assert.Equal(Big, Read(app.GetFile("data.bin")));
+            Assert.Equal(Manifest, Encoding.UTF8.GetString(Read(loaded.GetFile("AppxManifest.xml"))));
+            Assert.True(loaded.ContainsFile("[Content_Types].xml"));
+
+            // the block map: one SHA-256 per 64 KiB block of each file
+            var blockMap = new XmlDocument();
+            using (Stream blockMapStream = loaded.GetFile("AppxBlockMap.xml").GetStream(FileAccess.Read))
+                blockMap.Load(blockMapStream);
+            var ns = new XmlNamespaceManager(blockMap.NameTable);
+            ns.AddNamespace("b", "http://schemas.microsoft.com/appx/2010/blockmap");
+            Assert.Equal(3, blockMap.SelectNodes("/b:BlockMap/b:File", ns).Count);
+            XmlNode big = blockMap.SelectSingleNode(@"/b:BlockMap/b:File[@Name='Root\VFS\ProgramFilesX86\My App\data.bin']", ns);
+            Assert.Equal("70000", big.Attributes["Size"].Value);
+            using (var sha = SHA256.Create())
+            {
+                Assert.Equal(new[]
+                    {
+                        Convert.ToBase64String(sha.ComputeHash(Big, 0, 65536)),
+                        Convert.ToBase64String(sha.ComputeHash(Big, 65536, Big.Length - 65536))
+                    },
+                    big.SelectNodes("b:Block", ns).Cast<XmlNode>().Select(n => n.Attributes["Hash"].Value));
+            }
+
+            // the registry tree beside it (Registry.dat itself is written through the Windows hive API)
+            VariableParser parser = VariableParser.CreateParser(null);
+            Func<string, VirtualizedRegistryKey> key = name => new VirtualizedRegistryKey((AppVPackage)null)
+            {
+                Name = new ReadOnlyParseableString(name, true, parser, ParseContext.VirtualRegistry)
+            };
+            VirtualizedRegistryKey registry = key("REGISTRY"), machine = key("MACHINE"), vendor = key("Vendor");
+            registry.Add(machine);
+            machine.Add(vendor);
+            Assert.Same(vendor, registry.GetKey("machine").GetKey("VENDOR"));
+            vendor.Name = new ReadOnlyParseableString("Vendor2", true, parser, ParseContext.VirtualRegistry);
+            Assert.False(machine.ContainsKey("vendor"));
+            Assert.Same(vendor, machine.GetKey("vendor2"));
+        }
+    }
+}
