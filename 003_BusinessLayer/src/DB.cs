@@ -348,13 +348,13 @@ namespace BusinessLayer
                 {
                     Property,
                     Directory,
-                    IniFile,
-                    RemoveFile,
-                    Shortcut,
-                    Registry,
-                    RemoveRegistry,
-                    Environment,
-                    ServiceInstall
+                    IniFile as IParseStrategy,
+                    RemoveFile as IParseStrategy,
+                    Shortcut as IParseStrategy,
+                    Registry as IParseStrategy,
+                    RemoveRegistry as IParseStrategy,
+                    Environment as IParseStrategy,
+                    ServiceInstall as IParseStrategy
                 };
 
         /// <summary>

@@ -13,7 +13,7 @@ namespace BusinessLayer.Tables
     /// True only when GetString text converts to the given code page without loss, per
     /// CodePageChecker.
     /// </summary>
-    public bool IsCorrectConvert(int codePage)
+    public virtual bool IsCorrectConvert(int codePage)
     {
       return CodePageChecker.FitCodePage(this.GetString(), codePage);
     }

@@ -492,7 +492,7 @@ namespace BusinessLayer.Tables
                     si.ShortFilenames = false;
                     // A new package code is made on every run, because each built database counts
                     // as a different package.
-                    si.PackageCode = Guid.NewGuid().ToString("B").ToUpperInvariant();
+                    si.PackageCode = System.Guid.NewGuid().ToString("B").ToUpperInvariant();
                     si.CreatingApplication = "MSI Generator";
                     si.LastSavedBy = Environment.GetEnvironmentVariable("USERNAME");
                     si.Compressed = ProfileConfiguration.CurrentProfile.IsCompress2InternalCab || ProfileConfiguration.CurrentProfile.IsCompress2ExternalCab;

@@ -22,7 +22,7 @@ namespace BusinessLayer.Tables.Core
         /// </summary>
         public bool IsRegistryKeyPath { get { return (Attributes & ComponentAttributes.Registry_KeyPath) == ComponentAttributes.Registry_KeyPath; } }
 
-        public ComponentRecord(Identifier component, Guid componentId, Identifier directory, ComponentAttributes attributes, Condition condition, Identifier keyPath)
+        public ComponentRecord(Identifier component, Guid componentId, Identifier directory, ComponentAttributes attributes, Condition condition = null, Identifier keyPath = null)
         {
             Component = component;
             ComponentId = componentId;

@@ -14,9 +14,7 @@ using DataLayer;
 using GalaSoft.MvvmLight.Messaging;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
-using MSILayer.DataHelper;
 using MsiDataModel;
-using Extensions;
 using VALVINEX.Common.Logging;
 
 namespace BusinessLayer.Tables.Core

@@ -2,9 +2,7 @@ using System;
 using BusinessLayer.Tables.Interfaces;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
-using MSILayer.DataHelper;
 using MsiDataModel;
-using Extensions;
 using VALVINEX.Common.Logging;
 
 namespace BusinessLayer.Tables.Core
@@ -12,7 +10,7 @@ namespace BusinessLayer.Tables.Core
     /// <summary>
     /// A single Property row; the name is required, but the value may be null or empty.
     /// </summary>
-    class PropertyRecord : RecordBase, BusinessLayer.Tables.Interfaces.IRecord
+    class PropertyRecord : RecordBase, BusinessLayer.Tables.IRecord
     {
         public Identifier Property
         {
@@ -68,13 +66,13 @@ namespace BusinessLayer.Tables.Core
                 new DataLayer.DataHelper.SqlConstructor {
                     Field = "Property",
                     IsKey = true,
-                    Type = MsiColumnType.Str.ToString(),
+                    Type = "Str",
                     Value = this.Property.ToString()
                 },
                 new DataLayer.DataHelper.SqlConstructor {
                     Field = "Value",
                     IsKey = false,
-                    Type = MsiColumnType.Str.ToString(),
+                    Type = "Str",
                     Value = !String.IsNullOrEmpty(this.Value) ? this.Value : " "
                 }
             };

@@ -217,7 +217,7 @@ namespace BusinessLayer.Tables.CrossTablesObjects
             {
                 // If the action is not in the base package, CA_Seq stays -1 and no sequence row is
                 // added.
-                CA_Seq = rec[1];
+                CA_Seq = rec.get_IntegerData(1);
             }
 
             view.Close();

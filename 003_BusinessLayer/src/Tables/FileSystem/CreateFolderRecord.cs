@@ -1,6 +1,6 @@
 using System;
 using DataLayer;
-using DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 using MSILayer.ColumnDataTypes;
 using VALVINEX.Common.MsiDllWrapper;
 

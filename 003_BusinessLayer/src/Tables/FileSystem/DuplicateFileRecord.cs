@@ -142,6 +142,11 @@ namespace BusinessLayer.Tables.FileSystem
         /// Only DestName is checked against the code page, because it is the one free-text column;
         /// a missing DestName is checked as an empty string.
         /// </summary>
+        public override string GetString()
+        {
+            return DestName != null ? DestName.ToString() : string.Empty;
+        }
+
         public override bool IsCorrectConvert(int codePage)
         {
             var dest = DestName != null ? DestName.ToString() : string.Empty;

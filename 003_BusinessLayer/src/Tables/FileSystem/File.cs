@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using BusinessLayer.Tables.Core.Directory;
 using BusinessLayer.Common.Configurations;
-using DirectoryInfo = BusinessLayer.Tables.Core.Directory.DirectoryInfo;
 using FileInfo = BusinessLayer.Tables.Core.Directory.FileInfo;
 using MSILayer.ColumnDataTypes;
 using Version = MSILayer.ColumnDataTypes.Version;

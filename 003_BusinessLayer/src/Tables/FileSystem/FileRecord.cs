@@ -12,6 +12,7 @@ using MsiGenerator.Configuration;
 using VALVINEX.Common.MsiDllWrapper;
 using VALVINEX.Common.Utils;
 using Version = MSILayer.ColumnDataTypes.Version;
+using FileAttributes = VALVINEX.Common.MsiDllWrapper.FileAttributes;
 
 namespace BusinessLayer.Tables.FileSystem
 {
@@ -322,7 +323,7 @@ namespace BusinessLayer.Tables.FileSystem
             var result = (FileAttributes)0;
             // A file bigger than the cab limit gets only NonCompressed, and its hidden, read-only
             // and system bits are dropped.
-            if (info.Length > GeneralConfiguration.CabMaxSize)
+            if ((ulong)info.Length > GeneralConfiguration.CabMaxSize)
             {
                 result = FileAttributes.NonCompressed;
                 return result;

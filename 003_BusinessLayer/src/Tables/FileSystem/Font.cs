@@ -84,7 +84,7 @@ namespace BusinessLayer.Tables.FileSystem
 
             // Looked up before the option check so that a missing custom FontsFolder just yields a
             // null path.
-            MachineConfiguration.MachineDirectory fontsFolder = GeneralConfiguration.DiffFileModel.MachineConfig.CustomDirectories.FirstOrDefault(
+            Utils.MachineConfiguration.MachineDirectory fontsFolder = GeneralConfiguration.DiffFileModel.MachineConfig.CustomDirectories.FirstOrDefault(
                 directory => directory.DirId == "FontsFolder");
             // This early return skips the completed performance log, so the start tag has no
             // matching end tag.

@@ -123,6 +123,17 @@ namespace BusinessLayer.Tables.FileSystem
             _makeCabResult = _makeCabAction.BeginInvoke(null, null);
         }
 
+        /// <summary>
+        /// Blocks while a cabinet build started by StartCreateCab is still running.
+        /// </summary>
+        public void WaitCabsReady()
+        {
+            if (_makeCabResult != null && !_makeCabResult.IsCompleted)
+            {
+                _makeCabResult.AsyncWaitHandle.WaitOne();
+            }
+        }
+
         public void Parse(MsiParsed msi)
         {
             MsiTable media = msi.Msi.GetTable("media");

@@ -161,6 +161,11 @@ namespace BusinessLayer.Tables.FileSystem
         /// Source and destination names are joined and checked in one call; a null SourceName
         /// becomes empty in the concatenation.
         /// </summary>
+        public override string GetString()
+        {
+            return SourceName + (DestName != null ? DestName.ToString() : string.Empty);
+        }
+
         public override bool IsCorrectConvert(int codePage)
         {
             var source = SourceName;

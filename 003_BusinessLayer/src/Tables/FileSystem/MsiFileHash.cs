@@ -1,6 +1,7 @@
 namespace BusinessLayer.Tables.FileSystem
 {
     using System;
+    using BusinessLayer.Tables.Interfaces;
     using System.Collections.Generic;
     using System.Runtime.InteropServices;
     using BusinessLayer.MsiParser;

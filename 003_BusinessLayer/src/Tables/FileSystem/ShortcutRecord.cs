@@ -1,6 +1,6 @@
 using System;
 using DataLayer;
-using DataLayer.DataHelper;
+using static DataLayer.DataHelper;
 using MSILayer.ColumnDataTypes;
 using VALVINEX.Common.MsiDllWrapper;
 using Shortcut = MSILayer.ColumnDataTypes.Shortcut;
@@ -26,7 +26,7 @@ namespace BusinessLayer.Tables.FileSystem
 
         public Identifier Component { get; set; }
 
-        public Shortcut Target { get; set; }
+        public MSILayer.ColumnDataTypes.Shortcut Target { get; set; }
 
         public Formatted Arguments { get; set; }
 
@@ -46,7 +46,7 @@ namespace BusinessLayer.Tables.FileSystem
         #endregion
 
         #region Constructors
-        public ShortcutRecord(Identifier shortcut, Identifier directory, Filename name, Identifier component, Shortcut target,
+        public ShortcutRecord(Identifier shortcut, Identifier directory, Filename name, Identifier component, MSILayer.ColumnDataTypes.Shortcut target,
             Formatted arguments, string description, int? hotkey, Identifier icon, int? iconIndex, ShortCutShowCmd? showCmd,
             Identifier wkDir, bool isAdv)
         {

@@ -6,8 +6,6 @@ using static System.Environment;
 using System.Linq;
 using System;
 using System.Xml.Linq;
-using BusinessLayer.Utils.Path_Convertor;
-using BusinessLayer.Utils.Version_Resource;
 using ZetaLongPaths;
 
 namespace BusinessLayer.Tables.Core.Directory

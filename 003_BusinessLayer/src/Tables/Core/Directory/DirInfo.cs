@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using ZetaLongPaths;
 using BusinessLayer.Utils;
-using BusinessLayer.Utils.GuidGenerator;
 using BusinessLayer.Tables.FileSystem;
 using MSILayer.ColumnDataTypes;
 

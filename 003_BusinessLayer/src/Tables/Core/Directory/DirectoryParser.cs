@@ -1,4 +1,3 @@
-using BusinessLayer.Common.Globalization;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Configurations;
@@ -762,23 +761,23 @@ namespace BusinessLayer.Tables.Core.Directory
                     {
                         case "HKEY_LOCAL_MACHINE":
                         case "HKLM":
-                            baseKey = Registry.LocalMachine;
+                            baseKey = Microsoft.Win32.Registry.LocalMachine;
                             break;
 
                         case "HKEY_CURRENT_USER":
                         case "HKCU":
-                            baseKey = Registry.CurrentUser;
+                            baseKey = Microsoft.Win32.Registry.CurrentUser;
                             break;
 
                         case "HKEY_CLASSES_ROOT":
                         case "HKCR":
-                            baseKey = Registry.ClassesRoot;
+                            baseKey = Microsoft.Win32.Registry.ClassesRoot;
                             break;
 
                         // HKEY_USERS has no short alias here. An unknown hive returns the path as
                         // resolved so far.
                         case "HKEY_USERS":
-                            baseKey = Registry.Users;
+                            baseKey = Microsoft.Win32.Registry.Users;
                             break;
 
                         default:

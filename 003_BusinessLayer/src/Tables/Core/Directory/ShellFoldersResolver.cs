@@ -77,7 +77,7 @@ namespace BusinessLayer.Tables.Core.Directory
       if (!_lmShellFolders.ContainsKey(folder)) return string.Empty;
 
       var shellFoldersPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders";
-      string result = (string)Registry.GetValue(shellFoldersPath, _lmShellFolders[folder], null);
+      string result = (string)Microsoft.Win32.Registry.GetValue(shellFoldersPath, _lmShellFolders[folder], null);
 
       // The real prefix is swapped back for the variable form, for example C:\ProgramData\Start
       // Menu with %ALLUSERSPROFILE% becomes %ALLUSERSPROFILE%\Start Menu.
@@ -104,7 +104,7 @@ namespace BusinessLayer.Tables.Core.Directory
       if (!_cuShellFolders.ContainsKey(folder)) return string.Empty;
 
       var shellFoldersPath = @"HKEY_CURRENT_USER\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders";
-      string result = (string)Registry.GetValue(shellFoldersPath, _cuShellFolders[folder], null);
+      string result = (string)Microsoft.Win32.Registry.GetValue(shellFoldersPath, _cuShellFolders[folder], null);
 
       string prefix = parentDirectory == @"%WINDIR%" ? _winDir : Environment.GetEnvironmentVariable(parentDirectory.Trim(new char[] { '%' }));
       // Same substitution as the machine version, using the user profile by default.

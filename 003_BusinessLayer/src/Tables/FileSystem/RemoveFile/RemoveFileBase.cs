@@ -7,15 +7,8 @@ using System.Windows;
 using System.Xml.Linq;
 
 using BusinessLayer.Configurations;
-using BusinessLayer.Exceptions;
 using BusinessLayer.Tables.Core.Directory;
-using BusinessLayer.Tables.FileSystem.File;
-using BusinessLayer.Tables.FileSystem.RemoveFolder;
-using BusinessLayer.Tables.FileSystem.XmlFileTable;
-using BusinessLayer.Utilities;
-using BusinessLayer.XmlProcessing.ConfigModels;
-using BusinessLayer.XmlProcessing.PostImportModels;
-using BusinessLayer.XmlProcessing.StandardizerModels;
+using static BusinessLayer.Tables.FileSystem.File;
 
 using DataLayer;
 using static DataLayer.DataHelper;
@@ -26,7 +19,6 @@ using VALVINEX.Common.MsiDllWrapper;
 
 namespace BusinessLayer.Tables.FileSystem.RemoveFile
 {
-    using static BusinessLayer.Tables.XmlUtilities;
 
     /// <inheritdoc />
     /// <summary>

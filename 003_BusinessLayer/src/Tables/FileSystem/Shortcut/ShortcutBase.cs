@@ -149,7 +149,7 @@ dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().C
                     {
                         if (icon == null)
                         {
-                            if (!string.IsNullOrEmpty(shortcutInfo.ExtraxtedIconPath) && File.Exists(shortcutInfo.ExtraxtedIconPath))
+                            if (!string.IsNullOrEmpty(shortcutInfo.ExtraxtedIconPath) && System.IO.File.Exists(shortcutInfo.ExtraxtedIconPath))
                             {
                                 iconId1 = DB.Icon.AddRecord(shortcutInfo.ExtraxtedIconPath);
                                 // A standalone .ico holds one image, so the index into the source

@@ -5,11 +5,8 @@ using System.Linq;
 using System.Xml.Linq;
 using System.Xml.Schema;
 using VALVINEX.Common.Logging;
-using VALVINEX.Common.Utils.Security;
-using BusinessLayer.Managers;
 using MsiDataModel;
 using BusinessLayer.DiffModel;
-using VALVINEX.InstallerInfo;
 using System.Text.RegularExpressions;
 using BusinessLayer.Common.Events;
 using BusinessLayer.Common.Messaging;
@@ -18,28 +15,23 @@ using BusinessLayer.Utils;
 using DataLayer;
 using VALVINEX.Common.MsiDllWrapper;
 using System.Collections.Generic;
-using BusinessLayer.Utils.AssemblyParsing;
-using BusinessLayer.Info;
 using BusinessLayer.Tables.FileSystem;
 using BusinessLayer.Tables.Misc;
 using BusinessLayer.Common;
 using BusinessLayer.Common.Utils;
-using BusinessLayer.Entities;
 using BusinessLayer.Tables.Interfaces;
 using BusinessLayer.Tables.FileSystem.IniFile;
 using MSILayer;
 using MSILayer.ColumnDataTypes;
 using ZetaLongPaths;
-using VALVINEX.InstallerInfo.Enumerations;
 using GalaSoft.MvvmLight.Messaging;
 using BusinessLayer.MsiParser;
 using System.Collections;
-using BusinessLayer.Tables.Core.MsiTable;
 using BusinessLayer.Tables.Core.Directory.CustomDirParsing;
 
 namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
 {
-  internal abstract class DirectoryBase : IdentifierTable<DirectoryRecord>, IDirectoryParseStrategy
+  internal abstract class DirectoryBase : IdentifierTable<DirectoryRecord>, IDirectoryParseStrategy, IParseMsiStrategy
   {
     #region Data members
 
@@ -527,10 +519,10 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
                 }
                 IEnumerable<DictionaryHolder.PreDefinedDirectories> specParent =
                   DictionaryHolder.Predefinded.Where(dir => dir.Directory.ToLower().CompareTo(s1.ToLower()) == 0);
-                var parent = new DirectoryRecord(new Identifier(specParent.FirstOrDefault().Directory),
+                var parentRecord = new DirectoryRecord(new Identifier(specParent.FirstOrDefault().Directory),
                                                  new Identifier(specParent.FirstOrDefault().DirectoryParent),
                                                  new DefaultDir(specParent.FirstOrDefault().DefaultDir));
-                this[new Identifier(specParent.FirstOrDefault().Directory)] = parent;
+                this[new Identifier(specParent.FirstOrDefault().Directory)] = parentRecord;
                 if (Keys.Contains(new Identifier(specParent.FirstOrDefault().DirectoryParent)))
                 {
                   exit = true;
@@ -606,10 +598,10 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
           }
           IEnumerable<DictionaryHolder.PreDefinedDirectories> specParent =
             DictionaryHolder.Predefinded.Where(dir => dir.Directory.ToLower().CompareTo(s1.ToLower()) == 0);
-          var parent = new DirectoryRecord(new Identifier(specParent.FirstOrDefault().Directory),
+          var parentRecord = new DirectoryRecord(new Identifier(specParent.FirstOrDefault().Directory),
                                            new Identifier(specParent.FirstOrDefault().DirectoryParent),
                                            new DefaultDir(specParent.FirstOrDefault().DefaultDir));
-          this[new Identifier(specParent.FirstOrDefault().Directory)] = parent;
+          this[new Identifier(specParent.FirstOrDefault().Directory)] = parentRecord;
           if (Keys.Contains(new Identifier(specParent.FirstOrDefault().DirectoryParent)))
           {
             exit = true;
@@ -696,7 +688,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
                                                  curDir.GetComplexDirectoryName(Identifier.TARGETDIR)));
 
             DB.CustomAction.AddRecord("CA_Set_" + curDir,
-                                      CustomActionTypes.msidbCustomActionTypeProperty, new Identifier(curDir),
+                                      (int)(CustomActionType.msidbCustomActionTypeProperty | CustomActionType.msidbCustomActionTypeTextData), new Identifier(curDir),
                                       '[' + curDir + ']');
 
             // The drive-setting action goes into the first free sequence slot after CostFinalize.
@@ -918,7 +910,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
       }
     }
 
-    public static void IsUserPart(string directoryId, bool perUser, IEnumerable<FileInfo> files)
+    public static void IsUserPart(string directoryId, bool perUser, IEnumerable<FileInfo> files = null)
     {
       string uniqueKey = directoryId;
       if (perUser)
@@ -1345,7 +1337,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
       // Per-user directories get only PerUser, replacing Permanent and NeverOverwrite.
       // SharedDllRefCount is kept in both cases.
       if (IsPerUser(dirId))
-        uAttribute = ComponentAttributes.PerUser;
+        uAttribute = ComponentAttributes.LocalOnly;
       else
       {
         if ((attr & (int)ComponentAttributes.Permanent) == (int)ComponentAttributes.Permanent)

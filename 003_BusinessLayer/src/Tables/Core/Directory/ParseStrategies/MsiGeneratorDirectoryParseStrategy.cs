@@ -23,7 +23,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
 
         protected override void OnParse(XDocument document)
         {
-            Logger.Log(LogLevel.Perfomance, Constants.PerfomanceTag.GetStartTag("[ParseDirectoriesAndFiles]"));
+            Logger.Log(LogLevel.Perfomance, Common.Constants.PerfomanceTag.GetStartTag("[ParseDirectoriesAndFiles]"));
 
             Stopwatch sw = new Stopwatch();
             sw.Start();
@@ -92,7 +92,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
                              ShortDirName = a.dir.Attribute("ShortDirName") == null ? "" : a.dir.Attribute("ShortDirName").Value,
                              PropertyName = a.dir.Attribute("PropertyName") == null ? "" : a.dir.Attribute("PropertyName").Value,
                              PropertyValue = a.dir.Attribute("PropertyValue") == null ? "" : a.dir.Attribute("PropertyValue").Value,
-                             CompAttr = (Constants.COMPONENT_ATTRIBUTES)(Convert.ToInt16(a.dir.Attribute("CompAttr") == null ? "0" : a.dir.Attribute("CompAttr").Value)),
+                             CompAttr = (int)(Convert.ToInt16(a.dir.Attribute("CompAttr") == null ? "0" : a.dir.Attribute("CompAttr").Value)),
                              DirCustomAction = new CustomActionStruct
                                                    {
                                                        Action = a.dir.Attribute("CA_Action") == null ? "" : a.dir.Attribute("CA_Action").Value,
@@ -220,7 +220,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
                                     ShortDirName = dir.Attribute("ShortDirName") == null ? "" : dir.Attribute("ShortDirName").Value,
                                     PropertyName = dir.Attribute("PropertyName") == null ? "" : dir.Attribute("PropertyName").Value,
                                     PropertyValue = dir.Attribute("PropertyValue") == null ? "" : dir.Attribute("PropertyValue").Value,
-                                    CompAttr = (Constants.COMPONENT_ATTRIBUTES)(Convert.ToInt16(dir.Attribute("CompAttr") == null ? "0" : dir.Attribute("CompAttr").Value)),
+                                    CompAttr = (int)(Convert.ToInt16(dir.Attribute("CompAttr") == null ? "0" : dir.Attribute("CompAttr").Value)),
                                     DirCustomAction = new CustomActionStruct
                                                           {
                                                               Action = dir.Attribute("CA_Action") == null ? "" : dir.Attribute("CA_Action").Value,
@@ -333,7 +333,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
             RemoveRedundantDirs(xDirs);
 
             sw.Stop();
-            Logger.Log(LogLevel.Perfomance, Constants.PerfomanceTag.GetCompletedTag("[ParseDirectoriesAndFiles]", sw.Elapsed));
+            Logger.Log(LogLevel.Perfomance, Common.Constants.PerfomanceTag.GetCompletedTag("[ParseDirectoriesAndFiles]", sw.Elapsed));
         }
 
         /// <summary>
@@ -347,7 +347,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
         {
             foreach (var dir in dirs.Where(d => d.IsMsiDir))
             {
-                var parents = new List<DataLayer.DirectoryDB.DirectoryRecord>();
+                var parents = new List<DirectoryRecord>();
                 var path = dir.Path;
                 while (true)
                 {

@@ -168,9 +168,9 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
 
                         Identifier folder;
                         csp.SuppressCrossReferences = true;
-                        // Cross references and modularization are suppressed while formatting.
+                        // Cross references are suppressed while formatting.
                         // folder is set when the text resolves to a folder reference.
-                        arguments = csp.ParseString(arguments, null, false, out folder, suppressModularization: true);
+                        arguments = csp.ParseString(arguments, null, false, out folder, isRegMultiString: false);
                         // File-key references of the form [# are rewritten only when a folder was
                         // resolved.
                         if ((arguments.Contains("[#")) && (folder != null))
