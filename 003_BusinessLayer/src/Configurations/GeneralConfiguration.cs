@@ -72,12 +72,11 @@ namespace BusinessLayer.Configurations
             }
             catch
             {
-                // This fallback already ends in "MSI Generator", and PerUserPackage appends it
-                // again. The registry path does not include it.
+                // Like the registry path, the fallback is the Documents folder itself;
+                // PerUserPackage appends "MSI Generator".
                 DocumentsFolder = ZlpPathHelper.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                    "Documents",
-                    "MSI Generator");
+                    "Documents");
             }
 
             textFields = new List<TextField>();

@@ -138,7 +138,8 @@ namespace BusinessLayer.Common.AppX.Manifest
                 var document = new XmlDocument();
                 return (Capability ?? new Capability[0]).OrderBy(capability => CapabilityNames.GetCapabilityElement(capability.Name)).Select(capability =>
                 {
-                    XmlElement element = document.CreateElement("Capability", CapabilityNames.GetNamespace(capability.Name));
+                    string ns = CapabilityNames.GetNamespace(capability.Name);
+                    XmlElement element = document.CreateElement(ns == ManifestNamespaces.Foundation ? string.Empty : CapabilityNames.GetPrefix(ns), "Capability", ns);
                     element.SetAttribute("Name", capability.Name);
                     return element;
                 }).ToArray();
@@ -186,6 +187,11 @@ namespace BusinessLayer.Common.AppX.Manifest
             }
 
             return UapCapabilities.Contains(name) ? CapabilityElement.Uap : CapabilityElement.Rescap;
+        }
+
+        public static string GetPrefix(string ns)
+        {
+            return ns == ManifestNamespaces.Uap ? "uap" : "rescap";
         }
 
         public static string GetNamespace(string name)

@@ -28,6 +28,7 @@ namespace BusinessLayer.Common.Utils
             writer.WriteString(text);
         }
 
+        public override void Close() => writer.Close();
         public override void Flush() => writer.Flush();
         public override string LookupPrefix(string ns) => writer.LookupPrefix(ns);
         public override void WriteBase64(byte[] buffer, int index, int count) => writer.WriteBase64(buffer, index, count);
