@@ -56,7 +56,25 @@ namespace Lorvevo.LibV
 
         private readonly AppVPackage package;
         private readonly List<KeyValuePair<string, ResolvedFolderPath>> variables = new List<KeyValuePair<string, ResolvedFolderPath>>();
-        private readonly List<KeyValuePair<string, string>> resolved = new List<KeyValuePair<string, string>>();
+        private readonly List<ResolvedToken> resolved = new List<ResolvedToken>();
+
+        /// <summary>A token with the path it stands for here and the patterns that find either in a text.</summary>
+        private sealed class ResolvedToken
+        {
+            internal readonly string Token, Path;
+            internal readonly Regex PathPattern, TokenPattern;
+
+            internal ResolvedToken(string token, string path)
+            {
+                Token = token;
+                Path = path;
+                if (path == null)
+                    return;
+                // a path matches where the next character does not continue a name (C:\Users\pat, not C:\Users\pat2)
+                PathPattern = new Regex(Regex.Escape(path) + @"(?=$|[^\w.])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                TokenPattern = new Regex(Regex.Escape(token), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            }
+        }
 
         private VariableParser(AppVPackage package)
         {
@@ -108,7 +126,7 @@ namespace Lorvevo.LibV
             }
             resolved.Clear();
             foreach (var variable in variables)
-                resolved.Add(new KeyValuePair<string, string>(variable.Key, Resolve(variable.Value)));
+                resolved.Add(new ResolvedToken(variable.Key, Resolve(variable.Value)));
             ApplyPackageStructure(packageRootPath);
         }
 
@@ -127,7 +145,7 @@ namespace Lorvevo.LibV
             if (string.IsNullOrEmpty(packageRootPath))
                 return;
             variables[0].Value.FullPath = packageRootPath.TrimEnd('\\');
-            resolved[0] = new KeyValuePair<string, string>(variables[0].Key, Resolve(variables[0].Value));
+            resolved[0] = new ResolvedToken(variables[0].Key, Resolve(variables[0].Value));
         }
 
         /// <summary>
@@ -157,19 +175,19 @@ namespace Lorvevo.LibV
             get
             {
                 var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (var pair in Resolved(ParseContext.VirtualFilesystem))
-                    result[pair.Key] = pair.Value;
+                foreach (var token in Resolved(ParseContext.VirtualFilesystem))
+                    result[token.Token] = token.Path;
                 return result;
             }
         }
 
         /// <summary>The tokens that resolve here, with their paths; the user SID only in the registry.</summary>
-        private List<KeyValuePair<string, string>> Resolved(ParseContext context)
+        private List<ResolvedToken> Resolved(ParseContext context)
         {
-            var result = new List<KeyValuePair<string, string>>(resolved.Count);
-            foreach (var pair in resolved)
-                if (pair.Value != null && (pair.Key != "[{AppVCurrentUserSID}]" || context == ParseContext.VirtualRegistry))
-                    result.Add(pair);
+            var result = new List<ResolvedToken>(resolved.Count);
+            foreach (var token in resolved)
+                if (token.Path != null && (token.Token != "[{AppVCurrentUserSID}]" || context == ParseContext.VirtualRegistry))
+                    result.Add(token);
             return result;
         }
 
@@ -182,14 +200,11 @@ namespace Lorvevo.LibV
                 return unencoded;
             var candidates = Resolved(context);
             // stable sort: longest path first, list order between equal paths
-            var ordered = new List<KeyValuePair<string, string>>(candidates);
-            ordered.Sort((a, b) => b.Value.Length != a.Value.Length ? b.Value.Length.CompareTo(a.Value.Length) : candidates.IndexOf(a).CompareTo(candidates.IndexOf(b)));
+            var ordered = new List<ResolvedToken>(candidates);
+            ordered.Sort((a, b) => b.Path.Length != a.Path.Length ? b.Path.Length.CompareTo(a.Path.Length) : candidates.IndexOf(a).CompareTo(candidates.IndexOf(b)));
             string result = unencoded;
-            foreach (var pair in ordered)
-            {
-                result = Regex.Replace(result, Regex.Escape(pair.Value) + @"(?=$|[^\w.])", pair.Key.Replace("$", "$$"),
-                    RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-            }
+            foreach (var token in ordered)
+                result = token.PathPattern.Replace(result, token.Token.Replace("$", "$$"));
             return result;
         }
 
@@ -202,11 +217,10 @@ namespace Lorvevo.LibV
             if (string.IsNullOrEmpty(encoded) || encoded.IndexOf("[{", StringComparison.Ordinal) < 0)
                 return encoded;
             string result = encoded;
-            foreach (var pair in Resolved(context))
+            foreach (var token in Resolved(context))
             {
-                if (result.IndexOf(pair.Key, StringComparison.OrdinalIgnoreCase) >= 0)
-                    result = Regex.Replace(result, Regex.Escape(pair.Key), pair.Value.Replace("$", "$$"),
-                        RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+                if (result.IndexOf(token.Token, StringComparison.OrdinalIgnoreCase) >= 0)
+                    result = token.TokenPattern.Replace(result, token.Path.Replace("$", "$$"));
             }
             return result;
         }
