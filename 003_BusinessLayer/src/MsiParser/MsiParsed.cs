@@ -295,12 +295,12 @@ namespace BusinessLayer.MsiParser
             // ascending, and just the action names are passed on; negative or non-numeric
             // sequences count as unscheduled.
             var sortedRows =
-                    instExeSeq.Rows.Select(row => new { row, isNum = Int32.TryParse(row["Sequence"].ToString(), out temp) })
+                    instExeSeq.Rows.Select(row => new { row, isNum = Int32.TryParse(Convert.ToString(row["Sequence"]), out temp) })
                                         .Where(a => a.isNum)
                                         .Select(a => new { sn = a, sequence = temp })
                                         .Where(a => a.sequence >= 0) // Action must be scheduled
                                         .OrderBy(a => a.sequence)
-                                        .Select(a => new { action = a, actionName = a.sn.row["Action"].ToString() })
+                                        .Select(a => new { action = a, actionName = Convert.ToString(a.sn.row["Action"]) })
                                         .Select(a => a.actionName);
 
             List<ResolvedCustomAction> resolvedActions = new List<ResolvedCustomAction>();
@@ -348,9 +348,9 @@ namespace BusinessLayer.MsiParser
                 }
                 else if (customAction != null)
                 {
-                    var result = customAction.Rows.FirstOrDefault(msiRow => msiRow["Action"].ToString() == action);
+                    var result = customAction.Rows.FirstOrDefault(msiRow => Convert.ToString(msiRow["Action"]) == action);
                     int type;
-                    if (result != null && Int32.TryParse(result["Type"].ToString(), out type))
+                    if (result != null && Int32.TryParse(Convert.ToString(result["Type"]), out type))
                     {
                         // Type 35 sets no bit that 51 lacks (35 = 0x23, 51 = 0x33), so any type
                         // matching 51 also matches 35; testing 51 first keeps property-setting
@@ -360,8 +360,8 @@ namespace BusinessLayer.MsiParser
                             resolvedActions.Add(new ResolvedCustomAction
                             {
                                 Name = action,
-                                Source = result["Source"].ToString(),
-                                Target = result["Target"].ToString(),
+                                Source = Convert.ToString(result["Source"]),
+                                Target = Convert.ToString(result["Target"]),
                                 Type = CustomActionType.SetProperty
                             });
                         }
@@ -370,8 +370,8 @@ namespace BusinessLayer.MsiParser
                             resolvedActions.Add(new ResolvedCustomAction
                             {
                                 Name = action,
-                                Source = result["Source"].ToString(),
-                                Target = result["Target"].ToString(),
+                                Source = Convert.ToString(result["Source"]),
+                                Target = Convert.ToString(result["Target"]),
                                 Type = CustomActionType.SetDirectory
                             });
                         }
@@ -491,7 +491,7 @@ namespace BusinessLayer.MsiParser
             }
             foreach (MsiRow row in table.Rows)
             {
-                Formatter.SetProp(row["Property"].ToString(), row["Value"].ToString());
+                Formatter.SetProp(Convert.ToString(row["Property"]), Convert.ToString(row["Value"]));
             }
         }
 
@@ -511,7 +511,7 @@ namespace BusinessLayer.MsiParser
                 return;
             }
 
-            MsiRow rootItem = linkedRows.FirstOrDefault(row => row["Directory"].ToString() == "TARGETDIR");
+            MsiRow rootItem = linkedRows.FirstOrDefault(row => Convert.ToString(row["Directory"]) == "TARGETDIR");
             if (rootItem == null)
             {
                 return; //MSI is corrupt, it doesn't have a TARGETDIR, return
@@ -559,8 +559,8 @@ namespace BusinessLayer.MsiParser
                 LinkedListNode<MsiRow> rowNode = linkedRows.First;
                 while (rowNode != null)
                 {
-                    string dirId = rowNode.Value["Directory"].ToString();
-                    string parentDirId = rowNode.Value["Directory_Parent"].ToString();
+                    string dirId = Convert.ToString(rowNode.Value["Directory"]);
+                    string parentDirId = Convert.ToString(rowNode.Value["Directory_Parent"]);
 
                     MsiDirectory parent = ParsedDirectories.FirstOrDefault(dir => dir.Id == parentDirId);
                     if (parent == null)
@@ -572,7 +572,7 @@ namespace BusinessLayer.MsiParser
                     }
 
                     //parent was found, create MsiDirectory and keep a reference to it
-                    MsiDirectory currentDirectory = new MsiDirectory(dirId, parent, (MsiDirectoryName) rowNode.Value["DefaultDir"].ToString(), this, machineConfig);
+                    MsiDirectory currentDirectory = new MsiDirectory(dirId, parent, (MsiDirectoryName) Convert.ToString(rowNode.Value["DefaultDir"]), this, machineConfig);
 
                     ParsedDirectories.Add(currentDirectory);
 
@@ -603,7 +603,7 @@ namespace BusinessLayer.MsiParser
                             continue;
                         }
 
-                        var dirname = new MsiDirectoryName(rowNode.Value["DefaultDir"].ToString());
+                        var dirname = new MsiDirectoryName(Convert.ToString(rowNode.Value["DefaultDir"]));
                         string currpath = Formatter.GetProp(parentDirId);
                         // A DefaultDir of "." means the directory shares its parent's path, so
                         // nothing is appended.
@@ -664,17 +664,17 @@ namespace BusinessLayer.MsiParser
 
             foreach (MsiRow row in msiTable.Rows)
             {
-                string iniFile = row["IniFile"].ToString();
-                string fileName = row["FileName"].ToString();
-                string dirProperty = row["DirProperty"].ToString();
-                string section = row["Section"].ToString();
-                string key = row["Key"].ToString();
-                string value = row["Value"].ToString();
+                string iniFile = Convert.ToString(row["IniFile"]);
+                string fileName = Convert.ToString(row["FileName"]);
+                string dirProperty = Convert.ToString(row["DirProperty"]);
+                string section = Convert.ToString(row["Section"]);
+                string key = Convert.ToString(row["Key"]);
+                string value = Convert.ToString(row["Value"]);
                 int action;
-                Int32.TryParse(row["Action"].ToString(), out action);
+                Int32.TryParse(Convert.ToString(row["Action"]), out action);
                 //0 = create, 1 = create ex, 2 = add line, 3 = remove line
 
-                string component = row["Component_"].ToString();
+                string component = Convert.ToString(row["Component_"]);
 
                 iniFiles.Add(new MsiIniFileItem
                 {
@@ -702,9 +702,9 @@ namespace BusinessLayer.MsiParser
             foreach (MsiRow row in Msi.GetTable("component").Rows)
             {
                 uint attributes = 0;
-                uint.TryParse(row["Attributes"].ToString(), out attributes);
-                Components.Add(new MsiComponentItem(row["Component"].ToString(), row["ComponentId"].ToString(),
-                                                    row["Directory_"].ToString(), attributes, row["KeyPath"].ToString()));
+                uint.TryParse(Convert.ToString(row["Attributes"]), out attributes);
+                Components.Add(new MsiComponentItem(Convert.ToString(row["Component"]), Convert.ToString(row["ComponentId"]),
+                                                    Convert.ToString(row["Directory_"]), attributes, Convert.ToString(row["KeyPath"])));
             }
         }
 
@@ -718,7 +718,7 @@ namespace BusinessLayer.MsiParser
                 // A file without a component looks up a directory with an empty id, so in practice
                 // it is added only if such a directory exists.
                 string compDirId = String.Empty;
-                string component = row["Component_"].ToString();
+                string component = Convert.ToString(row["Component_"]);
                 if (!String.IsNullOrEmpty(component))
                 {
                     MsiComponentItem compObj = Components.FirstOrDefault(item => item.Name == component);
@@ -735,16 +735,16 @@ namespace BusinessLayer.MsiParser
                 // Files whose component points to a directory that was never parsed are skipped.
                 if (directory != null)
                 {
-                    string fileId = row["File"].ToString();
-                    string fileName = row["FileName"].ToString();
+                    string fileId = Convert.ToString(row["File"]);
+                    string fileName = Convert.ToString(row["FileName"]);
                     uint fileSize = 0;
-                    uint.TryParse(row["FileSize"].ToString(), out fileSize);
+                    uint.TryParse(Convert.ToString(row["FileSize"]), out fileSize);
 
-                    var version = (MsiFileVersion) row["Version"].ToString();
+                    var version = (MsiFileVersion) Convert.ToString(row["Version"]);
 
-                    string language = row["Language"].ToString();
+                    string language = Convert.ToString(row["Language"]);
                     uint attributes = 0;
-                    uint.TryParse(row["Attributes"].ToString(), out attributes);
+                    uint.TryParse(Convert.ToString(row["Attributes"]), out attributes);
 
                     filesList.Add(new MsiFileItem(fileId, component, directory, fileName, fileSize, (string) version, language,
                                                   attributes));
@@ -764,7 +764,7 @@ namespace BusinessLayer.MsiParser
             {
                 foreach (MsiRow msiRow in registryTable.Rows)
                 {
-                    string name = msiRow["Name"].ToString();
+                    string name = Convert.ToString(msiRow["Name"]);
                     switch (name)
                     {
                         // "-" as a name marks an entry this package removes, so it is not reported
@@ -781,14 +781,14 @@ namespace BusinessLayer.MsiParser
                             break;
                     }
 
-                    string component = msiRow["Component_"].ToString();
-                    string regId = msiRow["Registry"].ToString();
+                    string component = Convert.ToString(msiRow["Component_"]);
+                    string regId = Convert.ToString(msiRow["Registry"]);
                     RegistryRoots root = RegistryRoots.msidbRegistryRootNone;
                     // An unparsable root keeps RegistryRoots.msidbRegistryRootNone, since Enum.TryParse sets the
                     // default on failure.
-                    Enum.TryParse(msiRow["Root"].ToString(), out root);
-                    string key = msiRow["Key"].ToString();
-                    string value = msiRow["Value"].ToString();
+                    Enum.TryParse(Convert.ToString(msiRow["Root"]), out root);
+                    string key = Convert.ToString(msiRow["Key"]);
+                    string value = Convert.ToString(msiRow["Value"]);
 
                     regList.Add(new MsiRegistryItem(regId, root, key, name, value, component));
                 }
@@ -818,9 +818,9 @@ namespace BusinessLayer.MsiParser
 
             foreach (MsiRow row in table.Rows)
             {
-                string contentType = row["ContentType"].ToString();
-                string extension = row["Extension_"].ToString();
-                string CLSID = row["CLSID"].ToString();
+                string contentType = Convert.ToString(row["ContentType"]);
+                string extension = Convert.ToString(row["Extension_"]);
+                string CLSID = Convert.ToString(row["CLSID"]);
 
                 if (String.IsNullOrEmpty(contentType) || String.IsNullOrEmpty(extension))
                 {
@@ -830,11 +830,11 @@ namespace BusinessLayer.MsiParser
 
                 // A MIME row with no matching extension row, or one with no component, gets an
                 // empty component id.
-                var rowExtension = tableExt.Rows.FirstOrDefault(_row => _row["Extension"].ToString().Equals(extension));
+                var rowExtension = tableExt.Rows.FirstOrDefault(_row => Convert.ToString(_row["Extension"]).Equals(extension));
                 if (rowExtension != null &&
-                    !String.IsNullOrEmpty(rowExtension["Component_"].ToString()))
+                    !String.IsNullOrEmpty(Convert.ToString(rowExtension["Component_"])))
                 {
-                    componentId = rowExtension["Component_"].ToString();
+                    componentId = Convert.ToString(rowExtension["Component_"]);
                 }
 
                 var registryOrigin = new MsiRegistryOrigin(RegistrySourceType.MIMETable, new string[] { contentType });
@@ -864,13 +864,13 @@ namespace BusinessLayer.MsiParser
 
             foreach (MsiRow row in table.Rows)
             {
-                string AppID = row["AppId"].ToString();
-                string RemoteServerName = row["RemoteServerName"].ToString();
-                string LocalService = row["LocalService"].ToString();
-                string ServiceParameters = row["ServiceParameters"].ToString();
-                string DllSurrogate = row["DllSurrogate"].ToString();
-                string ActivateAtStorage = row["ActivateAtStorage"].ToString();
-                string RunAsInteractiveUser = row["RunAsInteractiveUser"].ToString();
+                string AppID = Convert.ToString(row["AppId"]);
+                string RemoteServerName = Convert.ToString(row["RemoteServerName"]);
+                string LocalService = Convert.ToString(row["LocalService"]);
+                string ServiceParameters = Convert.ToString(row["ServiceParameters"]);
+                string DllSurrogate = Convert.ToString(row["DllSurrogate"]);
+                string ActivateAtStorage = Convert.ToString(row["ActivateAtStorage"]);
+                string RunAsInteractiveUser = Convert.ToString(row["RunAsInteractiveUser"]);
                 var ComponentId = String.Empty;
 
                 var registryOrigin = new MsiRegistryOrigin(RegistrySourceType.ClassTable, new string[] { AppID });
@@ -893,13 +893,13 @@ namespace BusinessLayer.MsiParser
 
             foreach (MsiRow row in table.Rows)
             {
-                string CLSID = row["CLSID"].ToString();
-                string context = row["Context"].ToString();
-                string componentId = row["Component_"].ToString();
+                string CLSID = Convert.ToString(row["CLSID"]);
+                string context = Convert.ToString(row["Context"]);
+                string componentId = Convert.ToString(row["Component_"]);
 
-                string progIdDefault = row["ProgId_Default"].ToString();
-                string description = row["Description"].ToString();
-                string appId = row["AppId_"].ToString();
+                string progIdDefault = Convert.ToString(row["ProgId_Default"]);
+                string description = Convert.ToString(row["Description"]);
+                string appId = Convert.ToString(row["AppId_"]);
                 var registryOrigin = new MsiRegistryOrigin(RegistrySourceType.ClassTable, new string[] { CLSID, context, componentId });
 
                 if (!String.IsNullOrEmpty(progIdDefault))
@@ -933,12 +933,12 @@ namespace BusinessLayer.MsiParser
             MsiTable classTable = Msi.GetTable("class");
             foreach (MsiRow row in table.Rows)
             {
-                string ProgId = row["ProgId"].ToString();
-                string ProgId_Parent = row["ProgId_Parent"].ToString();
-                string Class = row["Class_"].ToString();
-                string Description = row["Description"].ToString();
-                string Icon = row["Icon_"].ToString();
-                string IconIndex = row["IconIndex"].ToString();
+                string ProgId = Convert.ToString(row["ProgId"]);
+                string ProgId_Parent = Convert.ToString(row["ProgId_Parent"]);
+                string Class = Convert.ToString(row["Class_"]);
+                string Description = Convert.ToString(row["Description"]);
+                string Icon = Convert.ToString(row["Icon_"]);
+                string IconIndex = Convert.ToString(row["IconIndex"]);
                 MsiRegistryOrigin registryOrigin;
                 string componentId = String.Empty;
                 //get componentId from class , on class=clsid
@@ -946,10 +946,10 @@ namespace BusinessLayer.MsiParser
                 {
                     // CLSIDs are compared upper-cased with the invariant culture so braces with
                     // different letter case still match.
-                    MsiRow row1 = classTable.Rows.FirstOrDefault(row2 => row2["CLSID"].ToString().ToUpper(System.Globalization.CultureInfo.InvariantCulture) == Class.ToUpper(System.Globalization.CultureInfo.InvariantCulture));
+                    MsiRow row1 = classTable.Rows.FirstOrDefault(row2 => Convert.ToString(row2["CLSID"]).ToUpper(System.Globalization.CultureInfo.InvariantCulture) == Class.ToUpper(System.Globalization.CultureInfo.InvariantCulture));
                     if (row1 != null)
                     {
-                        componentId = row1["Component_"].ToString();
+                        componentId = Convert.ToString(row1["Component_"]);
                     }
                 }
                 registryOrigin = new MsiRegistryOrigin(RegistrySourceType.ProgIdTable, new string[] { ProgId });
@@ -984,17 +984,17 @@ namespace BusinessLayer.MsiParser
 
             foreach (MsiRow row in table.Rows)
             {
-                string LibID = row["LibID"].ToString();
-                string Language = row["Language"].ToString();
-                string component = row["Component_"].ToString();
-                string versionVal = row["Version"].ToString();
+                string LibID = Convert.ToString(row["LibID"]);
+                string Language = Convert.ToString(row["Language"]);
+                string component = Convert.ToString(row["Component_"]);
+                string versionVal = Convert.ToString(row["Version"]);
                 uint tmp = 0;
                 uint.TryParse(versionVal, out tmp);
                 // The Version column packs major and minor into one integer, so 258 becomes "1.2"
                 // (258 / 256 = 1, 258 % 256 = 2); an unparsable value gives "0.0".
                 versionVal = (tmp / 256).ToString(CultureInfo.InvariantCulture) + "." + (tmp % 256).ToString(CultureInfo.InvariantCulture);
-                string description = row["Description"].ToString();
-                string directory = row["Directory_"].ToString();
+                string description = Convert.ToString(row["Description"]);
+                string directory = Convert.ToString(row["Directory_"]);
 
                 var registryOrigin = new MsiRegistryOrigin(RegistrySourceType.TypeLibTable, new string[] { LibID, Language, component });
                 if (String.IsNullOrEmpty(versionVal))
@@ -1055,10 +1055,10 @@ namespace BusinessLayer.MsiParser
 
             foreach (MsiRow row in table.Rows)
             {
-                string extension = row["Extension"].ToString();
-                string component = row["Component_"].ToString();
-                string progId = row["ProgId_"].ToString();
-                string mime = row["MIME_"].ToString();
+                string extension = Convert.ToString(row["Extension"]);
+                string component = Convert.ToString(row["Component_"]);
+                string progId = Convert.ToString(row["ProgId_"]);
+                string mime = Convert.ToString(row["MIME_"]);
                 MsiRegistryOrigin origin = new MsiRegistryOrigin(RegistrySourceType.ClassTable, new string[] { extension, component });
 
                 if (!String.IsNullOrEmpty(progId))
@@ -1093,21 +1093,21 @@ namespace BusinessLayer.MsiParser
 
             foreach (MsiRow row in tableVerb.Rows)
             {
-                string extension = row["Extension_"].ToString();
-                string verb = row["Verb"].ToString();
-                string seq = row["Sequence"].ToString();
-                string cmd = row["Command"].ToString();
-                string arg = row["Argument"].ToString();
+                string extension = Convert.ToString(row["Extension_"]);
+                string verb = Convert.ToString(row["Verb"]);
+                string seq = Convert.ToString(row["Sequence"]);
+                string cmd = Convert.ToString(row["Command"]);
+                string arg = Convert.ToString(row["Argument"]);
 
                 MsiRegistryOrigin origin = new MsiRegistryOrigin(RegistrySourceType.VerbTable, new string[] { extension, verb });
 
-                var rowExtension = tableExt.Rows.FirstOrDefault(_row => _row["Extension"].ToString() == extension);
+                var rowExtension = tableExt.Rows.FirstOrDefault(_row => Convert.ToString(_row["Extension"]) == extension);
 
                 if (rowExtension != null)
                 {
-                    string progId = rowExtension["ProgId_"].ToString();
+                    string progId = Convert.ToString(rowExtension["ProgId_"]);
 
-                    var component = rowExtension["Component_"].ToString();
+                    var component = Convert.ToString(rowExtension["Component_"]);
                     var compObj = Components.FirstOrDefault(item => item.Name == component);
                     if (compObj != null)
                     {
@@ -1158,7 +1158,7 @@ namespace BusinessLayer.MsiParser
 
             // Summary information property 9 holds the package code GUID; a value that does not
             // parse leaves PackageCode as Guid.Empty and the property unset.
-            if (Guid.TryParse(db.get_SummaryInformation(0).get_Property(9).ToString(), out Guid _packageCode))
+            if (Guid.TryParse(Convert.ToString(db.get_SummaryInformation(0).get_Property(9)), out Guid _packageCode))
             {
                 PackageCode = _packageCode;
                 // Stored in the braced upper-case form so formatted strings referencing it match
