@@ -136,8 +136,9 @@ namespace AppV5Builder
             catch (Exception ex)
             {
                 // The library is disposed before rethrowing, so this converter cannot be used
-                // again after a failed build.
+                // again after a failed build. The reason (a licence refusal too) is reported first.
                 Logger.Log(LogLevel.ERROR, ex, ex.Message);
+                OnConversionProgressChanged(ex.Message, ProgressMessageType.Error);
                 LibV.Dispose();
                 throw new Exception(Messages.GetText("FailedToBuildAppVPackage"));
             }
