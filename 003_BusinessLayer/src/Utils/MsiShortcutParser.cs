@@ -449,7 +449,7 @@ namespace BusinessLayer.Utils
                 StringBuilder value = new StringBuilder(100);
                 uint valueLength = 0;
 
-                if (MSIAPI.MsiGetDatabaseState(hDatabase) == DatabaseState.Error)
+                if (MSIAPI.MsiGetDatabaseState(hDatabase) == MSIDBSTATE.MSIDBSTATE_ERROR)
                     return false;
 
                 IntPtr hView;
@@ -552,7 +552,7 @@ namespace BusinessLayer.Utils
                 StringBuilder value = new StringBuilder(100);
                 uint valueLength = 0;
 
-                if (MSIAPI.MsiGetDatabaseState(hDatabase) == DatabaseState.Error)
+                if (MSIAPI.MsiGetDatabaseState(hDatabase) == MSIDBSTATE.MSIDBSTATE_ERROR)
                     return false;
 
                 IntPtr hView;
@@ -653,7 +653,7 @@ namespace BusinessLayer.Utils
                 StringBuilder value = new StringBuilder(100);
                 uint valueLength = 0;
 
-                if (MSIAPI.MsiGetDatabaseState(hDatabase) == DatabaseState.Error)
+                if (MSIAPI.MsiGetDatabaseState(hDatabase) == MSIDBSTATE.MSIDBSTATE_ERROR)
                     return false;
 
                 IntPtr hView;
