@@ -14,7 +14,7 @@ namespace BusinessLayer.Utils
         /// <param name="row">MSI table row</param>
         /// <param name="column">Current cell</param>
         /// <returns>Cell value as int</returns>
-        public static int GetInteger(MsiRow row, MsiColumn column)
+        public static int GetInteger(this MsiRow row, MsiColumn column)
         {
             if (column.DataType.Type == typeof(int))
             {
@@ -39,7 +39,7 @@ namespace BusinessLayer.Utils
         /// <param name="row">MSI table row</param>
         /// <param name="column">Current cell</param>
         /// <returns>Cell value as System.Nullable&lt;int&gt;</returns>
-        public static int? GetNullableInteger(MsiRow row, MsiColumn column)
+        public static int? GetNullableInteger(this MsiRow row, MsiColumn column)
         {
             // Only optional columns may return null. For required columns, a null cell makes the
             // cast throw.
