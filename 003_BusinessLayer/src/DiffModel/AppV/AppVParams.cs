@@ -66,11 +66,6 @@ namespace BusinessLayer.DiffModel.AppV {
         Version1607,
 
         Unknown,
-        Version2,
-        Version4,
-        Version4_6,
-        Version5,
-        Version6,
 
         [XmlIgnore] Appv5_1 = Version51, [XmlIgnore] Appv4_2 = Version50Sp3, [XmlIgnore] Appv4_6 = Version50Sp2Hf4,
         [XmlIgnore] Appv5 = Version50, [XmlIgnore] Appv5_0_1407 = Version50Sp2, [XmlIgnore] Appv5_0_1511 = Version1607
