@@ -69,8 +69,8 @@ namespace SystemMonitoring
         /// </summary>
         public static bool IsSupported()
         {
-            // Major version 6 or higher means Windows Vista or later.
-            return Environment.OSVersion.Version.Major >= 6;
+            // Windows (NT) major version 6 or higher means Windows Vista or later.
+            return Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6;
         }
 
         /// <summary>
