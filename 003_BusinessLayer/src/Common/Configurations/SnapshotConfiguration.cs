@@ -316,7 +316,7 @@ namespace BusinessLayer.Common.Configurations
         /// </summary>
         public static void SaveScannedResourceList(string path)
         {
-            Save(path ?? Path.Combine(GeneralConfiguration.PerUserStorage, ConfigName));
+            SavePerUserConfig(path);
         }
 
         /// <summary>
@@ -333,9 +333,14 @@ namespace BusinessLayer.Common.Configurations
             AbortSnapshoting = false;
         }
 
-        public static void SavePerUserConfig()
+        /// <summary>
+        /// Writes the settings to path, by default the per-user snapshot.config. (The optional
+        /// path keeps a plain SavePerUserConfig() call, where GeneralConfiguration's is imported
+        /// too, on GeneralConfiguration's.)
+        /// </summary>
+        public static void SavePerUserConfig(string path = null)
         {
-            SaveScannedResourceList(null);
+            Save(path ?? Path.Combine(GeneralConfiguration.PerUserStorage, ConfigName));
         }
 
         private static List<RegExpData> GetFileRegExps(string kind)

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Linq.Expressions;
 
 namespace BusinessLayer.Common.Utils
 {
@@ -49,16 +47,6 @@ namespace BusinessLayer.Common.Utils
             }
 
             yield return text.Substring(start);
-        }
-
-        /// <summary>
-        /// Raises PropertyChanged for the property of () => owner.Property, with owner as sender.
-        /// </summary>
-        public static void Raise<T>(this PropertyChangedEventHandler handler, Expression<Func<T>> propertyExpression)
-        {
-            var member = (MemberExpression)propertyExpression.Body;
-            object sender = member.Expression == null ? null : Expression.Lambda(member.Expression).Compile().DynamicInvoke();
-            handler(sender, new PropertyChangedEventArgs(member.Member.Name));
         }
     }
 }
