@@ -892,17 +892,17 @@ namespace BusinessLayer.Configurations
 
             elem = new XElement("add");
             elem.Add(new XAttribute("key", "ProfilesFolder"));
-            elem.Add(new XAttribute("value", ProfilesFolder));
+            elem.Add(new XAttribute("value", ProfilesFolder ?? string.Empty));
             appSettings.Add(elem);
 
             elem = new XElement("add");
             elem.Add(new XAttribute("key", "InstallPath"));
-            elem.Add(new XAttribute("value", InstallPath));
+            elem.Add(new XAttribute("value", InstallPath ?? string.Empty));
             appSettings.Add(elem);
 
             elem = new XElement("add");
             elem.Add(new XAttribute("key", "SelectedThinAppFolderPath"));
-            elem.Add(new XAttribute("value", SelectedThinAppFolderPath));
+            elem.Add(new XAttribute("value", SelectedThinAppFolderPath ?? string.Empty));
             appSettings.Add(elem);
 
             elem = new XElement("add");
@@ -929,27 +929,27 @@ namespace BusinessLayer.Configurations
 
             elem = new XElement("add");
             elem.Add(new XAttribute("key", "DefaultProfileName"));
-            elem.Add(new XAttribute("value", DefaultProfileName));
+            elem.Add(new XAttribute("value", DefaultProfileName ?? string.Empty));
             appSettings.Add(elem);
 
             elem = new XElement("add");
             elem.Add(new XAttribute("key", "CurrentUICulture"));
-            elem.Add(new XAttribute("value", CurrentUICulture));
+            elem.Add(new XAttribute("value", CurrentUICulture ?? string.Empty));
             appSettings.Add(elem);
 
             elem = new XElement("add");
             elem.Add(new XAttribute("key", "StandardExclusionFilesFolder"));
-            elem.Add(new XAttribute("value", StandardExclusionFilesFolder));
+            elem.Add(new XAttribute("value", StandardExclusionFilesFolder ?? string.Empty));
             appSettings.Add(elem);
 
             elem = new XElement("add");
             elem.Add(new XAttribute("key", "SerialKey"));
-            elem.Add(new XAttribute("value", SerialKey));
+            elem.Add(new XAttribute("value", SerialKey ?? string.Empty));
             appSettings.Add(elem);
 
             elem = new XElement("add");
             elem.Add(new XAttribute("key", "LastTenSnaps"));
-            elem.Add(new XAttribute("value", LastTenSnaps));
+            elem.Add(new XAttribute("value", LastTenSnaps ?? string.Empty));
             appSettings.Add(elem);
 
             elem = new XElement("add");
@@ -959,7 +959,7 @@ namespace BusinessLayer.Configurations
 
             elem = new XElement("add");
             elem.Add(new XAttribute("key", "PackageFolder"));
-            elem.Add(new XAttribute("value", PackageFolder));
+            elem.Add(new XAttribute("value", PackageFolder ?? string.Empty));
             appSettings.Add(elem);
 
             // Сохранить *.config
