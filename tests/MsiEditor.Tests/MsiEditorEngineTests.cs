@@ -4,8 +4,10 @@ namespace MsiEditor.Tests
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
+    using Tordadex.MsiEditor.Constants;
     using Tordadex.MsiEditor.Constants.Enums;
     using Tordadex.MsiEditor.MsiDataModel;
+    using Tordadex.MsiEditor.Wpf.Helpers.Validators;
     using Xunit;
 
     /// <summary>
@@ -51,6 +53,86 @@ namespace MsiEditor.Tests
             }
         }
 
+        [Fact]
+        public void KeyEditAndDeleteAreSaved()
+        {
+            var path = MakePackage();
+            using (var msi = Msi.Open(path))
+            {
+                var directory = msi.Tables["Directory"];
+                directory.Rows.GetByKeys("BIN")["Directory"] = "BINDIR";
+                directory.RemoveRow(directory.Rows.GetByKeys("ProgramFilesFolder"));
+                msi.Save();
+            }
+
+            using (var msi = Msi.Open(path, true))
+            {
+                var rows = msi.Tables["Directory"].Rows;
+                Assert.Null(rows.GetByKeys("BIN"));
+                Assert.Equal("bin", rows.GetByKeys("BINDIR")["DefaultDir"]);
+                Assert.Null(rows.GetByKeys("ProgramFilesFolder"));
+                Assert.Equal(3, rows.Count);
+            }
+        }
+
+        [Fact]
+        public void LookupMapsResolveTargetPaths()
+        {
+            using (var msi = Msi.Open(MakePackage(), true))
+            {
+                var directories = msi.LookupMaps.DirectoryMap;
+                Assert.True(msi.IsLookupLoaded);
+                Assert.Equal(@"C:\Program Files (x86)\My App\bin", directories["BIN"].FullTargetPath);
+                Assert.Equal(@"C:\Program Files (x86)\My App", msi.LookupMaps.ComponentMap["Main"].ComponentInfo);
+                Assert.Null(directories["MISSING"]);
+            }
+        }
+
+        [Fact]
+        public void ValidatorRejectsBadGuidAndSpacedIdentifier()
+        {
+            using (var msi = Msi.Open(MakePackage(), true))
+            {
+                var component = msi.Tables["Component"];
+                var guid = MsiValueValidator.GetValidator(component.Columns["ComponentId"]);
+                Assert.True(guid.CheckIsValid("{0F1E2D3C-4B5A-6978-8796-A5B4C3D2E1F0}"));
+                Assert.False(guid.CheckIsValid("{0F1E2D3C-4B5A}"));
+
+                var identifier = MsiValueValidator.GetValidator(component.Columns["Component"]);
+                Assert.True(identifier.CheckIsValid("Main_2"));
+                Assert.False(identifier.CheckIsValid("Main 2"));
+                Assert.False(identifier.CheckIsValid(string.Empty));
+                Assert.False(MsiValueValidator.GetValidator(component.Columns["Attributes"]).CheckIsValid("70000"));
+            }
+        }
+
+        [Fact]
+        public void RowStatesFollowEdits()
+        {
+            using (var msi = Msi.Open(MakePackage(), true))
+            {
+                var property = msi.Tables["Property"];
+                var name = property.Rows.GetByKeys("ProductName");
+                name["Value"] = "Other";
+                Assert.Equal(MsiRowState.Updated, name.RowState);
+                Assert.True(name.GetCell("Value").IsModified);
+
+                var added = property.AddRow("NEWPROP", "1");
+                Assert.Equal(RowStateTypeEnum.Added, added.RowStateType);
+                property.RemoveRow(added);
+                Assert.Null(property.Rows.GetByKeys("NEWPROP"));
+
+                var manufacturer = property.Rows.GetByKeys("Manufacturer");
+                property.RemoveRow(manufacturer);
+                Assert.Equal(RowStateTypeEnum.Removed, property.DefaultView.Single(v => v.Row == manufacturer).RowStateType);
+                Assert.Throws<InvalidOperationException>(() => manufacturer["Value"] = "x");
+
+                Assert.True(property.IsPKDuplicated(name, "Property", "Manufacturer"));
+                Assert.Throws<InvalidOperationException>(() => name["Property"] = "Manufacturer");
+                Assert.Equal("ProductName", name["Property"]);
+            }
+        }
+
         private string MakePackage()
         {
             File.WriteAllText(Path.Combine(folder, "Directory.idt"),
@@ -58,7 +140,10 @@ namespace MsiEditor.Tests
                 "TARGETDIR\t\tSourceDir\r\nProgramFilesFolder\tTARGETDIR\t.\r\nINSTALLDIR\tProgramFilesFolder\tMYAPP|My App\r\nBIN\tINSTALLDIR\tbin\r\n");
             File.WriteAllText(Path.Combine(folder, "Property.idt"),
                 "Property\tValue\r\ns72\tl0\r\nProperty\tProperty\r\nProductName\tDemo\r\nManufacturer\tAcme\r\n");
-            var start = new ProcessStartInfo("msibuild", "test.msi -i Directory.idt Property.idt") { WorkingDirectory = folder, UseShellExecute = false };
+            File.WriteAllText(Path.Combine(folder, "Component.idt"),
+                "Component\tComponentId\tDirectory_\tAttributes\tCondition\tKeyPath\r\ns72\tS38\ts72\ti2\tS255\tS72\r\nComponent\tComponent\r\n" +
+                "Main\t{0F1E2D3C-4B5A-6978-8796-A5B4C3D2E1F0}\tINSTALLDIR\t0\t\t\r\n");
+            var start = new ProcessStartInfo("msibuild", "test.msi -i Directory.idt Property.idt Component.idt") { WorkingDirectory = folder, UseShellExecute = false };
             using (var process = Process.Start(start))
             {
                 process.WaitForExit();

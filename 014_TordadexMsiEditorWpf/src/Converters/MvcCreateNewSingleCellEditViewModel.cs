@@ -7,7 +7,6 @@ namespace Tordadex.MsiEditor.Wpf.Converters
     using System.Windows.Data;
     using Tordadex.MsiEditor.ConfigurationXmlStructure;
     using Tordadex.MsiEditor.Constants.Enums;
-    using Tordadex.MsiEditor.Helpers.Extensions;
     using Tordadex.MsiEditor.Lookup;
     using Tordadex.MsiEditor.MsiDataModel;
     using Tordadex.MsiEditor.Wpf.Controls;

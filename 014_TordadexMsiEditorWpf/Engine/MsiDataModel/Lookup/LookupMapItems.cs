@@ -18,7 +18,6 @@ namespace Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps
     using System.IO;
     using System.Linq;
     using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps.Interfaces;
-    using Tordadex.MsiEditor.Wpf.Models;
 
     /// <summary>
     /// What a lookup map holds.
@@ -290,5 +289,38 @@ namespace Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps
         public IEnumerable<IconPartItem> Icons => IconFilePath == null
             ? Enumerable.Empty<IconPartItem>()
             : IconPartItem.Read(MapItemId, IconFilePath);
+    }
+
+    /// <summary>One image of an icon file of the Icon table.</summary>
+    public class IconPartItem
+    {
+        private readonly string filePath;
+
+        public IconPartItem(string iconFile, int iconIndex, string filePath)
+        {
+            IconFile = iconFile;
+            IconIndex = iconIndex;
+            this.filePath = filePath;
+        }
+
+        public string IconFile { get; }
+
+        public int IconIndex { get; }
+
+        public System.Windows.Media.ImageSource IconImageSource =>
+            System.Windows.Media.Imaging.BitmapDecoder.Create(new System.Uri(filePath), System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames[IconIndex];
+
+        /// <summary>The images of an .ico file (its header counts them).</summary>
+        public static IEnumerable<IconPartItem> Read(string iconFile, string filePath)
+        {
+            var header = new byte[6];
+            using (var stream = System.IO.File.OpenRead(filePath))
+            {
+                stream.Read(header, 0, header.Length);
+            }
+
+            int count = header[2] == 0 && header[3] == 1 ? header[4] | (header[5] << 8) : 0;
+            return Enumerable.Range(0, count).Select(i => new IconPartItem(iconFile, i, filePath)).ToList();
+        }
     }
 }

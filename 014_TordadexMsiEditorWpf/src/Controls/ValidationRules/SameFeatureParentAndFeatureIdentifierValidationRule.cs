@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Windows.Controls;
-using Tordadex.MsiEditor.Adapters.Sccm.Helpers;
 using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
 using Tordadex.MsiEditor.Wpf.Configuration;
 using Tordadex.MsiEditor.Wpf.ViewModels.Features;

@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Windows.Controls;
-using Tordadex.MsiEditor.Adapters.Sccm.Helpers;
 using Tordadex.MsiEditor.Constants;
 using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
 using Tordadex.MsiEditor.Wpf.Configuration;
@@ -23,7 +22,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules
             var v = value as string;
             // Keeping the item's own current name passes, as does an empty value or a selection
             // that is not a component.
-            if (string.IsNullOrEmpty(v) || selectedItem.TreeItemType != Enums.TreeItemType.Component || string.Equals(selectedItem.Name, v))
+            if (string.IsNullOrEmpty(v) || selectedItem.TreeItemType != Constants.Enums.TreeItemType.Component || string.Equals(selectedItem.Name, v))
             {
                 return new ValidationResult(true, null);
             }

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using System.Windows.Media;
-using Tordadex.MsiEditor.Configurations.ComplexityConfig;
+using Tordadex.MsiEditor.Configurations;
 using VALVINEX.Common.Logging;
 
 namespace Tordadex.MsiEditor.Wpf.UI.Controls
