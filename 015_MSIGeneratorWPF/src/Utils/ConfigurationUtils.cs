@@ -1,6 +1,5 @@
 using BusinessLayer.Common;
 using BusinessLayer.Common.Configurations;
-using BusinessLayer.Common.Entities;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using BusinessLayer.Snapshots;

@@ -1,6 +1,5 @@
 using BusinessLayer;
 using BusinessLayer.Configurations;
-using BusinessLayer.Common.Compression;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Utilities.Logging;
 using MSIGeneratorWPF.Commands;

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using BusinessLayer;
 using BusinessLayer.Common;
-using BusinessLayer.Common.Extensions;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.TreeProcessing.ImportExport;
 using GalaSoft.MvvmLight.Messaging;

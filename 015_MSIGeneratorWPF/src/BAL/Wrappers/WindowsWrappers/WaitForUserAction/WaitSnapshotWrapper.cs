@@ -2,7 +2,6 @@ using BusinessLayer.Common;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Events;
 using BusinessLayer.Common.Messaging;
-using BusinessLayer.Common.Logging;
 using BusinessLayer.Snapshots;
 using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.UI.Wizards.CaptureInstallationModels;
