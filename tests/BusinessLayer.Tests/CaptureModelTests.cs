@@ -1,0 +1,254 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using System.Xml.Linq;
+using BusinessLayer;
+using BusinessLayer.DiffModel;
+using BusinessLayer.DiffModel.EnvVars;
+using BusinessLayer.MsiParser;
+using BusinessLayer.MsiParser.Formatted;
+using BusinessLayer.MsmPool;
+using BusinessLayer.MsmPool.Interfaces;
+using BusinessLayer.Permissions;
+using BusinessLayer.TreeProcessing.ImportExport;
+using BusinessLayer.Utils;
+using BusinessLayer.Utils.MachineConfiguration;
+using VALVINEX.Common.MsiDllWrapper;
+using VALVINEX.Common.RegistryFileParser.Abstraction.EnumDataType;
+using Xunit;
+
+// The capture, table and configuration tests share process-wide state (GeneralConfiguration,
+// TargetConfig, DiffFile.IsChanged), so the classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BusinessLayer.Tests
+{
+    /// <summary>
+    /// The capture model (diff file, registry tree, .reg export), the MSM pool match, the target
+    /// configuration and the rules they rest on.
+    /// </summary>
+    public class CaptureModelTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "bl-model-" + Guid.NewGuid().ToString("N"));
+
+        public CaptureModelTests()
+        {
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        private static DiffFile NewDiff()
+        {
+            var diff = new DiffFile { LocalDrives = new TLocalDrives(), Registry = new TRegistry() };
+            var key = diff.Registry.GetOrCreateKey(@"HKEY_LOCAL_MACHINE\SOFTWARE\Vendor");
+            key.AddValue(new TRegValue { Name = "Path", RegType = RegistryDataType.REG_SZ, Text = @"C:\App" });
+            key.AddValue(new TRegValue { Name = "Count", RegType = RegistryDataType.REG_DWORD, Text = "10" });
+            key.AddValue(new TRegValue { Name = "List", RegType = RegistryDataType.REG_MULTI_SZ, Text = "a[~]b" });
+            diff.EnvironmentVariables.Machine.Add(new EnvironmentVariable { Name = "APPHOME", ID = "apphome", Value = @"C:\App", State = State.Added, IsIncluded = true });
+            diff.Services.Add(new Service { Name = "AppSvc", ID = "appsvc", StartName = "LocalSystem", IsIncluded = true });
+            return diff;
+        }
+
+        [Fact]
+        public void DiffFileSavedAndLoadedKeepsRegistryEnvironmentAndServices()
+        {
+            var path = Path.Combine(folder, "diff.xml");
+            var serializer = new TSerializer<DiffFile>();
+            serializer.Save(NewDiff(), path);
+            Configurations.GeneralConfiguration.DiffFileLocation = path;
+
+            var loaded = serializer.Load(path);
+
+            Assert.True(loaded.Registry.TryGetKey(@"HKEY_LOCAL_MACHINE\SOFTWARE\Vendor", out var key));
+            Assert.Equal(@"C:\App", key.GetValueOrDefault("path").Text);
+            Assert.Same(key, key.GetValueOrDefault("Count").ParentKey);
+            Assert.Equal(RegistryDataType.REG_MULTI_SZ, key.GetValueOrDefault("List").RegType);
+            Assert.Equal(@"C:\App", loaded.EnvironmentVariables.Machine.Single().Value);
+            Assert.True(loaded.Services.Single().IsIncluded);
+        }
+
+        [Fact]
+        public void RegistryKeyExportsRegFileLines()
+        {
+            var diff = NewDiff();
+            diff.Registry.TryGetKey(@"HKEY_LOCAL_MACHINE\SOFTWARE\Vendor", out var key);
+            key.AddKey(new TRegKey("Old") { State = State.Removed });
+            var path = Path.Combine(folder, "out.reg");
+
+            using (key.Export(path, IncExcl.Include)) { }
+
+            var lines = File.ReadAllLines(path);
+            Assert.Equal("Windows Registry Editor Version 5.00", lines[0]);
+            Assert.Contains(@"[HKEY_LOCAL_MACHINE\SOFTWARE\Vendor]", lines);
+            Assert.Contains("\"Path\"=\"C:\\\\App\"", lines);
+            Assert.Contains("\"Count\"=dword:0000000a", lines);
+            Assert.Contains(@"[-HKEY_LOCAL_MACHINE\SOFTWARE\Vendor\Old]", lines);
+        }
+
+        [Fact]
+        public void EncodedValueIsDecodedAndExportedAsHex()
+        {
+            var xml = "<value name=\"x\" type=\"1\" enc=\"1\" si=\"2\" incl=\"1\">" + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes("A\u0001")) + "</value>";
+            var value = new TSerializer<TRegValue>().GetObjModel(XElement.Parse(xml));
+
+            Assert.Equal("A\u0001", value.Text);
+            Assert.Equal("\"x\"=hex(1):41,00,01,00,00,00", value.RegEditString);
+        }
+
+        [Fact]
+        public void ValueAddedToRemovedKeyIncludesAndRevivesItsAncestors()
+        {
+            var registry = new TRegistry();
+            var key = registry.GetOrCreateKey(@"HKEY_CURRENT_USER\Software\Vendor");
+            key.ParentKey.IsIncluded = false;
+            key.State = State.Removed;
+            key.ParentKey.State = State.Removed;
+
+            key.AddValue(new TRegValue { Name = "New", RegType = RegistryDataType.REG_SZ, Text = "1" });
+
+            Assert.True(key.ParentKey.IsIncluded);
+            Assert.Equal(State.Changed, key.State);
+            Assert.Equal(State.Changed, key.ParentKey.State);
+        }
+
+        [Fact]
+        public void ValuesInfoCountsEveryIncludedValueByState()
+        {
+            var diff = NewDiff();
+            diff.Registry.TryGetKey(@"HKEY_LOCAL_MACHINE\SOFTWARE\Vendor", out var key);
+            key.GetValueOrDefault("Count").State = State.Removed;
+            key.GetValueOrDefault("List").IsIncluded = false;
+
+            var info = diff.Registry.RegistryValuesInfo(IncExcl.Include);
+
+            Assert.Equal(2u, info[State.Total]);
+            Assert.Equal(1u, info[State.Added]);
+            Assert.Equal(1u, info[State.Deleted]);
+        }
+
+        /// <summary>
+        /// A small package through the msi.dll stand-in: the tables MsiParsed reads, plus rows.
+        /// </summary>
+        private static void CreatePackage(string path, params string[] rows)
+        {
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiOpenDatabase(path, MSIDBOPEN.MSIDBOPEN_CREATE, out IntPtr db));
+            foreach (var sql in new[]
+            {
+                "CREATE TABLE `Property` (`Property` CHAR(72) NOT NULL, `Value` LONGCHAR NOT NULL PRIMARY KEY `Property`)",
+                "CREATE TABLE `Directory` (`Directory` CHAR(72) NOT NULL, `Directory_Parent` CHAR(72), `DefaultDir` CHAR(255) NOT NULL PRIMARY KEY `Directory`)",
+                "CREATE TABLE `Component` (`Component` CHAR(72) NOT NULL, `ComponentId` CHAR(38), `Directory_` CHAR(72) NOT NULL, `Attributes` SHORT NOT NULL, `Condition` CHAR(255), `KeyPath` CHAR(72) PRIMARY KEY `Component`)",
+                "CREATE TABLE `File` (`File` CHAR(72) NOT NULL, `Component_` CHAR(72) NOT NULL, `FileName` CHAR(255) NOT NULL, `FileSize` LONG NOT NULL, `Version` CHAR(72), `Language` CHAR(20), `Attributes` SHORT, `Sequence` SHORT NOT NULL PRIMARY KEY `File`)",
+                "CREATE TABLE `Registry` (`Registry` CHAR(72) NOT NULL, `Root` SHORT NOT NULL, `Key` CHAR(255) NOT NULL, `Name` CHAR(255), `Value` LONGCHAR, `Component_` CHAR(72) NOT NULL PRIMARY KEY `Registry`)",
+                "INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('TARGETDIR', '', 'SourceDir')"
+            }.Concat(rows))
+            {
+                Assert.Equal(MSIERROR.ERROR_SUCCESS, DataLayer.DataHelper.ExecuteQuery(db, sql));
+            }
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiDatabaseCommit(db));
+            MSIAPI.MsiCloseHandle(db);
+        }
+
+        [Fact]
+        public void PoolRegistriesAreFoundAmongIncludedDiffValues()
+        {
+            CreatePackage(Path.Combine(folder, "module.msm"),
+                "INSERT INTO `Registry` (`Registry`, `Root`, `Key`, `Name`, `Value`, `Component_`) VALUES ('R1', 2, 'Software\\Vendor', 'Path', 'C:\\App', 'Main')",
+                "INSERT INTO `Registry` (`Registry`, `Root`, `Key`, `Name`, `Value`, `Component_`) VALUES ('R2', 2, 'Software\\Vendor', 'Count', '10', 'Main')");
+            var pool = MsmPoolManager.GetMsmPool(folder, new List<MachineDirectory>());
+            var diff = XDocument.Parse(
+                "<diffFile><targetconfig/><registry><key incl='1' id='hkey_local_machine'><key incl='1' id='software'><key incl='1' id='vendor'>" +
+                "<value incl='1' id='path'/><value incl='0' id='count'/></key></key></key></registry></diffFile>");
+
+            var found = new MsiMsmCompare().FindRegistriesInDiff(pool.FindRegistries(item => item is IRegistryValueItem), diff);
+
+            Assert.Single(pool.Msms);
+            var item = Assert.Single(found);
+            Assert.Equal(@"HKLM\Software\Vendor\Path", item.FullPath);
+            Assert.Equal(RegistryRoots.msidbRegistryRootLocalMachine, item.Root);
+        }
+
+        [Fact]
+        public void TargetConfigLoadsTheMachineDirectoriesOfADiff()
+        {
+            var path = Path.Combine(folder, "diff.xml");
+            File.WriteAllText(path, "<diffFile><targetconfig><customdirs><dir id='ProgramFilesFolder' path='C:\\Program Files\\' /></customdirs></targetconfig></diffFile>");
+
+            TargetConfig.Load(path);
+
+            Assert.Equal(@"C:\Program Files\Vendor", TargetConfig.MachineConfig.GetTargetPath(@"ProgramFilesFolder\Vendor"));
+        }
+
+        [Fact]
+        public void MsiParsedReadsDirectoriesFilesAndResolvedRegistry()
+        {
+            var msi = Path.Combine(folder, "small.msi");
+            CreatePackage(msi,
+                "INSERT INTO `Property` (`Property`, `Value`) VALUES ('ProductName', 'Sample')",
+                "INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('ProgramFilesFolder', 'TARGETDIR', '.')",
+                "INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('INSTALLDIR', 'ProgramFilesFolder', 'VENDOR|Vendor App')",
+                "INSERT INTO `Component` (`Component`, `ComponentId`, `Directory_`, `Attributes`, `KeyPath`) VALUES ('Main', '{8C6B1E9A-4F43-4B0C-9E3A-2D1F0C7B5A11}', 'INSTALLDIR', 0, 'app.exe')",
+                "INSERT INTO `File` (`File`, `Component_`, `FileName`, `FileSize`, `Version`, `Sequence`) VALUES ('app.exe', 'Main', 'APP.EXE|app.exe', 10, '1.2.3.4', 1)",
+                "INSERT INTO `Registry` (`Registry`, `Root`, `Key`, `Name`, `Value`, `Component_`) VALUES ('Reg1', 2, 'Software\\[ProductName]', 'Path', '[#app.exe]', 'Main')");
+            var machine = new MachineConfiguration();
+            machine.CustomDirectories.Add(new MachineDirectory("ProgramFilesFolder", @"C:\Program Files\"));
+
+            var parsed = new MsiParsed(msi, machine);
+
+            var file = Assert.Single(parsed.Files);
+            Assert.Equal(@"ProgramFilesFolder\Vendor App\app.exe", file.MsiFullPath);
+            Assert.Equal(@"C:\Program Files\Vendor App", file.Directory.TargetPath);
+            Assert.Equal("1.2.3.4", (string)file.Version);
+            var registry = Assert.Single(parsed.RegKeys);
+            Assert.Equal(@"Software\Sample", registry.ResolvedKey);
+            Assert.Equal(@"C:\Program Files\Vendor App\app.exe", registry.ResolvedValue);
+        }
+
+        [Fact]
+        public void DiffFileThatDoesNotParseIsReported()
+        {
+            var path = Path.Combine(folder, "broken.xml");
+            File.WriteAllText(path, "<diffFile><registry>");
+
+            Assert.Throws<ApplicationException>(() => new TSerializer<DiffFile>().Load(path));
+        }
+
+        [Fact]
+        public void FormattedStringsResolvePropertiesEscapesAndNesting()
+        {
+            var formatter = new FormattedResolveHelper(new MachineConfiguration(), null);
+            formatter.SetProp("INSTALLDIR", @"C:\App\");
+            formatter.SetProp("WHICH", "INSTALLDIR");
+
+            Assert.Equal(@"C:\App\bin [x]", formatter.Resolve(@"[INSTALLDIR]bin [\[]x[\]]"));
+            Assert.Equal(@"C:\App\", formatter.Resolve("[[WHICH]]"));
+            Assert.Equal("a\0b", formatter.Resolve("a[~]b[UNKNOWN]"));
+        }
+
+        [Fact]
+        public void FileVersionsCompareNumerically()
+        {
+            Assert.True(new MsiFileVersion("10.0.1.0") > new MsiFileVersion("9.5"));
+            Assert.True(new MsiFileVersion("companion_file_key") < new MsiFileVersion("0.0.0.1"));
+        }
+
+        [Fact]
+        public void PermissionTemplateHoldsOnlyIncludedRules()
+        {
+            var list = new TSerializer<PermissionDifferenceList>().GetObjModel(XElement.Parse(
+                "<permissions><registry><key path='HKEY_LOCAL_MACHINE\\SOFTWARE\\Vendor' type='RegKey'>" +
+                "<rule incl='1' si='2' sid='S-1-5-32-545' rights='FullControl' sddl='(A;CI;KA;;;BU)' />" +
+                "<rule incl='0' si='2' sid='S-1-1-0' rights='ReadKey' sddl='(A;CI;KR;;;WD)' /></key></registry></permissions>"));
+
+            var inf = list.InfFile();
+
+            Assert.Contains("\"MACHINE\\SOFTWARE\\Vendor\",0,\"D:(A;CI;KA;;;BU)\"", inf);
+            Assert.Equal(1u, list.GetIncludedRulesCount());
+        }
+    }
+}
