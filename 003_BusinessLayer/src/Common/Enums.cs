@@ -1,8 +1,8 @@
 namespace BusinessLayer.Common
 {
     /// <summary>
-    /// The kinds of regular expression lists. The code names some lists in several ways (screen,
-    /// settings, profile); those names are aliases of one value.
+    /// The kinds of regular expression lists. Screens list Enum.GetNames of it and select by the
+    /// value, so the values run 0, 1, 2... and no value has a second name.
     /// </summary>
     public enum RegExpType
     {
@@ -12,17 +12,7 @@ namespace BusinessLayer.Common
         Shortcuts,
         AppInstallerFiles,
         SnapFiles,
-        NonSnapFiles,
-        AppSettingsToSave = AppSetting,
-        mspathExcludeStartMenu = AppSetting,
-        IniFiles = IniFile,
-        OverWritten = IniFile,
-        mspathIni = IniFile,
-        Appended = FileAppend,
-        mspathAppend = FileAppend,
-        wptioPathShortcutRegex = Shortcuts,
-        FileExtensionToSave = AppInstallerFiles,
-        wptioFileType = AppInstallerFiles
+        NonSnapFiles
     }
 
     /// <summary>
@@ -57,10 +47,7 @@ namespace BusinessLayer.Common
     {
         Desktop,
         QuickLaunch,
-        Uninstall,
-        EndUserDesktopShortcutName = Desktop,
-        QuickLaunchShortcutName = QuickLaunch,
-        UninstallShortcutName = Uninstall
+        Uninstall
     }
 
     public enum AppliedToTypeForSnapFiles

@@ -79,13 +79,13 @@ namespace MSIGeneratorWPF.Utils
 
                     switch (entry.AppliedTo)
                     {
-                        case AppliedToTypeForShotcuts.EndUserDesktopShortcutName:
+                        case AppliedToTypeForShotcuts.Desktop:
                             loc = ShortcutLocation.EndUserDesktopShortcutName;
                             break;
-                        case AppliedToTypeForShotcuts.QuickLaunchShortcutName:
+                        case AppliedToTypeForShotcuts.QuickLaunch:
                             loc = ShortcutLocation.QuickLaunchShortcutName;
                             break;
-                        case AppliedToTypeForShotcuts.UninstallShortcutName:
+                        case AppliedToTypeForShotcuts.Uninstall:
                             loc = ShortcutLocation.UninstallShortcutName;
                             break;
                         default:

@@ -261,7 +261,7 @@ namespace BusinessLayer.Common.Configurations
                     rules.Add(new AppSettingRule
                     {
                         AppliedTo = appliedTo,
-                        Incl = data.IsInclusion ? ActionType.Include : ActionType.Exclude,
+                        Incl = data.IsInclusion ? ActionType.Inclusion : ActionType.Exclusion,
                         RegExp = new Regex(data.Value, RegexOptions.IgnoreCase),
                         Group = data.Description
                     });
@@ -280,7 +280,7 @@ namespace BusinessLayer.Common.Configurations
         public static bool CheckAppSettingRegExp(AppliedToTypeForAppSetting appliedTo, string text)
         {
             var rules = AppSettingsRegExps.Where(rule => rule.AppliedTo == appliedTo && rule.RegExp.IsMatch(text)).ToList();
-            return rules.Any(rule => rule.Incl == ActionType.Include) && rules.All(rule => rule.Incl == ActionType.Include);
+            return rules.Any(rule => rule.Incl == ActionType.Inclusion) && rules.All(rule => rule.Incl == ActionType.Inclusion);
         }
 
         /// <summary>

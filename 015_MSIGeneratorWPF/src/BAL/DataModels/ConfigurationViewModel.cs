@@ -367,7 +367,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
             iniFileRegExps = new DispatchedObservableCollection<RegularExpression>();
             foreach (var regExpData in _iniFileRegExps)
             {
-                iniFileRegExps.Add(new RegularExpression(RegExpType.OverWritten,
+                iniFileRegExps.Add(new RegularExpression(RegExpType.IniFile,
                     regExpData.IsInclusion ? "Inclusion" : "Exclusion",
                     regExpData.AppliedTo,
                     regExpData.Value,
@@ -377,7 +377,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
             appendedFileRegExps = new DispatchedObservableCollection<RegularExpression>();
             foreach (var regExpData in _appendedFileRegExps)
             {
-                appendedFileRegExps.Add(new RegularExpression(RegExpType.Appended,
+                appendedFileRegExps.Add(new RegularExpression(RegExpType.FileAppend,
                     regExpData.IsInclusion ? "Inclusion" : "Exclusion",
                     regExpData.AppliedTo,
                     regExpData.Value,

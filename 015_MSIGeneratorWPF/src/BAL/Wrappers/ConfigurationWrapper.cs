@@ -751,7 +751,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             if (win != null)
             {
                 win.RegExps = ConfigModel.IniFileRegExps;
-                win.FormType = RegExpType.IniFiles;
+                win.FormType = RegExpType.IniFile;
             }
             Pools.Show(FormName.RegularExpressionList);
         }

@@ -46,16 +46,16 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 {
                     switch (RegularExpressionListWrapper.FormType)
                     {
-                        case RegExpType.AppSettingsToSave:
-                            SelectedRegExpType = (int)RegExpType.AppSettingsToSave;
+                        case RegExpType.AppSetting:
+                            SelectedRegExpType = (int)RegExpType.AppSetting;
                             AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForAppSetting));
                             Incl = Enum.GetNames(typeof(ActionType));
-                            SelectedIncl = (int)ActionType.Include;
+                            SelectedIncl = (int)ActionType.Inclusion;
                             break;
                         // File-extension rules have no include or exclude choice, so Incl stays
                         // null and SelectedIncl keeps 0.
-                        case RegExpType.FileExtensionToSave:
-                            SelectedRegExpType = (int)RegExpType.FileExtensionToSave;
+                        case RegExpType.AppInstallerFiles:
+                            SelectedRegExpType = (int)RegExpType.AppInstallerFiles;
                             AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForFileExtension));
                             break;
                         // Shortcut rules default to Exclude; the other list types default to
@@ -64,19 +64,19 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                             SelectedRegExpType = (int)RegExpType.Shortcuts;
                             AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForShotcuts));
                             Incl = Enum.GetNames(typeof(ActionType));
-                            SelectedIncl = (int)ActionType.Exclude;
+                            SelectedIncl = (int)ActionType.Exclusion;
                             break;
                         case RegExpType.SnapFiles:
                             SelectedRegExpType = (int)RegExpType.SnapFiles;
                             AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForSnapFiles));
                             Incl = Enum.GetNames(typeof(ActionType));
-                            SelectedIncl = (int)ActionType.Include;
+                            SelectedIncl = (int)ActionType.Inclusion;
                             break;
                         case RegExpType.NonSnapFiles:
                             SelectedRegExpType = (int)RegExpType.NonSnapFiles;
                             AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForSnapFiles));
                             Incl = Enum.GetNames(typeof(ActionType));
-                            SelectedIncl = (int)ActionType.Include;
+                            SelectedIncl = (int)ActionType.Inclusion;
                             break;
                     }
                     // Editing an existing rule overrides the defaults above with its stored
@@ -86,12 +86,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         SelectedRegExpType = (int)RegularExpressionListWrapper.SelectedRegExp.Type;
                         switch (RegularExpressionListWrapper.FormType)
                         {
-                            case RegExpType.AppSettingsToSave:
+                            case RegExpType.AppSetting:
                                 // Enum.Parse throws on a stored name that no longer matches the
                                 // enum; the catch below logs it, leaving the later fields unset.
                                 SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForAppSetting), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
                                 break;
-                            case RegExpType.FileExtensionToSave:
+                            case RegExpType.AppInstallerFiles:
                                 SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForFileExtension), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
                                 break;
                             case RegExpType.Shortcuts:

@@ -74,8 +74,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                             // inclusion. Flush writes Action.ToString(), so this case-insensitive
                             // check is what lets those values be read back.
                             var actionType = item.Attributes["action"].Value.ToLower() =="exclusion"
-                                ? ActionType.Excluded
-                                : ActionType.Included;
+                                ? ActionType.Exclusion
+                                : ActionType.Inclusion;
                             // Items whose resource is not one of these eight strings are dropped
                             // silently. On the next Flush they are lost from the file.
                             switch (item.Attributes["resource"].Value.ToLower())

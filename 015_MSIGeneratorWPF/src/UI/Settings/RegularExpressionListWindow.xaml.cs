@@ -39,9 +39,9 @@ namespace MSIGeneratorWPF.UI.Settings
                 }
 
                 // These three rule types widen the gvcIncl column to 100.
-                if (currentRegularExpressionList.FormType == RegExpType.wptioPathShortcutRegex ||
-                    currentRegularExpressionList.FormType == RegExpType.mspathIni ||
-                    currentRegularExpressionList.FormType == RegExpType.mspathAppend)
+                if (currentRegularExpressionList.FormType == RegExpType.Shortcuts ||
+                    currentRegularExpressionList.FormType == RegExpType.IniFile ||
+                    currentRegularExpressionList.FormType == RegExpType.FileAppend)
                 {
                     gvcIncl.Width = 100;
                 }
@@ -199,7 +199,7 @@ namespace MSIGeneratorWPF.UI.Settings
             // nothing is removed.
             switch (currentRegularExpressionList.FormType)
             {
-                case RegExpType.mspathExcludeStartMenu:
+                case RegExpType.AppSetting:
                 {
                     if (currentConfiguration != null)
                     {
@@ -210,7 +210,7 @@ namespace MSIGeneratorWPF.UI.Settings
                     }
                     break;
                 }
-                case RegExpType.wptioFileType:
+                case RegExpType.AppInstallerFiles:
                 {
                     if (currentProfileSettings != null)
                     {
@@ -221,7 +221,7 @@ namespace MSIGeneratorWPF.UI.Settings
                     }
                     break;
                 }
-                case RegExpType.wptioPathShortcutRegex:
+                case RegExpType.Shortcuts:
                 {
                     if (currentProfileSettings != null)
                     {
@@ -232,7 +232,7 @@ namespace MSIGeneratorWPF.UI.Settings
                     }
                     break;
                 }
-                case RegExpType.mspathIni:
+                case RegExpType.IniFile:
                 {
                     if (currentConfiguration != null)
                     {
@@ -243,7 +243,7 @@ namespace MSIGeneratorWPF.UI.Settings
                     }
                     break;
                 }
-                case RegExpType.mspathAppend:
+                case RegExpType.FileAppend:
                 {
                     if (currentConfiguration != null)
                     {

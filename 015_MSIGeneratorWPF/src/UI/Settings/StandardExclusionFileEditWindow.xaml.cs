@@ -190,7 +190,7 @@ namespace MSIGeneratorWPF.UI.Settings
 
             // Prefills the new rule's location and name from the "Add by location and name" boxes;
             // the remaining fields start empty.
-            ModifyExclusionItemWindow window = new ModifyExclusionItemWindow(new ExcItem(ActionType.Exclude, _activeItemResourceType, tbSetLocation.Text, tbSetName.Text, "", "", "", ""));
+            ModifyExclusionItemWindow window = new ModifyExclusionItemWindow(new ExcItem(ActionType.Exclusion, _activeItemResourceType, tbSetLocation.Text, tbSetName.Text, "", "", "", ""));
             window.Owner = this;
 
             window.ShowDialog();
@@ -209,7 +209,7 @@ namespace MSIGeneratorWPF.UI.Settings
         {
             UpdateActiveItems(tab.SelectedItem as TabItem);
 
-            ModifyExclusionItemWindow window = new ModifyExclusionItemWindow(new ExcItem(ActionType.Exclude, _activeItemResourceType, "", "", "", "", "", ""));
+            ModifyExclusionItemWindow window = new ModifyExclusionItemWindow(new ExcItem(ActionType.Exclusion, _activeItemResourceType, "", "", "", "", "", ""));
             window.Owner = this;
 
             window.ShowDialog();
@@ -341,12 +341,12 @@ namespace MSIGeneratorWPF.UI.Settings
                 if (!FilterManager.ExpresionTest(_usedLoc, listSelectedItems[_activeListView][0].Location, txbTest.Text.Trim(), _usedName, listSelectedItems[_activeListView][0].Name.ToLower(), MyFileName, ref expressionResult))
                     return;
 
-                if (expected == ActionType.Include && expressionResult == true)
+                if (expected == ActionType.Inclusion && expressionResult == true)
                 {
                     tbIncl.Visibility = System.Windows.Visibility.Visible;
                     return;
                 }
-                if (expected == ActionType.Exclude && expressionResult == false)
+                if (expected == ActionType.Exclusion && expressionResult == false)
                 {
                     tbExcl.Visibility = System.Windows.Visibility.Visible;
                     return;
@@ -374,7 +374,7 @@ namespace MSIGeneratorWPF.UI.Settings
             // Exclusion pass: any rule that is not Include, stopping at the first match.
             foreach (ExcItem item in activeItems)
             {
-                if (item.Action != ActionType.Include)
+                if (item.Action != ActionType.Inclusion)
                 {
                     if (FilterManager.ExpresionTest(_usedLoc, item.Location, txbTest.Text.Trim(), _usedName, item.Name.ToLower(), MyFileName, ref expressionResult))
                     {
@@ -390,7 +390,7 @@ namespace MSIGeneratorWPF.UI.Settings
             // Inclusion pass: any rule that is not Exclude, stopping at the first match.
             foreach (ExcItem item in activeItems)
             {
-                if (item.Action != ActionType.Exclude)
+                if (item.Action != ActionType.Exclusion)
                 {
                     if (FilterManager.ExpresionTest(_usedLoc, item.Location, txbTest.Text.Trim(), _usedName, item.Name.ToLower(), MyFileName, ref expressionResult))
                     {
