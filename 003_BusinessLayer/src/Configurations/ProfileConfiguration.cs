@@ -251,12 +251,21 @@ namespace BusinessLayer.Configurations
             }
         }
 
+        /// <summary>
+        /// The first declared name of an option (the one 015 writes), not one of its aliases.
+        /// </summary>
+        private static string FirstName(TransformUpdate option)
+        {
+            return typeof(TransformUpdate).GetFields(BindingFlags.Public | BindingFlags.Static)
+                .First(field => (TransformUpdate)field.GetValue(null) == option).Name;
+        }
+
         private void Write()
         {
             var root = new XElement("Profile",
                 Settings.Select(setting => new XElement(setting.Name,
                     setting.Name == nameof(BasicMSIPath) ? basicMsiPath : Convert.ToString(setting.GetValue(this), System.Globalization.CultureInfo.InvariantCulture))),
-                TransformUpdateOptions.Select(option => new XElement("TransformUpdate" + option.Key, option.Value)),
+                TransformUpdateOptions.Select(option => new XElement("TransformUpdate" + FirstName(option.Key), option.Value)),
                 new XElement("Properties", Properties.Select(property => new XElement("Property", new XAttribute("Name", property.Name), new XAttribute("Value", property.Value ?? string.Empty)))),
                 new XElement("ShortcutRegExps", ShortcutRegExps.Select(rule => new XElement("RegExp",
                     new XAttribute("AppliedTo", rule.AppliedTo), new XAttribute("Incl", rule.Incl ?? string.Empty), new XAttribute("RegExp", rule.RegExp ?? string.Empty)))),
