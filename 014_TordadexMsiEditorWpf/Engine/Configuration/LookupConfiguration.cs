@@ -69,6 +69,9 @@ namespace Tordadex.MsiEditor.ConfigurationXmlStructure
         public string DirecotryId { get; set; }
 
         public string TargetPath { get; set; }
+
+        /// <summary>Gets or sets whether shortcuts go to this folder (Start menu, desktop …).</summary>
+        public bool IsPrimaryShortcutFolder { get; set; }
     }
 
     /// <summary>How one column of one table is edited and checked.</summary>
@@ -120,7 +123,7 @@ namespace Tordadex.MsiEditor.ConfigurationXmlStructure
             var root = XDocument.Load(path).Root;
             var configuration = new LookupConfiguration
             {
-                RootDirectories = root.Elements("rootDirectory").Select(e => new RootDirectory { DirecotryId = (string)e.Attribute("id"), TargetPath = (string)e.Attribute("path") }).ToArray()
+                RootDirectories = root.Elements("rootDirectory").Select(e => new RootDirectory { DirecotryId = (string)e.Attribute("id"), TargetPath = (string)e.Attribute("path"), IsPrimaryShortcutFolder = (bool?)e.Attribute("shortcutFolder") ?? false }).ToArray()
             };
             foreach (var table in root.Elements("table"))
             {

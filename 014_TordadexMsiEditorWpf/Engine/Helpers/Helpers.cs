@@ -132,12 +132,43 @@ namespace Tordadex.MsiEditor.Helpers
 
 namespace Tordadex.MsiEditor.Extensions
 {
+    using System;
+    using System.Collections.Generic;
+    using System.Windows;
+    using System.Windows.Media;
+
     public static class IntExtensions
     {
         /// <summary>Tells whether every bit of <paramref name="flag"/> is set in <paramref name="value"/>.</summary>
         public static bool HasFlag(this int value, int flag)
         {
             return (value & flag) == flag;
+        }
+    }
+
+    public static class EnumerableExtensions
+    {
+        public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+            {
+                action(item);
+            }
+        }
+    }
+
+    public static class DependencyObjectExtensions
+    {
+        /// <summary>The visual parent, or the logical one where there is none (popups, content elements).</summary>
+        public static DependencyObject GetParent(this DependencyObject child)
+        {
+            if (child == null)
+            {
+                return null;
+            }
+
+            var parent = child is Visual || child is System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(child) : null;
+            return parent ?? LogicalTreeHelper.GetParent(child);
         }
     }
 }

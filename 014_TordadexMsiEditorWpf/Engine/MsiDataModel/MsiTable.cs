@@ -151,6 +151,16 @@ namespace Tordadex.MsiEditor.MsiDataModel
             OnRowChanged();
         }
 
+        /// <summary>Takes back the removal of a row not yet saved (it is Updated again if a cell of it was changed).</summary>
+        public void RestoreRow(MsiRow row)
+        {
+            if (row.RowState == MsiRowState.Deleted)
+            {
+                row.RowState = row.Cells.Any(c => c.IsModified) ? MsiRowState.Updated : MsiRowState.Unchanged;
+                OnRowChanged();
+            }
+        }
+
         /// <summary>
         /// Tells whether giving <paramref name="row"/>'s column <paramref name="columnName"/> the value <paramref name="value"/>
         /// would give it the key of another row.

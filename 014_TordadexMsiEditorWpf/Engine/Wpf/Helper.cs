@@ -2,6 +2,7 @@ namespace Tordadex.MsiEditor.Wpf.Helpers
 {
     using System.Windows;
     using System.Windows.Media;
+    using Tordadex.MsiEditor.Extensions;
 
     /// <summary>
     /// Walks of the WPF visual tree.
@@ -65,18 +66,6 @@ namespace Tordadex.MsiEditor.Wpf.Helpers
             }
 
             return null;
-        }
-
-        /// <summary>The visual parent, or the logical one where there is none (popups, content elements).</summary>
-        public static DependencyObject GetParent(this DependencyObject child)
-        {
-            if (child == null)
-            {
-                return null;
-            }
-
-            var parent = child is Visual || child is System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(child) : null;
-            return parent ?? LogicalTreeHelper.GetParent(child);
         }
     }
 

@@ -12,6 +12,7 @@ using Tordadex.MsiEditor.MsiDataModel;
 using Tordadex.MsiEditor.Wpf.Helpers;
 using Tordadex.MsiEditor.Wpf.Models;
 using Tordadex.MsiEditor.Wpf.ViewModels;
+using Helper = Tordadex.MsiEditor.Wpf.Helpers.Helper;
 using System.Text.RegularExpressions;
 
 namespace Tordadex.MsiEditor.Wpf.Controls
