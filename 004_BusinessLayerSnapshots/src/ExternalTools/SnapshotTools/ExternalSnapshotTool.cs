@@ -11,7 +11,8 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
     {
       Undefined = 0,
       Snapshotting = 1,
-      Monitoring = 2
+      Monitoring = 2,
+      SystemMonitoring = Monitoring
     }
 
     #endregion

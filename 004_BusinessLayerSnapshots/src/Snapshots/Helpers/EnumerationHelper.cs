@@ -1,7 +1,7 @@
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Common.Utils;
-using BusinessLayer.DiffModel.Service;
+using static BusinessLayer.DiffModel.Service;
 using BusinessLayer.Snapshots.Constants;
 using BusinessLayer.Snapshots.Snapshots.Comparers;
 using BusinessLayer.Snapshots.Snapshots.ManagmentObjects;

@@ -5,12 +5,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml.Linq;
-using BusinessLayer.Common.Common;
 using BusinessLayer.Common.Utils;
 using BusinessLayer.Snapshots.ExternalTools.ShortcutTool;
 using BusinessLayer.Utils;
 using VALVINEX.Common.Logging;
-using VALVINEX.InstallerAnalyzer;
 using ZetaLongPaths;
 using ExternalShortcutTool = BusinessLayer.Snapshots.ExternalTools.ShortcutTool;
 
