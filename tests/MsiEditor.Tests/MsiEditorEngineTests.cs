@@ -7,6 +7,7 @@ namespace MsiEditor.Tests
     using Tordadex.MsiEditor.Constants;
     using Tordadex.MsiEditor.Constants.Enums;
     using Tordadex.MsiEditor.MsiDataModel;
+    using Tordadex.MsiEditor.MsiDataModel.Helpers;
     using Tordadex.MsiEditor.Wpf.Helpers.Validators;
     using Xunit;
 
@@ -73,6 +74,25 @@ namespace MsiEditor.Tests
                 Assert.Null(rows.GetByKeys("ProgramFilesFolder"));
                 Assert.Equal(3, rows.Count);
             }
+        }
+
+        [Fact]
+        public void IconImportCreatesTheTableAndStoresTheFile()
+        {
+            var path = MakePackage();
+            var icon = Path.Combine(folder, "app.ico");
+            var bytes = new byte[] { 0, 0, 1, 0, 1, 0, 16, 16, 0, 0, 1, 0, 32, 0, 4, 0, 0, 0, 22, 0, 0, 0, 1, 2, 3, 4 };
+            File.WriteAllBytes(icon, bytes);
+            using (var msi = Msi.Open(path))
+            {
+                Assert.False(msi.Tables.Contains("Icon"));
+                TableHelper.AddRowToIconTable(msi, "app.ico", icon, bytes.Length);
+                Assert.Single(msi.LookupMaps.IconMap["app.ico"].Icons);
+                msi.Save();
+            }
+
+            Run("msiinfo", "extract test.msi Icon.app.ico", out var extracted);
+            Assert.Equal(bytes, extracted);
         }
 
         [Fact]
@@ -143,14 +163,21 @@ namespace MsiEditor.Tests
             File.WriteAllText(Path.Combine(folder, "Component.idt"),
                 "Component\tComponentId\tDirectory_\tAttributes\tCondition\tKeyPath\r\ns72\tS38\ts72\ti2\tS255\tS72\r\nComponent\tComponent\r\n" +
                 "Main\t{0F1E2D3C-4B5A-6978-8796-A5B4C3D2E1F0}\tINSTALLDIR\t0\t\t\r\n");
-            var start = new ProcessStartInfo("msibuild", "test.msi -i Directory.idt Property.idt Component.idt") { WorkingDirectory = folder, UseShellExecute = false };
+            Run("msibuild", "test.msi -i Directory.idt Property.idt Component.idt", out _);
+            return Path.Combine(folder, "test.msi");
+        }
+
+        private void Run(string program, string arguments, out byte[] output)
+        {
+            var start = new ProcessStartInfo(program, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardOutput = true };
             using (var process = Process.Start(start))
+            using (var buffer = new MemoryStream())
             {
+                process.StandardOutput.BaseStream.CopyTo(buffer);
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
+                output = buffer.ToArray();
             }
-
-            return Path.Combine(folder, "test.msi");
         }
     }
 }

@@ -319,7 +319,7 @@ namespace Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps
                 stream.Read(header, 0, header.Length);
             }
 
-            int count = header[2] == 0 && header[3] == 1 ? header[4] | (header[5] << 8) : 0;
+            int count = header[2] == 1 && header[3] == 0 ? header[4] | (header[5] << 8) : 0;
             return Enumerable.Range(0, count).Select(i => new IconPartItem(iconFile, i, filePath)).ToList();
         }
     }
