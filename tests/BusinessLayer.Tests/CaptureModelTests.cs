@@ -210,6 +210,46 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
+        public void ThinAppProjectHoldsIncludedFilesAndRegistryLines()
+        {
+            var diff = NewDiff();
+            var drive = new TDirectory("C:");
+            diff.LocalDrives.Drives.Add(drive);
+            var vendor = drive.AddDirectory(new TDirectory("Vendor"));
+            vendor.Files.Add(new TFile { Name = "app.exe", ParentDirectory = vendor });
+            vendor.Files.Add(new TFile { Name = "skip.log", ParentDirectory = vendor, IsIncluded = false });
+
+            var project = new ThinAppDiffParser.DiffThinAppParser().ParseProject(diff, null);
+
+            var folder = project.Filesystem.Folders.Single().Folders.Single();
+            Assert.Equal(@"C:\Vendor\app.exe", folder.Files.Single().Path);
+            var values = project.Registry.SubKeys.Single().SubKeys.Single().SubKeys.Single().Values;
+            Assert.Contains(values, v => v.Name == "  Value=Path" && v.Value == @"  REG_SZ~C:\App#00");
+            Assert.Contains(values, v => v.Name == "  Value=Count" && v.Value == "  REG_DWORD=#0a#00#00#00");
+        }
+
+        [Fact]
+        public void FilesArePackedIntoCabinetsUnderTheirKeys()
+        {
+            var first = Path.Combine(folder, "a.txt");
+            var second = Path.Combine(folder, "b.txt");
+            File.WriteAllText(first, "first");
+            File.WriteAllText(second, "second");
+            var files = new List<Utils.CabManager.FInfo>
+            {
+                new Utils.CabManager.FInfo { KeyName = "a.txt_1", ImportedFilePath = first, Sequence = 1 },
+                new Utils.CabManager.FInfo { KeyName = "b.txt_2", ImportedFilePath = second, Sequence = 2 }
+            };
+
+            var cabs = new Utils.CabManager.CabManagerViaApi(files, Path.Combine(folder, "cabs"), "Data{0}.cab", int.MaxValue, 1).MakeCabinets(null, 1);
+
+            Assert.Equal(new[] { "Data1.cab", "Data2.cab" }, cabs.Select(cab => cab.CabFileName));
+            Assert.Equal(new[] { 1, 2 }, cabs.Select(cab => cab.LastSequence));
+            var list = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gcab", "-t \"" + cabs[1].CabFilePath + "\"") { RedirectStandardOutput = true, UseShellExecute = false });
+            Assert.Equal("b.txt_2", list.StandardOutput.ReadToEnd().Trim());
+        }
+
+        [Fact]
         public void DiffFileThatDoesNotParseIsReported()
         {
             var path = Path.Combine(folder, "broken.xml");
