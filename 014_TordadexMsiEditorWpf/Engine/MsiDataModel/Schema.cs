@@ -4,6 +4,7 @@ namespace Tordadex.MsiEditor.MsiDataModel.Schema
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Xml.Linq;
     using System.Xml.Serialization;
 
     /// <summary>
@@ -11,10 +12,8 @@ namespace Tordadex.MsiEditor.MsiDataModel.Schema
     /// </summary>
     public class CodePage
     {
-        [XmlAttribute("code")]
         public int Code { get; set; }
 
-        [XmlAttribute("name")]
         public string Name { get; set; }
 
         public override string ToString()
@@ -59,8 +58,8 @@ namespace Tordadex.MsiEditor.MsiDataModel.Schema
     }
 
     /// <summary>
-    /// Templates\MsiSchemas.xml: the standard tables of each schema version and the code pages
-    /// (the generator reads the same file for its tables).
+    /// Templates\MsiSchemas.xml (the generator's file): the standard tables of each schema version;
+    /// Templates\CodePages.xml: the schema versions and code pages a package may name.
     /// </summary>
     [XmlRoot("schemas")]
     public class SchemaStorage
@@ -68,12 +67,11 @@ namespace Tordadex.MsiEditor.MsiDataModel.Schema
         [XmlElement("schema")]
         public List<SchemaInfo> Schemas { get; set; } = new List<SchemaInfo>();
 
-        [XmlArray("codepages")]
-        [XmlArrayItem("codepage")]
-        public List<CodePage> CodePages { get; set; } = new List<CodePage>();
+        [XmlIgnore]
+        public List<CodePage> CodePages { get; private set; } = new List<CodePage>();
 
         [XmlIgnore]
-        public IEnumerable<short> AvailableSchemas => Schemas.Select(s => s.MinSchema);
+        public List<short> AvailableSchemas { get; private set; } = new List<short>();
 
         /// <summary>Gets a table of the latest schema that has it, or null.</summary>
         public SchemaTable GetTable(string name)
@@ -81,12 +79,18 @@ namespace Tordadex.MsiEditor.MsiDataModel.Schema
             return Schemas.OrderByDescending(s => s.MinSchema).SelectMany(s => s.Tables).FirstOrDefault(t => t.Name == name);
         }
 
-        public static SchemaStorage Load(string path)
+        public static SchemaStorage Load(string schemaPath, string codePagesPath)
         {
-            using (var stream = File.OpenRead(path))
+            SchemaStorage storage;
+            using (var stream = File.OpenRead(schemaPath))
             {
-                return (SchemaStorage)new XmlSerializer(typeof(SchemaStorage)).Deserialize(stream);
+                storage = (SchemaStorage)new XmlSerializer(typeof(SchemaStorage)).Deserialize(stream);
             }
+
+            var data = XDocument.Load(codePagesPath).Root;
+            storage.AvailableSchemas = data.Elements("schema").Select(e => (short)(int)e.Attribute("version")).ToList();
+            storage.CodePages = data.Elements("codepage").Select(e => new CodePage { Code = (int)e.Attribute("code"), Name = (string)e.Attribute("name") }).ToList();
+            return storage;
         }
     }
 
@@ -99,8 +103,9 @@ namespace Tordadex.MsiEditor.MsiDataModel.Schema
 
         private static SchemaStorage LoadDefault()
         {
-            var path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates", "MsiSchemas.xml");
-            return File.Exists(path) ? SchemaStorage.Load(path) : null;
+            var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates");
+            var path = Path.Combine(folder, "MsiSchemas.xml");
+            return File.Exists(path) ? SchemaStorage.Load(path, Path.Combine(folder, "CodePages.xml")) : null;
         }
     }
 }
