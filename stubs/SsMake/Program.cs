@@ -1,6 +1,6 @@
 // Plain stand-in for the external snapshot program of the snapshot capture (a host program that can't be had here):
 //   SsMake snapshot "<dir>" <id> <copy 0|1> "<root>"...   writes <dir>\snapshot<id>\snapshot.xml: the folders (dir/file with
-//       size and write time) and registry roots (key/value) given; with copy 1 the .ini files are copied into <dir>\txt_files
+//       size, write time and type: ini, lnk or file) and registry roots (key/value) given; with copy 1 the .ini files are copied into <dir>\txt_files
 //   SsMake compare "<dir1>" "<dir2>" "<diff file>"        compares <dir1>\snapshot1 with <dir2>\snapshot2 and writes the
 //       changes (si: 1 removed, 2 added, 3 changed; unchanged parents 0; cp1 the copy of a changed file's original)
 // Exit code 0 when done, 1 on an error, 2 on bad arguments.
@@ -81,7 +81,7 @@ namespace SsMake
             foreach (FileInfo file in dir.GetFiles())
             {
                 var fileElement = new XElement("file", new XAttribute("name", file.Name), new XAttribute("id", file.Name.ToLowerInvariant()),
-                    new XAttribute("cp", file.FullName), new XAttribute("size", file.Length),
+                    new XAttribute("cp", file.FullName), new XAttribute("size", file.Length), new XAttribute("type", Type(file.Extension)),
                     new XAttribute("md", file.LastWriteTime.ToString("ssmmhhddMMyyyy", System.Globalization.CultureInfo.InvariantCulture)));
                 if (copies != null && file.Extension.Equals(".ini", StringComparison.OrdinalIgnoreCase))
                 {
@@ -95,6 +95,13 @@ namespace SsMake
             foreach (DirectoryInfo sub in dir.GetDirectories())
                 element.Add(Dir(sub, sub.Name, copies));
             return element;
+        }
+
+        /// <summary>The file type of the diff: ini and lnk by extension (the stand-in knows no other lists), else file</summary>
+        private static string Type(string extension)
+        {
+            extension = extension.ToLowerInvariant();
+            return extension == ".ini" || extension == ".lnk" ? extension.Substring(1) : "file";
         }
 
         private static XElement Key(RegistryKey key, string name)

@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml.Linq;
+using BusinessLayer.Common.Configurations;
+using BusinessLayer.Common.Messaging;
+using BusinessLayer.Snapshots;
+using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
+using BusinessLayer.Snapshots.Snapshots.Filtering;
+using Xunit;
+
+namespace BusinessLayerSnapshots.Tests
+{
+    // One class: the capture method and the snapshot settings are process-wide
+    public class CaptureTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "captest_" + Guid.NewGuid().ToString("N"));
+
+        public CaptureTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        private class Notify : INotifySnapshotProcess
+        {
+            public readonly List<string> Calls = new List<string>();
+            public readonly ManualResetEvent Finished = new ManualResetEvent(false);
+            public void SnapshotStarted(int snapshotId) => Calls.Add("started " + snapshotId);
+            public void SnapshotStarted(int snapshotId, BackgroundWorker snapshotWorker) => Calls.Add("started async " + snapshotId);
+            public void SnapshotCreated(int snapshotId) => Calls.Add("created " + snapshotId);
+            public void CompareStarted() => Calls.Add("compare");
+            public void CompareStarted(BackgroundWorker compareWorker) => Calls.Add("compare async");
+            public void DiffFileCreated(string diffFilePath) { Calls.Add("diff " + diffFilePath); Finished.Set(); }
+            public void ProcessCanceled() { Calls.Add("canceled"); Finished.Set(); }
+            public void ProcessError(Exception error) { Calls.Add("error " + error.Message); Finished.Set(); }
+        }
+
+        [Fact]
+        public void PackagingMethodSwitchesTheToolAndTheSnapshotFolder()
+        {
+            ExternalSnapshotTool.PackagingMethod = ExternalSnapshotTool.PackagingMethodEnum.SystemMonitoring;
+            Assert.IsType<MonitoringSnapshotTool>(ExternalSnapshotTool.Current);
+            Assert.Equal(SnapshotConfiguration.SnapShotFolderSysTracer + "\\Monitoring", SnapshotConfiguration.SnapShotFolder);
+
+            ExternalSnapshotTool.PackagingMethod = ExternalSnapshotTool.PackagingMethodEnum.Snapshotting;
+            Assert.IsType<SsMakeExternalSnapshotTool>(ExternalSnapshotTool.Current);
+            Assert.Equal(SnapshotConfiguration.SnapShotFolderSysTracer + "\\SetupCapture", SnapshotConfiguration.SnapShotFolder);
+        }
+
+        [Fact]
+        public void MonitoringDiffMergesIntoTheSummary()
+        {
+            File.WriteAllText(Path.Combine(_dir, "monitoring.xml"),
+                @"<diffFile><localdrives><dir path='C:\' id='c:\' si='0'><dir path='App' id='app' si='2'>
+                    <file name='app.exe' id='app.exe' si='2' cp='C:\App\app.exe' />
+                    <file name='App.lnk' id='app.lnk' si='2' cp='C:\App\App.lnk' />
+                    <file name='old.lnk' id='old.lnk' si='1' cp='C:\App\old.lnk' />
+                    <file name='app.ini' id='app.ini' si='2' cp='C:\App\app.ini' />
+                  </dir></dir></localdrives>
+                  <registry><key path='HKEY_LOCAL_MACHINE' id='hkey_local_machine' si='0'><key path='App' id='app' si='2'><value name='v' id='v' si='2' type='1'>x</value></key></key></registry></diffFile>");
+            var summary = XDocument.Parse("<diffFile machineArch='x64'><services><service name='svc' id='svc' si='2' /></services><localdrives /></diffFile>");
+
+            new MonitoringSnapshotTool().MergeDiffFile(ref summary, _dir);
+
+            Assert.Equal("x64", (string)summary.Root.Attribute("machineArch"));
+            Assert.Equal("svc", (string)summary.Root.Element("services").Element("service").Attribute("name"));
+            Assert.Single(summary.Root.Elements("localdrives"));
+            var types = summary.Descendants("file").ToDictionary(f => (string)f.Attribute("name"), f => (string)f.Attribute("type"));
+            Assert.Equal(new Dictionary<string, string> { { "app.exe", null }, { "App.lnk", "lnk" }, { "old.lnk", null }, { "app.ini", "ini" } }, types);
+            Assert.Equal("x", summary.Descendants("value").Single().Value);
+            Assert.False(File.Exists(Path.Combine(_dir, "monitoring.xml")));
+
+            var missing = Assert.Throws<FileNotFoundException>(() => new MonitoringSnapshotTool().MergeDiffFile(ref summary, _dir));
+            Assert.Equal(Messages.GetText("EXTERNALDIFF_NOTFOUND"), missing.Message);
+        }
+
+        [Fact]
+        public void SnapshotMethodCapturesThroughTheProgramAndWritesTheDiffFile()
+        {
+            ExternalSnapshotTool.PackagingMethod = ExternalSnapshotTool.PackagingMethodEnum.Snapshotting;
+            string root = Path.Combine(_dir, "drive");
+            Directory.CreateDirectory(root);
+            File.WriteAllText(Path.Combine(root, "keep.dat"), "same");
+            File.WriteAllText(Path.Combine(root, "app.ini"), "[s]\r\nk=1\r\n");
+            File.WriteAllText(Path.Combine(root, "remove.dat"), "gone");
+            foreach (var item in SnapshotConfiguration.LocalDrives.Concat(SnapshotConfiguration.RegistryRoots))
+                item.IsSelected = false;
+            SnapshotConfiguration.ServicesSnapshot.IsSelected = false;
+            var drive = new SnapshotConfiguration.ScannedItem(root, root);
+            SnapshotConfiguration.LocalDrives.Add(drive);
+            string snapshots = Path.Combine(_dir, "snapshots"), diffFile = Path.Combine(_dir, "package", "package.mgp");
+            var notify = new Notify();
+            try
+            {
+                new SnapshotFacade(notify).CreateSnapshot(snapshots, 1, false);
+                File.WriteAllText(Path.Combine(root, "app.ini"), "[s]\r\nk=2\r\nn=3\r\n");
+                File.Delete(Path.Combine(root, "remove.dat"));
+                File.WriteAllText(Path.Combine(root, "new.bin"), "new");
+                File.WriteAllText(Path.Combine(root, "temp.bin"), "temp");
+                new SnapshotFacade(notify).CreateSnapshot(snapshots, 2, false);
+
+                var facade = new SnapshotFacade(notify);
+                facade.SetExclusionList(new ExclusionList(XDocument.Parse(
+                    @"<excl_incl priority='0'><items><item action='Exclusion' resource='file' location='.*' name='^temp\.bin$' /></items></excl_incl>")));
+                facade.CompareSnapshots(snapshots, diffFile, null, null, null);
+                Assert.True(notify.Finished.WaitOne(60000));
+            }
+            finally
+            {
+                SnapshotConfiguration.LocalDrives.Remove(drive);
+            }
+
+            Assert.Equal(new[] { "started 1", "created 1", "started 2", "created 2", "compare async", "diff " + diffFile }, notify.Calls);
+            XElement diff = XDocument.Load(diffFile).Root;
+            Assert.Equal("diffFile", diff.Name.LocalName);
+            var files = diff.Element("localdrives").Descendants("file").ToDictionary(f => (string)f.Attribute("name"));
+            Assert.Equal(new[] { "app.ini", "new.bin", "remove.dat", "temp.bin" }, files.Keys.OrderBy(k => k, StringComparer.Ordinal));
+            Assert.Equal(("3", "1"), ((string)files["app.ini"].Attribute("si"), (string)files["app.ini"].Attribute("parsed")));
+            Assert.True(File.Exists(Path.Combine(snapshots, "txt_files", (string)files["app.ini"].Attribute("cp1"))));
+            Assert.Equal("1", (string)files["remove.dat"].Attribute("si"));
+            Assert.Equal("2", (string)files["new.bin"].Attribute("si"));
+            Assert.Null(files["new.bin"].Attribute("incl"));
+            Assert.Equal("0", (string)files["temp.bin"].Attribute("incl"));
+        }
+
+        [Fact]
+        public void CompareWithoutSnapshotsEndsInAnError()
+        {
+            ExternalSnapshotTool.PackagingMethod = ExternalSnapshotTool.PackagingMethodEnum.Snapshotting;
+            var notify = new Notify();
+            string diffFile = Path.Combine(_dir, "package.mgp");
+            new SnapshotFacade(notify).CompareSnapshots(Path.Combine(_dir, "none"), diffFile, null, null, null);
+
+            Assert.True(notify.Finished.WaitOne(60000));
+            Assert.StartsWith("error ", notify.Calls.Last());
+            Assert.False(File.Exists(diffFile));
+        }
+
+        [Fact]
+        public void ExclusionRulesMatchLocationAndNameApart()
+        {
+            bool result = false;
+            Assert.True(FilterManager.ExpresionTest(true, @"^C:\\Temp$", @"C:\Temp\setup.log", true, @"\.log$", "setup.log", ref result));
+            Assert.True(result);
+            Assert.True(FilterManager.ExpresionTest(true, @"^C:\\Temp$", @"C:\Temp\sub\setup.log", true, @"\.log$", "setup.log", ref result));
+            Assert.False(result);
+            Assert.False(FilterManager.ExpresionTest(false, null, "MyService", true, "[", "", ref result));
+        }
+    }
+}
