@@ -22,10 +22,13 @@ namespace Microsoft.Practices.Prism.PubSubEvents
         public SynchronizationContext SynchronizationContext { get; set; }
     }
 
-    /// <summary>An event with a payload of type <typeparamref name="TPayload"/>.</summary>
+    /// <summary>
+    /// An event with a payload of type <typeparamref name="TPayload"/>. As in Prism, a subscriber is held weakly: a control
+    /// that subscribes and is dropped does not stay alive through the event (static methods and lambdas are held strongly).
+    /// </summary>
     public class PubSubEvent<TPayload> : EventBase
     {
-        private readonly List<KeyValuePair<Action<TPayload>, ThreadOption>> subscribers = new List<KeyValuePair<Action<TPayload>, ThreadOption>>();
+        private readonly List<Subscription> subscriptions = new List<Subscription>();
 
         public void Subscribe(Action<TPayload> action)
         {
@@ -39,18 +42,22 @@ namespace Microsoft.Practices.Prism.PubSubEvents
                 throw new ArgumentNullException(nameof(action));
             }
 
-            lock (subscribers)
+            lock (subscriptions)
             {
-                subscribers.Add(new KeyValuePair<Action<TPayload>, ThreadOption>(action, threadOption));
+                subscriptions.Add(new Subscription(action, threadOption));
             }
         }
 
         public void Publish(TPayload payload)
         {
-            KeyValuePair<Action<TPayload>, ThreadOption>[] current;
-            lock (subscribers)
+            var current = new List<KeyValuePair<Action<TPayload>, ThreadOption>>();
+            lock (subscriptions)
             {
-                current = subscribers.ToArray();
+                subscriptions.RemoveAll(s => s.GetAction() == null);
+                foreach (var subscription in subscriptions)
+                {
+                    current.Add(new KeyValuePair<Action<TPayload>, ThreadOption>(subscription.GetAction(), subscription.ThreadOption));
+                }
             }
 
             foreach (var subscriber in current)
@@ -76,6 +83,42 @@ namespace Microsoft.Practices.Prism.PubSubEvents
                         action(payload);
                         break;
                 }
+            }
+        }
+
+        private sealed class Subscription
+        {
+            private readonly Action<TPayload> strong;
+            private readonly WeakReference target;
+            private readonly System.Reflection.MethodInfo method;
+
+            public Subscription(Action<TPayload> action, ThreadOption threadOption)
+            {
+                ThreadOption = threadOption;
+                // A lambda's closure lives only in the delegate: it is held strongly, or it would be collected at once.
+                if (action.Target == null || action.Target.GetType().IsDefined(typeof(System.Runtime.CompilerServices.CompilerGeneratedAttribute), false))
+                {
+                    strong = action;
+                }
+                else
+                {
+                    target = new WeakReference(action.Target);
+                    method = action.Method;
+                }
+            }
+
+            public ThreadOption ThreadOption { get; }
+
+            /// <summary>The delegate, or null once its target is collected.</summary>
+            public Action<TPayload> GetAction()
+            {
+                if (strong != null)
+                {
+                    return strong;
+                }
+
+                var alive = target.Target;
+                return alive == null ? null : (Action<TPayload>)Delegate.CreateDelegate(typeof(Action<TPayload>), alive, method);
             }
         }
     }

@@ -166,6 +166,11 @@ namespace Tordadex.MsiEditor.MsiDataModel
             }
 
             database.Dispose();
+            if (TransformPath != null)
+            {
+                File.Delete(workingPath);
+            }
+
             database = new MsiDatabase(filePath, false);
             FilePath = workingPath = filePath;
             TransformPath = null;
@@ -179,6 +184,11 @@ namespace Tordadex.MsiEditor.MsiDataModel
             if (TransformPath != null && workingPath != FilePath && File.Exists(workingPath))
             {
                 File.Delete(workingPath);
+            }
+
+            if (Directory.Exists(TempMsiIconsFolderPath))
+            {
+                Directory.Delete(TempMsiIconsFolderPath, true);
             }
         }
 
