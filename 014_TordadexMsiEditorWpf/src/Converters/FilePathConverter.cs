@@ -4,7 +4,7 @@ namespace Tordadex.MsiEditor.Wpf.Converters
     using System.Globalization;
     using System.IO;
     using System.Windows.Data;
-    using VALVINEX.Common.Logging;
+    using global::VALVINEX.Common.Logging;
 
     /// <inheritdoc />
     /// <summary>

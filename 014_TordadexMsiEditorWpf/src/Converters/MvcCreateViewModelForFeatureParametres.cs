@@ -8,7 +8,6 @@ using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
 
 using Tordadex.MsiEditor.Constants.Enums;
 using Tordadex.MsiEditor.Wpf.Configuration;
-using Tordadex.MsiEditor.Wpf.UI.Helpers;
 using Tordadex.MsiEditor.Wpf.ViewModels;
 using Tordadex.MsiEditor.Wpf.ViewModels.Tabs;
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Controls;
 using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
 using Tordadex.MsiEditor.Wpf;
+using TranslationByMarkupExtension;
 
 namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules
 {

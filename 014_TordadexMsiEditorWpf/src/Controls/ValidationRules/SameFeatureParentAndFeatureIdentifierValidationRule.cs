@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Windows.Controls;
 using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
 using Tordadex.MsiEditor.Wpf.Configuration;
-using Tordadex.MsiEditor.Wpf.ViewModels.Features;
 
 namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules
 {

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Security.Principal;
 using System.Windows.Controls;
+using TranslationByMarkupExtension;
 
 namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules
 {

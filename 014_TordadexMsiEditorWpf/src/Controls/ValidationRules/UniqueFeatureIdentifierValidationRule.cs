@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using Tordadex.MsiEditor.Constants;
 using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
 using Tordadex.MsiEditor.Wpf.Configuration;
-using Tordadex.MsiEditor.Wpf.ViewModels.Features;
+using TranslationByMarkupExtension;
 
 namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules
 {

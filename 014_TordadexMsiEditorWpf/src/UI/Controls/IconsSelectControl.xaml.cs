@@ -10,7 +10,6 @@ using Tordadex.MsiEditor.Helpers;
 using Tordadex.MsiEditor.MsiDataModel;
 using Tordadex.MsiEditor.MsiDataModel.Helpers;
 using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
-using Tordadex.MsiEditor.Wpf.Models.FileOperations;
 using Tordadex.MsiEditor.Wpf.Models.UndoRedoHelpers;
 using Tordadex.MsiEditor.Wpf.UI.Windows;
 using Tordadex.MsiEditor.Wpf.ViewModels;

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using Tordadex.MsiEditor.Wpf.ViewModels.Tabs;
-using Tordadex.MsiEditor.Wpf.ViewModels.Tabs.PackageInformationTab;
 
 namespace Tordadex.MsiEditor.Wpf.UI.Tabs
 {

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Tordadex.MsiEditor.Wpf.ViewModels.Tabs;
-using System.Windows.Interactivity;
 using System.Windows.Data;
 
 namespace Tordadex.MsiEditor.Wpf.UI.Tabs

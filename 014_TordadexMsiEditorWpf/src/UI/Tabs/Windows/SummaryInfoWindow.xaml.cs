@@ -1,6 +1,5 @@
 using System.Windows;
 
-using Tordadex.VALVINEX.Common.UI.Helpers;
 
 namespace Tordadex.MsiEditor.Wpf.UI.Tabs.Windows
 {

@@ -8,7 +8,6 @@ using Tordadex.MsiEditor.MsiDataModel.Helpers;
 using Tordadex.MsiEditor.Wpf.Helpers.Validators;
 using Tordadex.MsiEditor.Wpf.Models.Events;
 using Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels;
-using Tordadex.MsiEditor.Wpf.Views.Components;
 using Cursors = System.Windows.Input.Cursors;
 
 namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype

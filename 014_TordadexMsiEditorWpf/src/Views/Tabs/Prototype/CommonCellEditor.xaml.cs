@@ -1,6 +1,6 @@
 namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 {
-    using VALVINEX.Common.Logging;
+    using global::VALVINEX.Common.Logging;
     using System.Windows;
     using System.Windows.Input;
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using DevExpress.Xpf.Editors;
-using DevExpress.Xpf.Editors.Validation.Native;
 using DevExpress.Xpf.Grid;
 
 namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype

@@ -13,7 +13,6 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
     using Tordadex.MsiEditor.Wpf.Helpers.Validators;
     using Tordadex.MsiEditor.Wpf.ViewModels.TablesTab;
     using Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels;
-    using TranslationByMarkupExtension = Tordadex.MMCTranslation.TranslationByMarkupExtension;
 
     /// <summary>
     /// Represents base class of cell editing controls
@@ -292,7 +291,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                 if (CurrentMsiRow?.Table != null &&
                     CurrentMsiRow.Table.IsPKDuplicated(CurrentMsiRow, ColumnInfo.ColumnName, CurrentValue.ToString()))
                 {
-                    VALVINEX.Common.MessageBox.ValvinexMessageBox.Show(
+                    global::VALVINEX.Common.MessageBox.ValvinexMessageBox.Show(
                         TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource("ValidationError"),
                         TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource("DublRowError"));
                     CurrentValue = Value;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using DevExpress.Xpf.Grid;
 using Tordadex.MsiEditor.Constants;
-using Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.EditorModels;
 using System.ComponentModel;
 using System.Collections.Generic;
 using DevExpress.Utils;

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 using Tordadex.MsiEditor.Constants.Enums;
 using Tordadex.MsiEditor.Wpf.ViewModels.TablesTab;
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using DevExpress.Xpf.Editors;
-using DevExpress.Xpf.Editors.Validation.Native;
 using Tordadex.MsiEditor.Wpf.Helpers.Validators;
 
 namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype

@@ -4,7 +4,6 @@ using Tordadex.MsiEditor.Wpf.Helpers.Validators;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Input;
-using DevExpress.Xpf.Editors.Validation;
 
 namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 {

@@ -4,9 +4,7 @@ using Tordadex.MsiEditor.Lookup;
 using Tordadex.MsiEditor.Wpf.Helpers.Validators;
 using System.Windows;
 using System.Windows.Input;
-using DevExpress.Xpf.Editors.Validation;
 using DevExpress.XtraEditors.DXErrorProvider;
-using VALVINEX.Text;
 
 namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 {

@@ -2,7 +2,6 @@ using System;
 using Tordadex.MsiEditor.Constants;
 using Tordadex.MsiEditor.MsiDataModel;
 using Tordadex.MsiEditor.Wpf.ViewModels.TablesTab;
-using VALVINEX.Configuration;
 
 namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 {

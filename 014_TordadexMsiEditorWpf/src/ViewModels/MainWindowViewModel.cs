@@ -1,0 +1,221 @@
+using System;
+using System.Diagnostics;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using Microsoft.Win32;
+using Tordadex.MsiEditor.MsiDataModel;
+using Tordadex.MsiEditor.Wpf.ViewModels.MvvmServices;
+using Tordadex.MsiEditor.Wpf.ViewModels.MvvmServices.ViewServices;
+using VALVINEX.Common.Configuration;
+using VALVINEX.Common.Logging;
+using VALVINEX.Common.MessageBox;
+using VALVINEX.Common.UI.Core;
+using VALVINEX.Common.Utils.IntegrityCheckSupport;
+
+namespace Tordadex.MsiEditor.Wpf.ViewModels
+{
+    /// <summary>
+    /// The main window: the open package (CurrentView), the menu's commands, save, undo and redo.
+    /// The jobs that 024's EditorLaunchTargets name run through the integrity gate.
+    /// </summary>
+    public class MainWindowViewModel : ViewModelBase
+    {
+        private const string PackageFilter = "Windows Installer files (*.msi;*.msm)|*.msi;*.msm|All files (*.*)|*.*";
+        private MsiViewModel currentView;
+
+        public MainWindowViewModel()
+        {
+            OpenFileCommand = new Command(OpenFileExecute);
+            CreateNewFileCommand = new Command(o => Show(Msi.CreateNew()));
+            CreateNewMsi = CreateNewFileCommand;
+            OpenMsi = new Command(o => { var path = AskOpen(PackageFilter); if (path != null) OpenFile(path, null); });
+            OpenTransform = new Command(o => { var path = AskOpen("Transforms (*.mst)|*.mst"); if (path != null) OpenFile(CurrentView.Msi.FilePath, path); }, o => MsiLoaded);
+            RemoveTransform = new Command(o => OpenFile(CurrentView.Msi.FilePath, null), o => MsiLoaded && CurrentView.Msi.TransformPath != null);
+            SaveMsiCommand = new Command(async o => await SaveMsi(), o => CanSaveMsi(false));
+            SaveMsiAs = new Command(o => SaveAs(), o => MsiLoaded);
+            About = new Command(o => ViewServiceLocator.GetService<IViewService>().OpenDialog(new AboutWindowViewModel(), new StandardViewSettings { Width = 560, Height = 450 }));
+            ExitProgram = new Command(o => GeneralConfigMainWindowClose());
+            EmailSupport = new Command(o => OpenLink("mailto:" + Config.SupportEmail));
+            DownloadNewVersion = new Command(o => OpenLink(Config.ProductWebsiteUrl));
+            OpenHelp = new Command(o => OpenLink(Config.HelpUrl));
+            ImportReg = Gate(EditorLaunchTargets.ImportRegFileFromImportMenu);
+            StartApp = Gate(EditorLaunchTargets.StartPackageAssistantFromMenu);
+            PublishPackageMulticastCommand = Gate(EditorLaunchTargets.PublishToSccmFromMenu);
+            CreatePatchAgainstMsi = Gate(EditorLaunchTargets.CreatePatchWizardFromMenu);
+            GeneratePackageDocumentCommand = Gate(EditorLaunchTargets.GeneratePackageDocumentFromMenu);
+            ImportMSM = Gate(EditorLaunchTargets.ImportMergeModuleFromMenu);
+            var notAvailable = new Command(o => { }, o => false);
+            CreateTransform = RenameSequence = CompareMsis = CancelExecutionCommand = RepeatExecutionCommand = OpenFindDialog = FindNext = FindPrevious =
+                OpenSummaryInformation = ImportTables = ExportToMergeModule = CubExportCommand = ValidateCommand = ClearValidationMessagesCommand = notAvailable;
+        }
+
+        public MsiViewModel CurrentView
+        {
+            get { return currentView; }
+            private set
+            {
+                currentView = value;
+                OnPropertyChanged(nameof(CurrentView));
+                OnPropertyChanged(nameof(MsiLoaded));
+                OnPropertyChanged(nameof(IsReadOnly));
+                OnPropertyChanged(nameof(IsMergeModule));
+                OnPropertyChanged(nameof(OpenApplicationControlIsEnableted));
+            }
+        }
+
+        public bool MsiLoaded => CurrentView != null;
+
+        public bool IsReadOnly => CurrentView != null && CurrentView.Msi.IsReadOnlyMode;
+
+        public bool IsMergeModule => CurrentView != null && CurrentView.Msi.Tables["ModuleSignature"] != null;
+
+        public bool OpenApplicationControlIsEnableted => MsiLoaded && !IsReadOnly;
+
+        /// <summary>Opens a package: a path, or an array of the package path and a transform path.</summary>
+        public ICommand OpenFileCommand { get; }
+
+        public ICommand CreateNewFileCommand { get; }
+
+        public ICommand CreateNewMsi { get; }
+        public ICommand CreateTransform { get; }
+        public ICommand OpenMsi { get; }
+        public ICommand OpenTransform { get; }
+        public ICommand RemoveTransform { get; }
+        public ICommand SaveMsiCommand { get; }
+        public ICommand SaveMsiAs { get; }
+        public ICommand CreatePatchAgainstMsi { get; }
+        public ICommand GeneratePackageDocumentCommand { get; }
+        public ICommand PublishPackageMulticastCommand { get; }
+        public ICommand RenameSequence { get; }
+        public ICommand CompareMsis { get; }
+        public ICommand CancelExecutionCommand { get; }
+        public ICommand RepeatExecutionCommand { get; }
+        public ICommand OpenFindDialog { get; }
+        public ICommand FindNext { get; }
+        public ICommand FindPrevious { get; }
+        public ICommand OpenSummaryInformation { get; }
+        public ICommand ImportReg { get; }
+        public ICommand ImportMSM { get; }
+        public ICommand ImportTables { get; }
+        public ICommand ExportToMergeModule { get; }
+        public ICommand StartApp { get; }
+        public ICommand CubExportCommand { get; }
+        public ICommand ValidateCommand { get; }
+        public ICommand ClearValidationMessagesCommand { get; }
+        public ICommand EmailSupport { get; }
+        public ICommand DownloadNewVersion { get; }
+        public ICommand OpenHelp { get; }
+        public ICommand About { get; }
+        public ICommand ExitProgram { get; }
+
+        private static ICommonConfiguration Config => new CommonConfigLoader().LoadCommonConfiguration();
+
+        public void OpenFile(string path, string transformPath)
+        {
+            Logger.Log(LogLevel.Info, "[UserAction] Open package " + path + (transformPath == null ? string.Empty : " with " + transformPath));
+            Show(Msi.Open(path, false, transformPath));
+        }
+
+        public Task SaveMsi()
+        {
+            if (!CanSaveMsi(false))
+                return Task.CompletedTask;
+            CurrentView.Msi.Save();
+            CurrentView.UndoRedo.Clear();
+            CurrentView.Refresh();
+            return Task.CompletedTask;
+        }
+
+        /// <summary>A package is open and writable and, when asked, holds changes.</summary>
+        public bool CanSaveMsi(bool checkMsiStateChanging)
+        {
+            return CurrentView != null && !CurrentView.Msi.IsReadOnlyMode && (!checkMsiStateChanging || CurrentView.Msi.IsChanged);
+        }
+
+        public bool CanUndo() => CurrentView != null && CurrentView.UndoRedo.CanUndo;
+
+        public bool CanRedo() => CurrentView != null && CurrentView.UndoRedo.CanRedo;
+
+        public void Undo()
+        {
+            if (!CanUndo())
+                return;
+            CurrentView.UndoRedo.Undo();
+            CurrentView.Refresh();
+        }
+
+        public void Redo()
+        {
+            if (!CanRedo())
+                return;
+            CurrentView.UndoRedo.Redo();
+            CurrentView.Refresh();
+        }
+
+        /// <summary>Asks whether to save unsaved changes; true when the window may close.</summary>
+        public async Task<bool> ProceedCloseWindow()
+        {
+            if (CanSaveMsi(true) && ValvinexMessageBox.Show("MSI Editor", "Save changes to " + CurrentView.Title + "?",
+                    ValvinexMessageBoxButtons.YesNo, ValvinexMessageBoxImage.Question) == ValvinexMessageBoxResult.Yes)
+            {
+                await SaveMsi();
+            }
+
+            CurrentView?.Msi.Dispose();
+            return true;
+        }
+
+        private void OpenFileExecute(object parameter)
+        {
+            if (parameter is string[] paths)
+                OpenFile(paths[0], paths.Length > 1 ? paths[1] : null);
+            else if (parameter is string path)
+                OpenFile(path, null);
+        }
+
+        private void Show(Msi msi)
+        {
+            CurrentView?.Msi.Dispose();
+            CurrentView = new MsiViewModel(msi);
+        }
+
+        private void SaveAs()
+        {
+            var dialog = new SaveFileDialog { Filter = PackageFilter, FileName = System.IO.Path.GetFileName(CurrentView.Msi.FilePath) };
+            if (dialog.ShowDialog() != true)
+                return;
+            CurrentView.Msi.SaveAs(dialog.FileName);
+            OpenFile(dialog.FileName, null);
+        }
+
+        private static string AskOpen(string filter)
+        {
+            var dialog = new OpenFileDialog { Filter = filter, CheckFileExists = true };
+            return dialog.ShowDialog() == true ? dialog.FileName : null;
+        }
+
+        private ICommand Gate(EditorLaunchTargets target)
+        {
+            return new Command(o => IntegrityCheckerLauncher.InvokeEditorStoredCode(target, this, new[] { o }), o => MsiLoaded);
+        }
+
+        private static void OpenLink(string url)
+        {
+            if (string.IsNullOrEmpty(url))
+                return;
+            try
+            {
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Close();
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(LogLevel.Warning, ex, "Could not open " + url);
+            }
+        }
+
+        private static void GeneralConfigMainWindowClose()
+        {
+            Configuration.GeneralConfig.MainWindow?.Close();
+        }
+    }
+}

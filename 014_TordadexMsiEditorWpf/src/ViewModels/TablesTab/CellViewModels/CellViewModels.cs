@@ -1,0 +1,123 @@
+using Tordadex.MsiEditor.Constants.Enums;
+using System;
+using System.ComponentModel;
+using System.IO;
+using Tordadex.MsiEditor.MsiDataModel;
+using Tordadex.MsiEditor.Wpf.Models.UndoRedoHelpers;
+using VALVINEX.Common.UI.Core;
+
+namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels
+{
+    /// <summary>A cell of the grid: a row's value in one column.</summary>
+    public interface ICellViewModel : INotifyPropertyChanged
+    {
+        ColumnViewModel ColumnInfo { get; }
+
+        MsiRow Row { get; }
+
+        object Value { get; set; }
+
+        bool IsRemoved { get; }
+
+        bool IsModified { get; }
+
+        bool HasIceError { get; }
+
+        bool HasIceWarning { get; }
+
+        bool HasSoftError { get; }
+
+        string IceValidationMessage { get; }
+
+        string SoftValidationMessage { get; }
+
+        /// <summary>Raised when a key edit was refused (the key is another row's): the editors show the old value again.</summary>
+        event EventHandler CanceledEditingKeyFieldEvent;
+    }
+
+    /// <summary>A cell of a Binary column: its data comes from a file and can be saved to one.</summary>
+    public interface IBinaryCellViewModel : ICellViewModel
+    {
+        void UpdateBinaryInMsi(string filePath, Action<MsiBinary> onUpdated);
+
+        void SaveBinaryToFile(string filePath);
+    }
+
+    public class StandardCellViewModel : ViewModelBase, IBinaryCellViewModel
+    {
+        private readonly UndoRedoHelper undoRedo;
+
+        public StandardCellViewModel(MsiRow row, ColumnViewModel column, UndoRedoHelper undoRedo)
+        {
+            Row = row;
+            ColumnInfo = column;
+            this.undoRedo = undoRedo;
+            OldValue = row[column.ColumnName];
+        }
+
+        public event EventHandler CanceledEditingKeyFieldEvent;
+
+        public ColumnViewModel ColumnInfo { get; }
+
+        public MsiRow Row { get; }
+
+        private MsiCell Cell => Row.GetCell(ColumnInfo.ColumnName);
+
+        /// <summary>The value the cell had when the view model was made (shown in the tool tip of a changed cell).</summary>
+        public object OldValue { get; private set; }
+
+        public object OldValueForToolTip => OldValue;
+
+        public object Value
+        {
+            get { return Row[ColumnInfo.ColumnName]; }
+            set { SetValue(value, true); }
+        }
+
+        public bool IsRemoved => Row.RowState == MsiRowState.Deleted;
+
+        public bool IsModified => Cell.IsModified;
+
+        public bool HasIceError => Cell.HasIceError;
+
+        public bool HasIceWarning => Cell.HasIceWarning;
+
+        public bool HasSoftError => Cell.HasSoftValidationError;
+
+        public string IceValidationMessage => Cell.IceValidationMessage;
+
+        public string SoftValidationMessage => Cell.SoftValidationResult;
+
+        private void SetValue(object value, bool record)
+        {
+            var old = Row[ColumnInfo.ColumnName];
+            if (Equals(old?.ToString(), value?.ToString()) && !(value is MsiBinary))
+                return;
+            if (ColumnInfo.IsKeyColumn && Row.Table.IsPKDuplicated(Row, ColumnInfo.ColumnName, value?.ToString()))
+            {
+                CanceledEditingKeyFieldEvent?.Invoke(this, EventArgs.Empty);
+                return;
+            }
+
+            Row[ColumnInfo.ColumnName] = value;
+            if (record)
+                undoRedo?.Add(() => SetValue(old, false), () => SetValue(value, false));
+            OnPropertyChanged(nameof(Value));
+            OnPropertyChanged(nameof(IsModified));
+        }
+
+        public void UpdateBinaryInMsi(string filePath, Action<MsiBinary> onUpdated)
+        {
+            var binary = new MsiBinary(filePath);
+            Value = binary;
+            onUpdated?.Invoke(binary);
+        }
+
+        public void SaveBinaryToFile(string filePath)
+        {
+            var binary = Value as MsiBinary;
+            if (binary?.FilePath != null)
+                File.Copy(binary.FilePath, filePath, true);
+        }
+    }
+}
