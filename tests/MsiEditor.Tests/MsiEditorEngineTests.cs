@@ -55,6 +55,25 @@ namespace MsiEditor.Tests
         }
 
         [Fact]
+        public void NewPackageSavedAs()
+        {
+            var path = Path.Combine(folder, "clean.msi");
+            using (var msi = Msi.CreateNew())
+            {
+                Assert.Empty(msi.Tables);
+                msi.AddPredefinedTable(MsiStandartTables.MsiStandardTables.Directory).AddRow("TARGETDIR", null, "SourceDir");
+                msi.SaveAs(path);
+                Assert.Equal(path, msi.FilePath);
+            }
+
+            using (var msi = Msi.Open(path, true))
+            {
+                Assert.Equal("SourceDir", msi.Tables["Directory"].Rows.GetByKeys("TARGETDIR")["DefaultDir"]);
+                Assert.Equal(MsiNull.Value, msi.Tables["Directory"].Rows.GetByKeys("TARGETDIR")["Directory_Parent"]);
+            }
+        }
+
+        [Fact]
         public void KeyEditAndDeleteAreSaved()
         {
             var path = MakePackage();

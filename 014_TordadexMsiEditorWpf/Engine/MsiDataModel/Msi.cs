@@ -102,6 +102,20 @@ namespace Tordadex.MsiEditor.MsiDataModel
             return msi;
         }
 
+        /// <summary>Makes an empty package (New.msi in a new temporary folder) and opens it; Save As gives it its place.</summary>
+        public static Msi CreateNew()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var path = Path.Combine(folder, "New.msi");
+            using (var database = new MsiDatabase(path, false, true))
+            {
+                database.Commit();
+            }
+
+            return Open(path);
+        }
+
         /// <summary>Adds a standard table, empty, with the columns the schema gives it (the table itself if present).</summary>
         public MsiTable AddPredefinedTable(MsiStandartTables.MsiStandardTables table)
         {

@@ -13,9 +13,10 @@ namespace Tordadex.MsiEditor.MsiDataModel
     {
         private IntPtr handle;
 
-        public MsiDatabase(string filePath, bool readOnly)
+        public MsiDatabase(string filePath, bool readOnly, bool create = false)
         {
-            Check(MSIAPI.MsiOpenDatabase(filePath, readOnly ? MSIDBOPEN.MSIDBOPEN_READONLY : MSIDBOPEN.MSIDBOPEN_TRANSACT, out handle), "open " + filePath);
+            var mode = create ? MSIDBOPEN.MSIDBOPEN_CREATE : readOnly ? MSIDBOPEN.MSIDBOPEN_READONLY : MSIDBOPEN.MSIDBOPEN_TRANSACT;
+            Check(MSIAPI.MsiOpenDatabase(filePath, mode, out handle), "open " + filePath);
         }
 
         /// <summary>Runs a query whose '?' markers take <paramref name="parameters"/> (string, number, null or <see cref="MsiBinary"/>) and returns its rows.</summary>
