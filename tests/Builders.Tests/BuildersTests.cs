@@ -7,6 +7,7 @@ using AppV5Builder;
 using AppXBuilder;
 using AppXBuilder.Mapper;
 using BusinessLayer;
+using BusinessLayer.Common;
 using BusinessLayer.Common.AppX;
 using BusinessLayer.Common.AppX.Manifest;
 using BusinessLayer.Common.BaseConverter;
@@ -70,8 +71,7 @@ namespace Builders.Tests
             props.Version = "1.2.3.0";
             props.ApplicationRootFolder = @"C:\Program Files\App";
             props.Scale100LogoSettings.LogoFilePath = WriteFile("logo.png", "png");
-            props.AppInstaller.PublishUrl = "https://example.test/";
-            props.AppInstaller.DownloadUrl = "https://example.test/files/";
+            props.AppInstaller = new AppInstallerProperties { PublishUrl = "https://example.test/", DownloadUrl = "https://example.test/files/" };
 
             var application = new AppxApplication("App") { FullPath = @"C:\Program Files\App\app.exe" };
             application.Scale100LogoSettings.SetAppListLogo44x44(WriteFile("app44.png", "png"));
