@@ -3,7 +3,10 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Microsoft.Win32;
+using Tordadex.MsiEditor.Helpers.SoftValidation;
+using Tordadex.MsiEditor.Lookup;
 using Tordadex.MsiEditor.MsiDataModel;
+using Tordadex.MsiEditor.Wpf.Models;
 using Tordadex.MsiEditor.Wpf.ViewModels.MvvmServices;
 using Tordadex.MsiEditor.Wpf.ViewModels.MvvmServices.ViewServices;
 using VALVINEX.Common.Configuration;
@@ -176,6 +179,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         private void Show(Msi msi)
         {
             CurrentView?.Msi.Dispose();
+            GeneralContext.LookupHelper = new LookupHelper(msi);
+            GeneralContext.SoftValidationConfig = new SoftValidationConfig(Configuration.GeneralConfig.SoftValidationConfigXmlPath, GeneralContext.LookupHelper);
             CurrentView = new MsiViewModel(msi);
         }
 

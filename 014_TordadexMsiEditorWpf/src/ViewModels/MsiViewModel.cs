@@ -22,8 +22,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             Msi = msi;
             TablesEditorViewModel = new TablesEditorViewModel(this);
             FeatureComponentTabViewModel = new FeatureComponentTabViewModel(this);
+            FilesTabViewModel = new FilesTabViewModel(this);
             CustomActionViewModel = new CustomActionViewModel(this);
-            Tabs = new ObservableCollection<IMainTabItemViewModel> { TablesEditorViewModel, FeatureComponentTabViewModel, CustomActionViewModel };
+            Tabs = new ObservableCollection<IMainTabItemViewModel> { TablesEditorViewModel, FeatureComponentTabViewModel, FilesTabViewModel, CustomActionViewModel };
             selectedTab = TablesEditorViewModel;
         }
 
@@ -45,6 +46,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
         public FeatureComponentTabViewModel FeatureComponentTabViewModel { get; }
 
+        public FilesTabViewModel FilesTabViewModel { get; }
+
         public CustomActionViewModel CustomActionViewModel { get; }
 
         public string Title => System.IO.Path.GetFileName(Msi.FilePath) +
@@ -55,6 +58,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         {
             TablesEditorViewModel.Refresh();
             FeatureComponentTabViewModel.Refresh();
+            FilesTabViewModel.Refresh();
         }
     }
 }

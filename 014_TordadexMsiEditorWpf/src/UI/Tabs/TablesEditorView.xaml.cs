@@ -17,9 +17,38 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
     /// </summary>
     public partial class TablesEditorView : IMainTabItemControl
     {
+        private readonly Views.Tabs.Prototype.TablesEditorGridColumnsManager columnsManager = new Views.Tabs.Prototype.TablesEditorGridColumnsManager();
+
         public TablesEditorView()
         {
             InitializeComponent();
+            DataContextChanged += (s, e) =>
+            {
+                if (e.NewValue is TablesEditorViewModel viewModel)
+                    viewModel.PropertyChanged += (o, a) => { if (a.PropertyName == nameof(TablesEditorViewModel.Columns)) BuildColumns(); };
+                BuildColumns();
+            };
+            TableGrid.View.DataGrid.SelectionChanged += (s, e) =>
+            {
+                if (DataContext is TablesEditorViewModel viewModel)
+                    viewModel.SelectedRow = TableGrid.View.DataGrid.SelectedItem as TableRowViewModel;
+            };
+        }
+
+        /// <summary>
+        /// Gives the grid a column for each column of the shown table, bound to that cell of each row.
+        /// </summary>
+        private void BuildColumns()
+        {
+            TableGrid.Columns.Clear();
+            if (!(DataContext is TablesEditorViewModel viewModel) || viewModel.CurrentTable == null)
+                return;
+            for (int i = 0; i < viewModel.Columns.Count; i++)
+            {
+                var column = new GridColumn { FieldName = $"Cells[{i}].Value", Header = viewModel.Columns[i].ColumnName };
+                TableGrid.Columns.Add(column);
+                columnsManager.SetColumnWidth(column, viewModel.Columns[i], viewModel.Columns[i].ColumnName, viewModel.CurrentTable.TableName);
+            }
         }
 
         #region IMainTabItem Members

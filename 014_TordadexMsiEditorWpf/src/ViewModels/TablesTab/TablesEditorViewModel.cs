@@ -40,6 +40,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab
             this.owner = owner;
             SelectValidationResultSourceCommand = new Command(o => SelectedRow = Rows.FirstOrDefault(r => r == o || r.Row == o));
             DeleteRowCommand = new Command(o => DeleteRow(SelectedRow), o => SelectedRow != null && !owner.Msi.IsReadOnlyMode);
+            AddRowCommand = new Command(o => { Helper.AddNewRowToTable(owner.Msi, CurrentTable.TableName); Refresh(); }, o => CurrentTable != null && !owner.Msi.IsReadOnlyMode);
             CurrentTable = Tables.FirstOrDefault();
         }
 
@@ -74,6 +75,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab
         public ICommand SelectValidationResultSourceCommand { get; }
 
         public ICommand DeleteRowCommand { get; }
+
+        public ICommand AddRowCommand { get; }
 
         /// <summary>Builds the columns and rows of the current table anew.</summary>
         public void Refresh()

@@ -91,6 +91,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels
         private void SetValue(object value, bool record)
         {
             var old = Row[ColumnInfo.ColumnName];
+            if (IsRemoved)
+                return;
             if (Equals(old?.ToString(), value?.ToString()) && !(value is MsiBinary))
                 return;
             if (ColumnInfo.IsKeyColumn && Row.Table.IsPKDuplicated(Row, ColumnInfo.ColumnName, value?.ToString()))
