@@ -87,6 +87,9 @@ namespace Tordadex.MsiEditor.ConfigurationXmlStructure
 
         public ValidationColumnType ValidationType { get; set; }
 
+        /// <summary>Gets or sets whether the column's numbers are shown in hexadecimal too.</summary>
+        public bool ShowHex { get; set; }
+
         /// <summary>Gets or sets the columns a Lookup/Regular column takes its values from (null when none).</summary>
         public List<ColumnReference> References { get; set; }
 
@@ -136,6 +139,7 @@ namespace Tordadex.MsiEditor.ConfigurationXmlStructure
                         ColumnType = Parse((string)column.Attribute("type"), MsiXmlColumnType.Regular),
                         SpecialLookupType = Parse((string)column.Attribute("specialLookup"), SpecialLookupType.None),
                         ValidationType = Parse((string)column.Attribute("validation"), ValidationColumnType.None),
+                        ShowHex = (bool?)column.Attribute("showHex") ?? false,
                         EnumValues = column.Elements("enum").Select(e => new MsiXmlColumnEnumValue { Value = (string)e.Attribute("value"), Description = (string)e.Attribute("description") }).ToList()
                     };
                     if (column.Elements("reference").Any())

@@ -117,6 +117,18 @@ namespace Tordadex.MsiEditor.Helpers
     }
 
     /// <summary>
+    /// Walks up the WPF visual tree (for the controls that import this namespace).
+    /// </summary>
+    public static class VisualTreeExtensions
+    {
+        public static T FindAncestor<T>(this System.Windows.DependencyObject child)
+            where T : System.Windows.DependencyObject
+        {
+            return Tordadex.MsiEditor.Wpf.Helpers.Helper.FindAncestor<T>(child);
+        }
+    }
+
+    /// <summary>
     /// Reads icons for WPF.
     /// </summary>
     public static class IconBitmapDecoderHelper

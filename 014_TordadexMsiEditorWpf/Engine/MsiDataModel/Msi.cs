@@ -216,6 +216,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
                     var config = LookupConfig?[name, column.ColumnName];
                     column.LookupType = config?.ColumnType ?? MsiXmlColumnType.Regular;
                     column.SoftValidationColumnType = config?.ValidationType ?? ValidationColumnType.None;
+                    column.ShowHex = config?.ShowHex ?? false;
                 }
 
                 table.Load(database.Query("SELECT * FROM `" + name + "`"));

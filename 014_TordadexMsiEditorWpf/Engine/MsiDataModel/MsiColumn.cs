@@ -103,6 +103,9 @@ namespace Tordadex.MsiEditor.MsiDataModel
         /// <summary>Gets or sets the soft-validation rule of the column.</summary>
         public ValidationColumnType SoftValidationColumnType { get; set; }
 
+        /// <summary>Gets or sets whether the column's numbers are shown in hexadecimal too (bit fields).</summary>
+        public bool ShowHex { get; set; }
+
         Type IColumnInfo.ColumnDataType => DataType;
 
         MsiXmlColumnType IColumnInfo.ColumnEditorType => LookupType;
