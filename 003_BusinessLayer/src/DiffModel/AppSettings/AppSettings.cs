@@ -213,7 +213,7 @@ namespace BusinessLayer.DiffModel.AppSettings
         {
             var props = new List<PropertyFound>();
 
-            foreach (var ex in SnapshotConfiguration.AppSettingsRegExps.Where(exp => exp.Incl == ActionType.Exclude))
+            foreach (var ex in SnapshotConfiguration.AppSettingsRegExps.Where(exp => exp.Incl == ActionType.Exclusion))
             {
                 if (ex.RegExp.IsMatch((ex.AppliedTo == AppliedToTypeForAppSetting.Name ) ? name : value))
                 {
@@ -221,7 +221,7 @@ namespace BusinessLayer.DiffModel.AppSettings
                 }
             }
 
-            foreach (var incl in SnapshotConfiguration.AppSettingsRegExps.Where(exp => exp.Incl == ActionType.Include))
+            foreach (var incl in SnapshotConfiguration.AppSettingsRegExps.Where(exp => exp.Incl == ActionType.Inclusion))
             {
                 var matches = incl.RegExp.Matches((incl.AppliedTo == AppliedToTypeForAppSetting.Name) ? name : value);
                 if (incl.AppliedTo == AppliedToTypeForAppSetting.Name && matches.Count > 0)
