@@ -5,8 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Xml.Linq;
+using BusinessLayer;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Messaging;
+using BusinessLayer.DiffModel;
+using BusinessLayer.Utils;
 using BusinessLayer.Snapshots;
 using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using BusinessLayer.Snapshots.Snapshots.Filtering;
@@ -129,6 +132,25 @@ namespace BusinessLayerSnapshots.Tests
             Assert.Equal("2", (string)files["new.bin"].Attribute("si"));
             Assert.Null(files["new.bin"].Attribute("incl"));
             Assert.Equal("0", (string)files["temp.bin"].Attribute("incl"));
+
+            // The diff file loads as the capture model the MSI generator works on (its screens set the location first)
+            BusinessLayer.Configurations.GeneralConfiguration.DiffFileLocation = diffFile;
+            DiffFile model = new TSerializer<DiffFile>().Load(diffFile);
+            var states = model.LocalDrives.Drives.Single().Files.ToDictionary(f => f.Name, f => f.State);
+            Assert.Equal(State.Added, states["new.bin"]);
+            Assert.Equal(State.Removed, states["remove.dat"]);
+            Assert.Equal(State.Changed, states["app.ini"]);
+        }
+
+        [Fact]
+        public void MonitoringCaptureWithoutTheDriversEndsInAnError()
+        {
+            ExternalSnapshotTool.PackagingMethod = ExternalSnapshotTool.PackagingMethodEnum.SystemMonitoring;
+            var notify = new Notify();
+            new SnapshotFacade(notify).CreateSnapshot(SnapshotConfiguration.SnapShotFolder, 1, false);
+
+            Assert.Equal("started 1", notify.Calls.First());
+            Assert.Equal("error Start failed", notify.Calls.Last());
         }
 
         [Fact]

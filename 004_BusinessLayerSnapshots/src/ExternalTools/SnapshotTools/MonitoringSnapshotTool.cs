@@ -56,6 +56,9 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
     /// </summary>
     public bool Compare(string snapshotDirPath, string snapshotDirPath2 = null)
     {
+      // Compared in the recording's own folder: nothing to copy (a file can't be copied onto itself)
+      if (string.Equals(ZlpPathHelper.GetFullPath(snapshotDirPath).TrimEnd('\\'), ZlpPathHelper.GetFullPath(SnapshotConfiguration.SnapShotFolder).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+        return true;
       ZlpIOHelper.CopyFile(SnapshotConfiguration.SnapShotFolder + "\\monitoring.xml", snapshotDirPath + "\\monitoring.xml", true);
 
       string scrPath = System.IO.Path.Combine(SnapshotConfiguration.SnapShotFolder, "txt_files");
