@@ -16,16 +16,13 @@ namespace BusinessLayer.Common
     }
 
     /// <summary>
-    /// Whether a rule takes things in or leaves them out (the other names are aliases).
+    /// Whether a rule takes things in or leaves them out. Its names are written to files and
+    /// listed by screens, so each value has one name.
     /// </summary>
     public enum ActionType
     {
         Inclusion,
-        Exclusion,
-        Include = Inclusion,
-        Exclude = Exclusion,
-        Included = Inclusion,
-        Excluded = Exclusion
+        Exclusion
     }
 
     /// <summary>
