@@ -15,6 +15,8 @@ using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;
 using BusinessLayer.DiffModel.AppX;
 using BusinessLayer.TreeProcessing.ImportExport;
+using Microsoft.Win32;
+using VALVINEX.Common.RegistryFileParser.Abstraction.EnumDataType;
 using Xunit;
 
 namespace Builders.Tests
@@ -182,6 +184,56 @@ namespace Builders.Tests
 
             var ex = Assert.Throws<Exception>(() => converter.ValidatePackageProperties());
             Assert.Equal("Logo file is not selected", ex.Message);
+        }
+
+        /// <summary>The converters' common copy into a registry key (a hive is mounted only on Windows).</summary>
+        private class KeyWriter : RegistryConverter
+        {
+            public KeyWriter(DiffFile diff) : base((message, type) => { }, diff)
+            {
+            }
+
+            public override void Convert(string targetKeyPath)
+            {
+                using (var key = Registry.CurrentUser.CreateSubKey(targetKeyPath))
+                {
+                    CopyMgpToRegistryKey(diffFile.Registry.RootKeys[0], key, @"HKEY_LOCAL_MACHINE\SOFTWARE\Classes");
+                }
+            }
+        }
+
+        [Fact]
+        public void RegistryConverterCopiesValueKindsAndLeavesTheExcludedSubtreeOut()
+        {
+            var diff = MakeDiff();
+            var software = diff.Registry.GetOrCreateKey(@"HKEY_LOCAL_MACHINE\SOFTWARE\Vendor");
+            software.Values.Add(new TRegValue { Name = "Count", RegType = RegistryDataType.REG_DWORD, Text = "4294967295", State = State.Added });
+            software.Values.Add(new TRegValue { Name = "List", RegType = RegistryDataType.REG_MULTI_SZ, Text = "a[~]b", State = State.Added });
+            software.Values.Add(new TRegValue { Name = "Data", RegType = RegistryDataType.REG_BINARY, Text = "AQI=", State = State.Added });
+            diff.Registry.GetOrCreateKey(@"HKEY_LOCAL_MACHINE\SOFTWARE\Classes\.app").Values.Add(new TRegValue { Name = "@", RegType = RegistryDataType.REG_SZ, Text = "x", State = State.Added });
+            diff.Registry.RootKeys.ForEach(k => k.IsIncluded = true);
+            diff.Registry.GetAllKeys().ToList().ForEach(k => k.IsIncluded = true);
+            string target = @"Software\BuildersTests-" + Guid.NewGuid().ToString("N");
+
+            using (var writer = new KeyWriter(diff))
+            {
+                writer.Convert(target);
+            }
+
+            try
+            {
+                using (var vendor = Registry.CurrentUser.OpenSubKey(target + @"\SOFTWARE\Vendor"))
+                {
+                    Assert.Equal(-1, (int)vendor.GetValue("Count"));
+                    Assert.Equal(new[] { "a", "b" }, (string[])vendor.GetValue("List"));
+                    Assert.Equal(new byte[] { 1, 2 }, (byte[])vendor.GetValue("Data"));
+                }
+                Assert.Null(Registry.CurrentUser.OpenSubKey(target + @"\SOFTWARE\Classes"));
+            }
+            finally
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(target);
+            }
         }
     }
 }
