@@ -122,6 +122,8 @@ namespace BusinessLayerSnapshots.Tests
             }
 
             Assert.Equal(new[] { "started 1", "created 1", "started 2", "created 2", "compare async", "diff " + diffFile }, notify.Calls);
+            Assert.Equal(SnapshotConfiguration.ScanState.Done, drive.State);
+            Assert.Equal(SnapshotConfiguration.ProgressState.TotalCompareNum, SnapshotConfiguration.ProgressState.FinishedCompareNum);
             XElement diff = XDocument.Load(diffFile).Root;
             Assert.Equal("diffFile", diff.Name.LocalName);
             var files = diff.Element("localdrives").Descendants("file").ToDictionary(f => (string)f.Attribute("name"));

@@ -108,8 +108,12 @@ namespace BusinessLayer.Snapshots
         private void Compare(string snapshotDirPath, string diffFilePath, string cmeFile, string secondSnapshotDirPath)
         {
             ISnapshotTool tool = ExternalSnapshotTool.Current;
+            var progress = SnapshotConfiguration.ProgressState;
+            progress.TotalCompareNum = 3;
+            progress.FinishedCompareNum = 0;
             if (!tool.Compare(snapshotDirPath, secondSnapshotDirPath))
                 throw new InvalidOperationException(Messages.GetText(tool.ErrorKey));
+            progress.FinishedCompareNum++;
             var summary = new XDocument(new XDeclaration("1.0", "utf-8", null),
                 SnapshotMaker.CompareSections(snapshotDirPath, secondSnapshotDirPath ?? snapshotDirPath));
             tool.MergeDiffFile(ref summary, snapshotDirPath);
@@ -125,9 +129,11 @@ namespace BusinessLayer.Snapshots
             exclusionList?.Apply(summary);
             if (!string.IsNullOrEmpty(cmeFile))
                 ExclusionList.Load(cmeFile).Apply(summary);
+            progress.FinishedCompareNum++;
 
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(diffFilePath)));
             summary.Save(diffFilePath);
+            progress.FinishedCompareNum++;
         }
 
         /// <summary>
@@ -208,7 +214,11 @@ namespace BusinessLayer.Snapshots
 
             var sections = new XElement("snapshot");
             if (!tool.IsServicesSnapshotExternal && SnapshotConfiguration.ServicesSnapshot.IsSelected)
+            {
+                SnapshotConfiguration.ServicesSnapshot.State = SnapshotConfiguration.ScanState.Running;
                 EnumerationHelper.EnumServices(snapshotId, Section(sections, "services"), Read(SnapSectionType.SNAP_SERVICES));
+                SnapshotConfiguration.ServicesSnapshot.State = SnapshotConfiguration.ScanState.Finished;
+            }
             if (!tool.IsPrintersSnapshotExternal)
                 EnumerationHelper.EnumPrinters(snapshotId, Section(sections, "printers"), Read(SnapSectionType.SNAP_PRINTERS));
             if (!tool.IsNetworkAdaptersSnapshotExternal)

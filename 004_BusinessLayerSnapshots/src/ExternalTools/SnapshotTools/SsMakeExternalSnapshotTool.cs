@@ -27,7 +27,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 
     public bool IsNetworkFilesSnapshotExternal { get { return false; } }
 
-    public bool IsPermissionSnapshotExternal { get { return false; } }
+    public bool IsPermissionSnapshotExternal { get { return true; } }
 
     public bool IsPrintersSnapshotExternal { get { return false; } }
 
@@ -64,10 +64,11 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
     /// </summary>
     public bool CreateMultiSnapshot(string snapshotDirPath, int snapshotId, bool copyFiles, SnapshotSemaphor semaphor)
     {
-      var items = SnapshotConfiguration.LocalDrives.Concat(SnapshotConfiguration.RegistryRoots).Where(item => item.IsSelected).ToList();
+      var roots = SnapshotConfiguration.LocalDrives.Concat(SnapshotConfiguration.RegistryRoots).Where(item => item.IsSelected).ToList();
+      var items = roots.Concat(new[] { SnapshotConfiguration.PermissionsSnapshot }.Where(item => item.IsSelected)).ToList();
       items.ForEach(item => item.State = SnapshotConfiguration.ScanState.Running);
       int exitCode = Run(semaphor, new[] { "snapshot", snapshotDirPath, snapshotId.ToString(), copyFiles ? "1" : "0" }
-        .Concat(items.Select(item => item.Name)).ToArray());
+        .Concat(roots.Select(item => item.Name)).ToArray());
       items.ForEach(item => item.State = exitCode == 0 ? SnapshotConfiguration.ScanState.Done : SnapshotConfiguration.ScanState.Aborted);
       return exitCode == 0;
     }
