@@ -149,6 +149,16 @@ namespace Builders.Tests
         }
 
         [Fact]
+        public void AppVImportEndsInTheLicenceRefusalAndKeepsNoPackage()
+        {
+            string appv = WriteFile("App.appv", "not read past the licence gate");
+            GeneralConfiguration.AppvPackage = null;
+
+            Assert.Throws<Lorvevo.LibV.Exceptions.LicenseException>(() => new AppVToDiffFileConverter().Convert(appv, Path.Combine(root, "App.mgp")));
+            Assert.Null(GeneralConfiguration.AppvPackage);
+        }
+
+        [Fact]
         public void FirewallRulesParserTurnsCapturedRulesIntoManifestRules()
         {
             var rules = new FirewallRulesParser(MakeDiff()).GetFirewallRules();
