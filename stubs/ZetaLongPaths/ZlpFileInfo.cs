@@ -30,7 +30,7 @@ namespace ZetaLongPaths
 
         public DateTime LastWriteTime => File.GetLastWriteTime(OriginalPath);
 
-        public string DirectoryName => Path.GetDirectoryName(OriginalPath);
+        public string DirectoryName => ZlpPathHelper.GetDirectoryPathNameFromFilePath(OriginalPath);
 
         public ZlpDirectoryInfo Directory => new ZlpDirectoryInfo(DirectoryName);
 

@@ -67,7 +67,7 @@ namespace ZetaLongPaths
             var access = (fileAccess & Native.FileAccess.GenericRead) != 0
                 ? ((fileAccess & Native.FileAccess.GenericWrite) != 0 ? FileAccess.ReadWrite : FileAccess.Read)
                 : FileAccess.Write;
-            var stream = new FileStream(filePath, mode, access, (FileShare)fileShare);
+            var stream = new FileStream(filePath, mode, access, (FileShare)fileShare | FileShare.ReadWrite | FileShare.Delete);
             // the stream is only the opener: the handle lives on in the caller's FileStream
             System.GC.SuppressFinalize(stream);
             return stream.SafeFileHandle;

@@ -8,11 +8,13 @@ namespace ZetaLongPaths
     {
         public static readonly char DirectorySeparatorChar = Path.DirectorySeparatorChar;
 
-        public static string Combine(params string[] paths) => Path.Combine(paths);
+        public static string Combine(params string[] paths) => IsWindowsPath(paths[0]) ? Path.Combine(paths).Replace('/', '\\') : Path.Combine(paths);
+
+        private static bool IsWindowsPath(string path) => path != null && (path.Contains("\\") || path.Length > 1 && path[1] == ':');
 
         public static ZlpDirectoryInfo CombineDirectory(params string[] paths) => new ZlpDirectoryInfo(Path.Combine(paths));
 
-        public static string GetDirectoryPathNameFromFilePath(string filePath) => Path.GetDirectoryName(filePath);
+        public static string GetDirectoryPathNameFromFilePath(string filePath) => IsWindowsPath(filePath) ? Path.GetDirectoryName(filePath)?.Replace('/', '\\') : Path.GetDirectoryName(filePath);
 
         /// <summary>The last name in the path (for "C:\A\B" that is "B").</summary>
         public static string GetDirectoryNameOnlyFromFilePath(string path) =>
@@ -55,6 +57,6 @@ namespace ZetaLongPaths
         }
 
         private static string Normalize(string folder) =>
-            Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            Path.GetFullPath(folder.Replace('\\', Path.DirectorySeparatorChar)).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
     }
 }
