@@ -1,3 +1,5 @@
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("BusinessLayer.Tests")]
+
 namespace BusinessLayer
 {
     using System;

@@ -6,7 +6,8 @@ namespace BusinessLayer.Tables
 {
     /// <summary>
     /// Tells whether text can be stored in a package of the given code page without loss; code
-    /// page 0 (neutral) holds 7-bit ASCII only.
+    /// page 0 (neutral) holds 7-bit ASCII only. A code page that is not known (-1 when it could
+    /// not be read) gives nothing to check against, so the text passes.
     /// </summary>
     internal static class CodePageChecker
     {
@@ -25,9 +26,9 @@ namespace BusinessLayer.Tables
             {
                 return false;
             }
-            catch (NotSupportedException)
+            catch (Exception ex) when (ex is NotSupportedException || ex is ArgumentException)
             {
-                return false;
+                return true;
             }
         }
     }
