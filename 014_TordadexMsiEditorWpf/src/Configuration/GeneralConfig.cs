@@ -12,7 +12,12 @@ namespace Tordadex.MsiEditor.Wpf.Configuration
     /// </summary>
     public static class GeneralConfig
     {
-        public static Window MainWindow { get; set; }
+        /// <summary>Gets or sets the main window (held apart, so GeneralConfig loads where WPF does not, as under Mono's tests).</summary>
+        public static Window MainWindow
+        {
+            get { return WindowHolder.Window; }
+            set { WindowHolder.Window = value; }
+        }
 
         public static MainWindowViewModel MainWindowViewModel { get; set; }
 
@@ -27,5 +32,10 @@ namespace Tordadex.MsiEditor.Wpf.Configuration
 
         /// <summary>Gets the purchase page (valvinex.config buyNowUrl).</summary>
         public static string BuyNowLink => new CommonConfigLoader().LoadCommonConfiguration().BuyNowUrl;
+
+        private static class WindowHolder
+        {
+            public static Window Window;
+        }
     }
 }
