@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BusinessLayer.Configurations;
+using BusinessLayer.Tables;
+using MSILayer;
+using Xunit;
+
+namespace BusinessLayer.Tests
+{
+    /// <summary>
+    /// The registry-derived tables of the MSI generator (issue 7): captured COM registration
+    /// becomes Class/ProgId rows, and captured values meet the rows of a vendor package.
+    /// </summary>
+    public class RegistryTablesTests : IDisposable
+    {
+        private const string Clsid = "{0B1C2D3E-4F50-6172-8394-A5B6C7D8E9F0}";
+
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "regtables-" + Guid.NewGuid().ToString("N"));
+
+        public RegistryTablesTests()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "files"));
+            File.WriteAllText(Path.Combine(folder, "files", "app.exe"), "not really a program");
+            GeneralConfiguration.ProfilesFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Profiles");
+            new ProfileConfiguration("default");
+            GeneralConfiguration.DiffFileModel = null;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// A diff with one file and the given registry keys under HKLM\SOFTWARE\Vendor and HKCR.
+        /// </summary>
+        private static string Diff(string vendorValues, string classesRoot) =>
+            "<diffFile machineArch='x86'>" +
+            "<targetconfig><customdirs><dir id='ProgramFilesFolder' path='c:\\Program Files' /></customdirs></targetconfig>" +
+            "<localdrives><dir incl='1' si='3' id='c:' path='c:'><dir incl='1' si='3' id='Program Files' path='Program Files'>" +
+            "<dir incl='1' si='2' id='Vendor' path='Vendor'>" +
+            "<file incl='1' si='2' id='app.exe' name='app.exe' cp='.\\files\\app.exe' parsed='1' />" +
+            "</dir></dir></dir></localdrives>" +
+            "<registry><key incl='1' path='HKEY_LOCAL_MACHINE'><key incl='1' path='SOFTWARE'><key incl='1' path='Vendor'>" +
+            vendorValues + "</key></key></key>" + classesRoot + "</registry>" +
+            "</diffFile>";
+
+        private static string Value(string name, string text) =>
+            "<value incl='1' si='2' name='" + name + "' type='1'>" + text + "</value>";
+
+        /// <summary>
+        /// Parse, Fill and Persist as MsiMaker (package) or PersistMst (against a vendor package) run them.
+        /// </summary>
+        private string Build(string diffXml, string name, PackageType type, string vendorMsi = null)
+        {
+            var diff = Path.Combine(folder, name + ".xml");
+            File.WriteAllText(diff, diffXml);
+            var msi = Path.Combine(folder, name, name + ".msi");
+            Directory.CreateDirectory(Path.GetDirectoryName(msi));
+            GeneralConfiguration.PackageType = type;
+            GeneralConfiguration.DiffFileModel = null;
+            GeneralConfiguration.DiffFileLocation = diff;
+            GeneralConfiguration.MsiFileName = msi;
+            TargetConfig.Load(diff);
+            var manager = new TablesManager();
+            if (vendorMsi != null)
+                manager.ParseMsi(vendorMsi, null, null);
+            manager.Parse(diff, null, null);
+            manager.Fill(null, new Dictionary<string, string> { { "ProductName", "Sample" } });
+            manager.Persist(msi, null, vendorMsi, vendorMsi != null);
+            return msi;
+        }
+
+        private static List<Dictionary<string, string>> Rows(string msi, string table)
+        {
+            using (var facade = Facade.CreateFacade(msi, true))
+            {
+                return facade.Select(table).Select(record => record.ToDictionary(column => column.Key,
+                    column => column.Value.StringData ?? column.Value.IntegerData?.ToString())).ToList();
+            }
+        }
+
+        [Fact]
+        public void CapturedComRegistrationBecomesClassAndProgIdRows()
+        {
+            var classesRoot =
+                "<key incl='1' path='HKEY_CLASSES_ROOT'><key incl='1' path='CLSID'><key incl='1' path='" + Clsid + "'>" +
+                Value("@", "Vendor App Class") +
+                "<key incl='1' path='InprocServer32'>" + Value("@", "c:\\Program Files\\Vendor\\app.exe") + "</key>" +
+                "<key incl='1' path='ProgID'>" + Value("@", "Vendor.App.1") + "</key></key></key>" +
+                "<key incl='1' path='Vendor.App.1'>" + Value("@", "Vendor App") +
+                "<key incl='1' path='CLSID'>" + Value("@", Clsid) + "</key></key></key>";
+
+            var msi = Build(Diff(Value("Path", "c:\\Program Files\\Vendor"), classesRoot), "com", PackageType.Basic);
+
+            var cls = Assert.Single(Rows(msi, "Class"));
+            Assert.Equal(Clsid, cls["CLSID"]);
+            Assert.Equal("InprocServer32", cls["Context"]);
+            Assert.Equal("app.exe", cls["Component_"]);
+            Assert.Equal("Vendor.App.1", cls["ProgId_Default"]);
+            var progId = Assert.Single(Rows(msi, "ProgId"));
+            Assert.Equal(Clsid, progId["Class_"]);
+            Assert.Equal("Vendor App", progId["Description"]);
+            // the registry values the two tables now hold are not written a second time
+            Assert.DoesNotContain(Rows(msi, "Registry"), row => row["Root"] == "0");
+            Assert.Contains(Rows(msi, "InstallExecuteSequence"), row => row["Action"] == "RegisterClassInfo");
+        }
+
+        [Fact]
+        public void CapturedValuesUpdateOrJoinTheVendorRows()
+        {
+            var vendor = Build(Diff(Value("Path", "c:\\Program Files\\Vendor") + Value("Mode", "basic"), string.Empty), "vendor", PackageType.Basic);
+            var before = Rows(vendor, "Registry").Count;
+
+            var msi = Build(Diff(Value("Path", "c:\\Program Files\\Vendor") + Value("Mode", "full") + Value("Lang", "en"), string.Empty),
+                "transform", PackageType.Mst, vendor);
+
+            var rows = Rows(msi, "Registry").Where(row => row["Key"] == "SOFTWARE\\Vendor").ToList();
+            // a changed value updates its vendor row in place; an equal one stays as it is; a new one is added
+            Assert.Equal("full", Assert.Single(rows, row => row["Name"] == "Mode")["Value"]);
+            Assert.Single(rows, row => row["Name"] == "Path");
+            Assert.Equal("en", Assert.Single(rows, row => row["Name"] == "Lang")["Value"]);
+            Assert.Equal(before + 1, Rows(msi, "Registry").Count);
+        }
+    }
+}
