@@ -35,6 +35,7 @@ namespace BusinessLayer.Tests
             string name = "test-" + Guid.NewGuid().ToString("N");
             string path = Path.Combine(GeneralConfiguration.ProfilesFolder, name + ".profile");
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Profiles", "default.profile"), path);
+            var previous = ProfileConfiguration.CurrentProfile;
             try
             {
                 var profile = new ProfileConfiguration(name);
@@ -53,6 +54,7 @@ namespace BusinessLayer.Tests
             }
             finally
             {
+                ProfileConfiguration.SetCurrentPropfile(previous);
                 File.Delete(path);
             }
         }
