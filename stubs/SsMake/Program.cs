@@ -1,7 +1,8 @@
 // Plain stand-in for the external snapshot program of the snapshot capture (a host program that can't be had here):
-//   SsMake snapshot "<dir>" <id> <copy 0|1> "<root>"...   writes <dir>\snapshot<id>\snapshot.xml: the folders (dir/file with
-//       size, write time and type: ini, lnk or file) and registry roots (key/value) given; with copy 1 the .ini files are copied into <dir>\txt_files
-//   SsMake compare "<dir1>" "<dir2>" "<diff file>"        compares <dir1>\snapshot1 with <dir2>\snapshot2 and writes the
+//   SsMake snapshot "<snapshot file>" <copy 0|1> "<root>"...   writes the snapshot file: the folders (dir/file with size,
+//       write time and type: ini, lnk or file) and registry roots (key/value) given; with copy 1 the .ini files are copied
+//       into txt_files beside the snapshot file
+//   SsMake compare "<snapshot file 1>" "<snapshot file 2>" "<diff file>"   compares the two snapshots and writes the
 //       changes (si: 1 removed, 2 added, 3 changed; unchanged parents 0; cp1 the copy of a changed file's original)
 // Exit code 0 when done, 1 on an error, 2 on bad arguments.
 using System;
@@ -19,21 +20,21 @@ namespace SsMake
         {
             try
             {
-                if (args.Length >= 4 && args[0] == "snapshot")
+                if (args.Length >= 3 && args[0] == "snapshot")
                 {
-                    Snapshot(args[1], int.Parse(args[2]), args[3] == "1", args.Skip(4).ToArray());
+                    Snapshot(args[1], args[2] == "1", args.Skip(3).ToArray());
                     return 0;
                 }
                 if (args.Length == 4 && args[0] == "compare")
                 {
-                    var before = XDocument.Load(Path.Combine(args[1], "snapshot1", "snapshot.xml")).Root;
-                    var after = XDocument.Load(Path.Combine(args[2], "snapshot2", "snapshot.xml")).Root;
+                    var before = XDocument.Load(args[1]).Root;
+                    var after = XDocument.Load(args[2]).Root;
                     var diff = new XElement("diff", Diff(before.Element("localdrives"), after.Element("localdrives")) ?? new XElement("localdrives"),
                         Diff(before.Element("registry"), after.Element("registry")) ?? new XElement("registry"));
                     new XDocument(diff).Save(args[3]);
                     return 0;
                 }
-                Console.Error.WriteLine("usage: SsMake snapshot <dir> <id> <copy> <root>... | compare <dir1> <dir2> <diff file>");
+                Console.Error.WriteLine("usage: SsMake snapshot <snapshot file> <copy> <root>... | compare <snapshot file 1> <snapshot file 2> <diff file>");
                 return 2;
             }
             catch (Exception ex)
@@ -43,10 +44,10 @@ namespace SsMake
             }
         }
 
-        private static void Snapshot(string dir, int id, bool copy, string[] roots)
+        private static void Snapshot(string file, bool copy, string[] roots)
         {
-            string folder = Path.Combine(dir, "snapshot" + id);
-            Directory.CreateDirectory(folder);
+            string dir = Path.GetDirectoryName(Path.GetFullPath(file));
+            Directory.CreateDirectory(dir);
             var drives = new XElement("localdrives");
             var registry = new XElement("registry");
             foreach (string root in roots)
@@ -61,7 +62,7 @@ namespace SsMake
                     drives.Add(Dir(new DirectoryInfo(root), root, copy ? Path.Combine(dir, "txt_files") : null));
                 }
             }
-            new XDocument(new XElement("snapshot", drives, registry)).Save(Path.Combine(folder, "snapshot.xml"));
+            new XDocument(new XElement("snapshot", drives, registry)).Save(file);
         }
 
         private static RegistryHive Hive(string name)

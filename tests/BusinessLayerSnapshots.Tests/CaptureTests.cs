@@ -156,6 +156,37 @@ namespace BusinessLayerSnapshots.Tests
         }
 
         [Fact]
+        public void SavedSnapshotFilesCompareIntoADiffFile()
+        {
+            ExternalSnapshotTool.PackagingMethod = ExternalSnapshotTool.PackagingMethodEnum.Snapshotting;
+            string root = Path.Combine(_dir, "drive");
+            Directory.CreateDirectory(root);
+            foreach (var item in SnapshotConfiguration.LocalDrives.Concat(SnapshotConfiguration.RegistryRoots))
+                item.IsSelected = false;
+            var drive = new SnapshotConfiguration.ScannedItem(root, root);
+            SnapshotConfiguration.LocalDrives.Add(drive);
+            string first = Path.Combine(_dir, "saved", "before.mgsn"), second = Path.Combine(_dir, "saved", "after.mgsn");
+            string diffFile = Path.Combine(_dir, "package.mgp");
+            var notify = new Notify();
+            try
+            {
+                new SnapshotFacade(notify).CreateSnapshot(first, 1, false);
+                File.WriteAllText(Path.Combine(root, "new.bin"), "new");
+                new SnapshotFacade(notify).CreateSnapshot(second, 1, false);
+                new SnapshotFacade(notify).CompareSnapshots(first, diffFile, string.Empty, second, diffFile);
+                Assert.True(notify.Finished.WaitOne(60000));
+            }
+            finally
+            {
+                SnapshotConfiguration.LocalDrives.Remove(drive);
+            }
+
+            Assert.True(File.Exists(first) && File.Exists(second));
+            XElement file = XDocument.Load(diffFile).Root.Element("localdrives").Descendants("file").Single();
+            Assert.Equal(("new.bin", "2"), ((string)file.Attribute("name"), (string)file.Attribute("si")));
+        }
+
+        [Fact]
         public void CompareWithoutSnapshotsEndsInAnError()
         {
             ExternalSnapshotTool.PackagingMethod = ExternalSnapshotTool.PackagingMethodEnum.Snapshotting;

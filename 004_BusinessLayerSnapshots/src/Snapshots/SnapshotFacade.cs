@@ -119,13 +119,14 @@ namespace BusinessLayer.Snapshots
             tool.MergeDiffFile(ref summary, snapshotDirPath);
 
             ShortcutParser.ParseMultistringAppended(summary);
-            string textFilesPath = Path.Combine(snapshotDirPath, "txt_files");
+            string snapshotFolder = SnapshotMaker.Folder(snapshotDirPath);
+            string textFilesPath = Path.Combine(snapshotFolder, "txt_files");
             foreach (XElement file in summary.Descendants("file").ToList())
             {
                 ShortcutParser.ParseIniFile(file, textFilesPath);
                 ShortcutParser.ParseAppendedFile(file, textFilesPath);
             }
-            ShortcutParser.ParseShortcuts(summary.Descendants("file").ToList(), ShortcutExclusionOptions, snapshotDirPath, diffFilePath);
+            ShortcutParser.ParseShortcuts(summary.Descendants("file").ToList(), ShortcutExclusionOptions, snapshotFolder, diffFilePath);
             exclusionList?.Apply(summary);
             if (!string.IsNullOrEmpty(cmeFile))
                 ExclusionList.Load(cmeFile).Apply(summary);
@@ -190,24 +191,38 @@ namespace BusinessLayer.Snapshots
 
     /// <summary>
     /// Takes one snapshot: the tool's categories through the tool, the others (services,
-    /// printers, network adapters and connections) through WMI into sections&lt;id&gt;.xml.
+    /// printers, network adapters and connections) through WMI into the sections file beside the
+    /// snapshot file. A snapshot path is the snapshot folder (snapshot&lt;id&gt;.mgsn in it) or a
+    /// .mgsn file (a snapshot saved on its own).
     /// </summary>
     public static class SnapshotMaker
     {
         /// <summary>Set to cancel the running snapshot</summary>
         public static readonly ManualResetEvent ResetEventCancelled = new ManualResetEvent(false);
 
-        internal static string SectionsFile(string snapshotDirPath, int snapshotId)
+        internal static string SnapshotFile(string snapshotPath, int snapshotId)
         {
-            return Path.Combine(snapshotDirPath, "sections" + snapshotId + ".xml");
+            return snapshotPath.EndsWith(".mgsn", StringComparison.OrdinalIgnoreCase) ? snapshotPath : Path.Combine(snapshotPath, "snapshot" + snapshotId + ".mgsn");
+        }
+
+        /// <summary>The folder of the snapshot (where txt_files and the diff of the tool are)</summary>
+        internal static string Folder(string snapshotPath)
+        {
+            return snapshotPath.EndsWith(".mgsn", StringComparison.OrdinalIgnoreCase) ? Path.GetDirectoryName(snapshotPath) : snapshotPath;
+        }
+
+        internal static string SectionsFile(string snapshotPath, int snapshotId)
+        {
+            return Path.ChangeExtension(SnapshotFile(snapshotPath, snapshotId), ".sections.xml");
         }
 
         public static void MakeSnapshot(string snapshotDirPath, int snapshotId)
         {
             ISnapshotTool tool = ExternalSnapshotTool.Current;
-            Directory.CreateDirectory(snapshotDirPath);
-            bool created = tool.CreateMultiSnapshot(snapshotDirPath, snapshotId, snapshotId == 1, new SnapshotSemaphor(ResetEventCancelled));
-            if (ResetEventCancelled.WaitOne(0))
+            Directory.CreateDirectory(Folder(snapshotDirPath));
+            var semaphor = new SnapshotSemaphor(ResetEventCancelled);
+            bool created = tool.CreateMultiSnapshot(snapshotDirPath, snapshotId, snapshotId == 1, semaphor);
+            if (semaphor.IsCancelled)
                 throw new OperationCanceledException();
             if (!created)
                 throw new InvalidOperationException(Messages.GetText(tool.ErrorKey));

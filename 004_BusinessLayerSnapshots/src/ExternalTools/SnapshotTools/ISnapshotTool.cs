@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Threading;
 using System.Xml.Linq;
+using BusinessLayer.Common.Configurations;
 
 namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 {
@@ -41,7 +42,8 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
     }
 
     /// <summary>
-    /// Signalled when the user cancels the snapshot: a tool waiting for its program stops it.
+    /// Tells a tool waiting for its program that the user cancelled the snapshot (the handle, or
+    /// the snapshot settings' abort).
     /// </summary>
     public class SnapshotSemaphor
     {
@@ -51,6 +53,11 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
         }
 
         public WaitHandle Cancelled { get; private set; }
+
+        public bool IsCancelled
+        {
+            get { return Cancelled.WaitOne(0) || SnapshotConfiguration.AbortSnapshoting; }
+        }
     }
 
     /// <summary>
@@ -75,7 +82,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
         {
             while (!Process.WaitForExit(200))
             {
-                if (semaphor != null && semaphor.Cancelled.WaitOne(0))
+                if (semaphor != null && semaphor.IsCancelled)
                 {
                     Process.Kill();
                     return false;

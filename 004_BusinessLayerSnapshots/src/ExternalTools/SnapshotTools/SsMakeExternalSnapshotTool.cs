@@ -12,7 +12,8 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
   /// <summary>
   /// Snapshot tool running the external snapshot program (SsMake.exe beside the program, or the
   /// "path" of its settings node): it snapshots the selected drives and registry roots into the
-  /// snapshot folder "snapshot&lt;id&gt;" and compares two snapshots into ssdiff.xml.
+  /// snapshot file (snapshot&lt;id&gt;.mgsn in the snapshot folder, or the .mgsn file given) and
+  /// compares two snapshots into ssdiff.xml.
   /// </summary>
   public class SsMakeExternalSnapshotTool : ISnapshotTool, IConfigurationNode
   {
@@ -43,14 +44,15 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 
     public void CleanUp(string snapshotDirPath, int snapshotId)
     {
-      string folder = Path.Combine(snapshotDirPath, "snapshot" + snapshotId);
-      if (Directory.Exists(folder))
-        Directory.Delete(folder, true);
+      string file = SnapshotMaker.SnapshotFile(snapshotDirPath, snapshotId);
+      if (File.Exists(file))
+        File.Delete(file);
     }
 
     public bool Compare(string snapshotDirPath, string snapshotDirPath2 = null)
     {
-      return Run(null, "compare", snapshotDirPath, snapshotDirPath2 ?? snapshotDirPath, Path.Combine(snapshotDirPath, DiffFileName)) == 0;
+      return Run(null, "compare", SnapshotMaker.SnapshotFile(snapshotDirPath, 1), SnapshotMaker.SnapshotFile(snapshotDirPath2 ?? snapshotDirPath, 2),
+        Path.Combine(SnapshotMaker.Folder(snapshotDirPath), DiffFileName)) == 0;
     }
 
     public void Configure(XElement toolConfigNode)
@@ -67,7 +69,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
       var roots = SnapshotConfiguration.LocalDrives.Concat(SnapshotConfiguration.RegistryRoots).Where(item => item.IsSelected).ToList();
       var items = roots.Concat(new[] { SnapshotConfiguration.PermissionsSnapshot }.Where(item => item.IsSelected)).ToList();
       items.ForEach(item => item.State = SnapshotConfiguration.ScanState.Running);
-      int exitCode = Run(semaphor, new[] { "snapshot", snapshotDirPath, snapshotId.ToString(), copyFiles ? "1" : "0" }
+      int exitCode = Run(semaphor, new[] { "snapshot", SnapshotMaker.SnapshotFile(snapshotDirPath, snapshotId), copyFiles ? "1" : "0" }
         .Concat(roots.Select(item => item.Name)).ToArray());
       items.ForEach(item => item.State = exitCode == 0 ? SnapshotConfiguration.ScanState.Done : SnapshotConfiguration.ScanState.Aborted);
       return exitCode == 0;
@@ -75,7 +77,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 
     public bool IsSnapshotCreated(string snapshotDirPath, int snapshotId)
     {
-      return File.Exists(Path.Combine(snapshotDirPath, "snapshot" + snapshotId, "snapshot.xml"));
+      return File.Exists(SnapshotMaker.SnapshotFile(snapshotDirPath, snapshotId));
     }
 
     /// <summary>
@@ -84,7 +86,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
     /// </summary>
     public void MergeDiffFile(ref XDocument diffSummary, string snapshotDirPath)
     {
-      string diffPath = Path.Combine(snapshotDirPath, DiffFileName);
+      string diffPath = Path.Combine(SnapshotMaker.Folder(snapshotDirPath), DiffFileName);
       if (!File.Exists(diffPath))
         throw new FileNotFoundException(Messages.GetText("EXTERNALDIFF_NOTFOUND"));
       XDocument xml;
