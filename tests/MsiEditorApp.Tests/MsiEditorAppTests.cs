@@ -1,0 +1,146 @@
+namespace MsiEditorApp.Tests
+{
+    using System;
+    using System.Diagnostics;
+    using System.IO;
+    using System.Linq;
+    using Tordadex.MsiEditor.MsiDataModel;
+    using Tordadex.MsiEditor.Wpf;
+    using Tordadex.MsiEditor.Wpf.CmdCommand;
+    using Tordadex.MsiEditor.Wpf.ViewModels;
+    using Xunit;
+
+    /// <summary>
+    /// The editor's view models as its windows drive them (WPF itself does not load under Mono), on a small
+    /// package made with msitools' msibuild, through the msi.dll stand-in.
+    /// </summary>
+    public class MsiEditorAppTests : IDisposable
+    {
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "msieditor-app-tests-" + Guid.NewGuid().ToString("N"));
+
+        public MsiEditorAppTests()
+        {
+            Directory.CreateDirectory(folder);
+        }
+
+        public void Dispose()
+        {
+            CmdCommandManager.DataContextModel?.CurrentView?.Msi.Dispose();
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void CommandLineChoosesTheCommand()
+        {
+            var path = MakePackage();
+            var model = CmdCommandManager.DataContextModel = new MainWindowViewModel();
+
+            Assert.False(CmdCommandManager.ParseCmdCommand(new string[0]));
+            Assert.Null(model.CurrentView);
+
+            Assert.True(CmdCommandManager.ParseCmdCommand(new[] { path }));
+            Assert.Equal(path, model.CurrentView.Msi.FilePath);
+            Assert.Null(model.CurrentView.Msi.TransformPath);
+
+            Assert.True(CmdCommandManager.ParseCmdCommand(new[] { "-openclean" }));
+            Assert.NotEqual(path, model.CurrentView.Msi.FilePath);
+            Assert.Empty(model.CurrentView.Msi.Tables);
+
+            Assert.Throws<ArgumentOutOfRangeException>(() => CmdCommandManager.ParseCmdCommand(new[] { "-mst", path }));
+            Assert.Throws<ArgumentOutOfRangeException>(() => CmdCommandManager.ParseCmdCommand(new[] { "-openclean", path }));
+        }
+
+        [Fact]
+        public void CellEditUndoRedoAndSave()
+        {
+            var path = MakePackage();
+            var model = new MainWindowViewModel();
+            model.OpenFileCommand.Execute(path);
+            var tables = model.CurrentView.TablesEditorViewModel;
+            tables.CurrentTable = tables.Tables.First(t => t.TableName == "Property");
+            var value = tables.Rows.Single(r => r.Row["Property"].Equals("ProductName")).Cells.Single(c => c.ColumnInfo.ColumnName == "Value");
+            Assert.False(model.CanSaveMsi(true));
+
+            value.Value = "Demo 2";
+            Assert.True(model.CanSaveMsi(true));
+            Assert.True(model.CanUndo());
+            model.Undo();
+            Assert.Equal("Demo", value.Row["Value"]);
+            Assert.True(model.CanRedo());
+            model.Redo();
+            Assert.Equal("Demo 2", value.Row["Value"]);
+
+            model.SaveMsi().Wait();
+            Assert.False(model.CanSaveMsi(true));
+            Assert.False(model.CanUndo());
+            model.CurrentView.Msi.Dispose();
+            using (var msi = Msi.Open(path, true))
+            {
+                Assert.Equal("Demo 2", msi.Tables["Property"].Rows.GetByKeys("ProductName")["Value"]);
+            }
+        }
+
+        [Fact]
+        public void KeyTakenByAnotherRowIsRefusedAndDeleteIsUndone()
+        {
+            var model = new MainWindowViewModel();
+            model.OpenFileCommand.Execute(MakePackage());
+            var tables = model.CurrentView.TablesEditorViewModel;
+            tables.CurrentTable = tables.Tables.First(t => t.TableName == "Property");
+            var key = tables.Rows.Single(r => r.Row["Property"].Equals("ProductName")).Cells.Single(c => c.ColumnInfo.IsKeyColumn);
+            var refused = false;
+            key.CanceledEditingKeyFieldEvent += (s, e) => refused = true;
+
+            key.Value = "Manufacturer";
+            Assert.True(refused);
+            Assert.Equal("ProductName", key.Row["Property"]);
+
+            tables.SelectedRow = tables.Rows.Single(r => r.Row["Property"].Equals("Manufacturer"));
+            tables.DeleteRowCommand.Execute(null);
+            Assert.Equal(Tordadex.MsiEditor.Constants.Enums.MsiRowState.Deleted, tables.SelectedRow.Row.RowState);
+            model.Undo();
+            Assert.Equal(Tordadex.MsiEditor.Constants.Enums.MsiRowState.Unchanged, tables.SelectedRow.Row.RowState);
+        }
+
+        [Fact]
+        public void FeatureTreeFromFeatureAndComponentTables()
+        {
+            var model = new MainWindowViewModel();
+            model.OpenFileCommand.Execute(MakePackage());
+            var tree = model.CurrentView.FeatureComponentTabViewModel.FeatureComponentTree;
+
+            var root = Assert.Single(tree);
+            Assert.IsType<FeatureTreeItem>(root);
+            Assert.Equal("Complete", root.Name);
+            var child = Assert.Single(root.Children);
+            Assert.Equal("Tools", child.Name);
+            var component = Assert.IsType<ComponentTreeItem>(Assert.Single(child.Children));
+            Assert.Equal("Main", component.Name);
+        }
+
+        private string MakePackage()
+        {
+            Write("Directory", "Directory\tDirectory_Parent\tDefaultDir\r\ns72\tS72\tl255\r\nDirectory\tDirectory\r\nTARGETDIR\t\tSourceDir\r\nINSTALLDIR\tTARGETDIR\tApp\r\n");
+            Write("Property", "Property\tValue\r\ns72\tl0\r\nProperty\tProperty\r\nProductName\tDemo\r\nManufacturer\tAcme\r\n");
+            Write("Component", "Component\tComponentId\tDirectory_\tAttributes\tCondition\tKeyPath\r\ns72\tS38\ts72\ti2\tS255\tS72\r\nComponent\tComponent\r\n" +
+                               "Main\t{0F1E2D3C-4B5A-6978-8796-A5B4C3D2E1F0}\tINSTALLDIR\t0\t\t\r\n");
+            Write("Feature", "Feature\tFeature_Parent\tTitle\tDescription\tDisplay\tLevel\tDirectory_\tAttributes\r\ns38\tS38\tL64\tL255\tI2\ti2\tS72\ti2\r\nFeature\tFeature\r\n" +
+                             "Tools\tComplete\tTools\t\t2\t1\t\t0\r\nComplete\t\tApp\t\t1\t1\tINSTALLDIR\t0\r\n");
+            Write("FeatureComponents", "Feature_\tComponent_\r\ns38\ts72\r\nFeatureComponents\tFeature_\tComponent_\r\nTools\tMain\r\n");
+            var start = new ProcessStartInfo("msibuild", "test.msi -i Directory.idt Property.idt Component.idt Feature.idt FeatureComponents.idt")
+                { WorkingDirectory = folder, UseShellExecute = false };
+            using (var process = Process.Start(start))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+
+            return Path.Combine(folder, "test.msi");
+        }
+
+        private void Write(string table, string idt)
+        {
+            File.WriteAllText(Path.Combine(folder, table + ".idt"), idt);
+        }
+    }
+}
