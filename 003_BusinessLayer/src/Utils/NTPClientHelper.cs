@@ -20,7 +20,8 @@ namespace BusinessLayer.Utils
 			/// <returns>The current time. If the time could not be fetched, the current computer time is returned instead</returns>
 			public static DateTime GetNetworkTime()
 			{
-				return GetNetworkTime("time.windows.com");
+				// The server is a setting (appSettings "NtpServer"), so runs and tests point it at this machine.
+				return GetNetworkTime(System.Configuration.ConfigurationManager.AppSettings["NtpServer"] ?? "time.windows.com");
 			}
 
 			/// <summary>
