@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using BusinessLayer;
@@ -108,6 +109,7 @@ namespace BusinessLayerSnapshots.Tests
                 File.Delete(Path.Combine(root, "remove.dat"));
                 File.WriteAllText(Path.Combine(root, "new.bin"), "new");
                 File.WriteAllText(Path.Combine(root, "temp.bin"), "temp");
+                File.WriteAllBytes(Path.Combine(root, "App.lnk"), Lnk(@"C:\Program Files\App\app.exe", "/run \"fast mode\""));
                 new SnapshotFacade(notify).CreateSnapshot(snapshots, 2, false);
 
                 var facade = new SnapshotFacade(notify);
@@ -127,7 +129,11 @@ namespace BusinessLayerSnapshots.Tests
             XElement diff = XDocument.Load(diffFile).Root;
             Assert.Equal("diffFile", diff.Name.LocalName);
             var files = diff.Element("localdrives").Descendants("file").ToDictionary(f => (string)f.Attribute("name"));
-            Assert.Equal(new[] { "app.ini", "new.bin", "remove.dat", "temp.bin" }, files.Keys.OrderBy(k => k, StringComparer.Ordinal));
+            Assert.Equal(new[] { "App.lnk", "app.ini", "new.bin", "remove.dat", "temp.bin" }, files.Keys.OrderBy(k => k, StringComparer.Ordinal));
+            XElement shortcut = files["App.lnk"].Element("shortcut");
+            Assert.Equal(("1", "1"), ((string)files["App.lnk"].Attribute("parsed"), (string)files["App.lnk"].Attribute("incl")));
+            Assert.Equal(@"C:\Program Files\App\app.exe", (string)shortcut.Attribute("target"));
+            Assert.Equal(new[] { "/run", "fast mode" }, shortcut.Elements("argument").Select(a => (string)a.Attribute("value")));
             Assert.Equal(("3", "1"), ((string)files["app.ini"].Attribute("si"), (string)files["app.ini"].Attribute("parsed")));
             Assert.True(File.Exists(Path.Combine(snapshots, "txt_files", (string)files["app.ini"].Attribute("cp1"))));
             Assert.Equal("1", (string)files["remove.dat"].Attribute("si"));
@@ -142,6 +148,30 @@ namespace BusinessLayerSnapshots.Tests
             Assert.Equal(State.Added, states["new.bin"]);
             Assert.Equal(State.Removed, states["remove.dat"]);
             Assert.Equal(State.Changed, states["app.ini"]);
+        }
+
+        /// <summary>A .lnk (MS-SHLLINK) with a local target path and arguments</summary>
+        private static byte[] Lnk(string target, string arguments)
+        {
+            var stream = new MemoryStream();
+            var w = new BinaryWriter(stream);
+            w.Write(0x4C);
+            w.Write(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray());
+            w.Write(0x2 | 0x20 | 0x80);
+            w.Write(new byte[32]);
+            w.Write(0);
+            w.Write(1);
+            w.Write(new byte[12]);
+            var path = Encoding.ASCII.GetBytes(target + "\0");
+            foreach (int field in new[] { 0x1C + 0x11 + path.Length + 1, 0x1C, 1, 0x1C, 0x1C + 0x11, 0, 0x1C + 0x11 + path.Length, 0x11 })
+                w.Write(field);
+            w.Write(new byte[13]);
+            w.Write(path);
+            w.Write((byte)0);
+            w.Write((ushort)arguments.Length);
+            w.Write(Encoding.Unicode.GetBytes(arguments));
+            w.Write(0);
+            return stream.ToArray();
         }
 
         [Fact]

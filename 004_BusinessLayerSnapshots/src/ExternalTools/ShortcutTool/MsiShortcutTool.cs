@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using BusinessLayer.Helpers;
 using VALVINEX.Common.Logging;
@@ -68,7 +69,7 @@ namespace BusinessLayer.Snapshots.ExternalTools.ShortcutTool
                     ShortcutPath = (string)link.Element("ShortcutFile"),
                     IsParsed = (string)link.Element("HasError") != "true",
                     IsAdvertized = target.Length == 0,
-                    IsLocal = Path.IsPathRooted(target) && !target.StartsWith(@"\\"),
+                    IsLocal = Regex.IsMatch(target, @"^[A-Za-z]:\\"),
                     Target = target,
                     Arguments = (string)link.Element("Arguments") ?? string.Empty,
                     Description = (string)link.Element("Description"),
