@@ -112,6 +112,19 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
+        public void UncompressedFilesAreCopiedUnderTheirSourceFolders()
+        {
+            ProfileConfiguration.CurrentProfile.IsCompress2InternalCab = false;
+
+            var msi = Build();
+
+            var media = Assert.Single(Rows(msi, "Media"));
+            Assert.Equal("2", media["LastSequence"]);
+            Assert.True(string.IsNullOrEmpty(media["Cabinet"]));
+            Assert.Equal("not really a program", File.ReadAllText(Path.Combine(folder, "out", "PFiles", "Vendor", "app.exe")));
+        }
+
+        [Fact]
         public void ParseMsiReadsThePackageBackAsRowsNotToWriteAgain()
         {
             var msi = Build();
