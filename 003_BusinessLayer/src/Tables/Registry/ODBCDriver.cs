@@ -101,16 +101,11 @@ namespace BusinessLayer.Tables.Registry
                                 // gives "drv.dll". File ids are compared lower-cased.
                                 file_Id = value.Substring(2, value.IndexOf(']')-2).ToLower();
                             }
-                            reg.ToRemove = true;
                         }
                         else
                         {
-                            // Every value under the driver key is marked for removal, whether or
-                            // not a record is added afterwards.
-                            reg.ToRemove = true;
-                            // Values named "setup" are skipped, so only some other "[#...]" value
-                            // sets the setup file id; if several match, the last one wins.
-                            if (!name.Equals("setup", StringComparison.InvariantCultureIgnoreCase) && value.StartsWith("[#"))
+                            // The "setup" value names the driver's setup file.
+                            if (name.Equals("setup", StringComparison.InvariantCultureIgnoreCase) && value.StartsWith("[#"))
                             {
                                 file_SetupId = value.Substring(2, value.IndexOf(']') - 2).ToLower();
                             }
@@ -145,6 +140,8 @@ namespace BusinessLayer.Tables.Registry
                             }
                             var newRecord = new ODBCDriverRecord(key, component_, driverName, file, file_Setup);
                             this[key]  = newRecord;
+                            // The values under the driver key now stand in the new row.
+                            regList.ForEach(reg => reg.ToRemove = true);
                             // Marks the matching "Installed" entry under "odbc drivers" for
                             // removal, since the new row now stands for it.
                             RemoveRegistryGarbage(driverName);
