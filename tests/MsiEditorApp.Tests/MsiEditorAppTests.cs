@@ -118,6 +118,23 @@ namespace MsiEditorApp.Tests
             Assert.Equal("Main", component.Name);
         }
 
+        [Fact]
+        public void FindGoesThroughTheTablesBothWays()
+        {
+            var model = new MainWindowViewModel();
+            model.OpenFileCommand.Execute(MakePackage());
+            var tables = model.CurrentView.TablesEditorViewModel;
+            tables.CurrentTable = tables.Tables.First(t => t.TableName == "Directory");
+
+            Assert.True(tables.Find("acme", false));
+            Assert.Equal("Property", tables.CurrentTable.TableName);
+            Assert.Equal("Manufacturer", tables.SelectedRow.Row["Property"]);
+            Assert.True(tables.Find("sourcedir", true));
+            Assert.Equal("Directory", tables.CurrentTable.TableName);
+            Assert.Equal("TARGETDIR", tables.SelectedRow.Row["Directory"]);
+            Assert.False(tables.Find("nowhere", false));
+        }
+
         private string MakePackage()
         {
             Write("Directory", "Directory\tDirectory_Parent\tDefaultDir\r\ns72\tS72\tl255\r\nDirectory\tDirectory\r\nTARGETDIR\t\tSourceDir\r\nINSTALLDIR\tTARGETDIR\tApp\r\n");

@@ -47,8 +47,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             CreatePatchAgainstMsi = Gate(EditorLaunchTargets.CreatePatchWizardFromMenu);
             GeneratePackageDocumentCommand = Gate(EditorLaunchTargets.GeneratePackageDocumentFromMenu);
             ImportMSM = Gate(EditorLaunchTargets.ImportMergeModuleFromMenu);
+            OpenFindDialog = new Command(o => AskFindText(), o => MsiLoaded);
+            FindNext = new Command(o => CurrentView.TablesEditorViewModel.Find(FindText, false), o => MsiLoaded && !string.IsNullOrEmpty(FindText));
+            FindPrevious = new Command(o => CurrentView.TablesEditorViewModel.Find(FindText, true), o => MsiLoaded && !string.IsNullOrEmpty(FindText));
             var notAvailable = new Command(o => { }, o => false);
-            CreateTransform = RenameSequence = CompareMsis = CancelExecutionCommand = RepeatExecutionCommand = OpenFindDialog = FindNext = FindPrevious =
+            CreateTransform = RenameSequence = CompareMsis = CancelExecutionCommand = RepeatExecutionCommand =
                 OpenSummaryInformation = ImportTables = ExportToMergeModule = CubExportCommand = ValidateCommand = ClearValidationMessagesCommand = notAvailable;
         }
 
@@ -73,6 +76,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         public bool IsMergeModule => CurrentView != null && CurrentView.Msi.Tables["ModuleSignature"] != null;
 
         public bool OpenApplicationControlIsEnableted => MsiLoaded && !IsReadOnly;
+
+        /// <summary>The text Find next / Find previous look for (asked by Find).</summary>
+        public string FindText { get; set; }
 
         /// <summary>Opens a package: a path, or an array of the package path and a transform path.</summary>
         public ICommand OpenFileCommand { get; }
@@ -197,6 +203,25 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         {
             var dialog = new OpenFileDialog { Filter = filter, CheckFileExists = true };
             return dialog.ShowDialog() == true ? dialog.FileName : null;
+        }
+
+        /// <summary>Asks for the text to find, then finds its first row after the selected one (the tables tab shows it).</summary>
+        private void AskFindText()
+        {
+            var request = new FindRequest { Value = FindText };
+            var dialog = new UI.Windows.StringValueEditorWindow { DataContext = request, Title = "Find", Owner = Configuration.GeneralConfig.MainWindow };
+            if (dialog.ShowDialog() != true || string.IsNullOrEmpty(request.Value))
+                return;
+            FindText = request.Value;
+            CurrentView.SelectedTab = CurrentView.TablesEditorViewModel;
+            if (!CurrentView.TablesEditorViewModel.Find(FindText, false))
+                ValvinexMessageBox.Show("Find", "\"" + FindText + "\" was not found.");
+        }
+
+        /// <summary>The text the find dialog edits.</summary>
+        public class FindRequest
+        {
+            public string Value { get; set; }
         }
 
         private ICommand Gate(EditorLaunchTargets target)

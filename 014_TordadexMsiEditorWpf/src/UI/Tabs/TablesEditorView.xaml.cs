@@ -25,7 +25,17 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
             DataContextChanged += (s, e) =>
             {
                 if (e.NewValue is TablesEditorViewModel viewModel)
-                    viewModel.PropertyChanged += (o, a) => { if (a.PropertyName == nameof(TablesEditorViewModel.Columns)) BuildColumns(); };
+                    viewModel.PropertyChanged += (o, a) =>
+                    {
+                        if (a.PropertyName == nameof(TablesEditorViewModel.Columns))
+                            BuildColumns();
+                        else if (a.PropertyName == nameof(TablesEditorViewModel.SelectedRow) && viewModel.SelectedRow != TableGrid.View.DataGrid.SelectedItem)
+                        {
+                            TableGrid.View.DataGrid.SelectedItem = viewModel.SelectedRow;
+                            if (viewModel.SelectedRow != null)
+                                TableGrid.View.DataGrid.ScrollIntoView(viewModel.SelectedRow);
+                        }
+                    };
                 BuildColumns();
             };
             TableGrid.View.DataGrid.SelectionChanged += (s, e) =>

@@ -14,5 +14,10 @@ namespace Tordadex.MsiEditor.Wpf.UI.Windows
         {
             InitializeComponent();
         }
+
+        private void Ok_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
     }
 }

@@ -78,6 +78,30 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab
 
         public ICommand AddRowCommand { get; }
 
+        /// <summary>
+        /// Selects the next (or previous) row, after the selected one and on through the tables (round to the
+        /// start), that has a cell holding the text (any case); false when no row has one.
+        /// </summary>
+        public bool Find(string text, bool backwards)
+        {
+            if (string.IsNullOrEmpty(text))
+                return false;
+            var rows = Tables.SelectMany(t => t.Rows).ToList();
+            var start = SelectedRow == null ? (backwards ? 0 : rows.Count - 1) : rows.IndexOf(SelectedRow.Row);
+            for (int i = 1; i <= rows.Count; i++)
+            {
+                var row = rows[((backwards ? start - i : start + i) % rows.Count + rows.Count) % rows.Count];
+                if (!row.Cells.Any(c => c.Value?.ToString().IndexOf(text, System.StringComparison.OrdinalIgnoreCase) >= 0))
+                    continue;
+                if (row.Table != CurrentTable)
+                    CurrentTable = row.Table;
+                SelectedRow = Rows.First(r => r.Row == row);
+                return true;
+            }
+
+            return false;
+        }
+
         /// <summary>Builds the columns and rows of the current table anew.</summary>
         public void Refresh()
         {
