@@ -107,8 +107,8 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                                       .Reverse());
                 bool move;
                 bool wow6432NodeKey;
-                // The value lookups below use the moved path, while the shared-key check, the
-                // uninstall filter and the x64 decision use the path as captured.
+                // The value lookups and the uninstall filter use the moved path, while the
+                // shared-key check and the x64 decision use the path as captured.
                 var registryKeyReal = MoveKey(registryKey, out move, out wow6432NodeKey);
 
 
@@ -119,7 +119,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
 
                 // Uninstall entries are skipped in both the native and the WOW6432Node view,
                 // because the path is matched as a substring.
-                var isWinUninstall = registryKey.ToLower().Contains(@"software\microsoft\windows\currentversion\uninstall");
+                var isWinUninstall = registryKeyReal.ToLower().Contains(@"software\microsoft\windows\currentversion\uninstall");
 
                 if (isWinUninstall)
                     continue;
