@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Microsoft.Win32;
@@ -50,9 +51,10 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             OpenFindDialog = new Command(o => AskFindText(), o => MsiLoaded);
             FindNext = new Command(o => CurrentView.TablesEditorViewModel.Find(FindText, false), o => MsiLoaded && !string.IsNullOrEmpty(FindText));
             FindPrevious = new Command(o => CurrentView.TablesEditorViewModel.Find(FindText, true), o => MsiLoaded && !string.IsNullOrEmpty(FindText));
+            ClearValidationMessagesCommand = new Command(o => ClearValidationMessages(), o => MsiLoaded);
             var notAvailable = new Command(o => { }, o => false);
             CreateTransform = RenameSequence = CompareMsis = CancelExecutionCommand = RepeatExecutionCommand =
-                OpenSummaryInformation = ImportTables = ExportToMergeModule = CubExportCommand = ValidateCommand = ClearValidationMessagesCommand = notAvailable;
+                OpenSummaryInformation = ImportTables = ExportToMergeModule = CubExportCommand = ValidateCommand = notAvailable;
         }
 
         public MsiViewModel CurrentView
@@ -203,6 +205,22 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         {
             var dialog = new OpenFileDialog { Filter = filter, CheckFileExists = true };
             return dialog.ShowDialog() == true ? dialog.FileName : null;
+        }
+
+        /// <summary>Takes the validation marks (ICE errors and warnings, soft validation) off every cell.</summary>
+        private void ClearValidationMessages()
+        {
+            foreach (var row in CurrentView.Msi.Tables.SelectMany(t => t.Rows))
+            {
+                foreach (var column in row.Table.Columns)
+                {
+                    row.SetIceValidationError(column.ColumnName, false, null);
+                    row.SetIceValidationWarning(column.ColumnName, false, null);
+                    row.SetSoftValidationError(column.ColumnName, false);
+                }
+            }
+
+            CurrentView.Refresh();
         }
 
         /// <summary>Asks for the text to find, then finds its first row after the selected one (the tables tab shows it).</summary>
