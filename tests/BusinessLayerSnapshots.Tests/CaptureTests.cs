@@ -14,6 +14,7 @@ using BusinessLayer.Utils;
 using BusinessLayer.Snapshots;
 using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using BusinessLayer.Snapshots.Snapshots.Filtering;
+using SystemMonitoring.Common;
 using Xunit;
 
 namespace BusinessLayerSnapshots.Tests
@@ -62,14 +63,14 @@ namespace BusinessLayerSnapshots.Tests
         [Fact]
         public void MonitoringDiffMergesIntoTheSummary()
         {
-            File.WriteAllText(Path.Combine(_dir, "monitoring.xml"),
-                @"<diffFile><localdrives><dir path='C:\' id='c:\' si='0'><dir path='App' id='app' si='2'>
-                    <file name='app.exe' id='app.exe' si='2' cp='C:\App\app.exe' />
-                    <file name='App.lnk' id='app.lnk' si='2' cp='C:\App\App.lnk' />
-                    <file name='old.lnk' id='old.lnk' si='1' cp='C:\App\old.lnk' />
-                    <file name='app.ini' id='app.ini' si='2' cp='C:\App\app.ini' />
-                  </dir></dir></localdrives>
-                  <registry><key path='HKEY_LOCAL_MACHINE' id='hkey_local_machine' si='0'><key path='App' id='app' si='2'><value name='v' id='v' si='2' type='1'>x</value></key></key></registry></diffFile>");
+            // monitoring.xml as the system monitor's Stop writes it
+            var recording = new DiffFileEventsQueue();
+            foreach (string file in new[] { @"C:\App\app.exe", @"C:\App\App.lnk", @"C:\App\app.ini" })
+                recording.DF.FileChanged(file, ChangeState.Added, false, null);
+            recording.DF.FileChanged(@"C:\App\old.lnk", ChangeState.Removed, false, null);
+            recording.DF.KeyChanged(@"HKEY_LOCAL_MACHINE\SOFTWARE\App", ChangeState.Added);
+            recording.DF.ValueChanged(@"HKEY_LOCAL_MACHINE\SOFTWARE\App", "v", ChangeState.Added, 1, Encoding.Unicode.GetBytes("x\0"));
+            recording.Save(Path.Combine(_dir, "monitoring.xml"));
             var summary = XDocument.Parse("<diffFile machineArch='x64'><services><service name='svc' id='svc' si='2' /></services><localdrives /></diffFile>");
 
             new MonitoringSnapshotTool().MergeDiffFile(ref summary, _dir);
@@ -79,8 +80,15 @@ namespace BusinessLayerSnapshots.Tests
             Assert.Single(summary.Root.Elements("localdrives"));
             var types = summary.Descendants("file").ToDictionary(f => (string)f.Attribute("name"), f => (string)f.Attribute("type"));
             Assert.Equal(new Dictionary<string, string> { { "app.exe", null }, { "App.lnk", "lnk" }, { "old.lnk", null }, { "app.ini", "ini" } }, types);
-            Assert.Equal("x", summary.Descendants("value").Single().Value);
             Assert.False(File.Exists(Path.Combine(_dir, "monitoring.xml")));
+
+            // ... and loads as the capture model
+            string diffFile = Path.Combine(_dir, "package.mgp");
+            summary.Save(diffFile);
+            BusinessLayer.Configurations.GeneralConfiguration.DiffFileLocation = diffFile;
+            DiffFile model = new TSerializer<DiffFile>().Load(diffFile);
+            Assert.Equal("x", model.Registry.RootKeys.Single().SubKeys.Single().SubKeys.Single().Values.Single().Text);
+            Assert.Equal(State.Removed, model.LocalDrives.Drives.Single().SubDirectories.Single().Files.Single(f => f.Name == "old.lnk").State);
 
             var missing = Assert.Throws<FileNotFoundException>(() => new MonitoringSnapshotTool().MergeDiffFile(ref summary, _dir));
             Assert.Equal(Messages.GetText("EXTERNALDIFF_NOTFOUND"), missing.Message);
