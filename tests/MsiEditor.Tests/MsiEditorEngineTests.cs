@@ -74,6 +74,32 @@ namespace MsiEditor.Tests
         }
 
         [Fact]
+        public void ImportedTablesAndSummaryInformationAreSaved()
+        {
+            var path = MakePackage();
+            var import = Path.Combine(folder, "import");
+            Directory.CreateDirectory(import);
+            File.WriteAllText(Path.Combine(import, "Media.idt"), "DiskId\tLastSequence\tDiskPrompt\tCabinet\tVolumeLabel\tSource\r\ni2\ti4\tL64\tS255\tS32\tS72\r\nMedia\tDiskId\r\n1\t3\t\t#data.cab\t\t\r\n");
+            File.WriteAllText(Path.Combine(import, "Property.idt"), "Property\tValue\r\ns72\tl0\r\nProperty\tProperty\r\nManufacturer\tOther Corp\r\nNEWPROP\t1\r\n");
+            using (var msi = Msi.Open(path))
+            {
+                msi.ImportTables(new[] { Path.Combine(import, "Media.idt"), Path.Combine(import, "Property.idt") });
+                msi.SummaryInfo.Title = "Edited title";
+                Assert.True(msi.IsChanged);
+                msi.Save();
+            }
+
+            using (var msi = Msi.Open(path, true))
+            {
+                Assert.Equal((short)1, msi.Tables["Media"].Rows.Single()["DiskId"]);
+                Assert.Equal(3, msi.Tables["Media"].Rows.Single()["LastSequence"]);
+                Assert.Equal("Other Corp", msi.Tables["Property"].Rows.GetByKeys("Manufacturer")["Value"]);
+                Assert.Equal("1", msi.Tables["Property"].Rows.GetByKeys("NEWPROP")["Value"]);
+                Assert.Equal("Edited title", msi.SummaryInfo.Title);
+            }
+        }
+
+        [Fact]
         public void KeyEditAndDeleteAreSaved()
         {
             var path = MakePackage();

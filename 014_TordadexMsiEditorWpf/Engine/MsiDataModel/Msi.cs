@@ -61,8 +61,11 @@ namespace Tordadex.MsiEditor.MsiDataModel
 
         public bool IsLookupLoaded => LookupMaps.IsLoaded;
 
+        /// <summary>Gets the summary information (its changes are written on save).</summary>
+        public MSILayer.SummaryInfo SummaryInfo { get; private set; }
+
         /// <summary>Gets whether anything changed since the package was opened or saved.</summary>
-        public bool IsChanged => Tables.Any(t => t.IsChanged);
+        public bool IsChanged => Tables.Any(t => t.IsChanged) || SummaryInfo.IsChanged;
 
         /// <summary>Gets the folder where the package's icons are written for display.</summary>
         public string TempMsiIconsFolderPath { get; } = Path.Combine(Path.GetTempPath(), "MsiEditorIcons", Guid.NewGuid().ToString("N"));
@@ -90,6 +93,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
                 }
 
                 msi.LoadTables();
+                msi.SummaryInfo = msi.database.GetSummaryInfo();
             }
             catch
             {
@@ -224,8 +228,75 @@ namespace Tordadex.MsiEditor.MsiDataModel
             }
         }
 
+        /// <summary>
+        /// Reads tables from .idt files (export format: names, types, "table keys", rows; a binary cell names a file in
+        /// the folder named after the table): a table the package lacks is added, rows of one it has are added or replaced by key.
+        /// </summary>
+        public void ImportTables(IEnumerable<string> idtPaths)
+        {
+            foreach (var path in idtPaths)
+            {
+                var lines = File.ReadAllLines(path).Where(l => l.Length > 0).Select(l => l.Split('\t').Select(Unescape).ToArray()).ToList();
+                if (lines.Count < 3 || lines[2].Skip(1).FirstOrDefault() == "_ForceCodepage")
+                {
+                    continue;
+                }
+
+                var name = lines[2][0];
+                var table = Tables[name];
+                if (table == null || table.State == MsiTableState.Removed)
+                {
+                    if (table != null)
+                    {
+                        Tables.Remove(table);
+                    }
+
+                    table = new MsiTable(this, name, lines[0].Zip(lines[1], (n, t) => new KeyValuePair<string, string>(n, t)), lines[2].Skip(1).ToList()) { State = MsiTableState.Added, IsNew = table == null };
+                    Tables.Add(table);
+                }
+
+                foreach (var values in lines.Skip(3))
+                {
+                    var row = table.NewRow();
+                    for (int i = 0; i < table.Columns.Count && i < values.Length; i++)
+                    {
+                        var column = table.Columns[lines[0][i]];
+                        row[column.Index] = column.DataType == typeof(MsiBinary)
+                            ? (values[i].Length == 0 ? null : new MsiBinary(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path)), name, values[i])))
+                            : (object)(values[i].Length == 0 ? null : values[i]);
+                    }
+
+                    var existing = table.Rows.GetByKeys(row.Key);
+                    if (existing == null)
+                    {
+                        table.AddRow(row);
+                        continue;
+                    }
+
+                    table.RestoreRow(existing);
+                    foreach (var column in table.Columns.Where(c => !c.IsKeyColumn))
+                    {
+                        existing[column.Index] = row[column.Index];
+                    }
+                }
+            }
+
+            LookupMaps.Load();
+        }
+
+        /// <summary>An .idt cell keeps tab, CR and LF as \x15, \x11 and \x19.</summary>
+        private static string Unescape(string value)
+        {
+            return value.Replace('\x15', '\t').Replace('\x11', '\r').Replace('\x19', '\n');
+        }
+
         private void WriteChanges(MsiDatabase target)
         {
+            if (SummaryInfo.IsChanged)
+            {
+                target.SetSummaryInfo(SummaryInfo);
+            }
+
             foreach (var table in Tables.Where(t => t.IsChanged).ToList())
             {
                 if (table.State == MsiTableState.Removed)
@@ -273,6 +344,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
 
         private void AcceptChanges()
         {
+            SummaryInfo.IsChanged = false;
             foreach (var table in Tables.Where(t => t.State == MsiTableState.Removed).ToList())
             {
                 Tables.Remove(table);

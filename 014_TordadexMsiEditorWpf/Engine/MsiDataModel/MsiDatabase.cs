@@ -83,6 +83,20 @@ namespace Tordadex.MsiEditor.MsiDataModel
             return keys;
         }
 
+        /// <summary>Reads the summary information (016's facade over this handle; the facade is not disposed, which would close it).</summary>
+        public MSILayer.SummaryInfo GetSummaryInfo()
+        {
+            MSILayer.SummaryInfo summaryInfo;
+            Check(MSILayer.Facade.CreateFacade(handle).GetSummaryInfo(out summaryInfo), "read the summary information");
+            summaryInfo.IsChanged = false;
+            return summaryInfo;
+        }
+
+        public void SetSummaryInfo(MSILayer.SummaryInfo summaryInfo)
+        {
+            Check(MSILayer.Facade.CreateFacade(handle).SetSummaryInfo(summaryInfo), "write the summary information");
+        }
+
         public void Commit()
         {
             Check(MSIAPI.MsiDatabaseCommit(handle), "commit");

@@ -219,7 +219,9 @@ namespace Tordadex.MsiEditor.MsiDataModel
             }
 
             string oldKey = Key;
-            if (column.IsKeyColumn)
+
+            // A row of the table may not take another row's key (a new row is checked when it is added).
+            if (column.IsKeyColumn && Table.Rows.GetByKeys(oldKey) == this)
             {
                 var keys = Keys;
                 keys[Table.KeyColumns.IndexOf(column)] = value;
