@@ -21,6 +21,7 @@ namespace MsiEditorApp.Tests
         public MsiEditorAppTests()
         {
             Directory.CreateDirectory(folder);
+            MainWindowViewModel.RecentFilesPath = Path.Combine(folder, "RecentFiles.xml");
         }
 
         public void Dispose()
@@ -41,6 +42,7 @@ namespace MsiEditorApp.Tests
             Assert.True(CmdCommandManager.ParseCmdCommand(new[] { path }));
             Assert.Equal(path, model.CurrentView.Msi.FilePath);
             Assert.Null(model.CurrentView.Msi.TransformPath);
+            Assert.Equal(path, new MainWindowViewModel().RecentFiles.Single().FilePath);
 
             Assert.True(CmdCommandManager.ParseCmdCommand(new[] { "-openclean" }));
             Assert.NotEqual(path, model.CurrentView.Msi.FilePath);

@@ -1,12 +1,17 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using System.Xml.Serialization;
 using Microsoft.Win32;
 using Tordadex.MsiEditor.Helpers.SoftValidation;
 using Tordadex.MsiEditor.Lookup;
 using Tordadex.MsiEditor.MsiDataModel;
+using Tordadex.MsiEditor.Wpf.Configuration;
 using Tordadex.MsiEditor.Wpf.Models;
 using Tordadex.MsiEditor.Wpf.ViewModels.MvvmServices;
 using Tordadex.MsiEditor.Wpf.ViewModels.MvvmServices.ViewServices;
@@ -85,6 +90,13 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         /// <summary>Opens a package: a path, or an array of the package path and a transform path.</summary>
         public ICommand OpenFileCommand { get; }
 
+        /// <summary>The packages opened last (newest first), kept in RecentFilesPath.</summary>
+        public ObservableCollection<RecentFile> RecentFiles { get; } = new ObservableCollection<RecentFile>(LoadRecentFiles());
+
+        /// <summary>Where the recent files are kept: MsiEditor\RecentFiles.xml in the user's local application data.</summary>
+        public static string RecentFilesPath { get; set; } =
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MsiEditor", "RecentFiles.xml");
+
         public ICommand CreateNewFileCommand { get; }
 
         public ICommand CreateNewMsi { get; }
@@ -125,6 +137,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         {
             Logger.Log(LogLevel.Info, "[UserAction] Open package " + path + (transformPath == null ? string.Empty : " with " + transformPath));
             Show(Msi.Open(path, false, transformPath));
+            AddRecentFile(path);
         }
 
         public Task SaveMsi()
@@ -205,6 +218,39 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         {
             var dialog = new OpenFileDialog { Filter = filter, CheckFileExists = true };
             return dialog.ShowDialog() == true ? dialog.FileName : null;
+        }
+
+        private void AddRecentFile(string path)
+        {
+            var entry = RecentFiles.FirstOrDefault(f => string.Equals(f.FilePath, path, StringComparison.OrdinalIgnoreCase)) ?? new RecentFile { FilePath = path };
+            entry.ExecutionCalculator++;
+            RecentFiles.Remove(entry);
+            RecentFiles.Insert(0, entry);
+            while (RecentFiles.Count > 10)
+                RecentFiles.RemoveAt(RecentFiles.Count - 1);
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(RecentFilesPath));
+                using (var stream = File.Create(RecentFilesPath))
+                    new XmlSerializer(typeof(List<RecentFile>)).Serialize(stream, RecentFiles.ToList());
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                Logger.Log(LogLevel.Warning, ex, "Could not keep the recent files in " + RecentFilesPath);
+            }
+        }
+
+        private static List<RecentFile> LoadRecentFiles()
+        {
+            try
+            {
+                using (var stream = File.OpenRead(RecentFilesPath))
+                    return (List<RecentFile>)new XmlSerializer(typeof(List<RecentFile>)).Deserialize(stream);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidOperationException)
+            {
+                return new List<RecentFile>();
+            }
         }
 
         /// <summary>Takes the validation marks (ICE errors and warnings, soft validation) off every cell.</summary>
