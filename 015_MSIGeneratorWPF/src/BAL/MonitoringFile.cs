@@ -14,6 +14,7 @@ using MSILayer.Operations;
 using BusinessLayer.Common.Messaging;
 using ZetaLongPaths;
 using MSIGeneratorWPF.Collections;
+using VALVINEX.Common.UI.Core;
 
 namespace MSIGeneratorWPF.BAL
 {

@@ -17,7 +17,6 @@ using BusinessLayer.TreeProcessing.ImportExport;
 using BusinessLayer.Utils;
 using GalaSoft.MvvmLight.Messaging;
 using VALVINEX.Common.Logging;
-using VALVINEX.Common.Logging.LogLevels;
 using VALVINEX.Common.ThinAppBuilder.BuilderByVersion;
 using VALVINEX.Common.ThinAppBuilder.Common;
 using VALVINEX.Common.ThinAppBuilder.Core;

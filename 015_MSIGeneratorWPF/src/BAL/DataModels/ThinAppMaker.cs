@@ -12,7 +12,7 @@ using BusinessLayer.ThinAppDiffParser;
 using GalaSoft.MvvmLight.Messaging;
 using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
 using VALVINEX.Common.Logging;
-using VALVINEX.Common.Logging.LogLevels;
+using VALVINEX.Common.ThinAppBuilder.Project;
 using VALVINEX.Common.ThinAppBuilder.BuilderByVersion;
 using VALVINEX.Common.ThinAppBuilder.Common;
 using VALVINEX.Common.ThinAppBuilder.Core;

@@ -24,6 +24,7 @@ using VALVINEX.Common.Logging;
 using VALVINEX.Common.MessageBox;
 using VALVINEX.Common.UI;
 using ZetaLongPaths;
+using VALVINEX.Common.UI.Core;
 
 namespace MSIGeneratorWPF.BAL.Wrappers
 {

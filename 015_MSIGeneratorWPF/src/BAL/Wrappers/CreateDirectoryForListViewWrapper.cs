@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Input;
 using ZetaLongPaths;
+using VALVINEX.Common.UI.Core;
 
 namespace MSIGeneratorWPF.BAL.Wrappers
 {

@@ -5,7 +5,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     /// </summary>
     public enum CreateMsiTabs
     {
-        File,   
+        File,
+        Files = File,
         Registry
     }
 }

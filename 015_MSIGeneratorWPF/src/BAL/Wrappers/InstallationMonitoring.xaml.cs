@@ -19,6 +19,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     using BusinessLayer.Common.Messaging;
     using BusinessLayer.Common.Events;
     using BusinessLayer.Snapshots;
+    using VALVINEX.Common.UI.Core;
 
     /// <summary>
     /// Installation Monitoring Window

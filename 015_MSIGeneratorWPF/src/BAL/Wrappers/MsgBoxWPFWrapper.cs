@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Input;
 using BusinessLayer.Common.Messaging;
 using MSIGeneratorWPF.BAL.Wrappers.Shared;
+using VALVINEX.Common.UI.Core;
 
 namespace MSIGeneratorWPF.BAL.Wrappers
 {

@@ -11,6 +11,7 @@ using System.Windows.Media;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using GalaSoft.MvvmLight.Messaging;
+using VALVINEX.Common.UI.Core;
 using Microsoft.Win32;
 
 namespace MSIGeneratorWPF.BAL.Wrappers

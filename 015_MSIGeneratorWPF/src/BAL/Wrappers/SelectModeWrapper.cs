@@ -29,6 +29,7 @@ using System.Security.Principal;
 using MSIGeneratorWPF.Configurations;
 using MSIGeneratorWPF.Utils.StartInf;
 using BusinessLayer.Common.Configurations;
+using VALVINEX.Common.UI.Core;
 
 namespace MSIGeneratorWPF.BAL.Wrappers
 {

@@ -19,6 +19,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     using VALVINEX.Common.Logging;
     using VALVINEX.Common.MessageBox;
     using ZetaLongPaths;
+    using VALVINEX.Common.UI.Core;
 
     /// <summary>
     /// View model for the waiting-for-user-action step, which runs the installer and then compares

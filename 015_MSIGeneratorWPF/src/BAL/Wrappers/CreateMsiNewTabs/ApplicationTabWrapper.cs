@@ -28,6 +28,7 @@ using System.Linq;
 using System.Windows.Input;
 using MSILayer;
 using ZetaLongPaths;
+using VALVINEX.Common.UI.Core;
 using Messages = BusinessLayer.Common.Messaging.Messages;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs

@@ -18,6 +18,7 @@ using MSIGeneratorWPF.Collections;
 using MSIGeneratorWPF.UI;
 using MSIGeneratorWPF.UI.Settings;
 using ZetaLongPaths;
+using VALVINEX.Common.UI.Core;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs

@@ -18,6 +18,7 @@ using MSIGeneratorWPF.EventsArgs;
 using BusinessLayer.DiffModel.EnvVars;
 using BusinessLayer.Configurations;
 using BusinessLayer.Common.Messaging;
+using VALVINEX.Common.UI.Core;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 {
