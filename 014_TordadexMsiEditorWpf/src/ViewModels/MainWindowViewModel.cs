@@ -57,9 +57,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             FindNext = new Command(o => CurrentView.TablesEditorViewModel.Find(FindText, false), o => MsiLoaded && !string.IsNullOrEmpty(FindText));
             FindPrevious = new Command(o => CurrentView.TablesEditorViewModel.Find(FindText, true), o => MsiLoaded && !string.IsNullOrEmpty(FindText));
             ClearValidationMessagesCommand = new Command(o => ClearValidationMessages(), o => MsiLoaded);
+            ImportTables = new Command(o => ImportTableFiles(), o => OpenApplicationControlIsEnableted);
+            OpenSummaryInformation = new Command(o => new UI.Tabs.Windows.SummaryInfoWindow { DataContext = CurrentView.Msi.SummaryInfo, Owner = Configuration.GeneralConfig.MainWindow }.ShowDialog(), o => MsiLoaded);
             var notAvailable = new Command(o => { }, o => false);
             CreateTransform = RenameSequence = CompareMsis = CancelExecutionCommand = RepeatExecutionCommand =
-                OpenSummaryInformation = ImportTables = ExportToMergeModule = CubExportCommand = ValidateCommand = notAvailable;
+                ExportToMergeModule = CubExportCommand = ValidateCommand = notAvailable;
         }
 
         public MsiViewModel CurrentView
@@ -251,6 +253,16 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             {
                 return new List<RecentFile>();
             }
+        }
+
+        /// <summary>Imports the chosen .idt files into the package (tables added, rows added or replaced by key; written by Save).</summary>
+        private void ImportTableFiles()
+        {
+            var dialog = new OpenFileDialog { Filter = "Table files (*.idt)|*.idt", Multiselect = true, CheckFileExists = true };
+            if (dialog.ShowDialog() != true)
+                return;
+            CurrentView.Msi.ImportTables(dialog.FileNames);
+            CurrentView.Refresh();
         }
 
         /// <summary>Takes the validation marks (ICE errors and warnings, soft validation) off every cell.</summary>
