@@ -1,11 +1,12 @@
 // Plain stand-in for the external snapshot program of the snapshot capture (a host program that can't be had here):
-//   SsMake snapshot "<snapshot file>" <copy 0|1> "<root>"...   writes the snapshot file: the folders (dir/file with size,
-//       write time and type: ini, lnk or file) and registry roots (key/value) given; with copy 1 the .ini files are copied
-//       into txt_files beside the snapshot file
+//   SsMake snapshot "<snapshot file>" <copy 0|1> [-x "<folder>"]... "<root>"...   writes the snapshot file: the folders
+//       (dir/file with size, write time and type: ini, lnk or file) and registry roots (key/value) given, without the
+//       folders after -x and the ones it can't read; with copy 1 the .ini files are copied into txt_files beside the snapshot file
 //   SsMake compare "<snapshot file 1>" "<snapshot file 2>" "<diff file>"   compares the two snapshots and writes the
 //       changes (si: 1 removed, 2 added, 3 changed; unchanged parents 0; cp1 the copy of a changed file's original)
 // Exit code 0 when done, 1 on an error, 2 on bad arguments.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -16,6 +17,8 @@ namespace SsMake
 {
     internal static class Program
     {
+        private static readonly HashSet<string> excluded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         private static int Main(string[] args)
         {
             try
@@ -50,7 +53,10 @@ namespace SsMake
             Directory.CreateDirectory(dir);
             var drives = new XElement("localdrives");
             var registry = new XElement("registry");
-            foreach (string root in roots)
+            int first = 0;
+            for (; first + 1 < roots.Length && roots[first] == "-x"; first += 2)
+                excluded.Add(Normal(roots[first + 1]));
+            foreach (string root in roots.Skip(first))
             {
                 if (root.StartsWith("HKEY_", StringComparison.OrdinalIgnoreCase))
                 {
@@ -93,9 +99,22 @@ namespace SsMake
                 }
                 element.Add(fileElement);
             }
-            foreach (DirectoryInfo sub in dir.GetDirectories())
-                element.Add(Dir(sub, sub.Name, copies));
+            foreach (DirectoryInfo sub in dir.GetDirectories().Where(sub => !excluded.Contains(Normal(sub.FullName))))
+            {
+                try
+                {
+                    element.Add(Dir(sub, sub.Name, copies));
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+            }
             return element;
+        }
+
+        private static string Normal(string folder)
+        {
+            return Path.GetFullPath(folder).TrimEnd('\\', '/');
         }
 
         /// <summary>The file type of the diff: ini and lnk by extension (the stand-in knows no other lists), else file</summary>
@@ -126,10 +145,16 @@ namespace SsMake
             }
             foreach (string subName in key.GetSubKeyNames())
             {
-                using (RegistryKey sub = key.OpenSubKey(subName))
+                try
                 {
-                    if (sub != null)
-                        element.Add(Key(sub, subName));
+                    using (RegistryKey sub = key.OpenSubKey(subName))
+                    {
+                        if (sub != null)
+                            element.Add(Key(sub, subName));
+                    }
+                }
+                catch (System.Security.SecurityException)
+                {
                 }
             }
             return element;

@@ -203,7 +203,8 @@ namespace BusinessLayerSnapshots.Tests
                 item.IsSelected = false;
             var drive = new SnapshotConfiguration.ScannedItem(root, root);
             SnapshotConfiguration.LocalDrives.Add(drive);
-            string first = Path.Combine(_dir, "saved", "before.mgsn"), second = Path.Combine(_dir, "saved", "after.mgsn");
+            // Saved inside the scanned folder: the snapshots' own folder is left out of them
+            string first = Path.Combine(root, "saved", "before.mgsn"), second = Path.Combine(root, "saved", "after.mgsn");
             string diffFile = Path.Combine(_dir, "package.mgp");
             var notify = new Notify();
             try

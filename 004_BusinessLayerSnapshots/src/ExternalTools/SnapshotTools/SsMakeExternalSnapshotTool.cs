@@ -6,6 +6,7 @@ using System.Xml;
 using System.Xml.Linq;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Messaging;
+using BusinessLayer.Snapshots.Snapshots.Helpers;
 
 namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
 {
@@ -69,8 +70,11 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
       var roots = SnapshotConfiguration.LocalDrives.Concat(SnapshotConfiguration.RegistryRoots).Where(item => item.IsSelected).ToList();
       var items = roots.Concat(new[] { SnapshotConfiguration.PermissionsSnapshot }.Where(item => item.IsSelected)).ToList();
       items.ForEach(item => item.State = SnapshotConfiguration.ScanState.Running);
+      // Not snapshotted: the snapshots' own folders, and the relative exclusions on every drive
+      var excluded = SnapshotHelper.AbsExclList.Concat(new[] { SnapshotMaker.Folder(snapshotDirPath) })
+        .Concat(SnapshotConfiguration.LocalDrives.Where(item => item.IsSelected).SelectMany(drive => Exclusions.RelativeExclList.Select(folder => drive.Name.TrimEnd('\\') + folder)));
       int exitCode = Run(semaphor, new[] { "snapshot", SnapshotMaker.SnapshotFile(snapshotDirPath, snapshotId), copyFiles ? "1" : "0" }
-        .Concat(roots.Select(item => item.Name)).ToArray());
+        .Concat(excluded.SelectMany(folder => new[] { "-x", folder })).Concat(roots.Select(item => item.Name)).ToArray());
       items.ForEach(item => item.State = exitCode == 0 ? SnapshotConfiguration.ScanState.Done : SnapshotConfiguration.ScanState.Aborted);
       return exitCode == 0;
     }
