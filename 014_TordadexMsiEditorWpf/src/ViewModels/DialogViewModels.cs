@@ -59,14 +59,10 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
     /// <summary>The templates a new package can be made from (the .msi files of the Templates folder).</summary>
     public class SelectTemplateViewModel : ViewModelBase
     {
-        public IEnumerable<string> Templates
-        {
-            get
-            {
-                var folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates");
-                return Directory.Exists(folder) ? Directory.GetFiles(folder, "*.msi").Select(Path.GetFileName).ToList() : new List<string>();
-            }
-        }
+        public string Folder { get; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates");
+
+        public IEnumerable<string> Templates =>
+            Directory.Exists(Folder) ? Directory.GetFiles(Folder, "*.msi").Select(Path.GetFileName).ToList() : new List<string>();
 
         public string SelectedTemplate { get; set; }
     }

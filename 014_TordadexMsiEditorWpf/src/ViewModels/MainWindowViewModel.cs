@@ -57,10 +57,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             FindNext = new Command(o => CurrentView.TablesEditorViewModel.Find(FindText, false), o => MsiLoaded && !string.IsNullOrEmpty(FindText));
             FindPrevious = new Command(o => CurrentView.TablesEditorViewModel.Find(FindText, true), o => MsiLoaded && !string.IsNullOrEmpty(FindText));
             ClearValidationMessagesCommand = new Command(o => ClearValidationMessages(), o => MsiLoaded);
+            CreateTransform = new Command(o => CreateFromTemplate());
             ImportTables = new Command(o => ImportTableFiles(), o => OpenApplicationControlIsEnableted);
             OpenSummaryInformation = new Command(o => new UI.Tabs.Windows.SummaryInfoWindow { DataContext = CurrentView.Msi.SummaryInfo, Owner = Configuration.GeneralConfig.MainWindow }.ShowDialog(), o => MsiLoaded);
             var notAvailable = new Command(o => { }, o => false);
-            CreateTransform = RenameSequence = CompareMsis = CancelExecutionCommand = RepeatExecutionCommand =
+            RenameSequence = CompareMsis = CancelExecutionCommand = RepeatExecutionCommand =
                 ExportToMergeModule = CubExportCommand = ValidateCommand = notAvailable;
         }
 
@@ -253,6 +254,19 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             {
                 return new List<RecentFile>();
             }
+        }
+
+        /// <summary>Opens a copy of the chosen template (Templates\*.msi) as a new package (Save As gives it its place).</summary>
+        private void CreateFromTemplate()
+        {
+            var templates = new SelectTemplateViewModel();
+            if (new UI.Windows.SelectTemplateView(templates) { Owner = Configuration.GeneralConfig.MainWindow }.ShowDialog() != true || templates.SelectedTemplate == null)
+                return;
+            var folder = Path.Combine(Path.GetTempPath(), "MsiEditor", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var path = Path.Combine(folder, "New.msi");
+            File.Copy(Path.Combine(templates.Folder, templates.SelectedTemplate), path);
+            Show(Msi.Open(path));
         }
 
         /// <summary>Imports the chosen .idt files into the package (tables added, rows added or replaced by key; written by Save).</summary>

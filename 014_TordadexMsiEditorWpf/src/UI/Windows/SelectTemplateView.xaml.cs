@@ -27,5 +27,10 @@ namespace Tordadex.MsiEditor.Wpf.UI.Windows
             this.DataContext = context;
 
         }
+
+        private void Ok_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
     }
 }
