@@ -1,4 +1,3 @@
-using BusinessLayer.SnapshotProcessing.SnapshotComparison;
 using MSIGeneratorWPF.Collections;
 using System;
 using System.ComponentModel;

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using BusinessLayer.Configurations;
-using BusinessLayer.Services;
 using MSIGeneratorWPF.BAL.Wrappers;
 using VALVINEX.Common.Logging;
 

@@ -10,7 +10,6 @@ using BusinessLayer.Utils;
 using BusinessLayer.Configurations;
 using MSILayer;
 using VALVINEX.Common.Logging;
-using MSILayer.Operations;
 using BusinessLayer.Common.Messaging;
 using ZetaLongPaths;
 using MSIGeneratorWPF.Collections;

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using BusinessLayer;
 using BusinessLayer.TreeProcessing.ImportExport;
-using FileSystem;
-using Factory;
 using MSIGeneratorWPF.Collections;
 using MSIGeneratorWPF.BAL.Wrappers;
 using VALVINEX.Common.RegistryFileParser.Abstraction.EnumDataType;

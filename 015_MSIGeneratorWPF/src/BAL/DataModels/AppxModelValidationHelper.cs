@@ -1,6 +1,5 @@
 using BusinessLayer.DiffModel;
 using GalaSoft.MvvmLight.Messaging;
-using MSIGeneratorWPF.BAL.Utils;
 using VALVINEX.Common.UI;
 using VALVINEX.Common.UI.Dialogs.Helpers;
 using System;
@@ -10,7 +9,6 @@ using System.Windows.Controls;
 using MSIGeneratorWPF.BAL.Wrappers.ShortcutsTab;
 using MSIGeneratorWPF.BAL.Wrappers;
 using BusinessLayer.Common.Events;
-using MSIGeneratorWPF.Localization;
 
 namespace MSIGeneratorWPF.BAL.DataModels
 {

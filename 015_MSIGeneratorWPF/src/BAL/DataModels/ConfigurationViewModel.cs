@@ -1,12 +1,8 @@
 using BusinessLayer;
 using BusinessLayer.Configurations;
 using BusinessLayer.Common.Configurations;
-using BusinessLayer.Utilities.Logging;
-using MSIGeneratorWPF.Commands;
 using MSIGeneratorWPF.Collections;
-using VALVINEX.Common.FSUtils;
 using VALVINEX.Common.Logging;
-using VALVINEX.Common.Messaging;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -17,15 +13,10 @@ using System.Linq;
 using System.IO;
 using System.Diagnostics;
 using ZetaLongPaths;
-using VALVINEX.Common.Compression;
 using System.Configuration;
-using VALVINEX.Common.i18n;
 using BusinessLayer.Common;
-using BusinessLayer.Utilities.Xml;
-using BusinessLayer.OSSpecific;
 using System.Windows.Controls;
 using VALVINEX.Common.UI;
-using BusinessLayer.Utilities;
 using static BusinessLayer.Common.Configurations.SnapshotConfiguration;
 using BusinessLayer.Common.Messaging;
 using RegExpType = BusinessLayer.Common.RegExpType;
@@ -468,15 +459,15 @@ namespace MSIGeneratorWPF.BAL.DataModels
             {
                 case "English":
                     Messages.SetCultureIfno(new System.Globalization.CultureInfo("en-US"));
-                    VALVINEX.Common.i18n.TranslationByMarkupExtension.TranslationManager.Instance.CurrentLanguage = new System.Globalization.CultureInfo("en-US");
+                    TranslationByMarkupExtension.TranslationManager.Instance.CurrentLanguage = new System.Globalization.CultureInfo("en-US");
                     break;
                 case "German":
                     Messages.SetCultureIfno(new System.Globalization.CultureInfo("de-DE"));
-                    VALVINEX.Common.i18n.TranslationByMarkupExtension.TranslationManager.Instance.CurrentLanguage = new System.Globalization.CultureInfo("de-DE");
+                    TranslationByMarkupExtension.TranslationManager.Instance.CurrentLanguage = new System.Globalization.CultureInfo("de-DE");
                     break;
                 default:
                     Messages.SetCultureIfno(new System.Globalization.CultureInfo("en-US"));
-                    VALVINEX.Common.i18n.TranslationByMarkupExtension.TranslationManager.Instance.CurrentLanguage = new System.Globalization.CultureInfo("en-US");
+                    TranslationByMarkupExtension.TranslationManager.Instance.CurrentLanguage = new System.Globalization.CultureInfo("en-US");
                     break;
             }
             GeneralConfiguration.StandardExclusionFilesFolder = ExclusionFolder;

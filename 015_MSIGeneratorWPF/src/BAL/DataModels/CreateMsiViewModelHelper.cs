@@ -15,7 +15,6 @@ using GalaSoft.MvvmLight.Messaging;
 using Microsoft.Win32;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using MSIGeneratorWPF.Collections;
-using MSIGeneratorWPF.ViewModel;
 using VALVINEX.Common.Logging;
 using ZetaLongPaths;
 

@@ -84,7 +84,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
                         throw new Exception(string.Format(BusinessLayer.Common.Messaging.Messages.GetText("FAILED_OPEN_MSI"), msiFileName));
                     }
 
-                    SummaryInfo summaryInfo;
+                    MSILayer.SummaryInfo summaryInfo;
                     if (vendorMsiFacade.GetSummaryInfo(out summaryInfo) != VALVINEX.Common.MsiDllWrapper.MSIERROR.MSIERROR_NONE)
                     {
                         throw new Exception("Couldn't read summary info from Vendor MSI");

@@ -1,7 +1,5 @@
 using BusinessLayer.Common.Messaging;
-using MSIGeneratorWPF.BAL.Wrappers.Shared;
 using MSIGeneratorWPF.Helpers;
-using MSIGeneratorWPF.ViewModels;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;

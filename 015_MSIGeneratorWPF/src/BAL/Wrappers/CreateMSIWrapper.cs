@@ -197,7 +197,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             {
                 return;
             }
-            header.Column.HeaderTemplate = Application.Current.TryFindResource(
+            header.Column.HeaderTemplate = System.Windows.Application.Current.TryFindResource(
                 direction == ListSortDirection.Ascending ? "HeaderTemplateArrowUp" : "HeaderTemplateArrowDown") as DataTemplate;
         }
 

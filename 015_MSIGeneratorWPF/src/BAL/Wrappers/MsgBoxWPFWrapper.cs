@@ -1,5 +1,4 @@
 using MSIGeneratorWPF.Events;
-using MSIGeneratorWPF.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -8,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Input;
 using BusinessLayer.Common.Messaging;
-using MSIGeneratorWPF.BAL.Wrappers.Shared;
 using VALVINEX.Common.UI.Core;
 
 namespace MSIGeneratorWPF.BAL.Wrappers

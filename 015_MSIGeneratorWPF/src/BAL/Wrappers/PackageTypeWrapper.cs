@@ -1,8 +1,6 @@
 namespace MSIGeneratorWPF.BAL.Wrappers
 {
-  using ViewModels;
   using Microsoft.Win32;
-  using Events;
   using MSIGeneratorWPF.Collections;
   using System;
   using BusinessLayer.Configurations;
@@ -13,7 +11,6 @@ namespace MSIGeneratorWPF.BAL.Wrappers
   using BusinessLayer.Helpers;
   using BusinessLayer;
   using Helpers;
-  using BAL.Wrappers.Shared;
   using ZetaLongPaths;
 
   public class PackageTypeWrapper : BasicWrapper

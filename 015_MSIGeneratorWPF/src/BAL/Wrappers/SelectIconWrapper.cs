@@ -1,8 +1,6 @@
 using MSIGeneratorWPF.BAL.DataModels;
-using MSIGeneratorWPF.BAL.Wrappers.Shared;
 using MSIGeneratorWPF.Events;
 using MSIGeneratorWPF.Helpers;
-using MSIGeneratorWPF.ViewModels;
 using System.Collections.ObjectModel;
 using System.Drawing;
 using System.Linq;

@@ -7,10 +7,7 @@ using BusinessLayer.Common;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using BusinessLayer.Utils;
-using MSIGeneratorWPF.BAL.Snapshots;
 using MSIGeneratorWPF.Collections;
-using MSIGeneratorWPF.Common;
-using MSIGeneratorWPF.Common.Interfaces;
 using Microsoft.Win32;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.UI.LicenseCheck;
@@ -27,7 +24,6 @@ using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using MSIGeneratorWPF.Configurations;
-using MSIGeneratorWPF.Utils.StartInf;
 using BusinessLayer.Common.Configurations;
 using VALVINEX.Common.UI.Core;
 

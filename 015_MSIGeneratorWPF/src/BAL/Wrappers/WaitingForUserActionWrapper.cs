@@ -14,7 +14,6 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     using MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction;
     using MSIGeneratorWPF.UI.Wizards.CaptureInstallationModels;
     using MSIGeneratorWPF.UI.Wizards.CaptureSupport;
-    using MSIGeneratorWPF.UI.Wizards.CaptureSupport.Models;
     using MSIGeneratorWPF.Utils;
     using VALVINEX.Common.Logging;
     using VALVINEX.Common.MessageBox;

@@ -1,6 +1,4 @@
 using BusinessLayer.Configurations;
-using BusinessLayer.Prerequisites;
-using BusinessLayer.Reporting;
 using BusinessLayer.Snapshots;
 
 namespace MSIGeneratorWPF.Configurations.Commands

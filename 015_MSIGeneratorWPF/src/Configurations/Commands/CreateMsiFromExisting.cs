@@ -1,17 +1,13 @@
-using BusinessLayer.Prerequisites;
 using BusinessLayer.Tables;
 using System;
 
 namespace MSIGeneratorWPF.Configurations.Commands
 {
     using BusinessLayer.Configurations;
-    using BusinessLayer.DataFromINSTMSI.Tables;
     using BusinessLayer.Snapshots;
     using Microsoft.Win32;
 
     using MSIGeneratorWPF.BAL;
-    using MSIGeneratorWPF.BAL.Loggers;
-    using MSIGeneratorWPF.Models;
 
     public class CreateMsiFromExisting : ICmdLineCommand
     {

@@ -1,14 +1,8 @@
 using System.Windows;
-using AppV5Builder.Business.Snapshots;
 using BusinessLayer.Configurations;
 using BusinessLayer.Snapshots;
 using BusinessLayer.Tables;
 using MSIGeneratorWPF.BAL;
-using MSIGeneratorWPF.BAL.EventManager;
-using MSIGeneratorWPF.BAL.Loggers;
-using MSIGeneratorWPF.Business.Utilities;
-using MSIGeneratorWPF.Dialogs;
-using MSIGeneratorWPF.Resources;
 
 namespace MSIGeneratorWPF.Configurations.Commands
 {

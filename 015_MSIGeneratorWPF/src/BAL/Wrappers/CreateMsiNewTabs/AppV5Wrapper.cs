@@ -10,7 +10,6 @@ using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;
 using BusinessLayer.DiffModel.AppV;
-using BusinessLayer.DiffModel.AppV.Enums;
 using BusinessLayer.Enums.AppV;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.WindowsAPICodePack.Dialogs;

@@ -8,7 +8,7 @@ using BusinessLayer.DiffModel;
 using BusinessLayer.DiffModel.ThinApp;
 using BusinessLayer.ThinAppDiffParser;
 using BusinessLayer.Utils;
-using BusinessLayer.Utils.FileSystemMonitor;
+using static BusinessLayer.Utils.FileSystemMonitor;
 using GalaSoft.MvvmLight.Messaging;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using MSIGeneratorWPF.BAL.Wrappers.Helpers;
@@ -33,6 +33,7 @@ using Messages = BusinessLayer.Common.Messaging.Messages;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 {
+	using SummaryInfo = MSILayer.SummaryInfo;
 	public class ApplicationTabWrapper : PackageTypeWrapper
 	{
 		#region Fields

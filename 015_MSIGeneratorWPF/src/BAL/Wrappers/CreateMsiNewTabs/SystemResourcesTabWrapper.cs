@@ -1,6 +1,4 @@
 using BusinessLayer.DiffModel;
-using BusinessLayer.DiffModel.Reg;
-using MSIGeneratorWPF.Annotations;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +10,6 @@ using BusinessLayer.DiffModel.NetConn;
 using System.Windows.Data;
 using System.Windows.Controls;
 using MSIGeneratorWPF.Controls;
-using MSIGeneratorWPF.BAL.Controls;
 using ZetaLongPaths;
 using MSIGeneratorWPF.EventsArgs;
 using BusinessLayer.DiffModel.EnvVars;

@@ -1,4 +1,4 @@
-using BusinessLayer.DiffModel;
+using BusinessLayer.DiffModel.AppX;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 {

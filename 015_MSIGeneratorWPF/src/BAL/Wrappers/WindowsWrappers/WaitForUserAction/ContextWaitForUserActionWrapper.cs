@@ -1,6 +1,5 @@
 using System.Windows.Input;
 using BusinessLayer.Common.Configurations;
-using MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.SelectMode;
 using BusinessLayer.Utils;
 using MSIGeneratorWPF.UI.Wizards.CaptureSupport;
 using MSIGeneratorWPF.Utils;

@@ -3,8 +3,6 @@ using BusinessLayer.Common.Messaging;
 using MSIGeneratorWPF.BAL.DataModels;
 using VALVINEX.Common.Logging;
 using MSIGeneratorWPF.UI.Wizards.CaptureSupport;
-using Valvinex.Common.Configuration;
-using Valvinex.Common.Configuration.Package;
 using VALVINEX.Common.MessageBox;
 using System;
 using System.IO;

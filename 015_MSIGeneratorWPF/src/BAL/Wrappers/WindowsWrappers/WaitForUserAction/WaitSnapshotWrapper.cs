@@ -13,8 +13,6 @@ using System.ComponentModel;
 using System.Linq;
 using GalaSoft.MvvmLight.Messaging;
 using MSIGeneratorWPF.UI.Wizards.CaptureSupport;
-using Valvinex.Common.Configuration;
-using Valvinex.Common.Configuration.Package;
 using VALVINEX.Common.Logging;
 using ZetaLongPaths;
 using BusinessLayer.Configurations;
@@ -144,7 +142,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
                 // package.
                 if (string.IsNullOrEmpty(GeneralConfiguration.DiffFileLocation) && !string.IsNullOrEmpty(GeneralConfiguration.PackageName))
                 {
-                    if (Pools.GetWrapper(FormName.SelectMode) is WindowsWrappers.SelectMode.SelectModeWrapper)
+                    if (Pools.GetWrapper(FormName.SelectMode) is SelectModeWrapper)
                     {
                         GeneralConfiguration.PackageName = Helper.DefaultNotExistingName(GeneralConfiguration.PackageFolder, GeneralConfiguration.PackageName, null);
                     }
