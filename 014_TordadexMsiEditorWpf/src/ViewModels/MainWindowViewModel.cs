@@ -139,7 +139,18 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         public void OpenFile(string path, string transformPath)
         {
             Logger.Log(LogLevel.Info, "[UserAction] Open package " + path + (transformPath == null ? string.Empty : " with " + transformPath));
-            Show(Msi.Open(path, false, transformPath));
+            Msi msi;
+            try
+            {
+                msi = Msi.Open(path, false, transformPath);
+            }
+            catch (Exception ex) when (!(ex is OutOfMemoryException))
+            {
+                ShowError(ex, "The package could not be opened: ");
+                return;
+            }
+
+            Show(msi);
             AddRecentFile(path);
         }
 
@@ -147,7 +158,16 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         {
             if (!CanSaveMsi(false))
                 return Task.CompletedTask;
-            CurrentView.Msi.Save();
+            try
+            {
+                CurrentView.Msi.Save();
+            }
+            catch (Exception ex) when (!(ex is OutOfMemoryException))
+            {
+                ShowError(ex, "The package could not be saved: ");
+                return Task.CompletedTask;
+            }
+
             CurrentView.UndoRedo.Clear();
             CurrentView.Refresh();
             return Task.CompletedTask;
@@ -317,6 +337,12 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         private ICommand Gate(EditorLaunchTargets target)
         {
             return new Command(o => IntegrityCheckerLauncher.InvokeEditorStoredCode(target, this, new[] { o }), o => MsiLoaded);
+        }
+
+        private static void ShowError(Exception ex, string message)
+        {
+            Logger.Log(LogLevel.Error, ex, message);
+            ValvinexMessageBox.Show("MSI Editor", message + ex.Message, ValvinexMessageBoxImage.Error);
         }
 
         private static void OpenLink(string url)
