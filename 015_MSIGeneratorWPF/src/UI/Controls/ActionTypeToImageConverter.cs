@@ -30,22 +30,22 @@ namespace MSIGeneratorWPF.UI.Controls
             switch (systemResourceType)
             {
                 case SystemResourcesItem.SystemResourceType.Service:
-                    return new BitmapImage(new Uri("/MsiGenerator;component/Images/Service.png", UriKind.Relative));
+                    return new BitmapImage(new Uri("/MSIGeneratorWPF;component/Images/Service.png", UriKind.Relative));
 
                 case SystemResourcesItem.SystemResourceType.Printer:
-                    return new BitmapImage(new Uri("/MsiGenerator;component/Images/Printer.png", UriKind.Relative));
+                    return new BitmapImage(new Uri("/MSIGeneratorWPF;component/Images/Printer.png", UriKind.Relative));
 
                 case SystemResourcesItem.SystemResourceType.NetworkDrive:
                     return new BitmapImage(
-                        new Uri("/MsiGenerator;component/Images/NetworkDrive.png", UriKind.Relative));
+                        new Uri("/MSIGeneratorWPF;component/Images/NetworkDrive.png", UriKind.Relative));
 
                 case SystemResourcesItem.SystemResourceType.NetworkConnection:
                     return new BitmapImage(
-                        new Uri("/MsiGenerator;component/Images/NetworkConnection.png", UriKind.Relative));
+                        new Uri("/MSIGeneratorWPF;component/Images/NetworkConnection.png", UriKind.Relative));
 
                 case SystemResourcesItem.SystemResourceType.EnvVar:
                     return new BitmapImage(
-                        new Uri("/MsiGenerator;component/Images/CMD.png", UriKind.Relative));
+                        new Uri("/MSIGeneratorWPF;component/Images/CMD.png", UriKind.Relative));
 
                 // The folder checks must come before the plain state checks. Otherwise sections
                 // and keys would get the generic plus, delete or edit icon.
@@ -54,19 +54,19 @@ namespace MSIGeneratorWPF.UI.Controls
                     // TextChanged falls through to the generic edit icon.
                     if (nodeType == TNode.NodeType.Section || nodeType == TNode.NodeType.Key)
                         if (state == State.Modified)
-                            return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/folder_icon_edited_16x16.png", UriKind.Relative));
+                            return new BitmapImage(new Uri("/MSIGeneratorWPF;component/UI/Images/folder_icon_edited_16x16.png", UriKind.Relative));
                     if (nodeType == TNode.NodeType.Section || nodeType == TNode.NodeType.Key)
                         if (state == State.Added)
-                            return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/folder_icon_added_16x16.png", UriKind.Relative));
+                            return new BitmapImage(new Uri("/MSIGeneratorWPF;component/UI/Images/folder_icon_added_16x16.png", UriKind.Relative));
                     if (nodeType == TNode.NodeType.Section || nodeType == TNode.NodeType.Key)
                         if (state == State.Deleted)
-                            return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/folder_icon_deleted_16x16.png", UriKind.Relative));
+                            return new BitmapImage(new Uri("/MSIGeneratorWPF;component/UI/Images/folder_icon_deleted_16x16.png", UriKind.Relative));
                     if (state == State.Added)
-                        return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/operation_plus_16x16.png", UriKind.Relative));
+                        return new BitmapImage(new Uri("/MSIGeneratorWPF;component/UI/Images/operation_plus_16x16.png", UriKind.Relative));
                     if (state == State.Deleted)
-                        return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/operation_delete_16x16.png", UriKind.Relative));
+                        return new BitmapImage(new Uri("/MSIGeneratorWPF;component/UI/Images/operation_delete_16x16.png", UriKind.Relative));
                     if (state == State.Modified || state == State.TextChanged)
-                        return new BitmapImage(new Uri("/MsiGenerator;component/UI/Images/operation_edit_16x16.png", UriKind.Relative));
+                        return new BitmapImage(new Uri("/MSIGeneratorWPF;component/UI/Images/operation_edit_16x16.png", UriKind.Relative));
                     break;
             }
             // Null leaves the entry without an icon, for example Unchanged items or unparsable

@@ -6,7 +6,6 @@ using System.Windows;
 using BusinessLayer.Common.Utils;
 using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.Wrappers;
-using MSIGeneratorWPF.UI.UserControls;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.MessageBox;
 

@@ -1,4 +1,6 @@
 using System.Windows;
+using BusinessLayer.TreeProcessing.ImportExport;
+using MSIGeneratorWPF.BAL.Wrappers.ShortcutsTab;
 
 namespace MSIGeneratorWPF.UI.Windows
 {
@@ -18,6 +20,14 @@ namespace MSIGeneratorWPF.UI.Windows
             // I don't know why, but the resize will fix the vertical scrollbar showing all the time:
             this.Width += 1;
             this.Height += 1;
+        }
+
+        private void FolderTreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        {
+            if (DataContext is SelectFileForAppxWrapper wrapper)
+            {
+                wrapper.SelectedDirectory = e.NewValue as TDirectory;
+            }
         }
     }
 }

@@ -1,11 +1,9 @@
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.ExternalTools;
-using BusinessLayer.Msi;
 using BusinessLayer.Tailoring;
 using Tordadex.MsiEditor.Wpf.ViewModels.Core;
 using MSIGeneratorWPF.UI.Wizards.Tailoring;
 using MSIGeneratorWPF.UI.Wizards.TailoringEntities;
-using MsiTransform.Builder;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.MessageBox;
 using System;

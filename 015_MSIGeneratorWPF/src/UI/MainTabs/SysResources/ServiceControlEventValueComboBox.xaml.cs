@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using BusinessLayer.DiffModel.Service;
+using static BusinessLayer.DiffModel.Service;
 using MSIGeneratorWPF.BAL.Wrappers;
 
 namespace MSIGeneratorWPF.UI.MainTabs.SysResources {

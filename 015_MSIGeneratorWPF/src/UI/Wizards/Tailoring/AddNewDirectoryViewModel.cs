@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 using BusinessLayer.Common.Messaging;
 using MSIGeneratorWPF.BAL.ValidationRules;
-using MSIGeneratorWPF.Messaging;
-using MSIGeneratorWPF.Resources;
 using MSIGeneratorWPF.UI.Wizards.TailoringEntities;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.MessageBox;
@@ -107,7 +105,6 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
             {
                 this.itemNewValue = value;
                 OnPropertyChanged(() => ItemNewValue);
-                OnPropertyChanged(() => ErrorMessage);
             }
         }
 

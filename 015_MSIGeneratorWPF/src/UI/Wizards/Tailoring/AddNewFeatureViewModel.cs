@@ -105,7 +105,7 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
             get { return Item?.OldValue != ItemNewValue; }
         }
 
-        public override string ErrorMessage
+        public string ErrorMessage
         {
             get { return Messages.GetText("InstallTailoringSelectedMsiFeatureAlreadyHasState"); }
         }

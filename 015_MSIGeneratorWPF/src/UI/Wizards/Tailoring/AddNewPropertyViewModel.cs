@@ -5,8 +5,7 @@ using System.Windows;
 using System.Windows.Input;
 using BusinessLayer.Common.Messaging;
 using MSIGeneratorWPF.BAL.ValidationRules;
-using MSIGeneratorWPF.Messaging;
-using MSIGeneratorWPF.Resources;
+using GalaSoft.MvvmLight.Threading;
 using MSIGeneratorWPF.UI.Wizards.TailoringEntities;
 using MSIGeneratorWPF.Utils;
 using VALVINEX.Common.Logging;
@@ -125,7 +124,6 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
             {
                 this.itemNewValue = value;
                 OnPropertyChanged(() => ItemNewValue);
-                OnPropertyChanged(() => ErrorMessage);
             }
         }
 

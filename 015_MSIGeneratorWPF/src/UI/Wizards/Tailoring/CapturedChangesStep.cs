@@ -7,11 +7,11 @@ using System.Windows.Input;
 using BusinessLayer.Common;
 using BusinessLayer.Common.Messaging;
 using Tordadex.MsiEditor.Wpf.ViewModels.Core;
+using VALVINEX.Common.UI.Core;
 using MSIGeneratorWPF.UI.Wizards.TailoringEntities;
 using MSIGeneratorWPF.UI.Wizards.TailoringViews;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.MessageBox;
-using ParserLib;
 
 namespace MSIGeneratorWPF.UI.Wizards.Tailoring
 {

@@ -1,6 +1,6 @@
 using BusinessLayer.Common.Messaging;
 using Tordadex.MsiEditor.Wpf.ViewModels.Core;
-using Tordadex.MsiEditor.Wpf.ViewModels.MessageBox;
+using VALVINEX.Common.UI.Core;
 using Microsoft.Win32;
 using VALVINEX.Common.Logging;
 using System;

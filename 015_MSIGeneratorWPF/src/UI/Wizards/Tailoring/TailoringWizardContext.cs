@@ -2,7 +2,6 @@ using BusinessLayer;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Tailoring;
 using Tordadex.MsiEditor.Wpf.ViewModels.Core;
-using Tordadex.MsiEditor.Wpf.ViewModels.MessageBox;
 using MSIGeneratorWPF.UI.Wizards.TailoringEntities;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.MessageBox;

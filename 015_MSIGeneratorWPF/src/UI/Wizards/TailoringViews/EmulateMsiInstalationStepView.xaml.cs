@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using MSIGeneratorWPF.UI.Wizards.Tailoring;
 using Tordadex.MsiEditor.Wpf.ViewModels.Core;
 
 namespace MSIGeneratorWPF.UI.Wizards.TailoringViews
@@ -7,6 +8,7 @@ namespace MSIGeneratorWPF.UI.Wizards.TailoringViews
     /// <summary>
     /// Interaction logic for EmulateMsiInstalationStepView.xaml
     /// </summary>
+    [ViewModelDataTemplate(typeof(EmulateMsiInstalationStep))]
     public partial class EmulateMsiInstalationStepView : UserControl
     {
         public EmulateMsiInstalationStepView()
