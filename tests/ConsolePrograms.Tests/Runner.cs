@@ -7,7 +7,7 @@ namespace ConsolePrograms.Tests
     /// <summary>Starts a built program under Mono as a user does, with MONO_IOMAP=all.</summary>
     internal static class Runner
     {
-        public static int Run(string exe, string arguments, out string output)
+        public static int Run(string exe, string arguments, out string output, string tempFolder = null)
         {
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + arguments)
             {
@@ -17,6 +17,11 @@ namespace ConsolePrograms.Tests
                 RedirectStandardInput = true
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if (tempFolder != null)
+            {
+                // the program's temp files land here, apart from other test runs'
+                info.EnvironmentVariables["TMPDIR"] = tempFolder;
+            }
             using (var process = Process.Start(info))
             {
                 process.StandardInput.Close();

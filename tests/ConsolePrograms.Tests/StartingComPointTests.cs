@@ -21,10 +21,10 @@ namespace ConsolePrograms.Tests
             File.WriteAllBytes(app, Lnk(@"C:\Program Files\App\app.exe", "/run fast", null, @"C:\Program Files\App\app.ico", 2, "The app"));
             File.WriteAllBytes(tool, Lnk(@"C:\Tools\tool.exe", null, @"C:\Tools\work", null, 0, null));
 
-            var code = Runner.Run(Exe, "\"" + app + ";" + Path.Combine(folder, "missing.lnk") + ";" + tool + "\"", out var output);
+            var code = Runner.Run(Exe, "\"" + app + ";" + Path.Combine(folder, "missing.lnk") + ";" + tool + "\"", out var output, folder);
 
             Assert.True(code == 0, output);
-            var links = XDocument.Load(ShortcutMain.TempShortcutsListFile).Descendants("ShellLink").ToList();
+            var links = XDocument.Load(Path.Combine(folder, Path.GetFileName(ShortcutMain.TempShortcutsListFile))).Descendants("ShellLink").ToList();
             Assert.Equal(2, links.Count);
             Assert.Equal(app, (string)links[0].Element("ShortcutFile"));
             Assert.Equal(@"C:\Program Files\App\app.exe", (string)links[0].Element("Target"));
@@ -41,12 +41,13 @@ namespace ConsolePrograms.Tests
         [Fact]
         public void FlagsAFileThatIsNoShortcutAndKeepsIt()
         {
-            var bad = Path.Combine(Runner.NewFolder(), "bad.lnk");
+            var folder = Runner.NewFolder();
+            var bad = Path.Combine(folder, "bad.lnk");
             File.WriteAllText(bad, "not a link");
 
-            Assert.Equal(0, Runner.Run(Exe, "\"" + bad + "\"", out _));
+            Assert.Equal(0, Runner.Run(Exe, "\"" + bad + "\"", out _, folder));
 
-            var link = XDocument.Load(ShortcutMain.TempShortcutsListFile).Descendants("ShellLink").Single();
+            var link = XDocument.Load(Path.Combine(folder, Path.GetFileName(ShortcutMain.TempShortcutsListFile))).Descendants("ShellLink").Single();
             Assert.Equal("true", (string)link.Element("HasError"));
             Assert.False(string.IsNullOrEmpty((string)link.Element("ErrorMessage")));
         }
