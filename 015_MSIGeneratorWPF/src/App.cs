@@ -39,6 +39,7 @@ namespace MSIGeneratorWPF
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            GalaSoft.MvvmLight.Threading.DispatcherHelper.Initialize();
             foreach (var dictionary in new[] { "UI/Shared/ThemeResources-Common.xaml", "UI/Shared/Resources.xaml" })
             {
                 Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("/MSIGeneratorWPF;component/" + dictionary, UriKind.Relative) });

@@ -446,7 +446,7 @@ namespace MSIGeneratorWPF.BAL
         /// Removes from the log properties, in place, every directory id, every avoided name, and
         /// every entry the include check rejects.
         /// </summary>
-        private void FilterLogProperties(ref Dictionary<string, string> allProperties, IEnumerable<string> msiDirectories, IEnumerable<MsiTemplate.AvoidedProperty> avoidedProperties, bool isCaptureInprogress = false)
+        private void FilterLogProperties(ref Dictionary<string, string> allProperties, IEnumerable<string> msiDirectories, IEnumerable<BusinessLayer.Utils.MsiTemplate.AvoidedProperty> avoidedProperties, bool isCaptureInprogress = false)
         {
             //remove Directory Properties
             foreach (var directoryId in msiDirectories)

@@ -44,7 +44,7 @@ namespace MSIGeneratorWPF.BAL
                         // File rows show only the containing directory, because Name and Extension
                         // supply the rest of the file path.
                         return global::System.IO.Path.GetDirectoryName(this.baseElement.Path);
-                    case PermissonType.Registry:
+                    case PermissonType.RegKey:
                         return PermissionItem.longKeyToShort.Replace(this.baseElement.Path, "HK$1$2");
                     default:
                         return this.baseElement.Path;

@@ -296,7 +296,7 @@ namespace MSIGeneratorWPF.Configurations
                         GeneralConfiguration.ExclusionList = null;
                     }
 
-                    return new AutoSnapShot2(SnapshotConfiguration.SnapShotFolder);
+                    return new AutoSnapShot2(SnapshotConfiguration.SnapShotFolder, Pools.BackgroundWorker);
                 }
 
                 if (args[i] == "-a3")

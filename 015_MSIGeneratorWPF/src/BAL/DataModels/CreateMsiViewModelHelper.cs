@@ -1,4 +1,5 @@
 using System;
+using BusinessLayer.Common.Constants;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -60,7 +61,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
                     if (myDialog.FileName != string.Empty)
                     {
-                        Logger.Log(LogLevel.DEBUG, Constants.PerfomanceTag.GetStartTag("[ExportRegistry]"));
+                        Logger.Log(LogLevel.DEBUG, PerfomanceTag.GetStartTag("[ExportRegistry]"));
                         var sw = new Stopwatch();
                         sw.Start();
 
@@ -104,7 +105,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
                         }
 
                         sw.Stop();
-                        Logger.Log(LogLevel.DEBUG, Constants.PerfomanceTag.GetCompletedTag("[ExportRegistry]", sw.Elapsed));
+                        Logger.Log(LogLevel.DEBUG, PerfomanceTag.GetCompletedTag("[ExportRegistry]", sw.Elapsed));
                     }
 
                     break;
@@ -148,7 +149,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
                             return errors;
                         }
 
-                        Logger.Log(LogLevel.DEBUG, Constants.PerfomanceTag.GetStartTag("[ExportFiles]"));
+                        Logger.Log(LogLevel.DEBUG, PerfomanceTag.GetStartTag("[ExportFiles]"));
                         var sw = new Stopwatch();
                         sw.Start();
 
@@ -171,7 +172,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
                         }
 
                         sw.Stop();
-                        Logger.Log(LogLevel.DEBUG, Constants.PerfomanceTag.GetCompletedTag("[ExportFiles]", sw.Elapsed));
+                        Logger.Log(LogLevel.DEBUG, PerfomanceTag.GetCompletedTag("[ExportFiles]", sw.Elapsed));
                     }
                     else
                     {

@@ -15,6 +15,7 @@ using MSIGeneratorWPF.BAL.Wrappers;
 using MSIGeneratorWPF.Collections;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.MsiDllWrapper;
+using VALVINEX.Common.Utils.Win32ApiHelpers;
 using ZetaLongPaths;
 
 namespace MSIGeneratorWPF.BAL.DataModels
@@ -196,7 +197,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
                 // Every status other than unknown-product is taken as installed, including other
                 // error codes.
-                return status != (int)MSIAPI.Error.ERROR_UNKNOWN_PRODUCT;
+                return status != MSIERROR.ERROR_UNKNOWN_PRODUCT;
             }
             catch (Exception)
             {

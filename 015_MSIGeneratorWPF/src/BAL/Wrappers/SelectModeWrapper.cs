@@ -503,7 +503,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 new Regex("[<>:\"/\\\\\\|\\?\\*]",
                     RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
                 Messages.GetText("ProjectPathWarning"),
-                okCaption: Messages.GetText("MessageBtnCreate"),
+                textBtnOk: Messages.GetText("MessageBtnCreate"),
                 textBoxText: GeneralConfiguration.PackageName);
 
             if (res.ButtonClicked == MessageBoxResult.OK)
@@ -563,7 +563,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     if (createMsiWrapper != null)
                     {
                         createMsiWrapper.UpdateRecentProjectsList();
-                        createMsiWrapper.ApplicationWrapper.ReloadTemplateSummaryInfo(force: true);
+                        createMsiWrapper.ApplicationWrapper.ReloadTemplateSummaryInfo(useProfileSummaryInfo: true);
                         // The freshly copied template is saved once through the create form, after
                         // its summary info is reloaded by force.
                         createMsiWrapper.SavePackageCommand.Execute(null);

@@ -86,7 +86,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     {
       // Starts with NoAction and ORs in each checked action; for example Start and Stop together
       // give Start | Stop.
-      var tempVal = ServiceControlEvent.NoAction;
+      var tempVal = ServiceControlEvent.None;
       var tempName = new List<string>();
 
       foreach (var item in ItemsList.Where(item => item.IsChecked))

@@ -29,6 +29,7 @@ using System.Windows.Input;
 using MSILayer;
 using ZetaLongPaths;
 using VALVINEX.Common.UI.Core;
+using GalaSoft.MvvmLight.Threading;
 using Messages = BusinessLayer.Common.Messaging.Messages;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs

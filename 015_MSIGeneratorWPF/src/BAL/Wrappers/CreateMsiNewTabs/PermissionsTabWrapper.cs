@@ -518,7 +518,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 			if (permissionItem != null)
 			{
 				// Every type other than Registry is treated as a file system item.
-				if (permissionItem.Type == PermissonType.Registry)
+				if (permissionItem.Type == PermissonType.RegKey)
 				{
 					SelectedRegistryPermission = permissionItem;
 				}

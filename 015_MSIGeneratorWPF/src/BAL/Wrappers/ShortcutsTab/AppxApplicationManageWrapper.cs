@@ -10,6 +10,7 @@ using System.Linq;
 using BusinessLayer.TreeProcessing.ImportExport;
 using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
 using ZetaLongPaths;
+using VALVINEX.Common.UI.Core;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.ShortcutsTab
 {

@@ -52,7 +52,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.ShortcutsTab
             {
                 DiffFile.IsChanged = true;
                 AppModel.Description = value;
-                OnPropertyChanged(() => Description);
+                OnPropertyChanged(() => ApplicationDescription);
             } 
         }
 
