@@ -14,6 +14,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         public bool IsNumeric { get; set; }
         public string TextFilter { get; set; }
         public string TextFilterExcl { get; set; }
+        public string LessOrMoreIncl { get; set; }
+        public string LessOrMoreExcl { get; set; }
+        public bool IsFilteredIncl { get; set; }
+        public bool IsFilteredExcl { get; set; }
         public DispatchedObservableCollection<HeaderCheckBoxWrapper> Filters { get; set; }
         public DispatchedObservableCollection<HeaderCheckBoxWrapper> FiltersExcl { get; set; }
 

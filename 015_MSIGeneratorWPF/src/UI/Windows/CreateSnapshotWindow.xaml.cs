@@ -55,5 +55,15 @@ namespace MSIGeneratorWPF.UI.Windows
 
             base.OnClosing(e);
         }
+        private void TextBox_PreviewDragOver(object sender, DragEventArgs e)
+        {
+            e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
+            e.Handled = true;
+        }
+
+        private void TextBox_Drop(object sender, DragEventArgs e)
+        {
+            (DataContext as InstallationMonitoringWrapper)?.DragInstallationFileCommand.Execute(e);
+        }
     }
 }

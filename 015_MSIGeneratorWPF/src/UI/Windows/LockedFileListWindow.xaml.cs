@@ -53,10 +53,5 @@ namespace MSIGeneratorWPF.UI.Windows
             LockedFileListWrapper.CopyCancelsed = true;
             Close();
         }
-
-        private void Window_Closed(object sender, EventArgs e)
-        {
-            Pools.Close(FormName.LockedFileList);
-        }
     }
 }

@@ -26,16 +26,16 @@ using MSIGeneratorWPF.UI.Wizards.CaptureInstallationModels;
 using MSIGeneratorWPF.Utils;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.MessageBox;
+using VALVINEX.Common.UI.Core;
 using ZetaLongPaths;
 using static BusinessLayer.Common.Configurations.SnapshotConfiguration;
 using static BusinessLayer.Configurations.GeneralConfiguration;
 using static BusinessLayer.Configurations.ProfileConfiguration;
 using static BusinessLayer.Snapshots.ExternalTools.SnapshotTools.ExternalSnapshotTool;
 using static BusinessLayer.Utils.FileSystemHelper;
-using static MSIGeneratorWPF.BAL.Pools;
+using static MSIGeneratorWPF.Pools;
 using static MSIGeneratorWPF.BAL.Profile;
 using static MSIGeneratorWPF.BAL.Wrappers.PackageContextManager;
-using static MSIGeneratorWPF.BAL.Wrappers.PackagePropertiesWrapper;
 using static MSIGeneratorWPF.UI.Wizards.CaptureInstallationModels.CaptureInstallationRestartHelper;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
@@ -1186,8 +1186,8 @@ namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
                 {
                     // Properties are read before copying, so VendorMSIsProperties holds values
                     // from the original file.
-                    VendorMSIsProperties[activeFoundFile.MsiName] = activeFoundFile.GetPropertiesBeforeCopying(true,
-                                                                                                               reCheckCabs: true);
+                    VendorMSIsProperties[activeFoundFile.MsiName] = new Dictionary<string, string>(activeFoundFile.GetPropertiesBeforeCopying(true,
+                                                                                                               overwrite: true));
                 }
 
                 var task = new Task(sourceFile =>
