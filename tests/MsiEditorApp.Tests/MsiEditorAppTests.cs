@@ -137,6 +137,16 @@ namespace MsiEditorApp.Tests
             Assert.False(tables.Find("nowhere", false));
         }
 
+        [Fact]
+        public void GatedJobsStopWithoutTheirStoredCode()
+        {
+            var model = new MainWindowViewModel();
+            model.OpenFileCommand.Execute(MakePackage());
+
+            Assert.Throws<ArgumentOutOfRangeException>(() => model.ImportReg.Execute(null));
+            Assert.Throws<ArgumentOutOfRangeException>(() => model.CurrentView.OpenRegistryTabCommand.Execute(null));
+        }
+
         private string MakePackage()
         {
             Write("Directory", "Directory\tDirectory_Parent\tDefaultDir\r\ns72\tS72\tl255\r\nDirectory\tDirectory\r\nTARGETDIR\t\tSourceDir\r\nINSTALLDIR\tTARGETDIR\tApp\r\n");

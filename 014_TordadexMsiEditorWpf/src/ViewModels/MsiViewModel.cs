@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Windows.Input;
 using Tordadex.MsiEditor.MsiDataModel;
 using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
 using Tordadex.MsiEditor.Wpf.Models.UndoRedoHelpers;
@@ -7,6 +8,7 @@ using Tordadex.MsiEditor.Wpf.ViewModels.Tabs;
 using Tordadex.MsiEditor.Wpf.ViewModels.Tabs.CustomActionTab;
 using Tordadex.MsiEditor.Wpf.ViewModels.Tabs.FeatureComponentTab;
 using VALVINEX.Common.UI.Core;
+using VALVINEX.Common.Utils.IntegrityCheckSupport;
 
 namespace Tordadex.MsiEditor.Wpf.ViewModels
 {
@@ -26,6 +28,27 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             CustomActionViewModel = new CustomActionViewModel(this);
             Tabs = new ObservableCollection<IMainTabItemViewModel> { TablesEditorViewModel, FeatureComponentTabViewModel, FilesTabViewModel, CustomActionViewModel };
             selectedTab = TablesEditorViewModel;
+            OpenRegistryTabCommand = Gate(EditorLaunchTargets.RegistryTab);
+            ImportFilesCommand = Gate(EditorLaunchTargets.ImportFiles_FeatureComponentTab);
+            ImportRegFilesCommand = Gate(EditorLaunchTargets.ImportRegFiles_FeatureComponentTab);
+            CreateFileRowCommand = Gate(EditorLaunchTargets.CreateRow_FilTab);
+            AddShortcutCommand = Gate(EditorLaunchTargets.AddShortcut_ShortcutTab);
+            AddUrlShortcutCommand = Gate(EditorLaunchTargets.AddUrlShortcut_ShortcutTab);
+            ImportShortcutCommand = Gate(EditorLaunchTargets.ImportShortcut_ShortcutTab);
+        }
+
+        // The jobs below run through the integrity gate (024's EditorLaunchTargets), whose stored code does them.
+        public ICommand OpenRegistryTabCommand { get; }
+        public ICommand ImportFilesCommand { get; }
+        public ICommand ImportRegFilesCommand { get; }
+        public ICommand CreateFileRowCommand { get; }
+        public ICommand AddShortcutCommand { get; }
+        public ICommand AddUrlShortcutCommand { get; }
+        public ICommand ImportShortcutCommand { get; }
+
+        private ICommand Gate(EditorLaunchTargets target)
+        {
+            return new Command(o => IntegrityCheckerLauncher.InvokeEditorStoredCode(target, this, new[] { o }), o => !Msi.IsReadOnlyMode);
         }
 
         public Msi Msi { get; }

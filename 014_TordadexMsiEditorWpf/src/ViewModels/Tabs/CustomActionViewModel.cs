@@ -3,6 +3,7 @@ using System.Linq;
 using Tordadex.MsiEditor.Constants.Enums;
 using Tordadex.MsiEditor.Wpf.Models.TabsModels.CustomActionTab.CustomAction;
 using VALVINEX.Common.UI.Core;
+using VALVINEX.Common.Utils.IntegrityCheckSupport;
 
 namespace Tordadex.MsiEditor.Wpf.ViewModels.Tabs.CustomActionTab
 {
@@ -19,7 +20,12 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Tabs.CustomActionTab
         public CustomActionViewModel(MsiViewModel owner)
         {
             this.owner = owner;
+            EditCustomActionCommand = new Command(o => IntegrityCheckerLauncher.InvokeEditorStoredCode(EditorLaunchTargets.EditCustomAction, this, new[] { o ?? SelectedSequenceItem }),
+                o => SelectedSequenceItem != null && !owner.Msi.IsReadOnlyMode);
         }
+
+        /// <summary>Edits the chosen custom action (through the integrity gate).</summary>
+        public System.Windows.Input.ICommand EditCustomActionCommand { get; }
 
         public string Header => "Custom Actions";
 

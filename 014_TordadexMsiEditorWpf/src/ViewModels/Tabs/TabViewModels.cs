@@ -24,6 +24,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Tabs
 
         public MainTabItemType GetTabItemType() => MainTabItemType.FilesAdd;
 
+        /// <summary>Adds a File row (through the integrity gate).</summary>
+        public System.Windows.Input.ICommand CreateFileRowCommand => owner.CreateFileRowCommand;
+
         public ObservableCollection<TreeItemBase> DirectoryTree { get; } = new ObservableCollection<TreeItemBase>();
 
         public UIDirectoryTreeItem SelectedDirectoryInTree
