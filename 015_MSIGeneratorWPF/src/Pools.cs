@@ -151,7 +151,7 @@ namespace MSIGeneratorWPF
                     case FormName.Configuration: window = new GeneralSettingsTabWindow(); break;
                     case FormName.CreateDirectoryForListView: window = new CreateDirectoryForListViewWindow(); break;
                     case FormName.CreateMSI: window = new MainWindow(); break;
-                    case FormName.InstallationMonitoring: window = new InstallationMonitoringWindow(); break;
+                    case FormName.InstallationMonitoring: window = new CreateSnapshotWindow(); break;
                     case FormName.LicenseForm: window = new CurrentVersionRestrictionsWindow(); break;
                     case FormName.LockedFileList: window = new LockedFileListWindow(); break;
                     case FormName.MsgBoxWPF: window = new MsgBoxWPFWindow(); break;

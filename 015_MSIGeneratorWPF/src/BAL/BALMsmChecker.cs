@@ -15,7 +15,6 @@ using System.Windows;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Utils;
 using BusinessLayer.Utils.MachineConfiguration;
-using MSIGeneratorWPF.Properties;
 
 namespace MSIGeneratorWPF.BAL
 {

@@ -21,7 +21,6 @@ using static BusinessLayer.Common.Configurations.SnapshotConfiguration;
 using BusinessLayer.Common.Messaging;
 using RegExpType = BusinessLayer.Common.RegExpType;
 using VALVINEX.Common;
-using Settings = MSIGeneratorWPF.Properties.Settings;
 
 
 namespace MSIGeneratorWPF.BAL.DataModels

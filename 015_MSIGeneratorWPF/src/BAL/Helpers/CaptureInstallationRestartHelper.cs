@@ -1,7 +1,7 @@
 using System.Reflection;
 using Microsoft.Win32;
 
-namespace MSIGeneratorWPF.BAL.Wrappers
+namespace MSIGeneratorWPF.UI.Wizards.CaptureInstallationModels
 {
     /// <summary>
     /// A capture that needs a restart goes on after it: the RunOnce key starts this program with

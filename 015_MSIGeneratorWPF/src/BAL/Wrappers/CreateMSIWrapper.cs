@@ -56,6 +56,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             AppvFtaWrapper = new AppvFtaWrapper(diff);
             AppxApplicationManageWrapper = new AppxApplicationManageWrapper(diff);
             DynamicContextMenuWrapper = new ContextMenuWrapper(this);
+            ShortcutTabWrapper = new ShortcutTabWrapper();
             CopyFilesToDiff = GeneralConfiguration.CopyFiles;
             RefreshTrees();
         }
@@ -80,6 +81,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         public AppxApplicationManageWrapper AppxApplicationManageWrapper { get; private set; }
 
         public ContextMenuWrapper DynamicContextMenuWrapper { get; private set; }
+
+        public ShortcutTabWrapper ShortcutTabWrapper { get; private set; }
 
         public CreateMsiTabs CurrentTab
         {
@@ -315,12 +318,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
         /// <summary>
         /// Adds the selected folder, file, key or value to the exclusion list whose menu entry was
-        /// chosen (the argument is the list's name), in that list's file.
+        /// chosen (the argument is the list's name, the menu entry's header), in that list's file.
         /// </summary>
         private void AddToExclusionList(object args)
         {
             var configuration = Pools.GetWrapper(FormName.Configuration) as ConfigurationWrapper;
-            var list = configuration?.ConfigModel.ExcLists.FirstOrDefault(l => l.Name == (args as string ?? (args as ContextMenuWrapper.MenuItem)?.Header));
+            var list = configuration?.ConfigModel.ExcLists.FirstOrDefault(l => l.Name == args as string);
             var node = SelectedItem?.DiffFileNode;
             if (list == null || node == null)
             {

@@ -26,6 +26,7 @@ using System.Security.Principal;
 using MSIGeneratorWPF.Configurations;
 using BusinessLayer.Common.Configurations;
 using VALVINEX.Common.UI.Core;
+using Tordadex.MsiEditor.Wpf.ViewModels.Core;
 
 namespace MSIGeneratorWPF.BAL.Wrappers
 {
@@ -504,7 +505,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant),
                 Messages.GetText("ProjectPathWarning"),
                 textBtnOk: Messages.GetText("MessageBtnCreate"),
-                textBoxText: GeneralConfiguration.PackageName);
+                defaultValue: GeneralConfiguration.PackageName);
 
             if (res.ButtonClicked == MessageBoxResult.OK)
             {

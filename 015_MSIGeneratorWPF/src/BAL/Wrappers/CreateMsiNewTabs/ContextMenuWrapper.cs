@@ -46,6 +46,24 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 		}
 
 		/// <summary>
+		/// Puts the entries (with their sub-entries) into the view's context menu.
+		/// </summary>
+		public void GetMenuItems(System.Windows.Controls.ContextMenu menu)
+		{
+			menu.Items.Clear();
+			foreach (MenuItem item in MenuItems)
+				menu.Items.Add(ToControl(item));
+		}
+
+		private static System.Windows.Controls.MenuItem ToControl(MenuItem item)
+		{
+			var control = new System.Windows.Controls.MenuItem { Header = item.Header, Command = item.Command, CommandParameter = item.Header, Visibility = item.Visibility };
+			foreach (MenuItem sub in item.SubMenuItems)
+				control.Items.Add(ToControl(sub));
+			return control;
+		}
+
+		/// <summary>
 		/// Updates the menu visibility for Windows Installer version 3.0
 		/// </summary>
 		public void UpdateContextMenuMsi_v3_0()

@@ -1,0 +1,9 @@
+namespace MSIGeneratorWPF.BAL.DataModels
+{
+    /// <summary>
+    /// The argument MsiMaker.CreateMsi hands to its background worker.
+    /// </summary>
+    public class CreateMSIInput
+    {
+    }
+}
