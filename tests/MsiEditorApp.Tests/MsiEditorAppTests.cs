@@ -138,6 +138,32 @@ namespace MsiEditorApp.Tests
         }
 
         [Fact]
+        public void CompareListsTablesRowsAndCellsThatDiffer()
+        {
+            var first = MakePackage();
+            var second = Path.Combine(folder, "second.msi");
+            File.Copy(first, second);
+            using (var msi = Msi.Open(second))
+            {
+                msi.Tables["Property"].Rows.GetByKeys("ProductName")["Value"] = "Other";
+                msi.Tables["Property"].AddRow("ARPCONTACT", "Support");
+                msi.Tables["Directory"].RemoveRow(msi.Tables["Directory"].Rows.GetByKeys("INSTALLDIR"));
+                msi.Save();
+            }
+
+            using (var a = Msi.Open(first, true))
+            using (var b = Msi.Open(second, true))
+            {
+                Assert.Equal(new[]
+                {
+                    "Directory [INSTALLDIR]: only in the first package",
+                    "Property [ProductName] Value: \"Demo\" / \"Other\"",
+                    "Property [ARPCONTACT]: only in the second package"
+                }, MsiComparer.Compare(a, b));
+            }
+        }
+
+        [Fact]
         public void GatedJobsStopWithoutTheirStoredCode()
         {
             var model = new MainWindowViewModel();

@@ -58,10 +58,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             FindPrevious = new Command(o => CurrentView.TablesEditorViewModel.Find(FindText, true), o => MsiLoaded && !string.IsNullOrEmpty(FindText));
             ClearValidationMessagesCommand = new Command(o => ClearValidationMessages(), o => MsiLoaded);
             CreateTransform = new Command(o => CreateFromTemplate());
+            CompareMsis = new Command(o => CompareWith(AskOpen(PackageFilter)), o => MsiLoaded);
             ImportTables = new Command(o => ImportTableFiles(), o => OpenApplicationControlIsEnableted);
             OpenSummaryInformation = new Command(o => new UI.Tabs.Windows.SummaryInfoWindow { DataContext = CurrentView.Msi.SummaryInfo, Owner = Configuration.GeneralConfig.MainWindow }.ShowDialog(), o => MsiLoaded);
             var notAvailable = new Command(o => { }, o => false);
-            RenameSequence = CompareMsis = CancelExecutionCommand = RepeatExecutionCommand =
+            RenameSequence = CancelExecutionCommand = RepeatExecutionCommand =
                 ExportToMergeModule = CubExportCommand = ValidateCommand = notAvailable;
         }
 
@@ -289,6 +290,18 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             Show(Msi.Open(path));
         }
 
+        /// <summary>Shows how another package differs from the open one (its saved state against the open one's current rows).</summary>
+        private void CompareWith(string path)
+        {
+            if (path == null)
+                return;
+            List<string> lines;
+            using (var other = Msi.Open(path, true))
+                lines = MsiComparer.Compare(CurrentView.Msi, other);
+            var report = new FindRequest { Value = lines.Count == 0 ? "The packages do not differ." : string.Join(Environment.NewLine, lines) };
+            new UI.Windows.StringValueEditorWindow { DataContext = report, Title = "Compare with " + Path.GetFileName(path), Owner = Configuration.GeneralConfig.MainWindow }.ShowDialog();
+        }
+
         /// <summary>Imports the chosen .idt files into the package (tables added, rows added or replaced by key; written by Save).</summary>
         private void ImportTableFiles()
         {
@@ -328,7 +341,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 ValvinexMessageBox.Show("Find", "\"" + FindText + "\" was not found.");
         }
 
-        /// <summary>The text the find dialog edits.</summary>
+        /// <summary>The text the find dialog edits (and the compare report shows).</summary>
         public class FindRequest
         {
             public string Value { get; set; }
