@@ -4,9 +4,7 @@ using System.Windows;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
-using BusinessLayer.Snapshots;
 using MSIGeneratorWPF.BAL;
-using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers;
 using MSIGeneratorWPF.Configurations;
 using MSIGeneratorWPF.Configurations.Commands;
@@ -101,7 +99,7 @@ namespace MSIGeneratorWPF
             }
             else
             {
-                JoinCommands();
+                CmdCommands.Join();
                 command.Execute();
                 if (command is WaitingUserAction)
                 {
@@ -115,55 +113,6 @@ namespace MSIGeneratorWPF
                 return;
             }
             ShutdownMode = ShutdownMode.OnLastWindowClose;
-        }
-
-        /// <summary>
-        /// Each command of the command line runs the operation it names.
-        /// </summary>
-        public static void JoinCommands()
-        {
-            CreateMsiFromExisting.BeforeExecute += LoadCommandLineProfile;
-            ShowConfig.OnExecute += () => Pools.Show(FormName.Configuration);
-            OpenDiffFile.OnExecute += () =>
-            {
-                Pools.Create(FormName.SelectMode);
-                ((SelectModeWrapper)Pools.GetWrapper(FormName.SelectMode)).EditPackage(GeneralConfiguration.DiffFileLocation ?? GeneralConfiguration.AppvFileLocation);
-            };
-            AutoSnapShot1.OnExecute += () => SnapshotMaker.MakeSnapshot(SnapshotConfiguration.SnapShotFolder, 1);
-            AutoSnapshoting.OnExecute += () => SnapshotMaker.MakeSnapshot(GeneralConfiguration.LastSysTracerSavedSnapshotPath, 1);
-            AutoSnapShot2.OnExecute += () =>
-            {
-                Pools.Show(FormName.WaitingForUserAction);
-                ((WaitingForUserActionWrapper)Pools.GetWrapper(FormName.WaitingForUserAction)).CompareCommand.Execute(null);
-            };
-            AutoCreateMSI.OnExecute += () =>
-            {
-                if (string.IsNullOrEmpty(GeneralConfiguration.VendorMsiFileName))
-                    MsiMaker.BuildMsi(null, GeneralConfiguration.DiffFileLocation, GeneralConfiguration.MsiFileName);
-                else
-                    MstMaker.BuildMst(null, GeneralConfiguration.DiffFileLocation, GeneralConfiguration.VendorMsiFileName, GeneralConfiguration.MsiFileName, GeneralConfiguration.LogFileForVendoMsi);
-            };
-            FullCircleForMsiGenerator.OnExecute += () =>
-            {
-                Pools.Create(FormName.SelectMode);
-                Pools.Create(FormName.WaitingForUserAction);
-                Pools.Show(FormName.InstallationMonitoring);
-                var monitoring = (InstallationMonitoringWrapper)Pools.GetWrapper(FormName.InstallationMonitoring);
-                new SnapshotFacade(monitoring).CreateSnapshot(SnapshotConfiguration.SnapShotFolder, 1, true);
-            };
-            SysTrace.OnExecute += () => Pools.Show(FormName.InstallationMonitoring);
-            AutoMonitoring.OnExecute += () => Pools.Show(FormName.WaitingForUserAction);
-        }
-
-        /// <summary>
-        /// "-p diff msi profile": the profile file given becomes the current profile.
-        /// </summary>
-        private static void LoadCommandLineProfile()
-        {
-            if (!string.IsNullOrEmpty(CmdArgs.profileName))
-            {
-                ProfileConfiguration.SetCurrentPropfile(new ProfileConfiguration(Path.GetFileNameWithoutExtension(CmdArgs.profileName)));
-            }
         }
     }
 }
