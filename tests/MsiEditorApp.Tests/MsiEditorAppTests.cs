@@ -83,7 +83,7 @@ namespace MsiEditorApp.Tests
         }
 
         [Fact]
-        public void KeyTakenByAnotherRowIsRefusedAndDeleteIsUndone()
+        public void KeyTakenByAnotherRowIsRefusedDeleteAndAddAreUndone()
         {
             var model = new MainWindowViewModel();
             model.OpenFileCommand.Execute(MakePackage());
@@ -102,6 +102,13 @@ namespace MsiEditorApp.Tests
             Assert.Equal(Tordadex.MsiEditor.Constants.Enums.MsiRowState.Deleted, tables.SelectedRow.Row.RowState);
             model.Undo();
             Assert.Equal(Tordadex.MsiEditor.Constants.Enums.MsiRowState.Unchanged, tables.SelectedRow.Row.RowState);
+
+            tables.AddRowCommand.Execute(null);
+            tables.AddRowCommand.Execute(null);
+            Assert.NotNull(tables.CurrentTable.Rows.GetByKeys("NewProperty1"));
+            model.Undo();
+            Assert.Null(tables.CurrentTable.Rows.GetByKeys("NewProperty1"));
+            Assert.Equal(Tordadex.MsiEditor.Constants.Enums.MsiRowState.Added, tables.CurrentTable.Rows.GetByKeys("NewProperty").RowState);
         }
 
         [Fact]
