@@ -53,6 +53,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             CreatePatchAgainstMsi = Gate(EditorLaunchTargets.CreatePatchWizardFromMenu);
             GeneratePackageDocumentCommand = Gate(EditorLaunchTargets.GeneratePackageDocumentFromMenu);
             ImportMSM = Gate(EditorLaunchTargets.ImportMergeModuleFromMenu);
+            RenameSequence = Gate(EditorLaunchTargets.OpenActiveScriptingWindowFromMenu);
+            CancelExecutionCommand = new Command(o => Undo(), o => CanUndo());
+            RepeatExecutionCommand = new Command(o => Redo(), o => CanRedo());
             OpenFindDialog = new Command(o => AskFindText(), o => MsiLoaded);
             FindNext = new Command(o => CurrentView.TablesEditorViewModel.Find(FindText, false), o => MsiLoaded && !string.IsNullOrEmpty(FindText));
             FindPrevious = new Command(o => CurrentView.TablesEditorViewModel.Find(FindText, true), o => MsiLoaded && !string.IsNullOrEmpty(FindText));
@@ -62,8 +65,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             ImportTables = new Command(o => ImportTableFiles(), o => OpenApplicationControlIsEnableted);
             OpenSummaryInformation = new Command(o => new UI.Tabs.Windows.SummaryInfoWindow { DataContext = CurrentView.Msi.SummaryInfo, Owner = Configuration.GeneralConfig.MainWindow }.ShowDialog(), o => MsiLoaded);
             var notAvailable = new Command(o => { }, o => false);
-            RenameSequence = CancelExecutionCommand = RepeatExecutionCommand =
-                ExportToMergeModule = CubExportCommand = ValidateCommand = notAvailable;
+            ExportToMergeModule = CubExportCommand = ValidateCommand = notAvailable;
         }
 
         public MsiViewModel CurrentView
