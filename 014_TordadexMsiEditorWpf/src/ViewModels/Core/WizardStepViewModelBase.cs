@@ -29,6 +29,14 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Core
 
         public event EventHandler UpdateWizardParams;
 
+        /// <summary>Raised when the step moves the wizard on (WantsNextStep) or back (WantsPrevStep) itself.</summary>
+        public event EventHandler NextStepRequested;
+
+        public event EventHandler PrevStepRequested;
+
+        /// <summary>When it answers true, Back from a later step passes over this step.</summary>
+        public Func<bool> SkipOnBack { get; set; }
+
         public virtual string DisplayName => GetType().Name;
 
         public virtual string StepHeader => DisplayName;
@@ -54,6 +62,16 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Core
         public virtual string NextBtnContent => "Next >";
 
         public virtual string FinishBtnContent => "Finish";
+
+        protected void WantsNextStep()
+        {
+            NextStepRequested?.Invoke(this, EventArgs.Empty);
+        }
+
+        protected void WantsPrevStep()
+        {
+            PrevStepRequested?.Invoke(this, EventArgs.Empty);
+        }
 
         protected void OnUpdateWizardParams()
         {

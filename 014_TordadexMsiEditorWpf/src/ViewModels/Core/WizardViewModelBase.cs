@@ -53,7 +53,14 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Core
                     steps = CreateSteps().ToList();
                     StepsInfo = new ObservableCollection<WizardStepViemModelInfo>(steps.Select(s => new WizardStepViemModelInfo(s)));
                     foreach (var step in steps)
+                    {
                         step.UpdateWizardParams += (s, e) => UpdateWizardParams();
+                        if (step is WizardStepViewModelBase own)
+                        {
+                            own.NextStepRequested += (s, e) => MoveToNextPage();
+                            own.PrevStepRequested += (s, e) => MoveToPrevPage();
+                        }
+                    }
                     CurrentStep = steps.FirstOrDefault();
                 }
                 return steps;
@@ -119,6 +126,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Core
         protected virtual void MoveToPrevPage()
         {
             var index = Steps.IndexOf(CurrentStep);
+            while (index > 1 && (Steps[index - 1] as WizardStepViewModelBase)?.SkipOnBack?.Invoke() == true)
+                index--;
             if (index > 0)
                 CurrentStep = Steps[index - 1];
         }
