@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
@@ -63,17 +64,23 @@ namespace MSIGeneratorWPF
         {
             if (!Wrappers.ContainsKey(name))
             {
-                var wrapper = CreateWrapper(name);
-                if (wrapper != null)
+                Func<BasicWrapper> factory;
+                if (WrapperFactories.TryGetValue(name, out factory))
                 {
-                    Wrappers[name] = wrapper;
+                    Wrappers[name] = factory();
                 }
             }
 
-            if (!WindowStore.Forms.ContainsKey(name))
-            {
-                WindowStore.Create(name, GetWrapper(name));
-            }
+            CreateWindow(name);
+        }
+
+        /// <summary>
+        /// Apart from Create, so that the view model is made where WPF can't load.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void CreateWindow(FormName name)
+        {
+            WindowStore.Create(name, GetWrapper(name));
         }
 
         public static void Show(FormName name)
@@ -108,27 +115,26 @@ namespace MSIGeneratorWPF
             WindowStore.Close(name.Value);
         }
 
-        private static BasicWrapper CreateWrapper(FormName name)
+        /// <summary>
+        /// The view model of each window (the about box takes the licence view model of 023).
+        /// </summary>
+        private static readonly Dictionary<FormName, Func<BasicWrapper>> WrapperFactories = new Dictionary<FormName, Func<BasicWrapper>>
         {
-            switch (name)
-            {
-                case FormName.Configuration: return new ConfigurationWrapper();
-                case FormName.CreateDirectoryForListView: return new CreateDirectoryForListViewWrapper();
-                case FormName.CreateMSI: return new CreateMSIWrapper();
-                case FormName.InstallationMonitoring: return new InstallationMonitoringWrapper();
-                case FormName.LicenseForm: return new LicenseFormWrapper();
-                case FormName.LockedFileList: return new LockedFileListWrapper();
-                case FormName.MsgBoxWPF: return new MsgBoxWPFWrapper();
-                case FormName.ProfileSettings: return new ProfileSettingsWrapper();
-                case FormName.RegularExpressionAddEdit: return new RegularExpressionAddEditWrapper();
-                case FormName.RegularExpressionList: return new RegularExpressionListWrapper();
-                case FormName.SelectIcon: return new SelectIconWrapper();
-                case FormName.SelectMode: return new SelectModeWrapper();
-                case FormName.StandardExclusionFileAddEdit: return new StandardExclusionFileEditWrapper();
-                case FormName.WaitingForUserAction: return new WaitingForUserActionWrapper();
-                default: return null; // the about box takes the licence view model of 023
-            }
-        }
+            { FormName.Configuration, () => new ConfigurationWrapper() },
+            { FormName.CreateDirectoryForListView, () => new CreateDirectoryForListViewWrapper() },
+            { FormName.CreateMSI, () => new CreateMSIWrapper() },
+            { FormName.InstallationMonitoring, () => new InstallationMonitoringWrapper() },
+            { FormName.LicenseForm, () => new LicenseFormWrapper() },
+            { FormName.LockedFileList, () => new LockedFileListWrapper() },
+            { FormName.MsgBoxWPF, () => new MsgBoxWPFWrapper() },
+            { FormName.ProfileSettings, () => new ProfileSettingsWrapper() },
+            { FormName.RegularExpressionAddEdit, () => new RegularExpressionAddEditWrapper() },
+            { FormName.RegularExpressionList, () => new RegularExpressionListWrapper() },
+            { FormName.SelectIcon, () => new SelectIconWrapper() },
+            { FormName.SelectMode, () => new SelectModeWrapper() },
+            { FormName.StandardExclusionFileAddEdit, () => new StandardExclusionFileEditWrapper() },
+            { FormName.WaitingForUserAction, () => new WaitingForUserActionWrapper() }
+        };
 
         /// <summary>
         /// The windows, apart so that Pools and the view models load where WPF does not.
@@ -139,6 +145,11 @@ namespace MSIGeneratorWPF
 
             public static void Create(FormName name, BasicWrapper wrapper)
             {
+                if (Forms.ContainsKey(name))
+                {
+                    return;
+                }
+
                 Window window;
                 switch (name)
                 {

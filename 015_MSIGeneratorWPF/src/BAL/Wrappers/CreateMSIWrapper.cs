@@ -40,7 +40,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     {
         private CreateMsiTabs currentTab;
         private TreeViewItemShortNew selectedItem;
-        private GridViewColumnHeader lastSortedHeader;
+        private object lastSortedHeader; // a GridViewColumnHeader: kept untyped so the class loads where WPF can't (LicenseChecker's checks)
         private ListSortDirection lastSortDirection = ListSortDirection.Descending;
         private string lastSortBy;
 
@@ -191,9 +191,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         public void ShowSortingArrow(GridViewColumnHeader header, ListView listView, string sortBy, Func<string, ListView, ListSortDirection?> sort)
         {
             var direction = sort(sortBy, listView);
-            if (lastSortedHeader != null && lastSortedHeader.Column != null)
+            var lastColumn = (lastSortedHeader as GridViewColumnHeader)?.Column;
+            if (lastColumn != null)
             {
-                lastSortedHeader.Column.HeaderTemplate = null;
+                lastColumn.HeaderTemplate = null;
             }
             lastSortedHeader = header;
             if (direction == null || header.Column == null)
