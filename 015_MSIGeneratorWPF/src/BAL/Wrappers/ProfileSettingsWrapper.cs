@@ -1,41 +1,55 @@
 using System;
 using System.Linq;
 using System.Windows.Input;
+using System.Xml.Linq;
 using BusinessLayer.Common;
 using BusinessLayer.Configurations;
+using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.Collections;
 using VALVINEX.Common.UI.Core;
+using ZetaLongPaths;
 
 namespace MSIGeneratorWPF.BAL.Wrappers
 {
     /// <summary>
     /// View model of the profile settings window: the profile chosen in the settings (else the
-    /// current one), its shortcut rules, and the merge-module checks of the builds.
+    /// current one), a new one (the settings' IsAdd) or a copy of the chosen one under a new name
+    /// (IsCopy); its shortcut rules, and the merge-module checks of the builds.
     /// </summary>
     public class ProfileSettingsWrapper : BasicWrapper
     {
         private readonly ProfileConfiguration profile;
+        private readonly ConfigurationViewModel settings;
+        private readonly bool isNew;
 
         public ProfileSettingsWrapper()
         {
+            settings = (Pools.GetWrapper(FormName.Configuration) as ConfigurationWrapper)?.ConfigModel;
+            isNew = settings != null && (settings.IsAdd || settings.IsCopy);
+            ShortcutRegExps = new DispatchedObservableCollection<RegularExpression>();
+            FileTypesRegExp = new DispatchedObservableCollection<RegularExpression>();
+            MsmPoolList = new DispatchedObservableCollection<MsmPoolLocationItem>();
+            if (settings != null && settings.IsAdd)
+            {
+                return;
+            }
+
             var current = ProfileConfiguration.CurrentProfile;
-            var selected = (Pools.GetWrapper(FormName.Configuration) as ConfigurationWrapper)?.ConfigModel.SelectedProfile;
+            var selected = settings?.SelectedProfile;
             // Reading another profile makes it the current one: the current one is put back.
             profile = selected == null || selected.Name == current.Name ? current : new ProfileConfiguration(selected.Name);
             ProfileConfiguration.SetCurrentPropfile(current);
 
             ProfileName = profile.Name;
-            ShortcutRegExps = new DispatchedObservableCollection<RegularExpression>(profile.ShortcutRegExps
+            ShortcutRegExps.AddRange(profile.ShortcutRegExps
                 .Select(rule => new RegularExpression(RegExpType.Shortcuts, rule.Incl, rule.AppliedTo.ToString(), rule.RegExp, string.Empty)));
-            FileTypesRegExp = new DispatchedObservableCollection<RegularExpression>();
-            MsmPoolList = new DispatchedObservableCollection<MsmPoolLocationItem>();
         }
 
         public string ProfileName { get; set; }
 
         public string Path
         {
-            get { return profile.Path; }
+            get { return profile?.Path; }
         }
 
         /// <summary>The builds look for merge modules holding captured resources (in MsmPoolList).</summary>
@@ -58,21 +72,34 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         public ICommand CancelCommand => new BaseCommand(o => Pools.Close(FormName.ProfileSettings));
 
         /// <summary>
-        /// Writes the shortcut rules into the profile's file.
+        /// Writes the shortcut rules into the profile's file; a new profile or a copy is first
+        /// made as ProfileName.profile in the profiles folder (a new one with the default settings).
         /// </summary>
         public override void Persist()
         {
-            profile.ShortcutRegExps.Clear();
-            profile.ShortcutRegExps.AddRange(ShortcutRegExps.Select(rule => new ProfileConfiguration.ShortcutRegExp
+            var current = ProfileConfiguration.CurrentProfile;
+            var target = profile;
+            if (isNew)
+            {
+                var path = ZlpPathHelper.Combine(GeneralConfiguration.ProfilesFolder, ProfileName + ".profile");
+                if (profile != null)
+                    ZlpIOHelper.CopyFile(profile.Path, path, false);
+                else
+                    new XElement("Profile").Save(path);
+                target = new ProfileConfiguration(ProfileName);
+            }
+
+            target.ShortcutRegExps.Clear();
+            target.ShortcutRegExps.AddRange(ShortcutRegExps.Select(rule => new ProfileConfiguration.ShortcutRegExp
             {
                 AppliedTo = (AppliedToTypeForShotcuts)Enum.Parse(typeof(AppliedToTypeForShotcuts), rule.AppliedTo, true),
                 Incl = rule.Incl,
                 RegExp = rule.RegExp
             }));
-            var current = ProfileConfiguration.CurrentProfile;
-            ProfileConfiguration.SetCurrentPropfile(profile);
+            ProfileConfiguration.SetCurrentPropfile(target);
             ProfileConfiguration.Save();
             ProfileConfiguration.SetCurrentPropfile(current);
+            settings?.UpdateProfiles();
         }
     }
 }
