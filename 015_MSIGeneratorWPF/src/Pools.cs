@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
+using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers;
 using MSIGeneratorWPF.UI.MainTabs.ShortcutsAndFTAs;
 using MSIGeneratorWPF.UI.Settings;
@@ -120,7 +121,7 @@ namespace MSIGeneratorWPF
         /// </summary>
         private static readonly Dictionary<FormName, Func<BasicWrapper>> WrapperFactories = new Dictionary<FormName, Func<BasicWrapper>>
         {
-            { FormName.Configuration, () => new ConfigurationWrapper() },
+            { FormName.Configuration, () => new ConfigurationWrapper(new ConfigurationViewModel()) },
             { FormName.CreateDirectoryForListView, () => new CreateDirectoryForListViewWrapper() },
             { FormName.CreateMSI, () => new CreateMSIWrapper() },
             { FormName.InstallationMonitoring, () => new InstallationMonitoringWrapper() },
