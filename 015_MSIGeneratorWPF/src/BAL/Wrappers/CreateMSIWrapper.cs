@@ -393,7 +393,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         MsiFilename = diff.ThinAppParams.MsiFileName,
                         MsiUpgradeCode = diff.ThinAppParams.MsiUpgradeCode
                     };
-                    new ThinAppMaker().BuildThinApp(diff, GeneralConfiguration.DiffFileLocation, !GeneralConfiguration.IsUseStandartThinAppPath, msiParams, Context);
+                    new ThinAppMaker().BuildThinApp(diff, GeneralConfiguration.DiffFileLocation, true, msiParams, Context);
                     break;
                 default:
                     GeneralConfiguration.MsiFileName = Context.MsiFilePath ?? ZlpPathHelper.ChangeExtension(GeneralConfiguration.DiffFileLocation, "msi");
