@@ -392,7 +392,7 @@ namespace BusinessLayer.Utils
                         {
                             // A record in the same folder is preferred; otherwise the first name
                             // match of fitting bitness anywhere is used.
-                            if (Path.GetDirectoryName(row.SetPath).Equals(pathT, StringComparison.InvariantCultureIgnoreCase))
+                            if (ZlpPathHelper.GetDirectoryPathNameFromFilePath(row.SetPath).Equals(pathT, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 // second condition needs for avoid crossreference to different components from [AppDataFolder], [DesktopFolder] folders
                                 if (isShared || row.IsX64 == is64)
