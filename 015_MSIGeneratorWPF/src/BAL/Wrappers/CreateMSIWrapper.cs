@@ -377,7 +377,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             switch (GeneralConfiguration.PackageType)
             {
                 case PackageType.Mst:
-                    MstMaker.BuildMst(GeneralConfiguration.VendorMsiFileName, MstFilePath, GeneralConfiguration.LogFileForVendoMsi, null, Context);
+                    MstMaker.BuildMst(GeneralConfiguration.VendorMsiFileName, MstFilePath, GeneralConfiguration.LogFileForVendoMsi, ProductProperties(), Context);
                     break;
                 case PackageType.Appv5:
                     AppV5Maker.BuildAppV5(diff, ZlpPathHelper.ChangeExtension(GeneralConfiguration.DiffFileLocation, "appv"), Context);
@@ -397,9 +397,27 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     break;
                 default:
                     GeneralConfiguration.MsiFileName = Context.MsiFilePath ?? ZlpPathHelper.ChangeExtension(GeneralConfiguration.DiffFileLocation, "msi");
-                    MsiMaker.BuildMsi(null, Context);
+                    MsiMaker.BuildMsi(ProductProperties(), Context);
                     break;
             }
+        }
+
+        /// <summary>
+        /// The package's properties from the product chosen on the application tab.
+        /// </summary>
+        private Dictionary<string, string> ProductProperties()
+        {
+            var product = ApplicationWrapper.CurrentProductInfo;
+            var properties = new Dictionary<string, string>
+            {
+                { "ProductName", product.Name },
+                { "Manufacturer", product.Publisher },
+                { "ProductCode", product.ProductCode },
+                { "UpgradeCode", product.UpgradeCode },
+                { "ProductVersion", product.DisplayVersion },
+                { "ProductLanguage", product.Language }
+            };
+            return properties.Where(property => !string.IsNullOrEmpty(property.Value)).ToDictionary(property => property.Key, property => property.Value);
         }
 
         private static List<AppxArchitectureEnum> TargetArchitectures(AppXPackageProperties properties)
