@@ -29,7 +29,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             ShortcutRegExps = new DispatchedObservableCollection<RegularExpression>();
             FileTypesRegExp = new DispatchedObservableCollection<RegularExpression>();
             MsmPoolList = new DispatchedObservableCollection<MsmPoolLocationItem>();
-            if (settings != null && settings.IsAdd)
+            if (settings != null && settings.IsAdd && settings.SelectedProfile == null)
             {
                 return;
             }
