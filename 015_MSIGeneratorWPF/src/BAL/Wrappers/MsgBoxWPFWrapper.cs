@@ -227,7 +227,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         wrapper.SelectedItem = null;
         showList = false;
       }
-      Pools.Show(FormName.MsgBoxWPF);
+      Pools.ShowDialog(FormName.MsgBoxWPF);
       // Returns whatever DialogResult holds after Show returns. Close and Ok replace it with a new
       // Result object.
       return wrapper.DialogResult;
