@@ -15,6 +15,8 @@ namespace MSIGeneratorWPF.UI.Controls
 		public AppxLogoImage()
 		{
 			InitializeComponent();
+			// The DataContext is the logo file to show (UwpPackageControl binds LogoImageVM).
+			DataContextChanged += (sender, e) => { if (File.Exists(e.NewValue as string)) SetImage((string)e.NewValue, MaxWidth, MaxHeight); };
 		}
 
 		/// <summary>

@@ -15,6 +15,7 @@ using GalaSoft.MvvmLight.Messaging;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using MSIGeneratorWPF.Collections;
 using MSIGeneratorWPF.Helpers;
+using MSIGeneratorWPF.BAL.Wrappers.Package;
 using MSIGeneratorWPF.UI.MainTabs.Package;
 using MSIGeneratorWPF.Utils;
 using VALVINEX.Common.Logging;
@@ -147,6 +148,21 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
             set { GeneralConfiguration.DiffFileModel.AppVGenerator.OperatingSystemVersions = value; OnPropertyChanged(() => OSVersions); }
         }
 
+        // The target OS dialog's two choices, as the package's target OS set (TargetOperatingSystems of the App-V build).
+        private const OperatingSystemVersionEnum Win8OrBelowOSVersions = OperatingSystemVersionEnum.Windows7_32bit | OperatingSystemVersionEnum.Windows7_64bit | OperatingSystemVersionEnum.WindowsServer2008R2_64bit
+            | OperatingSystemVersionEnum.Windows8_32bit | OperatingSystemVersionEnum.Windows8_64bit | OperatingSystemVersionEnum.WindowsServer2012_64bit;
+        private const OperatingSystemVersionEnum Win81OrLaterOSVersions = OperatingSystemVersionEnum.Windows8_1_32bit | OperatingSystemVersionEnum.Windows8_1_64bit | OperatingSystemVersionEnum.WindowsServer2012R2_64bit
+            | OperatingSystemVersionEnum.Windows10_32bit | OperatingSystemVersionEnum.Windows10_64bit;
+
+        /// <summary>
+        /// Null (no radio button checked) while the set is Any.
+        /// </summary>
+        public AppVTargetOs? AppVTargetOsId
+        {
+            get { return (OSVersions & Win81OrLaterOSVersions) != 0 ? AppVTargetOs.Win81OrLater : OSVersions != OperatingSystemVersionEnum.Any ? AppVTargetOs.Win8OrBelow : (AppVTargetOs?)null; }
+            set { OSVersions = value == AppVTargetOs.Win81OrLater ? Win81OrLaterOSVersions : value == AppVTargetOs.Win8OrBelow ? Win8OrBelowOSVersions : OperatingSystemVersionEnum.Any; OnPropertyChanged(() => AppVTargetOsId); }
+        }
+
         public string PackageFolder
         {
             get { return GeneralConfiguration.DiffFileModel.AppVGenerator.Appv5PackageFolder; }
@@ -205,12 +221,17 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 
         public ICommand OsSelectorButtonCancelCommand => osSelectorButtonCancelCommand ?? (osSelectorButtonCancelCommand = new BaseCommand(OsSelectorButtonCancel));
 
+        // A chosen target OS restricts the package (OsRestriction Selected); OK closes the dialog as OsSelectorButtonOk does.
+        public ICommand AppVTargetOsCommand => appVTargetOsCommand ?? (appVTargetOsCommand = new BaseCommand(obj => OsRestriction = OsRestrictionEnum.Selected));
+
+        public ICommand AppVTargetOsDialogCommand => OsSelectorButtonOkCommand;
+
         public ICommand OpenTraceLogCommand => openTraceLogCommand ?? (openTraceLogCommand = new BaseCommand(OpenTraceLog));
 
         private ICommand exportCommand;
         private ICommand importCommand;
         private ICommand runExplorerAtCommand, selectFolderCommand, selectOSCommand,
-                        streamingCommand, osSelectorButtonOkCommand, osSelectorButtonCancelCommand, openTraceLogCommand;
+                        streamingCommand, osSelectorButtonOkCommand, osSelectorButtonCancelCommand, openTraceLogCommand, appVTargetOsCommand;
         private Window osSelectionDialog;
 
         /// <summary>

@@ -1,4 +1,7 @@
+using System.ComponentModel;
+using BusinessLayer.Common.Events;
 using BusinessLayer.DiffModel.AppX;
+using GalaSoft.MvvmLight.Messaging;
 
 namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 {
@@ -12,8 +15,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         public UwpWrapper(CreatePackageContext context)
         {
             this.context = context;
+            // The package logo is set later (AppXPackageProperties.InitLogo sends this event).
+            Messenger.Default.Register<AppxPropertiesEvent>(this, e => OnPropertyChanged(new PropertyChangedEventArgs(nameof(LogoImageVM))));
         }
 
         public AppXPackageProperties AppXProperties => context.DiffModel.AppXProperties;
+
+        /// <summary>
+        /// The package logo file (UwpPackageControl's AppxLogoImage shows it).
+        /// </summary>
+        public string LogoImageVM => AppXProperties.Scale100LogoSettings.LogoFilePath;
     }
 }
