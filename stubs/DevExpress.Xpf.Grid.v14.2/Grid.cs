@@ -94,7 +94,7 @@ namespace DevExpress.Xpf.Grid
     {
         public TableView()
         {
-            DataGrid = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, SelectionUnit = DataGridSelectionUnit.FullRow };
+            DataGrid = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false, SelectionUnit = DataGridSelectionUnit.FullRow };
             Content = DataGrid;
         }
 
