@@ -51,7 +51,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             StartApp = Gate(EditorLaunchTargets.StartPackageAssistantFromMenu);
             PublishPackageMulticastCommand = Gate(EditorLaunchTargets.PublishToSccmFromMenu);
             CreatePatchAgainstMsi = Gate(EditorLaunchTargets.CreatePatchWizardFromMenu);
-            GeneratePackageDocumentCommand = Gate(EditorLaunchTargets.GeneratePackageDocumentFromMenu);
+            GeneratePackageDocumentCommand = Gate(EditorLaunchTargets.GeneratePackageDocumentFromMenu, o => !MsiLoaded);
             ImportMSM = Gate(EditorLaunchTargets.ImportMergeModuleFromMenu);
             RenameSequence = Gate(EditorLaunchTargets.OpenActiveScriptingWindowFromMenu);
             CancelExecutionCommand = new Command(o => Undo(), o => CanUndo());
@@ -236,7 +236,16 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             var dialog = new SaveFileDialog { Filter = PackageFilter, FileName = System.IO.Path.GetFileName(CurrentView.Msi.FilePath) };
             if (dialog.ShowDialog() != true)
                 return;
-            CurrentView.Msi.SaveAs(dialog.FileName);
+            try
+            {
+                CurrentView.Msi.SaveAs(dialog.FileName);
+            }
+            catch (Exception ex) when (!(ex is OutOfMemoryException))
+            {
+                ShowError(ex, "The package could not be saved: ");
+                return;
+            }
+
             OpenFile(dialog.FileName, null);
         }
 
@@ -349,9 +358,10 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             public string Value { get; set; }
         }
 
-        private ICommand Gate(EditorLaunchTargets target)
+        /// <summary>A job of the integrity gate, executable while a package is loaded, or when canExecute says (as the menu enables it).</summary>
+        private ICommand Gate(EditorLaunchTargets target, Predicate<object> canExecute = null)
         {
-            return new Command(o => IntegrityCheckerLauncher.InvokeEditorStoredCode(target, this, new[] { o }), o => MsiLoaded);
+            return new Command(o => IntegrityCheckerLauncher.InvokeEditorStoredCode(target, this, new[] { o }), canExecute ?? (o => MsiLoaded));
         }
 
         private static void ShowError(Exception ex, string message)
