@@ -7,6 +7,7 @@ using Tordadex.MsiEditor.Wpf.ViewModels.TablesTab;
 using Tordadex.MsiEditor.Wpf.ViewModels.Tabs;
 using Tordadex.MsiEditor.Wpf.ViewModels.Tabs.CustomActionTab;
 using Tordadex.MsiEditor.Wpf.ViewModels.Tabs.FeatureComponentTab;
+using Tordadex.MsiEditor.Wpf.ViewModels.Tabs.ShortcutTab;
 using VALVINEX.Common.UI.Core;
 using VALVINEX.Common.Utils.IntegrityCheckSupport;
 
@@ -26,15 +27,16 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             FeatureComponentTabViewModel = new FeatureComponentTabViewModel(this);
             FilesTabViewModel = new FilesTabViewModel(this);
             CustomActionViewModel = new CustomActionViewModel(this);
-            Tabs = new ObservableCollection<IMainTabItemViewModel> { TablesEditorViewModel, FeatureComponentTabViewModel, FilesTabViewModel, CustomActionViewModel };
+            PropertyTabViewModel = new PropertyTabViewModel(this);
+            ShortcutTabViewModel = new ShortcutTabViewModel(this);
+            RegistryTabViewModel = new RegistryTabViewModel();
+            Tabs = new ObservableCollection<IMainTabItemViewModel> { TablesEditorViewModel, FeatureComponentTabViewModel, FilesTabViewModel, CustomActionViewModel,
+                PropertyTabViewModel, ShortcutTabViewModel, RegistryTabViewModel };
             selectedTab = TablesEditorViewModel;
             OpenRegistryTabCommand = Gate(EditorLaunchTargets.RegistryTab);
             ImportFilesCommand = Gate(EditorLaunchTargets.ImportFiles_FeatureComponentTab);
             ImportRegFilesCommand = Gate(EditorLaunchTargets.ImportRegFiles_FeatureComponentTab);
             CreateFileRowCommand = Gate(EditorLaunchTargets.CreateRow_FilTab);
-            AddShortcutCommand = Gate(EditorLaunchTargets.AddShortcut_ShortcutTab);
-            AddUrlShortcutCommand = Gate(EditorLaunchTargets.AddUrlShortcut_ShortcutTab);
-            ImportShortcutCommand = Gate(EditorLaunchTargets.ImportShortcut_ShortcutTab);
         }
 
         // The jobs below run through the integrity gate (024's EditorLaunchTargets), whose stored code does them.
@@ -42,9 +44,6 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         public ICommand ImportFilesCommand { get; }
         public ICommand ImportRegFilesCommand { get; }
         public ICommand CreateFileRowCommand { get; }
-        public ICommand AddShortcutCommand { get; }
-        public ICommand AddUrlShortcutCommand { get; }
-        public ICommand ImportShortcutCommand { get; }
 
         private ICommand Gate(EditorLaunchTargets target)
         {
@@ -62,7 +61,14 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         public IMainTabItemViewModel SelectedTab
         {
             get { return selectedTab; }
-            set { selectedTab = value; OnPropertyChanged(nameof(SelectedTab)); }
+            set
+            {
+                // The registry tab is opened through the integrity gate (OpenRegistryTabCommand) when its entry is chosen.
+                if (value == RegistryTabViewModel && selectedTab != value)
+                    OpenRegistryTabCommand.Execute(value);
+                selectedTab = value;
+                OnPropertyChanged(nameof(SelectedTab));
+            }
         }
 
         public TablesEditorViewModel TablesEditorViewModel { get; }
@@ -73,6 +79,12 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
         public CustomActionViewModel CustomActionViewModel { get; }
 
+        public PropertyTabViewModel PropertyTabViewModel { get; }
+
+        public ShortcutTabViewModel ShortcutTabViewModel { get; }
+
+        public RegistryTabViewModel RegistryTabViewModel { get; }
+
         public string Title => System.IO.Path.GetFileName(Msi.FilePath) +
                                (Msi.TransformPath == null ? string.Empty : " + " + System.IO.Path.GetFileName(Msi.TransformPath));
 
@@ -82,6 +94,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             TablesEditorViewModel.Refresh();
             FeatureComponentTabViewModel.Refresh();
             FilesTabViewModel.Refresh();
+            PropertyTabViewModel.Refresh();
+            ShortcutTabViewModel.Refresh();
         }
     }
 }

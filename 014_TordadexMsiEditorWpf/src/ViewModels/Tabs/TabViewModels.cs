@@ -3,6 +3,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using Tordadex.MsiEditor.Constants.Enums;
 using Tordadex.MsiEditor.MsiDataModel;
+using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
 using Tordadex.MsiEditor.Wpf.ViewModels.Tree;
 using VALVINEX.Common.UI.Core;
 
@@ -60,6 +61,33 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Tabs
             }
 
             rows.ForEach(r => Add(r));
+        }
+    }
+
+    /// <summary>The properties tab: the rows of the Property table.</summary>
+    public class PropertyTabViewModel : ViewModelBase, IMainTabItemViewModel
+    {
+        private readonly MsiViewModel owner;
+
+        public PropertyTabViewModel(MsiViewModel owner)
+        {
+            this.owner = owner;
+            Refresh();
+        }
+
+        public string Header => "Properties";
+
+        public MainTabItemType GetTabItemType() => MainTabItemType.Property;
+
+        public ObservableCollection<PropertyMapItem> Properties { get; } = new ObservableCollection<PropertyMapItem>();
+
+        public void Refresh()
+        {
+            Properties.Clear();
+            if (!owner.Msi.Tables.Contains("Property"))
+                return;
+            foreach (var row in owner.Msi.Tables["Property"].Rows.Where(r => r.RowState != MsiRowState.Deleted))
+                Properties.Add(new PropertyMapItem(row));
         }
     }
 

@@ -1,6 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Windows.Input;
+using Tordadex.MsiEditor.Constants.Enums;
 using Tordadex.MsiEditor.MsiDataModel;
 using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
 using VALVINEX.Common.UI.Core;
+using VALVINEX.Common.Utils.IntegrityCheckSupport;
 
 namespace Tordadex.MsiEditor.Wpf.ViewModels
 {
@@ -28,9 +35,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
 
         public ShortcutMapItem MapItem { get; }
 
-        public string Name => MapItem.CurrentMsiRow["Name"]?.ToString();
+        public string Name => MapItem.Name;
 
-        public string Target => MapItem.CurrentMsiRow["Target"]?.ToString();
+        public string Target => MapItem.Target;
     }
 }
 
@@ -49,9 +56,71 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Tabs.ShortcutTab
 
         public Msi Msi { get; }
 
-        public string Name => MapItem.CurrentMsiRow["FileName"]?.ToString();
+        public string Name => MapItem.FileName;
 
-        public string Url => MapItem.CurrentMsiRow["Value"]?.ToString();
+        public string Url => MapItem.Value;
+    }
+
+    /// <summary>
+    /// The shortcuts tab: the Shortcut rows and the internet shortcuts (the URL rows of .url files in IniFile), whose
+    /// details ShortcutViewConverter and MvcUrlShortcutItem build. Adding and importing shortcuts go through the
+    /// integrity gate (EditorLaunchTargets.AddShortcut_ShortcutTab, AddUrlShortcut_ShortcutTab, ImportShortcut_ShortcutTab).
+    /// </summary>
+    public class ShortcutTabViewModel : ViewModelBase, IMainTabItemViewModel
+    {
+        private readonly MsiViewModel owner;
+        private ShortcutListItemViewModel selectedShortcut;
+
+        public ShortcutTabViewModel(MsiViewModel owner)
+        {
+            this.owner = owner;
+            AddShortcutCommand = Gate(EditorLaunchTargets.AddShortcut_ShortcutTab);
+            AddUrlShortcutCommand = Gate(EditorLaunchTargets.AddUrlShortcut_ShortcutTab);
+            ImportShortcutCommand = Gate(EditorLaunchTargets.ImportShortcut_ShortcutTab);
+            Refresh();
+        }
+
+        public string Header => "Shortcuts";
+
+        public MainTabItemType GetTabItemType() => MainTabItemType.Shortcuts;
+
+        public Msi Msi => owner.Msi;
+
+        public ICommand AddShortcutCommand { get; }
+
+        public ICommand AddUrlShortcutCommand { get; }
+
+        public ICommand ImportShortcutCommand { get; }
+
+        public ObservableCollection<ShortcutListItemViewModel> Shortcuts { get; } = new ObservableCollection<ShortcutListItemViewModel>();
+
+        public ShortcutListItemViewModel SelectedShortcut
+        {
+            get { return selectedShortcut; }
+            set { selectedShortcut = value; OnPropertyChanged(nameof(SelectedShortcut)); }
+        }
+
+        public void Refresh()
+        {
+            Shortcuts.Clear();
+            foreach (var row in Rows("Shortcut"))
+                Shortcuts.Add(new ShortcutListItemViewModel(new ShortcutMapItem(row)));
+            foreach (var item in Rows("IniFile").Select(r => new IniFileMapItem(r)))
+            {
+                if (item.FileName?.EndsWith(".url", StringComparison.OrdinalIgnoreCase) == true && string.Equals(item.Key, "URL", StringComparison.OrdinalIgnoreCase))
+                    Shortcuts.Add(new ShortcutListItemViewModel(item));
+            }
+        }
+
+        private IEnumerable<MsiRow> Rows(string tableName)
+        {
+            return Msi.Tables.Contains(tableName) ? Msi.Tables[tableName].Rows.Where(r => r.RowState != MsiRowState.Deleted) : Enumerable.Empty<MsiRow>();
+        }
+
+        private ICommand Gate(EditorLaunchTargets target)
+        {
+            return new Command(o => IntegrityCheckerLauncher.InvokeEditorStoredCode(target, this, new[] { o }), o => !Msi.IsReadOnlyMode);
+        }
     }
 
     /// <summary>The URL typed in the new internet shortcut dialog.</summary>
