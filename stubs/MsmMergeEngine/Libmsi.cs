@@ -11,6 +11,7 @@ namespace MsmMergeEngine
         public const uint ReadOnly = 1, Transact = 4;
 
         [DllImport(Lib)] private static extern IntPtr libmsi_database_new(string path, uint flags, string persist, out IntPtr error);
+        [DllImport(Lib)] private static extern IntPtr libmsi_database_get_primary_keys(IntPtr db, string table, out IntPtr error);
         [DllImport(Lib)] private static extern bool libmsi_database_merge(IntPtr db, IntPtr merge, string table, out IntPtr error);
         [DllImport(Lib)] private static extern bool libmsi_database_commit(IntPtr db, out IntPtr error);
         [DllImport(Lib)] private static extern IntPtr libmsi_query_new(IntPtr db, string query, out IntPtr error);
@@ -26,7 +27,25 @@ namespace MsmMergeEngine
 
         public static IntPtr Open(string path, uint flags)
         {
-            return Check(libmsi_database_new(path, flags, null, out var error), error);
+            var db = Check(libmsi_database_new(path, flags, null, out var error), error);
+            // libmsi answers a file it can't open with no database and no error; the engine fails there.
+            if (db == IntPtr.Zero)
+                throw new COMException("Can not open database '" + path + "'", unchecked((int)0x80004005));
+            return db;
+        }
+
+        /// <summary>The names of the table's primary key columns.</summary>
+        public static string[] PrimaryKeys(IntPtr db, string table)
+        {
+            var record = Check(libmsi_database_get_primary_keys(db, table, out var error), error);
+            try
+            {
+                return Strings(record);
+            }
+            finally
+            {
+                Unref(ref record);
+            }
         }
 
         public static void Unref(ref IntPtr obj)
@@ -64,14 +83,7 @@ namespace MsmMergeEngine
                 IntPtr record;
                 while (sql.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase) && (record = libmsi_query_fetch(query, out error)) != IntPtr.Zero)
                 {
-                    var row = new string[libmsi_record_get_field_count(record)];
-                    for (var i = 0; i < row.Length; i++)
-                    {
-                        var text = libmsi_record_get_string(record, (uint)i + 1);
-                        row[i] = Marshal.PtrToStringAnsi(text);
-                        g_free(text);
-                    }
-                    rows.Add(row);
+                    rows.Add(Strings(record));
                     g_object_unref(record);
                 }
                 if (error != IntPtr.Zero)
@@ -83,6 +95,18 @@ namespace MsmMergeEngine
                 Unref(ref query);
             }
             return rows;
+        }
+
+        private static string[] Strings(IntPtr record)
+        {
+            var row = new string[libmsi_record_get_field_count(record)];
+            for (var i = 0; i < row.Length; i++)
+            {
+                var text = libmsi_record_get_string(record, (uint)i + 1);
+                row[i] = Marshal.PtrToStringAnsi(text);
+                g_free(text);
+            }
+            return row;
         }
 
         private static T Check<T>(T result, IntPtr error)

@@ -48,16 +48,29 @@ namespace MsmMergeEngine
         public IMsmStrings ModuleFiles => new MsmStrings(Libmsi.Query(module, "SELECT `File` FROM `File`").Select(row => row[0]));
 
         /// <summary>
-        /// Merges the module's tables into the database (a conflict is an error naming its table) and puts the
-        /// module's components into the feature. The module keeps its own root directory.
+        /// Merges the module's tables into the database row by row (a row whose keys the database holds with other
+        /// values stays as the database has it and is an error naming its table and keys) and puts the module's
+        /// components into the feature. The module keeps its own root directory.
         /// </summary>
         public void Merge(string Feature, string RedirectDir)
         {
-            if (!Libmsi.Merge(database, module, ErrorTable))
+            var merged = WithoutConflicts(out var copy);
+            try
             {
-                foreach (var row in Libmsi.Query(database, "SELECT `Table` FROM `" + ErrorTable + "`"))
-                    errors.Add(new MsmError(row[0]));
-                Libmsi.Query(database, "DROP TABLE `" + ErrorTable + "`");
+                if (!Libmsi.Merge(database, merged, ErrorTable))
+                {
+                    foreach (var row in Libmsi.Query(database, "SELECT `Table` FROM `" + ErrorTable + "`"))
+                        errors.Add(new MsmError(row[0]));
+                    Libmsi.Query(database, "DROP TABLE `" + ErrorTable + "`");
+                }
+            }
+            finally
+            {
+                if (copy != null)
+                {
+                    Libmsi.Unref(ref merged);
+                    File.Delete(copy);
+                }
             }
 
             foreach (var row in Libmsi.Query(module, "SELECT `Component` FROM `ModuleComponents`"))
@@ -72,6 +85,38 @@ namespace MsmMergeEngine
                 }
             }
             log?.WriteLine("Merged " + modulePath + " into feature " + Feature + ": " + errors.Count + " error(s)");
+        }
+
+        /// <summary>
+        /// The module to hand to libmsi's merge, which leaves out a whole table over one conflicting row: each row whose
+        /// keys the database holds with other values is an error (table and keys) and is dropped from a copy of the
+        /// module, which is merged instead.
+        /// </summary>
+        private IntPtr WithoutConflicts(out string copy)
+        {
+            copy = null;
+            var merged = module;
+            var tables = Libmsi.Query(database, "SELECT `Name` FROM `_Tables`").Select(row => row[0]).ToList();
+            foreach (var table in Libmsi.Query(module, "SELECT `Name` FROM `_Tables`").Select(row => row[0]).Where(tables.Contains))
+            {
+                var keys = Libmsi.PrimaryKeys(module, table);
+                var where = " FROM `" + table + "` WHERE " + string.Join(" AND ", keys.Select(key => "`" + key + "` = ?"));
+                foreach (var row in Libmsi.Query(module, "SELECT `" + string.Join("`, `", keys) + "` FROM `" + table + "`"))
+                {
+                    var ours = Libmsi.Query(database, "SELECT *" + where, row);
+                    if (ours.Count == 0 || ours[0].SequenceEqual(Libmsi.Query(module, "SELECT *" + where, row)[0]))
+                        continue;
+                    errors.Add(new MsmError(table, row));
+                    if (copy == null)
+                    {
+                        copy = System.IO.Path.GetTempFileName();
+                        File.Copy(modulePath, copy, true);
+                        merged = Libmsi.Open(copy, Libmsi.Transact);
+                    }
+                    Libmsi.Query(merged, "DELETE" + where, row);
+                }
+            }
+            return merged;
         }
 
         /// <summary>Writes the module's cabinet stream (MergeModule.CABinet) to a file.</summary>
