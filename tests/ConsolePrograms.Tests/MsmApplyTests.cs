@@ -45,9 +45,7 @@ namespace ConsolePrograms.Tests
         [Fact]
         public void ApplyMergesTheModuleIntoTheFeatureAndListsAModuleWithoutLanguage()
         {
-            var msi = Path.Combine(folder, "package.msi");
-            Msibuild(msi, Directory, Feature, "CREATE TABLE `FeatureComponents` (`Feature_` CHAR(38) NOT NULL, `Component_` CHAR(72) NOT NULL PRIMARY KEY `Feature_`, `Component_`)",
-                "INSERT INTO `Directory` (`Directory`, `DefaultDir`) VALUES ('TARGETDIR', 'SourceDir')", "INSERT INTO `Feature` (`Feature`, `Level`) VALUES ('Main', 1)");
+            var msi = Package();
             var unsigned = Path.Combine(folder, "unsigned.msm");
             Msibuild(unsigned, Feature);
             var xml = List(new[] { new XAttribute("msi", msi), new XAttribute("feature", "Main") }, Module(), unsigned);
@@ -60,6 +58,27 @@ namespace ConsolePrograms.Tests
             Assert.Contains("Main\tModComp", Export(msi, "FeatureComponents"));
             Assert.Contains("a.txt.M\tModComp\ta.txt\t2", Export(msi, "File"));
             Assert.Contains("ModDir\tTARGETDIR\tMODULE|Module", Export(msi, "Directory"));
+        }
+
+        [Fact]
+        public void ApplyKeepsThePackagesRowOfAConflictingRowAndMergesTheTablesOtherRows()
+        {
+            var msi = Package("INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('ProgramFilesFolder', 'TARGETDIR', 'PFiles')");
+            var msm = Module("INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('ProgramFilesFolder', 'TARGETDIR', '.')");
+
+            Assert.Equal(0, Runner.Run(Exe, "-apply " + List(new[] { new XAttribute("msi", msi), new XAttribute("feature", "Main") }, msm), out var output));
+
+            var directories = Export(msi, "Directory");
+            Assert.Contains("ProgramFilesFolder\tTARGETDIR\tPFiles", directories);
+            Assert.Contains("ModDir\tTARGETDIR\tMODULE|Module", directories);
+            Assert.Contains("Main\tModComp", Export(msi, "FeatureComponents"));
+        }
+
+        [Fact]
+        public void ApplyIntoAMissingPackageFails()
+        {
+            Assert.NotEqual(0, Runner.Run(Exe, "-apply " + List(new[] { new XAttribute("msi", Path.Combine(folder, "missing.msi")), new XAttribute("feature", "Main") }, Module()), out var output));
+            Assert.Contains("Can not open database", output);
         }
 
         [Fact]
@@ -90,8 +109,17 @@ namespace ConsolePrograms.Tests
             return xml;
         }
 
-        /// <summary>A merge module: one component with two files in its cabinet (named by their File keys).</summary>
-        private string Module()
+        /// <summary>A package with the feature Main and the given rows.</summary>
+        private string Package(params string[] rows)
+        {
+            var msi = Path.Combine(folder, "package.msi");
+            Msibuild(msi, new[] { Directory, Feature, "CREATE TABLE `FeatureComponents` (`Feature_` CHAR(38) NOT NULL, `Component_` CHAR(72) NOT NULL PRIMARY KEY `Feature_`, `Component_`)",
+                "INSERT INTO `Directory` (`Directory`, `DefaultDir`) VALUES ('TARGETDIR', 'SourceDir')", "INSERT INTO `Feature` (`Feature`, `Level`) VALUES ('Main', 1)" }.Concat(rows).ToArray());
+            return msi;
+        }
+
+        /// <summary>A merge module: one component with two files in its cabinet (named by their File keys), and the given rows.</summary>
+        private string Module(params string[] rows)
         {
             var cab = Path.Combine(folder, "module");
             System.IO.Directory.CreateDirectory(cab);
@@ -99,7 +127,7 @@ namespace ConsolePrograms.Tests
             System.IO.File.WriteAllText(Path.Combine(cab, "b.txt.M"), "world");
             Tool("gcab", "-c \"" + cab + ".cab\" a.txt.M b.txt.M", cab);
             var msm = Path.Combine(folder, "module.msm");
-            Msibuild(msm, Directory, Component, File,
+            Msibuild(msm, new[] { Directory, Component, File,
                 "CREATE TABLE `ModuleSignature` (`ModuleID` CHAR(72) NOT NULL, `Language` SHORT NOT NULL, `Version` CHAR(32) NOT NULL PRIMARY KEY `ModuleID`, `Language`)",
                 "CREATE TABLE `ModuleComponents` (`Component` CHAR(72) NOT NULL, `ModuleID` CHAR(72) NOT NULL, `Language` SHORT NOT NULL PRIMARY KEY `Component`, `ModuleID`, `Language`)",
                 "INSERT INTO `Directory` (`Directory`, `DefaultDir`) VALUES ('TARGETDIR', 'SourceDir')",
@@ -108,7 +136,7 @@ namespace ConsolePrograms.Tests
                 "INSERT INTO `File` (`File`, `Component_`, `FileName`, `Sequence`) VALUES ('a.txt.M', 'ModComp', 'a.txt', 2)",
                 "INSERT INTO `File` (`File`, `Component_`, `FileName`, `Sequence`) VALUES ('b.txt.M', 'ModComp', 'b.txt', 1)",
                 "INSERT INTO `ModuleSignature` (`ModuleID`, `Language`, `Version`) VALUES ('Module.M', 1033, '1.0')",
-                "INSERT INTO `ModuleComponents` (`Component`, `ModuleID`, `Language`) VALUES ('ModComp', 'Module.M', 1033)");
+                "INSERT INTO `ModuleComponents` (`Component`, `ModuleID`, `Language`) VALUES ('ModComp', 'Module.M', 1033)" }.Concat(rows).ToArray());
             Tool("msibuild", "\"" + msm + "\" -a MergeModule.CABinet \"" + cab + ".cab\"", folder);
             return msm;
         }
