@@ -10,6 +10,12 @@ namespace MSIGeneratorWPF.UI.Windows
     /// </summary>
     public partial class MainWindow
     {
+        // Home leaves the project for the start screen (asking to save unsaved changes).
+        private void Home_Click(object sender, RoutedEventArgs e)
+        {
+            (DataContext as CreateMSIWrapper)?.HomeScreen(null);
+        }
+
         public MainWindow()
         {
             InitializeComponent();

@@ -187,6 +187,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 				case PackageType.ThinApp:
 					IsThinAppChecked = true;
 					break;
+				case PackageType.AppX:
+					IsAppXChecked = true;
+					break;
 				default:
 					IsMsiChecked = true;
 					break;
