@@ -22,9 +22,11 @@ using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
 using MSIGeneratorWPF.BAL.Wrappers.ShortcutsTab;
 using MSIGeneratorWPF.Collections;
+using MSIGeneratorWPF.UI.Windows;
 using VALVINEX.Common.Logging;
 using VALVINEX.Common.ThinAppBuilder.Project;
 using VALVINEX.Common.UI.Core;
+using VALVINEX.Common.Utils.IntegrityCheckSupport;
 using VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser;
 using VALVINEX.CommonRegistryFileParser.BaseRealization.Repository;
 using ZetaLongPaths;
@@ -268,10 +270,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             {
                 return;
             }
-            foreach (var path in dialog.FileNames)
-            {
-                directory.AddFile(new TFile(path, directory));
-            }
+            // The import is a stored code section behind the integrity gate (GeneratorLaunchTargets.ImportFiles).
+            IntegrityCheckerLauncher.InvokeGeneratorStoredCode(GeneratorLaunchTargets.ImportFiles, this, new object[] { directory, dialog.FileNames });
             DiffFile.IsChanged = true;
             RefreshTrees();
         }
@@ -289,7 +289,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 {
                     return;
                 }
-                directory.AddDirectory(new TDirectory(dialog.FileName, directory));
+                IntegrityCheckerLauncher.InvokeGeneratorStoredCode(GeneratorLaunchTargets.ImportFiles, this, new object[] { directory, new[] { dialog.FileName } });
             }
             DiffFile.IsChanged = true;
             RefreshTrees();
@@ -359,7 +359,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
         /// <summary>
         /// Builds the package of the kind chosen on the application tab (MSI, MST, App-V 5, AppX,
-        /// ThinApp) in the background.
+        /// ThinApp) in the background, through the integrity gate.
         /// </summary>
         public ICommand CreatePackageCommand => new BaseCommand(o => CreatePackage(), o => !Context.CreatePackageIsRunning && IsEnabled);
 
@@ -377,15 +377,15 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             switch (GeneralConfiguration.PackageType)
             {
                 case PackageType.Mst:
-                    MstMaker.BuildMst(GeneralConfiguration.VendorMsiFileName, MstFilePath, GeneralConfiguration.LogFileForVendoMsi, ProductProperties(), Context);
+                    Build(GeneratorLaunchTargets.BuildMsiMst, GeneralConfiguration.VendorMsiFileName, MstFilePath, GeneralConfiguration.LogFileForVendoMsi, ProductProperties(), Context);
                     break;
                 case PackageType.Appv5:
-                    AppV5Maker.BuildAppV5(diff, ZlpPathHelper.ChangeExtension(GeneralConfiguration.DiffFileLocation, "appv"), Context);
+                    Build(GeneratorLaunchTargets.BuildAppv, diff, AppV5Wrapper.PackageFolder, Context);
                     break;
                 case PackageType.AppX:
-                    var build = new AppXMaker().BuildUwpPackages(diff, ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.DiffFileLocation), Context,
-                        (message, details) => { Logger.Log(LogLevel.Warning, message + " " + string.Join("; ", details)); return false; },
-                        TargetArchitectures(diff.AppXProperties));
+                    Func<string, List<string>, bool> manifestsAccepted = AppxManifestsAccepted;
+                    Build(GeneratorLaunchTargets.BuildAppX, diff, ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.DiffFileLocation), Context,
+                        manifestsAccepted, TargetArchitectures(diff.AppXProperties));
                     break;
                 case PackageType.ThinApp:
                     var msiParams = new BuildMsiParams
@@ -393,13 +393,32 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         MsiFilename = diff.ThinAppParams.MsiFileName,
                         MsiUpgradeCode = diff.ThinAppParams.MsiUpgradeCode
                     };
-                    new ThinAppMaker().BuildThinApp(diff, GeneralConfiguration.DiffFileLocation, true, msiParams, Context);
+                    Build(GeneratorLaunchTargets.BuildThinApp, diff, GeneralConfiguration.DiffFileLocation, true, msiParams, Context);
                     break;
                 default:
                     GeneralConfiguration.MsiFileName = Context.MsiFilePath ?? ZlpPathHelper.ChangeExtension(GeneralConfiguration.DiffFileLocation, "msi");
-                    MsiMaker.BuildMsi(ProductProperties(), Context);
+                    Build(GeneratorLaunchTargets.BuildMsiMst, ProductProperties(), Context);
                     break;
             }
+        }
+
+        /// <summary>
+        /// The build is a stored code section: it runs through the integrity gate with the build's
+        /// inputs, and a failed check stops it there (the launcher throws).
+        /// </summary>
+        private void Build(GeneratorLaunchTargets target, params object[] parameters)
+        {
+            IntegrityCheckerLauncher.InvokeGeneratorStoredCode(target, this, parameters);
+        }
+
+        /// <summary>
+        /// The AppX build's question after its manifests are made: the window shows the manifest
+        /// folder and files, and the build goes on only when the user answers OK.
+        /// </summary>
+        private static bool AppxManifestsAccepted(string manifestFolder, List<string> manifestFileNames)
+        {
+            var message = manifestFolder + Environment.NewLine + string.Join(Environment.NewLine, manifestFileNames);
+            return System.Windows.Application.Current.Dispatcher.Invoke(() => new AppxManifestValidationErrorWindow(message).ShowDialog() == true);
         }
 
         /// <summary>
