@@ -45,6 +45,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         private object lastSortedHeader; // a GridViewColumnHeader: kept untyped so the class loads where WPF can't (LicenseChecker's checks)
         private ListSortDirection lastSortDirection = ListSortDirection.Descending;
         private string lastSortBy;
+        private bool msmCheckStarted;
 
         public CreateMSIWrapper()
         {
@@ -478,7 +479,29 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             {
                 RefreshTrees();
                 OnPropertyChanged("IsEnabled");
+                CheckForMsm();
             }
+        }
+
+        /// <summary>
+        /// The editor's open: the project is looked up in the merge-module pools when the profile
+        /// asks for it (ScanForMsm); MsmChecker sets CheckForMsmResetEventNewDesign when it ends,
+        /// and without the scan it is set at once. Runs once per opened project.
+        /// </summary>
+        private void CheckForMsm()
+        {
+            if (msmCheckStarted)
+            {
+                return;
+            }
+            msmCheckStarted = true;
+            var profile = Pools.GetWrapper(FormName.ProfileSettings) as ProfileSettingsWrapper;
+            if (profile == null || !profile.ScanForMsm)
+            {
+                CheckForMsmResetEventNewDesign.Set();
+                return;
+            }
+            MsmChecker.CheckForMsm(() => Logger.Log(LogLevel.Info, "Merge modules found: " + string.Join(", ", MsmWrapper.MsmItems.Select(item => item.Name))));
         }
 
         /// <summary>
