@@ -61,6 +61,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             DynamicContextMenuWrapper = new ContextMenuWrapper(this);
             ShortcutTabWrapper = new ShortcutTabWrapper();
             CopyFilesToDiff = GeneralConfiguration.CopyFiles;
+            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<BusinessLayer.Common.Events.CreateMsiLogEvent>(this, e => OnPropertyChanged("ProgressTime"));
             RefreshTrees();
         }
 
@@ -137,8 +138,18 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         /// <summary>The captured files are copied into the project folder.</summary>
         public bool CopyFilesToDiff { get; set; }
 
-        /// <summary>The elapsed time of the running build, as the build log shows it.</summary>
-        public string ProgressTime { get; set; }
+        /// <summary>
+        /// The time since the process began (GeneralConfiguration.ProccesStartTime, set where each
+        /// capture or start begins), as the capture shows it; the build log stamps its lines with it.
+        /// </summary>
+        public string ProgressTime
+        {
+            get
+            {
+                var time = DateTime.Now.Subtract(GeneralConfiguration.ProccesStartTime);
+                return (time.Hours == 0 ? string.Empty : time.Hours.ToString("D2") + ":") + time.Minutes.ToString("D2") + ":" + time.Seconds.ToString("D2");
+            }
+        }
 
         public string MstFilePath
         {
