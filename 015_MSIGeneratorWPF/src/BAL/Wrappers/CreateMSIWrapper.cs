@@ -223,13 +223,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
         #region Tree commands
 
-        public ICommand InclCommand => new BaseCommand(o => SetIncluded(true));
+        // Like their context-menu entries, the commands on the selected item wait for a selection.
+        public ICommand InclCommand => new BaseCommand(o => SetIncluded(true), o => SelectedItem != null);
 
-        public ICommand ExclCommand => new BaseCommand(o => SetIncluded(false));
+        public ICommand ExclCommand => new BaseCommand(o => SetIncluded(false), o => SelectedItem != null);
 
-        public ICommand JumpToCommand => new BaseCommand(o => CreateMsiViewModelHelper.JumpTo(SelectedItem.DiffFileNode));
+        public ICommand JumpToCommand => new BaseCommand(o => CreateMsiViewModelHelper.JumpTo(SelectedItem.DiffFileNode), o => SelectedItem != null);
 
-        public ICommand ExportCommand => new BaseCommand(Export);
+        public ICommand ExportCommand => new BaseCommand(Export, o => SelectedItem != null);
 
         public ICommand ImportRegistryCommand => new BaseCommand(ImportRegistry);
 
