@@ -49,13 +49,29 @@ namespace MSIGeneratorWPF
             new BackgroundWorker { WorkerSupportsCancellation = true, WorkerReportsProgress = true };
 
         /// <summary>
-        /// The view model of the window of that name, null while it has none.
+        /// The view model of the window of that name. The pool holds one for each form in Held
+        /// (made here when missing, before its window opens); any other is null while its window
+        /// has none (e.g. the project editor's, which LicenseChecker waits on only when a project is open).
         /// </summary>
         public static BasicWrapper GetWrapper(FormName name)
         {
             BasicWrapper wrapper;
-            return Wrappers.TryGetValue(name, out wrapper) ? wrapper : null;
+            if (!Wrappers.TryGetValue(name, out wrapper) && Held.Contains(name))
+            {
+                wrapper = Wrappers[name] = WrapperFactories[name]();
+            }
+            return wrapper;
         }
+
+        /// <summary>
+        /// The forms whose view model their callers fill or read before (or without) the window:
+        /// the message box (ShowMessage), the regular-expression list (the settings give it its
+        /// rules and type), the settings (the editor's exclusion lists, the exclusion list editor).
+        /// </summary>
+        private static readonly HashSet<FormName> Held = new HashSet<FormName>
+        {
+            FormName.Configuration, FormName.MsgBoxWPF, FormName.RegularExpressionList
+        };
 
         /// <summary>
         /// Makes the view model (kept if it exists) and then the window of that name; the window
