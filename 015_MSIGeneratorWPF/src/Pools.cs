@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows;
 using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers;
@@ -215,7 +216,10 @@ namespace MSIGeneratorWPF
                 if (Forms.TryGetValue(name, out window))
                 {
                     Forms.Remove(name);
-                    if (PresentationSource.FromVisual(window) != null)
+                    // A window never shown is closed too (else it stays among the application's
+                    // windows and Exit never ends the process); one already closed (its own Closed
+                    // handler calling this) is no longer among them.
+                    if (Application.Current.Windows.OfType<Window>().Contains(window))
                     {
                         window.Close();
                     }
