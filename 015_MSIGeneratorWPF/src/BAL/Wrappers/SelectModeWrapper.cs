@@ -610,6 +610,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             foreach (var file in CapturingHelper.Files)
                 Helper.DeleteFile(ZlpPathHelper.Combine(SnapshotConfiguration.SnapShotFolder, file));
 
+            SnapshotConfiguration.ResetScannedResourceList();
             FirstSnapshotPrepareStart();
 
             Mouse.OverrideCursor = Cursors.Wait;
