@@ -17,8 +17,9 @@ namespace VALVINEX.Common.Utils.IntegrityCheckSupport
         CreateSnapshot = 8,
         CreateProjectWithWizard = 9,
         SetDate = 10,
-        ShveyaWrapper = 11,
-        OpenPackage = 12,
-        CaptureInstallationStepByStep = 13,
+        // The names SelectModeWrapper gives three of the jobs above: the same section ids.
+        ShveyaWrapper = LaunchTailoring,
+        OpenPackage = OpenPackageFromSelectMode,
+        CaptureInstallationStepByStep = CreateProjectWithWizard,
     }
 }
