@@ -12,6 +12,13 @@ namespace MSIGeneratorWPF.UI.Windows
         {
             InitializeComponent();
             Loaded += (s, e) => (DataContext as SelectModeWrapper)?.SelectModeNewFormIsLoadedCommand.Execute(this);
+            // Shown again after a capture or a project: the buttons and the recent list come back.
+            IsVisibleChanged += (s, e) => (DataContext as SelectModeWrapper)?.VisibleChange(e);
+        }
+
+        private void Button_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
+        {
+            (DataContext as SelectModeWrapper)?.MsiGeneratorInfoCommand.Execute((sender as FrameworkElement)?.Tag);
         }
     }
 }
