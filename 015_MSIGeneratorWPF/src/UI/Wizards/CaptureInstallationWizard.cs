@@ -6,8 +6,9 @@ using Tordadex.MsiEditor.Wpf.ViewModels.Core;
 namespace MSIGeneratorWPF.UI.Wizards
 {
     /// <summary>
-    /// Capture of an installation step by step: the installer to run is chosen here; Finish hands it to the
-    /// monitoring capture (the WaitingForUserAction window), which installs, captures and builds the project.
+    /// Capture of an installation step by step: the installer to run is chosen here; Finish starts the capture as
+    /// the start screen's snapshot command does (packaging method, first snapshot) and hands the installer to the
+    /// WaitingForUserAction window that follows the first snapshot, which installs, captures and builds the project.
     /// </summary>
     class CaptureInstallationWizard : WizardViewModelBase
     {
@@ -27,13 +28,11 @@ namespace MSIGeneratorWPF.UI.Wizards
 
         private void StartCapture()
         {
-            Pools.Create(FormName.WaitingForUserAction);
+            (Pools.GetWrapper(FormName.SelectMode) as SelectModeWrapper)?.SnapshotCommand.Execute(null);
             if (Pools.GetWrapper(FormName.WaitingForUserAction) is WaitingForUserActionWrapper capture)
             {
                 capture.InstallationFile = step.InstallationFile;
             }
-            Pools.Show(FormName.WaitingForUserAction);
-            Pools.Forms[FormName.SelectMode].Hide();
         }
     }
 
