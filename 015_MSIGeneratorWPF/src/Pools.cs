@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows;
 using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers;
@@ -49,13 +50,29 @@ namespace MSIGeneratorWPF
             new BackgroundWorker { WorkerSupportsCancellation = true, WorkerReportsProgress = true };
 
         /// <summary>
-        /// The view model of the window of that name, null while it has none.
+        /// The view model of the window of that name. The pool holds one for each form in Held
+        /// (made here when missing, before its window opens); any other is null while its window
+        /// has none (e.g. the project editor's, which LicenseChecker waits on only when a project is open).
         /// </summary>
         public static BasicWrapper GetWrapper(FormName name)
         {
             BasicWrapper wrapper;
-            return Wrappers.TryGetValue(name, out wrapper) ? wrapper : null;
+            if (!Wrappers.TryGetValue(name, out wrapper) && Held.Contains(name))
+            {
+                wrapper = Wrappers[name] = WrapperFactories[name]();
+            }
+            return wrapper;
         }
+
+        /// <summary>
+        /// The forms whose view model their callers fill or read before (or without) the window:
+        /// the message box (ShowMessage), the regular-expression list (the settings give it its
+        /// rules and type), the settings (the editor's exclusion lists, the exclusion list editor).
+        /// </summary>
+        private static readonly HashSet<FormName> Held = new HashSet<FormName>
+        {
+            FormName.Configuration, FormName.MsgBoxWPF, FormName.RegularExpressionList
+        };
 
         /// <summary>
         /// Makes the view model (kept if it exists) and then the window of that name; the window
@@ -199,7 +216,10 @@ namespace MSIGeneratorWPF
                 if (Forms.TryGetValue(name, out window))
                 {
                     Forms.Remove(name);
-                    if (PresentationSource.FromVisual(window) != null)
+                    // A window never shown is closed too (else it stays among the application's
+                    // windows and Exit never ends the process); one already closed (its own Closed
+                    // handler calling this) is no longer among them.
+                    if (Application.Current.Windows.OfType<Window>().Contains(window))
                     {
                         window.Close();
                     }
