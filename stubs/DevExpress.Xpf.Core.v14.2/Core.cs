@@ -61,8 +61,9 @@ namespace DevExpress.Xpf.Editors
     }
 
     /// <summary>
-    /// Base of the editors: a WPF control (EditCore) inside; the typed value is validated (Validate) when Return is pressed
-    /// or the focus leaves, and becomes EditValue when valid; when refused, HasValidationError is set and the error shown.
+    /// Base of the editors: a WPF control (EditCore) inside; the typed value is validated (Validate) as the text changes
+    /// (DevExpress's ValidateOnTextInput), when Return is pressed or the focus leaves, and becomes EditValue when valid;
+    /// when refused, HasValidationError is set and the error shown.
     /// </summary>
     public abstract class BaseEdit : ContentControl
     {
@@ -78,6 +79,7 @@ namespace DevExpress.Xpf.Editors
             Content = editCore;
             Focusable = false;
             editCore.LostKeyboardFocus += (s, e) => DoValidate();
+            editCore.AddHandler(System.Windows.Controls.Primitives.TextBoxBase.TextChangedEvent, new TextChangedEventHandler((s, e) => DoValidate()));
             editCore.PreviewKeyDown += (s, e) =>
             {
                 if (e.Key == Key.Return)
@@ -172,6 +174,12 @@ namespace DevExpress.Xpf.Editors
             set { TextBox.Text = value; }
         }
 
+        public bool IsReadOnly
+        {
+            get { return TextBox.IsReadOnly; }
+            set { TextBox.IsReadOnly = value; }
+        }
+
         public override void SelectAll()
         {
             TextBox.SelectAll();
@@ -198,7 +206,6 @@ namespace DevExpress.Xpf.Editors
             panel.Children.Add(popup);
             panel.Children.Add(TextBox);
             Content = panel;
-            TextBox.TextChanged += (s, e) => DoValidate();
         }
 
         public ControlTemplate PopupContentTemplate
@@ -235,13 +242,20 @@ namespace DevExpress.Xpf.Editors
             set { ComboBox.DisplayMemberPath = value; }
         }
 
+        /// <summary>The member of the chosen item that becomes the value (the item itself when unset).</summary>
+        public string ValueMember
+        {
+            get { return ComboBox.SelectedValuePath; }
+            set { ComboBox.SelectedValuePath = value; }
+        }
+
         public override string Text
         {
             get { return ComboBox.Text; }
             set { ComboBox.Text = value; }
         }
 
-        protected override object PendingValue => ComboBox.SelectedItem ?? ComboBox.Text;
+        protected override object PendingValue => (string.IsNullOrEmpty(ValueMember) ? ComboBox.SelectedItem : ComboBox.SelectedValue) ?? ComboBox.Text;
 
         public override void SelectAll()
         {

@@ -1,6 +1,6 @@
 // Stand-in for DevExpress.Xpf.Grid.v14.2 (DevExpress WPF grid, not served): only the members the MSI editor calls,
 // built on WPF's DataGrid: GridControl holds its View (TableView), which shows a DataGrid of the grid's ItemsSource
-// with one DataGrid column per GridColumn.
+// with one DataGrid column per GridColumn (its cells shown and edited through the column's templates where it has them).
 using System.Windows.Markup;
 
 [assembly: XmlnsDefinition("http://schemas.devexpress.com/winfx/2008/xaml/grid", "DevExpress.Xpf.Grid")]
@@ -31,7 +31,7 @@ namespace DevExpress.Xpf.Grid
 
         public GridColumn()
         {
-            DataGridColumn = new DataGridTextColumn();
+            DataGridColumn = new TemplatedTextColumn();
             DependencyPropertyDescriptor.FromProperty(System.Windows.Controls.DataGridColumn.ActualWidthProperty, typeof(System.Windows.Controls.DataGridColumn))
                 .AddValueChanged(DataGridColumn, (s, e) => SetValue(ActualWidthPropertyKey, DataGridColumn.ActualWidth));
         }
@@ -61,6 +61,26 @@ namespace DevExpress.Xpf.Grid
 
         public double ActualWidth => (double)GetValue(ActualWidthProperty);
 
+        /// <summary>The template of a cell while shown (its content is the FieldName's value); text when unset.</summary>
+        public DataTemplate CellDisplayTemplate
+        {
+            get { return ((TemplatedTextColumn)DataGridColumn).DisplayTemplate; }
+            set { ((TemplatedTextColumn)DataGridColumn).DisplayTemplate = value; }
+        }
+
+        /// <summary>The template of a cell while edited (its content is the FieldName's value); a text box when unset.</summary>
+        public DataTemplate CellEditTemplate
+        {
+            get { return ((TemplatedTextColumn)DataGridColumn).EditTemplate; }
+            set { ((TemplatedTextColumn)DataGridColumn).EditTemplate = value; }
+        }
+
+        public bool ReadOnly
+        {
+            get { return DataGridColumn.IsReadOnly; }
+            set { DataGridColumn.IsReadOnly = value; }
+        }
+
         /// <summary>The width; NaN while the column sizes itself.</summary>
         public double Width
         {
@@ -73,6 +93,31 @@ namespace DevExpress.Xpf.Grid
         public BestFitMode BestFitMode { get; set; }
 
         public int BestFitMaxRowCount { get; set; } = -1;
+
+        /// <summary>A text column whose cells, where templates are given, show the bound value through them.</summary>
+        private sealed class TemplatedTextColumn : DataGridTextColumn
+        {
+            public DataTemplate DisplayTemplate { get; set; }
+
+            public DataTemplate EditTemplate { get; set; }
+
+            protected override FrameworkElement GenerateElement(DataGridCell cell, object dataItem)
+            {
+                return DisplayTemplate == null ? base.GenerateElement(cell, dataItem) : Present(DisplayTemplate);
+            }
+
+            protected override FrameworkElement GenerateEditingElement(DataGridCell cell, object dataItem)
+            {
+                return EditTemplate == null ? base.GenerateEditingElement(cell, dataItem) : Present(EditTemplate);
+            }
+
+            private FrameworkElement Present(DataTemplate template)
+            {
+                var presenter = new ContentPresenter { ContentTemplate = template };
+                BindingOperations.SetBinding(presenter, ContentPresenter.ContentProperty, new Binding(((Binding)Binding).Path.Path) { Mode = BindingMode.OneWay });
+                return presenter;
+            }
+        }
     }
 
     /// <summary>What lies under a point of a table view.</summary>
@@ -128,7 +173,7 @@ namespace DevExpress.Xpf.Grid
                     break;
                 }
 
-                var cell = column.DataGridColumn.GetCellContent(item) as TextBlock;
+                var cell = FindTextBlock(column.DataGridColumn.GetCellContent(item));
                 if (cell == null)
                 {
                     if (BestFitMode == BestFitMode.VisibleRows)
@@ -146,6 +191,25 @@ namespace DevExpress.Xpf.Grid
             }
 
             return width;
+        }
+
+        private static TextBlock FindTextBlock(DependencyObject element)
+        {
+            if (element == null || element is TextBlock)
+            {
+                return (TextBlock)element;
+            }
+
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(element); i++)
+            {
+                var block = FindTextBlock(VisualTreeHelper.GetChild(element, i));
+                if (block != null)
+                {
+                    return block;
+                }
+            }
+
+            return null;
         }
 
         private double MeasureText(string text)

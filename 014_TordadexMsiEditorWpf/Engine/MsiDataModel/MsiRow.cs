@@ -242,7 +242,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
             OnPropertyChanged("Item[]");
         }
 
-        /// <summary>Turns a value typed in the grid into the column's type ("&lt;null&gt;", or "" in a number column, is null).</summary>
+        /// <summary>Turns a value typed in the grid into the column's type ("&lt;null&gt;", or "" in a number or binary column, is null).</summary>
         private static object Convert(MsiColumn column, object value)
         {
             var text = value as string;
@@ -259,6 +259,12 @@ namespace Tordadex.MsiEditor.MsiDataModel
             if (column.DataType == typeof(int))
             {
                 return System.Convert.ToInt32(value);
+            }
+
+            // A binary cell's data comes from a file (MsiBinary); text is no stream's content.
+            if (column.DataType == typeof(MsiBinary) && !(value is MsiBinary))
+            {
+                throw new InvalidOperationException($"The binary column {column.ColumnName} takes a file, not {value}.");
             }
 
             return column.DataType == typeof(string) ? value.ToString() : value;

@@ -1,12 +1,16 @@
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using DevExpress.Xpf.Grid;
 using Tordadex.MsiEditor.Wpf.Events;
+using Tordadex.MsiEditor.Wpf.Helpers;
 using Tordadex.MsiEditor.Wpf.ViewModels;
+using Tordadex.MsiEditor.Wpf.ViewModels.Events;
 using Tordadex.MsiEditor.Wpf.ViewModels.Tabs;
 using Tordadex.MsiEditor.Wpf.ViewModels.TablesTab;
+using Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype;
 using Tordadex.MsiEditor.MsiDataModel.Helpers;
 using GridControl = DevExpress.Xpf.Grid.GridControl;
 
@@ -43,6 +47,31 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
                 if (DataContext is TablesEditorViewModel viewModel)
                     viewModel.SelectedRow = TableGrid.View.DataGrid.SelectedItem as TableRowViewModel;
             };
+
+            // The formula bar edits the grid's current cell; a key pressed in a cell's editor goes to the editor first.
+            TableGrid.View.DataGrid.CurrentCellChanged += (s, e) => FormulaBar.CurentCell = CurrentCellViewModel();
+            TableGrid.View.DataGrid.PreviewKeyDown += (s, e) => (e.OriginalSource as DependencyObject)?.FindAncestor<GridCellControl>()?.ProcessKeyEvent(e);
+            CoreHelper.EventAggregator.GetEvent<EditingFormulaBarFinishedEvent>().Subscribe(GoToCell, Microsoft.Practices.Prism.PubSubEvents.ThreadOption.UIThread);
+        }
+
+        /// <summary>The cell of the current row and column, as the formula bar edits it (none without a row).</summary>
+        private Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels.ICellViewModel CurrentCellViewModel()
+        {
+            var cell = TableGrid.View.DataGrid.CurrentCell;
+            var index = cell.Column == null ? -1 : TableGrid.View.DataGrid.Columns.IndexOf(cell.Column);
+            var row = cell.Item as TableRowViewModel;
+            return row == null || index < 0 || index >= row.Cells.Count ? null : row.Cells[index];
+        }
+
+        /// <summary>After an edit in the formula bar: the grid's focus goes back to the edited cell.</summary>
+        private void GoToCell(GoToItemEventArgs args)
+        {
+            var row = (TableGrid.ItemsSource as System.Collections.IEnumerable)?.OfType<TableRowViewModel>().FirstOrDefault(r => r.Row == args.Row);
+            var column = TableGrid.Columns.FirstOrDefault(c => Equals(c.Header, args.ColumnName));
+            if (row == null || column == null)
+                return;
+            TableGrid.View.DataGrid.CurrentCell = new DataGridCellInfo(row, column.DataGridColumn);
+            TableGrid.View.DataGrid.Focus();
         }
 
         /// <summary>
@@ -53,9 +82,18 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
             TableGrid.Columns.Clear();
             if (!(DataContext is TablesEditorViewModel viewModel) || viewModel.CurrentTable == null)
                 return;
+            var cellTemplates = (GridDataTemplateSelector)FindResource("CellTemplates");
             for (int i = 0; i < viewModel.Columns.Count; i++)
             {
-                var column = new GridColumn { FieldName = $"Cells[{i}].Value", Header = viewModel.Columns[i].ColumnName };
+                // Each cell is shown by its state and edited by the editor the column's type asks for.
+                var column = new GridColumn
+                {
+                    FieldName = $"Cells[{i}]",
+                    Header = viewModel.Columns[i].ColumnName,
+                    CellDisplayTemplate = (DataTemplate)FindResource("CellDisplayTemplate"),
+                    CellEditTemplate = cellTemplates.GetTemplate(viewModel.Columns[i]),
+                    ReadOnly = viewModel.Columns[i].IsReadOnly || viewModel.Columns[i].IsInfoColumn
+                };
                 TableGrid.Columns.Add(column);
                 columnsManager.SetColumnWidth(column, viewModel.Columns[i], viewModel.Columns[i].ColumnName, viewModel.CurrentTable.TableName);
             }

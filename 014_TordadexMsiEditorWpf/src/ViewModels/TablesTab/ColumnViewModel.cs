@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using Tordadex.MsiEditor.ConfigurationXmlStructure;
 using Tordadex.MsiEditor.Constants.Enums;
+using Tordadex.MsiEditor.Lookup;
 using Tordadex.MsiEditor.MsiDataModel;
+using Tordadex.MsiEditor.Wpf.Models;
 
 namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab
 {
@@ -36,6 +41,22 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab
         public bool IsInfoColumn => false;
 
         public bool IsReadOnly => Column.Table.Msi != null && Column.Table.Msi.IsReadOnlyMode;
+
+        /// <summary>How the package's lookup configuration edits the column (null where it says nothing).</summary>
+        private ColumnConfiguration Configuration => Column.Table.Msi?.LookupConfig?[Column.Table.TableName, ColumnName];
+
+        /// <summary>The flags an attributes column offers (its flag groups, a separator between two).</summary>
+        public IEnumerable<MsiXmlFlagItem> MaskedAttributes =>
+            Configuration?.AttributeGroups == null ? Enumerable.Empty<MsiXmlFlagItem>() : LookupHelper.GenerateMaskedAttributesCollection(Configuration.AttributeGroups);
+
+        /// <summary>The values a lookup column offers: those of the columns it refers to.</summary>
+        public IEnumerable<string> LookupCollection => GeneralContext.LookupHelper?.LookupStorage[Column.Table.TableName, Configuration];
+
+        /// <summary>The items a special lookup column offers (properties, directories, files …).</summary>
+        public IEnumerable<SpecialLookupCollectionItem> SpecialLookupCollection => GeneralContext.LookupHelper?.SpecialLookupStorage[Column.Table.TableName, ColumnName];
+
+        /// <summary>The values an enumerated column offers.</summary>
+        public IEnumerable<MsiXmlColumnEnumValue> EnumValues => Configuration?.EnumValues ?? new List<MsiXmlColumnEnumValue>();
 
         public override string ToString() => ColumnName;
     }

@@ -3,6 +3,7 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using Tordadex.MsiEditor.MsiDataModel;
+using Tordadex.MsiEditor.Wpf.Models;
 using Tordadex.MsiEditor.Wpf.Models.UndoRedoHelpers;
 using VALVINEX.Common.UI.Core;
 
@@ -104,8 +105,25 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels
             Row[ColumnInfo.ColumnName] = value;
             if (record)
                 undoRedo?.Add(() => SetValue(old, false), () => SetValue(value, false));
+            SoftValidate();
             OnPropertyChanged(nameof(Value));
             OnPropertyChanged(nameof(IsModified));
+            OnPropertyChanged(nameof(HasSoftError));
+        }
+
+        /// <summary>
+        /// Checks the new value by the column's soft-validation rule, as the first commit's CellControl does: a failed
+        /// check with a message marks the cell, a passed one clears the mark; rows being added and null cells are not checked.
+        /// </summary>
+        private void SoftValidate()
+        {
+            var text = Row[ColumnInfo.ColumnName]?.ToString();
+            if (Row.RowState == MsiRowState.Added || text == null || GeneralContext.SoftValidationConfig == null || Row.Table?.Msi == null)
+                return;
+            string msg;
+            var failed = !GeneralContext.SoftValidationConfig.Validate(Row.Table, ColumnInfo.Column, text, ColumnInfo.Column.SoftValidationColumnType, out msg, Row.Table.Msi) && !string.IsNullOrEmpty(msg);
+            Row.SetSoftValidationError(ColumnInfo.ColumnName, failed);
+            Cell.SoftValidationResult = msg;
         }
 
         public void UpdateBinaryInMsi(string filePath, Action<MsiBinary> onUpdated)

@@ -205,16 +205,24 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                 return;
             }
 
-            // Re-raises the key as a new KeyDown on the inner text box, with the primary keyboard
-            // and timestamp 0, so the text box handles it as if typed there.
-            this.textBox.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, source, 0, keyEventArgs.Key)
-                { RoutedEvent = Keyboard.KeyDownEvent });
-
             // Plain Escape drops the pending text by resetting CurrentValue to the committed Value
-            // before leaving the cell; Escape with a modifier only reaches the text box.
-            if (keyEventArgs.Key == Key.Escape && keyEventArgs.KeyboardDevice.Modifiers == ModifierKeys.None)
+            // before the key reaches the text box (and, through it, the grid, which may end the edit
+            // at once); Escape with a modifier only reaches the text box.
+            bool escape = keyEventArgs.Key == Key.Escape && keyEventArgs.KeyboardDevice.Modifiers == ModifierKeys.None;
+            if (escape)
             {
                 CurrentValue = Value;
+            }
+
+            // Re-raises the key as a new KeyDown on the inner text box, with the primary keyboard
+            // and timestamp 0, so the text box handles it as if typed there; the original key is
+            // then handled, so that it does not act twice.
+            this.textBox.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, source, 0, keyEventArgs.Key)
+                { RoutedEvent = Keyboard.KeyDownEvent });
+            keyEventArgs.Handled = true;
+
+            if (escape)
+            {
                 grid.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
             }
             else
