@@ -153,6 +153,10 @@ namespace VALVINEX.Common.MsiDllWrapper
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         public static extern MSIERROR MsiRecordSetStream(IntPtr hRecord, uint iField, string szFilePath);        
 
+        /// <summary>Reads a field's stream on from the last read; a null buffer gives the count of bytes left.</summary>
+        [DllImport("msi.dll", CharSet = CharSet.Unicode)]
+        public static extern MSIERROR MsiRecordReadStream(IntPtr hRecord, uint iField, [Out] byte[] szDataBuf, ref uint pcbDataBuf);
+
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         public static extern MSIERROR MsiGetSummaryInformation(
             IntPtr hDatabase, [MarshalAs(UnmanagedType.LPTStr)]string szDatabasePath, uint uiUpdateCount, out IntPtr phSummaryInfo);

@@ -50,6 +50,8 @@ typedef struct {
     char *table;        /* view: the table of its query */
     int mode;           /* database: the MSIDBOPEN mode it was opened with */
     LibmsiDatabase *own_db; /* summary info opened from a path: its own database */
+    UINT stream_field;  /* record: the field MsiRecordReadStream reads, */
+    goffset stream_pos; /* and where its next read begins */
 } handle_t;
 
 static GMutex lock;
@@ -830,6 +832,42 @@ UINT MsiRecordSetStreamW(MSIHANDLE hrec, UINT field, const WCHAR *path)
              : !p || !g_file_test(p, G_FILE_TEST_IS_REGULAR) ? ERROR_FILE_NOT_FOUND
              : libmsi_record_load_stream(r->obj, field, p) ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
     g_free(p);
+    g_mutex_unlock(&lock);
+    return ret;
+}
+
+/* Reads a field's stream on from where the record's last read of it stopped (from the start for another
+   field); without a buffer, the count of bytes left goes back in *pcb. */
+UINT MsiRecordReadStream(MSIHANDLE hrec, UINT field, char *buf, UINT *pcb)
+{
+    UINT ret = ERROR_SUCCESS;
+    g_mutex_lock(&lock);
+    handle_t *r = get(hrec, K_REC);
+    GInputStream *in = r && pcb ? libmsi_record_get_stream(r->obj, field) : NULL;
+    if (!r)
+        ret = ERROR_INVALID_HANDLE;
+    else if (!pcb)
+        ret = ERROR_INVALID_PARAMETER;
+    else if (!in)
+        ret = 1804;   /* ERROR_INVALID_DATATYPE: no stream in the field */
+    else {
+        if (r->stream_field != field) {
+            r->stream_field = field;
+            r->stream_pos = 0;
+        }
+        if (!buf) {
+            g_seekable_seek(G_SEEKABLE(in), 0, G_SEEK_END, NULL, NULL);
+            *pcb = (UINT)(g_seekable_tell(G_SEEKABLE(in)) - r->stream_pos);
+        } else {
+            gsize n = 0;
+            if (!g_seekable_seek(G_SEEKABLE(in), r->stream_pos, G_SEEK_SET, NULL, NULL)
+                || !g_input_stream_read_all(in, buf, *pcb, &n, NULL, NULL))
+                ret = ERROR_FUNCTION_FAILED;
+            r->stream_pos += n;
+            *pcb = (UINT)n;
+        }
+        g_object_unref(in);
+    }
     g_mutex_unlock(&lock);
     return ret;
 }

@@ -127,13 +127,47 @@ namespace Tordadex.MsiEditor.MsiDataModel
     /// </summary>
     public class MsiBinary
     {
+        private readonly byte[] data;
+
         public MsiBinary(string filePath = null)
         {
             FilePath = filePath;
         }
 
+        /// <summary>Data the package holds (read from its stream).</summary>
+        internal MsiBinary(byte[] data)
+        {
+            this.data = data;
+        }
+
         /// <summary>Gets the file whose content is stored on save; null for data already in the package.</summary>
         public string FilePath { get; }
+
+        /// <summary>Writes the data to a file: the content of the file it was loaded from, or the stream the package holds.</summary>
+        public void SaveTo(string filePath)
+        {
+            if (FilePath != null)
+            {
+                System.IO.File.Copy(FilePath, filePath, true);
+            }
+            else
+            {
+                System.IO.File.WriteAllBytes(filePath, data ?? new byte[0]);
+            }
+        }
+
+        /// <summary>Writes data the package holds to a new temporary file, for a record to store again (null for a file's data).</summary>
+        internal string WriteStoredData()
+        {
+            if (FilePath != null)
+            {
+                return null;
+            }
+
+            var path = System.IO.Path.GetTempFileName();
+            SaveTo(path);
+            return path;
+        }
 
         public override string ToString()
         {

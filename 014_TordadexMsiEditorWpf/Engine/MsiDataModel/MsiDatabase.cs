@@ -136,6 +136,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
             IntPtr view;
             Check(MSIAPI.MsiDatabaseOpenView(handle, sql, out view), "open view " + sql);
             IntPtr record = IntPtr.Zero;
+            var storedData = new List<string>();
             try
             {
                 if (parameters != null && parameters.Length > 0)
@@ -143,7 +144,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
                     record = MSIAPI.MsiCreateRecord((uint)parameters.Length);
                     for (uint i = 0; i < parameters.Length; i++)
                     {
-                        SetField(record, i + 1, parameters[i]);
+                        SetField(record, i + 1, parameters[i], storedData);
                     }
                 }
 
@@ -163,10 +164,12 @@ namespace Tordadex.MsiEditor.MsiDataModel
 
                 MSIAPI.MsiViewClose(view);
                 MSIAPI.MsiCloseHandle(view);
+                storedData.ForEach(File.Delete);
             }
         }
 
-        private static void SetField(IntPtr record, uint field, object value)
+        /// <summary>Sets a parameter; a binary is stored from its file (data the package held goes through a temporary file, listed in <paramref name="storedData"/>).</summary>
+        private static void SetField(IntPtr record, uint field, object value, List<string> storedData)
         {
             switch (value)
             {
@@ -174,11 +177,13 @@ namespace Tordadex.MsiEditor.MsiDataModel
                 case MsiNull _:
                     break;
                 case MsiBinary binary:
-                    if (binary.FilePath != null)
+                    var path = binary.FilePath ?? binary.WriteStoredData();
+                    if (binary.FilePath == null)
                     {
-                        Check(MSIAPI.MsiRecordSetStream(record, field, binary.FilePath), "read stream " + binary.FilePath);
+                        storedData.Add(path);
                     }
 
+                    Check(MSIAPI.MsiRecordSetStream(record, field, path), "read stream " + path);
                     break;
                 case string text:
                     Check(MSIAPI.MsiRecordSetString(record, field, text), "set string");
@@ -214,7 +219,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
             char kind = char.ToLowerInvariant(type[0]);
             if (kind == 'v')
             {
-                return MSIAPI.MsiRecordIsNull(record, field) ? null : new MsiBinary();
+                return MSIAPI.MsiRecordIsNull(record, field) ? null : new MsiBinary(ReadStream(record, field));
             }
 
             if (MSIAPI.MsiRecordIsNull(record, field))
@@ -229,6 +234,15 @@ namespace Tordadex.MsiEditor.MsiDataModel
             }
 
             return ReadString(record, field);
+        }
+
+        private static byte[] ReadStream(IntPtr record, uint field)
+        {
+            uint size = 0;
+            Check(MSIAPI.MsiRecordReadStream(record, field, null, ref size), "read a stream's size");
+            var data = new byte[size];
+            Check(MSIAPI.MsiRecordReadStream(record, field, data, ref size), "read a stream");
+            return data;
         }
 
         private static string ReadString(IntPtr record, uint field)

@@ -1,7 +1,6 @@
 using Tordadex.MsiEditor.Constants.Enums;
 using System;
 using System.ComponentModel;
-using System.IO;
 using Tordadex.MsiEditor.MsiDataModel;
 using Tordadex.MsiEditor.Wpf.Models;
 using Tordadex.MsiEditor.Wpf.Models.UndoRedoHelpers;
@@ -135,9 +134,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels
 
         public void SaveBinaryToFile(string filePath)
         {
-            var binary = Value as MsiBinary;
-            if (binary?.FilePath != null)
-                File.Copy(binary.FilePath, filePath, true);
+            (Value as MsiBinary)?.SaveTo(filePath);
         }
     }
 }
