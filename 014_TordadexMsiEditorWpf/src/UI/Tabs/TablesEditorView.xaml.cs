@@ -80,6 +80,7 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
         private void BuildColumns()
         {
             TableGrid.Columns.Clear();
+            FormulaBar.CurentCell = null;
             if (!(DataContext is TablesEditorViewModel viewModel) || viewModel.CurrentTable == null)
                 return;
             var cellTemplates = (GridDataTemplateSelector)FindResource("CellTemplates");
@@ -94,6 +95,7 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
                     CellEditTemplate = cellTemplates.GetTemplate(viewModel.Columns[i]),
                     ReadOnly = viewModel.Columns[i].IsReadOnly || viewModel.Columns[i].IsInfoColumn
                 };
+                column.DataGridColumn.SortMemberPath = $"Cells[{i}].Value";
                 TableGrid.Columns.Add(column);
                 columnsManager.SetColumnWidth(column, viewModel.Columns[i], viewModel.Columns[i].ColumnName, viewModel.CurrentTable.TableName);
             }

@@ -190,6 +190,15 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             // The enclosing grid receives the focus move after a plain Escape or Return.
             GridControl grid = VisualHelper.FindAncestor<GridControl>(textEdit);
 
+            // Plain Escape drops the pending value by resetting CurrentValue to the committed Value
+            // before the key goes on (to the grid, which may end the edit at once), whatever the
+            // editor; Escape with a modifier only reaches the text box.
+            bool escape = keyEventArgs.Key == Key.Escape && keyEventArgs.KeyboardDevice.Modifiers == ModifierKeys.None;
+            if (escape)
+            {
+                CurrentValue = Value;
+            }
+
             // textBox is only set by OnLoadedInsideGrid when the editor core is a TextBox;
             // otherwise no key is forwarded.
             if (this.textBox == null)
@@ -203,15 +212,6 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             if (source == null)
             {
                 return;
-            }
-
-            // Plain Escape drops the pending text by resetting CurrentValue to the committed Value
-            // before the key reaches the text box (and, through it, the grid, which may end the edit
-            // at once); Escape with a modifier only reaches the text box.
-            bool escape = keyEventArgs.Key == Key.Escape && keyEventArgs.KeyboardDevice.Modifiers == ModifierKeys.None;
-            if (escape)
-            {
-                CurrentValue = Value;
             }
 
             // Re-raises the key as a new KeyDown on the inner text box, with the primary keyboard
