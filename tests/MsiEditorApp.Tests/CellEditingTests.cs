@@ -38,14 +38,30 @@ namespace MsiEditorApp.Tests
             Assert.Equal("stored data", File.ReadAllText(Path.Combine(folder, "stored.out")));
 
             File.WriteAllBytes(Path.Combine(folder, "new.bin"), new byte[] { 0, 1, 2, 255 });
-            ((IBinaryCellViewModel)cell).UpdateBinaryInMsi(Path.Combine(folder, "new.bin"), null);
+            cell.UpdateBinaryInMsi(Path.Combine(folder, "new.bin"), null);
             model.SaveMsi().Wait();
             model.CurrentView.Msi.Dispose();
 
             model = Open(path);
-            ((IBinaryCellViewModel)Cell(model, "Binary", "Data")).SaveBinaryToFile(Path.Combine(folder, "saved.out"));
+            Cell(model, "Binary", "Data").SaveBinaryToFile(Path.Combine(folder, "saved.out"));
             model.CurrentView.Msi.Dispose();
             Assert.Equal(new byte[] { 0, 1, 2, 255 }, File.ReadAllBytes(Path.Combine(folder, "saved.out")));
+        }
+
+        [Fact]
+        public void BinaryRowGivenANewKeyKeepsItsData()
+        {
+            var path = MakePackage();
+            var model = Open(path);
+            Cell(model, "Binary", "Name").Value = "Logo2";
+            model.SaveMsi().Wait();
+            model.CurrentView.Msi.Dispose();
+
+            model = Open(path);
+            Assert.Equal("Logo2", Cell(model, "Binary", "Name").Value);
+            Cell(model, "Binary", "Data").SaveBinaryToFile(Path.Combine(folder, "kept.out"));
+            model.CurrentView.Msi.Dispose();
+            Assert.Equal("stored data", File.ReadAllText(Path.Combine(folder, "kept.out")));
         }
 
         [Fact]

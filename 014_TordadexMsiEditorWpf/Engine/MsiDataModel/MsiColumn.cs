@@ -156,19 +156,6 @@ namespace Tordadex.MsiEditor.MsiDataModel
             }
         }
 
-        /// <summary>Writes data the package holds to a new temporary file, for a record to store again (null for a file's data).</summary>
-        internal string WriteStoredData()
-        {
-            if (FilePath != null)
-            {
-                return null;
-            }
-
-            var path = System.IO.Path.GetTempFileName();
-            SaveTo(path);
-            return path;
-        }
-
         public override string ToString()
         {
             return FilePath == null ? "[Binary Data]" : System.IO.Path.GetFileName(FilePath);

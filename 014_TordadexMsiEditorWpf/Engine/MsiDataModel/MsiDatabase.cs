@@ -177,9 +177,12 @@ namespace Tordadex.MsiEditor.MsiDataModel
                 case MsiNull _:
                     break;
                 case MsiBinary binary:
-                    var path = binary.FilePath ?? binary.WriteStoredData();
-                    if (binary.FilePath == null)
+                    var path = binary.FilePath;
+                    if (path == null)
                     {
+                        // Data the package held (a row written anew) is stored again through a temporary file.
+                        path = Path.GetTempFileName();
+                        binary.SaveTo(path);
                         storedData.Add(path);
                     }
 
