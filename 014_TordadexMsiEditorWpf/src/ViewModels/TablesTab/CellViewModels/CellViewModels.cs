@@ -1,8 +1,8 @@
 using Tordadex.MsiEditor.Constants.Enums;
 using System;
 using System.ComponentModel;
-using System.IO;
 using Tordadex.MsiEditor.MsiDataModel;
+using Tordadex.MsiEditor.Wpf.Models;
 using Tordadex.MsiEditor.Wpf.Models.UndoRedoHelpers;
 using VALVINEX.Common.UI.Core;
 
@@ -104,8 +104,25 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels
             Row[ColumnInfo.ColumnName] = value;
             if (record)
                 undoRedo?.Add(() => SetValue(old, false), () => SetValue(value, false));
+            SoftValidate();
             OnPropertyChanged(nameof(Value));
             OnPropertyChanged(nameof(IsModified));
+            OnPropertyChanged(nameof(HasSoftError));
+        }
+
+        /// <summary>
+        /// Checks the new value by the column's soft-validation rule, as the first commit's CellControl does: a failed
+        /// check with a message marks the cell, a passed one clears the mark; rows being added and null cells are not checked.
+        /// </summary>
+        private void SoftValidate()
+        {
+            var text = Row[ColumnInfo.ColumnName]?.ToString();
+            if (Row.RowState == MsiRowState.Added || text == null || GeneralContext.SoftValidationConfig == null || Row.Table?.Msi == null)
+                return;
+            string msg;
+            var failed = !GeneralContext.SoftValidationConfig.Validate(Row.Table, ColumnInfo.Column, text, ColumnInfo.Column.SoftValidationColumnType, out msg, Row.Table.Msi) && !string.IsNullOrEmpty(msg);
+            Row.SetSoftValidationError(ColumnInfo.ColumnName, failed);
+            Cell.SoftValidationResult = msg;
         }
 
         public void UpdateBinaryInMsi(string filePath, Action<MsiBinary> onUpdated)
@@ -117,9 +134,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels
 
         public void SaveBinaryToFile(string filePath)
         {
-            var binary = Value as MsiBinary;
-            if (binary?.FilePath != null)
-                File.Copy(binary.FilePath, filePath, true);
+            (Value as MsiBinary)?.SaveTo(filePath);
         }
     }
 }
