@@ -1,5 +1,4 @@
 // The editor keeps one main window's state in statics (recent files, the open package's lookups): its tests run one at a time.
-[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace MsiEditorApp.Tests
 {
