@@ -146,7 +146,7 @@ namespace BusinessLayerSnapshots.Tests
             Assert.True(File.Exists(Path.Combine(snapshots, "txt_files", (string)files["app.ini"].Attribute("cp1"))));
             Assert.Equal("1", (string)files["remove.dat"].Attribute("si"));
             Assert.Equal("2", (string)files["new.bin"].Attribute("si"));
-            Assert.Null(files["new.bin"].Attribute("incl"));
+            Assert.Equal("1", (string)files["new.bin"].Attribute("incl"));
             Assert.Equal("0", (string)files["temp.bin"].Attribute("incl"));
 
             // The diff file loads as the capture model the MSI generator works on (its screens set the location first)

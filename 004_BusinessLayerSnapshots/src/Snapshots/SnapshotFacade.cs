@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Events;
 using BusinessLayer.Common.Messaging;
+using BusinessLayer.Common.Utils;
 using BusinessLayer.Snapshots.Constants;
 using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using BusinessLayer.Snapshots.Snapshots.Attributes;
@@ -15,6 +16,8 @@ using BusinessLayer.Snapshots.Snapshots.Comparers;
 using BusinessLayer.Snapshots.Snapshots.Helpers;
 using BusinessLayer.Snapshots.Snapshots.ManagmentObjects;
 using BusinessLayer.Snapshots.Snapshots.Parsing;
+using BusinessLayer.Utils;
+using BusinessLayer.Utils.MachineConfiguration;
 using GalaSoft.MvvmLight.Messaging;
 using VALVINEX.Common.Logging;
 
@@ -83,12 +86,18 @@ namespace BusinessLayer.Snapshots
 
         /// <summary>
         /// Compares the snapshots of snapshotDirPath (and secondSnapshotDirPath for the second
-        /// one, when given) in the background and writes the diff file; exclusions of the list and
-        /// of the machine's cmeFile leave resources out (incl="0").
+        /// one, when given) and writes the diff file, in the background when isAsync; exclusions of
+        /// the list and of the machine's cmeFile leave resources out (incl="0").
         /// </summary>
-        public void CompareSnapshots(string snapshotDirPath, string diffFilePath, string cmeFile, string secondSnapshotDirPath, string secondDiffFilePath)
+        public void CompareSnapshots(string snapshotDirPath, string diffFilePath, string cmeFile, string secondSnapshotDirPath, string secondDiffFilePath, bool isAsync = true)
         {
-            Run(true, worker => notify.CompareStarted(worker),
+            Run(isAsync, worker =>
+                {
+                    if (worker == null)
+                        notify.CompareStarted();
+                    else
+                        notify.CompareStarted(worker);
+                },
                 () => Compare(snapshotDirPath, diffFilePath, cmeFile, secondSnapshotDirPath),
                 () => notify.DiffFileCreated(diffFilePath));
         }
@@ -117,6 +126,10 @@ namespace BusinessLayer.Snapshots
             var summary = new XDocument(new XDeclaration("1.0", "utf-8", null),
                 SnapshotMaker.CompareSections(snapshotDirPath, secondSnapshotDirPath ?? snapshotDirPath));
             tool.MergeDiffFile(ref summary, snapshotDirPath);
+            // Every captured folder, file, key and value is included (incl="1", as the builds read
+            // it) until the shortcut rules or an exclusion leave it out
+            foreach (XElement element in summary.Root.Descendants().Where(e => e.Attribute("incl") == null && new[] { "dir", "file", "key", "value" }.Contains(e.Name.LocalName)).ToList())
+                element.Add(new InclAttribute());
 
             ShortcutParser.ParseMultistringAppended(summary);
             string snapshotFolder = SnapshotMaker.Folder(snapshotDirPath);
@@ -130,6 +143,12 @@ namespace BusinessLayer.Snapshots
             exclusionList?.Apply(summary);
             if (!string.IsNullOrEmpty(cmeFile))
                 ExclusionList.Load(cmeFile).Apply(summary);
+            // The capturing machine's folders (as GeneralConfiguration.CurrentMachineCustomDirectories
+            // fills them) and its architecture, which the builds read from the diff
+            var machine = new MachineConfiguration();
+            machine.Fill();
+            summary.Root.AddFirst(XDocument.Parse(new TSerializer<MachineConfiguration>().GetString(machine)).Root);
+            summary.Root.SetAttributeValue("machineArch", SystemData.SystemType);
             progress.FinishedCompareNum++;
 
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(diffFilePath)));
