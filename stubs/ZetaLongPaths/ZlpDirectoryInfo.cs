@@ -13,7 +13,7 @@ namespace ZetaLongPaths
 
         public string OriginalPath { get; }
 
-        public bool Exists => Directory.Exists(OriginalPath);
+        public bool Exists => ZlpIOHelper.DirectoryExists(OriginalPath);
 
         public string FullName => Path.GetFullPath(OriginalPath);
 
@@ -30,7 +30,7 @@ namespace ZetaLongPaths
         /// <summary>The folder above; the root is its own parent.</summary>
         public ZlpDirectoryInfo Parent => new ZlpDirectoryInfo(Path.GetDirectoryName(FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)) ?? FullName);
 
-        public Native.FileAttributes Attributes => (Native.FileAttributes)File.GetAttributes(OriginalPath);
+        public Native.FileAttributes Attributes => ZlpIOHelper.GetFileAttributes(OriginalPath);
 
         public void Create() => Directory.CreateDirectory(OriginalPath);
 
@@ -41,7 +41,7 @@ namespace ZetaLongPaths
             return sub;
         }
 
-        public void Delete(bool recursive) => Directory.Delete(OriginalPath, recursive);
+        public void Delete(bool recursive) => ZlpIOHelper.DeleteDirectory(OriginalPath, recursive);
 
         public ZlpFileInfo[] GetFiles() => GetFiles("*");
 

@@ -1,4 +1,4 @@
-// Stand-in for ZetaLongPaths.ZlpFileInfo: a file path with its facts, handed on to System.IO.FileInfo.
+// Stand-in for ZetaLongPaths.ZlpFileInfo: a file path with its facts, handed on to System.IO.FileInfo (found whatever its letter case, as ZlpIOHelper finds paths).
 using System;
 using System.IO;
 using Microsoft.Win32.SafeHandles;
@@ -14,9 +14,9 @@ namespace ZetaLongPaths
 
         public string OriginalPath { get; }
 
-        private FileInfo Info => new FileInfo(OriginalPath);
+        private FileInfo Info => new FileInfo(ZlpIOHelper.Existing(OriginalPath));
 
-        public bool Exists => File.Exists(OriginalPath);
+        public bool Exists => File.Exists(ZlpIOHelper.Existing(OriginalPath));
 
         public long Length => Info.Length;
 
@@ -28,17 +28,17 @@ namespace ZetaLongPaths
 
         public string Extension => Path.GetExtension(OriginalPath);
 
-        public DateTime LastWriteTime => File.GetLastWriteTime(OriginalPath);
+        public DateTime LastWriteTime => File.GetLastWriteTime(ZlpIOHelper.Existing(OriginalPath));
 
         public string DirectoryName => ZlpPathHelper.GetDirectoryPathNameFromFilePath(OriginalPath);
 
         public ZlpDirectoryInfo Directory => new ZlpDirectoryInfo(DirectoryName);
 
-        public void Delete() => File.Delete(OriginalPath);
+        public void Delete() => File.Delete(ZlpIOHelper.Existing(OriginalPath));
 
-        public void CopyTo(string destinationFilePath, bool overwriteExisting) => File.Copy(OriginalPath, destinationFilePath, overwriteExisting);
+        public void CopyTo(string destinationFilePath, bool overwriteExisting) => ZlpIOHelper.CopyFile(OriginalPath, destinationFilePath, overwriteExisting);
 
-        public void MoveTo(string destinationFilePath) => File.Move(OriginalPath, destinationFilePath);
+        public void MoveTo(string destinationFilePath) => ZlpIOHelper.MoveFile(OriginalPath, destinationFilePath);
 
         public FileStream OpenCreate() => new FileStream(OriginalPath, FileMode.Create, FileAccess.ReadWrite);
 
@@ -47,7 +47,7 @@ namespace ZetaLongPaths
         {
             if (Exists)
             {
-                File.SetLastWriteTime(OriginalPath, DateTime.Now);
+                File.SetLastWriteTime(ZlpIOHelper.Existing(OriginalPath), DateTime.Now);
             }
             else
             {
