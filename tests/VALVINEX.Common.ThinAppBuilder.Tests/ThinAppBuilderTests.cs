@@ -32,7 +32,7 @@ namespace VALVINEX.Common.ThinAppBuilder.Tests
         private ThinAppProjectData MakeProject(IsolationMode isolation)
         {
             // the capture: C:\Program Files\App\app.exe and readme.txt, as the generator keeps them in App_files
-            var captured = Path.Combine(root, "gen", "App_files", "C ", "Program Files", "App");
+            var captured = Path.Combine(root, "gen", "App_files", "C", "Program Files", "App");
             Directory.CreateDirectory(captured);
             File.WriteAllText(Path.Combine(captured, "app.exe"), "program");
             File.WriteAllText(Path.Combine(captured, "readme.txt"), "read me");

@@ -760,12 +760,12 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
         private void CopyFiles(string targetPath, string sourcePath)
         {
             // The captured source lives under "<MsiGeneratorProjectName>_files", with the drive
-            // colon replaced by a space. For example, "C:\App\a.dll" becomes "C \App\a.dll".
+            // colon removed (as the project's copy writes it). For example, "C:\App\a.dll" becomes "C\App\a.dll".
             var resultCopyPath = ZlpPathHelper.Combine(thinAppBuildOptions.ThinAppProjectPath, targetPath);
 
             var sourceCopyPath = ZlpPathHelper.Combine(thinAppBuildOptions.MsiGeneratorProjectPath,
                                       $"{thinAppBuildOptions.MsiGeneratorProjectName}_files",
-                                      sourcePath.Replace(':', ' '));
+                                      sourcePath.Replace(":", string.Empty));
 
             // try to copy for duplicate folders
             try
