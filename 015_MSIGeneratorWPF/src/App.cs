@@ -4,6 +4,7 @@ using System.Windows;
 using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
+using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.Wrappers;
 using MSIGeneratorWPF.Configurations;
@@ -56,6 +57,10 @@ namespace MSIGeneratorWPF
                 Logger.Log(LogLevel.Error, ex, ex.Message);
             }
 
+            // The capture method configured now (its first use sets the snapshot folder), so that
+            // the folder the command line gives stays.
+            ExternalSnapshotTool.Configure();
+
             // Without a valid, active licence the program ends here (LicenseCheckModel.CheckLicenseOnStartup).
             if (!new LicenseCheckModel(TordadexLicense.LicenseCheckService, AboutWindowViewModelImplementation.CreateAboutFormParameters()).CheckLicenseRuntime())
             {
@@ -100,6 +105,7 @@ namespace MSIGeneratorWPF
             else
             {
                 CmdCommands.Join();
+                CmdCommands.Ended += () => Dispatcher.BeginInvoke(new Action(() => Shutdown(0)));
                 command.Execute();
                 if (command is WaitingUserAction)
                 {

@@ -178,6 +178,7 @@ namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
         public void ProcessError(Exception error)
         {
             CaptureInstallationRestartHelper.RemoveRunOnceKey();
+            MSIGeneratorWPF.Configurations.CmdCommands.EndFullCircle(false);
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using BusinessLayer.Common.Events;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Snapshots;
 using MSIGeneratorWPF.BAL.DataModels;
+using MSIGeneratorWPF.Configurations;
 using MSIGeneratorWPF.UI.Wizards.CaptureInstallationModels;
 using MSIGeneratorWPF.UI.Windows;
 using MSIGeneratorWPF.Utils;
@@ -75,7 +76,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
             }
             // Set to true even on error, so the compare counts as finished either way.
             Context.IsCompareComplited = true;
-            if (!Context.HasError)
+            if (CmdCommands.EndFullCircle(!Context.HasError))
+            {
+                // the command line's full capture (-a4) ends with its build instead of the editor
+            }
+            else if (!Context.HasError)
             {
                 Context.GoNext();
             }
@@ -122,6 +127,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
         public void ProcessError(Exception error)
         {
             CaptureInstallationRestartHelper.RemoveRunOnceKey();
+            CmdCommands.EndFullCircle(false);
         }
 
         public void SnapshotCreated(int snapshotId)
