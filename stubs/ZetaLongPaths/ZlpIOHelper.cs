@@ -23,10 +23,10 @@ namespace ZetaLongPaths
         /// <summary>Deletes what the folder holds and keeps the folder; subfolders only when recursive.</summary>
         public static void DeleteDirectoryContents(string folderPath, bool recursive)
         {
+            folderPath = Existing(folderPath);
             if (recursive)
             {
-                folderPath = Existing(folderPath);
-            foreach (var dir in Directory.GetDirectories(folderPath))
+                foreach (var dir in Directory.GetDirectories(folderPath))
                 {
                     Directory.Delete(dir, true);
                 }
@@ -94,9 +94,7 @@ namespace ZetaLongPaths
                 var next = Path.Combine(found, names[i]);
                 if (!File.Exists(next) && !Directory.Exists(next))
                 {
-                    var match = Directory.Exists(found)
-                        ? Directory.EnumerateFileSystemEntries(found).FirstOrDefault(entry => string.Equals(Path.GetFileName(entry), names[i], StringComparison.OrdinalIgnoreCase))
-                        : null;
+                    var match = Entries(found).FirstOrDefault(entry => string.Equals(Path.GetFileName(entry), names[i], StringComparison.OrdinalIgnoreCase));
                     if (match == null)
                     {
                         return matched ? Path.Combine(found, string.Join("/", names, i, names.Length - i)) : path;
@@ -107,6 +105,19 @@ namespace ZetaLongPaths
                 found = next;
             }
             return found;
+        }
+
+        /// <summary>What the folder holds; nothing where it can't be read.</summary>
+        private static string[] Entries(string folder)
+        {
+            try
+            {
+                return Directory.GetFileSystemEntries(folder);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                return new string[0];
+            }
         }
     }
 }
