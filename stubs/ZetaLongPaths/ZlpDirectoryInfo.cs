@@ -1,4 +1,4 @@
-// Stand-in for ZetaLongPaths.ZlpDirectoryInfo: a folder path with its facts, handed on to System.IO.
+// Stand-in for ZetaLongPaths.ZlpDirectoryInfo: a folder path with its facts, handed on to System.IO (found whatever its letter case, as ZlpIOHelper finds paths).
 using System.IO;
 using System.Linq;
 

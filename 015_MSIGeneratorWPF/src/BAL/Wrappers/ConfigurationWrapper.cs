@@ -731,7 +731,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         private void AppSettingRegExpButtonClick(object arg)
         {
             // The list and type are set on the pooled wrapper before Show, so the dialog edits the
-            // app-setting patterns. Without a pooled wrapper, the form is shown without them.
+            // app-setting patterns.
             RegularExpressionListWrapper win = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
             if (win != null)
             {

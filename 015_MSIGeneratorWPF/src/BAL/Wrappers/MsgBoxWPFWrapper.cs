@@ -176,8 +176,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
       string textBtnOk = null,
       string defaultValue = null)
     {
-      // Returns null when the pool does not hold this wrapper type, so callers must handle a null
-      // result.
+      // The pool makes this wrapper on first ask (Pools.GetWrapper).
       if (!(Pools.GetWrapper(FormName.MsgBoxWPF) is MsgBoxWPFWrapper wrapper))
         return null;
       title = titleText;

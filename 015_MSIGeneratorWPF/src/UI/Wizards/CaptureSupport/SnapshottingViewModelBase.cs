@@ -172,7 +172,10 @@ namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
                 installationMonitoringControl?.Hide();
             }
 
-            Pools.Show(FormName.SelectMode);
+            if (!MSIGeneratorWPF.Configurations.CmdCommands.EndFullCircle(false))
+            {
+                Pools.Show(FormName.SelectMode);
+            }
         }
 
         public void ProcessError(Exception error)

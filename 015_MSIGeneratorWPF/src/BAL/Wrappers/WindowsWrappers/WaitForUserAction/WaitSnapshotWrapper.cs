@@ -76,17 +76,17 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
             }
             // Set to true even on error, so the compare counts as finished either way.
             Context.IsCompareComplited = true;
-            if (CmdCommands.EndFullCircle(!Context.HasError))
+            // the command line's full capture (-a4) ends with its build instead of the editor
+            if (!CmdCommands.EndFullCircle(!Context.HasError))
             {
-                // the command line's full capture (-a4) ends with its build instead of the editor
-            }
-            else if (!Context.HasError)
-            {
-                Context.GoNext();
-            }
-            else
-            {
-                this.Context.HandleSnapshottingError();
+                if (!Context.HasError)
+                {
+                    Context.GoNext();
+                }
+                else
+                {
+                    this.Context.HandleSnapshottingError();
+                }
             }
             // Moves the documentation files from the snapshot folder next to the diff file and
             // renames them to the package name. Example: "<default>.docx" becomes
@@ -121,7 +121,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
                     form.Hide();
                 }
             }
-            Pools.Show(FormName.SelectMode);
+            if (!CmdCommands.EndFullCircle(false))
+            {
+                Pools.Show(FormName.SelectMode);
+            }
         }
 
         public void ProcessError(Exception error)
