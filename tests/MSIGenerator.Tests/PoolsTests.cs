@@ -26,25 +26,13 @@ namespace MSIGenerator.Tests
             }
         }
 
-        private static void Open(Action open)
-        {
-            try
-            {
-                open();
-            }
-            catch (Exception ex) when (ex is TypeLoadException || ex is FileNotFoundException || ex is BadImageFormatException)
-            {
-                // Pools.Show and the windows need WPF, which Mono lacks
-            }
-        }
-
         [Fact]
         public void RegularExpressionListOpenedFromTheSettingsHoldsItsRules()
         {
-            Open(() => Pools.Create(FormName.Configuration));
+            ScreensTests.Open(() => Pools.Create(FormName.Configuration));
             var settings = Assert.IsType<ConfigurationWrapper>(Pools.GetWrapper(FormName.Configuration));
 
-            Open(() => settings.IniFilesRegExpCommand.Execute(null));
+            ScreensTests.Open(() => settings.IniFilesRegExpCommand.Execute(null));
 
             var list = Assert.IsType<RegularExpressionListWrapper>(Pools.GetWrapper(FormName.RegularExpressionList));
             Assert.Same(settings.ConfigModel.IniFileRegExps, list.RegExps);

@@ -32,7 +32,7 @@ namespace MSIGenerator.Tests
             Directory.Delete(profiles, true);
         }
 
-        private static void Open(Action open)
+        internal static void Open(Action open)
         {
             try
             {
