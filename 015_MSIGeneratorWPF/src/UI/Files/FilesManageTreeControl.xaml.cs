@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.Wrappers;
 
 namespace MSIGeneratorWPF.UI.Files
@@ -13,6 +14,28 @@ namespace MSIGeneratorWPF.UI.Files
 		public FilesManageTreeControl()
 		{
 			InitializeComponent();
+		}
+
+		/// <summary>
+		/// The item selected in the include tree is the one the commands and the context menu act on.
+		/// </summary>
+		private void Tree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+		{
+			var viewModel = DataContext as CreateMSIWrapper;
+			if (viewModel != null)
+				viewModel.SelectedItem = e.NewValue as TreeViewItemShortNew;
+		}
+
+		/// <summary>
+		/// The focused tree (include or exclusion) of the Files tab decides the menu's entries.
+		/// </summary>
+		private void Tree_GotFocus(object sender, RoutedEventArgs e)
+		{
+			var viewModel = DataContext as CreateMSIWrapper;
+			if (viewModel == null) return;
+			viewModel.CurrentTab = CreateMsiTabs.Files;
+			viewModel.InclTreeViewIsFocused = sender == tvInclFiles;
+			viewModel.ExclTreeViewIsFocused = sender == tvExclFiles;
 		}
 
 		#region ContextMenu code

@@ -2,8 +2,6 @@ using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.Wrappers;
 using System;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace MSIGeneratorWPF.UI.Windows
 {
@@ -30,6 +28,9 @@ namespace MSIGeneratorWPF.UI.Windows
             {
                 throw new ArgumentNullException(nameof(wrapp));
             }
+            // The window opens with the tree view (the registry tab's view mode buttons switch it);
+            // set before the bindings read it, as the flag raises no change.
+            wrapp.TreeViewIsChecked = true;
             this.DataContext = wrapp;
 
             // Both show and hide transitions reach the wrapper.
@@ -45,59 +46,6 @@ namespace MSIGeneratorWPF.UI.Windows
                     wrapp.Closing(args);
                 }
             };
-
-            // The window shows the files and registry as trees.
-            wrapp.TreeViewIsChecked = true;
-        }
-
-        private CreateMSIWrapper Wrapper
-        {
-            get { return (CreateMSIWrapper)DataContext; }
-        }
-
-        /// <summary>
-        /// The item selected in a tree is the one the commands and the context menu act on.
-        /// </summary>
-        private void Tree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
-        {
-            Wrapper.SelectedItem = e.NewValue as TreeViewItemShortNew;
-        }
-
-        /// <summary>
-        /// The focused tree is the project's (include) tree of its tab (the tree's Tag).
-        /// </summary>
-        private void Tree_GotFocus(object sender, RoutedEventArgs e)
-        {
-            Wrapper.CurrentTab = (CreateMsiTabs)((FrameworkElement)sender).Tag;
-            Wrapper.InclTreeViewIsFocused = true;
-        }
-
-        /// <summary>
-        /// Focusing a TreeViewItem selects it, so the menu acts on the right-clicked item.
-        /// </summary>
-        private void Item_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
-        {
-            (sender as TreeViewItem)?.Focus();
-        }
-
-        /// <summary>
-        /// The trees' menu is built on every request from DynamicContextMenuWrapper's entries.
-        /// </summary>
-        private void Tree_ContextMenuOpening(object sender, ContextMenuEventArgs e)
-        {
-            var element = e.Source as FrameworkElement;
-            if (element == null) return;
-
-            e.Handled = true;
-            var dynamicMenu = new ContextMenu
-            {
-                Style = (Style)FindResource("CommonContextMenuStyle"),
-                ItemContainerStyle = (Style)FindResource("CommonMenuItemStyle")
-            };
-            Wrapper.DynamicContextMenuWrapper.GetMenuItems(dynamicMenu);
-
-            element.ContextMenu = dynamicMenu;
-            element.ContextMenu.IsOpen = true;
         }
     }
 }

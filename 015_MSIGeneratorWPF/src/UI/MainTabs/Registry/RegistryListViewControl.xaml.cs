@@ -79,6 +79,30 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
             createMSIWrapper?.Sort(bindingPath, orderType);
         }
 
+        /// <summary>
+        /// The value selected in the list is the one the commands and the context menu act on.
+        /// </summary>
+        private void ListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (DataContext is CreateMSIWrapper createMSI)
+            {
+                createMSI.SelectedItem = ((ListView)sender).SelectedItem as TreeViewItemShortNew;
+            }
+        }
+
+        /// <summary>
+        /// The focused list (include or exclusion) of the Registry tab decides the menu's entries.
+        /// </summary>
+        private void ListView_GotFocus(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is CreateMSIWrapper createMSI)
+            {
+                createMSI.CurrentTab = CreateMsiTabs.Registry;
+                createMSI.InclTreeViewIsFocused = sender == ListViewRegistryIncl;
+                createMSI.ExclTreeViewIsFocused = sender == ListViewRegistryExcl;
+            }
+        }
+
         private void Item_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
             // Focus the right-clicked row before its context menu opens.

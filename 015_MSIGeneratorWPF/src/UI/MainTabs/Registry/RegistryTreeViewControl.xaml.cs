@@ -66,6 +66,26 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
 			wrapper.Sort(sortBy, sort_header_type);
 		}
 
+		/// <summary>
+		/// The item selected in the include tree is the one the commands and the context menu act on.
+		/// </summary>
+		private void Tree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+		{
+			if (DataContext is CreateMSIWrapper wrapper)
+				wrapper.SelectedItem = e.NewValue as TreeViewItemShortNew;
+		}
+
+		/// <summary>
+		/// The focused tree (include or exclusion) of the Registry tab decides the menu's entries.
+		/// </summary>
+		private void Tree_GotFocus(object sender, RoutedEventArgs e)
+		{
+			if (!(DataContext is CreateMSIWrapper wrapper)) return;
+			wrapper.CurrentTab = CreateMsiTabs.Registry;
+			wrapper.InclTreeViewIsFocused = sender == tvInclRegistry;
+			wrapper.ExclTreeViewIsFocused = sender == tvExclRegistry;
+		}
+
 		#region ContextMenu code
 
 		private void Item_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
