@@ -831,13 +831,15 @@ UINT MsiRecordSetStreamW(MSIHANDLE hrec, UINT field, const WCHAR *path)
     UINT ret = !r ? ERROR_INVALID_HANDLE
              : !p || !g_file_test(p, G_FILE_TEST_IS_REGULAR) ? ERROR_FILE_NOT_FOUND
              : libmsi_record_load_stream(r->obj, field, p) ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
+    if (r)
+        r->stream_pos = 0;   /* a new stream is read from its start */
     g_free(p);
     g_mutex_unlock(&lock);
     return ret;
 }
 
 /* Reads a field's stream on from where the record's last read of it stopped (from the start for another
-   field); without a buffer, the count of bytes left goes back in *pcb. */
+   field, or after a stream is set or the record cleared); without a buffer, the count of bytes left goes back in *pcb. */
 UINT MsiRecordReadStream(MSIHANDLE hrec, UINT field, char *buf, UINT *pcb)
 {
     UINT ret = ERROR_SUCCESS;
@@ -856,8 +858,10 @@ UINT MsiRecordReadStream(MSIHANDLE hrec, UINT field, char *buf, UINT *pcb)
             r->stream_pos = 0;
         }
         if (!buf) {
-            g_seekable_seek(G_SEEKABLE(in), 0, G_SEEK_END, NULL, NULL);
-            *pcb = (UINT)(g_seekable_tell(G_SEEKABLE(in)) - r->stream_pos);
+            if (g_seekable_seek(G_SEEKABLE(in), 0, G_SEEK_END, NULL, NULL))
+                *pcb = (UINT)(g_seekable_tell(G_SEEKABLE(in)) - r->stream_pos);
+            else
+                ret = ERROR_FUNCTION_FAILED;
         } else {
             gsize n = 0;
             if (!g_seekable_seek(G_SEEKABLE(in), r->stream_pos, G_SEEK_SET, NULL, NULL)
@@ -877,6 +881,8 @@ UINT MsiRecordClearData(MSIHANDLE hrec)
     g_mutex_lock(&lock);
     handle_t *r = get(hrec, K_REC);
     UINT ret = r && libmsi_record_clear(r->obj) ? ERROR_SUCCESS : ERROR_INVALID_HANDLE;
+    if (r)
+        r->stream_pos = 0;
     g_mutex_unlock(&lock);
     return ret;
 }
