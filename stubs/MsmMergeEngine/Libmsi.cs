@@ -7,7 +7,7 @@ namespace MsmMergeEngine
 {
     internal static class Libmsi
     {
-        private const string Lib = "libmsi.so.0", GLib = "libglib-2.0.so.0", GObject = "libgobject-2.0.so.0";
+        private const string Lib = "libmsi.so.0", GLib = "libglib-2.0.so.0", GObject = "libgobject-2.0.so.0", Gio = "libgio-2.0.so.0";
         public const uint ReadOnly = 1, Transact = 4;
 
         [DllImport(Lib)] private static extern IntPtr libmsi_database_new(string path, uint flags, string persist, out IntPtr error);
@@ -17,10 +17,14 @@ namespace MsmMergeEngine
         [DllImport(Lib)] private static extern IntPtr libmsi_query_new(IntPtr db, string query, out IntPtr error);
         [DllImport(Lib)] private static extern bool libmsi_query_execute(IntPtr query, IntPtr record, out IntPtr error);
         [DllImport(Lib)] private static extern IntPtr libmsi_query_fetch(IntPtr query, out IntPtr error);
+        [DllImport(Lib)] private static extern IntPtr libmsi_query_get_column_info(IntPtr query, int info, out IntPtr error);
         [DllImport(Lib)] private static extern IntPtr libmsi_record_new(uint count);
         [DllImport(Lib)] private static extern bool libmsi_record_set_string(IntPtr record, uint field, string value);
         [DllImport(Lib)] private static extern uint libmsi_record_get_field_count(IntPtr record);
         [DllImport(Lib)] private static extern IntPtr libmsi_record_get_string(IntPtr record, uint field);
+        [DllImport(Lib)] private static extern bool libmsi_record_is_null(IntPtr record, uint field);
+        [DllImport(Lib)] private static extern IntPtr libmsi_record_get_stream(IntPtr record, uint field);
+        [DllImport(Gio)] private static extern bool g_input_stream_read_all(IntPtr stream, byte[] buffer, UIntPtr count, out UIntPtr read, IntPtr cancellable, out IntPtr error);
         [DllImport(GObject)] private static extern void g_object_unref(IntPtr obj);
         [DllImport(GLib)] private static extern void g_free(IntPtr mem);
         [DllImport(GLib)] private static extern void g_error_free(IntPtr error);
@@ -81,9 +85,16 @@ namespace MsmMergeEngine
                     libmsi_record_set_string(parameters, (uint)i + 1, values[i]);
                 Check(libmsi_query_execute(query, parameters, out error), error);
                 IntPtr record;
+                string[] types = null;
                 while (sql.StartsWith("SELECT", StringComparison.OrdinalIgnoreCase) && (record = libmsi_query_fetch(query, out error)) != IntPtr.Zero)
                 {
-                    rows.Add(Strings(record));
+                    if (types == null)
+                    {
+                        var info = Check(libmsi_query_get_column_info(query, 1, out error), error);
+                        types = Strings(info);
+                        Unref(ref info);
+                    }
+                    rows.Add(Strings(record, types));
                     g_object_unref(record);
                 }
                 if (error != IntPtr.Zero)
@@ -97,16 +108,44 @@ namespace MsmMergeEngine
             return rows;
         }
 
-        private static string[] Strings(IntPtr record)
+        /// <summary>The record's fields as text; a stream column's (type v) as its data in Base64, so rows compare by it.</summary>
+        private static string[] Strings(IntPtr record, string[] types = null)
         {
             var row = new string[libmsi_record_get_field_count(record)];
             for (var i = 0; i < row.Length; i++)
             {
+                if (types != null && char.ToLowerInvariant(types[i][0]) == 'v')
+                {
+                    row[i] = libmsi_record_is_null(record, (uint)i + 1) ? "" : Stream(record, (uint)i + 1);
+                    continue;
+                }
                 var text = libmsi_record_get_string(record, (uint)i + 1);
                 row[i] = Marshal.PtrToStringAnsi(text);
                 g_free(text);
             }
             return row;
+        }
+
+        private static string Stream(IntPtr record, uint field)
+        {
+            var stream = libmsi_record_get_stream(record, field);
+            try
+            {
+                var data = new System.IO.MemoryStream();
+                var buffer = new byte[65536];
+                UIntPtr read;
+                do
+                {
+                    Check(g_input_stream_read_all(stream, buffer, (UIntPtr)buffer.Length, out read, IntPtr.Zero, out var error), error);
+                    data.Write(buffer, 0, (int)read);
+                }
+                while ((int)read == buffer.Length);
+                return Convert.ToBase64String(data.ToArray());
+            }
+            finally
+            {
+                Unref(ref stream);
+            }
         }
 
         private static T Check<T>(T result, IntPtr error)

@@ -54,9 +54,11 @@ namespace MsmMergeEngine
         /// </summary>
         public void Merge(string Feature, string RedirectDir)
         {
-            var merged = WithoutConflicts(out var copy);
+            var merged = module;
+            string copy = null;
             try
             {
+                WithoutConflicts(ref merged, ref copy);
                 if (!Libmsi.Merge(database, merged, ErrorTable))
                 {
                     foreach (var row in Libmsi.Query(database, "SELECT `Table` FROM `" + ErrorTable + "`"))
@@ -66,11 +68,10 @@ namespace MsmMergeEngine
             }
             finally
             {
-                if (copy != null)
-                {
+                if (merged != module)
                     Libmsi.Unref(ref merged);
+                if (copy != null)
                     File.Delete(copy);
-                }
             }
 
             foreach (var row in Libmsi.Query(module, "SELECT `Component` FROM `ModuleComponents`"))
@@ -88,14 +89,12 @@ namespace MsmMergeEngine
         }
 
         /// <summary>
-        /// The module to hand to libmsi's merge, which leaves out a whole table over one conflicting row: each row whose
-        /// keys the database holds with other values is an error (table and keys) and is dropped from a copy of the
-        /// module, which is merged instead.
+        /// The module to hand to libmsi's merge, which leaves out a whole table over one conflicting row (and takes any
+        /// row with a stream, Binary or Icon, for one): each row whose keys the database holds is dropped from a copy of
+        /// the module, which is merged instead, and is an error (table and keys) where its values differ.
         /// </summary>
-        private IntPtr WithoutConflicts(out string copy)
+        private void WithoutConflicts(ref IntPtr merged, ref string copy)
         {
-            copy = null;
-            var merged = module;
             var tables = Libmsi.Query(database, "SELECT `Name` FROM `_Tables`").Select(row => row[0]).ToList();
             foreach (var table in Libmsi.Query(module, "SELECT `Name` FROM `_Tables`").Select(row => row[0]).Where(tables.Contains))
             {
@@ -104,9 +103,10 @@ namespace MsmMergeEngine
                 foreach (var row in Libmsi.Query(module, "SELECT `" + string.Join("`, `", keys) + "` FROM `" + table + "`"))
                 {
                     var ours = Libmsi.Query(database, "SELECT *" + where, row);
-                    if (ours.Count == 0 || ours[0].SequenceEqual(Libmsi.Query(module, "SELECT *" + where, row)[0]))
+                    if (ours.Count == 0)
                         continue;
-                    errors.Add(new MsmError(table, row));
+                    if (!ours[0].SequenceEqual(Libmsi.Query(module, "SELECT *" + where, row)[0]))
+                        errors.Add(new MsmError(table, row));
                     if (copy == null)
                     {
                         copy = System.IO.Path.GetTempFileName();
@@ -116,7 +116,6 @@ namespace MsmMergeEngine
                     Libmsi.Query(merged, "DELETE" + where, row);
                 }
             }
-            return merged;
         }
 
         /// <summary>Writes the module's cabinet stream (MergeModule.CABinet) to a file.</summary>

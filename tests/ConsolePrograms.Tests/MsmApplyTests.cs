@@ -65,8 +65,12 @@ namespace ConsolePrograms.Tests
         {
             var msi = Package("INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('ProgramFilesFolder', 'TARGETDIR', 'PFiles')");
             var msm = Module("INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('ProgramFilesFolder', 'TARGETDIR', '.')");
+            var copy = Path.Combine(folder, "copy.msi");
+            System.IO.File.Copy(msi, copy);
 
             Assert.Equal(0, Runner.Run(Exe, "-apply " + List(new[] { new XAttribute("msi", msi), new XAttribute("feature", "Main") }, msm), out var output));
+            // -apply writes nothing for a merge with warnings (the conflict): 007's Apply, as -apply calls it, answers so.
+            Assert.Equal(MsmApply.MsmApplyResult.OkWithWarnings, MsmApply.MsmApply.Apply(copy, msm, "Main", "TARGETDIR"));
 
             var directories = Export(msi, "Directory");
             Assert.Contains("ProgramFilesFolder\tTARGETDIR\tPFiles", directories);
