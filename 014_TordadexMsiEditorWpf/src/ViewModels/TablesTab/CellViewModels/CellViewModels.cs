@@ -90,6 +90,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels
 
         private void SetValue(object value, bool record)
         {
+            // The formula bar (GridTopEditingControl) first sets a bare object into an empty cell, then the typed text: the placeholder is not a value.
+            if (value != null && value.GetType() == typeof(object))
+                return;
             var old = Row[ColumnInfo.ColumnName];
             if (IsRemoved)
                 return;
