@@ -4,7 +4,10 @@ using CommonServiceLocator;
 using System;
 using System.Reflection;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using Tordadex.MsiEditor.Wpf.ViewModels.Tabs;
 using VALVINEX.Common.UI.TreeListSupport;
 
 
@@ -88,6 +91,28 @@ namespace Tordadex.MsiEditor.Wpf.Views
 
         
         #endregion Command Bindings
+
+        /// <summary>
+        /// A chosen tab is handed to the open package's SelectedTab (the registry tab's gate runs there). When the gate
+        /// stops, the tab control goes back to the tab the package shows and the failure goes on as other gated jobs' do
+        /// (a binding would swallow it and leave the registry tab shown).
+        /// </summary>
+        private void Tabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var tabs = (TabControl)sender;
+            var view = (DataContext as MainWindowViewModel)?.CurrentView;
+            if (e.OriginalSource != tabs || view == null || !(tabs.SelectedItem is IMainTabItemViewModel chosen) || chosen == view.SelectedTab)
+                return;
+            try
+            {
+                view.SelectedTab = chosen;
+            }
+            finally
+            {
+                if (tabs.SelectedItem != view.SelectedTab)
+                    tabs.SetCurrentValue(Selector.SelectedItemProperty, view.SelectedTab);
+            }
+        }
         private async void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // With no main view model the window closes without asking.
