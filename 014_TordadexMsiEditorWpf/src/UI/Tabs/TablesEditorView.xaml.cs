@@ -50,8 +50,36 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
 
             // The formula bar edits the grid's current cell; a key pressed in a cell's editor goes to the editor first.
             TableGrid.View.DataGrid.CurrentCellChanged += (s, e) => FormulaBar.CurentCell = CurrentCellViewModel();
-            TableGrid.View.DataGrid.PreviewKeyDown += (s, e) => (e.OriginalSource as DependencyObject)?.FindAncestor<GridCellControl>()?.ProcessKeyEvent(e);
+            TableGrid.View.DataGrid.PreviewKeyDown += (s, e) => PassKeyToEditor(e);
             CoreHelper.EventAggregator.GetEvent<EditingFormulaBarFinishedEvent>().Subscribe(GoToCell, Microsoft.Practices.Prism.PubSubEvents.ThreadOption.UIThread);
+        }
+
+        /// <summary>
+        /// Hands a key pressed in a cell's editor to the editor (ProcessKeyEvent), as DevExpress's grid does. Plain Escape first
+        /// drops the editor's pending value, whatever the editor, so that the grid ending the edit commits nothing. An editor
+        /// that hands the key on raises it anew on its text box (from where it goes on to the grid): the pressed key is then
+        /// handled, so that it does not act twice.
+        /// </summary>
+        private static void PassKeyToEditor(KeyEventArgs e)
+        {
+            var editor = (e.OriginalSource as DependencyObject)?.FindAncestor<GridCellControl>();
+            if (editor == null)
+                return;
+            if (e.Key == Key.Escape && e.KeyboardDevice.Modifiers == ModifierKeys.None)
+                editor.CurrentValue = editor.Value;
+            var handedOn = false;
+            KeyEventHandler seen = (o, a) => handedOn |= a != e;
+            editor.AddHandler(Keyboard.KeyDownEvent, seen, true);
+            try
+            {
+                editor.ProcessKeyEvent(e);
+            }
+            finally
+            {
+                editor.RemoveHandler(Keyboard.KeyDownEvent, seen);
+            }
+
+            e.Handled |= handedOn;
         }
 
         /// <summary>The cell of the current row and column, as the formula bar edits it (none without a row).</summary>

@@ -190,15 +190,6 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             // The enclosing grid receives the focus move after a plain Escape or Return.
             GridControl grid = VisualHelper.FindAncestor<GridControl>(textEdit);
 
-            // Plain Escape drops the pending value by resetting CurrentValue to the committed Value
-            // before the key goes on (to the grid, which may end the edit at once), whatever the
-            // editor; Escape with a modifier only reaches the text box.
-            bool escape = keyEventArgs.Key == Key.Escape && keyEventArgs.KeyboardDevice.Modifiers == ModifierKeys.None;
-            if (escape)
-            {
-                CurrentValue = Value;
-            }
-
             // textBox is only set by OnLoadedInsideGrid when the editor core is a TextBox;
             // otherwise no key is forwarded.
             if (this.textBox == null)
@@ -215,14 +206,15 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             }
 
             // Re-raises the key as a new KeyDown on the inner text box, with the primary keyboard
-            // and timestamp 0, so the text box handles it as if typed there; the original key is
-            // then handled, so that it does not act twice.
+            // and timestamp 0, so the text box handles it as if typed there.
             this.textBox.RaiseEvent(new KeyEventArgs(Keyboard.PrimaryDevice, source, 0, keyEventArgs.Key)
                 { RoutedEvent = Keyboard.KeyDownEvent });
-            keyEventArgs.Handled = true;
 
-            if (escape)
+            // Plain Escape drops the pending text by resetting CurrentValue to the committed Value
+            // before leaving the cell; Escape with a modifier only reaches the text box.
+            if (keyEventArgs.Key == Key.Escape && keyEventArgs.KeyboardDevice.Modifiers == ModifierKeys.None)
             {
+                CurrentValue = Value;
                 grid.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
             }
             else
