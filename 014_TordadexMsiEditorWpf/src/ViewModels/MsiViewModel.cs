@@ -37,6 +37,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
             ImportFilesCommand = Gate(EditorLaunchTargets.ImportFiles_FeatureComponentTab);
             ImportRegFilesCommand = Gate(EditorLaunchTargets.ImportRegFiles_FeatureComponentTab);
             CreateFileRowCommand = Gate(EditorLaunchTargets.CreateRow_FilTab);
+            AddShortcutCommand = Gate(EditorLaunchTargets.AddShortcut_ShortcutTab);
+            AddUrlShortcutCommand = Gate(EditorLaunchTargets.AddUrlShortcut_ShortcutTab);
+            ImportShortcutCommand = Gate(EditorLaunchTargets.ImportShortcut_ShortcutTab);
         }
 
         // The jobs below run through the integrity gate (024's EditorLaunchTargets), whose stored code does them.
@@ -44,6 +47,9 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         public ICommand ImportFilesCommand { get; }
         public ICommand ImportRegFilesCommand { get; }
         public ICommand CreateFileRowCommand { get; }
+        public ICommand AddShortcutCommand { get; }
+        public ICommand AddUrlShortcutCommand { get; }
+        public ICommand ImportShortcutCommand { get; }
 
         private ICommand Gate(EditorLaunchTargets target)
         {

@@ -7,7 +7,6 @@ using Tordadex.MsiEditor.Constants.Enums;
 using Tordadex.MsiEditor.MsiDataModel;
 using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
 using VALVINEX.Common.UI.Core;
-using VALVINEX.Common.Utils.IntegrityCheckSupport;
 
 namespace Tordadex.MsiEditor.Wpf.ViewModels
 {
@@ -63,8 +62,8 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Tabs.ShortcutTab
 
     /// <summary>
     /// The shortcuts tab: the Shortcut rows and the internet shortcuts (the URL rows of .url files in IniFile), whose
-    /// details ShortcutViewConverter and MvcUrlShortcutItem build. Adding and importing shortcuts go through the
-    /// integrity gate (EditorLaunchTargets.AddShortcut_ShortcutTab, AddUrlShortcut_ShortcutTab, ImportShortcut_ShortcutTab).
+    /// details ShortcutViewConverter and MvcUrlShortcutItem build. Adding and importing shortcuts are the package's commands
+    /// through the integrity gate (EditorLaunchTargets.AddShortcut_ShortcutTab, AddUrlShortcut_ShortcutTab, ImportShortcut_ShortcutTab).
     /// </summary>
     public class ShortcutTabViewModel : ViewModelBase, IMainTabItemViewModel
     {
@@ -74,9 +73,6 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Tabs.ShortcutTab
         public ShortcutTabViewModel(MsiViewModel owner)
         {
             this.owner = owner;
-            AddShortcutCommand = Gate(EditorLaunchTargets.AddShortcut_ShortcutTab);
-            AddUrlShortcutCommand = Gate(EditorLaunchTargets.AddUrlShortcut_ShortcutTab);
-            ImportShortcutCommand = Gate(EditorLaunchTargets.ImportShortcut_ShortcutTab);
             Refresh();
         }
 
@@ -86,11 +82,11 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Tabs.ShortcutTab
 
         public Msi Msi => owner.Msi;
 
-        public ICommand AddShortcutCommand { get; }
+        public ICommand AddShortcutCommand => owner.AddShortcutCommand;
 
-        public ICommand AddUrlShortcutCommand { get; }
+        public ICommand AddUrlShortcutCommand => owner.AddUrlShortcutCommand;
 
-        public ICommand ImportShortcutCommand { get; }
+        public ICommand ImportShortcutCommand => owner.ImportShortcutCommand;
 
         public ObservableCollection<ShortcutListItemViewModel> Shortcuts { get; } = new ObservableCollection<ShortcutListItemViewModel>();
 
@@ -115,11 +111,6 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Tabs.ShortcutTab
         private IEnumerable<MsiRow> Rows(string tableName)
         {
             return Msi.Tables.Contains(tableName) ? Msi.Tables[tableName].Rows.Where(r => r.RowState != MsiRowState.Deleted) : Enumerable.Empty<MsiRow>();
-        }
-
-        private ICommand Gate(EditorLaunchTargets target)
-        {
-            return new Command(o => IntegrityCheckerLauncher.InvokeEditorStoredCode(target, this, new[] { o }), o => !Msi.IsReadOnlyMode);
         }
     }
 
