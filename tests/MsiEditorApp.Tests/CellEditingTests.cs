@@ -1,5 +1,3 @@
-// The editor keeps one main window's state in statics (recent files, the open package's lookups): its tests run one at a time.
-
 namespace MsiEditorApp.Tests
 {
     using System;

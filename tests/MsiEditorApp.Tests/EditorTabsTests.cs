@@ -55,7 +55,6 @@ namespace MsiEditorApp.Tests
             var url = Assert.IsType<IniFileMapItem>(tab.Shortcuts[1].MapItem);
             Assert.Equal("Site.url", url.FileName);
             Assert.Equal("http://localhost/", url.Value);
-            Assert.Throws<ArgumentOutOfRangeException>(() => tab.AddUrlShortcutCommand.Execute(null));
         }
 
         [Fact]

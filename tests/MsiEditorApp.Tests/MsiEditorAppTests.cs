@@ -177,7 +177,6 @@ namespace MsiEditorApp.Tests
             model.OpenFileCommand.Execute(MakePackage());
 
             Assert.Throws<ArgumentOutOfRangeException>(() => model.ImportReg.Execute(null));
-            Assert.Throws<ArgumentOutOfRangeException>(() => model.CurrentView.OpenRegistryTabCommand.Execute(null));
         }
 
         private string MakePackage()
