@@ -124,6 +124,7 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
                     ReadOnly = viewModel.Columns[i].IsReadOnly || viewModel.Columns[i].IsInfoColumn
                 };
                 column.DataGridColumn.SortMemberPath = $"Cells[{i}].Value";
+                column.DataGridColumn.ClipboardContentBinding = new System.Windows.Data.Binding($"Cells[{i}].Value");
                 TableGrid.Columns.Add(column);
                 columnsManager.SetColumnWidth(column, viewModel.Columns[i], viewModel.Columns[i].ColumnName, viewModel.CurrentTable.TableName);
             }
