@@ -115,15 +115,18 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels
 
         /// <summary>
         /// Checks the new value by the column's soft-validation rule, as the first commit's CellControl does: a failed
-        /// check with a message marks the cell, a passed one clears the mark; rows being added and null cells are not checked.
+        /// check with a message marks the cell, another check clears the mark but in a row being added; a null cell
+        /// (CellControl's "&lt;null&gt;") is not checked, its mark is left as it is.
         /// </summary>
         private void SoftValidate()
         {
             var text = Row[ColumnInfo.ColumnName]?.ToString();
-            if (Row.RowState == MsiRowState.Added || text == null || GeneralContext.SoftValidationConfig == null || Row.Table?.Msi == null)
+            if (text == MsiNull.Text || GeneralContext.SoftValidationConfig == null || Row.Table?.Msi == null)
                 return;
             string msg;
             var failed = !GeneralContext.SoftValidationConfig.Validate(Row.Table, ColumnInfo.Column, text, ColumnInfo.Column.SoftValidationColumnType, out msg, Row.Table.Msi) && !string.IsNullOrEmpty(msg);
+            if (!failed && Row.RowState == MsiRowState.Added)
+                return;
             Row.SetSoftValidationError(ColumnInfo.ColumnName, failed);
             Cell.SoftValidationResult = msg;
         }
