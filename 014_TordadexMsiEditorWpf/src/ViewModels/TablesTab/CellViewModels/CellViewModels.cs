@@ -66,7 +66,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels
         /// <summary>The value the cell had when the view model was made (shown in the tool tip of a changed cell).</summary>
         public object OldValue { get; private set; }
 
-        public object OldValueForToolTip => OldValue ?? string.Empty;
+        public object OldValueForToolTip => OldValue;
 
         public object Value
         {
