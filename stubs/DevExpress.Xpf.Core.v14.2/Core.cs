@@ -220,7 +220,7 @@ namespace DevExpress.Xpf.Editors
     {
         public static readonly DependencyProperty ItemsSourceProperty = DependencyProperty.Register(
             "ItemsSource", typeof(System.Collections.IEnumerable), typeof(ComboBoxEdit),
-            new PropertyMetadata((d, e) => ((ComboBoxEdit)d).ComboBox.ItemsSource = (System.Collections.IEnumerable)e.NewValue));
+            new PropertyMetadata((d, e) => { ((ComboBoxEdit)d).ComboBox.ItemsSource = (System.Collections.IEnumerable)e.NewValue; ((ComboBoxEdit)d).SelectValueItem(); }));
 
         public ComboBoxEdit()
             : base(new ComboBox { IsEditable = true })
@@ -256,6 +256,38 @@ namespace DevExpress.Xpf.Editors
         }
 
         protected override object PendingValue => (string.IsNullOrEmpty(ValueMember) ? ComboBox.SelectedItem : ComboBox.SelectedValue) ?? ComboBox.Text;
+
+        protected override void OnEditValueChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnEditValueChanged(e);
+            SelectValueItem();
+        }
+
+        /// <summary>
+        /// With a ValueMember, the item that holds the edit value is the chosen one, as in DevExpress; the two are compared
+        /// as text, so that a number (an int column's 2) finds its item (the value "2").
+        /// </summary>
+        private void SelectValueItem()
+        {
+            var text = EditValue?.ToString();
+            if (string.IsNullOrEmpty(ValueMember) || ItemsSource == null || text == null)
+            {
+                return;
+            }
+
+            foreach (var item in ItemsSource)
+            {
+                if (item != null && System.ComponentModel.TypeDescriptor.GetProperties(item)[ValueMember]?.GetValue(item)?.ToString() == text)
+                {
+                    if (ComboBox.SelectedItem != item)
+                    {
+                        ComboBox.SelectedItem = item;
+                    }
+
+                    return;
+                }
+            }
+        }
 
         public override void SelectAll()
         {
