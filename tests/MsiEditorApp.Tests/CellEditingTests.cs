@@ -1,7 +1,6 @@
 namespace MsiEditorApp.Tests
 {
     using System;
-    using System.Diagnostics;
     using System.IO;
     using System.Linq;
     using Tordadex.MsiEditor.Wpf.ViewModels;
@@ -95,17 +94,10 @@ namespace MsiEditorApp.Tests
 
         private string MakePackage()
         {
-            File.WriteAllText(Path.Combine(folder, "Directory.idt"), "Directory\tDirectory_Parent\tDefaultDir\r\ns72\tS72\tl255\r\nDirectory\tDirectory\r\nTARGETDIR\t\tSourceDir\r\nINSTALLDIR\tTARGETDIR\tApp\r\n");
-            File.WriteAllText(Path.Combine(folder, "Binary.idt"), "Name\tData\r\ns72\tv0\r\nBinary\tName\r\nLogo\tLogo.bin\r\n");
             File.WriteAllText(Path.Combine(folder, "Binary", "Logo.bin"), "stored data");
-            var start = new ProcessStartInfo("msibuild", "test.msi -i Directory.idt Binary.idt") { WorkingDirectory = folder, UseShellExecute = false };
-            using (var process = Process.Start(start))
-            {
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-            }
-
-            return Path.Combine(folder, "test.msi");
+            return MsiEditorAppTests.MakePackage(folder,
+                ("Directory", "Directory\tDirectory_Parent\tDefaultDir\r\ns72\tS72\tl255\r\nDirectory\tDirectory\r\nTARGETDIR\t\tSourceDir\r\nINSTALLDIR\tTARGETDIR\tApp\r\n"),
+                ("Binary", "Name\tData\r\ns72\tv0\r\nBinary\tName\r\nLogo\tLogo.bin\r\n"));
         }
     }
 }

@@ -4,7 +4,6 @@
 namespace MsiEditorApp.Tests
 {
     using System;
-    using System.Diagnostics;
     using System.IO;
     using System.Linq;
     using Tordadex.MsiEditor.MsiDataModel.Lookup.LookupMaps;
@@ -80,26 +79,14 @@ namespace MsiEditorApp.Tests
 
         private string MakePackage()
         {
-            Write("Property", "Property\tValue\r\ns72\tl0\r\nProperty\tProperty\r\nProductName\tDemo\r\nManufacturer\tAcme\r\n");
-            Write("Shortcut", "Shortcut\tDirectory_\tName\tComponent_\tTarget\r\ns72\ts72\tl128\ts72\ts72\r\nShortcut\tShortcut\r\n" +
-                              "AppLnk\tProgramMenuFolder\tAPP~1|App\tMain\t[#app.exe]\r\n");
-            Write("IniFile", "IniFile\tFileName\tDirProperty\tSection\tKey\tValue\tAction\tComponent_\r\ns72\tl255\tS72\tl96\tl128\tl255\ti2\ts72\r\nIniFile\tIniFile\r\n" +
-                             "SiteUrl\tSite.url\tDesktopFolder\tInternetShortcut\tURL\thttp://localhost/\t0\tMain\r\n" +
-                             "SiteIcon\tSite.url\tDesktopFolder\tInternetShortcut\tIconIndex\t0\t0\tMain\r\n" +
-                             "Settings\tapp.ini\tINSTALLDIR\tMain\tURL\tnone\t0\tMain\r\n");
-            var start = new ProcessStartInfo("msibuild", "test.msi -i Property.idt Shortcut.idt IniFile.idt") { WorkingDirectory = folder, UseShellExecute = false };
-            using (var process = Process.Start(start))
-            {
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-            }
-
-            return Path.Combine(folder, "test.msi");
-        }
-
-        private void Write(string table, string idt)
-        {
-            File.WriteAllText(Path.Combine(folder, table + ".idt"), idt);
+            return MsiEditorAppTests.MakePackage(folder,
+                ("Property", "Property\tValue\r\ns72\tl0\r\nProperty\tProperty\r\nProductName\tDemo\r\nManufacturer\tAcme\r\n"),
+                ("Shortcut", "Shortcut\tDirectory_\tName\tComponent_\tTarget\r\ns72\ts72\tl128\ts72\ts72\r\nShortcut\tShortcut\r\n" +
+                             "AppLnk\tProgramMenuFolder\tAPP~1|App\tMain\t[#app.exe]\r\n"),
+                ("IniFile", "IniFile\tFileName\tDirProperty\tSection\tKey\tValue\tAction\tComponent_\r\ns72\tl255\tS72\tl96\tl128\tl255\ti2\ts72\r\nIniFile\tIniFile\r\n" +
+                            "SiteUrl\tSite.url\tDesktopFolder\tInternetShortcut\tURL\thttp://localhost/\t0\tMain\r\n" +
+                            "SiteIcon\tSite.url\tDesktopFolder\tInternetShortcut\tIconIndex\t0\t0\tMain\r\n" +
+                            "Settings\tapp.ini\tINSTALLDIR\tMain\tURL\tnone\t0\tMain\r\n"));
         }
     }
 }

@@ -181,14 +181,22 @@ namespace MsiEditorApp.Tests
 
         private string MakePackage()
         {
-            Write("Directory", "Directory\tDirectory_Parent\tDefaultDir\r\ns72\tS72\tl255\r\nDirectory\tDirectory\r\nTARGETDIR\t\tSourceDir\r\nINSTALLDIR\tTARGETDIR\tApp\r\n");
-            Write("Property", "Property\tValue\r\ns72\tl0\r\nProperty\tProperty\r\nProductName\tDemo\r\nManufacturer\tAcme\r\n");
-            Write("Component", "Component\tComponentId\tDirectory_\tAttributes\tCondition\tKeyPath\r\ns72\tS38\ts72\ti2\tS255\tS72\r\nComponent\tComponent\r\n" +
-                               "Main\t{0F1E2D3C-4B5A-6978-8796-A5B4C3D2E1F0}\tINSTALLDIR\t0\t\t\r\n");
-            Write("Feature", "Feature\tFeature_Parent\tTitle\tDescription\tDisplay\tLevel\tDirectory_\tAttributes\r\ns38\tS38\tL64\tL255\tI2\ti2\tS72\ti2\r\nFeature\tFeature\r\n" +
-                             "Tools\tComplete\tTools\t\t2\t1\t\t0\r\nComplete\t\tApp\t\t1\t1\tINSTALLDIR\t0\r\n");
-            Write("FeatureComponents", "Feature_\tComponent_\r\ns38\ts72\r\nFeatureComponents\tFeature_\tComponent_\r\nTools\tMain\r\n");
-            var start = new ProcessStartInfo("msibuild", "test.msi -i Directory.idt Property.idt Component.idt Feature.idt FeatureComponents.idt")
+            return MakePackage(folder,
+                ("Directory", "Directory\tDirectory_Parent\tDefaultDir\r\ns72\tS72\tl255\r\nDirectory\tDirectory\r\nTARGETDIR\t\tSourceDir\r\nINSTALLDIR\tTARGETDIR\tApp\r\n"),
+                ("Property", "Property\tValue\r\ns72\tl0\r\nProperty\tProperty\r\nProductName\tDemo\r\nManufacturer\tAcme\r\n"),
+                ("Component", "Component\tComponentId\tDirectory_\tAttributes\tCondition\tKeyPath\r\ns72\tS38\ts72\ti2\tS255\tS72\r\nComponent\tComponent\r\n" +
+                              "Main\t{0F1E2D3C-4B5A-6978-8796-A5B4C3D2E1F0}\tINSTALLDIR\t0\t\t\r\n"),
+                ("Feature", "Feature\tFeature_Parent\tTitle\tDescription\tDisplay\tLevel\tDirectory_\tAttributes\r\ns38\tS38\tL64\tL255\tI2\ti2\tS72\ti2\r\nFeature\tFeature\r\n" +
+                            "Tools\tComplete\tTools\t\t2\t1\t\t0\r\nComplete\t\tApp\t\t1\t1\tINSTALLDIR\t0\r\n"),
+                ("FeatureComponents", "Feature_\tComponent_\r\ns38\ts72\r\nFeatureComponents\tFeature_\tComponent_\r\nTools\tMain\r\n"));
+        }
+
+        /// <summary>Builds folder/test.msi with msitools' msibuild from the tables' .idt texts.</summary>
+        internal static string MakePackage(string folder, params (string Table, string Idt)[] tables)
+        {
+            foreach (var table in tables)
+                File.WriteAllText(Path.Combine(folder, table.Table + ".idt"), table.Idt);
+            var start = new ProcessStartInfo("msibuild", "test.msi -i " + string.Join(" ", tables.Select(table => table.Table + ".idt")))
                 { WorkingDirectory = folder, UseShellExecute = false };
             using (var process = Process.Start(start))
             {
@@ -197,11 +205,6 @@ namespace MsiEditorApp.Tests
             }
 
             return Path.Combine(folder, "test.msi");
-        }
-
-        private void Write(string table, string idt)
-        {
-            File.WriteAllText(Path.Combine(folder, table + ".idt"), idt);
         }
     }
 }
