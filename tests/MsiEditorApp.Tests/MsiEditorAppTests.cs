@@ -83,6 +83,33 @@ namespace MsiEditorApp.Tests
         }
 
         [Fact]
+        public void SaveAfterAFailedSaveWritesEachAddedRowOnce()
+        {
+            var model = new MainWindowViewModel();
+            var path = MakePackage();
+            model.OpenFileCommand.Execute(path);
+            var tables = model.CurrentView.TablesEditorViewModel;
+            tables.CurrentTable = tables.Tables.First(t => t.TableName == "Property");
+            tables.AddRowCommand.Execute(null);
+            var value = tables.Rows.Last().Cells.Single(c => c.ColumnInfo.ColumnName == "Value");
+            tables.CurrentTable = tables.Tables.First(t => t.TableName == "Directory");
+            tables.AddRowCommand.Execute(null);
+            tables.Rows.Last().Cells.Single(c => c.ColumnInfo.ColumnName == "DefaultDir").Value = "Data";
+
+            // The window shows this failure in its message box (WPF, which doesn't load here).
+            Assert.Throws<IOException>(() => model.CurrentView.Msi.Save());
+            value.Value = "1";
+            model.SaveMsi().Wait();
+            Assert.False(model.CanSaveMsi(true));
+            model.CurrentView.Msi.Dispose();
+            using (var msi = Msi.Open(path, true))
+            {
+                Assert.Equal("Data", msi.Tables["Directory"].Rows.GetByKeys("NewDirectory")["DefaultDir"]);
+                Assert.Equal("1", msi.Tables["Property"].Rows.GetByKeys("NewProperty")["Value"]);
+            }
+        }
+
+        [Fact]
         public void KeyTakenByAnotherRowIsRefusedDeleteAndAddAreUndone()
         {
             var model = new MainWindowViewModel();

@@ -159,8 +159,19 @@ namespace Tordadex.MsiEditor.MsiDataModel
                 throw new InvalidOperationException("The package is open read-only.");
             }
 
-            WriteChanges(database);
-            database.Commit();
+            try
+            {
+                WriteChanges(database);
+                database.Commit();
+            }
+            catch
+            {
+                // What was written before the failure is dropped (opened again uncommitted); the changes stay pending for the next save.
+                database.Dispose();
+                database = new MsiDatabase(workingPath, false);
+                throw;
+            }
+
             if (TransformPath != null)
             {
                 using (var original = new MsiDatabase(FilePath, true))
@@ -314,7 +325,6 @@ namespace Tordadex.MsiEditor.MsiDataModel
                     target.Execute("CREATE TABLE `" + table.TableName + "` (" +
                         string.Join(", ", table.Columns.Select(c => "`" + c.ColumnName + "` " + c.ColumnInfo.SqlType)) +
                         " PRIMARY KEY " + string.Join(", ", table.KeyColumns.Select(c => "`" + c.ColumnName + "`")) + ")");
-                    table.IsNew = false;
                 }
 
                 string where = " WHERE " + string.Join(" AND ", table.KeyColumns.Select(c => "`" + c.ColumnName + "` = ?"));

@@ -208,6 +208,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
                 row.AcceptChanges();
             }
 
+            IsNew = false;
             State = MsiTableState.Unchanged;
         }
 
