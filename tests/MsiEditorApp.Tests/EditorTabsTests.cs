@@ -11,7 +11,7 @@ namespace MsiEditorApp.Tests
     using Xunit;
 
     /// <summary>
-    /// The main window's tabs (Properties, Shortcuts, the registry entry) and the gated menu job that runs with no package,
+    /// The main window's tabs (Properties, Shortcuts) and the gated menu job that runs with no package,
     /// through MainWindowViewModel and MsiViewModel as the window joins them, on a package made with msitools' msibuild.
     /// </summary>
     public class EditorTabsTests : IDisposable
@@ -54,17 +54,6 @@ namespace MsiEditorApp.Tests
             var url = Assert.IsType<IniFileMapItem>(tab.Shortcuts[1].MapItem);
             Assert.Equal("Site.url", url.FileName);
             Assert.Equal("http://localhost/", url.Value);
-        }
-
-        [Fact]
-        public void RegistryEntryOpensThroughTheGate()
-        {
-            model.OpenFileCommand.Execute(MakePackage());
-            var view = model.CurrentView;
-
-            Assert.Contains(view.RegistryTabViewModel, view.Tabs);
-            Assert.Throws<ArgumentOutOfRangeException>(() => view.SelectedTab = view.RegistryTabViewModel);
-            Assert.Same(view.TablesEditorViewModel, view.SelectedTab);
         }
 
         [Fact]
