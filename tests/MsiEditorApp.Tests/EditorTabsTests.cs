@@ -57,6 +57,21 @@ namespace MsiEditorApp.Tests
         }
 
         [Fact]
+        public void PropertiesTabFollowsRowsAddedAndDeletedInTheTablesTab()
+        {
+            model.OpenFileCommand.Execute(MakePackage());
+            var tables = model.CurrentView.TablesEditorViewModel;
+            tables.CurrentTable = tables.Tables.First(t => t.TableName == "Property");
+            var properties = model.CurrentView.PropertyTabViewModel.Properties;
+
+            tables.AddRowCommand.Execute(null);
+            Assert.Equal(new[] { "ProductName", "Manufacturer", "NewProperty" }, properties.Select(p => p.MapItemId));
+            tables.SelectedRow = tables.Rows.Single(r => r.Row["Property"].Equals("Manufacturer"));
+            tables.DeleteRowCommand.Execute(null);
+            Assert.Equal(new[] { "ProductName", "NewProperty" }, properties.Select(p => p.MapItemId));
+        }
+
+        [Fact]
         public void GeneratePackageDocumentRunsAsTheMenuEnablesIt()
         {
             Assert.True(model.GeneratePackageDocumentCommand.CanExecute(null));

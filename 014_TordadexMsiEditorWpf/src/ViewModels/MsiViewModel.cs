@@ -94,7 +94,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
         public string Title => System.IO.Path.GetFileName(Msi.FilePath) +
                                (Msi.TransformPath == null ? string.Empty : " + " + System.IO.Path.GetFileName(Msi.TransformPath));
 
-        /// <summary>After undo/redo or a save the tabs show the rows anew.</summary>
+        /// <summary>After a row is added or deleted, undo/redo or a save the tabs show the rows anew.</summary>
         public void Refresh()
         {
             TablesEditorViewModel.Refresh();

@@ -40,7 +40,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab
             this.owner = owner;
             SelectValidationResultSourceCommand = new Command(o => SelectedRow = Rows.FirstOrDefault(r => r == o || r.Row == o));
             DeleteRowCommand = new Command(o => DeleteRow(SelectedRow), o => SelectedRow != null && !owner.Msi.IsReadOnlyMode);
-            AddRowCommand = new Command(o => { Helper.AddNewRowToTable(owner.Msi, CurrentTable.TableName); Refresh(); }, o => CurrentTable != null && !owner.Msi.IsReadOnlyMode);
+            AddRowCommand = new Command(o => { Helper.AddNewRowToTable(owner.Msi, CurrentTable.TableName); owner.Refresh(); }, o => CurrentTable != null && !owner.Msi.IsReadOnlyMode);
             CurrentTable = Tables.FirstOrDefault();
         }
 
@@ -119,7 +119,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab
             owner.UndoRedo.Add(
                 () => { if (wasAdded) table.AddRow(row.Row); else table.RestoreRow(row.Row); owner.Refresh(); },
                 () => { table.RemoveRow(row.Row); owner.Refresh(); });
-            Refresh();
+            owner.Refresh();
         }
     }
 }
