@@ -102,7 +102,10 @@ namespace Tordadex.MsiEditor.Wpf.Views
             var tabs = (TabControl)sender;
             var view = (DataContext as MainWindowViewModel)?.CurrentView;
             if (e.OriginalSource != tabs || view == null || !(tabs.SelectedItem is IMainTabItemViewModel chosen) || chosen == view.SelectedTab)
+            {
                 return;
+            }
+
             try
             {
                 view.SelectedTab = chosen;
@@ -110,9 +113,12 @@ namespace Tordadex.MsiEditor.Wpf.Views
             finally
             {
                 if (tabs.SelectedItem != view.SelectedTab)
+                {
                     tabs.SetCurrentValue(Selector.SelectedItemProperty, view.SelectedTab);
+                }
             }
         }
+
         private async void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // With no main view model the window closes without asking.

@@ -21,7 +21,7 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
     /// </summary>
     public partial class TablesEditorView : IMainTabItemControl
     {
-        private readonly Views.Tabs.Prototype.TablesEditorGridColumnsManager columnsManager = new Views.Tabs.Prototype.TablesEditorGridColumnsManager();
+        private readonly TablesEditorGridColumnsManager columnsManager = new TablesEditorGridColumnsManager();
 
         public TablesEditorView()
         {
