@@ -17,13 +17,13 @@ namespace MSIGeneratorWPF.UI.Files
 		}
 
 		/// <summary>
-		/// The item selected in the include tree is the one the commands and the context menu act on.
+		/// The item selected in either tree is the one the commands and the context menu act on.
 		/// </summary>
 		private void Tree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
 		{
 			var viewModel = DataContext as CreateMSIWrapper;
-			if (viewModel != null)
-				viewModel.SelectedItem = e.NewValue as TreeViewItemShortNew;
+			if (viewModel == null) return;
+			viewModel.SelectedItem = e.NewValue as TreeViewItemShortNew;
 		}
 
 		/// <summary>

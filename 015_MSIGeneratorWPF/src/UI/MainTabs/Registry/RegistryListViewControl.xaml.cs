@@ -80,14 +80,16 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
         }
 
         /// <summary>
-        /// The value selected in the list is the one the commands and the context menu act on.
+        /// The value selected in either list is the one the commands and the context menu act on.
         /// </summary>
         private void ListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (DataContext is CreateMSIWrapper createMSI)
+            var viewModel = DataContext as CreateMSIWrapper;
+            if (viewModel == null)
             {
-                createMSI.SelectedItem = ((ListView)sender).SelectedItem as TreeViewItemShortNew;
+                return;
             }
+            viewModel.SelectedItem = ((ListView)sender).SelectedItem as TreeViewItemShortNew;
         }
 
         /// <summary>
@@ -95,12 +97,14 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
         /// </summary>
         private void ListView_GotFocus(object sender, RoutedEventArgs e)
         {
-            if (DataContext is CreateMSIWrapper createMSI)
+            var viewModel = DataContext as CreateMSIWrapper;
+            if (viewModel == null)
             {
-                createMSI.CurrentTab = CreateMsiTabs.Registry;
-                createMSI.InclTreeViewIsFocused = sender == ListViewRegistryIncl;
-                createMSI.ExclTreeViewIsFocused = sender == ListViewRegistryExcl;
+                return;
             }
+            viewModel.CurrentTab = CreateMsiTabs.Registry;
+            viewModel.InclTreeViewIsFocused = sender == ListViewRegistryIncl;
+            viewModel.ExclTreeViewIsFocused = sender == ListViewRegistryExcl;
         }
 
         private void Item_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)

@@ -67,12 +67,13 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
 		}
 
 		/// <summary>
-		/// The item selected in the include tree is the one the commands and the context menu act on.
+		/// The item selected in either tree is the one the commands and the context menu act on.
 		/// </summary>
 		private void Tree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
 		{
-			if (DataContext is CreateMSIWrapper wrapper)
-				wrapper.SelectedItem = e.NewValue as TreeViewItemShortNew;
+			var viewModel = DataContext as CreateMSIWrapper;
+			if (viewModel == null) return;
+			viewModel.SelectedItem = e.NewValue as TreeViewItemShortNew;
 		}
 
 		/// <summary>
@@ -80,10 +81,11 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
 		/// </summary>
 		private void Tree_GotFocus(object sender, RoutedEventArgs e)
 		{
-			if (!(DataContext is CreateMSIWrapper wrapper)) return;
-			wrapper.CurrentTab = CreateMsiTabs.Registry;
-			wrapper.InclTreeViewIsFocused = sender == tvInclRegistry;
-			wrapper.ExclTreeViewIsFocused = sender == tvExclRegistry;
+			var viewModel = DataContext as CreateMSIWrapper;
+			if (viewModel == null) return;
+			viewModel.CurrentTab = CreateMsiTabs.Registry;
+			viewModel.InclTreeViewIsFocused = sender == tvInclRegistry;
+			viewModel.ExclTreeViewIsFocused = sender == tvExclRegistry;
 		}
 
 		#region ContextMenu code
