@@ -340,6 +340,19 @@ namespace MSIGeneratorWPF.BAL.DataModels
         }
 
         /// <summary>
+        /// Marks the items one side of the editor shows, created, modified or deleted ones that the
+        /// project includes (IsVisibleIncl) or excludes (IsVisibleExcl). Each side keeps its own
+        /// items, so an export takes the side its item is shown on.
+        /// </summary>
+        public static void SetVisibleItems(IEnumerable<TreeViewItemShortNew> items, bool isInclude)
+        {
+            foreach (var item in items)
+            {
+                item.TreeViewItemShortNewVisible(true, true, true, isInclude);
+            }
+        }
+
+        /// <summary>
         /// Sets the flag on the key, its values and, recursively, every sub-key. Values is iterated
         /// without a null check, so it must not be null, while SubKeys may be.
         /// </summary>

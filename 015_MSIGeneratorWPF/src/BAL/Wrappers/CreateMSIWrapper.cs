@@ -24,6 +24,7 @@ using MSIGeneratorWPF.BAL.Wrappers.ShortcutsTab;
 using MSIGeneratorWPF.Collections;
 using MSIGeneratorWPF.UI.Windows;
 using VALVINEX.Common.Logging;
+using VALVINEX.Common.RegistryFileParser.Abstraction.EnumDataType;
 using VALVINEX.Common.ThinAppBuilder.Project;
 using VALVINEX.Common.UI.Core;
 using VALVINEX.Common.Utils.IntegrityCheckSupport;
@@ -46,6 +47,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         private ListSortDirection lastSortDirection = ListSortDirection.Descending;
         private string lastSortBy;
         private bool msmCheckStarted;
+        private readonly Dictionary<HeaderType, Header> headersRegistry = RegistryHeaders();
 
         public CreateMSIWrapper()
         {
@@ -104,11 +106,17 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
         public DispatchedObservableCollection<TreeViewItemShortNew> FileTreeItems { get; private set; }
 
+        public DispatchedObservableCollection<TreeViewItemShortNew> FileTreeItemsExcl { get; private set; }
+
         public DispatchedObservableCollection<TreeViewItemShortNew> FileListItems { get; private set; }
 
         public DispatchedObservableCollection<TreeViewItemShortNew> RegistryTreeItems { get; private set; }
 
+        public DispatchedObservableCollection<TreeViewItemShortNew> RegistryTreeItemsExcl { get; private set; }
+
         public DispatchedObservableCollection<TreeViewItemShortNew> RegistryListItems { get; private set; }
+
+        public DispatchedObservableCollection<TreeViewItemShortNew> RegistryListItemsExcl { get; private set; }
 
         public TreeViewItemShortNew SelectedItem
         {
@@ -170,22 +178,58 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         public ManualResetEventSlim CheckForLicenseResetEventNewDesign { get; private set; }
 
         /// <summary>
-        /// The trees of the files and registry tabs, built again from the project.
+        /// The trees of the files and registry tabs, built again from the project: the include side's
+        /// items and the exclusion side's own items, each list filtered by its side.
         /// </summary>
         public void RefreshTrees()
         {
             FileTreeItems = CreateMsiViewModelHelper.GetFileTreeViewItemsFromModel(Context.DiffModel.LocalDrives.Drives);
+            FileTreeItemsExcl = CreateMsiViewModelHelper.GetFileTreeViewItemsFromModel(Context.DiffModel.LocalDrives.Drives);
             FileListItems = CreateMsiViewModelHelper.GetFileListViewItemsFromTree(FileTreeItems);
             RegistryTreeItems = CreateMsiViewModelHelper.GetRegistryTreeViewItemsFromModel(Context.DiffModel.Registry.RootKeys);
+            RegistryTreeItemsExcl = CreateMsiViewModelHelper.GetRegistryTreeViewItemsFromModel(Context.DiffModel.Registry.RootKeys);
             RegistryListItems = CreateMsiViewModelHelper.GetRegistryListViewItemsFromModel(RegistryTreeItems);
+            RegistryListItemsExcl = CreateMsiViewModelHelper.GetRegistryListViewItemsFromModel(RegistryTreeItemsExcl);
+            CollectionViewSource.GetDefaultView(RegistryListItems).Filter = CreateMsiWrapperHelper.GetFilterListViewRegistryIncl(headersRegistry);
+            CollectionViewSource.GetDefaultView(RegistryListItemsExcl).Filter = CreateMsiWrapperHelper.GetFilterListViewRegistryExcl(headersRegistry);
+            RefreshVisibility();
             OnPropertyChanged("FileTreeItems");
+            OnPropertyChanged("FileTreeItemsExcl");
             OnPropertyChanged("FileListItems");
             OnPropertyChanged("RegistryTreeItems");
+            OnPropertyChanged("RegistryTreeItemsExcl");
             OnPropertyChanged("RegistryListItems");
+            OnPropertyChanged("RegistryListItemsExcl");
         }
 
         /// <summary>
-        /// Sorts the registry list by the column (a second click on the same column reverses).
+        /// What each side shows, after the project is read and after each include or exclude.
+        /// </summary>
+        private void RefreshVisibility()
+        {
+            CreateMsiViewModelHelper.SetVisibleItems(FileTreeItems.Concat(RegistryTreeItems), true);
+            CreateMsiViewModelHelper.SetVisibleItems(FileTreeItemsExcl.Concat(RegistryTreeItemsExcl), false);
+            CollectionViewSource.GetDefaultView(RegistryListItems).Refresh();
+            CollectionViewSource.GetDefaultView(RegistryListItemsExcl).Refresh();
+        }
+
+        /// <summary>
+        /// The registry lists' column filters, with every value type shown on both sides.
+        /// </summary>
+        private static Dictionary<HeaderType, Header> RegistryHeaders()
+        {
+            var headers = CreateMsiWrapperHelper.CreateHeadersRegistry();
+            var type = headers[HeaderType.Type];
+            foreach (var name in Enum.GetNames(typeof(RegistryDataType)))
+            {
+                type.Filters.Add(new HeaderCheckBoxWrapper(type, "Incl") { IsChecked = true, Name = name, IsVisible = true });
+                type.FiltersExcl.Add(new HeaderCheckBoxWrapper(type, "Excl") { IsChecked = true, Name = name, IsVisible = true });
+            }
+            return headers;
+        }
+
+        /// <summary>
+        /// Sorts the registry lists by the column (a second click on the same column reverses).
         /// </summary>
         public void Sort(string sortBy, string headerType)
         {
@@ -193,10 +237,13 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 ? ListSortDirection.Descending
                 : ListSortDirection.Ascending;
             lastSortBy = sortBy;
-            ICollectionView view = CollectionViewSource.GetDefaultView(RegistryListItems);
-            view.SortDescriptions.Clear();
-            view.SortDescriptions.Add(new SortDescription(sortBy, lastSortDirection));
-            view.Refresh();
+            foreach (var items in new[] { RegistryListItems, RegistryListItemsExcl })
+            {
+                ICollectionView view = CollectionViewSource.GetDefaultView(items);
+                view.SortDescriptions.Clear();
+                view.SortDescriptions.Add(new SortDescription(sortBy, lastSortDirection));
+                view.Refresh();
+            }
         }
 
         /// <summary>
@@ -249,6 +296,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             SelectedItem.IsIncluded = incl;
             SelectedItem.SetInclOrExclForChild(incl);
             DiffFile.IsChanged = true;
+            RefreshVisibility();
         }
 
         private void Export(object args)
