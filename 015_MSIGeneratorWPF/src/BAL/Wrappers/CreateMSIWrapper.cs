@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -283,7 +284,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
         public ICommand CreateDriveCommand => new BaseCommand(CreateDrive);
 
-        public ICommand CreateFolderCommand => new BaseCommand(o => Pools.Show(FormName.CreateDirectoryForListView));
+        public ICommand CreateFolderCommand => new BaseCommand(CreateFolder);
 
         public ICommand ImportFolderCommand => new BaseCommand(ImportFolder);
 
@@ -321,6 +322,32 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 DiffFile.IsChanged = true;
                 RefreshTrees();
             }
+        }
+
+        /// <summary>
+        /// Adds a folder under the selected one, named in the folder dialog; the dialog's hint
+        /// refuses an empty name, a name the folder holds already and characters no name takes.
+        /// </summary>
+        private void CreateFolder(object args)
+        {
+            var directory = SelectedItem?.DiffFileNode as TDirectory;
+            if (directory == null)
+            {
+                return;
+            }
+            var taken = directory.SubDirectories.Select(d => d.Name).Concat(directory.Files.Select(f => f.Name)).Select(Regex.Escape);
+            var nameMask = new Regex(@"^(?!(?:" + string.Join("|", taken) + @")$)(?=.*\S)[^\\/:*?""<>|]+$", RegexOptions.IgnoreCase);
+            var dialog = new CreateDirectoryForListViewWrapper();
+            dialog.Initialize(null, new[] { directory.FullPath }, directory.FullPath, null, null, nameMask);
+            Pools.Wrappers[FormName.CreateDirectoryForListView] = dialog;
+            Pools.ShowDialog(FormName.CreateDirectoryForListView);
+            if (CreateDirectoryForListViewWrapper.Result != MessageBoxResult.OK)
+            {
+                return;
+            }
+            directory.AddDirectory(new TDirectory(dialog.Input));
+            DiffFile.IsChanged = true;
+            RefreshTrees();
         }
 
         private void ImportFiles(object args)
