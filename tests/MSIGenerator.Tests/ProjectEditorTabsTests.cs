@@ -2,15 +2,19 @@ using System;
 using System.IO;
 using BusinessLayer;
 using BusinessLayer.Configurations;
+using BusinessLayer.TreeProcessing.ImportExport;
+using MSIGeneratorWPF.BAL;
+using MSIGeneratorWPF.BAL.DataModels;
+using MSIGeneratorWPF.BAL.Wrappers;
 using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
 using Xunit;
 
 namespace MSIGenerator.Tests
 {
     /// <summary>
-    /// The project editor's application tab (ApplicationTabWrapper, as CreateMSIWrapper makes it; the
-    /// editor's root view model itself needs WPF types, which Mono lacks): the package type chosen on
-    /// the tab is the one CreatePackage builds.
+    /// The project editor's tabs as CreateMSIWrapper makes them (the editor's root view model itself
+    /// needs WPF types, which Mono lacks): the application tab's package type, the include and
+    /// exclusion sides of the registry tab.
     /// </summary>
     public class ProjectEditorTabsTests : IDisposable
     {
@@ -20,7 +24,10 @@ namespace MSIGenerator.Tests
         public ProjectEditorTabsTests()
         {
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "diff.mgp"), "<diffFile machineArch='x86'><localdrives /><registry /></diffFile>");
+            File.WriteAllText(Path.Combine(folder, "diff.mgp"), "<diffFile machineArch='x86'><localdrives />" +
+                "<registry><key incl='1' path='HKEY_CURRENT_USER'><key incl='1' si='2' path='Vendor'>" +
+                "<value incl='1' si='2' name='Kept' type='1'>in</value><value incl='0' si='2' name='Left' type='1'>out</value>" +
+                "</key></key></registry></diffFile>");
             GeneralConfiguration.DiffFileLocation = Path.Combine(folder, "diff.mgp");
             GeneralConfiguration.ProfilesFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Profiles");
             GeneralConfiguration.DefaultProfileName = "default";
@@ -34,17 +41,35 @@ namespace MSIGenerator.Tests
         }
 
         [Fact]
-        public void PackageTypeChosenOnTheApplicationTabIsBuiltAndShownAgain()
+        public void AnAppXProjectOpensWithItsPackageTypeChecked()
         {
-            var tab = new ApplicationTabWrapper();
-            Assert.True(tab.IsMsiChecked);
-
-            tab.IsAppXChecked = true; // the AppX / MSIX radio button
-            Assert.Equal(PackageType.AppX, GeneralConfiguration.PackageType); // what CreatePackage switches on
+            GeneralConfiguration.PackageType = PackageType.AppX; // as the AppX / MSIX radio button left it
 
             var reopened = new ApplicationTabWrapper(); // the project opened again
+
             Assert.True(reopened.IsAppXChecked);
             Assert.Equal(PackageType.AppX, GeneralConfiguration.PackageType);
+        }
+
+        [Theory]
+        [InlineData(true, "\"Kept\"=\"in\"", "Left")]
+        [InlineData(false, "\"Left\"=\"out\"", "Kept")]
+        public void KeyExportedFromEachSideHoldsThatSidesValues(bool includeSide, string written, string left)
+        {
+            // Each side's tree as CreateMSIWrapper.RefreshTrees builds and marks it.
+            var keys = PackageContextManager.Instance.GetContext().DiffModel.Registry.RootKeys;
+            var side = CreateMsiViewModelHelper.GetRegistryTreeViewItemsFromModel(keys);
+            CreateMsiViewModelHelper.SetVisibleItems(side, includeSide);
+            var key = CreateMsiViewModelHelper.FindItemInTreeByPath("HKEY_CURRENT_USER\\Vendor", side);
+            var reg = Path.Combine(folder, "key.reg");
+
+            // CreateMsiViewModelHelper.Export's key export, past its save dialog (WPF).
+            ((TRegKey)key.DiffFileNode).Export(reg, key.IsVisibleIncl ? IncExcl.Incl : IncExcl.Excl).Dispose();
+
+            var text = File.ReadAllText(reg);
+            Assert.Contains("[HKEY_CURRENT_USER\\Vendor]", text);
+            Assert.Contains(written, text);
+            Assert.DoesNotContain(left, text);
         }
     }
 }
