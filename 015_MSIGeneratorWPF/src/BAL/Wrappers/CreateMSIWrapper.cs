@@ -326,7 +326,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
         /// <summary>
         /// Adds a folder under the selected one, named in the folder dialog; the dialog's hint
-        /// refuses an empty name, a name the folder holds already and characters no name takes.
+        /// refuses an empty name or a name the folder holds already, its error characters no name takes.
         /// </summary>
         private void CreateFolder(object args)
         {
@@ -336,9 +336,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 return;
             }
             var taken = directory.SubDirectories.Select(d => d.Name).Concat(directory.Files.Select(f => f.Name)).Select(Regex.Escape);
-            var nameMask = new Regex(@"^(?!(?:" + string.Join("|", taken) + @")$)(?=.*\S)[^\\/:*?""<>|]+$", RegexOptions.IgnoreCase);
+            var nameMask = new Regex(@"^(?!(?:" + string.Join("|", taken) + @")$).*\S", RegexOptions.IgnoreCase);
             var dialog = new CreateDirectoryForListViewWrapper();
-            dialog.Initialize(null, new[] { directory.FullPath }, directory.FullPath, null, null, nameMask);
+            dialog.Initialize(null, new[] { directory.FullPath }, directory.FullPath, null, null, nameMask, new Regex(@"[\\/:*?""<>|]"));
             Pools.Wrappers[FormName.CreateDirectoryForListView] = dialog;
             Pools.ShowDialog(FormName.CreateDirectoryForListView);
             if (CreateDirectoryForListViewWrapper.Result != MessageBoxResult.OK)
