@@ -11,6 +11,7 @@ using BusinessLayer.Common;
 using BusinessLayer.Common.AppX;
 using BusinessLayer.Common.AppX.Manifest;
 using BusinessLayer.Common.BaseConverter;
+using BusinessLayer.Common.Utils;
 using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;
 using BusinessLayer.DiffModel.AppX;
@@ -244,6 +245,20 @@ namespace Builders.Tests
             {
                 Registry.CurrentUser.DeleteSubKeyTree(target);
             }
+        }
+
+        [Fact]
+        public void AddedAppXApplicationGetsTheTemplateTiles()
+        {
+            // As the AppX tab's Add application does for a captured executable (its path resolved through the capture).
+            var diff = MakeDiff();
+            var application = new AppxApplication("Tool");
+
+            string assets = application.InitAppLogos(diff, @"C:\Program Files\App\app.exe", diff.AppXProperties.AssetsFolder);
+
+            Assert.Equal(Path.Combine(diff.AppXProperties.AssetsFolder, "Tool"), assets);
+            Assert.All(new[] { TilesGenerator.AllApps44x44, TilesGenerator.StartScreenMedium150x150, TilesGenerator.PackageLogo50x50 },
+                tile => Assert.True(File.Exists(Path.Combine(assets, tile)), tile));
         }
     }
 }
