@@ -67,11 +67,12 @@ namespace MSIGeneratorWPF
         /// <summary>
         /// The forms whose view model their callers fill or read before (or without) the window:
         /// the message box (ShowMessage), the regular-expression list (the settings give it its
-        /// rules and type), the settings (the editor's exclusion lists, the exclusion list editor).
+        /// rules and type), the settings (the editor's exclusion lists, the exclusion list editor),
+        /// the profile settings (the merge-module check of the editor's open and of the builds).
         /// </summary>
         private static readonly HashSet<FormName> Held = new HashSet<FormName>
         {
-            FormName.Configuration, FormName.MsgBoxWPF, FormName.RegularExpressionList
+            FormName.Configuration, FormName.MsgBoxWPF, FormName.ProfileSettings, FormName.RegularExpressionList
         };
 
         /// <summary>
@@ -166,6 +167,12 @@ namespace MSIGeneratorWPF
                 if (Forms.ContainsKey(name))
                 {
                     return;
+                }
+                // The profile window opens on the profile the settings chose (or a new one), not on
+                // a view model held for the merge-module check.
+                if (name == FormName.ProfileSettings)
+                {
+                    wrapper = Pools.Wrappers[name] = WrapperFactories[name]();
                 }
 
                 Window window;

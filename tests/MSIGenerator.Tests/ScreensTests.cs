@@ -70,5 +70,47 @@ namespace MSIGenerator.Tests
             Assert.Contains("uninstall", File.ReadAllText(Path.Combine(profiles, "Added.profile")));
             Assert.Equal(new[] { "Added", "Copied", "default" }, settings.ConfigModel.Profiles.Select(profile => profile.Name).OrderBy(name => name));
         }
+
+        [Fact]
+        public void MergeModuleCheckListsThePoolModuleHoldingACapturedFile()
+        {
+            // A pool folder holding shared.msm (msibuild), which installs app.dll; a project that captured app.dll.
+            var pool = Path.Combine(profiles, "pool");
+            Directory.CreateDirectory(pool);
+            File.WriteAllText(Path.Combine(pool, "Directory.idt"), "Directory\tDirectory_Parent\tDefaultDir\r\ns72\tS72\tl255\r\nDirectory\tDirectory\r\nTARGETDIR\t\tSourceDir\r\n");
+            File.WriteAllText(Path.Combine(pool, "Component.idt"), "Component\tComponentId\tDirectory_\tAttributes\tCondition\tKeyPath\r\ns72\tS38\ts72\ti2\tS255\tS72\r\nComponent\tComponent\r\nShared\t\tTARGETDIR\t0\t\t\r\n");
+            File.WriteAllText(Path.Combine(pool, "File.idt"), "File\tComponent_\tFileName\tFileSize\tVersion\tLanguage\tAttributes\tSequence\r\ns72\ts72\tl255\ti4\tS72\tS20\tI2\ti2\r\nFile\tFile\r\napp.dll\tShared\tapp.dll\t7\t\t\t\t1\r\n");
+            var msibuild = new System.Diagnostics.ProcessStartInfo("msibuild", "shared.msm -i Directory.idt Component.idt File.idt -s Shared Vendor ;1033 " + Guid.NewGuid().ToString("B").ToUpper()) { WorkingDirectory = pool, UseShellExecute = false };
+            using (var process = System.Diagnostics.Process.Start(msibuild))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+            Directory.CreateDirectory(Path.Combine(profiles, "app", "files"));
+            File.WriteAllText(Path.Combine(profiles, "app", "files", "app.dll"), "library");
+            File.WriteAllText(Path.Combine(profiles, "app", "app.mgp"), "<diffFile machineArch='x86'><targetconfig><customdirs /></targetconfig><localdrives>" +
+                "<dir incl='1' si='3' id='c:' path='c:'><file incl='1' si='2' id='app.dll' name='app.dll' cp='.\\files\\app.dll' /></dir></localdrives></diffFile>");
+
+            // The profile window's Merge modules tab: the switch and the pool location, saved (the window's close needs WPF).
+            ProfileConfiguration.SetCurrentPropfile(null); // this test's default profile, not one an earlier test read
+            var profile = Assert.IsType<ProfileSettingsWrapper>(Pools.GetWrapper(FormName.ProfileSettings));
+            profile.PoolLocation.Location = pool;
+            profile.AddPoolLocationCommand.Execute(null);
+            profile.ScanForMsm = true;
+            Open(() => profile.SaveCommand.Execute(null));
+            Pools.Wrappers.Remove(FormName.ProfileSettings);
+
+            // The editor's open reads the view model the pool holds, read back with the profile. MsmChecker.FindMsm's steps
+            // over its enabled pool locations (its FoundMsmItem holds a WPF ListCollectionView, which Mono can't load):
+            var held = Assert.IsType<ProfileSettingsWrapper>(Pools.GetWrapper(FormName.ProfileSettings));
+            Assert.True(held.ScanForMsm);
+            var modules = new BusinessLayer.MsmPool.MsmPoolCollection(held.MsmPoolList.Where(item => item.IsEnabled).Select(item => item.Path).ToList(), null);
+            modules.Load();
+            GeneralConfiguration.DiffFileLocation = Path.Combine(profiles, "app", "app.mgp");
+
+            var found = new BusinessLayer.MsiMsmCompare().FindMsmItemsFromDiff(modules, System.Xml.Linq.XDocument.Load(GeneralConfiguration.DiffFileLocation));
+
+            Assert.Equal("shared.msm", Assert.Single(found).Name);
+        }
     }
 }

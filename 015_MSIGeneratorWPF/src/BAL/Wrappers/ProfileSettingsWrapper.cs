@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using BusinessLayer.Common;
 using BusinessLayer.Configurations;
 using MSIGeneratorWPF.BAL.DataModels;
+using MSIGeneratorWPF.BAL.Wrappers.Helpers;
 using MSIGeneratorWPF.Collections;
 using VALVINEX.Common.UI.Core;
 using ZetaLongPaths;
@@ -14,7 +15,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     /// <summary>
     /// View model of the profile settings window: the profile chosen in the settings (else the
     /// current one), a new one (the settings' IsAdd) or a copy of the chosen one under a new name
-    /// (IsCopy); its shortcut rules, and the merge-module checks of the builds.
+    /// (IsCopy); its shortcut rules, and the merge-module checks of the builds (ScanForMsm and the
+    /// pool locations, kept in the profile's file beside the settings ProfileConfiguration reads).
     /// </summary>
     public class ProfileSettingsWrapper : BasicWrapper
     {
@@ -43,6 +45,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             ProfileName = profile.Name;
             ShortcutRegExps.AddRange(profile.ShortcutRegExps
                 .Select(rule => new RegularExpression(RegExpType.Shortcuts, rule.Incl, rule.AppliedTo.ToString(), rule.RegExp, string.Empty)));
+            var saved = XDocument.Load(profile.Path).Root;
+            ScanForMsm = (bool?)saved.Element(nameof(ScanForMsm)) ?? false;
+            MsmPoolList.AddRange(saved.Elements(nameof(MsmPoolList)).Elements("Location")
+                .Select(location => new MsmPoolLocationItem { IsEnabled = (bool?)location.Attribute("IsEnabled") ?? true, Path = location.Value }));
         }
 
         public string ProfileName { get; set; }
@@ -59,6 +65,22 @@ namespace MSIGeneratorWPF.BAL.Wrappers
 
         public MsmPoolLocationItem SelectEditItem { get; set; }
 
+        /// <summary>The pool location typed in the Merge modules tab (CheckSamePathInListValidatiobRule checks it).</summary>
+        public MsmPoolLocationAddEditWrapper PoolLocation { get; } = new MsmPoolLocationAddEditWrapper();
+
+        /// <summary>Adds PoolLocation's folder, when it exists, to the pool locations (enabled).</summary>
+        public ICommand AddPoolLocationCommand => new BaseCommand(o =>
+        {
+            if (PoolLocation.IsValid)
+            {
+                MsmPoolList.Add(new MsmPoolLocationItem { IsEnabled = true, Path = PoolLocation.Location });
+                PoolLocation.Location = string.Empty;
+            }
+        });
+
+        /// <summary>Removes the pool location given as the parameter.</summary>
+        public ICommand RemovePoolLocationCommand => new BaseCommand(o => MsmPoolList.Remove(o as MsmPoolLocationItem));
+
         public DispatchedObservableCollection<RegularExpression> ShortcutRegExps { get; private set; }
 
         public DispatchedObservableCollection<RegularExpression> FileTypesRegExp { get; private set; }
@@ -72,8 +94,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         public ICommand CancelCommand => new BaseCommand(o => Pools.Close(FormName.ProfileSettings));
 
         /// <summary>
-        /// Writes the shortcut rules into the profile's file; a new profile or a copy is first
-        /// made as ProfileName.profile in the profiles folder (a new one with the default settings).
+        /// Writes the shortcut rules, ScanForMsm and the pool locations into the profile's file; a new
+        /// profile or a copy is first made as ProfileName.profile in the profiles folder (a new one
+        /// with the default settings).
         /// </summary>
         public override void Persist()
         {
@@ -98,6 +121,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             }));
             ProfileConfiguration.SetCurrentPropfile(target);
             ProfileConfiguration.Save();
+            ProfileSettingsHelper.SaveOneProperty(target.Path, nameof(ScanForMsm), ScanForMsm.ToString());
+            var saved = XDocument.Load(target.Path);
+            saved.Root.Add(new XElement(nameof(MsmPoolList), MsmPoolList.Select(item => new XElement("Location", new XAttribute("IsEnabled", item.IsEnabled), item.Path))));
+            saved.Save(target.Path);
             ProfileConfiguration.SetCurrentPropfile(current);
             settings?.UpdateProfiles();
         }

@@ -1,4 +1,5 @@
 using System.Windows;
+using MSIGeneratorWPF.BAL.Wrappers;
 
 namespace MSIGeneratorWPF.UI.Settings
 {
@@ -10,6 +11,18 @@ namespace MSIGeneratorWPF.UI.Settings
         public ProfileSettingsWindow()
         {
             InitializeComponent();
+        }
+
+        /// <summary>
+        /// Adds the typed pool location unless CheckSamePathInListValidatiobRule refused it (the
+        /// refused text never reaches PoolLocation, which keeps the last accepted one).
+        /// </summary>
+        private void AddPoolLocationClick(object sender, RoutedEventArgs e)
+        {
+            if (!tbPoolLocation.HasError)
+            {
+                ((ProfileSettingsWrapper)DataContext).AddPoolLocationCommand.Execute(null);
+            }
         }
     }
 }
