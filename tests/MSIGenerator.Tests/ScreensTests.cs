@@ -98,6 +98,7 @@ namespace MSIGenerator.Tests
             profile.AddPoolLocationCommand.Execute(null);
             profile.ScanForMsm = true;
             Open(() => profile.SaveCommand.Execute(null));
+            ProfileConfiguration.Save(); // as the settings window's Save rewrites the current profile
             Pools.Wrappers.Remove(FormName.ProfileSettings);
 
             // The editor's open reads the view model the pool holds, read back with the profile. MsmChecker.FindMsm's steps

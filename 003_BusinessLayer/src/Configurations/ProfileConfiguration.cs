@@ -270,6 +270,12 @@ namespace BusinessLayer.Configurations
                 new XElement("ShortcutRegExps", ShortcutRegExps.Select(rule => new XElement("RegExp",
                     new XAttribute("AppliedTo", rule.AppliedTo), new XAttribute("Incl", rule.Incl ?? string.Empty), new XAttribute("RegExp", rule.RegExp ?? string.Empty)))),
                 new XElement("SummaryInfo", summaryInfo.Select(item => new XElement(item.Key, item.Value))));
+            if (ZlpIOHelper.FileExists(Path))
+            {
+                // what 015 keeps in the file beside these settings (the merge-module check's) stays
+                root.Add(XDocument.Load(Path).Root.Elements().Where(element => root.Element(element.Name) == null).ToList());
+            }
+
             root.Save(Path);
         }
     }

@@ -123,6 +123,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             ProfileConfiguration.Save();
             ProfileSettingsHelper.SaveOneProperty(target.Path, nameof(ScanForMsm), ScanForMsm.ToString());
             var saved = XDocument.Load(target.Path);
+            saved.Root.Elements(nameof(MsmPoolList)).Remove();
             saved.Root.Add(new XElement(nameof(MsmPoolList), MsmPoolList.Select(item => new XElement("Location", new XAttribute("IsEnabled", item.IsEnabled), item.Path))));
             saved.Save(target.Path);
             ProfileConfiguration.SetCurrentPropfile(current);
