@@ -232,7 +232,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         private ICommand importCommand;
         private ICommand runExplorerAtCommand, selectFolderCommand, selectOSCommand,
                         streamingCommand, osSelectorButtonOkCommand, osSelectorButtonCancelCommand, openTraceLogCommand, appVTargetOsCommand;
-        private object osSelectionDialog; // a Window: kept untyped so the class loads where WPF can't (the editor's view models under Mono)
+        private Window osSelectionDialog;
 
         /// <summary>
         /// OK is refused while no OS is chosen, so the dialog can only close through OK with a
@@ -246,12 +246,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                 return;
             }
 
-            ((Window)osSelectionDialog).Close();
+            osSelectionDialog.Close();
         }
 
         private void OsSelectorButtonCancel(object obj)
         {
-            ((Window)osSelectionDialog).Close();
+            osSelectionDialog.Close();
         }
 
         private void ProductInfoChanged(ProductInfoEvent obj)
@@ -282,10 +282,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         /// </summary>
         private void SelectOS(object obj)
         {
-            var dialog = new AppVTargetOsSelectionWindow();
-            osSelectionDialog = dialog;
-            dialog.DataContext = this;
-            dialog.ShowDialog();
+            osSelectionDialog = new AppVTargetOsSelectionWindow();
+            osSelectionDialog.DataContext = this;
+            osSelectionDialog.ShowDialog();
              
             if (OSVersions == OperatingSystemVersionEnum.Any)
             {
