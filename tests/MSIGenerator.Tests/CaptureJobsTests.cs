@@ -23,7 +23,7 @@ namespace MSIGenerator.Tests
     /// current folder: Mono maps no relative path written with backslashes) and under
     /// HKEY_CURRENT_USER\Software\ChainVendor\ChainApp.
     /// </summary>
-    public class CaptureJobsTests : IDisposable
+    public class CaptureJobsTests : IDisposable, IClassFixture<CaptureJobsTests.JoinedCommands>
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "capturejobs-" + Guid.NewGuid().ToString("N"));
         private readonly string currentDirectory = Environment.CurrentDirectory;
@@ -42,7 +42,15 @@ namespace MSIGenerator.Tests
                 item.IsSelected = item.Name == "HKEY_CURRENT_USER";
             SnapshotConfiguration.LocalDrives.Add(drive);
             ExternalSnapshotTool.Configure(); // as the start does before it reads the command line
-            CmdCommands.Join();
+        }
+
+        /// <summary>The commands joined once, as the start joins them (CmdCommands.Join).</summary>
+        public class JoinedCommands
+        {
+            public JoinedCommands()
+            {
+                CmdCommands.Join();
+            }
         }
 
         public void Dispose()
@@ -122,8 +130,8 @@ namespace MSIGenerator.Tests
         {
             string capture = Path.Combine(folder, "full");
             var command = CmdArgs.Parse(new[] { "-a4", capture, Path.Combine(folder, "setup"), "ChainApp", "1" });
-            WithoutWindows(command.Execute);
-            WithoutWindows(() => Pools.Create(FormName.WaitingForUserAction));
+            ScreensTests.Open(command.Execute);
+            ScreensTests.Open(() => Pools.Create(FormName.WaitingForUserAction));
             var notify = ((WaitingForUserActionWrapper)Pools.GetWrapper(FormName.WaitingForUserAction)).SnapshotWrapper;
 
             // what the capture's windows do around the installation (their snapshots' ends start the compare)
@@ -139,29 +147,17 @@ namespace MSIGenerator.Tests
             Assert.Equal(3, System.Xml.Linq.XDocument.Load(Path.Combine(capture, "ChainApp.xml")).Descendants("file").Count());
         }
 
-        private static void WithoutWindows(Action action)
-        {
-            try
-            {
-                action();
-            }
-            catch (Exception ex) when (ex is TypeLoadException || ex is FileNotFoundException || ex is InvalidOperationException)
-            {
-                // no WPF here: the windows themselves can't be made
-            }
-        }
-
         [Fact]
-        public void CommandLineBuildStopsAtTheIntegrityCheck()
+        public void SnapshotModeStopsAtTheIntegrityCheck()
         {
-            string diff = Path.Combine(folder, "ChainApp.mgp"), msi = Path.Combine(folder, "out", "ChainApp.msi");
-            File.WriteAllText(diff, "<diffFile />");
+            SnapshotConfiguration.SnapShotFolder = Path.Combine(folder, "capture");
+            SnapshotConfiguration.SnapShotFolderSysTracer = Path.Combine(folder, "snapshots");
 
-            Run("-a3", diff, msi);
+            Run("-snapshot", "true");
 
-            Assert.True(File.Exists(Path.Combine(folder, "out", "result.failed")));
-            Assert.False(File.Exists(Path.Combine(folder, "out", "result.ok")));
-            Assert.False(File.Exists(msi));
+            Assert.True(File.Exists(Path.Combine(folder, "capture", "result.failed")));
+            Assert.False(File.Exists(Path.Combine(folder, "capture", "result.ok")));
+            Assert.False(File.Exists(GeneralConfiguration.LastSysTracerSavedSnapshotPath));
         }
     }
 }

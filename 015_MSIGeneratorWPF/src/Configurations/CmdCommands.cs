@@ -21,7 +21,6 @@ namespace MSIGeneratorWPF.Configurations
     /// </summary>
     public static class CmdCommands
     {
-        private static bool joined;
         private static bool fullCircle;
 
         /// <summary>Raised when an auto mode has written its marker: the program ends (the start ends it).</summary>
@@ -29,13 +28,6 @@ namespace MSIGeneratorWPF.Configurations
 
         public static void Join()
         {
-            // The commands' events are static: joined once, so that each operation runs once
-            if (joined)
-            {
-                return;
-            }
-            joined = true;
-
             CreateMsiFromExisting.BeforeExecute += LoadCommandLineProfile;
             ShowConfig.OnExecute += () => Pools.Show(FormName.Configuration);
             OpenDiffFile.OnExecute += () =>
@@ -45,8 +37,8 @@ namespace MSIGeneratorWPF.Configurations
             };
             AutoSnapShot1.OnExecute += () => Capture(SnapshotConfiguration.SnapShotFolder,
                 (facade, capture) => facade.CreateSnapshot(SnapshotConfiguration.SnapShotFolder, 1, false));
-            AutoSnapshoting.OnExecute += () => Capture(SnapshotConfiguration.SnapShotFolder,
-                (facade, capture) => facade.CreateSnapshot(GeneralConfiguration.LastSysTracerSavedSnapshotPath, 1, false));
+            // "-snapshot": the start screen's Create snapshot, a stored-code section of the integrity check (GeneratorLaunchTargets.CreateSnapshot)
+            AutoSnapshoting.OnExecute += () => End(SnapshotConfiguration.SnapShotFolder, Gated(() => new SelectModeWrapper().CreateSnapshotCommand.Execute(null)));
             // "-a2": snapshot 2 of the folder, compared with its snapshot 1 into the diff (markers beside the diff)
             AutoSnapShot2.OnExecute += () => Capture(ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.DiffFileLocation), (facade, capture) =>
             {
@@ -109,20 +101,25 @@ namespace MSIGeneratorWPF.Configurations
 
         /// <summary>
         /// The MSI or MST (a vendor MSI given) build of RezultType: a stored-code section of the
-        /// integrity check (GeneratorLaunchTargets.BuildMsiMst), as SelectModeWrapper gates its jobs;
-        /// false where the check stops it.
+        /// integrity check (GeneratorLaunchTargets.BuildMsiMst), as SelectModeWrapper gates its jobs.
         /// </summary>
         private static bool Build()
         {
+            return Gated(() => IntegrityCheckerLauncher.InvokeGeneratorStoredCode(GeneratorLaunchTargets.BuildMsiMst, typeof(CmdCommands),
+                new object[] { GeneralConfiguration.RezultType, GeneralConfiguration.DiffFileLocation, GeneralConfiguration.VendorMsiFileName, GeneralConfiguration.MsiFileName, GeneralConfiguration.LogFileForVendoMsi }));
+        }
+
+        /// <summary>Runs a job the integrity check gates; false where the check stops it or the job fails (logged).</summary>
+        private static bool Gated(Action job)
+        {
             try
             {
-                IntegrityCheckerLauncher.InvokeGeneratorStoredCode(GeneratorLaunchTargets.BuildMsiMst, typeof(CmdCommands),
-                    new object[] { GeneralConfiguration.RezultType, GeneralConfiguration.DiffFileLocation, GeneralConfiguration.VendorMsiFileName, GeneralConfiguration.MsiFileName, GeneralConfiguration.LogFileForVendoMsi });
+                job();
                 return true;
             }
             catch (Exception ex)
             {
-                Logger.Log(LogLevel.Error, ex, "The build stopped at the integrity check");
+                Logger.Log(LogLevel.Error, ex, ex.Message);
                 return false;
             }
         }
