@@ -14,6 +14,8 @@ namespace MSIGeneratorWPF.UI.Windows
             Loaded += (s, e) => (DataContext as SelectModeWrapper)?.SelectModeNewFormIsLoadedCommand.Execute(this);
             // Shown again after a capture or a project: the buttons and the recent list come back.
             IsVisibleChanged += (s, e) => (DataContext as SelectModeWrapper)?.VisibleChange(e);
+            // Closed by its title bar, as by its Exit button: the hidden capture windows close with it.
+            Closed += (s, e) => (DataContext as SelectModeWrapper)?.ClosePoolCommand.Execute(null);
         }
 
         private void Button_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)

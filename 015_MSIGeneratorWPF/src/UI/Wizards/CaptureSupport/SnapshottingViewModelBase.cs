@@ -7,6 +7,7 @@ using BusinessLayer.Snapshots;
 using GalaSoft.MvvmLight.Messaging;
 using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.Wrappers;
+using MSIGeneratorWPF.Configurations;
 using MSIGeneratorWPF.UI.Wizards.CaptureInstallationModels;
 using System;
 using System.Collections.Generic;
@@ -18,6 +19,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Data;
+using System.Windows.Input;
 using ZetaLongPaths;
 
 namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
@@ -172,16 +174,32 @@ namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
                 installationMonitoringControl?.Hide();
             }
 
-            if (!MSIGeneratorWPF.Configurations.CmdCommands.EndFullCircle(false))
+            if (!CmdCommands.EndFullCircle(false))
             {
                 Pools.Show(FormName.SelectMode);
             }
+            EnableSelectMode();
         }
 
         public void ProcessError(Exception error)
         {
             CaptureInstallationRestartHelper.RemoveRunOnceKey();
-            MSIGeneratorWPF.Configurations.CmdCommands.EndFullCircle(false);
+            CmdCommands.EndFullCircle(false);
+            EnableSelectMode();
+        }
+
+        /// <summary>
+        /// A first snapshot that ends without its snapshot gives the start screen back its buttons
+        /// and the cursor (the monitoring capture disabled them there), as SnapshotCreated does.
+        /// </summary>
+        private static void EnableSelectMode()
+        {
+            Mouse.OverrideCursor = null;
+            var selectMode = Pools.GetWrapper(FormName.SelectMode) as SelectModeWrapper;
+            if (selectMode != null)
+            {
+                selectMode.IsButtonsEnabled = true;
+            }
         }
 
         /// <summary>
