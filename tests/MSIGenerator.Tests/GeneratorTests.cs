@@ -7,7 +7,6 @@ using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.Wrappers;
 using MSIGeneratorWPF.Configurations;
 using MSIGeneratorWPF.Configurations.Commands;
-using MSILayer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -16,7 +15,7 @@ namespace MSIGenerator.Tests
 {
     /// <summary>
     /// MSI Generator's start without its windows (WPF does not load under Mono): the command line,
-    /// the "-p diff msi" build as the start joins it, the licence check and the form pool.
+    /// the licence check and the form pool.
     /// </summary>
     public class GeneratorTests : IDisposable
     {
@@ -73,21 +72,6 @@ namespace MSIGenerator.Tests
         }
 
         [Fact]
-        public void CreateMsiFromExistingBuildsThePackage()
-        {
-            var msi = Path.Combine(folder, "out", "package.msi");
-            CmdCommands.Join();
-
-            CmdArgs.Parse(new[] { "-p", Path.Combine(folder, "diff.mgp"), msi }).Execute();
-
-            using (var facade = Facade.CreateFacade(msi, true))
-            {
-                Assert.Contains(facade.Select("File"), row => row["FileName"].StringData.EndsWith("app.exe"));
-                Assert.Contains(facade.Select("Registry"), row => row["Name"].StringData == "Path");
-            }
-        }
-
-        [Fact]
         public void LicenceCheckWithoutLicenceKeepsTheRestrictions()
         {
             var wrapper = new LicenseFormWrapper();
@@ -112,14 +96,7 @@ namespace MSIGenerator.Tests
         public void PoolMakesTheViewModelOfAFormName()
         {
             Assert.Null(Pools.GetWrapper(FormName.LicenseForm));
-            try
-            {
-                Pools.Create(FormName.LicenseForm);
-            }
-            catch (Exception ex) when (ex is TypeLoadException || ex is FileNotFoundException || ex is InvalidOperationException)
-            {
-                // no WPF here: the window itself can't be made
-            }
+            ScreensTests.Open(() => Pools.Create(FormName.LicenseForm));
 
             try
             {

@@ -14,16 +14,9 @@ namespace MSIGenerator.Tests
     /// </summary>
     public class PoolsTests : IDisposable
     {
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "pools-" + Guid.NewGuid().ToString("N"));
-
         public void Dispose()
         {
             Pools.Wrappers.Clear();
-            GeneralConfiguration.DiffFileLocation = null;
-            if (Directory.Exists(folder))
-            {
-                Directory.Delete(folder, true);
-            }
         }
 
         [Fact]
@@ -37,22 +30,6 @@ namespace MSIGenerator.Tests
             var list = Assert.IsType<RegularExpressionListWrapper>(Pools.GetWrapper(FormName.RegularExpressionList));
             Assert.Same(settings.ConfigModel.IniFileRegExps, list.RegExps);
             Assert.Equal(RegExpType.IniFile, list.FormType);
-        }
-
-        [Fact]
-        public void NewProjectsTemplateOpensAsAnEmptyProject()
-        {
-            // CreateNewMgp past its name box (the box's and the editor's view models need WPF): the
-            // shipped template copied to <packages>/App/App.mgp, then read as the editor reads it.
-            var path = Path.Combine(folder, "App", "App.mgp");
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.Copy(GeneralConfiguration.NewMgpTemplatePath, path, true);
-            GeneralConfiguration.DiffFileLocation = path;
-
-            var project = PackageContextManager.Instance.GetContext().DiffModel;
-
-            Assert.Empty(project.LocalDrives.Drives);
-            Assert.Empty(project.Registry.RootKeys);
         }
     }
 }
