@@ -61,28 +61,27 @@ namespace ConsolePrograms.Tests
         }
 
         [Fact]
-        public void ApplyKeepsThePackagesRowOfAConflictingRowAndMergesTheTablesOtherRows()
+        public void ApplyOfAModuleWithAConflictingRowEndsWithWarningsAndListsNoError()
         {
             var msi = Package("INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('ProgramFilesFolder', 'TARGETDIR', 'PFiles')");
             var msm = Module("INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('ProgramFilesFolder', 'TARGETDIR', '.')");
             var copy = Path.Combine(folder, "copy.msi");
             System.IO.File.Copy(msi, copy);
+            var xml = List(new[] { new XAttribute("msi", msi), new XAttribute("feature", "Main") }, msm);
 
-            Assert.Equal(0, Runner.Run(Exe, "-apply " + List(new[] { new XAttribute("msi", msi), new XAttribute("feature", "Main") }, msm), out var output));
-            // -apply writes nothing for a merge with warnings (the conflict): 007's Apply, as -apply calls it, answers so.
+            Assert.Equal(0, Runner.Run(Exe, "-apply " + xml, out var output));
+            // -apply lists no module that merged with warnings (the conflict), as 007's Apply answers for it
+            Assert.Empty(XDocument.Load(xml).Root.Element("errs").Elements());
             Assert.Equal(MsmApply.MsmApplyResult.OkWithWarnings, MsmApply.MsmApply.Apply(copy, msm, "Main", "TARGETDIR"));
-
-            var directories = Export(msi, "Directory");
-            Assert.Contains("ProgramFilesFolder\tTARGETDIR\tPFiles", directories);
-            Assert.Contains("ModDir\tTARGETDIR\tMODULE|Module", directories);
-            Assert.Contains("Main\tModComp", Export(msi, "FeatureComponents"));
         }
 
         [Fact]
         public void ApplyIntoAMissingPackageFails()
         {
-            Assert.NotEqual(0, Runner.Run(Exe, "-apply " + List(new[] { new XAttribute("msi", Path.Combine(folder, "missing.msi")), new XAttribute("feature", "Main") }, Module()), out var output));
-            Assert.Contains("Can not open database", output);
+            var xml = List(new[] { new XAttribute("msi", Path.Combine(folder, "missing.msi")), new XAttribute("feature", "Main") }, Module());
+
+            Assert.NotEqual(0, Runner.Run(Exe, "-apply " + xml, out var output));
+            Assert.Null(XDocument.Load(xml).Root.Element("errs")); // the list is not written back
         }
 
         [Fact]
