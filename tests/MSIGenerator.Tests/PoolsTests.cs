@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using BusinessLayer.Common;
-using BusinessLayer.Configurations;
 using MSIGeneratorWPF;
 using MSIGeneratorWPF.BAL.Wrappers;
 using Xunit;

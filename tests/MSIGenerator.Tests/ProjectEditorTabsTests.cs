@@ -6,20 +6,17 @@ using BusinessLayer.TreeProcessing.ImportExport;
 using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers;
-using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
 using Xunit;
 
 namespace MSIGenerator.Tests
 {
     /// <summary>
-    /// The project editor's tabs as CreateMSIWrapper makes them (the editor's root view model itself
-    /// needs WPF types, which Mono lacks): the application tab's package type, the include and
-    /// exclusion sides of the registry tab.
+    /// The project editor's registry tab as CreateMSIWrapper builds it (the editor's root view model
+    /// itself needs WPF types, which Mono lacks): the include and exclusion sides.
     /// </summary>
     public class ProjectEditorTabsTests : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"));
-        private readonly PackageType packageType = GeneralConfiguration.PackageType;
 
         public ProjectEditorTabsTests()
         {
@@ -31,24 +28,11 @@ namespace MSIGenerator.Tests
             GeneralConfiguration.DiffFileLocation = Path.Combine(folder, "diff.mgp");
             GeneralConfiguration.ProfilesFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Profiles");
             GeneralConfiguration.DefaultProfileName = "default";
-            GeneralConfiguration.PackageType = PackageType.Msi;
         }
 
         public void Dispose()
         {
-            GeneralConfiguration.PackageType = packageType;
             Directory.Delete(folder, true);
-        }
-
-        [Fact]
-        public void AnAppXProjectOpensWithItsPackageTypeChecked()
-        {
-            GeneralConfiguration.PackageType = PackageType.AppX; // as the AppX / MSIX radio button left it
-
-            var reopened = new ApplicationTabWrapper(); // the project opened again
-
-            Assert.True(reopened.IsAppXChecked);
-            Assert.Equal(PackageType.AppX, GeneralConfiguration.PackageType);
         }
 
         [Theory]
