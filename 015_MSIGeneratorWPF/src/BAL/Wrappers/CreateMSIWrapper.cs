@@ -11,6 +11,7 @@ using System.Windows.Input;
 using BusinessLayer;
 using BusinessLayer.Common;
 using BusinessLayer.Common.AppX.Manifest;
+using BusinessLayer.Common.Events;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
 using BusinessLayer.DiffModel;
@@ -18,6 +19,7 @@ using BusinessLayer.DiffModel.AppX;
 using BusinessLayer.TreeProcessing.ImportExport;
 using BusinessLayer.Utils;
 using Microsoft.Win32;
+using GalaSoft.MvvmLight.Messaging;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
@@ -64,7 +66,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             DynamicContextMenuWrapper = new ContextMenuWrapper(this);
             ShortcutTabWrapper = new ShortcutTabWrapper();
             CopyFilesToDiff = GeneralConfiguration.CopyFiles;
-            GalaSoft.MvvmLight.Messaging.Messenger.Default.Register<BusinessLayer.Common.Events.CreateMsiLogEvent>(this, e => OnPropertyChanged("ProgressTime"));
+            Messenger.Default.Register<CreateMsiLogEvent>(this, e => OnPropertyChanged("ProgressTime"));
             RefreshTrees();
         }
 
