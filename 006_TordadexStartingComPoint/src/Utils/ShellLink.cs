@@ -65,6 +65,12 @@ namespace Tordadex.MsiEditor.Utils
         /// </summary>
         private static object CreateLinkObject()
         {
+            // Mono ends the whole runtime, rather than throwing, when it is asked for a COM object.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                return new ShellLinkFile();
+            }
+
             try
             {
                 return Activator.CreateInstance(Type.GetTypeFromCLSID(ShellLinkClsid, true));
