@@ -237,6 +237,8 @@ namespace MSILayer
 			// No matching row returns null, the same as a failure.
 			if (MSIAPI.MsiViewFetch(hView, ref hRecord) != MSIERROR.Success)
 			{
+				MSIAPI.MsiViewClose(hView);
+				MSIAPI.MsiCloseHandle(hView);
 				return null;
 			}
 
@@ -813,17 +815,22 @@ namespace MSILayer
 			}
 
 			IntPtr hRecord = IntPtr.Zero;
-			while ((result = MSIAPI.MsiViewFetch(hView, ref hRecord)) == MSIERROR.Success)
+			try
 			{
-				// The record handle is closed when the next item is requested, so an MSIRecord
-				// cannot keep using it after that.
-				yield return new MSIRecord(hRecord, fields);
-				MSIAPI.MsiCloseHandle(hRecord);
+				while ((result = MSIAPI.MsiViewFetch(hView, ref hRecord)) == MSIERROR.Success)
+				{
+					// The record handle is closed when the next item is requested, so an MSIRecord
+					// cannot keep using it after that.
+					yield return new MSIRecord(hRecord, fields);
+					MSIAPI.MsiCloseHandle(hRecord);
+				}
 			}
-
-			MSIAPI.MsiCloseHandle(hRecord);
-			MSIAPI.MsiViewClose(hView);
-			MSIAPI.MsiCloseHandle(hView); 
+			finally
+			{
+				MSIAPI.MsiCloseHandle(hRecord);
+				MSIAPI.MsiViewClose(hView);
+				MSIAPI.MsiCloseHandle(hView);
+			}
 		}
 		#endregion
 
