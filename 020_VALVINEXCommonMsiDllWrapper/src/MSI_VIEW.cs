@@ -40,27 +40,27 @@ namespace VALVINEX.Common.MsiDllWrapper
         /// <summary>
         /// Removes an existing record.
         /// </summary>
-        MSIMODIFY_DELETE = 3,    
+        MSIMODIFY_DELETE = 6,    
         /// <summary>
         /// Inserts a temporary record.
         /// </summary>
-        MSIMODIFY_INSERT_TEMPORARY = 4,    
+        MSIMODIFY_INSERT_TEMPORARY = 7,    
         /// <summary>
         /// Validates a record.
         /// </summary>
-        MSIMODIFY_VALIDATE = 5,    
+        MSIMODIFY_VALIDATE = 8,    
         /// <summary>
         /// Validates a new record.
         /// </summary>
-        MSIMODIFY_VALIDATE_NEW = 6,    
+        MSIMODIFY_VALIDATE_NEW = 9,    
         /// <summary>
         /// Validates the fields of a record.
         /// </summary>
-        MSIMODIFY_VALIDATE_FIELD = 7,    
+        MSIMODIFY_VALIDATE_FIELD = 10,    
         /// <summary>
         /// Validates a record prior to its deletion.
         /// </summary>
-        MSIMODIFY_VALIDATE_DELETE = 8        
+        MSIMODIFY_VALIDATE_DELETE = 11        
     }
     #endregion VIEW ENUMS
 
