@@ -195,7 +195,13 @@ namespace VALVINEX.Common.RegistryFileParser.RegValueTypes
 
         public static byte[] UnreplaceBrackets(byte[] bytes, int regEditVersion)
         {
-            return RegValueHelper.StringToBytes(UnreplaceBrackets(RegValueHelper.StringFromBytes(bytes, regEditVersion)));
+            if (regEditVersion != 4 && regEditVersion != 5)
+            {
+                return bytes;
+            }
+
+            var str = UnreplaceBrackets(RegValueHelper.StringFromBytes(bytes, regEditVersion));
+            return regEditVersion == 4 ? str.Select(c => (byte)c).ToArray() : RegValueHelper.StringToBytes(str);
         }
     }
 }
