@@ -23,7 +23,8 @@ namespace VALVINEX.Common.RegistryFileParser.RegestryNodes.RegistryValueTypeActi
             }
             else if ((this.Type == string.Empty))
             {
-                this.Value = this.Value.Trim('"');
+                if (this.Value.StartsWith("\"")) this.Value = this.Value.Substring(1);
+                if (this.Value.EndsWith("\"")) this.Value = this.Value.Substring(0, this.Value.Length - 1);
                 this.Value = this.Value.Replace("\\\\", "\\").Replace("\\\"", "\"");
             }
 
