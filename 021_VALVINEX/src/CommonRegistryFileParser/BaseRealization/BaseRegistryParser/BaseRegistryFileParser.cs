@@ -193,7 +193,7 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser
                 // Backslash plus line break is removed before bare line breaks, so the
                 // continuation backslash does not survive. Example: "hex:01,\\\r\n  02" becomes
                 // "hex:01,  02".
-                StringBuilder sbValue = new StringBuilder(value.Item2).Replace("\\\r\n", string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty);
+                StringBuilder sbValue = new StringBuilder(value.Item2).Replace("\\\r\n", string.Empty).Replace("\\\n", string.Empty).Replace("\r\n", string.Empty).Replace("\n", string.Empty);
 
                 CommonRegistryKeyValue regSubValue = new CommonRegistryKeyValue(new StringBuilder(value.Item1).Replace(@"\\", @"\").Replace("\\\"", "\"").ToString(), sbValue.ToString(), this.valueChecker, registryKey.FullPath);      // change both "\\" and "\"
                 regSubValue.InitializeRegValue();
