@@ -74,7 +74,7 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.Repository
                 var fullPath = result[i].FullPath;
                 var length = fullPath.Length;
                 // Drops every longer key under this path, leaving only the topmost keys.
-                result.RemoveAll(el => el.FullPath.Length > length && el.FullPath.StartsWith(fullPath, StringComparison.Ordinal));
+                result.RemoveAll(el => el.FullPath.Length > length && el.FullPath.StartsWith(fullPath + "\\", StringComparison.Ordinal));
             }
 
             return result;
