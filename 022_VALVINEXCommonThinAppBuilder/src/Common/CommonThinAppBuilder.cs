@@ -123,10 +123,11 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
                         if (Directory.Exists(resultDir))
                         {
                             // Only the macro folders themselves end with "%", for example
-                            // "%ProgramFilesDir%". Subfolders pass an empty root, so the mode
+                            // "%ProgramFilesDir%". Subfolders pass their root macro, and an entry
+                            // with no root macro ("%Local AppData%Low") an empty root, so the mode
                             // methods treat them as non-root.
                             var isRootDir = dirItem.Value.EndsWith("%");
-                            this.WriteAttributesIni(isRootDir ? dirItem.Value : string.Empty, resultDir, dirItem.Value);
+                            this.WriteAttributesIni(isRootDir ? dirItem.Value : dirItem.Value.Contains("\\") ? dirItem.Value.Split('\\').First() : string.Empty, resultDir, dirItem.Value);
                         }
                     });
             }
@@ -831,6 +832,7 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
                                            RedirectStandardOutput = true
                                        };
             var proc = new Process { StartInfo = processStartInfo };
+            string errorMessage = null;
             try
             {
                 // binds the OutputDataReceived event
@@ -843,11 +845,11 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
                         this.OnUpdateStatus(BuildStatus.Building, null, args.Data);
                     }
 
-                    // An output line starting with "Press" closes the process handle, so a tool
+                    // An output line starting with "Press" ends the process, so a tool
                     // waiting for a key press does not hold the build open.
                     if (args.Data != null && args.Data.StartsWith("Press"))
                     {
-                        proc.Close();
+                        try { proc.Kill(); } catch (InvalidOperationException) { } catch (Win32Exception) { }
                     }
                 };
 
@@ -856,12 +858,12 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
                 {
                     if (!string.IsNullOrWhiteSpace(args.Data))
                     {
-                        throw new Exception(args.Data);
+                        errorMessage = errorMessage ?? args.Data;
                     }
 
                     if (args.Data != null && args.Data.StartsWith("Press"))
                     {
-                        proc.Close();
+                        try { proc.Kill(); } catch (InvalidOperationException) { } catch (Win32Exception) { }
                     }
                 };
 
@@ -872,6 +874,11 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
                 proc.BeginOutputReadLine();
 
                 proc.WaitForExit();
+
+                if (errorMessage != null)
+                {
+                    throw new Exception(errorMessage);
+                }
             }
             finally
             {
