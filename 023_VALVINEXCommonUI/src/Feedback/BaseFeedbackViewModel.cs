@@ -439,20 +439,27 @@ namespace VALVINEX.Common.UI.Feedback
         {
             System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                string imagePath = Path.Combine(this.feedbackFolder, ScreenshotFileName);
-                if (File.Exists(imagePath))
+                try
                 {
-                    Uri imageUri = new Uri(imagePath, UriKind.Absolute);
-                    BitmapImage bitmapImage = new BitmapImage();
-                    bitmapImage.BeginInit();
-                    // OnLoad reads the file fully and closes it, so the editor can keep writing to
-                    // it; IgnoreImageCache forces a fresh read of the same URI.
-                    bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
-                    bitmapImage.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
-                    bitmapImage.UriSource = imageUri;
-                    bitmapImage.EndInit();
+                    string imagePath = Path.Combine(this.feedbackFolder, ScreenshotFileName);
+                    if (File.Exists(imagePath))
+                    {
+                        Uri imageUri = new Uri(imagePath, UriKind.Absolute);
+                        BitmapImage bitmapImage = new BitmapImage();
+                        bitmapImage.BeginInit();
+                        // OnLoad reads the file fully and closes it, so the editor can keep writing to
+                        // it; IgnoreImageCache forces a fresh read of the same URI.
+                        bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
+                        bitmapImage.CreateOptions = BitmapCreateOptions.IgnoreImageCache;
+                        bitmapImage.UriSource = imageUri;
+                        bitmapImage.EndInit();
 
-                    ScreenshotImage = bitmapImage;
+                        ScreenshotImage = bitmapImage;
+                    }
+                }
+                catch (Exception exception)
+                {
+                    Logger.Log(LogLevel.Error, exception, "Failed to reload screenshot");
                 }
             }));
         }
@@ -582,6 +589,8 @@ namespace VALVINEX.Common.UI.Feedback
             catch (Exception exception)
             {
                 Logger.Log(LogLevel.Error, exception, exception.Message);
+                IsBusy = false;
+                System.Windows.MessageBox.Show(ResxTranslationProvider.TranslateFromResource("FeedbackFailedCreateTicket"));
             }
         }
 
