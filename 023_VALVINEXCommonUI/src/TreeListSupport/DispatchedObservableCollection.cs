@@ -26,44 +26,29 @@ namespace VALVINEX.Common.UI.TreeListSupport
 
         protected override void SetItem(int index, T item)
         {
-            // The lock is held across the dispatcher call, so a second background writer waits
-            // until the first change has finished on the interface thread.
-            lock (locker)
-            {
-                ExecuteOrInvokeDispatcher(() => base.SetItem(index, item));
-            }
+            // The lock is taken inside the dispatched change, so it is never held while waiting
+            // on the interface thread.
+            ExecuteOrInvokeDispatcher(() => { lock (locker) { base.SetItem(index, item); } });
         }
 
         protected override void MoveItem(int oldIndex, int newIndex)
         {
-            lock (locker)
-            {
-                ExecuteOrInvokeDispatcher(() => base.MoveItem(oldIndex, newIndex));
-            }
+            ExecuteOrInvokeDispatcher(() => { lock (locker) { base.MoveItem(oldIndex, newIndex); } });
         }
 
         protected override void ClearItems()
         {
-            lock (locker)
-            {
-                ExecuteOrInvokeDispatcher(base.ClearItems);
-            }
+            ExecuteOrInvokeDispatcher(() => { lock (locker) { base.ClearItems(); } });
         }
 
         protected override void InsertItem(int index, T item)
         {
-            lock (locker)
-            {
-                ExecuteOrInvokeDispatcher(() => base.InsertItem(index, item));
-            }
+            ExecuteOrInvokeDispatcher(() => { lock (locker) { base.InsertItem(index, item); } });
         }
 
         protected override void RemoveItem(int index)
         {
-            lock (locker)
-            {
-                ExecuteOrInvokeDispatcher(() => base.RemoveItem(index));
-            }
+            ExecuteOrInvokeDispatcher(() => { lock (locker) { base.RemoveItem(index); } });
         }
 
         private void ExecuteOrInvokeDispatcher(Action action)
