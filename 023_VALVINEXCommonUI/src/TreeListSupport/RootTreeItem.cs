@@ -30,8 +30,11 @@ namespace VALVINEX.Common.UI.TreeListSupport
 		/// </summary>
 		public void AddToInitialList(ITreeModel itemToAdd)
 		{
-			var list = initialList ?? (initialList = new List<ITreeModel>());
-			list.Add(itemToAdd);
+			lock (locker)
+			{
+				var list = initialList ?? (initialList = new List<ITreeModel>());
+				list.Add(itemToAdd);
+			}
 		}
 		public void AcceptChangesFromInitialList()
 		{
