@@ -84,8 +84,26 @@ namespace VALVINEX.Common.UI.TreeListSupport
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
-                    // The root has no row, so new items are appended after all existing rows.
-                    CreateChildrenNodes(e.NewItems, _root);
+                    // The root has no row. Items added at the end are appended after all existing
+                    // rows; others take the model's position among the root's children.
+                    int at = e.NewStartingIndex;
+                    if (at < 0 || at >= _root.Children.Count)
+                    {
+                        CreateChildrenNodes(e.NewItems, _root);
+                        break;
+                    }
+
+                    foreach (ITreeModel item in e.NewItems)
+                    {
+                        InsertNewNode(_root, item, -1, at);
+                        if (item.ExpandDefault)
+                        {
+                            _root.Children[at].IsExpanded = true;
+                        }
+
+                        at++;
+                    }
+
                     break;
 
                 case NotifyCollectionChangedAction.Remove:
@@ -281,8 +299,9 @@ namespace VALVINEX.Common.UI.TreeListSupport
                 index = parent.Children.Count;
                 parent.Children.Add(newNode);
             }
-            // rowIndex is taken as the parent's row: rowIndex 4 with index 2 gives row 7.
-            Rows.Insert(rowIndex + index + 1, newNode);
+            // rowIndex is taken as the parent's row; each earlier sibling's row and visible
+            // descendant rows are skipped: rowIndex 4 with index 2 and collapsed siblings gives row 7.
+            Rows.Insert(rowIndex + 1 + parent.Children.Take(index).Sum(c => c.VisibleChildrenCount + 1), newNode);
         }
     }
 }
