@@ -206,9 +206,18 @@ namespace VALVINEX.Common.RegistryParser.DataModel.Helpers
         }
 
         /// <summary>
-        /// Decodes with the given version and re-encodes as UTF-16, so version 4 input comes back
-        /// with two bytes per character.
+        /// Decodes with the given version and re-encodes the same way: one byte per character for
+        /// version 4, UTF-16 for version 5. Bytes of any other version are returned unchanged.
         /// </summary>
-        public static byte[] UnreplaceBrackets(byte[] bytes, int regEditVersion) => StringToBytes(UnreplaceBrackets(StringFromBytes(bytes, regEditVersion)));
+        public static byte[] UnreplaceBrackets(byte[] bytes, int regEditVersion)
+        {
+            if (regEditVersion != 4 && regEditVersion != 5)
+            {
+                return bytes;
+            }
+
+            var str = UnreplaceBrackets(StringFromBytes(bytes, regEditVersion));
+            return regEditVersion == 4 ? str.Select(c => (byte)c).ToArray() : StringToBytes(str);
+        }
     }
 }
