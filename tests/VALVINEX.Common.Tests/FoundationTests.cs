@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -8,6 +9,7 @@ using log4net.Layout;
 using Hierarchy = log4net.Repository.Hierarchy.Hierarchy;
 using VALVINEX.Common.Configuration;
 using VALVINEX.Common.Logging;
+using VALVINEX.Common.RegistryParser.DataModel.RegistryKeyBase;
 using VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser;
 using VALVINEX.CommonRegistryFileParser.BaseRealization.Exceptions;
 using VALVINEX.CommonRegistryFileParser.BaseRealization.Repository;
@@ -90,6 +92,24 @@ namespace VALVINEX.Common.Tests
 
             var roots = repository.GetTreeCollection().ToList();
             Assert.Contains(roots, r => r.FullPath.StartsWith("HKEY_LOCAL_MACHINE"));
+        }
+
+        [Fact]
+        public void JoinsContinuedHexLinesOfAFileWithLfLineEnds()
+        {
+            var repository = Parse("Windows Registry Editor Version 5.00\n\n[" + Key("HKEY_LOCAL_MACHINE", "SOFTWARE", "Vendor") + "]\n\"Data\"=hex:01,02,\\\n03,04\n");
+
+            var data = repository.GetCollection().Single().GetValues().Single();
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, Convert.FromBase64String(data.Text));
+        }
+
+        [Fact]
+        public void KeepsTheSubkeyOfASiblingWhoseNameExtendsAnother()
+        {
+            var repository = Parse("Windows Registry Editor Version 5.00\r\n\r\n[" + Key("HKEY_LOCAL_MACHINE", "SOFTWARE", "App") + "]\r\n\r\n[" + Key("HKEY_LOCAL_MACHINE", "SOFTWARE", "App2", "Sub") + "]\r\n");
+
+            IEnumerable<string> Paths(CommonRegistryTreeViewKey k) => new[] { k.FullPath }.Concat(k.RegistryKeys.Cast<CommonRegistryTreeViewKey>().SelectMany(Paths));
+            Assert.Contains(@"HKEY_LOCAL_MACHINE\SOFTWARE\App2", repository.GetTreeCollection().SelectMany(Paths));
         }
 
         [Fact]
