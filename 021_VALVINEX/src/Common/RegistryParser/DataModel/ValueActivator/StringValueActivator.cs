@@ -40,7 +40,7 @@ namespace VALVINEX.Common.RegistryParser.DataModel.ValueActivator
             if (this.DataType == RegistryDataType.REG_MULTI_SZ)
             {
                 // Brackets are escaped before NULs become "[~]", so the markers are not escaped
-                // themselves. "a\0b[" becomes "a[~]b[[]".
+                // themselves. "a\0b[" becomes "a[~]b[\[]".
                 this.Value = Regex.Replace(this.Value, @"(?<bracket>[\[\]])", @"[\${bracket}]").Replace("\0", "[~]");
             }
 
