@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using VALVINEX.Common.ThinAppBuilder.BuilderByVersion;
 using VALVINEX.Common.ThinAppBuilder.Common;
+using VALVINEX.Common.ThinAppBuilder.Configurations;
 using VALVINEX.Common.ThinAppBuilder.Core;
 using VALVINEX.Common.ThinAppBuilder.Exceptions;
 using VALVINEX.Common.ThinAppBuilder.Helpers;
@@ -87,7 +88,7 @@ namespace VALVINEX.Common.ThinAppBuilder.Tests
                 Values = { new RegValue { Name = "  Value=Version", Type = RegistryItemType.REG_SZ, FullPath = fullPath, Value = "  REG_SZ~1.0#00" } }
             };
 
-        private void Build(ThinAppProjectData project, string toolsFolder)
+        private void Build(ThinAppProjectData project, string toolsFolder, string builderExe = "vregtool.exe")
         {
             var director = new ThinAppDirector();
             director.SetBuilder<ThinAppBuilder51>();
@@ -97,7 +98,7 @@ namespace VALVINEX.Common.ThinAppBuilder.Tests
                 ThinAppProjectPath = ProjectPath,
                 MsiGeneratorProjectPath = Path.Combine(root, "gen"),
                 MsiGeneratorProjectName = "App",
-                ThinAppBuilderExePath = Path.Combine(toolsFolder, "vregtool.exe"),
+                ThinAppBuilderExePath = Path.Combine(toolsFolder, builderExe),
                 IsNativeBuild = true
             }, new BackgroundWorker());
         }
@@ -158,6 +159,32 @@ namespace VALVINEX.Common.ThinAppBuilder.Tests
             var error = Assert.IsType<ExecutableThinAppException>(last.Item2);
             Assert.Equal("VregToolError", error.TranslationId);
             Assert.Equal(tools, error.FolderPath);
+        }
+
+        [Fact]
+        public void ToolErrorOutputFailsTheBuildWithItsMessage()
+        {
+            // tlink named as the builder gets the builder's arguments and prints its usage to stderr
+            Build(MakeProject(IsolationMode.Merged), AppDomain.CurrentDomain.BaseDirectory, "tlink.exe");
+
+            var last = statuses.Last();
+            Assert.Equal(BuildStatus.Error, last.Item1);
+            Assert.Equal("usage: tlink <Package.ini> -OutDir <folder>", last.Item2.InnerException.Message);
+        }
+
+        [Fact]
+        public void SubfolderOfAForcedWriteCopyRootIsWriteCopy()
+        {
+            ThinAppBuilderConfig.LoadConfigurations();
+            ThinAppBuilderConfig.IsolationModeConfig.ForcedWriteCopyDirectories.Add("%ProgramFilesDir(x64)%");
+            var project = MakeProject(IsolationMode.Merged);
+            project.ThinAppParams.CaptureProcessorArchitecture = ThinAppParams.ProcessorArchitectureAmd64;
+            var builder = new ThinAppBuilder51();
+            builder.SetInputData(project, new ThinAppBuilderOptions { ThinAppProjectPath = ProjectPath }, new BackgroundWorker());
+
+            builder.BuildFolders();
+
+            Assert.Contains("DirectoryIsolationMode=WriteCopy", Ini(ProjectPath, "%ProgramFilesDir(x64)%", "Common Files", "##Attributes.ini"));
         }
 
         [Fact]
