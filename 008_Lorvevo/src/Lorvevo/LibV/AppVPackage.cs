@@ -1077,13 +1077,14 @@ namespace Lorvevo.LibV
                 { "appx", "http://schemas.microsoft.com/appx/2010/manifest" },
                 { "appvsp2", "http://schemas.microsoft.com/appv/2013/manifest" },
                 { "appv1.1", "http://schemas.microsoft.com/appv/2013/manifest" },
-                { "appv1.2", "http://schemas.microsoft.com/appv/2014/manifest" }
+                { "appv1.2", "http://schemas.microsoft.com/appv/2014/manifest" },
+                { "", "http://schemas.microsoft.com/appv/2013/manifest" }
             };
             SetNamespaceMap(namespaces);
             SetDocument(new XmlDocument());
             SetNamespaceManager(new XmlNamespaceManager(GetDocument().NameTable));
             // Every prefix in the map is registered with the manager, so XPath queries can use any
-            // of them. Two prefixes map to the same 2013 URI.
+            // of them. "" (the writers' default), appvsp2 and appv1.1 map to the same 2013 URI.
             foreach (string prefix in GetNamespaceMap().Keys)
                 GetAttachedData().AddNamespace(prefix, GetNamespaceMap()[prefix]);
         }
