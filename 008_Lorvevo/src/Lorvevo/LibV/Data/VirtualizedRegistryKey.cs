@@ -437,7 +437,8 @@ namespace Lorvevo.LibV.Data
         internal VirtualizedRegistryKey(AppVPackage parentPackage)
             : base(parentPackage)
         {
-
+            // The name starts unset (Encoded null), ready for the hive reader's SetEncodedData.
+            Name = new ReadOnlyParseableString(null, true, GetParser(false), ParseContext.VirtualRegistry);
         }
 
         #endregion
