@@ -157,10 +157,11 @@ namespace Lorvevo.LibV.Data
                 case VirtualizedRegistryValueKind.REG_MULTI_SZ:
                     {
                         string stringData = Encoding.Unicode.GetString(data);
-                        string[] tokens = stringData.Split('\0');
-                        // Drops the last token, the empty piece after the final terminator. Empty
-                        // data splits into one empty token, so the list ends up empty.
-                        Array.Resize(ref tokens, tokens.Length - 1);
+                        string[] tokens = stringData.TrimEnd('\0').Split('\0');
+                        // The terminators are trimmed first, so "a\0b\0\0" gives a and b. Data
+                        // with no strings splits into one empty token, which is dropped.
+                        if (tokens.Length == 1 && tokens[0].Length == 0)
+                            Array.Resize(ref tokens, 0);
 
                         List<ParseableString> strings = new List<ParseableString>(tokens.Length);
 
