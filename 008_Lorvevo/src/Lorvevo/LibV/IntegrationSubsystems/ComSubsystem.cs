@@ -140,7 +140,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         private void WriteSettings(XmlElement comNode, ComSubsystem settings)
         {
-            XmlHelper.SetAttribute(comNode, "Mode", settings.Mode.ToString(), null);
+            // Integrated shares its value with the IntegrateAll and Manual aliases, whose names the schema doesn't take.
+            XmlHelper.SetAttribute(comNode, "Mode", settings.Mode == ComSubsystemMode.Integrated ? "Integrated" : settings.Mode.ToString(), null);
             if (settings.Mode == ComSubsystemMode.Integrated)
             {
                 XmlElement attributes = GetPackage().AppendElement("IntegratedCOMAttributes", comNode, null, "appv");
