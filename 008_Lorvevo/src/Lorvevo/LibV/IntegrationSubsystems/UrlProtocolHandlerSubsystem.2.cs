@@ -193,6 +193,9 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                         case "WebNavigableCLSID":
                             WebNavigableClassId = new ComGuid(childNode.InnerText);
                             break;
+                        case "CLSID":
+                            ClassId = new ComGuid(childNode.InnerText);
+                            break;
                         case "ExplorerFlags":
                             uint ExplorerFlags;
                             if (!uint.TryParse(childNode.InnerText, out ExplorerFlags))
