@@ -397,23 +397,34 @@ namespace Lorvevo.LibV
                     list2.Add(str);
                 }
 
-                for (int i = 0; i < list.Count; i++)
+                try
                 {
-                    AppVPackageLoader.ConfigurationLoadResult ewlf = package.LoadConfigurationStream(list[i], list2[i], loadOptions, progressCallback);
-                    // Each configuration stream is closed right after it is loaded, whatever the
-                    // result.
-                    list[i].Close();
-
-                    // An Ignored result is not an error. Only Failed aborts the load, and only
-                    // when LenientDecode is not set.
-                    if (ewlf != AppVPackageLoader.ConfigurationLoadResult.Ignored)
+                    for (int i = 0; i < list.Count; i++)
                     {
-                        if (ewlf == AppVPackageLoader.ConfigurationLoadResult.Failed)
+                        AppVPackageLoader.ConfigurationLoadResult ewlf = package.LoadConfigurationStream(list[i], list2[i], loadOptions, progressCallback);
+                        // Each configuration stream is closed right after it is loaded; when a
+                        // load throws or aborts, the catch below closes the rest and the package.
+                        list[i].Close();
+
+                        // An Ignored result is not an error. Only Failed aborts the load, and only
+                        // when LenientDecode is not set.
+                        if (ewlf != AppVPackageLoader.ConfigurationLoadResult.Ignored)
                         {
-                            if (!EnumFlagHelper.IsSet<AppVLoadOptions>(loadOptions, AppVLoadOptions.LenientDecode))
-                                throw new DecodingException(string.Format("Dynamic configuration file loading failed"));
+                            if (ewlf == AppVPackageLoader.ConfigurationLoadResult.Failed)
+                            {
+                                if (!EnumFlagHelper.IsSet<AppVLoadOptions>(loadOptions, AppVLoadOptions.LenientDecode))
+                                    throw new DecodingException(string.Format("Dynamic configuration file loading failed"));
+                            }
                         }
                     }
+                }
+                catch
+                {
+                    // The package owns the .appv stream, so closing it releases the file.
+                    foreach (Stream configurationStream in list)
+                        configurationStream.Close();
+                    package.Close();
+                    throw;
                 }
             }
 

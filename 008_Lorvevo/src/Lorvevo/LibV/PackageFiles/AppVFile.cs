@@ -306,16 +306,17 @@ namespace Lorvevo.LibV.PackageFiles
         internal static AppVPackage LoadPackage(Stream stream, AppVLoadOptions loadOptions, AppVPackageLoadProgressCallback progressCallback)
         {
             AppVPackage package;
+            AppVFile file;
             try
             {
                 package = new AppVPackage();
+                file = new AppVFile(stream, true);
             }
             catch
             {
                 stream.Dispose();
                 throw;
             }
-            var file = new AppVFile(stream, true);
             package.Sources.PackageFile = file;
             try
             {
