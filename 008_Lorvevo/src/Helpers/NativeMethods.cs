@@ -57,7 +57,8 @@ namespace Helpers
             public ushort wProcessorRevision;
         }
 
-        [StructLayout(LayoutKind.Sequential)]
+        /// <summary>TOKEN_PRIVILEGES with one entry: the LUID sits at offset 4, as in the native layout.</summary>
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
         private struct TokenPrivileges
         {
             public int PrivilegeCount;
