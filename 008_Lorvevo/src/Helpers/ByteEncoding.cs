@@ -56,9 +56,9 @@ namespace Helpers
             if (b.Length == 0)
                 return string.Empty;
 
-            // The output has dashes between bytes, for example "0A-1B". HexToBytes removes only
-            // spaces, so this text does not convert straight back.
-            return BitConverter.ToString(b);
+            // The bytes are written with no separator, for example "0A1B", which HexToBytes reads
+            // straight back.
+            return BitConverter.ToString(b).Replace("-", "");
         }
         #endregion
 
