@@ -24,12 +24,11 @@ namespace Helpers
                         SourceConfiguration = sourceXmlFileKey
                     };
 
-                    // A shell open command without an application ends the whole method, not just
-                    // this element. Browsers added earlier stay in the list, and later Browser
-                    // elements are never read.
+                    // A shell open command without an application skips this element only; later
+                    // Browser elements are still read.
                     if ((registration.ShellOpenCommand != null) && (registration.ShellOpenCommand.Application == null))
                     {
-                        return;
+                        continue;
                     }
 
                     subsystem.BrowserList.Add(registration);
@@ -53,18 +52,18 @@ namespace Helpers
                         SourceConfiguration = sourceXmlFileKey
                     };
 
-                    // Same early exit as for browsers. One incomplete e-mail registration stops
-                    // decoding of every later EMail element.
+                    // Same skip as for browsers: an incomplete e-mail registration is left out and
+                    // later EMail elements are still read.
                     if ((registration.ShellOpenCommand != null) && (registration.ShellOpenCommand.Application == null))
                     {
-                        return;
+                        continue;
                     }
 
                     // The mailto handler is checked separately. An application missing there also
-                    // ends decoding, even when the main open command is complete.
+                    // skips this element, even when the main open command is complete.
                     if ((registration.MailToRegistration != null) && (registration.MailToRegistration.ShellOpenCommand != null) && (registration.MailToRegistration.ShellOpenCommand.Application == null))
                     {
-                        return;
+                        continue;
                     }
 
                     subsystem.EmailClientList.Add(registration);
