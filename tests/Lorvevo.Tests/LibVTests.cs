@@ -8,6 +8,7 @@ using System.Xml;
 using Lorvevo.LibV;
 using Lorvevo.LibV.Data;
 using Lorvevo.LibV.Exceptions;
+using Lorvevo.LibV.IntegrationSubsystems;
 using Lorvevo.LibV.PackageFiles;
 using Xunit;
 
@@ -149,6 +150,24 @@ namespace Lorvevo.Tests
             vendor.Name = new ReadOnlyParseableString("Vendor2", true, parser, ParseContext.VirtualRegistry);
             Assert.False(machine.ContainsKey("vendor"));
             Assert.Same(vendor, machine.GetKey("vendor2"));
+        }
+
+        // What the writers put down is read back as it was: a REG_MULTI_SZ as the hive export
+        // writes it ("a\0b\0\0"), and an Explorer bar's BarSize as BytesToHex writes it.
+        [Fact]
+        public void WrittenMultiStringAndBarSizeAreReadBack()
+        {
+            Func<string, string[]> multiString = text => ((ParseableString[])new VirtualizedRegistryValue("v",
+                (uint)VirtualizedRegistryValueKind.REG_MULTI_SZ, Encoding.Unicode.GetBytes(text), null).Data).Select(p => p.Unencoded).ToArray();
+            Assert.Equal(new[] { "a", "b" }, multiString("a\0b\0\0"));
+            Assert.Empty(multiString("\0\0"));
+
+            var manifest = new XmlDocument();
+            manifest.LoadXml("<x86 xmlns=\"http://schemas.microsoft.com/appv/2013/manifest\"><BarSize>"
+                + Helpers.ByteEncoding.BytesToHex(BitConverter.GetBytes(200L)) + "</BarSize></x86>");
+            var ns = new XmlNamespaceManager(manifest.NameTable);
+            ns.AddNamespace("appv1.1", "http://schemas.microsoft.com/appv/2013/manifest");
+            Assert.Equal(200L, new ExplorerBarBrowserPluginConfiguration(null, manifest.DocumentElement, ns).Size);
         }
     }
 }
