@@ -68,10 +68,9 @@ namespace VALVINEX.Common.RegistryParser.DataModel.RegistryKeyValue
         {
             Match match = RegExpHelper.ParseNameValue.Match(this.keyValue);
 
+            // The parser hands the name over already unquoted and unescaped, with "@" (the default
+            // value) already an empty name, so it is taken as it is.
             string name = this.key;
-            // "@" names the default value, so it becomes an empty name. Other names lose their
-            // surrounding quotes.
-            name = name == "@" ? string.Empty : name.Trim('\"');
             this.Name = name;
             // Id is the lower-cased name, so ids of values differing only by case collide.
             this.Id = this.Name.ToLower();
