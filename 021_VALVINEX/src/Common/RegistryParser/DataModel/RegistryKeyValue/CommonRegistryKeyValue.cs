@@ -78,11 +78,13 @@ namespace VALVINEX.Common.RegistryParser.DataModel.RegistryKeyValue
             string type;
             string value;
 
-            // A bare "hex:" has no data after the colon, so the regex, which needs at least one
-            // value character, cannot split it. It is handled here as an empty binary value.
-            if (string.Equals(this.keyValue.Trim(), "hex:"))
+            // A bare "hex:" or "hex(x):" has no data after the colon, so the regex, which needs at
+            // least one value character, cannot split it. It is handled here as an empty value of
+            // that type, for example "hex(0):" as an empty REG_NONE.
+            Match empty = Regex.Match(this.keyValue.Trim(), @"^(?<type>hex(\([\da-f]+\))?):$", RegexOptions.IgnoreCase);
+            if (empty.Success)
             {
-                type = "hex";
+                type = empty.Groups["type"].Value;
                 value = string.Empty;
             }
             else
