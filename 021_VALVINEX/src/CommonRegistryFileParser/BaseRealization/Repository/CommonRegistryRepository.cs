@@ -82,7 +82,8 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.Repository
 
         void BuildTree(IEnumerable<CommonRegistryTreeViewKey> rootValues)
         {
-            // ToDictionary throws ArgumentException if two entries share a FullPath.
+            // Keyed by the removal mark and FullPath, so a removed [-K] and an added [K] stay two
+            // entries instead of colliding.
             var pathDictionary = allRootsRepository
                 .Select(r =>
                             {
@@ -90,18 +91,19 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.Repository
                                 k.AddRange(r.GetValues());
                                 return k;
                             })
-                                .ToDictionary(k => k.FullPath);
+                                .ToDictionary(k => k.KeyValue + k.FullPath);
 
             foreach (var rootValue in rootValues)
             {
                 // Root nodes are swapped in so that children attach to the objects returned to the
                 // caller.
-                pathDictionary[rootValue.FullPath] = rootValue;
+                pathDictionary[rootValue.KeyValue + rootValue.FullPath] = rootValue;
             }
 
             foreach (var dictionaryItem in pathDictionary)
             {
-                var parentPath = dictionaryItem.Value.ParentRegistryKey;
+                // Children go under the added parent, or under the removed one when only that exists.
+                var parentPath = (pathDictionary.ContainsKey("+" + dictionaryItem.Value.ParentRegistryKey) ? "+" : "-") + dictionaryItem.Value.ParentRegistryKey;
                 // Keys whose parent is not in the dictionary, such as roots, stay unattached.
                 if (pathDictionary.ContainsKey(parentPath))
                 {
