@@ -49,11 +49,16 @@ namespace VALVINEX.Common.UI.Views
 
         internal bool IsExpandedOnce { get; set; }
 
-        /// <summary>The nodes whose rows follow this one's: each child, then, when it is expanded, its own visible children.</summary>
+        /// <summary>The nodes whose rows follow this one's: none while it is collapsed, else each child, then, when it is expanded, its own visible children.</summary>
         internal IEnumerable<TreeNode> AllVisibleChildren
         {
             get
             {
+                if (!isExpanded)
+                {
+                    yield break;
+                }
+
                 foreach (var child in Children)
                 {
                     yield return child;
