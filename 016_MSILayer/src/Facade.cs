@@ -181,6 +181,7 @@ namespace MSILayer
 
 			if (MSIAPI.MsiViewExecute(hView, IntPtr.Zero) != MSIERROR.Success)
 			{
+				MSIAPI.MsiCloseHandle(hView);
 				return cabinets;
 			}
 
@@ -190,6 +191,8 @@ namespace MSILayer
 				hRecord != IntPtr.Zero)
 			{
 				string cabinet = ReadString(hRecord, 1);
+				// Each fetch gives a new record handle, so this one is closed once it is read.
+				MSIAPI.MsiCloseHandle(hRecord);
 				// Rows with no cabinet name are skipped.
 				if (!string.IsNullOrEmpty(cabinet))
 				{
@@ -198,7 +201,6 @@ namespace MSILayer
 			}
 
 			MSIAPI.MsiViewClose(hView);
-			MSIAPI.MsiCloseHandle(hRecord);
 			MSIAPI.MsiCloseHandle(hView);
 
 			return cabinets;
@@ -230,6 +232,7 @@ namespace MSILayer
 			MSIAPI.MsiCloseHandle(hParams);
 			if (executeResult != MSIERROR.Success)
 			{
+				MSIAPI.MsiCloseHandle(hView);
 				return null;
 			}
 
@@ -247,6 +250,9 @@ namespace MSILayer
 			uint size = 0;
 			if (MSIAPI.MsiRecordGetString(hRecord, 1, null, ref size) != MSIERROR.Success)
 			{
+				MSIAPI.MsiViewClose(hView);
+				MSIAPI.MsiCloseHandle(hRecord);
+				MSIAPI.MsiCloseHandle(hView);
 				return null;
 			}
 
@@ -255,6 +261,9 @@ namespace MSILayer
 			StringBuilder sbValue = new StringBuilder((int)size);
 			if (MSIAPI.MsiRecordGetString(hRecord, 1, sbValue, ref size) != MSIERROR.Success)
 			{
+				MSIAPI.MsiViewClose(hView);
+				MSIAPI.MsiCloseHandle(hRecord);
+				MSIAPI.MsiCloseHandle(hView);
 				return null;
 			}
 
@@ -283,6 +292,7 @@ namespace MSILayer
 
 			if (MSIAPI.MsiViewExecute(hView, IntPtr.Zero) != MSIERROR.Success)
 			{
+				MSIAPI.MsiCloseHandle(hView);
 				return properties;
 			}
 
@@ -292,6 +302,8 @@ namespace MSILayer
 			{
 				string keyValue = ReadString(hRecord, 1);
 				string value = ReadString(hRecord, 2);
+				// Each fetch gives a new record handle, so this one is closed once it is read.
+				MSIAPI.MsiCloseHandle(hRecord);
 
 				// Reading stops at the first row whose name or value is null or empty. Later rows
 				// are not read.
@@ -311,7 +323,6 @@ namespace MSILayer
 			}
 
 			MSIAPI.MsiViewClose(hView);
-			MSIAPI.MsiCloseHandle(hRecord);
 			MSIAPI.MsiCloseHandle(hView);
 
 			return properties;
@@ -335,6 +346,7 @@ namespace MSILayer
 
 			if (MSIAPI.MsiViewExecute(hView, IntPtr.Zero) != MSIERROR.Success)
 			{
+				MSIAPI.MsiCloseHandle(hView);
 				return directories;
 			}
 
@@ -343,6 +355,8 @@ namespace MSILayer
 				hRecord != IntPtr.Zero)
 			{
 				string directory = ReadString(hRecord, 1);
+				// Each fetch gives a new record handle, so this one is closed once it is read.
+				MSIAPI.MsiCloseHandle(hRecord);
 
 				// Reading stops at the first row with an empty identifier.
 				if (string.IsNullOrEmpty(directory))
@@ -354,7 +368,6 @@ namespace MSILayer
 			}
 
 			MSIAPI.MsiViewClose(hView);
-			MSIAPI.MsiCloseHandle(hRecord);
 			MSIAPI.MsiCloseHandle(hView);
 
 			return directories;
