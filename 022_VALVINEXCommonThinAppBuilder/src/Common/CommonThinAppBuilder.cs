@@ -796,9 +796,9 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
                 sr.WriteLine();
                 var regPath = reg.Values.FirstOrDefault().FullPath;
 
-                // Isolation for key
+                // Isolation for key: WriteCopy for a listed key and the keys below it (whole names only)
                 sr.WriteLine(
-                    $@"isolation_{(RegistryWriteCopyRepository.RegistryWriteCopyCollection.Any(t => regPath.StartsWith(t, StringComparison.CurrentCultureIgnoreCase)) ? "WriteCopy" : "Full")} {regPath}");
+                    $@"isolation_{(RegistryWriteCopyRepository.RegistryWriteCopyCollection.Any(t => (regPath + "\\").StartsWith(t + "\\", StringComparison.CurrentCultureIgnoreCase)) ? "WriteCopy" : "Full")} {regPath}");
             }
 
             foreach (RegValue item in reg.Values)
