@@ -332,9 +332,9 @@ namespace MsmApply
 
         private static void CloseDb()
         {
-            // Releasing twice is possible if CloseDb runs again without a new OpenDb, because the
-            // field is not cleared.
+            // The field is cleared, so a later OpenDb does not release the same object again.
             InstallerFactory.Release(installerObject);
+            installerObject = null;
         }
 
         private static short? GetMsmLanguage(Database db)
