@@ -9,6 +9,7 @@ using log4net.Layout;
 using Hierarchy = log4net.Repository.Hierarchy.Hierarchy;
 using VALVINEX.Common.Configuration;
 using VALVINEX.Common.Logging;
+using VALVINEX.Common.RegistryFileParser.Abstraction.EnumDataType;
 using VALVINEX.Common.RegistryParser.DataModel.RegistryKeyBase;
 using VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser;
 using VALVINEX.CommonRegistryFileParser.BaseRealization.Exceptions;
@@ -110,6 +111,24 @@ namespace VALVINEX.Common.Tests
 
             IEnumerable<string> Paths(CommonRegistryTreeViewKey k) => new[] { k.FullPath }.Concat(k.RegistryKeys.Cast<CommonRegistryTreeViewKey>().SelectMany(Paths));
             Assert.Contains(@"HKEY_LOCAL_MACHINE\SOFTWARE\App2", repository.GetTreeCollection().SelectMany(Paths));
+        }
+
+        [Fact]
+        public void KeepsValueNamesAndEmptyTypedValuesOfAKeyRemovedThenCreatedAgain()
+        {
+            var app = Key("HKEY_CURRENT_USER", "Software", "App");
+            var repository = Parse("Windows Registry Editor Version 5.00\r\n\r\n[-" + app + "]\r\n\r\n[" + app + "]\r\n"
+                + "\"txtfile\"=hex(0):\r\n\"path\"=hex(2):\r\n\"say \\\"hi\\\"\"=\"x\"\r\n\"@\"=\"at\"\r\n@=\"default\"\r\n");
+
+            var values = repository.GetCollection().Single(k => !k.IsRemove).GetValues().ToDictionary(v => v.Name);
+            Assert.Equal(new[] { "", "@", "path", "say \"hi\"", "txtfile" }, values.Keys.OrderBy(n => n, StringComparer.Ordinal));
+            Assert.Equal(RegistryDataType.REG_NONE, values["txtfile"].RegType);
+            Assert.Equal(RegistryDataType.REG_EXPAND_SZ, values["path"].RegType);
+            Assert.Equal("", values["path"].Text);
+
+            // A key removed and then created again still gives a tree.
+            IEnumerable<string> Paths(CommonRegistryTreeViewKey k) => new[] { k.FullPath }.Concat(k.RegistryKeys.Cast<CommonRegistryTreeViewKey>().SelectMany(Paths));
+            Assert.Contains(@"HKEY_CURRENT_USER\Software", repository.GetTreeCollection().SelectMany(Paths));
         }
 
         [Fact]
