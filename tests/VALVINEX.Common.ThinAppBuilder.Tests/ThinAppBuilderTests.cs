@@ -188,6 +188,32 @@ namespace VALVINEX.Common.ThinAppBuilder.Tests
         }
 
         [Fact]
+        public void OnlyAListedKeyAndTheKeysBelowItAreWriteCopy()
+        {
+            Directory.CreateDirectory(ProjectPath);
+            var project = MakeProject(IsolationMode.Merged);
+            project.Registry = new ProjectDataRegistry
+            {
+                SubKeys =
+                {
+                    new ProjectDataRegistry
+                    {
+                        Item = "HKEY_LOCAL_MACHINE",
+                        SubKeys = { Key("Microsoft Games", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft Games\App"), Key("Microsoft", @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\App") }
+                    }
+                }
+            };
+            var builder = new ThinAppBuilder51();
+            builder.SetInputData(project, new ThinAppBuilderOptions { ThinAppProjectPath = ProjectPath }, new BackgroundWorker());
+
+            builder.BuildRegistrty();
+
+            var hklm = File.ReadAllLines(Path.Combine(ProjectPath, "HKEY_LOCAL_MACHINE.txt"));
+            Assert.Contains(@"isolation_Full HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft Games\App", hklm);
+            Assert.Contains(@"isolation_WriteCopy HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\App", hklm);
+        }
+
+        [Fact]
         public void EntryPointsOfOneNameGetUniqueSections()
         {
             var project = MakeProject(IsolationMode.Merged);
