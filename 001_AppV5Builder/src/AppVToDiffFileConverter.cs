@@ -659,7 +659,8 @@ namespace AppV5Builder
                         return string.Empty;
                     }
 
-                    return Encoding.ASCII.GetString((byte[]) regData);
+                    // Stored as Base64 text, the form the capture model and the builders read.
+                    return System.Convert.ToBase64String((byte[]) regData);
                 }
                 case VirtualizedRegistryValueKind.REG_MULTI_SZ:
                 {

@@ -1141,9 +1141,9 @@ using ZetaLongPaths;
                 case RegistryDataType.REG_FULL_RESOURCE_DESCRIPTOR:
                 case RegistryDataType.REG_RESOURCE_REQUIREMENTS_LIST:
                 {
-                    // The text is converted to bytes by its ASCII characters, one byte per
-                    // character; characters outside ASCII become '?'.
-                    return Encoding.ASCII.GetBytes(regData);
+                    // The capture model keeps binary data as Base64 text, so "AQI=" gives the
+                    // bytes 01 02. Text that is not valid Base64 throws.
+                    return Convert.FromBase64String(regData);
                 }
 
                 case RegistryDataType.REG_MULTI_SZ:
