@@ -40,10 +40,12 @@ namespace AppV5Builder
             foreach (ProgrammaticIdentifier progId in progIDs.Where(p => p.CurrentVersionProgId != null))
             {
                 // A link is set only when both names were converted. A link to an identifier
-                // outside this batch is dropped and leaves CurrentVersionProgId unset.
+                // outside this batch is dropped and leaves CurrentVersionProgId unset. The name is
+                // set too, as only it is saved in the .mgp and read back by the reverse mapping.
                 if (tempProgId.ContainsKey(progId.CurrentVersionProgId.Name) && tempProgId.ContainsKey(progId.Name))
                 {
                     tempProgId[progId.Name].CurrentVersionProgId = tempProgId[progId.CurrentVersionProgId.Name];
+                    tempProgId[progId.Name].CurrentVersionProgIdName = progId.CurrentVersionProgId.Name;
                 }
             }
 
