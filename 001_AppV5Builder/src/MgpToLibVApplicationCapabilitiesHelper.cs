@@ -130,7 +130,7 @@ namespace AppV5Builder
         private void InitExtensionName(string registeredApp, ApplicationCapabilitiesExtension appCapExt)
         {
             var modifiedRegisteredAppHklm = "HKEY_LOCAL_MACHINE\\" + registeredApp;
-            var modifiedRegisteredAppHkcu = "HKEY_USERS\\" + registeredApp;
+            var modifiedRegisteredAppHkcu = "HKEY_CURRENT_USER\\" + registeredApp;
             var modifiedWow6432RegisteredAppHklm = GetWow64Path(modifiedRegisteredAppHklm);
             var modifiedWow6432RegisteredAppHkcu = GetWow64Path(modifiedRegisteredAppHkcu);
             TRegKey currentAppRegKey = null;
@@ -178,7 +178,7 @@ namespace AppV5Builder
             var urlAssociations = new Dictionary<string, ProgrammaticIdentifier>();
 
             var prefixRootCapabilitiesPath = "HKEY_LOCAL_MACHINE\\" + registeredApp;
-            var prefixRootCapabilitiesPathHkcu = "HKEY_USERS\\" + registeredApp;
+            var prefixRootCapabilitiesPathHkcu = "HKEY_CURRENT_USER\\" + registeredApp;
 
             ProcessCapabilitiesForTheRoot(prefixRootCapabilitiesPath, appCap, fileAssociations, mimeAssociations,
                 urlAssociations);
