@@ -379,15 +379,16 @@ using ZetaLongPaths;
         {
             var result = root;
 
-            // GetFullPath normalizes both sides, so the prefix test is not fooled by relative
-            // segments or by differences in separators.
+            // GetFullPath normalizes both sides, and the PVAD is matched as whole folders with a
+            // separator after it, so C:\App Tools\t.exe is not under a PVAD of C:\App. Only that
+            // leading part is cut off.
             originalPath = Path.GetFullPath(originalPath);
             if (!string.IsNullOrEmpty(diffFile.AppVGenerator.PrimaryVirtualAppDir))
             {
-                var pvad = Path.GetFullPath(diffFile.AppVGenerator.PrimaryVirtualAppDir);
-                if (originalPath.StartsWith(pvad, StringComparison.InvariantCultureIgnoreCase))
+                var pvad = Path.GetFullPath(diffFile.AppVGenerator.PrimaryVirtualAppDir).TrimEnd('\\');
+                if (originalPath.StartsWith(pvad + "\\", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    originalPath = originalPath.Replace(pvad, string.Empty).Trim(new []{'\\'});
+                    originalPath = originalPath.Substring(pvad.Length).Trim(new []{'\\'});
                     result = VirtualizedFolders.Root;
                 }
             }
