@@ -271,7 +271,7 @@ namespace AppV5Builder
 
         /// <summary>
         /// Turns a virtual directory into a local path. Mapped directories use their VFS mapping,
-        /// while fully local ones replace "Root" with the package root path.
+        /// while fully local ones replace the leading "Root" folder with the package root path.
         /// </summary>
         private string DecodeString(AppVPackage package, VirtualizedDirectory virtualDir)
         {
@@ -284,7 +284,8 @@ namespace AppV5Builder
             }
             else
             {
-                decodedString = virtualDir.Path.Replace("Root", package.VirtualEnvironment.Filesystem.RootPath);
+                // Only the leading folder, so Root\certs\TrustedRoot keeps its last name.
+                decodedString = package.VirtualEnvironment.Filesystem.RootPath + virtualDir.Path.Substring("Root".Length);
             }
 
             // Tokenized paths have "x64" or "X64" removed from their first segment before they are
