@@ -57,8 +57,11 @@ namespace AppV5Builder
                 FriendlyTypeName = url.FriendlyTypeName.Unencoded,
                 AppUserModelId = url.AppUserModelId,
                 ExplorerFlags = url.ExplorerFlags,
+                ShellFolder = NullableConvertionHelper.GetGuid(url.ShellFolder),
                 DefaultShellCommandName = url.DefaultShellCommand?.Name,
                 UseOriginalUrlEncoding = url.UseOriginalUrlEncoding,
+                SourceFilter = NullableConvertionHelper.GetGuid(url.SourceFilter),
+                WebNavigableClassId = NullableConvertionHelper.GetGuid(url.WebNavigableClassId),
                 InfoTip = url.InfoTip.Unencoded
             };
 
@@ -118,12 +121,13 @@ namespace AppV5Builder
             }
 
             // Resolved after the list is built so the default is an instance from this extension's
-            // own command list; no name match leaves it null.
-            if (url.DefaultShellCommand != null && urlPotocolExtension.ShellCommands != null)
+            // own command list; no name match leaves it null. The name is used, as it is what the
+            // .mgp keeps.
+            if (url.DefaultShellCommandName != null && urlPotocolExtension.ShellCommands != null)
             {
                 urlPotocolExtension.DefaultShellCommand =
                     urlPotocolExtension.ShellCommands.FirstOrDefault(
-                        c => c.Name.Equals(url.DefaultShellCommand.Name, StringComparison.InvariantCultureIgnoreCase));
+                        c => c.Name.Equals(url.DefaultShellCommandName, StringComparison.InvariantCultureIgnoreCase));
             }
 
             return urlPotocolExtension;
@@ -153,7 +157,7 @@ namespace AppV5Builder
 
         /// <summary>
         /// Builds a model shell command from a package command, reducing the linked application to
-        /// its first path.
+        /// its Id, the key the reverse direction looks it up by.
         /// </summary>
         private static ShellCommandModel InitShellCommand(UrlProtocolShellCommand shellCommand)
         {
@@ -169,9 +173,13 @@ namespace AppV5Builder
                 DropTargetClassId = NullableConvertionHelper.GetGuid(shellCommand.DropTargetClassId)
             };
 
-            // Only the first AppPath is carried over; an application with none, or with a null
-            // first entry, leaves ApplicationPath null.
-            if (shellCommand.Application != null && shellCommand.Application.AppPaths.Count > 0 &&
+            // Id is preferred, as in ProgIDMapper. The first AppPaths entry is used only when Id is
+            // null, and ApplicationPath stays null when neither exists.
+            if (shellCommand.Application != null && shellCommand.Application.Id != null)
+            {
+                shellCommandModel.ApplicationPath = shellCommand.Application.Id.Unencoded;
+            }
+            else if (shellCommand.Application != null && shellCommand.Application.AppPaths.Count > 0 &&
                 shellCommand.Application.AppPaths[0] != null)
             {
                 shellCommandModel.ApplicationPath = shellCommand.Application.AppPaths[0].ApplicationPath.Unencoded;
