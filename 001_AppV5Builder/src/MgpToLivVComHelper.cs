@@ -237,17 +237,14 @@ namespace AppV5Builder
                     if (keyNode != null)
                     {
                         ComThreadingMode threadingModel;
-                        // The in-process server is recorded only when ThreadingModel parses as a
-                        // ComThreadingMode; a missing or unrecognized value drops the whole
-                        // InProcServer32 entry, including its library path.
-                        if (Enum.TryParse(Value(keyNode, "ThreadingModel"), out threadingModel))
+                        // ThreadingModel is optional in COM. It is parsed ignoring case, as the
+                        // library's own reader does; a missing or unrecognized value leaves it
+                        // unset and the in-process server is still recorded with its library path.
+                        comClass.InprocServer = new ComInprocServer(package)
                         {
-                            comClass.InprocServer = new ComInprocServer(package)
-                            {
-                                Library = { Unencoded = Value(keyNode, "@") },
-                                ThreadingModel = threadingModel
-                            };
-                        }
+                            Library = { Unencoded = Value(keyNode, "@") },
+                            ThreadingModel = Enum.TryParse(Value(keyNode, "ThreadingModel"), true, out threadingModel) ? threadingModel : (ComThreadingMode?)null
+                        };
                     }
                 }
 
