@@ -200,11 +200,13 @@ internal class MsixRegistryConverter : RegistryConverter
 			TRegKey tRegKey = diffFile.Registry.RootKeys.FirstOrDefault((TRegKey k) => k.IsIncluded && k.Name.Equals("HKEY_CURRENT_USER"));
 			if (tRegKey != null && tRegKey.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Any((TRegKey ssk) => ssk.IsIncluded && !ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase)))
 			{
-				// This copies every subkey, including excluded ones, and leaves the Classes
-				// subtree out through the exclusion path.
+				// The hive root stands for HKEY_CURRENT_USER, so each subkey is written under its
+				// own name (HKCU\Software\X lands at Software\X). Excluded subkeys are copied too,
+				// and the Classes subtree is left out through the exclusion path.
 				foreach (TRegKey subKey in tRegKey.SubKeys)
 				{
-					CopyMgpToRegistryKey(subKey, registryKey, "HKEY_CURRENT_USER\\SOFTWARE\\Classes");
+					using RegistryKey subkey = registryKey.CreateSubKey(subKey.Name);
+					CopyMgpToRegistryKey(subKey, subkey, "HKEY_CURRENT_USER\\SOFTWARE\\Classes");
 				}
 			}
 		}
