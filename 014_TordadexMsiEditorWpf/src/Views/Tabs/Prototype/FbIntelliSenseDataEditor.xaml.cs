@@ -166,7 +166,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             {
                 // Assigning Value runs the change callback, which rewrites the editor text from
                 // Value.
-                if (((string)Value) != IntelliSenseEditor.Text)
+                if (Value?.ToString() != IntelliSenseEditor.Text)
                 {
                     Value = IntelliSenseEditor.Text;
                 }

@@ -131,7 +131,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                 {
                     // Assigning only on a difference avoids rewriting the editor text through
                     // PropertyChangeCallBack.
-                    if ((string)Value != IntelliSenseEditor.Text)
+                    if (Value?.ToString() != IntelliSenseEditor.Text)
                     {
                         Value = IntelliSenseEditor.Text;
                     }

@@ -76,7 +76,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                 if (textArea != null &&
                     (keyEventArgs.Key == Key.Return || keyEventArgs.Key == Key.Return))
                 {
-                    if ((string)Value != IntelliSenseEditor.Text)
+                    if (Value?.ToString() != IntelliSenseEditor.Text)
                     {
                         Value = IntelliSenseEditor.Text;
                     }
@@ -90,7 +90,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                  (keyEventArgs.Key == Key.Tab ||
                   keyEventArgs.Key == Key.Return))
             {
-                if ((string)Value != IntelliSenseEditor.Text)
+                if (Value?.ToString() != IntelliSenseEditor.Text)
                 {
                     Value = IntelliSenseEditor.Text;
                 }
