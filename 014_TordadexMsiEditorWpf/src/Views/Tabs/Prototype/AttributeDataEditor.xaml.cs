@@ -174,7 +174,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                     // set item as active unless a set item is incompatible with it
                     if (!(from it in MaskedAttributesInternal.Where(t => t.IsSet)
                          from incSet in it.IncompatibleFlags
-                         select new { it, incSet }).Where(a => a.incSet.Equals(item.FlagValue) && item.IncompatibleFlags.Any(x => x.Equals(a.it.FlagValue))).Select(x => x.it).Any())
+                         select new { it, incSet }).Where(a => a.incSet.Equals(item.FlagValue) || item.IncompatibleFlags.Any(x => x.Equals(a.it.FlagValue))).Select(x => x.it).Any())
                     {
                         item.IsSet = true;
                     }
