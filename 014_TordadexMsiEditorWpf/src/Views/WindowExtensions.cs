@@ -9,7 +9,7 @@ namespace Tordadex.MsiEditor.Wpf.Views
     {
         private const int GWL_STYLE = -16;
 
-        private const int WS_MAXIMIZEBOX = 0;
+        private const int WS_MAXIMIZEBOX = 0x10000;
 
         private const int WS_MINIMIZEBOX = 0x20000;
 

@@ -8,7 +8,7 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs.Windows
 	internal static class WindowExtensions
 	{
 		private const int GWL_STYLE = -16;
-		private const int WS_MAXIMIZEBOX = 0;
+		private const int WS_MAXIMIZEBOX = 0x00010000;
 		private const int WS_MINIMIZEBOX = 0x00020000; // Minimize button
 
 		[DllImport("user32.dll")]
