@@ -307,8 +307,8 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 		}
 
 		/// <summary>
-		/// Reverts only StandardCellViewModel cells shown in a TextEdit, writing the old value back
-		/// as a string to both the text and the cell.
+		/// Reverts only StandardCellViewModel cells shown in a TextEdit: the text shows the cell's
+		/// value again, which the refused key edit left as it was; nothing is written to the cell.
 		/// </summary>
 		private void OnCanceledEditingKeyFieldEvent(object sender, EventArgs eventArgs)
 		{
@@ -320,8 +320,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 
 				if (cellViewModel != null)
 				{
-					textBox.Text = cellViewModel.OldValue.ToString();
-					this.Value.Value = cellViewModel.OldValue.ToString();
+					textBox.Text = cellViewModel.Value.ToString();
 				}
 			}
 		}
