@@ -71,7 +71,7 @@ namespace Tordadex.MsiEditor.Lookup
                         return Items(maps.CustomActionMap, c => c.Source);
                     case SpecialLookupType.Binary:
                         var binary = helper.Msi.Tables["Binary"];
-                        return binary == null ? Enumerable.Empty<SpecialLookupCollectionItem>() : binary.Rows.Select(r => new SpecialLookupCollectionItem(r.Key, null)).ToList();
+                        return binary == null || binary.State == MsiTableState.Removed ? Enumerable.Empty<SpecialLookupCollectionItem>() : binary.Rows.Where(r => r.RowState != MsiRowState.Deleted).Select(r => new SpecialLookupCollectionItem(r.Key, null)).ToList();
                     case SpecialLookupType.EnvironmentVariable:
                         return helper.GetEnvironmentVariables();
                     default:
