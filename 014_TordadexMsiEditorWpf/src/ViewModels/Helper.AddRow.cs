@@ -28,7 +28,13 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels
                 name = "New" + tableName + i;
             }
 
-            row[key.ColumnName] = key.DataType == typeof(string) ? (object)name : table.Rows.Count + 1;
+            var number = table.Rows.Count + 1;
+            while (table.IsPKDuplicated(row, key.ColumnName, number.ToString()))
+            {
+                number++;
+            }
+
+            row[key.ColumnName] = key.DataType == typeof(string) ? (object)name : number;
             table.AddRow(row);
             UndoRedoHelper.AddRowOperation(msi, row, true);
             msi.LookupMaps.Load();
