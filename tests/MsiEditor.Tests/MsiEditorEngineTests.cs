@@ -6,6 +6,7 @@ namespace MsiEditor.Tests
     using System.Linq;
     using Tordadex.MsiEditor.Constants;
     using Tordadex.MsiEditor.Constants.Enums;
+    using Tordadex.MsiEditor.Lookup;
     using Tordadex.MsiEditor.MsiDataModel;
     using Tordadex.MsiEditor.MsiDataModel.Helpers;
     using Tordadex.MsiEditor.Wpf.Helpers.Validators;
@@ -150,6 +151,25 @@ namespace MsiEditor.Tests
                 Assert.Equal(@"C:\Program Files (x86)\My App\bin", directories["BIN"].FullTargetPath);
                 Assert.Equal(@"C:\Program Files (x86)\My App", msi.LookupMaps.ComponentMap["Main"].ComponentInfo);
                 Assert.Null(directories["MISSING"]);
+            }
+        }
+
+        [Fact]
+        public void BinaryLookupLeavesOutDeletedRowsAndADroppedTable()
+        {
+            var path = MakePackage();
+            Directory.CreateDirectory(Path.Combine(folder, "Binary"));
+            File.WriteAllText(Path.Combine(folder, "Binary", "a.bin"), "a");
+            File.WriteAllText(Path.Combine(folder, "Binary.idt"), "Name\tData\r\ns72\tv0\r\nBinary\tName\r\nLogo\ta.bin\r\nSetup\ta.bin\r\n");
+            Run("msibuild", "test.msi -i Binary.idt", out _);
+            using (var msi = Msi.Open(path))
+            {
+                var binary = msi.Tables["Binary"];
+                var lookup = new LookupHelper(msi).SpecialLookupStorage;
+                binary.RemoveRow(binary.Rows.GetByKeys("Logo"));
+                Assert.Equal(new[] { "Setup" }, lookup[SpecialLookupType.Binary].Select(i => i.Text));
+                msi.DropTable(binary);
+                Assert.Empty(lookup[SpecialLookupType.Binary]);
             }
         }
 
