@@ -139,6 +139,18 @@ namespace MsiEditorApp.Tests
         }
 
         [Fact]
+        public void AddRowStepsToTheNextFreeNumberKey()
+        {
+            var model = new MainWindowViewModel();
+            model.OpenFileCommand.Execute(MakePackage(folder, ("Media", "DiskId\tLastSequence\tDiskPrompt\tCabinet\tVolumeLabel\tSource\r\ni2\ti4\tL64\tS255\tS32\tS72\r\nMedia\tDiskId\r\n2\t1\t\t\t\t\r\n3\t2\t\t\t\t\r\n")));
+            var tables = model.CurrentView.TablesEditorViewModel;
+            tables.CurrentTable = tables.Tables.First(t => t.TableName == "Media");
+
+            tables.AddRowCommand.Execute(null);
+            Assert.Equal("4", tables.CurrentTable.Rows.Last()["DiskId"].ToString());
+        }
+
+        [Fact]
         public void FeatureTreeFromFeatureAndComponentTables()
         {
             var model = new MainWindowViewModel();
