@@ -34,6 +34,8 @@ namespace MSIGeneratorWPF.BAL
 
         public PermissonType Type => this.baseElement.Type;
 
+        public string FullPath => this.baseElement.Path;
+
         public string Path
         {
             get

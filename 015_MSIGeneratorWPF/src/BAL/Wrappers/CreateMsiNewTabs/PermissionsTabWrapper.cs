@@ -298,16 +298,17 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 		public bool UncheckPermissions(TNode.NodeType type, string path)
 		{
 			PermissionItem permissionItem;
+			// The entry's own full path is compared (Path is only what the grid shows), without
+			// regard to case or a trailing backslash, and only the first match is unchecked.
+			Func<PermissionItem, bool> samePath = (PermissionItem perm) => perm.FullPath.TrimEnd('\\').Equals(path.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
 			switch (type)
 			{
 			case TNode.NodeType.Folder:
 			case TNode.NodeType.File:
-				// Paths are compared without regard to case, and only the first match is
-				// unchecked.
-				permissionItem = PermissionFileSystemItems.FirstOrDefault((PermissionItem perm) => perm.Path.Equals(path, StringComparison.InvariantCultureIgnoreCase));
+				permissionItem = PermissionFileSystemItems.FirstOrDefault(samePath);
 				break;
 			case TNode.NodeType.Registry:
-				permissionItem = PermissionRegestryItems.FirstOrDefault((PermissionItem perm) => perm.Path.Equals(path, StringComparison.InvariantCultureIgnoreCase));
+				permissionItem = PermissionRegestryItems.FirstOrDefault(samePath);
 				break;
 			default:
 				return false;
