@@ -44,17 +44,10 @@ namespace MSIGeneratorWPF.BAL
         {
             get
             {
-                if (!ModelItem.IsIncluded)
-                {
-                    ModelItem.IsIncluded = true;
-                }
-
                 return ModelItem.IsIncluded;
             }
             set
             {
-                // The comparison calls the getter, which has already set IsIncluded to true, so
-                // only a false value passes the check and gets written.
                 if (value != IsChecked)
                 {
                     if (ModelItem != null)
