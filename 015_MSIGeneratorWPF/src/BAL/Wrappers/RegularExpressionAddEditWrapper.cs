@@ -78,6 +78,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                             Incl = Enum.GetNames(typeof(ActionType));
                             SelectedIncl = (int)ActionType.Inclusion;
                             break;
+                        // INI and appended-file rules are saved with the snap-file applied-to names.
+                        case RegExpType.IniFile:
+                        case RegExpType.FileAppend:
+                            SelectedRegExpType = (int)RegularExpressionListWrapper.FormType;
+                            AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForSnapFiles));
+                            Incl = Enum.GetNames(typeof(ActionType));
+                            SelectedIncl = (int)ActionType.Inclusion;
+                            break;
                     }
                     // Editing an existing rule overrides the defaults above with its stored
                     // values.
@@ -89,6 +97,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                             case RegExpType.AppSetting:
                                 // Enum.Parse throws on a stored name that no longer matches the
                                 // enum; the catch below logs it, leaving the later fields unset.
+                                SelectedIncl = (int)Enum.Parse(typeof(ActionType), RegularExpressionListWrapper.SelectedRegExp.Incl);
                                 SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForAppSetting), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
                                 break;
                             case RegExpType.AppInstallerFiles:
@@ -98,9 +107,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                 SelectedIncl = (int)Enum.Parse(typeof(ActionType), RegularExpressionListWrapper.SelectedRegExp.Incl);
                                 SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForShotcuts), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
                                 break;
-                            // Snap and non-snap rules share the same applied-to enum.
+                            // Snap, non-snap, INI and appended-file rules share the same applied-to enum.
                             case RegExpType.SnapFiles:
                             case RegExpType.NonSnapFiles:
+                            case RegExpType.IniFile:
+                            case RegExpType.FileAppend:
                                 SelectedIncl = (int)Enum.Parse(typeof(ActionType), RegularExpressionListWrapper.SelectedRegExp.Incl);
                                 SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForSnapFiles), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
                                 break;
