@@ -445,9 +445,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         }
 
         /// <summary>
-        /// The ID is the lower-cased name, so names that differ only by case get the same ID. A
-        /// type other than "Machine" or "User" adds the variable to neither list, yet the tree
-        /// entry is still created with isMachine false.
+        /// The ID is the lower-cased name, so names that differ only by case get the same ID. The
+        /// new variable joins the grid and the form closes.
         /// </summary>
         private void CreateNewEnvVar(object args)
         {
@@ -458,14 +457,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                 AppendedValue = null,
                 ID = NameNewEnvVar.ToLower(),
                 State = BusinessLayer.State.Created,
-                IsIncluded = true
+                IsIncluded = true,
+                ParentCollections = diff.EnvironmentVariables
             };
 
-            bool isMachine = false;
             if (TypeNewEnvVar.Equals("Machine"))
             {
                 diff.EnvironmentVariables.Machine.Add(envvar);
-                isMachine = true;
+                envvar.IsMachine = true;
             }
 
             if (TypeNewEnvVar.Equals("User"))
@@ -473,17 +472,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                 diff.EnvironmentVariables.User.Add(envvar);
             }
 
-            var itemParent = SystemResources.FirstOrDefault(el => el.Type == SystemResourcesItem.SystemResourceType.EnvVar);
-            if (itemParent == null)
-            {
-                // The return value is ignored here, so when no EnvVar parent exists the new
-                // variable is not added to any visible collection.
-                FillEnvVar(isNew: true);
-            }
-            else
-            {
-                itemParent.Children.Add(new SystemResourcesItem(envvar, itemParent, isMachine, true));
-            }
+            EnvVariables.Add(new EnvironmentVariableItemWrapper(envvar));
+            CancelNewEnvVar(args);
 
             OnPropertyChanged("IsDataChanged");
         }
