@@ -1959,7 +1959,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 				}
 				else
 				{
-					TemplateSummaryInfo = new SummaryInfo();
+					// Only the five text fields come from the profile; Platform, Languages and
+					// Codepage stay as the project has them.
+					TemplateSummaryInfo = Context.DiffModel.Summary;
 					TemplateSummaryInfo.Title = ProfileConfiguration.CurrentProfile?.GetSummaryInfo(SummaryId.msiiSummaryInfoTitle.ToString()) ?? string.Empty;
 					TemplateSummaryInfo.Author = ProfileConfiguration.CurrentProfile?.GetSummaryInfo(SummaryId.msiiSummaryInfoAuthor.ToString()) ?? string.Empty;
 					TemplateSummaryInfo.Subject = ProfileConfiguration.CurrentProfile?.GetSummaryInfo(SummaryId.msiiSummaryInfoSubject.ToString()) ?? string.Empty;
