@@ -1705,7 +1705,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 						{
 							ZlpIOHelper.CopyFile(perMachineProfilesFile.FullName, ZlpPathHelper.Combine(GeneralConfiguration.ProfilesFolder, fileName), true);
 
-							this.Profiles.Add(new Profile(perMachineProfilesFile.FullName));
+							this.Profiles.Add(new Profile(ZlpPathHelper.Combine(GeneralConfiguration.ProfilesFolder, fileName)));
 							ProceedSelectedProfileChange(0, useProfileSummaryInfo);
 							Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Info, "Didn't find any profile. Copied default profile from perMachine folder.", string.Empty, null));
 							return;

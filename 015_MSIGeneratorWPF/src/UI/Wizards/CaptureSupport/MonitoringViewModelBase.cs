@@ -1276,7 +1276,7 @@ namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
                         if (destFileName != null)
                         {
                             ZlpIOHelper.CopyFile(file.FullName, ZlpPathHelper.Combine(ProfilesFolder, destFileName), true);
-                            Profiles.Add(new Profile(file.FullName));
+                            Profiles.Add(new Profile(ZlpPathHelper.Combine(ProfilesFolder, destFileName)));
                             SelectedProfile = 0;
                             return true;
                         }
