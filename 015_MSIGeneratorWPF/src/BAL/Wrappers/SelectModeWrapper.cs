@@ -411,7 +411,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             Logger.Log(LogLevel.INFO, "[UserAction] Opening recent project " + pathToFile);
 
             //Определение формы для создания пакета из файла MGP или APPV
-            if (pathToFile.EndsWith(".appv"))
+            if (pathToFile.EndsWith(".appv", StringComparison.OrdinalIgnoreCase))
             {
                 GeneralConfiguration.AppvFileLocation = pathToFile;
                 GeneralConfiguration.DiffFileLocation = null;
@@ -435,11 +435,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 // Unlike the file dialog path, the locations are assigned before the existence
                 // check and the lock. A missing or locked file still leaves them pointing at the
                 // chosen path.
-                if (!GeneralConfiguration.TrySetDiffFileMutex(GeneralConfiguration.DiffFileLocation))
+                if (!GeneralConfiguration.TrySetDiffFileMutex(pathToFile))
                 {
-                    Logger.Log(LogLevel.WARN, Messages.GetText("FILE_IS_OPENED"), GeneralConfiguration.DiffFileLocation);
+                    Logger.Log(LogLevel.WARN, Messages.GetText("FILE_IS_OPENED"), pathToFile);
                     MsgBoxWPFWrapper.ShowMessage(Messages.GetText("FILE_IS_OPENED_TITLE"),
-                        string.Format(Messages.GetText("FILE_IS_OPENED"), GeneralConfiguration.DiffFileLocation));
+                        string.Format(Messages.GetText("FILE_IS_OPENED"), pathToFile));
                     SnapShotList = UpdateSnapList();
                     return;
                 }
@@ -447,7 +447,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 Pools.Show(FormName.CreateMSI);
                 Pools.Forms[FormName.SelectMode].Hide();
 
-                UpdateDataAfterOpenCreateMsiForm(GeneralConfiguration.DiffFileLocation);
+                UpdateDataAfterOpenCreateMsiForm(pathToFile);
 
                 var createMsiWrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
 
