@@ -27,10 +27,6 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     public class LockedFileListWrapper : BasicWrapper
     {
         private readonly TSerializer<DiffFile> srlzr = new TSerializer<DiffFile>();
-        /// <summary>
-        /// Replaced wholesale in Updating when files are not copied, so the handler attached in the
-        /// constructor only sees additions made through the copy path or CheckCopiedFilesIsLocked.
-        /// </summary>
         public ObservableCollection<KeyValuePair<TFile, string>> Errlist = new ObservableCollection<KeyValuePair<TFile, string>>();
         private bool selectAll = true;
         private uint maxCount;
@@ -232,7 +228,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 }
                 else
                 {
-                    Errlist = localdrives.GetLockedFiles(null, IncExcl.Include);
+                    localdrives.GetLockedFiles(Errlist, IncExcl.Include);
                 }
                 //search copied to _files locked files.
                 CheckCopiedFilesIsLocked(localdrives);
@@ -267,7 +263,6 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         /// </summary>
         private void CheckCopiedFilesIsLocked(TLocalDrives localDrives)
         {
-            // GetLockedFiles may replace the list; this guards against a null result.
             Errlist = Errlist ?? new ObservableCollection<KeyValuePair<TFile, string>>();
             foreach (var drive in localDrives.Drives)
             {
