@@ -249,9 +249,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     setupProcess.StartInfo.Verb = "runas";
                 }
 
-                // The extension picks the launcher, and the comparison is case-sensitive, so
-                // ".MSI" goes to the default branch.
-                var fileType = ZlpPathHelper.GetExtension(this.InstallationFile);
+                // The extension picks the launcher without regard to case, so "SETUP.MSI" goes to
+                // msiexec and ".VBS" to the script host as their lower-case forms do.
+                var fileType = ZlpPathHelper.GetExtension(this.InstallationFile)?.ToLowerInvariant();
 
                 try
                 {
