@@ -36,10 +36,10 @@ namespace MSIGeneratorWPF.BAL
 				//attach method to be called from background
 				Pools.BackgroundWorker.DoWork += BackgroundWorkerCheckForMsmDoWork;
 				showMsm = showMsmWindow;
+				//watch for the done event and update UI
+				Pools.BackgroundWorker.RunWorkerCompleted += BackgroundWorkerCheckForMsmRunWorkerCompleted;
 				//start check for msm
 				Pools.BackgroundWorker.RunWorkerAsync();
-				//but also watch for the done event and update UI
-				Pools.BackgroundWorker.RunWorkerCompleted += BackgroundWorkerCheckForMsmRunWorkerCompleted;
 			}
 			catch (Exception ex)
 			{

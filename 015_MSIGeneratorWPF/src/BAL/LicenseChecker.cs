@@ -26,8 +26,8 @@ namespace MSIGeneratorWPF.BAL
                 };
                 Pools.BackgroundWorker.DoWork += BackgroundWorkerCheckLicenseDoWork;
                 showWindow = LicenseForm;
-                Pools.BackgroundWorker.RunWorkerAsync();
                 Pools.BackgroundWorker.RunWorkerCompleted += BackgroundWorkerCheckLicenseRunWorkerCompleted;
+                Pools.BackgroundWorker.RunWorkerAsync();
             }
             catch (Exception exc)
             {

@@ -41,9 +41,8 @@ namespace MSIGeneratorWPF.BAL.DataModels
                     WorkerSupportsCancellation = true
                 };
                 Pools.BackgroundWorker.DoWork += new DoWorkEventHandler(BuildAppV5LibV);
-                Pools.BackgroundWorker.RunWorkerAsync();
-                // The completion handler is attached after the worker has started.
                 Pools.BackgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(BackgroundWorkerBuildAppv5RunWorkerCompleted);
+                Pools.BackgroundWorker.RunWorkerAsync();
             }
             catch (Exception ex)
             {

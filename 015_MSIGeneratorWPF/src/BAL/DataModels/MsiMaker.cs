@@ -179,8 +179,8 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
                 Pools.BackgroundWorker = new BackgroundWorker { WorkerSupportsCancellation = true };
                 Pools.BackgroundWorker.DoWork += BackgroundWorkerBuildMsiDoWork;
-                Pools.BackgroundWorker.RunWorkerAsync();
                 Pools.BackgroundWorker.RunWorkerCompleted += BackgroundWorkerBuildMsiRunWorkerCompleted;
+                Pools.BackgroundWorker.RunWorkerAsync();
             }
             catch (Exception ex)
             {
@@ -233,8 +233,8 @@ namespace MSIGeneratorWPF.BAL.DataModels
             {
                 Pools.BackgroundWorker = new BackgroundWorker { WorkerSupportsCancellation = true };
                 Pools.BackgroundWorker.DoWork += BackgroundWorkerDoWork;
-                Pools.BackgroundWorker.RunWorkerAsync(input);
                 Pools.BackgroundWorker.RunWorkerCompleted += BackgroundWorkerRunWorkerCompleted;
+                Pools.BackgroundWorker.RunWorkerAsync(input);
             }
             catch (Exception ex)
             {

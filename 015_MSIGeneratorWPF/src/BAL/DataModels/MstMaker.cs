@@ -43,11 +43,8 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
                 Pools.BackgroundWorker = new BackgroundWorker { WorkerSupportsCancellation = true };
                 Pools.BackgroundWorker.DoWork += BackgroundWorkerBuildMstDoWork;
-                Pools.BackgroundWorker.RunWorkerAsync();
-                // The completed handler is attached after RunWorkerAsync; it is still raised
-                // because the worker posts completion to the calling synchronization context
-                // afterwards.
                 Pools.BackgroundWorker.RunWorkerCompleted += BackgroundWorkerBuildMstRunWorkerCompleted;
+                Pools.BackgroundWorker.RunWorkerAsync();
             }
             catch (Exception ex)
             {

@@ -77,8 +77,8 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
                 Pools.BackgroundWorker = new BackgroundWorker {WorkerSupportsCancellation = true};
                 Pools.BackgroundWorker.DoWork += BackgroundWorkerOnDoWork;
-                Pools.BackgroundWorker.RunWorkerAsync();
                 Pools.BackgroundWorker.RunWorkerCompleted += BackgroundWorkerOnRunWorkerCompleted;                
+                Pools.BackgroundWorker.RunWorkerAsync();
             }
             catch (Exception e)
             {
