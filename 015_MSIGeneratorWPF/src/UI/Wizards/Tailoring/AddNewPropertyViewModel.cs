@@ -147,7 +147,7 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
             
             PropertyItem newItem = new PropertyItem
             {
-                CapturedState = ItemCapturedState.Added,
+                CapturedState = ItemCapturedState.AddedByUser,
                 Name = this.ItemName,
                 NewValue = this.ItemNewValue,
                 OldValue = string.Empty
