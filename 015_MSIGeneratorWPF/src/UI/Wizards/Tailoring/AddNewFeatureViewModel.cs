@@ -127,7 +127,8 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
                 CapturedState = ItemCapturedState.Captured,
                 Name = Item.Name,
                 NewValue = ItemNewValue,
-                OldValue = Item.OldValue
+                OldValue = Item.OldValue,
+                Attributes = Item.Attributes
             };
 
             // The item is added to the shared list before the window closes and before the

@@ -137,8 +137,7 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
                 });
             });
 
-            // Rows for the install, advertise and run-from-source groups carry no Attributes,
-            // unlike the not-install rows.
+            // Every group's rows carry the feature's Attributes, which the transform starts from.
             compareResult.FeaturesChangedToBeInstalled.ForEach(feature =>
             {
                 var oldValueFeature = GetOldValue(feature.Key, compareResult.FinalInstallLevel);
@@ -148,7 +147,8 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
                     Name = feature.Value.Feature,
                     OldValue = oldValueFeature,
                     NewValue = FeatureItemValue.Installed,
-                    CapturedState = ItemCapturedState.ItemState
+                    CapturedState = ItemCapturedState.ItemState,
+                    Attributes = feature.Value.Attributes
                 });
             });
 
@@ -160,7 +160,8 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
                     Name = feature.Value.Feature,
                     OldValue = oldValueFeature,
                     NewValue = FeatureItemValue.Advertised,
-                    CapturedState = ItemCapturedState.ItemState
+                    CapturedState = ItemCapturedState.ItemState,
+                    Attributes = feature.Value.Attributes
                 });
             });
 
@@ -171,8 +172,9 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
                 {
                     Name = feature.Value.Feature,
                     OldValue = oldValueFeature,
-                    NewValue = FeatureItemValue.InstalledOnDemand,
-                    CapturedState = ItemCapturedState.ItemState
+                    NewValue = FeatureItemValue.RunFromSource,
+                    CapturedState = ItemCapturedState.ItemState,
+                    Attributes = feature.Value.Attributes
                 });
             });
             return list;
@@ -196,7 +198,7 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
 
             if (oldFeatureState.IsRunFromSource)
             {
-                return FeatureItemValue.InstalledOnDemand;
+                return FeatureItemValue.RunFromSource;
             }
 
             return FeatureItemValue.Installed;
