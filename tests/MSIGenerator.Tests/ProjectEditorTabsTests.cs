@@ -6,13 +6,15 @@ using BusinessLayer.TreeProcessing.ImportExport;
 using MSIGeneratorWPF.BAL;
 using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers;
+using MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs;
 using Xunit;
 
 namespace MSIGenerator.Tests
 {
     /// <summary>
-    /// The project editor's registry tab as CreateMSIWrapper builds it (the editor's root view model
-    /// itself needs WPF types, which Mono lacks): the include and exclusion sides.
+    /// The project editor's tabs as CreateMSIWrapper builds them (the editor's root view model
+    /// itself needs WPF types, which Mono lacks): the registry tree's include and exclusion sides,
+    /// the permissions and the environment variables.
     /// </summary>
     public class ProjectEditorTabsTests : IDisposable
     {
@@ -54,6 +56,54 @@ namespace MSIGenerator.Tests
             Assert.Contains("[HKEY_CURRENT_USER\\Vendor]", text);
             Assert.Contains(written, text);
             Assert.DoesNotContain(left, text);
+        }
+
+        [Theory]
+        [InlineData("c:\\App\\a.exe", "\"c:\\App\\\",0", "a.exe")]
+        [InlineData("HKEY_LOCAL_MACHINE\\SOFTWARE\\App", "\"c:\\App\\a.exe\",0", "MACHINE")]
+        [InlineData("c:\\App", "\"c:\\App\\a.exe\",0", "\"c:\\App\\\",0")]
+        public void ExcludedNodeLeavesOnlyItsOwnPermissionsOutOfTheTemplate(string node, string kept, string left)
+        {
+            const string rule = "<rule incl='1' si='2' sid='S-1-5-32-545' rights='FullControl' sddl='(A;;FA;;;BU)' />";
+            File.WriteAllText(GeneralConfiguration.DiffFileLocation = Path.Combine(folder, "perms.mgp"), "<diffFile machineArch='x86'><localdrives>" +
+                "<dir incl='1' si='3' id='c:' path='c:'><dir incl='1' si='2' id='App' path='App'><file incl='1' si='2' id='a.exe' name='a.exe' /></dir></dir></localdrives>" +
+                "<registry><key incl='1' path='HKEY_LOCAL_MACHINE'><key incl='1' si='2' path='SOFTWARE'><key incl='1' si='2' path='App' /></key></key></registry><permissions><localdrives>" +
+                "<filedir path='c:\\App\\' type='Directory'>" + rule + "</filedir><filedir path='c:\\App\\a.exe' type='File'>" + rule + "</filedir></localdrives>" +
+                "<registry><key path='HKEY_LOCAL_MACHINE\\SOFTWARE\\App' type='RegKey'>" + rule + "</key></registry></permissions></diffFile>");
+            var diff = PackageContextManager.Instance.GetContext().DiffModel;
+            var permissions = new PermissionsTabWrapper(diff);
+            var trees = node.StartsWith("c:") ? CreateMsiViewModelHelper.GetFileTreeViewItemsFromModel(diff.LocalDrives.Drives)
+                : CreateMsiViewModelHelper.GetRegistryTreeViewItemsFromModel(diff.Registry.RootKeys);
+            var excluded = CreateMsiViewModelHelper.FindItemInTreeByPath(node, trees).DiffFileNode;
+
+            // What TreeViewItemShortNew.IsIncluded = false does with the editor open.
+            permissions.UncheckPermissions(excluded.ItemType, excluded.FullPath);
+
+            var template = diff.Permissions.InfFile();
+            Assert.Contains(kept, template);
+            Assert.DoesNotContain(left, template);
+        }
+
+        [Fact]
+        public void VariableGridKeepsAnExcludedVariableOutAndTakesInACreatedOne()
+        {
+            File.WriteAllText(GeneralConfiguration.DiffFileLocation = Path.Combine(folder, "env.mgp"), "<diffFile machineArch='x86'><localdrives /><registry />" +
+                "<env_vars><machine><var id='left' name='Left' si='2' incl='0'><case si='1'>out</case></var></machine><user /></env_vars></diffFile>");
+            var diff = PackageContextManager.Instance.GetContext().DiffModel;
+            var tab = new SystemResourcesTabWrapper(diff);
+            tab.AddEnvVarCommand.Execute(null);
+            tab.NameNewEnvVar = "Added";
+            tab.ValueNewEnvVar = "in";
+
+            Assert.False(Assert.Single(tab.EnvVariables).IsChecked); // the grid reads the box
+            tab.CreateNewEnvVarCommand.Execute(null);
+
+            Assert.False(diff.EnvironmentVariables.Machine[0].IsIncluded);
+            Assert.False(tab.NewEnvVar);
+            var created = Assert.Single(tab.EnvVariables, variable => variable.Name == "Added");
+            Assert.Equal((int)EnvironmentVariableItemWrapper.VariablesTypes.Machine, created.SelectedType);
+            created.ModelItem.RemoveFromModel(); // DeleteEnvVar's step for each row, past its grid and question (WPF)
+            Assert.Single(diff.EnvironmentVariables.Machine);
         }
     }
 }
