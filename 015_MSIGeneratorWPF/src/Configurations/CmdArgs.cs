@@ -249,8 +249,6 @@ namespace MSIGeneratorWPF.Configurations
                     // loads none and clears the exclusion list.
                     if (filters.Count == 0 || (filters.Count > 0 && !filters.Contains("#nofilters")))
                     {
-                        // Lower-cased to match the lower-cased full names below. Replace works
-                        // only when the path text agrees once both are lower-cased.
                         string configPath = GeneralConfiguration.StandardExclusionFilesFolder.ToLower();
                         files = ZlpIOHelper.GetFiles(configPath, "*.exl");
 
@@ -259,9 +257,9 @@ namespace MSIGeneratorWPF.Configurations
                             ZlpFileInfo file = files[i1];
                             if (filters.Count > 0)
                             {
-                                // The title is the full path with the folder path and ".exl"
-                                // removed. Filters must match that remaining text exactly.
-                                string fileTitle = file.FullName.ToLower().Replace(configPath, "").Replace(".exl", "");
+                                // The title is the file name without ".exl", lower-cased as the
+                                // filters are. Filters must match it exactly.
+                                string fileTitle = FileSystemHelper.GetFileNameWithoutExtension(file.Name).ToLower();
                                 if (!filters.Contains(fileTitle))
                                     continue;
                             }
@@ -432,7 +430,7 @@ namespace MSIGeneratorWPF.Configurations
                             ZlpFileInfo file = files[i1];
                             if (filters.Count > 0)
                             {
-                                string fileTitle = file.FullName.ToLower().Replace(configPath, "").Replace(".exl", "");
+                                string fileTitle = FileSystemHelper.GetFileNameWithoutExtension(file.Name).ToLower();
                                 if (!filters.Contains(fileTitle))
                                     continue;
                             }
@@ -503,7 +501,7 @@ namespace MSIGeneratorWPF.Configurations
                             ZlpFileInfo file = files[i1];
                             if (filters.Count > 0)
                             {
-                                string fileTitle = file.FullName.ToLower().Replace(configPath, "").Replace(".exl", "");
+                                string fileTitle = FileSystemHelper.GetFileNameWithoutExtension(file.Name).ToLower();
                                 if (!filters.Contains(fileTitle))
                                     continue;
                             }
