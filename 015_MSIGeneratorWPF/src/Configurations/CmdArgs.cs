@@ -48,10 +48,9 @@ namespace MSIGeneratorWPF.Configurations
                         profileName = args[++i];
                         GeneralConfiguration.ProfilesFolder = ZlpPathHelper.GetDirectoryPathNameFromFilePath(profileName);
                         // Only a "-s" directly after the profile path turns on silent mode.
-                        // IsSilenceMode is set only on this branch.
                         silentmode = GetArgOrDefault(i, args) == "-s";
-                        GeneralConfiguration.IsSilenceMode = silentmode;
                     }
+                    GeneralConfiguration.IsSilenceMode = silentmode;
 
                     GeneralConfiguration.Option = "2";
                     GeneralConfiguration.ProccesStartTime = DateTime.Now;
