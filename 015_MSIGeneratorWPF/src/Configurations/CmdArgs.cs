@@ -301,15 +301,6 @@ namespace MSIGeneratorWPF.Configurations
                     if (args.Length < 3 || args.Length > 4)
                         throw new ArgumentOutOfRangeException();
 
-                    // The markers are deleted from the snapshot folder as it was before this mode
-                    // changes it below.
-                    string autoInstallResultsOk = ZlpPathHelper.Combine(SnapshotConfiguration.SnapShotFolder, "result.ok");
-                    string autoInstallResultsFailed = ZlpPathHelper.Combine(SnapshotConfiguration.SnapShotFolder, "result.failed");
-                    if (ZlpIOHelper.FileExists(autoInstallResultsOk))
-                        ZlpIOHelper.DeleteFile(autoInstallResultsOk);
-                    if (ZlpIOHelper.FileExists(autoInstallResultsFailed))
-                        ZlpIOHelper.DeleteFile(autoInstallResultsFailed);
-
                     // The diff location is the argument after the flag and the MSI path is the one
                     // after that. When both are given, the snapshot folder ends up as the MSI's
                     // folder, because that assignment comes last.
@@ -326,6 +317,15 @@ namespace MSIGeneratorWPF.Configurations
                         GeneralConfiguration.MsiFileName = MsiFileLocation;
                         SnapshotConfiguration.SnapShotFolder = ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.MsiFileName);
                     }
+
+                    // The markers are deleted from the snapshot folder as set above (the MSI's
+                    // folder when given), where the build's marker is written.
+                    string autoInstallResultsOk = ZlpPathHelper.Combine(SnapshotConfiguration.SnapShotFolder, "result.ok");
+                    string autoInstallResultsFailed = ZlpPathHelper.Combine(SnapshotConfiguration.SnapShotFolder, "result.failed");
+                    if (ZlpIOHelper.FileExists(autoInstallResultsOk))
+                        ZlpIOHelper.DeleteFile(autoInstallResultsOk);
+                    if (ZlpIOHelper.FileExists(autoInstallResultsFailed))
+                        ZlpIOHelper.DeleteFile(autoInstallResultsFailed);
 
                     GeneralConfiguration.AutoMode = true;
 
