@@ -46,8 +46,8 @@ namespace MSIGeneratorWPF.UI.Settings
         private Dictionary<ResourceType, GridViewColumnHeader> _lastHeaderClicked = new Dictionary<ResourceType, GridViewColumnHeader>();
         private Dictionary<ResourceType, ListSortDirection> _lastDirection = new Dictionary<ResourceType, ListSortDirection>();
         /// <summary>
-        /// Set only by ResourcesSet. The "Selected" test mode reads whatever the most recent "All"
-        /// test left here, and both start as false.
+        /// Set only by ResourcesSet, from the tested rule's resource type (the "Selected" mode) or
+        /// from the first rule's (the "All" mode).
         /// </summary>
         private bool _usedLoc;
         private bool _usedName;
@@ -337,6 +337,7 @@ namespace MSIGeneratorWPF.UI.Settings
                     return;
 
                 ActionType expected = listSelectedItems[_activeListView][0].Action;
+                ResourcesSet(listSelectedItems[_activeListView][0].Resource);
                 // If ExpresionTest returns false, all result indicators stay collapsed.
                 if (!FilterManager.ExpresionTest(_usedLoc, listSelectedItems[_activeListView][0].Location, txbTest.Text.Trim(), _usedName, listSelectedItems[_activeListView][0].Name.ToLower(), MyFileName, ref expressionResult))
                     return;
@@ -346,7 +347,7 @@ namespace MSIGeneratorWPF.UI.Settings
                     tbIncl.Visibility = System.Windows.Visibility.Visible;
                     return;
                 }
-                if (expected == ActionType.Exclusion && expressionResult == false)
+                if (expected == ActionType.Exclusion && expressionResult == true)
                 {
                     tbExcl.Visibility = System.Windows.Visibility.Visible;
                     return;
