@@ -135,8 +135,9 @@ namespace MSIGeneratorWPF.UI.Settings
             {
                 // An invalid pattern makes the Regex constructor throw, and the catch below shows
                 // the error text. Match succeeds when the pattern occurs anywhere in the trimmed
-                // sample, not only when it covers the whole sample.
-                Regex regex = new Regex(currentRegularExpressionList.SelectedRegExp.RegExp);
+                // sample, not only when it covers the whole sample, ignoring case as the rules do
+                // where they are applied.
+                Regex regex = new Regex(currentRegularExpressionList.SelectedRegExp.RegExp, RegexOptions.IgnoreCase);
 
                 // Exactly one of the ok, warn and error texts is visible after each test, and the
                 // result panel is always shown.
