@@ -1,10 +1,14 @@
 namespace MSIGeneratorWPF.Collections
 {
     using System.Collections.Generic;
+    using System.Collections.Specialized;
+    using System.ComponentModel;
 
     /// <summary>
     /// A dispatched collection that several threads change (the capture's found files): each
-    /// change is made under the collection's lock.
+    /// change is made under the collection's lock, and its notices are raised after the lock is
+    /// released, since they wait on the subscribers' (interface) threads, which may be waiting for
+    /// the lock themselves.
     /// </summary>
     public class SynchronizedObservableCollection<Titem> : DispatchedObservableCollection<Titem>
     {
@@ -20,25 +24,45 @@ namespace MSIGeneratorWPF.Collections
         protected override void InsertItem(int index, Titem item)
         {
             lock (sync)
-                base.InsertItem(index, item);
+                Items.Insert(index, item);
+            Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item, index), true);
         }
 
         protected override void RemoveItem(int index)
         {
+            Titem removed;
             lock (sync)
-                base.RemoveItem(index);
+            {
+                removed = Items[index];
+                Items.RemoveAt(index);
+            }
+            Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, removed, index), true);
         }
 
         protected override void SetItem(int index, Titem item)
         {
+            Titem replaced;
             lock (sync)
-                base.SetItem(index, item);
+            {
+                replaced = Items[index];
+                Items[index] = item;
+            }
+            Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, item, replaced, index), false);
         }
 
         protected override void ClearItems()
         {
             lock (sync)
-                base.ClearItems();
+                Items.Clear();
+            Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset), true);
+        }
+
+        private void Notify(NotifyCollectionChangedEventArgs e, bool countChanged)
+        {
+            if (countChanged)
+                OnPropertyChanged(new PropertyChangedEventArgs("Count"));
+            OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
+            OnCollectionChanged(e);
         }
     }
 }
