@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace SystemMonitoring.Common
@@ -242,7 +243,7 @@ namespace SystemMonitoring.Common
                     break;
                 case 7:
                     text = string.Join("[~]", Encoding.Unicode.GetString(data).TrimEnd('\0').Split('\0')
-                        .Select(s => s.Replace("[", @"[\[]").Replace("]", @"[\]]")));
+                        .Select(s => Regex.Replace(s, @"(?<bracket>[\[\]])", @"[\${bracket}]")));
                     break;
                 case 4 when data.Length >= 4:
                     text = BitConverter.ToInt32(data, 0).ToString(CultureInfo.InvariantCulture);

@@ -300,7 +300,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                             // Literal brackets are escaped as "[\[]" and "[\]]" so the "[~]"
                             // separator added below stays unambiguous. For example, {"a]", "b"}
                             // becomes "a[\]][~]b".
-                            string str = strAr[i].Replace("[", @"[\[]").Replace("]", @"[\]]");
+                            string str = Regex.Replace(strAr[i], @"(?<bracket>[\[\]])", @"[\${bracket}]");
                             if (i != 0)
                             {
                                 strVal += "[~]";
