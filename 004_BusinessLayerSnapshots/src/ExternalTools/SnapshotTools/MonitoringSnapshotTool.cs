@@ -171,12 +171,12 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
       }
 
       //Special Handling for ini and appended files
-      //... The treatment is applied only for files with si attribute value = 2. 
+      //... The treatment is applied to added and changed files (si present and not "1"), as for .lnk files.
       //... Files whose type attribute is already set (e.g. the .lnk files) are skipped.
       var file2 = xml.Root.Descendants("file").Where(file =>
       {
         var si = file.Attribute("si");
-        return (si != null && si.Value.Equals("2"))
+        return (si != null && !si.Value.Equals("1"))
                && file.Attribute("type") == null;
       });
       file2.ForEach(file =>
