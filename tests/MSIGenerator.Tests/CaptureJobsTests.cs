@@ -111,6 +111,38 @@ namespace MSIGenerator.Tests
         }
 
         [Fact]
+        public void CommandLineTakesTheNamedExclusionListTheSilentSwitchAndClearsTheMarkersWhereTheBuildWritesIt()
+        {
+            string capture = Path.Combine(folder, "capture"), diff = Path.Combine(capture, "ChainApp.xml"), output = Path.Combine(folder, "out"), exclusions = Path.Combine(folder, "exclusions");
+            Directory.CreateDirectory(exclusions);
+            File.WriteAllText(Path.Combine(exclusions, "base.exl"), @"<excl_incl priority='0'><items><item action='Exclusion' resource='file' location='.*' name='^Readme\.TXT$' /></items></excl_incl>");
+            string standard = GeneralConfiguration.StandardExclusionFilesFolder;
+            GeneralConfiguration.StandardExclusionFilesFolder = exclusions;
+            try
+            {
+                Run("-a1", capture);
+                Install();
+                Run("-a2", capture, capture, "ChainApp", "base");
+            }
+            finally
+            {
+                GeneralConfiguration.StandardExclusionFilesFolder = standard;
+            }
+            Assert.Equal(new[] { "Chain.Core.dll", "ChainApp.exe" },
+                System.Xml.Linq.XDocument.Load(diff).Descendants("file").Where(file => (string)file.Attribute("incl") != "0").Select(file => (string)file.Attribute("name")).OrderBy(name => name, StringComparer.Ordinal));
+
+            GeneralConfiguration.IsSilenceMode = false;
+            CmdArgs.Parse(new[] { "-p", diff, Path.Combine(output, "ChainApp.msi"), "-s" });
+            Assert.True(GeneralConfiguration.IsSilenceMode);
+
+            // a marker of an earlier run beside the MSI; this build stops at the integrity check
+            Directory.CreateDirectory(output);
+            File.WriteAllText(Path.Combine(output, "result.ok"), string.Empty);
+            Run("-a3", diff, Path.Combine(output, "ChainApp.msi"));
+            Assert.Equal(new[] { "result.failed" }, Directory.GetFiles(output).Select(Path.GetFileName));
+        }
+
+        [Fact]
         public void SavedSnapshotsCompareIntoTheDiffGiven()
         {
             string before = Path.Combine(folder, "before"), after = Path.Combine(folder, "after"), diff = Path.Combine(folder, "diff", "ChainApp.mgp");
