@@ -78,6 +78,7 @@ namespace SystemMonitoring.Tests
                 Reg(RegistryOperation.SetValue, @"\REGISTRY\MACHINE\SOFTWARE\Vendor", "Version", 1, Encoding.Unicode.GetBytes("1.0\0")),
                 Reg(RegistryOperation.SetValue, @"\REGISTRY\MACHINE\SOFTWARE\Vendor", "Count", 4, BitConverter.GetBytes(7)),
                 Reg(RegistryOperation.SetValue, @"\REGISTRY\MACHINE\SOFTWARE\Vendor", "", 3, new byte[] { 1, 2 }),
+                Reg(RegistryOperation.SetValue, @"\REGISTRY\MACHINE\SOFTWARE\Vendor", "Dirs", 7, Encoding.Unicode.GetBytes("a[b]c\0d\0\0")),
                 Reg(RegistryOperation.CreateKey, @"\REGISTRY\MACHINE\SOFTWARE\Vendor\Temp"),
                 Reg(RegistryOperation.SetValue, @"\REGISTRY\MACHINE\SOFTWARE\Vendor\Temp", "x", 1, Encoding.Unicode.GetBytes("y\0")),
                 Reg(RegistryOperation.DeleteKey, @"\REGISTRY\MACHINE\SOFTWARE\Vendor\Temp"),
@@ -99,7 +100,7 @@ namespace SystemMonitoring.Tests
             foreach (MonitoringEvent evt in registry.Cast<MonitoringEvent>().Concat(files))
                 queue.AddEvent(evt);
             queue.ProcessEvents();
-            Assert.Equal(16, queue.GetProcessedEventsAmount());
+            Assert.Equal(17, queue.GetProcessedEventsAmount());
             string fileName = Path.Combine(_dir, "Monitoring", "monitoring.xml");
             queue.Save(fileName);
 
@@ -109,10 +110,11 @@ namespace SystemMonitoring.Tests
             Assert.Equal("2", (string)vendor.Attribute("si"));
             Assert.Empty(vendor.Elements("key"));
             var values = vendor.Elements("value").ToDictionary(v => (string)v.Attribute("name"));
-            Assert.Equal(new[] { "@", "Count", "Version" }, values.Keys.OrderBy(k => k, StringComparer.Ordinal));
+            Assert.Equal(new[] { "@", "Count", "Dirs", "Version" }, values.Keys.OrderBy(k => k, StringComparer.Ordinal));
             Assert.Equal("1.0", values["Version"].Value);
             Assert.Equal("7", values["Count"].Value);
             Assert.Equal("4", (string)values["Count"].Attribute("type"));
+            Assert.Equal(@"a[\[]b[\]]c[~]d", values["Dirs"].Value);
             Assert.Equal(("AQI=", "1"), (values["@"].Value, (string)values["@"].Attribute("enc")));
             XElement path = root.Element("registry").Descendants("value").Single(v => (string)v.Attribute("name") == "Path");
             Assert.Equal("1", (string)path.Attribute("si"));
