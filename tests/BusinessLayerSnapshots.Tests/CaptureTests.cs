@@ -68,6 +68,7 @@ namespace BusinessLayerSnapshots.Tests
             foreach (string file in new[] { @"C:\App\app.exe", @"C:\App\App.lnk", @"C:\App\app.ini" })
                 recording.DF.FileChanged(file, ChangeState.Added, false, null);
             recording.DF.FileChanged(@"C:\App\old.lnk", ChangeState.Removed, false, null);
+            recording.DF.FileChanged(@"C:\App\settings.ini", ChangeState.Changed, false, null);
             recording.DF.KeyChanged(@"HKEY_LOCAL_MACHINE\SOFTWARE\App", ChangeState.Added);
             recording.DF.ValueChanged(@"HKEY_LOCAL_MACHINE\SOFTWARE\App", "v", ChangeState.Added, 1, Encoding.Unicode.GetBytes("x\0"));
             recording.Save(Path.Combine(_dir, "monitoring.xml"));
@@ -79,7 +80,7 @@ namespace BusinessLayerSnapshots.Tests
             Assert.Equal("svc", (string)summary.Root.Element("services").Element("service").Attribute("name"));
             Assert.Single(summary.Root.Elements("localdrives"));
             var types = summary.Descendants("file").ToDictionary(f => (string)f.Attribute("name"), f => (string)f.Attribute("type"));
-            Assert.Equal(new Dictionary<string, string> { { "app.exe", null }, { "App.lnk", "lnk" }, { "old.lnk", null }, { "app.ini", "ini" } }, types);
+            Assert.Equal(new Dictionary<string, string> { { "app.exe", null }, { "App.lnk", "lnk" }, { "old.lnk", null }, { "app.ini", "ini" }, { "settings.ini", "ini" } }, types);
             Assert.False(File.Exists(Path.Combine(_dir, "monitoring.xml")));
 
             // ... and loads as the capture model
