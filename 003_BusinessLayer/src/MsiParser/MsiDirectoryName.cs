@@ -3,7 +3,7 @@ using System;
 namespace BusinessLayer.MsiParser
 {
     /// <summary>
-    /// Splits an installer directory name of the form "source:target" into its two parts; without a
+    /// Splits an installer directory name of the form "target:source" into its two parts; without a
     /// colon both parts are the same name.
     /// </summary>
     public class MsiDirectoryName
@@ -13,10 +13,9 @@ namespace BusinessLayer.MsiParser
             this.FullMsiName = fullMsiName;
             if (this.FullMsiName.Contains(":"))
             {
-                // Split without a limit keeps only the first two pieces, so "a:b:c" gives source
-                // "a" and target "b".
-                this.Target = (MsiName)this.FullMsiName.Split(':')[1];
-                this.Source = (MsiName)this.FullMsiName.Split(':')[0];
+                // Only the first two pieces are used, so "a:b:c" gives target "a" and source "b".
+                this.Target = (MsiName)this.FullMsiName.Split(':')[0];
+                this.Source = (MsiName)this.FullMsiName.Split(':')[1];
             }
             else
             {
