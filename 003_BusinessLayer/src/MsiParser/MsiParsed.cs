@@ -610,8 +610,8 @@ namespace BusinessLayer.MsiParser
                         if ((string) dirname != ".")
                         {
                             // The long target name is used, so "PROGRA~1|Program Files" under
-                            // "C:\" gives "C:\Program Files\".
-                            currpath = currpath + dirname.Target.Long + "\\";
+                            // "C:\" (or the root drive "C:") gives "C:\Program Files\".
+                            currpath = currpath.TrimEnd('\\') + "\\" + dirname.Target.Long + "\\";
                         }
                         Formatter.SetProp(dirId, currpath);
                         LinkedListNode<MsiRow> next2 = rowNode.Next;
