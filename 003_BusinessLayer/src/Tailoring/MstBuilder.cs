@@ -371,9 +371,9 @@ namespace BusinessLayer.Tailoring
         }
 
         /// <summary>
-        /// Takes the occupied numbers in the block [first, first+count) from highest to lowest and
+        /// Takes the occupied numbers in the block [first, first+count) from lowest to highest and
         /// moves them upward from first+count. Any row already at a target number joins the queue,
-        /// so the whole chain shifts without collisions.
+        /// so the whole chain shifts in its order without collisions.
         /// </summary>
         private static void BuildSequenceToRemove(List<InstallExecuteSequenceItem> initialSequence, out List<InstallExecuteSequenceItem> listOfItemsToBeMoved, int firstSequenceNumberToMove, int itemsNumberToMove)
         {
@@ -381,10 +381,9 @@ namespace BusinessLayer.Tailoring
 
             var itemsToBemoved = new Queue<InstallExecuteSequenceItem>();
 
-            // Example: first=100 and count=2 with rows at 100, 101 and 102 move 101 to 102, 100 to
+            // Example: first=100 and count=2 with rows at 100, 101 and 102 move 100 to 102, 101 to
             // 103, and 102 to 104.
             Enumerable.Range(firstSequenceNumberToMove, itemsNumberToMove)
-                .Reverse()
                 .ToList()
                 .ForEach(sequenceNumberToCheck =>
                 {
