@@ -109,11 +109,11 @@ namespace BusinessLayer.Tailoring
         }
 
         /// <summary>
-        /// Clears bits 1 and 2, then sets bit 1: 6 becomes 5.
+        /// Clears bits 1, 2 and 4, then sets bit 1: 6 becomes 1.
         /// </summary>
         public static int SetRunFromSource(int attributesValue)
         {
-            var valueToClear = 3;
+            var valueToClear = 7;
             return (attributesValue & ~valueToClear) | 1;
         }
 
