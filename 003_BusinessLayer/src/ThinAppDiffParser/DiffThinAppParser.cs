@@ -119,7 +119,7 @@ namespace BusinessLayer.ThinAppDiffParser
                 case RegistryDataType.REG_EXPAND_SZ:
                     return "~" + Escape(text) + "#00";
                 case RegistryDataType.REG_MULTI_SZ:
-                    return "~" + string.Concat(text.Split(new[] { "[~]" }, StringSplitOptions.None).Select(part => Escape(part) + "#00")) + "#00";
+                    return "~" + string.Concat(text.Split(new[] { "[~]" }, StringSplitOptions.None).Select(part => Escape(part.Replace(@"[\[]", "[").Replace(@"[\]]", "]")) + "#00")) + "#00";
                 case RegistryDataType.REG_DWORD:
                     ulong dword;
                     return "=" + Hex(BitConverter.GetBytes((uint)(ulong.TryParse(text, out dword) ? dword : 0)));
