@@ -409,7 +409,7 @@ namespace BusinessLayer.Utils
                         {
                             if (records.Any(record => isShared || record.IsX64 == is64))
                             {
-                                var row = records.First();
+                                var row = records.First(record => isShared || record.IsX64 == is64);
                                 component = row.Component_;
                                 result_found = true;
                                 result = "#" + row.File;
