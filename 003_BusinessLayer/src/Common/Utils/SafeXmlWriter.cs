@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Xml;
+using BusinessLayer.Helpers;
 
 namespace BusinessLayer.Common.Utils
 {
@@ -22,7 +23,7 @@ namespace BusinessLayer.Common.Utils
         {
             if (text != null && !text.All(XmlConvert.IsXmlChar))
             {
-                text = new string(text.Where(XmlConvert.IsXmlChar).ToArray());
+                text = XmlFormatHelper.CleanInvalidXmlChars(text);
             }
 
             writer.WriteString(text);
