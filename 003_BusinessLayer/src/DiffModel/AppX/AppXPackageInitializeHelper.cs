@@ -28,9 +28,9 @@ namespace BusinessLayer.DiffModel.AppX
             if (string.IsNullOrEmpty(inputName))
                 return string.Empty;
 
-            // Keeps only letters, digits, '.' and '-'; for example "My App (x64)" becomes
+            // Keeps only ASCII letters, digits, '.' and '-'; for example "My App (x64)" becomes
             // "MyAppx64".
-            inputName = new string(inputName.Where(c => Char.IsLetterOrDigit(c) || c == '.' || c == '-').ToArray());
+            inputName = new string(inputName.Where(c => (c < 128 && Char.IsLetterOrDigit(c)) || c == '.' || c == '-').ToArray());
 
             // Trims from the end until the name passes the reserved-symbol check and has no
             // trailing dot, but always leaves at least one character.
