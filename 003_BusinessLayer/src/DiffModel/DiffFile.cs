@@ -321,16 +321,16 @@ namespace BusinessLayer.DiffModel
         private List<TDirectory> GetNonStandardSubdirs(TDirectory dir, int depth, int maxDepth, string userProfile = null)
         {
             List<TDirectory> dirs = new List<TDirectory>();
-            int localDepth = depth + 1;
             foreach (var directory in dir.SubDirectories.Where(directory => directory.IsIncluded && directory.State != State.Removed))
             {
+                int localDepth = depth + 1;
                 if (!MachineConfig.CustomDirectories.Any(machineDirectory => (machineDirectory.FullPath.StartsWith(directory.FullPath, StringComparison.InvariantCultureIgnoreCase))))
                 {
                     dirs.Add(directory);
                 }
                 else
                 {
-                    // The reset stays in effect for the later siblings in this loop as well.
+                    // The reset holds for this folder only; each sibling counts its own depth.
                     localDepth = 1;
                 }
 
