@@ -607,7 +607,7 @@ namespace BusinessLayer.Utils
             }
 
             // The matched text is escaped again to match the escaped form inside parsed.
-            workString = workString.Replace("[", "[\\[]").Replace("]", "[\\]]");
+            workString = replaceSquareBracers.Replace(workString, @"[\$1]");
             if(workString.Length != 0)
                 parsed = parsed.Replace(workString, "[" + result + "]");
 
