@@ -6,15 +6,19 @@ using System.Xml;
 using System.Xml.Linq;
 using BusinessLayer;
 using BusinessLayer.DiffModel;
+using BusinessLayer.DiffModel.AppV;
+using BusinessLayer.DiffModel.AppX;
 using BusinessLayer.DiffModel.EnvVars;
 using BusinessLayer.MsiParser;
 using BusinessLayer.MsiParser.Formatted;
 using BusinessLayer.MsmPool;
 using BusinessLayer.MsmPool.Interfaces;
 using BusinessLayer.Permissions;
+using BusinessLayer.Tailoring;
 using BusinessLayer.TreeProcessing.ImportExport;
 using BusinessLayer.Utils;
 using BusinessLayer.Utils.MachineConfiguration;
+using MSIGeneratorWPF.UI.Wizards.TailoringEntities;
 using VALVINEX.Common.MsiDllWrapper;
 using VALVINEX.Common.RegistryFileParser.Abstraction.EnumDataType;
 using Xunit;
@@ -71,6 +75,19 @@ namespace BusinessLayer.Tests
             Assert.Equal(RegistryDataType.REG_MULTI_SZ, key.GetValueOrDefault("List").RegType);
             Assert.Equal(@"C:\App", loaded.EnvironmentVariables.Machine.Single().Value);
             Assert.True(loaded.Services.Single().IsIncluded);
+        }
+
+        [Fact]
+        public void SavedDiffKeepsSupplementaryCharactersAndDropsControlOnes()
+        {
+            var path = Path.Combine(folder, "diff.xml");
+            var diff = NewDiff();
+            diff.Registry.TryGetKey(@"HKEY_LOCAL_MACHINE\SOFTWARE\Vendor", out var key);
+            key.AddValue(new TRegValue { Name = "Icon", RegType = RegistryDataType.REG_SZ, Text = "C:\\\U0001F600\u0001.ico" });
+
+            new TSerializer<DiffFile>().Save(diff, path);
+
+            Assert.Contains("C:\\\U0001F600.ico", File.ReadAllText(path));
         }
 
         [Fact]
@@ -210,6 +227,22 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
+        public void MsiDirectoryTakesTheTargetNameBeforeTheColonAndJoinsTheDriveWithASeparator()
+        {
+            var msi = Path.Combine(folder, "dirs.msi");
+            CreatePackage(msi,
+                "INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('INSTALLDIR', 'TARGETDIR', 'MyApp:Source')",
+                "INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('BIN', 'INSTALLDIR', 'Bin:SrcBin')",
+                "INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('DATA', 'BIN', 'Data:.')");
+
+            var directories = new MsiParsed(msi, new MachineConfiguration()).ParsedDirectories;
+
+            var data = directories.Single(directory => directory.Id == "DATA");
+            Assert.Equal(@"C:\MyApp\Bin\Data", data.TargetPath);
+            Assert.Equal(@"C:\MyApp\Bin\Data", data.ResolvedPath);
+        }
+
+        [Fact]
         public void ThinAppProjectHoldsIncludedFilesAndRegistryLines()
         {
             var diff = NewDiff();
@@ -218,6 +251,8 @@ namespace BusinessLayer.Tests
             var vendor = drive.AddDirectory(new TDirectory("Vendor"));
             vendor.Files.Add(new TFile { Name = "app.exe", ParentDirectory = vendor });
             vendor.Files.Add(new TFile { Name = "skip.log", ParentDirectory = vendor, IsIncluded = false });
+            diff.Registry.TryGetKey(@"HKEY_LOCAL_MACHINE\SOFTWARE\Vendor", out var key);
+            key.AddValue(new TRegValue { Name = "Brackets", RegType = RegistryDataType.REG_MULTI_SZ, Text = @"a[\]][~][\[]b" });
 
             var project = new ThinAppDiffParser.DiffThinAppParser().ParseProject(diff, null);
 
@@ -226,6 +261,7 @@ namespace BusinessLayer.Tests
             var values = project.Registry.SubKeys.Single().SubKeys.Single().SubKeys.Single().Values;
             Assert.Contains(values, v => v.Name == "  Value=Path" && v.Value == @"  REG_SZ~C:\App#00");
             Assert.Contains(values, v => v.Name == "  Value=Count" && v.Value == "  REG_DWORD=#0a#00#00#00");
+            Assert.Contains(values, v => v.Name == "  Value=Brackets" && v.Value == "  REG_MULTI_SZ~a]#00[b#00#00");
         }
 
         [Fact]
@@ -271,6 +307,27 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
+        public void CapturedPathBecomesTheFileOfFittingBitnessUnderABracketedFolder()
+        {
+            var x64 = new Tables.FileSystem.FileRecord("app64.exe", "C64", "app.exe", 1, "", "", 0, 1, @"c:\x64\app.exe", DataLayer.RecordAction.Ignore, true);
+            var x86 = new Tables.FileSystem.FileRecord("app32.exe", "C32", "app.exe", 1, "", "", 0, 2, @"c:\x86\app.exe", DataLayer.RecordAction.Ignore);
+            DB.File.Add(x64.File, x64);
+            DB.File.Add(x86.File, x86);
+            try
+            {
+                var helper = new FormattedHelper(XElement.Parse("<diffFile><targetconfig/></diffFile>"));
+
+                Assert.Equal("[#app32.exe]", helper.ParseString(@"c:\Other[1]\app.exe", null, false, out var component, false, false, false));
+                Assert.Equal("C32", component.ToString());
+            }
+            finally
+            {
+                DB.File.Remove(x64.File);
+                DB.File.Remove(x86.File);
+            }
+        }
+
+        [Fact]
         public void FileVersionsCompareNumerically()
         {
             Assert.True(new MsiFileVersion("10.0.1.0") > new MsiFileVersion("9.5"));
@@ -289,6 +346,50 @@ namespace BusinessLayer.Tests
 
             Assert.Contains("\"MACHINE\\SOFTWARE\\Vendor\",0,\"D:(A;CI;KA;;;BU)\"", inf);
             Assert.Equal(1u, list.GetIncludedRulesCount());
+        }
+
+        [Fact]
+        public void TailoringKeepsTheActionsAfterCostFinalizeInOrderAndRunFromSourceDropsAdvertise()
+        {
+            var msi = Path.Combine(folder, "tailor.msi");
+            CreatePackage(msi, new[] { "CREATE TABLE `InstallExecuteSequence` (`Action` CHAR(72) NOT NULL, `Condition` CHAR(255), `Sequence` SHORT PRIMARY KEY `Action`)" }
+                .Concat(new[] { "'CostInitialize', 99", "'CostFinalize', 100", "'After1', 101", "'After2', 102" }
+                .Select(row => "INSERT INTO `InstallExecuteSequence` (`Action`, `Sequence`) VALUES (" + row + ")")).ToArray());
+            // The tests don't reference DTF, whose Database the tailoring writes through.
+            var write = typeof(MstBuilder).GetMethod("WriteDirectoriesChanges");
+            var databaseType = write.GetParameters()[0].ParameterType;
+            using (var database = (IDisposable)Activator.CreateInstance(databaseType, msi, Enum.ToObject(databaseType.Assembly.GetType("Microsoft.Deployment.WindowsInstaller.DatabaseOpenMode"), 1)))
+            {
+                write.Invoke(null, new object[] { database, new[] { new PropertyItem { Name = "INSTALLDIR", NewValue = @"C:\App" }, new PropertyItem { Name = "DATADIR", NewValue = @"C:\Data" } }, false });
+                databaseType.GetMethod("Commit").Invoke(database, null);
+            }
+
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiOpenDatabase(msi, MSIDBOPEN.MSIDBOPEN_READONLY, out IntPtr db));
+            var moved = DataLayer.DataHelper.FillStringList(db, "SELECT `Action` FROM `InstallExecuteSequence` WHERE `Sequence` > 101 ORDER BY `Sequence`");
+            MSIAPI.MsiCloseHandle(db);
+            Assert.Equal(new[] { "CostFinalize", "After1", "After2" }, moved);
+            Assert.True(FeatureHelper.IsRunFromSource(FeatureHelper.SetRunFromSource(6)));
+        }
+
+        [Fact]
+        public void PackageIdentityNamesTakeOnlyAsciiLettersAndDigits()
+        {
+            Assert.Equal("CafApp", AppXPackageInitializeHelper.InitPackageName("Café App"));
+            Assert.False(ApplicationModelHelper.CheckReservedSymbols("Café"));
+        }
+
+        [Fact]
+        public void InstallDirChoicesCountTheDepthOfEachFolderBesideAStandardOne()
+        {
+            var diff = new DiffFile { LocalDrives = new TLocalDrives() };
+            diff.MachineConfig.CustomDirectories.Add(new MachineDirectory("ProgramFilesFolder", @"C:\Program Files"));
+            var drive = new TDirectory("C:");
+            diff.LocalDrives.Drives.Add(drive);
+            drive.AddDirectory(new TDirectory("Program Files")).AddDirectory(new TDirectory("Vendor")).AddDirectory(new TDirectory("Bin"));
+            drive.AddDirectory(new TDirectory("Tools")).AddDirectory(new TDirectory("Sub")).AddDirectory(new TDirectory("Deep"));
+
+            Assert.Equal(new[] { @"C:\Program Files\Vendor", @"C:\Program Files\Vendor\Bin", @"C:\Tools", @"C:\Tools\Sub" },
+                diff.GetNonStandardSubdirs(2).Select(directory => directory.FullPath));
         }
     }
 }
