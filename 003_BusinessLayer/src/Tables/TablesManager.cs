@@ -658,7 +658,7 @@ namespace BusinessLayer.Tables
 
                     foreach (var regItem in regPort)
                     {
-                        if (regItem.Name.Equals("HostName"))
+                        if (regItem.Name.ToString() == "HostName")
                         {
                             regItem.UpdatePartOfValue(diffPortName, printer.PortName);
                         }

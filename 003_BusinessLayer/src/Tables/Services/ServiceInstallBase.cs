@@ -423,7 +423,7 @@ namespace BusinessLayer.Tables.Services
 				.Where(record => record.Root == RegistryRoots.HKLM &&
 				record.Key.ToString().Equals(serviceRegKey, StringComparison.InvariantCultureIgnoreCase)).ToList();
 
-                var displayName = serviceRegistries.FirstOrDefault(record => record.Name.Equals("DisplayName"));
+                var displayName = serviceRegistries.FirstOrDefault(record => record.Name.ToString() == "DisplayName");
 
 			    if (displayName != null && displayName.RealValue != service.DisplayName)
 			    {
@@ -431,7 +431,7 @@ namespace BusinessLayer.Tables.Services
 			        displayName.MarkRecordAsChanged();
 			    }
 
-			    var description = serviceRegistries.FirstOrDefault(record => record.Name.Equals("Description"));
+			    var description = serviceRegistries.FirstOrDefault(record => record.Name.ToString() == "Description");
 
 			    if (description != null && description.RealValue != service.Description)
 			    {
@@ -439,7 +439,7 @@ namespace BusinessLayer.Tables.Services
                     description.MarkRecordAsChanged();
 			    }
 
-                var path = serviceRegistries.FirstOrDefault(record => record.Name.Equals("ImagePath"));
+                var path = serviceRegistries.FirstOrDefault(record => record.Name.ToString() == "ImagePath");
 
 			    if (path != null && path.RealValue != service.Path)
 			    {
@@ -449,7 +449,7 @@ namespace BusinessLayer.Tables.Services
 			        path.MarkRecordAsChanged();
 			    }
 
-			    var startMode = serviceRegistries.FirstOrDefault(record => record.Name.Equals("Start"));
+			    var startMode = serviceRegistries.FirstOrDefault(record => record.Name.ToString() == "Start");
                 string startVal = ((int)service.StartMode).ToString(CultureInfo.InvariantCulture);
 
                 if (startMode != null && startMode.RealValue != startVal)
@@ -458,7 +458,7 @@ namespace BusinessLayer.Tables.Services
                     startMode.MarkRecordAsChanged();
                 }
 
-                var errorControl = serviceRegistries.FirstOrDefault(record => record.Name.Equals("ErrorControl"));
+                var errorControl = serviceRegistries.FirstOrDefault(record => record.Name.ToString() == "ErrorControl");
                 string errorControlVal = ((int)service.ErrorControl).ToString(CultureInfo.InvariantCulture);
 
                 if (errorControl != null && errorControl.RealValue != errorControlVal)
@@ -467,7 +467,7 @@ namespace BusinessLayer.Tables.Services
                     errorControl.MarkRecordAsChanged();
                 }
 
-                var startName = serviceRegistries.FirstOrDefault(record => record.Name.Equals("ObjectName"));
+                var startName = serviceRegistries.FirstOrDefault(record => record.Name.ToString() == "ObjectName");
 
                 if (startName != null && startName.RealValue != service.StartName)
                 {
@@ -475,7 +475,7 @@ namespace BusinessLayer.Tables.Services
                     startName.MarkRecordAsChanged();
                 }
 
-                var dependencies = serviceRegistries.FirstOrDefault(record => record.Name.Equals("DependOnService"));
+                var dependencies = serviceRegistries.FirstOrDefault(record => record.Name.ToString() == "DependOnService");
 
                 // An empty dependency list in the model never clears the registry value.
                 if (dependencies != null && !string.IsNullOrEmpty(service.Dependencies) && dependencies.RealValue != service.Dependencies)
