@@ -514,8 +514,8 @@ namespace BusinessLayer.Tables.Registry
         }
 
         /// <summary>
-        /// Reverse of GetVersionHex, but with decimal output: 272 gives "1.16", not "1.10", so
-        /// lookups built from it can miss keys written in hex.
+        /// Reverse of GetVersionHex, with hexadecimal parts as registry typelib keys are written:
+        /// 272 gives "1.10" and 266 gives "1.a".
         /// </summary>
         private string GetVersionString(string hex)
         {
@@ -524,7 +524,7 @@ namespace BusinessLayer.Tables.Registry
             var major = (dec) / 256;
             var minor = (dec) - (major * 256);
 
-            return major + "." + minor;
+            return major.ToString("x") + "." + minor.ToString("x");
         }
         #endregion
     }
