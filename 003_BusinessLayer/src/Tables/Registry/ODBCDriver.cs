@@ -98,8 +98,8 @@ namespace BusinessLayer.Tables.Registry
                             if (value.StartsWith("[#"))
                             {
                                 // Takes the text between "[#" and the first "]"; e.g. "[#drv.dll]"
-                                // gives "drv.dll". File ids are compared lower-cased.
-                                file_Id = value.Substring(2, value.IndexOf(']')-2).ToLower();
+                                // gives "drv.dll". File ids are compared as written.
+                                file_Id = value.Substring(2, value.IndexOf(']')-2);
                             }
                         }
                         else
@@ -107,7 +107,7 @@ namespace BusinessLayer.Tables.Registry
                             // The "setup" value names the driver's setup file.
                             if (name.Equals("setup", StringComparison.InvariantCultureIgnoreCase) && value.StartsWith("[#"))
                             {
-                                file_SetupId = value.Substring(2, value.IndexOf(']') - 2).ToLower();
+                                file_SetupId = value.Substring(2, value.IndexOf(']') - 2);
                             }
                         }
                     }
