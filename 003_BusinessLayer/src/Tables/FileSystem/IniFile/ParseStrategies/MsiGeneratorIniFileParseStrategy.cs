@@ -351,7 +351,7 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
 								keyString = keyString.Substring(0, 70);
 							}
 
-							var nameKey = NewUniqueKey(keyString);
+							var nameKey = DB.Property.NewUniqueKey(keyString);
 							DB.Property.AddRecord(nameKey, value.ToString());
 							value = new Formatted($"[{nameKey}]");
 						}
