@@ -386,11 +386,11 @@ namespace BusinessLayer.Tables.Services
 		public static void MarkRegistryToRemove(string fromName)
 		{
 			ServiceRegistryKey = ("SYSTEM\\CurrentControlSet\\Services\\" + fromName).ToLower();
-			// The prefix match also marks subkeys, and any other key that merely starts with the
-			// same text.
+			// Marks the service's key and its subkeys, not another service's key that merely
+			// starts with the same text.
 			foreach (RegistryRecord rec in DB.Registry.Values.Where(
 				rec => rec.Root == RegistryRoots.HKLM &&
-				       rec.Key.ToString().ToLower().StartsWith(ServiceRegistryKey)))
+				       (rec.Key.ToString().ToLower() + "\\").StartsWith(ServiceRegistryKey + "\\")))
                    {
                        rec.ToRemove = true; 
                    }

@@ -61,10 +61,10 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                     // itself.
                     var isServiceAir = (service.Attribute("si") != null && (service.Attribute("si").Value == "3" 
                         || service.Attribute("si").Value == "4") ? 1 : 0) != 0;
-                    // Prefix match on the lower-cased name, so a service "abc" also picks up keys
-                    // of "abcd"; the sequence is lazy and re-evaluates against the current
-                    // registry each time it is enumerated.
-                    KeyRecords = DB.Registry.Values.Where(rec => rec.Root == RegistryRoots.Hklm && rec.Key.ToString().ToLower().StartsWith(@"system\currentcontrolset\services\" + name.ToLower()));
+                    // The service's key and its subkeys, compared lower-cased, so a service "abc"
+                    // does not pick up keys of "abcd"; the sequence is lazy and re-evaluates against
+                    // the current registry each time it is enumerated.
+                    KeyRecords = DB.Registry.Values.Where(rec => rec.Root == RegistryRoots.Hklm && (rec.Key.ToString().ToLower() + "\\").StartsWith(@"system\currentcontrolset\services\" + name.ToLower() + "\\"));
                     ImagePathRecord = KeyRecords.FirstOrDefault((rec) => rec.Name.ToString() == @"ImagePath");
                     // Assumes a pathName attribute; a missing one throws, an empty one leaves
                     // imagePath empty and skips splitting.
