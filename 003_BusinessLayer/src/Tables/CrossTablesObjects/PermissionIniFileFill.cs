@@ -340,15 +340,21 @@ namespace BusinessLayer.Tables.CrossTablesObjects
         {
             int incrementOffset = -1;
             int currentIterationPosition = newItemPosition;
-            IEnumerable<InstallExecuteSequenceRecord> rowsWithCurrentPosition = DB.InstallExecuteSequence.Values.Where(row => row.Sequence == currentIterationPosition);
+            IEnumerable<InstallExecuteSequenceRecord> rowsWithCurrentPosition = DB.InstallExecuteSequence.Values.Where(row => row.Sequence == currentIterationPosition).ToList();
 
             while (rowsWithCurrentPosition.Any())
             {
                 currentIterationPosition += incrementOffset;
                 IEnumerable<InstallExecuteSequenceRecord> rowsWithPreviousPosition = rowsWithCurrentPosition;
-                rowsWithCurrentPosition = DB.InstallExecuteSequence.Values.Where(row => row.Sequence == currentIterationPosition);
+                rowsWithCurrentPosition = DB.InstallExecuteSequence.Values.Where(row => row.Sequence == currentIterationPosition).ToList();
 
-                rowsWithPreviousPosition.ToList().ForEach((InstallExecuteSequenceRecord sequenceItem) => sequenceItem.Sequence = currentIterationPosition);
+                rowsWithPreviousPosition.ToList().ForEach((InstallExecuteSequenceRecord sequenceItem) =>
+                {
+                    sequenceItem.Sequence = currentIterationPosition;
+                    // A row read from the package is marked changed, or its new position is not written.
+                    if (sequenceItem.PersistAction == DataLayer.RecordAction.NoChange)
+                        sequenceItem.PersistAction = DataLayer.RecordAction.Change;
+                });
             }
         }
 
