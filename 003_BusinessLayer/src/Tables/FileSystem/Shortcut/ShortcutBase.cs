@@ -522,7 +522,7 @@ dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().C
                 // setting as the file's component.
                 componentId = DB.Component.GetCurentUserComponent(DB.Component[componentId].Attributes.IsAttributeSet(ComponentAttributes.SixtyFourBit));
 
-                return PathParser.CorrectsKeys("[#" + (string.IsNullOrEmpty(file.FileName.Long) ? file.FileName.Short : file.FileName.Long) + "]", componentId);
+                return PathParser.CorrectsKeys("[#" + file.File + "]", componentId);
             }
             else
             {
