@@ -303,7 +303,7 @@ namespace BusinessLayer.Tables.Core
             if (component.IsRegistryKeyPath)
             {
                 var registry = DB.Registry[component.KeyPath];
-                if (registry.PersistAction == RecordAction.Delete && registry.ToRemove)
+                if (registry.PersistAction == RecordAction.Delete)
                 {
                     if (TrySetRegistryKeyPath(component))
                         return true;
