@@ -408,8 +408,8 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                     if (DB.File.ContainsKey(keyIdExe))
                     {
                         // The folder match compares lowercased paths. When a folder matches, the
-                        // file is kept only if its SetPath equals that folder's path. When no
-                        // folder matches, the file is kept anyway.
+                        // file is kept only if its SetPath lies in that folder. When no folder
+                        // matches, the file is kept anyway.
                         var directoryIds = DB.Directory.Values.Where(dir => DB.Directory.GetPath(dir.DirectoryId).ToLower().CompareTo(exeDir) == 0);
                         if (directoryIds != null && directoryIds.Count() > 0)
                         {
@@ -418,7 +418,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
 
                         if (directoryId != null)
                         {
-                            var fileSetPath = DB.File[keyIdExe].SetPath.ToLower();
+                            var fileSetPath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(DB.File[keyIdExe].SetPath).ToLower();
                             if (DB.Directory.GetPath(directoryId).ToLower().CompareTo(fileSetPath) == 0)
                             {
                                 fileswithShortcuts.Add(DB.File[keyIdExe]);
