@@ -134,10 +134,9 @@ namespace BusinessLayer.Tables.Registry
                     if (pair.Value.Root != RegistryRoots.ClassesRoot) continue;
 
                     var key = pair.Value.Key.ToString();
-                    // Only values set directly on the extension key are read; subkeys are skipped.
-                    // StartsWith also matches longer extensions such as ".txt2" for "txt", but the
-                    // ProgId branch below requires an exact key match.
-                    if (!key.StartsWith("." + ext) || key.Contains("\\")) continue;
+                    // Only values set directly on the extension key are read; subkeys and longer
+                    // extensions such as ".txt2" for "txt" are skipped.
+                    if (!key.Equals("." + ext)) continue;
 
                     var name = pair.Value.Name.ToString();
                     var value = pair.Value.Value.ToString();
