@@ -318,11 +318,10 @@ namespace BusinessLayer.Tables.Registry
                         string.IsNullOrEmpty(name) &&
                         !string.IsNullOrEmpty(value))
                     {
-                        // The slice keeps the trailing backslash, e.g. "Word.Doc\". SetComponents
-                        // then matches "Word.Doc\\" prefixes and never matches the ProgId key
-                        // itself.
+                        // The slice ends before the backslash, e.g. "Word.Doc", so SetComponents
+                        // claims the ProgId key and its subkeys.
                         string key_ = key.Substring(
-                            0, keyLow.IndexOf("\\clsid") + 1);
+                            0, keyLow.IndexOf("\\clsid"));
                         if (CompClsid("CLSID\\" + value, ref compSet))
                         {
                             SetComponents(RegistryRoots.HKCR,
@@ -341,7 +340,7 @@ namespace BusinessLayer.Tables.Registry
                         !string.IsNullOrEmpty(value))
                     {
                         string key_ = key.Substring(
-                            0, keyLow.IndexOf("\\curver") + 1);
+                            0, keyLow.IndexOf("\\curver"));
                         // CurVer holds a ProgId. A record under that ProgId that already has a
                         // component gives its component to the version-independent ProgId.
                         if (CompClsid(value, ref compSet))
