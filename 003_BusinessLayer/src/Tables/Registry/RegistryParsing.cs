@@ -162,13 +162,13 @@ namespace BusinessLayer.Tables.Registry
                         // Values are lowercased from here on. Later rules in this pass compare
                         // against lowercase text such as "version=" and "culture=".
                         value = value.ToLower();
-                        // The last backslash must be at index 6, i.e. the key is exactly
+                        // The last backslash must be at index 5, i.e. the key is exactly
                         // "AppID\<name>". This means the AppID entry is keyed by an executable
-                        // name, not by a GUID.
-                        if (root== RegistryRoots.HKCR && string.IsNullOrEmpty(value)
+                        // name, not by a GUID; its AppID value holds the GUID.
+                        if (root== RegistryRoots.HKCR && !string.IsNullOrEmpty(value)
                             && record.Value.Component_ == RegistryBase.DefaultComponentId
                             && keyLow.StartsWith(@"appid\")
-                            && key.LastIndexOf(@"\") == 6)
+                            && key.LastIndexOf(@"\") == 5)
                         {
                             if (keyLow.EndsWith(
                                     ".exe") ||
@@ -178,8 +178,8 @@ namespace BusinessLayer.Tables.Registry
                                 if (name.Equals(
                                     "appid", StringComparison.OrdinalIgnoreCase))
                                 {
-                                    // Substring(6) still holds the leading backslash, e.g.
-                                    // "\app.exe". It is compared against file identifiers exactly
+                                    // Substring(6) is the name after the backslash, e.g.
+                                    // "app.exe". It is compared against file identifiers exactly
                                     // as it stands.
                                     if (CompByFile(
                                         key.Substring(6), ref compSet, "", ""))
@@ -197,7 +197,7 @@ namespace BusinessLayer.Tables.Registry
                         }
                         // skip rule classes\record\{}\*\assembly
                         if (root == RegistryRoots.HKCR &&
-                            string.IsNullOrEmpty(value) &&
+                            !string.IsNullOrEmpty(value) &&
                             record.Value.Component_ == RegistryBase.DefaultComponentId &&
                             keyLow.StartsWith("record\\{") &&
                             name.Equals(
