@@ -34,9 +34,10 @@ namespace BusinessLayer.Tests
         }
 
         /// <summary>
-        /// A diff with one file and the given registry keys under HKLM\SOFTWARE\Vendor and HKCR.
+        /// A diff with one file and the given registry keys under HKLM\SOFTWARE\Vendor (other keys
+        /// of HKLM\SOFTWARE beside it) and HKCR.
         /// </summary>
-        private static string Diff(string vendorValues, string classesRoot) =>
+        private static string Diff(string vendorValues, string classesRoot, string software = "") =>
             "<diffFile machineArch='x86'>" +
             "<targetconfig><customdirs><dir id='ProgramFilesFolder' path='c:\\Program Files' /></customdirs></targetconfig>" +
             "<localdrives><dir incl='1' si='3' id='c:' path='c:'><dir incl='1' si='3' id='Program Files' path='Program Files'>" +
@@ -44,7 +45,7 @@ namespace BusinessLayer.Tests
             "<file incl='1' si='2' id='app.exe' name='app.exe' cp='.\\files\\app.exe' parsed='1' />" +
             "</dir></dir></dir></localdrives>" +
             "<registry><key incl='1' path='HKEY_LOCAL_MACHINE'><key incl='1' path='SOFTWARE'><key incl='1' path='Vendor'>" +
-            vendorValues + "</key></key></key>" + classesRoot + "</registry>" +
+            vendorValues + "</key>" + software + "</key></key>" + classesRoot + "</registry>" +
             "</diffFile>";
 
         private static string Value(string name, string text) =>
@@ -109,6 +110,32 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
+        public void ClassesKeysJoinTheirServersComponentAndExtensionsKeepTheirOwnValues()
+        {
+            const string AppId = "{1A2B3C4D-5E6F-7081-92A3-B4C5D6E7F809}";
+            var classesRoot =
+                "<key incl='1' path='HKEY_CLASSES_ROOT'><key incl='1' path='CLSID'><key incl='1' path='" + Clsid + "'>" +
+                "<key incl='1' path='InprocServer32'>" + Value("@", "c:\\Program Files\\Vendor\\app.exe") + "</key></key></key>" +
+                "<key incl='1' path='Vendor.App'>" + Value("@", "Vendor App") + "<key incl='1' path='CLSID'>" + Value("@", Clsid) + "</key>" +
+                "<key incl='1' path='shell'><key incl='1' path='open'><key incl='1' path='command'>" +
+                Value("@", "c:\\Program Files\\Vendor\\app.exe %1") + "</key></key></key></key>" +
+                "<key incl='1' path='Vendor.App.1'><key incl='1' path='CLSID'>" + Value("@", Clsid) + "</key></key>" +
+                "<key incl='1' path='Vendor.Doc'>" + Value("@", "Vendor Doc") + "<key incl='1' path='CurVer'>" + Value("@", "Vendor.App.1") + "</key></key>" +
+                "<key incl='1' path='AppID'><key incl='1' path='app.exe'>" + Value("AppID", AppId) + "</key>" +
+                "<key incl='1' path='" + AppId + "'>" + Value("@", "Vendor App") + "</key></key>" +
+                "<key incl='1' path='.htm'>" + Value("@", "Vendor.App") + Value("Content Type", "text/html") + "</key>" +
+                "<key incl='1' path='.h'>" + Value("@", "Vendor.App") + Value("Content Type", "text/plain") + "</key></key>";
+
+            var msi = Build(Diff(Value("Path", "c:\\Program Files\\Vendor"), classesRoot), "classes", PackageType.Basic);
+
+            // AppID\app.exe and the AppID it names, and a version-independent ProgId with its CurVer,
+            // go with the server's component
+            Assert.All(Rows(msi, "Registry").Where(row => row["Root"] == "0"), row => Assert.Equal("app.exe", row["Component_"]));
+            Assert.Equal(4, Rows(msi, "Registry").Count(row => row["Root"] == "0"));
+            Assert.Equal("text/plain", Assert.Single(Rows(msi, "Extension"), row => row["Extension"] == "h")["MIME_"]);
+        }
+
+        [Fact]
         public void CapturedValuesUpdateOrJoinTheVendorRows()
         {
             var vendor = Build(Diff(Value("Path", "c:\\Program Files\\Vendor") + Value("Mode", "basic"), string.Empty), "vendor", PackageType.Basic);
@@ -123,6 +150,30 @@ namespace BusinessLayer.Tests
             Assert.Single(rows, row => row["Name"] == "Path");
             Assert.Equal("en", Assert.Single(rows, row => row["Name"] == "Lang")["Value"]);
             Assert.Equal(before + 1, Rows(msi, "Registry").Count);
+        }
+
+        [Fact]
+        public void CapturedChangesReachTheVendorTypeLibAndKeyPath()
+        {
+            const string Lib = "{2B3C4D5E-6F70-8192-A3B4-C5D6E7F8091A}";
+            Func<string, string> typeLib = description => "<key incl='1' path='HKEY_CLASSES_ROOT'><key incl='1' path='TypeLib'>" +
+                "<key incl='1' path='" + Lib + "'><key incl='1' path='1.a'>" + Value("@", description) + "<key incl='1' path='0'>" +
+                "<key incl='1' path='win32'>" + Value("@", "c:\\Program Files\\Vendor\\app.exe") + "</key></key></key></key></key></key>";
+            var vendor = Build(Diff(string.Empty, typeLib("Vendor Types"),
+                "<key incl='1' si='2' path='Tool'>" + Value("Path", "c:\\Tool") + Value("Mode", "basic") + "</key>"), "vendor", PackageType.Basic);
+            var keyPath = Assert.Single(Rows(vendor, "Registry"), row => row["Name"] == "Path")["Registry"];
+            Assert.Equal(keyPath, Assert.Single(Rows(vendor, "Component"), row => row["Component"] == "SW_Tool")["KeyPath"]);
+
+            // the typelib's version 1.a (stored as 266) is described anew; the key path value is removed
+            var msi = Build(Diff(string.Empty, typeLib("Vendor Types 2"),
+                "<key incl='1' si='2' path='Tool'><value incl='1' si='1' name='Path' type='1'>c:\\Tool</value>" + Value("Mode", "basic") + "</key>"),
+                "transform", PackageType.Mst, vendor);
+
+            var row = Assert.Single(Rows(msi, "TypeLib"));
+            Assert.Equal("266", row["Version"]);
+            Assert.Equal("Vendor Types 2", row["Description"]);
+            var mode = Assert.Single(Rows(msi, "Registry"), r => r["Name"] == "Mode")["Registry"];
+            Assert.Equal(mode, Assert.Single(Rows(msi, "Component"), r => r["Component"] == "SW_Tool")["KeyPath"]);
         }
     }
 }

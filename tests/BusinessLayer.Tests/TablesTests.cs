@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BusinessLayer.Common;
+using BusinessLayer.Common.Configurations;
 using BusinessLayer.Common.Events;
 using BusinessLayer.Common.Messaging;
 using BusinessLayer.Configurations;
@@ -37,9 +39,9 @@ namespace BusinessLayer.Tests
             "<shortcut target='c:\\Program Files\\Vendor\\app.exe' /></file></dir></dir>{0}</dir></localdrives>" +
             "<registry><key incl='1' path='HKEY_LOCAL_MACHINE'><key incl='1' path='SOFTWARE'><key incl='1' path='Vendor'>" +
             "<value incl='1' si='2' name='Path' type='1'>c:\\Program Files\\Vendor</value>" +
-            "</key></key></key></registry>" +
+            "</key></key>{1}</key></registry>" +
             "<services><service incl='1' si='2' name='VendorSvc' displayName='Vendor Service' pathName='c:\\Program Files\\Vendor\\app.exe'" +
-            " type='Own Process' startMode='Auto' errorControl='Normal' started='true' /></services>" +
+            " type='Own Process' startMode='Auto' errorControl='Normal' started='true' />{2}</services>{3}" +
             "</diffFile>";
 
         public TablesTests()
@@ -61,10 +63,10 @@ namespace BusinessLayer.Tests
         /// <summary>
         /// As 015's MsiMaker does: Parse, Fill (with the wizard's properties), Persist.
         /// </summary>
-        private string Build(string moreDirs = "", string name = "package.msi")
+        private string Build(string moreDirs = "", string name = "package.msi", string moreKeys = "", string moreServices = "", string more = "")
         {
             var diff = Path.Combine(folder, "diff.xml");
-            File.WriteAllText(diff, string.Format(Diff, moreDirs));
+            File.WriteAllText(diff, string.Format(Diff, moreDirs, moreKeys, moreServices, more));
             var msi = Path.Combine(folder, "out", name);
             GeneralConfiguration.PackageType = PackageType.Basic;
             GeneralConfiguration.DiffFileModel = null;
@@ -231,6 +233,100 @@ namespace BusinessLayer.Tests
             Assert.Equal("Sample", Assert.Single(properties, row => row["Property"] == "ProductName")["Value"]);
             Assert.Equal("Manufacturer", Assert.Single(properties, row => row["Property"] == "Manufacturer")["Value"]);
             Assert.Single(Rows(msi, "InstallExecuteSequence"), row => row["Action"] == "InstallFiles");
+        }
+
+        [Fact]
+        public void SilentBuildTakesTheLargestShortcutProgramsFolderAndShortcutsTheirOwnFile()
+        {
+            File.WriteAllText(Path.Combine(folder, "files", "tool.exe"), new string('x', 1000));
+            GeneralConfiguration.IsSilenceMode = true;
+            try
+            {
+                // a second app.exe (File key app.exe1) beside the larger tool.exe, each with a shortcut
+                var msi = Build("<dir incl='1' si='3' id='Vendor Suite Tools' path='Vendor Suite Tools'><dir incl='1' si='2' id='Helpers' path='Helpers'>" +
+                    "<file incl='1' si='2' id='tool.exe' name='tool.exe' cp='.\\files\\tool.exe' parsed='1' />" +
+                    "<file incl='1' si='2' id='app.exe' name='app.exe' cp='.\\files\\app.exe' parsed='1' />" +
+                    "<file incl='1' si='2' id='Tool.lnk' name='Tool.lnk' type='lnk' parsed='1' cp='.\\files\\App.lnk'>" +
+                    "<shortcut target='c:\\Vendor Suite Tools\\Helpers\\tool.exe' /></file>" +
+                    "<file incl='1' si='2' id='Helper.lnk' name='Helper.lnk' type='lnk' parsed='1' cp='.\\files\\App.lnk'>" +
+                    "<shortcut target='c:\\Vendor Suite Tools\\Helpers\\app.exe' advertised='false' /></file></dir></dir>");
+
+                Assert.Equal("Helpers", Row(msi, "Directory", "Directory", "INSTALLDIR")["DefaultDir"]);
+                var component = Row(msi, "File", "File", "app.exe1")["Component_"];
+                Assert.Equal("[" + Row(msi, "Component", "Component", component)["Directory_"] + "]app.exe",
+                    Row(msi, "Shortcut", "Name", "Helper")["Target"]);
+            }
+            finally
+            {
+                GeneralConfiguration.IsSilenceMode = false;
+            }
+        }
+
+        [Fact]
+        public void PermissionActionMovesTheTemplatesActionOffItsSequenceNumber()
+        {
+            // a profile template whose InstallValidate sits just before InstallInitialize (1500)
+            var template = Path.Combine(folder, "Template.msi");
+            File.Copy(ProfileConfiguration.CurrentProfile.BasicMSIPath, template);
+            using (var facade = Facade.CreateFacade(template))
+            {
+                var row = facade.Select("InstallExecuteSequence", "`Action`='InstallValidate'").Single();
+                row["Sequence"].IntegerData = 1499;
+                facade.Update("InstallExecuteSequence", row);
+                facade.Commit();
+            }
+            ProfileConfiguration.CurrentProfile.BasicMSIPath = template;
+
+            var msi = Build(more: "<permissions><localdrives><filedir path='c:\\Program Files\\Vendor' type='Directory'>" +
+                "<rule incl='1' si='2' sid='S-1-5-32-545' sddl='(A;OICI;FA;;;BU)' rights='FullControl' /></filedir></localdrives></permissions>");
+
+            Assert.Equal("1499", Row(msi, "InstallExecuteSequence", "Action", "VALVINEX_SetCommand")["Sequence"]);
+            Assert.Equal("1498", Row(msi, "InstallExecuteSequence", "Action", "InstallValidate")["Sequence"]);
+        }
+
+        [Fact]
+        public void RemovedIniSettingsOfTwoFilesKeepAPropertyEach()
+        {
+            // a removed setting whose key is an app setting moves its value into a property
+            File.WriteAllText(Path.Combine(folder, "files", "app.ini"), "[Settings]");
+            var ini = SnapshotConfiguration.IniFileRegExps;
+            var appSettings = SnapshotConfiguration.AppSettingRegExp;
+            SnapshotConfiguration.IniFileRegExps = new List<RegExpData> { new RegExpData(true, "FileExtention", "^\\.ini$", "ini") };
+            SnapshotConfiguration.AppSettingRegExp = new List<RegExpData> { new RegExpData(true, "Key", "^Server$", "servers") };
+            SnapshotConfiguration.ReloadAppSettingsRegExps();
+            try
+            {
+                Func<string, string, string> iniDir = (dir, server) => "<dir incl='1' si='2' id='" + dir + "' path='" + dir + "'>" +
+                    "<file incl='1' si='2' id='app.ini' name='app.ini' cp='.\\files\\app.ini' parsed='1'>" +
+                    "<values action='deleted' section='Settings' key='Server' value='" + server + "' /></file></dir>";
+                var msi = Build(iniDir("One", "alpha") + iniDir("Two", "beta"));
+
+                var properties = Rows(msi, "Property").ToDictionary(row => row["Property"], row => row["Value"]);
+                Assert.Equal(new[] { "alpha", "beta" },
+                    Rows(msi, "RemoveIniFile").OrderBy(row => row["DirProperty"]).Select(row => properties[row["Value"].Trim('[', ']')]));
+            }
+            finally
+            {
+                SnapshotConfiguration.IniFileRegExps = ini;
+                SnapshotConfiguration.AppSettingRegExp = appSettings;
+                SnapshotConfiguration.ReloadAppSettingsRegExps();
+            }
+        }
+
+        [Fact]
+        public void ServiceEditsReachOnlyTheirOwnRegistryRows()
+        {
+            // VendorSvc is installed from the package; VendorSvcHost's program is not packaged, so
+            // its captured registry rows stay and take the service model's display name
+            var msi = Build(moreKeys: "<key incl='1' path='SYSTEM'><key incl='1' path='CurrentControlSet'><key incl='1' path='Services'>" +
+                "<key incl='1' path='VendorSvc'><value incl='1' si='2' name='DisplayName' type='1'>Vendor Service</value></key>" +
+                "<key incl='1' path='VendorSvcHost'><value incl='1' si='2' name='DisplayName' type='1'>Old Host</value></key></key></key></key>",
+                moreServices: "<service incl='1' si='2' name='VendorSvcHost' displayName='Vendor Host' pathName='c:\\Windows\\host.exe'" +
+                " type='Own Process' startMode='Auto' errorControl='Normal' started='false' />");
+
+            var displayName = Row(msi, "Registry", "Name", "DisplayName");
+            Assert.Equal(@"SYSTEM\CurrentControlSet\Services\VendorSvcHost", displayName["Key"]);
+            Assert.Equal("Vendor Host", displayName["Value"]);
         }
     }
 }
