@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Microsoft.Win32;
 
@@ -132,7 +133,7 @@ namespace SsMake
                 object data = key.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                 RegistryValueKind kind = key.GetValueKind(valueName);
                 string text = data is byte[] bytes ? Convert.ToBase64String(bytes)
-                    : data is string[] strings ? string.Join("[~]", strings) : Convert.ToString(data, System.Globalization.CultureInfo.InvariantCulture);
+                    : data is string[] strings ? string.Join("[~]", strings.Select(s => Regex.Replace(s, @"(?<bracket>[\[\]])", @"[\${bracket}]"))) : Convert.ToString(data, System.Globalization.CultureInfo.InvariantCulture);
                 var value = new XElement("value", new XAttribute("name", valueName.Length == 0 ? "@" : valueName), new XAttribute("id", valueName.ToLowerInvariant()),
                     new XAttribute("type", (int)kind));
                 if (text.Any(char.IsControl) || kind == RegistryValueKind.Binary)
