@@ -18,6 +18,7 @@ using BusinessLayer.Tailoring;
 using BusinessLayer.TreeProcessing.ImportExport;
 using BusinessLayer.Utils;
 using BusinessLayer.Utils.MachineConfiguration;
+using Microsoft.Deployment.WindowsInstaller;
 using MSIGeneratorWPF.UI.Wizards.TailoringEntities;
 using VALVINEX.Common.MsiDllWrapper;
 using VALVINEX.Common.RegistryFileParser.Abstraction.EnumDataType;
@@ -355,13 +356,10 @@ namespace BusinessLayer.Tests
             CreatePackage(msi, new[] { "CREATE TABLE `InstallExecuteSequence` (`Action` CHAR(72) NOT NULL, `Condition` CHAR(255), `Sequence` SHORT PRIMARY KEY `Action`)" }
                 .Concat(new[] { "'CostInitialize', 99", "'CostFinalize', 100", "'After1', 101", "'After2', 102" }
                 .Select(row => "INSERT INTO `InstallExecuteSequence` (`Action`, `Sequence`) VALUES (" + row + ")")).ToArray());
-            // The tests don't reference DTF, whose Database the tailoring writes through.
-            var write = typeof(MstBuilder).GetMethod("WriteDirectoriesChanges");
-            var databaseType = write.GetParameters()[0].ParameterType;
-            using (var database = (IDisposable)Activator.CreateInstance(databaseType, msi, Enum.ToObject(databaseType.Assembly.GetType("Microsoft.Deployment.WindowsInstaller.DatabaseOpenMode"), 1)))
+            using (var database = new Database(msi, DatabaseOpenMode.Transact))
             {
-                write.Invoke(null, new object[] { database, new[] { new PropertyItem { Name = "INSTALLDIR", NewValue = @"C:\App" }, new PropertyItem { Name = "DATADIR", NewValue = @"C:\Data" } }, false });
-                databaseType.GetMethod("Commit").Invoke(database, null);
+                MstBuilder.WriteDirectoriesChanges(database, new[] { new PropertyItem { Name = "INSTALLDIR", NewValue = @"C:\App" }, new PropertyItem { Name = "DATADIR", NewValue = @"C:\Data" } }, false);
+                database.Commit();
             }
 
             Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiOpenDatabase(msi, MSIDBOPEN.MSIDBOPEN_READONLY, out IntPtr db));
