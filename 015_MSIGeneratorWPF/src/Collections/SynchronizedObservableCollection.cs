@@ -1,18 +1,20 @@
 namespace MSIGeneratorWPF.Collections
 {
+    using System;
     using System.Collections.Generic;
-    using System.Collections.Specialized;
-    using System.ComponentModel;
+    using System.Threading;
+    using System.Windows.Threading;
 
     /// <summary>
     /// A dispatched collection that several threads change (the capture's found files): each
-    /// change is made under the collection's lock, and its notices are raised after the lock is
-    /// released, since they wait on the subscribers' (interface) threads, which may be waiting for
-    /// the lock themselves.
+    /// change runs on the dispatcher of the thread that created the collection (the interface
+    /// thread) and takes the collection's lock there, so a change and its notices are one step,
+    /// and the lock is never held while waiting on the interface thread.
     /// </summary>
     public class SynchronizedObservableCollection<Titem> : DispatchedObservableCollection<Titem>
     {
         private readonly object sync = new object();
+        private readonly Dispatcher dispatcher = Dispatcher.FromThread(Thread.CurrentThread);
 
         public SynchronizedObservableCollection() { }
 
@@ -23,46 +25,37 @@ namespace MSIGeneratorWPF.Collections
 
         protected override void InsertItem(int index, Titem item)
         {
-            lock (sync)
-                Items.Insert(index, item);
-            Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, item, index), true);
+            Dispatch(() => { lock (sync) base.InsertItem(index, item); });
         }
 
         protected override void RemoveItem(int index)
         {
-            Titem removed;
-            lock (sync)
-            {
-                removed = Items[index];
-                Items.RemoveAt(index);
-            }
-            Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, removed, index), true);
+            Dispatch(() => { lock (sync) base.RemoveItem(index); });
         }
 
         protected override void SetItem(int index, Titem item)
         {
-            Titem replaced;
-            lock (sync)
-            {
-                replaced = Items[index];
-                Items[index] = item;
-            }
-            Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, item, replaced, index), false);
+            Dispatch(() => { lock (sync) base.SetItem(index, item); });
+        }
+
+        protected override void MoveItem(int oldIndex, int newIndex)
+        {
+            Dispatch(() => { lock (sync) base.MoveItem(oldIndex, newIndex); });
         }
 
         protected override void ClearItems()
         {
-            lock (sync)
-                Items.Clear();
-            Notify(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset), true);
+            Dispatch(() => { lock (sync) base.ClearItems(); });
         }
 
-        private void Notify(NotifyCollectionChangedEventArgs e, bool countChanged)
+        private void Dispatch(Action change)
         {
-            if (countChanged)
-                OnPropertyChanged(new PropertyChangedEventArgs("Count"));
-            OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
-            OnCollectionChanged(e);
+            // Created on a thread without a dispatcher, or changed on its own thread, the change
+            // runs directly.
+            if (dispatcher == null || dispatcher.CheckAccess())
+                change();
+            else
+                dispatcher.Invoke((Delegate)change);
         }
     }
 }
