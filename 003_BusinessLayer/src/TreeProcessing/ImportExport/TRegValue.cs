@@ -65,7 +65,8 @@ namespace BusinessLayer.TreeProcessing.ImportExport
         public string Appended { get; set; }
 
         /// <summary>
-        /// The data as text: decoded when stored encoded, except binary data that stays Base64.
+        /// The data as text: decoded when stored encoded, except binary kinds that stay Base64
+        /// (empty when no text was written).
         /// </summary>
         [XmlIgnore]
         public string Text
@@ -148,7 +149,13 @@ namespace BusinessLayer.TreeProcessing.ImportExport
 
         private string Decode(string value, Encoded encoded)
         {
-            if (value == null || encoded != Encoded.True || RegType == RegistryDataType.REG_BINARY)
+            // The builders read the binary kinds as Base64; empty data is written with no text.
+            if (RegType == RegistryDataType.REG_BINARY || RegType == RegistryDataType.REG_NONE || RegType == RegistryDataType.REG_LINK
+                || (RegType >= RegistryDataType.REG_RESOURCE_LIST && RegType <= RegistryDataType.REG_RESOURCE_REQUIREMENTS_LIST))
+            {
+                return value ?? string.Empty;
+            }
+            if (value == null || encoded != Encoded.True)
             {
                 return value;
             }
