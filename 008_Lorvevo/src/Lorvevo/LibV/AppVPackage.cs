@@ -321,8 +321,20 @@ namespace Lorvevo.LibV
                     }
                 }
 
-                AppVPackage package = LoadFromStreams(fileStreamAppV, configFileStreams != null ? configFileStreams.ToArray() : null, configFileIds != null ? configFileIds.ToArray() : null,
-                    loadOptions, progressCallback);
+                AppVPackage package;
+                try
+                {
+                    package = LoadFromStreams(fileStreamAppV, configFileStreams != null ? configFileStreams.ToArray() : null, configFileIds != null ? configFileIds.ToArray() : null,
+                        loadOptions, progressCallback);
+                }
+                catch
+                {
+                    // The configuration files were opened here, so a failed or refused load
+                    // closes them here too.
+                    if (configFileStreams != null)
+                        configFileStreams.ForEach(configFileStream => configFileStream.Close());
+                    throw;
+                }
                 // The license is checked again after the package content has been read. On failure
                 // the package is closed before the exception is thrown.
                 if (!LicenseHolder.LicenseGate.VerifyKey())
