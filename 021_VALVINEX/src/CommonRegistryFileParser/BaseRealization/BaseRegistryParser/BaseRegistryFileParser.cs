@@ -248,7 +248,7 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser
                     }
 
                     // "@" names the default value, which is stored with an empty name.
-                    if (keyValue.Equals("@", StringComparison.Ordinal))
+                    if (keyValue.Trim().Equals("@", StringComparison.Ordinal))
                     {
                         keyValue = string.Empty;
                     }
