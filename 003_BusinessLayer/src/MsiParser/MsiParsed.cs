@@ -526,8 +526,9 @@ namespace BusinessLayer.MsiParser
                 if (!Formatter.PropIsResolved("ROOTDRIVE"))
                 {
                     // Root Drive property is standard for all dirs
+                    // It ends in a backslash, as every directory property does: "[ROOTDRIVE]x" gives "C:\x".
                     Formatter.SetProp("ROOTDRIVE",
-                                      machineConfig.GetTargetPath("TARGETDIR"));
+                                      machineConfig.GetTargetPath("TARGETDIR").TrimEnd('\\') + "\\");
                 }
             }
             else
@@ -610,8 +611,8 @@ namespace BusinessLayer.MsiParser
                         if ((string) dirname != ".")
                         {
                             // The long target name is used, so "PROGRA~1|Program Files" under
-                            // "C:\" (or the root drive "C:") gives "C:\Program Files\".
-                            currpath = currpath.TrimEnd('\\') + "\\" + dirname.Target.Long + "\\";
+                            // "C:\" gives "C:\Program Files\".
+                            currpath = currpath + dirname.Target.Long + "\\";
                         }
                         Formatter.SetProp(dirId, currpath);
                         LinkedListNode<MsiRow> next2 = rowNode.Next;
