@@ -201,9 +201,9 @@ internal class MsixRegistryConverter : RegistryConverter
 			if (tRegKey != null && tRegKey.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Any((TRegKey ssk) => ssk.IsIncluded && !ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase)))
 			{
 				// The hive root stands for HKEY_CURRENT_USER, so each subkey is written under its
-				// own name (HKCU\Software\X lands at Software\X). Excluded subkeys are copied too,
-				// and the Classes subtree is left out through the exclusion path.
-				foreach (TRegKey subKey in tRegKey.SubKeys)
+				// own name (HKCU\Software\X lands at Software\X). Only included subkeys are copied,
+				// as for the machine hive, and the Classes subtree is left out through the exclusion path.
+				foreach (TRegKey subKey in tRegKey.SubKeys.Where((TRegKey sk) => sk.IsIncluded))
 				{
 					using RegistryKey subkey = registryKey.CreateSubKey(subKey.Name);
 					CopyMgpToRegistryKey(subKey, subkey, "HKEY_CURRENT_USER\\SOFTWARE\\Classes");
