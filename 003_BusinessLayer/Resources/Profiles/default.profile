@@ -32,7 +32,7 @@
   <TransformFeaturePerMachineName>TransformPerMachine</TransformFeaturePerMachineName>
   <TransformFeaturePerUserName>TransformPerUser</TransformFeaturePerUserName>
   <AppSettingsPrefix>APPSET_</AppSettingsPrefix>
-  <PermissionInfFileName>permissions.inf</PermissionInfFileName>
+  <PermissionInfFileName>permissions</PermissionInfFileName>
   <PermissionComponentName>Permissions</PermissionComponentName>
   <PermissionCAName>VALVINEX_SetPermissions</PermissionCAName>
   <PermissionCAPosition>BeforeInstallFinalize</PermissionCAPosition>

@@ -151,7 +151,7 @@ namespace BusinessLayer.Configurations
         public string TransformFeaturePerMachineName { get; set; } = "TransformPerMachine";
         public string TransformFeaturePerUserName { get; set; } = "TransformPerUser";
         public string AppSettingsPrefix { get; set; } = "APPSET_";
-        public string PermissionInfFileName { get; set; } = "permissions.inf";
+        public string PermissionInfFileName { get; set; } = "permissions";
         public string PermissionComponentName { get; set; } = "Permissions";
         public string PermissionCAName { get; set; } = "VALVINEX_SetPermissions";
         public string PermissionCAPosition { get; set; } = "BeforeInstallFinalize";
