@@ -110,13 +110,17 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
-        public void EncodedValueIsDecodedAndExportedAsHex()
+        public void EncodedValueIsDecodedExceptBinaryKindsAndExportedAsHex()
         {
             var xml = "<value name=\"x\" type=\"1\" enc=\"1\" si=\"2\" incl=\"1\">" + Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes("A\u0001")) + "</value>";
             var value = new TSerializer<TRegValue>().GetObjModel(XElement.Parse(xml));
 
             Assert.Equal("A\u0001", value.Text);
             Assert.Equal("\"x\"=hex(1):41,00,01,00,00,00", value.RegEditString);
+
+            // Binary kinds stay Base64 for the builders, and no text stands for no bytes.
+            Assert.Equal("AQI=", new TSerializer<TRegValue>().GetObjModel(XElement.Parse("<value name=\"l\" type=\"6\" enc=\"1\">AQI=</value>")).Text);
+            Assert.Equal("", new TSerializer<TRegValue>().GetObjModel(XElement.Parse("<value name=\"p\" type=\"0\" />")).Text);
         }
 
         [Fact]
@@ -234,13 +238,17 @@ namespace BusinessLayer.Tests
             CreatePackage(msi,
                 "INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('INSTALLDIR', 'TARGETDIR', 'MyApp:Source')",
                 "INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('BIN', 'INSTALLDIR', 'Bin:SrcBin')",
-                "INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('DATA', 'BIN', 'Data:.')");
+                "INSERT INTO `Directory` (`Directory`, `Directory_Parent`, `DefaultDir`) VALUES ('DATA', 'BIN', 'Data:.')",
+                "INSERT INTO `Component` (`Component`, `ComponentId`, `Directory_`, `Attributes`, `KeyPath`) VALUES ('Main', '{8C6B1E9A-4F43-4B0C-9E3A-2D1F0C7B5A12}', 'DATA', 4, 'Reg1')",
+                "INSERT INTO `Registry` (`Registry`, `Root`, `Key`, `Name`, `Value`, `Component_`) VALUES ('Reg1', 2, 'Software\\Vendor', 'Tool', '[TARGETDIR]Tool\\a.exe', 'Main')");
 
-            var directories = new MsiParsed(msi, new MachineConfiguration()).ParsedDirectories;
+            var parsed = new MsiParsed(msi, new MachineConfiguration());
 
-            var data = directories.Single(directory => directory.Id == "DATA");
+            var data = parsed.ParsedDirectories.Single(directory => directory.Id == "DATA");
             Assert.Equal(@"C:\MyApp\Bin\Data", data.TargetPath);
             Assert.Equal(@"C:\MyApp\Bin\Data", data.ResolvedPath);
+            // TARGETDIR, like the root drive, ends in a separator in formatted values too.
+            Assert.Equal(@"C:\Tool\a.exe", Assert.Single(parsed.RegKeys).ResolvedValue);
         }
 
         [Fact]
