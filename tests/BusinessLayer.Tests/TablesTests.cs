@@ -282,6 +282,9 @@ namespace BusinessLayer.Tests
 
             Assert.Equal("1499", Row(msi, "InstallExecuteSequence", "Action", "VALVINEX_SetCommand")["Sequence"]);
             Assert.Equal("1498", Row(msi, "InstallExecuteSequence", "Action", "InstallValidate")["Sequence"]);
+            // The profile's file name takes ".inf" once, and the secedit database ".sdb".
+            Assert.All(Rows(msi, "IniFile"), row => Assert.Equal("PERMIS~1.INF|permissions.inf", row["FileName"]));
+            Assert.Contains("permissions.sdb", Row(msi, "CustomAction", "Action", "VALVINEX_SetCommand")["Target"]);
         }
 
         [Fact]
