@@ -118,13 +118,16 @@ namespace VALVINEX.Common.Tests
         {
             var app = Key("HKEY_CURRENT_USER", "Software", "App");
             var repository = Parse("Windows Registry Editor Version 5.00\r\n\r\n[-" + app + "]\r\n\r\n[" + app + "]\r\n"
-                + "\"txtfile\"=hex(0):\r\n\"path\"=hex(2):\r\n\"say \\\"hi\\\"\"=\"x\"\r\n\"@\"=\"at\"\r\n@=\"default\"\r\n");
+                + "\"txtfile\"=hex(0):\r\n\"path\"=hex(2):\r\n\"say \\\"hi\\\"\"=\"x\"\r\n\"@\"=\"at\"\r\n@=\"default\"\r\n"
+                + "\r\n[" + Key(app, "Indented") + "]\r\n  @=\"in\"\r\n");
 
-            var values = repository.GetCollection().Single(k => !k.IsRemove).GetValues().ToDictionary(v => v.Name);
+            var values = repository.GetCollection().Single(k => !k.IsRemove && k.Name == "App").GetValues().ToDictionary(v => v.Name);
             Assert.Equal(new[] { "", "@", "path", "say \"hi\"", "txtfile" }, values.Keys.OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal(RegistryDataType.REG_NONE, values["txtfile"].RegType);
             Assert.Equal(RegistryDataType.REG_EXPAND_SZ, values["path"].RegType);
             Assert.Equal("", values["path"].Text);
+            // An indented @ is the default value too.
+            Assert.Equal("", repository.GetCollection().Single(k => k.Name == "Indented").GetValues().Single().Name);
 
             // A key removed and then created again still gives a tree.
             IEnumerable<string> Paths(CommonRegistryTreeViewKey k) => new[] { k.FullPath }.Concat(k.RegistryKeys.Cast<CommonRegistryTreeViewKey>().SelectMany(Paths));
