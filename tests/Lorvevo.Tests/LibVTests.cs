@@ -25,15 +25,22 @@ namespace Lorvevo.Tests
             Assert.Throws<LicenseException>(() => AppVPackage.Create("Tool", @"C:\Tool", false, AppVFormatVersion.Version51));
 
             string appv = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".appv");
+            string config = Path.ChangeExtension(appv, "_DeploymentConfig.xml");
             try
             {
                 using (var stream = new FileStream(appv, FileMode.Create, FileAccess.ReadWrite))
                     new AppVFile(stream, false).WriteContents(BuildTree(), null, AppVSaveOptions.Defaults, null);
                 Assert.Throws<LicenseException>(() => AppVPackage.Load(appv, false, AppVLoadOptions.Defaults, null));
+
+                // A refused load leaves no configuration file open.
+                File.WriteAllText(config, "<DeploymentConfiguration />");
+                Assert.Throws<LicenseException>(() => AppVPackage.Load(appv, new[] { config }));
+                new FileStream(config, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             }
             finally
             {
                 File.Delete(appv);
+                File.Delete(config);
             }
         }
 
