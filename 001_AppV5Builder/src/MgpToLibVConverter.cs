@@ -156,12 +156,13 @@ namespace AppV5Builder
 
             Console.Write("Enter directory to create package files to: ");
 
-            // With no destination the package and library are closed here, yet the save below
-            // still runs.
+            // With no destination the package and library are closed here and the conversion
+            // stops.
             if (string.IsNullOrEmpty(DestinationPackagePath))
             {
                 package.Close();
                 LibV.Dispose();
+                throw new InvalidOperationException("Destination package path is empty.");
             }
 
             try
@@ -216,7 +217,7 @@ namespace AppV5Builder
 
             if (File.Exists(Path.Combine(DestinationPackagePath, $"{packageName}.appv")))
             {
-                package.Sources.PackageFile.FileName = GetIncrementalFileName(package.Sources.PackageFile.OriginalPath, packageName);
+                package.Sources.PackageFile.FileName = GetIncrementalFileName(Path.Combine(DestinationPackagePath, $"{packageName}.appv"), packageName);
             }
         }
 
