@@ -55,9 +55,8 @@ namespace AppXBuilder
             this.InitFileSystemElements(files, corruptedPaths);
 
 
-            // Always returns true; paths that failed to copy go only into a local list and the
-            // log.
-            return true;
+            // Returns false when any path failed to copy; such paths are gathered in a local list.
+            return corruptedPaths.Count == 0;
         }
 
         private void InitFileSystemElements(IEnumerable<TNode> nodes, List<MappedElement> corruptedPaths)

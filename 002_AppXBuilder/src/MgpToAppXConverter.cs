@@ -125,7 +125,11 @@ namespace AppXBuilder
 				return;
 			}
 
-			vfsBuilder.PrepareFileSystem();
+			// A file or directory that could not be copied stops the build (the paths are logged).
+			if (!vfsBuilder.PrepareFileSystem())
+			{
+				throw new Exception("Some files or directories were not copied to the package; see the log.");
+			}
 		}
 
 		public void ConvertRegistry()
