@@ -114,6 +114,7 @@ namespace AppXBuilder
                         {
                             if (string.Compare(regKey.Name, "Software", StringComparison.OrdinalIgnoreCase) == 0)
                             {
+                                if (!regKey.IsIncluded) continue;
                                 // The Software key's values and subkeys are written directly under
                                 // the mounted root. This makes the hive root stand for
                                 // HKLM\Software, not for HKLM.
