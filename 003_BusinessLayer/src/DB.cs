@@ -568,11 +568,6 @@ namespace BusinessLayer
                 references.AddRange(IniFile.Values.Where(item => item.Component == component));
             }
 
-            if (IniFile != null && IniFile.Any())
-            {
-                references.AddRange(IniFile.Values.Where(item => item.Component == component));
-            }
-
             if (MsiAssembly != null && MsiAssembly.Any())
             {
                 references.AddRange(MsiAssembly.Values.Where(item => item.Component_ == component));
