@@ -343,9 +343,9 @@ namespace BusinessLayer.DiffModel.AppV.Fta
 
         private static bool? IsInsertable(string progId, Dictionary<string, TRegKey> classesRoot)
         {
-            // Insertable is shown by the presence of a value with that name. Its contents are not
+            // Insertable is shown by the presence of a subkey with that name. Its contents are not
             // read.
-            if (GetKeyValueByName("Insertable", classesRoot[progId]) == null)
+            if (GetKeySubKeyByName("Insertable", classesRoot[progId]) == null)
                 return false;
             return true;
         }
