@@ -98,8 +98,8 @@ namespace BusinessLayer.Permissions
         /// <returns></returns>
         public string OldRightsString()
         {
-            // Throws when OldRights is null, which happens whenever either rule was missing.
-            return this.OldRights.ToString();
+            // OldRights is null whenever either rule was missing; an empty string is returned then.
+            return this.OldRights != null ? this.OldRights.ToString() : string.Empty;
         }
     }
 }
