@@ -1386,6 +1386,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
     {
       Identifier Result = Identifier.NULL;
       Identifier ParentKey = Identifier.NULL;
+      string fullPathCheck = "";
       List<DirIdPath> existingPaths = new List<DirIdPath>();
       foreach (var dir in this.Values)
       {
@@ -1408,10 +1409,10 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
         // Replace removes every occurrence of the matched prefix, not just the leading one. The
         // remainder is then trimmed of leading backslashes before it is split.
         path = path.Replace(itemToUse.Path, string.Empty).TrimStart("\\".ToCharArray());
+        fullPathCheck = itemToUse.Path.ToLower();
       }
       char[] mc = "\\".ToCharArray();
       string[] dirs = path.Split(mc, StringSplitOptions.RemoveEmptyEntries);
-      string fullPathCheck = "";
       foreach (string dirP in dirs)
       {
         bool found = false;
