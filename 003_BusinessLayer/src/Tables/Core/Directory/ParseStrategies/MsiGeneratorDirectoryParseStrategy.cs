@@ -279,11 +279,14 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
             // template match.
             int limitWhile = unmanagedDirs.Count();
             int cyclesWhile = 0;
+            var unresolvedDirs = new HashSet<DirectoryRecord>();
             while (unmanagedDirs.Any())
             {
-                var dir = unmanagedDirs.FirstOrDefault();
+                var dir = unmanagedDirs.FirstOrDefault(d => !unresolvedDirs.Contains(d));
                 if (dir == null)
                 {
+                    var lastDir = unmanagedDirs.First();
+                    Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Warning, string.Format("No parent directory_id found for directory {0} ({1})", lastDir.DirectoryId, lastDir.Path)));
                     break;
                 }
 
@@ -300,6 +303,10 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
                     var parentDirPropertyFromMsiTemplate = dirsProperties.FirstOrDefault();
                     DirectoryParser.MsiTemplateDir(parentDirPropertyFromMsiTemplate);
                     cyclesWhile = 0;
+                }
+                else
+                {
+                    unresolvedDirs.Add(dir);
                 }
 
                 // The orphan set is re-evaluated against the table as it now stands, including any
