@@ -126,10 +126,10 @@ namespace BusinessLayer.Tables.Core
                 // created under its plain name.
                 if (DB.Component.Count(item => item.Value.PersistAction == RecordAction.Insert) <= ComponentsPerFeature)
                 {
-                    DB.Feature.AddRecord(featureName);
+                    var addedFeature = DB.Feature.AddRecord(featureName);
                     if (childFeatureCreated)
                     {
-                        DB.Feature[featureName].Feature_Parent = new Identifier(perUserFeatureName);
+                        DB.Feature[addedFeature].Feature_Parent = new Identifier(perUserFeatureName);
                     }
                 }
                 else
@@ -138,14 +138,11 @@ namespace BusinessLayer.Tables.Core
                     var countOfFeatures = (int)System.Math.Ceiling((DB.Component.Count(item => item.Value.PersistAction == RecordAction.Insert) * 1.0) / ComponentsPerFeature);
                     for (int i = 0; i < countOfFeatures; i++)
                     {
-                        DB.Feature.AddRecord(
+                        var addedFeature = DB.Feature.AddRecord(
                             string.Format(i == 0 ? featureName : featureName + "{0}", i));
                         if (childFeatureCreated)
                         {
-                            // The name must match the one built for AddRecord above; AddRecord may
-                            // return a different key from NewUniqueKey, and then this lookup
-                            // throws.
-                            DB.Feature[string.Format(i == 0 ? featureName : featureName + "{0}", i)].Feature_Parent = new Identifier(perUserFeatureName);
+                            DB.Feature[addedFeature].Feature_Parent = new Identifier(perUserFeatureName);
                         }
                     }
                 }
@@ -157,7 +154,7 @@ namespace BusinessLayer.Tables.Core
                     // created here.
                     foreach (var perMachineFeatureRecord in DB.Feature.Values)
                     {
-                        if (perMachineFeatureRecord.PersistAction != RecordAction.Undefined && perMachineFeatureRecord.Feature != DB.Feature[perUserFeatureName].Feature)
+                        if (perMachineFeatureRecord.PersistAction != RecordAction.Undefined && perMachineFeatureRecord.PersistAction != RecordAction.Update && perMachineFeatureRecord.Feature != DB.Feature[perUserFeatureName].Feature)
                         {
                             perMachineFeatureRecord.Feature_Parent = DB.Feature[perUserFeatureName].Feature;
                         }
