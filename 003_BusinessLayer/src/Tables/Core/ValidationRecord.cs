@@ -80,7 +80,7 @@ namespace BusinessLayer.Tables.Core
                 new SqlConstructor { Field = "MinValue", IsKey = false, Type =  "Num", Value = MinValue.ToString() },
                 new SqlConstructor { Field = "MaxValue", IsKey = false, Type =  "Num", Value = MaxValue.ToString() },
                 new SqlConstructor { Field = "KeyTable", IsKey = false, Type =  "Str", Value = KeyTable.ToString() },
-                new SqlConstructor { Field = "KeyColumn", IsKey = false, Type =  "Str", Value = KeyColumn.ToString() },
+                new SqlConstructor { Field = "KeyColumn", IsKey = false, Type =  "Num", Value = KeyColumn.ToString() },
                 new SqlConstructor { Field = "Category", IsKey = false, Type =  "Str", Value = Category },
                 new SqlConstructor { Field = "Set", IsKey = false, Type =  "Str", Value = Set },
                 new SqlConstructor { Field = "Description", IsKey = false, Type =  "Str", Value = Description }
