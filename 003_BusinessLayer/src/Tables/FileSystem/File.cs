@@ -506,8 +506,8 @@ namespace BusinessLayer.Tables.FileSystem
 			}
 
 			// Leading backslashes are stripped from the capture path before it is checked on disk.
-			// A null Cp throws here.
-			string path = fileInDiff.Cp.TrimStart('\\');
+			// A null Cp is treated as a missing file.
+			string path = (fileInDiff.Cp ?? string.Empty).TrimStart('\\');
 
 			if (!ZlpIOHelper.FileExists(path))
 			{
