@@ -207,7 +207,7 @@ namespace BusinessLayer.Tables.FileSystem.IniFile
                         else
                         {
                             // When a folder on the way up does not exist on this machine, the
-                            // search ends and ret keeps the trimmed path, not the input.
+                            // search ends and the original input is given back below.
                             break;
                         }
                     } while (!isFile);
@@ -220,7 +220,7 @@ namespace BusinessLayer.Tables.FileSystem.IniFile
                 }
             }
 
-            if (!isFile && ret.Equals(value))
+            if (!isFile && !ret.Equals(value))
             {
                 ret = value;
             }
