@@ -282,9 +282,9 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
 						{
 							if (DB.IsOptionApplied(TransformUpdate.UpdateFiles))
 							{
-								// The existing row is updated with section.Value, not with the
-								// property reference built above.
-								UpdateIniFileRecord(iniFileInMsi, section.Value, section.Action);
+								// The existing row is updated with the value, which holds the
+								// property reference when one was built above.
+								UpdateIniFileRecord(iniFileInMsi, value, section.Action);
 							}
 						}
 						else
