@@ -484,7 +484,7 @@ dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().C
                     // "_Files" component keyed on another file is split: the file moves to its own
                     // component in the same directory and feature.
                     if (componentId.ToString().EndsWith("_Files") &&
-                        DB.Component[componentId].Attributes != ComponentAttributes.RegistryKeyPath &&
+                        !DB.Component[componentId].Attributes.IsAttributeSet(ComponentAttributes.RegistryKeyPath) &&
                         !DB.Component[componentId].KeyPath.Equals(file.File))
                     {
                         var oldComponent = DB.Component[componentId];
@@ -500,7 +500,7 @@ dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().C
                     // shortcut is turned non-advertised and points at a property holding the path
                     // with environment variables substituted from the diff file's target
                     // configuration.
-                    if (DB.Component[componentId].Attributes == ComponentAttributes.RegistryKeyPath)
+                    if (DB.Component[componentId].Attributes.IsAttributeSet(ComponentAttributes.RegistryKeyPath))
                     {
                         var isTargetChanged = false;
                         var diffFilePath = GeneralConfiguration.DiffFileLocation;
