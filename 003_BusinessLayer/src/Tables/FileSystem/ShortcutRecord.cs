@@ -111,7 +111,7 @@ namespace BusinessLayer.Tables.FileSystem
                         new SqlConstructor { Field = "Target", IsKey = false, Type = "Str", Value = Target.ToString() },
                         new SqlConstructor { Field = "Arguments", IsKey = false, Type = "Str", Value = Arguments != null ? Arguments.ToString() : string.Empty },
                         new SqlConstructor { Field = "Description", IsKey = false, Type = "Str", Value = Description },
-                        new SqlConstructor { Field = "Hotkey", IsKey = false, Type = "Str", Value = Hotkey.ToString() },
+                        new SqlConstructor { Field = "Hotkey", IsKey = false, Type = "Num", Value = Hotkey.ToString() },
                         new SqlConstructor { Field = "Icon_", IsKey = false, Type = "Str", Value = Icon != null ? Icon.ToString() : string.Empty },
                         new SqlConstructor { Field = "IconIndex", IsKey = false, Type = "Num", Value = IconIndex.ToString() },
                         new SqlConstructor { Field = "ShowCmd", IsKey = false, Type = "Num", Value = ShowCmd.HasValue ? ((int)ShowCmd.Value).ToString() : string.Empty },
