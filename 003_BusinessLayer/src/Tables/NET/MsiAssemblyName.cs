@@ -13,7 +13,7 @@ namespace BusinessLayer.Tables.NET
 {
     /// <summary>
     /// Rows of the MsiAssemblyName table: one name/value pair per attribute of an assembly
-    /// identity, keyed by component plus value.
+    /// identity, keyed by component plus name.
     /// </summary>
     internal class MsiAssemblyName : CompositeIdentifierTable<MsiAssemblyNameRecord, string>
     {
@@ -100,10 +100,9 @@ namespace BusinessLayer.Tables.NET
         // Private to keep people from calling it without also adding the key to MsiAssembly
         private void AddRecord(Identifier component, string name, string value)
         {
-            // The key is built from component and value, not component and name, so two attributes
-            // of one component with the same value share a key and the later one replaces the
-            // earlier.
-            var uniqueKey = NewCompositeUniqueKey(component.ToString(), value);
+            // The key is built from component and name, so each attribute of a component keeps
+            // its own row even when two attributes share the same value.
+            var uniqueKey = NewCompositeUniqueKey(component.ToString(), name);
             this[uniqueKey] = new MsiAssemblyNameRecord(component, name, value);
         }
     }
