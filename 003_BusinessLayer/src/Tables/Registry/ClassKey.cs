@@ -44,12 +44,16 @@ namespace BusinessLayer.Tables.Registry
         }
 
         /// <summary>
-        /// Equality compares only XOR hash codes, so different keys with equal hashes count as
-        /// equal, and a null argument throws.
+        /// Equality compares clsid, context and component; a null argument is not equal.
         /// </summary>
         public bool Equals(ClassKey other)
         {
-            return GetHashCode() == other.GetHashCode();
+            if (other is null)
+            {
+                return false;
+            }
+
+            return string.Equals(clsid, other.clsid) && Equals(context, other.context) && Equals(component, other.component);
         }
 
         public override int GetHashCode()
