@@ -72,13 +72,13 @@ namespace BusinessLayer.Tables.Registry
 
         public override string GetString()
         {
-            // Concatenating with null yields a string, never null, so this branch cannot return
-            // and Argument must not be null.
+            // Concatenating with null yields a string, never null, so this branch cannot return;
+            // a null Argument yields an empty string below.
             if (CLSID + ProgId_Default + Description + AppId_ + FileTypeMask + DefInprocHandler + Argument == null)
             {
                 return string.Empty;
             }
-            return Argument.ToString();
+            return (Argument != null) ? Argument.ToString() : string.Empty;
         }
 
         public override MSIERROR WriteToMSIDB(IntPtr hDatabase)
