@@ -87,8 +87,10 @@ namespace BusinessLayer.Tables.Registry
                 }
 
                 // The registry value is only flagged for removal when the row was handled without
-                // error.
-                if (!string.IsNullOrEmpty(mime) && AddRecord(mime, extension))
+                // error and a MIME row was written for it.
+                if (!string.IsNullOrEmpty(mime) && AddRecord(mime, extension) &&
+                    ((ContainsKey(new Identifier(mime, true)) && DB.IsOptionApplied(TransformUpdate.UpdateRegistry)) ||
+                     DB.IsOptionApplied(TransformUpdate.AddRegistry)))
                     record.ToRemove = true;
 
             }
@@ -137,7 +139,8 @@ namespace BusinessLayer.Tables.Registry
                     else if (DB.IsOptionApplied(TransformUpdate.AddRegistry))
                         AddRecord(mime, extension, clsid);
 
-                    if (record != null)
+                    if (record != null && ((ContainsKey(indMime) && DB.IsOptionApplied(TransformUpdate.UpdateRegistry)) ||
+                                           DB.IsOptionApplied(TransformUpdate.AddRegistry)))
                         record.ToRemove = true;
                 }
                 return true;
