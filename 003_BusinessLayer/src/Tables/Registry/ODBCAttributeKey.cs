@@ -48,11 +48,11 @@ namespace BusinessLayer.Tables.Registry
         }
 
         /// <summary>
-        /// Equality rests on hash codes alone, so a collision counts as equal; null throws.
+        /// Equality compares driver and attribute; null throws.
         /// </summary>
         public bool Equals(ODBCAttributeKey other)
         {
-            return GetHashCode() == other.GetHashCode();
+            return object.Equals(driver, other.driver) && string.Equals(attribute, other.attribute);
         }
 
         public override int GetHashCode()
