@@ -51,8 +51,8 @@ namespace BusinessLayer.Tables.Registry
 
         public override string GetString()
         {
-            // Throws when Value is null, unlike WriteToMSIDB, which tolerates it.
-            return this.Value.ToString();
+            // Returns an empty string when Value is null, as WriteToMSIDB does.
+            return this.Value != null ? this.Value.ToString() : string.Empty;
         }
 
         public override MSIERROR WriteToMSIDB(IntPtr hDatabase)
