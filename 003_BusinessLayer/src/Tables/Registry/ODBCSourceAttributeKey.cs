@@ -49,11 +49,11 @@ namespace BusinessLayer.Tables.Registry
         }
 
         /// <summary>
-        /// Equality rests on hash codes alone, so a hash collision counts as equal; null throws.
+        /// Equality compares data source and attribute; null is never equal.
         /// </summary>
         public bool Equals(ODBCSourceAttributeKey other)
         {
-            return GetHashCode() == other.GetHashCode();
+            return other != null && Equals(dataSource, other.dataSource) && string.Equals(attribute, other.attribute);
         }
 
         public override int GetHashCode()
