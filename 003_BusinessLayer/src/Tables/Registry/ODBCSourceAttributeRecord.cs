@@ -40,8 +40,8 @@ namespace BusinessLayer.Tables.Registry
         }
         public override string GetString()
         {
-            // String concatenation never yields null, so this always calls Value.ToString().
-            return (Attribute + Value) == null ? string.Empty : Value.ToString();
+            // A null Value is returned as an empty string.
+            return Value == null ? string.Empty : Value.ToString();
         }
         public override MSIERROR WriteToMSIDB(IntPtr hDatabase)
         {
