@@ -135,10 +135,10 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                                                 remName = name;
                                             }
                                             // Values
-                                            if (((XElement)keyval).FirstAttribute.NextAttribute.Name.LocalName.CompareTo("Type") == 0)
+                                            if (((XElement)keyval).Attribute("Type") != null)
                                             {
                                                 // Type
-                                                value_type = ((XElement)keyval).FirstAttribute.NextAttribute.Value;
+                                                value_type = ((XElement)keyval).Attribute("Type").Value;
 
                                             }
 
@@ -396,10 +396,10 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                                             remName = name;
                                         }
                                         // Values
-                                        if (((XElement)keyval).FirstAttribute.NextAttribute.Name.LocalName.CompareTo("Type") == 0)
+                                        if (((XElement)keyval).Attribute("Type") != null)
                                         {
                                             // Type
-                                            value_type = ((XElement)keyval).FirstAttribute.NextAttribute.Value;
+                                            value_type = ((XElement)keyval).Attribute("Type").Value;
 
                                         }
 
@@ -660,9 +660,7 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
             }
             else
             {
-                // Quotes in the value become spaces and are trimmed, so a value with quotes can't
-                // be returned exactly as stored.
-                val = val.Replace('"', ' ');
+                // Leading and trailing whitespace in the value is trimmed.
                 val = val.Trim();
                 // Not sure why but there is some reason this is the way it is
                 if (realValue.Length > 1 && realValue.StartsWith("#") && val_kind != RegistryValueKind.DWord && val_kind != RegistryValueKind.QWord && val_kind != RegistryValueKind.Binary && !realValue.Substring(1).StartsWith("#") && !val.StartsWith("##"))
