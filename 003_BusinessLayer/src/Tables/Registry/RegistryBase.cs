@@ -413,7 +413,9 @@ namespace BusinessLayer.Tables.Registry
                     record.Name.ToString().ToUpper().CompareTo("STUBPATH") == 0))
             {
                 if (!string.IsNullOrEmpty(record.Value.ToString()) &&
-                    (record.Value.ToString().ToLower().Contains("msiexec")))
+                    (record.Value.ToString().ToLower().Contains("msiexec")) &&
+                    record.Value.ToString().IndexOf("{") >= 0 &&
+                    record.Value.ToString().IndexOf("}") > record.Value.ToString().IndexOf("{"))
                 {
                     var key = record.Key.ToString();
                     record.Key = new RegPath(@"SOFTWARE\Microsoft\Active Setup\Installed Components\[PackageCode]");
