@@ -127,7 +127,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
             // Only values that are themselves marked for removal and whose parent key is not
             // removed. Values under a removed key are already covered by that key's row. The si
             // and incl tests inside the loop repeat this filter.
-            foreach (XElement element in document.Root.Element("registry").Descendants("value").Where(element => element.Attribute("incl") != null && element.Attribute("incl").Value == "1" && element.Attribute("si") != null && element.Attribute("si").Value == "1" && element.Parent.Attribute("si") != null && element.Parent.Attribute("si").Value != "1"))
+            foreach (XElement element in document.Root.Element("registry").Descendants("value").Where(element => element.Attribute("incl") != null && element.Attribute("incl").Value == "1" && element.Attribute("si") != null && element.Attribute("si").Value == "1" && (element.Parent.Attribute("si") == null || element.Parent.Attribute("si").Value != "1")))
             {
                 string key;
                 RegistryRoots root;
