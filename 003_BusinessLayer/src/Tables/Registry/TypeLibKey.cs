@@ -59,11 +59,11 @@ namespace BusinessLayer.Tables.Registry
         }
 
         /// <summary>
-        /// Equality rests on hash codes alone, so a collision counts as equal; null throws.
+        /// Equality compares LibId, Component and Language; null throws.
         /// </summary>
         public bool Equals(TypeLibKey other)
         {
-            return GetHashCode() == other.GetHashCode();
+            return libid == other.libid && Equals(component, other.component) && language == other.language;
         }
 
         public override int GetHashCode()
