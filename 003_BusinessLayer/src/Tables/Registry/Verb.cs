@@ -315,7 +315,7 @@ namespace BusinessLayer.Tables.Registry
                     }
 
                     // The unnamed value of "<progId>\shell" names the default verb, which gets
-                    // sequence "0". seq stays "0" for the records that come after it in this loop.
+                    // sequence "0". seq returns to empty for the records that come after it in this loop.
                     if (regKey.ToLower().CompareTo((progId + "\\shell").ToLower()) == 0 && string.IsNullOrEmpty(regName) && !string.IsNullOrEmpty(regValue))
                     {
                         verb = regValue;
@@ -332,6 +332,7 @@ namespace BusinessLayer.Tables.Registry
                             this[verbKey].Sequence = seq;
                             this[verbKey].ProgId = progId;
                         }
+                        seq = string.Empty;
                     }
                 }
                 catch (Exception ex)
@@ -357,6 +358,9 @@ namespace BusinessLayer.Tables.Registry
             {
                 result = true;
                 string ext = record.Key.ToString().Substring(1);
+                int keySlash = ext.IndexOf('\\');
+                if (keySlash != -1)
+                    ext = ext.Substring(0, keySlash);
                 // Extension lookup ignores case, and the stored spelling of the extension is then
                 // used for the key.
                 var extensionKey = DB.Extension.Keys.FirstOrDefault(key => key.Extension.Equals(ext, StringComparison.InvariantCultureIgnoreCase));
@@ -456,7 +460,7 @@ namespace BusinessLayer.Tables.Registry
 
                 // A null Sequence becomes an empty string, and null text columns become empty
                 // strings.
-                var verbRecord = new VerbRecord(new Identifier(verb), extension, verb, sequence.HasValue ? sequence.Value.ToString(CultureInfo.InvariantCulture) : string.Empty, command ?? string.Empty, argument ?? string.Empty, progId);
+                var verbRecord = new VerbRecord(new Identifier(extension), extension, verb, sequence.HasValue ? sequence.Value.ToString(CultureInfo.InvariantCulture) : string.Empty, command ?? string.Empty, argument ?? string.Empty, progId);
                 var verbKey = new VerbKey(verbRecord);
                 // Rows marked ReadOnly are the ones UpdateVerbs refreshes. They are persisted only
                 // when changed to ModifyRow.
