@@ -47,11 +47,11 @@ namespace BusinessLayer.Tables.Registry
         }
 
         /// <summary>
-        /// Equality rests on hash codes alone, so a collision counts as equal.
+        /// Equality compares extension and verb.
         /// </summary>
         public bool Equals(VerbKey other)
         {
-            return GetHashCode() == other.GetHashCode();
+            return extension == other.extension && verb == other.verb;
         }
 
         public override int GetHashCode()
