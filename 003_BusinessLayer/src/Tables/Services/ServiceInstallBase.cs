@@ -264,9 +264,9 @@ namespace BusinessLayer.Tables.Services
 							else
 							{
 								// Otherwise each file reference is wrapped in quotes, e.g. [#f1]
-								// becomes "[#f1]"; this also quotes every other ] in the string.
+								// becomes "[#f1]".
 								args = args.Replace("[#", "\"[#");
-								args = args.Replace("]", "]\"");
+								args = Regex.Replace(args, "(\"\\[#[^\\]]*\\])", "$1\"");
 							}
 						}
 
@@ -309,9 +309,10 @@ namespace BusinessLayer.Tables.Services
 					sb = new StringBuilder("");
 					if (!string.IsNullOrEmpty(dependOnGroup.RealValue))
 					{
-						var split = new List<string>(dependOnGroup.RealValue.Split(new char[] {'\r', '\n'}));
+						// Captured multi-strings separate their entries with [~]; each group gets its +.
+						var split = new List<string>(dependOnGroup.RealValue.Split(new[] {"\r", "\n", "[~]"}, StringSplitOptions.RemoveEmptyEntries));
 						split.ForEach(
-							s => { sb.AppendFormat("{0}{1}", "+", s); });
+							s => { sb.AppendFormat("{0}{1}{2}", sb.Length > 0 ? "[~]" : "", "+", s); });
 						sb.Append("[~]");
 					}
 
