@@ -339,6 +339,10 @@ namespace BusinessLayer.Tables
             // The vendor package is the base copy and the transform flag skips summary and code
             // page rewriting, so only the table changes differ.
             Persist(tmpMsiFile, bw, originalMsiPath, true);
+            if (_persistFailed || (bw != null && bw.CancellationPending))
+            {
+                return;
+            }
             
             IntPtr view;
             var err = MSIAPI.MsiOpenDatabase(FileSystemHelper.GetShortPathName(originalMsiPath), MSIDBOPEN.MSIDBOPEN_READONLY, out view);
@@ -411,6 +415,7 @@ namespace BusinessLayer.Tables
         public void Persist(string outputMsiFile, BackgroundWorker bw, string basicMsiFile = null, bool isTransform = false)
         {
             _backgroundWorker = bw;
+            _persistFailed = false;
             if (ZlpIOHelper.FileExists(outputMsiFile))
             {
                 ZlpIOHelper.DeleteFile(outputMsiFile);
@@ -552,9 +557,17 @@ namespace BusinessLayer.Tables
                         {
                             // do nothing, probably a table without permanent data
                         }
+                        else if (result != MSIERROR.ERROR_FUNCTION_FAILED)
+                        {
+                            // ERROR_FUNCTION_FAILED is left by records that were skipped, each
+                            // already reported; any other code ended the table's write.
+                            _persistFailed = true;
+                            Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Error, string.Format("{1} '{0}': {2}", table, Messages.GetText("PERSISTING"), result), "", null));
+                        }
                     }
                     else
                     {
+                        _persistFailed = true;
                         Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Error, string.Format(Messages.GetText("FAILED_OPEN_MSI"), outputMsiFile), "", null));
                     }
                 }
@@ -585,7 +598,7 @@ namespace BusinessLayer.Tables
 
             }
 
-            if (!isTransform)
+            if (!isTransform && !_persistFailed)
             {
                 Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Information, string.Format(Messages.GetText("COMPLETED_OK")), "", null));
             }
@@ -616,11 +629,11 @@ namespace BusinessLayer.Tables
                 var printerPath = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Print\Printers\" + printer.Name;
                 var printerPathWow = @"SOFTWARE\Wow6432Node\Microsoft\Windows NT\CurrentVersion\Print\Printers\" + printer.Name;
                 var pronterPathSystem = @"SYSTEM\CurrentControlSet\Control\Print\Printers\" + printer.Name;
-                // Matching is a case-insensitive substring test on the key, so a printer whose
-                // name starts with another printer's name also picks up that printer's rows.
-                var reg1 = DB.Registry.Values.Where(item => item.Key.ToString().ToLower().Contains(printerPath.ToLower())).ToList();
-                reg1.AddRange(DB.Registry.Values.Where(item => item.Key.ToString().ToLower().Contains(printerPathWow.ToLower())).ToList());
-                reg1.AddRange(DB.Registry.Values.Where(item => item.Key.ToString().ToLower().Contains(pronterPathSystem.ToLower())).ToList());
+                // Matching is a case-insensitive test on the key that requires the printer's key
+                // path to end the key or be followed by a subkey separator.
+                var reg1 = DB.Registry.Values.Where(item => KeyMatchesPath(item.Key.ToString(), printerPath)).ToList();
+                reg1.AddRange(DB.Registry.Values.Where(item => KeyMatchesPath(item.Key.ToString(), printerPathWow)).ToList());
+                reg1.AddRange(DB.Registry.Values.Where(item => KeyMatchesPath(item.Key.ToString(), pronterPathSystem)).ToList());
                 // reg2 is the same list as reg1, not a copy.
                 var reg2 = reg1;
                 var diffDriverName = GetValueFromReg(reg2, "Printer Driver");
@@ -790,5 +803,14 @@ namespace BusinessLayer.Tables
         }
 
         private Core.Summary.X64FlagHelper _x64Helper;
+
+        private bool _persistFailed;
+
+        private static bool KeyMatchesPath(string key, string path)
+        {
+            var lowerKey = key.ToLower();
+            var lowerPath = path.ToLower();
+            return lowerKey.EndsWith(lowerPath) || lowerKey.Contains(lowerPath + "\\");
+        }
     }
 }
