@@ -49,7 +49,7 @@ namespace BusinessLayer.Tailoring
         /// </summary>
         public bool WillBeinstalled(int installLevel)
         {
-            return this.Level <= installLevel;
+            return this.Level > 0 && this.Level <= installLevel;
         }
 
         public bool IsRunFromSource => FeatureHelper.IsRunFromSource(this.Attributes);
