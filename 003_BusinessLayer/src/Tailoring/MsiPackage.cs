@@ -59,7 +59,7 @@ namespace BusinessLayer.Tailoring
                 {
                     Action = x["Action"].ToString(),
                     Condition = x["Condition"].ToString(),
-                    Sequence = int.TryParse(x["Sequence"].ToString(), out int sequence) ? sequence : 0
+                    Sequence = int.TryParse(x["Sequence"]?.ToString(), out int sequence) ? sequence : 0
                 }).Where(x => x.Sequence > 0).ToList();
             }
         }
@@ -192,18 +192,18 @@ namespace BusinessLayer.Tailoring
                     // Columns after the eighth are read only when the view has them. Each one is
                     // guarded by the column count and a null check, so a narrower table leaves the
                     // defaults in place.
-                    if (view.Columns.Count > 9 && record[9] != null)
+                    if (view.Columns.Count >= 9 && record[9] != null)
                         item.RuntimeLevel = Convert.ToInt32(record[9].ToString());
-                    if (view.Columns.Count > 10 && record[10] != null)
+                    if (view.Columns.Count >= 10 && record[10] != null)
                         item.RuntimeAttributes = Convert.ToInt32(record[10].ToString());
-                    if (view.Columns.Count > 11 && record[11] != null)
+                    if (view.Columns.Count >= 11 && record[11] != null)
                         item.Select = Convert.ToInt32(record[11]);
-                    item.Action = view.Columns.Count > 12 && record[12] != null ? record[12].ToString() : string.Empty;
-                    item.ActionRequested = view.Columns.Count > 13 && record[13] != null ? record[13].ToString() : string.Empty;
-                    item.Installed = view.Columns.Count > 14 && record[14] != null ? record[14].ToString() : string.Empty;
-                    item.Handle = view.Columns.Count > 15 && record[15] != null ? record[15].ToString() : string.Empty;
-                    item.RuntimeFlags = view.Columns.Count > 16 && record[16] != null ? record[16].ToString() : string.Empty;
-                    item.DefaultSelect = view.Columns.Count > 17 && record[17] != null ? record[17].ToString() : string.Empty;
+                    item.Action = view.Columns.Count >= 12 && record[12] != null ? record[12].ToString() : string.Empty;
+                    item.ActionRequested = view.Columns.Count >= 13 && record[13] != null ? record[13].ToString() : string.Empty;
+                    item.Installed = view.Columns.Count >= 14 && record[14] != null ? record[14].ToString() : string.Empty;
+                    item.Handle = view.Columns.Count >= 15 && record[15] != null ? record[15].ToString() : string.Empty;
+                    item.RuntimeFlags = view.Columns.Count >= 16 && record[16] != null ? record[16].ToString() : string.Empty;
+                    item.DefaultSelect = view.Columns.Count >= 17 && record[17] != null ? record[17].ToString() : string.Empty;
                     // The column count is kept so callers can tell which of the optional fields
                     // were really present.
                     item.ColumnsCount = view.Columns.Count();
@@ -231,12 +231,12 @@ namespace BusinessLayer.Tailoring
                     string fieldNumber8 = string.Empty;
                     string fieldNumber9 = string.Empty;
                     // When there are more than three fields, positions 7, 8 and 9 are read
-                    // directly. A null field becomes an empty string.
+                    // when present. A null field becomes an empty string.
                     if (record.FieldCount > 3)
                     {
-                        fieldNumber7 = (record[7] ?? string.Empty).ToString();
-                        fieldNumber8 = (record[8] ?? string.Empty).ToString();
-                        fieldNumber9 = (record[9] ?? string.Empty).ToString();
+                        fieldNumber7 = record.FieldCount >= 7 ? (record[7] ?? string.Empty).ToString() : string.Empty;
+                        fieldNumber8 = record.FieldCount >= 8 ? (record[8] ?? string.Empty).ToString() : string.Empty;
+                        fieldNumber9 = record.FieldCount >= 9 ? (record[9] ?? string.Empty).ToString() : string.Empty;
                     }
 
                     return new CapturedDirectoryItem
