@@ -417,9 +417,8 @@ namespace BusinessLayer.TreeProcessing.ImportExport
             {
                 if (removesource && SourcePathExpanded.ToLower() != targetfilepath.ToLower())
                 {
-                    // Deletes using the unexpanded SourcePath, while the comparison above used the
-                    // expanded form.
-                    ZlpIOHelper.DeleteFile(SourcePath);
+                    // Deletes using the expanded SourcePath, matching the comparison above.
+                    ZlpIOHelper.DeleteFile(SourcePathExpanded);
                 }
                 SourcePath = targetFile;
                 return (true);
