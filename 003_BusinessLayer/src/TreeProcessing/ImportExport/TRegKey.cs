@@ -454,7 +454,8 @@ namespace BusinessLayer.TreeProcessing.ImportExport
             if (this.State == State.Removed)
             {
                 this.State = State.Changed;
-                this.SetChangeState(this.ParentKey);
+                if (this.ParentKey != null)
+                    this.SetChangeState(this.ParentKey);
             }
             value.ParentKey = this;
             Values.Add(value);
