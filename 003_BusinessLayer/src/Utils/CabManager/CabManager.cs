@@ -44,7 +44,7 @@ namespace BusinessLayer.Utils.CabManager
 			_cabTempFolder = cabTempFolder;
 			_cabNameTemplate = cabNameTemplate;
 			// The constructor always sets MSZIP. MakeSingleCabinet takes a compression argument,
-			// but the compressor still receives this field.
+			// and the compressor receives that argument instead of this field.
 			_compressionAlgorithm = CompressionAlgorithm.mszip;
 			_maxCabinetSize = maxCabinetSize;
 			_maxCabinetFilesCount = maxCabinetFilesCount;
@@ -94,7 +94,7 @@ namespace BusinessLayer.Utils.CabManager
 
 				// A 65535 file limit and a fixed name mean the result is reported as one cabinet.
 				// Index, sequence and disk id stay 0.
-				cabdll.CompressFiles(cabFileInfos, _cabTempFolder, _maxCabinetSize, string.Empty, cabFileName, _compressionAlgorithm, null, 65535);
+				cabdll.CompressFiles(cabFileInfos, _cabTempFolder, _maxCabinetSize, string.Empty, cabFileName, compression, null, 65535);
 				return new CabinetInfo
 				{
 					CabFileName = cabFileName,
