@@ -73,10 +73,11 @@ namespace BusinessLayer.Utils
 
             cert.Subject = name;
             cert.Issuer = name; // the issuer and the subject are the same
-            // Validity is fixed to these constant dates, independent of when the certificate is
-            // made.
-            cert.NotBefore = new DateTime(2016, 6, 6);
-            cert.NotAfter = new DateTime(2020, 2, 2);
+            // Validity starts when the certificate is made and lasts as long as the span between
+            // these constant dates.
+            DateTime notBefore = DateTime.Now;
+            cert.NotBefore = notBefore;
+            cert.NotAfter = notBefore.Add(new DateTime(2020, 2, 2) - new DateTime(2016, 6, 6));
             cert.X509Extensions.Add((CX509Extension)eku);
             cert.HashAlgorithm = hashobj;
             cert.Encode();
