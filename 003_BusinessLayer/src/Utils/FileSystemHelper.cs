@@ -138,8 +138,9 @@ namespace BusinessLayer.Utils
                     if (ZlpIOHelper.FileExists(orgCabPath))
                     {
                         string tempCabPath = tempFilesFolder + "\\" + cab;
-                        // Retries until the copy succeeds and has no limit. A copy that keeps
-                        // failing keeps this loop running forever.
+                        // Up to three copy attempts; after the third failure the error is logged
+                        // and ends the whole operation, which then returns false.
+                        int attempt = 0;
                         while (true)
                         {
                             try
@@ -151,8 +152,13 @@ namespace BusinessLayer.Utils
                                 FileSystemHelper.CopyFileWithDelay(orgCabPath, tempCabPath);
                                 break;
                             }
-                            catch (Exception)
-                            { }
+                            catch (Exception ex)
+                            {
+                                if (++attempt < 3)
+                                    continue;
+                                Logger.Log(LogLevel.Error, ex.Message, tempCabPath);
+                                throw;
+                            }
                         }
                     }
                 }
