@@ -133,12 +133,12 @@ namespace BusinessLayer.Utils
                     }
                     else if (rxIniValue.IsMatch(filelineContent))
                     {
-                        // Keys belong to the most recently added section. Because a key needs a
-                        // section here, root keys that come before any section are never stored.
+                        // Keys belong to the most recently added section. Root keys that come
+                        // before any section are stored without a section.
                         IniContent lastSection = content.LastOrDefault(iniContent => iniContent.ContentType == IniElement.Section);
                         if (lastSection == null)
                         {
-                            status = ParseResult.Failure;
+                            content.Add(new IniContent { Content = filelineContent, ContentType = IniElement.Key });
                         }
                         else
                         {
