@@ -198,14 +198,14 @@ namespace BusinessLayer.Utils
 
         public static MSIERROR GetShortcutTarget(string shortcutTarget, out string productCode, out string featureId, out string componentCode)
         {
-            var productCodeB = "";
-            var featureIdB = "";
-            var componentCodeB = "";
-            MSIERROR msiErrorResult = MSIAPI.MsiGetShortcutTarget(shortcutTarget, productCodeB, featureIdB, componentCodeB);
+            var productCodeB = new StringBuilder(MaxGuidLength + 1);
+            var featureIdB = new StringBuilder(MaxFeatureLength + 1);
+            var componentCodeB = new StringBuilder(MaxGuidLength + 1);
+            MSIERROR msiErrorResult = (MSIERROR)MSIAPI.MsiGetShortcutTarget(shortcutTarget, productCodeB, featureIdB, componentCodeB);
 
-            productCode = productCodeB;
-            featureId = featureIdB;
-            componentCode = componentCodeB;
+            productCode = productCodeB.ToString();
+            featureId = featureIdB.ToString();
+            componentCode = componentCodeB.ToString();
             return msiErrorResult;
         }
 
@@ -236,9 +236,9 @@ namespace BusinessLayer.Utils
         public static uint GetComponentPath(string product, string component, out string path)
         {
             int pathLength = MaxPathLength;
-            string pathValue = "";
-            uint error = MSIAPI.MsiGetComponentPath(product, component, pathValue, ref pathLength);
-            path = pathValue;
+            StringBuilder pathValue = new StringBuilder(pathLength);
+            uint error = (uint)MSIAPI.MsiGetComponentPath(product, component, pathValue, ref pathLength);
+            path = pathValue.ToString();
             return error;
         }
 
@@ -398,7 +398,9 @@ namespace BusinessLayer.Utils
                 uint pathLength = 0;
 
                 IntPtr hPackage;
-                if (MSIAPI.MsiOpenPackage(product, out hPackage) == MSIERROR.SUCCESS)
+                string packagePath;
+                if (MsiGetProductInfo(product, "LocalPackage", out packagePath) == MSIERROR.SUCCESS &&
+                    MSIAPI.MsiOpenPackage(packagePath, out hPackage) == MSIERROR.SUCCESS)
                 {
                     MSIERROR error = MSIAPI.MsiGetSourcePath(hPackage, dir, sbPath, ref pathLength);
                     if (error == MSIERROR.MORE_DATA)
