@@ -140,9 +140,9 @@ namespace BusinessLayer.Utils
                 return currentBuild >= minClientBuild;
             }
 
-            // Any installation type other than exactly Client or Server, ignoring case, fails the
-            // check.
-            return string.Compare(installationType, "Server", StringComparison.OrdinalIgnoreCase) == 0 &&
+            // Any installation type other than Client or one starting with Server, ignoring case,
+            // fails the check.
+            return installationType.StartsWith("Server", StringComparison.OrdinalIgnoreCase) &&
                    currentBuild >= minServerBuild;
         }
 
