@@ -29,13 +29,17 @@ namespace BusinessLayer.Snapshots.Snapshots.Comparers
     }
 
     /// <summary>
-    /// Hashes only the id attribute, so elements with equal settings but different ids land in
-    /// different buckets, and an element without id throws.
+    /// Hashes the type, pathName, startMode and startName attributes, the same ones Equals compares;
+    /// an absent attribute counts as an empty string.
     /// </summary>
     public int GetHashCode(XElement obj)
     {
       if (obj == null) return 0;
-      return obj.Attribute("id").Value.GetHashCode();
+      unchecked
+      {
+        return ((((string)obj.Attribute("type") ?? "").GetHashCode() * 31 + ((string)obj.Attribute("pathName") ?? "").GetHashCode()) * 31
+          + ((string)obj.Attribute("startMode") ?? "").GetHashCode()) * 31 + ((string)obj.Attribute("startName") ?? "").GetHashCode();
+      }
     }
   }
 }
