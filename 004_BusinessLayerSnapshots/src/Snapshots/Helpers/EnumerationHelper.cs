@@ -61,10 +61,9 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                 }
 
                 var d = new ZlpDirectoryInfo(parentDir);
-                // Directories whose attribute value is exactly one of these two combinations are
-                // skipped entirely, along with their subtree. Other attribute combinations are
-                // enumerated normally.
-                if ((int)d.Attributes == 9238 || (int)d.Attributes == 9232)
+                // Directories that are reparse points (junctions or symbolic links) are skipped
+                // entirely, along with their subtree. Other directories are enumerated normally.
+                if (((int)d.Attributes & (int)System.IO.FileAttributes.ReparsePoint) != 0)
                 {
                     Logger.Log(LogLevel.Debug, "{0} - ReparsePoint", parentDir);
                     return;
