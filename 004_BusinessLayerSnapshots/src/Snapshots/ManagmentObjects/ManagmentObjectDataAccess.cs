@@ -23,7 +23,7 @@ namespace BusinessLayer.Snapshots.Snapshots.ManagmentObjects
                 {SnapSectionType.SNAP_NET_CONNS, "WQLNetworkConnections"},
                 {SnapSectionType.SNAP_NET_ADAPTERS, "WQLNetworkAdapters"},
                 {SnapSectionType.SNAP_REGISTRY, string.Empty},
-                {SnapSectionType.SNAP_NETWORK_DRIVES, "WQLNetworkAdapters"},
+                {SnapSectionType.SNAP_NETWORK_DRIVES, "WQLNetworkDrives"},
                 {SnapSectionType.SNAP_SERVICES, "WQLServices"}
             }
         ;
