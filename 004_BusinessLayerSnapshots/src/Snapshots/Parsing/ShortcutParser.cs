@@ -153,6 +153,11 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
             {
                 Logger.Log(LogLevel.Debug, string.Format("Parsing shortcut: {0}", shortcutElement));
 
+                if (shortcutElement.Attribute("cp") == null)
+                {
+                    continue;
+                }
+
                 string shtctPath = shortcutElement.Attribute("cp").Value;
 
                 Logger.Log(LogLevel.Debug, "Shortcut path: " + shtctPath);
@@ -170,15 +175,14 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                         var arguments = new List<string>();
                         arguments = ParseShortcutArguments(commandLineArgument);
 
-                        // Icon path rules: "lib.dll,3" becomes "lib.dll", and ",3" becomes the
+                        // Icon path rules: "lib.dll,3" is kept as is, and ",3" becomes the
                         // target followed by ",3". A path with no comma gets ",0" appended, and an
                         // empty one falls back to the target, so "" becomes "<target>,0".
                         string iconPath = parsedInfo.IconPath;
                         //IconPath without index "result" is incorrect (impossible to convert it)
                         if (iconPath.Contains(","))
                         {
-                            iconPath = parsedInfo.IconPath.Substring(0, parsedInfo.IconPath.IndexOf(","));
-                            if (string.IsNullOrEmpty(iconPath))
+                            if (string.IsNullOrEmpty(parsedInfo.IconPath.Substring(0, parsedInfo.IconPath.IndexOf(","))))
                             {
                                 iconPath = parsedInfo.Target + parsedInfo.IconPath;
                             }
@@ -343,13 +347,18 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                             var attr = ZlpIOHelper.GetFileAttributes(pathNew);
                             ZlpIOHelper.SetFileAttributes(pathNew, ZetaLongPaths.Native.FileAttributes.Normal);
 
-                            // IsUnicode closes this stream itself.
-                            if (IsUnicode(new FileStream(ZlpIOHelper.CreateFileHandle(pathNew, ZetaLongPaths.Native.CreationDisposition.OpenExisting, ZetaLongPaths.Native.FileAccess.GenericRead | ZetaLongPaths.Native.FileAccess.GenericWrite, ZetaLongPaths.Native.FileShare.Read), FileAccess.ReadWrite)))
+                            try
                             {
-                                encType = "unicode";
+                                // IsUnicode closes this stream itself.
+                                if (IsUnicode(new FileStream(ZlpIOHelper.CreateFileHandle(pathNew, ZetaLongPaths.Native.CreationDisposition.OpenExisting, ZetaLongPaths.Native.FileAccess.GenericRead | ZetaLongPaths.Native.FileAccess.GenericWrite, ZetaLongPaths.Native.FileShare.Read), FileAccess.ReadWrite)))
+                                {
+                                    encType = "unicode";
+                                }
                             }
-
-                            ZlpIOHelper.SetFileAttributes(pathNew, attr);
+                            finally
+                            {
+                                ZlpIOHelper.SetFileAttributes(pathNew, attr);
+                            }
 
                             // ISO-8859-1 maps each byte to exactly one char, so the prefix and
                             // suffix tests compare raw bytes whatever the file's real encoding.
