@@ -78,7 +78,7 @@ namespace DataLayer
                         status = MsiDllWrapper.MSIAPI.MsiViewExecute(recordHandle, IntPtr.Zero);
                         if (status != MsiDllWrapper.MSIERROR.MSIERR_NOERROR)
                         {
-                            status = FormatError(query, new StringBuilder(), BufSize);
+                            FormatError(query, new StringBuilder(), BufSize);
                         }
                         if (MsiDllWrapper.MSIAPI.MsiCloseHandle(recordHandle) != MsiDllWrapper.MSIERROR.MSIERR_NOERROR)
                         {
@@ -87,7 +87,7 @@ namespace DataLayer
                     }
                     else
                     {
-                        status = FormatError(query, new StringBuilder(), BufSize);
+                        FormatError(query, new StringBuilder(), BufSize);
                     }
                 }
 
@@ -128,7 +128,7 @@ namespace DataLayer
                         status = MsiDllWrapper.MSIAPI.MsiViewExecute(recordHandle, IntPtr.Zero);
                         if (status != MsiDllWrapper.MSIERROR.MSIERR_NOERROR)
                         {
-                            status = FormatError(query, new StringBuilder(), BufSize);
+                            FormatError(query, new StringBuilder(), BufSize);
                         }
                         if (MsiDllWrapper.MSIAPI.MsiCloseHandle(recordHandle) != MsiDllWrapper.MSIERROR.MSIERR_NOERROR)
                         {
@@ -137,7 +137,7 @@ namespace DataLayer
                     }
                     else
                     {
-                        status = FormatError(query, new StringBuilder(), BufSize);
+                        FormatError(query, new StringBuilder(), BufSize);
                     }
 
                     for (var i = 0; i < values.Length; i++)
@@ -154,7 +154,7 @@ namespace DataLayer
                             status = MsiDllWrapper.MSIAPI.MsiViewExecute(recordHandle, parameter);
                             if (status != MsiDllWrapper.MSIERROR.MSIERR_NOERROR)
                             {
-                                status = FormatError(updSql[i], new StringBuilder(), BufSize);
+                                FormatError(updSql[i], new StringBuilder(), BufSize);
                             }
                             if (MsiDllWrapper.MSIAPI.MsiCloseHandle(recordHandle) != MsiDllWrapper.MSIERROR.MSIERR_NOERROR)
                             {
@@ -273,7 +273,7 @@ namespace DataLayer
                         status = MsiDllWrapper.MSIAPI.MsiViewExecute(recordHandle, IntPtr.Zero);
                         if (status != MsiDllWrapper.MSIERROR.MSIERR_NOERROR)
                         {
-                            status = FormatError(sql, new StringBuilder(), BufSize);
+                            FormatError(sql, new StringBuilder(), BufSize);
                         }
                         if (MsiDllWrapper.MSIAPI.MsiCloseHandle(recordHandle) != MsiDllWrapper.MSIERROR.MSIERR_NOERROR)
                         {
@@ -282,12 +282,12 @@ namespace DataLayer
                     }
                     else
                     {
-                        status = FormatError(sql, new StringBuilder(), BufSize);
+                        FormatError(sql, new StringBuilder(), BufSize);
                     }
 
                     // perform any updates required to update variables containing SQL strings
                     // as paramters
-                    if (updateList.Count > 0)
+                    if (status == MsiDllWrapper.MSIERROR.MSIERR_NOERROR && updateList.Count > 0)
                     {
                         foreach (var upd in updateList)
                         {
@@ -304,7 +304,7 @@ namespace DataLayer
                                 status = MsiDllWrapper.MSIAPI.MsiViewExecute(recordHandle, recordParam);
                                 if (status != MsiDllWrapper.MSIERROR.MSIERR_NOERROR)
                                 {
-                                    status = FormatError(upd.Sql, new StringBuilder(), BufSize);
+                                    FormatError(upd.Sql, new StringBuilder(), BufSize);
                                 }
 
                                 if (MsiDllWrapper.MSIAPI.MsiCloseHandle(recordHandle) !=
@@ -504,6 +504,10 @@ namespace DataLayer
                                                 status =
                                                     MsiDllWrapper.MSIAPI.MsiRecordSetInteger(hRecord, value.QueryPos,
                                                         result);
+                                            else if (string.IsNullOrEmpty(value.Value))
+                                                status =
+                                                    MsiDllWrapper.MSIAPI.MsiRecordSetString(hRecord, value.QueryPos,
+                                                        string.Empty);
                                         }
                                     }
 
@@ -594,6 +598,7 @@ namespace DataLayer
                             if (status == MsiDllWrapper.MSIERROR.MSIERR_MORE_DATA)
                             {
                                 bufSize++;
+                                result.Capacity = (int)bufSize;
                                 status = MsiDllWrapper.MSIAPI.MsiRecordGetString(resultHandle, 1, result, ref bufSize);
                             }
 
@@ -601,6 +606,9 @@ namespace DataLayer
                             {
                                 retVal.Add(result.ToString());
                             }
+
+                            MsiDllWrapper.MSIAPI.MsiCloseHandle(resultHandle);
+                            resultHandle = IntPtr.Zero;
                         }
                         if (status != MsiDllWrapper.MSIERROR.MSIERR_NOERROR)
                         {
@@ -674,6 +682,10 @@ namespace DataLayer
 
                             status = MsiDllWrapper.MSIAPI.MsiDatabaseCommit(hDatabase);
                             Logger.Log(LogLevel.Trace, "MsiDatabaseCommit completed.");
+                            if (sErrStatus != MsiDllWrapper.MSIDBERROR.MSIDBERROR_NOERROR)
+                            {
+                                status = MsiDllWrapper.MSIERROR.MSIERR_INVALIDDATA;
+                            }
                         }
                     }
                     if (status != MsiDllWrapper.MSIERROR.MSIERR_NOERROR)
