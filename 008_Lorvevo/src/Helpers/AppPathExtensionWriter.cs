@@ -43,6 +43,7 @@ namespace Helpers
             {
                 XmlElement tempExtensionsNode = package.AppendElement("Extensions", null, nsManager.LookupNamespace("appv"), String.Empty);
                 AppPathExtensionWriter.WriteAppPaths(tempExtensionsNode, nsManager, package, appPathSubsystem, applicationsSubsystem);
+                existingLegacyExtensions = existingLegacyExtensions ?? extensionsNode.AppendChild(extensionsNode.OwnerDocument.CreateElement("appv:AppPaths", nsManager.LookupNamespace("appv")));
                 XmlHelper.AppendNode(existingLegacyExtensions, XmlHelper.CreateFragmentNode(tempExtensionsNode, String.Empty, nsManager.LookupNamespace("appv")), null, true);
                 return;
             }
@@ -52,6 +53,7 @@ namespace Helpers
             {
                 XmlElement internalExtensionsNode = package.AppendElement("Extensions", null, nsManager.LookupNamespace("appv"), String.Empty);
                 AppPathExtensionWriter.WriteAppPaths(internalExtensionsNode, nsManager, package, package.IntegrationSubsystems.AppPathSubsystem.Internal, package.IntegrationSubsystems.ApplicationsSubsystem.Internal);
+                existingLegacyExtensions = existingLegacyExtensions ?? extensionsNode.AppendChild(extensionsNode.OwnerDocument.CreateElement("appv:AppPaths", nsManager.LookupNamespace("appv")));
                 XmlHelper.AppendNode(existingLegacyExtensions, XmlHelper.CreateFragmentNode(internalExtensionsNode, String.Empty, nsManager.LookupNamespace("appv")), null, true);
             }
         }
