@@ -81,6 +81,12 @@ namespace Helpers
 				parentNode.RemoveChild(xmlNode);
 				return;
 			}
+			if (xmlNode == null && (subsystem.Variables.Count > 0 || subsystem.DeletedVariables.Count > 0))
+			{
+				XmlElement environmentElement = package.AppendElement("EnvironmentVariables", null, package.GetNamespaceMap()["appv"], "appv");
+				XmlHelper.InsertNode(parentNode, XmlHelper.RenameNamespace(environmentElement, string.Empty, namespaceManager.LookupNamespace("appv")), null, true);
+				xmlNode = parentNode.SelectSingleNode("appv:EnvironmentVariables", namespaceManager);
+			}
 			if (subsystem.Variables.Count > 0)
 			{
 				// These elements are created without a parent. They are moved into the namespace
