@@ -103,7 +103,7 @@ namespace Helpers
             if (keyNode.HasAttribute("Path"))
             {
                 string path = keyNode.GetAttributeString("Path", null);
-                string lowerPath = path.ToLower(CultureInfo.CurrentCulture);
+                string lowerPath = path.ToLower(CultureInfo.InvariantCulture);
                 string rootSegment = null;
                 if (user.Name.Encoded.Equals("USER"))
                 {
