@@ -162,9 +162,8 @@ namespace Helpers
             this.StaticPath = shortPath;
 
             // An alias that starts with '%' is kept as it is, so "%%VAR%%" is later expanded by
-            // FullPath. This check calls StartsWith on alias before the null check, so a null
-            // alias throws here.
-            if (alias.StartsWith("%"))
+            // FullPath. A null alias falls through to the null-or-empty branch.
+            if (alias != null && alias.StartsWith("%"))
                 this.Alias = alias;
             else if (string.IsNullOrEmpty(alias))
                 this.Alias = TranslateFolderAlias(shortPath);
@@ -201,9 +200,9 @@ namespace Helpers
                 // first, split the folder name on its value, and determine the separator and the 'rest'
                 if (folderId.Contains("+"))
                 {
-                    // Two parts means name+sep. Three or more parts means name+sep+rest, and any
-                    // parts beyond the third are ignored.
-                    var split = folderId.Split('+');
+                    // Two parts means name+sep. Three parts means name+sep+rest, and the rest
+                    // keeps any further '+' characters.
+                    var split = folderId.Split(new[] { '+' }, 3);
                     if (split.Length == 2)
                     {
                         folderId = split[0];
@@ -368,9 +367,8 @@ namespace Helpers
             if (string.IsNullOrEmpty(rest))
                 return "FOLDERID_" + splitStr[0] + "+" + splitStr[1];
 
-            // The result has the form FOLDERID_name+sep+rest, which FullPath splits on '+'. A '+'
-            // inside the rest makes more than three parts, and everything after the third part is
-            // then lost.
+            // The result has the form FOLDERID_name+sep+rest, which FullPath splits on '+' into at
+            // most three parts, so a '+' inside the rest is kept.
             return "FOLDERID_" + splitStr[0] + "+" + splitStr[1] + "+" + rest;
         }
 
