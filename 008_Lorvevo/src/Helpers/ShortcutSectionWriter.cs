@@ -59,6 +59,13 @@ namespace Helpers
                 // namespace and copied into prevExtensionsNode.
                 WriteShortcuts(shortcutsNode, nmgr, container, shortcuts, applications);
 
+                if (prevExtensionsNode == null)
+                {
+                    string appvNamespace = nmgr.LookupNamespace("appv");
+                    prevExtensionsNode = rootNode.AppendChild(rootNode.OwnerDocument.CreateElement(
+                        rootNode.GetPrefixOfNamespace(appvNamespace), "Shortcuts", appvNamespace));
+                }
+
                 // Transfer the properties of the extension node to the active xml
                 XmlHelper.ApplyTransferNode(prevExtensionsNode,
                     XmlHelper.Strip(shortcutsNode, string.Empty, nmgr.LookupNamespace("appv")), null, true);
