@@ -461,7 +461,7 @@ namespace Lorvevo.LibV
             string id = Path.GetFileNameWithoutExtension(pathToDynamicConfigurationFile) ?? string.Empty;
 
             AppVPackageLoader.ConfigurationLoadResult ewlfc;
-            using (FileStream fileStreamConfigurationFile = new FileStream(pathToDynamicConfigurationFile, FileMode.Open))
+            using (FileStream fileStreamConfigurationFile = new FileStream(pathToDynamicConfigurationFile, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 ewlfc = LoadConfigurationStream(fileStreamConfigurationFile, id, loadOptions, progressCallback);
             }
