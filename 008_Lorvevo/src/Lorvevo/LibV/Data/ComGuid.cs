@@ -526,14 +526,18 @@ namespace Lorvevo.LibV.Data
 		}
 
 		/// <summary>
-		/// Shorter byte arrays sort before longer ones. Arrays of equal length are ordered byte by
-		/// byte, with the first difference deciding.
+		/// Shorter byte arrays sort before longer ones. Two valid values are ordered as Guids; other
+		/// arrays of equal length are ordered byte by byte, with the first difference deciding.
 		/// </summary>
 		public int CompareTo(ComGuid other)
 		{
-			if (other.bytes == null)
+			if (this.bytes == null || other.bytes == null)
 			{
-				return 1;
+				return (this.bytes == null ? 0 : 1) - (other.bytes == null ? 0 : 1);
+			}
+			if (this.guid != null && other.guid != null)
+			{
+				return this.guid.Value.CompareTo(other.guid.Value);
 			}
 			if (this.bytes.Length != other.bytes.Length)
 			{
