@@ -167,7 +167,7 @@ namespace Lorvevo.LibV.Data
 
                         foreach (string s in tokens)
                         {
-                            ParseableString str = new ParseableString(s, false, GetParser(VariableParser.IsX64), ParseContext.VirtualRegistry);
+                            ParseableString str = new ParseableString(s, true, GetParser(VariableParser.IsX64), ParseContext.VirtualRegistry);
                             strings.Add(str);
                         }
 
@@ -445,16 +445,21 @@ namespace Lorvevo.LibV.Data
 
                         case VirtualizedRegistryValueKind.REG_DWORD:
                         case VirtualizedRegistryValueKind.REG_DWORD_BIG_ENDIAN:
-                            // Only blobs of at least 4 bytes are converted, reading the first 4 in
-                            // machine byte order; shorter blobs and null are left as they are.
+                            // Blobs of at least 4 bytes are converted, reading the first 4 in
+                            // machine byte order; shorter blobs and null become zero.
                             if ((Data != null) && (((byte[])Data).Length >= 4))
                             {
                                 Data = BitConverter.ToUInt32((byte[])Data, 0);
                             }
+                            else
+                            {
+                                Data = (uint)0;
+                            }
                             break;
 
                         case VirtualizedRegistryValueKind.REG_QWORD:
-                            // Same rule with 8 bytes for a 64-bit value.
+                            // Reads 8 bytes for a 64-bit value; shorter blobs and null are left
+                            // as they are.
                             if ((Data != null) && (((byte[])Data).Length >= 8))
                             {
                                 Data = BitConverter.ToUInt64((byte[])Data, 0);
@@ -619,8 +624,7 @@ namespace Lorvevo.LibV.Data
                 }
                 else if (value is UInt32)
                 {
-                    // A uint is also accepted for REG_QWORD and is kept as a boxed uint, not
-                    // widened to ulong.
+                    // A uint is also accepted for REG_QWORD and is widened to ulong there.
                     if ((ValueType != VirtualizedRegistryValueKind.REG_DWORD) &&
                         (ValueType != VirtualizedRegistryValueKind.REG_DWORD_BIG_ENDIAN) &&
                         (ValueType != VirtualizedRegistryValueKind.REG_QWORD))
@@ -628,7 +632,9 @@ namespace Lorvevo.LibV.Data
                         throw new ArgumentOutOfRangeException("value", @"Incompatible value type for storing unsigned integer");
                     }
 
-                    _data = (UInt32)value;
+                    _data = (ValueType == VirtualizedRegistryValueKind.REG_QWORD)
+                                ? (Object)(UInt64)(UInt32)value
+                                : (UInt32)value;
                 }
                 else if (value is UInt64)
                 {
