@@ -259,9 +259,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// <returns>A hash code for the current System.Object.</returns>
         public override int GetHashCode()
         {
-            // The hash uses the full XML while Equals uses only the key, so two equal objects can
-            // hash differently; keep this in mind before using AppId as a dictionary or set key.
-            return this.ToXmlString().GetHashCode();
+            // The hash uses the same key and comparison as Equals, so equal objects hash alike.
+            return StringComparer.InvariantCulture.GetHashCode(this.GetAttachedData());
         }
 
         /// <summary>
