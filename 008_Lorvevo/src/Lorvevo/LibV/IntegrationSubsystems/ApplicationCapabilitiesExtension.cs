@@ -188,14 +188,14 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         
         #region IComparable<ApplicationCapabilitiesExtension> Members
         /// <summary>
-        /// Orders by ProgId name only. It throws if either side has a null ProgId, and two
+        /// Orders by ProgId name only. A null ProgId sorts before any name, and two
         /// instances that differ only in content compare equal.
         /// </summary>
         int IComparable<ApplicationCapabilitiesExtension>.CompareTo(ApplicationCapabilitiesExtension other)
         {
             return String.Compare(
-                ApplicationRegistration.ProgId.Name,
-                other.ApplicationRegistration.ProgId.Name, StringComparison.InvariantCulture);
+                ApplicationRegistration.ProgId == null ? null : ApplicationRegistration.ProgId.Name,
+                other.ApplicationRegistration.ProgId == null ? null : other.ApplicationRegistration.ProgId.Name, StringComparison.InvariantCulture);
         }
         #endregion
 
@@ -203,8 +203,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         bool IEquatable<ApplicationCapabilitiesExtension>.Equals(
             ApplicationCapabilitiesExtension other)
         {
-            // Equality rests on the ProgId name alone, while GetHashCode hashes the whole XML. Two
-            // instances that are equal here can therefore have different hash codes.
+            // Equality rests on the ProgId name alone, and GetHashCode hashes that same name, so
+            // instances that are equal here have the same hash code.
             return ((IComparable<ApplicationCapabilitiesExtension>)this)
                 .CompareTo(other) == 0;
         }
@@ -390,14 +390,15 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
 
         /// <summary>
-        /// Retrieves the hash code of the XML representation of this instance.
+        /// Retrieves the hash code of the ProgId name of this instance.
         /// </summary>
         /// <returns>A <see cref="T:System.Int32" /> containing the hash code of this object.</returns>
         public override int GetHashCode()
         {
-            // Hashes the whole XML, so the hash changes whenever any serialised property changes;
-            // a mutated instance stored in a hashed collection may become unreachable.
-            return GetAttachedData().GetHashCode();
+            // Hashes the ProgId name, matching Equals; a changed name on an instance stored in a
+            // hashed collection may make it unreachable.
+            var name = this.ApplicationRegistration.ProgId == null ? null : this.ApplicationRegistration.ProgId.Name;
+            return name == null ? 0 : StringComparer.InvariantCulture.GetHashCode(name);
         }
 
         /// <summary>
