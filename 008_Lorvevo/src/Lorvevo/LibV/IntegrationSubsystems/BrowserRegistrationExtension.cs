@@ -34,8 +34,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// </summary>
         internal new string GetPackage()
         {
-            // The serialized text drives CompareToExact and GetHashCode, so any change to
-            // ToXmlNode output changes exact equality and hash codes.
+            // The serialized text drives CompareToExact, so any change to ToXmlNode output
+            // changes exact equality.
             return ToXmlNode().OuterXml;
         }
 
@@ -192,8 +192,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// <returns>A hash code for the current <see cref="BrowserRegistrationExtension"/> instance.</returns>
         public override int GetHashCode()
         {
-            // We don't use ^ hashes here, since we want two instances with the same data to be identically equal
-            return GetPackage().GetHashCode();
+            // Hashes CanonicalName with the same comparison as CompareTo, so instances that Equals treats as equal hash identically
+            return CanonicalName == null ? 0 : StringComparer.InvariantCulture.GetHashCode(CanonicalName);
         }
 
         /// <summary>
