@@ -294,9 +294,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         {
             // Clone the interface
             XmlNode clonedNodes = ToXml();
-            // Reparses the serialized XML. Platform is not serialized, so the clone has the
-            // default Platform value.
+            // Reparses the serialized XML. Platform is not serialized, so it is copied across
+            // after parsing.
             var clonedComInterface = new ComInterface(clonedNodes, base.GetPackage().GetAttachedData(), base.GetPackage());
+            clonedComInterface.Platform = this.Platform;
             clonedComInterface.SourceConfiguration = targetConfiguration;
 
             ComSubsystem subSystem = base.GetPackage().IntegrationSubsystems.ComSubsystem.Internal;
@@ -344,14 +345,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         #endregion
 
         /// <summary>
-        /// Gets the hash code for this interface based on its XML content.
+        /// Gets the hash code for this interface based on its Id and Platform.
         /// </summary>
         /// <returns>The hash code</returns>
         public override int GetHashCode()
         {
-            // The hash comes from the full XML while Equals uses only Id and Platform, so objects
-            // that are equal can still hash differently.
-            return GetPackage().GetHashCode();
+            // The hash comes from the same Id and Platform key that Equals uses.
+            return GetSortKey().GetHashCode();
         }
 
         /// <summary>
