@@ -51,7 +51,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         }
 
         /// <summary>
-        /// The serialized XML is the basis for hash codes and exact comparison. Any change to ToXml
+        /// The serialized XML is the basis for exact comparison. Any change to ToXml
         /// output therefore changes equality results.
         /// </summary>
         internal string ToXmlString()
@@ -142,8 +142,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// <returns>True if these type libraries are the same, false if they are not</returns>
         bool IEquatable<ComTypeLibrary>.Equals(ComTypeLibrary other)
         {
-            // Equals and CompareTo both look only at Id. GetHashCode, however, hashes the full
-            // XML, so two libraries that are equal here can return different hash codes.
+            // Equals, CompareTo and GetHashCode all look only at Id, so two libraries that are
+            // equal here return the same hash code.
             return ((IComparable<ComTypeLibrary>)this).CompareTo(other) == 0;
         }
 
@@ -204,12 +204,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         #endregion
 
         /// <summary>
-        /// Gets the hash code for this type library based on its XML content.
+        /// Gets the hash code for this type library based on its Id.
         /// </summary>
         /// <returns>The hash code</returns>
         public override int GetHashCode()
         {
-            return ToXmlString().GetHashCode();
+            return String.Format("{0}", Id).GetHashCode();
         }
 
         /// <summary>
