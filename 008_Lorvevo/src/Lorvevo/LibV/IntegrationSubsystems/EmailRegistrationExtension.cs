@@ -255,8 +255,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		/// <returns>A hash code for the current <see cref="EmailRegistrationExtension"/> instance.</returns>
 		public override int GetHashCode()
 		{
-			// We don't use ^ hashes here, since we want two instances with the same data to be identically equal
-			return ToXmlString().GetHashCode();
+			// Hashes only CanonicalName, with the same comparison that Equals uses
+			return CanonicalName == null ? 0 : StringComparer.InvariantCulture.GetHashCode(CanonicalName);
 		}
 
 		/// <summary>
