@@ -409,9 +409,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// <returns>the hascode for this unique resource</returns>
         public override int GetHashCode()
         {
-            // The hash uses the full XML while Equals uses only the extension name, so two equal
-            // extensions with different contents get different hash codes.
-            return GetOuterXml().GetHashCode();
+            // The hash uses only the extension name, matching Equals.
+            return Extension == null ? 0 : StringComparer.InvariantCulture.GetHashCode(Extension);
         }
 
         public override bool Equals(object obj)
