@@ -11,7 +11,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         IEquatable<InstantMessagingRegistrationExtension>, ICloneable
 	{
 		/// <summary>
-		/// This text backs CompareToExact and GetHashCode.
+		/// This text backs CompareToExact.
 		/// </summary>
 		internal string ToXmlString()
 		{
@@ -150,8 +150,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		/// <returns>A hash code for the current <see cref="InstantMessagingRegistrationExtension"/> instance.</returns>
 		public override int GetHashCode()
 		{
-			// We don't use ^ hashes here, since we want two instances with the same data to be identically equal
-			return ToXmlString().GetHashCode();
+			// Hash on the canonical name, matching the comparison used by Equals
+			return CanonicalName == null ? 0 : StringComparer.InvariantCulture.GetHashCode(CanonicalName);
 		}
 
 		/// <summary>
