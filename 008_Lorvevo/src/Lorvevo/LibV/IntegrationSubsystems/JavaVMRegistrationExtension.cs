@@ -11,7 +11,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         IEquatable<JavaVMRegistrationExtension>, ICloneable
 	{
 		/// <summary>
-		/// The XML text used for exact comparison and hashing.
+		/// The XML text used for exact comparison.
 		/// </summary>
 		internal string ToXmlString()
 		{
@@ -147,8 +147,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		/// <returns>A hash code for the current <see cref="JavaVMRegistrationExtension"/> instance.</returns>
 		public override int GetHashCode()
 		{
-			// We don't use ^ hashes here, since we want two instances with the same data to be identically equal
-			return ToXmlString().GetHashCode();
+			// Hashes the canonical name only, matching the comparison used by Equals
+			return CanonicalName == null ? 0 : StringComparer.InvariantCulture.GetHashCode(CanonicalName);
 		}
 
 		/// <summary>
