@@ -11,8 +11,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         IEquatable<MediaPlayerRegistrationExtension>, ICloneable
 	{
 		/// <summary>
-		/// Used for exact comparison and hashing, so the hash changes whenever the serialized XML
-		/// changes.
+		/// Used for exact comparison of the serialized XML.
 		/// </summary>
 		internal string ToXmlString()
 		{
@@ -148,8 +147,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		/// <returns>A hash code for the current <see cref="MediaPlayerRegistrationExtension"/> instance.</returns>
 		public override int GetHashCode()
 		{
-			// We don't use ^ hashes here, since we want two instances with the same data to be identically equal
-			return ToXmlString().GetHashCode();
+			// Hash on CanonicalName with the same comparer used by CompareTo, so equal instances share a hash
+			return CanonicalName == null ? 0 : StringComparer.InvariantCulture.GetHashCode(CanonicalName);
 		}
 
 		/// <summary>
