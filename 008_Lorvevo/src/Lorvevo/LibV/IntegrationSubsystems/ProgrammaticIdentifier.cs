@@ -11,9 +11,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 {
     /// <summary>
     /// A ProgID entry of a file type association, read from and written back to the manifest's
-    /// ProgId element. Sorting and IEquatable compare by Name only, but GetHashCode and the Exact
-    /// methods use the full serialized XML, so two objects can compare equal while their hash codes
-    /// differ.
+    /// ProgId element. Sorting, IEquatable and GetHashCode use Name only, while the Exact
+    /// methods use the full serialized XML.
     /// </summary>
     public class ProgrammaticIdentifier : AppVExtensionItem,
         IComparable<ProgrammaticIdentifier>,
@@ -238,7 +237,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         #endregion
 
         /// <summary>
-        /// Always uses the "appv" alias, so hashing and exact comparison see the same prefix
+        /// Always uses the "appv" alias, so exact comparison sees the same prefix
         /// whatever alias a caller passes elsewhere.
         /// </summary>
         internal string SerializedXml()
@@ -252,8 +251,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// strict selects which group of elements is written. Null writes everything, false writes
         /// only the non-COM data, and true writes only the COM data (ClassId, InsertableObject,
         /// protocol). Name and CurrentVersionProgId are written in every mode. Elements are
-        /// appended in a fixed order, and the serialized text of that order drives hashing and
-        /// exact comparison.
+        /// appended in a fixed order, and the serialized text of that order drives exact
+        /// comparison.
         /// </summary>
         internal XmlNode ToXmlNode(string appvNamespaceAlias = "appv", bool? strict = null)
         {
@@ -705,15 +704,14 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// Gets the hash code for this instance.
         /// </summary>
         /// <remarks>
-        /// This generates hash codes based on the object type and data, so that identical objects will have identical hash codes.
+        /// This generates hash codes based on the name, so that equal objects will have identical hash codes.
         /// </remarks>
         /// <returns>The Hash code for the object.</returns>
         public override int GetHashCode()
         {
-            // This hash is built from the full XML. Equals compares only Name, so equal objects
-            // need not share a hash code, and this type behaves unreliably as a key in hashed
-            // collections.
-            return this.SerializedXml().GetHashCode();
+            // This hash is built from Name with the same invariant-culture rules that Equals uses,
+            // so equal objects share a hash code.
+            return Name == null ? 0 : StringComparer.InvariantCulture.GetHashCode(Name);
         }
 
         /// <summary>
