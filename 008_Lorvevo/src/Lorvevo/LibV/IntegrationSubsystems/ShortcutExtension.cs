@@ -483,12 +483,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         }
 
         /// <summary>
-        /// The hash comes from the full XML while Equals compares only the link file. Two equal
-        /// shortcuts can therefore hash differently.
+        /// The hash comes from the link file alone, using the same comparison as Equals, so equal
+        /// shortcuts hash alike.
         /// </summary>
         public override int GetHashCode()
         {
-            return GetPackage().GetHashCode();
+            var linkFile = LinkFile.Encoded;
+            return linkFile == null ? 0 : StringComparer.InvariantCulture.GetHashCode(linkFile);
         }
 
         /// <summary>
