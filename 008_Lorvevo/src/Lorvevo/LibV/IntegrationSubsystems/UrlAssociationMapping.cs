@@ -120,6 +120,15 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         }
 
         /// <summary>
+        /// Returns a hash code based on the scheme, consistent with Equals
+        /// </summary>
+        /// <returns>the hash code of the scheme</returns>
+        public override int GetHashCode()
+        {
+            return Scheme == null ? 0 : StringComparer.InvariantCulture.GetHashCode(Scheme);
+        }
+
+        /// <summary>
         /// Returns the scheme and its program id
         /// </summary>
         /// <returns>string of type i.e. "mailto -> progid"</returns>
