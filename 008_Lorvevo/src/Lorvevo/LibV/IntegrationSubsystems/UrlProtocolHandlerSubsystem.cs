@@ -69,17 +69,16 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             if (extension == null)
                 return null;
 
-            // An Equal protocol already present makes Add throw; only after cloning is an exact
-            // match reused.
-            if (UrlProtocolList.Contains(extension))
-                throw new AppExtensionException("URL Protocol with the same name already exists in the subsystem.");
-
             // The clone is bound to this configuration and is what gets stored, never the caller's
             // instance.
             UrlProtocolExtension clone = extension.Clone(ConfigurationName);
 
             foreach (UrlProtocolExtension existingExtension in UrlProtocols)
                 if (existingExtension.EqualsExact(clone)) return existingExtension;
+
+            // An exact match is reused above; any other Equal protocol already present makes Add throw.
+            if (UrlProtocolList.Contains(extension))
+                throw new AppExtensionException("URL Protocol with the same name already exists in the subsystem.");
 
             UrlProtocolList.Add(clone);
 
