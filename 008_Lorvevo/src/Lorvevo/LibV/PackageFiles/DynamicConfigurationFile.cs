@@ -235,9 +235,8 @@ namespace Lorvevo.LibV.PackageFiles
             GetPackage().IntegrationSubsystems.SoftwareClientsSubsystem.InternalSubsystems.Add(Name, new SoftwareClientsSubsystem(GetPackage(), Name));
             GetPackage().IntegrationSubsystems.UrlProtocolHandlerSubsystem.InternalSubsystems.Add(Name, new UrlProtocolHandlerSubsystem(GetPackage(), Name));
             GetPackage().IntegrationSubsystems.FilesystemSubsystem.InternalSubsystems.Add(Name, new VirtualFilesystemSubsystem(GetPackage(), Name));
-            // The registry subsystem is always created with the Deployment type, whatever this
-            // file's ConfigurationType is.
-            GetPackage().IntegrationSubsystems.RegistrySubsystem.InternalSubsystems.Add(Name, new VirtualRegistrySubsystem(GetPackage(), Name, DynamicConfigurationFileType.Deployment));
+            // The registry subsystem is created with this file's ConfigurationType.
+            GetPackage().IntegrationSubsystems.RegistrySubsystem.InternalSubsystems.Add(Name, new VirtualRegistrySubsystem(GetPackage(), Name, ConfigurationType));
             GetPackage().IntegrationSubsystems.ShellSubsystem.InternalSubsystems.Add(Name, new ShellSubsystem(GetPackage(), Name));
             GetPackage().IntegrationSubsystems.ShellExtensionsSubsystem.InternalSubsystems.Add(Name, new ShellExtensionsSubsystem(GetPackage(), Name));
             // The scripts entry is added under the same name, so removal has to drop it as well.
