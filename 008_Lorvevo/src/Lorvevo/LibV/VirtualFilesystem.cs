@@ -165,7 +165,9 @@ namespace Lorvevo.LibV
                 {
                     parts = pathToFile.Encoded.Split('\\');
                     // Only the first segment is dropped. For example, "[{AppVPackageRoot}]\a\b"
-                    // becomes "a\b". With a single segment, parts[1] is out of range and throws.
+                    // becomes "a\b". A single segment names no file.
+                    if (parts.Length < 2)
+                        return null;
                     toDecode = parts.Length > 2 ? String.Join("\\", parts, 1, parts.Length - 1) : parts[1];
                     return Root.GetDirectory("Root").GetFile(toDecode);
                 }
@@ -217,6 +219,8 @@ namespace Lorvevo.LibV
                 if (pathToDirectory.Encoded.ToLowerInvariant().StartsWith("[{appvpackageroot}]"))
                 {
                     parts = pathToDirectory.Encoded.Split('\\');
+                    if (parts.Length < 2)
+                        return Root.GetDirectory("Root");
                     toDecode = parts.Length > 2 ? String.Join("\\", parts, 1, parts.Length - 1) : parts[1];
                     return Root.GetDirectory("Root").GetDirectory(toDecode);
                 }
@@ -269,6 +273,8 @@ namespace Lorvevo.LibV
                 if (pathToFile.Encoded.ToLowerInvariant().StartsWith("[{appvpackageroot}]"))
                 {
                     parts = pathToFile.Encoded.Split('\\');
+                    if (parts.Length < 2)
+                        return false;
                     toDecode = parts.Length > 2 ? String.Join("\\", parts, 1, parts.Length - 1) : parts[1];
                     return Root.GetDirectory("Root").ContainsFile(toDecode);
                 }
@@ -320,6 +326,8 @@ namespace Lorvevo.LibV
                 if (pathToDirectory.Encoded.ToLowerInvariant().StartsWith("[{appvpackageroot}]"))
                 {
                     parts = pathToDirectory.Encoded.Split('\\');
+                    if (parts.Length < 2)
+                        return Root.ContainsDirectory("Root");
                     toDecode = parts.Length > 2 ? String.Join("\\", parts, 1, parts.Length - 1) : parts[1];
                     return Root.GetDirectory("Root").ContainsDirectory(toDecode);
                 }
