@@ -284,7 +284,7 @@ using System.Xml; using System.Collections.Generic; using System.Collections.Obj
                         return app;//Found app by same id/virtual path, use app that is defined in package configuration
 
             VirtualApplication newApp = new VirtualApplication(appVPackage, normalizedVirtualPath);
-            newApp.SourceConfiguration = subsystem.Configuration;
+            newApp.SourceConfiguration = null;
             newApp.SetAutoCreated(true);
 
             // The new entry is only kept if its Id names a file in the virtual filesystem;
@@ -342,9 +342,8 @@ using System.Xml; using System.Collections.Generic; using System.Collections.Obj
 
         public override int GetHashCode()
         {
-            // The hash follows the serialized XML, so it changes whenever any written property
-            // changes.
-            return GetPackage().GetHashCode();
+            // The hash follows the encoded Id, matching Equals.
+            return Id.Encoded == null ? 0 : StringComparer.InvariantCulture.GetHashCode(Id.Encoded);
         }
 
         public override bool Equals(object obj)
