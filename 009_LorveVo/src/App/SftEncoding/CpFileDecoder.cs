@@ -868,6 +868,9 @@ namespace App.SftEncoding {
                         visitedStack.Push(visited);
 
                         sourceKey = sourceKey.Keys[childIndex];
+                        if (!targetKey.ContainsKey(sourceKey.Name))
+                            targetKey.Add(sourceKey);
+
                         targetKey = targetKey.GetKey(sourceKey.Name);
 
                         // Reset indices for the next key
@@ -1030,6 +1033,11 @@ namespace App.SftEncoding {
             }
 
             // Combine registry hives
+            if ((mainRegistry == null) && ((userRegistry != null) || (systemRegistry != null))) {
+                mainRegistry = new VirtualRegistryKey("REGISTRY");
+                mainRegistry._parentEnvironment = configuration;
+            }
+
             MergeRegistryHives(mainRegistry, userRegistry, systemRegistry);
             userRegistry = null;
             systemRegistry = null;
