@@ -106,6 +106,9 @@ namespace App.SftEncoding {
 							if(OnDirectoryErrorOccurred(file, ex) == false){
 								throw;
 							}
+							if(alive == false){
+								break;
+							}
 						}
 					}
 				}
