@@ -77,12 +77,13 @@ namespace App.SftEncoding {
 		{
 			byte[] buffer = new byte[4096];
 
-			int chunk = count < 4096 ? count : 4096;
-			Array.Copy(data, offset, buffer, 0, chunk);
-			base.Ⴈ(buffer, 0, chunk);
-
 			while (count > 0) {
+				int chunk = count < 4096 ? count : 4096;
+				Array.Copy(data, offset, buffer, 0, chunk);
+				base.Ⴈ(buffer, 0, chunk);
+
 				kj.Write(buffer, 0, chunk);
+				offset += chunk;
 				count -= chunk;
 			}
 		}
