@@ -927,6 +927,8 @@ namespace LorveVo.LibV.Encoder
                 }
                 else
                 {
+                    Buffer.BlockCopy(BitConverter.GetBytes(sectionSize), 0, bmapHeader, 31, 4);
+
                     // Compress the blocks
                     byte[] compressedContents = null;
 
