@@ -51,8 +51,8 @@ namespace LorveVo.LibV
                     if (result != 0)
                     {
                         // Substring(4) strips the four-character "\\?\" prefix. For a UNC result
-                        // this leaves "UNC\server\...", not "\\server\...".
-                        string shortName = sb.ToString().Substring(4);
+                        // the eight-character "\\?\UNC\" prefix is replaced by "\\".
+                        string shortName = kvp.Value.StartsWith(@"\\") ? @"\\" + sb.ToString().Substring(8) : sb.ToString().Substring(4);
                         // The short form is stored under the original key with a '~' suffix, so
                         // "SFT_MNT" also gets "SFT_MNT~".
                         shortNames.Add(new KeyValuePair<string, string>(kvp.Key + '~', shortName));
