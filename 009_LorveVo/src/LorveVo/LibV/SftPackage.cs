@@ -474,9 +474,10 @@ namespace LorveVo.LibV
 
             // Converts the hive name to its native form and strips the leading "\REGISTRY\". For
             // example, "HKEY_LOCAL_MACHINE\SOFTWARE\X" becomes "\REGISTRY\MACHINE\SOFTWARE\X" and
-            // then "MACHINE\SOFTWARE\X". The Substring assumes the converted name starts with that
-            // prefix.
-            string keyName = RedirectRegPath(keyToVirtualize.Name).Substring(@"\REGISTRY\".Length);
+            // then "MACHINE\SOFTWARE\X". A name that was not converted keeps its hive name as is.
+            string keyName = RedirectRegPath(keyToVirtualize.Name);
+            if (keyName.StartsWith(@"\REGISTRY\"))
+                keyName = keyName.Substring(@"\REGISTRY\".Length);
             string currentPathPart = null;
 
             VirtualRegistryKey parentKey, currentKey;
