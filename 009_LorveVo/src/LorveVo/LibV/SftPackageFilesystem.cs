@@ -121,12 +121,12 @@ namespace LorveVo.LibV
             int index = 0;
             bool callback = false;
 
-            // Only the root is cloned with parentPackage. The directories and files below it are
-            // cloned with their own ParentPackage.
+            // The root and the directories and files below it are all cloned with parentPackage.
             VirtualDirectory copiedDir = crawlerDir.CloneTree (false, false, parentPackage);
             VirtualDirectory copiedRoot = copiedDir;
 
             clonedFilesystem.LaunchDataSize = LaunchDataSize;
+            clonedFilesystem.DirectorySize = DirectorySize;
             clonedFilesystem.Version = Version;
             clonedFilesystem.PackageDataSize = PackageDataSize;
             clonedFilesystem.PackageCompressedDataSize = PackageCompressedDataSize;
@@ -143,13 +143,13 @@ namespace LorveVo.LibV
                     // current directory into its copy.
                     foreach (VirtualDirectory iterDir in crawlerDir.Directories)
                     {
-                        VirtualDirectory crawlerCopyDir = iterDir.CloneTree (false, false, iterDir.ParentPackage);
+                        VirtualDirectory crawlerCopyDir = iterDir.CloneTree (false, false, parentPackage);
                         copiedDir.AddDirectoryEntry (crawlerCopyDir, false, false);
                     }
 
                     foreach (VirtualFile iterFile in crawlerDir.Files)
                     {
-                        VirtualFile crawlerCopyFile = iterFile.Duplicate (false, iterFile.ParentPackage);
+                        VirtualFile crawlerCopyFile = iterFile.Duplicate (false, parentPackage);
                         copiedDir.AddDirectoryEntry (crawlerCopyFile, false, false);
                     }
 
