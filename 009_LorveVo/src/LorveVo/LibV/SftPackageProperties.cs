@@ -190,6 +190,7 @@ namespace LorveVo.LibV
             clone._reserved1 = this._reserved1;
             clone._reserved2 = this._reserved2;
             clone._unknown = this._unknown;
+            clone._reserved3 = this._reserved3;
             // Reads the value through the property, which returns _blockCount.
             clone._blockCount = BlockCount;
 
