@@ -738,11 +738,17 @@ namespace LorveVo.LibV.Structures {
 
             if (recursive) {
                 foreach (var directory in this.directories) {
-                    clone.directories.Add(directory.CloneTree(recursive, generateNewIds, package));
+                    var childDirectory = directory.CloneTree(recursive, generateNewIds, package);
+                    childDirectory._parentId = clone._id;
+                    clone.directories.Add(childDirectory);
+                    clone.AddClonedEntry(childDirectory);
                 }
 
                 foreach (var file in this.files) {
-                    clone.files.Add(file.Duplicate(generateNewIds, package));
+                    var childFile = file.Duplicate(generateNewIds, package);
+                    childFile.ParentId = clone._id;
+                    clone.files.Add(childFile);
+                    clone.AddClonedEntry(childFile);
                 }
             }
 
@@ -752,6 +758,18 @@ namespace LorveVo.LibV.Structures {
         #endregion
 
         #region Private Methods
+
+        private void AddClonedEntry(VirtualDirectoryEntry entry) {
+            lock (this.entriesLock) {
+                this.entries.Add(entry.Name.ToLower(CultureInfo.CurrentCulture), entry);
+            }
+
+            lock (this.shortNamesLock) {
+                this.shortNames[entry.ShortName.ToLower(CultureInfo.CurrentCulture)] = entry;
+            }
+
+            entry.StructureChanged += this.OnEntryRenamed;
+        }
 
         private VirtualFile GetFileByName(string fileName) {
             string key = null;
