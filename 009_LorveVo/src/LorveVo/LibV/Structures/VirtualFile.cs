@@ -371,7 +371,7 @@ namespace LorveVo.LibV.Structures
             {
                 if (this._vfsMode == VfsMode.None)
                     throw new InvalidOperationException("File cannot be virtual font if it is not under Virtual Filesystem");
-                this.virtualFont = true;
+                this.virtualFont = value;
             }
         }
 
