@@ -257,7 +257,7 @@ namespace LorveVo.LibV.Structures
             if ((count + m_position) > Length)
                 count = (int)(Length - m_position);
 
-            if (count == 0)
+            if (count <= 0)
                 return 0;
 
             // Blocks are keyed by their offset in the virtual file, and every block except
@@ -507,6 +507,7 @@ namespace LorveVo.LibV.Structures
                     if ( !CopyOnWrite() )
                         throw new global::System.IO.IOException("Copy-on-write cannot be performed for the virtual file in order to facilitate write access to it");
                 } catch ( global::System.Exception e ) {
+                    if ( m_stream != null ) { m_stream.Dispose(); m_stream = null; }
                     throw new global::System.IO.IOException("Copy-on-write cannot be performed for the virtual file in order to facilitate write access to it", e);
                 }
         }
@@ -589,6 +590,8 @@ namespace LorveVo.LibV.Structures
 
         public new void Dispose()
         {
+            if ( !m_closed )
+                RaiseStreamClosing(false);
             DisposeInternal(true);
             global::System.GC.SuppressFinalize(this);
         }
