@@ -958,6 +958,7 @@ namespace LorveVo.LibV.Structures
                     tempRegValue._name = null;
                     tempRegValue.IntermediateOffsets = objIntermediateOffsets;
                     tempRegValue.RawData = objData;
+                    tempRegValue.IntermediateValueEncodingStatus = obj.IntermediateValueEncodingStatus;
                     ((VirtualRegistryKey)obj).Default = tempRegValue;
                 }
             }
