@@ -241,7 +241,7 @@ namespace LorveVo.LibV.Structures
 
 				// Names that differ only in case count as equal, so a rename that only changes
 				// case is ignored.
-				if (this.Name.ToLowerInvariant().Equals(value.ToLowerInvariant()))
+				if (this.Name == value || (this.Name != null && value != null && this.Name.ToLowerInvariant().Equals(value.ToLowerInvariant())))
 					return;
 
 				// The old raw name is captured before re-encoding so the rename event can report
