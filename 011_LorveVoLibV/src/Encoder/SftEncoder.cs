@@ -1079,7 +1079,8 @@ namespace LorveVo.LibV.Encoder
 			SftPackage sftOutputPackage = null;
 
 			// Check if directory exists
-			if (!Directory.Exists(Path.GetDirectoryName(encodeToFile)))
+			if (Path.GetDirectoryName(encodeToFile) != string.Empty &&
+				!Directory.Exists(Path.GetDirectoryName(encodeToFile)))
 			{
 				// This check runs before any file is created, so a missing folder leaves nothing
 				// behind on disk.
