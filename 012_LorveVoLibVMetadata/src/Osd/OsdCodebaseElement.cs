@@ -95,9 +95,9 @@ namespace LorveVo.LibV.Metadata.Osd
         /// <param name="sysguardFile">Name of the packages catalogue that does not start with the GUID. Used only for the PackageBuilder purposes so do not use this one.</param>
         public OsdCodebaseElement(string streamingUrl, Guid packageGuid, string processFilename, string processParameters, string sysguardFile, long size)
         {
-            // The streaming URL is always wrapped, even when it is null because the source had no
-            // HREF.
-            _href = new OsdCodebaseHref(streamingUrl);
+            // The streaming URL is wrapped only when present, so a source without HREF keeps a
+            // null Href.
+            _href = streamingUrl == null ? null : new OsdCodebaseHref(streamingUrl);
             _packageGuid = packageGuid;
             _filename = processFilename;
             _parameters = processParameters;
