@@ -56,6 +56,7 @@ namespace LorveVo.LibV.Metadata.Osd
                 return null;
 
             OsdFileAssociationsElement result = new OsdFileAssociationsElement ();
+            result.BeginElementParsing (node);
             XmlNode progIdListNode = node.SelectSingleNode ("PROGIDLIST");
             if (progIdListNode != null) {
                 result.progIdList = new List<OsdProgIdElement> ();
@@ -87,6 +88,7 @@ namespace LorveVo.LibV.Metadata.Osd
                 result.ProcessedElement (extensionListNode);
             }
 
+            result.EndElementParsing ();
             return result;
         }
     }
