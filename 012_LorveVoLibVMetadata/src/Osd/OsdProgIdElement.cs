@@ -182,9 +182,8 @@ namespace LorveVo.LibV.Metadata.Osd
 					progIdElement.Attributes.Append(editFlagsAttribute);
 				}
 
-				// OVERRIDDEN is left out when writing for readability, so a round trip in that
-				// mode loses it.
-				if (this.overridden.HasValue && !writeVerticallyForReadability)
+				// OVERRIDDEN is written in every layout mode, so a round trip keeps it.
+				if (this.overridden.HasValue)
 				{
 					XmlAttribute overriddenAttribute = xmlDocument.CreateAttribute("OVERRIDDEN");
 					// bool.ToString gives "True" or "False"; it is upper-cased to "TRUE" or
@@ -265,6 +264,7 @@ namespace LorveVo.LibV.Metadata.Osd
 					progIdElement.shellCommandList = shellCommandListElement;
 					progIdElement.ProcessedElement(shellCommandListNode);
 				}
+			progIdElement.EndElementParsing();
 
 			return progIdElement;
 		}
