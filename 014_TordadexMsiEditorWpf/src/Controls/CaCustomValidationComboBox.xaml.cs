@@ -230,7 +230,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 BindingExpression bindingExpression = currentCombo.GetBindingExpression(CaCustomValidationComboBox.ItemsSourceProperty);
                 if (bindingExpression != null)
                 {
-                    bindingExpression.UpdateSource();
+                    bindingExpression.UpdateTarget();
                 }
             }
         }
