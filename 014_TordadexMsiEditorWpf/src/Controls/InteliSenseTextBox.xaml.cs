@@ -46,7 +46,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         private int lastCaretIndex;
 
         /// <summary>
-        /// True from an Up/Down key until the in-place insertion it triggers. While it is true,
+        /// True from an Up/Down key that changes the selection until the in-place insertion it
+        /// triggers. While it is true,
         /// text changes are not folded into currentKey.
         /// </summary>
         private bool isKeyBoardNavigation;
@@ -132,7 +133,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                             resolvedKey = ResolveKey(currentKey);
                         }
 
-                        if (textChange.RemovedLength > 0)
+                        else if (textChange.RemovedLength > 0)
                         {
                             int offset = GetOffsetFromKey(IntelliSenceText.CaretIndex, textChange.Offset);
                             // Only a removal that lies wholly inside the key shortens it. A
@@ -182,6 +183,10 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                             // is filtered by the name typed so far.
                             if (CaretIsInScope(IntelliSenceText.CaretIndex))
                             {
+                                if (!IntelliSensePopup.IsOpen)
+                                {
+                                    isEnterInPopUp = false;
+                                }
                                 IntelliSensePopup.IsOpen = true;
                                 if (string.IsNullOrEmpty(resolvedKey))
                                 {
@@ -241,9 +246,10 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     {
                         var autoSuggestedProperty = intelliSenseListBox.SelectedValue.ToString();
                         lastCaretIndex = IntelliSenceText.SelectionStart + autoSuggestedProperty.Length + 1;
-                        IntelliSenceText.Text = IntelliSenceText.Text.Replace(
-                            IntelliSenceText.SelectedText,
-                            autoSuggestedProperty);
+                        int selectionStart = IntelliSenceText.SelectionStart;
+                        IntelliSenceText.Text = IntelliSenceText.Text
+                            .Remove(selectionStart, IntelliSenceText.SelectionLength)
+                            .Insert(selectionStart, autoSuggestedProperty);
                     }
                     IntelliSenceText.CaretIndex = lastCaretIndex;
                     IntelliSenceText.Focus();
@@ -349,6 +355,10 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                         IntelliSenseList.AutoSuggestionList = autoSuggestionList;
                         if (CaretIsInScope(IntelliSenceText.CaretIndex))
                         {
+                            if (!IntelliSensePopup.IsOpen)
+                            {
+                                isEnterInPopUp = false;
+                            }
                             IntelliSensePopup.IsOpen = true;
                             if (string.IsNullOrEmpty(resolvedKey))
                             {
@@ -387,6 +397,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             if (key == "Down")
             {
                 isKeyBoardNavigation = true;
+                int previousIndex = IntelliSenseList.SelectedIndex;
                 if (IntelliSenseList.SelectedIndex >= 0 &&
                     IntelliSenseList.SelectedIndex < IntelliSenseList.Items.Count - 1)
                 {
@@ -397,6 +408,10 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 {
                     IntelliSenseList.SelectedIndex = 0;
                 }
+                if (IntelliSenseList.SelectedIndex == previousIndex)
+                {
+                    isKeyBoardNavigation = false;
+                }
                 IntelliSenseList.ScrollIntoView(IntelliSenseList.SelectedItem);
                 return;
             }
@@ -404,6 +419,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             if (key == "Up")
             {
                 isKeyBoardNavigation = true;
+                int previousIndex = IntelliSenseList.SelectedIndex;
                 if (IntelliSenseList.SelectedIndex > 0)
                 {
                     IntelliSenseList.SelectedIndex -= 1;
@@ -411,6 +427,10 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 else if (IntelliSenseList.SelectedIndex == -1 || IntelliSenseList.SelectedIndex == 0)
                 {
                     IntelliSenseList.SelectedIndex = IntelliSenseList.Items.Count - 1;
+                }
+                if (IntelliSenseList.SelectedIndex == previousIndex)
+                {
+                    isKeyBoardNavigation = false;
                 }
                 IntelliSenseList.ScrollIntoView(IntelliSenseList.SelectedItem);
                 return;
