@@ -63,11 +63,11 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                             if (columnNumber >= 0)
                             {
                                 var column = dataGrid.Columns[columnNumber];
-                                // Keeps the index taken from DisplayIndex inside Columns before it
-                                // is used.
+                                // Checks the column's DisplayIndex lies inside Columns before the
+                                // column is made current.
                                 if (column.DisplayIndex >= 0 && column.DisplayIndex < dataGrid.Columns.Count)
                                 {
-                                    dataGrid.CurrentColumn = dataGrid.Columns[column.DisplayIndex];
+                                    dataGrid.CurrentColumn = column;
                                     dataGrid.ScrollIntoView(dataGrid.SelectedItem, dataGrid.CurrentColumn);
                                 }
                             }
@@ -87,7 +87,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             if (itemsControl != null && itemsControl.Items != null)
             {
                 var newValue = (bool)e.NewValue;
-                var eventHandler = new SelectionChangedEventHandler((sender, args) => AutoScrollToSelectedItem(itemsControl));
+                var eventHandler = new SelectionChangedEventHandler(OnSelectionChanged);
                 if (newValue)
                 {
                     if (itemsControl is ListBox listbox)
@@ -95,7 +95,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                         listbox.SelectionChanged += eventHandler;
                         // A list also re-scrolls when its visibility changes, so the selection is
                         // brought back into view when it is shown again.
-                        listbox.IsVisibleChanged += (sender, args) => AutoScrollToSelectedItem(itemsControl);
+                        listbox.IsVisibleChanged += OnIsVisibleChanged;
                     }
                     else if (itemsControl is DataGrid datagrid)
                     {
@@ -107,7 +107,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     if (itemsControl is ListBox listbox)
                     {
                         listbox.SelectionChanged -= eventHandler;
-                        listbox.IsVisibleChanged -= (sender, args) => AutoScrollToSelectedItem(itemsControl);
+                        listbox.IsVisibleChanged -= OnIsVisibleChanged;
                     }
                     else if (itemsControl is DataGrid datagrid)
                     {
@@ -115,6 +115,16 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     }
                 }
             }
+        }
+
+        static void OnSelectionChanged(object sender, SelectionChangedEventArgs args)
+        {
+            AutoScrollToSelectedItem(sender as ItemsControl);
+        }
+
+        static void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs args)
+        {
+            AutoScrollToSelectedItem(sender as ItemsControl);
         }
 
         /// <summary>
