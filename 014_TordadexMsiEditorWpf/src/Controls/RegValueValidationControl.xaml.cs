@@ -297,7 +297,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             {
                 var validationWarningResults = currentTextBox.MultiLineWarningValidationRules
                                         .Select(warningValidationRule => warningValidationRule.Validate(currentTextBox.MainText, CultureInfo.CurrentCulture))
-                                        .Where(result => !result.IsValid);
+                                        .Where(result => result != null && !result.IsValid);
 
                 // Failures here show a warning only. HasError stays false for MultiString.
                 foreach (var validationResult in validationWarningResults)
