@@ -14,7 +14,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules {
                 return new ValidationResult( false, ResxTranslationProvider.TranslateFromResource( "WrongLanguages" ) );
             }
             // Spaces and repeated commas fail, so "1033, 1031" and "1033,,1031" are both rejected.
-            Regex regex = new Regex( @"^\d+$|^(\d+,?)+$", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.Singleline );
+            Regex regex = new Regex( @"^\d+$|^\d+(,\d+)*,?$", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.Singleline );
             if( !regex.IsMatch( newValue ) ) {
                 return new ValidationResult( false, ResxTranslationProvider.TranslateFromResource( "WrongLanguages" ) );
             }
