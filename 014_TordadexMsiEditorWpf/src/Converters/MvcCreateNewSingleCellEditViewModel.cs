@@ -78,14 +78,14 @@ namespace Tordadex.MsiEditor.Wpf.Converters
             // check is lookup should be loaded
             if (table.Msi == null)
             {
-                // Unlike the earlier exits, these return null after the view model is built, so no
-                // editor appears without a package or lookup config.
-                return null;
+                // Without a package or lookup config, the editor is returned without lookup data
+                // and with the column's default LookupType.
+                return paramCellViewModel;
             }
 
             if (table.Msi.LookupConfig == null)
             {
-                return null;
+                return paramCellViewModel;
             }
 
             var columnConfig = table.Msi.LookupConfig[table.TableName, column.ColumnName];
