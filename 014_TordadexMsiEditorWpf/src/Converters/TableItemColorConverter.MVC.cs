@@ -46,7 +46,7 @@ namespace Tordadex.MsiEditor.Wpf.Converters
             var isModified = values[2] is bool && (bool)values[2];
 
             // return removed brush when table is removed
-            if ((MsiTableState)values[3] == MsiTableState.Removed)
+            if (values[3] is MsiTableState && (MsiTableState)values[3] == MsiTableState.Removed)
             {
                 // Removed wins over everything else, so a removed table never shows error or
                 // modified colouring.
