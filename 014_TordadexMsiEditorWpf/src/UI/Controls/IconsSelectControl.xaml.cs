@@ -41,6 +41,8 @@ namespace Tordadex.MsiEditor.Wpf.UI.Controls
 
         private ICommand buttonClickCommand;
 
+        private Window hookedWindow;
+
         private readonly IDispatcherHelper dispatcherHelper;
 
         /// <summary>
@@ -75,6 +77,7 @@ namespace Tordadex.MsiEditor.Wpf.UI.Controls
         {
             InitializeComponent();
             Loaded += OnLoaded;
+            Unloaded += OnUnloaded;
             // The dispatcher helper comes from the global service locator, so it must be
             // registered before this control is created.
             dispatcherHelper = CommonServiceLocator.ServiceLocator.Current.GetInstance<IDispatcherHelper>();
@@ -82,6 +85,7 @@ namespace Tordadex.MsiEditor.Wpf.UI.Controls
 
         private void OnLoaded(object sender, RoutedEventArgs routedEventArgs)
         {
+            UnhookWindow();
             var window = Window.GetWindow(this);
 
             // Outside a window there is nothing to hook, and the popup then closes only through
@@ -91,30 +95,64 @@ namespace Tordadex.MsiEditor.Wpf.UI.Controls
                 return;
             }
 
+            hookedWindow = window;
+
             // The popup has StaysOpen set, so it is closed here on clicks outside it. Clicks on
             // IconButton are excluded so the button's own toggle is not undone.
-            window.PreviewMouseDown += (a, args) =>
-            {
-                if (!PopupControl.IsMouseOver &&
-                    !IconButton.IsMouseOver)
-                {
-                    PopupControl.IsOpen = false;
-                }
-
-            };
+            window.PreviewMouseDown += Window_PreviewMouseDown;
 
             // A popup does not follow its window when the window moves, so it is closed instead.
-            window.LocationChanged += (a, args) => { PopupControl.IsOpen = false; };
+            window.LocationChanged += Window_LocationChanged;
 
-            window.LostKeyboardFocus += (a, args) => { PopupControl.IsOpen = false; };
+            window.LostKeyboardFocus += Window_LostKeyboardFocus;
 
-            window.PreviewKeyDown += (o, args) =>
+            window.PreviewKeyDown += Window_PreviewKeyDown;
+        }
+
+        private void OnUnloaded(object sender, RoutedEventArgs routedEventArgs)
+        {
+            UnhookWindow();
+        }
+
+        private void UnhookWindow()
+        {
+            if (hookedWindow == null)
             {
-                if (args.Key == Key.Escape && PopupControl.IsOpen)
-                {
-                    PopupControl.IsOpen = false;
-                }
-            };
+                return;
+            }
+
+            hookedWindow.PreviewMouseDown -= Window_PreviewMouseDown;
+            hookedWindow.LocationChanged -= Window_LocationChanged;
+            hookedWindow.LostKeyboardFocus -= Window_LostKeyboardFocus;
+            hookedWindow.PreviewKeyDown -= Window_PreviewKeyDown;
+            hookedWindow = null;
+        }
+
+        private void Window_PreviewMouseDown(object a, MouseButtonEventArgs args)
+        {
+            if (!PopupControl.IsMouseOver &&
+                !IconButton.IsMouseOver)
+            {
+                PopupControl.IsOpen = false;
+            }
+        }
+
+        private void Window_LocationChanged(object a, EventArgs args)
+        {
+            PopupControl.IsOpen = false;
+        }
+
+        private void Window_LostKeyboardFocus(object a, KeyboardFocusChangedEventArgs args)
+        {
+            PopupControl.IsOpen = false;
+        }
+
+        private void Window_PreviewKeyDown(object o, KeyEventArgs args)
+        {
+            if (args.Key == Key.Escape && PopupControl.IsOpen)
+            {
+                PopupControl.IsOpen = false;
+            }
         }
 
         private static void MsiChangedCallback(DependencyObject ob, DependencyPropertyChangedEventArgs ar)
