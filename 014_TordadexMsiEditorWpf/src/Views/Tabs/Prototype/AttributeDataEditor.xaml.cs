@@ -121,7 +121,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                 case Key.Right:
                 case Key.Down:
                     // Navigation keys discard typed text and show the bound value again.
-                    AttributePopupEdit.Text = AttributeValue.ToString();
+                    AttributePopupEdit.Text = AttributeValue?.ToString();
                     break;
                 case Key.Return:
                     // Enter does nothing while the cell is invalid.
