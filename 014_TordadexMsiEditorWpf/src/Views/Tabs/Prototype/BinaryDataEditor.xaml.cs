@@ -44,7 +44,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 
             // A null editor value leaves e untouched, so whatever validity it already carries
             // stands.
-            if (e.Value != null)
+            if (e.Value != null && viewModel != null)
             {
                 // The check runs on the view model's stored binary, not on e.Value, since the text
                 // box only shows a description of the binary.
