@@ -28,7 +28,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 
         protected override void ValidateData(object sender, ValidationEventArgs e)
         {
-            if (Validator == null)
+            if (Validator == null || viewModel == null)
             {
                 e.IsValid = true;
                 return;
