@@ -261,8 +261,9 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             }
 
             // The duplicate-key check runs only when the mouse is away from this control, or
-            // Return or Escape is down; otherwise the code goes straight to the commit step.
+            // Tab, Return or Escape is down; otherwise the code goes straight to the commit step.
             if (!IsMouseOver ||
+                e.KeyboardDevice.IsKeyDown(Key.Tab) ||
                 e.KeyboardDevice.IsKeyDown(Key.Return) ||
                 e.KeyboardDevice.IsKeyDown(Key.Escape))
             {
