@@ -4,6 +4,7 @@ using DevExpress.Xpf.Grid;
 using Tordadex.MsiEditor.Constants;
 using System.ComponentModel;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using DevExpress.Utils;
 
 namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
@@ -28,6 +29,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
         private bool isAutoFitInAction = false;
         private bool useAutoFitOnce;
         private ColumnWidthType defaultColumnWidthType;
+        private readonly ConditionalWeakTable<GridColumn, EventHandler> widthHandlers = new ConditionalWeakTable<GridColumn, EventHandler>();
 
         protected Dictionary<string, Dictionary<string, ColumnWidthSettings>> changedColumns
              = new Dictionary<string, Dictionary<string, ColumnWidthSettings>>();
@@ -106,9 +108,10 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                 }
             }
 
-            // Each call adds another handler. Later width changes are saved under this table and
-            // column, classified by the two flags.
-            DependencyPropertyDescriptor.FromProperty(GridColumn.ActualWidthProperty, typeof(GridColumn)).AddValueChanged(column, (s, e) =>
+            // Each call replaces the column's previous handler. Later width changes are saved under
+            // this table and column, classified by the two flags.
+            var widthDescriptor = DependencyPropertyDescriptor.FromProperty(GridColumn.ActualWidthProperty, typeof(GridColumn));
+            EventHandler widthHandler = (s, e) =>
             {
                 if (this.isPercentWidthSet)
                 {
@@ -137,7 +140,16 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                         columnName,
                         new ColumnWidthSettings(tableName, columnName, ColumnWidthType.ChangedSize) { ChangedWidth = (int)column.ActualWidth });
                 }
-            });
+            };
+
+            if (this.widthHandlers.TryGetValue(column, out var previousHandler))
+            {
+                widthDescriptor.RemoveValueChanged(column, previousHandler);
+                this.widthHandlers.Remove(column);
+            }
+
+            this.widthHandlers.Add(column, widthHandler);
+            widthDescriptor.AddValueChanged(column, widthHandler);
         }
 
         /// <summary>
