@@ -94,10 +94,15 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
         {
             // TextEntering runs before a character is inserted and TextEntered after it;
             // completion is committed in the first and opened in the second.
+            this.IntelliSenseEditor.TextArea.TextEntering -= this.textEditor_TextArea_TextEntering;
             this.IntelliSenseEditor.TextArea.TextEntering += this.textEditor_TextArea_TextEntering;
+            this.IntelliSenseEditor.TextArea.TextEntered -= this.TextEditorTextAreaTextEntered;
             this.IntelliSenseEditor.TextArea.TextEntered += this.TextEditorTextAreaTextEntered;
+            this.IntelliSenseEditor.LostFocus -= this.IntelliSenseEditorOnLostFocus;
             this.IntelliSenseEditor.LostFocus += this.IntelliSenseEditorOnLostFocus;
+            this.IntelliSenseEditor.TextArea.PreviewKeyDown -= this.TextAreaOnPreviewKeyDown;
             this.IntelliSenseEditor.TextArea.PreviewKeyDown += this.TextAreaOnPreviewKeyDown;
+            this.IntelliSenseEditor.GotFocus -= this.IntelliSenseEditorGotFocus;
             this.IntelliSenseEditor.GotFocus += this.IntelliSenseEditorGotFocus;
 
             // The highlighting definition is read from the configured path on each load, and the
