@@ -42,10 +42,15 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
         /// </summary>
         private void IntelliSenseDataEditorLoaded(object sender, RoutedEventArgs e)
         {
+            IntelliSenseEditor.TextArea.TextEntering -= textEditor_TextArea_TextEntering;
             IntelliSenseEditor.TextArea.TextEntering += textEditor_TextArea_TextEntering;
+            IntelliSenseEditor.TextArea.TextEntered -= TextEditorTextAreaTextEntered;
             IntelliSenseEditor.TextArea.TextEntered += TextEditorTextAreaTextEntered;
+            IntelliSenseEditor.LostFocus -= IntelliSenseEditorOnLostFocus;
             IntelliSenseEditor.LostFocus += IntelliSenseEditorOnLostFocus;
+            IntelliSenseEditor.TextArea.PreviewKeyDown -= TextAreaOnPreviewKeyDown;
             IntelliSenseEditor.TextArea.PreviewKeyDown += TextAreaOnPreviewKeyDown;
+            IntelliSenseEditor.GotFocus -= IntelliSenseEditorGotFocus;
             IntelliSenseEditor.GotFocus += IntelliSenseEditorGotFocus;
 
             using (var reader = new XmlTextReader(GeneralConfig.FormatttedHighlightningPath))
