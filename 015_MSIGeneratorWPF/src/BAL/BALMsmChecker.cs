@@ -114,6 +114,7 @@ namespace MSIGeneratorWPF.BAL
 			catch (Exception ex)
 			{
 				Logger.Log(LogLevel.Error, ex, ex.Message);
+				throw;
 			}
 		}
 
