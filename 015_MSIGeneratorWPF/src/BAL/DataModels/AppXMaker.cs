@@ -332,9 +332,12 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
                                            CancellationTokenSource.Token.ThrowIfCancellationRequested();
 
-                                           // The bundle is signed here separately from the
-                                           // per-architecture ToSign handling above.
-                                           mgpToAppXConverter.SignPackage(bundleFilePath);
+                                           // The bundle is signed here, under the same ToSign
+                                           // setting as the per-architecture packages above.
+                                           if (diffModel.AppXProperties.ToSign)
+                                           {
+                                               mgpToAppXConverter.SignPackage(bundleFilePath);
+                                           }
                                        });
                     }
 
