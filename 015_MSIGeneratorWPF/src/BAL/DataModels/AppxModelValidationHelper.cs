@@ -90,15 +90,19 @@ namespace MSIGeneratorWPF.BAL.DataModels
                 return false;
             }
 
-            // Every application is checked, including ones that are not included in the package;
-            // only the emptiness check above looks at IsIncluded.
+            // Only applications that are included in the package are checked.
             foreach (var app in model.AppXProperties.Applications)
             {
+                if (!app.IsIncluded)
+                {
+                    continue;
+                }
+
                 // The {0} placeholder is filled later by CheckValidationResult with the field name
-                // and the rule's error text, so the app's path must not contain braces or
-                // string.Format will throw.
+                // and the rule's error text, so braces in the app's path are doubled to keep them
+                // literal for string.Format.
                 var errorAppString = "Error validating the {0}. Go to the 'Shortcuts\\Apps' -> 'UWP' and fill-in all the required fields for the " +
-                    "'" + app.FullPath + "' app.";
+                    "'" + app.FullPath?.Replace("{", "{{").Replace("}", "}}") + "' app.";
 
                 ValidateProperty("'Display name' field", app.DisplayName,
                     AppxValidationHelper.DisplayNameValidationRules, ref fullCheckresult, errorAppString);
