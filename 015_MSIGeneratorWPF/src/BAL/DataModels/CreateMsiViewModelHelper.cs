@@ -86,9 +86,16 @@ namespace MSIGeneratorWPF.BAL.DataModels
                                 // overwriting the last.
                                 StreamWriter writer = null;
 
-                                foreach (var add in selectedNodes)
+                                try
                                 {
-                                    writer = (add.DiffFileNode as TRegValue).Export(myDialog.FileName, writer);
+                                    foreach (var add in selectedNodes)
+                                    {
+                                        writer = (add.DiffFileNode as TRegValue).Export(myDialog.FileName, writer);
+                                    }
+                                }
+                                finally
+                                {
+                                    writer?.Dispose();
                                 }
                             }
                             else
