@@ -44,6 +44,17 @@ namespace MSIGeneratorWPF.BAL.DataModels
         private static CreatePackageContext createPackageContext;
 
         /// <summary>
+        /// The files, keys and values that ExcludeResources excluded, so that only those are
+        /// included again once the build ends.
+        /// </summary>
+        private static readonly HashSet<string> temporaryExcluded = new HashSet<string>();
+
+        private static string TemporaryExcludedKey(TNode node)
+        {
+            return node.ItemType + ":" + node.FullPath;
+        }
+
+        /// <summary>
         /// Cancellation is checked after each stage. Errors are reported to the user instead of
         /// being rethrown, so the completion handler sees them as a normal finish.
         /// </summary>
@@ -162,6 +173,18 @@ namespace MSIGeneratorWPF.BAL.DataModels
         {
             DiffFile.IsChanged = false;
             createPackageContext.CreatePackageIsRunning = false;
+            try
+            {
+                if (temporaryExcluded.Count > 0)
+                {
+                    IncludeTemporaryExcludedResources(GeneralConfiguration.DiffFileLocation);
+                }
+            }
+            catch (Exception ex)
+            {
+                Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Error, ex.Message));
+                Logger.Log(LogLevel.Error, ex, ex.Message);
+            }
             var player = new System.Media.SoundPlayer();
             player.Play();
         }
@@ -266,9 +289,10 @@ namespace MSIGeneratorWPF.BAL.DataModels
                 if (!file.IsInMsm && !file.IsLeavedInPackage)
                 {
                     var found = files.FirstOrDefault(item => item.FullPath.Equals(file.Location + @"\" + file.Name));
-                    if (found != null)
+                    if (found != null && found.IsIncluded)
                     {
                         found.Included = IncExcl.Excluded;
+                        temporaryExcluded.Add(TemporaryExcludedKey(found));
                     }
                 }
             }
@@ -294,9 +318,10 @@ namespace MSIGeneratorWPF.BAL.DataModels
                         var sl = reg.Key.IndexOf(@"\");
                         var path = reg.Key.Substring(sl + 1);
                         var found = keys.FirstOrDefault(item => item.FullPath.Equals(item.Root.Name + @"\" + path, StringComparison.InvariantCultureIgnoreCase));
-                        if (found != null)
+                        if (found != null && found.IsIncluded)
                         {
                             found.Included = IncExcl.Excluded;
+                            temporaryExcluded.Add(TemporaryExcludedKey(found));
                         }
                     }
                     else
@@ -305,9 +330,10 @@ namespace MSIGeneratorWPF.BAL.DataModels
                         // its name is equal, ignoring case.
                         var sl = reg.Key.IndexOf(@"\"); var path = reg.Key.Substring(sl + 1);
                         var found = values.FirstOrDefault(item => item.ParentKey.FullPath.Equals(item.ParentKey.Root.Name + @"\" + path, StringComparison.InvariantCultureIgnoreCase) && item.Name.Equals(reg.Name, StringComparison.InvariantCultureIgnoreCase));
-                        if (found != null)
+                        if (found != null && found.IsIncluded)
                         {
                             found.Included = IncExcl.Excluded;
+                            temporaryExcluded.Add(TemporaryExcludedKey(found));
                         }
                     }
                 }
@@ -346,19 +372,19 @@ namespace MSIGeneratorWPF.BAL.DataModels
         }
 
         /// <summary>
-        /// Walks the key tree recursively and includes every key and value marked Excluded,
-        /// whatever set that mark.
+        /// Walks the key tree recursively and includes every key and value that ExcludeResources
+        /// excluded; the user's own exclusions stay.
         /// </summary>
         private static void IncludeTemporaryExcluded(TRegKey key)
         {
-            if (key.Included == IncExcl.Excluded)
+            if (key.Included == IncExcl.Excluded && temporaryExcluded.Contains(TemporaryExcludedKey(key)))
             {
                 key.IsIncluded = true;
             }
 
             foreach (TRegValue val in key.Values)
             {
-                if (val.Included == IncExcl.Excluded)
+                if (val.Included == IncExcl.Excluded && temporaryExcluded.Contains(TemporaryExcludedKey(val)))
                 {
                     val.IsIncluded = true;
                 }
@@ -374,7 +400,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
             var files = diff.LocalDrives.GetFiles();
             foreach (var item in files)
             {
-                if (item.Included == IncExcl.Excluded)
+                if (item.Included == IncExcl.Excluded && temporaryExcluded.Contains(TemporaryExcludedKey(item)))
                 {
                     item.IsIncluded = true;
                 }
@@ -391,8 +417,8 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
 
         /// <summary>
-        /// Counterpart to ExcludeResources: loads the diff file, includes everything marked
-        /// Excluded and saves it back.
+        /// Counterpart to ExcludeResources: loads the diff file, includes what it excluded and
+        /// saves it back.
         /// </summary>
         private static void IncludeTemporaryExcludedResources(string diffFile)
         {
@@ -401,6 +427,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
             IncludeTemporaryExcludedFiles(diff);
             IncludeTemporaryExcludedRegistries(diff);
             serializer.Save(diff, diffFile);
+            temporaryExcluded.Clear();
         }
 
         /// <summary>
