@@ -139,6 +139,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
             {
                 Messenger.Default.Send(new BusinessLayer.Common.Events.CreateMsiLogEvent(BusinessLayer.Common.Events.BasicLogEvent.LogType.Exception, ex.Message));
                 VALVINEX.Common.Logging.Logger.Log(VALVINEX.Common.Logging.LogLevel.EXCEPTION, ex, ex.Message);
+                throw;
             }
         }
 
