@@ -544,7 +544,7 @@ namespace MSIGeneratorWPF.BAL
                         }
                         if (regValue != null && regValue.Name.ToUpperInvariant().Equals("APPID"))
                         {
-                            var nodesForSetLookup = items.Where(el => el.DiffFileNode.FullPath.ToUpperInvariant().EndsWith("APPID\\" + regValue.Text + "\\"));
+                            var nodesForSetLookup = items.Where(el => el.DiffFileNode.FullPath.ToUpperInvariant().EndsWith("APPID\\" + regValue.Text?.ToUpperInvariant() + "\\"));
                             foreach (var appIdLoopkup in nodesForSetLookup)
                             {
                                 var newAppIdLookup = new Lookup
@@ -661,10 +661,10 @@ namespace MSIGeneratorWPF.BAL
                     this.Lookups.Add(lookUp);
 
                     // Interfaces are found through a ProxyStubClsid32 default value that equals
-                    // this class GUID. The compare is ordinal against the upper-cased Guid.
+                    // this class GUID. The compare is ordinal and ignores case.
                     var nodeForSetLookup =
                         items.Where(el => el.DiffFileNode.FullPath.ToUpperInvariant().EndsWith("PROXYSTUBCLSID32\\") &&
-                                          (el.DiffFileNode as TRegValue).Text == this.Guid);
+                                          string.Equals((el.DiffFileNode as TRegValue).Text, this.Guid, StringComparison.OrdinalIgnoreCase));
                     if (nodeForSetLookup.Any())
                     {
                         foreach (var interfaceLookup in nodeForSetLookup)
