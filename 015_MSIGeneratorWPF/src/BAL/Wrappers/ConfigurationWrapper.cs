@@ -454,7 +454,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             }
 
             // Exit if folder doesn't exist
-            if (ExclusionFolderExist())
+            if (ConfigModel.SelectedExcList != null && ExclusionFolderExist())
             {
                 // The file is deleted before the entry is removed from the list.
                 ZlpIOHelper.DeleteFile(ConfigModel.SelectedExcList.Path);
@@ -520,7 +520,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         private void RemoveProfileButtonClick(object arg)
         {
             // Exit if folder doesn't exist
-            if (ProfileFolderExist())
+            if (ConfigModel.SelectedProfile != null && ProfileFolderExist())
             {
                 // Open the warning confirmation popup to confirm profile deletion
                 if (MsgBoxWPFWrapper.ShowMessage(Messages.GetText("WARNING"),
@@ -638,7 +638,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // again. Only OK copies the profiles, and the new folder is set either way.
             if (ValvinexMessageBox.Show(Messages.GetText("APP_NAME"), Messages.GetText("PROF_FOLDER_MOVE"),
                                  ValvinexMessageBoxButtons.OKCancel, ValvinexMessageBoxImage.Information) ==
-                ValvinexMessageBoxResult.OK)
+                ValvinexMessageBoxResult.OK &&
+                !string.IsNullOrEmpty(ConfigModel.ProfileFolder) &&
+                ZlpIOHelper.DirectoryExists(ConfigModel.ProfileFolder))
             {
                 //Move all existing profiles to a Profile folder
                 foreach (ZlpFileInfo fileData in ZlpIOHelper.GetFiles(ConfigModel.ProfileFolder, "*.profile"))
