@@ -349,6 +349,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 				}
 				// Encoding.Unicode writes UTF-16 little-endian with a byte order mark. append:
 				// false replaces any existing file.
+				if (perms == null)
+				{
+					return;
+				}
 				StreamWriter streamWriter = new StreamWriter(InfPath, append: false, Encoding.Unicode);
 				streamWriter.Write(perms.InfFile());
 				streamWriter.Close();
