@@ -235,11 +235,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     private void Validate()
     {
       if (mask != null)
-        IsWrongFormat = !mask.IsMatch(Input);
+        IsWrongFormat = !mask.IsMatch(Input ?? string.Empty);
       WrongChars.Clear();
       if (wrongChars == null)
         return;
-      MatchCollection matches = wrongChars.Matches(Input);
+      MatchCollection matches = wrongChars.Matches(Input ?? string.Empty);
       if (matches.Count > 0)
       {
         for (int index = 0; index < matches.Count; ++index)
