@@ -68,16 +68,16 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     {
       foreach (var item in ItemsList)
       {
-        // Matches the displayed name against "Auto", so this only works while the localized text
-        // for Auto is the word "Auto" itself.
-        if (!item.Name.Equals("Auto", StringComparison.Ordinal))
+        // Matches the item value against Auto, so this works whatever the localized text
+        // for Auto is.
+        if (item.Value != ServiceControlEvent.Auto)
           item.IsChecked = val;
       }
     }
 
     public void ResetAuto(bool val)
     {
-      var item = ItemsList.FirstOrDefault(el => el.Name.Equals("Auto", StringComparison.Ordinal));
+      var item = ItemsList.FirstOrDefault(el => el.Value == ServiceControlEvent.Auto);
       if (item != null)
         item.IsChecked = val;
     }
