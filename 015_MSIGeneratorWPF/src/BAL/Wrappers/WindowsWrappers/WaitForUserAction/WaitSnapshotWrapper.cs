@@ -130,6 +130,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
         public void ProcessError(Exception error)
         {
             CaptureInstallationRestartHelper.RemoveRunOnceKey();
+            VALVINEX.Common.Logging.Logger.Log(VALVINEX.Common.Logging.LogLevel.Error, error, "Snapshot process failed." + error.Message);
+            Context.HasError = true;
+            Context.ErrorText = error.Message;
+            Context.IsProcessStarted = false;
+            Context.IsSnapShotComplited = false;
+            this.Context.HandleSnapshottingError();
             CmdCommands.EndFullCircle(false);
         }
 
