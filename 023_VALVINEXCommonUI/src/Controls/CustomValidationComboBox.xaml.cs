@@ -163,12 +163,12 @@ namespace VALVINEX.Common.UI.Controls
                     return;
                 }
 
-                // Calls UpdateSource on the ItemsSource binding each time the list opens, but only
+                // Re-reads the ItemsSource binding each time the list opens, but only
                 // if ItemsSource is bound rather than set directly.
                 var comboBoxBindingExpression = customControl.GetBindingExpression(CustomValidationComboBox.ItemsSourceProperty);
                 if (comboBoxBindingExpression != null)
                 {
-                    comboBoxBindingExpression.UpdateSource();
+                    comboBoxBindingExpression.UpdateTarget();
                 }
             }
         }
