@@ -35,7 +35,7 @@ namespace LorveVo.LibV.Metadata.Osd
         /// </summary>
         public OsdDscCodebaseElement(string streamingUrl, Guid packageGuid, string sysguardFile, long size, bool mandatoryForDynamicSuiting)
         {
-            _href = new OsdCodebaseHref(streamingUrl);
+            _href = streamingUrl == null ? null : new OsdCodebaseHref(streamingUrl);
             _packageGuid = packageGuid;
             _sysguardFile = sysguardFile;
             _size = size;
