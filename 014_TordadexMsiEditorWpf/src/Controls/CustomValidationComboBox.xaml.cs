@@ -183,7 +183,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 var expression = control.GetBindingExpression(ItemsSourceProperty);
                 if (expression != null)
                 {
-                    expression.UpdateSource();
+                    expression.UpdateTarget();
                 }
             }
         }
