@@ -203,7 +203,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 {
                     var bindingExpression = textbox.GetBindingExpression(ItemsSourceProperty);
                     if (bindingExpression != null)
-                        bindingExpression.UpdateSource();
+                        bindingExpression.UpdateTarget();
                 }
             }
         }
