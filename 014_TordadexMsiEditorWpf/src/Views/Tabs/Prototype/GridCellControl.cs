@@ -243,6 +243,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             textBox = editor.EditCore as TextBox;
             if (textBox != null)
             {
+                textBox.TextChanged -= OnTextChanged;
                 textBox.TextChanged += OnTextChanged;
             }
         }
