@@ -180,6 +180,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             var editableTextBox = MsiCellComboBoxControl.Template.FindName("PART_EditableTextBox", MsiCellComboBoxControl) as TextBox;
             if (editableTextBox != null)
             {
+                editableTextBox.TextChanged -= TextBoxTextChanged;
                 editableTextBox.TextChanged += TextBoxTextChanged;
             }
         }
