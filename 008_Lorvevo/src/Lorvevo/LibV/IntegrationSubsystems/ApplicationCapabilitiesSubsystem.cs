@@ -71,16 +71,15 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             if (extension == null)
                 return null;
 
-            // Unlike the software clients subsystem, an entry that is already Equal makes Add
-            // throw instead of returning the existing entry.
-            if (ApplicationCapabilityList.Contains(extension))
-                throw new AppExtensionException("Application capabilities extension already exists in the subsystem.");
-
             // After cloning, an entry that matches exactly is reused and the clone is dropped
             // before any ProgIds are registered.
             ApplicationCapabilitiesExtension clone = extension.Clone(ConfigurationName);
             foreach (ApplicationCapabilitiesExtension existingExtension in ApplicationCapabilities)
                 if (existingExtension.EqualsExact(clone)) return existingExtension;
+
+            // Any other Equal entry already present makes Add throw.
+            if (ApplicationCapabilityList.Contains(extension))
+                throw new AppExtensionException("Application capabilities extension already exists in the subsystem.");
 
             // The clone is listed before its ProgIds are registered, so if registration throws it
             // stays in the list with original ProgIds.
