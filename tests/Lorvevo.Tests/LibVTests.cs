@@ -176,5 +176,14 @@ namespace Lorvevo.Tests
             ns.AddNamespace("appv1.1", "http://schemas.microsoft.com/appv/2013/manifest");
             Assert.Equal(200L, new ExplorerBarBrowserPluginConfiguration(null, manifest.DocumentElement, ns).Size);
         }
+
+        // The App-V build makes a capability without a ProgId for an application with no name
+        // and looks it up among the capabilities already added (equal by ProgId name).
+        [Fact]
+        public void CapabilityWithoutProgIdIsLookedUpAmongOthers()
+        {
+            var added = new List<ApplicationCapabilitiesExtension> { new ApplicationCapabilitiesExtension(null) };
+            Assert.Contains(new ApplicationCapabilitiesExtension(null), added);
+        }
     }
 }
