@@ -50,13 +50,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             {
                 return null;
             }
-            // An equal shortcut throws an exception. An exact match of the clone returns the
-            // stored shortcut; otherwise the clone made for this configuration is stored.
-            if (shortcutList.Contains(extension))
-            {
-                throw new Exceptions.AppExtensionException("Shortcut with the same name already exists in the subsystem.");
-            }
-
+            // An exact match of the clone returns the stored shortcut; another equal shortcut
+            // throws an exception; otherwise the clone made for this configuration is stored.
             ShortcutExtension cloned = extension.Clone(this.ConfigurationName);
             foreach (ShortcutExtension ext in shortcutList)
             {
@@ -64,6 +59,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 {
                     return ext;
                 }
+            }
+            if (shortcutList.Contains(extension))
+            {
+                throw new Exceptions.AppExtensionException("Shortcut with the same name already exists in the subsystem.");
             }
             shortcutList.Add(cloned);
             return cloned;
