@@ -80,17 +80,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// <returns></returns>
         public override ApplicationPathExtension Add(ApplicationPathExtension extension)
         {
-            // Add first rejects an equal item with an exception. It then compares a clone made for
-            // this configuration against the stored items with EqualsExact and returns the stored
-            // one on an exact match. Only when neither matches is the clone stored, never the
-            // caller's own object.
+            // Add compares a clone made for this configuration against the stored items with
+            // EqualsExact and returns the stored one on an exact match. It then rejects another
+            // equal item with an exception. Only when neither matches is the clone stored, never
+            // the caller's own object.
             if (extension == null)
             {
                 return null;
-            }
-            if (appPathList.Contains(extension))
-            {
-                throw new Exceptions.AppExtensionException("Application Path with the same name already exists in the subsystem.");
             }
             ApplicationPathExtension cloned = extension.Clone(this.ConfigurationName);
             foreach (ApplicationPathExtension ext in AppPaths)
@@ -99,6 +95,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 {
                     return ext;
                 }
+            }
+            if (appPathList.Contains(extension))
+            {
+                throw new Exceptions.AppExtensionException("Application Path with the same name already exists in the subsystem.");
             }
             appPathList.Add(cloned);
             return cloned;
