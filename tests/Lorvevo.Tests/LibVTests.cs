@@ -168,6 +168,18 @@ namespace Lorvevo.Tests
                 (uint)VirtualizedRegistryValueKind.REG_MULTI_SZ, Encoding.Unicode.GetBytes(text), null).Data).Select(p => p.Unencoded).ToArray();
             Assert.Equal(new[] { "a", "b" }, multiString("a\0b\0\0"));
             Assert.Empty(multiString("\0\0"));
+            // the hive export writes each string's encoded form, which is read back as it is
+            string appData = Environment.GetEnvironmentVariable("APPDATA");
+            Environment.SetEnvironmentVariable("APPDATA", @"C:\Users\pat\AppData\Roaming");
+            try
+            {
+                Assert.Equal(@"C:\Users\pat\AppData\Roaming\x.ini", ((ParseableString[])new VirtualizedRegistryValue("v", (uint)VirtualizedRegistryValueKind.REG_MULTI_SZ,
+                    Encoding.Unicode.GetBytes("C:\\Users\\pat\\AppData\\Roaming\\x.ini\0\0"), null).Data)[0].Encoded);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("APPDATA", appData);
+            }
 
             var manifest = new XmlDocument();
             manifest.LoadXml("<x86 xmlns=\"http://schemas.microsoft.com/appv/2013/manifest\"><BarSize>"
@@ -184,6 +196,46 @@ namespace Lorvevo.Tests
         {
             var added = new List<ApplicationCapabilitiesExtension> { new ApplicationCapabilitiesExtension(null) };
             Assert.Contains(new ApplicationCapabilitiesExtension(null), added);
+        }
+
+        // A dynamic configuration's registry key is read on a machine whose culture lowercases I
+        // otherwise (Turkish): the \REGISTRY\MACHINE path is taken, not refused.
+        [Fact]
+        public void ConfigurationRegistryKeyIsReadUnderTurkishCulture()
+        {
+            VariableParser parser = VariableParser.CreateParser(null);
+            Func<string, VirtualizedRegistryKey> key = name => new VirtualizedRegistryKey((AppVPackage)null)
+            {
+                Name = new ReadOnlyParseableString(name, true, parser, ParseContext.VirtualRegistry)
+            };
+            VirtualizedRegistryKey machine = key("MACHINE"), vendor = key("Vendor");
+            machine.Add(vendor);
+            var document = new XmlDocument();
+            document.LoadXml(@"<Key Path=""\REGISTRY\MACHINE\Vendor"" />");
+
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("tr-TR");
+            try
+            {
+                var ns = new XmlNamespaceManager(document.NameTable);
+                ns.AddNamespace("appv", "http://schemas.microsoft.com/appv/2010/deploymentconfiguration");
+                Helpers.RegistryXmlSerializer.ReadKey(document.DocumentElement, ns, machine, false);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+            Assert.Same(vendor, Assert.Single(machine.Keys));
+        }
+
+        // COM maps are sorted dictionaries keyed by ComGuid: an id read as text finds the entry
+        // made from the same Guid.
+        [Fact]
+        public void ComGuidFromTextFindsTheSameGuidInASortedMap()
+        {
+            var guid = new Guid("6B29FC40-CA47-1067-B31D-00DD010662DA");
+            var map = new SortedDictionary<ComGuid, string> { { new ComGuid(Guid.Empty), "empty" }, { new ComGuid(guid), "tool" } };
+            Assert.Equal("tool", map[new ComGuid("{6B29FC40-CA47-1067-B31D-00DD010662DA}")]);
         }
     }
 }
