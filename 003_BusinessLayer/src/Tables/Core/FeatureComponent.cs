@@ -258,7 +258,7 @@ namespace BusinessLayer.Tables.Core
                     {
                         // Repeats the parenting from Feature.Fill so that features inserted during
                         // this pass also end up under the per-user feature.
-                        if (perMachineFeatureRecord.PersistAction != RecordAction.Undefined && perMachineFeatureRecord.Feature != DB.Feature[perUserFeatureName].Feature)
+                        if (perMachineFeatureRecord.PersistAction != RecordAction.Undefined && perMachineFeatureRecord.PersistAction != RecordAction.Update && perMachineFeatureRecord.Feature != DB.Feature[perUserFeatureName].Feature)
                         {
                             perMachineFeatureRecord.Feature_Parent = DB.Feature[perUserFeatureName].Feature;
                         }
