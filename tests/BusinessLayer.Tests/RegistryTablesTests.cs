@@ -175,5 +175,19 @@ namespace BusinessLayer.Tests
             var mode = Assert.Single(Rows(msi, "Registry"), r => r["Name"] == "Mode")["Registry"];
             Assert.Equal(mode, Assert.Single(Rows(msi, "Component"), r => r["Component"] == "SW_Tool")["KeyPath"]);
         }
+
+        [Fact]
+        public void ActiveSetupStubPathWithoutAProductCodeIsKeptAsCaptured()
+        {
+            // msiexec repairs a package by its file name, so the command holds no braced GUID
+            var activeSetup = "<key incl='1' path='Microsoft'><key incl='1' path='Active Setup'><key incl='1' path='Installed Components'>" +
+                "<key incl='1' path='" + Clsid + "'>" + Value("StubPath", "msiexec /fous app.msi /qn") + "</key></key></key></key>";
+
+            var msi = Build(Diff(Value("Path", "c:\\Program Files\\Vendor"), string.Empty, activeSetup), "activesetup", PackageType.Basic);
+
+            var stubPath = Assert.Single(Rows(msi, "Registry"), row => row["Name"] == "StubPath");
+            Assert.Equal("msiexec /fous app.msi /qn", stubPath["Value"]);
+            Assert.EndsWith(Clsid, stubPath["Key"]);
+        }
     }
 }
