@@ -189,5 +189,27 @@ namespace BusinessLayer.Tests
             Assert.Equal("msiexec /fous app.msi /qn", stubPath["Value"]);
             Assert.EndsWith(Clsid, stubPath["Key"]);
         }
+
+        [Fact]
+        public void VendorFeatureDisabledInTheTransformStaysARootFeature()
+        {
+            var vendor = Build(Diff(Value("Path", "c:\\Program Files\\Vendor"), string.Empty), "vendor", PackageType.Basic);
+            GeneralConfiguration.Temp.DisabledFeatures.Add("Complete");
+            try
+            {
+                // a per-user value makes the transform's per-user feature, a machine value its per-machine feature
+                var msi = Build(Diff(Value("Path", "c:\\Program Files\\Vendor") + Value("Lang", "en"),
+                    "<key incl='1' path='HKEY_CURRENT_USER'><key incl='1' path='Software'><key incl='1' path='Vendor'>" +
+                    Value("Theme", "dark") + "</key></key></key>"), "transform", PackageType.Mst, vendor);
+
+                var features = Rows(msi, "Feature").ToDictionary(row => row["Feature"], row => row["Feature_Parent"]);
+                Assert.Equal("TransformPerUser", features["TransformPerMachine"]);
+                Assert.True(string.IsNullOrEmpty(features["Complete"]));
+            }
+            finally
+            {
+                GeneralConfiguration.Temp.DisabledFeatures.Remove("Complete");
+            }
+        }
     }
 }
