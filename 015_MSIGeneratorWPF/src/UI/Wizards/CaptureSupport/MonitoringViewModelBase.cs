@@ -1103,7 +1103,8 @@ namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
             }
             
             tokenSource = new CancellationTokenSource();
-            Task.Factory.StartNew(RunFileStatusUpdateLoop, tokenSource.Token);
+            var token = tokenSource.Token;
+            Task.Factory.StartNew(() => RunFileStatusUpdateLoop(token), token);
         }
 
         /// <summary>
@@ -1375,8 +1376,7 @@ namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
         }
 
         /// <summary>
-        /// Cancelling ends RunFileStatusUpdateLoop. Setting the field to null also ends it, because
-        /// the loop treats a null source as cancelled.
+        /// Cancelling ends the RunFileStatusUpdateLoop started with this source.
         /// </summary>
         protected void StopFileStatusUpdate()
         {
@@ -1824,11 +1824,11 @@ namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
             return CreateProjectFolderHelper.CreateFolderForPackage(PackageName);
         }
 
-        private void RunFileStatusUpdateLoop()
+        private void RunFileStatusUpdateLoop(CancellationToken token)
         {
-            // A null token source counts as cancelled, so the loop exits once StopFileStatusUpdate
-            // has run.
-            while (!(tokenSource?.Token.IsCancellationRequested ?? true))
+            // The loop watches the token it was started with, so it exits once StopFileStatusUpdate
+            // has cancelled that source, whatever source a later start sets.
+            while (!token.IsCancellationRequested)
             {
                 UpdateStatus(null);
                 Thread.Sleep(1000);
