@@ -243,6 +243,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
             {
                 Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Error, ex.Message));
                 Logger.Log(LogLevel.Error, ex, ex.Message);
+                throw;
             }
         }
 
