@@ -180,6 +180,18 @@ namespace MSIGenerator.Tests
         }
 
         [Fact]
+        public void FailedCompareOfTheWaitingScreenShowsItsError()
+        {
+            ScreensTests.Open(() => Pools.Create(FormName.WaitingForUserAction));
+            var notify = ((WaitingForUserActionWrapper)Pools.GetWrapper(FormName.WaitingForUserAction)).SnapshotWrapper;
+
+            // a compare of a folder holding no snapshots fails in the snapshot program
+            new SnapshotFacade(notify).CompareSnapshots(Path.Combine(folder, "empty"), Path.Combine(folder, "ChainApp.xml"), null, null, null, false);
+
+            Assert.True(notify.Context.HasError);
+        }
+
+        [Fact]
         public void SnapshotModeStopsAtTheIntegrityCheck()
         {
             SnapshotConfiguration.SnapShotFolder = Path.Combine(folder, "capture");
