@@ -4,6 +4,7 @@ using System.Threading;
 using BusinessLayer.Configurations;
 using MSIGeneratorWPF;
 using MSIGeneratorWPF.BAL;
+using MSIGeneratorWPF.BAL.DataModels;
 using MSIGeneratorWPF.BAL.Wrappers;
 using MSIGeneratorWPF.Configurations;
 using MSIGeneratorWPF.Configurations.Commands;
@@ -69,6 +70,21 @@ namespace MSIGenerator.Tests
             Assert.True(GeneralConfiguration.IsAccessDenied);
             Assert.Equal(missing, GeneralConfiguration.PathToFileIsAccessDenied);
             Assert.Throws<ArgumentOutOfRangeException>(() => CmdArgs.Parse(new[] { "-p", "a", "b", "c", "-s", "d" }));
+        }
+
+        [Fact]
+        public void HeadlessTransformBuildThatFailsIsReportedToItsCaller()
+        {
+            bool silent = GeneralConfiguration.IsSilenceMode;
+            try
+            {
+                // the vendor package named does not exist, so no transform is written
+                Assert.ThrowsAny<Exception>(() => MstMaker.BuildMst(null, Path.Combine(folder, "diff.mgp"), Path.Combine(folder, "vendor.msi"), Path.Combine(folder, "out.mst")));
+            }
+            finally
+            {
+                GeneralConfiguration.IsSilenceMode = silent;
+            }
         }
 
         [Fact]
