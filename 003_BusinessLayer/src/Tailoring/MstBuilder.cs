@@ -257,12 +257,13 @@ namespace BusinessLayer.Tailoring
         {
             foreach (var customDirectory in GeneralConfiguration.CurrentMachineCustomDirectories)
             {
-                if (!customDirectory.DirId.Equals("TARGETDIR", StringComparison.InvariantCultureIgnoreCase) && path.StartsWith(customDirectory.FullPath, StringComparison.InvariantCultureIgnoreCase))
+                if (!customDirectory.DirId.Equals("TARGETDIR", StringComparison.InvariantCultureIgnoreCase) && path.StartsWith(customDirectory.FullPath, StringComparison.InvariantCultureIgnoreCase)
+                    && (path.Length == customDirectory.FullPath.Length || path[customDirectory.FullPath.Length] == '\\' || path[customDirectory.FullPath.Length] == '/'))
                 {
                     // The extra 1 skips the separator after the base path. Example: base "C:\App"
                     // (length 6) and path "C:\App\Data" give "[ID]Data".
                     var realCustomDirecorryLength = customDirectory.FullPath.Length + 1;
-                    return string.Format("[{0}]{1}", customDirectory.DirId, path.Substring(realCustomDirecorryLength));
+                    return string.Format("[{0}]{1}", customDirectory.DirId, path.Substring(Math.Min(realCustomDirecorryLength, path.Length)));
                 }
             }
             return path;
