@@ -518,12 +518,12 @@ namespace BusinessLayer.Utils
                                         DB.Directory.Add(id, new DirectoryRecord(id, new Identifier(el.Attribute("Directory_Parent").Value, false), new DefaultDir(el.Attribute("DefaultDir").Value, true), defaultPath.FullPath, isPerUser, realDefault, true));
                                     }
                                     string dirParent = el.Attribute("Directory_Parent").Value;
-                                    // Stops when no configured folder matches the parent, which
-                                    // can loop forever if the parent is neither present nor
-                                    // configured.
+                                    // Stops when the parent is present, empty, or no configured
+                                    // template folder matches it.
                                     while (!DB.Directory.ContainsKey(new Identifier(dirParent, false)))
                                     {
                                         if (string.IsNullOrEmpty(dirParent)) break;
+                                        string prevParent = dirParent;
                                         MachineDirectory defaultParentPath = defaultDirList.CustomDirectories.Find(defdir => defdir.DirId.ToLower() == dirParent.ToLower());
                                         if (defaultParentPath != null)
                                         {
@@ -543,6 +543,7 @@ namespace BusinessLayer.Utils
                                                 }
                                             }
                                         }
+                                        if (dirParent == prevParent) break;
                                     }
                                     result_found = true;
                                     forBreakValue = true;
@@ -593,7 +594,7 @@ namespace BusinessLayer.Utils
                     if (((delimiterPos = workString.LastIndexOf('/')) > 4))
                     {
                         workString = workString.Substring(0, delimiterPos + 1);
-                        version_cut = workString.LastIndexOf('\\', delimiterPos - 1);
+                        version_cut = workString.LastIndexOf('/', delimiterPos - 1);
                     }
                     else return false;
                 }
