@@ -48,11 +48,11 @@ namespace BusinessLayer.Tables.Registry
         }
 
         /// <summary>
-        /// Equality rests on hash codes alone, so a collision counts as equal.
+        /// Equality compares extension and component.
         /// </summary>
         public bool Equals(ExtensionKey other)
         {
-            return GetHashCode() == other.GetHashCode();
+            return extension == other.extension && Equals(component, other.component);
         }
 
         public override int GetHashCode()
