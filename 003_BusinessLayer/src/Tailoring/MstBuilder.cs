@@ -323,7 +323,7 @@ namespace BusinessLayer.Tailoring
                 {
                     var action = row["Action"].ToString();
                     var condition = row["Condition"].ToString();
-                    var sequence = Convert.ToInt32(row["Sequence"].ToString());
+                    var sequence = Convert.ToInt32(row["Sequence"]?.ToString());
 
                     var sequenceItem = new InstallExecuteSequenceItem()
                     {
