@@ -397,5 +397,39 @@ namespace BusinessLayer.Tests
             Assert.Equal(new[] { @"C:\Program Files\Vendor", @"C:\Program Files\Vendor\Bin", @"C:\Tools", @"C:\Tools\Sub" },
                 diff.GetNonStandardSubdirs(2).Select(directory => directory.FullPath));
         }
+
+        [Fact]
+        public void DirectoryValuesAreEncodedOnlyUnderAWholeCustomFolder()
+        {
+            var msi = Path.Combine(folder, "encode.msi");
+            CreatePackage(msi, new[] { "CREATE TABLE `InstallExecuteSequence` (`Action` CHAR(72) NOT NULL, `Condition` CHAR(255), `Sequence` SHORT PRIMARY KEY `Action`)",
+                "INSERT INTO `InstallExecuteSequence` (`Action`, `Sequence`) VALUES ('CostFinalize', 1000)" });
+            var directories = Configurations.GeneralConfiguration.CurrentMachineCustomDirectories;
+            var vendor = new MachineDirectory("VendorFolder", @"C:\Vendor");
+            directories.Insert(0, vendor);
+            try
+            {
+                using (var database = new Database(msi, DatabaseOpenMode.Transact))
+                {
+                    MstBuilder.WriteDirectoriesChanges(database, new[]
+                    {
+                        new PropertyItem { Name = "INSTALLDIR", NewValue = @"C:\Vendor\App" },
+                        new PropertyItem { Name = "DATADIR", NewValue = @"C:\Vendor Data\App" },
+                        new PropertyItem { Name = "ROOTDIR", NewValue = @"C:\Vendor" }
+                    }, true);
+                    database.Commit();
+                }
+            }
+            finally
+            {
+                directories.Remove(vendor);
+            }
+
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiOpenDatabase(msi, MSIDBOPEN.MSIDBOPEN_READONLY, out IntPtr db));
+            var targets = new[] { "INSTALLDIR", "DATADIR", "ROOTDIR" }.Select(name =>
+                DataLayer.DataHelper.FillStringList(db, "SELECT `Target` FROM `CustomAction` WHERE `Source` = '" + name + "'").Single()).ToList();
+            MSIAPI.MsiCloseHandle(db);
+            Assert.Equal(new[] { "[VendorFolder]App", @"C:\Vendor Data\App", "[VendorFolder]" }, targets);
+        }
     }
 }
