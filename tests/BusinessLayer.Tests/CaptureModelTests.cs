@@ -431,5 +431,20 @@ namespace BusinessLayer.Tests
             MSIAPI.MsiCloseHandle(db);
             Assert.Equal(new[] { "[VendorFolder]App", @"C:\Vendor Data\App", "[VendorFolder]" }, targets);
         }
+
+        [Fact]
+        public void IniKeysBeforeTheFirstSectionAreCompared()
+        {
+            var before = Path.Combine(folder, "before.ini");
+            var after = Path.Combine(folder, "after.ini");
+            File.WriteAllLines(before, new[] { "Mode=basic", "Old=1", "[Main]", "Path=C:\\App" });
+            File.WriteAllLines(after, new[] { "Mode=full", "New=2", "[Main]", "Path=C:\\App" });
+            var element = new XElement("file");
+
+            IniFileParser.CompareIniFiles(before, after, element, "iniFile");
+
+            Assert.Equal(new[] { "Root New added", "Root Mode changed", "Root Old deleted" },
+                element.Elements("values").Select(v => v.Attribute("section").Value + " " + v.Attribute("key").Value + " " + v.Attribute("action").Value));
+        }
     }
 }
