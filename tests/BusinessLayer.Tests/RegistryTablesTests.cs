@@ -211,5 +211,16 @@ namespace BusinessLayer.Tests
                 GeneralConfiguration.Temp.DisabledFeatures.Remove("Complete");
             }
         }
+
+        [Fact]
+        public void ValueRemovedUnderAKeyWithoutStateBecomesARemoveRegistryRow()
+        {
+            var msi = Build(Diff(Value("Path", "c:\\Program Files\\Vendor") + "<value incl='1' si='1' name='Old' type='1'>x</value>", string.Empty),
+                "removed", PackageType.Basic);
+
+            using (var facade = Facade.CreateFacade(msi, true))
+                Assert.True(facade.TablePersistent("RemoveRegistry"));
+            Assert.Equal("SOFTWARE\\Vendor", Assert.Single(Rows(msi, "RemoveRegistry"), row => row["Name"] == "Old")["Key"]);
+        }
     }
 }
