@@ -331,5 +331,15 @@ namespace BusinessLayer.Tests
             Assert.Equal(@"SYSTEM\CurrentControlSet\Services\VendorSvcHost", displayName["Key"]);
             Assert.Equal("Vendor Host", displayName["Value"]);
         }
+
+        [Fact]
+        public void ServiceDependsOnEachOfItsLoadOrderGroups()
+        {
+            var msi = Build(moreKeys: "<key incl='1' path='SYSTEM'><key incl='1' path='CurrentControlSet'><key incl='1' path='Services'>" +
+                "<key incl='1' path='VendorSvc'><value incl='1' si='2' name='ImagePath' type='2'>c:\\Program Files\\Vendor\\app.exe</value>" +
+                "<value incl='1' si='2' name='DependOnGroup' type='7'>GroupA[~]GroupB</value></key></key></key></key>");
+
+            Assert.Equal("+GroupA[~]+GroupB[~][~]", Row(msi, "ServiceInstall", "Name", "VendorSvc")["Dependencies"]);
+        }
     }
 }
