@@ -153,16 +153,15 @@ namespace AppV5Builder
         /// Paths already containing the Wow6432Node segment are returned as is so the segment is
         /// not inserted twice. Every occurrence of "SOFTWARE" is replaced, case-insensitively, e.g.
         /// "HKEY_LOCAL_MACHINE\SOFTWARE\App\Capabilities" becomes
-        /// "HKEY_LOCAL_MACHINE\SOFTWARE\\Wow6432Node\App\Capabilities" because the replacement is a
-        /// verbatim string.
+        /// "HKEY_LOCAL_MACHINE\SOFTWARE\Wow6432Node\App\Capabilities".
         /// </summary>
         private string GetWow64Path(string originalPath)
         {
-            if (originalPath.IndexOf(@"SOFTWARE\\Wow6432Node", StringComparison.InvariantCultureIgnoreCase) >= 0)
+            if (originalPath.IndexOf("SOFTWARE\\Wow6432Node", StringComparison.InvariantCultureIgnoreCase) >= 0)
             {
                 return originalPath;
             }
-            return Regex.Replace(originalPath, "SOFTWARE", @"SOFTWARE\\Wow6432Node", RegexOptions.IgnoreCase);
+            return Regex.Replace(originalPath, "SOFTWARE", "SOFTWARE\\Wow6432Node", RegexOptions.IgnoreCase);
         }
 
         /// <summary>
