@@ -149,7 +149,7 @@ namespace AppV5Builder
                 DdeCommand = InitDdeCommandInformation(shellCommandModel.DdeCommand, package),
                 DropTargetClassId = NullableConvertionHelper.GetComGuid(shellCommandModel.DropTargetClassId),
                 Application = package.IntegrationSubsystems.ApplicationsSubsystem.All.SelectMany(a => a.Applications)
-                    .FirstOrDefault(a => a.Id.Unencoded.Equals(shellCommandModel.ApplicationPath, StringComparison.InvariantCultureIgnoreCase)),
+                    .FirstOrDefault(a => a.Id != null ? string.Equals(a.Id.Unencoded, shellCommandModel.ApplicationPath, StringComparison.InvariantCultureIgnoreCase) : (a.AppPaths.Count > 0 && a.AppPaths[0] != null && string.Equals(a.AppPaths[0].ApplicationPath.Unencoded, shellCommandModel.ApplicationPath, StringComparison.InvariantCultureIgnoreCase))),
             };
 
             return shellCommand;
