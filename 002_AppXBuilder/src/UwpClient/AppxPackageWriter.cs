@@ -66,7 +66,7 @@ namespace AppXBuilder.UwpClient
                 var fileInfo = new ZlpFileInfo(this.outputFileName);
                 fileInfo.Delete();
 
-                NativeMethods.SHCreateStreamOnFileEx(
+                int errorResult = (int)NativeMethods.SHCreateStreamOnFileEx(
                     this.outputFileName,
                     STGM_CONSTANTS.STGM_WRITE | STGM_CONSTANTS.STGM_SHARE_EXCLUSIVE | STGM_CONSTANTS.STGM_CREATE,
                     0,
@@ -74,9 +74,6 @@ namespace AppXBuilder.UwpClient
                     null,
                     ref outputStream);
 
-                // This reads the last Win32 error instead of the returned HRESULT, so the result
-                // depends on what the interop declaration preserves.
-                int errorResult = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
                 if (errorResult != 0)
                 {
                     throw new Exception(string.Format(
