@@ -14,6 +14,7 @@ using BusinessLayer.Utils;
 using BusinessLayer.Snapshots;
 using BusinessLayer.Snapshots.ExternalTools.SnapshotTools;
 using BusinessLayer.Snapshots.Snapshots.Filtering;
+using BusinessLayer.Snapshots.Snapshots.Parsing;
 using SystemMonitoring.Common;
 using Xunit;
 
@@ -159,16 +160,16 @@ namespace BusinessLayerSnapshots.Tests
             Assert.Equal(State.Changed, states["app.ini"]);
         }
 
-        /// <summary>A .lnk (MS-SHLLINK) with a local target path and arguments</summary>
-        private static byte[] Lnk(string target, string arguments)
+        /// <summary>A .lnk (MS-SHLLINK) with a local target path and arguments (and an icon location)</summary>
+        private static byte[] Lnk(string target, string arguments, string icon = null, int iconIndex = 0)
         {
             var stream = new MemoryStream();
             var w = new BinaryWriter(stream);
             w.Write(0x4C);
             w.Write(new Guid("00021401-0000-0000-C000-000000000046").ToByteArray());
-            w.Write(0x2 | 0x20 | 0x80);
+            w.Write(0x2 | 0x20 | 0x80 | (icon != null ? 0x40 : 0));
             w.Write(new byte[32]);
-            w.Write(0);
+            w.Write(iconIndex);
             w.Write(1);
             w.Write(new byte[12]);
             var path = Encoding.ASCII.GetBytes(target + "\0");
@@ -179,8 +180,31 @@ namespace BusinessLayerSnapshots.Tests
             w.Write((byte)0);
             w.Write((ushort)arguments.Length);
             w.Write(Encoding.Unicode.GetBytes(arguments));
+            if (icon != null)
+            {
+                w.Write((ushort)icon.Length);
+                w.Write(Encoding.Unicode.GetBytes(icon));
+            }
             w.Write(0);
             return stream.ToArray();
+        }
+
+        [Fact]
+        public void ShortcutParsingKeepsTheIconIndexAndPassesOverEntriesWithoutAPath()
+        {
+            // A deleted shortcut has no path of its own (only the shortcuts to read get one)
+            string lnk = Path.Combine(_dir, "App.lnk");
+            File.WriteAllBytes(lnk, Lnk(@"C:\Program Files\App\app.exe", "", @"C:\Program Files\App\icons.dll", 3));
+            var files = new List<XElement>
+            {
+                new XElement("file", new XAttribute("name", "Old.lnk"), new XAttribute("type", "lnk"), new XAttribute("si", "1")),
+                new XElement("file", new XAttribute("name", "App.lnk"), new XAttribute("type", "lnk"), new XAttribute("si", "2"), new XAttribute("cp", lnk))
+            };
+
+            ShortcutParser.ParseShortcuts(files, new ShortcutExclusionOptions(), Path.Combine(_dir, "snapshots"), Path.Combine(_dir, "package.mgp"));
+
+            Assert.Equal("1", (string)files[1].Attribute("parsed"));
+            Assert.Equal(@"C:\Program Files\App\icons.dll,3", (string)files[1].Element("shortcut").Attribute("icon_path"));
         }
 
         [Fact]
