@@ -129,6 +129,45 @@ namespace MsiLayers.Tests
         }
 
         [Fact]
+        public void SetDataReportsAnInsertThatFails()
+        {
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiOpenDatabase(msi, MSIDBOPEN.MSIDBOPEN_TRANSACT, out IntPtr db));
+            // ProductName is already a row of the table.
+            Assert.NotEqual(MSIERROR.ERROR_SUCCESS, DataHelper.SetData(db, "Property", new[] { Str("Property", "ProductName", true), Str("Value", "Other") }));
+            MSIAPI.MsiCloseHandle(db);
+        }
+
+        [Fact]
+        public void SetDataUpdatesAnEmptyNumberAsNull()
+        {
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiOpenDatabase(msi, MSIDBOPEN.MSIDBOPEN_TRANSACT, out IntPtr db));
+            Exec(db, "CREATE TABLE `Feature` (`Feature` CHAR(38) NOT NULL, `Display` SHORT, `Level` SHORT NOT NULL PRIMARY KEY `Feature`)");
+            Set(db, "Feature", Str("Feature", "Main", true), Num("Display", "2"), Num("Level", "1"));
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, DataHelper.SetData(db, "Feature", new[] { Str("Feature", "Main", true), Num("Display", ""), Num("Level", "3") }, true));
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiDatabaseCommit(db));
+            MSIAPI.MsiCloseHandle(db);
+
+            var package = new Msi();
+            package.Load(msi);
+            MsiRow feature = Assert.Single(package.GetTable("Feature").Rows);
+            Assert.Null(feature["Display"]);
+            Assert.Equal((short)3, feature["Level"]);
+        }
+
+        [Fact]
+        public void ExecuteBinaryReportsANameAlreadyStored()
+        {
+            string icon = Path.GetTempFileName();
+            File.WriteAllBytes(icon, new byte[] { 0, 0, 1, 0, 42 });
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiOpenDatabase(msi, MSIDBOPEN.MSIDBOPEN_TRANSACT, out IntPtr db));
+            Exec(db, "CREATE TABLE `Icon` (`Name` CHAR(72) NOT NULL, `Data` OBJECT NOT NULL PRIMARY KEY `Name`)");
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, DataHelper.ExecuteBinary(db, "SELECT * FROM Icon", "App.ico", icon));
+            Assert.NotEqual(MSIERROR.ERROR_SUCCESS, DataHelper.ExecuteBinary(db, "SELECT * FROM Icon", "App.ico", icon));
+            MSIAPI.MsiCloseHandle(db);
+            File.Delete(icon);
+        }
+
+        [Fact]
         public void SetDataInsertsUpdatesAndTakesQuotesAsParameters()
         {
             Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiOpenDatabase(msi, MSIDBOPEN.MSIDBOPEN_TRANSACT, out IntPtr db));
