@@ -120,6 +120,16 @@ namespace Builders.Tests
         }
 
         [Fact]
+        public void AppXBuildStopsWhenACapturedFileIsNotCopied()
+        {
+            var diff = MakeDiff();
+            File.Delete(Path.Combine(root, "capture", "readme.txt"));
+            var converter = new MgpToAppXConverter(diff, Path.Combine(root, "Output"), new System.Threading.CancellationTokenSource());
+
+            Assert.Throws<Exception>(() => converter.ValidatePackagePropertiesAndBuildFileSystem());
+        }
+
+        [Fact]
         public void AppXPackageFilesOutsideTheApplicationRootGoToTheirVfsFolders()
         {
             var diff = MakeDiff();
