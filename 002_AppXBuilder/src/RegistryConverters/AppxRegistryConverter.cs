@@ -80,6 +80,7 @@ internal class AppxRegistryConverter : RegistryConverter
 			{
 				if (string.Equals(tRegKey.Name, "Software", StringComparison.OrdinalIgnoreCase))
 				{
+					if (!tRegKey.IsIncluded) continue;
 					// The null check runs only when a Software key is present, so a failed open
 					// with no Software key gives no error.
 					CopyMgpToRegistryKey(tRegKey, registryKey ?? throw new Exception("Unable to find mounted registry heap root key."), string.Empty);
