@@ -10,7 +10,7 @@ using Xunit;
 namespace BusinessLayer.Tests
 {
     /// <summary>
-    /// The registry-derived tables of the MSI generator (issue 7): captured COM registration
+    /// The registry-derived tables of the MSI generator: captured COM registration
     /// becomes Class/ProgId rows, and captured values meet the rows of a vendor package.
     /// </summary>
     public class RegistryTablesTests : IDisposable

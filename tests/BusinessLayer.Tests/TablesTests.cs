@@ -18,7 +18,7 @@ using Xunit;
 namespace BusinessLayer.Tests
 {
     /// <summary>
-    /// The MSI generator (issue 7): a small capture diff through TablesManager into a package on
+    /// The MSI generator: a small capture diff through TablesManager into a package on
     /// the msi.dll stand-in, read back through 016's Facade.
     /// </summary>
     public class TablesTests : IDisposable
