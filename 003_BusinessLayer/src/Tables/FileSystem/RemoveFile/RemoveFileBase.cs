@@ -74,8 +74,8 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
                 this.SetOneComponentForAllRemoveFilesRecords();
             // The new key is reserved before the existing-record check, but if a match is found
             // the reserved key is thrown away.
-            Identifier uniqueKey = this.NewUniqueKey((string)fromName);
-            IEnumerable<RemoveFileRecord> source = this.Values.Where<RemoveFileRecord>((Func<RemoveFileRecord, bool>)(d => d.DirProperty == directoryId && string.IsNullOrEmpty(d.FileName.ToString())));
+            Identifier uniqueKey = this.NewUniqueKey(fromName);
+            IEnumerable<RemoveFileRecord> source = this.Values.Where<RemoveFileRecord>(d => d.DirProperty == directoryId && string.IsNullOrEmpty(d.FileName.ToString()));
             if (source.Any<RemoveFileRecord>())
                 uniqueKey = source.FirstOrDefault<RemoveFileRecord>().FileKey;
             else
@@ -94,12 +94,12 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
             if (dir == null)
                 throw new ArgumentNullException(nameof(dir));
             // Both attributes are required because they make up the path that is looked up.
-            if (file.Attribute((XName)"name") == null)
+            if (file.Attribute("name") == null)
                 throw new ArgumentException("file must have 'name' attribute", nameof(file));
-            if (dir.Attribute((XName)"FullPath") == null)
+            if (dir.Attribute("FullPath") == null)
                 throw new ArgumentException("dir must have 'FullPath' attribute", nameof(dir));
-            string path1 = file.Attribute((XName)"name").Value;
-            string fullDirPath = dir.Attribute((XName)"FullPath").Value;
+            string path1 = file.Attribute("name").Value;
+            string fullDirPath = dir.Attribute("FullPath").Value;
             return DB.Shortcut.TryDeleteShortcut(fullDirPath, path1) || this.DeleteFile(fullDirPath, path1);
         }
 
@@ -111,7 +111,7 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
         protected bool DeleteFile(string dir, string file)
         {
             string destinationPath = dir + "\\" + file;
-            KeyValuePair<Identifier, FileRecord> keyValuePair = DB.File.FirstOrDefault<KeyValuePair<Identifier, FileRecord>>((Func<KeyValuePair<Identifier, FileRecord>, bool>)(item => item.Value.PersistAction == RecordAction.Insert && item.Value.SetPath.Equals(destinationPath, StringComparison.InvariantCultureIgnoreCase)));
+            KeyValuePair<Identifier, FileRecord> keyValuePair = DB.File.FirstOrDefault<KeyValuePair<Identifier, FileRecord>>(item => item.Value.PersistAction == RecordAction.Insert && item.Value.SetPath.Equals(destinationPath, StringComparison.InvariantCultureIgnoreCase));
             if (keyValuePair.Value == null)
                 return false;
             // The match is still reported as found even when the file-update option is off, but in
@@ -138,7 +138,7 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
                     directoryId2 = DB.Directory.AddDir(directoryId1, dir.DirectoryParent, dir.DefDir, dir.Path, dir.PerUser, dir.PropertyName, dir.PropertyValue, dir.Files, dir.DirCustomAction, dir.CompAttr, dir.IsMsiDir);
                 // Skip folders that already have a directory-removal record, so no duplicates are
                 // made.
-                if (this.Values.Count<RemoveFileRecord>((Func<RemoveFileRecord, bool>)(d => d.DirProperty == directoryId2 && string.IsNullOrEmpty(d.FileName.ToString()))) <= 0)
+                if (this.Values.Count<RemoveFileRecord>(d => d.DirProperty == directoryId2 && string.IsNullOrEmpty(d.FileName.ToString())) <= 0)
                 {
                     string str = directoryId1;
                     // Keys longer than 72 characters are cut to 70, which leaves room for whatever
@@ -163,19 +163,19 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
         /// </summary>
         protected void AddFile(XElement dir, XElement file)
         {
-            string fileName = file.Attribute((XName)"name").Value;
+            string fileName = file.Attribute("name").Value;
             // Any PerUser value other than "0" marks the folder as per-user. A missing attribute
             // means per-machine.
-            bool flag = dir.Attribute((XName)"PerUser") != null && dir.Attribute((XName)"PerUser").Value != "0";
-            Identifier directoryId1 = new Identifier(dir.Attribute((XName)"Directory_id").Value, false);
+            bool flag = dir.Attribute("PerUser") != null && dir.Attribute("PerUser").Value != "0";
+            Identifier directoryId1 = new Identifier(dir.Attribute("Directory_id").Value, false);
             if (!DB.Directory.ContainsKey(directoryId1))
             {
-                string propertyName = dir.Attribute((XName)"PropertyName") == null ? string.Empty : dir.Attribute((XName)"PropertyName").Value;
-                string propertyValue = dir.Attribute((XName)"PropertyValue") == null ? string.Empty : dir.Attribute((XName)"PropertyValue").Value;
-                bool isMsiDir = dir.Attribute((XName)"msi_dir") != null && dir.Attribute((XName)"msi_dir").Value == "1";
+                string propertyName = dir.Attribute("PropertyName") == null ? string.Empty : dir.Attribute("PropertyName").Value;
+                string propertyValue = dir.Attribute("PropertyValue") == null ? string.Empty : dir.Attribute("PropertyValue").Value;
+                bool isMsiDir = dir.Attribute("msi_dir") != null && dir.Attribute("msi_dir").Value == "1";
                 // CompAttr must fit in a 16-bit integer, or Convert throws an exception.
-                int compAttr = dir.Attribute((XName)"CompAttr") != null ? Convert.ToInt16(dir.Attribute((XName)"CompAttr").Value) : 0;
-                directoryId1 = DB.Directory.AddDir(dir.Attribute((XName)"Directory_id").Value, dir.Attribute((XName)"Directory_Parent").Value, dir.Attribute((XName)"DefaultDir").Value, dir.Attribute((XName)"FullPath").Value, flag, propertyName, propertyValue, (IEnumerable<BusinessLayer.Tables.Core.Directory.FileInfo>)null, new CustomActionStruct(), compAttr, isMsiDir);
+                int compAttr = dir.Attribute("CompAttr") != null ? Convert.ToInt16(dir.Attribute("CompAttr").Value) : 0;
+                directoryId1 = DB.Directory.AddDir(dir.Attribute("Directory_id").Value, dir.Attribute("Directory_Parent").Value, dir.Attribute("DefaultDir").Value, dir.Attribute("FullPath").Value, flag, propertyName, propertyValue, null, new CustomActionStruct(), compAttr, isMsiDir);
             }
             // Builds the FileName value, which may be a short and long name pair, against the
             // resolved directory.
@@ -187,7 +187,7 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
                 this.SetOneComponentForAllRemoveFilesRecords();
             // An "si" attribute equal to "1" marks the entry as a single file to remove. Otherwise
             // the mode is directory removal.
-            RemoveFileRecord removeFileRecord = new RemoveFileRecord(this.NewUniqueKey(path1), this.removeFileComponent, fileName1, directoryId1, file.Attribute((XName)"si") != null && file.Attribute((XName)"si").Value == "1" ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
+            RemoveFileRecord removeFileRecord = new RemoveFileRecord(this.NewUniqueKey(path1), this.removeFileComponent, fileName1, directoryId1, file.Attribute("si") != null && file.Attribute("si").Value == "1" ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
             this[removeFileRecord.FileKey] = removeFileRecord;
         }
 
@@ -198,28 +198,28 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
         protected void AddEmptyDir(XElement dir)
         {
             Filename emptyString = new Filename(string.Empty, false);
-            int num1 = dir.Attribute((XName)"PerUser") == null ? 0 : (dir.Attribute((XName)"PerUser").Value != "0" ? 1 : 0);
-            Identifier directoryId1 = new Identifier(dir.Attribute((XName)"Directory_id").Value, false);
+            int num1 = dir.Attribute("PerUser") == null ? 0 : (dir.Attribute("PerUser").Value != "0" ? 1 : 0);
+            Identifier directoryId1 = new Identifier(dir.Attribute("Directory_id").Value, false);
             // This return comes before the Directory row is created, so an excluded folder leaves
             // nothing behind in the package.
             if (num1 != 0 && ProfileConfiguration.CurrentProfile.ExcludeUserFolderFromRemoveFileTable)
                 return;
             if (!DB.Directory.ContainsKey(directoryId1))
             {
-                string propertyName = dir.Attribute((XName)"PropertyName") == null ? string.Empty : dir.Attribute((XName)"PropertyName").Value;
-                string propertyValue = dir.Attribute((XName)"PropertyValue") == null ? string.Empty : dir.Attribute((XName)"PropertyValue").Value;
-                bool isMsiDir = dir.Attribute((XName)"msi_dir") != null && dir.Attribute((XName)"msi_dir").Value == "1";
-                int compAttr = dir.Attribute((XName)"CompAttr") != null ? Convert.ToInt16(dir.Attribute((XName)"CompAttr").Value) : 0;
-                directoryId1 = DB.Directory.AddDir(dir.Attribute((XName)"Directory_id").Value, dir.Attribute((XName)"Directory_Parent").Value, dir.Attribute((XName)"DefaultDir").Value, dir.Attribute((XName)"FullPath").Value, num1 != 0, propertyName, propertyValue, (IEnumerable<BusinessLayer.Tables.Core.Directory.FileInfo>)null, new CustomActionStruct(), compAttr, isMsiDir);
+                string propertyName = dir.Attribute("PropertyName") == null ? string.Empty : dir.Attribute("PropertyName").Value;
+                string propertyValue = dir.Attribute("PropertyValue") == null ? string.Empty : dir.Attribute("PropertyValue").Value;
+                bool isMsiDir = dir.Attribute("msi_dir") != null && dir.Attribute("msi_dir").Value == "1";
+                int compAttr = dir.Attribute("CompAttr") != null ? Convert.ToInt16(dir.Attribute("CompAttr").Value) : 0;
+                directoryId1 = DB.Directory.AddDir(dir.Attribute("Directory_id").Value, dir.Attribute("Directory_Parent").Value, dir.Attribute("DefaultDir").Value, dir.Attribute("FullPath").Value, num1 != 0, propertyName, propertyValue, null, new CustomActionStruct(), compAttr, isMsiDir);
             }
-            if (this.Values.Where<RemoveFileRecord>((Func<RemoveFileRecord, bool>)(d => d.DirProperty == directoryId1 && string.IsNullOrEmpty(d.FileName.ToString()))).Count<RemoveFileRecord>() > 0)
+            if (this.Values.Where<RemoveFileRecord>(d => d.DirProperty == directoryId1 && string.IsNullOrEmpty(d.FileName.ToString())).Count<RemoveFileRecord>() > 0)
                 return;
-            string str1 = (string)null;
+            string str1 = null;
             // The per-user flag is carried in str1. Per-user folders get directory removal, and
             // per-machine folders get file removal.
             if (num1 != 0)
-                str1 = dir.Attribute((XName)"Directory_id").Value;
-            string str2 = dir.Attribute((XName)"Directory_id").Value;
+                str1 = dir.Attribute("Directory_id").Value;
+            string str2 = dir.Attribute("Directory_id").Value;
             if (str2.Length > 72)
                 str2 = str2.Substring(0, 70);
             Identifier uniqueKey = this.NewUniqueKey(str2);
