@@ -98,9 +98,9 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
                 throw new ArgumentException("file must have 'name' attribute", nameof(file));
             if (dir.Attribute("FullPath") == null)
                 throw new ArgumentException("dir must have 'FullPath' attribute", nameof(dir));
-            string path1 = file.Attribute("name").Value;
+            string fileName = file.Attribute("name").Value;
             string fullDirPath = dir.Attribute("FullPath").Value;
-            return DB.Shortcut.TryDeleteShortcut(fullDirPath, path1) || this.DeleteFile(fullDirPath, path1);
+            return DB.Shortcut.TryDeleteShortcut(fullDirPath, fileName) || this.DeleteFile(fullDirPath, fileName);
         }
 
         /// <summary>
@@ -132,25 +132,25 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
             Filename emptyString = new Filename(string.Empty, false);
             foreach (DirInfo dir in dirs)
             {
-                string directoryId1 = dir.DirectoryId;
-                Identifier directoryId2 = new Identifier(directoryId1, false);
-                if (!DB.Directory.ContainsKey(directoryId2))
-                    directoryId2 = DB.Directory.AddDir(directoryId1, dir.DirectoryParent, dir.DefDir, dir.Path, dir.PerUser, dir.PropertyName, dir.PropertyValue, dir.Files, dir.DirCustomAction, dir.CompAttr, dir.IsMsiDir);
+                string dirId = dir.DirectoryId;
+                Identifier directoryId = new Identifier(dirId, false);
+                if (!DB.Directory.ContainsKey(directoryId))
+                    directoryId = DB.Directory.AddDir(dirId, dir.DirectoryParent, dir.DefDir, dir.Path, dir.PerUser, dir.PropertyName, dir.PropertyValue, dir.Files, dir.DirCustomAction, dir.CompAttr, dir.IsMsiDir);
                 // Skip folders that already have a directory-removal record, so no duplicates are
                 // made.
-                if (this.Values.Count<RemoveFileRecord>(d => d.DirProperty == directoryId2 && string.IsNullOrEmpty(d.FileName.ToString())) <= 0)
+                if (this.Values.Count<RemoveFileRecord>(d => d.DirProperty == directoryId && string.IsNullOrEmpty(d.FileName.ToString())) <= 0)
                 {
-                    string str = directoryId1;
+                    string keyName = dirId;
                     // Keys longer than 72 characters are cut to 70, which leaves room for whatever
                     // NewUniqueKey adds to make the key unique. For example, a 90-character id
                     // becomes its first 70 characters.
-                    if (str.Length > 72)
-                        str = str.Substring(0, 70);
+                    if (keyName.Length > 72)
+                        keyName = keyName.Substring(0, 70);
                     if (!this.isOneComponentForAllRemoveFilesRecords)
                         this.SetOneComponentForAllRemoveFilesRecords();
                     // A null directory id selects file-only removal. In every other case the whole
                     // directory is removed on uninstall.
-                    RemoveFileRecord removeFileRecord = new RemoveFileRecord(this.NewUniqueKey(str), this.removeFileComponent, emptyString, directoryId2, directoryId1 == null ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
+                    RemoveFileRecord removeFileRecord = new RemoveFileRecord(this.NewUniqueKey(keyName), this.removeFileComponent, emptyString, directoryId, dirId == null ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
                     this[removeFileRecord.FileKey] = removeFileRecord;
                 }
             }
@@ -166,28 +166,28 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
             string fileName = file.Attribute("name").Value;
             // Any PerUser value other than "0" marks the folder as per-user. A missing attribute
             // means per-machine.
-            bool flag = dir.Attribute("PerUser") != null && dir.Attribute("PerUser").Value != "0";
-            Identifier directoryId1 = new Identifier(dir.Attribute("Directory_id").Value, false);
-            if (!DB.Directory.ContainsKey(directoryId1))
+            bool perUser = dir.Attribute("PerUser") != null && dir.Attribute("PerUser").Value != "0";
+            Identifier directoryId = new Identifier(dir.Attribute("Directory_id").Value, false);
+            if (!DB.Directory.ContainsKey(directoryId))
             {
                 string propertyName = dir.Attribute("PropertyName") == null ? string.Empty : dir.Attribute("PropertyName").Value;
                 string propertyValue = dir.Attribute("PropertyValue") == null ? string.Empty : dir.Attribute("PropertyValue").Value;
                 bool isMsiDir = dir.Attribute("msi_dir") != null && dir.Attribute("msi_dir").Value == "1";
                 // CompAttr must fit in a 16-bit integer, or Convert throws an exception.
                 int compAttr = dir.Attribute("CompAttr") != null ? Convert.ToInt16(dir.Attribute("CompAttr").Value) : 0;
-                directoryId1 = DB.Directory.AddDir(dir.Attribute("Directory_id").Value, dir.Attribute("Directory_Parent").Value, dir.Attribute("DefaultDir").Value, dir.Attribute("FullPath").Value, flag, propertyName, propertyValue, null, new CustomActionStruct(), compAttr, isMsiDir);
+                directoryId = DB.Directory.AddDir(dir.Attribute("Directory_id").Value, dir.Attribute("Directory_Parent").Value, dir.Attribute("DefaultDir").Value, dir.Attribute("FullPath").Value, perUser, propertyName, propertyValue, null, new CustomActionStruct(), compAttr, isMsiDir);
             }
             // Builds the FileName value, which may be a short and long name pair, against the
             // resolved directory.
-            Filename fileName1 = ShortNamesHelper.GetComplexFileName(fileName, (string)directoryId1);
-            string path1 = fileName;
-            if (path1.Length > 72)
-                path1 = path1.Substring(0, 70);
+            Filename complexFileName = ShortNamesHelper.GetComplexFileName(fileName, (string)directoryId);
+            string keyName = fileName;
+            if (keyName.Length > 72)
+                keyName = keyName.Substring(0, 70);
             if (!this.isOneComponentForAllRemoveFilesRecords)
                 this.SetOneComponentForAllRemoveFilesRecords();
             // An "si" attribute equal to "1" marks the entry as a single file to remove. Otherwise
             // the mode is directory removal.
-            RemoveFileRecord removeFileRecord = new RemoveFileRecord(this.NewUniqueKey(path1), this.removeFileComponent, fileName1, directoryId1, file.Attribute("si") != null && file.Attribute("si").Value == "1" ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
+            RemoveFileRecord removeFileRecord = new RemoveFileRecord(this.NewUniqueKey(keyName), this.removeFileComponent, complexFileName, directoryId, file.Attribute("si") != null && file.Attribute("si").Value == "1" ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
             this[removeFileRecord.FileKey] = removeFileRecord;
         }
 
@@ -198,34 +198,34 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
         protected void AddEmptyDir(XElement dir)
         {
             Filename emptyString = new Filename(string.Empty, false);
-            int num1 = dir.Attribute("PerUser") == null ? 0 : (dir.Attribute("PerUser").Value != "0" ? 1 : 0);
-            Identifier directoryId1 = new Identifier(dir.Attribute("Directory_id").Value, false);
+            int perUser = dir.Attribute("PerUser") == null ? 0 : (dir.Attribute("PerUser").Value != "0" ? 1 : 0);
+            Identifier directoryId = new Identifier(dir.Attribute("Directory_id").Value, false);
             // This return comes before the Directory row is created, so an excluded folder leaves
             // nothing behind in the package.
-            if (num1 != 0 && ProfileConfiguration.CurrentProfile.ExcludeUserFolderFromRemoveFileTable)
+            if (perUser != 0 && ProfileConfiguration.CurrentProfile.ExcludeUserFolderFromRemoveFileTable)
                 return;
-            if (!DB.Directory.ContainsKey(directoryId1))
+            if (!DB.Directory.ContainsKey(directoryId))
             {
                 string propertyName = dir.Attribute("PropertyName") == null ? string.Empty : dir.Attribute("PropertyName").Value;
                 string propertyValue = dir.Attribute("PropertyValue") == null ? string.Empty : dir.Attribute("PropertyValue").Value;
                 bool isMsiDir = dir.Attribute("msi_dir") != null && dir.Attribute("msi_dir").Value == "1";
                 int compAttr = dir.Attribute("CompAttr") != null ? Convert.ToInt16(dir.Attribute("CompAttr").Value) : 0;
-                directoryId1 = DB.Directory.AddDir(dir.Attribute("Directory_id").Value, dir.Attribute("Directory_Parent").Value, dir.Attribute("DefaultDir").Value, dir.Attribute("FullPath").Value, num1 != 0, propertyName, propertyValue, null, new CustomActionStruct(), compAttr, isMsiDir);
+                directoryId = DB.Directory.AddDir(dir.Attribute("Directory_id").Value, dir.Attribute("Directory_Parent").Value, dir.Attribute("DefaultDir").Value, dir.Attribute("FullPath").Value, perUser != 0, propertyName, propertyValue, null, new CustomActionStruct(), compAttr, isMsiDir);
             }
-            if (this.Values.Where<RemoveFileRecord>(d => d.DirProperty == directoryId1 && string.IsNullOrEmpty(d.FileName.ToString())).Count<RemoveFileRecord>() > 0)
+            if (this.Values.Where<RemoveFileRecord>(d => d.DirProperty == directoryId && string.IsNullOrEmpty(d.FileName.ToString())).Count<RemoveFileRecord>() > 0)
                 return;
-            string str1 = null;
-            // The per-user flag is carried in str1. Per-user folders get directory removal, and
+            string perUserDirectoryId = null;
+            // The per-user flag is carried in perUserDirectoryId. Per-user folders get directory removal, and
             // per-machine folders get file removal.
-            if (num1 != 0)
-                str1 = dir.Attribute("Directory_id").Value;
-            string str2 = dir.Attribute("Directory_id").Value;
-            if (str2.Length > 72)
-                str2 = str2.Substring(0, 70);
-            Identifier uniqueKey = this.NewUniqueKey(str2);
+            if (perUser != 0)
+                perUserDirectoryId = dir.Attribute("Directory_id").Value;
+            string keyName = dir.Attribute("Directory_id").Value;
+            if (keyName.Length > 72)
+                keyName = keyName.Substring(0, 70);
+            Identifier uniqueKey = this.NewUniqueKey(keyName);
             if (!this.isOneComponentForAllRemoveFilesRecords)
                 this.SetOneComponentForAllRemoveFilesRecords();
-            this[uniqueKey] = new RemoveFileRecord(uniqueKey, this.removeFileComponent, emptyString, directoryId1, str1 == null ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
+            this[uniqueKey] = new RemoveFileRecord(uniqueKey, this.removeFileComponent, emptyString, directoryId, perUserDirectoryId == null ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
         }
 
         /// <summary>
