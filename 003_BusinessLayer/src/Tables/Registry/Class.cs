@@ -77,11 +77,11 @@ namespace BusinessLayer.Tables.Registry
 			}
 			// Second pass catches server subkeys whose bare clsid key had no entry; the sample
 			// guid string only supplies the fixed length of "clsid\{guid}\".
-			foreach (RegistryRecord registryRecord2 in from record in DB.Registry.Values
+			foreach (RegistryRecord serverRecord in from record in DB.Registry.Values
 				where record.PersistAction == RecordAction.Add && !record.ToRemove && record.Root == RegistryRoots.HKCR && (record.Key.ToString().ToLower().StartsWith("clsid\\{") && record.Key.ToString().ToLower().Length > "clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length) && (record.Key.ToString().ToLower().Substring("clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length).StartsWith("localserver") || record.Key.ToString().ToLower().Substring("clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length).StartsWith("inprocserver")) && DB.Component[record.Component_].Attributes != ComponentAttributes.RegistryKeyPath && DB.Component[record.Component_].Attributes != (ComponentAttributes.Permanent | ComponentAttributes.RegistryKeyPath)
 				select record)
 			{
-				string classGuid = registryRecord2.Key.ToString().Substring(6);
+				string classGuid = serverRecord.Key.ToString().Substring(6);
 				// Cuts the key at the first backslash after the guid, e.g. "{...}\InprocServer32"
 				// becomes "{...}".
 				if (classGuid.IndexOf("\\", StringComparison.InvariantCultureIgnoreCase) > 0)
@@ -93,9 +93,9 @@ namespace BusinessLayer.Tables.Registry
 					Identifier cls = new Identifier(classGuid.ToUpper(), false);
 					// Skips a CLSID already added by the first pass, and passes the command-line
 					// arguments parsed from the server value.
-					if (!this.Any((KeyValuePair<ClassKey, ClassRecord> item) => item.Value.__CLSID == cls) && AddRecord(classGuid.ToLower(), registryRecord2.Component_, GetArgumentsString(registryRecord2.Value.ToString())))
+					if (!this.Any((KeyValuePair<ClassKey, ClassRecord> item) => item.Value.__CLSID == cls) && AddRecord(classGuid.ToLower(), serverRecord.Component_, GetArgumentsString(serverRecord.Value.ToString())))
 					{
-						DB.Registry[registryRecord2.Registry].ToRemove = true;
+						DB.Registry[serverRecord.Registry].ToRemove = true;
 					}
 				}
 			}
@@ -110,7 +110,7 @@ namespace BusinessLayer.Tables.Registry
 		public bool AddRecord(string classGuid, Identifier component, string argumentsString = null)
 		{
 			bool result = false;
-			bool flag = false;
+			bool serverFound = false;
 			string contextType = string.Empty;
 			string appId = string.Empty;
 			string progIdDefault = string.Empty;
@@ -128,31 +128,31 @@ namespace BusinessLayer.Tables.Registry
 					select @record)
 				{
 					contextType = GetContextType(classGuid, registryRecord);
-					flag = true;
+					serverFound = true;
 					DB.Registry[registryRecord.Registry].ToRemove = true;
 					component = ((registryRecord.HKLM_component == null) ? registryRecord.Component_ : registryRecord.HKLM_component);
 					break;
 				}
-				if (flag)
+				if (serverFound)
 				{
 					// The prefix match also takes subkeys of the guid, so ProgID,
 					// VersionIndependentProgID, AppID and the description are all gathered here.
-					foreach (RegistryRecord registryRecord2 in from @record in DB.Registry.Values
+					foreach (RegistryRecord guidKeyRecord in from @record in DB.Registry.Values
 						where @record.PersistAction == RecordAction.Add && @record.Root == RegistryRoots.HKCR && @record.Key.ToString().ToLower().StartsWith("clsid\\" + classGuid)
 						select @record)
 					{
-						string key = registryRecord2.Key.ToString().ToLower();
-						string name = registryRecord2.Name.ToString();
-						string value = registryRecord2.Value.ToString();
+						string key = guidKeyRecord.Key.ToString().ToLower();
+						string name = guidKeyRecord.Name.ToString();
+						string value = guidKeyRecord.Value.ToString();
 						if (key.StartsWith("clsid\\" + classGuid + "\\progid") && string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(value))
 						{
 							progIdDefault = value;
-							DB.Registry[registryRecord2.Registry].ToRemove = true;
+							DB.Registry[guidKeyRecord.Registry].ToRemove = true;
 						}
 						else if (key.StartsWith("clsid\\" + classGuid + "\\versionindependentprogid") && string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(value))
 						{
 							verIndProgIdDefault = value;
-							DB.Registry[registryRecord2.Registry].ToRemove = true;
+							DB.Registry[guidKeyRecord.Registry].ToRemove = true;
 						}
 						else if (key.Equals(("clsid\\" + classGuid).ToLower(), StringComparison.OrdinalIgnoreCase))
 						{
@@ -161,12 +161,12 @@ namespace BusinessLayer.Tables.Registry
 							if (!string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(value) && name.ToLower().StartsWith("appid") && RegistryBase.TestGuid.Match(value.ToUpper()).Success)
 							{
 								appId = value.ToUpper();
-								DB.Registry[registryRecord2.Registry].ToRemove = true;
+								DB.Registry[guidKeyRecord.Registry].ToRemove = true;
 							}
 							else if (string.IsNullOrEmpty(name) && !string.IsNullOrEmpty(value))
 							{
 								description = value;
-								DB.Registry[registryRecord2.Registry].ToRemove = true;
+								DB.Registry[guidKeyRecord.Registry].ToRemove = true;
 							}
 						}
 					}
@@ -179,11 +179,11 @@ namespace BusinessLayer.Tables.Registry
 					}
 					// The ProgID wins; the version-independent ProgID is used only when no ProgID
 					// was found.
-					string progIdDefault2 = (!string.IsNullOrEmpty(progIdDefault) && progIdDefault.Length > 0) ? progIdDefault : verIndProgIdDefault;
+					string progId = (!string.IsNullOrEmpty(progIdDefault) && progIdDefault.Length > 0) ? progIdDefault : verIndProgIdDefault;
 					Identifier feature_ = this.FeatureIdentifier(component);
 					Identifier icon = IconIdentifier(component, ref iconIndex);
 					Identifier context = new Identifier(contextType, false);
-					AddRecord(classGuid, context, component, progIdDefault2, description, appId, null, icon, iconIndex, defInprocHandler, argumentsString, feature_, attributes);
+					AddRecord(classGuid, context, component, progId, description, appId, null, icon, iconIndex, defInprocHandler, argumentsString, feature_, attributes);
 					result = true;
 				}
 			}
