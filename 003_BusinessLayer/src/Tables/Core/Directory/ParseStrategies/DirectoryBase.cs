@@ -506,19 +506,19 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
               dirParent = new Identifier(s.DirectoryParent);
               defaultDir = new DefaultDir(s.DefaultDir);
 
-              string s1 = s.DirectoryParent;
+              string ancestorId = s.DirectoryParent;
               // This walks up the predefined-directory chain, adding each missing ancestor, and
               // stops at the first one already in the table. An ancestor missing from Predefinded
               // makes FirstOrDefault return null.
               do
               {
-                if (Keys.Contains(new Identifier(s1)))
+                if (Keys.Contains(new Identifier(ancestorId)))
                 {
                   exit = true;
                   continue;
                 }
                 IEnumerable<DictionaryHolder.PreDefinedDirectories> specParent =
-                  DictionaryHolder.Predefinded.Where(dir => dir.Directory.ToLower().CompareTo(s1.ToLower()) == 0);
+                  DictionaryHolder.Predefinded.Where(dir => dir.Directory.ToLower().CompareTo(ancestorId.ToLower()) == 0);
                 var parentRecord = new DirectoryRecord(new Identifier(specParent.FirstOrDefault().Directory),
                                                  new Identifier(specParent.FirstOrDefault().DirectoryParent),
                                                  new DefaultDir(specParent.FirstOrDefault().DefaultDir));
@@ -530,7 +530,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
                 }
                 else
                 {
-                  s1 = specParent.FirstOrDefault().DirectoryParent;
+                  ancestorId = specParent.FirstOrDefault().DirectoryParent;
                 }
               } while (!exit);
             }
@@ -543,7 +543,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
               dirParent = parents.Count() > 0 ? parents.FirstOrDefault().DirectoryId : splitParent;
             }
 
-            // Only intermediate segments are stored here. The last segment becomes dirKey1 below.
+            // Only intermediate segments are stored here. The last segment becomes leafKey below.
             if (i != dirs.Length - 1)
             {
               if (defaultDir == null)
@@ -559,23 +559,23 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
         }
       }
 
-      Identifier dirKey1 = new Identifier(dirName);
+      Identifier leafKey = new Identifier(dirName);
 
-      if (Keys.Contains(dirKey1))
+      if (Keys.Contains(leafKey))
       {
         // An existing key is reused only for a single-segment path whose resolved path matches.
         // Otherwise a new unique key avoids overwriting the existing row.
-        if (dirs.Length == 1 && GetFullPath(dirKey1).ToLower().CompareTo(dirPath.ToLower()) == 0)
+        if (dirs.Length == 1 && GetFullPath(leafKey).ToLower().CompareTo(dirPath.ToLower()) == 0)
         {
           return;
         }
         else
         {
-          dirKey1 = NewUniqueKey(dirName);
+          leafKey = NewUniqueKey(dirName);
         }
       }
 
-      DefaultDir defaultDir1 = dirName.GetComplexDirectoryName(dirParent);
+      DefaultDir leafDefaultDir = dirName.GetComplexDirectoryName(dirParent);
 
       IEnumerable<DictionaryHolder.PreDefinedDirectories> specDir =
         DictionaryHolder.Predefinded.Where(dir => dir.Directory.ToLower().CompareTo(dirName.ToLower()) == 0);
@@ -586,18 +586,18 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
 
         bool exit = false;
         dirParent = new Identifier(s.DirectoryParent);
-        defaultDir1 = new DefaultDir(s.DefaultDir);
+        leafDefaultDir = new DefaultDir(s.DefaultDir);
 
-        string s1 = s.DirectoryParent;
+        string ancestorId = s.DirectoryParent;
         do
         {
-          if (Keys.Contains(new Identifier(s1)))
+          if (Keys.Contains(new Identifier(ancestorId)))
           {
             exit = true;
             continue;
           }
           IEnumerable<DictionaryHolder.PreDefinedDirectories> specParent =
-            DictionaryHolder.Predefinded.Where(dir => dir.Directory.ToLower().CompareTo(s1.ToLower()) == 0);
+            DictionaryHolder.Predefinded.Where(dir => dir.Directory.ToLower().CompareTo(ancestorId.ToLower()) == 0);
           var parentRecord = new DirectoryRecord(new Identifier(specParent.FirstOrDefault().Directory),
                                            new Identifier(specParent.FirstOrDefault().DirectoryParent),
                                            new DefaultDir(specParent.FirstOrDefault().DefaultDir));
@@ -609,20 +609,20 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
           }
           else
           {
-            s1 = specParent.FirstOrDefault().DirectoryParent;
+            ancestorId = specParent.FirstOrDefault().DirectoryParent;
           }
         } while (!exit);
       }
 
-      DirectoryRecord dirRecord = new DirectoryRecord(dirKey1, dirParent, defaultDir1);
+      DirectoryRecord dirRecord = new DirectoryRecord(leafKey, dirParent, leafDefaultDir);
 
-      this[dirKey1] = dirRecord;
+      this[leafKey] = dirRecord;
 
       // The drive is remembered so that GetFullPath can put it in front of paths that stop at a
       // ROOTDRIVE_ parent.
       if (treeItem.RootDrive != null)
       {
-        RootDrives[dirKey1] = treeItem.RootDrive;
+        RootDrives[leafKey] = treeItem.RootDrive;
       }
 
       treeItem.IsAdded = true;
@@ -635,13 +635,13 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
       if (treeItem.Folders != null && treeItem.Folders.Count() > 0)
       {
         foreach (TreeItem ti in treeItem.Folders.Values)
-          AddDirectory(ti, dirKey1);
+          AddDirectory(ti, leafKey);
       }
 
       if (treeItem.Files != null && treeItem.Files.Count() > 0)
         DB.File.AddFiles(
           treeItem.Files,
-          dirKey1);
+          leafKey);
     }
 
     [Obsolete("Looks like that this method is used only in obsolete strategy. JD: not sure.")]
