@@ -386,7 +386,7 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
         DirectoryRecord directoryRecord =
           new DirectoryRecord(new Identifier(treeItem.Name), parentKey, defaultDir);
 
-        string dirKey = ((Identifier)parentKey).ToString();
+        string dirKey = parentKey.ToString();
 
         // The parent must exist before the child is added. The parent is either created directly
         // from DefaultDirs or built recursively from its own tree node.
