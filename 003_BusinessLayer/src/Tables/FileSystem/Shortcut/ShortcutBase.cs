@@ -121,7 +121,7 @@ dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().C
                     // this table.
                     var id = NewUniqueKey(FileSystemHelper.GetFileNameWithoutExtension(shortcutInfo.Name));
                     var iconIndex = shortcutInfo.IconIndex;
-                    Identifier iconId;
+                    Identifier componentId;
 
                     // A null argument string becomes empty, so the Formatted column never holds
                     // null.
@@ -131,7 +131,7 @@ dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().C
 
                     var showIcon = true;
 
-                    var iconId1 = Identifier.NULL;
+                    var iconId = Identifier.NULL;
 
                     // Extracted icons are cached as "<snapshot>\ico_files\<link name>.ico". The
                     // match against existing Icon rows ignores case, so an icon already added is
@@ -151,7 +151,7 @@ dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().C
                         {
                             if (!string.IsNullOrEmpty(shortcutInfo.ExtraxtedIconPath) && System.IO.File.Exists(shortcutInfo.ExtraxtedIconPath))
                             {
-                                iconId1 = DB.Icon.AddRecord(shortcutInfo.ExtraxtedIconPath);
+                                iconId = DB.Icon.AddRecord(shortcutInfo.ExtraxtedIconPath);
                                 // A standalone .ico holds one image, so the index into the source
                                 // file no longer applies.
                                 iconIndex = 0;
@@ -165,19 +165,19 @@ dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().C
 
                                 if (Win32Api.ShortcutIconGet(ZlpPathHelper.Combine(shortcutInfo.Directory, shortcutInfo.Name), iconPath))
                                 {
-                                    iconId1 = DB.Icon.AddRecord(iconPath);
+                                    iconId = DB.Icon.AddRecord(iconPath);
                                     iconIndex = 0;
                                 }
                             }
 
                             // The first icon added becomes the product icon unless ARPPRODUCTICON
                             // is already set. Later icons never replace it.
-                            if (iconId1 != Identifier.NULL && !DB.Property.TryGetValue(new Identifier("ARPPRODUCTICON", false), out _))
-                                DB.Property.AddRecord(new Identifier("ARPPRODUCTICON", false), iconId1.ToString());
+                            if (iconId != Identifier.NULL && !DB.Property.TryGetValue(new Identifier("ARPPRODUCTICON", false), out _))
+                                DB.Property.AddRecord(new Identifier("ARPPRODUCTICON", false), iconId.ToString());
                         }
                         else
                         {
-                            iconId1 = icon.Name;
+                            iconId = icon.Name;
                             // Reused .ico files get index 0; an icon taken from an exe or dll
                             // keeps the captured index.
                             if (icon.IconPath.ToLower().EndsWith(".ico"))
@@ -190,7 +190,7 @@ dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().C
                     var name = ShortNamesHelper.GetComplexFileName(FileSystemHelper.GetFileNameWithoutExtension(shortcutInfo.Name), shortcutInfo.Directory);
                     // The out value is the component the row is attached to. For an advertised
                     // target it may be a newly split component.
-                    var target = GetOrCreateShortcutTarget(shortcutInfo, out iconId);
+                    var target = GetOrCreateShortcutTarget(shortcutInfo, out componentId);
 
                     if (workDirId == Identifier.NULL)
                     {
@@ -203,12 +203,12 @@ dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().C
                         id,
                         dirId,
                         name,
-                        iconId,
+                        componentId,
                         new MSILayer.ColumnDataTypes.Shortcut(target),
                         new Formatted(arguments),
                         shortcutInfo.ExeName,
                         null,
-                        showIcon ? iconId1 : null,
+                        showIcon ? iconId : null,
                         iconIndex,
                         shortcutInfo.ShowCmd,
                         workDirId,
