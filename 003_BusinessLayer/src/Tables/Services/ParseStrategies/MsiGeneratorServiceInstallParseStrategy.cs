@@ -390,12 +390,12 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                 // C:\Program Files\s.exe and arguments "-x".
                 if (value.Contains('.') && value.IndexOf(' ') < value.IndexOf('.'))
                 {
-                    var str = value.Substring(0, value.IndexOf('.'));
-                    var str2 = value.Substring(value.IndexOf('.'));
-                    if (str2.Contains(' '))
+                    var beforeDot = value.Substring(0, value.IndexOf('.'));
+                    var fromDot = value.Substring(value.IndexOf('.'));
+                    if (fromDot.Contains(' '))
                     {
-                        var split = str2.Split(new[] { ' ' }, 2);
-                        path = str + split[0];
+                        var split = fromDot.Split(new[] { ' ' }, 2);
+                        path = beforeDot + split[0];
                         arguments = split[1].Replace(" ", "[~]");
                         result = true;
                     }
