@@ -190,9 +190,9 @@ namespace BusinessLayer.Tables.Registry
                         {
                             Identifier indExt = new Identifier(ext, false);
                             ext = DB.Extension.Values.First(item => item.__Extension == indExt).MIME_;
-                            Identifier indMime2 = new Identifier(ext, false);
+                            Identifier indExtMime = new Identifier(ext, false);
 
-                            if (ext.CompareTo(mimeSting) == 0 || !ContainsKey(indMime2))
+                            if (ext.CompareTo(mimeSting) == 0 || !ContainsKey(indExtMime))
                                 break;
 
                             this[indMime].ContentType = mimeSting;
