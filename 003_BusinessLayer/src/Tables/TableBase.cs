@@ -86,33 +86,33 @@ namespace BusinessLayer.Tables
             // Starts as a failure so that, with no record written, the method does not report
             // success.
             hr = MSIERROR.ERROR_FUNCTION_FAILED;
-            long num = 0L;
-            IEnumerable<TValue> enumerable = Values.Where(value => value.PersistAction != RecordAction.Transform);
-            foreach (TValue local1 in enumerable)
+            long recordCount = 0L;
+            IEnumerable<TValue> recordsToWrite = Values.Where(value => value.PersistAction != RecordAction.Transform);
+            foreach (TValue record in recordsToWrite)
             {
-                num++;
-                PropertyInfo[] properties = local1.GetType().GetProperties();
+                recordCount++;
+                PropertyInfo[] properties = record.GetType().GetProperties();
                 foreach (PropertyInfo info in properties)
                 {
-                    object[] objArray = info.GetCustomAttributes(false);
+                    object[] attributes = info.GetCustomAttributes(false);
                     // A NotNullable property holding null aborts the whole write with an exception
                     // before this record reaches the database.
-                    foreach (var obj in objArray)
+                    foreach (var attribute in attributes)
                     {
-                        if (obj is NotNullableAttribute)
+                        if (attribute is NotNullableAttribute)
                         {
-                            if (info.GetValue(local1, null) == null)
+                            if (info.GetValue(record, null) == null)
                                 throw new ArgumentNullException(info.Name);
                             break;
                         }
                     }
                 }
-                hr = local1.WriteToMSIDB(hDatabase);
+                hr = record.WriteToMSIDB(hDatabase);
                 // These two errors skip only the failing record with a warning; any other
                 // non-success code stops the loop and is returned.
                 if (hr == MSIERROR.ERROR_FUNCTION_FAILED || hr == MSIERROR.ERROR_BAD_QUERY_SYNTAX)
                 {
-                    Messenger.Default.Send<CreateMsiLogEvent>(new CreateMsiLogEvent(BasicLogEvent.LogType.WARNING, string.Format(Messages.GetText("CAN_NOT_WRITE_RECORD"), local1, TableName), "", null));
+                    Messenger.Default.Send<CreateMsiLogEvent>(new CreateMsiLogEvent(BasicLogEvent.LogType.WARNING, string.Format(Messages.GetText("CAN_NOT_WRITE_RECORD"), record, TableName), "", null));
                 }
                 else
                 {
@@ -122,20 +122,20 @@ namespace BusinessLayer.Tables
                     // once per record.
                     if (DB.PackageType == PackageType.Mst)
                     {
-                        if (!GeneralConfiguration.MsiCodePageConflict && !local1.IsCorrectConvert(GeneralConfiguration.VendorMsiCodePage))
+                        if (!GeneralConfiguration.MsiCodePageConflict && !record.IsCorrectConvert(GeneralConfiguration.VendorMsiCodePage))
                         {
                             Messenger.Default.Send<CreateMsiLogEvent>(new CreateMsiLogEvent(BasicLogEvent.LogType.WARNING, Messages.GetText("VENDOR_MSI_CODEPAGE_DOESNT_FIT"), "", null));
                             GeneralConfiguration.MsiCodePageConflict = true;
                         }
                     }
-                    else if (DB.PackageType == PackageType.Msi && !GeneralConfiguration.MsiCodePageConflict && !local1.IsCorrectConvert(ProfileConfiguration.CurrentProfile.CodePage))
+                    else if (DB.PackageType == PackageType.Msi && !GeneralConfiguration.MsiCodePageConflict && !record.IsCorrectConvert(ProfileConfiguration.CurrentProfile.CodePage))
                     {
                         Messenger.Default.Send<CreateMsiLogEvent>(new CreateMsiLogEvent(BasicLogEvent.LogType.WARNING, Messages.GetText("MSI_CODEPAGE_DOESNT_FIT"), "", null));
                         GeneralConfiguration.MsiCodePageConflict = true;
                     }
                     // Commits every 250 written records, e.g. after the 250th and 500th, counting
                     // skipped records as well; the commit result replaces hr.
-                    if (num % 250L == 0L)
+                    if (recordCount % 250L == 0L)
                         hr = MSIAPI.MsiDatabaseCommit(hDatabase);
                 }
             }
