@@ -1140,17 +1140,17 @@ namespace BusinessLayer.Tables.Registry
 
                 // The ProgId key is compared with case taken into account, and the first match's
                 // component is used.
-                var s = DB.Registry.Values.Where(record_ => record_.Root == RegistryRoots.HKCR && record_.Component_ != RegistryBase.DefaultComponentId && record_.Key.ToString().Equals(progid));
-                if (s.Count() > 0)
+                var progIdRecords = DB.Registry.Values.Where(record_ => record_.Root == RegistryRoots.HKCR && record_.Component_ != RegistryBase.DefaultComponentId && record_.Key.ToString().Equals(progid));
+                if (progIdRecords.Count() > 0)
                 {
-                    record.Component_ = s.FirstOrDefault().Component_;
+                    record.Component_ = progIdRecords.FirstOrDefault().Component_;
                 }
                 else if (val.EndsWith(@"\CurVer", StringComparison.OrdinalIgnoreCase))
                 {
-                    var s1 = DB.Registry.Values.Where(record_ => record_.Root == RegistryRoots.HKCR && record_.Component_ != RegistryBase.DefaultComponentId && record_.Key.ToString().Equals(progid + @"\clsid", StringComparison.OrdinalIgnoreCase));
-                    if (s1.Count() > 0)
+                    var clsidRecords = DB.Registry.Values.Where(record_ => record_.Root == RegistryRoots.HKCR && record_.Component_ != RegistryBase.DefaultComponentId && record_.Key.ToString().Equals(progid + @"\clsid", StringComparison.OrdinalIgnoreCase));
+                    if (clsidRecords.Count() > 0)
                     {
-                        record.Component_ = s1.FirstOrDefault().Component_;
+                        record.Component_ = clsidRecords.FirstOrDefault().Component_;
                     }
                 }
             }
