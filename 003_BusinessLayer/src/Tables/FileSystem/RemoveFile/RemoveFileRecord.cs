@@ -76,7 +76,7 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
         /// <summary>
         /// Shows the key and the component only, which identifies the row without its file name.
         /// </summary>
-        public override string ToString() => string.Format("{0}, {1}", (object)FileKey, (object)Component);
+        public override string ToString() => string.Format("{0}, {1}", FileKey, Component);
 
         /// <summary>
         /// Returns the file name, or an empty string when none is set. Directory-removal rows use
