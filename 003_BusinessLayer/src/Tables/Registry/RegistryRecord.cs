@@ -130,8 +130,7 @@ namespace BusinessLayer.Tables.Registry
             // Hashes the root, the upper-cased key and the upper-cased RealName, so rows differing
             // only in letter case get the same hash. Value and the Registry identifier play no
             // part.
-            var hashcode = (Root.GetHashCode()*397 ^ (Key != null ? Key.ToString().ToUpper().GetHashCode() : 0))*397 ^ (RealName != null ? RealName.ToUpper().GetHashCode() : 0);
-            return hashcode;
+            return (Root.GetHashCode()*397 ^ (Key != null ? Key.ToString().ToUpper().GetHashCode() : 0))*397 ^ (RealName != null ? RealName.ToUpper().GetHashCode() : 0);
         }
 
         /// <summary>
