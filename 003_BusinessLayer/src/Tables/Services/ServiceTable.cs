@@ -169,8 +169,7 @@ namespace BusinessLayer.Tables.Services
         /// <param name="field">field index to read</param>
         private int GetIntValue(IntPtr hRecord, uint field)
         {
-            int value = MSIAPI.MsiRecordGetInteger(hRecord, field);
-            return value;
+            return MSIAPI.MsiRecordGetInteger(hRecord, field);
         }
     }
 
