@@ -468,9 +468,9 @@ namespace BusinessLayer.Tables
                     if (DB.SummaryInfo == null)
                     {
                         si.Title = "Installation Database";
-                        si.Author = DB.Property[(Identifier)"Manufacturer"].Value;
-                        si.Subject = DB.Property[(Identifier)"ProductName"].Value;
-                        si.Comments = $"installer; {DB.Property[(Identifier)"ProductName"].Value}";
+                        si.Author = DB.Property["Manufacturer"].Value;
+                        si.Subject = DB.Property["ProductName"].Value;
+                        si.Comments = $"installer; {DB.Property["ProductName"].Value}";
                         si.Platform = is64Process ? "x64" : "Intel";
                         ProfileConfiguration.CurrentProfile.AddPredefinedSummaryInfoPropertiesFromProfile(si);
                     }
