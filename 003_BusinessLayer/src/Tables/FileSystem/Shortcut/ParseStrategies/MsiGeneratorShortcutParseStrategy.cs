@@ -316,9 +316,9 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
             // extended with INSTALLDIR. Records in Update state do not count.
             if (DB.Directory.Values.Any(record => record.PersistAction != RecordAction.Update && record.DirectoryId == Identifier.INSTALLDIR))
             {
-                if (!DB.Property.ContainsKey((Identifier)"SecureCustomProperties"))
+                if (!DB.Property.ContainsKey("SecureCustomProperties"))
                 {
-                    DB.Property.AddRecord((Identifier)"SecureCustomProperties", (string)Identifier.INSTALLDIR);
+                    DB.Property.AddRecord("SecureCustomProperties", (string)Identifier.INSTALLDIR);
                 }
             }
         }
