@@ -112,14 +112,14 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
                              }),
                              IsNeededForMST = (!DB.IsOptionApplied(TransformUpdate.AddFiles) || (a.state == null || a.state.Value == "3") && !a.dir.Elements("file").Any(el =>
                              {
-                                 var attribute = el.Attribute("incl");
-                                 return attribute != null && attribute.Value == "1";
+                                 var incl = el.Attribute("incl");
+                                 return incl != null && incl.Value == "1";
                              })) ? a.dir.Elements("dir").Any(el =>
                              {
-                                 var attribute1 = el.Attribute("incl");
-                                 var attribute2 = el.Attribute("si");
-                                 return attribute1 != null && attribute2 != null && attribute1.Value == "1" &&
-                                        (attribute2.Value == "1" || attribute2.Value == "2");
+                                 var incl = el.Attribute("incl");
+                                 var si = el.Attribute("si");
+                                 return incl != null && si != null && incl.Value == "1" &&
+                                        (si.Value == "1" || si.Value == "2");
                              }) : true,
                              Files = from file in a.dir.Elements("file")
                                      let attr = file.Attribute("incl")
