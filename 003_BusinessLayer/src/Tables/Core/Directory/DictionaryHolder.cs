@@ -70,8 +70,8 @@ namespace BusinessLayer.Tables.Core.Directory
         {
             // The table file is optional. When Filters\PreDefDirs.xml is absent next to the
             // application, Predefinded stays empty and no error is raised.
-            string path1 = ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, "Filters");
-            string filePath = ZlpPathHelper.Combine(path1, "PreDefDirs.xml");
+            string filtersDir = ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, "Filters");
+            string filePath = ZlpPathHelper.Combine(filtersDir, "PreDefDirs.xml");
             if (ZlpIOHelper.FileExists(filePath))
             {
                 XDocument preDefDoc = XDocument.Load(filePath);
