@@ -727,17 +727,17 @@ namespace BusinessLayer.Tables.Core.Directory
             var result = varRegex.Match(path);
             if (result.Success && result.Value != null)
             {
-                string result2 = Environment.GetEnvironmentVariable(result.Groups[1].Value);
-                if (!string.IsNullOrEmpty(result2))
+                string variableValue = Environment.GetEnvironmentVariable(result.Groups[1].Value);
+                if (!string.IsNullOrEmpty(variableValue))
                 {
                     // A bare drive such as "C:" becomes "C:\" before GetFullPath, so it resolves
                     // to the drive root. The trailing backslash is then trimmed, so
                     // "%SystemDrive%\Program Files" becomes "C:\Program Files".
-                    if (result2.EndsWith(":"))
+                    if (variableValue.EndsWith(":"))
                     {
-                        result2 += "\\";
+                        variableValue += "\\";
                     }
-                    dirPath = path.Replace(result.Value, ZlpPathHelper.GetFullPath(result2).TrimEnd('\\'));
+                    dirPath = path.Replace(result.Value, ZlpPathHelper.GetFullPath(variableValue).TrimEnd('\\'));
                 }
                 else
                 {
