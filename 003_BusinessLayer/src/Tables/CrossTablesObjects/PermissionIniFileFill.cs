@@ -184,8 +184,8 @@ namespace BusinessLayer.Tables.CrossTablesObjects
             }
             // TEMPLATES folder
             string templatesDirectoryPath = DB.Directory[securityFolderId].Path + "\\templates";
-            DirectoryRecord record1 = DB.Directory.Values.FirstOrDefault(record => record.Path.Equals(templatesDirectoryPath, StringComparison.InvariantCultureIgnoreCase));
-            templatesDirectoryId = record1?.DirectoryId;
+            DirectoryRecord templatesDirectory = DB.Directory.Values.FirstOrDefault(record => record.Path.Equals(templatesDirectoryPath, StringComparison.InvariantCultureIgnoreCase));
+            templatesDirectoryId = templatesDirectory?.DirectoryId;
             if (templatesDirectoryId == null)
             {
                 templatesDirectoryId = DB.Directory.NewUniqueKey("templates");
@@ -195,8 +195,8 @@ namespace BusinessLayer.Tables.CrossTablesObjects
             }
             // DATABASE folder
             string databaseDirectoryPath = DB.Directory[securityFolderId].Path + "\\database";
-            DirectoryRecord record2 = DB.Directory.Values.FirstOrDefault(record => record.Path.Equals(databaseDirectoryPath, StringComparison.InvariantCultureIgnoreCase));
-            databaseDirectoryId = record2?.DirectoryId;
+            DirectoryRecord databaseDirectory = DB.Directory.Values.FirstOrDefault(record => record.Path.Equals(databaseDirectoryPath, StringComparison.InvariantCultureIgnoreCase));
+            databaseDirectoryId = databaseDirectory?.DirectoryId;
             if (databaseDirectoryId == null)
             {
                 databaseDirectoryId = DB.Directory.NewUniqueKey("database_0");
