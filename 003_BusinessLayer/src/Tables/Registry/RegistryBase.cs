@@ -505,19 +505,19 @@ namespace BusinessLayer.Tables.Registry
             // one entry.
             if (DB.Component.ContainsKey(activeSetupComponent)) return;
             
-            var sStr = DB.Component.AddRecord(activeSetupComponentName, new Identifier("TARGETDIR"), new Identifier("registry_ActiveSetup1"));
+            var componentId = DB.Component.AddRecord(activeSetupComponentName, new Identifier("TARGETDIR"), new Identifier("registry_ActiveSetup1"));
             // /fups repairs user registry data, per-user files and the registry again; /qb! shows
             // a basic UI with no cancel button.
-            var val2 = AddRecord(RegistryRoots.HKEY_LOCAL_MACHINE, "registry_ActiveSetup1", @"SOFTWARE\Microsoft\Active Setup\Installed Components\[PackageCode]", "StubPath", "msiexec /fups [ProductCode] /qb!", sStr);
-            DB.Component[sStr].Attributes = ComponentAttributes.RegistryKeyPath;
+            var stubPathId = AddRecord(RegistryRoots.HKEY_LOCAL_MACHINE, "registry_ActiveSetup1", @"SOFTWARE\Microsoft\Active Setup\Installed Components\[PackageCode]", "StubPath", "msiexec /fups [ProductCode] /qb!", componentId);
+            DB.Component[componentId].Attributes = ComponentAttributes.RegistryKeyPath;
 
             // The identifier may come back with a suffix when "registry_ActiveSetup1" is already
             // taken, so the component's key path is pointed at whatever was actually created.
-            if (new Identifier("registry_ActiveSetup1") != val2)
+            if (new Identifier("registry_ActiveSetup1") != stubPathId)
             {
-                DB.Component[sStr].KeyPath = val2;
+                DB.Component[componentId].KeyPath = stubPathId;
             }
-            var val1 = AddRecord(RegistryRoots.HKEY_LOCAL_MACHINE, "registry_ActiveSetup0", @"SOFTWARE\Microsoft\Active Setup\Installed Components\[PackageCode]", string.Empty, "[ProductName]", sStr);
+            var displayNameId = AddRecord(RegistryRoots.HKEY_LOCAL_MACHINE, "registry_ActiveSetup0", @"SOFTWARE\Microsoft\Active Setup\Installed Components\[PackageCode]", string.Empty, "[ProductName]", componentId);
            
             // Prefers a feature named UserPart. Otherwise it scans the features and picks the one
             // whose name, with "Complete" and braces removed, is the largest short number. Names
@@ -565,7 +565,7 @@ namespace BusinessLayer.Tables.Registry
             }
             // Only the StubPath component is tied to the feature; registry_ActiveSetup0 shares the
             // same component.
-            DB.FeatureComponent.AddRecord(featureId, sStr);
+            DB.FeatureComponent.AddRecord(featureId, componentId);
         }
 
         /// <summary>
