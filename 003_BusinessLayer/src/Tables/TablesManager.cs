@@ -631,14 +631,14 @@ namespace BusinessLayer.Tables
                 var pronterPathSystem = @"SYSTEM\CurrentControlSet\Control\Print\Printers\" + printer.Name;
                 // Matching is a case-insensitive test on the key that requires the printer's key
                 // path to end the key or be followed by a subkey separator.
-                var reg1 = DB.Registry.Values.Where(item => KeyMatchesPath(item.Key.ToString(), printerPath)).ToList();
-                reg1.AddRange(DB.Registry.Values.Where(item => KeyMatchesPath(item.Key.ToString(), printerPathWow)).ToList());
-                reg1.AddRange(DB.Registry.Values.Where(item => KeyMatchesPath(item.Key.ToString(), pronterPathSystem)).ToList());
-                // reg2 is the same list as reg1, not a copy.
-                var reg2 = reg1;
-                var diffDriverName = GetValueFromReg(reg2, "Printer Driver");
-                var diffPortName = GetValueFromReg(reg2, "Port");
-                var diffPrintProcessor = GetValueFromReg(reg2, "Print Processor");
+                var printerRecords = DB.Registry.Values.Where(item => KeyMatchesPath(item.Key.ToString(), printerPath)).ToList();
+                printerRecords.AddRange(DB.Registry.Values.Where(item => KeyMatchesPath(item.Key.ToString(), printerPathWow)).ToList());
+                printerRecords.AddRange(DB.Registry.Values.Where(item => KeyMatchesPath(item.Key.ToString(), pronterPathSystem)).ToList());
+                // printerValues is the same list as printerRecords, not a copy.
+                var printerValues = printerRecords;
+                var diffDriverName = GetValueFromReg(printerValues, "Printer Driver");
+                var diffPortName = GetValueFromReg(printerValues, "Port");
+                var diffPrintProcessor = GetValueFromReg(printerValues, "Print Processor");
 
 
                 // Standard TCP/IP port keys are only looked up when a recorded port value exists.
@@ -656,7 +656,7 @@ namespace BusinessLayer.Tables
 
                 if (isDriverDifferent)
                 {
-                    foreach (var item in reg2.Where(item => item.Name.ToString() == "Printer Driver" || item.Name.ToString() == "driverName"))
+                    foreach (var item in printerValues.Where(item => item.Name.ToString() == "Printer Driver" || item.Name.ToString() == "driverName"))
                     {
                         item.UpdatePartOfValue(diffDriverName, printer.DriverName);
                     }
@@ -664,7 +664,7 @@ namespace BusinessLayer.Tables
 
                 if (isPortDifferent)
                 {
-                    foreach (var item in reg2.Where(item => item.Name.ToString() == "Port" || item.Name.ToString() == "portName"))
+                    foreach (var item in printerValues.Where(item => item.Name.ToString() == "Port" || item.Name.ToString() == "portName"))
                     {
                         item.UpdatePartOfValue(diffPortName, printer.PortName);
                     }
@@ -685,7 +685,7 @@ namespace BusinessLayer.Tables
 
                 if (isPrintProcessorDifferent)
                 {
-                    foreach (var item in reg2.Where(item => item.Name.ToString() == "Print Processor"))
+                    foreach (var item in printerValues.Where(item => item.Name.ToString() == "Print Processor"))
                     {
                         item.UpdatePartOfValue(diffPrintProcessor, printer.PrintProcessor);
                     }
