@@ -41,7 +41,7 @@ namespace BusinessLayer.Tables.FileSystem
 		/// and XOR-ed out for 32-bit binaries. In Parse, the same bit sets the componentInGAC flag
 		/// on file records.
 		/// </summary>
-		private const VALVINEX.Common.MsiDllWrapper.ComponentAttributes SixtyFourBitAttribute = (VALVINEX.Common.MsiDllWrapper.ComponentAttributes)256;
+		private const VALVINEX.Common.MsiDllWrapper.ComponentAttributes SixtyFourBitAttribute = VALVINEX.Common.MsiDllWrapper.ComponentAttributes.SixtyFourBit;
 
 		private object lockObj = new object();
 
