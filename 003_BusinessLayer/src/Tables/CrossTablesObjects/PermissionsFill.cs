@@ -178,7 +178,7 @@ namespace BusinessLayer.Tables.CrossTablesObjects
             {
                 // 4096 is added for 64-bit sources, so the 64-bit flag is set on top of the base
                 // options.
-                permissionOptions = permissionOptions + 4096;
+                permissionOptions = permissionOptions + (int)CustomActionType.msidbCustomActionType64BitScript;
             }
 
             // The action runs secedit from the system folder, using a database named after
