@@ -98,7 +98,7 @@ namespace BusinessLayer.Tables.Registry
             catch (Exception ex)
             {
                 // The driver name goes into the log so a failure can be traced to its source key.
-                Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.ERROR, $"{ex.Message}\n{driverName}\n{ex.StackTrace}\n", "", (Exception)null));
+                Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.ERROR, $"{ex.Message}\n{driverName}\n{ex.StackTrace}\n", "", null));
             }
         }
 
