@@ -94,7 +94,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                                     && record.Name.ToString().Equals("RemoveRegistry", StringComparison.InvariantCultureIgnoreCase)))
                                 {
                                     registryComponent_ = DB.Registry.AddRecord(
-                                                        RegistryRoots.HKLM, // EH #12327: use HKLM as DB.Registry.DefaultRoot,
+                                                        RegistryRoots.HKLM, // use HKLM as DB.Registry.DefaultRoot,
                                                         @"Software\[Manufacturer]\[ProductName]\RemoveRegistry",
                                                         "RemoveRegistry",
                                                         "1",
@@ -206,7 +206,7 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
 
                                             {
                                                 registryComponent_ = DB.Registry.AddRecord(
-                                                                    RegistryRoots.HKLM, // EH #12327: use HKLM as DB.Registry.DefaultRoot,
+                                                                    RegistryRoots.HKLM, // use HKLM as DB.Registry.DefaultRoot,
                                                                     @"Software\[Manufacturer]\[ProductName]\RemoveRegistry",
                                                                     "RemoveRegistry",
                                                                     "1",
