@@ -75,9 +75,9 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
             // The new key is reserved before the existing-record check, but if a match is found
             // the reserved key is thrown away.
             Identifier uniqueKey = this.NewUniqueKey(fromName);
-            IEnumerable<RemoveFileRecord> source = this.Values.Where<RemoveFileRecord>(d => d.DirProperty == directoryId && string.IsNullOrEmpty(d.FileName.ToString()));
-            if (source.Any<RemoveFileRecord>())
-                uniqueKey = source.FirstOrDefault<RemoveFileRecord>().FileKey;
+            IEnumerable<RemoveFileRecord> existingRecords = this.Values.Where<RemoveFileRecord>(d => d.DirProperty == directoryId && string.IsNullOrEmpty(d.FileName.ToString()));
+            if (existingRecords.Any<RemoveFileRecord>())
+                uniqueKey = existingRecords.FirstOrDefault<RemoveFileRecord>().FileKey;
             else
                 this[uniqueKey] = new RemoveFileRecord(uniqueKey, componentId ?? this.removeFileComponent, new Filename(string.Empty, false), directoryId, RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
             return uniqueKey;
@@ -129,7 +129,7 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
         /// </summary>
         protected void AddPersedDirs(IEnumerable<DirInfo> dirs)
         {
-            Filename emptyString = new Filename(string.Empty, false);
+            Filename emptyFileName = new Filename(string.Empty, false);
             foreach (DirInfo dir in dirs)
             {
                 string dirId = dir.DirectoryId;
@@ -150,7 +150,7 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
                         this.SetOneComponentForAllRemoveFilesRecords();
                     // A null directory id selects file-only removal. In every other case the whole
                     // directory is removed on uninstall.
-                    RemoveFileRecord removeFileRecord = new RemoveFileRecord(this.NewUniqueKey(keyName), this.removeFileComponent, emptyString, directoryId, dirId == null ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
+                    RemoveFileRecord removeFileRecord = new RemoveFileRecord(this.NewUniqueKey(keyName), this.removeFileComponent, emptyFileName, directoryId, dirId == null ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
                     this[removeFileRecord.FileKey] = removeFileRecord;
                 }
             }
@@ -197,7 +197,7 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
         /// </summary>
         protected void AddEmptyDir(XElement dir)
         {
-            Filename emptyString = new Filename(string.Empty, false);
+            Filename emptyFileName = new Filename(string.Empty, false);
             int perUser = dir.Attribute("PerUser") == null ? 0 : (dir.Attribute("PerUser").Value != "0" ? 1 : 0);
             Identifier directoryId = new Identifier(dir.Attribute("Directory_id").Value, false);
             // This return comes before the Directory row is created, so an excluded folder leaves
@@ -225,7 +225,7 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
             Identifier uniqueKey = this.NewUniqueKey(keyName);
             if (!this.isOneComponentForAllRemoveFilesRecords)
                 this.SetOneComponentForAllRemoveFilesRecords();
-            this[uniqueKey] = new RemoveFileRecord(uniqueKey, this.removeFileComponent, emptyString, directoryId, perUserDirectoryId == null ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
+            this[uniqueKey] = new RemoveFileRecord(uniqueKey, this.removeFileComponent, emptyFileName, directoryId, perUserDirectoryId == null ? RemoveFileInstallMode.PRF_RMV_FILE_UNINSTALL : RemoveFileInstallMode.PRF_RMV_DIRECTORY_UNINSTALL);
         }
 
         /// <summary>
@@ -238,11 +238,11 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
             // The default name is replaced by a unique key so it cannot clash with an existing
             // component.
             this.removeFileComponent = this.NewUniqueKey((string)this.removeFileComponent);
-            Identifier id = DB.Registry.AddRecord(RegistryRoots.msidbRegistryRootLocalMachine, "Software\\[Manufacturer]\\[ProductName]\\RemoveFile", (string)Identifier.TARGETDIR, "1", destinationName);
-            Identifier identifier = DB.Component.AddRecord((string)this.removeFileComponent, Identifier.TARGETDIR, id, ComponentAttributes.msidbComponentAttributesRegistryKeyPath, true);
+            Identifier registryId = DB.Registry.AddRecord(RegistryRoots.msidbRegistryRootLocalMachine, "Software\\[Manufacturer]\\[ProductName]\\RemoveFile", (string)Identifier.TARGETDIR, "1", destinationName);
+            Identifier componentId = DB.Component.AddRecord((string)this.removeFileComponent, Identifier.TARGETDIR, registryId, ComponentAttributes.msidbComponentAttributesRegistryKeyPath, true);
             // The registry row is created before the component exists, so its owning component is
             // filled in afterwards.
-            DB.Registry[id].Component_ = identifier;
+            DB.Registry[registryId].Component_ = componentId;
             // Set last, so that callers see the flag only after the component and the registry row
             // both exist.
             this.isOneComponentForAllRemoveFilesRecords = true;
