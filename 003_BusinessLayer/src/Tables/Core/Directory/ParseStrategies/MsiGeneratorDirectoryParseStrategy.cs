@@ -135,9 +135,9 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
                                      }
                          });
 
-            var enumerable = xDirs as DirInfo[] ?? xDirs.ToArray();
+            var dirArray = xDirs as DirInfo[] ?? xDirs.ToArray();
 
-            var dirList = xDirs as DirInfo[] ?? enumerable.ToArray();
+            var dirList = xDirs as DirInfo[] ?? dirArray.ToArray();
 
             foreach (var dir in dirList)
             {
