@@ -382,8 +382,8 @@ namespace BusinessLayer.Tables.Registry
 
         private void UpdateTypeLibs()
         {
-            var list = DB.Registry.Values.Where(record => record.PersistAction == RecordAction.Add && record.Root == RegistryRoots.MsidbRegistryRootClassesRoot && record.Key.ToString().ToLower().StartsWith(@"typelib\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace(@"typelib\", string.Empty)).Success);
-            foreach (var registryRecord in list)
+            var typeLibRecords = DB.Registry.Values.Where(record => record.PersistAction == RecordAction.Add && record.Root == RegistryRoots.MsidbRegistryRootClassesRoot && record.Key.ToString().ToLower().StartsWith(@"typelib\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace(@"typelib\", string.Empty)).Success);
+            foreach (var registryRecord in typeLibRecords)
             {
                 // Characters 8 to 45 are the 38-character braced GUID after "typelib\"; a length
                 // of 46 means the key ends at the GUID and holds no version.
