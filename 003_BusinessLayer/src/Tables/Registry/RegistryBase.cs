@@ -338,7 +338,7 @@ namespace BusinessLayer.Tables.Registry
             try
             {
                 Identifier ret = null;
-                bool nf = false;
+                bool found = false;
                 // Prefix match, so a request for "Comp" can also return "Comp2"; the first match
                 // in dictionary order wins.
                 foreach (var cmp in DB.Component.Values.Where(
@@ -348,13 +348,13 @@ namespace BusinessLayer.Tables.Registry
                         (!isHklm && record.KeyPath.ToString().StartsWith(DefaultRegistry))))))
                     {
                         ret = cmp.Component;
-                        nf = true;
+                        found = true;
                         break;
                     }
 
                 // For HKLM with no match the result is null, and callers must handle that. Errors
                 // are logged as warnings and also return null.
-                if (!nf && !isHklm)
+                if (!found && !isHklm)
                 {
                     ret = DB.Component.AddRecord(component.ToString(), new Identifier("TARGETDIR"), registry, compAttr);
                 }
