@@ -232,7 +232,6 @@ namespace BusinessLayer.Tables.CrossTablesObjects
         /// security template: [Unicode] Unicode=yes, and [Version] signature plus Revision=1.
         /// </summary>
         private Filename CreateIniFileRecord(Identifier templatesDirectoryId, Identifier componentId, 
-            // defect 16519
             bool useIniFileGeneration, string infFileNameFromSettings)
         {
             // ---- create inf_file records -----
