@@ -240,13 +240,13 @@ namespace BusinessLayer.Tables.CrossTablesObjects
             Identifier iniFileId = DB.IniFile.NewUniqueKey(IniFileIdentifierBase);
             DB.IniFile.Add(iniFileId, new IniFileRecord(iniFileId, fileName, templatesDirectoryId, new Formatted(SectionUnicode), new Formatted(KeyUnicode), new Formatted(YesValue), IniFileActions.AddLine, componentId));
             // ---- keyId - signature ------
-            Identifier key2Id = DB.IniFile.NewUniqueKey(IniFileIdentifierBase);
+            Identifier signatureId = DB.IniFile.NewUniqueKey(IniFileIdentifierBase);
             // The signature value is written with its surrounding quotes, as secedit expects it in
             // the [Version] section.
-            DB.IniFile.Add(key2Id, new IniFileRecord(key2Id, fileName, templatesDirectoryId, new Formatted(SectionVersion), new Formatted(KeySignature), new Formatted("\"$CHICAGO$\""), IniFileActions.AddLine, componentId));
+            DB.IniFile.Add(signatureId, new IniFileRecord(signatureId, fileName, templatesDirectoryId, new Formatted(SectionVersion), new Formatted(KeySignature), new Formatted("\"$CHICAGO$\""), IniFileActions.AddLine, componentId));
             // ---- keyId - Revision ----
-            Identifier key3Id = DB.IniFile.NewUniqueKey(IniFileIdentifierBase);
-            DB.IniFile.Add(key3Id, new IniFileRecord(key3Id, fileName, templatesDirectoryId, new Formatted(SectionVersion), new Formatted(KeyRevision), new Formatted("1"), IniFileActions.AddLine, componentId));
+            Identifier revisionId = DB.IniFile.NewUniqueKey(IniFileIdentifierBase);
+            DB.IniFile.Add(revisionId, new IniFileRecord(revisionId, fileName, templatesDirectoryId, new Formatted(SectionVersion), new Formatted(KeyRevision), new Formatted("1"), IniFileActions.AddLine, componentId));
             return fileName;
         }
 	    /// <summary>
