@@ -433,10 +433,10 @@ namespace BusinessLayer.Tables.CrossTablesObjects
                         // line is written for that path.
                         if (infFileString != null)
                         {
-                            Identifier fileProperty2Id = DB.IniFile.NewUniqueKey(IniFileIdentifierBase);
+                            Identifier fileSecurityId = DB.IniFile.NewUniqueKey(IniFileIdentifierBase);
                             // The line itself is the key, with "0" as the value, so each rule is
                             // stored under [File Security] as a key=value pair.
-                            DB.IniFile.Add(fileProperty2Id, new IniFileRecord(fileProperty2Id, fileName, templatesDirectoryId, new Formatted(SectionFileSecurity), new Formatted(infFileString), new Formatted("0"), IniFileActions.AddLine, componentId));
+                            DB.IniFile.Add(fileSecurityId, new IniFileRecord(fileSecurityId, fileName, templatesDirectoryId, new Formatted(SectionFileSecurity), new Formatted(infFileString), new Formatted("0"), IniFileActions.AddLine, componentId));
                         }
                     }
                 }
