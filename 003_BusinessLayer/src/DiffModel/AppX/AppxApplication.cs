@@ -39,10 +39,10 @@ namespace BusinessLayer.DiffModel.AppX
 
     public bool SaveApplicationLogos()
     {
-      bool flag = true;
+      bool allSaved = true;
       foreach (AppxApplicationLogoSettings applicationLogoSettings in this.Logos)
-        flag &= applicationLogoSettings.SaveApplicationLogos();
-      return flag;
+        allSaved &= applicationLogoSettings.SaveApplicationLogos();
+      return allSaved;
     }
 
     [XmlArray("Logos")]
