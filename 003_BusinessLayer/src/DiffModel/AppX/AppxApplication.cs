@@ -143,7 +143,7 @@ namespace BusinessLayer.DiffModel.AppX
       {
         // Reading a flag has a side effect: it creates an empty DefaultTile when none exists.
         this.InitialiseTiles();
-        return this.VisualElements.DefaultTile.ShowNameOnTiles.FirstOrDefault<DefaultTileShowOn>((Func<DefaultTileShowOn, bool>) (tileToCheck => tileToCheck.Tile == ShowNameSize.Small)) != null;
+        return this.VisualElements.DefaultTile.ShowNameOnTiles.FirstOrDefault<DefaultTileShowOn>(tileToCheck => tileToCheck.Tile == ShowNameSize.Small) != null;
       }
       set
       {
@@ -157,7 +157,7 @@ namespace BusinessLayer.DiffModel.AppX
       get
       {
         this.InitialiseTiles();
-        return this.VisualElements.DefaultTile.ShowNameOnTiles.FirstOrDefault<DefaultTileShowOn>((Func<DefaultTileShowOn, bool>) (tileToCheck => tileToCheck.Tile == ShowNameSize.Medium)) != null;
+        return this.VisualElements.DefaultTile.ShowNameOnTiles.FirstOrDefault<DefaultTileShowOn>(tileToCheck => tileToCheck.Tile == ShowNameSize.Medium) != null;
       }
       set
       {
@@ -171,7 +171,7 @@ namespace BusinessLayer.DiffModel.AppX
       get
       {
         this.InitialiseTiles();
-        return this.VisualElements.DefaultTile.ShowNameOnTiles.FirstOrDefault<DefaultTileShowOn>((Func<DefaultTileShowOn, bool>) (tileToCheck => tileToCheck.Tile == ShowNameSize.Large)) != null;
+        return this.VisualElements.DefaultTile.ShowNameOnTiles.FirstOrDefault<DefaultTileShowOn>(tileToCheck => tileToCheck.Tile == ShowNameSize.Large) != null;
       }
       set
       {
@@ -186,12 +186,12 @@ namespace BusinessLayer.DiffModel.AppX
     private void SetTitle(ShowNameSize size, bool targetValue)
     {
       this.InitialiseTiles();
-      DefaultTileShowOn defaultTileShowOn = this.VisualElements.DefaultTile.ShowNameOnTiles.FirstOrDefault<DefaultTileShowOn>((Func<DefaultTileShowOn, bool>) (tileToCheck => tileToCheck.Tile == size));
+      DefaultTileShowOn defaultTileShowOn = this.VisualElements.DefaultTile.ShowNameOnTiles.FirstOrDefault<DefaultTileShowOn>(tileToCheck => tileToCheck.Tile == size);
       if (targetValue)
       {
         if (defaultTileShowOn != null)
           return;
-        List<DefaultTileShowOn> list = ((IEnumerable<DefaultTileShowOn>) this.VisualElements.DefaultTile.ShowNameOnTiles).ToList<DefaultTileShowOn>();
+        List<DefaultTileShowOn> list = this.VisualElements.DefaultTile.ShowNameOnTiles.ToList<DefaultTileShowOn>();
         list.Add(new DefaultTileShowOn()
         {
           Tile = size
@@ -202,12 +202,12 @@ namespace BusinessLayer.DiffModel.AppX
       {
         if (defaultTileShowOn == null)
           return;
-        List<DefaultTileShowOn> list = ((IEnumerable<DefaultTileShowOn>) this.VisualElements.DefaultTile.ShowNameOnTiles).ToList<DefaultTileShowOn>();
+        List<DefaultTileShowOn> list = this.VisualElements.DefaultTile.ShowNameOnTiles.ToList<DefaultTileShowOn>();
         list.Remove(defaultTileShowOn);
-        if (((IEnumerable<DefaultTileShowOn>) list).Any<DefaultTileShowOn>())
+        if (list.Any<DefaultTileShowOn>())
           this.VisualElements.DefaultTile.ShowNameOnTiles = list.ToArray();
         else
-          this.VisualElements.DefaultTile = (DefaultTile) null;
+          this.VisualElements.DefaultTile = null;
       }
     }
 
@@ -235,7 +235,7 @@ namespace BusinessLayer.DiffModel.AppX
         // created on first access, so this getter always returns a non-null value.
         if (this.Logos == null)
           this.Logos = new List<AppxApplicationLogoSettings>();
-        AppxApplicationLogoSettings applicationLogoSettings = this.Logos.FirstOrDefault<AppxApplicationLogoSettings>((Func<AppxApplicationLogoSettings, bool>) (setting => setting.ScaleType == LogoScale.LogoScaleType.Scale100));
+        AppxApplicationLogoSettings applicationLogoSettings = this.Logos.FirstOrDefault<AppxApplicationLogoSettings>(setting => setting.ScaleType == LogoScale.LogoScaleType.Scale100);
         if (applicationLogoSettings == null)
         {
           applicationLogoSettings = new AppxApplicationLogoSettings(LogoScale.LogoScaleType.Scale100, this.Id);
