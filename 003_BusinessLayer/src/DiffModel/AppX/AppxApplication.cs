@@ -250,27 +250,27 @@ namespace BusinessLayer.DiffModel.AppX
       string executablePath,
       string assetsFolder)
     {
-      ZlpDirectoryInfo zlpDirectoryInfo = ZlpPathHelper.CombineDirectory(assetsFolder, this.Id);
-      zlpDirectoryInfo.Create();
+      ZlpDirectoryInfo appLogoFolder = ZlpPathHelper.CombineDirectory(assetsFolder, this.Id);
+      appLogoFolder.Create();
       string templatesPath = GeneralConfiguration.TemplatesPath;
       // Each logo path is registered first and then used as the copy target. Copies overwrite
       // existing files.
-      this.Scale100LogoSettings.SetAppListLogo44x44(Path.Combine(zlpDirectoryInfo.OriginalPath, TilesGenerator.AllApps44x44));
+      this.Scale100LogoSettings.SetAppListLogo44x44(Path.Combine(appLogoFolder.OriginalPath, TilesGenerator.AllApps44x44));
       new ZlpFileInfo(Path.Combine(templatesPath, TilesGenerator.AllApps44x44)).CopyTo(this.Scale100LogoSettings.AppListLogo44x44, true);
       // This 50x50 copy is never registered in the logo settings. CleanupLogo deletes it later
       // from the same folder.
-      string destFileName = Path.Combine(zlpDirectoryInfo.OriginalPath, TilesGenerator.PackageLogo50x50);
+      string destFileName = Path.Combine(appLogoFolder.OriginalPath, TilesGenerator.PackageLogo50x50);
       new ZlpFileInfo(Path.Combine(templatesPath, TilesGenerator.PackageLogo50x50)).CopyTo(destFileName, true);
-      this.Scale100LogoSettings.SetMediumLogo150x150(Path.Combine(zlpDirectoryInfo.OriginalPath, TilesGenerator.StartScreenMedium150x150));
+      this.Scale100LogoSettings.SetMediumLogo150x150(Path.Combine(appLogoFolder.OriginalPath, TilesGenerator.StartScreenMedium150x150));
       new ZlpFileInfo(Path.Combine(templatesPath, TilesGenerator.StartScreenMedium150x150)).CopyTo(this.Scale100LogoSettings.MediumLogo150x150, true);
       string path = "";
       // An executable missing on disk is resolved through the captured drives. When neither path
       // exists, icon generation is skipped and the templates stay.
       path = new ZlpFileInfo(executablePath).Exists ? executablePath : diffFile.LocalDrives.FindFileByPath(executablePath)?.SourcePathExpanded;
       if (path != null && !string.IsNullOrWhiteSpace(path) && new ZlpFileInfo(path).Exists)
-        TilesGenerator.GenerateImageFromIcon(path, 0, zlpDirectoryInfo.OriginalPath);
+        TilesGenerator.GenerateImageFromIcon(path, 0, appLogoFolder.OriginalPath);
       this.Scale100LogoSettings.CopyMandatoryLogos();
-      return zlpDirectoryInfo.OriginalPath;
+      return appLogoFolder.OriginalPath;
     }
 
     public string FullPath { get; set; }
