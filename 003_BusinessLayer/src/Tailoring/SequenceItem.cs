@@ -14,7 +14,7 @@ namespace BusinessLayer.Tailoring
 
     public override string ToString()
     {
-      return string.Format("Action:'{0}' Condition:'{1}' Sequence:'{2}'", (object) this.Action, (object) this.Condition, (object) this.Sequence);
+      return string.Format("Action:'{0}' Condition:'{1}' Sequence:'{2}'", this.Action, this.Condition, this.Sequence);
     }
   }
 }
