@@ -99,9 +99,9 @@ namespace BusinessLayer.Utils
             if (!msi.EndsWith("}"))
                 msi = msi.Substring(0, msi.IndexOf("}") + 1);
 
-            List<MsiShortcut> table2 = new List<MsiShortcut>(){};
-            List<MsiComponent> table3 = new List<MsiComponent>(){};
-            List<MsiDirectory> table5 = new List<MsiDirectory>(){};
+            List<MsiShortcut> shortcuts = new List<MsiShortcut>(){};
+            List<MsiComponent> components = new List<MsiComponent>(){};
+            List<MsiDirectory> directories = new List<MsiDirectory>(){};
 
             string msiPath = "";
             #region GetShortcut
@@ -113,9 +113,9 @@ namespace BusinessLayer.Utils
                     var oldOnes = OldMsi.Where(old => old.Path.ToLower().CompareTo(msiPath.ToLower()) == 0);
                     if (oldOnes.Count() > 0)
                     {
-                        table2 = oldOnes.FirstOrDefault().Shortcut;
-                        table3 = oldOnes.FirstOrDefault().Components;
-                        table5 = oldOnes.FirstOrDefault().Directories;
+                        shortcuts = oldOnes.FirstOrDefault().Shortcut;
+                        components = oldOnes.FirstOrDefault().Components;
+                        directories = oldOnes.FirstOrDefault().Directories;
                     }
                     else
                     {
@@ -137,15 +137,15 @@ namespace BusinessLayer.Utils
 
                             string query =
                                 "SELECT `Shortcut`.`Shortcut`, `Shortcut`.`Directory_`, `Shortcut`.`Name`, `Shortcut`.`Component_`, `Shortcut`.`Arguments`, `Shortcut`.`Description`, `Shortcut`.`ShowCmd`, `Shortcut`.`WkDir`, `Component`.`ComponentId` FROM `Shortcut`, `Component` WHERE `Shortcut`.`Component_` = `Component`.`Component`";
-                            if (GetMsiShortcutData(facadeMsi.Handle, query, 9, ref table2, msi))
+                            if (GetMsiShortcutData(facadeMsi.Handle, query, 9, ref shortcuts, msi))
                             {
                                 query =
                                     "SELECT DISTINCT `Component`.`Component`, `Component`.`Directory_`, `Component`.`ComponentId`, `File`.`FileName`, `File`.`FileSize` FROM `Component`, `File`, `Shortcut` WHERE `Component`.`Component` = `Shortcut`.`Component_` and `Component`.`KeyPath` = `File`.`File`";
-                                if (GetMsiComponentData(facadeMsi.Handle, query, 5, ref table3, msi))
+                                if (GetMsiComponentData(facadeMsi.Handle, query, 5, ref components, msi))
                                 {
                                     query =
                                         "SELECT DISTINCT `Directory`.`Directory`, `Directory`.`Directory_Parent`, `Directory`.`DefaultDir` FROM `Directory`";
-                                    GetMsiDirectoryData(facadeMsi.Handle, query, 4, ref table5, msi);
+                                    GetMsiDirectoryData(facadeMsi.Handle, query, 4, ref directories, msi);
                                 }
                             }
                         }
@@ -153,8 +153,8 @@ namespace BusinessLayer.Utils
                         GC.Collect();
                         GC.WaitForPendingFinalizers();
 
-                        GetShortcutFullPath(msi, ref table2, ref table3, ref table5);
-                        MsiOld msiOne = new MsiOld() {Path = msiPath, Shortcut = table2, Components = table3, Directories = table5};
+                        GetShortcutFullPath(msi, ref shortcuts, ref components, ref directories);
+                        MsiOld msiOne = new MsiOld() {Path = msiPath, Shortcut = shortcuts, Components = components, Directories = directories};
                         OldMsi.Add(msiOne);
                     }
 
@@ -167,24 +167,24 @@ namespace BusinessLayer.Utils
 
             #endregion
 
-            var filteredTable2 = from d in table2 where !string.IsNullOrEmpty(d.FullPath) select d;
-            if (filteredTable2.Count() <= 0)
+            var shortcutsWithPath = from d in shortcuts where !string.IsNullOrEmpty(d.FullPath) select d;
+            if (shortcutsWithPath.Count() <= 0)
                 return String.Empty;
 
             string filePath = new ZetaLongPaths.ZlpFileInfo(file).DirectoryName.ToLower();
             string fileName = FileSystemHelper.GetFileNameWithoutExtension(file).ToLower();
 
-            MsiShortcut tempRow = table2.Find(d => !string.IsNullOrEmpty(d.FullPath) &&
+            MsiShortcut shortcutRow = shortcuts.Find(d => !string.IsNullOrEmpty(d.FullPath) &&
                                             !string.IsNullOrEmpty(d.Name) &&
                                             d.FullPath.ToLower().CompareTo(filePath) == 0 &&
                                            ((d.Name.Contains("|") && d.Name.Substring(d.Name.IndexOf("|") + 1).ToLower().CompareTo(fileName) == 0) ||
                                             (!d.Name.Contains("|") && d.Name.ToLower().CompareTo(fileName) == 0)));
 
-            if (String.IsNullOrEmpty(tempRow.ComponentId))
+            if (String.IsNullOrEmpty(shortcutRow.ComponentId))
                 return String.Empty;
 
 
-            var componentRow = table3.Find(d => d.ComponentId == tempRow.ComponentId);
+            var componentRow = components.Find(d => d.ComponentId == shortcutRow.ComponentId);
             if (String.IsNullOrEmpty(componentRow.FullPath) || String.IsNullOrEmpty(componentRow.FileName))
                 return String.Empty;
 
