@@ -55,8 +55,7 @@ namespace BusinessLayer.DiffModel.AppX
             var sourceFileInfo = new ZlpFileInfo(fileName);
             // Example: logo file name "Square44x44Logo", suffix ".scale-100" and source "icon.png"
             // give "Square44x44Logo.scale-100.png"; the extension always comes from the source.
-            string VFSFileName = _logoType.LogoFileName + _logoType.ScaleInfo.FileSuffix + sourceFileInfo.Extension;
-            return VFSFileName;
+            return _logoType.LogoFileName + _logoType.ScaleInfo.FileSuffix + sourceFileInfo.Extension;
         }
 
         public string CreateManifestFileName()
