@@ -49,9 +49,7 @@ namespace BusinessLayer.DiffModel.AppX
 
         public bool SaveApplicationLogos()
         {
-            bool copied = true;
-            copied = logoFilePathContainer.Value.CopyImage();
-            return copied;
+            return logoFilePathContainer.Value.CopyImage();
         }
     }
 }
