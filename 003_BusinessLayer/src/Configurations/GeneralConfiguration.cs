@@ -192,8 +192,7 @@ namespace BusinessLayer.Configurations
                 // relative path "ThinApp". A root path yields a null directory name, and
                 // Path.Combine then throws.
                 string pathWithSnapshots = Path.GetDirectoryName(DiffFileLocation ?? string.Empty);
-                var pathAsCurDir = Path.Combine(pathWithSnapshots, "ThinApp");
-                return pathAsCurDir;
+                return Path.Combine(pathWithSnapshots, "ThinApp");
             }
         }
 
@@ -303,8 +302,7 @@ namespace BusinessLayer.Configurations
                                                   : Environment.SpecialFolder.ProgramFiles);
                 // string.Format throws if ThinAppFolderPath is null, which can happen before
                 // LoadConfiguration runs.
-                string result = string.Format(ThinAppFolderPath, progFilesFolderX86);
-                return result;
+                return string.Format(ThinAppFolderPath, progFilesFolderX86);
             }
         }
 
@@ -676,8 +674,7 @@ namespace BusinessLayer.Configurations
                         // Diff file: выодим рядом папку с именем  "FileListForCab" (обиходно для записи временных служебных данных)
                         : ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, "Packages");
 
-                string tempCabFolder = ZlpPathHelper.Combine(filesFolder, "FileListForCab");
-                return tempCabFolder;
+                return ZlpPathHelper.Combine(filesFolder, "FileListForCab");
             }
         }
 
