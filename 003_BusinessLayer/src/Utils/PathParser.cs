@@ -268,8 +268,8 @@ namespace BusinessLayer.Utils
             if (value.Contains('"'))
             {
                 //get arguments isolated between quote; "--log ="C:\out.log""
-                Regex reg2 = new Regex("(\".*?\")|(\\S+)");
-                MatchCollection matches = reg2.Matches(arguments);
+                Regex argumentRegex = new Regex("(\".*?\")|(\\S+)");
+                MatchCollection matches = argumentRegex.Matches(arguments);
 
                 arguments = "";
                 for (int i = 0; i < matches.Count; i++)
