@@ -344,26 +344,26 @@ namespace BusinessLayer.Utils
 
                 string fileKey = match.Value;
 
-                Identifier comp3=null;
-                string fn=null;
+                Identifier fileComponent=null;
+                string fileName=null;
 
                 if (
                     DB.File.FirstOrDefault(item => item.Key == (Identifier)fileKey).Value != null)
                 {
-                    comp3 = DB.File[(Identifier)fileKey].Component_;
+                    fileComponent = DB.File[(Identifier)fileKey].Component_;
                     // The long name is preferred, with the short name used when the long one is
                     // empty.
-                    fn = String.IsNullOrEmpty(DB.File[(Identifier)fileKey].FileName.Long)
+                    fileName = String.IsNullOrEmpty(DB.File[(Identifier)fileKey].FileName.Long)
                                     ? DB.File[(Identifier)fileKey].FileName.Short
                                     : DB.File[(Identifier)fileKey].FileName.Long;
                 }
 
-                if (comp3!= null && !comp3.ToString().Equals(comp.ToString(), StringComparison.CurrentCultureIgnoreCase))
+                if (fileComponent!= null && !fileComponent.ToString().Equals(comp.ToString(), StringComparison.CurrentCultureIgnoreCase))
                 {
-                    var dir = DB.Component[comp3].Directory.ToString();
+                    var dir = DB.Component[fileComponent].Directory.ToString();
                     // Replace swaps every occurrence of the key, so a key seen again in a later
                     // match finds nothing more to replace.
-                    arg =  arg.Replace("[#" + match.Value + "]", "[" + dir + "]" + fn);
+                    arg =  arg.Replace("[#" + match.Value + "]", "[" + dir + "]" + fileName);
                 }
 
             }
