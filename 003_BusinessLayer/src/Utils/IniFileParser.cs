@@ -648,12 +648,12 @@ namespace BusinessLayer.Utils
         {
             // Both data strings must contain '='; otherwise indexing [1] throws, and
             // CompareIniFiles catches that and returns false.
-            string[] temp1 = firstData.Split(new[] { '=' }, 2);
-            var name = temp1[0];
-            var value1 = temp1[1];
+            string[] firstKeyValue = firstData.Split(new[] { '=' }, 2);
+            var name = firstKeyValue[0];
+            var value1 = firstKeyValue[1];
 
-            string[] temp2 = secondData.Split(new[] { '=' }, 2);           
-            var value2 = temp2[1];
+            string[] secondKeyValue = secondData.Split(new[] { '=' }, 2);           
+            var value2 = secondKeyValue[1];
 
             // When the values are equal, an empty values element is returned, and it is not added
             // to the container.
@@ -770,11 +770,11 @@ namespace BusinessLayer.Utils
         /// <param name="element">XML data</param>
         private static XElement DoWriteAddedDeletedKey(string sectionName, string data, string action, XContainer element)
         {
-            string[] temp1 = data.Split(new[] { '=' }, 2);
-            var name = temp1[0].Trim();
+            string[] keyValue = data.Split(new[] { '=' }, 2);
+            var name = keyValue[0].Trim();
             // The separators are turned back into ',' and ';' for output. The key is trimmed here
             // but not when keys are matched.
-            var value = temp1[1].Replace("[~,]", ",").Replace("[~;]", ";").Trim();
+            var value = keyValue[1].Replace("[~,]", ",").Replace("[~;]", ";").Trim();
 
             var diffElement = new XElement("values",
                         new XAttribute("fileType", _filetype),
