@@ -947,10 +947,10 @@ namespace BusinessLayer.MsiParser
                 {
                     // CLSIDs are compared upper-cased with the invariant culture so braces with
                     // different letter case still match.
-                    MsiRow row1 = classTable.Rows.FirstOrDefault(row2 => Convert.ToString(row2["CLSID"]).ToUpper(System.Globalization.CultureInfo.InvariantCulture) == Class.ToUpper(System.Globalization.CultureInfo.InvariantCulture));
-                    if (row1 != null)
+                    MsiRow classRow = classTable.Rows.FirstOrDefault(candidate => Convert.ToString(candidate["CLSID"]).ToUpper(System.Globalization.CultureInfo.InvariantCulture) == Class.ToUpper(System.Globalization.CultureInfo.InvariantCulture));
+                    if (classRow != null)
                     {
-                        componentId = Convert.ToString(row1["Component_"]);
+                        componentId = Convert.ToString(classRow["Component_"]);
                     }
                 }
                 registryOrigin = new MsiRegistryOrigin(RegistrySourceType.ProgIdTable, new string[] { ProgId });
