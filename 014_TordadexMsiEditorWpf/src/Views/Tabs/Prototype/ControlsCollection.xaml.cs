@@ -24,8 +24,8 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
         /// </summary>
         private static void CallBackMethod(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var obj = d as ControlsCollection;
-            if (obj == null)
+            var controlsCollection = d as ControlsCollection;
+            if (controlsCollection == null)
             {
                 return;
             }
@@ -35,7 +35,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                 return;
             }
 
-            obj.GenerateItems(e.NewValue as IEnumerable<ICellViewModel>);
+            controlsCollection.GenerateItems(e.NewValue as IEnumerable<ICellViewModel>);
         }
 
         public IEnumerable<ICellViewModel> ControlCollection
