@@ -22,7 +22,7 @@ namespace Tordadex.MsiEditor.Wpf.Views
         {
             // The theme assembly is loaded before InitializeComponent, so it is available when the
             // XAML is parsed.
-            var assembliesToLoadTwo = Assembly.Load("DevExpress.Xpf.Themes.Office2013DarkGray.v14.2");
+            var themeAssembly = Assembly.Load("DevExpress.Xpf.Themes.Office2013DarkGray.v14.2");
             // Registers this window's dispatcher before IDispatcherHelper is resolved from the
             // service locator.
             CommonUIDispatcherHelper.SetDispatcher(this.Dispatcher);
