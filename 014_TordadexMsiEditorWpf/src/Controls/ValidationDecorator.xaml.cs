@@ -26,7 +26,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         /// </summary>
         public object Child
         {
-            get { return (object)GetValue(ChildProperty); }
+            get { return GetValue(ChildProperty); }
             set { SetValue(ChildProperty, value); }
         }
 
