@@ -281,8 +281,8 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 
         private void AttributeListView1_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
-            var mswmsListView = sender as ListView;
-            if (mswmsListView == null) return;
+            var listView = sender as ListView;
+            if (listView == null) return;
             var dep = (DependencyObject)e.OriginalSource;
             // The checkbox is not hit-testable, so the click is traced up from its visual to the
             // containing ListViewItem.
@@ -292,9 +292,9 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             }
 
             if (dep == null) return;
-            var selectedItemIns = (MaskedAttributeItem)mswmsListView.ItemContainerGenerator.ItemFromContainer(dep);
+            var selectedItemIns = (MaskedAttributeItem)listView.ItemContainerGenerator.ItemFromContainer(dep);
 
-            mswmsListView.Focus();
+            listView.Focus();
             string currentAttributeValue = this.AttributePopupEdit.Text;
 
             calculateAttributes(currentAttributeValue, selectedItemIns);
