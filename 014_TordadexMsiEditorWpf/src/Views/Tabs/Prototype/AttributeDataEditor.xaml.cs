@@ -300,16 +300,16 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             calculateAttributes(currentAttributeValue, selectedItemIns);
 
             DependencyObject c = this.GetParent();
-            int count2 = 0;
+            int levelsUp = 0;
             // The walk stops after six steps up. The event is published only when a
             // FormulaBarControl is among the first five ancestors, so finding it at the sixth or
             // not at all leaves the change unannounced.
-            while (!(c is FormulaBarControl) && count2 < 6)
+            while (!(c is FormulaBarControl) && levelsUp < 6)
             {
                 c = ((FrameworkElement)c).GetParent();
-                count2++;
+                levelsUp++;
             }
-            if (count2 < 5)
+            if (levelsUp < 5)
             {
                 CoreHelper.EventAggregator.GetEvent<AttributeChangedEvent>().Publish(null);
             }
