@@ -141,13 +141,13 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 
         private static void AttributesChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var c = d as AttributeDataEditor;
-            if (e.NewValue is IEnumerable<MsiXmlFlagItem> attr && c != null)
+            var editor = d as AttributeDataEditor;
+            if (e.NewValue is IEnumerable<MsiXmlFlagItem> attr && editor != null)
             {
                 // ToArray fixes the wrapper instances. The loops below enumerate this collection
                 // several times, and a lazy Select would create fresh items each time and lose
                 // IsSet.
-                c.MaskedAttributesInternal = attr.Select(x => new MaskedAttributeItem(x)).ToArray();
+                editor.MaskedAttributesInternal = attr.Select(x => new MaskedAttributeItem(x)).ToArray();
             }
         }
 
