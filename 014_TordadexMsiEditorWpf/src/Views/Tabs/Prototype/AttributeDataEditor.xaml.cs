@@ -299,14 +299,14 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 
             calculateAttributes(currentAttributeValue, selectedItemIns);
 
-            DependencyObject c = this.GetParent();
+            DependencyObject ancestor = this.GetParent();
             int levelsUp = 0;
             // The walk stops after six steps up. The event is published only when a
             // FormulaBarControl is among the first five ancestors, so finding it at the sixth or
             // not at all leaves the change unannounced.
-            while (!(c is FormulaBarControl) && levelsUp < 6)
+            while (!(ancestor is FormulaBarControl) && levelsUp < 6)
             {
-                c = ((FrameworkElement)c).GetParent();
+                ancestor = ((FrameworkElement)ancestor).GetParent();
                 levelsUp++;
             }
             if (levelsUp < 5)
