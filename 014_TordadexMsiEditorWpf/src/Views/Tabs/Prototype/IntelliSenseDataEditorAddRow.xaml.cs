@@ -131,15 +131,15 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                     return;
                 }
 
-                var dp = Helper.FindFirstChild<Control>(cp);
-                if (dp == null)
+                var firstControl = Helper.FindFirstChild<Control>(cp);
+                if (firstControl == null)
                 {
                     keyEventArgs.Handled = true;
                     return;
                 }
 
                 // Traverses forward starting from the first control inside the next cell.
-                dp.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
+                firstControl.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
                 keyEventArgs.Handled = true;
             }
         }
