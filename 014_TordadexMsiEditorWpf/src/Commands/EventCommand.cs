@@ -154,19 +154,19 @@ namespace Tordadex.MsiEditor.Wpf.Commands
         /// Only Control instances get the Drop handler; any other object is ignored. Setting false
         /// removes the handler, and removing one never added has no effect.
         /// </summary>
-        private static void OnHandleDropEventArgsChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs value)
+        private static void OnHandleDropEventArgsChanged(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs e)
         {
-            var c = dependencyObject as Control;
-            if (c != null)
+            var control = dependencyObject as Control;
+            if (control != null)
             {
-                if ((bool)value.NewValue)
+                if ((bool)e.NewValue)
                 {
-                    c.Drop += ControlEventArgs;
+                    control.Drop += ControlEventArgs;
                     // Returning here keeps the handler that was just added from being removed
                     // straight away.
                     return;
                 }
-                c.Drop -= ControlEventArgs;
+                control.Drop -= ControlEventArgs;
             }
         }
 
