@@ -128,7 +128,7 @@ namespace Tordadex.MsiEditor.Wpf.UI.Controls
             hookedWindow = null;
         }
 
-        private void Window_PreviewMouseDown(object a, MouseButtonEventArgs args)
+        private void Window_PreviewMouseDown(object sender, MouseButtonEventArgs args)
         {
             if (!PopupControl.IsMouseOver &&
                 !IconButton.IsMouseOver)
@@ -137,17 +137,17 @@ namespace Tordadex.MsiEditor.Wpf.UI.Controls
             }
         }
 
-        private void Window_LocationChanged(object a, EventArgs args)
+        private void Window_LocationChanged(object sender, EventArgs args)
         {
             PopupControl.IsOpen = false;
         }
 
-        private void Window_LostKeyboardFocus(object a, KeyboardFocusChangedEventArgs args)
+        private void Window_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs args)
         {
             PopupControl.IsOpen = false;
         }
 
-        private void Window_PreviewKeyDown(object o, KeyEventArgs args)
+        private void Window_PreviewKeyDown(object sender, KeyEventArgs args)
         {
             if (args.Key == Key.Escape && PopupControl.IsOpen)
             {
