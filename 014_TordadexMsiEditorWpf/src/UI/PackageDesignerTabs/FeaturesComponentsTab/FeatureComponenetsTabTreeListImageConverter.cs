@@ -6,17 +6,17 @@ namespace Tordadex.MsiEditor.Wpf.UI.PackageDesignerTabs.FeaturesComponentsTab
 {
     public class FeatureComponenetsTabTreeListImageConverter : IValueConverter
     {
-        public object Convert(object o, Type type, object parameter, System.Globalization.CultureInfo culture)
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            if (o is IFeaturesComponentsTreeListItem)
+            if (value is IFeaturesComponentsTreeListItem)
             {
-                if (o is FeatureTreeListItem)
+                if (value is FeatureTreeListItem)
                 {
                     return "/UI/Images/FeatureIcon_16x16.png";
                 }
-                if (o is ComponentTreeListItem)
+                if (value is ComponentTreeListItem)
                 {
-                    var component = (ComponentTreeListItem)o;
+                    var component = (ComponentTreeListItem)value;
                     // Children marked deleted do not count, so a component whose children are all
                     // deleted shows the empty icon.
                     if (component.HasNotDeletedChildren)
