@@ -58,23 +58,23 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 		{
 			this.NaviStackPanel.Visibility = Visibility.Collapsed;
 
-			var textBoxx = this.FindFirstChild<TextEdit>();
+			var textEdit = this.FindFirstChild<TextEdit>();
 
 			// Huge HACK ~~Hello Windows 95~~
 			Keyboard.ClearFocus();
 
-			if (textBoxx != null)
+			if (textEdit != null)
 			{
 				if (this.EditingControl1.Value.Value == null)
 				{
-					textBoxx.Text = string.Empty;
+					textEdit.Text = string.Empty;
 				}
 				else
 				{
 					// Clearing first makes the next assignment a change even when the text already
 					// equals the stored value.
-					textBoxx.Text = string.Empty;
-					textBoxx.Text = this.EditingControl1.Value.Value.ToString();
+					textEdit.Text = string.Empty;
+					textEdit.Text = this.EditingControl1.Value.Value.ToString();
 				}
 			}
 
