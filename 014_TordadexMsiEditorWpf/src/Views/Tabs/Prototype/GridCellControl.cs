@@ -374,17 +374,17 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
         /// <param name="e">The event arguments</param>
         private static void ColumnInfoChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var aggregator = d as GridCellControl;
+            var cellControl = d as GridCellControl;
             var columnInfo = e.NewValue as ColumnViewModel;
 
-            if (aggregator == null || columnInfo == null)
+            if (cellControl == null || columnInfo == null)
             {
                 return;
             }
 
             // The validator is rebuilt when the column changes; a null column keeps the previous
             // validator.
-            aggregator.Validator = MsiValueValidator.GetValidator(columnInfo);
+            cellControl.Validator = MsiValueValidator.GetValidator(columnInfo);
         }
 
         /// <summary>
@@ -394,15 +394,15 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
         /// <param name="arg">The event argument</param>
         private static void PropertyChangedCallBack(DependencyObject d, DependencyPropertyChangedEventArgs arg)
         {
-            var aggregator = d as GridCellControl;
+            var cellControl = d as GridCellControl;
 
-            if (aggregator == null)
+            if (cellControl == null)
             {
                 return;
             }
 
             // Any change to Value, from the binding or a commit, resets the pending value to it.
-            aggregator.CurrentValue = aggregator.Value;
+            cellControl.CurrentValue = cellControl.Value;
         }
 
         /// <summary>
