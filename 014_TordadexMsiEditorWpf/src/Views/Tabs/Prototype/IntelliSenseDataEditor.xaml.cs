@@ -70,12 +70,12 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
         /// <param name="arg">The event arguments</param>
         private static void PropertyChangeCallBack(DependencyObject sender, DependencyPropertyChangedEventArgs arg)
         {
-            var sam = sender as IntelliSenseDataEditor;
-            if (sam != null)
+            var editor = sender as IntelliSenseDataEditor;
+            if (editor != null)
             {
                 // Every change to Value, including the commit on lost focus, replaces the editor
                 // text.
-                sam.UpdateText();
+                editor.UpdateText();
             }
         }
 
