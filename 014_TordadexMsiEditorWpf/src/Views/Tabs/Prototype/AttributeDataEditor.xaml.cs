@@ -215,12 +215,12 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             }
             else
             {
-                var rflags = true;
+                var requiredFlagsAbsent = true;
                 foreach (var reqFlagValue in selectedItem.RequiredFlags)
                 {
                     if (attrValueLong.HasFlag(reqFlagValue))
                     {
-                        rflags = false;
+                        requiredFlagsAbsent = false;
                         break;
                     }
                 }
@@ -228,7 +228,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                 // This runs only when the item has required flags and none of them is present. For
                 // example, value 0 and an item 4 requiring [1, 2] gives 1 here, then 5 once 4 is
                 // added below.
-                if (rflags && selectedItem.RequiredFlags.Count > 0)
+                if (requiredFlagsAbsent && selectedItem.RequiredFlags.Count > 0)
                 {
                     if (attrValueLong.HasFlag(selectedItem.FlagValue))
                     {
