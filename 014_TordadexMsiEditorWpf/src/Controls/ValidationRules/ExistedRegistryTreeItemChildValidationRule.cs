@@ -26,7 +26,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules
         {
             var stringValue = value as string;
             //error message
-            string textResult = (string)TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource(nameof(Resources.RegistryKeyExists));
+            string textResult = TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource(nameof(Resources.RegistryKeyExists));
             var registryTreeItem = SelectedRegistryInTree;
 
             // Nothing to compare against without a selected item or its parent, so the value
