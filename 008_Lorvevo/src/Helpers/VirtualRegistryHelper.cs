@@ -25,7 +25,7 @@ namespace Helpers
       kind = value.GetRawValueKind();
       size = 0;
       data = IntPtr.Zero;
-      string s1 = null;
+      string text = null;
       byte[] bytes = null;
       switch (value.ValueType)
       {
@@ -33,8 +33,8 @@ namespace Helpers
         case VirtualizedRegistryValueKind.REG_EXPAND_SZ:
           // A null string is written as an empty one. The terminating NUL is counted in size, so
           // "ab" becomes 6 bytes of UTF-16.
-          s1 = (((ParseableString) value.Data).Encoded ?? "") + "\0";
-          bytes = Encoding.Unicode.GetBytes(s1);
+          text = (((ParseableString) value.Data).Encoded ?? "") + "\0";
+          bytes = Encoding.Unicode.GetBytes(text);
           size = bytes.Length;
           data = Marshal.AllocHGlobal(size);
           Marshal.Copy(bytes, 0, data, size);
@@ -45,8 +45,8 @@ namespace Helpers
             stringList.Add(parseableString.Encoded ?? "");
           // Every string ends in NUL and the list ends in an extra NUL. For example, {"a","b"}
           // becomes "a\0b\0\0", which is 10 bytes.
-          s1 = string.Join("\0", stringList.ToArray()) + "\0" + "\0";
-          bytes = Encoding.Unicode.GetBytes(s1);
+          text = string.Join("\0", stringList.ToArray()) + "\0" + "\0";
+          bytes = Encoding.Unicode.GetBytes(text);
           size = bytes.Length;
           data = Marshal.AllocHGlobal(size);
           Marshal.Copy(bytes, 0, data, size);
@@ -61,12 +61,12 @@ namespace Helpers
           bytes = BitConverter.GetBytes((uint) value.Data);
           // BitConverter yields the machine's byte order, so reversing the four bytes gives
           // big-endian. For example, 0x01020304 is stored as 01 02 03 04.
-          byte num1 = bytes[0];
+          byte firstByte = bytes[0];
           bytes[0] = bytes[3];
-          bytes[3] = num1;
-          byte num2 = bytes[1];
+          bytes[3] = firstByte;
+          byte secondByte = bytes[1];
           bytes[1] = bytes[2];
-          bytes[2] = num2;
+          bytes[2] = secondByte;
           size = bytes.Length;
           data = Marshal.AllocHGlobal(size);
           Marshal.Copy(bytes, 0, data, size);
@@ -93,81 +93,81 @@ namespace Helpers
     /// </summary>
     private static bool WriteKeyTree(IntPtr rootHandle, VirtualizedRegistryKey rootKey)
     {
-      IntPtr hglobal = IntPtr.Zero;
-      VirtualizedRegistryKey registryKey1 = rootKey;
-      int num = 0;
-      bool flag = false;
-      Stack<int> intStack = new Stack<int>();
-      Stack<bool> boolStack = new Stack<bool>();
-      Stack<IntPtr> ptrStack = new Stack<IntPtr>();
-      Stack<VirtualizedRegistryKey> registryKeyStack = new Stack<VirtualizedRegistryKey>();
-      int structure = 0;
+      IntPtr keyHandle = IntPtr.Zero;
+      VirtualizedRegistryKey currentKey = rootKey;
+      int childIndex = 0;
+      bool valuesWritten = false;
+      Stack<int> childIndexStack = new Stack<int>();
+      Stack<bool> valuesWrittenStack = new Stack<bool>();
+      Stack<IntPtr> handleStack = new Stack<IntPtr>();
+      Stack<VirtualizedRegistryKey> keyStack = new Stack<VirtualizedRegistryKey>();
+      int result = 0;
       NativeMethods.NativeKeyAttributes attributes = new NativeMethods.NativeKeyAttributes() { InheritHandle = 0, SecurityDescriptor = IntPtr.Zero };
       attributes.Length = Marshal.SizeOf((object) attributes);
       try
       {
         NativeMethods.NativeKeyHandle disposition;
         // Every exported tree sits under a subkey named REGISTRY of the given root.
-        if ((structure = NativeMethods.RegCreateKeyEx(rootHandle, "REGISTRY", 0, (string) null, NativeMethods.RegistryOptions.NonVolatile, NativeMethods.RegistryAccessRights.AllAccess, IntPtr.Zero, out hglobal, out disposition)) != 0)
-          throw new RegistrySaveException(string.Format("Cannot create registry key for virtual registry export, error {0} : {1}", structure, new Win32Exception(Marshal.GetLastWin32Error()).Message));
+        if ((result = NativeMethods.RegCreateKeyEx(rootHandle, "REGISTRY", 0, (string) null, NativeMethods.RegistryOptions.NonVolatile, NativeMethods.RegistryAccessRights.AllAccess, IntPtr.Zero, out keyHandle, out disposition)) != 0)
+          throw new RegistrySaveException(string.Format("Cannot create registry key for virtual registry export, error {0} : {1}", result, new Win32Exception(Marshal.GetLastWin32Error()).Message));
         while (true)
         {
           // The flag is set only when returning to a parent, so each key's values are written
           // once, on first entry, and not again after each child.
-          if (!flag)
+          if (!valuesWritten)
           {
             int valueSize = 0;
             IntPtr valueData = IntPtr.Zero;
             uint valueKind = 0;
-            if (registryKey1.GetDefaultValueRaw() != null)
+            if (currentKey.GetDefaultValueRaw() != null)
             {
-              VirtualRegistryHelper.MarshalValue(registryKey1.GetDefaultValueRaw(), out valueData, out valueSize, out valueKind);
-              structure = NativeMethods.RegSetValueEx(hglobal, (string) null, 0U, valueKind, valueData, valueSize);
+              VirtualRegistryHelper.MarshalValue(currentKey.GetDefaultValueRaw(), out valueData, out valueSize, out valueKind);
+              result = NativeMethods.RegSetValueEx(keyHandle, (string) null, 0U, valueKind, valueData, valueSize);
               // The buffer is freed before the result is checked, so a failed write does not leak
               // it.
               Marshal.FreeHGlobal(valueData);
-              if (structure != 0)
+              if (result != 0)
                 throw new RegistrySaveException("Inaccessible virtual registry key");
             }
-            if (registryKey1.Values.Count > 0)
+            if (currentKey.Values.Count > 0)
             {
-              foreach (VirtualizedRegistryValue registryValue in registryKey1.Values)
+              foreach (VirtualizedRegistryValue registryValue in currentKey.Values)
               {
                 VirtualRegistryHelper.MarshalValue(registryValue, out valueData, out valueSize, out valueKind);
-                structure = NativeMethods.RegSetValueEx(hglobal, registryValue.Name.Encoded, 0U, valueKind, valueData, valueSize);
+                result = NativeMethods.RegSetValueEx(keyHandle, registryValue.Name.Encoded, 0U, valueKind, valueData, valueSize);
                 Marshal.FreeHGlobal(valueData);
-                if (structure != 0)
+                if (result != 0)
                   throw new RegistrySaveException("Inaccessible virtual registry key");
               }
             }
           }
-          // num is the index of the next child to visit in the current key.
-          if (num < registryKey1.Keys.Count)
+          // childIndex is the index of the next child to visit in the current key.
+          if (childIndex < currentKey.Keys.Count)
           {
-            boolStack.Push(true);
+            valuesWrittenStack.Push(true);
             // The parent's handle stays open while its children are written. It is closed when the
             // walk returns past it.
-            ptrStack.Push(hglobal);
-            registryKeyStack.Push(registryKey1);
-            intStack.Push(num);
-            registryKey1 = registryKey1.Keys[num];
+            handleStack.Push(keyHandle);
+            keyStack.Push(currentKey);
+            childIndexStack.Push(childIndex);
+            currentKey = currentKey.Keys[childIndex];
             IntPtr phkResult = IntPtr.Zero;
-            if ((structure = NativeMethods.RegCreateKeyEx(hglobal, registryKey1.Name.Encoded, 0, (string) null, NativeMethods.RegistryOptions.NonVolatile, NativeMethods.RegistryAccessRights.AllAccess, IntPtr.Zero, out phkResult, out disposition)) != 0)
-              throw new RegistrySaveException(string.Format("Cannot create registry key for virtual registry export, error {0} : {1}", structure, new Win32Exception(Marshal.GetLastWin32Error()).Message));
-            hglobal = phkResult;
-            num = 0;
-            flag = false;
+            if ((result = NativeMethods.RegCreateKeyEx(keyHandle, currentKey.Name.Encoded, 0, (string) null, NativeMethods.RegistryOptions.NonVolatile, NativeMethods.RegistryAccessRights.AllAccess, IntPtr.Zero, out phkResult, out disposition)) != 0)
+              throw new RegistrySaveException(string.Format("Cannot create registry key for virtual registry export, error {0} : {1}", result, new Win32Exception(Marshal.GetLastWin32Error()).Message));
+            keyHandle = phkResult;
+            childIndex = 0;
+            valuesWritten = false;
           }
-          else if (registryKeyStack.Count > 0)
+          else if (keyStack.Count > 0)
           {
             // rootHandle belongs to the caller and is never closed here.
-            if (hglobal != rootHandle)
-              NativeMethods.RegCloseKey(hglobal);
-            flag = boolStack.Pop();
-            hglobal = ptrStack.Pop();
-            registryKey1 = registryKeyStack.Pop();
+            if (keyHandle != rootHandle)
+              NativeMethods.RegCloseKey(keyHandle);
+            valuesWritten = valuesWrittenStack.Pop();
+            keyHandle = handleStack.Pop();
+            currentKey = keyStack.Pop();
             // Go on with the parent's next sibling child.
-            num = intStack.Pop() + 1;
+            childIndex = childIndexStack.Pop() + 1;
           }
           else
             break;
@@ -182,13 +182,13 @@ namespace Helpers
       {
         // On failure the current handle and every ancestor handle still on the stack are closed.
         // On success these stacks are already empty.
-        if (hglobal != rootHandle)
-          NativeMethods.RegCloseKey(hglobal);
-        if (ptrStack.Count > 0)
+        if (keyHandle != rootHandle)
+          NativeMethods.RegCloseKey(keyHandle);
+        if (handleStack.Count > 0)
         {
-          while (ptrStack.Count > 0)
+          while (handleStack.Count > 0)
           {
-            IntPtr handle = ptrStack.Pop();
+            IntPtr handle = handleStack.Pop();
             if (handle != rootHandle)
               NativeMethods.RegCloseKey(handle);
           }
@@ -251,11 +251,11 @@ namespace Helpers
     internal static bool ExportRegistryHive(string hivePath, AppVPackage package)
     {
       VirtualizedRegistryKey registryRoot = package.VirtualEnvironment.Registry.RegistryRoot;
-      long num1 = 0;
+      long hiveResult = 0;
       IntPtr phkResult = IntPtr.Zero;
       System.Guid guid = System.Guid.NewGuid();
       // The random GUID keeps concurrent exports from colliding on the mount name.
-      string str1 = "vapp-" + guid.ToString();
+      string mountName = "vapp-" + guid.ToString();
       string path = LibV.CreateTempFilePath();
       LibV.TrackTempFile(package, path);
       try
@@ -272,19 +272,19 @@ namespace Helpers
           fileStream.Write(ResourceStrings.GetDataBlob(), 0, ResourceStrings.GetDataBlob().Length);
           fileStream.Close();
         }
-        long num2;
-        if ((num2 = NativeMethods.RegLoadKey(2147483651U, str1, path)) > 0L)
-          throw new RegistrySaveException(string.Format("Virtual registry stub file ({0}) cannot be loaded as hive, error {1} : {2}", path, num2, new Win32Exception(Marshal.GetLastWin32Error()).Message));
-        if ((num2 = NativeMethods.RegOpenKeyEx(2147483651U, str1, 0U, NativeMethods.RegistryAccessRights.AllAccess, out phkResult)) > 0L)
-          throw new RegistrySaveException(string.Format("Loaded virtual registry stub file cannot be accessed, error {0} : {1}", num2, new Win32Exception(Marshal.GetLastWin32Error()).Message));
+        long mountResult;
+        if ((mountResult = NativeMethods.RegLoadKey(2147483651U, mountName, path)) > 0L)
+          throw new RegistrySaveException(string.Format("Virtual registry stub file ({0}) cannot be loaded as hive, error {1} : {2}", path, mountResult, new Win32Exception(Marshal.GetLastWin32Error()).Message));
+        if ((mountResult = NativeMethods.RegOpenKeyEx(2147483651U, mountName, 0U, NativeMethods.RegistryAccessRights.AllAccess, out phkResult)) > 0L)
+          throw new RegistrySaveException(string.Format("Loaded virtual registry stub file cannot be accessed, error {0} : {1}", mountResult, new Win32Exception(Marshal.GetLastWin32Error()).Message));
         if (!VirtualRegistryHelper.WriteKeyTree(phkResult, registryRoot))
           throw new RegistrySaveException("Virtual registry cannot be saved");
         // The old file is removed first, because RegSaveKeyEx fails when its target already
         // exists.
         if (File.Exists(hivePath))
           File.Delete(hivePath);
-        if ((num1 = NativeMethods.RegSaveKeyEx(phkResult, hivePath, IntPtr.Zero, 4U)) > 0L)
-          throw new RegistrySaveException(string.Format("Cannot save registry hive for virtual registry export, error {0} : {1}", num1, new Win32Exception(Marshal.GetLastWin32Error()).Message));
+        if ((hiveResult = NativeMethods.RegSaveKeyEx(phkResult, hivePath, IntPtr.Zero, 4U)) > 0L)
+          throw new RegistrySaveException(string.Format("Cannot save registry hive for virtual registry export, error {0} : {1}", hiveResult, new Win32Exception(Marshal.GetLastWin32Error()).Message));
       }
       catch (Exception ex)
       {
@@ -297,8 +297,8 @@ namespace Helpers
           NativeMethods.RegCloseKey(phkResult);
         // The mount is released and unloaded even after an error, so the temporary hive does not
         // stay loaded.
-        num1 = NativeMethods.ReleaseHive(2147483651U, str1);
-        num1 = NativeMethods.UnloadHive(2147483651U, str1);
+        hiveResult = NativeMethods.ReleaseHive(2147483651U, mountName);
+        hiveResult = NativeMethods.UnloadHive(2147483651U, mountName);
       }
       return true;
     }
@@ -311,44 +311,44 @@ namespace Helpers
     {
       if (keyHandle == IntPtr.Zero)
         throw new RegistryLoadException("Attempt at enumerate key that is not open");
-      StringBuilder stringBuilder1 = null;
-      StringBuilder stringBuilder2 = null;
-      long num1 = 0;
+      StringBuilder nameBuilder = null;
+      StringBuilder classBuilder = null;
+      long result = 0;
       uint dwIndex = 0;
-      uint num2 = 0;
-      uint lpcName1 = 0;
-      long num3 = 0;
+      uint nameLength = 0;
+      uint classLength = 0;
+      long lastWriteTime = 0;
       List<VirtualRegistryHelper.SubKeyInfo> subKeys = new List<VirtualRegistryHelper.SubKeyInfo>(5);
-      uint num4 = 1024;
+      uint classCapacity = 1024;
       while (true)
       {
-        stringBuilder1 = new StringBuilder((int) maxNameLength + 1);
-        num2 = maxNameLength + 1U;
-        stringBuilder2 = new StringBuilder((int) num4);
-        lpcName1 = num4;
-        num1 = NativeMethods.RegEnumKeyEx(keyHandle, dwIndex, stringBuilder1, ref num2, IntPtr.Zero, stringBuilder2, ref lpcName1, out num3);
-        if (num1 != 0L)
+        nameBuilder = new StringBuilder((int) maxNameLength + 1);
+        nameLength = maxNameLength + 1U;
+        classBuilder = new StringBuilder((int) classCapacity);
+        classLength = classCapacity;
+        result = NativeMethods.RegEnumKeyEx(keyHandle, dwIndex, nameBuilder, ref nameLength, IntPtr.Zero, classBuilder, ref classLength, out lastWriteTime);
+        if (result != 0L)
         {
-          if (num1 == 234L)
+          if (result == 234L)
           {
             // 255 is raised to 256 once. After that only the class buffer grows, 256 characters
             // per retry, and the loop stops with an error past int.MaxValue.
             if (maxNameLength == 255U)
               maxNameLength = 256U;
-            num4 += 256U;
-            if (num4 > 2147483647U)
+            classCapacity += 256U;
+            if (classCapacity > 2147483647U)
               throw new RegistryLoadException("Inaccessible virtual registry subkeys");
             continue;
           }
-          if (num1 == 259L)
+          if (result == 259L)
             break;
           throw new RegistryLoadException("Inaccessible virtual registry subkeys");
         }
         subKeys.Add(new VirtualRegistryHelper.SubKeyInfo()
         {
-          Name = stringBuilder1.ToString(),
-          ClassName = stringBuilder2.ToString(),
-          LastWriteTime = num3
+          Name = nameBuilder.ToString(),
+          ClassName = classBuilder.ToString(),
+          LastWriteTime = lastWriteTime
         });
         ++dwIndex;
       }
@@ -364,8 +364,8 @@ namespace Helpers
     {
       if (keyHandle == IntPtr.Zero)
         throw new RegistryLoadException("Attempt at enumerate key that is not open");
-      StringBuilder stringBuilder = null;
-      long num1 = 0;
+      StringBuilder nameBuilder = null;
+      long result = 0;
       uint dwIndex = 0;
       uint lpcchValue = 0;
       uint lpType = 0;
@@ -374,14 +374,14 @@ namespace Helpers
       uint pcbData = 0;
       while (true)
       {
-        stringBuilder = new StringBuilder((int) maxNameLength + 1);
+        nameBuilder = new StringBuilder((int) maxNameLength + 1);
         lpcchValue = maxNameLength + 1U;
         bData = new byte[(int) maxDataLength];
         pcbData = maxDataLength;
-        num1 = NativeMethods.RegEnumValue(keyHandle, dwIndex, stringBuilder, ref lpcchValue, IntPtr.Zero, out lpType, bData, ref pcbData);
-        if (num1 != 0L)
+        result = NativeMethods.RegEnumValue(keyHandle, dwIndex, nameBuilder, ref lpcchValue, IntPtr.Zero, out lpType, bData, ref pcbData);
+        if (result != 0L)
         {
-          if (num1 == 234L)
+          if (result == 234L)
           {
             maxNameLength += 128U;
             if (maxNameLength > 16383U)
@@ -389,20 +389,20 @@ namespace Helpers
             maxDataLength += 1024U;
             continue;
           }
-          if (num1 == 259L)
+          if (result == 259L)
             break;
           throw new RegistryLoadException("Inaccessible virtual registry values");
         }
         // pcbData now holds the real data length, so the copy is trimmed to it. A value with no
         // data gets an empty array.
-        byte[] numArray = new byte[pcbData];
-        if (numArray.Length > 0)
-          Buffer.BlockCopy(bData, 0, numArray, 0, numArray.Length);
+        byte[] valueData = new byte[pcbData];
+        if (valueData.Length > 0)
+          Buffer.BlockCopy(bData, 0, valueData, 0, valueData.Length);
         values.Add(new VirtualRegistryHelper.ValueInfo()
         {
-          Name = stringBuilder.ToString(),
+          Name = nameBuilder.ToString(),
           Kind = lpType,
-          Data = numArray
+          Data = valueData
         });
         ++dwIndex;
       }
@@ -416,23 +416,23 @@ namespace Helpers
     /// </summary>
     private static VirtualizedRegistryKey ReadKeyTree(IntPtr rootHandle, AppVPackage package)
     {
-      VirtualizedRegistryKey virtualizedRegistryKey = null;
-      IntPtr intPtr1 = rootHandle;
-      VirtualizedRegistryKey registryKey = null;
-      int index = 0;
-      bool flag = false;
+      VirtualizedRegistryKey rootKey = null;
+      IntPtr keyHandle = rootHandle;
+      VirtualizedRegistryKey currentKey = null;
+      int childIndex = 0;
+      bool valuesRead = false;
       VirtualRegistryHelper.SubKeyInfo[] subKeys = null;
       Stack<VirtualRegistryHelper.SubKeyInfo[]> subKeysStack = new Stack<VirtualRegistryHelper.SubKeyInfo[]>();
-      Stack<int> intStack = new Stack<int>();
-      Stack<bool> boolStack = new Stack<bool>();
-      Stack<IntPtr> ptrStack = new Stack<IntPtr>();
+      Stack<int> childIndexStack = new Stack<int>();
+      Stack<bool> valuesReadStack = new Stack<bool>();
+      Stack<IntPtr> handleStack = new Stack<IntPtr>();
       Stack<VirtualizedRegistryKey> keyStack = new Stack<VirtualizedRegistryKey>();
-      long num1 = 0;
+      long result = 0;
       try
       {
         do
         {
-          if (!flag)
+          if (!valuesRead)
           {
             // Only the counts and maximum lengths are used here. The class name is not requested.
             StringBuilder lpClass = new StringBuilder(4096);
@@ -445,13 +445,13 @@ namespace Helpers
             uint maxValueLength = 0;
             uint securityDescriptorLength = 0;
             long lastWriteTime;
-            if ((num1 = NativeMethods.RegQueryInfoKey(intPtr1, (StringBuilder) null, ref lpcClass, IntPtr.Zero, out subKeyCount, out maxSubKeyLength, out maxClassLength, out valueCount, out maxValueNameLength, out maxValueLength, out securityDescriptorLength, out lastWriteTime)) != 0L)
+            if ((result = NativeMethods.RegQueryInfoKey(keyHandle, (StringBuilder) null, ref lpcClass, IntPtr.Zero, out subKeyCount, out maxSubKeyLength, out maxClassLength, out valueCount, out maxValueNameLength, out maxValueLength, out securityDescriptorLength, out lastWriteTime)) != 0L)
               throw new RegistryLoadException("Inaccessible virtual registry key");
-            subKeys = VirtualRegistryHelper.EnumerateSubKeys(intPtr1, maxSubKeyLength);
-            VirtualRegistryHelper.ValueInfo[] values = VirtualRegistryHelper.EnumerateValues(intPtr1, maxValueNameLength, maxValueLength);
+            subKeys = VirtualRegistryHelper.EnumerateSubKeys(keyHandle, maxSubKeyLength);
+            VirtualRegistryHelper.ValueInfo[] values = VirtualRegistryHelper.EnumerateValues(keyHandle, maxValueNameLength, maxValueLength);
             // Values set directly on rootHandle are skipped, because there is no key object for
             // that level.
-            if (intPtr1 != rootHandle && values.Length > 0)
+            if (keyHandle != rootHandle && values.Length > 0)
             {
               foreach (VirtualRegistryHelper.ValueInfo valueInfo in values)
               {
@@ -459,54 +459,54 @@ namespace Helpers
                 if (!string.IsNullOrEmpty(valueInfo.Name))
                 {
                   VirtualizedRegistryValue virtualRegistryValue = new VirtualizedRegistryValue(valueInfo.Name, valueInfo.Kind, valueInfo.Data, package);
-                  registryKey.Add(virtualRegistryValue);
+                  currentKey.Add(virtualRegistryValue);
                 }
                 else
                 {
                   VirtualizedRegistryValue registryValue = new VirtualizedRegistryValue((string) null, valueInfo.Kind, valueInfo.Data, package);
-                  registryKey.Default = registryValue;
+                  currentKey.Default = registryValue;
                 }
               }
             }
           }
-          if (index < subKeys.Length)
+          if (childIndex < subKeys.Length)
           {
-            boolStack.Push(true);
-            ptrStack.Push(intPtr1);
-            keyStack.Push(registryKey);
-            intStack.Push(index);
+            valuesReadStack.Push(true);
+            handleStack.Push(keyHandle);
+            keyStack.Push(currentKey);
+            childIndexStack.Push(childIndex);
             subKeysStack.Push(subKeys);
             IntPtr lphKey = IntPtr.Zero;
-            if ((num1 = NativeMethods.RegOpenKeyEx(intPtr1, subKeys[index].Name, 0U, NativeMethods.RegistryAccessRights.Read, out lphKey)) != 0L)
+            if ((result = NativeMethods.RegOpenKeyEx(keyHandle, subKeys[childIndex].Name, 0U, NativeMethods.RegistryAccessRights.Read, out lphKey)) != 0L)
               throw new RegistryLoadException("Parts of the virtual registry cannot be opened with enough privileges");
-            intPtr1 = lphKey;
-            VirtualizedRegistryKey registryKey1 = new VirtualizedRegistryKey(package);
-            registryKey1.Name.SetEncodedData(subKeys[index].Name);
-            registryKey1.LastWriteTime = System.DateTime.FromFileTimeUtc(subKeys[index].LastWriteTime);
-            if (!string.IsNullOrEmpty(subKeys[index].ClassName))
-              registryKey1.ClassName = subKeys[index].ClassName;
+            keyHandle = lphKey;
+            VirtualizedRegistryKey childKey = new VirtualizedRegistryKey(package);
+            childKey.Name.SetEncodedData(subKeys[childIndex].Name);
+            childKey.LastWriteTime = System.DateTime.FromFileTimeUtc(subKeys[childIndex].LastWriteTime);
+            if (!string.IsNullOrEmpty(subKeys[childIndex].ClassName))
+              childKey.ClassName = subKeys[childIndex].ClassName;
             // Only the first child of rootHandle is returned. Its later siblings are read but
             // never attached to the result.
-            if (virtualizedRegistryKey == null)
-              virtualizedRegistryKey = registryKey1;
-            if (registryKey != null)
-              registryKey.Add(registryKey1);
-            registryKey = registryKey1;
-            index = 0;
-            flag = false;
+            if (rootKey == null)
+              rootKey = childKey;
+            if (currentKey != null)
+              currentKey.Add(childKey);
+            currentKey = childKey;
+            childIndex = 0;
+            valuesRead = false;
           }
           else if (keyStack.Count > 0)
           {
-            if (intPtr1 != rootHandle)
-              NativeMethods.RegCloseKey(intPtr1);
-            flag = boolStack.Pop();
-            intPtr1 = ptrStack.Pop();
-            registryKey = keyStack.Pop();
+            if (keyHandle != rootHandle)
+              NativeMethods.RegCloseKey(keyHandle);
+            valuesRead = valuesReadStack.Pop();
+            keyHandle = handleStack.Pop();
+            currentKey = keyStack.Pop();
             subKeys = subKeysStack.Pop();
-            index = intStack.Pop() + 1;
+            childIndex = childIndexStack.Pop() + 1;
           }
         }
-        while (keyStack.Count > 0 || index < subKeys.Length);
+        while (keyStack.Count > 0 || childIndex < subKeys.Length);
       }
       catch (Exception ex)
       {
@@ -514,25 +514,25 @@ namespace Helpers
       }
       finally
       {
-        if (intPtr1 != rootHandle)
-          NativeMethods.RegCloseKey(intPtr1);
-        if (ptrStack.Count > 0)
+        if (keyHandle != rootHandle)
+          NativeMethods.RegCloseKey(keyHandle);
+        if (handleStack.Count > 0)
         {
-          while (ptrStack.Count > 0)
+          while (handleStack.Count > 0)
           {
-            IntPtr num2 = ptrStack.Pop();
-            if (num2 != rootHandle)
-              NativeMethods.RegCloseKey(num2);
+            IntPtr handle = handleStack.Pop();
+            if (handle != rootHandle)
+              NativeMethods.RegCloseKey(handle);
           }
         }
       }
       // An empty hive yields a bare REGISTRY key rather than null.
-      if (virtualizedRegistryKey == null && subKeys.Length == 0)
+      if (rootKey == null && subKeys.Length == 0)
       {
-        virtualizedRegistryKey = new VirtualizedRegistryKey("REGISTRY", package);
-        virtualizedRegistryKey.Name = new ReadOnlyParseableString("REGISTRY", true, package, ParseContext.VirtualRegistry);
+        rootKey = new VirtualizedRegistryKey("REGISTRY", package);
+        rootKey.Name = new ReadOnlyParseableString("REGISTRY", true, package, ParseContext.VirtualRegistry);
       }
-      return virtualizedRegistryKey;
+      return rootKey;
     }
 
     /// <summary>
@@ -585,12 +585,12 @@ namespace Helpers
     internal static VirtualizedRegistryKey LoadRegistryHive(string hivePath, AppVPackage package)
     {
       VirtualizedRegistryKey registryKey = null;
-      long num;
+      long result;
       IntPtr phkResult = IntPtr.Zero;
       try
       {
-        num = NativeMethods.RegLoadAppKey(hivePath, out phkResult, NativeMethods.RegistryAccessRights.Read, 0U, 0U);
-        if (num <= 0L)
+        result = NativeMethods.RegLoadAppKey(hivePath, out phkResult, NativeMethods.RegistryAccessRights.Read, 0U, 0U);
+        if (result <= 0L)
           registryKey = VirtualRegistryHelper.ReadKeyTree(phkResult, package);
       }
       finally
@@ -607,10 +607,10 @@ namespace Helpers
           throw new RegistryLoadException("Cannot adjust token privileges (SE_BACKUP_NAME) to load registry");
         if (!NativeMethods.EnablePrivilege("SeRestorePrivilege"))
           throw new RegistryLoadException("Cannot adjust token privileges (SE_RESTORE_NAME) to load registry");
-        if ((num = NativeMethods.RegLoadKey(2147483651U, "vapp-" + guid.ToString(), hivePath)) > 0L)
-          throw new RegistryLoadException(string.Format("Virtual registry file ({0}) cannot be loaded as hive, error {1} : {2}", hivePath, num, new Win32Exception(Marshal.GetLastWin32Error()).Message));
-        if ((num = NativeMethods.RegOpenKeyEx(2147483651U, "vapp-" + guid.ToString(), 0U, NativeMethods.RegistryAccessRights.AllAccess, out phkResult)) > 0L)
-          throw new RegistryLoadException(string.Format("Loaded virtual registry file cannot be accessed, error {0} : {1}", num, new Win32Exception(Marshal.GetLastWin32Error()).Message));
+        if ((result = NativeMethods.RegLoadKey(2147483651U, "vapp-" + guid.ToString(), hivePath)) > 0L)
+          throw new RegistryLoadException(string.Format("Virtual registry file ({0}) cannot be loaded as hive, error {1} : {2}", hivePath, result, new Win32Exception(Marshal.GetLastWin32Error()).Message));
+        if ((result = NativeMethods.RegOpenKeyEx(2147483651U, "vapp-" + guid.ToString(), 0U, NativeMethods.RegistryAccessRights.AllAccess, out phkResult)) > 0L)
+          throw new RegistryLoadException(string.Format("Loaded virtual registry file cannot be accessed, error {0} : {1}", result, new Win32Exception(Marshal.GetLastWin32Error()).Message));
         registryKey = VirtualRegistryHelper.ReadKeyTree(phkResult, package);
         if (registryKey == null)
           throw new RegistryLoadException("Virtual registry file cannot be enumerated");
