@@ -108,7 +108,7 @@ namespace Helpers
       {
         NativeMethods.NativeKeyHandle disposition;
         // Every exported tree sits under a subkey named REGISTRY of the given root.
-        if ((result = NativeMethods.RegCreateKeyEx(rootHandle, "REGISTRY", 0, (string) null, NativeMethods.RegistryOptions.NonVolatile, NativeMethods.RegistryAccessRights.AllAccess, IntPtr.Zero, out keyHandle, out disposition)) != 0)
+        if ((result = NativeMethods.RegCreateKeyEx(rootHandle, "REGISTRY", 0, null, NativeMethods.RegistryOptions.NonVolatile, NativeMethods.RegistryAccessRights.AllAccess, IntPtr.Zero, out keyHandle, out disposition)) != 0)
           throw new RegistrySaveException(string.Format("Cannot create registry key for virtual registry export, error {0} : {1}", result, new Win32Exception(Marshal.GetLastWin32Error()).Message));
         while (true)
         {
@@ -122,7 +122,7 @@ namespace Helpers
             if (currentKey.GetDefaultValueRaw() != null)
             {
               VirtualRegistryHelper.MarshalValue(currentKey.GetDefaultValueRaw(), out valueData, out valueSize, out valueKind);
-              result = NativeMethods.RegSetValueEx(keyHandle, (string) null, 0U, valueKind, valueData, valueSize);
+              result = NativeMethods.RegSetValueEx(keyHandle, null, 0U, valueKind, valueData, valueSize);
               // The buffer is freed before the result is checked, so a failed write does not leak
               // it.
               Marshal.FreeHGlobal(valueData);
@@ -152,7 +152,7 @@ namespace Helpers
             childIndexStack.Push(childIndex);
             currentKey = currentKey.Keys[childIndex];
             IntPtr phkResult = IntPtr.Zero;
-            if ((result = NativeMethods.RegCreateKeyEx(keyHandle, currentKey.Name.Encoded, 0, (string) null, NativeMethods.RegistryOptions.NonVolatile, NativeMethods.RegistryAccessRights.AllAccess, IntPtr.Zero, out phkResult, out disposition)) != 0)
+            if ((result = NativeMethods.RegCreateKeyEx(keyHandle, currentKey.Name.Encoded, 0, null, NativeMethods.RegistryOptions.NonVolatile, NativeMethods.RegistryAccessRights.AllAccess, IntPtr.Zero, out phkResult, out disposition)) != 0)
               throw new RegistrySaveException(string.Format("Cannot create registry key for virtual registry export, error {0} : {1}", result, new Win32Exception(Marshal.GetLastWin32Error()).Message));
             keyHandle = phkResult;
             childIndex = 0;
@@ -445,7 +445,7 @@ namespace Helpers
             uint maxValueLength = 0;
             uint securityDescriptorLength = 0;
             long lastWriteTime;
-            if ((result = NativeMethods.RegQueryInfoKey(keyHandle, (StringBuilder) null, ref lpcClass, IntPtr.Zero, out subKeyCount, out maxSubKeyLength, out maxClassLength, out valueCount, out maxValueNameLength, out maxValueLength, out securityDescriptorLength, out lastWriteTime)) != 0L)
+            if ((result = NativeMethods.RegQueryInfoKey(keyHandle, null, ref lpcClass, IntPtr.Zero, out subKeyCount, out maxSubKeyLength, out maxClassLength, out valueCount, out maxValueNameLength, out maxValueLength, out securityDescriptorLength, out lastWriteTime)) != 0L)
               throw new RegistryLoadException("Inaccessible virtual registry key");
             subKeys = VirtualRegistryHelper.EnumerateSubKeys(keyHandle, maxSubKeyLength);
             VirtualRegistryHelper.ValueInfo[] values = VirtualRegistryHelper.EnumerateValues(keyHandle, maxValueNameLength, maxValueLength);
@@ -463,7 +463,7 @@ namespace Helpers
                 }
                 else
                 {
-                  VirtualizedRegistryValue registryValue = new VirtualizedRegistryValue((string) null, valueInfo.Kind, valueInfo.Data, package);
+                  VirtualizedRegistryValue registryValue = new VirtualizedRegistryValue(null, valueInfo.Kind, valueInfo.Data, package);
                   currentKey.Default = registryValue;
                 }
               }
