@@ -26,12 +26,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
             }
             XmlHelper.SetInnerText(this.GetPackage().AppendElement("Id", newChild, null, "appv"), base.Id.ToString());
             if ((this.Configuration32 != null) || (this.Configuration64 != null)) {
-                XmlElement element3 = this.GetPackage().AppendElement("Location", newChild, null, "appv");
+                XmlElement locationNode = this.GetPackage().AppendElement("Location", newChild, null, "appv");
                 if (this.Configuration32 != null) {
-                    XmlHelper.AppendChild(element3, this.Configuration32.ToXmlNode(BrowserPluginBitness.Bitness32, "appvsp2"), null, true);
+                    XmlHelper.AppendChild(locationNode, this.Configuration32.ToXmlNode(BrowserPluginBitness.Bitness32, "appvsp2"), null, true);
                 }
                 if (this.Configuration64 != null) {
-                    XmlHelper.AppendChild(element3, this.Configuration64.ToXmlNode(BrowserPluginBitness.Bitness64, "appvsp2"), null, true);
+                    XmlHelper.AppendChild(locationNode, this.Configuration64.ToXmlNode(BrowserPluginBitness.Bitness64, "appvsp2"), null, true);
                 }
             }
             return element;
@@ -42,18 +42,18 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
         }
 
         internal BrowserHelperObjectBrowserPluginExtension(XmlNode n, XmlNamespaceManager manager, AppVPackage pkg, ApplicationsSubsystem apps, string fromEncoded = null) : base(n, manager, pkg, apps, BrowserPluginType.BrowserHelperObject, fromEncoded) {
-            XmlNode node2 = n.SelectSingleNode("appv1.1:Registration/appv1.1:BrowserHelperObject/appv1.1:Id", manager);
-            if (node2 == null) {
+            XmlNode idNode = n.SelectSingleNode("appv1.1:Registration/appv1.1:BrowserHelperObject/appv1.1:Id", manager);
+            if (idNode == null) {
                 throw new MissingAppxManifestElementException("Id");
             }
-            base.Id = new ComGuid(node2.InnerText);
-            XmlNode node3 = n.SelectSingleNode("appv1.1:Registration/appv1.1:BrowserHelperObject/appv1.1:Location/appv1.1:x86", manager);
-            if (node3 != null) {
-                this.Configuration32 = new BrowserHelperObjectBrowserPluginConfiguration(pkg, node3, manager);
+            base.Id = new ComGuid(idNode.InnerText);
+            XmlNode location32Node = n.SelectSingleNode("appv1.1:Registration/appv1.1:BrowserHelperObject/appv1.1:Location/appv1.1:x86", manager);
+            if (location32Node != null) {
+                this.Configuration32 = new BrowserHelperObjectBrowserPluginConfiguration(pkg, location32Node, manager);
             }
-            XmlNode node4 = n.SelectSingleNode("appv1.1:Registration/appv1.1:BrowserHelperObject/appv1.1:Location/appv1.1:x64", manager);
-            if (node4 != null) {
-                this.Configuration64 = new BrowserHelperObjectBrowserPluginConfiguration(pkg, node4, manager);
+            XmlNode location64Node = n.SelectSingleNode("appv1.1:Registration/appv1.1:BrowserHelperObject/appv1.1:Location/appv1.1:x64", manager);
+            if (location64Node != null) {
+                this.Configuration64 = new BrowserHelperObjectBrowserPluginConfiguration(pkg, location64Node, manager);
             }
         }
 
