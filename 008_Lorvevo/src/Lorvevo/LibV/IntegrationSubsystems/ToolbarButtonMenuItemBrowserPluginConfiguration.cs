@@ -164,28 +164,28 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
         }
 
         internal ToolbarButtonMenuItemBrowserPluginConfiguration(AppVPackage pkg, XmlNode node, XmlNamespaceManager manager) : this(pkg) {
-            XmlNode node2 = node.SelectSingleNode("appv1.1:Name", manager);
-            if (node2 != null) {
-                this.Name = node2.InnerText;
+            XmlNode nameNode = node.SelectSingleNode("appv1.1:Name", manager);
+            if (nameNode != null) {
+                this.Name = nameNode.InnerText;
             }
-            XmlNode node3 = node.SelectSingleNode("appv1.1:ButtonText", manager);
-            if (node3 != null) {
-                this.ButtonText = node3.InnerText;
+            XmlNode buttonTextNode = node.SelectSingleNode("appv1.1:ButtonText", manager);
+            if (buttonTextNode != null) {
+                this.ButtonText = buttonTextNode.InnerText;
             }
-            XmlNode node4 = node.SelectSingleNode("appv1.1:HotIcon", manager);
-            if (node4 != null) {
-                this.HotIcon.Encoded = node4.InnerText;
+            XmlNode hotIconNode = node.SelectSingleNode("appv1.1:HotIcon", manager);
+            if (hotIconNode != null) {
+                this.HotIcon.Encoded = hotIconNode.InnerText;
             }
-            XmlNode node5 = node.SelectSingleNode("appv1.1:Icon", manager);
-            if (node5 != null) {
-                this.Icon.Encoded = node5.InnerText;
+            XmlNode iconNode = node.SelectSingleNode("appv1.1:Icon", manager);
+            if (iconNode != null) {
+                this.Icon.Encoded = iconNode.InnerText;
             }
-            XmlNode node6 = node.SelectSingleNode("appv1.1:DefaultVisible", manager);
-            if (node6 != null) {
-                string str;
-                if ((str = node6.InnerText.ToLowerInvariant()) != null) {
-                    if (!(str == "yes")) {
-                        if (str == "no") {
+            XmlNode defaultVisibleNode = node.SelectSingleNode("appv1.1:DefaultVisible", manager);
+            if (defaultVisibleNode != null) {
+                string defaultVisible;
+                if ((defaultVisible = defaultVisibleNode.InnerText.ToLowerInvariant()) != null) {
+                    if (!(defaultVisible == "yes")) {
+                        if (defaultVisible == "no") {
                             this.IsVisibleByDefault = false;
                         }
                     }
@@ -194,66 +194,66 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                     }
                 }
             }
-            XmlNode node7 = node.SelectSingleNode("appv1.1:ToolTip", manager);
-            if (node7 != null) {
-                this.ToolTipText = node7.InnerText;
+            XmlNode toolTipNode = node.SelectSingleNode("appv1.1:ToolTip", manager);
+            if (toolTipNode != null) {
+                this.ToolTipText = toolTipNode.InnerText;
             }
-            XmlNode node8 = node.SelectSingleNode("appv1.1:MenuText", manager);
-            if (node8 != null) {
-                this.MenuItemText = node8.InnerText;
+            XmlNode menuTextNode = node.SelectSingleNode("appv1.1:MenuText", manager);
+            if (menuTextNode != null) {
+                this.MenuItemText = menuTextNode.InnerText;
             }
-            XmlNode node9 = node.SelectSingleNode("appv1.1:MenuStatusBar", manager);
-            if (node9 != null) {
-                this.MenuStatusText = node9.InnerText;
+            XmlNode menuStatusBarNode = node.SelectSingleNode("appv1.1:MenuStatusBar", manager);
+            if (menuStatusBarNode != null) {
+                this.MenuStatusText = menuStatusBarNode.InnerText;
             }
-            XmlNode node10 = node.SelectSingleNode("appv1.1:MenuCustomize", manager);
-            if (node10 != null) {
-                string str2;
-                if ((str2 = node10.InnerText) != null) {
-                    if (str2 == "help") {
+            XmlNode menuCustomizeNode = node.SelectSingleNode("appv1.1:MenuCustomize", manager);
+            if (menuCustomizeNode != null) {
+                string menuCustomize;
+                if ((menuCustomize = menuCustomizeNode.InnerText) != null) {
+                    if (menuCustomize == "help") {
                         this.MenuItemPlacement = new MenuItemPlacement? (Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.HelpMenu);
                     }
                     else {
                         this.MenuItemPlacement = new MenuItemPlacement? (Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.ToolsMenu);
-                        this.customMenuPlacement = node10.InnerText;
+                        this.customMenuPlacement = menuCustomizeNode.InnerText;
                     }
                 }
                 else {
                     this.MenuItemPlacement = new MenuItemPlacement? (Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.ToolsMenu);
-                    this.customMenuPlacement = node10.InnerText;
+                    this.customMenuPlacement = menuCustomizeNode.InnerText;
                 }
             }
-            XmlNode node11 = node.SelectSingleNode("appv1.1:ClassId", manager);
-            if (node11 != null) {
+            XmlNode classIdNode = node.SelectSingleNode("appv1.1:ClassId", manager);
+            if (classIdNode != null) {
                 ComGuid guid = ComGuid.Empty;
                 try {
-                    guid = new ComGuid(node11.InnerText);
+                    guid = new ComGuid(classIdNode.InnerText);
                 }
                 catch (Exception) {
-                    throw new InvalidAppxManifestElementDataException("ClassId", node11.InnerText);
+                    throw new InvalidAppxManifestElementDataException("ClassId", classIdNode.InnerText);
                 }
                 if (guid.Equals(CommandButtonClassId)) {
-                    XmlNode node12 = node.SelectSingleNode("appv1.1:ClassIdExtension", manager);
-                    XmlNode node13 = node.SelectSingleNode("appv1.1:Script", manager);
-                    XmlNode node14 = node.SelectSingleNode("appv1.1:Exec", manager);
-                    if (node12 != null) {
+                    XmlNode classIdExtensionNode = node.SelectSingleNode("appv1.1:ClassIdExtension", manager);
+                    XmlNode scriptNode = node.SelectSingleNode("appv1.1:Script", manager);
+                    XmlNode execNode = node.SelectSingleNode("appv1.1:Exec", manager);
+                    if (classIdExtensionNode != null) {
                         this.Action = ToolbarButtonMenuItemActionType.InvokeCom;
-                        this.ComObjectId = new ComGuid(node12.InnerText);
+                        this.ComObjectId = new ComGuid(classIdExtensionNode.InnerText);
                     }
-                    if (node13 != null) {
+                    if (scriptNode != null) {
                         this.Action = ToolbarButtonMenuItemActionType.RunScript;
-                        this.Target.Encoded = node13.InnerText;
+                        this.Target.Encoded = scriptNode.InnerText;
                     }
-                    if (node14 != null) {
+                    if (execNode != null) {
                         this.Action = ToolbarButtonMenuItemActionType.RunExecutable;
-                        this.Target.Encoded = node14.InnerText;
+                        this.Target.Encoded = execNode.InnerText;
                     }
                 }
                 if (guid.Equals(ExplorerBarButtonClassId)) {
-                    XmlNode node15 = node.SelectSingleNode("appv1.1:BandClassId", manager);
-                    if (node15 != null) {
+                    XmlNode bandClassIdNode = node.SelectSingleNode("appv1.1:BandClassId", manager);
+                    if (bandClassIdNode != null) {
                         this.Action = ToolbarButtonMenuItemActionType.OpenExplorerBar;
-                        this.ExplorerBarClassId = new ComGuid(node15.InnerText);
+                        this.ExplorerBarClassId = new ComGuid(bandClassIdNode.InnerText);
                     }
                 }
             }
@@ -266,8 +266,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
             }
         }
 
-        internal XmlNode ToXmlNode(BrowserPluginBitness b, string e = "appvsp2") {
-            XmlElement child = this.GetPackage().AppendElement((b == BrowserPluginBitness.Bitness32) ? "x86" : "x64", null, this.GetPackage().GetNamespaceMap()[e], "appv");
+        internal XmlNode ToXmlNode(BrowserPluginBitness bitness, string nsPrefix = "appvsp2") {
+            XmlElement child = this.GetPackage().AppendElement((bitness == BrowserPluginBitness.Bitness32) ? "x86" : "x64", null, this.GetPackage().GetNamespaceMap()[nsPrefix], "appv");
             XmlHelper.SetAttribute(child, "Register", this.Register ? "true" : "false", null);
             if (this.Name != null) {
                 this.GetPackage().AppendElement("Name", child, null, "appv").InnerText = this.Name;
