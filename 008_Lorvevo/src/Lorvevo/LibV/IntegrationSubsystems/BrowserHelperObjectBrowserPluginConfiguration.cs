@@ -50,25 +50,25 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
         }
 
         internal BrowserHelperObjectBrowserPluginConfiguration(AppVPackage pkg, XmlNode node, XmlNamespaceManager manager) : this(pkg) {
-            XmlNode node2 = node.SelectSingleNode("appv1.1:Name", manager);
-            if (node2 != null) {
-                this.Name = node2.InnerText;
+            XmlNode nameNode = node.SelectSingleNode("appv1.1:Name", manager);
+            if (nameNode != null) {
+                this.Name = nameNode.InnerText;
             }
-            XmlNode node3 = node.SelectSingleNode("appv1.1:NoExplorerDword", manager);
-            if (node3 != null) {
-                uint num = 0;
-                if (!uint.TryParse(node3.InnerText, out num)) {
-                    throw new InvalidAppxManifestElementDataException("NoExplorerDword", node3.InnerText);
+            XmlNode noExplorerDwordNode = node.SelectSingleNode("appv1.1:NoExplorerDword", manager);
+            if (noExplorerDwordNode != null) {
+                uint noExplorerDword = 0;
+                if (!uint.TryParse(noExplorerDwordNode.InnerText, out noExplorerDword)) {
+                    throw new InvalidAppxManifestElementDataException("NoExplorerDword", noExplorerDwordNode.InnerText);
                 }
-                this.DoNotRunInExplorer = new bool? (num == 1);
+                this.DoNotRunInExplorer = new bool? (noExplorerDword == 1);
             }
-            XmlNode node4 = node.SelectSingleNode("appv1.1:NoExplorerStr", manager);
-            if (node4 != null) {
-                uint num2 = 0;
-                if (!uint.TryParse(node4.InnerText, out num2)) {
-                    throw new InvalidAppxManifestElementDataException("NoExplorerStr", node4.InnerText);
+            XmlNode noExplorerStrNode = node.SelectSingleNode("appv1.1:NoExplorerStr", manager);
+            if (noExplorerStrNode != null) {
+                uint noExplorerStr = 0;
+                if (!uint.TryParse(noExplorerStrNode.InnerText, out noExplorerStr)) {
+                    throw new InvalidAppxManifestElementDataException("NoExplorerStr", noExplorerStrNode.InnerText);
                 }
-                this.DoNotRunInExplorer = new bool? (num2 == 1);
+                this.DoNotRunInExplorer = new bool? (noExplorerStr == 1);
                 this.SetUseStringFormat(true);
             }
             if (XmlHelper.HasAttribute(node, "Register")) {
@@ -80,8 +80,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
             }
         }
 
-        internal XmlNode ToXmlNode(BrowserPluginBitness b, string e = "appvsp2") {
-            XmlElement child = this.GetPackage().AppendElement((b == BrowserPluginBitness.Bitness32) ? "x86" : "x64", null, this.GetPackage().GetNamespaceMap()[e], "appv");
+        internal XmlNode ToXmlNode(BrowserPluginBitness bitness, string nsPrefix = "appvsp2") {
+            XmlElement child = this.GetPackage().AppendElement((bitness == BrowserPluginBitness.Bitness32) ? "x86" : "x64", null, this.GetPackage().GetNamespaceMap()[nsPrefix], "appv");
             XmlHelper.SetAttribute(child, "Register", this.Register ? "true" : "false", null);
             if (this.Name != null) {
                 this.GetPackage().AppendElement("Name", child, null, "appv").InnerText = this.Name;
