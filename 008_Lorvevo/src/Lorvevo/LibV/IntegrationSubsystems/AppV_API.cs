@@ -24,34 +24,34 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		{
 			// The element is created in the namespace mapped to the given key; an unknown key
 			// makes the map lookup fail before anything is written.
-			System.Xml.XmlElement a = GetPackage().AppendElement("MiscStatus", null, GetPackage().GetNamespaceMap()[appv], "appv");
+			System.Xml.XmlElement miscStatusElement = GetPackage().AppendElement("MiscStatus", null, GetPackage().GetNamespaceMap()[appv], "appv");
 			if (Default != null)
 			{
-				System.Xml.XmlElement b = GetPackage().AppendElement("Default", a, null, "appv");
+				System.Xml.XmlElement defaultElement = GetPackage().AppendElement("Default", miscStatusElement, null, "appv");
 				// Enum values are written as their integer form with the invariant culture, so a
 				// flag set like 3 is written "3", never a localized or named form.
-				b.InnerText = ((int)Default.Value).ToString(CultureInfo.InvariantCulture);
+				defaultElement.InnerText = ((int)Default.Value).ToString(CultureInfo.InvariantCulture);
 			}
 			// An empty aspect list writes no AspectList element at all, so parsing such output
 			// leaves Aspects empty as well.
 			if (Aspects.Count > 0)
 			{
-				System.Xml.XmlElement d = GetPackage().AppendElement("AspectList", a, null, "appv");
+				System.Xml.XmlElement aspectListElement = GetPackage().AppendElement("AspectList", miscStatusElement, null, "appv");
 				// Aspects is a sorted list, so aspects are always written in ascending numeric
 				// order whatever order they were added in.
 				foreach (ComDvAspect i in Aspects.Keys)
 				{
-					System.Xml.XmlElement e = GetPackage().AppendElement("Aspect", d, null, "appv");
-					GetPackage().AppendElement("AspectValue", e, null, "appv").InnerText = ((int)i).ToString(CultureInfo.InvariantCulture);
+					System.Xml.XmlElement aspectElement = GetPackage().AppendElement("Aspect", aspectListElement, null, "appv");
+					GetPackage().AppendElement("AspectValue", aspectElement, null, "appv").InnerText = ((int)i).ToString(CultureInfo.InvariantCulture);
 					// A null entry writes an Aspect with only its AspectValue; parsing that back
 					// yields the same null entry.
 					if (Aspects[i] != null)
 					{
-						GetPackage().AppendElement("OleMisc", e, null, "appv").InnerText = ((int)Aspects[i].Value).ToString(CultureInfo.InvariantCulture);
+						GetPackage().AppendElement("OleMisc", aspectElement, null, "appv").InnerText = ((int)Aspects[i].Value).ToString(CultureInfo.InvariantCulture);
 					}
 				}
 			}
-			return a;
+			return miscStatusElement;
 		}
 
 		/// <summary>
@@ -172,13 +172,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		/// <returns>an XmlElement containing this serializable instance</returns>
 		internal System.Xml.XmlNode WriteXml(string appv = ("appv"))
 		{
-			System.Xml.XmlElement a = GetPackage().AppendElement("Interface", null, GetPackage().GetNamespaceMap()[appv], "appv");
+			System.Xml.XmlElement interfaceElement = GetPackage().AppendElement("Interface", null, GetPackage().GetNamespaceMap()[appv], "appv");
 			// InterfaceId is always written, so it must be set before serializing.
-			GetPackage().AppendElement("InterfaceId", a, null, "appv").InnerText = InterfaceId.ToString();
+			GetPackage().AppendElement("InterfaceId", interfaceElement, null, "appv").InnerText = InterfaceId.ToString();
 			// A null Name is written as an empty element; parsing it back gives an empty string,
 			// not null.
-			GetPackage().AppendElement("Name", a, null, "appv").InnerText = Name ?? string.Empty;
-			return a;
+			GetPackage().AppendElement("Name", interfaceElement, null, "appv").InnerText = Name ?? string.Empty;
+			return interfaceElement;
 		}
 
 		/// <summary>
@@ -255,15 +255,15 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		{
 			// The element uses the namespace mapped to the given key while child elements are
 			// created with a null namespace and the "appv" prefix.
-			System.Xml.XmlElement a = GetPackage().AppendElement("Category", null, GetPackage().GetNamespaceMap()[appvsp2], "appv");
+			System.Xml.XmlElement categoryElement = GetPackage().AppendElement("Category", null, GetPackage().GetNamespaceMap()[appvsp2], "appv");
 			// Class is always written, so it must be set before serializing.
-			GetPackage().AppendElement("Id", a, null, "appv").InnerText = Class.ToString();
+			GetPackage().AppendElement("Id", categoryElement, null, "appv").InnerText = Class.ToString();
 			// Name is written only when set, so a null Name survives a round trip as null.
 			if (Name != null)
 			{
-				GetPackage().AppendElement("Name", a, null, "appv").InnerText = Name;
+				GetPackage().AppendElement("Name", categoryElement, null, "appv").InnerText = Name;
 			}
-			return a;
+			return categoryElement;
 		}
 
 		/// <summary>
@@ -334,19 +334,19 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		/// <exception cref="Lorvevo.LibV.Exceptions.AppExtensionEncodingException"></exception>
 		internal System.Xml.XmlNode WriteXml(string appvsp2 = ("appvsp2"))
 		{
-			System.Xml.XmlElement a = GetPackage().AppendElement("Extension", null, GetPackage().GetNamespaceMap()[appvsp2], "appv");
+			System.Xml.XmlElement extensionElement = GetPackage().AppendElement("Extension", null, GetPackage().GetNamespaceMap()[appvsp2], "appv");
 			// The Extension element is created before this check, so the exception is thrown after
 			// it has been appended.
 			if (string.IsNullOrEmpty(MimeExtension))
 			{
 				throw new AppExtensionEncodingException("Mime extension must be set!");
 			}
-			GetPackage().AppendElement("Name", a, null, "appv").InnerText = MimeExtension;
+			GetPackage().AppendElement("Name", extensionElement, null, "appv").InnerText = MimeExtension;
 			if (Description != null)
 			{
-				GetPackage().AppendElement("Desc", a, null, "appv").InnerText = Description;
+				GetPackage().AppendElement("Desc", extensionElement, null, "appv").InnerText = Description;
 			}
-			return a;
+			return extensionElement;
 		}
 
 		/// <summary>
@@ -419,20 +419,20 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		/// <returns>an XmlElement containing this serializable instance</returns>
 		internal System.Xml.XmlNode WriteXml(string appvsp2 = ("appvsp2"))
 		{
-			System.Xml.XmlElement a = GetPackage().AppendElement("Instance", null, GetPackage().GetNamespaceMap()[appvsp2], "appv");
+			System.Xml.XmlElement instanceElement = GetPackage().AppendElement("Instance", null, GetPackage().GetNamespaceMap()[appvsp2], "appv");
 			// An empty ClassId writes no ClassId element.
 			if (!ClassId.IsEmptyGuid)
 			{
-				GetPackage().AppendElement("ClassId", a, null, "appv").InnerText = ClassId.ToString();
+				GetPackage().AppendElement("ClassId", instanceElement, null, "appv").InnerText = ClassId.ToString();
 			}
 			// The constructor always assigns PropertyBagUrl, so an InitPropertyBag element is
 			// written unless the property was later set to null.
 			if (PropertyBagUrl != null)
 			{
-				System.Xml.XmlElement e = GetPackage().AppendElement("InitPropertyBag", a, null, "appv");
-				GetPackage().AppendElement("Url", e, null, "appv").InnerText = PropertyBagUrl.Encoded;
+				System.Xml.XmlElement propertyBagElement = GetPackage().AppendElement("InitPropertyBag", instanceElement, null, "appv");
+				GetPackage().AppendElement("Url", propertyBagElement, null, "appv").InnerText = PropertyBagUrl.Encoded;
 			}
-			return a;
+			return instanceElement;
 		}
 
 		/// <summary>
