@@ -17,9 +17,9 @@ namespace Helpers
       while (index < invalidFileNameChars.Length)
       {
         char ch = invalidFileNameChars[index];
-        string str = ch.ToString((IFormatProvider) CultureInfo.InvariantCulture);
-        if (fileName.Contains(str))
-          fileName = fileName.Replace(str, "");
+        string invalidChar = ch.ToString((IFormatProvider) CultureInfo.InvariantCulture);
+        if (fileName.Contains(invalidChar))
+          fileName = fileName.Replace(invalidChar, "");
         ++index;
       }
       return fileName;
