@@ -476,8 +476,8 @@ namespace Lorvevo.LibV.Data
 				}
 				if (obj is ComGuid)
 				{
-					ComGuid comGuid2 = (ComGuid)obj;
-					if (comGuid2.bytes == null)
+					ComGuid comGuid = (ComGuid)obj;
+					if (comGuid.bytes == null)
 					{
 						return false;
 					}
@@ -485,22 +485,22 @@ namespace Lorvevo.LibV.Data
 					// its length.
 					if (this.bytes == null)
 					{
-						for (int j = 0; j < comGuid2.bytes.Length; j++)
+						for (int j = 0; j < comGuid.bytes.Length; j++)
 						{
-							if (!comGuid2.bytes[j].Equals((byte)0))
+							if (!comGuid.bytes[j].Equals((byte)0))
 							{
 								return false;
 							}
 						}
 						return true;
 					}
-					if (comGuid2.bytes.Length != this.bytes.Length)
+					if (comGuid.bytes.Length != this.bytes.Length)
 					{
 						return false;
 					}
-					for (int k = 0; k < comGuid2.bytes.Length; k++)
+					for (int k = 0; k < comGuid.bytes.Length; k++)
 					{
-						if (!comGuid2.bytes[k].Equals(this.bytes[k]))
+						if (!comGuid.bytes[k].Equals(this.bytes[k]))
 						{
 							return false;
 						}
@@ -545,10 +545,10 @@ namespace Lorvevo.LibV.Data
 			}
 			for (int i = 0; i < this.bytes.Length; i++)
 			{
-				int num = this.bytes[i].CompareTo(other.bytes[i]);
-				if (num != 0)
+				int comparison = this.bytes[i].CompareTo(other.bytes[i]);
+				if (comparison != 0)
 				{
-					return num;
+					return comparison;
 				}
 			}
 			return 0;
