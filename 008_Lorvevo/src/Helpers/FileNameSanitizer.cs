@@ -17,7 +17,7 @@ namespace Helpers
       while (index < invalidFileNameChars.Length)
       {
         char ch = invalidFileNameChars[index];
-        string invalidChar = ch.ToString((IFormatProvider) CultureInfo.InvariantCulture);
+        string invalidChar = ch.ToString(CultureInfo.InvariantCulture);
         if (fileName.Contains(invalidChar))
           fileName = fileName.Replace(invalidChar, "");
         ++index;
