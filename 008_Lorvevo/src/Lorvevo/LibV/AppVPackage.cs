@@ -395,34 +395,34 @@ namespace Lorvevo.LibV
 
             if (configurationFilePaths != null)
             {
-                List<Stream> list = new List<Stream>(2);
-                List<string> list2 = new List<string>(2);
+                List<Stream> configurationStreams = new List<Stream>(2);
+                List<string> configurationIds = new List<string>(2);
 
-                foreach (Stream stream2 in configurationFilePaths)
+                foreach (Stream configurationStream in configurationFilePaths)
                 {
-                    list.Add(stream2);
+                    configurationStreams.Add(configurationStream);
                 }
                 // Streams and ids are paired by position, so both sequences must have the same
                 // order and length.
-                foreach (string str in id)
+                foreach (string configurationId in id)
                 {
-                    list2.Add(str);
+                    configurationIds.Add(configurationId);
                 }
 
                 try
                 {
-                    for (int i = 0; i < list.Count; i++)
+                    for (int i = 0; i < configurationStreams.Count; i++)
                     {
-                        AppVPackageLoader.ConfigurationLoadResult ewlf = package.LoadConfigurationStream(list[i], list2[i], loadOptions, progressCallback);
+                        AppVPackageLoader.ConfigurationLoadResult loadResult = package.LoadConfigurationStream(configurationStreams[i], configurationIds[i], loadOptions, progressCallback);
                         // Each configuration stream is closed right after it is loaded; when a
                         // load throws or aborts, the catch below closes the rest and the package.
-                        list[i].Close();
+                        configurationStreams[i].Close();
 
                         // An Ignored result is not an error. Only Failed aborts the load, and only
                         // when LenientDecode is not set.
-                        if (ewlf != AppVPackageLoader.ConfigurationLoadResult.Ignored)
+                        if (loadResult != AppVPackageLoader.ConfigurationLoadResult.Ignored)
                         {
-                            if (ewlf == AppVPackageLoader.ConfigurationLoadResult.Failed)
+                            if (loadResult == AppVPackageLoader.ConfigurationLoadResult.Failed)
                             {
                                 if (!EnumFlagHelper.IsSet<AppVLoadOptions>(loadOptions, AppVLoadOptions.LenientDecode))
                                     throw new DecodingException(string.Format("Dynamic configuration file loading failed"));
@@ -433,7 +433,7 @@ namespace Lorvevo.LibV
                 catch
                 {
                     // The package owns the .appv stream, so closing it releases the file.
-                    foreach (Stream configurationStream in list)
+                    foreach (Stream configurationStream in configurationStreams)
                         configurationStream.Close();
                     package.Close();
                     throw;
