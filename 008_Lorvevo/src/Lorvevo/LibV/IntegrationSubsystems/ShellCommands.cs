@@ -131,8 +131,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             XmlNode modelElement = BuildXml();
             // The clone is rebuilt from XML with no applications subsystem, and the application is
             // resolved again by its id.
-            ShellCommands Cloned = new ShellCommands(GetPackage(), modelElement, GetPackage().GetAttachedData(), null);
-            return Cloned;
+            return new ShellCommands(GetPackage(), modelElement, GetPackage().GetAttachedData(), null);
         }
 
         /// <summary>
