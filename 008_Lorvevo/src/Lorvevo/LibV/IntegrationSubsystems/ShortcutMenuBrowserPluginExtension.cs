@@ -104,8 +104,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         #region ICloneable Support
             public ShortcutMenuBrowserPluginExtension Clone()
             {
-                var newSBPlugin = (this as ICloneable).Clone() as ShortcutMenuBrowserPluginExtension;
-                return newSBPlugin;
+                return (this as ICloneable).Clone() as ShortcutMenuBrowserPluginExtension;
             }
 
             Object ICloneable.Clone()
