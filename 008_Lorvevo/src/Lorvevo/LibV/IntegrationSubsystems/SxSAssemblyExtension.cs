@@ -267,8 +267,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
       if (!String.IsNullOrEmpty(targetConfiguration) && !base.GetPackage().Sources.HasLoadedConfiguration(targetConfiguration))
         throw new ArgumentException("Specified configuration is not loaded", "targetConfiguration");
       var exportedXml = ToXmlNode("appv1.1");
-      var clonedElement = new SxSAssemblyExtension(base.GetPackage(), exportedXml, base.GetPackage().GetAttachedData(), targetConfiguration);
-      return clonedElement;
+      return new SxSAssemblyExtension(base.GetPackage(), exportedXml, base.GetPackage().GetAttachedData(), targetConfiguration);
     }
 
     object ICloneable.Clone()
