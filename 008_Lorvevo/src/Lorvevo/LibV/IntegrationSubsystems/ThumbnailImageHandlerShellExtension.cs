@@ -26,8 +26,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
         /// Creates the <see cref="ShellExtensionHandler"/>-specific XML Node.
         /// </summary>
         internal override XmlNode ToXml(String namespaceKey = "appvsp2") {
-            XmlElement node = (XmlElement)base.ToXml(namespaceKey);
-            return node;
+            return (XmlElement)base.ToXml(namespaceKey);
         }
         #endregion
         #region Constructors
