@@ -84,8 +84,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         #region ICloneable Support
             public ToolbarBrowserPluginExtension Clone()
             {
-                var newSBPlugin = (this as ICloneable).Clone() as ToolbarBrowserPluginExtension;
-                return newSBPlugin;
+                return (this as ICloneable).Clone() as ToolbarBrowserPluginExtension;
             }
 
             Object ICloneable.Clone()
