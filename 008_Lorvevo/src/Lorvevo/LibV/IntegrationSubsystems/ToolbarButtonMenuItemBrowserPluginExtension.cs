@@ -128,8 +128,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
     public ToolbarButtonMenuItemBrowserPluginExtension Clone()
     {
-      var cloneThis = ((ICloneable) this).Clone() as ToolbarButtonMenuItemBrowserPluginExtension;
-      return cloneThis;
+      return ((ICloneable) this).Clone() as ToolbarButtonMenuItemBrowserPluginExtension;
     } 
 
     object ICloneable.Clone()
