@@ -586,8 +586,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
 
             var node = ToXmlNode("appv");
-            var newVerb = new UrlProtocolExtension(GetPackage(), node, GetPackage().GetAttachedData(), targetConfiguration);
-            return newVerb;
+            return new UrlProtocolExtension(GetPackage(), node, GetPackage().GetAttachedData(), targetConfiguration);
         }
 
         object ICloneable.Clone()
