@@ -142,8 +142,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
 
             var node = ToXmlNode("appv");
-            var newev = new VirtualEnvironmentVariable(GetPackage(), node, GetPackage().GetAttachedData(), targetConfiguration);
-            return newev;
+            return new VirtualEnvironmentVariable(GetPackage(), node, GetPackage().GetAttachedData(), targetConfiguration);
         }
         #endregion
 
