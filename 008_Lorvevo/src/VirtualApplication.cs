@@ -371,8 +371,7 @@ using System.Xml; using System.Collections.Generic; using System.Collections.Obj
             // targetConfiguration, not by where this entry came from.
             XmlNode xmlNode = this.BuildPackageNode("appv");
 
-            VirtualApplication clonedObject = new VirtualApplication(base.GetPackage(), xmlNode, base.GetPackage().GetAttachedData(), targetConfiguration);
-            return clonedObject;
+            return new VirtualApplication(base.GetPackage(), xmlNode, base.GetPackage().GetAttachedData(), targetConfiguration);
         }
     }//End of class VirtualApplication
 }
