@@ -50,7 +50,7 @@ namespace Helpers
         /// history, write) with progress 0-10, 11-30, 31-50, 51-70, 71-90, 91-100. Encoding
         /// failures throw; only the final write returns false.
         /// </summary>
-        internal bool SavePackage(AppVPackage package, AppVFile file1, AppVSaveOptions saveOptions)
+        internal bool SavePackage(AppVPackage package, AppVFile appvFile, AppVSaveOptions saveOptions)
         {
             ReportProgress(0, AppVPackageSavePhase.PackageSavingStart);
 
@@ -161,7 +161,7 @@ namespace Helpers
 
             // The end phase is reported whether or not the write succeeds; only the return value
             // tells the caller that it failed.
-            if (!file1.WriteContents(package.VirtualEnvironment.Filesystem.Root, this, saveOptions, progressCallback))
+            if (!appvFile.WriteContents(package.VirtualEnvironment.Filesystem.Root, this, saveOptions, progressCallback))
             {
                 ReportProgress(100, AppVPackageSavePhase.PackageSavingEnd);
                 return false;
