@@ -646,12 +646,12 @@ namespace Lorvevo.LibV
 
                 if (array.Length > 0)
                 {
-                    foreach (DynamicConfigurationFile dynamicConfigurationFile2 in Sources.DynamicConfigurations)
+                    foreach (DynamicConfigurationFile dynamicConfigurationFile in Sources.DynamicConfigurations)
                     {
-                        if (dynamicConfigurationFile2.GetAttachedData() != null)
+                        if (dynamicConfigurationFile.GetAttachedData() != null)
                         {
-                            dynamicConfigurationFile2.FileName = ((TextBundle)dynamicConfigurationFile2.GetAttachedData()).FirstText;
-                            dynamicConfigurationFile2.OriginalPath = ((TextBundle)dynamicConfigurationFile2.GetAttachedData()).SecondText;
+                            dynamicConfigurationFile.FileName = ((TextBundle)dynamicConfigurationFile.GetAttachedData()).FirstText;
+                            dynamicConfigurationFile.OriginalPath = ((TextBundle)dynamicConfigurationFile.GetAttachedData()).SecondText;
                         }
                     }
                 }
@@ -663,9 +663,9 @@ namespace Lorvevo.LibV
             Sources.PackageMsi.SetAttachedData(null);
             if (array.Length > 0)
             {
-                foreach (DynamicConfigurationFile dynamicConfigurationFile3 in Sources.DynamicConfigurations)
+                foreach (DynamicConfigurationFile dynamicConfigurationFile in Sources.DynamicConfigurations)
                 {
-                    dynamicConfigurationFile3.SetAttachedData(null);
+                    dynamicConfigurationFile.SetAttachedData(null);
                 }
             }
 
