@@ -99,13 +99,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             foreach (var appVDynamicConfigurationFile in GetPackage().Sources.DynamicConfigurations)
             {
                 VirtualApplication targetApplication = null;
-                foreach (var virtualApplication1 in GetPackage().IntegrationSubsystems.ApplicationsSubsystem[appVDynamicConfigurationFile.Name].applications)
+                foreach (var applicationCopy in GetPackage().IntegrationSubsystems.ApplicationsSubsystem[appVDynamicConfigurationFile.Name].applications)
                 {
                     // The configuration copies are clones, so they are matched by encoded Id,
                     // ignoring case, rather than by reference equality.
-                    if (string.Equals(virtualApplication1.Id.Encoded, virtualApplication.Id.Encoded, StringComparison.InvariantCultureIgnoreCase))
+                    if (string.Equals(applicationCopy.Id.Encoded, virtualApplication.Id.Encoded, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        targetApplication = virtualApplication1;
+                        targetApplication = applicationCopy;
                         break;
                     }
                     
