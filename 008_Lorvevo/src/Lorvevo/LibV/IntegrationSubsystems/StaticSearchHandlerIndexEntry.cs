@@ -278,10 +278,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                         break;
 
                     case "RunInProcess":
-						ushort sValue2 = 0;
-                        if (!ushort.TryParse(child.InnerText, NumberStyles.Any, CultureInfo.InvariantCulture, out sValue2))
+						ushort runInProcessValue = 0;
+                        if (!ushort.TryParse(child.InnerText, NumberStyles.Any, CultureInfo.InvariantCulture, out runInProcessValue))
                             throw new Exceptions.InvalidAppxManifestElementDataException("appv:RunInProcess");
-                        this.RunInProcess = sValue2 == 1;
+                        this.RunInProcess = runInProcessValue == 1;
                         break;
 
                     case "LocalizedString":
