@@ -162,12 +162,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             if (!string.IsNullOrEmpty(targetConfiguration) && !base.GetPackage().Sources.HasLoadedConfiguration(targetConfiguration))
                 throw new ArgumentException("Specified configuration is not loaded", "targetConfiguration");
 
-            var obj = ((ICloneable)this).Clone() as BrowserRegistrationExtension;
+            var clone = ((ICloneable)this).Clone() as BrowserRegistrationExtension;
             // The clone is built with this object's SourceConfiguration and only retargeted here,
             // after construction.
-            obj.SourceConfiguration = targetConfiguration;
+            clone.SourceConfiguration = targetConfiguration;
 
-            return obj;
+            return clone;
         }
 
         object ICloneable.Clone()
