@@ -228,10 +228,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 			if (!string.IsNullOrEmpty(targetConfiguration) && !GetPackage().Sources.HasLoadedConfiguration(targetConfiguration))
 				throw new ArgumentException("Specified configuration is not loaded", "targetConfiguration");
 
-			var obj = ((ICloneable)this).Clone() as EmailRegistrationExtension;
-			obj.SourceConfiguration = targetConfiguration;
+			var clone = ((ICloneable)this).Clone() as EmailRegistrationExtension;
+			clone.SourceConfiguration = targetConfiguration;
 
-			return obj;
+			return clone;
 		}
 
 		object ICloneable.Clone()
