@@ -179,12 +179,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             // one leaves the flag null.
             if (node.Exists("MimeAssociation"))
             {
-                bool flag = false;
-                if (!bool.TryParse(node.GetAttributeValue("MimeAssociation", null), out flag))
+                bool mimeAssociation = false;
+                if (!bool.TryParse(node.GetAttributeValue("MimeAssociation", null), out mimeAssociation))
                 {
                     throw new InvalidAppxManifestAttributeDataException("MimeAssociation");
                 }
-                SetMimeAssociation(flag);
+                SetMimeAssociation(mimeAssociation);
             }
             
             XmlNode nameNode = node.SelectSingleNode(string.Format("{0}:Name", appvns), manager);
