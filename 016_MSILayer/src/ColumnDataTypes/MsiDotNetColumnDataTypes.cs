@@ -181,7 +181,7 @@ namespace MSILayer.ColumnDataTypes {
     /// the constructor calls reId.
     /// </summary>
     private static readonly Identifier _targetdir = new Identifier("TARGETDIR");
-    private static readonly Identifier _null = new Identifier((string) null);
+    private static readonly Identifier _null = new Identifier(null);
     private static readonly Identifier _installdir = new Identifier("INSTALLDIR");
 
     /// <summary>
@@ -217,7 +217,7 @@ namespace MSILayer.ColumnDataTypes {
 
     public static implicit operator string(Identifier id) {
       // A null Identifier converts to the empty string.
-      return (id ?? new Identifier((string) null)).ToString();
+      return (id ?? new Identifier(null)).ToString();
     }
 
     public static bool IsValidID(string id) {
