@@ -28,10 +28,10 @@ namespace MSILayer.ColumnDataTypes {
     public DefaultDir(string dirname, bool checkFormat = true) {
       // Only the segment after the first ':' is parsed. For "a:b|c" the dir is built from "b|c"
       // and the full text is kept.
-      string[] strArray = dirname.Split(':');
-      if (strArray.Length > 1) {
+      string[] parts = dirname.Split(':');
+      if (parts.Length > 1) {
         this._mutant = dirname;
-        this._dir = new Filename(strArray[1], checkFormat);
+        this._dir = new Filename(parts[1], checkFormat);
       } else if (dirname.IndexOf('|') != -1 || dirname == ".") {
         this._dir = new Filename(dirname, checkFormat);
       } else {
