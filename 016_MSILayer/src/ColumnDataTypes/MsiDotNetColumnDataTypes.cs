@@ -192,18 +192,18 @@ namespace MSILayer.ColumnDataTypes {
     }
 
     public Identifier(string id, string defaultId, bool noNormalize = false) {
-      string str = id;
-      if (str != null) {
+      string normalizedId = id;
+      if (normalizedId != null) {
         Encoding ascii = Encoding.ASCII;
         // The ASCII round trip turns non-ASCII characters into '?', which then fails reId and is
         // normalized.
-        byte[] bytes = ascii.GetBytes(str);
-        str = ascii.GetString(bytes);
-        if (!noNormalize && !reId.Match(str).Success)
-          str = Identifier.Normalize(str, defaultId);
+        byte[] bytes = ascii.GetBytes(normalizedId);
+        normalizedId = ascii.GetString(bytes);
+        if (!noNormalize && !reId.Match(normalizedId).Success)
+          normalizedId = Identifier.Normalize(normalizedId, defaultId);
       }
 
-      this._id = str;
+      this._id = normalizedId;
     }
 
     public static Identifier TARGETDIR => _targetdir;
@@ -233,12 +233,12 @@ namespace MSILayer.ColumnDataTypes {
       if (!_reFirstLetter.Match(id).Success)
         id = "_" + id;
       StringBuilder stringBuilder = new StringBuilder();
-      int num = 0;
+      int illegalCount = 0;
       foreach (char ch in id.ToCharArray()) {
         char c = ch;
         if (!_reNextLetter.Match(ch.ToString()).Success) {
           c = '_';
-          ++num;
+          ++illegalCount;
         }
 
         stringBuilder.Append(c);
@@ -247,7 +247,7 @@ namespace MSILayer.ColumnDataTypes {
       int maxIllegalChars = stringBuilder.Length - 2;
       if (maxIllegalChars < 0)
         maxIllegalChars = 0;
-      if (num <= maxIllegalChars)
+      if (illegalCount <= maxIllegalChars)
         return stringBuilder.ToString();
       return defaultId;
     }
