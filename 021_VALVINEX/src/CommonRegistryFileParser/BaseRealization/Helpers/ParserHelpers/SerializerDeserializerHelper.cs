@@ -16,8 +16,7 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.Helpers.ParserHelper
         {
             using (Stream dataFile = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
-                var removedEntriesList = new DataContractSerializer(typeof(List<CommonRegistryKey>)).ReadObject(dataFile);
-                return removedEntriesList;
+                return new DataContractSerializer(typeof(List<CommonRegistryKey>)).ReadObject(dataFile);
             }
         }
 
@@ -30,8 +29,7 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.Helpers.ParserHelper
                 using (var reader = XmlDictionaryReader.CreateBinaryReader(stream, XmlDictionaryReaderQuotas.Max))
                 {
                     var bin = new DataContractSerializer(typeof(List<CommonRegistryKey>));
-                    var obj = (List<CommonRegistryKey>)bin.ReadObject(reader);
-                    return obj;
+                    return (List<CommonRegistryKey>)bin.ReadObject(reader);
                 }
             }
         }
