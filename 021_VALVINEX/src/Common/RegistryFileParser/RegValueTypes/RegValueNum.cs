@@ -32,7 +32,7 @@ namespace VALVINEX.Common.RegistryFileParser.RegValueTypes
             {
                 ulong num;
                 // Unparsable or negative text silently becomes 0.
-                this.val = (ulong)(ulong.TryParse(value, out num) ? num : 0);
+                this.val = ulong.TryParse(value, out num) ? num : 0;
             }
         }
         
