@@ -49,8 +49,8 @@ namespace MSILayer.ColumnDataTypes {
         }
 
         if (j == translationKey.Length) {
-          int value = (i + translationKey.Length + 3) & ~3;
-          return value + 2 <= data.Length ? BitConverter.ToUInt16(data, value).ToString(CultureInfo.InvariantCulture) : null;
+          int valueOffset = (i + translationKey.Length + 3) & ~3;
+          return valueOffset + 2 <= data.Length ? BitConverter.ToUInt16(data, valueOffset).ToString(CultureInfo.InvariantCulture) : null;
         }
       }
 
