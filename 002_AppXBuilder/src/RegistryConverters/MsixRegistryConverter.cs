@@ -88,50 +88,50 @@ internal class MsixRegistryConverter : RegistryConverter
 		{
 		}
 		RegistryHives.LoadHive(2147483650u, "TmpKeyForMsixHeap", TempRegistryFilePath);
-		using (RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("TmpKeyForMsixHeap", writable: true))
+		using (RegistryKey heapRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("TmpKeyForMsixHeap", writable: true))
 		{
-			if (registryKey == null)
+			if (heapRootKey == null)
 			{
 				throw new Exception("Unable to find mounted registry heap root key.");
 			}
-			using RegistryKey registryKey2 = registryKey.CreateSubKey("REGISTRY");
-			IEnumerable<TRegKey> enumerable = diffFile.Registry.RootKeys.Where((TRegKey k) => k.IsIncluded);
-			foreach (TRegKey item in enumerable)
+			using RegistryKey registryNodeKey = heapRootKey.CreateSubKey("REGISTRY");
+			IEnumerable<TRegKey> includedRootKeys = diffFile.Registry.RootKeys.Where((TRegKey k) => k.IsIncluded);
+			foreach (TRegKey rootKey in includedRootKeys)
 			{
 				// Any included root other than HKEY_LOCAL_MACHINE goes under REGISTRY\USER, so an
 				// unknown root still creates an empty USER key.
-				if (item.FullPath.Equals("HKEY_LOCAL_MACHINE"))
+				if (rootKey.FullPath.Equals("HKEY_LOCAL_MACHINE"))
 				{
-					using RegistryKey parentKey = registryKey2.CreateSubKey("MACHINE");
-					CopyMgpToRegistryValues(item, parentKey);
-					IEnumerable<TRegKey> enumerable2 = from k in item.SubKeys
+					using RegistryKey machineNodeKey = registryNodeKey.CreateSubKey("MACHINE");
+					CopyMgpToRegistryValues(rootKey, machineNodeKey);
+					IEnumerable<TRegKey> includedMachineSubKeys = from k in rootKey.SubKeys
 						where k.IsIncluded
 						select k;
-					foreach (TRegKey item2 in enumerable2)
+					foreach (TRegKey machineSubKey in includedMachineSubKeys)
 					{
-						using RegistryKey subkey = parentKey.CreateSubKey(item2.Name);
-						CopyMgpToRegistryKey(item2, subkey, string.Empty);
+						using RegistryKey subkey = machineNodeKey.CreateSubKey(machineSubKey.Name);
+						CopyMgpToRegistryKey(machineSubKey, subkey, string.Empty);
 					}
 				}
 				else
 				{
-					using RegistryKey registryKey3 = registryKey2.CreateSubKey("USER");
-					if (item.FullPath.Equals("HKEY_CURRENT_USER"))
+					using RegistryKey userNodeKey = registryNodeKey.CreateSubKey("USER");
+					if (rootKey.FullPath.Equals("HKEY_CURRENT_USER"))
 					{
 						// The SID key is created only when some included grandchild lies outside
 						// SOFTWARE\Classes; a capture holding only classes would otherwise leave
 						// an empty user node.
-						if (item.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Any((TRegKey ssk) => ssk.IsIncluded && !ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase)))
+						if (rootKey.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Any((TRegKey ssk) => ssk.IsIncluded && !ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase)))
 						{
-							using RegistryKey parentKey2 = registryKey3.CreateSubKey("[{AppVCurrentUserSID}]");
-							IEnumerable<TRegKey> enumerable3 = from k in item.SubKeys
+							using RegistryKey userIdNodeKey = userNodeKey.CreateSubKey("[{AppVCurrentUserSID}]");
+							IEnumerable<TRegKey> includedUserSubKeys = from k in rootKey.SubKeys
 								where k.IsIncluded
 								select k;
-							foreach (TRegKey item3 in enumerable3)
+							foreach (TRegKey userSubKey in includedUserSubKeys)
 							{
-								if (item3.Name.Equals("Software"))
+								if (userSubKey.Name.Equals("Software"))
 								{
-									IEnumerable<TRegKey> subKeys = item3.SubKeys;
+									IEnumerable<TRegKey> subKeys = userSubKey.SubKeys;
 									// A Software key whose only children are Classes has nothing
 									// left once Classes is excluded, so it is skipped rather than
 									// written empty.
@@ -140,34 +140,34 @@ internal class MsixRegistryConverter : RegistryConverter
 										continue;
 									}
 								}
-								using RegistryKey subkey2 = parentKey2.CreateSubKey(item3.Name);
+								using RegistryKey subkey = userIdNodeKey.CreateSubKey(userSubKey.Name);
 								// The third argument names the subtree to leave out here, since
 								// classes are written separately under the _Classes node below.
-								CopyMgpToRegistryKey(item3, subkey2, "HKEY_CURRENT_USER\\SOFTWARE\\Classes");
+								CopyMgpToRegistryKey(userSubKey, subkey, "HKEY_CURRENT_USER\\SOFTWARE\\Classes");
 							}
 						}
-						if (item.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Any((TRegKey ssk) => ssk.IsIncluded && ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase)))
+						if (rootKey.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Any((TRegKey ssk) => ssk.IsIncluded && ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase)))
 						{
-							using RegistryKey registryKey4 = registryKey3.CreateSubKey("[{AppVCurrentUserSID}]_Classes");
-							IEnumerable<TRegKey> enumerable4 = item.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Where((TRegKey ssk) => ssk.IsIncluded && ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase));
-							foreach (TRegKey item4 in enumerable4)
+							using RegistryKey userClassesNodeKey = userNodeKey.CreateSubKey("[{AppVCurrentUserSID}]_Classes");
+							IEnumerable<TRegKey> userClassesKeys = rootKey.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Where((TRegKey ssk) => ssk.IsIncluded && ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase));
+							foreach (TRegKey userClassesKey in userClassesKeys)
 							{
 								// Classes keys are copied straight under the _Classes node, so
 								// HKCU\SOFTWARE\Classes\Foo lands at _Classes\Foo.
-								CopyMgpToRegistryKey(item4, registryKey4, string.Empty);
+								CopyMgpToRegistryKey(userClassesKey, userClassesNodeKey, string.Empty);
 							}
 						}
 					}
-					else if (item.FullPath.Equals("HKEY_USERS"))
+					else if (rootKey.FullPath.Equals("HKEY_USERS"))
 					{
-						CopyMgpToRegistryValues(item, registryKey3);
-						IEnumerable<TRegKey> enumerable5 = from k in item.SubKeys
+						CopyMgpToRegistryValues(rootKey, userNodeKey);
+						IEnumerable<TRegKey> includedUsersSubKeys = from k in rootKey.SubKeys
 							where k.IsIncluded
 							select k;
-						foreach (TRegKey item5 in enumerable5)
+						foreach (TRegKey usersSubKey in includedUsersSubKeys)
 						{
-							using RegistryKey subkey3 = registryKey3.CreateSubKey(item5.Name);
-							CopyMgpToRegistryKey(item5, subkey3, string.Empty);
+							using RegistryKey subkey = userNodeKey.CreateSubKey(usersSubKey.Name);
+							CopyMgpToRegistryKey(usersSubKey, subkey, string.Empty);
 						}
 					}
 				}
@@ -189,23 +189,23 @@ internal class MsixRegistryConverter : RegistryConverter
 		{
 		}
 		RegistryHives.LoadHive(2147483650u, "TmpKeyForMsixHeap", TempUserFilePath);
-		using (RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("TmpKeyForMsixHeap", writable: true))
+		using (RegistryKey heapRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("TmpKeyForMsixHeap", writable: true))
 		{
-			if (registryKey == null)
+			if (heapRootKey == null)
 			{
 				throw new Exception("Unable to find mounted registry heap root key.");
 			}
 			// Only the first included HKEY_CURRENT_USER root is used here, while the classes hive
 			// takes every match.
-			TRegKey tRegKey = diffFile.Registry.RootKeys.FirstOrDefault((TRegKey k) => k.IsIncluded && k.Name.Equals("HKEY_CURRENT_USER"));
-			if (tRegKey != null && tRegKey.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Any((TRegKey ssk) => ssk.IsIncluded && !ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase)))
+			TRegKey currentUserRootKey = diffFile.Registry.RootKeys.FirstOrDefault((TRegKey k) => k.IsIncluded && k.Name.Equals("HKEY_CURRENT_USER"));
+			if (currentUserRootKey != null && currentUserRootKey.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Any((TRegKey ssk) => ssk.IsIncluded && !ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase)))
 			{
 				// The hive root stands for HKEY_CURRENT_USER, so each subkey is written under its
 				// own name (HKCU\Software\X lands at Software\X). Only included subkeys are copied,
 				// as for the machine hive, and the Classes subtree is left out through the exclusion path.
-				foreach (TRegKey subKey in tRegKey.SubKeys.Where((TRegKey sk) => sk.IsIncluded))
+				foreach (TRegKey subKey in currentUserRootKey.SubKeys.Where((TRegKey sk) => sk.IsIncluded))
 				{
-					using RegistryKey subkey = registryKey.CreateSubKey(subKey.Name);
+					using RegistryKey subkey = heapRootKey.CreateSubKey(subKey.Name);
 					CopyMgpToRegistryKey(subKey, subkey, "HKEY_CURRENT_USER\\SOFTWARE\\Classes");
 				}
 			}
@@ -224,21 +224,21 @@ internal class MsixRegistryConverter : RegistryConverter
 		{
 		}
 		RegistryHives.LoadHive(2147483650u, "TmpKeyForMsixHeap", TempUserClassesFilePath);
-		using (RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("TmpKeyForMsixHeap", writable: true))
+		using (RegistryKey heapRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("TmpKeyForMsixHeap", writable: true))
 		{
-			if (registryKey == null)
+			if (heapRootKey == null)
 			{
 				throw new Exception("Unable to find mounted registry heap root key.");
 			}
-			IEnumerable<TRegKey> enumerable = diffFile.Registry.RootKeys.Where((TRegKey k) => k.IsIncluded && k.Name.Equals("HKEY_CURRENT_USER"));
-			foreach (TRegKey item in enumerable)
+			IEnumerable<TRegKey> currentUserRootKeys = diffFile.Registry.RootKeys.Where((TRegKey k) => k.IsIncluded && k.Name.Equals("HKEY_CURRENT_USER"));
+			foreach (TRegKey currentUserRootKey in currentUserRootKeys)
 			{
 				// Classes keys sit at the root of this hive, matching how a user classes hive is
 				// laid out.
-				IEnumerable<TRegKey> enumerable2 = item.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Where((TRegKey ssk) => ssk.IsIncluded && ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase));
-				foreach (TRegKey item2 in enumerable2)
+				IEnumerable<TRegKey> userClassesKeys = currentUserRootKey.SubKeys.SelectMany((TRegKey sk) => sk.SubKeys).Where((TRegKey ssk) => ssk.IsIncluded && ssk.FullPath.StartsWith("HKEY_CURRENT_USER\\SOFTWARE\\Classes", StringComparison.InvariantCultureIgnoreCase));
+				foreach (TRegKey userClassesKey in userClassesKeys)
 				{
-					CopyMgpToRegistryKey(item2, registryKey, string.Empty);
+					CopyMgpToRegistryKey(userClassesKey, heapRootKey, string.Empty);
 				}
 			}
 		}
