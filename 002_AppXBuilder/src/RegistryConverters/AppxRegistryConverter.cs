@@ -37,26 +37,26 @@ internal class AppxRegistryConverter : RegistryConverter
 	{
 		// The roots are copied into an array once before the loop, so progress callbacks cannot
 		// change the set being walked.
-		TRegKey[] array = diffFile.Registry.RootKeys.Where((TRegKey k) => k.IsIncluded).ToArray();
-		foreach (TRegKey tRegKey in array)
+		TRegKey[] includedRootKeys = diffFile.Registry.RootKeys.Where((TRegKey k) => k.IsIncluded).ToArray();
+		foreach (TRegKey rootKey in includedRootKeys)
 		{
-			if (tRegKey.FullPath.Equals("HKEY_USERS"))
+			if (rootKey.FullPath.Equals("HKEY_USERS"))
 			{
 				onConversionProgressChanged("Skipping the HKU registry hive because it could not be included to the APPX package according to the UWP limitations.", BaseConverter.ProgressMessageType.Warning);
 			}
-			else if (tRegKey.FullPath.Equals("HKEY_CURRENT_USER"))
+			else if (rootKey.FullPath.Equals("HKEY_CURRENT_USER"))
 			{
 				onConversionProgressChanged("Skipping the HKCU registry hive because it could not be included to the APPX package according to the UWP limitations.", BaseConverter.ProgressMessageType.Warning);
 			}
-			else if (tRegKey.FullPath.Equals("HKEY_LOCAL_MACHINE"))
+			else if (rootKey.FullPath.Equals("HKEY_LOCAL_MACHINE"))
 			{
-				CopyLocalMachineNode(targetFileFullPath, tRegKey);
+				CopyLocalMachineNode(targetFileFullPath, rootKey);
 			}
 			else
 			{
 				// Unrecognised roots are only logged at diagnostic level, so the user gets no
 				// warning for them.
-				Logger.Log(LogLevel.Diagnostic, $"Unknown registry root: {tRegKey.FullPath}");
+				Logger.Log(LogLevel.Diagnostic, $"Unknown registry root: {rootKey.FullPath}");
 			}
 		}
 	}
@@ -73,23 +73,23 @@ internal class AppxRegistryConverter : RegistryConverter
 		{
 		}
 		RegistryHives.LoadHive(2147483650u, TempRootKeyName, tmpFolderName + FilledHiveName);
-		using (RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(TempRootKeyName, writable: true))
+		using (RegistryKey heapRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(TempRootKeyName, writable: true))
 		{
-			TRegKey[] array = mgpRootKey.SubKeys.ToArray();
-			foreach (TRegKey tRegKey in array)
+			TRegKey[] machineSubKeys = mgpRootKey.SubKeys.ToArray();
+			foreach (TRegKey machineSubKey in machineSubKeys)
 			{
-				if (string.Equals(tRegKey.Name, "Software", StringComparison.OrdinalIgnoreCase))
+				if (string.Equals(machineSubKey.Name, "Software", StringComparison.OrdinalIgnoreCase))
 				{
-					if (!tRegKey.IsIncluded) continue;
+					if (!machineSubKey.IsIncluded) continue;
 					// The null check runs only when a Software key is present, so a failed open
 					// with no Software key gives no error.
-					CopyMgpToRegistryKey(tRegKey, registryKey ?? throw new Exception("Unable to find mounted registry heap root key."), string.Empty);
+					CopyMgpToRegistryKey(machineSubKey, heapRootKey ?? throw new Exception("Unable to find mounted registry heap root key."), string.Empty);
 				}
 				else
 				{
 					// Every HKLM child other than Software, compared case-insensitively, gets its
 					// own warning.
-					onConversionProgressChanged("Skipping the HKLM\\" + tRegKey.Name + " registry key because it it could not be included to the APPX package according to the UWP limitations.", BaseConverter.ProgressMessageType.Warning);
+					onConversionProgressChanged("Skipping the HKLM\\" + machineSubKey.Name + " registry key because it it could not be included to the APPX package according to the UWP limitations.", BaseConverter.ProgressMessageType.Warning);
 				}
 			}
 		}
