@@ -79,15 +79,15 @@ internal class MsixRegistryConverter : RegistryConverter
 	{
 		try
 		{
-			// 2147483650u is the HKEY_LOCAL_MACHINE handle value; a hive left mounted by an
+			// A hive left mounted by an
 			// earlier failed run would make LoadHive fail, so unmount first and ignore the error
 			// when nothing is mounted.
-			RegistryHives.UnLoadHive(2147483650u, "TmpKeyForMsixHeap");
+			RegistryHives.UnLoadHive(RegistryHives.HKEY_LOCAL_MACHINE, "TmpKeyForMsixHeap");
 		}
 		catch
 		{
 		}
-		RegistryHives.LoadHive(2147483650u, "TmpKeyForMsixHeap", TempRegistryFilePath);
+		RegistryHives.LoadHive(RegistryHives.HKEY_LOCAL_MACHINE, "TmpKeyForMsixHeap", TempRegistryFilePath);
 		using (RegistryKey heapRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("TmpKeyForMsixHeap", writable: true))
 		{
 			if (heapRootKey == null)
@@ -175,7 +175,7 @@ internal class MsixRegistryConverter : RegistryConverter
 		}
 		// The hive must be unmounted before copying, or the file is still held open and may not
 		// hold all writes yet.
-		RegistryHives.UnLoadHive(2147483650u, "TmpKeyForMsixHeap");
+		RegistryHives.UnLoadHive(RegistryHives.HKEY_LOCAL_MACHINE, "TmpKeyForMsixHeap");
 		File.Copy(TempRegistryFilePath, Path.Combine(targetFileFullPath, "Registry.dat"), overwrite: true);
 	}
 
@@ -183,12 +183,12 @@ internal class MsixRegistryConverter : RegistryConverter
 	{
 		try
 		{
-			RegistryHives.UnLoadHive(2147483650u, "TmpKeyForMsixHeap");
+			RegistryHives.UnLoadHive(RegistryHives.HKEY_LOCAL_MACHINE, "TmpKeyForMsixHeap");
 		}
 		catch
 		{
 		}
-		RegistryHives.LoadHive(2147483650u, "TmpKeyForMsixHeap", TempUserFilePath);
+		RegistryHives.LoadHive(RegistryHives.HKEY_LOCAL_MACHINE, "TmpKeyForMsixHeap", TempUserFilePath);
 		using (RegistryKey heapRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("TmpKeyForMsixHeap", writable: true))
 		{
 			if (heapRootKey == null)
@@ -210,7 +210,7 @@ internal class MsixRegistryConverter : RegistryConverter
 				}
 			}
 		}
-		RegistryHives.UnLoadHive(2147483650u, "TmpKeyForMsixHeap");
+		RegistryHives.UnLoadHive(RegistryHives.HKEY_LOCAL_MACHINE, "TmpKeyForMsixHeap");
 		File.Copy(TempUserFilePath, Path.Combine(targetFileFullPath, "User.dat"), overwrite: true);
 	}
 
@@ -218,12 +218,12 @@ internal class MsixRegistryConverter : RegistryConverter
 	{
 		try
 		{
-			RegistryHives.UnLoadHive(2147483650u, "TmpKeyForMsixHeap");
+			RegistryHives.UnLoadHive(RegistryHives.HKEY_LOCAL_MACHINE, "TmpKeyForMsixHeap");
 		}
 		catch
 		{
 		}
-		RegistryHives.LoadHive(2147483650u, "TmpKeyForMsixHeap", TempUserClassesFilePath);
+		RegistryHives.LoadHive(RegistryHives.HKEY_LOCAL_MACHINE, "TmpKeyForMsixHeap", TempUserClassesFilePath);
 		using (RegistryKey heapRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("TmpKeyForMsixHeap", writable: true))
 		{
 			if (heapRootKey == null)
@@ -242,7 +242,7 @@ internal class MsixRegistryConverter : RegistryConverter
 				}
 			}
 		}
-		RegistryHives.UnLoadHive(2147483650u, "TmpKeyForMsixHeap");
+		RegistryHives.UnLoadHive(RegistryHives.HKEY_LOCAL_MACHINE, "TmpKeyForMsixHeap");
 		File.Copy(TempUserClassesFilePath, Path.Combine(targetFileFullPath, "UserClasses.dat"), overwrite: true);
 	}
 }
