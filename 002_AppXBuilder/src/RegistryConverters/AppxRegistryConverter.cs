@@ -67,12 +67,12 @@ internal class AppxRegistryConverter : RegistryConverter
 		{
 			// Clears a mount left behind by an earlier failed run; the error when nothing is
 			// mounted is ignored on purpose.
-			RegistryHives.UnLoadHive(2147483650u, TempRootKeyName);
+			RegistryHives.UnLoadHive(RegistryHives.HKEY_LOCAL_MACHINE, TempRootKeyName);
 		}
 		catch
 		{
 		}
-		RegistryHives.LoadHive(2147483650u, TempRootKeyName, tmpFolderName + FilledHiveName);
+		RegistryHives.LoadHive(RegistryHives.HKEY_LOCAL_MACHINE, TempRootKeyName, tmpFolderName + FilledHiveName);
 		using (RegistryKey heapRootKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(TempRootKeyName, writable: true))
 		{
 			TRegKey[] machineSubKeys = mgpRootKey.SubKeys.ToArray();
@@ -93,7 +93,7 @@ internal class AppxRegistryConverter : RegistryConverter
 				}
 			}
 		}
-		RegistryHives.UnLoadHive(2147483650u, TempRootKeyName);
+		RegistryHives.UnLoadHive(RegistryHives.HKEY_LOCAL_MACHINE, TempRootKeyName);
 		// Unmounting first flushes and releases the hive file so it can be copied to the target.
 		File.Copy(tmpFolderName + FilledHiveName, Path.Combine(targetFileFullPath, FilledHiveName), overwrite: true);
 	}
