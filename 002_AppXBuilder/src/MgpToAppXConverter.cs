@@ -482,11 +482,11 @@ namespace AppXBuilder
 					// wins; if it is another application, this one's association is dropped.
 					if (appsWithExtension.Count > 1)
 					{
-						List<Tuple<AppxApplication, FileTypeAssociation, bool, bool>> extensions2 = appsWithExtension.Where(tuple => tuple.Item4).ToList();
+						List<Tuple<AppxApplication, FileTypeAssociation, bool, bool>> appsWithOpenVerb = appsWithExtension.Where(tuple => tuple.Item4).ToList();
 
-						if (extensions2.Count() == 1)
+						if (appsWithOpenVerb.Count() == 1)
 						{
-							if (!extensions2[0].Item3)
+							if (!appsWithOpenVerb[0].Item3)
 							{
 								extensionsToRemove.Add(ftaExtension);
 							}
