@@ -104,24 +104,24 @@ namespace MsmApply
                 return MsmApplyResult.CanNotGetMsmLanguage;
             }
 
-            var obj = CreateMergeObject(log);
-            if (obj == null)
+            var merge = CreateMergeObject(log);
+            if (merge == null)
             {
                 return MsmApplyResult.CanNotCreateMergeInstance;
             }
 
             // The module must be opened with its own language from ModuleSignature, which is why
             // the language is read before the merge object is created.
-            obj.OpenDatabase(msi);
-            obj.OpenModule(msm, language.Value);
-            obj.Merge(feature, directoryId);
+            merge.OpenDatabase(msi);
+            merge.OpenModule(msm, language.Value);
+            merge.Merge(feature, directoryId);
             var errors = new List<MsmError>();
 
             // The merge error and key collections are 1-based, so both loops run from 1 to Count
             // inclusive.
-            for (int i = 1; i <= obj.Errors.Count; i++)
+            for (int i = 1; i <= merge.Errors.Count; i++)
             {
-                var err = obj.Errors[i];
+                var err = merge.Errors[i];
                 var keys = new List<string>();
                 for (int k = 1; k <= err.DatabaseKeys.Count; k++)
                 {
@@ -135,10 +135,10 @@ namespace MsmApply
                 });
             }
 
-            obj.CloseModule();
+            merge.CloseModule();
             // Passing true commits the merged changes into the target package when it closes.
-            obj.CloseDatabase(true);
-            DeleteMergeObject(obj);
+            merge.CloseDatabase(true);
+            DeleteMergeObject(merge);
             // Merge conflicts do not fail the call; any collected error only downgrades the result
             // to OkWithWarnings.
             return errors.Count == 0 ? MsmApplyResult.Ok : MsmApplyResult.OkWithWarnings;
@@ -221,20 +221,20 @@ namespace MsmApply
 
         private static IMsmMerge2 CreateMergeObject(string log = null)
         {
-            var obj = MsmMergeFactory.Create();
+            var merge = MsmMergeFactory.Create();
             if (log != null)
-                obj.OpenLog(log);
-            return obj;
+                merge.OpenLog(log);
+            return merge;
         }
 
-        private static void DeleteMergeObject(IMsmMerge2 obj)
+        private static void DeleteMergeObject(IMsmMerge2 merge)
         {
-            if (obj == null)
+            if (merge == null)
                 return;
 
             // The log is closed even when none was opened, so CloseLog must tolerate that case.
-            obj.CloseLog();
-            MsmMergeFactory.Release(obj);
+            merge.CloseLog();
+            MsmMergeFactory.Release(merge);
         }
 
         /// <summary>
