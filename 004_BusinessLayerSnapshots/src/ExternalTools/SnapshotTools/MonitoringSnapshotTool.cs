@@ -173,13 +173,13 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
       //Special Handling for ini and appended files
       //... The treatment is applied to added and changed files (si present and not "1"), as for .lnk files.
       //... Files whose type attribute is already set (e.g. the .lnk files) are skipped.
-      var file2 = xml.Root.Descendants("file").Where(file =>
+      var untypedChangedFiles = xml.Root.Descendants("file").Where(file =>
       {
         var si = file.Attribute("si");
         return (si != null && !si.Value.Equals("1"))
                && file.Attribute("type") == null;
       });
-      file2.ForEach(file =>
+      untypedChangedFiles.ForEach(file =>
       {
         var fileInfoZLP = (file.Attribute("name") != null) ? new ZlpFileInfo(file.Attribute("name").Value) : null;
         if (fileInfoZLP == null) return;
