@@ -77,7 +77,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                     try
                     {
                         var subFile = new XElement("file", new XAttribute("name", file.Name), new XAttribute("id", file.Name.ToLower()), new XAttribute("si", snapshotId));
-                        var fileSize = DateTime.MinValue;
+                        var lastWriteTime = DateTime.MinValue;
                         long fileLength;
                         try
                         {
@@ -95,7 +95,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                         {
                             // If reading the time fails, DateTime.MinValue stays in place and is
                             // written out as the "md" value.
-                            fileSize = file.LastWriteTime;
+                            lastWriteTime = file.LastWriteTime;
                         }
                         catch (Exception ex)
                         {
@@ -140,7 +140,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                             // The "md" format is seconds, minutes, 12-hour hour, day, month, year.
                             // For example, 14:05:09 on 3 Feb 2020 gives "0905020302 2020" without
                             // the space.
-                            subFile.Add(new XAttribute("size", fileLength), new XAttribute("type", "app"), new XAttribute("md", fileSize.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture)));
+                            subFile.Add(new XAttribute("size", fileLength), new XAttribute("type", "app"), new XAttribute("md", lastWriteTime.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture)));
                         }
                         else if (SnapshotConfiguration.CheckFileRegExp("ini", file.Name, file.Extension))
                         {
@@ -166,18 +166,18 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                                 }
                             }
 
-                            subFile.Add(new XAttribute("size", fileLength), new XAttribute("type", "ini"), new XAttribute("md", fileSize.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture)));
+                            subFile.Add(new XAttribute("size", fileLength), new XAttribute("type", "ini"), new XAttribute("md", lastWriteTime.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture)));
                         }
                         else
                         {
                             Regex regex = new Regex(@"\.lnk$");
                             if (regex.Match(file.Extension).Success)
                             {
-                                subFile.Add(new XAttribute("cp", file.FullName), new XAttribute("type", "lnk"), new XAttribute("size", fileLength), new XAttribute("md", fileSize.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture)));
+                                subFile.Add(new XAttribute("cp", file.FullName), new XAttribute("type", "lnk"), new XAttribute("size", fileLength), new XAttribute("md", lastWriteTime.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture)));
                             }
                             else
                             {
-                                subFile.Add(new XAttribute("type", "file"), new XAttribute("size", fileLength), new XAttribute("cp", file.FullName), new XAttribute("md", fileSize.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture)));
+                                subFile.Add(new XAttribute("type", "file"), new XAttribute("size", fileLength), new XAttribute("cp", file.FullName), new XAttribute("md", lastWriteTime.ToString("ssmmhhddMMyyyy", StringConfig.FormattingCulture)));
                             }
                         }
 
