@@ -327,12 +327,12 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                         var subKeyType = regKey.Name.Substring(0, regKey.Name.IndexOf('\\'));
                         // HKEY_LOCAL_MACHINE is the starting value, so any hive name not listed in
                         // the switch below is looked up under the local machine handle.
-                        UIntPtr subKeyType32 = new UIntPtr(0x80000002);
+                        UIntPtr subKeyType32 = new UIntPtr(RegistryHives.HKEY_LOCAL_MACHINE);
                         switch (subKeyType.ToUpper())
                         {
-                            case "HKEY_LOCAL_MACHINE": subKeyType32 = new UIntPtr(0x80000002); break;
+                            case "HKEY_LOCAL_MACHINE": subKeyType32 = new UIntPtr(RegistryHives.HKEY_LOCAL_MACHINE); break;
                             case "HKEY_CURRENT_USER": subKeyType32 = new UIntPtr(0x80000001); break;
-                            case "HKEY_USERS": subKeyType32 = new UIntPtr(0x80000003); break;
+                            case "HKEY_USERS": subKeyType32 = new UIntPtr(RegistryHives.HKEY_USERS); break;
                         }
 
                         UIntPtr hKey;
