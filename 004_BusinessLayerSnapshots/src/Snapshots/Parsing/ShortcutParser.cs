@@ -331,13 +331,13 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                 // returned false.
                 if (!isNew && !IniFileParser.CompareIniFiles(pathOld, pathNew, element, "appendedFile"))
                 {
-                    XAttribute attA = element.Attribute("size");
-                    XAttribute attB = element.Attribute("size1");
+                    XAttribute newSizeAttribute = element.Attribute("size");
+                    XAttribute oldSizeAttribute = element.Attribute("size1");
                     try
                     {
                         // Convert.ToInt32 throws on non-numeric or out-of-range sizes, and the
                         // catch below then leaves parsed at 0.
-                        if (attA != null && attB != null && Convert.ToInt32(attA.Value) > Convert.ToInt32(attB.Value))
+                        if (newSizeAttribute != null && oldSizeAttribute != null && Convert.ToInt32(newSizeAttribute.Value) > Convert.ToInt32(oldSizeAttribute.Value))
                         {
                             string encType = "ansi";
 
