@@ -27,15 +27,15 @@ namespace BusinessLayer.Snapshots.Snapshots.ManagmentObjects
                 if (Array.Exists(names, element => element == propName))
                 {
                     string val = ShortcutHelper.GetStringRegistryValue(fndKey, propName);
-                    PropertyInfo fnd = result.GetType().GetProperty(propName);
+                    PropertyInfo property = result.GetType().GetProperty(propName);
 
-                    if (fnd != null)
+                    if (property != null)
                     {
-                        Type type = IsNullableType(fnd.PropertyType) ? Nullable.GetUnderlyingType(fnd.PropertyType) : fnd.PropertyType;
+                        Type type = IsNullableType(property.PropertyType) ? Nullable.GetUnderlyingType(property.PropertyType) : property.PropertyType;
                         // Nullable properties are converted to their underlying type. A value that
                         // cannot convert, such as "abc" into an int, throws here, and nothing in
                         // this method catches it.
-                        fnd.SetValue(result, Convert.ChangeType(val, type), null);
+                        property.SetValue(result, Convert.ChangeType(val, type), null);
                     }
                 }
             }
