@@ -45,17 +45,17 @@ namespace Tordadex.StartingComPoint
         {
             // Paths that do not exist are skipped silently and never reach the XML, while a file
             // that fails to open is still added, flagged with its error.
-            foreach (var i in files.Where(File.Exists))
+            foreach (var filePath in files.Where(File.Exists))
             {
                 ShellLink shellLink = new ShellLink();
                 try
                 {
-                    Console.WriteLine("Importing " + i + ".");
-                    shellLink.Open(i);
+                    Console.WriteLine("Importing " + filePath + ".");
+                    shellLink.Open(filePath);
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine($"Exception on Importing {i}. {ex}");
+                    Console.WriteLine($"Exception on Importing {filePath}. {ex}");
                     shellLink.HasError = true;
                     shellLink.ErrorMessage = ex.Message;
                 }
