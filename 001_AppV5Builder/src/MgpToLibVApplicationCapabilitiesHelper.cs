@@ -49,7 +49,7 @@ namespace AppV5Builder
         /// </summary>
         public Dictionary<string, string> GetRegisteredApplications(string machineRoot, string userRoot)
         {
-            var dic = new Dictionary<string, string>();
+            var registeredApps = new Dictionary<string, string>();
             TRegKey registeredAppHklm, registeredAppHkcu;
 
             if (regestry.TryGetKey(machineRoot, out registeredAppHklm) &&
@@ -57,7 +57,7 @@ namespace AppV5Builder
             {
                 foreach (var pair in registeredAppHklm.Values)
                 {
-                    dic.Add(pair.Name, pair.Text);
+                    registeredApps.Add(pair.Name, pair.Text);
                 }
             }
             if (regestry.TryGetKey(userRoot, out registeredAppHkcu) &&
@@ -65,16 +65,16 @@ namespace AppV5Builder
             {
                 foreach (var pair in registeredAppHkcu.Values)
                 {
-                    if (!dic.ContainsKey(pair.Name))
+                    if (!registeredApps.ContainsKey(pair.Name))
                     {
-                        dic.Add(pair.Name, pair.Text);
+                        registeredApps.Add(pair.Name, pair.Text);
                     }
                     // Runs even after the Add above, so for a new name the value is simply written
                     // twice; for an existing name this is what replaces the machine entry.
-                    dic[pair.Name] = pair.Text;
+                    registeredApps[pair.Name] = pair.Text;
                 }
             }
-            return dic;
+            return registeredApps;
         }
 
         public List<ApplicationCapabilitiesExtension> GetApplicationCapabilitiesExtension()
