@@ -1346,8 +1346,8 @@ using ZetaLongPaths;
             // The font folder is found by decoding the Fonts token to a real path. If the snapshot
             // has no such folder, no fonts are added.
             string fontDirMappingValue = package.Parser.DecodeString("[{Fonts}]", ParseContext.FileAdded);
-            TDirectory pvad = diffFile.LocalDrives.FindDirectoryByPath(fontDirMappingValue);
-            if (pvad == null)
+            TDirectory fontsDirectory = diffFile.LocalDrives.FindDirectoryByPath(fontDirMappingValue);
+            if (fontsDirectory == null)
             {
                 return;
             }
@@ -1360,7 +1360,7 @@ using ZetaLongPaths;
                 return;
             }
 
-            foreach (var fontFile in pvad.Files)
+            foreach (var fontFile in fontsDirectory.Files)
             {
                 // A font file is added only when some Fonts registry value has text equal to its
                 // file name, ignoring case.
