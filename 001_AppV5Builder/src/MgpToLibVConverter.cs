@@ -59,12 +59,12 @@ namespace AppV5Builder
                 package.Sources.AddNewConfiguration(userConfigName, DynamicConfigurationFileType.UserConfiguration);
             }
 
-            var dCN = $"{packageName}_DeploymentConfig";
-            if (package.Sources.DynamicConfigurations.FirstOrDefault(dc => dCN.Equals(dc.Name, StringComparison.OrdinalIgnoreCase)) == null)
+            var deploymentConfigurationName = $"{packageName}_DeploymentConfig";
+            if (package.Sources.DynamicConfigurations.FirstOrDefault(dc => deploymentConfigurationName.Equals(dc.Name, StringComparison.OrdinalIgnoreCase)) == null)
             {
-                package.Sources.AddNewConfiguration(dCN, DynamicConfigurationFileType.DeploymentConfiguration);
+                package.Sources.AddNewConfiguration(deploymentConfigurationName, DynamicConfigurationFileType.DeploymentConfiguration);
             }
-            deploymentConfigName = dCN;
+            deploymentConfigName = deploymentConfigurationName;
             return userConfigName;
         }
 
