@@ -399,7 +399,7 @@ namespace AppV5Builder
                 // Add may hand back an existing class instead of the one passed in, so the local
                 // is replaced with its result and bitness is set again on that instance; later
                 // steps must use this returned object.
-                var addedClass = (ComClass)comSubSystem.Add(comClass);
+                var addedClass = comSubSystem.Add(comClass);
                 foreach (var list in new[] { oldClasses2NewClass, newClasses2OldClass, treatAsHistory })
                 {
                     for (int i = 0; i < list.Count; i++)
