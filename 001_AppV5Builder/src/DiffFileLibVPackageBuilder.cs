@@ -674,16 +674,16 @@ using ZetaLongPaths;
 
             // Capabilities without any configuration are not added, but they are still part of the
             // returned list.
-            foreach (var reg in applicationCapabilities.Where(app => app.Configuration != null || app.ConfigurationWow64 != null))
+            foreach (var appCapability in applicationCapabilities.Where(app => app.Configuration != null || app.ConfigurationWow64 != null))
             {
-                if (!package.IntegrationSubsystems.ApplicationCapabilitiesSubsystem.Internal.ApplicationCapabilities.Contains(reg))
+                if (!package.IntegrationSubsystems.ApplicationCapabilitiesSubsystem.Internal.ApplicationCapabilities.Contains(appCapability))
                 {
-                    var capability = package.IntegrationSubsystems.ApplicationCapabilitiesSubsystem.Internal.Add(reg);
+                    var capability = package.IntegrationSubsystems.ApplicationCapabilitiesSubsystem.Internal.Add(appCapability);
 
-                    capability.ApplicationRegistration.ProgId = reg.ApplicationRegistration.ProgId;
-                    capability.ApplicationRegistration.RegistryPath = reg.ApplicationRegistration.RegistryPath;
-                    capability.Configuration = reg.Configuration;
-                    capability.ConfigurationWow64 = reg.ConfigurationWow64;
+                    capability.ApplicationRegistration.ProgId = appCapability.ApplicationRegistration.ProgId;
+                    capability.ApplicationRegistration.RegistryPath = appCapability.ApplicationRegistration.RegistryPath;
+                    capability.Configuration = appCapability.Configuration;
+                    capability.ConfigurationWow64 = appCapability.ConfigurationWow64;
                 }
             }
 
