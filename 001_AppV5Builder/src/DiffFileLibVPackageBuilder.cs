@@ -769,13 +769,13 @@ using ZetaLongPaths;
             var libVServices = package.IntegrationSubsystems.ServicesSubsystem.Internal;
             if (libVServices != null)
             {
-                foreach (var sw in diffFile.AppVGenerator.Services.Where(s => s.Included == IncExcl.Include))
+                foreach (var service in diffFile.AppVGenerator.Services.Where(s => s.Included == IncExcl.Include))
                 {
                     // Only services that log on as LocalSystem are packaged. Others produce a
                     // warning and are skipped.
-                    if (!sw.StartName.Equals("LocalSystem", StringComparison.InvariantCultureIgnoreCase))
+                    if (!service.StartName.Equals("LocalSystem", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        ReportWarnProgress($"Service {sw.Name} won't be included in the package because its logon acount is different from 'LocalSystem'");
+                        ReportWarnProgress($"Service {service.Name} won't be included in the package because its logon acount is different from 'LocalSystem'");
                         continue;
                     }
 
@@ -783,14 +783,14 @@ using ZetaLongPaths;
                     // value.
                     var appVServiceFile = new WindowsServiceExtension(package)
                     {
-                        Name = sw.Name,
-                        Description = sw.Description,
-                        DisplayName = sw.DisplayName,
-                        LogonAccount = sw.StartName,
+                        Name = service.Name,
+                        Description = service.Description,
+                        DisplayName = service.DisplayName,
+                        LogonAccount = service.StartName,
                         ServiceType = ServiceType.Process32Bit,
-                        StartupType = (ServiceStartupType)sw.StartMode
+                        StartupType = (ServiceStartupType)service.StartMode
                     };
-                    appVServiceFile.ImagePath.Unencoded = sw.Path;
+                    appVServiceFile.ImagePath.Unencoded = service.Path;
                     libVServices.Add(appVServiceFile);
                 }
             }
