@@ -137,26 +137,26 @@ namespace MsmApply
                 return 0;
 
             // Errors from an earlier run are removed so each run writes a fresh hasError list.
-            var errs = doc.Root.Element("hasError");
-            if (errs != null)
-                errs.Remove();
+            var errorsElement = doc.Root.Element("hasError");
+            if (errorsElement != null)
+                errorsElement.Remove();
 
-            errs = new XElement("hasError");
-            doc.Root.Add(errs);
+            errorsElement = new XElement("hasError");
+            doc.Root.Add(errorsElement);
 
             var count = 0;
             foreach (var msm in Msms)
             {
-                var localemsm = MsmApply.GetMsmLanguage(msm);
-                if (!localemsm.HasValue)
+                var language = MsmApply.GetMsmLanguage(msm);
+                if (!language.HasValue)
                 {
-                    var msme = new XElement("msm");
-                    msme.SetAttributeValue("msm", msm);
-                    errs.Add(msme);
+                    var moduleElement = new XElement("msm");
+                    moduleElement.SetAttributeValue("msm", msm);
+                    errorsElement.Add(moduleElement);
                     continue;
                 }
                 // The count adds the file count of each module whose language could be read.
-                count += MsmApply.ExtractFiles(extractPath, msm, localemsm.Value);
+                count += MsmApply.ExtractFiles(extractPath, msm, language.Value);
             }
 
             return count;
@@ -170,45 +170,45 @@ namespace MsmApply
             if (doc.Root == null)
                 return;
             // Both the extracted and hasError sections are rebuilt on every run.
-            var eses = doc.Root.Element("extracted");
-            if (eses != null)
+            var extractedElement = doc.Root.Element("extracted");
+            if (extractedElement != null)
             {
-                eses.Remove();
+                extractedElement.Remove();
             }
-            var errsb = doc.Root.Element("hasError");
-            if (errsb != null)
+            var errorsElement = doc.Root.Element("hasError");
+            if (errorsElement != null)
             {
-                errsb.Remove();
+                errorsElement.Remove();
             }
-            eses = new XElement("extracted");
-            errsb = new XElement("hasError");
-            doc.Root.Add(eses);
-            doc.Root.Add(errsb);
+            extractedElement = new XElement("extracted");
+            errorsElement = new XElement("hasError");
+            doc.Root.Add(extractedElement);
+            doc.Root.Add(errorsElement);
 
             foreach (var msm in Msms)
             {
-                var res = new XElement("msm");
-                var test = MsmApply.GetMsmLanguageAndSequence(msm, out var fl);
-                if (test != null)
+                var moduleElement = new XElement("msm");
+                var language = MsmApply.GetMsmLanguageAndSequence(msm, out var fileSequences);
+                if (language != null)
                 {
                     // The return value of ExtractCAB is ignored, so a module whose cabinet step
                     // fails is still listed under extracted.
                     MsmApply.ExtractCAB(extractPath, msm);
-                    res.SetAttributeValue("msm", msm);
-                    foreach(var file in fl)
+                    moduleElement.SetAttributeValue("msm", msm);
+                    foreach(var file in fileSequences)
                     {
-                        var msme = new XElement("file");
-                        msme.SetAttributeValue("id", file.Key);
-                        msme.SetAttributeValue("seq", file.Value);
-                        res.Add(msme);
+                        var fileElement = new XElement("file");
+                        fileElement.SetAttributeValue("id", file.Key);
+                        fileElement.SetAttributeValue("seq", file.Value);
+                        moduleElement.Add(fileElement);
                     }
 
-                    eses.Add(res);
+                    extractedElement.Add(moduleElement);
                     continue;
                 }
 
-                res.SetAttributeValue("msm", msm);
-                errsb.Add(res);
+                moduleElement.SetAttributeValue("msm", msm);
+                errorsElement.Add(moduleElement);
             }
         }
 
@@ -219,14 +219,14 @@ namespace MsmApply
         {
             // Only modules whose result is neither Ok nor OkWithWarnings are recorded, with the
             // result name in the err attribute and the module path as text.
-            var errse = doc.Root.Element("errs");
-            if (errse != null)
+            var errorsElement = doc.Root.Element("errs");
+            if (errorsElement != null)
             {
-                errse.Remove();
+                errorsElement.Remove();
             }
 
-            errse = new XElement("errs");
-            doc.Root.Add(errse);
+            errorsElement = new XElement("errs");
+            doc.Root.Add(errorsElement);
             foreach (var msm in Msms)
             {
                 // Every module is merged under the TARGETDIR directory, with no log file.
@@ -234,10 +234,10 @@ namespace MsmApply
                 if (result == MsmApplyResult.Ok || result == MsmApplyResult.OkWithWarnings)
                     continue;
 
-                var msme = new XElement("err");
-                msme.SetAttributeValue("err", result.ToString());
-                msme.Value = msm;
-                errse.Add(msme);
+                var errorElement = new XElement("err");
+                errorElement.SetAttributeValue("err", result.ToString());
+                errorElement.Value = msm;
+                errorsElement.Add(errorElement);
             }
         }
 
@@ -253,31 +253,31 @@ namespace MsmApply
             doc = XDocument.Load(xmlFilePath);
             if (doc == null || doc.Root == null)
                 return;
-            var testEStract = doc.Root.Attribute("extractpath");
-            if (testEStract != null)
+            var rootAttribute = doc.Root.Attribute("extractpath");
+            if (rootAttribute != null)
             {
-                extractPath = testEStract.Value;
+                extractPath = rootAttribute.Value;
             }
 
-            testEStract = doc.Root.Attribute("feature");
-            if (testEStract != null)
+            rootAttribute = doc.Root.Attribute("feature");
+            if (rootAttribute != null)
             {
-                targetFeature = testEStract.Value;
+                targetFeature = rootAttribute.Value;
             }
 
-            testEStract = doc.Root.Attribute("msi");
-            if (testEStract != null)
+            rootAttribute = doc.Root.Attribute("msi");
+            if (rootAttribute != null)
             {
-                targetMsi = testEStract.Value;
+                targetMsi = rootAttribute.Value;
             }
 
-            var mel = doc.Root.Element("msms");
-            if (mel != null)
+            var msmsElement = doc.Root.Element("msms");
+            if (msmsElement != null)
             {
-                foreach (var me in mel.Elements("msm"))
+                foreach (var msmElement in msmsElement.Elements("msm"))
                 {
                     // Each msm element's text is taken as the module path, in document order.
-                    Msms.Add(me.Value);
+                    Msms.Add(msmElement.Value);
                 }
             }
         }
