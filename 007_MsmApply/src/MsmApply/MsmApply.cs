@@ -154,35 +154,35 @@ namespace MsmApply
         /// <returns>Количество вытянутых файлов</returns>
         public static int ExtractFiles(string extractFilesDirectory, string msm, short lang, string log = null)
         {
-            var msmm = CreateMergeObject(log);
-            msmm.OpenModule(msm, lang);
+            var merge = CreateMergeObject(log);
+            merge.OpenModule(msm, lang);
             IMsmStrings extractedPaths;
             // ExtractFilesEx receives true as its second argument; the returned path list is not
             // used further.
-            msmm.ExtractFilesEx(extractFilesDirectory, true, out extractedPaths);
+            merge.ExtractFilesEx(extractFilesDirectory, true, out extractedPaths);
             // The count is read from the module's file list, not from the extracted paths.
-            var count = msmm.ModuleFiles.Count;
-            msmm.CloseModule();
-            DeleteMergeObject(msmm);
+            var count = merge.ModuleFiles.Count;
+            merge.CloseModule();
+            DeleteMergeObject(merge);
             return count;
         }
 
         public static List<KeyValuePair<string,string>> ExtractCAB(string extractFilesDirectory, string msm, string log = null)
         {
             var result = new List<KeyValuePair<string, string>>();
-            var msmm = CreateMergeObject(log);
+            var merge = CreateMergeObject(log);
             var language = GetMsmLanguage(msm);
             // Returns null when the language cannot be read; the merge object created above is not
             // released on this path.
             if (null == language)
                 return null;
 
-            msmm.OpenModule(msm, (short)language);
+            merge.OpenModule(msm, (short)language);
             // The cabinet is written to a fixed name inside the target folder and deleted after
             // unpacking, so running two extractions into one folder at the same time would
             // collide.
             var cabpath = extractFilesDirectory + "\\MergeModuleExtractedCAB.cab";
-            msmm.ExtractCAB(cabpath);
+            merge.ExtractCAB(cabpath);
 
             if (!ZlpIOHelper.DirectoryExists(extractFilesDirectory))
             {
@@ -190,7 +190,7 @@ namespace MsmApply
             }
             // Existing copies of the module's files are removed first so the unpacked files
             // replace them.
-            foreach (string file in msmm.ModuleFiles)
+            foreach (string file in merge.ModuleFiles)
             {
                 string fileName = extractFilesDirectory + "\\" + file;
                 if (ZlpIOHelper.FileExists(fileName))
@@ -211,8 +211,8 @@ namespace MsmApply
             Process.Start(cmdinfo).WaitForExit();
 
             ZlpIOHelper.DeleteFile(cabpath);
-            msmm.CloseModule();
-            DeleteMergeObject(msmm);
+            merge.CloseModule();
+            DeleteMergeObject(merge);
             // The returned list is always empty; callers get only success or null.
             return result;
         }
