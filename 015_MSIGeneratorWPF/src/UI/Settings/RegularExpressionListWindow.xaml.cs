@@ -55,7 +55,7 @@ namespace MSIGeneratorWPF.UI.Settings
 
         private void ListView_Click(object sender, RoutedEventArgs e)
         {
-            ListView mas0 = sender as ListView;
+            ListView listView = sender as ListView;
 
             // ButtonBase.Click bubbles up from every button inside the list, including toggle
             // buttons in cells. Only column header clicks should sort.
@@ -64,23 +64,23 @@ namespace MSIGeneratorWPF.UI.Settings
                 return;
             }
 
-            if (!(e.OriginalSource is GridViewColumnHeader mas1))
+            if (!(e.OriginalSource is GridViewColumnHeader clickedHeader))
             {
                 return;
             }
 
             // Padding headers have no column and are ignored.
-            if (mas1.Column == null)
+            if (clickedHeader.Column == null)
             {
                 return;
             }
 
-            Binding mas2 = mas1.Column.DisplayMemberBinding as Binding;
+            Binding binding = clickedHeader.Column.DisplayMemberBinding as Binding;
 
             Grid grid = null;
-            if (mas1.Column.CellTemplate != null)
+            if (clickedHeader.Column.CellTemplate != null)
             {
-                grid = mas1.Column.CellTemplate.LoadContent() as Grid;
+                grid = clickedHeader.Column.CellTemplate.LoadContent() as Grid;
             }
 
             // The sort key comes from the column's DisplayMemberBinding path, or else from the
@@ -88,9 +88,9 @@ namespace MSIGeneratorWPF.UI.Settings
             // sortable.
             string sortBy = string.Empty;
 
-            if (mas2 != null)
+            if (binding != null)
             {
-                sortBy = mas2.Path.Path;
+                sortBy = binding.Path.Path;
             }
             else if (grid != null)
             {
@@ -114,7 +114,7 @@ namespace MSIGeneratorWPF.UI.Settings
 
             // Sorting and the header arrow are handled by the CreateMSI wrapper, using this list's
             // Sort callback.
-            createMSIWrapper.ShowSortingArrow(mas1, mas0, sortBy, regularExpressionListWrapper.Sort);
+            createMSIWrapper.ShowSortingArrow(clickedHeader, listView, sortBy, regularExpressionListWrapper.Sort);
         }
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
