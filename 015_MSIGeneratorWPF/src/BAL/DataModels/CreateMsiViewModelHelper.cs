@@ -436,17 +436,17 @@ namespace MSIGeneratorWPF.BAL.DataModels
                     }
                     else
                     {
-                        TDirectory directory1 = file.ParentDirectory;
+                        TDirectory parentDirectory = file.ParentDirectory;
 
-                        while (directory1 != null && !ZlpIOHelper.DirectoryExists(directory1.FullPath))
+                        while (parentDirectory != null && !ZlpIOHelper.DirectoryExists(parentDirectory.FullPath))
                         {
-                            directory1 = directory1.ParentDirectory;
+                            parentDirectory = parentDirectory.ParentDirectory;
                         }
 
-                        if (directory1 != null)
+                        if (parentDirectory != null)
                         {
                             jumpToProcess.StartInfo.FileName = "explorer.exe";
-                            jumpToProcess.StartInfo.Arguments = directory1.FullPath;
+                            jumpToProcess.StartInfo.Arguments = parentDirectory.FullPath;
                         }
                         else
                         {
