@@ -310,8 +310,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             {
                 // The lambda captures the loop variable; it is safe only because Invoke runs it
                 // synchronously before i changes.
-                System.Action action2 = () => AddLockedFiles(Errlist[i]);
-                dispatcher.Invoke(action2);
+                System.Action addLockedFile = () => AddLockedFiles(Errlist[i]);
+                dispatcher.Invoke(addLockedFile);
             }
         }
         private void AddLockedFiles(KeyValuePair<TFile, string> item)
