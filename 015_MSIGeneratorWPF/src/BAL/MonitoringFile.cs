@@ -460,8 +460,8 @@ namespace MSIGeneratorWPF.BAL
 
             // Matches are collected into a list first, because removing keys while enumerating the
             // dictionary would throw.
-            var lst1 = allProperties.Where(x => !MsiLogParser.IsIncludePropertyMst(x.Key, x.Value, isCaptureInprogress)).ToList();
-            foreach (var item in lst1)
+            var excludedProperties = allProperties.Where(x => !MsiLogParser.IsIncludePropertyMst(x.Key, x.Value, isCaptureInprogress)).ToList();
+            foreach (var item in excludedProperties)
                 allProperties.Remove(item.Key);
         }
         /// <summary>
