@@ -291,8 +291,8 @@ namespace MSIGeneratorWPF.BAL.DataModels
                                                    mgpToAppXConverter.SignPackage(filePath);
 
                                                    Logger.Log(LogLevel.INFO, "Renaming back start");
-                                                   ZlpFileInfo ziFile2 = new ZlpFileInfo(filePath);
-                                                   ziFile2.MoveTo(appxArchitecture.PackageFilePath);
+                                                   ZlpFileInfo signedFile = new ZlpFileInfo(filePath);
+                                                   signedFile.MoveTo(appxArchitecture.PackageFilePath);
                                                    Logger.Log(LogLevel.INFO, "Renaming back start");
 
                                                    Logger.Log(LogLevel.INFO, "Signing package with rename finished");
