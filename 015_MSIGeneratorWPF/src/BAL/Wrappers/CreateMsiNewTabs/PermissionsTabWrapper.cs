@@ -235,8 +235,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                 }
                 foreach (PermissionDifferenceObjectRegistry perm in perms.RegistryPermissionsDiff)
 				{
-					PermissionItem item2 = new PermissionItem(perm);
-					PermissionRegestryItems.Add(item2);
+					PermissionItem item = new PermissionItem(perm);
+					PermissionRegestryItems.Add(item);
 				}
 			}
 			PermissionFileSystemItemsCount = PermissionFileSystemItems.Count;
@@ -361,18 +361,18 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 
 		private void FilteringBySID(object args)
 		{
-			string text = args as string;
-			if (string.IsNullOrEmpty(text) || !AccountsFilters.Keys.Contains(text))
+			string filterName = args as string;
+			if (string.IsNullOrEmpty(filterName) || !AccountsFilters.Keys.Contains(filterName))
 			{
 				return;
 			}
-			string[] filtersSID = AccountsFilters[text];
-			ICollectionView defaultView = CollectionViewSource.GetDefaultView(PermissionFileSystemItems);
-			ICollectionView defaultView2 = CollectionViewSource.GetDefaultView(PermissionRegestryItems);
+			string[] filtersSID = AccountsFilters[filterName];
+			ICollectionView fileSystemView = CollectionViewSource.GetDefaultView(PermissionFileSystemItems);
+			ICollectionView registryView = CollectionViewSource.GetDefaultView(PermissionRegestryItems);
 			if (!filtersSID.Any())
 			{
-				defaultView.Filter = null;
-				defaultView2.Filter = null;
+				fileSystemView.Filter = null;
+				registryView.Filter = null;
 				SetShowForRules();
 			}
 			else
@@ -380,14 +380,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 				// An item stays visible if at least one of its rules has a SID in the group. For
 				// example, with Users only, an item whose rules are for S-1-1-0 and S-1-5-32-545
 				// is shown.
-				defaultView.Filter = (object o) => ((PermissionItem)o).Rules.Any((PermissionRuleItem el) => filtersSID.Contains(el.SID));
-				defaultView2.Filter = (object o) => ((PermissionItem)o).Rules.Any((PermissionRuleItem el) => filtersSID.Contains(el.SID));
+				fileSystemView.Filter = (object o) => ((PermissionItem)o).Rules.Any((PermissionRuleItem el) => filtersSID.Contains(el.SID));
+				registryView.Filter = (object o) => ((PermissionItem)o).Rules.Any((PermissionRuleItem el) => filtersSID.Contains(el.SID));
 				// IsShowed is set to match, so that Include/Exclude All in
 				// SetInclValueForFilteredPermissions changes only the rules currently visible.
 				SetShowForRules(filtersSID);
 			}
-			defaultView.Refresh();
-			defaultView2.Refresh();
+			fileSystemView.Refresh();
+			registryView.Refresh();
 			// This rebuilds the rule list of the selected items, so it follows the same filter as
 			// the item lists.
 			UpdateViewForSelectedItem();
@@ -505,11 +505,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 			}
 			foreach (PermissionItem permissionRegestryItem in PermissionRegestryItems)
 			{
-				foreach (PermissionRuleItem rule2 in permissionRegestryItem.Rules)
+				foreach (PermissionRuleItem rule in permissionRegestryItem.Rules)
 				{
-					if (rule2.IsShowed)
+					if (rule.IsShowed)
 					{
-						rule2.IsIncl = newValue;
+						rule.IsIncl = newValue;
 					}
 				}
 				// The same notification is raised for registry items.
@@ -550,26 +550,26 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 				}
 				foreach (PermissionItem permissionRegestryItem in PermissionRegestryItems)
 				{
-					foreach (PermissionRuleItem rule2 in permissionRegestryItem.Rules)
+					foreach (PermissionRuleItem rule in permissionRegestryItem.Rules)
 					{
-						rule2.IsShowed = true;
+						rule.IsShowed = true;
 					}
 				}
 			}
 			else
 			{
-				foreach (PermissionItem permissionFileSystemItem2 in PermissionFileSystemItems)
+				foreach (PermissionItem permissionFileSystemItem in PermissionFileSystemItems)
 				{
-					foreach (PermissionRuleItem rule3 in permissionFileSystemItem2.Rules)
+					foreach (PermissionRuleItem rule in permissionFileSystemItem.Rules)
 					{
-						rule3.IsShowed = filterValues.Contains(rule3.SID);
+						rule.IsShowed = filterValues.Contains(rule.SID);
 					}
 				}
-				foreach (PermissionItem permissionRegestryItem2 in PermissionRegestryItems)
+				foreach (PermissionItem permissionRegestryItem in PermissionRegestryItems)
 				{
-					foreach (PermissionRuleItem rule4 in permissionRegestryItem2.Rules)
+					foreach (PermissionRuleItem rule in permissionRegestryItem.Rules)
 					{
-						rule4.IsShowed = filterValues.Contains(rule4.SID);
+						rule.IsShowed = filterValues.Contains(rule.SID);
 					}
 				}
 			}
