@@ -134,7 +134,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     public bool IsOkEnabled => !IsWrongFormat && !HasWrongChars;
 
     public string ErrorMesage =>
-      (wrongCharsHint ?? "Wrong characters") + ": '" + string.Join("', '", (IEnumerable<string>) WrongChars) + "'";
+      (wrongCharsHint ?? "Wrong characters") + ": '" + string.Join("', '", WrongChars) + "'";
 
     public Result DialogResult { get; private set; }
 
