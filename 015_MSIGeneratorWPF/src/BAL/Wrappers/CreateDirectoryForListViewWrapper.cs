@@ -253,13 +253,13 @@ namespace MSIGeneratorWPF.BAL.Wrappers
       TextBeforeSelectedItem = text;
       // A path equal to its own parent directory, as for a drive root, is described as a drive;
       // any other path as a folder.
-      string str = string.Format("{0}", string.Equals(path, ZlpPathHelper.GetDirectoryPathNameFromFilePath(path))
+      string locationKind = string.Format("{0}", string.Equals(path, ZlpPathHelper.GetDirectoryPathNameFromFilePath(path))
         ? "drive"
         : "folder");
-      TextAfterSelectedItem = str;
+      TextAfterSelectedItem = locationKind;
       string quotedPath = string.Format("'{0}'", path);
       SelectedItemText = quotedPath;
-      return text + "'" + path + "' " + str;
+      return text + "'" + path + "' " + locationKind;
     }
   }
 }
