@@ -257,8 +257,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         ? "drive"
         : "folder");
       TextAfterSelectedItem = locationKind;
-      string quotedPath = string.Format("'{0}'", path);
-      SelectedItemText = quotedPath;
+      SelectedItemText = string.Format("'{0}'", path);
       return text + "'" + path + "' " + locationKind;
     }
   }
