@@ -22,17 +22,17 @@ namespace MSIGeneratorWPF.BAL.ValidationRules
         /// <returns></returns>
         public override ValidationResult Validate(object value, CultureInfo cultureInfo)
         {
-            string str = value as string;
-            if (string.IsNullOrEmpty(str))
+            string packageName = value as string;
+            if (string.IsNullOrEmpty(packageName))
             {
                 return new ValidationResult(false, Messages.GetText("CaptureWizardPackageNameIsMandatory"));
             }
 
-            string path = ZlpPathHelper.Combine(GeneralConfiguration.PackageFolder, str);
+            string path = ZlpPathHelper.Combine(GeneralConfiguration.PackageFolder, packageName);
             Regex regex = new Regex(@"[<>:""/\\\|\?\*]+", RegexOptions.CultureInvariant | RegexOptions.Compiled | RegexOptions.IgnoreCase);
             // Rejects the characters that Windows does not allow in file names, so the name can be
             // used as a folder under the package folder.
-            if (regex.IsMatch(str))
+            if (regex.IsMatch(packageName))
             {
                 return new ValidationResult(false, Messages.GetText("PackageNameRestrictionMessage"));
             }
@@ -42,7 +42,7 @@ namespace MSIGeneratorWPF.BAL.ValidationRules
             // ZetaLongPaths.
             try
             {
-                var file = new FileInfo(str);
+                var file = new FileInfo(packageName);
             }
             catch (PathTooLongException e)
             {
