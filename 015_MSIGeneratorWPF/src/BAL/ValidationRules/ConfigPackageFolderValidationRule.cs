@@ -56,10 +56,10 @@ namespace MSIGeneratorWPF.BAL.ValidationRules
                 subTempDir.Delete(true);
 
                 var f = new ZlpFileInfo(path + "\\CheckingPermissions.txt");
-                var str = f.OpenCreate();
-                if (!str.CanWrite)
+                var stream = f.OpenCreate();
+                if (!stream.CanWrite)
                     throw new Exception("");
-                str.Close();
+                stream.Close();
                 f.Delete();
 
                 isValid = true;
