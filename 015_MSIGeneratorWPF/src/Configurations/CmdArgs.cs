@@ -251,9 +251,9 @@ namespace MSIGeneratorWPF.Configurations
                         string configPath = GeneralConfiguration.StandardExclusionFilesFolder.ToLower();
                         files = ZlpIOHelper.GetFiles(configPath, "*.exl");
 
-                        for (var i1 = 0; i1 < files.Length; i1++)
+                        for (var fileIndex = 0; fileIndex < files.Length; fileIndex++)
                         {
-                            ZlpFileInfo file = files[i1];
+                            ZlpFileInfo file = files[fileIndex];
                             if (filters.Count > 0)
                             {
                                 // The title is the file name without ".exl", lower-cased as the
@@ -424,9 +424,9 @@ namespace MSIGeneratorWPF.Configurations
                         string configPath = GeneralConfiguration.StandardExclusionFilesFolder.ToLower();
                         files = ZlpIOHelper.GetFiles(configPath, "*.exl");
 
-                        for (var i1 = 0; i1 < files.Length; i1++)
+                        for (var fileIndex = 0; fileIndex < files.Length; fileIndex++)
                         {
-                            ZlpFileInfo file = files[i1];
+                            ZlpFileInfo file = files[fileIndex];
                             if (filters.Count > 0)
                             {
                                 string fileTitle = FileSystemHelper.GetFileNameWithoutExtension(file.Name).ToLower();
@@ -495,9 +495,9 @@ namespace MSIGeneratorWPF.Configurations
                         string configPath = GeneralConfiguration.StandardExclusionFilesFolder.ToLower();
                         files = ZlpIOHelper.GetFiles(configPath, "*.exl");
 
-                        for (var i1 = 0; i1 < files.Length; i1++)
+                        for (var fileIndex = 0; fileIndex < files.Length; fileIndex++)
                         {
-                            ZlpFileInfo file = files[i1];
+                            ZlpFileInfo file = files[fileIndex];
                             if (filters.Count > 0)
                             {
                                 string fileTitle = FileSystemHelper.GetFileNameWithoutExtension(file.Name).ToLower();
