@@ -67,17 +67,17 @@ namespace MSIGeneratorWPF.BAL.DataModels
         /// </summary>
         public MonitoringFile GetFoundMsiFile(string originalName, ref bool needUpdate)
         {
-            var tempString = new StringBuilder(255);
+            var originalLongPath = new StringBuilder(255);
             // Buffer of 255 characters; longer results are not written into it.
-            Win32Api.GetLongPathName(originalName, tempString, tempString.Capacity);
+            Win32Api.GetLongPathName(originalName, originalLongPath, originalLongPath.Capacity);
 
             foreach (var foundFile in FoundFiles)
             {
                 if (foundFile.IsMsi)
                 {
-                    var tempPath = new StringBuilder(255);
-                    Win32Api.GetLongPathName(foundFile.OriginalMsiPath, tempPath, tempPath.Capacity);
-                    if (tempPath.ToString().Equals(tempString.ToString(), StringComparison.OrdinalIgnoreCase) &&
+                    var foundLongPath = new StringBuilder(255);
+                    Win32Api.GetLongPathName(foundFile.OriginalMsiPath, foundLongPath, foundLongPath.Capacity);
+                    if (foundLongPath.ToString().Equals(originalLongPath.ToString(), StringComparison.OrdinalIgnoreCase) &&
                         ZlpIOHelper.FileExists(foundFile.TempMsiPath) && ZlpIOHelper.FileExists(foundFile.OriginalMsiPath))
                     {
                         var tempFileLen = (new ZlpFileInfo(foundFile.TempMsiPath)).Length;
@@ -138,9 +138,9 @@ namespace MSIGeneratorWPF.BAL.DataModels
                         if (m.Success)
                         {
                             string shortPath = m.Groups[1].Value;
-                            var temp = new StringBuilder(255);
-                            MSIAPI.GetLongPathName(shortPath, temp, temp.Capacity);
-                            var longPath = temp.ToString();
+                            var longPathBuffer = new StringBuilder(255);
+                            MSIAPI.GetLongPathName(shortPath, longPathBuffer, longPathBuffer.Capacity);
+                            var longPath = longPathBuffer.ToString();
                             // GetLongPathName yields nothing when the path cannot be resolved, for
                             // example when the file is gone; the captured text is then returned
                             // as-is.
