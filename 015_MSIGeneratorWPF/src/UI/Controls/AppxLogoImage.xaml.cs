@@ -23,12 +23,12 @@ namespace MSIGeneratorWPF.UI.Controls
 		/// Returns true only when the image was scaled down. An unsupported format is logged and
 		/// returns false; other exceptions propagate.
 		/// </summary>
-		public bool SetImage(string _filePath, double maxWidth, double maxHeight)
+		public bool SetImage(string filePath, double maxWidth, double maxHeight)
 		{
-			bool ret = false;
+			bool isScaledDown = false;
 			try
 			{
-				using (var stream = new FileStream(_filePath, FileMode.Open, FileAccess.Read))
+				using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
 				{
 					// This pass only reads the pixel size. The file is opened again below for the
 					// displayed bitmap.
@@ -61,7 +61,7 @@ namespace MSIGeneratorWPF.UI.Controls
 						RenderOptions.SetBitmapScalingMode(imagePreview, BitmapScalingMode.Unspecified);
 						imagePreview.Stretch = Stretch.UniformToFill;
 
-						ret = true;
+						isScaledDown = true;
 					}
 					else
 					{
@@ -77,7 +77,7 @@ namespace MSIGeneratorWPF.UI.Controls
 				}
 
 				var image = new BitmapImage();
-				using (var stream = new FileStream(_filePath, FileMode.Open, FileAccess.Read))
+				using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
 				{
 					image.BeginInit();
 					// OnLoad decodes the whole image before the stream closes, so the file is not
@@ -91,10 +91,10 @@ namespace MSIGeneratorWPF.UI.Controls
 			}
 			catch (NotSupportedException ex)
 			{
-				Logger.Log(LogLevel.Warning, ex, $"File '{_filePath}' has unsupported format!");
+				Logger.Log(LogLevel.Warning, ex, $"File '{filePath}' has unsupported format!");
 			}
 
-			return ret;
+			return isScaledDown;
 		}
 	}
 }
