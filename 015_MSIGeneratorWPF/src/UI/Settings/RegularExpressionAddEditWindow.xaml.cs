@@ -22,15 +22,15 @@ namespace MSIGeneratorWPF.UI.Settings
 			{
 				InitializeComponent();
 				DataContext = Pools.GetWrapper(FormName.RegularExpressionAddEdit);
-				var r = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
+				var listWrapper = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
 				// If no list wrapper is pooled, the Action panel stays collapsed.
-				if (r == null)
+				if (listWrapper == null)
 				{
 					return;
 				}
 				// File-type rules carry no action, so the Action panel is shown for every other
 				// rule type.
-				if (r.FormType != RegExpType.AppInstallerFiles)
+				if (listWrapper.FormType != RegExpType.AppInstallerFiles)
 				{
 					spInclusion.Visibility = Visibility.Visible;
 				}
