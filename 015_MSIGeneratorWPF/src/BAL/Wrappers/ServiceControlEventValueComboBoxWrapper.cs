@@ -86,19 +86,19 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     {
       // Starts with NoAction and ORs in each checked action; for example Start and Stop together
       // give Start | Stop.
-      var tempVal = ServiceControlEvent.None;
-      var tempName = new List<string>();
+      var combinedValue = ServiceControlEvent.None;
+      var checkedNames = new List<string>();
 
       foreach (var item in ItemsList.Where(item => item.IsChecked))
       {
-        tempName.Add(item.Name);
-        tempVal |= item.Value;
+        checkedNames.Add(item.Name);
+        combinedValue |= item.Value;
       }
 
-      Value = tempVal;
+      Value = combinedValue;
       // The display joins the checked names in list order with " ; ", or shows the NoAction text
       // when nothing is checked.
-      DisplayedValue = tempName.Count == 0 ? Messages.GetText("NoAction") : string.Join(" ; ", tempName);
+      DisplayedValue = checkedNames.Count == 0 ? Messages.GetText("NoAction") : string.Join(" ; ", checkedNames);
     }
 
     public void UpdateItemsList(ServiceControlEvent val)
