@@ -71,7 +71,7 @@ namespace MSIGeneratorWPF.BAL
 
         public bool Retry()
         {
-            return baseElement.Key.MoveTo(baseElement.Value, true, (ObservableCollection<KeyValuePair<TFile, string>>)null, false);
+            return baseElement.Key.MoveTo(baseElement.Value, true, null, false);
         }
 
         public void Info()
