@@ -24,10 +24,9 @@ namespace MSIGeneratorWPF.BAL.ValidationRules
             {
                 return new ValidationResult(false, Messages.GetText("FileNameInvalidCharsWarningToolTip"));
             }
-            // Holds the extension, not the file name; it must be ".msi" in any letter case, so
-            // "SETUP.MSI" passes.
-            var fileNameFromPath = Path.GetExtension(filePath);
-            if (!fileNameFromPath.Equals(".msi", System.StringComparison.CurrentCultureIgnoreCase))
+            // The extension must be ".msi" in any letter case, so "SETUP.MSI" passes.
+            var extension = Path.GetExtension(filePath);
+            if (!extension.Equals(".msi", System.StringComparison.CurrentCultureIgnoreCase))
             {
                 return new ValidationResult(false, Messages.GetText("InvalidMSIExtention"));
             }
