@@ -260,14 +260,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 			}
 			if (!string.IsNullOrEmpty(GeneralConfiguration.DiffFileLocation))
 			{
-				string directoryPathNameFromFilePath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.DiffFileLocation);
+				string diffFolder = ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.DiffFileLocation);
 				string permissionInfFileName = ProfileConfiguration.CurrentProfile.PermissionInfFileName;
-				if (directoryPathNameFromFilePath != null)
+				if (diffFolder != null)
 				{
 					// The INF file goes next to the diff file. It uses the profile's name plus
 					// .inf, or security_secedit.inf when the profile has no name. InfPath stays
 					// unchanged when no diff location is set.
-					InfPath = ((!string.IsNullOrEmpty(permissionInfFileName)) ? ZlpPathHelper.Combine(directoryPathNameFromFilePath, permissionInfFileName + ".inf") : ZlpPathHelper.Combine(directoryPathNameFromFilePath, "security_secedit.inf"));
+					InfPath = ((!string.IsNullOrEmpty(permissionInfFileName)) ? ZlpPathHelper.Combine(diffFolder, permissionInfFileName + ".inf") : ZlpPathHelper.Combine(diffFolder, "security_secedit.inf"));
 				}
 			}
 		}
