@@ -238,7 +238,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         /// OK is refused while no OS is chosen, so the dialog can only close through OK with a
         /// specific selection.
         /// </summary>
-        private void OsSelectorButtonOk(object obj)
+        private void OsSelectorButtonOk(object args)
         {
             if (OSVersions == OperatingSystemVersionEnum.Any)
             {
@@ -249,29 +249,29 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
             osSelectionDialog.Close();
         }
 
-        private void OsSelectorButtonCancel(object obj)
+        private void OsSelectorButtonCancel(object args)
         {
             osSelectionDialog.Close();
         }
 
-        private void ProductInfoChanged(ProductInfoEvent obj)
+        private void ProductInfoChanged(ProductInfoEvent productInfoEvent)
         {
             OnPropertyChanged(() => ProductName);
             OnPropertyChanged(() => ProductPublisher);
             OnPropertyChanged(() => ProductVersion);
         }
 
-        private void ExportManifestFile(object obj)
+        private void ExportManifestFile(object args)
         {
 
         }
 
-        private void ImportManifestFile(object obj)
+        private void ImportManifestFile(object args)
         {
 
         }
 
-        private void PrepareForStreaming(object obj)
+        private void PrepareForStreaming(object args)
         {
 
         }
@@ -280,7 +280,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         /// Modal dialog bound to this instance. If it is closed with nothing selected, the mode
         /// falls back to Any so it stays consistent with the stored set.
         /// </summary>
-        private void SelectOS(object obj)
+        private void SelectOS(object args)
         {
             osSelectionDialog = new AppVTargetOsSelectionWindow();
             osSelectionDialog.DataContext = this;
