@@ -478,9 +478,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
             OnPropertyChanged("IsDataChanged");
         }
 
-        private void DeleteEnvVar(object obj)
+        private void DeleteEnvVar(object args)
         {
-            MsiGenDataGrid grid = obj as MsiGenDataGrid;
+            MsiGenDataGrid grid = args as MsiGenDataGrid;
             if (grid == null)
             {
                 return;
