@@ -108,8 +108,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers.ShortcutsTab
         /// <summary>
         /// Adds the new application
         /// </summary>
-        /// <param name="obj">The object.</param>
-        private void AddApplication(object obj)
+        /// <param name="args">The object.</param>
+        private void AddApplication(object args)
         {
             SelectFileForAppxWrapper selectFile = new SelectFileForAppxWrapper();
             TFile file;
@@ -162,8 +162,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers.ShortcutsTab
         /// <summary>
         /// Deletes the application.
         /// </summary>
-        /// <param name="obj">The object.</param>
-        private void DeleteApplication(object obj)
+        /// <param name="args">The object.</param>
+        private void DeleteApplication(object args)
         {
             AppxApplicationWrapper item = _applicationsView.CurrentItem as AppxApplicationWrapper;
             if (item != null)
