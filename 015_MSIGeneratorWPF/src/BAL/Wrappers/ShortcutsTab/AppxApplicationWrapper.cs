@@ -210,7 +210,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.ShortcutsTab
         /// <summary>
         /// Browses the executable.
         /// </summary>
-        private void BrowseExecutable(object obj)
+        private void BrowseExecutable(object args)
         {
             // The chosen file comes from the diff tree; FullPath is set only when the selection
             // succeeds, so cancelling keeps the previous path.
