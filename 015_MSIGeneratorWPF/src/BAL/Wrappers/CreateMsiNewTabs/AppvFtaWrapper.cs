@@ -69,7 +69,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         public ICommand NewApplicationCommand => 
             newApplicationCommand ?? (newApplicationCommand = new BaseCommand(CreateApplication));
 
-        private void CreateApplication(object obj)
+        private void CreateApplication(object args)
         {
             SelectFileForAppvWrapper selectFileForAppvWrapper = new SelectFileForAppvWrapper();
 
