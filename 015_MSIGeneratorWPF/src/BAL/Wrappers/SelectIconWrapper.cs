@@ -121,11 +121,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
       Closed(null);
     }
 
-    private void Update(ExtractIconsEventArgs obj)
+    private void Update(ExtractIconsEventArgs eventArgs)
     {
       // The payload is treated as the running state, and FramesCollection is raised again each
       // time it arrives.
-      IsProcessRunning = obj.Payload;
+      IsProcessRunning = eventArgs.Payload;
 
       OnPropertyChanged("IsProcessRunning");
       OnPropertyChanged("FramesCollection");
