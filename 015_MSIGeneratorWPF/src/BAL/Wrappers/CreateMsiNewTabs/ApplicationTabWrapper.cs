@@ -275,24 +275,24 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 			get { return msiCreationLog; }
 		}
 
-		private void ProductInfoChanged(ProductInfoEvent obj)
+		private void ProductInfoChanged(ProductInfoEvent productInfoEvent)
 		{
 			this.OnPropertyChanged("CurrentProductInfo");
 		}
 
-		private void UpdateMsiCreationLog(CreateMsiLogEvent obj)
+		private void UpdateMsiCreationLog(CreateMsiLogEvent logEvent)
 		{
-			// obj may be null here, so the null-conditional operators keep the logging from
+			// logEvent may be null here, so the null-conditional operators keep the logging from
 			// throwing.
-			Logger.Log(LogLevel.Debug, string.Format("[Build log]: {0} {1}", obj?.Type, obj?.Step));
+			Logger.Log(LogLevel.Debug, string.Format("[Build log]: {0} {1}", logEvent?.Type, logEvent?.Step));
 			var createMsiWrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
-			if (obj != null)
+			if (logEvent != null)
 			{
 				if (createMsiWrapper != null)
 				{
 					// Stamps each log entry with the build's elapsed-time text taken from the
 					// create-MSI wrapper.
-					obj.Description = createMsiWrapper.ProgressTime;
+					logEvent.Description = createMsiWrapper.ProgressTime;
 				}
 			}
 
@@ -301,7 +301,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 			// entry first.
 			DispatcherHelper.CheckBeginInvokeOnUI(() =>
 			{
-				msiCreationLog.Insert(0, obj);
+				msiCreationLog.Insert(0, logEvent);
 				this.OnPropertyChanged("MsiCreationLog");
 			});
 		}
