@@ -129,11 +129,11 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser
             }
 
             // Key path mapped to its (name, raw data) pairs in file order.
-            ConcurrentDictionary<string, Queue<Tuple<string, string>>> retValue = new ConcurrentDictionary<string, Queue<Tuple<string, string>>>();
+            ConcurrentDictionary<string, Queue<Tuple<string, string>>> valuesByKey = new ConcurrentDictionary<string, Queue<Tuple<string, string>>>();
 
             this.ReportProgress("Parsing values...");
 
-            // Each call builds its own queue, so retValue is the only structure shared between
+            // Each call builds its own queue, so valuesByKey is the only structure shared between
             // threads.
             Parallel.ForEach(
                 dictKeys,
@@ -145,7 +145,7 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser
                         loopState.Break();
                     }
 
-                    this.ParceRegistryValues(retValue, parallelOptions.CancellationToken, item);
+                    this.ParceRegistryValues(valuesByKey, parallelOptions.CancellationToken, item);
                 });
 
             this.ReportProgress("Create registry keys...");
@@ -153,7 +153,7 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser
             // Starts only after every key's values are queued, because Parallel.ForEach returns
             // when all iterations finish.
             Parallel.ForEach(
-                retValue,
+                valuesByKey,
                 parallelOptions,
                 (key, loopState) =>
                 {
@@ -285,7 +285,7 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser
         /// <summary>
         /// Splits one key body into (name, raw data) pairs. The queue keeps file order.
         /// </summary>
-        void ParceRegistryValues(ConcurrentDictionary<string, Queue<Tuple<string, string>>> retValue, CancellationToken token, KeyValuePair<string, string> item)
+        void ParceRegistryValues(ConcurrentDictionary<string, Queue<Tuple<string, string>>> valuesByKey, CancellationToken token, KeyValuePair<string, string> item)
         {
             token.ThrowIfCancellationRequested();
 
@@ -299,7 +299,7 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.BaseRegistryParser
             // A line start, optional indent, then a quoted name or "@", then "=".
             this.NormalizeDictionary(@"^[\t ]*("".+""|@)=", item.Value, false, addToQue);
 
-            retValue.AddOrUpdate(item.Key, dictValues, (key, tvalue) =>
+            valuesByKey.AddOrUpdate(item.Key, dictValues, (key, tvalue) =>
             {
                 while (dictValues.Count > 0)
                 {
