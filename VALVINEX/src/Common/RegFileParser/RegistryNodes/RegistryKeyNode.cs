@@ -109,23 +109,23 @@ namespace VALVINEX.Common.RegFileParser.RegistryNodes
         {
             bool found = false;
 
-            foreach (var keys in this.SubKeys)
+            foreach (var subKey in this.SubKeys)
             {
-                if (keys.Name.ToLower() == registryKey.Name.ToLower() && keys.IsRemove == registryKey.IsRemove)
+                if (subKey.Name.ToLower() == registryKey.Name.ToLower() && subKey.IsRemove == registryKey.IsRemove)
                 {
                     found = true;
 
                     foreach (var rv in registryKey.Values)
                     {
-                        keys.AddValue(rv);
+                        subKey.AddValue(rv);
                     }
 
                     foreach (var kv in registryKey.SubKeys)
                     {
-                        keys.AddKey(kv);
+                        subKey.AddKey(kv);
                     }
 
-                    return keys;
+                    return subKey;
                 }
             }
 
@@ -147,11 +147,11 @@ namespace VALVINEX.Common.RegFileParser.RegistryNodes
         /// </summary>
         public RegistryValueNode AddValue(RegistryValueNode value)
         {
-            foreach (RegistryValueNode registryRecords in this.Values)
+            foreach (RegistryValueNode existingValue in this.Values)
             {
-                if (registryRecords.Name.ToLower() == value.Name.ToLower())
+                if (existingValue.Name.ToLower() == value.Name.ToLower())
                 {
-                    this.Values.Remove(registryRecords); break;
+                    this.Values.Remove(existingValue); break;
                 }
             }
 
@@ -168,14 +168,14 @@ namespace VALVINEX.Common.RegFileParser.RegistryNodes
         {
             var retValue = new List<RegistryKeyNode>();
 
-            foreach (var keys in this.SubKeys)
+            foreach (var subKey in this.SubKeys)
             {
-                if (condition == null || condition(keys))
+                if (condition == null || condition(subKey))
                 {
-                    retValue.Add(keys);
+                    retValue.Add(subKey);
                 }
 
-                retValue.AddRange(keys.GetAllSubkeys(condition));
+                retValue.AddRange(subKey.GetAllSubkeys(condition));
             }
 
             return retValue;
