@@ -32,8 +32,8 @@ namespace VALVINEX.Common.RegistryParser.DataModel.RegValueTypes
 
             set
             {
-                ulong test;
-                this.val = (ulong.TryParse(value, out test)) ? test : 0;
+                ulong num;
+                this.val = (ulong.TryParse(value, out num)) ? num : 0;
             }
         }    
 
