@@ -35,9 +35,9 @@ namespace VALVINEX.Common.RegistryFileParser.RegestryNodes.RegistryValueTypeActi
             {
                 // The plain form is hex text, for example "0000001f" gives 31. Text that does not
                 // parse becomes an empty binary value instead of an error.
-                if (ulong.TryParse(this.Value, System.Globalization.NumberStyles.HexNumber, null, out ulong uintValue))
+                if (ulong.TryParse(this.Value, System.Globalization.NumberStyles.HexNumber, null, out ulong num))
                 {
-                    regValue = new RegValueNum(uintValue);
+                    regValue = new RegValueNum(num);
                 }
                 else
                 {
