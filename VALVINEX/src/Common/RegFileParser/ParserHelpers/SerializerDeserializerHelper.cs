@@ -43,8 +43,8 @@ namespace VALVINEX.Common.RegFileParser.ParserHelpers
             using (Stream f = File.Open(fileName, FileMode.Create))
             using (XmlDictionaryWriter writer = XmlDictionaryWriter.CreateBinaryWriter(f))
             {
-                var bin = new DataContractSerializer(typeof(List<RegistryEntry>));
-                bin.WriteObject(writer, registryEntries);
+                var serializer = new DataContractSerializer(typeof(List<RegistryEntry>));
+                serializer.WriteObject(writer, registryEntries);
             }
         }
 
@@ -58,8 +58,8 @@ namespace VALVINEX.Common.RegFileParser.ParserHelpers
             using (Stream f = File.Open(filePath, FileMode.Open))
             using (XmlDictionaryReader reader = XmlDictionaryReader.CreateBinaryReader(f, XmlDictionaryReaderQuotas.Max))
             {
-                var bin = new DataContractSerializer(typeof(List<RegistryEntry>));
-                registryEntries = (List<RegistryEntry>)bin.ReadObject(reader);
+                var serializer = new DataContractSerializer(typeof(List<RegistryEntry>));
+                registryEntries = (List<RegistryEntry>)serializer.ReadObject(reader);
             }
 
             return registryEntries;
