@@ -28,8 +28,8 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.Helpers.ParserHelper
                 // Max quotas lift the reader size limits so that large lists load.
                 using (var reader = XmlDictionaryReader.CreateBinaryReader(stream, XmlDictionaryReaderQuotas.Max))
                 {
-                    var bin = new DataContractSerializer(typeof(List<CommonRegistryKey>));
-                    return (List<CommonRegistryKey>)bin.ReadObject(reader);
+                    var serializer = new DataContractSerializer(typeof(List<CommonRegistryKey>));
+                    return (List<CommonRegistryKey>)serializer.ReadObject(reader);
                 }
             }
         }
@@ -50,8 +50,8 @@ namespace VALVINEX.CommonRegistryFileParser.BaseRealization.Helpers.ParserHelper
                 // The writer is disposed first, flushing its output before the stream closes.
                 using (var writer = XmlDictionaryWriter.CreateBinaryWriter(stream))
                 {
-                    var bin = new DataContractSerializer(typeof(List<CommonRegistryKey>));
-                    bin.WriteObject(writer, registryEntries);
+                    var serializer = new DataContractSerializer(typeof(List<CommonRegistryKey>));
+                    serializer.WriteObject(writer, registryEntries);
                 }
             }
         }
