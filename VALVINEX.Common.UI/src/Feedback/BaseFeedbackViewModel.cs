@@ -336,10 +336,9 @@ namespace VALVINEX.Common.UI.Feedback
 
             var windowRectDimensions = new User32.Rect();
             User32.GetWindowRect(process.MainWindowHandle, ref windowRectDimensions);
-            // Despite their names, these two are the window's screen origin, passed as the copy
-            // source point.
-            var renderWidth = windowRectDimensions.left;
-            var renderHeight = windowRectDimensions.top;
+            // These two are the window's screen origin, passed as the copy source point.
+            var windowLeft = windowRectDimensions.left;
+            var windowTop = windowRectDimensions.top;
             // Width and height come from the rectangle edges, e.g. left 100 and right 900 give 800
             // pixels.
             var renderTargetWidth = windowRectDimensions.right - windowRectDimensions.left;
@@ -349,7 +348,7 @@ namespace VALVINEX.Common.UI.Feedback
             {
                 using (var gfxScreenshot = Graphics.FromImage(bitmap))
                 {
-                    gfxScreenshot.CopyFromScreen(renderWidth, renderHeight, 0, 0,
+                    gfxScreenshot.CopyFromScreen(windowLeft, windowTop, 0, 0,
                         new System.Drawing.Size(renderTargetWidth, renderTargetHeight), CopyPixelOperation.SourceCopy);
                     // Returned from inside both using blocks; the bitmap is copied into the
                     // BitmapSource before the Bitmap is disposed.
