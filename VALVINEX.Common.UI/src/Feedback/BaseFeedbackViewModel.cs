@@ -279,7 +279,7 @@ namespace VALVINEX.Common.UI.Feedback
         {
             var logs = Directory.GetFiles(this.pathToLog);
             return logs.Any()
-                ? logs.Where(dir => File.Exists(dir)).Select(dir => new FileInfo(dir)).ToList().OrderBy(x => x.LastWriteTime).ToList().Last()
+                ? logs.Where(logFile => File.Exists(logFile)).Select(logFile => new FileInfo(logFile)).ToList().OrderBy(x => x.LastWriteTime).ToList().Last()
                     .FullName
                 : null;
         }
