@@ -180,45 +180,45 @@ namespace VALVINEX.Common.UI.Controls
 
         private static void Validate(DependencyObject dependencyObject)
         {
-            var currentTextBox = (dependencyObject as CustomValidationComboBox);
-            if (currentTextBox == null)
+            var customControl = (dependencyObject as CustomValidationComboBox);
+            if (customControl == null)
             {
                 return;
             }
 
             // Flags are cleared before every pass so a value that now passes drops its old
             // markers.
-            currentTextBox.HasError = false;
-            currentTextBox.HasWarning = false;
-            currentTextBox.WarningToolTip = string.Empty;
+            customControl.HasError = false;
+            customControl.HasWarning = false;
+            customControl.WarningToolTip = string.Empty;
 
             // A disabled control shows no markers, whatever its text.
-            if (!currentTextBox.IsEnabled)
+            if (!customControl.IsEnabled)
             {
                 return;
             }
 
-            if (currentTextBox.WarningValidationRules != null)
+            if (customControl.WarningValidationRules != null)
             {
                 // Only the first failing warning rule sets the tooltip. The query is lazy, so
                 // rules after it are not evaluated.
-                foreach (var result in currentTextBox.WarningValidationRules.Select(warningValidationRule => warningValidationRule.Validate(currentTextBox.MainText, CultureInfo.CurrentCulture)).Where(result => (!result.IsValid)))
+                foreach (var result in customControl.WarningValidationRules.Select(warningValidationRule => warningValidationRule.Validate(customControl.MainText, CultureInfo.CurrentCulture)).Where(result => (!result.IsValid)))
                 {
-                    currentTextBox.HasWarning = (!result.IsValid);
-                    currentTextBox.WarningToolTip = (result.ErrorContent != null) ? result.ErrorContent.ToString() : string.Empty;
+                    customControl.HasWarning = (!result.IsValid);
+                    customControl.WarningToolTip = (result.ErrorContent != null) ? result.ErrorContent.ToString() : string.Empty;
                     break;
                 }
             }
 
-            if (currentTextBox.ErrorValidationRules != null)
+            if (customControl.ErrorValidationRules != null)
             {
                 // The first failing error rule wins, and the return ends the pass. A warning and
                 // an error can both be set at once. Both images share column 1, and the error
                 // image is declared later, so it draws over the warning image.
-                foreach (var result in currentTextBox.ErrorValidationRules.Select(errorValidationRules => errorValidationRules.Validate(currentTextBox.MainText, CultureInfo.CurrentCulture)).Where(result => (!result.IsValid)))
+                foreach (var result in customControl.ErrorValidationRules.Select(errorValidationRules => errorValidationRules.Validate(customControl.MainText, CultureInfo.CurrentCulture)).Where(result => (!result.IsValid)))
                 {
-                    currentTextBox.HasError = (!result.IsValid);
-                    currentTextBox.ErrorToolTip = (result.ErrorContent != null) ? result.ErrorContent.ToString() : string.Empty;
+                    customControl.HasError = (!result.IsValid);
+                    customControl.ErrorToolTip = (result.ErrorContent != null) ? result.ErrorContent.ToString() : string.Empty;
                     return;
                 }
             }
