@@ -215,7 +215,7 @@ namespace VALVINEX.Common.UI.Controls
                 // The first failing error rule wins, and the return ends the pass. A warning and
                 // an error can both be set at once. Both images share column 1, and the error
                 // image is declared later, so it draws over the warning image.
-                foreach (var result in customControl.ErrorValidationRules.Select(errorValidationRules => errorValidationRules.Validate(customControl.MainText, CultureInfo.CurrentCulture)).Where(result => (!result.IsValid)))
+                foreach (var result in customControl.ErrorValidationRules.Select(errorValidationRule => errorValidationRule.Validate(customControl.MainText, CultureInfo.CurrentCulture)).Where(result => (!result.IsValid)))
                 {
                     customControl.HasError = (!result.IsValid);
                     customControl.ErrorToolTip = (result.ErrorContent != null) ? result.ErrorContent.ToString() : string.Empty;
