@@ -177,9 +177,9 @@ namespace VALVINEX.Common.UI.TreeListSupport
 				throw new ArgumentNullException("childToMove");
 			}
 
-			int? next;
-			T previous = GetPreviousFilteredItem(childToMove, out next, additionalFilter);
-			if (previous == null || !next.HasValue)
+			int? prevIndex;
+			T previous = GetPreviousFilteredItem(childToMove, out prevIndex, additionalFilter);
+			if (previous == null || !prevIndex.HasValue)
 			{
 				throw new ArgumentOutOfRangeException();
 			}
@@ -192,7 +192,7 @@ namespace VALVINEX.Common.UI.TreeListSupport
 
 			// The item lands just before the previous shown item: in [A, B hidden, C], moving C to
 			// index 0 gives [C, A, B].
-			Move(current, next.Value);
+			Move(current, prevIndex.Value);
 		}
 		public T GetPreviousFilteredItem(T targetNode, out int? previousItemIndex, Predicate<T> additionalFilter)
 		{
