@@ -58,11 +58,11 @@ namespace VALVINEX.Common.MsiDllWrapper
             uint size = 0;
             // The first call with a null buffer only reports the length; any error ends the read
             // with null.
-            if (MSIAPI.MsiRecordGetString(recordHandler, field, null, ref size) != 0) return null; // error
+            if (MSIAPI.MsiRecordGetString(recordHandler, field, null, ref size) != MSIERROR.ERROR_SUCCESS) return null; // error
 
             size++; // add 1 char for the null terminator
             var buffer = new StringBuilder((int)size);
-            return MSIAPI.MsiRecordGetString(recordHandler, field, buffer, ref size) != 0 ? null : buffer.ToString();
+            return MSIAPI.MsiRecordGetString(recordHandler, field, buffer, ref size) != MSIERROR.ERROR_SUCCESS ? null : buffer.ToString();
         }  
     }
 }
