@@ -50,19 +50,19 @@ namespace VALVINEX.Common.MsiDllWrapper
             }
         }
 
-        private string ReadString(IntPtr recordHandler, uint field)
+        private string ReadString(IntPtr recordHandle, uint field)
         {
             // A null field returns null, which lets callers tell it apart from an empty string.
-            if (MSIAPI.MsiRecordIsNull(recordHandler, field)) return null; // null value
+            if (MSIAPI.MsiRecordIsNull(recordHandle, field)) return null; // null value
 
             uint size = 0;
             // The first call with a null buffer only reports the length; any error ends the read
             // with null.
-            if (MSIAPI.MsiRecordGetString(recordHandler, field, null, ref size) != MSIERROR.ERROR_SUCCESS) return null; // error
+            if (MSIAPI.MsiRecordGetString(recordHandle, field, null, ref size) != MSIERROR.ERROR_SUCCESS) return null; // error
 
             size++; // add 1 char for the null terminator
             var buffer = new StringBuilder((int)size);
-            return MSIAPI.MsiRecordGetString(recordHandler, field, buffer, ref size) != MSIERROR.ERROR_SUCCESS ? null : buffer.ToString();
+            return MSIAPI.MsiRecordGetString(recordHandle, field, buffer, ref size) != MSIERROR.ERROR_SUCCESS ? null : buffer.ToString();
         }  
     }
 }
