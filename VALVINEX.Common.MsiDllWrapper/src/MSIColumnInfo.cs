@@ -29,13 +29,13 @@ namespace VALVINEX.Common.MsiDllWrapper
             if (!match.Success) throw new FormatException("Wrong MSI column type format.");
             // The letter's case is read before it is lowered, because case carries the nullable
             // flag.
-            var sType = match.Groups[1].Value[0];
-            IsNullable = Char.IsUpper(sType);
+            var typeLetter = match.Groups[1].Value[0];
+            IsNullable = Char.IsUpper(typeLetter);
 
-            uint uiCol = 0;
+            uint length = 0;
             // The regex allows any run of digits, so a value too large for UInt32 ends up here as
             // Undefined.
-            if (!UInt32.TryParse(match.Groups[2].Value, out uiCol))
+            if (!UInt32.TryParse(match.Groups[2].Value, out length))
             {
                 Type = ColumnType.Undefined;
                 Length = 0;
@@ -44,19 +44,19 @@ namespace VALVINEX.Common.MsiDllWrapper
             {
                 // String lengths are kept as given; "s0" means unlimited length, and localizable
                 // columns follow the same rule.
-                switch (Char.ToLowerInvariant(sType))
+                switch (Char.ToLowerInvariant(typeLetter))
                 {
                     case 's':
                         Type = ColumnType.String;
-                        Length = uiCol;
+                        Length = length;
                         break;
                     case 'l':
                         Type = ColumnType.StringLocalizable;
-                        Length = uiCol;
+                        Length = length;
                         break;
                     case 'i':
                         Type = ColumnType.Integer;
-                        Length = uiCol;
+                        Length = length;
                         // Only 2-byte and 4-byte integers are accepted; "i3" becomes Undefined
                         // with Length 0.
                         if (Length != 2 && Length != 4) // error if the col type is not "I2" "i2" or "I4"
@@ -66,10 +66,10 @@ namespace VALVINEX.Common.MsiDllWrapper
                         }
                         break;
                     case 'v':
-                        Length = uiCol;
+                        Length = length;
                         // Binary columns are accepted only as "v0"; any other length becomes
                         // Undefined.
-                        if (uiCol != 0)
+                        if (length != 0)
                         {
                             Type = ColumnType.Undefined;
                             Length = 0;
