@@ -195,10 +195,10 @@ namespace VALVINEX.Common.Logging
                 string tempPathRoot = Path.GetPathRoot(PathToTemp);
                 // Drive names are compared exactly as the root string, for example "C:\". A temp
                 // path on a UNC share matches no drive, and nothing is logged.
-                var sysDriveInfo = DriveInfo.GetDrives().FirstOrDefault(x => x.Name == tempPathRoot);
-                if (sysDriveInfo != null)
+                var tempDriveInfo = DriveInfo.GetDrives().FirstOrDefault(x => x.Name == tempPathRoot);
+                if (tempDriveInfo != null)
                 {
-                    Log(LogLevel.Info, "Free space on temp drive: '{0, 15}' Kb.\r\n", Convert.ToInt64(sysDriveInfo.TotalFreeSpace / 1024).ToString("N1", CultureInfo.InvariantCulture));
+                    Log(LogLevel.Info, "Free space on temp drive: '{0, 15}' Kb.\r\n", Convert.ToInt64(tempDriveInfo.TotalFreeSpace / 1024).ToString("N1", CultureInfo.InvariantCulture));
                 }
             }
             catch (UnauthorizedAccessException ex)
