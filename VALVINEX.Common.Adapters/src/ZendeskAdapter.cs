@@ -111,7 +111,7 @@ namespace VALVINEX.Common.Adapters
 
         private Ticket CreateTicketWithComments(string email, string subject, Comment comment)
         {
-            var ticket =
+            return
                 new Ticket
                 {
                     Subject = subject,
@@ -124,8 +124,6 @@ namespace VALVINEX.Common.Adapters
                         LocaleId = 1
                     }
                 };
-
-            return ticket;
         }
     }
 }
