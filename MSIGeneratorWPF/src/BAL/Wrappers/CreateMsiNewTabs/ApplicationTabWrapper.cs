@@ -1639,11 +1639,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 		public bool CheckForInstallDir()
 		{
 			string installDir = Context.DiffModel.InstallDir;
-			List<string> modulesFolderStructure = new List<string>();
-			var type = Context.DiffModel.FillInstallDirs(ref modulesFolderStructure, installDir);
+			List<string> installDirs = new List<string>();
+			var installDirIndex = Context.DiffModel.FillInstallDirs(ref installDirs, installDir);
 			// A negative result means the install directory was excluded. The user is asked, and
 			// only Cancel stops the build.
-			if (type < 0)
+			if (installDirIndex < 0)
 			{
 				var title = Messages.GetText("INSTALLDIR_EXCLUDED_TITLE");
 				var message = Messages.GetText("INSTALLDIR_EXCLUDED");
