@@ -2154,11 +2154,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 			}
 		}
 
-		private void SaveOneProperty(string transformType, bool value, TransformUpdate transformUpdate)
+		private void SaveOneProperty(string propertyName, bool value, TransformUpdate transformUpdate)
 		{
 			// Requires a valid SelectedProfile. The value is saved to the file and to the
 			// in-memory profile, so both agree.
-			ProfileSettingsHelper.SaveOneProperty(this.Profiles[this.SelectedProfile].Path, transformType, value.ToString(CultureInfo.InvariantCulture));
+			ProfileSettingsHelper.SaveOneProperty(this.Profiles[this.SelectedProfile].Path, propertyName, value.ToString(CultureInfo.InvariantCulture));
 			ProfileConfiguration.CurrentProfile.TransformUpdateOptions[transformUpdate] = value;
 		}
 
