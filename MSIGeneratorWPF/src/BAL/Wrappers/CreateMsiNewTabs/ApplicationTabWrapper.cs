@@ -1301,18 +1301,18 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 			{
 				if (value != selectedDetectedMsi)
 				{
-					bool isMstMasterTab;
+					bool isCustomName;
 					try
 					{
 						// True when the MST name was changed away from the vendor MSI's base name.
 						// That name is then kept, and a name that still matches is replaced by the
 						// new MSI's name. If either name cannot be parsed, the name is treated as
 						// not customised.
-						isMstMasterTab = !string.IsNullOrEmpty(MstFileName) && !string.IsNullOrEmpty(GeneralConfiguration.VendorMsiFileName) && !FileSystemHelper.GetFileNameWithoutExtension(MstFileName).Equals(FileSystemHelper.GetFileNameWithoutExtension(GeneralConfiguration.VendorMsiFileName));
+						isCustomName = !string.IsNullOrEmpty(MstFileName) && !string.IsNullOrEmpty(GeneralConfiguration.VendorMsiFileName) && !FileSystemHelper.GetFileNameWithoutExtension(MstFileName).Equals(FileSystemHelper.GetFileNameWithoutExtension(GeneralConfiguration.VendorMsiFileName));
 					}
 					catch
 					{
-						isMstMasterTab = false;
+						isCustomName = false;
 					}
 
 					selectedDetectedMsi = value;
@@ -1321,7 +1321,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 					// The MST path defaults to the vendor MSI path with a .mst extension. With no
 					// vendor MSI, the configured MST path is used.
 					MstFilePath = !string.IsNullOrEmpty(GeneralConfiguration.VendorMsiFileName) ? ZlpPathHelper.ChangeExtension(GeneralConfiguration.VendorMsiFileName, ".mst") : GeneralConfiguration.MstFilePath;
-					MstFileName = isMstMasterTab ? MstFileName : ZlpPathHelper.GetFileNameFromFilePath(MstFilePath);
+					MstFileName = isCustomName ? MstFileName : ZlpPathHelper.GetFileNameFromFilePath(MstFilePath);
 					this.OnPropertyChanged("SelectedDetectedMsi");
 				}
 			}
