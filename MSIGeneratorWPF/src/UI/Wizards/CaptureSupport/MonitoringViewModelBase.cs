@@ -1663,13 +1663,13 @@ namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
                 bool isDiffDirPath = ZlpIOHelper.DirectoryExists(diffFileLocation);
 
                 var fileName = ZlpPathHelper.GetFileNameFromFilePath(diffFileLocation);
-                var filePath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(diffFileLocation);
+                var folderPath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(diffFileLocation);
 
-                if (!fileName.Equals(filePath) && !isDiffDirPath)
+                if (!fileName.Equals(folderPath) && !isDiffDirPath)
                 {
                     difFileName = ZlpPathHelper.GetFileNameWithoutExtension(fileName);
-                    difFileFolderPath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(filePath);
-                    DifFileFolderForBinding = filePath;
+                    difFileFolderPath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(folderPath);
+                    DifFileFolderForBinding = folderPath;
                 }
                 else
                 {
@@ -1686,7 +1686,7 @@ namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
                 {
                     // IsDiffFileExists is set from whether the target folder already exists, not
                     // from whether the file does.
-                    IsDiffFileExists = ZlpIOHelper.DirectoryExists(filePath);
+                    IsDiffFileExists = ZlpIOHelper.DirectoryExists(folderPath);
                 }
 
                 WorningDiffFileVisibility = false;
