@@ -545,19 +545,19 @@ namespace MSIGeneratorWPF.BAL
                         if (regValue != null && regValue.Name.ToUpperInvariant().Equals("APPID"))
                         {
                             var nodesForSetLookup = items.Where(el => el.DiffFileNode.FullPath.ToUpperInvariant().EndsWith("APPID\\" + regValue.Text?.ToUpperInvariant() + "\\"));
-                            foreach (var appIdLoopkup in nodesForSetLookup)
+                            foreach (var appIdItem in nodesForSetLookup)
                             {
                                 var newAppIdLookup = new Lookup
                                 {
                                     Type = LookupType.AppID,
                                     Text = "no name",
-                                    LookupItem = appIdLoopkup
+                                    LookupItem = appIdItem
                                 };
 
-                                var parenKey = (appIdLoopkup.DiffFileNode as TRegValue).ParentKey;
-                                if (parenKey != null)
+                                var parentKey = (appIdItem.DiffFileNode as TRegValue).ParentKey;
+                                if (parentKey != null)
                                 {
-                                    foreach (var value in parenKey.Values)
+                                    foreach (var value in parentKey.Values)
                                     {
                                         if (value.Name.Equals(string.Empty))
                                         {
