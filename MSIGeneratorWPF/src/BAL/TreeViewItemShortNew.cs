@@ -667,31 +667,31 @@ namespace MSIGeneratorWPF.BAL
                                           string.Equals((el.DiffFileNode as TRegValue).Text, this.Guid, StringComparison.OrdinalIgnoreCase));
                     if (nodeForSetLookup.Any())
                     {
-                        foreach (var interfaceLookup in nodeForSetLookup)
+                        foreach (var interfaceItem in nodeForSetLookup)
                         {
-                            var nuLookUp = new Lookup
+                            var newInterfaceLookup = new Lookup
                             {
                                 Type = LookupType.Interface,
                                 Text = "no name",
-                                LookupItem = interfaceLookup
+                                LookupItem = interfaceItem
                             };
 
                             // The interface name is read two levels up, from the key holding
                             // ProxyStubClsid32. An interface whose name is already listed is added
                             // only once.
-                            foreach (var child in interfaceLookup.Parent.Parent.Children)
+                            foreach (var child in interfaceItem.Parent.Parent.Children)
                             {
                                 var regVal = child.DiffFileNode as TRegValue;
                                 if (regVal != null && regVal.Name.Equals(string.Empty))
                                 {
-                                    nuLookUp.Text = regVal.Text;
+                                    newInterfaceLookup.Text = regVal.Text;
 
                                     if (Lookups.Where(el => el.Type == LookupType.Interface && el.Text.Equals(regVal.Text)).Any())
                                     {
                                         break;
                                     }
 
-                                    this.Lookups.Add(nuLookUp);
+                                    this.Lookups.Add(newInterfaceLookup);
                                     break;
                                 }
                             }
