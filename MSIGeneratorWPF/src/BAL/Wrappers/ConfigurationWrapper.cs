@@ -734,11 +734,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         {
             // The list and type are set on the pooled wrapper before Show, so the dialog edits the
             // app-setting patterns.
-            RegularExpressionListWrapper win = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
-            if (win != null)
+            RegularExpressionListWrapper listWrapper = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
+            if (listWrapper != null)
             {
-                win.RegExps = ConfigModel.AppSettingRegExps;
-                win.FormType = RegExpType.AppSetting;
+                listWrapper.RegExps = ConfigModel.AppSettingRegExps;
+                listWrapper.FormType = RegExpType.AppSetting;
             }
             Pools.Show(FormName.RegularExpressionList);
         }
@@ -750,11 +750,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         private void IniFilesRegExpButtonClick(object arg)
         {
             // The same as the app-setting button, but for the INI file patterns.
-            RegularExpressionListWrapper win = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
-            if (win != null)
+            RegularExpressionListWrapper listWrapper = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
+            if (listWrapper != null)
             {
-                win.RegExps = ConfigModel.IniFileRegExps;
-                win.FormType = RegExpType.IniFile;
+                listWrapper.RegExps = ConfigModel.IniFileRegExps;
+                listWrapper.FormType = RegExpType.IniFile;
             }
             Pools.Show(FormName.RegularExpressionList);
         }
