@@ -805,13 +805,13 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // If the configuration form has a access to instance of the AppCapture form
             // then need to update the  profile list display
             // If the selected default profile didn't change no need to update the UI.
-            if ((Pools.GetWrapper(FormName.CreateMSI) is CreateMSIWrapper parent) &&
-                (parent.ApplicationWrapper != null) &&
+            if ((Pools.GetWrapper(FormName.CreateMSI) is CreateMSIWrapper createMsiWrapper) &&
+                (createMsiWrapper.ApplicationWrapper != null) &&
                 (!string.Equals(defaultProfileName, ConfigModel.SelectedDefaultProfile.Name)))
             {
                 // The profile list is refreshed only when the default profile name differs from
                 // the one captured at construction.
-                parent.ApplicationWrapper.UpdateProfileList(true);
+                createMsiWrapper.ApplicationWrapper.UpdateProfileList(true);
             }
             Pools.Close(FormName.Configuration);
         }
@@ -848,10 +848,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         {
             // Closing always refreshes the main profile list and the waiting form's exclusion
             // lists, whether or not anything was saved.
-            if ((Pools.GetWrapper(FormName.CreateMSI) is CreateMSIWrapper wrap) &&
-                (wrap.ApplicationWrapper != null))
+            if ((Pools.GetWrapper(FormName.CreateMSI) is CreateMSIWrapper createMsiWrapper) &&
+                (createMsiWrapper.ApplicationWrapper != null))
             {
-                wrap.ApplicationWrapper.UpdateProfileList(false);
+                createMsiWrapper.ApplicationWrapper.UpdateProfileList(false);
             }
 
             if (Pools.GetWrapper(FormName.WaitingForUserAction) is WaitingForUserActionWrapper waitWrap)
