@@ -41,10 +41,10 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         {
             try
             {
-                var RegularExpressionListWrapper = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
-                if (RegularExpressionListWrapper != null)
+                var listWrapper = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
+                if (listWrapper != null)
                 {
-                    switch (RegularExpressionListWrapper.FormType)
+                    switch (listWrapper.FormType)
                     {
                         case RegExpType.AppSetting:
                             SelectedRegExpType = (int)RegExpType.AppSetting;
@@ -81,7 +81,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                         // INI and appended-file rules are saved with the snap-file applied-to names.
                         case RegExpType.IniFile:
                         case RegExpType.FileAppend:
-                            SelectedRegExpType = (int)RegularExpressionListWrapper.FormType;
+                            SelectedRegExpType = (int)listWrapper.FormType;
                             AppliedToTypes = Enum.GetNames(typeof(AppliedToTypeForSnapFiles));
                             Incl = Enum.GetNames(typeof(ActionType));
                             SelectedIncl = (int)ActionType.Inclusion;
@@ -89,35 +89,35 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     }
                     // Editing an existing rule overrides the defaults above with its stored
                     // values.
-                    if (RegularExpressionListWrapper.SelectedRegExp != null)
+                    if (listWrapper.SelectedRegExp != null)
                     {
-                        SelectedRegExpType = (int)RegularExpressionListWrapper.SelectedRegExp.Type;
-                        switch (RegularExpressionListWrapper.FormType)
+                        SelectedRegExpType = (int)listWrapper.SelectedRegExp.Type;
+                        switch (listWrapper.FormType)
                         {
                             case RegExpType.AppSetting:
                                 // Enum.Parse throws on a stored name that no longer matches the
                                 // enum; the catch below logs it, leaving the later fields unset.
-                                SelectedIncl = (int)Enum.Parse(typeof(ActionType), RegularExpressionListWrapper.SelectedRegExp.Incl);
-                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForAppSetting), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
+                                SelectedIncl = (int)Enum.Parse(typeof(ActionType), listWrapper.SelectedRegExp.Incl);
+                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForAppSetting), listWrapper.SelectedRegExp.AppliedTo);
                                 break;
                             case RegExpType.AppInstallerFiles:
-                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForFileExtension), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
+                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForFileExtension), listWrapper.SelectedRegExp.AppliedTo);
                                 break;
                             case RegExpType.Shortcuts:
-                                SelectedIncl = (int)Enum.Parse(typeof(ActionType), RegularExpressionListWrapper.SelectedRegExp.Incl);
-                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForShotcuts), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
+                                SelectedIncl = (int)Enum.Parse(typeof(ActionType), listWrapper.SelectedRegExp.Incl);
+                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForShotcuts), listWrapper.SelectedRegExp.AppliedTo);
                                 break;
                             // Snap, non-snap, INI and appended-file rules share the same applied-to enum.
                             case RegExpType.SnapFiles:
                             case RegExpType.NonSnapFiles:
                             case RegExpType.IniFile:
                             case RegExpType.FileAppend:
-                                SelectedIncl = (int)Enum.Parse(typeof(ActionType), RegularExpressionListWrapper.SelectedRegExp.Incl);
-                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForSnapFiles), RegularExpressionListWrapper.SelectedRegExp.AppliedTo);
+                                SelectedIncl = (int)Enum.Parse(typeof(ActionType), listWrapper.SelectedRegExp.Incl);
+                                SelectedAppliedTo = (int)Enum.Parse(typeof(AppliedToTypeForSnapFiles), listWrapper.SelectedRegExp.AppliedTo);
                                 break;
                         }
-                        RegExp = RegularExpressionListWrapper.SelectedRegExp.RegExp;
-                        Description = RegularExpressionListWrapper.SelectedRegExp.Description;
+                        RegExp = listWrapper.SelectedRegExp.RegExp;
+                        Description = listWrapper.SelectedRegExp.Description;
                     }
                 }
             }
