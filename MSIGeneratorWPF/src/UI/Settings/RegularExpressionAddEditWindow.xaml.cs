@@ -56,8 +56,8 @@ namespace MSIGeneratorWPF.UI.Settings
 				return;
 			var psWrapper = Pools.GetWrapper(FormName.ProfileSettings) as ProfileSettingsWrapper;
 			var configurationWrapper = Pools.GetWrapper(FormName.Configuration) as ConfigurationWrapper;
-			var rule = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
-			if (rule != null)
+			var listWrapper = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
+			if (listWrapper != null)
 			{
 				var addRule = Pools.GetWrapper(FormName.RegularExpressionAddEdit) as RegularExpressionAddEditWrapper;
 				// Whitespace-only patterns are refused as well as empty ones.
@@ -68,26 +68,26 @@ namespace MSIGeneratorWPF.UI.Settings
 				}
 				// Editing is a remove followed by an add. The selected rule is taken out of the
 				// collection for the current form type, and a new rule is built below.
-				if (rule.SelectedRegExp != null)
+				if (listWrapper.SelectedRegExp != null)
 				{
-					switch (rule.FormType)
+					switch (listWrapper.FormType)
 					{
 						case RegExpType.AppSetting:
-							if (configurationWrapper != null) configurationWrapper.ConfigModel.AppSettingRegExps.Remove(rule.SelectedRegExp);
+							if (configurationWrapper != null) configurationWrapper.ConfigModel.AppSettingRegExps.Remove(listWrapper.SelectedRegExp);
 							break;
 						case RegExpType.AppInstallerFiles:
-							if (psWrapper != null) psWrapper.FileTypesRegExp.Remove(rule.SelectedRegExp);
+							if (psWrapper != null) psWrapper.FileTypesRegExp.Remove(listWrapper.SelectedRegExp);
 							break;
 						case RegExpType.Shortcuts:
-							if (psWrapper != null) psWrapper.ShortcutRegExps.Remove(rule.SelectedRegExp);
+							if (psWrapper != null) psWrapper.ShortcutRegExps.Remove(listWrapper.SelectedRegExp);
 							break;
 						case RegExpType.IniFile:
-							if (configurationWrapper != null) configurationWrapper.ConfigModel.IniFileRegExps.Remove(rule.SelectedRegExp);
+							if (configurationWrapper != null) configurationWrapper.ConfigModel.IniFileRegExps.Remove(listWrapper.SelectedRegExp);
 							break;
 						case RegExpType.FileAppend:
 							if (configurationWrapper != null)
 							{
-								configurationWrapper.ConfigModel.AppendedFileRegExps.Remove(rule.SelectedRegExp);
+								configurationWrapper.ConfigModel.AppendedFileRegExps.Remove(listWrapper.SelectedRegExp);
 							}
 							break;
 					}
@@ -97,7 +97,7 @@ namespace MSIGeneratorWPF.UI.Settings
 				{
 					// Each combo's index is turned into the enum member name by value, so the
 					// combo order must match the enum values.
-					switch (rule.FormType)
+					switch (listWrapper.FormType)
 					{
 						case RegExpType.AppSetting:
 							if (configurationWrapper != null)
