@@ -54,9 +54,9 @@ namespace MSIGeneratorWPF.BAL
 
 		private static void BackgroundWorkerCheckForMsmRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			var winToBlock = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
+			var createMsiWrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
 			// Without the CreateMSI wrapper nothing is shown and the reset event is never set.
-			if (null == winToBlock)
+			if (null == createMsiWrapper)
 			{
 				return;
 			}
@@ -67,12 +67,12 @@ namespace MSIGeneratorWPF.BAL
 				// The reset event is set on every path that gets past the wrapper check, so
 				// whatever waits on it is released whether the scan was cancelled, failed or
 				// succeeded.
-				winToBlock.CheckForMsmResetEventNewDesign.Set();
+				createMsiWrapper.CheckForMsmResetEventNewDesign.Set();
 			}
 			else if (e.Error != null)
 			{
 				Logger.Log(LogLevel.Error, e.Error.Message);
-				winToBlock.CheckForMsmResetEventNewDesign.Set();
+				createMsiWrapper.CheckForMsmResetEventNewDesign.Set();
 			}
 			else
 			{
@@ -81,7 +81,7 @@ namespace MSIGeneratorWPF.BAL
 				// The mode is switched before the window callback runs, so the window opens in
 				// CheckMsm mode.
 				showMsm();
-				winToBlock.CheckForMsmResetEventNewDesign.Set();
+				createMsiWrapper.CheckForMsmResetEventNewDesign.Set();
 			}
 		}
 
@@ -246,12 +246,12 @@ namespace MSIGeneratorWPF.BAL
 			try
 			{
 				//get info from pools
-				var profileSettingsWindow = Pools.GetWrapper(FormName.ProfileSettings) as ProfileSettingsWrapper;
+				var profileSettingsWrapper = Pools.GetWrapper(FormName.ProfileSettings) as ProfileSettingsWrapper;
 				// With no ProfileSettings wrapper the list stays empty, and the pool is built with
 				// no locations.
-				if (null != profileSettingsWindow)
+				if (null != profileSettingsWrapper)
 				{
-					foreach (MsmPoolLocationItem item in profileSettingsWindow.MsmPoolList)
+					foreach (MsmPoolLocationItem item in profileSettingsWrapper.MsmPoolList)
 					{
 						// Disabled pool locations are skipped.
 						if (item.IsEnabled)
