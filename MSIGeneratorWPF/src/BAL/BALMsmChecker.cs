@@ -155,9 +155,9 @@ namespace MSIGeneratorWPF.BAL
 					e.Cancel = true;
 					return null;
 				}
-				var m = new MsiMsmCompare();
-				List<IMsmItem> foundMsm = m.FindMsmItemsFromDiff(pool, diffFile);
-				List<KeyValuePair<IFileItem, IMsiFileItem>> coincidencedFiles = m.CoincidencedFileListFromDiffFile(pool, diffFile);
+				var msmCompare = new MsiMsmCompare();
+				List<IMsmItem> foundMsm = msmCompare.FindMsmItemsFromDiff(pool, diffFile);
+				List<KeyValuePair<IFileItem, IMsiFileItem>> coincidencedFiles = msmCompare.CoincidencedFileListFromDiffFile(pool, diffFile);
 				foreach (IMsmItem findMsm in foundMsm)
 				{
 					if (Pools.BackgroundWorker.CancellationPending)
@@ -181,9 +181,9 @@ namespace MSIGeneratorWPF.BAL
 					// then load the registries
 					var foundMsmRegs = new DispatchedObservableCollection<FoundMsmReg>();
 
-					foreach (IFileItem pi in found)
+					foreach (IFileItem poolFile in found)
 					{
-						var foundMsmFile = new FoundMsmFile(pi);
+						var foundMsmFile = new FoundMsmFile(poolFile);
 						foundMsmFiles.Add(foundMsmFile);
 					}
 
@@ -212,19 +212,19 @@ namespace MSIGeneratorWPF.BAL
 					foundMsmItem.Files = foundMsmFiles;
 
 					List<IRegistryItem> foundRegs = pool.FindRegistries(item => item.Msms.Contains(findMsm.PackageCode));
-					foreach (IRegistryItem frp in foundRegs)
+					foreach (IRegistryItem poolRegistry in foundRegs)
 					{
-						var ri = new FoundMsmReg(frp);
-						foundMsmRegs.Add(ri);
+						var msmReg = new FoundMsmReg(poolRegistry);
+						foundMsmRegs.Add(msmReg);
 					}
 
 					// Registry entries the diff holds for this module are added after the pool's
 					// own entries.
-					var missingRegistries = m.FindRegistriesInDiff(foundRegs, diffFile);
+					var missingRegistries = msmCompare.FindRegistriesInDiff(foundRegs, diffFile);
 					foreach (var missingRegistryMsiItem in missingRegistries)
 					{
-						var ri = new FoundMsmReg(missingRegistryMsiItem);
-						foundMsmRegs.Add(ri);
+						var msmReg = new FoundMsmReg(missingRegistryMsiItem);
+						foundMsmRegs.Add(msmReg);
 					}
 
 
