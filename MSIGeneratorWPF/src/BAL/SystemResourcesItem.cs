@@ -391,9 +391,9 @@ namespace MSIGeneratorWPF.BAL
                 // A top item passes its own Type, because the switch below keys on the argument
                 // rather than on the child's Type. Called on a child with the default Undefined,
                 // Load does nothing.
-                foreach (SystemResourcesItem un in Children)
+                foreach (SystemResourcesItem child in Children)
                 {
-                    un.Load(Type);
+                    child.Load(Type);
                 }
             }
             else
@@ -460,10 +460,10 @@ namespace MSIGeneratorWPF.BAL
         {
             if (IsTop)
             {
-                foreach (SystemResourcesItem un in Children)
+                foreach (SystemResourcesItem child in Children)
                 {
                     // As in Load, the top item's Type selects the branch for every child.
-                    un.Save(Type);
+                    child.Save(Type);
                 }
             }
             else
