@@ -442,10 +442,10 @@ namespace MSIGeneratorWPF.BAL
                         }
                         break;
                     case SystemResourceType.EnvVar:
-                        EnvironmentVariable item = modelItem as EnvironmentVariable;
-                        if (item != null)
+                        EnvironmentVariable envVariable = modelItem as EnvironmentVariable;
+                        if (envVariable != null)
                         {
-                            LoadEnvironmentVariableParametres(item);
+                            LoadEnvironmentVariableParametres(envVariable);
                         }
                         break;
                 }
@@ -555,8 +555,8 @@ namespace MSIGeneratorWPF.BAL
                         }
                         break;
                     case SystemResourceType.EnvVar:
-                        EnvironmentVariable evnVariable = modelItem as EnvironmentVariable;
-                        if (evnVariable != null)
+                        EnvironmentVariable envVariable = modelItem as EnvironmentVariable;
+                        if (envVariable != null)
                         {
                             // Environment variable rows are found by name, not position, because
                             // Old Value and Appended Value are optional. The names carry no colon,
@@ -565,19 +565,19 @@ namespace MSIGeneratorWPF.BAL
                             Property value = Parametres.FirstOrDefault(el => el.Name.Equals("Value"));
                             if (value != null)
                             {
-                                evnVariable.Value = value.Value;
+                                envVariable.Value = value.Value;
                             }
 
                             Property oldValue = Parametres.FirstOrDefault(el => el.Name.Equals("Old Value"));
                             if (oldValue != null)
                             {
-                                evnVariable.OldValue = oldValue.Value;
+                                envVariable.OldValue = oldValue.Value;
                             }
 
-                            Property apppendedValue = Parametres.FirstOrDefault(el => el.Name.Equals("Appended Value"));
-                            if (apppendedValue != null)
+                            Property appendedValue = Parametres.FirstOrDefault(el => el.Name.Equals("Appended Value"));
+                            if (appendedValue != null)
                             {
-                                evnVariable.AppendedValue = apppendedValue.Value;
+                                envVariable.AppendedValue = appendedValue.Value;
                             }
 
                             IsNew = false;
