@@ -393,10 +393,10 @@ namespace MSIGeneratorWPF.BAL
                 // ADDLOCAL, DisabledFeatures keeps its previous value.
                 if (logProperties.ContainsKey("ADDLOCAL"))
                 {
-                    var disabledFeatures = logProperties["ADDLOCAL"].Split(',');
+                    var addLocalFeatures = logProperties["ADDLOCAL"].Split(',');
                     var allFeatures = msiFacade.Select("Feature").Select(rec => rec["Feature"].StringData).ToList();
-                    foreach (var disFeat in disabledFeatures)
-                        allFeatures.Remove(disFeat);
+                    foreach (var addLocalFeature in addLocalFeatures)
+                        allFeatures.Remove(addLocalFeature);
                     DisabledFeatures = allFeatures;
                 }
                 
