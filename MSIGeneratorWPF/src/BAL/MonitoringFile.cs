@@ -531,10 +531,10 @@ namespace MSIGeneratorWPF.BAL
             }
             else
             {
-                var lastSemicolonIndex = splitedPath.LastIndexOf('\\');
+                var lastBackslashIndex = splitedPath.LastIndexOf('\\');
                 // A bare name with no backslash is looked for in the folder of DiffFileLocation.
-                if (lastSemicolonIndex != -1)
-                    folderPath = splitedPath.Substring(0, lastSemicolonIndex + 1);
+                if (lastBackslashIndex != -1)
+                    folderPath = splitedPath.Substring(0, lastBackslashIndex + 1);
                 else
                     folderPath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.DiffFileLocation) + @"\";
             }
