@@ -517,31 +517,31 @@ namespace MSIGeneratorWPF.BAL
         /// </summary>
         public void RunExplorerAt(object args)
         {
-            var splitedPath = args as string;
-            if (String.IsNullOrEmpty(splitedPath))
+            var path = args as string;
+            if (String.IsNullOrEmpty(path))
                 return;
 
-            var objectName = ZlpPathHelper.GetFileNameFromFilePath(splitedPath);
+            var objectName = ZlpPathHelper.GetFileNameFromFilePath(path);
             string folderPath;
             // A path with no file name part is treated as a folder.
             if (String.IsNullOrEmpty(objectName))
             {
                 objectName = string.Empty;
-                folderPath = splitedPath;
+                folderPath = path;
             }
             else
             {
-                var lastBackslashIndex = splitedPath.LastIndexOf('\\');
+                var lastBackslashIndex = path.LastIndexOf('\\');
                 // A bare name with no backslash is looked for in the folder of DiffFileLocation.
                 if (lastBackslashIndex != -1)
-                    folderPath = splitedPath.Substring(0, lastBackslashIndex + 1);
+                    folderPath = path.Substring(0, lastBackslashIndex + 1);
                 else
                     folderPath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.DiffFileLocation) + @"\";
             }
 
             // A last segment without an extension is treated as a subfolder name and appended to
             // the folder.
-            if (objectName == FileSystemHelper.GetFileNameWithoutExtension(splitedPath))
+            if (objectName == FileSystemHelper.GetFileNameWithoutExtension(path))
                 folderPath = ZlpPathHelper.Combine(folderPath, objectName);
 
             // Walks up to the nearest existing folder. It stops at the root, where the parent
@@ -554,9 +554,9 @@ namespace MSIGeneratorWPF.BAL
             }
 
             //open explorer
-            if (ZlpIOHelper.DirectoryExists(splitedPath) ||
+            if (ZlpIOHelper.DirectoryExists(path) ||
                 ZlpIOHelper.DirectoryExists(folderPath) ||
-                ZlpIOHelper.FileExists(splitedPath))
+                ZlpIOHelper.FileExists(path))
             {
                 var explorer = new Process();
                 explorer.StartInfo.FileName = "explorer.exe";
