@@ -930,8 +930,8 @@ namespace MSIGeneratorWPF.UI.Wizards.CaptureSupport
             {
                 // When the string has no backslash, the folder that holds the configured diff file
                 // is used as the base instead.
-                int lastIndexOfRoot = folder.LastIndexOf('\\');
-                path = lastIndexOfRoot != -1 ? folder.Substring(0, lastIndexOfRoot + 1) : ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.DiffFileLocation) + "\\";
+                int lastBackslashIndex = folder.LastIndexOf('\\');
+                path = lastBackslashIndex != -1 ? folder.Substring(0, lastBackslashIndex + 1) : ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.DiffFileLocation) + "\\";
             }
 
             // A last segment with no extension is taken to be a folder name, so it is joined back
