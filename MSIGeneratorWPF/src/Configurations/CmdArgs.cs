@@ -379,9 +379,9 @@ namespace MSIGeneratorWPF.Configurations
                     // followed by a number. Without a profile, the name stays "default". If a
                     // profile is given, a missing or non-numeric result type throws from
                     // int.Parse.
-                    if (int.TryParse(GetArgOrDefault(i, args), out var xxx))
+                    if (int.TryParse(GetArgOrDefault(i, args), out var resultType))
                     {
-                        GeneralConfiguration.RezultType = xxx;
+                        GeneralConfiguration.RezultType = resultType;
                         i++;
                     }
                     else
