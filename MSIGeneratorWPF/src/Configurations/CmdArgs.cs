@@ -374,7 +374,7 @@ namespace MSIGeneratorWPF.Configurations
                     if (ZlpIOHelper.FileExists(autoInstallResultsFailed))
                         ZlpIOHelper.DeleteFile(autoInstallResultsFailed);
 
-                    string msiProefileName = "default";
+                    string profilePath = "default";
                     // After the package name, either a number (the result type) or a profile path
                     // followed by a number. Without a profile, the name stays "default". If a
                     // profile is given, a missing or non-numeric result type throws from
@@ -386,15 +386,15 @@ namespace MSIGeneratorWPF.Configurations
                     }
                     else
                     {
-                        msiProefileName = GetArgOrDefault(i++, args);
+                        profilePath = GetArgOrDefault(i++, args);
                         GeneralConfiguration.ProfilesFolder =
-                            ZlpPathHelper.GetDirectoryPathNameFromFilePath(msiProefileName);
+                            ZlpPathHelper.GetDirectoryPathNameFromFilePath(profilePath);
                         GeneralConfiguration.RezultType = int.Parse(GetArgOrDefault(i++, args));
                     }
 
                     // Only the file name without extension is used as the profile name. The
                     // profile path's folder became ProfilesFolder above.
-                    GeneralConfiguration.DefaultProfileName = FileSystemHelper.GetFileNameWithoutExtension(msiProefileName);
+                    GeneralConfiguration.DefaultProfileName = FileSystemHelper.GetFileNameWithoutExtension(profilePath);
                     new ProfileConfiguration(GeneralConfiguration.DefaultProfileName);
 
                     // An argument left after the result type is the vendor MSI, and it is kept
