@@ -230,7 +230,7 @@ namespace MSIGeneratorWPF.Configurations
                         ZlpIOHelper.DeleteFile(autoInstallResultsFailed);
 
                     ZlpFileInfo[] files;
-                    XDocument xdocument = null;
+                    XDocument exclusionList = null;
                     var filters = new List<string>();
 
                     // Every argument from index 4 on is an exclusion filter name, lower-cased so
@@ -273,20 +273,20 @@ namespace MSIGeneratorWPF.Configurations
                                 // adds only its "item" elements under the base's "items" element,
                                 // and its other content is dropped. Elements that already belong
                                 // to another document are copied by Add, not moved.
-                                if (xdocument == null)
-                                    xdocument = doc;
+                                if (exclusionList == null)
+                                    exclusionList = doc;
                                 else
                                 {
-                                    if (xdocument.Root.Element("items") != null &&
+                                    if (exclusionList.Root.Element("items") != null &&
                                         doc.Root.Element("items").HasElements)
-                                        xdocument.Root.Element("items").Add(doc.Root.Element("items").Elements("item"));
+                                        exclusionList.Root.Element("items").Add(doc.Root.Element("items").Elements("item"));
                                 }
                             }
                         }
 
                         // Stays null when the folder has no .exl files, or when no file name
                         // matches the filters.
-                        GeneralConfiguration.ExclusionList = xdocument;
+                        GeneralConfiguration.ExclusionList = exclusionList;
                     }
                     else
                     {
@@ -414,7 +414,7 @@ namespace MSIGeneratorWPF.Configurations
                     GeneralConfiguration.CurrentMode = GeneralConfiguration.ModeType.Snapshot;
 
                     ZlpFileInfo[] files;
-                    XDocument xdocument = null;
+                    XDocument exclusionList = null;
                     // This list is never filled in this mode, so every .exl file in the standard
                     // folder is merged.
                     var filters = new List<string>();
@@ -439,18 +439,18 @@ namespace MSIGeneratorWPF.Configurations
                                 reader.XmlResolver = null;
                                 XDocument doc = XDocument.Load(reader);
                                 reader.Close();
-                                if (xdocument == null)
-                                    xdocument = doc;
+                                if (exclusionList == null)
+                                    exclusionList = doc;
                                 else
                                 {
-                                    if (xdocument.Root.Element("items") != null &&
+                                    if (exclusionList.Root.Element("items") != null &&
                                         doc.Root.Element("items").HasElements)
-                                        xdocument.Root.Element("items").Add(doc.Root.Element("items").Elements("item"));
+                                        exclusionList.Root.Element("items").Add(doc.Root.Element("items").Elements("item"));
                                 }
                             }
                         }
 
-                        GeneralConfiguration.ExclusionList = xdocument;
+                        GeneralConfiguration.ExclusionList = exclusionList;
                     }
                     else
                     {
@@ -486,7 +486,7 @@ namespace MSIGeneratorWPF.Configurations
                         ZlpIOHelper.DeleteFile(autoInstallResultsFailed);
 
                     ZlpFileInfo[] files;
-                    XDocument xdocument = null;
+                    XDocument exclusionList = null;
                     // No filters are read in this mode, so every .exl file is merged.
                     var filters = new List<string>();
 
@@ -509,18 +509,18 @@ namespace MSIGeneratorWPF.Configurations
                                 reader.XmlResolver = null;
                                 XDocument doc = XDocument.Load(reader);
                                 reader.Close();
-                                if (xdocument == null)
-                                    xdocument = doc;
+                                if (exclusionList == null)
+                                    exclusionList = doc;
                                 else
                                 {
-                                    if (xdocument.Root.Element("items") != null &&
+                                    if (exclusionList.Root.Element("items") != null &&
                                         doc.Root.Element("items").HasElements)
-                                        xdocument.Root.Element("items").Add(doc.Root.Element("items").Elements("item"));
+                                        exclusionList.Root.Element("items").Add(doc.Root.Element("items").Elements("item"));
                                 }
                             }
                         }
 
-                        GeneralConfiguration.ExclusionList = xdocument;
+                        GeneralConfiguration.ExclusionList = exclusionList;
                     }
                     else
                     {
@@ -656,20 +656,20 @@ namespace MSIGeneratorWPF.Configurations
             string snapshot1Path = ZlpPathHelper.Combine(SnapshotConfiguration.SnapShotFolder, "snapshot1.xml");
             if (ZlpIOHelper.FileExists(snapshot1Path))
             {
-                XDocument xdocument;
+                XDocument snapshotDocument;
 
                 using (XmlTextReader reader = new XmlTextReader(snapshot1Path))
                 {
                     reader.XmlResolver = null;
-                    xdocument = XDocument.Load(reader);
+                    snapshotDocument = XDocument.Load(reader);
                     reader.Close();
                 }
 
                 // Convert.ToDateTime parses with the current culture and throws FormatException on
                 // text it cannot read. When the root or the "created" attribute is absent, the
                 // current time is used.
-                if (xdocument.Root != null && xdocument.Root.Attribute("created") != null)
-                    GeneralConfiguration.ProccesStartTime = Convert.ToDateTime(xdocument.Root.Attribute("created").Value);
+                if (snapshotDocument.Root != null && snapshotDocument.Root.Attribute("created") != null)
+                    GeneralConfiguration.ProccesStartTime = Convert.ToDateTime(snapshotDocument.Root.Attribute("created").Value);
                 else
                     GeneralConfiguration.ProccesStartTime = DateTime.Now;
             }
