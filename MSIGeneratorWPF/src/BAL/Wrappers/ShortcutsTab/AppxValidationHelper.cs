@@ -493,13 +493,13 @@ namespace MSIGeneratorWPF.BAL.Wrappers.ShortcutsTab
                 // format tests 
                 try
                 {
-                    using (FileStream FS = new FileStream(path, FileMode.Open, FileAccess.Read))
+                    using (FileStream logoStream = new FileStream(path, FileMode.Open, FileAccess.Read))
                     {
                         // DelayCreation defers decoding. An unsupported format raises
                         // NotSupportedException, handled below as a format error rather than a
                         // generic failure.
-                        BitmapFrame BF = BitmapFrame.Create(FS, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
-                        fileLength = FS.Length;
+                        BitmapFrame logoFrame = BitmapFrame.Create(logoStream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
+                        fileLength = logoStream.Length;
                         // The limit is 204800 bytes (200 × 1024), and reaching exactly that size
                         // is still allowed.
                         if (fileLength > maxFileLength)
@@ -507,8 +507,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers.ShortcutsTab
                             // file is too big
                             return new ValidationResult(false, Messages.GetText("AppLogoControl_TooLongFileMessage"));    
                         }
-                        pixelHeight = BF.PixelHeight;
-                        pixelWidth = BF.PixelWidth;
+                        pixelHeight = logoFrame.PixelHeight;
+                        pixelWidth = logoFrame.PixelWidth;
                         // Either dimension over 1024 fails, so 1024×1025 is rejected.
                         if (pixelHeight > maxPixelResolution || pixelWidth > maxPixelResolution)
                         {
