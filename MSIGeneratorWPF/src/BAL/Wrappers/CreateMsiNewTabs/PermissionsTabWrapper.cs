@@ -283,8 +283,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 			if (defaultView != null)
 			{
 				defaultView.SortDescriptions.Clear();
-				SortDescription item = new SortDescription(sortBy, sortOrder);
-				defaultView.SortDescriptions.Add(item);
+				SortDescription sortDescription = new SortDescription(sortBy, sortOrder);
+				defaultView.SortDescriptions.Add(sortDescription);
 				defaultView.Refresh();
 				return sortOrder;
 			}
