@@ -406,11 +406,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 				return;
 			}
 			bool typeToAll = state;
-			List<PermissionItem> list = (from a in (from seleItem in listView.SelectedItems.Cast<object>()
+			List<PermissionItem> list = (from a in (from selectedItem in listView.SelectedItems.Cast<object>()
 					select new
 					{
-						All = seleItem,
-						PermissionItem = (seleItem as PermissionItem)
+						All = selectedItem,
+						PermissionItem = (selectedItem as PermissionItem)
 					}).Where(a => a.PermissionItem != null && a.PermissionItem.IsInclude != typeToAll)
 				select a.PermissionItem).ToList();
 			if (list.Count == 0)
@@ -444,13 +444,13 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 				return;
 			}
 			bool typeToAll = state;
-			List<PermissionRuleItem> list = (from a in (from seleItem in listView.SelectedItems.Cast<object>()
+			List<PermissionRuleItem> list = (from a in (from selectedItem in listView.SelectedItems.Cast<object>()
 					select new
 					{
-						All = seleItem,
-						PermissionItem = (seleItem as PermissionRuleItem)
-					}).Where(a => a.PermissionItem != null && a.PermissionItem.IsIncl != typeToAll && a.PermissionItem.State != State.Disabled)
-				select a.PermissionItem).ToList();
+						All = selectedItem,
+						RuleItem = (selectedItem as PermissionRuleItem)
+					}).Where(a => a.RuleItem != null && a.RuleItem.IsIncl != typeToAll && a.RuleItem.State != State.Disabled)
+				select a.RuleItem).ToList();
 			if (list.Count == 0)
 			{
 				return;
