@@ -77,7 +77,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
                                 // included branch; a non-matching selection entry on the excluded
                                 // side reaches IsVisibleExcl on null.
                                 var selectedNodes = selectedItems.Cast<object>()
-                                    .Select(seleItem => new { key = seleItem, value = seleItem as TreeViewItemShortNew })
+                                    .Select(selectedRow => new { key = selectedRow, value = selectedRow as TreeViewItemShortNew })
                                     .Where(a => a.value != null && inclExcl ? a.value.IsVisibleIncl : a.value.IsVisibleExcl)
                                     .Select(a => a.value).ToList();
 
@@ -88,9 +88,9 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
                                 try
                                 {
-                                    foreach (var add in selectedNodes)
+                                    foreach (var item in selectedNodes)
                                     {
-                                        writer = (add.DiffFileNode as TRegValue).Export(myDialog.FileName, writer);
+                                        writer = (item.DiffFileNode as TRegValue).Export(myDialog.FileName, writer);
                                     }
                                 }
                                 finally
@@ -162,11 +162,11 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
                         var inclExcl = selectedItem.IsVisibleIncl;
 
-                        foreach (var add in selectedItems.Cast<object>()
-                            .Select(seleItem => new { key = seleItem, value = seleItem as TreeViewItemShortNew }).Where(a => a.value != null && inclExcl ? a.value.IsVisibleIncl : a.value.IsVisibleExcl)
+                        foreach (var item in selectedItems.Cast<object>()
+                            .Select(selectedRow => new { key = selectedRow, value = selectedRow as TreeViewItemShortNew }).Where(a => a.value != null && inclExcl ? a.value.IsVisibleIncl : a.value.IsVisibleExcl)
                             .Select(a => a.value).ToList())
                         {
-                            if (!(add.DiffFileNode is TFile fileNode))
+                            if (!(item.DiffFileNode is TFile fileNode))
                             {
                                 continue;
                             }
