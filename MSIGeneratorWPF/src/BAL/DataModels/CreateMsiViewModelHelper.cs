@@ -249,17 +249,17 @@ namespace MSIGeneratorWPF.BAL.DataModels
         public static DispatchedObservableCollection<TreeViewItemShortNew> GetFileListViewItemsFromTree(IEnumerable<TreeViewItemShortNew> items)
         {
             var result = new DispatchedObservableCollection<TreeViewItemShortNew>();
-            foreach (var i in items)
+            foreach (var item in items)
             {
-                if (i.DiffFileNode.ItemType == TNode.NodeType.File)
+                if (item.DiffFileNode.ItemType == TNode.NodeType.File)
                 {
-                    result.Add(i);
+                    result.Add(item);
                 }
                 else
                 {
-                    if (i.Children != null)
+                    if (item.Children != null)
                     {
-                        result.AddRange(GetFileListViewItemsFromTree(i.Children));                       
+                        result.AddRange(GetFileListViewItemsFromTree(item.Children));                       
                     }
                 }
             }
@@ -318,17 +318,17 @@ namespace MSIGeneratorWPF.BAL.DataModels
         public static DispatchedObservableCollection<TreeViewItemShortNew> GetRegistryListViewItemsFromModel(IEnumerable<TreeViewItemShortNew> items)
         {
             var result = new DispatchedObservableCollection<TreeViewItemShortNew>();
-            foreach (var i in items)
+            foreach (var item in items)
             {
-                if (i.DiffFileNode.ItemType == TNode.NodeType.RegistryValue)
+                if (item.DiffFileNode.ItemType == TNode.NodeType.RegistryValue)
                 {
-                    result.Add(i);
+                    result.Add(item);
                 }
                 else
                 {
-                    if (i.Children != null)
+                    if (item.Children != null)
                     {
-                        result.AddRange(GetRegistryListViewItemsFromModel(i.Children));
+                        result.AddRange(GetRegistryListViewItemsFromModel(item.Children));
                     }
                 }
             }
