@@ -105,7 +105,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
                     GeneralConfiguration.MsiFileName = ZlpPathHelper.ChangeExtension(GeneralConfiguration.MsiFileName, ".mst");
                     var vendorMsi = GeneralConfiguration.VendorMsiFileName;
-                    var ourMsi = GeneralConfiguration.MsiFileName;
+                    var outputMstFile = GeneralConfiguration.MsiFileName;
                     // A fresh manager parses the vendor package first and then the diff.
                     TargetConfig.Load(GeneralConfiguration.DiffFileLocation);
  
@@ -132,7 +132,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
                         return;
                     }
 
-                    tablesManager.PersistMst(vendorMsi, ourMsi,   Pools.BackgroundWorker);
+                    tablesManager.PersistMst(vendorMsi, outputMstFile,   Pools.BackgroundWorker);
 
                     if (Pools.BackgroundWorker.CancellationPending)
                     {
