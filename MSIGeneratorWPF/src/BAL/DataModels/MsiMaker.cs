@@ -316,8 +316,8 @@ namespace MSIGeneratorWPF.BAL.DataModels
                         // the captured item's own root. For example, "HKLM\Software\X" is tested
                         // as item.Root.Name + "\Software\X". With no backslash, IndexOf gives -1
                         // and the whole key is used.
-                        var sl = reg.Key.IndexOf(@"\");
-                        var path = reg.Key.Substring(sl + 1);
+                        var firstBackslashIndex = reg.Key.IndexOf(@"\");
+                        var path = reg.Key.Substring(firstBackslashIndex + 1);
                         var found = keys.FirstOrDefault(item => item.FullPath.Equals(item.Root.Name + @"\" + path, StringComparison.InvariantCultureIgnoreCase));
                         if (found != null && found.IsIncluded)
                         {
@@ -329,7 +329,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
                     {
                         // A value matches when its parent key path matches by the same rule and
                         // its name is equal, ignoring case.
-                        var sl = reg.Key.IndexOf(@"\"); var path = reg.Key.Substring(sl + 1);
+                        var firstBackslashIndex = reg.Key.IndexOf(@"\"); var path = reg.Key.Substring(firstBackslashIndex + 1);
                         var found = values.FirstOrDefault(item => item.ParentKey.FullPath.Equals(item.ParentKey.Root.Name + @"\" + path, StringComparison.InvariantCultureIgnoreCase) && item.Name.Equals(reg.Name, StringComparison.InvariantCultureIgnoreCase));
                         if (found != null && found.IsIncluded)
                         {
