@@ -362,11 +362,11 @@ namespace MSIGeneratorWPF.BAL.DataModels
         {
             if (IsScanForMsmEnabled())
             {
-                foreach (var f in MsmWrapper.MsmItems)
+                foreach (var msm in MsmWrapper.MsmItems)
                 {
-                    if (f.IsEnabled)
+                    if (msm.IsEnabled)
                     {
-                        ExcludeResources(f, diffFile);
+                        ExcludeResources(msm, diffFile);
                     }
                 }
             }
