@@ -254,12 +254,12 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
                     foreach (var appxArchitecture in packageArchitectures)
                     {
-                        var outputManifestFileNameWM = ZlpPathHelper.Combine(ZlpPathHelper.Combine(resultPath, "PackageRoot"), AppXManifestFileName);
+                        var packageRootManifestPath = ZlpPathHelper.Combine(ZlpPathHelper.Combine(resultPath, "PackageRoot"), AppXManifestFileName);
                         // Each architecture's reviewed manifest is copied over the one
                         // PackageRoot\AppxManifest.xml before its package is built. Packages must
                         // be built one after another, because the next iteration overwrites that
                         // file.
-                        ZlpIOHelper.CopyFile(appxArchitecture.ManifestFileName, outputManifestFileNameWM, true);
+                        ZlpIOHelper.CopyFile(appxArchitecture.ManifestFileName, packageRootManifestPath, true);
 
                         await Task.Run(() =>
                                        {
