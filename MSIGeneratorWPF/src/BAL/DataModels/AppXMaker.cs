@@ -281,11 +281,11 @@ namespace MSIGeneratorWPF.BAL.DataModels
                                                    Logger.Log(LogLevel.INFO, "Signing package with rename start");
 
                                                    var filePath = appxArchitecture.PackageFilePath;
-                                                   ZlpFileInfo ziFile = new ZlpFileInfo(filePath);
+                                                   ZlpFileInfo packageFile = new ZlpFileInfo(filePath);
                                                    filePath = ZlpPathHelper.ChangeExtension(filePath, formatExtensions[UwpPackageFormatEnum.APPX]);
 
                                                    Logger.Log(LogLevel.INFO, "Renaming start start");
-                                                   ziFile.MoveTo(filePath);
+                                                   packageFile.MoveTo(filePath);
                                                    Logger.Log(LogLevel.INFO, "Renaming start finished");
 
                                                    mgpToAppXConverter.SignPackage(filePath);
