@@ -325,9 +325,9 @@ namespace MSIGeneratorWPF.BAL.DataModels
 
                                            // Once bundled, the per-architecture package files are
                                            // deleted, leaving only the bundle in Output.
-                                           foreach (var oldPackageArchitectureFilePath in packageArchitectures)
+                                           foreach (var appxArchitecture in packageArchitectures)
                                            {
-                                               ZlpIOHelper.DeleteFile(oldPackageArchitectureFilePath.PackageFilePath);
+                                               ZlpIOHelper.DeleteFile(appxArchitecture.PackageFilePath);
                                            }
 
                                            CancellationTokenSource.Token.ThrowIfCancellationRequested();
