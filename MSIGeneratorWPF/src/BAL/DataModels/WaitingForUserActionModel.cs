@@ -123,7 +123,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
         
         public string GetMsiFromLog(string logPath)
         {
-            var pr = new Regex(RegExpProductPattern);
+            var productRegex = new Regex(RegExpProductPattern);
 
             try
             {
@@ -134,10 +134,10 @@ namespace MSIGeneratorWPF.BAL.DataModels
                     // Only the first matching line counts.
                     while ((buffer = reader.ReadLine()) != null)
                     {
-                        var m = pr.Match(buffer);
-                        if (m.Success)
+                        var match = productRegex.Match(buffer);
+                        if (match.Success)
                         {
-                            string shortPath = m.Groups[1].Value;
+                            string shortPath = match.Groups[1].Value;
                             var longPathBuffer = new StringBuilder(255);
                             MSIAPI.GetLongPathName(shortPath, longPathBuffer, longPathBuffer.Capacity);
                             var longPath = longPathBuffer.ToString();
