@@ -103,18 +103,18 @@ namespace MSIGeneratorWPF.BAL.DataModels
         {
             var list = new List<string>();
 
-            var machine = Environment.GetEnvironmentVariable("temp", EnvironmentVariableTarget.Machine);
-            list.Add(machine);
+            var machineTemp = Environment.GetEnvironmentVariable("temp", EnvironmentVariableTarget.Machine);
+            list.Add(machineTemp);
 
-            var user = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            if (!string.IsNullOrEmpty(user) && ZlpIOHelper.DirectoryExists(user))
-                AddNewPathInMonitoringList(list, user);
+            var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            if (!string.IsNullOrEmpty(userProfile) && ZlpIOHelper.DirectoryExists(userProfile))
+                AddNewPathInMonitoringList(list, userProfile);
 
-            var userEnv = Environment.GetEnvironmentVariable("temp", EnvironmentVariableTarget.User);
+            var userTemp = Environment.GetEnvironmentVariable("temp", EnvironmentVariableTarget.User);
             // Added only when it differs from the machine temp path by an ordinal, case-sensitive
             // comparison; differently cased spellings are then merged by the prefix check.
-            if ((userEnv != null) && (userEnv != machine))
-                AddNewPathInMonitoringList(list, userEnv);
+            if ((userTemp != null) && (userTemp != machineTemp))
+                AddNewPathInMonitoringList(list, userTemp);
 
             return list;
         }
