@@ -329,8 +329,8 @@ namespace MSIGeneratorWPF.BAL.DataModels
                     using (Stream stream = System.IO.File.OpenWrite(path))               
                         serializer.Serialize(stream, FoundFiles);
 
-                    var list2 = FoundFiles;
-                    MakeAbsolutePath(ref list2, null);
+                    var listToRestore = FoundFiles;
+                    MakeAbsolutePath(ref listToRestore, null);
                     
                 }
             }
