@@ -386,9 +386,9 @@ namespace MSIGeneratorWPF.BAL.DataModels
             // Entries that start with the new path sit under it (or equal it), so they are dropped
             // in favour of the broader path. For example, adding C:\Users\a removes
             // C:\Users\a\AppData\Local\Temp.
-            var oldParents = new List<string>(list.Where(el => el.StartsWith(path)));
-            foreach (var oldParent in oldParents)
-                list.Remove(oldParent);
+            var nestedPaths = new List<string>(list.Where(el => el.StartsWith(path)));
+            foreach (var nestedPath in nestedPaths)
+                list.Remove(nestedPath);
             // The new path is added only if no remaining entry already prefixes it, compared
             // case-insensitively, so the list never holds both a folder and one of its subfolders.
             if (!list.Any(el => path.StartsWith(el, true, CultureInfo.InvariantCulture)))
