@@ -346,7 +346,7 @@ namespace MSIGeneratorWPF.BAL.DataModels
         /// entry, the entry is marked Installing, the standalone log entry is removed and the list
         /// is saved.
         /// </summary>
-        private void GetValue(IEnumerable<MonitoringFile> logFiles)
+        private void ProcessLogFiles(IEnumerable<MonitoringFile> logFiles)
         {
             foreach (var logFile in logFiles)
             {
