@@ -208,7 +208,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             // only told through SetupIsLoading and completion.
             var bw = new BackgroundWorker { WorkerSupportsCancellation = true };
 
-            bw.RunWorkerCompleted += (a, b) =>
+            bw.RunWorkerCompleted += (sender, e) =>
             {
                 // In silent mode the setup-finished step runs automatically once the installer
                 // exits.
@@ -228,7 +228,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 this.SetupIsLoading = false;
             };
 
-            bw.DoWork += (a, b) =>
+            bw.DoWork += (sender, e) =>
             {
                 // Set from the worker thread, so the property change is raised off the UI thread.
                 this.SetupIsLoading = true;
