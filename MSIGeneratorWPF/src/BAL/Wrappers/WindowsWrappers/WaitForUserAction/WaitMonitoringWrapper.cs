@@ -175,14 +175,14 @@ namespace MSIGeneratorWPF.BAL.Wrappers.WindowsWrappers.WaitForUserAction
             {
                 var files = ZlpIOHelper.GetFiles(tempFilesFolder, "*.*");
 
-                foreach (var fl in files)
+                foreach (var tempFile in files)
                 {
-                    var targetLocation = Path.Combine(currentMsiDir, ZlpPathHelper.GetFileNameFromFilePath(fl.FullName));
+                    var targetLocation = Path.Combine(currentMsiDir, ZlpPathHelper.GetFileNameFromFilePath(tempFile.FullName));
                     if (ZlpIOHelper.FileExists(targetLocation))
                     {
                         ZlpIOHelper.DeleteFile(targetLocation);
                     }
-                    ZlpIOHelper.MoveFile(fl.FullName, targetLocation);
+                    ZlpIOHelper.MoveFile(tempFile.FullName, targetLocation);
                 }
                 // Only top-level files were moved out. The recursive delete also removes any
                 // subfolders and their contents.
