@@ -228,13 +228,13 @@ namespace Helpers
             return true;
         }
 
-        private static bool ReadConfigurationExtension(AppVPackage package, XmlNode extensionNodes,
+        private static bool ReadConfigurationExtension(AppVPackage package, XmlNode extensionNode,
                                        XmlNamespaceManager nsManager, DynamicConfigurationContext configContext,
                                        string configPath)
         {
             // An Extension element without Category is skipped by returning false. The caller
             // ignores that result.
-            if (!XmlHelper.HasAttribute(extensionNodes, "Category"))
+            if (!XmlHelper.HasAttribute(extensionNode, "Category"))
             {
                 return false;
             }
@@ -242,40 +242,40 @@ namespace Helpers
             // extensions can refer to applications registered from the same file.
             var appSubsystem_host = package.IntegrationSubsystems.ApplicationsSubsystem[configPath];
 
-            switch (XmlHelper.GetAttribute(extensionNodes, "Category"))
+            switch (XmlHelper.GetAttribute(extensionNode, "Category"))
             {
                 case "AppV.AppPath":
-                    ApplicationPathExtension.ParseAppPaths(extensionNodes, nsManager, package, package.IntegrationSubsystems.AppPathSubsystem[configPath], appSubsystem_host, configPath);
+                    ApplicationPathExtension.ParseAppPaths(extensionNode, nsManager, package, package.IntegrationSubsystems.AppPathSubsystem[configPath], appSubsystem_host, configPath);
                     break;
                 case "AppV.COM":
-                    ComManifestLoader.ImportComExtension(extensionNodes, nsManager, package, package.IntegrationSubsystems.ComSubsystem[configPath], appSubsystem_host, configPath, false);
+                    ComManifestLoader.ImportComExtension(extensionNode, nsManager, package, package.IntegrationSubsystems.ComSubsystem[configPath], appSubsystem_host, configPath, false);
                     break;
                 case "AppV.FileTypeAssociation":
-                    AssociationWriter.ReadProgIds(extensionNodes, nsManager, package, package.IntegrationSubsystems.FileTypeAssociationsSubsystem[configPath], appSubsystem_host, configPath);
+                    AssociationWriter.ReadProgIds(extensionNode, nsManager, package, package.IntegrationSubsystems.FileTypeAssociationsSubsystem[configPath], appSubsystem_host, configPath);
                     break;
                 case "AppV.URLProtocol":
-                    UrlProtocolExtension.LoadUrlProtocol(extensionNodes, nsManager, package, package.IntegrationSubsystems.UrlProtocolHandlerSubsystem[configPath], appSubsystem_host, configPath);
+                    UrlProtocolExtension.LoadUrlProtocol(extensionNode, nsManager, package, package.IntegrationSubsystems.UrlProtocolHandlerSubsystem[configPath], appSubsystem_host, configPath);
                     break;
                 case "AppV.Service":
-                    WindowsServiceExtension.RegisterFromNode(extensionNodes, nsManager, package, package.IntegrationSubsystems.ServicesSubsystem[configPath], configPath);
+                    WindowsServiceExtension.RegisterFromNode(extensionNode, nsManager, package, package.IntegrationSubsystems.ServicesSubsystem[configPath], configPath);
                     break;
                 case "AppV.Shortcut":
-                    ShortcutExtension.AddShortcuts(extensionNodes, nsManager, package, package.IntegrationSubsystems.ShortcutsSubsystem[configPath], appSubsystem_host, configPath);
+                    ShortcutExtension.AddShortcuts(extensionNode, nsManager, package, package.IntegrationSubsystems.ShortcutsSubsystem[configPath], appSubsystem_host, configPath);
                     break;
                 case "AppV.Fonts":
-                    VirtualFontExtension.LoadFonts(extensionNodes, nsManager, package, package.IntegrationSubsystems.FontsSubsystem[configPath], configPath); 
+                    VirtualFontExtension.LoadFonts(extensionNode, nsManager, package, package.IntegrationSubsystems.FontsSubsystem[configPath], configPath); 
                     break;
                 case "AppV.ApplicationCapabilities":
-                    ApplicationCapabilitiesExtension.LoadExtensions(extensionNodes, nsManager, package, package.IntegrationSubsystems.ApplicationCapabilitiesSubsystem[configPath], configPath); 
+                    ApplicationCapabilitiesExtension.LoadExtensions(extensionNode, nsManager, package, package.IntegrationSubsystems.ApplicationCapabilitiesSubsystem[configPath], configPath); 
                     break;
                 case "AppV.SoftwareClient":
-                    SoftwareClientXml.ReadSoftwareClients(extensionNodes, nsManager, package, package.IntegrationSubsystems.SoftwareClientsSubsystem[configPath], configPath); 
+                    SoftwareClientXml.ReadSoftwareClients(extensionNode, nsManager, package, package.IntegrationSubsystems.SoftwareClientsSubsystem[configPath], configPath); 
                     break;
                 case "AppV.Objects":
-                    ObjectsXmlSerializer.ReadObjects(extensionNodes, nsManager, package, package.IntegrationSubsystems.ObjectsSubsystem[configPath]);
+                    ObjectsXmlSerializer.ReadObjects(extensionNode, nsManager, package, package.IntegrationSubsystems.ObjectsSubsystem[configPath]);
                     break;
                 case "AppV.Registry":
-                    RegistryXmlSerializer.ReadRegistrySection(extensionNodes, nsManager, package, package.IntegrationSubsystems.RegistrySubsystem[configPath], configContext);
+                    RegistryXmlSerializer.ReadRegistrySection(extensionNode, nsManager, package, package.IntegrationSubsystems.RegistrySubsystem[configPath], configContext);
                     break;
                 // FileSystem extensions are recognised here but have nothing to read.
                 case "AppV.FileSystem":
@@ -285,7 +285,7 @@ namespace Helpers
                     // with unknown extension kinds still decode.
                     InternalLogStore.Record(new DecodingException(
                         string.Format("Unknown extension category in dynamic configuration file {0}",
-                                      XmlHelper.GetAttribute(extensionNodes, "Category"))));
+                                      XmlHelper.GetAttribute(extensionNode, "Category"))));
                     break;
             }
 
