@@ -1099,19 +1099,19 @@ namespace Helpers
             return true;
         }
 
-        private static bool ReadBlockMapEntries(AppVPackage package, XmlDocument packageManifestDocument,
+        private static bool ReadBlockMapEntries(AppVPackage package, XmlDocument blockmapDocument,
                                        XmlNamespaceManager nsmgr, AppVLoadOptions loadOptions)
         {
-            var appNodes = packageManifestDocument.SelectNodes("/appv:BlockMap/appv:File", nsmgr);
+            var fileNodes = blockmapDocument.SelectNodes("/appv:BlockMap/appv:File", nsmgr);
 
-            if (appNodes == null || appNodes.Count == 0)
+            if (fileNodes == null || fileNodes.Count == 0)
             {
                 return true;
             }
 
-            foreach (XmlNode appNode in appNodes)
+            foreach (XmlNode fileNode in fileNodes)
             {
-                if (!XmlHelper.HasAttribute(appNode, "Name"))
+                if (!XmlHelper.HasAttribute(fileNode, "Name"))
                 {
                     // A missing Name, a file not in the package, or a non-numeric Size stops
                     // processing at this entry and returns false. Files before it keep the lengths
@@ -1119,7 +1119,7 @@ namespace Helpers
                     return false;
                 }
 
-                var name = XmlHelper.GetAttribute(appNode, "Name");
+                var name = XmlHelper.GetAttribute(fileNode, "Name");
                 // The blockmap can only describe files that already exist in the filesystem tree,
                 // so the tree must be built before this runs.
                 VirtualizedFile file = package.VirtualEnvironment.Filesystem.Root.GetFile(name);
@@ -1131,10 +1131,10 @@ namespace Helpers
 
                 long fileSize = 0;
 
-                if (XmlHelper.HasAttribute(appNode, "Size"))
+                if (XmlHelper.HasAttribute(fileNode, "Size"))
                 {
                     //size attribute is present, it should contain size in bytes
-                    if (!long.TryParse(XmlHelper.GetAttribute(appNode, "Size"), out fileSize))
+                    if (!long.TryParse(XmlHelper.GetAttribute(fileNode, "Size"), out fileSize))
                     {
                         return false;
                     }
@@ -1144,7 +1144,7 @@ namespace Helpers
                 // are derived from it. A missing Size attribute leaves the length at zero.
                 file.Length = fileSize;
 
-                var blockNodes = appNode.SelectNodes("appv:Block", nsmgr);
+                var blockNodes = fileNode.SelectNodes("appv:Block", nsmgr);
                 // A File element with no Block children is accepted and keeps its length, but it
                 // gets no blocks.
                 if (blockNodes == null || blockNodes.Count == 0)
