@@ -1193,7 +1193,7 @@ namespace Helpers
                         {
                             // Every block except the last defaults to 64 KiB (65536 bytes) when
                             // the blockmap gives no Size.
-                            blockSize = 65536;
+                            blockSize = VirtualizedFile.BlockSize;
                         }
                         else
                         {
@@ -1202,7 +1202,7 @@ namespace Helpers
                             // with 3 blocks gives 65536, 65536 and 150000 - 2*65536 = 18928.
                             blockSize =
                                 (int)
-                                (file.Length - ((blockNodes.Count - 1) * 65536L));
+                                (file.Length - ((blockNodes.Count - 1) * (long)VirtualizedFile.BlockSize));
                         }
                     }
 
