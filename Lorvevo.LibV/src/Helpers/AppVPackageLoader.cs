@@ -1321,13 +1321,13 @@ namespace Helpers
         {
             try
             {
-                var appNodes = packageManifestDocument.SelectNodes("appx:Package/appv:Extensions/appv:Extension", nsmgr);
+                var extensionNodes = packageManifestDocument.SelectNodes("appx:Package/appv:Extensions/appv:Extension", nsmgr);
 
-                if (appNodes != null && appNodes.Count != 0)
+                if (extensionNodes != null && extensionNodes.Count != 0)
                 {
-                    foreach (XmlNode appNode in appNodes)
+                    foreach (XmlNode extensionNode in extensionNodes)
                     {
-                        ManifestExtensionBase.ReadExtension(appNode, nsmgr, package, coreOptions);
+                        ManifestExtensionBase.ReadExtension(extensionNode, nsmgr, package, coreOptions);
                     }
                 }
 
@@ -1335,12 +1335,12 @@ namespace Helpers
                 // package as 5.0 SP2 or later.
                 if (package.Properties.FormatVersion >= AppVFormatVersion.Version50Sp2)
                 {
-                    appNodes = packageManifestDocument.SelectNodes("appx:Package/appv:Extensions/appv1.1:Extension", nsmgr);
-                    if (appNodes != null && appNodes.Count != 0)
+                    extensionNodes = packageManifestDocument.SelectNodes("appx:Package/appv:Extensions/appv1.1:Extension", nsmgr);
+                    if (extensionNodes != null && extensionNodes.Count != 0)
                     {
-                        foreach (XmlNode appNode in appNodes)
+                        foreach (XmlNode extensionNode in extensionNodes)
                         {
-                            ManifestExtensionBase.ReadExtension(appNode, nsmgr, package, coreOptions);
+                            ManifestExtensionBase.ReadExtension(extensionNode, nsmgr, package, coreOptions);
                         }
                     }
                 }
