@@ -1503,14 +1503,14 @@ namespace Helpers
             packageManifestDocument.XmlResolver = null;
             XmlNamespaceManager nsManager = new XmlNamespaceManager(packageManifestDocument.NameTable);
 
-            string apsx1UriString = "http://schemas.microsoft.com/appx/2010/manifest";
+            string appxUriString = "http://schemas.microsoft.com/appx/2010/manifest";
             string appv1UriString = "http://schemas.microsoft.com/appv/2010/manifest";
 
             string appv11UriString = "http://schemas.microsoft.com/appv/2013/manifest";
             string appv12UriString = "http://schemas.microsoft.com/appv/2014/manifest";
 
             nsManager.AddNamespace("appv", appv1UriString);
-            nsManager.AddNamespace("appx", apsx1UriString);
+            nsManager.AddNamespace("appx", appxUriString);
             nsManager.AddNamespace("appv1.1", appv11UriString);
             nsManager.AddNamespace("appv1.2", appv12UriString);
 
@@ -1528,16 +1528,16 @@ namespace Helpers
                 if (packageManifestDocument.DocumentElement != null &&
                     packageManifestDocument.DocumentElement.HasAttribute("IgnorableNamespaces"))
                 {
-                    var ign_spaces = XmlHelper.GetAttribute(packageManifestDocument.DocumentElement, "IgnorableNamespaces");
-                    if (!string.IsNullOrEmpty(ign_spaces))
+                    var ignorableNamespaces = XmlHelper.GetAttribute(packageManifestDocument.DocumentElement, "IgnorableNamespaces");
+                    if (!string.IsNullOrEmpty(ignorableNamespaces))
                     {
                         // appv1.2 is tested after appv1.1, so a manifest declaring both ends up at
                         // Version50Sp2Hf4.
-                        if (ign_spaces.Contains("appv1.1"))
+                        if (ignorableNamespaces.Contains("appv1.1"))
                         {
                             package.Properties.FormatVersion = AppVFormatVersion.Version50Sp2;
                         }
-                        if (ign_spaces.Contains("appv1.2"))
+                        if (ignorableNamespaces.Contains("appv1.2"))
                         {
                             package.Properties.FormatVersion = AppVFormatVersion.Version50Sp2Hf4;
                         }
@@ -1577,17 +1577,17 @@ namespace Helpers
 
                 var strPkgVersion = version;
 
-                var firstPkgSetting = strPkgVersion.Split('.');
-                var lastPkgSetting = firstPkgSetting[firstPkgSetting.Length - 1];
+                var versionParts = strPkgVersion.Split('.');
+                var lastVersionPart = versionParts[versionParts.Length - 1];
 
-                int intPkgVersion = 0;
+                int packageVersion = 0;
 
-                if (!int.TryParse(lastPkgSetting, out intPkgVersion))
+                if (!int.TryParse(lastVersionPart, out packageVersion))
                 {
                     throw new InvalidAppxManifestAttributeDataException("Version");
                 }
 
-                package.Properties.PackageVersion = intPkgVersion;
+                package.Properties.PackageVersion = packageVersion;
 
                 var displayNameNode = packageManifestDocument.SelectSingleNode("/appx:Package/appx:Properties/appx:DisplayName", nsManager);
 
@@ -1606,11 +1606,11 @@ namespace Helpers
 
                 package.Properties.Description = descriptionNode.InnerText;
 
-                var isAppVInProcExtNode = packageManifestDocument.SelectSingleNode("/appx:Package/appx:Properties/appv:AppVInProcExt", nsManager);
+                var inProcExtNode = packageManifestDocument.SelectSingleNode("/appx:Package/appx:Properties/appv:AppVInProcExt", nsManager);
 
-                if (isAppVInProcExtNode != null && !string.IsNullOrEmpty(isAppVInProcExtNode.InnerText))
+                if (inProcExtNode != null && !string.IsNullOrEmpty(inProcExtNode.InnerText))
                 {
-                    package.Properties.SetInProcExtension(isAppVInProcExtNode.InnerText.Equals("true"));
+                    package.Properties.SetInProcExtension(inProcExtNode.InnerText.Equals("true"));
                 }
 
                 //VFSWriteMode is new 5.1+ setting
