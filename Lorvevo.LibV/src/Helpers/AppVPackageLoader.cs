@@ -1575,9 +1575,7 @@ namespace Helpers
                 package.Properties.PackageId = new Guid(packageId);
                 package.Properties.VersionId = new Guid(versionId);
 
-                var strPkgVersion = version;
-
-                var versionParts = strPkgVersion.Split('.');
+                var versionParts = version.Split('.');
                 var lastVersionPart = versionParts[versionParts.Length - 1];
 
                 int packageVersion = 0;
