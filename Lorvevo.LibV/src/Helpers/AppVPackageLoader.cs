@@ -1791,9 +1791,9 @@ namespace Helpers
                 shortPath = shortPath.TrimEnd('\\');
 
 
-                var fanEntry = package.VirtualEnvironment.Filesystem.Root.GetDirectory(path);
+                var directory = package.VirtualEnvironment.Filesystem.Root.GetDirectory(path);
 
-                if (fanEntry == null) //create directory and all missing subfolders
+                if (directory == null) //create directory and all missing subfolders
                 {
                     string[] parts = path.Split('\\');
                     string[] shortParts = shortPath.Split('\\');
@@ -1853,37 +1853,37 @@ namespace Helpers
 
                             if (parentDir == null) return false;
 
-                            fanEntry = new VirtualizedDirectory(parts[i - 1], shortParts[i - 1], package, true);
+                            directory = new VirtualizedDirectory(parts[i - 1], shortParts[i - 1], package, true);
 
-                            parentDir.Add(fanEntry);
+                            parentDir.Add(directory);
 
-                            ((VirtualizedDirectoryEntry)fanEntry).GetInternalState().SetCreatedFromMetadata(true);
+                            ((VirtualizedDirectoryEntry)directory).GetInternalState().SetCreatedFromMetadata(true);
 
-                            if (fanEntry.Path.StartsWith(@"Root\VFS"))
+                            if (directory.Path.StartsWith(@"Root\VFS"))
                             {
                                 // A directory created to reach a path under Root\VFS is set to
                                 // Merge. The target directory itself is set to Override below.
-                                fanEntry.VfsMode = VirtualFilesystemMode.Merge;
+                                directory.VfsMode = VirtualFilesystemMode.Merge;
                             }
                         }
                         else
                         {
-                            fanEntry = package.VirtualEnvironment.Filesystem.Root.GetDirectory(currentLevelPath);
-                            if (string.IsNullOrEmpty(fanEntry.ShortName)) fanEntry.ShortName = shortParts[i - 1];
+                            directory = package.VirtualEnvironment.Filesystem.Root.GetDirectory(currentLevelPath);
+                            if (string.IsNullOrEmpty(directory.ShortName)) directory.ShortName = shortParts[i - 1];
                         }
                     }
                 }
 
-                if (fanEntry == null)
+                if (directory == null)
                 {
                     return false;
                 }
 
                 // Opaque directories under Root\VFS are always Override, whether they were created
                 // or already existed.
-                if (fanEntry.Path.StartsWith(@"Root\VFS"))
+                if (directory.Path.StartsWith(@"Root\VFS"))
                 {
-                    fanEntry.VfsMode = VirtualFilesystemMode.Override;
+                    directory.VfsMode = VirtualFilesystemMode.Override;
                 }
             }
 
@@ -1924,9 +1924,9 @@ namespace Helpers
                 shortPath = shortPath.TrimEnd('\\');
 
 
-                var edEntry = package.VirtualEnvironment.Filesystem.Root.GetDirectory(path);
+                var directory = package.VirtualEnvironment.Filesystem.Root.GetDirectory(path);
 
-                if (edEntry == null)
+                if (directory == null)
                 {
                     string[] parts = path.Split('\\');
                     string[] shortParts = shortPath.Split('\\');
@@ -1984,36 +1984,36 @@ namespace Helpers
 
                             if (parentDir == null) return false;
 
-                            edEntry = new VirtualizedDirectory(parts[i - 1], shortParts[i - 1], package, true);
+                            directory = new VirtualizedDirectory(parts[i - 1], shortParts[i - 1], package, true);
 
-                            parentDir.Add(edEntry);
-                            ((VirtualizedDirectoryEntry)edEntry).GetInternalState().SetCreatedFromMetadata(true);
+                            parentDir.Add(directory);
+                            ((VirtualizedDirectoryEntry)directory).GetInternalState().SetCreatedFromMetadata(true);
 
                             // The prefix here ends with a backslash, unlike the opaque directory
                             // pass. Root\VFS itself is therefore not set to Merge when it is
                             // created here.
-                            if (edEntry.Path.StartsWith(@"Root\VFS\"))
+                            if (directory.Path.StartsWith(@"Root\VFS\"))
                             {
-                                edEntry.VfsMode = VirtualFilesystemMode.Merge;
+                                directory.VfsMode = VirtualFilesystemMode.Merge;
                             }
                         }
                         else
                         {
-                            edEntry = package.VirtualEnvironment.Filesystem.Root.GetDirectory(currentLevelPath);
-                            if (string.IsNullOrEmpty(edEntry.ShortName)) edEntry.ShortName = shortParts[i - 1];
+                            directory = package.VirtualEnvironment.Filesystem.Root.GetDirectory(currentLevelPath);
+                            if (string.IsNullOrEmpty(directory.ShortName)) directory.ShortName = shortParts[i - 1];
                         }
                     }
                 }
 
-                if (edEntry == null)
+                if (directory == null)
                 {
                     return false;
                 }
 
                 // An empty directory under Root\VFS is also set to Override.
-                if (edEntry.Path.StartsWith(@"Root\VFS"))
+                if (directory.Path.StartsWith(@"Root\VFS"))
                 {
-                    edEntry.VfsMode = VirtualFilesystemMode.Override;
+                    directory.VfsMode = VirtualFilesystemMode.Override;
                 }
 
             }
