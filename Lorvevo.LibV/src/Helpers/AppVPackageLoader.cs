@@ -1857,7 +1857,7 @@ namespace Helpers
 
                             parentDir.Add(directory);
 
-                            ((VirtualizedDirectoryEntry)directory).GetInternalState().SetCreatedFromMetadata(true);
+                            directory.GetInternalState().SetCreatedFromMetadata(true);
 
                             if (directory.Path.StartsWith(@"Root\VFS"))
                             {
@@ -1987,7 +1987,7 @@ namespace Helpers
                             directory = new VirtualizedDirectory(parts[i - 1], shortParts[i - 1], package, true);
 
                             parentDir.Add(directory);
-                            ((VirtualizedDirectoryEntry)directory).GetInternalState().SetCreatedFromMetadata(true);
+                            directory.GetInternalState().SetCreatedFromMetadata(true);
 
                             // The prefix here ends with a backslash, unlike the opaque directory
                             // pass. Root\VFS itself is therefore not set to Merge when it is
