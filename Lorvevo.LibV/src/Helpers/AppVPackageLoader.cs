@@ -1688,10 +1688,10 @@ namespace Helpers
         /// Both the source and the target executable must exist in the tree. Targets that are not
         /// found are skipped, and a missing Long attribute fails the whole read.
         /// </summary>
-        private static bool ReadStaticDependencies(AppVPackage package, XmlDocument documentPackageXml,
+        private static bool ReadStaticDependencies(AppVPackage package, XmlDocument filesystemMetadataDocument,
             XmlNamespaceManager namespaces)
         {
-            var staticDepNodes = documentPackageXml.SelectNodes("/appv:Metadata/appv:StaticDependencies/appv:Executable", namespaces);
+            var staticDepNodes = filesystemMetadataDocument.SelectNodes("/appv:Metadata/appv:StaticDependencies/appv:Executable", namespaces);
 
             if (staticDepNodes == null || staticDepNodes.Count == 0) return true;
 
@@ -1752,10 +1752,10 @@ namespace Helpers
             return true;
         }
 
-        private static bool ReadOpaqueDirectories(AppVPackage package, XmlDocument documentPackageXml,
+        private static bool ReadOpaqueDirectories(AppVPackage package, XmlDocument filesystemMetadataDocument,
             XmlNamespaceManager namespaces)
         {
-            var vfsEntryNodes = documentPackageXml.SelectNodes("/appv:Metadata/appv:OpaqueDirectories/appv:Entry", namespaces);
+            var vfsEntryNodes = filesystemMetadataDocument.SelectNodes("/appv:Metadata/appv:OpaqueDirectories/appv:Entry", namespaces);
 
             if (vfsEntryNodes == null || vfsEntryNodes.Count == 0) return true;
 
@@ -1890,10 +1890,10 @@ namespace Helpers
             return true;
         }
 
-        private static bool ReadEmptyDirectories(AppVPackage package, XmlDocument documentPackageXml,
+        private static bool ReadEmptyDirectories(AppVPackage package, XmlDocument filesystemMetadataDocument,
             XmlNamespaceManager namespaces)
         {
-            var emptyDirNodes = documentPackageXml.SelectNodes("/appv:Metadata/appv:EmptyDirectories/appv:Entry", namespaces);
+            var emptyDirNodes = filesystemMetadataDocument.SelectNodes("/appv:Metadata/appv:EmptyDirectories/appv:Entry", namespaces);
 
             if (emptyDirNodes == null || emptyDirNodes.Count == 0) return true;
 
@@ -2021,10 +2021,10 @@ namespace Helpers
             return true;
         }
 
-        private static bool ReadFilesystemEntries(AppVPackage package, XmlDocument documentPackageXml,
+        private static bool ReadFilesystemEntries(AppVPackage package, XmlDocument filesystemMetadataDocument,
             XmlNamespaceManager nsManager)
         {
-            var filesystemElement = documentPackageXml.SelectSingleNode("/appv:Metadata/appv:Filesystem", nsManager);
+            var filesystemElement = filesystemMetadataDocument.SelectSingleNode("/appv:Metadata/appv:Filesystem", nsManager);
 
             if (filesystemElement == null)
             {
@@ -2042,7 +2042,7 @@ namespace Helpers
                 package.VirtualEnvironment.Filesystem.RootPathShort = filesystemElement.Attributes["Short"].InnerText;
             }
 
-            var filesystemEntries = documentPackageXml.SelectNodes("/appv:Metadata/appv:Filesystem//appv:Entry", nsManager);
+            var filesystemEntries = filesystemMetadataDocument.SelectNodes("/appv:Metadata/appv:Filesystem//appv:Entry", nsManager);
 
             if (filesystemEntries == null)
             {
