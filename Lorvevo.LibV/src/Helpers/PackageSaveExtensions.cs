@@ -1265,7 +1265,7 @@ namespace Helpers
                 // The format-version comparisons rely on the enum values rising with the format
                 // version. The four subsystems inside this block are written only from 5.0 SP2
                 // onward.
-                if ((int) package.Properties.FormatVersion >= (int) AppVFormatVersion.Version50Sp2)
+                if (package.Properties.FormatVersion >= AppVFormatVersion.Version50Sp2)
                 {
                     package.IntegrationSubsystems.SxSAssembliesSubsystem.Internal.EncodeManifest(configurationNode, namespaceManager);
                     package.IntegrationSubsystems.ShellExtensionsSubsystem.Internal.EncodeManifest(configurationNode, namespaceManager);
@@ -1561,7 +1561,7 @@ namespace Helpers
 
                 // The FullVFSWriteMode node is expected only from 5.0 SP2 HF4 onward, where the
                 // template declares the appv1.2 namespace.
-                if ((int) package.Properties.FormatVersion >= (int) AppVFormatVersion.Version50Sp2Hf4)
+                if (package.Properties.FormatVersion >= AppVFormatVersion.Version50Sp2Hf4)
                 {
                     var writeModeNode = document.SelectSingleNode("/appx:Package/appx:Properties/appv1.2:FullVFSWriteMode", namespaceManager);
                     XmlConfigHelpers.SetText(writeModeNode, package.VirtualEnvironment.Filesystem.EnableVfsWriteMode ? "true" : "false");
