@@ -460,21 +460,21 @@ namespace Lorvevo.LibV
             // used as a key.
             string id = Path.GetFileNameWithoutExtension(pathToDynamicConfigurationFile) ?? string.Empty;
 
-            AppVPackageLoader.ConfigurationLoadResult ewlfc;
+            AppVPackageLoader.ConfigurationLoadResult loadResult;
             using (FileStream fileStreamConfigurationFile = new FileStream(pathToDynamicConfigurationFile, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                ewlfc = LoadConfigurationStream(fileStreamConfigurationFile, id, loadOptions, progressCallback);
+                loadResult = LoadConfigurationStream(fileStreamConfigurationFile, id, loadOptions, progressCallback);
             }
 
             // Only a configuration that loaded successfully gets a path and name. An Ignored
             // result still returns true.
-            if (ewlfc == AppVPackageLoader.ConfigurationLoadResult.Success)
+            if (loadResult == AppVPackageLoader.ConfigurationLoadResult.Success)
             {
                 Sources[id].OriginalPath = pathToDynamicConfigurationFile;
                 Sources[id].FileName = Path.GetFileName(pathToDynamicConfigurationFile);
             }
 
-            return ewlfc != AppVPackageLoader.ConfigurationLoadResult.Failed;
+            return loadResult != AppVPackageLoader.ConfigurationLoadResult.Failed;
         }
 
         /// <summary>
