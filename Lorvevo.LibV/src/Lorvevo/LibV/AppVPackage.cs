@@ -528,18 +528,18 @@ namespace Lorvevo.LibV
                 throw licenseException;
 
             bool result = false;
-            Exception history = null;
+            Exception saveException = null;
             bool fileAlreadyExists = false;
 
-            DynamicConfigurationFile[] array = new DynamicConfigurationFile[Sources.DynamicConfigurations.Count];
+            DynamicConfigurationFile[] configurationFiles = new DynamicConfigurationFile[Sources.DynamicConfigurations.Count];
             // The target directory is normalised to end in a backslash, because the paths below
             // are built by plain concatenation.
             if (!packageDirectoryPath.EndsWith(@"\"))
                 packageDirectoryPath += @"\";
             // make sure original path is properly formatted based on the specified directory path
-            if (array.Length > 0)
+            if (configurationFiles.Length > 0)
             {
-                for (int i = 0; i < array.Length; i++)
+                for (int i = 0; i < configurationFiles.Length; i++)
                 {
                     DynamicConfigurationFile dynamicConfigurationFile = Sources.DynamicConfigurations[i];
                     if (string.IsNullOrEmpty(dynamicConfigurationFile.FileName))
@@ -554,7 +554,7 @@ namespace Lorvevo.LibV
                     // The output path is always the target directory plus the file name. For
                     // example, "C:\out\" and "Cfg.xml" give "C:\out\Cfg.xml".
                     dynamicConfigurationFile.OriginalPath = packageDirectoryPath + dynamicConfigurationFile.FileName;
-                    array[i] = dynamicConfigurationFile;
+                    configurationFiles[i] = dynamicConfigurationFile;
 
                     // Without overwrite, one existing target stops the loop. Entries after it keep
                     // their old paths and get no attached data, so the restore step skips them.
@@ -618,12 +618,12 @@ namespace Lorvevo.LibV
                     IsSaving = true;
                     try
                     {
-                        result = SaveToFiles(packageAppVNameWithFormat, packageAppVName, array, packageMsi, saveOptions, progressCallback);
+                        result = SaveToFiles(packageAppVNameWithFormat, packageAppVName, configurationFiles, packageMsi, saveOptions, progressCallback);
                     }
                     catch (Exception exception)
                     {
                         InternalLogStore.Record(exception);
-                        history = exception;
+                        saveException = exception;
                     }
                 }
             }
@@ -644,7 +644,7 @@ namespace Lorvevo.LibV
                     Sources.PackageMsi.defaultProductName = ((TextBundle)Sources.PackageMsi.GetAttachedData()).ThirdText;
                 }
 
-                if (array.Length > 0)
+                if (configurationFiles.Length > 0)
                 {
                     foreach (DynamicConfigurationFile dynamicConfigurationFile in Sources.DynamicConfigurations)
                     {
@@ -661,7 +661,7 @@ namespace Lorvevo.LibV
             // leak into a later save.
             Sources.PackageFile.SetAttachedData(null);
             Sources.PackageMsi.SetAttachedData(null);
-            if (array.Length > 0)
+            if (configurationFiles.Length > 0)
             {
                 foreach (DynamicConfigurationFile dynamicConfigurationFile in Sources.DynamicConfigurations)
                 {
@@ -675,8 +675,8 @@ namespace Lorvevo.LibV
 
             // The exception from SaveToFiles is rethrown only after the rollback and clean-up have
             // run.
-            if (history != null)
-                throw history;
+            if (saveException != null)
+                throw saveException;
 
             return result;
         }
