@@ -719,10 +719,10 @@ namespace Lorvevo.LibV
                 success = SavePackageContents(packageAppVNameWithFormat, packageAppVName, packageAppVStream, configurationFiles, packageMsi, saveOptions, progressCallback);
             }
 
-            catch (Exception history)
+            catch (Exception exception)
             {
-                InternalLogStore.Record(history);
-                ex = history;
+                InternalLogStore.Record(exception);
+                ex = exception;
             }
 
             if (success)
@@ -746,9 +746,9 @@ namespace Lorvevo.LibV
                     packageAppVStream.Close();
                     File.Delete(Sources.PackageFile.OriginalPath);
                 }
-                catch (Exception history)
+                catch (Exception exception)
                 {
-                    InternalLogStore.Record(history);
+                    InternalLogStore.Record(exception);
                 }
             }
 
@@ -759,9 +759,9 @@ namespace Lorvevo.LibV
                     // On failure the MSI at the target path is deleted. Errors are only logged.
                     File.Delete(Sources.PackageMsi.OriginalPath);
                 }
-                catch (Exception history)
+                catch (Exception exception)
                 {
-                    InternalLogStore.Record(history);
+                    InternalLogStore.Record(exception);
                 }
             }
 
