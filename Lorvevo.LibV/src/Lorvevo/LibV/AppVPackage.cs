@@ -312,12 +312,12 @@ namespace Lorvevo.LibV
                 {
                     configFileStreams = new List<FileStream>(configurationFilePaths.Length);
                     configFileIds = new List<string>(configurationFilePaths.Length);
-                    foreach (string t in configurationFilePaths)
+                    foreach (string configurationFilePath in configurationFilePaths)
                     {
-                        configFileStreams.Add(new FileStream(t, FileMode.Open, FileAccess.Read, FileShare.Read));
+                        configFileStreams.Add(new FileStream(configurationFilePath, FileMode.Open, FileAccess.Read, FileShare.Read));
                         // A configuration id is its file name without extension. It is matched
                         // against the keys that the loaded package reports.
-                        configFileIds.Add(Path.GetFileNameWithoutExtension(t));
+                        configFileIds.Add(Path.GetFileNameWithoutExtension(configurationFilePath));
                     }
                 }
 
