@@ -261,10 +261,8 @@ namespace Lorvevo.LibV
 
                 // When no configuration files are found, null is passed rather than an empty
                 // array.
-                AppVPackage package = Load(appvFilePath, configurationFilePaths.Count > 0 ? configurationFilePaths.ToArray() : null, msiFilePath,
+                return Load(appvFilePath, configurationFilePaths.Count > 0 ? configurationFilePaths.ToArray() : null, msiFilePath,
                     loadOptions, progressCallback);
-
-                return package;
             }
         }
 
