@@ -61,7 +61,7 @@ namespace Lorvevo.LibV
         /// <summary>
         ///     The registered source control in Lib-V when the object was created
         /// </summary>
-        private Guid _uniqueManagerSource;
+        private Guid _packageGuid;
 
 
         /// <summary>
@@ -1115,7 +1115,7 @@ namespace Lorvevo.LibV
         /// </summary>
         internal Guid GetPackageGuid()
         {
-            return _uniqueManagerSource;
+            return _packageGuid;
         }
 
         /// <summary>
@@ -1123,7 +1123,7 @@ namespace Lorvevo.LibV
         /// </summary>
         private void SetPackageGuid(Guid value)
         {
-            _uniqueManagerSource = value;
+            _packageGuid = value;
         }
         #endregion
 
