@@ -248,9 +248,9 @@ namespace Lorvevo.LibV
                     }
                 }
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                InternalLogStore.Record(ex2);
+                InternalLogStore.Record(ex);
             }
         }
 
