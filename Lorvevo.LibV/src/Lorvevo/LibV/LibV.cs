@@ -260,14 +260,14 @@ namespace Lorvevo.LibV
         /// </summary>
         internal static void EnsureCacheDirectory()
         {
-            string text = Path.Combine(System.IO.Path.GetTempPath(), "Lib-V Cache");
+            string cacheDirectory = Path.Combine(System.IO.Path.GetTempPath(), "Lib-V Cache");
             try
             {
-                if (!Directory.Exists(text))
+                if (!Directory.Exists(cacheDirectory))
                 {
-                    Directory.CreateDirectory(text);
+                    Directory.CreateDirectory(cacheDirectory);
                 }
-                s_tempLocation = text;
+                s_tempLocation = cacheDirectory;
             }
             catch
             {
