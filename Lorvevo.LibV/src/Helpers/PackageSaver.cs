@@ -102,8 +102,8 @@ namespace Helpers
 
             ReportProgress(11, AppVPackageSavePhase.RegistryEncodingStart);
 
-            Lorvevo.LibV.Data.VirtualizedFile data2 = package.VirtualEnvironment.Filesystem.Root.GetFile("Registry.dat");
-            if (!VirtualRegistryHelper.SaveRegistryToVirtualFile(data2, package))
+            Lorvevo.LibV.Data.VirtualizedFile registryFile = package.VirtualEnvironment.Filesystem.Root.GetFile("Registry.dat");
+            if (!VirtualRegistryHelper.SaveRegistryToVirtualFile(registryFile, package))
             {
                 throw new EncodingException("Virtual registry export failed, check that SE_BACKUP_NAME and SE_RESTORE_NAME privileges are held by the caller.");
             }
@@ -112,16 +112,16 @@ namespace Helpers
             // The manifest is encoded after the registry and before the filesystem metadata; the
             // saver is passed in so the encoders can report progress.
             ReportProgress(31, AppVPackageSavePhase.ManifestEncodingStart);
-            Lorvevo.LibV.Data.VirtualizedFile data3 = package.VirtualEnvironment.Filesystem.Root.GetFile("AppxManifest.xml");
-            if (!PackageSaveExtensions.SaveAppxManifest(package, data3, this))
+            Lorvevo.LibV.Data.VirtualizedFile manifestFile = package.VirtualEnvironment.Filesystem.Root.GetFile("AppxManifest.xml");
+            if (!PackageSaveExtensions.SaveAppxManifest(package, manifestFile, this))
             {
                 throw new EncodingException("AppxManifest encoding failed");
             }
             ReportProgress(50, AppVPackageSavePhase.ManifestEncodingEnd);
 
             ReportProgress(51, AppVPackageSavePhase.FilesystemEncodingStart);
-            Lorvevo.LibV.Data.VirtualizedFile data4 = package.VirtualEnvironment.Filesystem.Root.GetFile("FilesystemMetadata.xml");
-            if (!PackageSaveExtensions.SaveFilesystemMetadata(package, data4, this))
+            Lorvevo.LibV.Data.VirtualizedFile metadataFile = package.VirtualEnvironment.Filesystem.Root.GetFile("FilesystemMetadata.xml");
+            if (!PackageSaveExtensions.SaveFilesystemMetadata(package, metadataFile, this))
             {
                 throw new EncodingException("Filesystem metadata encoding failed");
             }
@@ -140,8 +140,8 @@ namespace Helpers
             // identifiers above.
             ReportProgress(91, AppVPackageSavePhase.HistoryEncodingStart);
 
-            Lorvevo.LibV.Data.VirtualizedFile data1 = package.VirtualEnvironment.Filesystem.Root.GetFile("PackageHistory.xml");
-            if (!PackageSaveExtensions.SavePackageHistory(package, data1, saveOptions))
+            Lorvevo.LibV.Data.VirtualizedFile historyFile = package.VirtualEnvironment.Filesystem.Root.GetFile("PackageHistory.xml");
+            if (!PackageSaveExtensions.SavePackageHistory(package, historyFile, saveOptions))
             {
                 throw new DecodingException("Packaging history encoding failed");
             }
