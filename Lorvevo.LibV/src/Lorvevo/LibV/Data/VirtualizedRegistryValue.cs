@@ -652,7 +652,7 @@ namespace Lorvevo.LibV.Data
                         (ValueType != VirtualizedRegistryValueKind.REG_LINK) &&
                         (ValueType != VirtualizedRegistryValueKind.REG_RESOURCE_LIST) &&
                         (ValueType != VirtualizedRegistryValueKind.REG_RESOURCE_REQUIREMENTS_LIST) &&
-                        ((uint)ValueType != 0))
+                        (ValueType != VirtualizedRegistryValueKind.REG_NONE))
                     {
                         throw new ArgumentOutOfRangeException("value", @"Incompatible value type for storing byte array");
                     }
