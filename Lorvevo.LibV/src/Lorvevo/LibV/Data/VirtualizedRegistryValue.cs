@@ -142,7 +142,7 @@ namespace Lorvevo.LibV.Data
             // The low 8 bits carry the type and the high 16 bits the attribute flags; bits 8 to 15
             // are dropped. For example, 0x00420001 gives type 1 and attributes 0x0042.
             uint typeAttr = attr & 0x000000ff;
-            uint attributes = ((uint)(attr & 0xffff0000)) >> 16;
+            uint attributes = (attr & 0xffff0000) >> 16;
             ValueType = (VirtualizedRegistryValueKind)typeAttr;
 
             switch (ValueType)
