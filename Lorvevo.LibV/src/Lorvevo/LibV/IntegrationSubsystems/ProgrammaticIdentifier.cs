@@ -377,9 +377,9 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                         DefaultCommandElement.InnerText = this.DefaultShellCommandName;
                     }
 
-                    foreach (ShellCommand SC in this.ShellCommands)
+                    foreach (ShellCommand shellCommand in this.ShellCommands)
                     {
-                        ShellElement.AppendChild(SC.BuildXml("appv"));
+                        ShellElement.AppendChild(shellCommand.BuildXml("appv"));
                     }
                 }
             }
@@ -458,10 +458,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 IsInsertable = insertableValue;
             }
 
-            XmlNode stdfileproto = node.SelectSingleNode("appv:StdFileEditingProtocol", nameSpaceManager);
-            if (stdfileproto != null)
+            XmlNode protocolNode = node.SelectSingleNode("appv:StdFileEditingProtocol", nameSpaceManager);
+            if (protocolNode != null)
             {
-                Protocol = new ComStdFileEditingProtocol(package, stdfileproto, nameSpaceManager);
+                Protocol = new ComStdFileEditingProtocol(package, protocolNode, nameSpaceManager);
             }
 
         }
@@ -522,25 +522,25 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             XmlNode editFlags = node.SelectSingleNode("appv:EditFlags", nameSpaceManager);
             if (editFlags != null)
             {
-                uint e;
+                uint flags;
                 // uint.TryParse is culture-sensitive by default, while the writer uses the
                 // invariant culture. Only unsigned decimal text fits, so "-1" or "0x10" throws.
-                if (!uint.TryParse(editFlags.InnerText, out e))
+                if (!uint.TryParse(editFlags.InnerText, out flags))
                 {
                     throw new InvalidAppxManifestElementDataException("appv:EditFlags");
                 }
-                EditFlags = (FileTypeAttributeFlags)e;
+                EditFlags = (FileTypeAttributeFlags)flags;
             }
 
             XmlNode browserFlags = node.SelectSingleNode("appv:BrowserFlags", nameSpaceManager);
             if (browserFlags != null)
             {
-                uint e;
-                if (!uint.TryParse(browserFlags.InnerText, out e))
+                uint flags;
+                if (!uint.TryParse(browserFlags.InnerText, out flags))
                 {
                     throw new InvalidAppxManifestElementDataException("appv:BrowserFlags");
                 }
-                BrowserFlags = e;
+                BrowserFlags = flags;
             }
 
             XmlNode appUserModelId = node.SelectSingleNode("appv:AppUserModelId", nameSpaceManager);
