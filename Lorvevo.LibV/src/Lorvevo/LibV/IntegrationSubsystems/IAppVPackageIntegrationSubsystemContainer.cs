@@ -287,7 +287,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 if (((AppVPackageObjectBase)cc).GetAttachedData() != null)
                 {
                     ComRegistrationRecord builder = (ComRegistrationRecord)((AppVPackageObjectBase)cc).GetAttachedData();
-                    ((AppVPackageObjectBase)cc).SetAttachedData(null);
+                    cc.SetAttachedData(null);
 
                     // AutoConvertTo, AutoTreatAs and TreatAs are looked up only among classes of
                     // the same bitness as cc.
@@ -444,10 +444,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 {
                     foreach (ActiveXControlExtension ax in axSubsystem.ActiveXControls)
                     {
-                        if (((AppVPackageObjectBase)ax).GetAttachedData() != null)
+                        if (ax.GetAttachedData() != null)
                         {
-                            ComGuidPair2 builder = (ComGuidPair2)((AppVPackageObjectBase)ax).GetAttachedData();
-                            ((AppVPackageObjectBase)ax).SetAttachedData(null);
+                            ComGuidPair2 builder = (ComGuidPair2)ax.GetAttachedData();
+                            ax.SetAttachedData(null);
 
                             // ActiveX controls carry separate ids, the first for the 32-bit class
                             // and the second for the 64-bit one.
@@ -594,7 +594,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     if (mapping.GetAttachedData() != null)
                     {
                         StringHolder builder = mapping.GetAttachedData() as StringHolder;
-                        ((AppVPackageObjectBase)mapping).SetAttachedData(null);
+                        mapping.SetAttachedData(null);
 
                         if (builder.Value != null)
                         {
@@ -621,7 +621,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     if (mapping.GetAttachedData() != null)
                     {
                         StringHolder builder = mapping.GetAttachedData() as StringHolder;
-                        ((AppVPackageObjectBase)mapping).SetAttachedData(null);
+                        mapping.SetAttachedData(null);
 
                         if (builder.Value != null)
                         {
