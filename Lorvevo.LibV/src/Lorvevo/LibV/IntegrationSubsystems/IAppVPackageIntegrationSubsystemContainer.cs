@@ -260,22 +260,22 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             {
                 if (ci.GetAttachedData() != null)
                 {
-                    TypeLibraryIdHolder builder = (TypeLibraryIdHolder)ci.GetAttachedData();
+                    TypeLibraryIdHolder attachedData = (TypeLibraryIdHolder)ci.GetAttachedData();
                     ci.SetAttachedData(null);
 
                     // If missing the TypeLibrary record it if possible
-                    if (ci.TypeLibrary == null && builder.TypeLibraryId.IsEmptyGuid == false)
+                    if (ci.TypeLibrary == null && attachedData.TypeLibraryId.IsEmptyGuid == false)
                     {
-                        if (comSub.Typelibs.ContainsKey(builder.TypeLibraryId) == true)
+                        if (comSub.Typelibs.ContainsKey(attachedData.TypeLibraryId) == true)
                         {
-                            ci.TypeLibrary = comSub.Typelibs[builder.TypeLibraryId];
+                            ci.TypeLibrary = comSub.Typelibs[attachedData.TypeLibraryId];
                         }
                         else
                         {
                             // This placeholder type library is not added to comSub.Typelibs.
                             // Another interface with the same unknown id gets a separate object.
                             ci.TypeLibrary = new ComTypeLibrary(base.GetPackage());
-                            ci.TypeLibrary.Id = builder.TypeLibraryId;
+                            ci.TypeLibrary.Id = attachedData.TypeLibraryId;
                             ci.TypeLibrary.IsExternalToAppVPackage = true;
                         }
                     }
@@ -286,7 +286,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             {
                 if (((AppVPackageObjectBase)cc).GetAttachedData() != null)
                 {
-                    ComRegistrationRecord builder = (ComRegistrationRecord)((AppVPackageObjectBase)cc).GetAttachedData();
+                    ComRegistrationRecord attachedData = (ComRegistrationRecord)((AppVPackageObjectBase)cc).GetAttachedData();
                     cc.SetAttachedData(null);
 
                     // AutoConvertTo, AutoTreatAs and TreatAs are looked up only among classes of
@@ -295,114 +295,114 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
                     // A ProgId found by Title that is not in the package becomes a placeholder and
                     // is added to the dictionary. Later lookups for the same name then reuse it.
-                    if (cc.ProgId == null && builder.Title != null)
+                    if (cc.ProgId == null && attachedData.Title != null)
                     {
-                        if (internals.programmaticIdentifiers.ContainsKey(builder.Title.ToLowerInvariant()))
+                        if (internals.programmaticIdentifiers.ContainsKey(attachedData.Title.ToLowerInvariant()))
                         {
-                            cc.ProgId = internals.programmaticIdentifiers[builder.Title.ToLowerInvariant()];
+                            cc.ProgId = internals.programmaticIdentifiers[attachedData.Title.ToLowerInvariant()];
                         }
                         else
                         {
                             cc.ProgId = new ProgrammaticIdentifier(base.GetPackage());
-                            cc.ProgId.Name = builder.Title;
+                            cc.ProgId.Name = attachedData.Title;
                             cc.ProgId.IsExternalToAppVPackage = true;
-                            internals.programmaticIdentifiers.Add(builder.Title.ToLowerInvariant(), cc.ProgId);
+                            internals.programmaticIdentifiers.Add(attachedData.Title.ToLowerInvariant(), cc.ProgId);
                         }
                     }
 
                     // Same pattern for the version-independent ProgId, keyed by the lowercased
                     // Summary.
-                    if (cc.VersionIndependentProgId == null && builder.Summary != null)
+                    if (cc.VersionIndependentProgId == null && attachedData.Summary != null)
                     {
-                        if (internals.programmaticIdentifiers.ContainsKey(builder.Summary.ToLowerInvariant()))
+                        if (internals.programmaticIdentifiers.ContainsKey(attachedData.Summary.ToLowerInvariant()))
                         {
-                            cc.VersionIndependentProgId = internals.programmaticIdentifiers[builder.Summary.ToLowerInvariant()];
+                            cc.VersionIndependentProgId = internals.programmaticIdentifiers[attachedData.Summary.ToLowerInvariant()];
                         }
                         else
                         {
                             cc.VersionIndependentProgId = new ProgrammaticIdentifier(base.GetPackage());
-                            cc.VersionIndependentProgId.Name = builder.Summary;
+                            cc.VersionIndependentProgId.Name = attachedData.Summary;
                             cc.VersionIndependentProgId.IsExternalToAppVPackage = true;
-                            internals.programmaticIdentifiers.Add(builder.Summary.ToLowerInvariant(), cc.VersionIndependentProgId);
+                            internals.programmaticIdentifiers.Add(attachedData.Summary.ToLowerInvariant(), cc.VersionIndependentProgId);
                         }
                     }
 
-                    // The class's type library is looked up in Typelibs by builder.ClassGuid.
-                    if (cc.TypeLibrary == null && builder.ClassGuid.IsEmptyGuid == false)
+                    // The class's type library is looked up in Typelibs by attachedData.ClassGuid.
+                    if (cc.TypeLibrary == null && attachedData.ClassGuid.IsEmptyGuid == false)
                     {
-                        if (comSub.Typelibs.ContainsKey(builder.ClassGuid) == true)
+                        if (comSub.Typelibs.ContainsKey(attachedData.ClassGuid) == true)
                         {
-                            cc.TypeLibrary = comSub.Typelibs[builder.ClassGuid];
+                            cc.TypeLibrary = comSub.Typelibs[attachedData.ClassGuid];
                         }
                         else
                         {
                             cc.TypeLibrary = new ComTypeLibrary(base.GetPackage());
-                            cc.TypeLibrary.Id = builder.ClassGuid;
+                            cc.TypeLibrary.Id = attachedData.ClassGuid;
                             cc.TypeLibrary.IsExternalToAppVPackage = true;
                         }
                     }
 
                     // Placeholder classes made for the conversion links are not added to Classes32
                     // or Classes64.
-                    if (cc.AutoConvertTo == null && builder.InterfaceGuid.IsEmptyGuid == false)
+                    if (cc.AutoConvertTo == null && attachedData.InterfaceGuid.IsEmptyGuid == false)
                     {
-                        if (Classes.ContainsKey(builder.InterfaceGuid) == true)
+                        if (Classes.ContainsKey(attachedData.InterfaceGuid) == true)
                         {
-                            cc.AutoConvertTo = Classes[builder.InterfaceGuid];
+                            cc.AutoConvertTo = Classes[attachedData.InterfaceGuid];
                         }
                         else
                         {
                             cc.AutoConvertTo = new ComClass(base.GetPackage());
-                            cc.AutoConvertTo.Id = builder.InterfaceGuid;
+                            cc.AutoConvertTo.Id = attachedData.InterfaceGuid;
                             cc.AutoConvertTo.IsExternalToAppVPackage = true;
                         }
                     }
 
-                    if (cc.AutoTreatAs == null && builder.CategoryGuid.IsEmptyGuid == false)
+                    if (cc.AutoTreatAs == null && attachedData.CategoryGuid.IsEmptyGuid == false)
                     {
-                        if (Classes.ContainsKey(builder.CategoryGuid) == true)
+                        if (Classes.ContainsKey(attachedData.CategoryGuid) == true)
                         {
-                            cc.AutoTreatAs = Classes[builder.CategoryGuid];
+                            cc.AutoTreatAs = Classes[attachedData.CategoryGuid];
                         }
                         else
                         {
                             cc.AutoTreatAs = new ComClass(base.GetPackage());
-                            cc.AutoTreatAs.Id = builder.CategoryGuid;
+                            cc.AutoTreatAs.Id = attachedData.CategoryGuid;
                             cc.AutoTreatAs.IsExternalToAppVPackage = true;
                         }
                     }
 
-                    if (cc.TreatAs == null && builder.TypeLibGuid.IsEmptyGuid == false)
+                    if (cc.TreatAs == null && attachedData.TypeLibGuid.IsEmptyGuid == false)
                     {
-                        if (Classes.ContainsKey(builder.TypeLibGuid) == true)
+                        if (Classes.ContainsKey(attachedData.TypeLibGuid) == true)
                         {
-                            cc.TreatAs = Classes[builder.TypeLibGuid];
+                            cc.TreatAs = Classes[attachedData.TypeLibGuid];
                         }
                         else
                         {
                             cc.TreatAs = new ComClass(base.GetPackage());
-                            cc.TreatAs.Id = builder.TypeLibGuid;
+                            cc.TreatAs.Id = attachedData.TypeLibGuid;
                             cc.TreatAs.IsExternalToAppVPackage = true;
                         }
                     }
 
                     // AppIds are looked up with the raw Token as key, so this lookup is
                     // case-sensitive. ProgId lookups, by contrast, are lowercased.
-                    if (cc.AppId == null && builder.Token != null)
+                    if (cc.AppId == null && attachedData.Token != null)
                     {
-                        if (internals.appIds.ContainsKey(builder.Token) == true)
+                        if (internals.appIds.ContainsKey(attachedData.Token) == true)
                         {
-                            cc.AppId = internals.appIds[builder.Token];
+                            cc.AppId = internals.appIds[attachedData.Token];
                         }
                         else
                         {
                             cc.AppId = new AppId(base.GetPackage());
                             // A token shaped like a braced GUID, such as "{…-…}", becomes the
                             // placeholder's Id. Any other token is kept as its Name.
-                            if (builder.Token.StartsWith("{") && builder.Token.EndsWith("}") && builder.Token.Contains("-"))
-                                cc.AppId.Id = new ComGuid(builder.Token);
+                            if (attachedData.Token.StartsWith("{") && attachedData.Token.EndsWith("}") && attachedData.Token.Contains("-"))
+                                cc.AppId.Id = new ComGuid(attachedData.Token);
                             else
-                                cc.AppId.Name = builder.Token;
+                                cc.AppId.Name = attachedData.Token;
                             cc.AppId.IsExternalToAppVPackage = true;
                         }
                     }
@@ -421,19 +421,19 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     {
                         if (shext.GetAttachedData() != null)
                         {
-                            ClassIdHolder builder = (ClassIdHolder)shext.GetAttachedData();
+                            ClassIdHolder attachedData = (ClassIdHolder)shext.GetAttachedData();
                             shext.SetAttachedData(null);
 
                             // The same class id is tried against both the 32-bit and the 64-bit
                             // tables, so one or both links may be set.
-                            if (builder.ClassId.IsEmptyGuid == false)
+                            if (attachedData.ClassId.IsEmptyGuid == false)
                             {
                                 // Hook up to both 32 and 64
-                                if (comSub.Classes32.ContainsKey(builder.ClassId) == true)
-                                    shext.ImplementingClass32 = comSub.Classes32[builder.ClassId];
+                                if (comSub.Classes32.ContainsKey(attachedData.ClassId) == true)
+                                    shext.ImplementingClass32 = comSub.Classes32[attachedData.ClassId];
 
-                                if (comSub.Classes64.ContainsKey(builder.ClassId) == true)
-                                    shext.ImplementingClass64 = comSub.Classes64[builder.ClassId];
+                                if (comSub.Classes64.ContainsKey(attachedData.ClassId) == true)
+                                    shext.ImplementingClass64 = comSub.Classes64[attachedData.ClassId];
                             }
                         }
                     }
@@ -446,21 +446,21 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     {
                         if (ax.GetAttachedData() != null)
                         {
-                            ComGuidPair2 builder = (ComGuidPair2)ax.GetAttachedData();
+                            ComGuidPair2 attachedData = (ComGuidPair2)ax.GetAttachedData();
                             ax.SetAttachedData(null);
 
                             // ActiveX controls carry separate ids, the first for the 32-bit class
                             // and the second for the 64-bit one.
-                            if (builder.FirstId.IsEmptyGuid == false)
+                            if (attachedData.FirstId.IsEmptyGuid == false)
                             {
-                                if (comSub.Classes32.ContainsKey(builder.FirstId) == true)
-                                    ax.ImplementingClass32 = comSub.Classes32[builder.FirstId];
+                                if (comSub.Classes32.ContainsKey(attachedData.FirstId) == true)
+                                    ax.ImplementingClass32 = comSub.Classes32[attachedData.FirstId];
                             }
 
-                            if (builder.SecondId.IsEmptyGuid == false)
+                            if (attachedData.SecondId.IsEmptyGuid == false)
                             {
-                                if (comSub.Classes64.ContainsKey(builder.SecondId) == true)
-                                    ax.ImplementingClass64 = comSub.Classes64[builder.SecondId];
+                                if (comSub.Classes64.ContainsKey(attachedData.SecondId) == true)
+                                    ax.ImplementingClass64 = comSub.Classes64[attachedData.SecondId];
                             }
                         }
                     }
@@ -473,21 +473,21 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     {
                         if (bp.GetAttachedData() != null)
                         {
-                            ComGuidPair2 builder = (ComGuidPair2)bp.GetAttachedData();
+                            ComGuidPair2 attachedData = (ComGuidPair2)bp.GetAttachedData();
                             bp.SetAttachedData(null);
 
                             // Browser plugins follow the same rule: the first id is matched
                             // against 32-bit classes and the second against 64-bit classes.
-                            if (builder.FirstId.IsEmptyGuid == false)
+                            if (attachedData.FirstId.IsEmptyGuid == false)
                             {
-                                if (comSub.Classes32.ContainsKey(builder.FirstId) == true)
-                                    bp.ImplementingClass32 = comSub.Classes32[builder.FirstId];
+                                if (comSub.Classes32.ContainsKey(attachedData.FirstId) == true)
+                                    bp.ImplementingClass32 = comSub.Classes32[attachedData.FirstId];
                             }
 
-                            if (builder.SecondId.IsEmptyGuid == false)
+                            if (attachedData.SecondId.IsEmptyGuid == false)
                             {
-                                if (comSub.Classes64.ContainsKey(builder.SecondId) == true)
-                                    bp.ImplementingClass64 = comSub.Classes64[builder.SecondId];
+                                if (comSub.Classes64.ContainsKey(attachedData.SecondId) == true)
+                                    bp.ImplementingClass64 = comSub.Classes64[attachedData.SecondId];
                             }
                         }
                     }
@@ -514,21 +514,21 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             // registration keeps its attached data.
             if (apcapext.ApplicationRegistration.ProgId == null)
             {
-                StringHolder builder = (StringHolder)apcapext.ApplicationRegistration.GetAttachedData();
+                StringHolder attachedData = (StringHolder)apcapext.ApplicationRegistration.GetAttachedData();
                 apcapext.ApplicationRegistration.SetAttachedData(null);
 
-                if (builder.Value != null)
+                if (attachedData.Value != null)
                 {
-                    if (internals.programmaticIdentifiers.ContainsKey(builder.Value.ToLowerInvariant()))
+                    if (internals.programmaticIdentifiers.ContainsKey(attachedData.Value.ToLowerInvariant()))
                     {
-                        apcapext.ApplicationRegistration.ProgId = internals.programmaticIdentifiers[builder.Value.ToLowerInvariant()];
+                        apcapext.ApplicationRegistration.ProgId = internals.programmaticIdentifiers[attachedData.Value.ToLowerInvariant()];
                     }
                     else
                     {
                         apcapext.ApplicationRegistration.ProgId = new ProgrammaticIdentifier(base.GetPackage());
-                        apcapext.ApplicationRegistration.ProgId.Name = builder.Value;
+                        apcapext.ApplicationRegistration.ProgId.Name = attachedData.Value;
                         apcapext.ApplicationRegistration.ProgId.IsExternalToAppVPackage = true;
-                        internals.programmaticIdentifiers.Add(builder.Value.ToLowerInvariant(), apcapext.ApplicationRegistration.ProgId);
+                        internals.programmaticIdentifiers.Add(attachedData.Value.ToLowerInvariant(), apcapext.ApplicationRegistration.ProgId);
                     }
                 }
             }
@@ -563,24 +563,24 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     if (mapping.GetAttachedData() != null)
                     {
                         // The "as" cast yields null for attached data that is not a StringHolder,
-                        // and builder.Value is then dereferenced.
-                        StringHolder builder = mapping.GetAttachedData() as StringHolder;
+                        // and attachedData.Value is then dereferenced.
+                        StringHolder attachedData = mapping.GetAttachedData() as StringHolder;
                         mapping.SetAttachedData(null);
 
                         // A null Value leaves the mapping without a ProgId. Its attached data is
                         // still cleared.
-                        if (builder.Value != null)
+                        if (attachedData.Value != null)
                         {
-                            if (internals.programmaticIdentifiers.ContainsKey(builder.Value.ToLowerInvariant()))
+                            if (internals.programmaticIdentifiers.ContainsKey(attachedData.Value.ToLowerInvariant()))
                             {
-                                mapping.ProgId = internals.programmaticIdentifiers[builder.Value.ToLowerInvariant()];
+                                mapping.ProgId = internals.programmaticIdentifiers[attachedData.Value.ToLowerInvariant()];
                             }
                             else
                             {
                                 mapping.ProgId = new ProgrammaticIdentifier(base.GetPackage());
-                                mapping.ProgId.Name = builder.Value;
+                                mapping.ProgId.Name = attachedData.Value;
                                 mapping.ProgId.IsExternalToAppVPackage = true;
-                                internals.programmaticIdentifiers.Add(builder.Value.ToLowerInvariant(), mapping.ProgId);
+                                internals.programmaticIdentifiers.Add(attachedData.Value.ToLowerInvariant(), mapping.ProgId);
                             }
                         }
                     }
@@ -593,21 +593,21 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 {
                     if (mapping.GetAttachedData() != null)
                     {
-                        StringHolder builder = mapping.GetAttachedData() as StringHolder;
+                        StringHolder attachedData = mapping.GetAttachedData() as StringHolder;
                         mapping.SetAttachedData(null);
 
-                        if (builder.Value != null)
+                        if (attachedData.Value != null)
                         {
-                            if (internals.programmaticIdentifiers.ContainsKey(builder.Value.ToLowerInvariant()))
+                            if (internals.programmaticIdentifiers.ContainsKey(attachedData.Value.ToLowerInvariant()))
                             {
-                                mapping.ProgId = internals.programmaticIdentifiers[builder.Value.ToLowerInvariant()];
+                                mapping.ProgId = internals.programmaticIdentifiers[attachedData.Value.ToLowerInvariant()];
                             }
                             else
                             {
                                 mapping.ProgId = new ProgrammaticIdentifier(base.GetPackage());
-                                mapping.ProgId.Name = builder.Value;
+                                mapping.ProgId.Name = attachedData.Value;
                                 mapping.ProgId.IsExternalToAppVPackage = true;
-                                internals.programmaticIdentifiers.Add(builder.Value.ToLowerInvariant(), mapping.ProgId);
+                                internals.programmaticIdentifiers.Add(attachedData.Value.ToLowerInvariant(), mapping.ProgId);
                             }
                         }
                     }
@@ -620,21 +620,21 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 {
                     if (mapping.GetAttachedData() != null)
                     {
-                        StringHolder builder = mapping.GetAttachedData() as StringHolder;
+                        StringHolder attachedData = mapping.GetAttachedData() as StringHolder;
                         mapping.SetAttachedData(null);
 
-                        if (builder.Value != null)
+                        if (attachedData.Value != null)
                         {
-                            if (internals.programmaticIdentifiers.ContainsKey(builder.Value.ToLowerInvariant()))
+                            if (internals.programmaticIdentifiers.ContainsKey(attachedData.Value.ToLowerInvariant()))
                             {
-                                mapping.ProgId = internals.programmaticIdentifiers[builder.Value.ToLowerInvariant()];
+                                mapping.ProgId = internals.programmaticIdentifiers[attachedData.Value.ToLowerInvariant()];
                             }
                             else
                             {
                                 mapping.ProgId = new ProgrammaticIdentifier(base.GetPackage());
-                                mapping.ProgId.Name = builder.Value;
+                                mapping.ProgId.Name = attachedData.Value;
                                 mapping.ProgId.IsExternalToAppVPackage = true;
-                                internals.programmaticIdentifiers.Add(builder.Value.ToLowerInvariant(), mapping.ProgId);
+                                internals.programmaticIdentifiers.Add(attachedData.Value.ToLowerInvariant(), mapping.ProgId);
                             }
                         }
                     }
@@ -656,23 +656,23 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             // already set keeps its data, and its OpenWith list is not built.
             if (fileExtension.ProgId == null)
             {
-                FileExtensionData builder = (FileExtensionData)((AppVPackageObjectBase)fileExtension).GetAttachedData();
+                FileExtensionData attachedData = (FileExtensionData)((AppVPackageObjectBase)fileExtension).GetAttachedData();
                 fileExtension.SetAttachedData(null);
 
                 // Null and empty names are both skipped here. OpenWith entries below are not
                 // checked for null.
-                if (String.IsNullOrEmpty(builder.ProgIdName) == false)
+                if (String.IsNullOrEmpty(attachedData.ProgIdName) == false)
                 {
-                    if (internals.programmaticIdentifiers.ContainsKey(builder.ProgIdName.ToLowerInvariant()))
+                    if (internals.programmaticIdentifiers.ContainsKey(attachedData.ProgIdName.ToLowerInvariant()))
                     {
-                        fileExtension.ProgId = internals.programmaticIdentifiers[builder.ProgIdName.ToLowerInvariant()];
+                        fileExtension.ProgId = internals.programmaticIdentifiers[attachedData.ProgIdName.ToLowerInvariant()];
                     }
                     else
                     {
                         fileExtension.ProgId = new ProgrammaticIdentifier(base.GetPackage());
-                        fileExtension.ProgId.Name = builder.ProgIdName;
+                        fileExtension.ProgId.Name = attachedData.ProgIdName;
                         fileExtension.ProgId.IsExternalToAppVPackage = true;
-                        internals.programmaticIdentifiers.Add(builder.ProgIdName.ToLowerInvariant(), fileExtension.ProgId);
+                        internals.programmaticIdentifiers.Add(attachedData.ProgIdName.ToLowerInvariant(), fileExtension.ProgId);
                     }
 
                     // Track all of the progids that are used by the FileExtensions
@@ -682,13 +682,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     }
                 }
 
-                if (builder.OpenWithProgIds != null)
+                if (attachedData.OpenWithProgIds != null)
                 {
                     // The list is created whenever OpenWithProgIds is non-null, so an empty source
                     // list gives an empty list rather than null.
                     fileExtension.OpenWithProgIdList = new List<ProgrammaticIdentifier>(2);
 
-                    foreach (String progid in builder.OpenWithProgIds)
+                    foreach (String progid in attachedData.OpenWithProgIds)
                     {
                         ProgrammaticIdentifier pid = null;
                         if (internals.programmaticIdentifiers.ContainsKey(progid.ToLowerInvariant()))
