@@ -187,7 +187,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
           GetPackage().AppendElement("AppId", e, null, "appv").InnerText = AppId.Id.Value.ToString().ToUpperInvariant();
         }
       }
-      if ((int)GetPackage().Properties.FormatVersion >= 2)
+      if (GetPackage().Properties.FormatVersion >= AppVPackageFormatVersion.v5_Dash_2)
       {
         if (ImplementedCategories.Count > 0)
         {
