@@ -191,12 +191,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
       {
         if (ImplementedCategories.Count > 0)
         {
-          XmlNode ic = GetPackage().AppendElement("ImplementedCategories", null, GetPackage().GetNamespaceMap()["appvsp2"], "appv");
+          XmlNode categoriesNode = GetPackage().AppendElement("ImplementedCategories", null, GetPackage().GetNamespaceMap()["appvsp2"], "appv");
           foreach (ComComponentCategory category in ImplementedCategories)
           {
-            XmlHelper.AddChildNode(ic, category.WriteXml(""), null, true);
+            XmlHelper.AddChildNode(categoriesNode, category.WriteXml(""), null, true);
           }
-          XmlHelper.AddChildNode(e, ic, null, true);
+          XmlHelper.AddChildNode(e, categoriesNode, null, true);
         }
         if (ShellInstanceObject != null)
         {
@@ -204,12 +204,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         }
         if (FullPageMimeTypes.Count > 0)
         {
-          XmlNode ic = GetPackage().AppendElement("EnableFullPage", null, GetPackage().GetNamespaceMap()["appvsp2"], "appv");
+          XmlNode fullPageNode = GetPackage().AppendElement("EnableFullPage", null, GetPackage().GetNamespaceMap()["appvsp2"], "appv");
           foreach (ComActiveXFullPageInformation full in FullPageMimeTypes)
           {
-            XmlHelper.AddChildNode(ic, full.WriteXml(""), null, true);
+            XmlHelper.AddChildNode(fullPageNode, full.WriteXml(""), null, true);
           }
-          XmlHelper.AddChildNode(e, ic, null, true);
+          XmlHelper.AddChildNode(e, fullPageNode, null, true);
         }
       }
       return e;
@@ -307,9 +307,9 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             {
               break;
             }
-            foreach (XmlNode y in verbs)
+            foreach (XmlNode verbNode in verbs)
             {
-              OleVerb verb = new OleVerb(package, y, manager);
+              OleVerb verb = new OleVerb(package, verbNode, manager);
               Verbs.Add(verb);
             }
             break;
@@ -317,12 +317,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             this.Version = x.InnerText;
             break;
           case "IPersistStorageType":
-            UInt32 e = 0;
-            if (!UInt32.TryParse(x.InnerText, out e))
+            UInt32 embeddingType = 0;
+            if (!UInt32.TryParse(x.InnerText, out embeddingType))
             {
               throw new InvalidAppxManifestElementDataException("appv:IPersistStorageType", x.InnerText);
             }
-            this.EmbeddingType = (ObjectEmbeddingType)e;
+            this.EmbeddingType = (ObjectEmbeddingType)embeddingType;
             break;
           case "MainPartContentType":
             this.MainPartContentType = x.InnerText;
@@ -409,33 +409,33 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             {
               break;
             }
-            foreach (XmlNode s in interfaces)
+            foreach (XmlNode interfaceNode in interfaces)
             {
-              var i = new ComClassInterface(package, s, manager);
-              this.SupportedInterfaces.Add(i);
+              var classInterface = new ComClassInterface(package, interfaceNode, manager);
+              this.SupportedInterfaces.Add(classInterface);
             }
             break;
           case "ImplementedCategories":
-            XmlNodeList ics = x.SelectNodes("appv1.1:Category", manager);
-            if (ics == null)
+            XmlNodeList categoryNodes = x.SelectNodes("appv1.1:Category", manager);
+            if (categoryNodes == null)
             {
               break;
             }
-            foreach (XmlNode s in ics)
+            foreach (XmlNode categoryNode in categoryNodes)
             {
-              ComComponentCategory i = new ComComponentCategory(package, s, manager);
-              this.ImplementedCategories.Add(i);
+              ComComponentCategory category = new ComComponentCategory(package, categoryNode, manager);
+              this.ImplementedCategories.Add(category);
             }
             break;
           case "EnableFullPage":
-            XmlNodeList fpis = x.SelectNodes("appv1.1:Extension", manager);
-            if (fpis == null)
+            XmlNodeList fullPageNodes = x.SelectNodes("appv1.1:Extension", manager);
+            if (fullPageNodes == null)
             {
               break;
             }
-            foreach (XmlNode s in fpis)
+            foreach (XmlNode extensionNode in fullPageNodes)
             {
-              ComActiveXFullPageInformation info = new ComActiveXFullPageInformation(package, s, manager);
+              ComActiveXFullPageInformation info = new ComActiveXFullPageInformation(package, extensionNode, manager);
               this.FullPageMimeTypes.Add(info);
             }
             break;
