@@ -485,10 +485,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
     public ComClass Clone(string targetConfiguration)
     {
       XmlNode e = ToXmlNode();
-      ComClass ncomclass = new ComClass(e, GetPackage().GetAttachedData(), GetPackage());
-      ncomclass.SourceConfiguration = targetConfiguration;
+      ComClass clone = new ComClass(e, GetPackage().GetAttachedData(), GetPackage());
+      clone.SourceConfiguration = targetConfiguration;
       ClassRegistrationSubsystem subsystem = GetPackage().IntegrationSubsystems.GetConfigurations()[targetConfiguration];
-      ComSubsystem c = GetPackage().IntegrationSubsystems.ComSubsystem.Internal;
+      ComSubsystem comSubsystem = GetPackage().IntegrationSubsystems.ComSubsystem.Internal;
 
       if (ProgId != null)
       {
@@ -503,7 +503,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         {
           clonedProgId = ProgId.Clone(targetConfiguration); // No clone was found, create a clone
         }
-        ncomclass.ProgId = clonedProgId;
+        clone.ProgId = clonedProgId;
         if (ProgId.CurrentVersionProgId != null)
         {
           ProgrammaticIdentifier cvclonedProgId = null; // Check if an existing CLSID refers to the same ProgID
@@ -517,7 +517,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
           {
             cvclonedProgId = ProgId.CurrentVersionProgId.Clone(targetConfiguration); // No clone was found, create a clone
           }
-          ncomclass.ProgId.CurrentVersionProgId = cvclonedProgId;
+          clone.ProgId.CurrentVersionProgId = cvclonedProgId;
         }
       }
 
@@ -534,7 +534,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         {
           clonedVIndepProgId = VersionIndependentProgId.Clone(targetConfiguration); // No clone was found, create a clone
         }
-        ncomclass.VersionIndependentProgId = clonedVIndepProgId;
+        clone.VersionIndependentProgId = clonedVIndepProgId;
       }
 
       if (AppId != null)
@@ -550,31 +550,31 @@ namespace Lorvevo.LibV.IntegrationSubsystems
           clonedAppId = AppId.Clone();
           subsystem.appIds.Add(key, clonedAppId);
         }
-        ncomclass.AppId = clonedAppId;
+        clone.AppId = clonedAppId;
       }
 
       if (TypeLibrary != null)
       {
         ComTypeLibrary clonedTypeLibrary = null; // Check if an existing CLSID refers to the same TypeLib
-        if (c != null && c.TypeLibraries.ContainsKey(TypeLibrary.Id))
+        if (comSubsystem != null && comSubsystem.TypeLibraries.ContainsKey(TypeLibrary.Id))
         {
           clonedTypeLibrary = GetPackage().IntegrationSubsystems.ComSubsystem.Internal.TypeLibraries[TypeLibrary.Id];
         }
         if (clonedTypeLibrary == null)
         {
           clonedTypeLibrary = TypeLibrary.Clone(targetConfiguration); // No clone was found, create a clone and add to the collection
-          if (c != null)
+          if (comSubsystem != null)
           {
-            c.TypeLibraries.Add(clonedTypeLibrary.Id, clonedTypeLibrary);
+            comSubsystem.TypeLibraries.Add(clonedTypeLibrary.Id, clonedTypeLibrary);
           }
         }
-        ncomclass.TypeLibrary = clonedTypeLibrary;
+        clone.TypeLibrary = clonedTypeLibrary;
       }
 
       IDictionary<ComGuid, ComClass> classIdCollection = null; // Look at the list based upon bitness
-      if (c != null)
+      if (comSubsystem != null)
       {
-        classIdCollection = Bitness == ComPlatform.Classic32 ? c.ClassIds : c.ClassIds64;
+        classIdCollection = Bitness == ComPlatform.Classic32 ? comSubsystem.ClassIds : comSubsystem.ClassIds64;
       }
 
       if (AutoConvertTo != null)
@@ -592,7 +592,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             classIdCollection.Add(clonedClassId.Id, clonedClassId);
           }
         }
-        ncomclass.AutoConvertTo = clonedClassId;
+        clone.AutoConvertTo = clonedClassId;
       }
 
       if (AutoTreatAs != null)
@@ -610,7 +610,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             classIdCollection.Add(clonedClassId.Id, clonedClassId);
           }
         }
-        ncomclass.AutoTreatAs = clonedClassId;
+        clone.AutoTreatAs = clonedClassId;
       }
 
       if (TreatAs != null)
@@ -628,10 +628,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             classIdCollection.Add(clonedClassId.Id, clonedClassId);
           }
         }
-        ncomclass.TreatAs = clonedClassId;
+        clone.TreatAs = clonedClassId;
       }
 
-      return ncomclass;
+      return clone;
     }
 
     public override int GetHashCode()
