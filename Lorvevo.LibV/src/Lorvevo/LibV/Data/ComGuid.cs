@@ -307,7 +307,7 @@ namespace Lorvevo.LibV.Data
 			{
 				// If Guid rejects the array, for example because it is not 16 bytes long, the
 				// failure is logged and the raw bytes are still kept.
-				this.guid = new Guid?(new Guid(b));
+				this.guid = new Guid(b);
 			}
 			catch (Exception e)
 			{
@@ -323,7 +323,7 @@ namespace Lorvevo.LibV.Data
 			this.closingBraces = 0;
 			this.hasTrailingNibble = false;
 			this.cachedString = null;
-			this.guid = new Guid?(g);
+			this.guid = g;
 			this.bytes = g.ToByteArray();
 		}
 
@@ -398,7 +398,7 @@ namespace Lorvevo.LibV.Data
 				// caught below and guid stays null.
 				if (this.bytes.Length == 16 && !this.hasTrailingNibble)
 				{
-					this.guid = new Guid?(new Guid(g));
+					this.guid = new Guid(g);
 				}
 				if (lowerCaseList.Count > 0)
 				{
