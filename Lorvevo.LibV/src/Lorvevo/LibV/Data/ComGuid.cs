@@ -585,7 +585,7 @@ namespace Lorvevo.LibV.Data
 				{
 					stringBuilder.Append('-');
 				}
-				if (this.lowerCasePositions != null && this.lowerCasePositions.Length > lowerCaseIndex && (int)this.lowerCasePositions[lowerCaseIndex] == digitIndex)
+				if (this.lowerCasePositions != null && this.lowerCasePositions.Length > lowerCaseIndex && this.lowerCasePositions[lowerCaseIndex] == digitIndex)
 				{
 					stringBuilder.Append(ComGuid.LowerHexDigits[(byte)((this.bytes[i] & 240) >> 4)]);
 					lowerCaseIndex++;
@@ -607,7 +607,7 @@ namespace Lorvevo.LibV.Data
 				}
 				// lowerCasePositions is in ascending order, so a single forward index is enough to
 				// match each lower-case digit.
-				if (this.lowerCasePositions != null && this.lowerCasePositions.Length > lowerCaseIndex && (int)this.lowerCasePositions[lowerCaseIndex] == digitIndex)
+				if (this.lowerCasePositions != null && this.lowerCasePositions.Length > lowerCaseIndex && this.lowerCasePositions[lowerCaseIndex] == digitIndex)
 				{
 					stringBuilder.Append(ComGuid.LowerHexDigits[(byte)(this.bytes[i] & 15)]);
 					lowerCaseIndex++;
