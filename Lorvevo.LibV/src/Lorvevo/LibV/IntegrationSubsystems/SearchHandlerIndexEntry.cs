@@ -224,7 +224,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 switch (childNode.LocalName)
                 {
                     case "Value":
-                        ushort index = (ushort)0;
+                        ushort index = 0;
                         if (!ushort.TryParse(childNode.InnerText, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out index))
                         {
                             throw new InvalidAppxManifestElementDataException("appv:Value");
@@ -234,7 +234,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                         break;
 
                     case "RunInProcess":
-                        ushort processFlag = (ushort)0;
+                        ushort processFlag = 0;
                         if (!ushort.TryParse(childNode.InnerText, System.Globalization.NumberStyles.Any, CultureInfo.InvariantCulture, out processFlag))
                         {
                             throw new InvalidAppxManifestElementDataException("appv:RunInProcess");
