@@ -39,15 +39,15 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 				System.Xml.XmlElement aspectListElement = GetPackage().AppendElement("AspectList", miscStatusElement, null, "appv");
 				// Aspects is a sorted list, so aspects are always written in ascending numeric
 				// order whatever order they were added in.
-				foreach (ComDvAspect i in Aspects.Keys)
+				foreach (ComDvAspect aspect in Aspects.Keys)
 				{
 					System.Xml.XmlElement aspectElement = GetPackage().AppendElement("Aspect", aspectListElement, null, "appv");
-					GetPackage().AppendElement("AspectValue", aspectElement, null, "appv").InnerText = ((int)i).ToString(CultureInfo.InvariantCulture);
+					GetPackage().AppendElement("AspectValue", aspectElement, null, "appv").InnerText = ((int)aspect).ToString(CultureInfo.InvariantCulture);
 					// A null entry writes an Aspect with only its AspectValue; parsing that back
 					// yields the same null entry.
-					if (Aspects[i] != null)
+					if (Aspects[aspect] != null)
 					{
-						GetPackage().AppendElement("OleMisc", aspectElement, null, "appv").InnerText = ((int)Aspects[i].Value).ToString(CultureInfo.InvariantCulture);
+						GetPackage().AppendElement("OleMisc", aspectElement, null, "appv").InnerText = ((int)Aspects[aspect].Value).ToString(CultureInfo.InvariantCulture);
 					}
 				}
 			}
@@ -93,12 +93,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 						}
 						break;
 					case "AspectList":
-						System.Xml.XmlNodeList aspect = child.SelectNodes("appv:Aspect", mgr);
-						if (aspect != null)
+						System.Xml.XmlNodeList aspectNodes = child.SelectNodes("appv:Aspect", mgr);
+						if (aspectNodes != null)
 						{
-							for (int i = 0; i < aspect.Count; i++)
+							for (int i = 0; i < aspectNodes.Count; i++)
 							{
-								System.Xml.XmlNode aspectValue = aspect[i].SelectSingleNode("appv:AspectValue", mgr);
+								System.Xml.XmlNode aspectValue = aspectNodes[i].SelectSingleNode("appv:AspectValue", mgr);
 								if (aspectValue == null)
 								{
 									throw new MissingAppxManifestElementException("appv:AspectValue");
@@ -120,7 +120,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 								}
 								// A missing OleMisc is kept as a null entry, so the aspect is
 								// still recorded.
-								System.Xml.XmlNode oleMisc = aspect[i].SelectSingleNode("appv:OleMisc", mgr);
+								System.Xml.XmlNode oleMisc = aspectNodes[i].SelectSingleNode("appv:OleMisc", mgr);
 								if (oleMisc != null)
 								{
 									Aspects.Add(aspectValueType,
