@@ -269,39 +269,39 @@ namespace Lorvevo.LibV.Data
             var rootScope = new ManagementScope(@"\\.\ROOT\cimv2");
             var condition = new ObjectQuery("SELECT * FROM Win32_Processor");
 
-            using (var cpus = new ManagementObjectSearcher(rootScope, condition))
+            using (var searcher = new ManagementObjectSearcher(rootScope, condition))
             {
-                using (var coll = cpus.Get())
+                using (var processors = searcher.Get())
                 {
                     // Count covers every processor object. The other fields come from the first
                     // one only, so a two-socket machine gives "2 X ...".
-                    processorCount = coll.Count;
-                    foreach (ManagementObject zcpu in coll)
+                    processorCount = processors.Count;
+                    foreach (ManagementObject processor in processors)
                     {
-                        if (zcpu["Manufacturer"] != null)
+                        if (processor["Manufacturer"] != null)
                         {
-                            processorManufacturer = zcpu["Manufacturer"] as string;
+                            processorManufacturer = processor["Manufacturer"] as string;
                         }
 
-                        if (zcpu["Architecture"] != null)
+                        if (processor["Architecture"] != null)
                         {
                             // Architecture comes back as a boxed ushort, so the unboxing cast must
                             // stay ushort.
-                            processorArchitecture = (ushort)zcpu["Architecture"];
+                            processorArchitecture = (ushort)processor["Architecture"];
                         }
 
-                        if (zcpu["Description"] != null)
+                        if (processor["Description"] != null)
                         {
-                            processorDescription = zcpu["Description"] as string;
+                            processorDescription = processor["Description"] as string;
                         }
 
                         // only need the info for the first one
                         break;
                     }
-                    coll.Dispose();
+                    processors.Dispose();
                 }
 
-                cpus.Dispose(); 
+                searcher.Dispose(); 
             }
 
             string processorArchitectureString = null;
