@@ -238,14 +238,14 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
             // The clone is built by round-tripping through XML; the mappings are then rebuilt
             // below so each ProgId is cloned into the target configuration.
-            var xmln = this.BuildXmlNode();
-            var nin = new ApplicationCapabilitiesExtension(GetPackage(), xmln, GetPackage().GetAttachedData(), targetConfiguration);
+            var xmlNode = this.BuildXmlNode();
+            var clone = new ApplicationCapabilitiesExtension(GetPackage(), xmlNode, GetPackage().GetAttachedData(), targetConfiguration);
 
             // The ProgId produced by the XML round trip is replaced by one cloned from the
             // original, because the XML holds only the name.
             if (this.ApplicationRegistration.ProgId != null)
             {
-                nin.ApplicationRegistration.ProgId = this.ApplicationRegistration.ProgId.Clone(targetConfiguration);
+                clone.ApplicationRegistration.ProgId = this.ApplicationRegistration.ProgId.Clone(targetConfiguration);
             }
 
             if (this.Configuration != null)
@@ -254,7 +254,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 {
                     // Only mappings whose ProgId is not null are carried over; the others are
                     // dropped from the clone.
-                    nin.Configuration.FileAssociations.Clear();
+                    clone.Configuration.FileAssociations.Clear();
                     foreach (var m in this.Configuration.FileAssociations)
                     {
                         if (m.ProgId != null)
@@ -265,7 +265,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                                 ProgId = m.ProgId.Clone(targetConfiguration)
                             };
 
-                            nin.Configuration.FileAssociations.Add(nm);
+                            clone.Configuration.FileAssociations.Add(nm);
                         }
                     }
                 }
@@ -275,7 +275,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 {
                     // MIME mappings are re-added to FileAssociations, with Type placed in
                     // Extension, so MimeAssociations ends up empty in the clone.
-                    nin.Configuration.MimeAssociations.Clear();
+                    clone.Configuration.MimeAssociations.Clear();
                     foreach (var m in this.Configuration.MimeAssociations)
                     {
                         if (m.ProgId != null)
@@ -286,7 +286,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                                 ProgId = m.ProgId.Clone(targetConfiguration)
                             };
 
-                            nin.Configuration.FileAssociations.Add(nm);
+                            clone.Configuration.FileAssociations.Add(nm);
                         }
                     }
                 }
@@ -295,7 +295,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 {
                     // URL mappings are likewise re-added to FileAssociations, with Scheme placed
                     // in Extension, so UrlAssociations ends up empty in the clone.
-                    nin.Configuration.UrlAssociations.Clear();
+                    clone.Configuration.UrlAssociations.Clear();
                     foreach (var m in this.Configuration.UrlAssociations)
                     {
                         if (m.ProgId != null)
@@ -306,7 +306,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                                 ProgId = m.ProgId.Clone(targetConfiguration)
                             };
 
-                            nin.Configuration.FileAssociations.Add(nm);
+                            clone.Configuration.FileAssociations.Add(nm);
                         }
                     }
                 }
@@ -315,12 +315,12 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
 
             // The Wow64 path repeats the same steps against ConfigurationWow64. It relies on the
-            // round trip having created nin.ConfigurationWow64 whenever the original is not null.
+            // round trip having created clone.ConfigurationWow64 whenever the original is not null.
             if (this.ConfigurationWow64 != null)
             {
                 if (this.ConfigurationWow64.FileAssociations.Count > 0)
                 {
-                    nin.ConfigurationWow64.FileAssociations.Clear();
+                    clone.ConfigurationWow64.FileAssociations.Clear();
                     foreach (var m in this.ConfigurationWow64.FileAssociations)
                     {
                         if (m.ProgId != null)
@@ -331,7 +331,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                                 ProgId = m.ProgId.Clone(targetConfiguration)
                             };
 
-                            nin.ConfigurationWow64.FileAssociations.Add(nm);
+                            clone.ConfigurationWow64.FileAssociations.Add(nm);
                         }
                     }
                 }
@@ -339,7 +339,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
                 if (this.ConfigurationWow64.MimeAssociations.Count > 0)
                 {
-                    nin.ConfigurationWow64.MimeAssociations.Clear();
+                    clone.ConfigurationWow64.MimeAssociations.Clear();
                     foreach (var m in this.ConfigurationWow64.MimeAssociations)
                     {
                         if (m.ProgId != null)
@@ -350,14 +350,14 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                                 ProgId = m.ProgId.Clone(targetConfiguration)
                             };
 
-                            nin.ConfigurationWow64.FileAssociations.Add(nm);
+                            clone.ConfigurationWow64.FileAssociations.Add(nm);
                         }
                     }
                 }
 
                 if (this.ConfigurationWow64.UrlAssociations.Count > 0)
                 {
-                    nin.ConfigurationWow64.UrlAssociations.Clear();
+                    clone.ConfigurationWow64.UrlAssociations.Clear();
                     foreach (var m in this.ConfigurationWow64.UrlAssociations)
                     {
                         if (m.ProgId != null)
@@ -368,14 +368,14 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                                 ProgId = m.ProgId.Clone(targetConfiguration)
                             };
 
-                            nin.ConfigurationWow64.FileAssociations.Add(nm);
+                            clone.ConfigurationWow64.FileAssociations.Add(nm);
                         }
                     }
                 }
 
             }
 
-            return nin;
+            return clone;
         }
 
 
