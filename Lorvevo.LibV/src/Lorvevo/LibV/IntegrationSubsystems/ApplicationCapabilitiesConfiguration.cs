@@ -131,35 +131,35 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     case "FileAssociationList":
                         // The lookup needs the "appv" prefix to be registered in nsp, otherwise
                         // SelectNodes throws. Entries in other namespaces are ignored.
-                        XmlNodeList farnList = e.SelectNodes("appv:FileAssociation", nsp);
-                        if (farnList != null && farnList.Count > 0)
+                        XmlNodeList fileAssociationNodes = e.SelectNodes("appv:FileAssociation", nsp);
+                        if (fileAssociationNodes != null && fileAssociationNodes.Count > 0)
                         {
-                            foreach (XmlNode i in farnList)
+                            foreach (XmlNode associationNode in fileAssociationNodes)
                             {
-                                this.FileAssociations.Add(new FileAssociationMapping(p, i, nsp));
+                                this.FileAssociations.Add(new FileAssociationMapping(p, associationNode, nsp));
                             }
                         }
                         break;
 
                     case "URLAssociationList":
-                        XmlNodeList uarnList = e.SelectNodes("appv:URLAssociation", nsp);
-                        if (uarnList != null && uarnList.Count > 0)
+                        XmlNodeList urlAssociationNodes = e.SelectNodes("appv:URLAssociation", nsp);
+                        if (urlAssociationNodes != null && urlAssociationNodes.Count > 0)
                         {
-                            foreach (XmlNode i in uarnList)
+                            foreach (XmlNode associationNode in urlAssociationNodes)
                             {
-                                this.UrlAssociations.Add(new UrlAssociationMapping(p, i, nsp));
+                                this.UrlAssociations.Add(new UrlAssociationMapping(p, associationNode, nsp));
                             }
                         }
                         break;
 
 
                     case "MIMEAssociationList":
-                        XmlNodeList marnList = e.SelectNodes("appv:MIMEAssociation", nsp);
-                        if (marnList != null && marnList.Count > 0)
+                        XmlNodeList mimeAssociationNodes = e.SelectNodes("appv:MIMEAssociation", nsp);
+                        if (mimeAssociationNodes != null && mimeAssociationNodes.Count > 0)
                         {
-                            foreach (XmlNode i in marnList)
+                            foreach (XmlNode associationNode in mimeAssociationNodes)
                             {
-                                this.MimeAssociations.Add(new MimeAssociationMapping(p, i, nsp));
+                                this.MimeAssociations.Add(new MimeAssociationMapping(p, associationNode, nsp));
                             }
                         }
                         break;
@@ -212,31 +212,31 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             // FileAssociationList.
             if (this.FileAssociations.Count > 0)
             {
-                var farnList = base.GetPackage().AppendElement("FileAssociationList", root, null, "appv")
+                var fileAssociationList = base.GetPackage().AppendElement("FileAssociationList", root, null, "appv")
 ;
-                foreach (var i in this.FileAssociations)
+                foreach (var mapping in this.FileAssociations)
                 {
-                    farnList.AppendChild(i.ToXmlNode(v));
+                    fileAssociationList.AppendChild(mapping.ToXmlNode(v));
                 }
             }
 
             if (this.UrlAssociations.Count > 0)
             {
-                var uarnList = base.GetPackage().AppendElement("URLAssociationList", root, null, "appv")
+                var urlAssociationList = base.GetPackage().AppendElement("URLAssociationList", root, null, "appv")
 ;
-                foreach (var i in this.UrlAssociations)
+                foreach (var mapping in this.UrlAssociations)
                 {
-                    uarnList.AppendChild(i.ToXmlNode(v));
+                    urlAssociationList.AppendChild(mapping.ToXmlNode(v));
                 }
             }
 
             if (this.MimeAssociations.Count > 0)
             {
-                var marnList = base.GetPackage().AppendElement("MIMEAssociationList", root, null, "appv")
+                var mimeAssociationList = base.GetPackage().AppendElement("MIMEAssociationList", root, null, "appv")
 ;
-                foreach (var i in this.MimeAssociations)
+                foreach (var mapping in this.MimeAssociations)
                 {
-                    marnList.AppendChild(i.ToXmlNode(v));
+                    mimeAssociationList.AppendChild(mapping.ToXmlNode(v));
                 }
             }
 
