@@ -16,16 +16,16 @@ namespace Helpers
                 return;
             }
 
-            var xappvsubsys = ManifestExtensionBase.CreateExtensionElement(ns, owner, "AppV.Fonts", Lorvevo.LibV.AppVFormatVersion.Version50, "appv");
-            var xappvfonts = owner.AppendElement("Fonts", xappvsubsys, owner.GetNamespaceMap()["appv"], "appv");
+            var extensionElement = ManifestExtensionBase.CreateExtensionElement(ns, owner, "AppV.Fonts", Lorvevo.LibV.AppVFormatVersion.Version50, "appv");
+            var fontsElement = owner.AppendElement("Fonts", extensionElement, owner.GetNamespaceMap()["appv"], "appv");
 
             foreach (var font in ss.Fonts)
             {
-                var vfont = font.ToXmlNode("appv");
-                XmlHelper.AppendImportedChild(xappvfonts, vfont, null, true);
+                var fontNode = font.ToXmlNode("appv");
+                XmlHelper.AppendImportedChild(fontsElement, fontNode, null, true);
             }
 
-            XmlHelper.AppendImportedChild(dom, xappvsubsys, null, true);
+            XmlHelper.AppendImportedChild(dom, extensionElement, null, true);
         }
 
         internal static void RemoveEmptyFonts(XmlNode dom, XmlNamespaceManager ns, AppVPackage owner, FontsSubsystem ss, ApplicationsSubsystem appsub)
