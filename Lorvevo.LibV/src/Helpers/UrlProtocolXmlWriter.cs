@@ -8,13 +8,13 @@ namespace Helpers
     {
         internal static void WriteUrlProtocols(XmlNode dom, XmlNamespaceManager ns, AppVPackage owner, UrlProtocolHandlerSubsystem ss, ApplicationsSubsystem appsub)
         {
-            foreach (var vurl in ss.UrlProtocols)
+            foreach (var urlProtocol in ss.UrlProtocols)
             {
-                var xappvurlAssocSubsys = ManifestExtensionBase.CreateExtensionElement(ns, owner, "AppV.URLProtocol", Lorvevo.LibV.AppVFormatVersion.Version50, "appv");
-                var vurlNode = vurl.ToXmlNode("appv");
+                var extensionElement = ManifestExtensionBase.CreateExtensionElement(ns, owner, "AppV.URLProtocol", Lorvevo.LibV.AppVFormatVersion.Version50, "appv");
+                var urlProtocolNode = urlProtocol.ToXmlNode("appv");
 
-                XmlHelper.AppendImportedChild(xappvurlAssocSubsys, vurlNode, null, true);
-                XmlHelper.AppendImportedChild(dom, xappvurlAssocSubsys, null, true);
+                XmlHelper.AppendImportedChild(extensionElement, urlProtocolNode, null, true);
+                XmlHelper.AppendImportedChild(dom, extensionElement, null, true);
             }
         }
 
@@ -30,19 +30,19 @@ namespace Helpers
 
             if (!ss.UseInternalSubsystemExtensionsOnEncoding)
             {
-                var xextensions = owner.AppendElement("Extensions", null, ns.LookupNamespace("appv"), string.Empty);
+                var extensionsElement = owner.AppendElement("Extensions", null, ns.LookupNamespace("appv"), string.Empty);
 
-                WriteUrlProtocols(xextensions, ns, owner, ss, appsub);
-                XmlHelper.AppendImportedChild(urlProtNode, XmlHelper.ChangeNamespace(xextensions, string.Empty, ns.LookupNamespace("appv")), null, true);
+                WriteUrlProtocols(extensionsElement, ns, owner, ss, appsub);
+                XmlHelper.AppendImportedChild(urlProtNode, XmlHelper.ChangeNamespace(extensionsElement, string.Empty, ns.LookupNamespace("appv")), null, true);
                 return;
             }
 
             if (owner.IntegrationSubsystems.UrlProtocolHandlerSubsystem.Internal.UrlProtocols.Count > 0)
             {
-                var xextensions = owner.AppendElement("Extensions", null, ns.LookupNamespace("appv"), string.Empty);
+                var extensionsElement = owner.AppendElement("Extensions", null, ns.LookupNamespace("appv"), string.Empty);
 
-                WriteUrlProtocols(xextensions, ns, owner, owner.IntegrationSubsystems.UrlProtocolHandlerSubsystem.Internal, owner.IntegrationSubsystems.ApplicationsSubsystem.Internal);
-                XmlHelper.AppendImportedChild(urlProtNode, XmlHelper.ChangeNamespace(xextensions, string.Empty, ns.LookupNamespace("appv")), null, true);
+                WriteUrlProtocols(extensionsElement, ns, owner, owner.IntegrationSubsystems.UrlProtocolHandlerSubsystem.Internal, owner.IntegrationSubsystems.ApplicationsSubsystem.Internal);
+                XmlHelper.AppendImportedChild(urlProtNode, XmlHelper.ChangeNamespace(extensionsElement, string.Empty, ns.LookupNamespace("appv")), null, true);
             }
         }
     }
