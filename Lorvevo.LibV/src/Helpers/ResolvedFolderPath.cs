@@ -439,9 +439,9 @@ namespace Helpers
                     // The "w" separator inserts "?" right after the first backslash. For example,
                     // C:\Program Files becomes C:\?Program Files. A path with no backslash is left
                     // unchanged.
-                    var slen = path.IndexOf('\\');
-                    if (slen > -1)
-                        path = path.Insert(slen + 1, "?");
+                    var backslashIndex = path.IndexOf('\\');
+                    if (backslashIndex > -1)
+                        path = path.Insert(backslashIndex + 1, "?");
                     break;
                 case "~":
                     path = GetShortPath(path);
