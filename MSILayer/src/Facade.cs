@@ -396,117 +396,117 @@ namespace MSILayer
 		/// </returns>
 		public MSIERROR SetSummaryInfo(SummaryInfo summaryInfo)
 		{
-			IntPtr hPackage;
+			IntPtr hSummaryInfo;
 			// The 20 is the update count: the most properties this handle may write. Sixteen are
 			// set below, so raise it before adding more than four.
-			MSIERROR result = MSIAPI.MsiGetSummaryInformation(this.Handle, null, 20, out hPackage);
+			MSIERROR result = MSIAPI.MsiGetSummaryInformation(this.Handle, null, 20, out hSummaryInfo);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
 			// Every failure closes the summary handle and returns at once. Nothing is stored
 			// unless MsiSummaryInfoPersist is reached.
-			result = SetSummaryInfoInt(hPackage, StandardSummaryProperty.PID_CODEPAGE, summaryInfo.Codepage);
+			result = SetSummaryInfoInt(hSummaryInfo, StandardSummaryProperty.PID_CODEPAGE, summaryInfo.Codepage);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
-			result = SetSummaryInfoString(hPackage, StandardSummaryProperty.PID_TITLE, summaryInfo.Title);
+			result = SetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_TITLE, summaryInfo.Title);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
-			result = SetSummaryInfoString(hPackage, StandardSummaryProperty.PID_SUBJECT, summaryInfo.Subject);
+			result = SetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_SUBJECT, summaryInfo.Subject);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
-			result = SetSummaryInfoString(hPackage, StandardSummaryProperty.PID_AUTHOR, summaryInfo.Author);
+			result = SetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_AUTHOR, summaryInfo.Author);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
-			result = SetSummaryInfoString(hPackage, StandardSummaryProperty.PID_KEYWORDS, summaryInfo.Keywords);
+			result = SetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_KEYWORDS, summaryInfo.Keywords);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
-			result = SetSummaryInfoString(hPackage, StandardSummaryProperty.PID_COMMENTS, summaryInfo.Comments);
+			result = SetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_COMMENTS, summaryInfo.Comments);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
-			result = SetSummaryInfoString(hPackage, StandardSummaryProperty.PID_LASTAUTHOR, summaryInfo.LastSavedBy);
+			result = SetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_LASTAUTHOR, summaryInfo.LastSavedBy);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
-			result = SetSummaryInfoString(hPackage, StandardSummaryProperty.PID_REVNUMBER, summaryInfo.PackageCode);
+			result = SetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_REVNUMBER, summaryInfo.PackageCode);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
 			FILETIME fileTime = new FILETIME(summaryInfo.LastPrinted);
-			result = SetSummaryInfoFileTime(hPackage, StandardSummaryProperty.PID_LASTPRINTED, ref fileTime);
+			result = SetSummaryInfoFileTime(hSummaryInfo, StandardSummaryProperty.PID_LASTPRINTED, ref fileTime);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
 			fileTime = new FILETIME(summaryInfo.CreateTime);
-			result = SetSummaryInfoFileTime(hPackage, StandardSummaryProperty.PID_CREATE_DTM, ref fileTime);
+			result = SetSummaryInfoFileTime(hSummaryInfo, StandardSummaryProperty.PID_CREATE_DTM, ref fileTime);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
 			fileTime = new FILETIME(summaryInfo.LastSaved);
-			result = SetSummaryInfoFileTime(hPackage, StandardSummaryProperty.PID_LASTSAVE_DTM, ref fileTime);
+			result = SetSummaryInfoFileTime(hSummaryInfo, StandardSummaryProperty.PID_LASTSAVE_DTM, ref fileTime);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
 			// In an installer package, the page-count slot holds the schema version.
-			result = SetSummaryInfoInt(hPackage, StandardSummaryProperty.PID_PAGECOUNT, summaryInfo.Schema);
+			result = SetSummaryInfoInt(hSummaryInfo, StandardSummaryProperty.PID_PAGECOUNT, summaryInfo.Schema);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
-			result = SetSummaryInfoString(hPackage, StandardSummaryProperty.PID_APPNAME, summaryInfo.CreatingApplication);
+			result = SetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_APPNAME, summaryInfo.CreatingApplication);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
-			result = SetSummaryInfoInt(hPackage, StandardSummaryProperty.PID_SECURITY, (int)summaryInfo.Security);
+			result = SetSummaryInfoInt(hSummaryInfo, StandardSummaryProperty.PID_SECURITY, (int)summaryInfo.Security);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
@@ -517,31 +517,31 @@ namespace MSILayer
 					  (summaryInfo.ShortFilenames ? 1 : 0) |
 					  (summaryInfo.Compressed ? 2 : 0) |
 					  (summaryInfo.AdminImage ? 4 : 0);
-			result = SetSummaryInfoInt(hPackage, StandardSummaryProperty.PID_WORDCOUNT, wordCount);
+			result = SetSummaryInfoInt(hSummaryInfo, StandardSummaryProperty.PID_WORDCOUNT, wordCount);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
 			// The Template property holds the platform and languages separated by ';', for example
 			// "x64;1033".
-			result = SetSummaryInfoString(hPackage, StandardSummaryProperty.PID_TEMPLATE, summaryInfo.Platform + ";" + summaryInfo.LanguagesString);
+			result = SetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_TEMPLATE, summaryInfo.Platform + ";" + summaryInfo.LanguagesString);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
 			// Values set above are not written to the database until they are persisted.
-			result = MSIAPI.MsiSummaryInfoPersist(hPackage);
+			result = MSIAPI.MsiSummaryInfoPersist(hSummaryInfo);
 			if (result != MSIERROR.Success)
 			{
-				MSIAPI.MsiCloseHandle(hPackage);
+				MSIAPI.MsiCloseHandle(hSummaryInfo);
 				return result;
 			}
 
-			result = MSIAPI.MsiCloseHandle(hPackage);
+			result = MSIAPI.MsiCloseHandle(hSummaryInfo);
 
 			return result;
 		}
@@ -553,10 +553,10 @@ namespace MSILayer
 		/// <returns>An MSI Error value.</returns>
 		public MSIERROR GetSummaryInfo(out SummaryInfo summaryInfo)
 		{
-			IntPtr hPackage;
+			IntPtr hSummaryInfo;
 			SummaryInfo si = new SummaryInfo();
 			// An update count of 0 opens the summary information for reading only.
-			MSIERROR result = MSIAPI.MsiGetSummaryInformation(this.Handle, null, 0, out hPackage);
+			MSIERROR result = MSIAPI.MsiGetSummaryInformation(this.Handle, null, 0, out hSummaryInfo);
 			if (result != MSIERROR.Success)
 			{
 				summaryInfo = new SummaryInfo();
@@ -564,26 +564,26 @@ namespace MSILayer
 			}
 
 			// The codepage is stored as a 16-bit value, which is why it is cast to short here.
-			si.Codepage = (short)GetSummaryInfoInt(hPackage, StandardSummaryProperty.PID_CODEPAGE);
-			si.Title = GetSummaryInfoString(hPackage, StandardSummaryProperty.PID_TITLE);
-			si.Subject = GetSummaryInfoString(hPackage, StandardSummaryProperty.PID_SUBJECT);
-			si.Author = GetSummaryInfoString(hPackage, StandardSummaryProperty.PID_AUTHOR);
-			si.Keywords = GetSummaryInfoString(hPackage, StandardSummaryProperty.PID_KEYWORDS);
-			si.Comments = GetSummaryInfoString(hPackage, StandardSummaryProperty.PID_COMMENTS);
-			si.LastSavedBy = GetSummaryInfoString(hPackage, StandardSummaryProperty.PID_LASTAUTHOR);
-			si.PackageCode = GetSummaryInfoString(hPackage, StandardSummaryProperty.PID_REVNUMBER);
-			si.LastPrinted = GetSummaryInfoDate(hPackage, StandardSummaryProperty.PID_LASTPRINTED);
-			si.CreateTime = GetSummaryInfoDate(hPackage, StandardSummaryProperty.PID_CREATE_DTM);
-			si.LastSaved = GetSummaryInfoDate(hPackage, StandardSummaryProperty.PID_LASTSAVE_DTM);
-			si.Schema = GetSummaryInfoInt(hPackage, StandardSummaryProperty.PID_PAGECOUNT);
-			si.CreatingApplication = GetSummaryInfoString(hPackage, StandardSummaryProperty.PID_APPNAME);
-			si.Security = (SummuryInfoSecurity)GetSummaryInfoInt(hPackage, StandardSummaryProperty.PID_SECURITY);
-			int wordCount = GetSummaryInfoInt(hPackage, StandardSummaryProperty.PID_WORDCOUNT);
+			si.Codepage = (short)GetSummaryInfoInt(hSummaryInfo, StandardSummaryProperty.PID_CODEPAGE);
+			si.Title = GetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_TITLE);
+			si.Subject = GetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_SUBJECT);
+			si.Author = GetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_AUTHOR);
+			si.Keywords = GetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_KEYWORDS);
+			si.Comments = GetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_COMMENTS);
+			si.LastSavedBy = GetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_LASTAUTHOR);
+			si.PackageCode = GetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_REVNUMBER);
+			si.LastPrinted = GetSummaryInfoDate(hSummaryInfo, StandardSummaryProperty.PID_LASTPRINTED);
+			si.CreateTime = GetSummaryInfoDate(hSummaryInfo, StandardSummaryProperty.PID_CREATE_DTM);
+			si.LastSaved = GetSummaryInfoDate(hSummaryInfo, StandardSummaryProperty.PID_LASTSAVE_DTM);
+			si.Schema = GetSummaryInfoInt(hSummaryInfo, StandardSummaryProperty.PID_PAGECOUNT);
+			si.CreatingApplication = GetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_APPNAME);
+			si.Security = (SummuryInfoSecurity)GetSummaryInfoInt(hSummaryInfo, StandardSummaryProperty.PID_SECURITY);
+			int wordCount = GetSummaryInfoInt(hSummaryInfo, StandardSummaryProperty.PID_WORDCOUNT);
 			si.ShortFilenames = (wordCount & 1) == 1;
 			si.Compressed = (wordCount & 2) == 2;
 			si.AdminImage = (wordCount & 4) == 4;
 
-			string templateSummaryInfo = GetSummaryInfoString(hPackage, StandardSummaryProperty.PID_TEMPLATE);
+			string templateSummaryInfo = GetSummaryInfoString(hSummaryInfo, StandardSummaryProperty.PID_TEMPLATE);
 			// Without ';' the platform and languages are empty. Only the part after the first ';'
 			// is read as languages, and entries that are not integers are dropped. For example,
 			// "Intel;1033,1031" gives Platform "Intel" and Languages [1033, 1031], while "Intel;"
@@ -611,7 +611,7 @@ namespace MSILayer
 			}
 
 			// The values read so far are returned even if closing the handle fails.
-			result = MSIAPI.MsiCloseHandle(hPackage);
+			result = MSIAPI.MsiCloseHandle(hSummaryInfo);
 			if (result != MSIERROR.Success)
 			{
 				summaryInfo = si;
