@@ -714,7 +714,7 @@ namespace MSILayer
 			query += string.Join(" AND ", wheres);
 
 			// With no explicit list, every non-key field of the record is written.
-			var ufields = updateFields ?? fields.Where(field => !record[field].ColumnInfo.IsKey);
+			var fieldsToUpdate = updateFields ?? fields.Where(field => !record[field].ColumnInfo.IsKey);
 
 			IntPtr hView;
 			MSIERROR result = MSIAPI.MsiDatabaseOpenView(this.Handle, query, out hView);
@@ -743,7 +743,7 @@ namespace MSILayer
 				return result;
 			}
 
-			foreach (string field in ufields)
+			foreach (string field in fieldsToUpdate)
 			{
 				// Columns of any other type are left unchanged.
 				switch (record[field].ColumnInfo.Type)
