@@ -591,7 +591,7 @@ namespace MSILayer
 			if (templateSummaryInfo.Contains(";"))
 			{
 				string[] info = templateSummaryInfo.Split(';');
-				List<int> lid = new List<int>();
+				List<int> languages = new List<int>();
 				si.Platform = info[0];
 
 				foreach (string s in info[1].Split(','))
@@ -599,10 +599,10 @@ namespace MSILayer
 					int i;
 					if (int.TryParse(s, out i))
 					{
-						lid.Add(i);
+						languages.Add(i);
 					}
 				}
-				si.Languages = lid.ToArray();
+				si.Languages = languages.ToArray();
 			}
 			else
 			{
