@@ -300,26 +300,26 @@ namespace MSILayer
 			while (MSIAPI.MsiViewFetch(hView, ref hRecord) == MSIERROR.Success &&
 				hRecord != IntPtr.Zero)
 			{
-				string keyValue = ReadString(hRecord, 1);
+				string name = ReadString(hRecord, 1);
 				string value = ReadString(hRecord, 2);
 				// Each fetch gives a new record handle, so this one is closed once it is read.
 				MSIAPI.MsiCloseHandle(hRecord);
 
 				// Reading stops at the first row whose name or value is null or empty. Later rows
 				// are not read.
-				if (string.IsNullOrEmpty(keyValue) ||
+				if (string.IsNullOrEmpty(name) ||
 					string.IsNullOrEmpty(value))
 				{
 					break;
 				}
 
 				// If a name appears more than once, the last fetched value is kept.
-				if (properties.ContainsKey(keyValue))
+				if (properties.ContainsKey(name))
 				{
-					properties.Remove(keyValue);
+					properties.Remove(name);
 				}
 
-				properties[keyValue] = value;
+				properties[name] = value;
 			}
 
 			MSIAPI.MsiViewClose(hView);
