@@ -17,7 +17,7 @@ namespace MSILayer.ColumnDataTypes {
   /// </summary>
   public class DefaultDir {
     private readonly Filename _dir;
-    private readonly string _mutant;
+    private readonly string _originalText;
 
     public Filename Dir {
       get {
@@ -30,12 +30,12 @@ namespace MSILayer.ColumnDataTypes {
       // and the full text is kept.
       string[] parts = dirname.Split(':');
       if (parts.Length > 1) {
-        this._mutant = dirname;
+        this._originalText = dirname;
         this._dir = new Filename(parts[1], checkFormat);
       } else if (dirname.IndexOf('|') != -1 || dirname == ".") {
         this._dir = new Filename(dirname, checkFormat);
       } else {
-        this._mutant = dirname;
+        this._originalText = dirname;
         // Any other text skips the format check, and the raw text is kept for output.
         this._dir = new Filename(dirname, false);
       }
@@ -46,7 +46,7 @@ namespace MSILayer.ColumnDataTypes {
     }
 
     public override string ToString() {
-      return this._mutant ?? this._dir.ToString();
+      return this._originalText ?? this._dir.ToString();
     }
 
     public bool Equals(DefaultDir obj) {
