@@ -7,7 +7,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
     using global::VALVINEX.Common.MsiDllWrapper;
 
     /// <summary>
-    /// A package opened through msi.dll (020's MSIAPI): queries with parameter records, commit, transforms.
+    /// A package opened through msi.dll (MSIAPI): queries with parameter records, commit, transforms.
     /// </summary>
     internal sealed class MsiDatabase : IDisposable
     {
@@ -83,7 +83,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
             return keys;
         }
 
-        /// <summary>Reads the summary information (016's facade over this handle; the facade is not disposed, which would close it).</summary>
+        /// <summary>Reads the summary information (MSILayer's facade over this handle; the facade is not disposed, which would close it).</summary>
         public MSILayer.SummaryInfo GetSummaryInfo()
         {
             MSILayer.SummaryInfo summaryInfo;
