@@ -136,7 +136,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
             IntPtr view;
             Check(MSIAPI.MsiDatabaseOpenView(handle, sql, out view), "open view " + sql);
             IntPtr record = IntPtr.Zero;
-            var storedData = new List<string>();
+            var temporaryFiles = new List<string>();
             try
             {
                 if (parameters != null && parameters.Length > 0)
@@ -144,7 +144,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
                     record = MSIAPI.MsiCreateRecord((uint)parameters.Length);
                     for (uint i = 0; i < parameters.Length; i++)
                     {
-                        SetField(record, i + 1, parameters[i], storedData);
+                        SetField(record, i + 1, parameters[i], temporaryFiles);
                     }
                 }
 
@@ -164,12 +164,12 @@ namespace Tordadex.MsiEditor.MsiDataModel
 
                 MSIAPI.MsiViewClose(view);
                 MSIAPI.MsiCloseHandle(view);
-                storedData.ForEach(File.Delete);
+                temporaryFiles.ForEach(File.Delete);
             }
         }
 
-        /// <summary>Sets a parameter; a binary is stored from its file (data the package held goes through a temporary file, listed in <paramref name="storedData"/>).</summary>
-        private static void SetField(IntPtr record, uint field, object value, List<string> storedData)
+        /// <summary>Sets a parameter; a binary is stored from its file (data the package held goes through a temporary file, listed in <paramref name="temporaryFiles"/>).</summary>
+        private static void SetField(IntPtr record, uint field, object value, List<string> temporaryFiles)
         {
             switch (value)
             {
@@ -183,7 +183,7 @@ namespace Tordadex.MsiEditor.MsiDataModel
                         // Data the package held (a row written anew) is stored again through a temporary file.
                         path = Path.GetTempFileName();
                         binary.SaveTo(path);
-                        storedData.Add(path);
+                        temporaryFiles.Add(path);
                     }
 
                     Check(MSIAPI.MsiRecordSetStream(record, field, path), "read stream " + path);
