@@ -451,8 +451,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                         // keys is replaced by the new Value. Comparing the two shows whether this
                         // edit changes the key. Only then is the candidate key looked up, and a
                         // hit means another row already has that key.
-                        var keys = (object[])msiRow.Keys;
-                        var clonedKeys = new object[((object[])msiRow.Keys).Length];
+                        var keys = msiRow.Keys;
+                        var clonedKeys = new object[msiRow.Keys.Length];
                         for (var i = 0; i < keys.Length; i++)
                         {
                             clonedKeys[i] = keys[i];
