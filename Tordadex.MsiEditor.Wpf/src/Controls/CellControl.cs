@@ -349,11 +349,11 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     return true;
                 }
 
-                bool check = ValidationHelper.CheckIntForChars(tmp);
+                bool isNotNumber = ValidationHelper.CheckIntForChars(tmp);
                 bool int32 = ValidationHelper.CheckNumForType(tmp, typeof(int));
                 bool int16 = ValidationHelper.CheckNumForType(tmp, typeof(short));
 
-                if (check)
+                if (isNotNumber)
                 {
                     errorText = TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource("ErrorValueNotNum");
                     return false;
@@ -380,11 +380,11 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     return true;
                 }
 
-                bool check = ValidationHelper.CheckIntForChars(tmp);
+                bool isNotNumber = ValidationHelper.CheckIntForChars(tmp);
                 bool int64 = ValidationHelper.CheckNumForType(tmp, typeof(long));
                 bool int32 = ValidationHelper.CheckNumForType(tmp, typeof(int));
 
-                if (check)
+                if (isNotNumber)
                 {
                     errorText = TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource("ErrorValueNotNum");
                     return false;
@@ -410,10 +410,10 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     return true;
                 }
 
-                bool check = ValidationHelper.CheckIntForChars(tmp);
+                bool isNotNumber = ValidationHelper.CheckIntForChars(tmp);
                 bool int64 = ValidationHelper.CheckNumForType(tmp, typeof(long));
 
-                if (check)
+                if (isNotNumber)
                 {
                     errorText = TranslationByMarkupExtension.ResxTranslationProvider.TranslateFromResource("ErrorValueNotNum");
                     return false;
