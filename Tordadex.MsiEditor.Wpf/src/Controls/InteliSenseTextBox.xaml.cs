@@ -494,10 +494,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         /// </summary>
         private string ResolveKey(string key)
         {
-            var resolvedKey = new[] { "[%", "[~", "[#", "[$", "[!", "[" }.Aggregate(key, (current, formattedKey) => current.Replace(formattedKey, ""));
-         
-
-            return resolvedKey;
+            return new[] { "[%", "[~", "[#", "[$", "[!", "[" }.Aggregate(key, (current, formattedKey) => current.Replace(formattedKey, ""));
         }
 
         /// <summary>
