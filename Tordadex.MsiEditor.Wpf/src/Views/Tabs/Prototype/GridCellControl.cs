@@ -85,13 +85,13 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
         /// Holds previous value of CurrentValue property
         /// (prevents sending unnecessary events)
         /// </summary>
-        private object _CurrentValue;
+        private object lastCheckedCurrentValue;
 
         /// <summary>
         /// Holds previous value of Value property
         /// (prevents sending unnecessary events)
         /// </summary>
-        private object _Value;
+        private object lastCheckedValue;
         /// <summary>
         /// Row value read just before a commit, kept so OnCanceledEditingKeyField can put it back
         /// when a key-field edit is cancelled.
@@ -277,15 +277,15 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 
                 // The same pair already passed the check, so the focus change is cancelled by
                 // Handled = true, and nothing is checked or committed again.
-                if (_CurrentValue == CurrentValue && _Value == Value)
+                if (lastCheckedCurrentValue == CurrentValue && lastCheckedValue == Value)
                 {
                     e.Handled = true;
                     return;
                 }
 
                 // Remembers the checked pair for the guard above.
-                _CurrentValue = CurrentValue;
-                _Value = Value;
+                lastCheckedCurrentValue = CurrentValue;
+                lastCheckedValue = Value;
 
                 // The pending text is compared against the primary keys of the other rows in this
                 // column; on a duplicate the user is told and the cell reverts to Value without a
