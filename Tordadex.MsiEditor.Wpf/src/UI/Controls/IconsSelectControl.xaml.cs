@@ -155,17 +155,17 @@ namespace Tordadex.MsiEditor.Wpf.UI.Controls
             }
         }
 
-        private static void MsiChangedCallback(DependencyObject ob, DependencyPropertyChangedEventArgs ar)
+        private static void MsiChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var control = ob as IconsSelectControl;
+            var control = d as IconsSelectControl;
 
             if (control == null)
             {
                 return;
             }
 
-            var newMsi = ar.NewValue as Msi;
-            var oldMsi = ar.OldValue as Msi;
+            var newMsi = e.NewValue as Msi;
+            var oldMsi = e.OldValue as Msi;
 
             // Detach from the old package so it no longer updates this control.
             if (oldMsi != null)
@@ -187,9 +187,9 @@ namespace Tordadex.MsiEditor.Wpf.UI.Controls
             }
         }
 
-        private static void IconChangedCallback(DependencyObject ob, DependencyPropertyChangedEventArgs ar)
+        private static void IconChangedCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var control = ob as IconsSelectControl;
+            var control = d as IconsSelectControl;
 
             // An Icon set before Msi is shown once Msi arrives, through the reload in
             // MsiChangedCallback.
@@ -270,10 +270,10 @@ namespace Tordadex.MsiEditor.Wpf.UI.Controls
             // entry holding indexes 0 and 1 shows the placeholder.
             if (!string.IsNullOrEmpty(Icon?.IconFile) && Msi != null)
             {
-                IconMapItem iconMap;
+                IconMapItem iconItem;
 
-                Msi.LookupMaps.IconMap.TryGetValue(Icon?.IconFile, out iconMap);
-                ImageSelect.Source = iconMap?.Icons.FirstOrDefault(i => i.IconIndex == Icon?.IconIndex)?.IconImageSource ?? NoIcon;
+                Msi.LookupMaps.IconMap.TryGetValue(Icon?.IconFile, out iconItem);
+                ImageSelect.Source = iconItem?.Icons.FirstOrDefault(i => i.IconIndex == Icon?.IconIndex)?.IconImageSource ?? NoIcon;
 
                 return;
             }
