@@ -204,15 +204,15 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                 x => new FormattedCompletionData($"[%{x.Text}]", x.InfoField)));
 
             // Materialised once because the file map is enumerated twice.
-            IFileMapItem[] fileMap = msi.LookupMaps.FileMap.Values.OrderBy(x => x.MapItemId).ToArray();
+            IFileMapItem[] fileMapItems = msi.LookupMaps.FileMap.Values.OrderBy(x => x.MapItemId).ToArray();
             
             this.completionData.AddRange(
-                fileMap.Select(
+                fileMapItems.Select(
                     x => new FormattedCompletionData($"[#{x.MapItemId}]", x.FileTargetPath)));
 
             // Each file appears again with '!'; both forms show the file target path as hint.
             this.completionData.AddRange(
-                fileMap.Select(
+                fileMapItems.Select(
                     x => new FormattedCompletionData($"[!{x.MapItemId}]", x.FileTargetPath)));
         }
 
