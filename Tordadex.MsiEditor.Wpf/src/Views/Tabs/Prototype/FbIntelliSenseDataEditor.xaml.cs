@@ -63,12 +63,12 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             IntelliSenseEditor.TextArea.PreviewKeyDown += TextAreaOnPreviewKeyDown;
             IntelliSenseEditor.GotFocus -= IntelliSenseEditorGotFocus;
             IntelliSenseEditor.GotFocus += IntelliSenseEditorGotFocus;
-            using (var streamReader = new System.Xml.XmlTextReader(GeneralConfig.FormatttedHighlightningPath))
+            using (var reader = new System.Xml.XmlTextReader(GeneralConfig.FormatttedHighlightningPath))
             {
                 // With no resolver, external entities and DTDs referenced by the highlighting file
                 // are not fetched.
-                streamReader.XmlResolver = null;
-                IntelliSenseEditor.SyntaxHighlighting = HighlightingLoader.Load(streamReader, HighlightingManager.Instance);
+                reader.XmlResolver = null;
+                IntelliSenseEditor.SyntaxHighlighting = HighlightingLoader.Load(reader, HighlightingManager.Instance);
             }
 
             IntelliSenseEditor.Text = Value != null ? Value.ToString() : string.Empty;
