@@ -203,19 +203,19 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             tableView.BestFitMode = DevExpress.Xpf.Core.BestFitMode.VisibleRows;
             this.isAutoFitInAction = true;
 
-            var oldWidth = 0;
+            var usedWidth = 0;
             var partialColumnsCount = 0;
 
             foreach (var column in columns)
             {
-                var currentWidthType = column.Tag as ColumnWidthSettings;
-                if (currentWidthType?.NeedPartialCalculation() == true)
+                var currentWidthSettings = column.Tag as ColumnWidthSettings;
+                if (currentWidthSettings?.NeedPartialCalculation() == true)
                 {
                     partialColumnsCount++;
                 }
 
                 // A column without settings is fitted only when the manager's default is AutoFit.
-                if (currentWidthType == null && this.defaultColumnWidthType == ColumnWidthType.AutoFit)
+                if (currentWidthSettings == null && this.defaultColumnWidthType == ColumnWidthType.AutoFit)
                 {
                     var columnWidth = tableView.CalcColumnBestFitWidth(column);
                     // A non-positive best-fit result leaves the current width in place.
@@ -224,7 +224,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                         column.Width = columnWidth;
                     }
                 }
-                else if (currentWidthType?.WidthType == ColumnWidthType.AutoFit && (!this.useAutoFitOnce || !currentWidthType.ChangedWidth.HasValue))
+                else if (currentWidthSettings?.WidthType == ColumnWidthType.AutoFit && (!this.useAutoFitOnce || !currentWidthSettings.ChangedWidth.HasValue))
                 {
                     // Refitted on every call unless useAutoFitOnce is set and a width is already
                     // stored.
@@ -234,26 +234,26 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                         column.Width = columnWidth;
                     }
                 }
-                else if (currentWidthType?.WidthType == ColumnWidthType.AutoFit && currentWidthType.ChangedWidth.HasValue)
+                else if (currentWidthSettings?.WidthType == ColumnWidthType.AutoFit && currentWidthSettings.ChangedWidth.HasValue)
                 {
-                    column.Width = currentWidthType.ChangedWidth.Value;
+                    column.Width = currentWidthSettings.ChangedWidth.Value;
                 }
 
                 // Proportional columns never count toward the used width. A fitted column whose
                 // width is still NaN counts with its stored width, or 0.
-                if (currentWidthType?.WidthType != ColumnWidthType.Partial && !double.IsNaN(column.Width))
+                if (currentWidthSettings?.WidthType != ColumnWidthType.Partial && !double.IsNaN(column.Width))
                 {
-                    oldWidth += (int)column.Width;
+                    usedWidth += (int)column.Width;
                 }
-                else if (currentWidthType?.WidthType == ColumnWidthType.AutoFit)
+                else if (currentWidthSettings?.WidthType == ColumnWidthType.AutoFit)
                 {
-                    oldWidth += currentWidthType?.ChangedWidth ?? 0;
+                    usedWidth += currentWidthSettings?.ChangedWidth ?? 0;
                 }
             }
 
             // 40 pixels of the view width are held back. For example, a view of 1000 with 600 used
             // leaves 360.
-            int remainingWidth = (int)tableView.ActualWidth - oldWidth - 40;
+            int remainingWidth = (int)tableView.ActualWidth - usedWidth - 40;
 
             // With several proportional columns, each gets its Part of the remainder: Parts 0.5
             // and 0.25 of 360 give 180 and 90. Nothing is resized when the remainder is zero or
@@ -262,13 +262,13 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             {
                 foreach (var column in columns)
                 {
-                    var currentWidthType = column.Tag as ColumnWidthSettings;
-                    if (currentWidthType?.NeedPartialCalculation() == true)
+                    var currentWidthSettings = column.Tag as ColumnWidthSettings;
+                    if (currentWidthSettings?.NeedPartialCalculation() == true)
                     {
                         // The flag keeps the handler from saving the computed width, so
                         // proportional widths are recomputed on each call.
                         this.isPercentWidthSet = true;
-                        column.Width = remainingWidth * currentWidthType.Part.Value;
+                        column.Width = remainingWidth * currentWidthSettings.Part.Value;
                         this.isPercentWidthSet = false;
                     }
                 }
