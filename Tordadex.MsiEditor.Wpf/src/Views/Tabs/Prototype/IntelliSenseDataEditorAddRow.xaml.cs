@@ -103,8 +103,8 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                 // Starts at -1 so an unmatched column lands on the first cell (index 0). A match
                 // at position 2 moves to container 3.
                 var index = -1;
-                var parrent = Helper.FindAncestor<ControlsCollection>(this);
-                var items = parrent.Items.Cast<ContainerItem>().ToList();
+                var parent = Helper.FindAncestor<ControlsCollection>(this);
+                var items = parent.Items.Cast<ContainerItem>().ToList();
                 var currentItem = items.FirstOrDefault(x => x.ColumnName.Equals(ColumnInfo.ColumnName));
                 if (currentItem != null)
                 {
@@ -115,9 +115,9 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 
                 // ContainerFromIndex returns null past the last item, which sends focus to the OK
                 // button.
-                var cp = (ContentPresenter)parrent.ItemContainerGenerator.ContainerFromIndex(index);
+                var container = (ContentPresenter)parent.ItemContainerGenerator.ContainerFromIndex(index);
 
-                if (cp == null)
+                if (container == null)
                 {
                     var button = Helper.FindChild<Button>(Helper.FindAncestor<Window>(this), "ButtonOk");
                     if (button == null)
@@ -131,7 +131,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                     return;
                 }
 
-                var firstControl = Helper.FindFirstChild<Control>(cp);
+                var firstControl = Helper.FindFirstChild<Control>(container);
                 if (firstControl == null)
                 {
                     keyEventArgs.Handled = true;
@@ -181,10 +181,10 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             completionData.AddRange(msi.LookupMaps.PropertyMap.Values.OrderBy(x => x.MapItemId).Select(x => new FormattedCompletionData("[" + x.MapItemId + "]", x.Value)));
             completionData.AddRange(GeneralContext.LookupHelper.GetEnvironmentVariables().OrderBy(x => x.Text).Select(x => new FormattedCompletionData("[%" + x.Text + "]", x.InfoField)));
 
-            var fileMaps = msi.LookupMaps.FileMap.Values.OrderBy(x => x.MapItemId).ToArray();
+            var fileMapItems = msi.LookupMaps.FileMap.Values.OrderBy(x => x.MapItemId).ToArray();
 
-            completionData.AddRange(fileMaps.Select(x => new FormattedCompletionData("[#" + x.MapItemId + "]", x.FileTargetPath)));
-            completionData.AddRange(fileMaps.Select(x => new FormattedCompletionData("[!" + x.MapItemId + "]", x.FileTargetPath)));
+            completionData.AddRange(fileMapItems.Select(x => new FormattedCompletionData("[#" + x.MapItemId + "]", x.FileTargetPath)));
+            completionData.AddRange(fileMapItems.Select(x => new FormattedCompletionData("[!" + x.MapItemId + "]", x.FileTargetPath)));
         }
 
         /// <summary>
