@@ -256,9 +256,9 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 // rule. Later rules are never validated. Error rules come first, and once one
                 // fails the warning rules are skipped, so HasWarning stays false and only the
                 // error image shows in the shared column.
-                var errorRules = currentTextBox.ErrorValidationRules
+                var errorResults = currentTextBox.ErrorValidationRules
                     .Select(errorValidationRules => errorValidationRules.Validate(currentTextBox.MainText, CultureInfo.CurrentCulture)).Where(result => !result.IsValid);
-                foreach (ValidationResult tmpResult in errorRules)
+                foreach (ValidationResult tmpResult in errorResults)
                 {
                     // This is always true here, since Where keeps only failing results.
                     currentTextBox.HasError = !tmpResult.IsValid;
@@ -271,9 +271,9 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             // Then warning rules
             if (currentTextBox.WarningValidationRules != null)
             {
-                var warningRules = currentTextBox.WarningValidationRules
+                var warningResults = currentTextBox.WarningValidationRules
                     .Select(warningValidationRule => warningValidationRule.Validate(currentTextBox.MainText, CultureInfo.CurrentCulture)).Where(result => !result.IsValid);
-                foreach (ValidationResult tmpResult in warningRules)
+                foreach (ValidationResult tmpResult in warningResults)
                 {
                     currentTextBox.HasWarning = !tmpResult.IsValid;
                     // Only the first failing warning rule's message is shown.
