@@ -170,10 +170,10 @@ namespace Tordadex.MsiEditor.Wpf.Controls
 
                     // OrderBy is stable and false sorts before true, so primary folders come first
                     // and each group keeps its path order.
-                    List<DirectoryComboBoxItem> fullDirecotyList = FindChildOfPrimaryFolder(new List<DirectoryComboBoxItem>(directoryComboBoxItems))
+                    List<DirectoryComboBoxItem> fullDirectoryList = FindChildOfPrimaryFolder(new List<DirectoryComboBoxItem>(directoryComboBoxItems))
                         .OrderBy(x => !x.IsPrimaryShortcutFolder).ToList();
 
-                    directoryList = InsertNullItemAsSeparator(fullDirecotyList);
+                    directoryList = InsertNullItemAsSeparator(fullDirectoryList);
                 }
 
                 // The list is built on the calling thread, and only the assignment is posted to
@@ -218,13 +218,13 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             {
                 if (item.IsPrimaryShortcutFolder)
                 {
-                    var rootTargetPath = item.DirectoryId;
+                    var rootDirectoryId = item.DirectoryId;
                     foreach (var child in list)
                     {
                         // This is a substring test of the path against the primary folder's
                         // DirectoryId. Any folder whose full target path contains that id is
                         // grouped with the primary folders.
-                        if (child.FullTargetPath.Contains(rootTargetPath))
+                        if (child.FullTargetPath.Contains(rootDirectoryId))
                         {
                             child.IsPrimaryShortcutFolder = true;
                         }
