@@ -65,8 +65,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             // Only a click on an item's TextBlock inserts anything; other sources are ignored.
             TextBlock element = e.Source as TextBlock;
             if (element == null) return;
-            string prev_symb = "";
-            string next_symb = "";
+            string previousChar = "";
+            string nextChar = "";
             int index = ConditionTextBox.CaretIndex;
             // At the start of the text there is no previous character, so only the following side
             // can get a space.
@@ -74,10 +74,10 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             {
                 if (ConditionTextBox.CaretIndex + 1 < ConditionTextBox.Text.Length)
                 {
-                    next_symb = ConditionTextBox.Text.Substring(ConditionTextBox.CaretIndex, 1);
+                    nextChar = ConditionTextBox.Text.Substring(ConditionTextBox.CaretIndex, 1);
                 }
-                // An empty next_symb counts as not a space, so a space is added after the term.
-                if (!next_symb.Equals(" "))
+                // An empty nextChar counts as not a space, so a space is added after the term.
+                if (!nextChar.Equals(" "))
                 {
                     ConditionTextBox.Text = ConditionTextBox.Text.Insert(
                         ConditionTextBox.CaretIndex,
@@ -97,12 +97,12 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             }
             else
             {
-                prev_symb = ConditionTextBox.Text.Substring(ConditionTextBox.CaretIndex - 1, 1);
+                previousChar = ConditionTextBox.Text.Substring(ConditionTextBox.CaretIndex - 1, 1);
                 if (ConditionTextBox.CaretIndex + 1 < ConditionTextBox.Text.Length)
                 {
-                    next_symb = ConditionTextBox.Text.Substring(ConditionTextBox.CaretIndex, 1);
+                    nextChar = ConditionTextBox.Text.Substring(ConditionTextBox.CaretIndex, 1);
                 }
-                if (prev_symb.Equals(" ") && next_symb.Equals(" "))
+                if (previousChar.Equals(" ") && nextChar.Equals(" "))
                 {
                     ConditionTextBox.Text = ConditionTextBox.Text.Insert(
                         ConditionTextBox.CaretIndex,
@@ -110,7 +110,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     ConditionTextBox.Select(ConditionTextBox.Text.Length, 0);
                     ConditionTextBox.Focus();
                 }
-                else if (prev_symb.Equals(" ") && !next_symb.Equals(" "))
+                else if (previousChar.Equals(" ") && !nextChar.Equals(" "))
                 {
                     ConditionTextBox.Text = ConditionTextBox.Text.Insert(
                         ConditionTextBox.CaretIndex,
@@ -118,7 +118,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                     ConditionTextBox.Select(ConditionTextBox.Text.Length, 0);
                     ConditionTextBox.Focus();
                 }
-                else if (!prev_symb.Equals(" ") && next_symb.Equals(" "))
+                else if (!previousChar.Equals(" ") && nextChar.Equals(" "))
                 {
                     ConditionTextBox.Text = ConditionTextBox.Text.Insert(
                         ConditionTextBox.CaretIndex,
