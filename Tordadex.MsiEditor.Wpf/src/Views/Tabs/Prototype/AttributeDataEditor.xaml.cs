@@ -203,22 +203,22 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
 
         private void calculateAttributes(string attributeValue, MsiXmlFlagItem selectedItem)
         {
-            int attrValueLong;
+            int numericValue;
             // Unparsable text leaves 0, so the calculation then starts from an empty value.
-            int.TryParse(attributeValue, out attrValueLong);
+            int.TryParse(attributeValue, out numericValue);
 
             // Toggling is decided by the checkbox state, matched by description, not by testing
             // the bit in the value.
             if (MaskedAttributesInternal.FirstOrDefault(x => x.FlagDescription == selectedItem.FlagDescription && x.IsSet) != null)
             {
-                attrValueLong -= selectedItem.FlagValue;   
+                numericValue -= selectedItem.FlagValue;   
             }
             else
             {
                 var requiredFlagsAbsent = true;
                 foreach (var reqFlagValue in selectedItem.RequiredFlags)
                 {
-                    if (attrValueLong.HasFlag(reqFlagValue))
+                    if (numericValue.HasFlag(reqFlagValue))
                     {
                         requiredFlagsAbsent = false;
                         break;
@@ -230,35 +230,35 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
                 // added below.
                 if (requiredFlagsAbsent && selectedItem.RequiredFlags.Count > 0)
                 {
-                    if (attrValueLong.HasFlag(selectedItem.FlagValue))
+                    if (numericValue.HasFlag(selectedItem.FlagValue))
                     {
-                        attrValueLong -= selectedItem.FlagValue;
+                        numericValue -= selectedItem.FlagValue;
                     }
 
-                    foreach (var reqFlagValue in selectedItem.UncheckIfAbsentRequiredFlags)
+                    foreach (var uncheckFlagValue in selectedItem.UncheckIfAbsentRequiredFlags)
                     {
-                        if (attrValueLong.HasFlag(reqFlagValue))
+                        if (numericValue.HasFlag(uncheckFlagValue))
                         {
-                            attrValueLong -= reqFlagValue;
+                            numericValue -= uncheckFlagValue;
                         }
                     }
-                    attrValueLong += selectedItem.RequiredFlags[0];
+                    numericValue += selectedItem.RequiredFlags[0];
                 }
 
                 // Each bit is removed only when present, so subtraction never clears a bit that is
                 // not there.
                 foreach (var incompFlagValue in selectedItem.IncompatibleFlags.OrderByDescending(x => x).ToArray())
                 {
-                    if (attrValueLong.HasFlag(incompFlagValue))
+                    if (numericValue.HasFlag(incompFlagValue))
                     {
-                        attrValueLong -= incompFlagValue;
+                        numericValue -= incompFlagValue;
                     }
                 }
                 // The bit is added only when missing, because adding it twice would carry into a
                 // higher bit.
-                if (!attrValueLong.HasFlag(selectedItem.FlagValue))
+                if (!numericValue.HasFlag(selectedItem.FlagValue))
                 {
-                    attrValueLong += selectedItem.FlagValue;
+                    numericValue += selectedItem.FlagValue;
                 }
             }
 
@@ -267,16 +267,16 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             // giving 0.
             if (selectedItem.RequiredFlags.Count == 0)
             {
-                foreach (var incompFlagValue in selectedItem.UncheckIfAbsentRequiredFlags)
+                foreach (var uncheckFlagValue in selectedItem.UncheckIfAbsentRequiredFlags)
                 {
-                    if (attrValueLong.HasFlag(incompFlagValue))
+                    if (numericValue.HasFlag(uncheckFlagValue))
                     {
-                        attrValueLong -= incompFlagValue;
+                        numericValue -= uncheckFlagValue;
                     }
                 }
             }
 
-            AttributePopupEdit.Text = attrValueLong.ToString();
+            AttributePopupEdit.Text = numericValue.ToString();
         }
 
         private void AttributeListView1_OnPreviewMouseDown(object sender, MouseButtonEventArgs e)
@@ -292,12 +292,12 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             }
 
             if (dep == null) return;
-            var selectedItemIns = (MaskedAttributeItem)listView.ItemContainerGenerator.ItemFromContainer(dep);
+            var clickedItem = (MaskedAttributeItem)listView.ItemContainerGenerator.ItemFromContainer(dep);
 
             listView.Focus();
             string currentAttributeValue = this.AttributePopupEdit.Text;
 
-            calculateAttributes(currentAttributeValue, selectedItemIns);
+            calculateAttributes(currentAttributeValue, clickedItem);
 
             DependencyObject ancestor = this.GetParent();
             int levelsUp = 0;
