@@ -22,9 +22,9 @@ namespace Tordadex.MsiEditor.Wpf.Converters
         {
             // values[2] is an enable flag: an explicit "false" turns the tooltip off, while
             // non-bool text is ignored and checking goes on.
-            if (bool.TryParse(values[2].ToString(), out bool check))
+            if (bool.TryParse(values[2].ToString(), out bool isEnabled))
             {
-                if (!check)
+                if (!isEnabled)
                 {
                     return false;
                 }
@@ -123,19 +123,19 @@ namespace Tordadex.MsiEditor.Wpf.Converters
                 return parentContainer;
             }
 
-            var returnValue = parentContainer.ItemContainerGenerator.ContainerFromItem(item) as TreeViewItem;
-            if (returnValue == null)
+            var itemContainer = parentContainer.ItemContainerGenerator.ContainerFromItem(item) as TreeViewItem;
+            if (itemContainer == null)
             {
                 return null;
             }
 
             // display parent treeItem if item is disabled
-            if (!returnValue.IsEnabled)
+            if (!itemContainer.IsEnabled)
             {
                 return parentContainer;
             }
 
-            return returnValue;
+            return itemContainer;
         }
 
         private void SetToolTipForElement(FrameworkElement element, TextBlock textBlock, Visibility visibility)
