@@ -52,11 +52,10 @@ namespace Tordadex.MsiEditor.Wpf.Controls.TabsGrid
             // Registry or Property tables.
             if (columnViewModel.CellType == CellType.Checkbox) 
             { 
-                var checkboxColumnSettings = new ColumnWidthSettings(tableName, columnViewModel.ColumnName, ColumnWidthType.DefaultSize)
+                return new ColumnWidthSettings(tableName, columnViewModel.ColumnName, ColumnWidthType.DefaultSize)
                 {
                     DefaultWidth = 30
                 };
-                return checkboxColumnSettings;
             }
             // KLUDGE: first column
             if (string.Equals(tableName, "File", StringComparison.InvariantCultureIgnoreCase))
