@@ -81,15 +81,15 @@ namespace Tordadex.MsiEditor.Wpf.Controls
 
             // Looked up before the key check; a missing child would fail at HasError once Return
             // or Tab is pressed.
-            var chield = Helper.FindFirstChild<CustomValidationControl>(this);         
+            var nameEditor = Helper.FindFirstChild<CustomValidationControl>(this);         
             if (e.Key == Key.Return || e.Key == Key.Tab)
             {
                 // Edit mode ends on Return or Tab even when the text is invalid; the invalid text
                 // is then discarded.
                 featureItem.IsInEdit = false;
-                if (!chield.HasError)
+                if (!nameEditor.HasError)
                 {
-                    featureItem.EditedName = chield.MainText;                
+                    featureItem.EditedName = nameEditor.MainText;                
                 }
                 // Raised in both cases so the displayed name refreshes from the model.
                 featureItem.OnPropertyChanged("Name");
