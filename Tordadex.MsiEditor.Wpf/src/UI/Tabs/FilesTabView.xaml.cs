@@ -32,23 +32,23 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
 
         private void TextBox_KeyDown(object sender, KeyEventArgs e)
         {
-            var tb = sender as ContentControl;
-            if (tb == null)
+            var control = sender as ContentControl;
+            if (control == null)
                 return;
-            var itm = tb.DataContext as UIDirectoryTreeItem;
+            var directoryItem = control.DataContext as UIDirectoryTreeItem;
 
-            if (itm == null || !itm.IsInEdit)
+            if (directoryItem == null || !directoryItem.IsInEdit)
                 return;
 
-            var txtlookupBox = Helper.FindFirstChild<CustomValidationControl>(tb);
+            var nameEditor = Helper.FindFirstChild<CustomValidationControl>(control);
 
             if ((e.Key == Key.Return) || (e.Key == Key.Tab))
             {
                 // The edit ends on Enter or Tab whatever was typed, but the name changes only if
                 // the validation control reports no error.
-                itm.IsInEdit = false;
-                if (!txtlookupBox.HasError)
-                    itm.EditedName = txtlookupBox.MainText;
+                directoryItem.IsInEdit = false;
+                if (!nameEditor.HasError)
+                    directoryItem.EditedName = nameEditor.MainText;
             }
         }
 
