@@ -32,29 +32,29 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
 
         private void TextBox_KeyDown(object sender, KeyEventArgs e)
         {
-            var tb = sender as ContentControl;
+            var control = sender as ContentControl;
 
-            if (tb == null)
+            if (control == null)
                 return;
 
-            var itm = tb.DataContext as TreeItemBase;
+            var treeItem = control.DataContext as TreeItemBase;
 
-            if (itm == null || !itm.IsInEdit)
+            if (treeItem == null || !treeItem.IsInEdit)
                 return;
 
-            var txtlookupBox = Helper.FindFirstChild<CustomValidationControl>(tb);
+            var nameEditor = Helper.FindFirstChild<CustomValidationControl>(control);
 
             if ((e.Key == Key.Return) || (e.Key == Key.Tab))
             {
-                itm.IsInEdit = false;
+                treeItem.IsInEdit = false;
                 // Enter or Tab always ends the edit; the typed name is kept only when validation
                 // passed.
-                if (!txtlookupBox.HasError)
-                    itm.EditedName = txtlookupBox.MainText;
+                if (!nameEditor.HasError)
+                    treeItem.EditedName = nameEditor.MainText;
 
                 // Raised in both cases, so the tree shows either the accepted name or the old one
                 // again.
-                itm.OnPropertyChanged("Name");
+                treeItem.OnPropertyChanged("Name");
             }
         }
 
