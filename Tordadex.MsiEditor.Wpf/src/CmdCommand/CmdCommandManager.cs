@@ -37,10 +37,10 @@ namespace Tordadex.MsiEditor.Wpf.CmdCommand
                             throw new ArgumentOutOfRangeException();
                         }
                         i++;
-                        var mstPath = args[i];
+                        var packagePath = args[i];
                         i++;
-                        var mstName = args[i];
-                        DataContextModel.OpenFileCommand.Execute(new[] { mstPath, mstName });
+                        var transformPath = args[i];
+                        DataContextModel.OpenFileCommand.Execute(new[] { packagePath, transformPath });
                         return true;
                     case "-openclean":
                         // "-openclean" must be the only argument; it creates a new empty package.
