@@ -17,13 +17,13 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             // Null and any value that is not a cell view model give Visible.
-            if (!(value is ICellViewModel tableViewModel))
+            if (!(value is ICellViewModel cellViewModel))
             {
                 return Visibility.Visible;
             }
 
-            return tableViewModel.ColumnInfo.ColumnEditorType != MsiXmlColumnType.Check24Bit
-                   && tableViewModel.ColumnInfo.ColumnEditorType != MsiXmlColumnType.ImageBoolean
+            return cellViewModel.ColumnInfo.ColumnEditorType != MsiXmlColumnType.Check24Bit
+                   && cellViewModel.ColumnInfo.ColumnEditorType != MsiXmlColumnType.ImageBoolean
                 ? Visibility.Visible
                 : Visibility.Hidden;
         }
