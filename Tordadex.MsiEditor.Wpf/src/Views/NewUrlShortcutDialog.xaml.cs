@@ -27,8 +27,8 @@ namespace Tordadex.MsiEditor.Wpf.Views
             {
                 // Null when the DataContext has been replaced by something other than the dialog's
                 // view model.
-                var dc = this.DataContext as NewUrlShortcutDialogViewModel;
-                return dc == null ? null : dc.Url;
+                var viewModel = this.DataContext as NewUrlShortcutDialogViewModel;
+                return viewModel == null ? null : viewModel.Url;
             }
         }
 
