@@ -27,20 +27,20 @@ namespace Tordadex.MsiEditor.Wpf.UI.Wizards.ImportFilesSteps
 			{
 				return;
 			}
-			ContextMenu conMenu = button.ContextMenu;
+			ContextMenu menu = button.ContextMenu;
 			if (args != null && args.ChangedButton == System.Windows.Input.MouseButton.Right)
 			{
-				conMenu.Visibility = System.Windows.Visibility.Collapsed;
+				menu.Visibility = System.Windows.Visibility.Collapsed;
 				return;
 			}
 			// Undo any collapse from an earlier right press.
-			conMenu.Visibility = System.Windows.Visibility.Visible;
+			menu.Visibility = System.Windows.Visibility.Visible;
 			// Top placement and the 2-unit shift are measured from the button, not the window.
-			conMenu.PlacementTarget = button;
-			conMenu.Placement = System.Windows.Controls.Primitives.PlacementMode.Top;
-			conMenu.HorizontalOffset = 2;
-			conMenu.VerticalOffset = 0;
-			conMenu.IsOpen = true;
+			menu.PlacementTarget = button;
+			menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Top;
+			menu.HorizontalOffset = 2;
+			menu.VerticalOffset = 0;
+			menu.IsOpen = true;
 		}
 	}
 }
