@@ -13,11 +13,11 @@ namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules {
         private readonly char[] invalidCharacters = new char[] { ' '};
 
         public override ValidationResult Validate( object value, CultureInfo cultureInfo ) {
-            var newFileSystemName = value as string;
-            if( string.IsNullOrEmpty( newFileSystemName ) ) {
+            var serverName = value as string;
+            if( string.IsNullOrEmpty( serverName ) ) {
                 return new ValidationResult( true, null );
             }
-            if( newFileSystemName.IndexOfAny( this.invalidCharacters ) != -1 ) {
+            if( serverName.IndexOfAny( this.invalidCharacters ) != -1 ) {
                 return new ValidationResult( false, ResxTranslationProvider.TranslateFromResource( "InvalidFileSystemName" ) );
             }
 
