@@ -8,13 +8,13 @@ namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules {
     public class SccmWizardServerNameAndIpValidationRule : ValidationRule {
 
         public override ValidationResult Validate( object value, CultureInfo cultureInfo ) {
-            var newFileSystemName = value as string;
-            if( string.IsNullOrEmpty( newFileSystemName ) ) {
+            var serverName = value as string;
+            if( string.IsNullOrEmpty( serverName ) ) {
                 return new ValidationResult( true, null );
             }
             // The error text reuses the InvalidFileSystemName resource and has no server-specific
             // message.
-            if ( !ViewModels.Helper.IsValidServerNameAndIp( newFileSystemName ) ) {
+            if ( !ViewModels.Helper.IsValidServerNameAndIp( serverName ) ) {
                 return new ValidationResult( false, ResxTranslationProvider.TranslateFromResource( "InvalidFileSystemName" ) );
             }
 
