@@ -1022,11 +1022,11 @@ namespace BusinessLayer.Configurations
                 string.Empty,
                 commonConfig.ZendeskPassword);
 
-            KeyValueConfigurationElement jumpPath = config.AppSettings.Settings["ProfilesFolder"];
+            KeyValueConfigurationElement profilesFolder = config.AppSettings.Settings["ProfilesFolder"];
             string tempProfilesFolder = null;
-            if (jumpPath != null)
+            if (profilesFolder != null)
             {
-                tempProfilesFolder = EnvironmentVariables.TryToExpandEnvVar(jumpPath.Value);
+                tempProfilesFolder = EnvironmentVariables.TryToExpandEnvVar(profilesFolder.Value);
             }
 
             // All three dates start at today. The background task may raise TimeDateFromInternet
