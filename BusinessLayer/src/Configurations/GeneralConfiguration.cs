@@ -699,8 +699,8 @@ namespace BusinessLayer.Configurations
 
             try
             {
-                var jl = new System.Windows.Shell.JumpList();
-                System.Windows.Shell.JumpList.SetJumpList(System.Windows.Application.Current, jl);
+                var jumpList = new System.Windows.Shell.JumpList();
+                System.Windows.Shell.JumpList.SetJumpList(System.Windows.Application.Current, jumpList);
 
                 List<ZlpFileInfo> listOfLastSnaps =
                     LastTenSnaps.Split(';').Where(ZlpIOHelper.FileExists)
@@ -722,8 +722,8 @@ namespace BusinessLayer.Configurations
                                                                  }).Cast<System.Windows.Shell.JumpItem>().ToList();
 
                 // Add the new items to our JumpList
-                jl.JumpItems.AddRange(newJumpItems);
-                jl.Apply();
+                jumpList.JumpItems.AddRange(newJumpItems);
+                jumpList.Apply();
                 return true;
             }
             catch // If file names were changed or thrown "exception"
