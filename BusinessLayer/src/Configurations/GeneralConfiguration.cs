@@ -476,10 +476,9 @@ namespace BusinessLayer.Configurations
         {
             get
             {
-                string path = ZlpPathHelper.Combine(
+                return ZlpPathHelper.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "MSI Generator");
-                return path;
             }
         }
 
