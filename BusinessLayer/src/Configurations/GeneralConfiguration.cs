@@ -1288,7 +1288,7 @@ namespace BusinessLayer.Configurations
             // using the folder chosen by the culture switch.
             LoadPerUserConfig(PerUserAppConfig);
 
-            bool isFilled = FillTextFields(pathUiCulture);
+            FillTextFields(pathUiCulture);
         }
 
         public static void ResetPackageName()
