@@ -100,9 +100,9 @@ namespace BusinessLayer.MsiParser
             {
                 string tfile = Path.GetTempFileName();
                 string CP = String.Empty;
-                var msiDB = WindowsInstaller.InstallerFactory.Create();
+                var installer = WindowsInstaller.InstallerFactory.Create();
 
-                if (msiDB == null)
+                if (installer == null)
                 {
                     return -1;
                 }
@@ -111,7 +111,7 @@ namespace BusinessLayer.MsiParser
                 {
                     pathToMSI = FileSystemHelper.GetShortPathName(pathToMSI);
                 }
-                WindowsInstaller.Database db = msiDB.OpenDatabase(pathToMSI, MsiOpenDatabaseMode.msiOpenDatabaseModeReadOnly);
+                WindowsInstaller.Database db = installer.OpenDatabase(pathToMSI, MsiOpenDatabaseMode.msiOpenDatabaseModeReadOnly);
                 // Exporting the _ForceCodepage pseudo-table writes an .idt file whose last
                 // non-empty line starts with the code page.
                 db.Export("_ForceCodepage", ZlpPathHelper.GetDirectoryPathNameFromFilePath(tfile), ZlpPathHelper.GetFileNameFromFilePath(tfile));
@@ -134,7 +134,7 @@ namespace BusinessLayer.MsiParser
                 }
 
                 WindowsInstaller.InstallerFactory.Release(db);
-                WindowsInstaller.InstallerFactory.Release(msiDB);
+                WindowsInstaller.InstallerFactory.Release(installer);
 
                 // A missing or non-numeric value throws here and the catch below returns -1.
                 int codePage = Int32.Parse(CP);
@@ -165,8 +165,8 @@ namespace BusinessLayer.MsiParser
             string tfile = Path.GetTempPath() + "codepage.idt";
             try
             {
-                var msiDB = WindowsInstaller.InstallerFactory.Create();
-                if (msiDB == null)
+                var installer = WindowsInstaller.InstallerFactory.Create();
+                if (installer == null)
                 {
                     return false;
                 }
@@ -176,7 +176,7 @@ namespace BusinessLayer.MsiParser
                     pathToMSI = FileSystemHelper.GetShortPathName(pathToMSI);
                 }
 
-                WindowsInstaller.Database db = msiDB.OpenDatabase(pathToMSI, MsiOpenDatabaseMode.msiOpenDatabaseModeTransact);
+                WindowsInstaller.Database db = installer.OpenDatabase(pathToMSI, MsiOpenDatabaseMode.msiOpenDatabaseModeTransact);
 
                 if (ZlpIOHelper.FileExists(tfile))
                 {
@@ -207,12 +207,12 @@ namespace BusinessLayer.MsiParser
                 catch
                 {
                     WindowsInstaller.InstallerFactory.Release(db);
-                    WindowsInstaller.InstallerFactory.Release(msiDB);
+                    WindowsInstaller.InstallerFactory.Release(installer);
                     return false;
                 }
 
                 WindowsInstaller.InstallerFactory.Release(db);
-                WindowsInstaller.InstallerFactory.Release(msiDB);
+                WindowsInstaller.InstallerFactory.Release(installer);
 
                 return true;
             }
@@ -1144,8 +1144,8 @@ namespace BusinessLayer.MsiParser
 
         private void GetPackageCode(string msiPath)
         {
-            var msiDB = WindowsInstaller.InstallerFactory.Create();
-            if (msiDB == null)
+            var installer = WindowsInstaller.InstallerFactory.Create();
+            if (installer == null)
             {
                 return;
             }
@@ -1155,7 +1155,7 @@ namespace BusinessLayer.MsiParser
             {
                 msiPath = FileSystemHelper.GetShortPathName(msiPath);
             }
-            WindowsInstaller.Database db = msiDB.OpenDatabase(msiPath, MsiOpenDatabaseMode.msiOpenDatabaseModeReadOnly);
+            WindowsInstaller.Database db = installer.OpenDatabase(msiPath, MsiOpenDatabaseMode.msiOpenDatabaseModeReadOnly);
 
             // Summary information property 9 holds the package code GUID; a value that does not
             // parse leaves PackageCode as Guid.Empty and the property unset.
@@ -1166,7 +1166,7 @@ namespace BusinessLayer.MsiParser
                 // the usual GUID layout.
                 Formatter.SetProp("PackageCode", "{" + _packageCode.ToString().ToUpper() + "}");
             }
-            WindowsInstaller.InstallerFactory.Release(msiDB);
+            WindowsInstaller.InstallerFactory.Release(installer);
         }
     }
 }
