@@ -98,7 +98,7 @@ namespace BusinessLayer.MsiParser
         {
             try
             {
-                string tfile = Path.GetTempFileName();
+                string tempFile = Path.GetTempFileName();
                 string CP = String.Empty;
                 var installer = WindowsInstaller.InstallerFactory.Create();
 
@@ -114,9 +114,9 @@ namespace BusinessLayer.MsiParser
                 WindowsInstaller.Database db = installer.OpenDatabase(pathToMSI, MsiOpenDatabaseMode.msiOpenDatabaseModeReadOnly);
                 // Exporting the _ForceCodepage pseudo-table writes an .idt file whose last
                 // non-empty line starts with the code page.
-                db.Export("_ForceCodepage", ZlpPathHelper.GetDirectoryPathNameFromFilePath(tfile), ZlpPathHelper.GetFileNameFromFilePath(tfile));
+                db.Export("_ForceCodepage", ZlpPathHelper.GetDirectoryPathNameFromFilePath(tempFile), ZlpPathHelper.GetFileNameFromFilePath(tempFile));
 
-                using (FileStream fs = new FileStream(ZlpIOHelper.CreateFileHandle(ZlpPathHelper.GetDirectoryPathNameFromFilePath(tfile) + "\\" + ZlpPathHelper.GetFileNameFromFilePath(tfile), CreationDisposition.OpenExisting, FileAccess.GenericRead, FileShare.Read), System.IO.FileAccess.Read))
+                using (FileStream fs = new FileStream(ZlpIOHelper.CreateFileHandle(ZlpPathHelper.GetDirectoryPathNameFromFilePath(tempFile) + "\\" + ZlpPathHelper.GetFileNameFromFilePath(tempFile), CreationDisposition.OpenExisting, FileAccess.GenericRead, FileShare.Read), System.IO.FileAccess.Read))
                 {
                     using (StreamReader sr = new StreamReader(fs, Encoding.ASCII))
                     {
@@ -139,9 +139,9 @@ namespace BusinessLayer.MsiParser
                 // A missing or non-numeric value throws here and the catch below returns -1.
                 int codePage = Int32.Parse(CP);
 
-                if (ZlpIOHelper.FileExists(tfile))
+                if (ZlpIOHelper.FileExists(tempFile))
                 {
-                    ZlpIOHelper.DeleteFile(tfile);
+                    ZlpIOHelper.DeleteFile(tempFile);
                 }
 
                 return codePage;
@@ -162,7 +162,7 @@ namespace BusinessLayer.MsiParser
         {
             // A fixed name is used, so any earlier file of that name is deleted first and removed
             // again in the finally block.
-            string tfile = Path.GetTempPath() + "codepage.idt";
+            string tempFile = Path.GetTempPath() + "codepage.idt";
             try
             {
                 var installer = WindowsInstaller.InstallerFactory.Create();
@@ -178,12 +178,12 @@ namespace BusinessLayer.MsiParser
 
                 WindowsInstaller.Database db = installer.OpenDatabase(pathToMSI, MsiOpenDatabaseMode.msiOpenDatabaseModeTransact);
 
-                if (ZlpIOHelper.FileExists(tfile))
+                if (ZlpIOHelper.FileExists(tempFile))
                 {
-                    ZlpIOHelper.DeleteFile(tfile);
+                    ZlpIOHelper.DeleteFile(tempFile);
                 }
 
-                using (FileStream fs = new FileStream(ZlpIOHelper.CreateFileHandle(tfile, CreationDisposition.OpenAlways, FileAccess.GenericRead | FileAccess.GenericWrite, FileShare.Read), System.IO.FileAccess.Write))
+                using (FileStream fs = new FileStream(ZlpIOHelper.CreateFileHandle(tempFile, CreationDisposition.OpenAlways, FileAccess.GenericRead | FileAccess.GenericWrite, FileShare.Read), System.IO.FileAccess.Write))
                 {
                     using (StreamWriter sw = new StreamWriter(fs, Encoding.ASCII))
                     {
@@ -199,7 +199,7 @@ namespace BusinessLayer.MsiParser
 
                 try
                 {
-                    db.Import(ZlpPathHelper.GetDirectoryPathNameFromFilePath(tfile), ZlpPathHelper.GetFileNameFromFilePath(tfile));
+                    db.Import(ZlpPathHelper.GetDirectoryPathNameFromFilePath(tempFile), ZlpPathHelper.GetFileNameFromFilePath(tempFile));
                     // Opened in transact mode, so nothing is written to the package until Commit
                     // succeeds.
                     db.Commit();
@@ -222,9 +222,9 @@ namespace BusinessLayer.MsiParser
             }
             finally
             {
-                if (ZlpIOHelper.FileExists(tfile))
+                if (ZlpIOHelper.FileExists(tempFile))
                 {
-                    ZlpIOHelper.DeleteFile(tfile);
+                    ZlpIOHelper.DeleteFile(tempFile);
                 }
             }
         }
