@@ -460,18 +460,15 @@ namespace BusinessLayer.Utils
         /// <param name="element">XML data</param>
         private static void ProcessDeletedKeys(XContainer element)
         {
-            // The loop variable names are swapped: firstCnt indexes secondFileContent and
-            // secondCnt indexes firstFileContent. They are passed on to WriteDeletedKey in that
-            // order.
-            for (int firstCnt = 0; firstCnt < secondFileContent.Count; firstCnt++)
+            for (int secondCnt = 0; secondCnt < secondFileContent.Count; secondCnt++)
             {
-                for (int secondCnt = 0; secondCnt < firstFileContent.Count; secondCnt++)
+                for (int firstCnt = 0; firstCnt < firstFileContent.Count; firstCnt++)
                 {
-                    if (secondFileContent[firstCnt].ContentType == IniElement.Section &&firstFileContent[secondCnt].ContentType == IniElement.Section)
+                    if (secondFileContent[secondCnt].ContentType == IniElement.Section &&firstFileContent[firstCnt].ContentType == IniElement.Section)
                     {
-                        if (secondFileContent[firstCnt].Content == firstFileContent[secondCnt].Content)
+                        if (secondFileContent[secondCnt].Content == firstFileContent[firstCnt].Content)
                         {
-                            WriteDeletedKey(firstCnt, secondCnt, element);
+                            WriteDeletedKey(secondCnt, firstCnt, element);
                         }
                     }
                 }
