@@ -553,8 +553,8 @@ namespace BusinessLayer.Utils
 
                 var find = firstCnt + 1;
                 var added = true;
-                var tempFound = 0;
-                var temp2Found = 0;
+                var firstMatchIndex = 0;
+                var secondMatchIndex = 0;
                 // The loop does not break on a match. If a name matched more than once, the last
                 // matching index would be the one kept.
                 for (; find < firstFileContent.Count; find++)
@@ -572,8 +572,8 @@ namespace BusinessLayer.Utils
                         continue;
                     
                     added = false;
-                    tempFound = find;
-                    temp2Found = secondCnt;
+                    firstMatchIndex = find;
+                    secondMatchIndex = secondCnt;
                 }
 
                 // A single pass serves two calls: addedMode true writes only keys missing from the
@@ -584,7 +584,7 @@ namespace BusinessLayer.Utils
                 }
                 else if (!addedMode && !added)
                 {
-                    returnValues.Add(DoWriteChangedKey(firstFileContent[firstCnt].Content.Replace("[", "").Replace("]", ""), firstFileContent[tempFound].Content, secondFileContent[temp2Found].Content, element));
+                    returnValues.Add(DoWriteChangedKey(firstFileContent[firstCnt].Content.Replace("[", "").Replace("]", ""), firstFileContent[firstMatchIndex].Content, secondFileContent[secondMatchIndex].Content, element));
                 }
             }
             return returnValues;
