@@ -90,7 +90,7 @@ namespace BusinessLayer.Utils
             string componentPath;
             uint componentError = GetComponentPath(productCode, componentCode, out componentPath);
 
-            return componentError == 3 ? componentPath : null;
+            return componentError == (uint)InstallState.Local ? componentPath : null;
         }
 
         public static string ParseShortcutInstall(string file, string installPath)
@@ -514,7 +514,7 @@ namespace BusinessLayer.Utils
                                 case 9:
                                     row.ComponentId = value.ToString();
                                     string compPath;
-                                    if (GetComponentPath(product, row.ComponentId, out compPath) == 3)
+                                    if (GetComponentPath(product, row.ComponentId, out compPath) == (uint)InstallState.Local)
                                         if (!string.IsNullOrEmpty(compPath))
                                             row.FullPath = compPath;
                             
@@ -600,7 +600,7 @@ namespace BusinessLayer.Utils
                                     row.ComponentId = value.ToString();
                                     string compPath;
                                     
-                                    if (GetComponentPath(product, row.ComponentId, out compPath) == 3)
+                                    if (GetComponentPath(product, row.ComponentId, out compPath) == (uint)InstallState.Local)
                                         if (!string.IsNullOrEmpty(compPath))
                                             row.FullPath = compPath;
                                 
