@@ -364,21 +364,21 @@ namespace BusinessLayer.Utils
             {
                 foreach (var record in dirRowList)
                 {
-                    var dirRowList2 = directories.Find(d => d.Directory.ToLower().CompareTo(dirRow.DirectoryParent.ToLower()) == 0);
-                    var defDirFull2 =
-                        (dirRowList2.DefaultDir.Contains("|")
-                            ? dirRowList2.DefaultDir.Substring(dirRowList2.DefaultDir.IndexOf("|") + 1)
-                            : dirRowList2.DefaultDir).ToLower().Replace(".:", "");
+                    var parentDirRow = directories.Find(d => d.Directory.ToLower().CompareTo(dirRow.DirectoryParent.ToLower()) == 0);
+                    var parentDefDir =
+                        (parentDirRow.DefaultDir.Contains("|")
+                            ? parentDirRow.DefaultDir.Substring(parentDirRow.DefaultDir.IndexOf("|") + 1)
+                            : parentDirRow.DefaultDir).ToLower().Replace(".:", "");
 
-                    var dirRow2 =
+                    var recordParentRows =
                         from d in DB.Directory.Values
                         where d.DirectoryId == record.Directory_Parent
                         select d;
 
-                    var dirRow2Fitst = dirRow2.FirstOrDefault();
-                    var parentDefDirFull = ((dirRow2Fitst.DefaultDir.ToString().Contains("|")) ? dirRow2Fitst.DefaultDir.ToString().Substring(dirRow2Fitst.DefaultDir.ToString().IndexOf("|") + 1).ToLower() : dirRow2Fitst.DefaultDir.ToString().ToLower()).Replace(".:", "");
+                    var recordParent = recordParentRows.FirstOrDefault();
+                    var recordParentDefDir = ((recordParent.DefaultDir.ToString().Contains("|")) ? recordParent.DefaultDir.ToString().Substring(recordParent.DefaultDir.ToString().IndexOf("|") + 1).ToLower() : recordParent.DefaultDir.ToString().ToLower()).Replace(".:", "");
 
-                    if (defDirFull2.CompareTo(parentDefDirFull) == 0)
+                    if (parentDefDir.CompareTo(recordParentDefDir) == 0)
                     {
                         fullPath = DB.Directory.GetPath(record.DirectoryId);
                         break;
