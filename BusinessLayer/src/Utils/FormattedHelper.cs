@@ -66,11 +66,11 @@ namespace BusinessLayer.Utils
             _diffFileRoot = diffFileRoot;
             try
             {
-                var tRef = new TSerializer<MachineConfiguration.MachineConfiguration>();
+                var serializer = new TSerializer<MachineConfiguration.MachineConfiguration>();
                 // A missing "targetconfig" element makes First throw InvalidOperationException,
                 // which is only logged, so defaultDirList stays null and the known-folder lookup
                 // in ParsePath is skipped.
-                defaultDirList = tRef.GetObjModel(diffFileRoot.Descendants("targetconfig").First());
+                defaultDirList = serializer.GetObjModel(diffFileRoot.Descendants("targetconfig").First());
             }
             catch (InvalidOperationException ex)
             {
