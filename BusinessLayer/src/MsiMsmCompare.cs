@@ -31,8 +31,8 @@ namespace BusinessLayer
             try
             {
                 //load deserialized object from diff.xml
-                var lt = new TSerializer<MachineConfiguration>();
-                lt.GetObjModel(diff.Descendants("targetconfig").First());
+                var serializer = new TSerializer<MachineConfiguration>();
+                serializer.GetObjModel(diff.Descendants("targetconfig").First());
             }
             catch (InvalidOperationException)
             {
@@ -117,8 +117,8 @@ namespace BusinessLayer
             try
             {
                 //load deserialized object from diff.xml
-                var lt = new TSerializer<MachineConfiguration>();
-                lt.GetObjModel(diff.Descendants("targetconfig").First());
+                var serializer = new TSerializer<MachineConfiguration>();
+                serializer.GetObjModel(diff.Descendants("targetconfig").First());
 
             }
             catch (InvalidOperationException e)
