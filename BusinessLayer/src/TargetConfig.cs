@@ -45,10 +45,10 @@ namespace BusinessLayer
                 var diffDoc = FileSystemHelper.LoadXDocumentFromExistingFile(diffFilePath);
 
                 //this code reads the object model from the diff file
-                var lt = new TSerializer<MachineConfiguration>();
+                var serializer = new TSerializer<MachineConfiguration>();
                 // First() throws InvalidOperationException when no targetconfig element exists,
                 // which is rethrown with a localized message.
-                machineConfig = lt.GetObjModel(diffDoc.Descendants("targetconfig").First());
+                machineConfig = serializer.GetObjModel(diffDoc.Descendants("targetconfig").First());
             }
             catch (InvalidOperationException e)
             {
