@@ -285,12 +285,12 @@ namespace BusinessLayer.Utils
 
         private int IsContainDrive(string path)
         {
-            int semicolon = path.IndexOf(":\\");
-            if (semicolon <= 0) return -1;
-            if (semicolon == 1 && char.IsLetter(path[0])) return 1;
+            int colonIndex = path.IndexOf(":\\");
+            if (colonIndex <= 0) return -1;
+            if (colonIndex == 1 && char.IsLetter(path[0])) return 1;
             // A ":\" not at the start counts only when the char before the drive letter is not a
             // letter or digit, so "ab:\" inside a word is rejected.
-            return semicolon > 1 && !char.IsLetterOrDigit(path[semicolon - 2]) ? semicolon : -1;
+            return colonIndex > 1 && !char.IsLetterOrDigit(path[colonIndex - 2]) ? colonIndex : -1;
         }
 
         /// <summary>
@@ -557,9 +557,9 @@ namespace BusinessLayer.Utils
 
                     if (forBreakValue) break;
 
-                    var colonPosition = searchString.Substring(0, searchString.Length - 1).LastIndexOf('\\');
-                    if (colonPosition == -1) break;
-                    searchString = searchString.Substring(0, colonPosition + 1);
+                    var backslashPosition = searchString.Substring(0, searchString.Length - 1).LastIndexOf('\\');
+                    if (backslashPosition == -1) break;
+                    searchString = searchString.Substring(0, backslashPosition + 1);
                     deep++;
                 }
                 while (!hasBackSlash);
