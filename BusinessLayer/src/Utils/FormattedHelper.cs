@@ -576,7 +576,7 @@ namespace BusinessLayer.Utils
                 }
 
                 int delimiterPos;
-                int version_cut;
+                int previousDelimiterPos;
                 if (!isUnixPath)
                 {
                     // The final folder name becomes the property name; "C:\Tools\v2\a.txt" keeps
@@ -585,7 +585,7 @@ namespace BusinessLayer.Utils
                     if (((delimiterPos = workString.LastIndexOf('\\')) > 4))
                     {
                         workString = workString.Substring(0, delimiterPos + 1);
-                        version_cut = workString.LastIndexOf('\\', delimiterPos - 1);
+                        previousDelimiterPos = workString.LastIndexOf('\\', delimiterPos - 1);
                     }
                     else return false;
                 }
@@ -594,13 +594,13 @@ namespace BusinessLayer.Utils
                     if (((delimiterPos = workString.LastIndexOf('/')) > 4))
                     {
                         workString = workString.Substring(0, delimiterPos + 1);
-                        version_cut = workString.LastIndexOf('/', delimiterPos - 1);
+                        previousDelimiterPos = workString.LastIndexOf('/', delimiterPos - 1);
                     }
                     else return false;
                 }
 
-                if ((delimiterPos - version_cut) < 1) return false;
-                result = workString.Substring(version_cut + 1, delimiterPos - version_cut - 1);
+                if ((delimiterPos - previousDelimiterPos) < 1) return false;
+                result = workString.Substring(previousDelimiterPos + 1, delimiterPos - previousDelimiterPos - 1);
 
                 var values = DB.Property.Values.Where(val => val.Value.ToLower().CompareTo(workString.ToLower()) == 0);
                 if (values.Any()) result = values.First().Property.ToString();
