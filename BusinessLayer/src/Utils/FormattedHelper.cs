@@ -475,13 +475,13 @@ namespace BusinessLayer.Utils
                         var componenets = DB.Component.Values.Where(comp => comp.Directory == dirRecord.DirectoryId && (isShared || comp.Attributes.HasFlag(ComponentAttributes.Is64Bit) == is64));
                         var componentRecord = componenets.FirstOrDefault();
 
-                        foreach (var test in componenets)
+                        foreach (var candidate in componenets)
                         {
                             // Components not named like a .dll or .ocx are preferred; otherwise
                             // the first match is used.
-                            if (!test.Component.ToString().ToLower().EndsWith(".dll") && !test.Component.ToString().ToLower().EndsWith(".ocx"))
+                            if (!candidate.Component.ToString().ToLower().EndsWith(".dll") && !candidate.Component.ToString().ToLower().EndsWith(".ocx"))
                             {
-                                componentRecord = test;
+                                componentRecord = candidate;
                                 break;
                             }
                         }
