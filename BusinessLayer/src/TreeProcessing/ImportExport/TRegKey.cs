@@ -554,13 +554,13 @@ namespace BusinessLayer.TreeProcessing.ImportExport
         }
 
         /// <summary>
-        /// Marks value and each of its ancestors as Changed.
+        /// Marks key and each of its ancestors as Changed.
         /// </summary>
-        private void SetChangeState(TRegKey value)
+        private void SetChangeState(TRegKey key)
         {
-            value.State = State.Changed;
-            if (value.ParentKey != null)
-                this.SetChangeState(value.ParentKey);
+            key.State = State.Changed;
+            if (key.ParentKey != null)
+                this.SetChangeState(key.ParentKey);
         }
 
         public void PostDeserialized()
