@@ -495,10 +495,9 @@ namespace BusinessLayer.TreeProcessing.ImportExport
             }
             if (!added)
             {
-                var reg = key;
-                this.SubKeys.Add(reg);
-                reg.ParentKey = this;
-                return reg;
+                this.SubKeys.Add(key);
+                key.ParentKey = this;
+                return key;
             }
             return null;
         }
