@@ -25,10 +25,10 @@ namespace BusinessLayer.Utils
         private readonly XmlSerializerNamespaces emptyNamespaces;
 
         // Metadata for output options
-        private readonly XmlWriterSettings wrsettings = new XmlWriterSettings();
+        private readonly XmlWriterSettings writerSettings = new XmlWriterSettings();
 
         // Metadata for input options
-        private readonly XmlReaderSettings rrsettings = new XmlReaderSettings();
+        private readonly XmlReaderSettings readerSettings = new XmlReaderSettings();
 
         /// <summary>
         /// Shared scratch document reused by every GetNode call on this instance.
@@ -44,16 +44,16 @@ namespace BusinessLayer.Utils
             serializer.UnknownElement += SerializerOnUnknownElement;
             serializer.UnknownAttribute += SerializerOnUnknownAttribute;
 
-            wrsettings.OmitXmlDeclaration = true;
-            wrsettings.Indent = true;
-            wrsettings.IndentChars = "\t";
-            wrsettings.Encoding = Encoding.Unicode;
+            writerSettings.OmitXmlDeclaration = true;
+            writerSettings.Indent = true;
+            writerSettings.IndentChars = "\t";
+            writerSettings.Encoding = Encoding.Unicode;
             // Overrides the earlier setting, so file output carries an XML declaration.
-            wrsettings.OmitXmlDeclaration = false;
-            wrsettings.CloseOutput = true;
+            writerSettings.OmitXmlDeclaration = false;
+            writerSettings.CloseOutput = true;
 
-            rrsettings.IgnoreComments = true;
-            rrsettings.CloseInput = true;
+            readerSettings.IgnoreComments = true;
+            readerSettings.CloseInput = true;
 
             emptyNamespaces = new XmlSerializerNamespaces();
             // Mapping the empty prefix to the empty namespace keeps the default xsi/xsd
@@ -89,7 +89,7 @@ namespace BusinessLayer.Utils
                     Native.FileShare.Read),
                 System.IO.FileAccess.ReadWrite))
             {
-                var writer = XmlWriter.Create(fs, wrsettings);
+                var writer = XmlWriter.Create(fs, writerSettings);
                 var xwriter = new SafeXmlWriter(writer);
                 serializer.Serialize(xwriter, obj, emptyNamespaces);
                 // Closing the underlying writer flushes the buffered XML before the stream is
@@ -116,8 +116,8 @@ namespace BusinessLayer.Utils
             {
                 // Changes the shared settings, so later saves and GetString on this instance also
                 // use this encoding.
-                wrsettings.Encoding = encoding;
-                var writer = XmlWriter.Create(fs, wrsettings);
+                writerSettings.Encoding = encoding;
+                var writer = XmlWriter.Create(fs, writerSettings);
                 var xwriter = new SafeXmlWriter(writer);
                 serializer.Serialize(xwriter, obj, ns);
                 writer.Close();
@@ -144,7 +144,7 @@ namespace BusinessLayer.Utils
                                Native.FileShare.Read),
                            System.IO.FileAccess.Read))
                 {
-                    var reader = XmlReader.Create(fs, rrsettings);
+                    var reader = XmlReader.Create(fs, readerSettings);
                     var obj = (SerialisableType)serializer.Deserialize(reader);
                     reader.Close();
 
@@ -178,7 +178,7 @@ namespace BusinessLayer.Utils
         public string GetString(SerialisableType obj)
         {
             var sw = new StringWriter();
-            var writer = XmlWriter.Create(sw, wrsettings);
+            var writer = XmlWriter.Create(sw, writerSettings);
             serializer.Serialize(writer, obj, emptyNamespaces);
             // Read before closing; ToString reflects whatever was written by then.
             var str = sw.ToString();
@@ -221,7 +221,7 @@ namespace BusinessLayer.Utils
         public SerialisableType GetObjModel(XmlNode node)
         {
             var reader = new StringReader(node.OuterXml);
-            var r = XmlReader.Create(reader, rrsettings);
+            var r = XmlReader.Create(reader, readerSettings);
             var obj = (SerialisableType)serializer.Deserialize(r);
             r.Close();
             reader.Close();
@@ -256,7 +256,7 @@ namespace BusinessLayer.Utils
                 }
 
                 var reader = new StringReader(nodeData);
-                var r = XmlReader.Create(reader, rrsettings);
+                var r = XmlReader.Create(reader, readerSettings);
                 var obj = (SerialisableType)serializer.Deserialize(r);
                 r.Close();
                 reader.Close();
