@@ -48,8 +48,7 @@ namespace BusinessLayer.Utils
 
 		private FileSystemMonitor()
 		{
-			var tempFolder = Environment.GetEnvironmentVariable("temp");
-			this.tempFolder = tempFolder;
+			this.tempFolder = Environment.GetEnvironmentVariable("temp");
 			MsiFiles = new ConcurrentBag<FoundFile>();
 			LogFiles = new ConcurrentBag<FoundFile>();
 		}
