@@ -97,16 +97,13 @@ namespace BusinessLayer.Utils
         {
             try
             {
-                string tempPath = tempMsiPath;
-                string orgPath = originalMsiPath;
-
                 // The temporary package is opened only to read its media cabinet list, and the
                 // facade is disposed before any copying.
-                MSILayer.Facade facade = MSILayer.Facade.CreateFacade(tempPath, true);
+                MSILayer.Facade facade = MSILayer.Facade.CreateFacade(tempMsiPath, true);
 
                 if (facade == null)
                 {
-                    Logger.Log(LogLevel.Error, Messages.GetText("FAILED_OPEN_MSI"), tempPath);
+                    Logger.Log(LogLevel.Error, Messages.GetText("FAILED_OPEN_MSI"), tempMsiPath);
                     return false;
                 }
 
@@ -123,7 +120,7 @@ namespace BusinessLayer.Utils
                 }
 
                 // Cabinets go into a "<msi file name>_files" folder next to the temporary package.
-                string tempFilesFolder = ZlpPathHelper.GetDirectoryPathNameFromFilePath(tempPath) + "\\" + ZlpPathHelper.GetFileNameFromFilePath(tempPath) + "_files";
+                string tempFilesFolder = ZlpPathHelper.GetDirectoryPathNameFromFilePath(tempMsiPath) + "\\" + ZlpPathHelper.GetFileNameFromFilePath(tempMsiPath) + "_files";
 
                 if (!ZlpIOHelper.DirectoryExists(tempFilesFolder))
                 {
@@ -134,7 +131,7 @@ namespace BusinessLayer.Utils
                 // external file to copy for them.
                 foreach (var cab in listOfCabs.Where(item => !item.StartsWith("#")))
                 {
-                    string orgCabPath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(orgPath) + "\\" + cab;
+                    string orgCabPath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(originalMsiPath) + "\\" + cab;
                     if (ZlpIOHelper.FileExists(orgCabPath))
                     {
                         string tempCabPath = tempFilesFolder + "\\" + cab;
