@@ -58,10 +58,10 @@ namespace BusinessLayer.Utils.CabManager
 		{
 			using (new PerformanceLogger("[CabManagerViaApi] MakeCabinets"))
 			{
-				var cabdll = new CabCompressorFasade(reportCabCompleted);
+				var compressor = new CabCompressorFasade(reportCabCompleted);
 				// Files are passed in the list order, and each keeps its own Sequence.
 				var cabFileInfos = _files.Select(f => new CabFileInfo(f.KeyName, f.ImportedFilePath, f.Sequence)).ToList();
-				var cabinetsInternalInfos = cabdll.CompressFiles(cabFileInfos, _cabTempFolder, _maxCabinetSize, _cabNameTemplate, string.Empty, _compressionAlgorithm, null, _maxCabinetFilesCount);
+				var cabinetsInternalInfos = compressor.CompressFiles(cabFileInfos, _cabTempFolder, _maxCabinetSize, _cabNameTemplate, string.Empty, _compressionAlgorithm, null, _maxCabinetFilesCount);
 
 				//read cabs info, unit it to one list
 				var cabinetsInfos = new List<CabinetInfo>();
@@ -88,13 +88,13 @@ namespace BusinessLayer.Utils.CabManager
 		{
 			using (new PerformanceLogger("[CabManagerViaApi] MakeSingleCabinet"))
 			{
-				var cabdll = new CabCompressorFasade(null);
+				var compressor = new CabCompressorFasade(null);
 
 				var cabFileInfos = _files.Select(f => new CabFileInfo(f.KeyName, f.ImportedFilePath, f.Sequence)).ToList();
 
 				// A 65535 file limit and a fixed name mean the result is reported as one cabinet.
 				// Index, sequence and disk id stay 0.
-				cabdll.CompressFiles(cabFileInfos, _cabTempFolder, _maxCabinetSize, string.Empty, cabFileName, compression, null, 65535);
+				compressor.CompressFiles(cabFileInfos, _cabTempFolder, _maxCabinetSize, string.Empty, cabFileName, compression, null, 65535);
 				return new CabinetInfo
 				{
 					CabFileName = cabFileName,
