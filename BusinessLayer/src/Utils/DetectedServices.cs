@@ -20,8 +20,8 @@ namespace BusinessLayer.Utils
             try
             {
 
-                System.Management.ManagementObjectSearcher av = new System.Management.ManagementObjectSearcher(wmiNamespace, "SELECT * FROM AntivirusProduct");
-                foreach (System.Management.ManagementBaseObject o in av.Get())
+                System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(wmiNamespace, "SELECT * FROM AntivirusProduct");
+                foreach (System.Management.ManagementBaseObject o in searcher.Get())
                 {
                     name = o.GetPropertyValue("displayName").ToString();
                     // Tests bit 0x1000 of productState.
