@@ -472,13 +472,13 @@ namespace BusinessLayer.DiffModel.AppV.Fta
             
             // A verb without a command subkey, or one whose command subkey has no values, is
             // dropped from the list.
-            var defValue = key.SubKeys.FirstOrDefault(v => v.Name.Equals("command", StringComparison.InvariantCultureIgnoreCase));
-            if (defValue == null
-                || defValue.Values.Count == 0)
+            var commandKey = key.SubKeys.FirstOrDefault(v => v.Name.Equals("command", StringComparison.InvariantCultureIgnoreCase));
+            if (commandKey == null
+                || commandKey.Values.Count == 0)
                     return null;
             // The first value of the command subkey is used as the command line, whatever its
             // name.
-            cmd.Command = ApplicationModelHelper.RemoveDualSlashes(defValue.Values[0].Text);
+            cmd.Command = ApplicationModelHelper.RemoveDualSlashes(commandKey.Values[0].Text);
             cmd.ApplicationPath = BusinessLayer.Helpers.CommandParser.GetCommandExecutable(cmd.Command);
 
             if (key.TryGetValue("ExplorerFlags", out var explorerFlags))
