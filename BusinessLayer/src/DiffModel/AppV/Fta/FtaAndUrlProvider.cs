@@ -141,12 +141,11 @@ namespace BusinessLayer.DiffModel.AppV.Fta
             // The handler key's default value, if present, becomes the description. It may be
             // null.
             var defaultValue = protocolNameKey.GetValueOrDefault(string.Empty);
-            var result = new UrlAsyncPluggableProtocolModel()
+            return new UrlAsyncPluggableProtocolModel()
             {
                 Description = defaultValue?.Text,
                 ClassId = clsid
             };
-            return result;
         }
 
         private static string GetContentType(string ftaExt, Dictionary<string, TRegKey> classesRoot)
