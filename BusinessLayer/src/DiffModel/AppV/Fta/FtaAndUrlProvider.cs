@@ -10,8 +10,8 @@ namespace BusinessLayer.DiffModel.AppV.Fta
         private readonly DiffFile diffFile;
 
         private Dictionary<string, TRegKey> classesRoot;
-        private TRegKey rootUC;
-        private TRegKey rootLMC;
+        private TRegKey userClassesKey;
+        private TRegKey machineClassesKey;
 
         private Dictionary<string, ProgIDModel> progIdsCache;
         private Dictionary<string, FileTypeAssociation> ftasCache;
@@ -493,8 +493,8 @@ namespace BusinessLayer.DiffModel.AppV.Fta
         {
             // Both hives are read, and either may be missing from the snapshot, which leaves that
             // root null. The merge below handles a null for each one.
-            diffFile.Registry.TryGetKey(@"HKEY_CURRENT_USER\Software\Classes", out rootUC);
-            diffFile.Registry.TryGetKey(@"HKEY_LOCAL_MACHINE\SOFTWARE\Classes", out rootLMC);
+            diffFile.Registry.TryGetKey(@"HKEY_CURRENT_USER\Software\Classes", out userClassesKey);
+            diffFile.Registry.TryGetKey(@"HKEY_LOCAL_MACHINE\SOFTWARE\Classes", out machineClassesKey);
 
             //Scenario:
             //Computer has .ext reg pointing to progID
@@ -505,14 +505,14 @@ namespace BusinessLayer.DiffModel.AppV.Fta
             // Machine-wide classes are loaded first so that per-user keys can replace them. This
             // matches how Windows merges the two hives into the classes root. Lookups ignore case,
             // so ".TXT" and ".txt" count as one entry.
-            if (rootLMC != null)
+            if (machineClassesKey != null)
             {
-                classesRoot = rootLMC.SubKeys.ToDictionary(k => k.Name, k => k, StringComparer.InvariantCultureIgnoreCase);
+                classesRoot = machineClassesKey.SubKeys.ToDictionary(k => k.Name, k => k, StringComparer.InvariantCultureIgnoreCase);
             }
 
-            if (rootUC != null)
+            if (userClassesKey != null)
             {
-                foreach (TRegKey root in rootUC.SubKeys)
+                foreach (TRegKey root in userClassesKey.SubKeys)
                 {
                     // A per-user key replaces the whole machine key of the same name. The machine
                     // key's values and subkeys are not merged into it.
