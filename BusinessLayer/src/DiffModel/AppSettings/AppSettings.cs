@@ -213,9 +213,9 @@ namespace BusinessLayer.DiffModel.AppSettings
         {
             var props = new List<PropertyFound>();
 
-            foreach (var ex in SnapshotConfiguration.AppSettingsRegExps.Where(exp => exp.Incl == ActionType.Exclusion))
+            foreach (var excl in SnapshotConfiguration.AppSettingsRegExps.Where(exp => exp.Incl == ActionType.Exclusion))
             {
-                if (ex.RegExp.IsMatch((ex.AppliedTo == AppliedToTypeForAppSetting.Name ) ? name : value))
+                if (excl.RegExp.IsMatch((excl.AppliedTo == AppliedToTypeForAppSetting.Name ) ? name : value))
                 {
                     return props;
                 }
