@@ -267,7 +267,7 @@ namespace BusinessLayer.DiffModel.AppX
                 // Overwrites AppDisplayName even when it is already set, then builds AppName from
                 // that value.
                 packageTabProperties.AppDisplayName = diffFile.Products?.FirstOrDefault()?.Name?.Trim() ?? "App name";
-                string inputName = packageTabProperties.AppName = AppXPackageInitializeHelper.InitPackageName(packageTabProperties.AppDisplayName);
+                packageTabProperties.AppName = AppXPackageInitializeHelper.InitPackageName(packageTabProperties.AppDisplayName);
             }
 
             if (string.IsNullOrEmpty(packageTabProperties.Version))
