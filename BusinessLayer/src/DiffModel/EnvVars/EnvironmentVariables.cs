@@ -101,18 +101,18 @@ namespace BusinessLayer.DiffModel.EnvVars
             DiffFile.IsChanged = true;
         }
 
-        private string GetCase(string si)
+        private string GetCase(string caseState)
         {
-            var found = Cases.FirstOrDefault(c => c.State == si);
+            var found = Cases.FirstOrDefault(c => c.State == caseState);
             return found == null ? null : found.Value;
         }
 
-        private void SetCase(string si, string value)
+        private void SetCase(string caseState, string value)
         {
-            Cases.RemoveAll(c => c.State == si);
+            Cases.RemoveAll(c => c.State == caseState);
             if (value != null)
             {
-                Cases.Add(new EnvironmentVariableCase { State = si, Value = value });
+                Cases.Add(new EnvironmentVariableCase { State = caseState, Value = value });
             }
             DiffFile.IsChanged = true;
         }
