@@ -490,8 +490,8 @@ namespace BusinessLayer.Tailoring
 
             foreach (var directoryItem in collectionOfItems)
             {
-                var taloringdIgnorePrefix = string.Format("{0}{1}", CustomActionPrefix, directoryItem.Name);
-                var customActionName = GetNextCustomActionName(actions, taloringdIgnorePrefix);
+                var customActionBaseName = string.Format("{0}{1}", CustomActionPrefix, directoryItem.Name);
+                var customActionName = GetNextCustomActionName(actions, customActionBaseName);
 
                 // Type 51 sets the property named in Source to the formatted value in Target.
                 int customActionType = 51;
