@@ -198,7 +198,7 @@ namespace BusinessLayer.Tailoring
                 finalProperty =>
                     {
                         // check properties to determine by which one to compare. First, by runtime properties. The second one is properties.
-                        CapturedPropertyItem initialRuntimePropertyphPropertyMatch = initialRuntimePropertiesList.FirstOrDefault(initialPropertyToCheck => string.Equals(initialPropertyToCheck.Property, finalProperty.Property, StringComparison.OrdinalIgnoreCase));
+                        CapturedPropertyItem initialRuntimePropertyMatch = initialRuntimePropertiesList.FirstOrDefault(initialPropertyToCheck => string.Equals(initialPropertyToCheck.Property, finalProperty.Property, StringComparison.OrdinalIgnoreCase));
                         CapturedPropertyItem initialPropertyMatch = initialPropertiesList.FirstOrDefault(initialPropertyToCheck => string.Equals(initialPropertyToCheck.Property, finalProperty.Property, StringComparison.OrdinalIgnoreCase));
 
                         // Excluded properties are dropped from both baselines, so they can show up
@@ -206,9 +206,9 @@ namespace BusinessLayer.Tailoring
                         if (PropertiesExclusionsHelper.IsExclusion(finalProperty.Property)
                             || PropertiesExclusionsHelper.IsDirectoryExclusion(finalProperty.Property))
                         {
-                            if (initialRuntimePropertyphPropertyMatch != null)
+                            if (initialRuntimePropertyMatch != null)
                             {
-                                initialRuntimePropertiesList.Remove(initialRuntimePropertyphPropertyMatch);
+                                initialRuntimePropertiesList.Remove(initialRuntimePropertyMatch);
                             }
                             
                             if (initialPropertyMatch != null)
@@ -225,9 +225,9 @@ namespace BusinessLayer.Tailoring
                         bool isProperFolderProperty = PropertiesExclusionsHelper.IsSystemFolderProperty(finalProperty.Property);
                         if (isPathFromDirectoryTable || isProperFolderProperty)
                         {
-                            if (initialRuntimePropertyphPropertyMatch != null)
+                            if (initialRuntimePropertyMatch != null)
                             {
-                                initialRuntimePropertiesList.Remove(initialRuntimePropertyphPropertyMatch);
+                                initialRuntimePropertiesList.Remove(initialRuntimePropertyMatch);
                             }
 
                             if (initialPropertyMatch != null)
@@ -240,9 +240,9 @@ namespace BusinessLayer.Tailoring
                         
                         // Whether a property is new depends only on the runtime baseline, but its
                         // old value is taken from the Property table when that table has it.
-                        if (initialRuntimePropertyphPropertyMatch != null)
+                        if (initialRuntimePropertyMatch != null)
                         {
-                            CapturedPropertyItem matchedProperty = initialPropertyMatch ?? initialRuntimePropertyphPropertyMatch;
+                            CapturedPropertyItem matchedProperty = initialPropertyMatch ?? initialRuntimePropertyMatch;
 
                             // changed
                             if (!finalProperty.EqualsByContent(matchedProperty))
@@ -250,7 +250,7 @@ namespace BusinessLayer.Tailoring
                                 compareResult.ChangedProperties.Add(new KeyValuePair<CapturedPropertyItem, CapturedPropertyItem>(matchedProperty, finalProperty));
                             }
 
-                            initialRuntimePropertiesList.Remove(initialRuntimePropertyphPropertyMatch);
+                            initialRuntimePropertiesList.Remove(initialRuntimePropertyMatch);
                         }
                         else
                         {
