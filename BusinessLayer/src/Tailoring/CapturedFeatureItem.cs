@@ -100,12 +100,12 @@ namespace BusinessLayer.Tailoring
         /// </summary>
         public static bool IsRunFromSource(int attributesValue)
         {
-            return (attributesValue & 1) != 0 && !IsAdvertised(attributesValue);
+            return (attributesValue & (int)FeatureAttributesValues.RunFromSource) != 0 && !IsAdvertised(attributesValue);
         }
 
         public static bool IsAdvertised(int attributesValue)
         {
-            return (attributesValue & 4) != 0;
+            return (attributesValue & (int)FeatureAttributesValues.Advertised) != 0;
         }
 
         /// <summary>
@@ -114,14 +114,14 @@ namespace BusinessLayer.Tailoring
         public static int SetRunFromSource(int attributesValue)
         {
             var valueToClear = 7;
-            return (attributesValue & ~valueToClear) | 1;
+            return (attributesValue & ~valueToClear) | (int)FeatureAttributesValues.RunFromSource;
         }
 
         public static int SetAdvertised(int attributesValue)
         {
             // Clears bits 4, 8 and 16, then sets bit 4: 25 becomes 5.
             var valueToClear = 28;
-            return (attributesValue & ~valueToClear) | 4;
+            return (attributesValue & ~valueToClear) | (int)FeatureAttributesValues.Advertised;
         }
     }
 }
