@@ -136,16 +136,16 @@ namespace BusinessLayer
             }
 
             //this is the way to search into diff.xml
-            var sb = new MemoryStream();
+            var stream = new MemoryStream();
             // The registry element is copied into a stream and reloaded as an XPathDocument so
             // XPath queries run against this subtree alone.
-            XmlWriter xml = XmlWriter.Create(sb);
-            registry.WriteTo(xml);
-            xml.Flush();
-            sb.Flush();
+            XmlWriter writer = XmlWriter.Create(stream);
+            registry.WriteTo(writer);
+            writer.Flush();
+            stream.Flush();
             // Rewinds so the XPathDocument reads the written XML from the start.
-            sb.Position = 0;
-            var xpath = new System.Xml.XPath.XPathDocument(sb);
+            stream.Position = 0;
+            var xpath = new System.Xml.XPath.XPathDocument(stream);
             System.Xml.XPath.XPathNavigator nav = xpath.CreateNavigator();
             //End of search pattern implementation
 
