@@ -152,7 +152,7 @@ namespace BusinessLayer
 
             foreach (var msmRegistry in msmPoolRegs)
             {
-                var registries = msmRegistry.FullPath.Split('\\');
+                var pathSegments = msmRegistry.FullPath.Split('\\');
                 string xpathexpr = "registry"; //xpath expersion to search in diff.xml for a msmPoolRegItem
                 // Stays at -1 when the hive prefix is none of hkcu, hklm, hku or hkcr.
                 RegistryRoots root = (RegistryRoots)(-1);
@@ -169,13 +169,13 @@ namespace BusinessLayer
 
 
 
-                if (registries[0].Equals("hkcu", StringComparison.InvariantCultureIgnoreCase))
+                if (pathSegments[0].Equals("hkcu", StringComparison.InvariantCultureIgnoreCase))
                     root = RegistryRoots.msidbRegistryRootCurrentUser;
-                else if (registries[0].Equals("hklm", StringComparison.InvariantCultureIgnoreCase))
+                else if (pathSegments[0].Equals("hklm", StringComparison.InvariantCultureIgnoreCase))
                     root = RegistryRoots.msidbRegistryRootLocalMachine;
-                else if (registries[0].Equals("hku", StringComparison.InvariantCultureIgnoreCase))
+                else if (pathSegments[0].Equals("hku", StringComparison.InvariantCultureIgnoreCase))
                     root = RegistryRoots.msidbRegistryRootUsers;
-                else if (registries[0].Equals("hkcr", StringComparison.InvariantCultureIgnoreCase))
+                else if (pathSegments[0].Equals("hkcr", StringComparison.InvariantCultureIgnoreCase))
                     root = RegistryRoots.msidbRegistryRootClassesRoot;
 
 
@@ -183,12 +183,12 @@ namespace BusinessLayer
                 // The hive node is matched by incl only, not by id.
                 xpathexpr += "/key[@incl=1]";//the first key is allways included because it is the hive
 
-                for (int i = 1; i < registries.Length; i++)
+                for (int i = 1; i < pathSegments.Length; i++)
                 {
                     // For "HKLM\Software\X" the expression becomes
                     // registry/key[@incl=1]/key[@incl=1 and @id='Software']/key[@incl=1 and
                     // @id='X'].
-                    xpathexpr += "/key[@incl=1 and @id=" + ToXPathLiteral(registries[i].ToLowerInvariant()) + "]";//each key is included and it has the id
+                    xpathexpr += "/key[@incl=1 and @id=" + ToXPathLiteral(pathSegments[i].ToLowerInvariant()) + "]";//each key is included and it has the id
                 }
 
                 if (msmRegistry is MsmPool.Interfaces.IRegistryValueItem)
@@ -210,9 +210,9 @@ namespace BusinessLayer
                 if (nav.SelectSingleNode(xpathexpr) != null)
                 {
                     // The last path segment serves as the first constructor argument.
-                    var mrg = new MsiRegistryItem(registries[registries.Length - 1], root, path, regId,
+                    var registryItem = new MsiRegistryItem(pathSegments[pathSegments.Length - 1], root, path, regId,
                                                   regValue, String.Empty);
-                    registryItemFromDiff.Add(mrg);
+                    registryItemFromDiff.Add(registryItem);
                 }
 
             }
