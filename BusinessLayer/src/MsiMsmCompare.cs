@@ -60,7 +60,7 @@ namespace BusinessLayer
                         // ".\a\b.dll" becomes "<diff dir>\a\b.dll" after dropping the dot.
                         if (path.StartsWith("."))
                         {
-                            path = ZlpPathHelper.GetDirectoryPathNameFromFilePath(Configurations.GeneralConfiguration.DiffFileLocation) + @path.Substring(1);
+                            path = ZlpPathHelper.GetDirectoryPathNameFromFilePath(Configurations.GeneralConfiguration.DiffFileLocation) + path.Substring(1);
                         }
 
                         var fileInfo = new ZlpFileInfo(path);
