@@ -29,9 +29,9 @@ namespace BusinessLayer.Permissions
                 this.OldRights = new Right<FileSystemRights>(oldperm.Rights);
             }
 
-            var defsd = new FileSecurity();
-            defsd.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(defperm.SID), defperm.Rights, defperm.Inherit, defperm.Propagate, AccessControlType.Allow));
-            this.SDDL = defsd.GetSecurityDescriptorSddlForm(AccessControlSections.Access).Remove(0, 2);
+            var security = new FileSecurity();
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(defperm.SID), defperm.Rights, defperm.Inherit, defperm.Propagate, AccessControlType.Allow));
+            this.SDDL = security.GetSecurityDescriptorSddlForm(AccessControlSections.Access).Remove(0, 2);
         }
 
         [XmlAttribute("rights")]
