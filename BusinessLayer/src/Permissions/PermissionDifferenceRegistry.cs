@@ -43,12 +43,12 @@ namespace BusinessLayer.Permissions
                 this.OldRights = new Right<RegistryRights>(oldperm.Rights);
             }
 
-            var defsd = new RegistrySecurity();
-            var defar = new RegistryAccessRule(new SecurityIdentifier(defperm.SID), defperm.Rights, defperm.Inherit, defperm.Propagate, AccessControlType.Allow);
-            defsd.AddAccessRule(defar);
+            var security = new RegistrySecurity();
+            var accessRule = new RegistryAccessRule(new SecurityIdentifier(defperm.SID), defperm.Rights, defperm.Inherit, defperm.Propagate, AccessControlType.Allow);
+            security.AddAccessRule(accessRule);
             // The Access-only SDDL always starts with "D:"; dropping the first two characters
             // leaves only the ACE list, e.g. "(A;;KA;;;BA)".
-            this.SDDL = defsd.GetSecurityDescriptorSddlForm(AccessControlSections.Access).Remove(0, 2);
+            this.SDDL = security.GetSecurityDescriptorSddlForm(AccessControlSections.Access).Remove(0, 2);
         }
 
         /// <summary>
