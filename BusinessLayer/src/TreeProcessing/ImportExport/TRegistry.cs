@@ -100,10 +100,10 @@ namespace BusinessLayer.TreeProcessing.ImportExport
         public TRegKey GetKeyFromPath(string keypath)
         {
             // Empty segments are dropped, so "HKLM\\\\Software\\" yields two names.
-            string[] keyPath = keypath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] keyNames = keypath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
 
             TRegKey key = null;
-            foreach (string keyName in keyPath)
+            foreach (string keyName in keyNames)
             {
                 if (key == null)
                 {
@@ -125,18 +125,18 @@ namespace BusinessLayer.TreeProcessing.ImportExport
         /// <returns>Existing or created registry key</returns>
         public TRegKey GetOrCreateKey(string keypath)
         {
-            string[] keyPath = keypath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] keyNames = keypath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
 
-            // Throws when the path has no segments, because keyPath[0] must exist.
-            var key = RootKeys.FirstOrDefault(k => k.Name.Equals(keyPath[0], StringComparison.InvariantCultureIgnoreCase));
+            // Throws when the path has no segments, because keyNames[0] must exist.
+            var key = RootKeys.FirstOrDefault(k => k.Name.Equals(keyNames[0], StringComparison.InvariantCultureIgnoreCase));
 
                 if (key == null)
                 {
-                    key = new TRegKey(keyPath[0]);
+                    key = new TRegKey(keyNames[0]);
                     RootKeys.Add(key);
                 }
 
-            foreach (string name in keyPath.Skip(1))
+            foreach (string name in keyNames.Skip(1))
             {
                 TRegKey subkey = null;
                 // SubKeys may be null here, in which case a new subkey is created through AddKey.
@@ -161,13 +161,13 @@ namespace BusinessLayer.TreeProcessing.ImportExport
         /// <returns>True if key was found</returns>
         public bool TryGetKey(string keypath, out TRegKey key)
         {
-            // As in GetOrCreateKey, an empty path makes keyPath[0] throw; a missing segment stops
+            // As in GetOrCreateKey, an empty path makes keyNames[0] throw; a missing segment stops
             // the walk and leaves key null.
-            string[] keyPath = keypath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] keyNames = keypath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
 
-            key = RootKeys.FirstOrDefault(k => k.Name.Equals(keyPath[0], StringComparison.InvariantCultureIgnoreCase));
+            key = RootKeys.FirstOrDefault(k => k.Name.Equals(keyNames[0], StringComparison.InvariantCultureIgnoreCase));
 
-            foreach (string name in keyPath.Skip(1))
+            foreach (string name in keyNames.Skip(1))
             {
                 if (key == null) break;
 
