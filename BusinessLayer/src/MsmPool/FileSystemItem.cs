@@ -20,8 +20,8 @@ namespace BusinessLayer.MsmPool
                 {
                     // The trailing backslash is trimmed first so that a folder path does not yield
                     // an empty name.
-                    string[] str_array = FullPath.TrimEnd('\\').Split('\\');
-                    this.name = str_array[str_array.Length - 1];
+                    string[] pathParts = FullPath.TrimEnd('\\').Split('\\');
+                    this.name = pathParts[pathParts.Length - 1];
                 }
                 return this.name;
             }
