@@ -252,7 +252,7 @@ namespace BusinessLayer.Configurations
         }
 
         /// <summary>
-        /// The first declared name of an option (the one 015 writes), not one of its aliases.
+        /// The first declared name of an option, not one of its aliases.
         /// </summary>
         private static string FirstName(TransformUpdate option)
         {
@@ -272,7 +272,7 @@ namespace BusinessLayer.Configurations
                 new XElement("SummaryInfo", summaryInfo.Select(item => new XElement(item.Key, item.Value))));
             if (ZlpIOHelper.FileExists(Path))
             {
-                // what 015 keeps in the file beside these settings (the merge-module check's) stays
+                // what else is kept in the file beside these settings (the merge-module check's) stays
                 root.Add(XDocument.Load(Path).Root.Elements().Where(element => root.Element(element.Name) == null).ToList());
             }
 
