@@ -463,7 +463,7 @@ using ZetaLongPaths;
             List<ShortcutExtension> shortcutExtensions = new List<ShortcutExtension>();
             foreach (var appModel in diffFile.AppVGenerator.Applications.Where(item => item.IsIncluded))
             {
-                var fileLocation = new List<string>();
+                var addedIconNames = new List<string>();
                 // Applications are matched to model entries by unencoded Id against the model
                 // path, ignoring case. Models whose application was not added by InitApplications
                 // get no shortcuts.
@@ -539,7 +539,7 @@ using ZetaLongPaths;
                             }
 
                             string iconFileName = ZlpPathHelper.GetFileNameFromFilePath(iconPath);
-                            // fileLocation holds the icon names this method added for the current
+                            // addedIconNames holds the icon names this method added for the current
                             // application. A name already in it is reused by later shortcuts of
                             // the same application instead of being copied again.
                             bool addIcon = true;
@@ -551,7 +551,7 @@ using ZetaLongPaths;
                                     continue;
                                 }
 
-                                if (fileLocation.Contains(iconFileName))
+                                if (addedIconNames.Contains(iconFileName))
                                 {
                                     appvShortcut.IconPath.Encoded = this.EncodeString(package, ZlpPathHelper.Combine(targetDirectory.VfsMapsTo.Encoded, iconFileName), false);
                                     addIcon = false;
@@ -582,7 +582,7 @@ using ZetaLongPaths;
                                     iconFile.SetFileToFeatureBlock(FeatureBlockType.PackageFile);
                                     targetDirectory.Add(iconFile);
                                     appvShortcut.IconPath.Encoded = this.EncodeString(package, ZlpPathHelper.Combine(targetDirectory.VfsMapsTo.Encoded, iconFileName), false);
-                                    fileLocation.Add(iconFileName);
+                                    addedIconNames.Add(iconFileName);
                                 }
                                 catch (SystemException ex)
                                 {
@@ -1077,8 +1077,8 @@ using ZetaLongPaths;
                     // agree with each other.
                     var valueKind = ConvertValueType(value.RegType);
                     object valueData = this.ConvertValueData(value.RegType, value.Text);
-                    var virtualKey = new VirtualizedRegistryValue(name, valueKind, valueData, package);
-                    parentVirtualKey.Add(virtualKey);
+                    var virtualValue = new VirtualizedRegistryValue(name, valueKind, valueData, package);
+                    parentVirtualKey.Add(virtualValue);
                 }
             }
         }
