@@ -164,8 +164,8 @@ namespace AppV5Builder
                     Publisher = assetIntelligence.Publisher,
                     Selected = false,
                     UpgradeCode = assetIntelligence.UpgradeCode,
-                    VersionMajor = (uint) (assetIntelligence.VersionMajor ?? 0),
-                    VersionMinor = (uint) (assetIntelligence.VersionMinor ?? 0)
+                    VersionMajor = assetIntelligence.VersionMajor ?? 0,
+                    VersionMinor = assetIntelligence.VersionMinor ?? 0
                 });
             }
 
