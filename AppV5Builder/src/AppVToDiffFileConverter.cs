@@ -516,9 +516,9 @@ namespace AppV5Builder
                     // The current-user SID keys are split off into HKEY_CURRENT_USER before
                     // HKEY_USERS is processed. ProcessKey then skips them so they do not appear
                     // twice.
-                    IniturrentUserBranch(diffFile, virtualKey, isolationMode);
+                    InitCurrentUserBranch(diffFile, virtualKey, isolationMode);
 
-                    IniturrentUserClassesBranch(diffFile, virtualKey, isolationMode);
+                    InitCurrentUserClassesBranch(diffFile, virtualKey, isolationMode);
 
                     mgpKey.Name = "HKEY_USERS";
                     ProcessKey(virtualKey, mgpKey);
@@ -541,7 +541,7 @@ namespace AppV5Builder
             return diffFile.Registry.RootKeys;
         }
 
-        private void IniturrentUserClassesBranch(DiffFile diffFile, VirtualizedRegistryKey rootKey, AppVIsolationModeEnum isolationMode)
+        private void InitCurrentUserClassesBranch(DiffFile diffFile, VirtualizedRegistryKey rootKey, AppVIsolationModeEnum isolationMode)
         {
             // The package's user classes key is placed under HKEY_CURRENT_USER\SOFTWARE\Classes,
             // reusing that key if it already exists.
@@ -553,7 +553,7 @@ namespace AppV5Builder
             }
         }
 
-        private void IniturrentUserBranch(DiffFile diffFile, VirtualizedRegistryKey rootKey, AppVIsolationModeEnum isolationMode)
+        private void InitCurrentUserBranch(DiffFile diffFile, VirtualizedRegistryKey rootKey, AppVIsolationModeEnum isolationMode)
         {
             if (rootKey["[{AppVCurrentUserSID}]"] != null)
             {
