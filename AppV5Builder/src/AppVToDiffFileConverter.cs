@@ -674,9 +674,9 @@ namespace AppV5Builder
 
                     if (regData is ParseableString[])
                     {
-                        var strconv =
+                        var unencodedStrings =
                             (regData as ParseableString[]).Select(parseableString => parseableString.Unencoded).ToArray();
-                        return String.Join("[~]", strconv);
+                        return String.Join("[~]", unencodedStrings);
                     }
 
                     return string.Empty;
@@ -834,16 +834,16 @@ namespace AppV5Builder
         /// </summary>
         private string CreateIcoFilesFolder()
         {
-            string MPFPath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(_mgpFilePath);
-            string MPFDataFolder = ZlpPathHelper.GetFileNameWithoutExtension(_mgpFilePath);
-            string icoFilePath = ZlpPathHelper.Combine(MPFPath, MPFDataFolder + "_icons");
-            ZlpDirectoryInfo icoFileInfoDirInfo = new ZlpDirectoryInfo(icoFilePath);
-            if (!icoFileInfoDirInfo.Exists)
+            string projectFolder = ZlpPathHelper.GetDirectoryPathNameFromFilePath(_mgpFilePath);
+            string projectName = ZlpPathHelper.GetFileNameWithoutExtension(_mgpFilePath);
+            string iconsFolderPath = ZlpPathHelper.Combine(projectFolder, projectName + "_icons");
+            ZlpDirectoryInfo iconsFolderInfo = new ZlpDirectoryInfo(iconsFolderPath);
+            if (!iconsFolderInfo.Exists)
             {
-                icoFileInfoDirInfo.Create();
+                iconsFolderInfo.Create();
             }
 
-            return icoFilePath;
+            return iconsFolderPath;
         }
 
         //create an empty file; we need it to assign shortcut to it
