@@ -434,16 +434,16 @@ namespace AppV5Builder
             }
         }
 
-        private ComClass InitComClassProperty(ComSubsystem comSubSystem, AppVPackage package, string key, ComClass updCom)
+        private ComClass InitComClassProperty(ComSubsystem comSubSystem, AppVPackage package, string key, ComClass referringClass)
         {
-            var clsId = comSubSystem.Classes.FirstOrDefault(t => key.Equals(t.Id.ToString(), StringComparison.OrdinalIgnoreCase));
-            if (clsId != null)
+            var existingClass = comSubSystem.Classes.FirstOrDefault(t => key.Equals(t.Id.ToString(), StringComparison.OrdinalIgnoreCase));
+            if (existingClass != null)
             {
-                return clsId;
+                return existingClass;
             }
             else
             {
-                updCom.IsExternalToAppVPackage = true;
+                referringClass.IsExternalToAppVPackage = true;
                 return new ComClass(package) { Id = new ComGuid(key) };
             }
         }
