@@ -64,10 +64,10 @@ namespace AppV5Builder
             Dictionary<string, ProgrammaticIdentifier> tempProgId = new Dictionary<string, ProgrammaticIdentifier>();
             foreach (ProgIDModel progId in progIDs)
             {
-                ProgrammaticIdentifier mgpProgId = ConnvertToAppVProgID(progId, package);
+                ProgrammaticIdentifier appVProgId = ConnvertToAppVProgID(progId, package);
                 // A duplicate or null Name throws here too, so names must be unique within the
                 // list.
-                tempProgId.Add(mgpProgId.Name, mgpProgId);
+                tempProgId.Add(appVProgId.Name, appVProgId);
             }
 
             // Same two-pass rule as the model direction: links are resolved by
