@@ -193,7 +193,7 @@ namespace AppV5Builder
         /// <returns>The initialized <see cref="ShellCommand"/>.</returns>
         private static ShellCommand InitShellCommand(ShellCommandModel shellCommandModel, AppVPackage package)
         {
-            ShellCommand shellCommand = new ShellCommand(package)
+            return new ShellCommand(package)
             {
                 Name = shellCommandModel.Name,
                 FriendlyName = shellCommandModel.FriendlyName,
@@ -205,8 +205,6 @@ namespace AppV5Builder
                 DropTargetClassId = NullableConvertionHelper.GetComGuid(shellCommandModel.DropTargetClassId),
                 Application = package.IntegrationSubsystems.ApplicationsSubsystem.All.SelectMany(a => a.Applications).FirstOrDefault(a => a.Id != null ? string.Equals(a.Id.Unencoded, shellCommandModel.ApplicationPath, StringComparison.InvariantCultureIgnoreCase) : (a.AppPaths.Count > 0 && a.AppPaths[0] != null && string.Equals(a.AppPaths[0].ApplicationPath.Unencoded, shellCommandModel.ApplicationPath, StringComparison.InvariantCultureIgnoreCase)))
             };
-
-            return shellCommand;
         }
 
         /// <summary>
