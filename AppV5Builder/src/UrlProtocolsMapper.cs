@@ -138,7 +138,7 @@ namespace AppV5Builder
         /// </summary>
         private static UrlProtocolShellCommand InitShellCommand(ShellCommandModel shellCommandModel, AppVPackage package)
         {
-            var shellCommand = new UrlProtocolShellCommand(package)
+            return new UrlProtocolShellCommand(package)
             {
                 Name = shellCommandModel.Name,
                 FriendlyName = shellCommandModel.FriendlyName,
@@ -151,8 +151,6 @@ namespace AppV5Builder
                 Application = package.IntegrationSubsystems.ApplicationsSubsystem.All.SelectMany(a => a.Applications)
                     .FirstOrDefault(a => a.Id != null ? string.Equals(a.Id.Unencoded, shellCommandModel.ApplicationPath, StringComparison.InvariantCultureIgnoreCase) : (a.AppPaths.Count > 0 && a.AppPaths[0] != null && string.Equals(a.AppPaths[0].ApplicationPath.Unencoded, shellCommandModel.ApplicationPath, StringComparison.InvariantCultureIgnoreCase))),
             };
-
-            return shellCommand;
         }
 
         /// <summary>
