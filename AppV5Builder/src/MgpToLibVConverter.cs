@@ -123,8 +123,8 @@ namespace AppV5Builder
                 libVPackageBuilder.InitBrowserPlugin(package);
                 libVPackageBuilder.InitFta(progIds, package);
                 libVPackageBuilder.InitAppCapabilities(progIds, package);
-                var urlPros = UrlProtocolsMapper.ConnvertToListOfAppVUrlProtocols(diff.AppVGenerator.Urls, package).ToList();
-                libVPackageBuilder.InitUrlProtocols(urlPros, package);
+                var urlProtocols = UrlProtocolsMapper.ConnvertToListOfAppVUrlProtocols(diff.AppVGenerator.Urls, package).ToList();
+                libVPackageBuilder.InitUrlProtocols(urlProtocols, package);
                 libVPackageBuilder.InitAppPaths(package);
                 libVPackageBuilder.InitEnvironmentVariables(package);
                 libVPackageBuilder.InitSoftwareClients(package);
@@ -258,7 +258,7 @@ namespace AppV5Builder
             }
         }
 
-        private void ProgressCallback(AppVPackageSavePhase loadPhase, int progress)
+        private void ProgressCallback(AppVPackageSavePhase savePhase, int progress)
         {
         }
     }
