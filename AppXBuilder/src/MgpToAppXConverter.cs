@@ -584,11 +584,11 @@ namespace AppXBuilder
 				}
 				else
 				{
-					MappedElement me = vfsBuilder.MappedDirectories.FirstOrDefault(m => ZlpPathHelper.AreSameFolders(appDir, m.OldElement));
+					MappedElement mappedDirectory = vfsBuilder.MappedDirectories.FirstOrDefault(m => ZlpPathHelper.AreSameFolders(appDir, m.OldElement));
 
 					// An application whose folder was not mapped is skipped with a warning instead
 					// of stopping the whole manifest.
-					if (me == null)
+					if (mappedDirectory == null)
 					{
 						OnConversionProgressChanged(new ConversionProgressEventArgs("Failed to process application " + app.DisplayName + ", path " + app.FullPath,
 							ProgressMessageType.Warning));
@@ -598,7 +598,7 @@ namespace AppXBuilder
 					// A mapped directory is turned into a package-relative path by stripping the
 					// root prefix, for example "<root>\VFS\X" with root "<root>" gives "\VFS\X".
 					// The leading separator is then trimmed from the combined path.
-					string relativePath = me.NewElement.Remove(0, packageRootPath.Length);
+					string relativePath = mappedDirectory.NewElement.Remove(0, packageRootPath.Length);
 					appManifestApp.Executable = ZlpPathHelper.Combine(relativePath, ZlpPathHelper.GetFileNameFromFilePath(app.FullPath)).TrimStart(ZlpPathHelper.DirectorySeparatorChar);
 				}
 
