@@ -203,10 +203,10 @@ internal class MsixRegistryConverter : RegistryConverter
 				// The hive root stands for HKEY_CURRENT_USER, so each subkey is written under its
 				// own name (HKCU\Software\X lands at Software\X). Only included subkeys are copied,
 				// as for the machine hive, and the Classes subtree is left out through the exclusion path.
-				foreach (TRegKey subKey in currentUserRootKey.SubKeys.Where((TRegKey sk) => sk.IsIncluded))
+				foreach (TRegKey userSubKey in currentUserRootKey.SubKeys.Where((TRegKey sk) => sk.IsIncluded))
 				{
-					using RegistryKey subkey = heapRootKey.CreateSubKey(subKey.Name);
-					CopyMgpToRegistryKey(subKey, subkey, "HKEY_CURRENT_USER\\SOFTWARE\\Classes");
+					using RegistryKey subkey = heapRootKey.CreateSubKey(userSubKey.Name);
+					CopyMgpToRegistryKey(userSubKey, subkey, "HKEY_CURRENT_USER\\SOFTWARE\\Classes");
 				}
 			}
 		}
