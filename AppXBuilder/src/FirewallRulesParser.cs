@@ -185,7 +185,7 @@ namespace AppXBuilder
         private FirewallRulesRule InitFirewallRule(Dictionary<string, List<string>> keyValues)
         {
             var newRule = new FirewallRulesRule();
-            newRule.Direction = this.GetDirerction(keyValues[FirewallRulesParser.Dir]);
+            newRule.Direction = this.GetDirection(keyValues[FirewallRulesParser.Dir]);
 
             if (keyValues.ContainsKey(FirewallRulesParser.Profile))
             {
@@ -281,7 +281,7 @@ namespace AppXBuilder
             return FirewallRuleProfile.All;
         }
 
-        private FirewallRuleDirection GetDirerction(List<string> list)
+        private FirewallRuleDirection GetDirection(List<string> list)
         {
             var direction = list.First();
 
