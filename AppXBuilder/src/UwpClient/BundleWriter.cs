@@ -77,7 +77,7 @@ namespace AppXBuilder.UwpClient
                     ZlpIOHelper.DeleteFile(this.outputBundleFileName);
                 }
 
-                uint createResult = NativeMethods.SHCreateStreamOnFileEx(
+                uint errorResult = NativeMethods.SHCreateStreamOnFileEx(
                     this.outputBundleFileName,
                     STGM_CONSTANTS.STGM_WRITE | STGM_CONSTANTS.STGM_SHARE_EXCLUSIVE | STGM_CONSTANTS.STGM_CREATE,
                     0,
@@ -85,7 +85,6 @@ namespace AppXBuilder.UwpClient
                     null,
                     ref outputStream);
 
-                uint errorResult = createResult;
                 if (errorResult != 0)
                 {
                     throw new Exception(string.Format(
