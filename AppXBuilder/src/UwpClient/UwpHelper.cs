@@ -106,9 +106,7 @@ namespace AppXBuilder.UwpClient
 
         public static UInt64 GetVersionForApi(Version version)
         {
-            UInt64 versionLong = ((UInt64)version.Major << 48) | ((UInt64)version.Minor << 32) | ((UInt64)version.Build << 16) | (UInt64)version.Revision;
-
-            return versionLong;
+            return ((UInt64)version.Major << 48) | ((UInt64)version.Minor << 32) | ((UInt64)version.Build << 16) | (UInt64)version.Revision;
         }
     }
 }
