@@ -32,13 +32,13 @@ namespace AppXBuilder
             // package file.
             var args = $"pack /o /v /h SHA256 /d \"{installDir}\" /p \"{packageName}\"";
 
-            var output = "";
+            var processErrors = "";
 
 
             var processOutput = "";
             // The tool is given 90000 ms. On failure, only the output lines containing "error:"
             // are passed to progress.
-            if (ExternalAppRunner.Run(pathToExe, args, ref processOutput, ref output, 90000) == false)
+            if (ExternalAppRunner.Run(pathToExe, args, ref processOutput, ref processErrors, 90000) == false)
             {
                 this.onConversionProgressChanged("makeappx.exe returned with error:", ProgressMessageType.Plain);
 
