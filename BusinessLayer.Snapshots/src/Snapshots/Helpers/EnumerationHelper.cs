@@ -324,22 +324,22 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                         // backslash is the path opened under the native hive handle, and the text
                         // before it picks the handle.
                         string subKeyName = regKey.Name.Substring(regKey.Name.IndexOf('\\') + 1);
-                        var subKeyType = regKey.Name.Substring(0, regKey.Name.IndexOf('\\'));
+                        var hiveName = regKey.Name.Substring(0, regKey.Name.IndexOf('\\'));
                         // HKEY_LOCAL_MACHINE is the starting value, so any hive name not listed in
                         // the switch below is looked up under the local machine handle.
-                        UIntPtr subKeyType32 = new UIntPtr(RegistryHives.HKEY_LOCAL_MACHINE);
-                        switch (subKeyType.ToUpper())
+                        UIntPtr hiveHandle = new UIntPtr(RegistryHives.HKEY_LOCAL_MACHINE);
+                        switch (hiveName.ToUpper())
                         {
-                            case "HKEY_LOCAL_MACHINE": subKeyType32 = new UIntPtr(RegistryHives.HKEY_LOCAL_MACHINE); break;
-                            case "HKEY_CURRENT_USER": subKeyType32 = new UIntPtr(0x80000001); break;
-                            case "HKEY_USERS": subKeyType32 = new UIntPtr(RegistryHives.HKEY_USERS); break;
+                            case "HKEY_LOCAL_MACHINE": hiveHandle = new UIntPtr(RegistryHives.HKEY_LOCAL_MACHINE); break;
+                            case "HKEY_CURRENT_USER": hiveHandle = new UIntPtr(0x80000001); break;
+                            case "HKEY_USERS": hiveHandle = new UIntPtr(RegistryHives.HKEY_USERS); break;
                         }
 
                         UIntPtr hKey;
                         // A value of kind Unknown cannot be read through RegistryKey, so it is
                         // read raw through the Win32 API. The fourth argument is the access mask
                         // passed to RegOpenKeyEx.
-                        var rcOpen = Win32Api.RegOpenKeyEx(subKeyType32, subKeyName, 0, 1, out hKey);
+                        var rcOpen = Win32Api.RegOpenKeyEx(hiveHandle, subKeyName, 0, 1, out hKey);
                         if (rcOpen == 0)
                         {
                             uint typeRequest;
