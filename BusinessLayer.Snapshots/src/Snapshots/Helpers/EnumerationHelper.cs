@@ -515,17 +515,17 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                     // isChanged becomes true as soon as any object is present. It means "something
                     // was recorded", not a detected difference.
                     isChanged = true;
-                    XElement serviceElement = new XElement("netConnection",
+                    XElement connectionElement = new XElement("netConnection",
                         new XAttribute("name", item.Name),
                         new XAttribute("id", item.Name.ToLower()),
                         new XAttribute("si", snapshotId));
 
-                    serviceElement.Add(
+                    connectionElement.Add(
                        new XAttribute("persistent", item.Persistent),
                        new XAttribute("remotePath", item.RemotePath),
                         new XAttribute("resourceType", item.ResourceType));
 
-                    parentElement.Add(serviceElement);
+                    parentElement.Add(connectionElement);
                     Logger.Log(LogLevel.Info,
                         $"NetworkConnection added {item.Name}");
                 }
@@ -563,7 +563,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                 {
                     Logger.Log(LogLevel.Info, $"Processing NetworkAdapter {item.Name}");
                     isChanged = true;
-                    XElement serviceElement =
+                    XElement adapterElement =
                         new XElement("netAdapter", new XAttribute("name", item.DeviceID),
                             new XAttribute("id", item.DeviceID.ToLower()),
                             new XAttribute("si", snapshotId));
@@ -595,7 +595,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                     catch (Exception)
                     { }
 
-                    serviceElement.Add(
+                    adapterElement.Add(
                        new XAttribute("mac", item.MACAddress),
                        new XAttribute("pnpDeviceId", item.PNPDeviceID),
                        new XAttribute("productName", item.ProductName),
@@ -608,7 +608,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                        new XAttribute("nameFull", item.Name),
                        new XAttribute("netConnectionID", netConnectionID));
 
-                    parentElement.Add(serviceElement);
+                    parentElement.Add(adapterElement);
                     Logger.Log(LogLevel.Info, $"NetworkAdapter added {item.Name}");
                 }
 
@@ -703,10 +703,10 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                 {
                     Logger.Log(LogLevel.Info, $"Processing printer {item.Name}");
                     isChanged = true;
-                    var printerName = item.Name;
-                    XElement printerElement =
-                        new XElement("printer_driver", new XAttribute("name", printerName),
-                            new XAttribute("id", printerName.ToLower()),
+                    var driverName = item.Name;
+                    XElement driverElement =
+                        new XElement("printer_driver", new XAttribute("name", driverName),
+                            new XAttribute("id", driverName.ToLower()),
                             new XAttribute("si", snapshotId));
 
                     var dependentFiles = string.Empty;
@@ -718,7 +718,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                         dependentFiles = string.Join("; ", item.DependentFiles);
                     }
 
-                    printerElement.Add(
+                    driverElement.Add(
                         new XAttribute("configFile", item.ConfigFile),
                         new XAttribute("dataFile", item.DataFile),
                         new XAttribute("defaultDataType", item.DefaultDataType),
@@ -728,7 +728,7 @@ namespace BusinessLayer.Snapshots.Snapshots.Helpers
                         new XAttribute("infName", item.InfName),
                         new XAttribute("monitorName", item.MonitorName),
                         new XAttribute("startMode", item.StartMode));
-                    parentElement.Add(printerElement);
+                    parentElement.Add(driverElement);
                     Logger.Log(LogLevel.Info,
                         $"PrinterDroiver added {item.Name}");
                 }
