@@ -306,9 +306,9 @@ namespace BusinessLayer.Snapshots
                     bool same = old != null && (item.Name == "service" ? comparer.Equals(old, item)
                         : old.Attributes().Where(a => a.Name != "si").Select(a => a.ToString()).SequenceEqual(item.Attributes().Where(a => a.Name != "si").Select(a => a.ToString())));
                     if (!same)
-                        section.Add(Changed(item, old == null ? 2 : 3));
+                        section.Add(Changed(item, old == null ? (int)State.Added : (int)State.Changed));
                 }
-                section.Add(oldItems.Select(old => Changed(old, 1)));
+                section.Add(oldItems.Select(old => Changed(old, (int)State.Removed)));
                 diff.Add(section);
             }
             return diff;
