@@ -158,12 +158,12 @@ namespace BusinessLayer.Snapshots.Snapshots.Parsing
                     continue;
                 }
 
-                string shtctPath = shortcutElement.Attribute("cp").Value;
+                string shortcutPath = shortcutElement.Attribute("cp").Value;
 
-                Logger.Log(LogLevel.Debug, "Shortcut path: " + shtctPath);
+                Logger.Log(LogLevel.Debug, "Shortcut path: " + shortcutPath);
 
                 // Paths are matched ignoring case, and the first matching result wins.
-                MsiShortcutTargetParseInfo parsedInfo = parseResults.Find(inf => inf.ShortcutPath.ToLower().CompareTo(shtctPath.ToLower()) == 0);
+                MsiShortcutTargetParseInfo parsedInfo = parseResults.Find(inf => inf.ShortcutPath.ToLower().CompareTo(shortcutPath.ToLower()) == 0);
 
                 if (parsedInfo != null && parsedInfo.IsParsed)
                 {
