@@ -61,16 +61,16 @@ namespace BusinessLayer.Snapshots.ExternalTools.SnapshotTools
         return true;
       ZlpIOHelper.CopyFile(SnapshotConfiguration.SnapShotFolder + "\\monitoring.xml", snapshotDirPath + "\\monitoring.xml", true);
 
-      string scrPath = System.IO.Path.Combine(SnapshotConfiguration.SnapShotFolder, "txt_files");
+      string srcPath = System.IO.Path.Combine(SnapshotConfiguration.SnapShotFolder, "txt_files");
       string dstPath =System.IO.Path.Combine(snapshotDirPath, "txt_files");
 
-      if (ZlpIOHelper.DirectoryExists(scrPath))
+      if (ZlpIOHelper.DirectoryExists(srcPath))
       {
         if (ZlpIOHelper.DirectoryExists(dstPath))
           ZlpIOHelper.DeleteDirectory(dstPath, true);
 
         ZlpIOHelper.CreateDirectory(dstPath);
-        FileSystemHelper.MoveDirectory(scrPath, dstPath);
+        FileSystemHelper.MoveDirectory(srcPath, dstPath);
       }
 
       return true;
