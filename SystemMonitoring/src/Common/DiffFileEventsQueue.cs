@@ -290,7 +290,7 @@ namespace SystemMonitoring.Common
             XElement child = parent.Elements(elementName).FirstOrDefault(e => (string)e.Attribute("id") == id);
             if (child == null)
             {
-                child = new XElement(elementName, new XAttribute(attributeName, name), new XAttribute("id", id), new XAttribute("si", 0));
+                child = new XElement(elementName, new XAttribute(attributeName, name), new XAttribute("id", id), new XAttribute("si", (int)ChangeState.Unchanged));
                 parent.Add(child);
             }
             return child;
