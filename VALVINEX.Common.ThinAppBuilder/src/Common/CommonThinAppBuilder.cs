@@ -167,8 +167,8 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
                 return;
             }
 
-            var package = new InFile(Path.Combine(thinAppPath, DirectoryAttributeIniFileName));
-            package.Write("Isolation", "DirectoryIsolationMode", isolationMode);
+            var attributesIni = new InFile(Path.Combine(thinAppPath, DirectoryAttributeIniFileName));
+            attributesIni.Write("Isolation", "DirectoryIsolationMode", isolationMode);
         }
 
         /// <summary>
