@@ -285,10 +285,10 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
                 // example "HKEY_LOCAL_MACHINE.txt", and it holds that whole subtree.
                 foreach (var projectDataRegistry in this.thinAppProject.Registry.SubKeys)
                 {
-                    var sr = new StreamWriter(
+                    var writer = new StreamWriter(
                         $"{this.thinAppBuildOptions.ThinAppProjectPath}\\{projectDataRegistry.Item}.txt");
-                    this.StoreRegistryItem(projectDataRegistry.Item, projectDataRegistry, sr);
-                    sr.Close();
+                    this.StoreRegistryItem(projectDataRegistry.Item, projectDataRegistry, writer);
+                    writer.Close();
                 }
             }
             catch (Exception ex)
@@ -789,22 +789,22 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
         /// <summary>
         /// Making files with the registry for the builder (format .txt)
         /// </summary>
-        private void StoreRegistryItem(string KeyPath, ProjectDataRegistry reg, StreamWriter sr)
+        private void StoreRegistryItem(string KeyPath, ProjectDataRegistry reg, StreamWriter writer)
         {
             if (reg.Values.Any())
             {
-                sr.WriteLine();
+                writer.WriteLine();
                 var regPath = reg.Values.FirstOrDefault().FullPath;
 
                 // Isolation for key: WriteCopy for a listed key and the keys below it (whole names only)
-                sr.WriteLine(
+                writer.WriteLine(
                     $@"isolation_{(RegistryWriteCopyRepository.RegistryWriteCopyCollection.Any(t => (regPath + "\\").StartsWith(t + "\\", StringComparison.CurrentCultureIgnoreCase)) ? "WriteCopy" : "Full")} {regPath}");
             }
 
             foreach (RegValue item in reg.Values)
             {
-                sr.WriteLine(item.Name);
-                sr.WriteLine(item.Value);
+                writer.WriteLine(item.Name);
+                writer.WriteLine(item.Value);
             }
 
             foreach (ProjectDataRegistry item in reg.SubKeys)
@@ -814,7 +814,7 @@ namespace VALVINEX.Common.ThinAppBuilder.Common
                     return;
                 }
 
-                this.StoreRegistryItem(KeyPath + "\\" + item.Item, item, sr);
+                this.StoreRegistryItem(KeyPath + "\\" + item.Item, item, writer);
             }
         }
 
