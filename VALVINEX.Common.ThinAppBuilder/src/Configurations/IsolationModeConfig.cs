@@ -44,14 +44,12 @@ namespace VALVINEX.Common.ThinAppBuilder.Configurations
         {
             // ToList copies the standard collections, so later edits to this config leave them
             // unchanged.
-            var defaultConfig = new IsolationModeConfig
+            return new IsolationModeConfig
             {
                 DefaultIsolationModeDirectories = StandardDirectoryCollections.DefaultIsolationModeDirectories.ToList(),
                 ForcedWriteCopyDirectories = StandardDirectoryCollections.ForcedWriteCopyDirectories.ToList(),
                 ForcedMergedDirectories = StandardDirectoryCollections.ForcedMergedDirectories.ToList()
             };
-
-            return defaultConfig;
         }
 
         /// <summary>
