@@ -348,9 +348,8 @@ namespace DataLayer
             // SQL parameters content cannot contain the character '
             if (values.Any(item =>
             {
-                var valueField = item.Type.ToLower() != "num" && !string.IsNullOrEmpty(item.Value) &&
-                                 item.Value.Contains('\'');
-                return valueField;
+                return item.Type.ToLower() != "num" && !string.IsNullOrEmpty(item.Value) &&
+                       item.Value.Contains('\'');
             }))
             {
                 if (action == RecordAction.Update)
