@@ -54,9 +54,9 @@ namespace DataLayer
 			if (!m.Success)
 				return message;
 
-            string v;
+            string template;
             string errNum = m.Groups["errorNum"].Value.Trim();
-            if (!_errorMessages.TryGetValue(errNum, out v))
+            if (!_errorMessages.TryGetValue(errNum, out template))
                 return message;
 
             //3 Parameters
@@ -67,7 +67,7 @@ namespace DataLayer
 
 			if (m.Success)
 			{
-				message = v;
+				message = template;
 				// Replacements run in order 2, 3, 4. A value containing "[3]" or "[4]" is
 				// therefore replaced again by the later fields.
 				message = message.Replace("[2]", m.Groups["param2"].Value.Trim());
@@ -85,7 +85,7 @@ namespace DataLayer
 
 			if (m.Success)
 			{
-				message = v;
+				message = template;
 				message = message.Replace("[2]", m.Groups["param2"].Value.Trim());
 				message = message.Replace("[3]", m.Groups["param3"].Value.Trim());
 
