@@ -21,31 +21,31 @@ namespace AppV5Builder
         {
             foreach (var bhoKey in regKey.SubKeys)
             {
-                var comInfo = package.IntegrationSubsystems.ComSubsystem.Internal;
+                var comSubSystem = package.IntegrationSubsystems.ComSubsystem.Internal;
 
-                var bhp = new BrowserHelperObjectBrowserPluginExtension(package)
+                var browserPlugin = new BrowserHelperObjectBrowserPluginExtension(package)
                 {
                     Id = new ComGuid(bhoKey.Name),
                     Tag = bhoKey.Name,
-                    ImplementingClass32 = comInfo.Classes.FirstOrDefault(t =>
+                    ImplementingClass32 = comSubSystem.Classes.FirstOrDefault(t =>
                         bhoKey.Name.Equals(t.Id.ToString(), System.StringComparison.OrdinalIgnoreCase) &&
                         t.Bitness == ComPlatform.Win32),
-                    ImplementingClass64 = comInfo.Classes.FirstOrDefault(t =>
+                    ImplementingClass64 = comSubSystem.Classes.FirstOrDefault(t =>
                         bhoKey.Name.Equals(t.Id.ToString(), System.StringComparison.OrdinalIgnoreCase) &&
                         t.Bitness == ComPlatform.Win64),
                 };
 
                 // A per-bitness configuration is created only when a COM class of that bitness
                 // exists, named from the key's default value.
-                if (null != bhp.ImplementingClass32)
-                    bhp.Configuration32 = new BrowserHelperObjectBrowserPluginConfiguration(package)
+                if (null != browserPlugin.ImplementingClass32)
+                    browserPlugin.Configuration32 = new BrowserHelperObjectBrowserPluginConfiguration(package)
                     { Register = true, Name = MgpToLivVComHelper.Value(bhoKey, "@") };
 
-                if (null != bhp.ImplementingClass64)
-                    bhp.Configuration64 = new BrowserHelperObjectBrowserPluginConfiguration(package)
+                if (null != browserPlugin.ImplementingClass64)
+                    browserPlugin.Configuration64 = new BrowserHelperObjectBrowserPluginConfiguration(package)
                     { Register = true, Name = MgpToLivVComHelper.Value(bhoKey, "@") };
 
-                package.IntegrationSubsystems.BrowserPluginSubsystem.Internal.Add(bhp);
+                package.IntegrationSubsystems.BrowserPluginSubsystem.Internal.Add(browserPlugin);
             }
         }
     }
