@@ -208,11 +208,11 @@ namespace AppV5Builder
             {
                 // Only COM subsystems that declare at least one class, ProgID, AppID, interface or
                 // type library are considered. If none declare anything, AllowAllCOM is false.
-                var comManualDictionaries = package.IntegrationSubsystems.ComSubsystem.Where(comSubsystem =>
+                var declaringComSubsystems = package.IntegrationSubsystems.ComSubsystem.Where(comSubsystem =>
                                                                                                   comSubsystem.Classes.Count > 0 || comSubsystem.ProgIds.Count > 0 ||
                                                                                                   comSubsystem.AppIds.Count > 0 || comSubsystem.Interfaces.Count > 0 ||
                                                                                                   comSubsystem.TypeLibraries.Count > 0);
-                if (!comManualDictionaries.Any())
+                if (!declaringComSubsystems.Any())
                 {
                     diff.AppVGenerator.AllowAllCOM = false;
                 }
@@ -221,7 +221,7 @@ namespace AppV5Builder
                     // True only when every considered subsystem is in Manual mode, has in-process
                     // integration off and has out-of-process integration on. A single subsystem
                     // breaking any of these makes it false.
-                    diff.AppVGenerator.AllowAllCOM = comManualDictionaries.FirstOrDefault(comSubsystem =>
+                    diff.AppVGenerator.AllowAllCOM = declaringComSubsystems.FirstOrDefault(comSubsystem =>
                                                                                               comSubsystem.Mode != ComSubsystem.ComSubsystemMode.Manual ||
                                                                                               comSubsystem.IntegrateInProcessCom ||
                                                                                               !comSubsystem.IntegrateOutOfProcessCom) == null;
