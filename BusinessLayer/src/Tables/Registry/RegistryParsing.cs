@@ -211,15 +211,15 @@ namespace BusinessLayer.Tables.Registry
                                               + ".dll";
                             // The offset 8 is the length of "version=" and of "culture=". Each
                             // slice runs to the next comma.
-                            var _version = value.Substring(
+                            var tail = value.Substring(
                                 value.IndexOf("version=") + 8);
-                            string version = _version.Substring(0,
-                                                                _version.IndexOf(
+                            string version = tail.Substring(0,
+                                                                tail.IndexOf(
                                                                     ','));
-                            _version = value.Substring(
+                            tail = value.Substring(
                                 value.IndexOf("culture=") + 8);
-                            string culture = _version.Substring(0,
-                                                                _version.IndexOf(
+                            string culture = tail.Substring(0,
+                                                                tail.IndexOf(
                                                                     ','));
 
                             if (CompByFile(
@@ -241,9 +241,9 @@ namespace BusinessLayer.Tables.Registry
                     {
                         // The component moves up from "<key>\shell\<verb>\command" to the part
                         // before "\command". The verb key and its siblings under it are included.
-                        string key_ = key.Substring(
+                        string parentKey = key.Substring(
                             0, keyLow.IndexOf("\\command"));
-                        SetComponents(RegistryRoots.HKCR, key_,
+                        SetComponents(RegistryRoots.HKCR, parentKey,
                                       record.Value.Component_);
 
                         continue;
@@ -254,9 +254,9 @@ namespace BusinessLayer.Tables.Registry
                         record.Value.Component_ != RegistryBase.DefaultComponentId &&
                         keyLow.EndsWith("\\defaulticon"))
                     {
-                        string key_ = key.Substring(
+                        string parentKey = key.Substring(
                             0, keyLow.IndexOf("\\defaulticon"));
-                        SetComponents(RegistryRoots.HKCR, key_,
+                        SetComponents(RegistryRoots.HKCR, parentKey,
                                       record.Value.Component_);
 
                         continue;
@@ -268,12 +268,12 @@ namespace BusinessLayer.Tables.Registry
                     if (root == RegistryRoots.HKLM &&
                         key.StartsWith(@"SYSTEM\CurrentControlSet\Services\"))
                     {
-                        string _key = key.Substring(@"SYSTEM\CurrentControlSet\Services\".Length);
+                        string serviceSubKey = key.Substring(@"SYSTEM\CurrentControlSet\Services\".Length);
 
-                        int x = _key.IndexOf('\\');
-                        string keyService = x == -1 ?
-                            _key :
-                            _key.Substring(0, x);
+                        int slashIndex = serviceSubKey.IndexOf('\\');
+                        string keyService = slashIndex == -1 ?
+                            serviceSubKey :
+                            serviceSubKey.Substring(0, slashIndex);
 
                         RegistryBase.Services.Add(keyService);
                     }
@@ -320,12 +320,12 @@ namespace BusinessLayer.Tables.Registry
                     {
                         // The slice ends before the backslash, e.g. "Word.Doc", so SetComponents
                         // claims the ProgId key and its subkeys.
-                        string key_ = key.Substring(
+                        string parentKey = key.Substring(
                             0, keyLow.IndexOf("\\clsid"));
                         if (CompClsid("CLSID\\" + value, ref compSet))
                         {
                             SetComponents(RegistryRoots.HKCR,
-                                          key_, compSet);
+                                          parentKey, compSet);
                         }
 
                         continue;
@@ -339,14 +339,14 @@ namespace BusinessLayer.Tables.Registry
                         string.IsNullOrEmpty(name) &&
                         !string.IsNullOrEmpty(value))
                     {
-                        string key_ = key.Substring(
+                        string parentKey = key.Substring(
                             0, keyLow.IndexOf("\\curver"));
                         // CurVer holds a ProgId. A record under that ProgId that already has a
                         // component gives its component to the version-independent ProgId.
                         if (CompClsid(value, ref compSet))
                         {
                             SetComponents(RegistryRoots.HKCR,
-                                          key_, compSet);
+                                          parentKey, compSet);
                         }
 
                         continue;
@@ -360,12 +360,12 @@ namespace BusinessLayer.Tables.Registry
                         keyLow.StartsWith("interface\\{") &&
                         keyLow.EndsWith("}\\typelib"))
                     {
-                        string key_ = key.Substring(
+                        string parentKey = key.Substring(
                             0, keyLow.LastIndexOf("\\typelib"));
                         if (CompClsid("TypeLib\\" + value, ref compSet))
                         {
                             SetComponents(RegistryRoots.HKCR,
-                                          key_, compSet);
+                                          parentKey, compSet);
                         }
 
                         continue;
@@ -378,7 +378,7 @@ namespace BusinessLayer.Tables.Registry
                         keyLow.StartsWith("interface\\{") &&
                         keyLow.EndsWith("}\\forward"))
                     {
-                        string key_ = key.Substring(
+                        string parentKey = key.Substring(
                             0, keyLow.LastIndexOf("\\forward"));
                         // InterfaceForward ignores the forward value. It uses the first
                         // Interface\{..}\TypeLib record it finds.
@@ -386,7 +386,7 @@ namespace BusinessLayer.Tables.Registry
                         {
 
                             SetComponents(RegistryRoots.HKCR,
-                                          key_, compSet);
+                                          parentKey, compSet);
                         }
 
                         continue;
@@ -662,8 +662,8 @@ namespace BusinessLayer.Tables.Registry
                                     // named after the translator. Because the replacement text
                                     // carries a hive prefix, the result is compared as a key of
                                     // the HKLM root.
-                                    string _key = odbcdriversRegex.Replace(key, @"HKEY_LOCAL_MACHINE\SOFTWARE\ODBC\ODBCINST.INI\ODBC Translators");
-                                    SetValueComponent(RegistryRoots.HKLM, _key, odbcdriversRegex.Replace(key, ""), record.Value.Component_);
+                                    string translatorsKey = odbcdriversRegex.Replace(key, @"HKEY_LOCAL_MACHINE\SOFTWARE\ODBC\ODBCINST.INI\ODBC Translators");
+                                    SetValueComponent(RegistryRoots.HKLM, translatorsKey, odbcdriversRegex.Replace(key, ""), record.Value.Component_);
                                 }
                             }
                             else if (CompByFile(value, ref compSet, "", ""))
@@ -677,8 +677,8 @@ namespace BusinessLayer.Tables.Registry
                                                        RegexOptions.IgnoreCase |
                                                        RegexOptions.CultureInvariant);
 
-                                    string _key = odbcdriversRegex.Replace(key, @"HKEY_LOCAL_MACHINE\SOFTWARE\ODBC\ODBCINST.INI\ODBC Translators");
-                                    SetValueComponent(RegistryRoots.HKLM, _key, odbcdriversRegex.Replace(key, ""), compSet);
+                                    string translatorsKey = odbcdriversRegex.Replace(key, @"HKEY_LOCAL_MACHINE\SOFTWARE\ODBC\ODBCINST.INI\ODBC Translators");
+                                    SetValueComponent(RegistryRoots.HKLM, translatorsKey, odbcdriversRegex.Replace(key, ""), compSet);
                                 }
                             }
 
