@@ -1135,8 +1135,8 @@ namespace BusinessLayer.Tables.Registry
                         key.EndsWith(@"\clsid", StringComparison.OrdinalIgnoreCase));
             }))
             {
-                string val = record.Key.ToString();
-                string progid = val.Substring(0, val.IndexOf(@"\"));
+                string key = record.Key.ToString();
+                string progid = key.Substring(0, key.IndexOf(@"\"));
 
                 // The ProgId key is compared with case taken into account, and the first match's
                 // component is used.
@@ -1145,7 +1145,7 @@ namespace BusinessLayer.Tables.Registry
                 {
                     record.Component_ = progIdRecords.FirstOrDefault().Component_;
                 }
-                else if (val.EndsWith(@"\CurVer", StringComparison.OrdinalIgnoreCase))
+                else if (key.EndsWith(@"\CurVer", StringComparison.OrdinalIgnoreCase))
                 {
                     var clsidRecords = DB.Registry.Values.Where(record_ => record_.Root == RegistryRoots.HKCR && record_.Component_ != RegistryBase.DefaultComponentId && record_.Key.ToString().Equals(progid + @"\clsid", StringComparison.OrdinalIgnoreCase));
                     if (clsidRecords.Count() > 0)
@@ -1165,17 +1165,17 @@ namespace BusinessLayer.Tables.Registry
                        RegistryBase.TestGuid.Match(key.Replace(@"clsid\", "")).Success;
             }))
             {
-                string keyProgId = record.Key.ToString();
+                string clsidKey = record.Key.ToString();
                 // A prefix match without a trailing backslash. "CLSID\{A}" also covers keys that
                 // begin "CLSID\{A}..." under other names.
-                foreach (var found in DB.Registry.Values.Where(record_ => record_.Root == RegistryRoots.HKCR && record_.Component_ == RegistryBase.DefaultComponentId && record_.Key.ToString().StartsWith(keyProgId)))
+                foreach (var found in DB.Registry.Values.Where(record_ => record_.Root == RegistryRoots.HKCR && record_.Component_ == RegistryBase.DefaultComponentId && record_.Key.ToString().StartsWith(clsidKey)))
                 {
                     found.Component_ = record.Component_;
                 }
             }
 
             //Records under a detected HKCR\Interface\{<Guid>} without component
-            foreach (var foundCU in DB.Registry.Values.Where(record =>
+            foreach (var interfaceRecord in DB.Registry.Values.Where(record =>
             {
                 string key = record.Key.ToString().ToLower();
                 return record.Root == RegistryRoots.HKCR && record.PersistAction == RecordAction.Detect &&
@@ -1184,13 +1184,13 @@ namespace BusinessLayer.Tables.Registry
                        RegistryBase.TestGuid.Match(key.Replace(@"interface\", string.Empty)).Success;
             }))
             {
-                string keyProgId = foundCU.Key.ToString();
-                foreach (var foundHLKM in DB.Registry.Values
+                string interfaceKey = interfaceRecord.Key.ToString();
+                foreach (var found in DB.Registry.Values
                     .Where(record_ => record_.Root == RegistryRoots.HKCR && record_.Component_ == RegistryBase.DefaultComponentId
-                        && record_.Key.ToString().StartsWith(keyProgId))
-                    .Where(comp => foundCU.IsUnderWow6432Node == comp.IsUnderWow6432Node))
+                        && record_.Key.ToString().StartsWith(interfaceKey))
+                    .Where(record_ => interfaceRecord.IsUnderWow6432Node == record_.IsUnderWow6432Node))
                 {
-                    foundHLKM.Component_ = foundCU.Component_;
+                    found.Component_ = interfaceRecord.Component_;
                 }
             }
 
@@ -1216,15 +1216,15 @@ namespace BusinessLayer.Tables.Registry
                     compName = ProfileConfiguration.CurrentProfile.UserPartComponentName;
                 }
 
-                Identifier _comp = RegistryBase.GetIdentifier(compName);
-                if (!DB.Component.ContainsKey(_comp))
+                Identifier comp = RegistryBase.GetIdentifier(compName);
+                if (!DB.Component.ContainsKey(comp))
                 {
-                    _comp = DB.Component.AddRecord(compName,
+                    comp = DB.Component.AddRecord(compName,
                                     Identifier.TARGETDIR, record.Registry);
-                    DB.Component[_comp].Attributes = ComponentAttributes.REGISTRY_KEY_PATH;
+                    DB.Component[comp].Attributes = ComponentAttributes.REGISTRY_KEY_PATH;
                 }
 
-                record.Component_ = _comp;
+                record.Component_ = comp;
             }
         }
 
