@@ -1074,17 +1074,17 @@ namespace BusinessLayer.Tables.Registry
                             extension = extension.Substring(0, extension.IndexOf(@"\"));
                         }
 
-                        var fileExt =
+                        var fileExtComp =
                         RegistryBase.GetIdentifier("FileExt_" + extension);
-                        if (!DB.Component.ContainsKey(fileExt))
+                        if (!DB.Component.ContainsKey(fileExtComp))
                         {
-                            fileExt =
+                            fileExtComp =
                                 DB.Component.AddRecord("FileExt_" + extension,
                                     Identifier.TARGETDIR, record.Registry);
-                            DB.Component[fileExt].Attributes = record.ComponentAttributes;
+                            DB.Component[fileExtComp].Attributes = record.ComponentAttributes;
                         }
 
-                        SetComponents(root, key, fileExt);
+                        SetComponents(root, key, fileExtComp);
                     }
 
                     // ProgID Properties
@@ -1096,17 +1096,17 @@ namespace BusinessLayer.Tables.Registry
                             progid = progid.Substring(0, progid.IndexOf(@"\"));
                         }
 
-                        var progId =
+                        var progIdComp =
                             RegistryBase.GetIdentifier("ProgID_" + progid);
-                        if (!DB.Component.ContainsKey(progId))
+                        if (!DB.Component.ContainsKey(progIdComp))
                         {
-                            progId =
+                            progIdComp =
                                 DB.Component.AddRecord("ProgID_" + progid,
                                     Identifier.TARGETDIR, record.Registry);
-                            DB.Component[progId].Attributes = record.ComponentAttributes;
+                            DB.Component[progIdComp].Attributes = record.ComponentAttributes;
                         }
 
-                        SetComponents(root, key, progId);
+                        SetComponents(root, key, progIdComp);
                     }
                 }
                 catch (Exception e)
