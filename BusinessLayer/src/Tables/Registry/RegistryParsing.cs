@@ -1554,12 +1554,11 @@ namespace BusinessLayer.Tables.Registry
                     .Values
                     .Where(record =>
                            {
-                               var r = record.Root == RegistryRoots.HKCR &&
+                               return record.Root == RegistryRoots.HKCR &&
                                        string.IsNullOrEmpty(record.Name.ToString()) &&
                                        !string.IsNullOrEmpty(record.Value.ToString()) &&
                                        record.Key.ToString().StartsWith(@"Interface\{") &&
                                        record.Key.ToString().EndsWith("}\\TypeLib");
-                               return r;
                            }))
             {
                 result = true;
