@@ -1596,9 +1596,9 @@ namespace BusinessLayer.Tables.Registry
                     break;
 
                 }
-                var r = (filename.IndexOf('.') > 8 ? (record.FileName.Long ?? "") : (record.FileName.Short ?? ""))
+                var nameMatches = (filename.IndexOf('.') > 8 ? (record.FileName.Long ?? "") : (record.FileName.Short ?? ""))
                     .Equals(filename, StringComparison.OrdinalIgnoreCase);
-                if (r)
+                if (nameMatches)
                 {
                     if (record.Version == null ||
                         record.Version.ToString().Equals(version))
