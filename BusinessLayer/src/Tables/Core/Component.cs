@@ -130,19 +130,19 @@ namespace BusinessLayer.Tables.Core
         public Identifier CreateDummyKeyPath(string prefix, string fromName, RegistryRoots regRoot, string regKey)
         {
             // this means we have to create a dummy key path.
-            var dummyKeyPathId = AddRecord(prefix + fromName, new Identifier("TARGETDIR", false), null);
+            var componentId = AddRecord(prefix + fromName, new Identifier("TARGETDIR", false), null);
             var registryTable = DB.Registry;
             var regKeyId = registryTable.AddRecord(
                 regRoot,
                 regKey,
                 fromName,
                 "1",
-                dummyKeyPathId);
+                componentId);
             // Changes the record just added, so no other add may run between the AddRecord call
             // above and these lines.
             _addedRecord.KeyPath = regKeyId;
             _addedRecord.Attributes = ComponentAttributes.Registry_KeyPath;
-            return dummyKeyPathId;
+            return componentId;
         }
 
         /// <summary>
@@ -198,12 +198,12 @@ namespace BusinessLayer.Tables.Core
         public Identifier GetCurentUserComponent(bool forX64Resource)
         {
             string name = forX64Resource ? ProfileConfiguration.CurrentProfile.UserPartX64ComponentName : ProfileConfiguration.CurrentProfile.UserPartComponentName;
-            Identifier name_ = new Identifier(name, false);
-            if (!ContainsKey(name_))
+            Identifier componentId = new Identifier(name, false);
+            if (!ContainsKey(componentId))
             {
                 var regKey = DB.Registry.AddRecord(RegistryRoots.HKEY_CURRENT_USER, "Software\\[Manufacturer]\\[ProductName]\\CurrentUserFiles", name, "1", Identifier.NULL);
-                name_ = AddRecord(name, Identifier.TARGETDIR, regKey, ComponentAttributes.Registry_KeyPath);
-                DB.Registry[regKey].Component_ = name_;
+                componentId = AddRecord(name, Identifier.TARGETDIR, regKey, ComponentAttributes.Registry_KeyPath);
+                DB.Registry[regKey].Component_ = componentId;
                 // The 64-bit flag is set on AddedRecord, which is still the record created by the
                 // AddRecord call above.
                 if (forX64Resource) AddedRecord.Attributes |= ComponentAttributes.Is64BitComponent;
@@ -212,10 +212,10 @@ namespace BusinessLayer.Tables.Core
                 var featureKey = DB.Feature.ContainsKey(new Identifier(ProfileConfiguration.CurrentProfile.UserPartFeatureName, false)) ?
                     DB.Feature[ProfileConfiguration.CurrentProfile.UserPartFeatureName].Feature :
                     DB.Feature.AddRecord(ProfileConfiguration.CurrentProfile.UserPartFeatureName);
-                DB.FeatureComponent.AddRecord(featureKey, name_);
+                DB.FeatureComponent.AddRecord(featureKey, componentId);
             }
 
-            return name_;
+            return componentId;
         }
 
         /// <summary>
