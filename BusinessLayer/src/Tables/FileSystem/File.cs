@@ -187,11 +187,11 @@ namespace BusinessLayer.Tables.FileSystem
             List<FileInfo> theRest = theRestOfFiles.ToList();
             if (theRest.Count > 0)
             {
-                List<FileInfo> filesToAdd = new List<FileInfo>();
+                List<FileInfo> filesAlreadyInMsi = new List<FileInfo>();
                 // A file whose target path already has an unchanged record is refreshed only when
                 // UpdateFiles applies. It is left out of the new component either way, so it is
                 // never added twice.
-                bool isAlreadyInMSI = DB.IsOptionApplied(TransformUpdate.UpdateFiles);
+                bool updateFiles = DB.IsOptionApplied(TransformUpdate.UpdateFiles);
                 //Добавляем остальные файлы, если группа не пуста
                 List<KeyValuePair<Identifier, FileRecord>> filesList = DB.File.Where(item => item.Value.PersistAction == RecordAction.None).ToList();
 
@@ -203,18 +203,18 @@ namespace BusinessLayer.Tables.FileSystem
                     KeyValuePair<Identifier, FileRecord> fileRecord = filesList.FirstOrDefault(item => item.Value.SetPath.Equals(destinationPath, StringComparison.OrdinalIgnoreCase));
                     if (fileRecord.Value != null)
                     {
-                        if (isAlreadyInMSI)
+                        if (updateFiles)
                         {
                             //Обновляем информацию о файле.
                             UpdateFile(file, fileRecord.Value);
                         }
-                        filesToAdd.Add(file);
+                        filesAlreadyInMsi.Add(file);
                     }
                 }
 
-                if (filesToAdd.Count > 0)
+                if (filesAlreadyInMsi.Count > 0)
                 {
-                    theRest = theRest.Except(filesToAdd).ToList();
+                    theRest = theRest.Except(filesAlreadyInMsi).ToList();
                 }
 
                 //Нужно ли добавлять файлы в MSI
@@ -391,9 +391,9 @@ namespace BusinessLayer.Tables.FileSystem
             List<FileInfo> manifestFiles = files.Where(f => ZlpPathHelper.GetExtension(f.Name).Equals(".manifest", StringComparison.OrdinalIgnoreCase)).ToList();
 
             List<FileInfo> movedFilesUnderSystem = new List<FileInfo>();
-            // Despite its name, this flag is true for per-user directories. In that case the
+            // This flag is true for per-user directories. In that case the
             // component gets no key path from this method.
-            bool isAlreadyInMSI = DB.Directory.IsPerUser(uniqueKey);
+            bool isPerUser = DB.Directory.IsPerUser(uniqueKey);
             if (execs.Count > 0)
 			{
                 List<KeyValuePair<Identifier, FileRecord>> filesList = DB.File.Where(item => item.Value.PersistAction == RecordAction.None).ToList();
@@ -449,7 +449,7 @@ namespace BusinessLayer.Tables.FileSystem
 						//Добавляем запись о файле
 						Identifier file = DB.File.AddRecord(ZlpPathHelper.Combine(parentFolder, exec.Name), comp, uniqueKey, exec.Cp);
 
-						if (!isAlreadyInMSI) DB.Component[comp].KeyPath = file;
+						if (!isPerUser) DB.Component[comp].KeyPath = file;
 
 						//если файл был добавлен как file && 64, то добавляем к аттрибутам компоненты 256, а в Condition ставим "(VersionNT64)"
                         if (DB.File[file].IsBinary && IsX64Folder(parentFolder))
@@ -710,7 +710,7 @@ namespace BusinessLayer.Tables.FileSystem
 
         private static IEnumerable<FileInfo> AddTlbFiles(Identifier dirId, IEnumerable<FileInfo> theRest, string parentFolder)
         {
-            bool isAlreadyInMSI = DB.Directory.IsPerUser(dirId);
+            bool isPerUser = DB.Directory.IsPerUser(dirId);
 
             List<FileInfo> tlbFiles = theRest.Where(f => ZlpPathHelper.GetExtension(f.Name).Equals(".tlb", StringComparison.OrdinalIgnoreCase)).ToList();
 
@@ -735,7 +735,7 @@ namespace BusinessLayer.Tables.FileSystem
                         Identifier key = DB.File.AddRecord(ZlpPathHelper.Combine(parentFolder, file.Name), comp, dirId, file.Cp); //добавляем записи о файле.
                         // Only applies outside per-user directories. This uses AddedRecord, so it
                         // relies on line 642 being the most recent component added.
-                        if (!isAlreadyInMSI) DB.Component.AddedRecord.KeyPath = key;
+                        if (!isPerUser) DB.Component.AddedRecord.KeyPath = key;
                     }
                 }
                 return theRest.Except(tlbFiles);
@@ -754,7 +754,7 @@ namespace BusinessLayer.Tables.FileSystem
         /// <param name="predicate">Delegate to help files searcher</param>
         private static IEnumerable<FileInfo> AddHelpFiles(Identifier dirId, string parentFolder, IEnumerable<FileInfo> theRest, string ext, Predicate<string> predicate)
         {
-            bool isAlreadyInMSI = DB.Directory.IsPerUser(dirId);
+            bool isPerUser = DB.Directory.IsPerUser(dirId);
 
             //Ищем файлы помощи
             var helpGroup = theRest.Where(helpFile => predicate(helpFile.Name)).GroupBy(helpFile => FileSystemHelper.GetFileNameWithoutExtension(helpFile.Name).ToLowerInvariant()).ToList();
@@ -773,7 +773,7 @@ namespace BusinessLayer.Tables.FileSystem
                     {
                         string name = filesNames.First();
 
-                        List<FileInfo> nonInstalledFiles = new List<FileInfo>();
+                        List<FileInfo> filesAlreadyInMsi = new List<FileInfo>();
 
                         if (group.Count() > 0)
                         {
@@ -789,15 +789,15 @@ namespace BusinessLayer.Tables.FileSystem
                                         //Обновляем информацию о файле.
                                         UpdateFile(helpFile, fileRecord.Value);
                                     }
-                                    nonInstalledFiles.Add(helpFile);
+                                    filesAlreadyInMsi.Add(helpFile);
                                 }
                             }
                         }
                         IEnumerable<FileInfo> filesInfo = group.AsEnumerable();
-                        if (nonInstalledFiles.Count > 0)
+                        if (filesAlreadyInMsi.Count > 0)
                         {
-                            theRest = theRest.Except(nonInstalledFiles);
-                            filesInfo = group.Except(nonInstalledFiles).ToList();
+                            theRest = theRest.Except(filesAlreadyInMsi);
+                            filesInfo = group.Except(filesAlreadyInMsi).ToList();
                         }
 
                         // Without AddFiles, this returns at once and skips any groups not yet
@@ -812,7 +812,7 @@ namespace BusinessLayer.Tables.FileSystem
                                 Identifier key = DB.File.AddRecord(ZlpPathHelper.Combine(parentFolder, info.Name), comp, dirId, info.Cp);
 
                                 //Кей-файл получает имя файла помощи (файла с расширением)
-                                if (name == info.Name && !isAlreadyInMSI) DB.Component.AddedRecord.KeyPath = key;
+                                if (name == info.Name && !isPerUser) DB.Component.AddedRecord.KeyPath = key;
                             }
 
                             theRest = theRest.Except(filesInfo);
