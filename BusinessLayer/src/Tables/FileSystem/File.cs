@@ -247,8 +247,8 @@ namespace BusinessLayer.Tables.FileSystem
                 Stopwatch sw = new Stopwatch();
                 sw.Start();
                 //получаем данные о файлах и добавляем их в MSI
-                ICollection<FileInfo> v = theRest.Select(f => FileInfo.GetFileInfo(parentFolder, f, dirId)).ToList();
-                Parallel.ForEach(v.ToList(), file =>
+                ICollection<FileInfo> restFileInfos = theRest.Select(f => FileInfo.GetFileInfo(parentFolder, f, dirId)).ToList();
+                Parallel.ForEach(restFileInfos.ToList(), file =>
                 {
                     // Shortcut files are skipped here and get no file row in the rest component.
                     if (IsLnk(file.Cp ?? file.FilePath)) return;
@@ -333,7 +333,7 @@ namespace BusinessLayer.Tables.FileSystem
 					// gets a new key instead of overwriting another row.
 					Identifier key = NewUniqueKey(fileID);
 					Identifier comp = new Identifier(component);
-					Filename n = new Filename(name);
+					Filename fileName = new Filename(name);
 
 					MsiComponentItem msiComponent = msi.Components.FirstOrDefault(item => item.Name.Equals(component));
 					string targetPath = string.Empty;
@@ -343,7 +343,7 @@ namespace BusinessLayer.Tables.FileSystem
 						// The target path is the parsed directory path plus the long file name.
 						// First throws if the component's directory was not parsed. Files whose
 						// component is not listed get an empty target path.
-						targetPath = msi.ParsedDirectories.First(item => item.Id.Equals(msiComponent.DirId)).TargetPath + "\\" + n.PathName;
+						targetPath = msi.ParsedDirectories.First(item => item.Id.Equals(msiComponent.DirId)).TargetPath + "\\" + fileName.PathName;
 						componentInGAC = ((msiComponent.Attributes & (uint)SixtyFourBitAttribute) == (uint)SixtyFourBitAttribute);
 					}
 
@@ -421,8 +421,8 @@ namespace BusinessLayer.Tables.FileSystem
 							// its bare name ("app.manifest").
 							FileInfo? fileInfo = manifestFiles.FirstOrDefault(info =>
 							                                            {
-							                                            	string str = FileSystemHelper.GetFileNameWithoutExtension(info.Name);
-							                                            	return str == exec.Name || str == (FileSystemHelper.GetFileNameWithoutExtension(exec.Name));
+							                                            	string manifestBaseName = FileSystemHelper.GetFileNameWithoutExtension(info.Name);
+							                                            	return manifestBaseName == exec.Name || manifestBaseName == (FileSystemHelper.GetFileNameWithoutExtension(exec.Name));
 							                                            });
 
 							string fileExtention = ZlpPathHelper.GetExtension(exec.Name);
@@ -655,7 +655,7 @@ namespace BusinessLayer.Tables.FileSystem
                                     DB.File.AddRecord(ZlpPathHelper.Combine(catPath, catFile.Name), comp, uniqueKey, catFile.Cp);
                                 }
 
-                                Identifier winkKeyPath = null;
+                                Identifier assemblyKeyPath = null;
 
                                 //Добавляем remote файлы
                                 if (assemblyFiles != null)
@@ -669,21 +669,21 @@ namespace BusinessLayer.Tables.FileSystem
                                         // The first .exe or COM-type file in the assembly becomes
                                         // the key path. If there is none, the last file added is
                                         // used.
-                                        if (winkKeyPath == null)
+                                        if (assemblyKeyPath == null)
                                         {
                                             //Корректировка по выборке простого сервера из файлов расширения .Com или Exe
                                             if (IsCom(assemblyFile.Name) || IsExec(assemblyFile.Name))
-                                                winkKeyPath = lastRecord;
+                                                assemblyKeyPath = lastRecord;
                                         }
                                     }
 
-                                    if (winkKeyPath == null) winkKeyPath = lastRecord;
+                                    if (assemblyKeyPath == null) assemblyKeyPath = lastRecord;
                                 }
 
                                 // Components under a user profile directory get no key path here.
                                 if (!DB.Directory[uniqueKey].UnderUser)
                                 {
-                                    DB.Component[comp].KeyPath = assemblyFiles == null ? keyPathFile : winkKeyPath;
+                                    DB.Component[comp].KeyPath = assemblyFiles == null ? keyPathFile : assemblyKeyPath;
                                 }
 
                                 DB.MsiAssembly.AddWin32Assmbly(manInfo, keyPathFile, comp , isMsiFolder);
