@@ -721,7 +721,7 @@ namespace BusinessLayer.Tables.FileSystem
                 {
                     string destinationPath = parentFolder + "\\" + file.Name;
                     KeyValuePair<Identifier, FileRecord> fileRecord = filesList.FirstOrDefault(item => item.Value.SetPath.Equals(destinationPath, StringComparison.OrdinalIgnoreCase)); 
-                    if (fileRecord.Key != (Identifier) null)
+                    if (fileRecord.Key != null)
                     {
                         if (DB.IsOptionApplied(TransformUpdate.UpdateFiles))
                         {
