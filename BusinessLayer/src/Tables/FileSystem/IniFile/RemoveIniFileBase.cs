@@ -31,11 +31,11 @@ namespace BusinessLayer.Tables.FileSystem.IniFile
             // The key is derived from fromId and made unique within this table.
             Identifier primaryKey = NewUniqueKey(fromId);
 
-            RemoveIniFileRecord i = new RemoveIniFileRecord(primaryKey, fileName, dirId, section, key, value, action, component);
+            RemoveIniFileRecord record = new RemoveIniFileRecord(primaryKey, fileName, dirId, section, key, value, action, component);
 
             // The indexer stores the record under its new key, replacing any record already held
             // there.
-            this[primaryKey] = i;
+            this[primaryKey] = record;
             return primaryKey;
         }
 
@@ -47,18 +47,18 @@ namespace BusinessLayer.Tables.FileSystem.IniFile
 
             if (table == null) return;
 
-            foreach (MsiRow orow in table.Rows)
+            foreach (MsiRow row in table.Rows)
             {
-                string primaryKey = orow["RemoveIniFile"] as string;
-                Filename fileName = new Filename(orow["FileName"] as string, false);
-                string dirId = orow["DirProperty"] as string;
-                string section = orow["Section"] as string;
-                string key = orow["Key"] as string;
-                string value = orow["Value"] as string;
+                string primaryKey = row["RemoveIniFile"] as string;
+                Filename fileName = new Filename(row["FileName"] as string, false);
+                string dirId = row["DirProperty"] as string;
+                string section = row["Section"] as string;
+                string key = row["Key"] as string;
+                string value = row["Value"] as string;
                 // Action goes through the integer helper rather than a cast, because the column
                 // holds a number.
-                int action = ParseMsiHelper.GetInteger(orow, table.Columns["Action"]);
-                string component = orow["Component_"] as string;
+                int action = ParseMsiHelper.GetInteger(row, table.Columns["Action"]);
+                string component = row["Component_"] as string;
 
                 // Loaded rows get PersistAction Ignore. That value reaches SetData only when the
                 // package is a transform.
