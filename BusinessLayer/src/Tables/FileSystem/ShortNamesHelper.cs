@@ -157,8 +157,8 @@ namespace BusinessLayer.Tables.FileSystem
         /// </summary>
         private static string GetShortNameWithCounter(string shortName, string extensionShort, string dirName)
         {
-            var sn = shortName.ToUpper(CultureInfo.InvariantCulture);
-            var es = extensionShort.ToUpper(CultureInfo.InvariantCulture);
+            var upperName = shortName.ToUpper(CultureInfo.InvariantCulture);
+            var upperExtension = extensionShort.ToUpper(CultureInfo.InvariantCulture);
             if (!shortNamesCounters.ContainsKey(dirName))
                 shortNamesCounters.Add(dirName, new HashSet<string>());
 
@@ -171,8 +171,8 @@ namespace BusinessLayer.Tables.FileSystem
                 const int maxCharactersCount = 8;
                 // Smallest cut size in which no repetition of the counter value is possible
                 var newNameCutSize = maxCharactersCount - ((++counter).ToString(CultureInfo.InvariantCulture).Length + 1);
-                newNameCutSize = newNameCutSize > sn.Length ? sn.Length : newNameCutSize;
-                string newFileName = $"{sn.Substring(0, newNameCutSize)}~{counter}".ToUpperInvariant() + es;
+                newNameCutSize = newNameCutSize > upperName.Length ? upperName.Length : newNameCutSize;
+                string newFileName = $"{upperName.Substring(0, newNameCutSize)}~{counter}".ToUpperInvariant() + upperExtension;
                 if (!shortNames.Contains(newFileName))
                 {
                     shortNames.Add(newFileName);
