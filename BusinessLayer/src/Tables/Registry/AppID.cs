@@ -54,7 +54,7 @@ namespace BusinessLayer.Tables.Registry
             {
                 // Selects the AppID value written directly under a CLSID key, e.g. CLSID\{...},
                 // but not under CLSID\{...}\InprocServer32.
-                foreach (RegistryRecord record in DB.Registry.Values.Where(record => record.Root == 0 &&
+                foreach (RegistryRecord record in DB.Registry.Values.Where(record => record.Root == RegistryRoots.HKCR &&
                                                                                             record.PersistAction == RecordAction.Add &&
                                                                                             record.ToRemove == false &&
                                                                                             record.Key.ToString().ToUpper().StartsWith(@"CLSID\{") &&
@@ -108,7 +108,7 @@ namespace BusinessLayer.Tables.Registry
                 // The prefix match also takes values from subkeys of this AppID key, not only
                 // those on the key itself.
                 foreach (RegistryRecord record in DB.Registry.Values.Where(
-                                                                           (@record) => @record.Root == 0 &&
+                                                                           (@record) => @record.Root == RegistryRoots.HKCR &&
                                                                                         @record.Key.ToString().ToLower().StartsWith(@"appid\" + appGuid.ToLower())
                                                                           ))
                 {
@@ -307,7 +307,7 @@ namespace BusinessLayer.Tables.Registry
                                                     {
                                                         string keyWork = record.Key.ToString().ToLower();
                                                         return (record.PersistAction == RecordAction.Add &&
-                                                               record.Root == 0 &&
+                                                               record.Root == RegistryRoots.HKCR &&
                                                                (keyWork.StartsWith("appid\\") && RegistryBase.TestGuid.Match(keyWork.Replace("appid\\", string.Empty)).Success));
                                                     });
 
