@@ -142,9 +142,9 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
 
                 #endregion //If source msi is diff64Bit do some stuff
 
-                // -1 is a placeholder that RegistryRootSet is expected to replace along with
+                // Unknown is a placeholder that RegistryRootSet is expected to replace along with
                 // realKey.
-                var regRoot = (RegistryRoots)(-1);
+                var regRoot = RegistryRoots.Unknown;
                 var realKey = string.Empty;
                 RegistryRootSet(registryKeyReal, ref realKey, ref regRoot);
 
