@@ -236,15 +236,15 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
         }
 
         /// <summary>
-        /// Strips the hive prefix and returns the rest of the path. Unknown hives leave root at -1,
-        /// which no RegistryRoots member is shown to match, and the path is returned unchanged. The
+        /// Strips the hive prefix and returns the rest of the path. Unknown hives leave root at
+        /// RegistryRoots.Unknown (-1), and the path is returned unchanged. The
         /// prefix test is case-sensitive. Replace removes every occurrence of the prefix, not just
         /// the leading one.
         /// </summary>
         private static string SetRoot(string key, out RegistryRoots root)
         {
             string normalizedKey = key;
-            root = (RegistryRoots)(-1);
+            root = RegistryRoots.Unknown;
             if (key.StartsWith("HKEY_CLASSES_ROOT"))
             {
                 root = RegistryRoots.HKCR;
