@@ -543,15 +543,15 @@ namespace BusinessLayer.Tables.Core.Directory
             var customActions = msiDir.Elements("custom_action");
             bool customActionExists = customActions.Count() > 0;
             var customAction = customActionExists ? customActions.FirstOrDefault() : null;
-            CustomActionStruct cas = new CustomActionStruct();
+            CustomActionStruct dirCustomAction = new CustomActionStruct();
             if (customActionExists)
             {
-                cas.Action = customAction.Attribute("Action") != null ? customAction.Attribute("Action").Value : string.Empty;
-                cas.Condition = customAction.Attribute("Condition") != null ? customAction.Attribute("Condition").Value : string.Empty;
-                cas.Sequence = customAction.Attribute("Sequence") != null ? customAction.Attribute("Sequence").Value : string.Empty;
-                cas.Source = customAction.Attribute("Source") != null ? customAction.Attribute("Source").Value : string.Empty;
-                cas.Target = customAction.Attribute("Target") != null ? customAction.Attribute("Target").Value : string.Empty;
-                cas.Type = customAction.Attribute("Type") != null ? customAction.Attribute("Type").Value : string.Empty;
+                dirCustomAction.Action = customAction.Attribute("Action") != null ? customAction.Attribute("Action").Value : string.Empty;
+                dirCustomAction.Condition = customAction.Attribute("Condition") != null ? customAction.Attribute("Condition").Value : string.Empty;
+                dirCustomAction.Sequence = customAction.Attribute("Sequence") != null ? customAction.Attribute("Sequence").Value : string.Empty;
+                dirCustomAction.Source = customAction.Attribute("Source") != null ? customAction.Attribute("Source").Value : string.Empty;
+                dirCustomAction.Target = customAction.Attribute("Target") != null ? customAction.Attribute("Target").Value : string.Empty;
+                dirCustomAction.Type = customAction.Attribute("Type") != null ? customAction.Attribute("Type").Value : string.Empty;
             }
 
             bool msiDirAttr = msiDir.Attribute("msi_dir") != null && msiDir.Attribute("msi_dir").Value.Equals("1", StringComparison.Ordinal);
@@ -610,7 +610,7 @@ namespace BusinessLayer.Tables.Core.Directory
                                              pathId,
                                              perUser,
                                              dirIdAttr.Value,
-                                             cas,
+                                             dirCustomAction,
                                              attribute,
                                              msiDirAttr
             );
