@@ -196,10 +196,10 @@ namespace BusinessLayer.Tables.NET
                     Logger.Log(LogLevel.Verbose, string.Format("Failed to find feature for assembly:{1}Component: {0};{1}Feature: {2};{1}File_manifest: {3};{1}File_Application: {4}", assemblyRecord.Component_, Environment.NewLine, assemblyRecord.Component_, assemblyRecord.File_Manifest, assemblyRecord.FileApplication));
                     // A component with no feature falls back to the feature named "Complete", then
                     // to the first feature. With no features at all, the last branch throws.
-                    var src = DB.Feature.Values.FirstOrDefault(f => f.Feature.ToString().Equals("Complete"));
-                    if (src != null)
+                    var completeFeature = DB.Feature.Values.FirstOrDefault(f => f.Feature.ToString().Equals("Complete"));
+                    if (completeFeature != null)
                     {
-                        assemblyRecord.Feature_ = src.Feature;
+                        assemblyRecord.Feature_ = completeFeature.Feature;
                     }
                     else
                     {
