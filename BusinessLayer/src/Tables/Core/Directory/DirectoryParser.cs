@@ -169,30 +169,30 @@ namespace BusinessLayer.Tables.Core.Directory
                     if (TargetConfig.IsLoaded && TargetConfig.MachineConfig.CustomDirectories != null)
                     {
                         // re-assign MSI dir to one of the unused dir ids in MachineConfig                        
-                        var defdir = TargetConfig.MachineConfig.CustomDirectories.Find(customDir => customDir.DirId.ToLower() == dirId.Value.ToLower() && !customDir.AlreadyUsed);
+                        var unusedCustomDir = TargetConfig.MachineConfig.CustomDirectories.Find(customDir => customDir.DirId.ToLower() == dirId.Value.ToLower() && !customDir.AlreadyUsed);
                         // The merged_path entry names a parent folder. If the unused custom folder
                         // lies under that parent's path, the template path is used instead of the
                         // custom one.
                         var mergedPath = mergedPaths.FirstOrDefault(mp => mp.Attribute("msi_dir").Value.ToLower() == dirId.Value.ToLower());
 
 
-                        if (defdir != null && mergedPath != null)
+                        if (unusedCustomDir != null && mergedPath != null)
                         {
                             var mergedPathParent = TargetConfig.MachineConfig.CustomDirectories.FirstOrDefault(d => d.DirId.ToLower() == mergedPath.Attribute("parent").Value.ToLower());
 
-                            if (mergedPathParent != null && defdir.FullPath.ToLower().StartsWith(mergedPathParent.FullPath.ToLower()))
+                            if (mergedPathParent != null && unusedCustomDir.FullPath.ToLower().StartsWith(mergedPathParent.FullPath.ToLower()))
                             {
-                                defdir = null;
+                                unusedCustomDir = null;
                                 dirPath = PathParser(path.Attribute("path").Value);
                             }
                         }
 
-                        if (defdir != null)
+                        if (unusedCustomDir != null)
                         {
-                            dirPath = defdir.FullPath;
+                            dirPath = unusedCustomDir.FullPath;
                             // Marks the custom folder as consumed, so no other template folder
                             // with the same id takes it.
-                            defdir.AlreadyUsed = true;
+                            unusedCustomDir.AlreadyUsed = true;
                         }
                         else
                         {
@@ -384,12 +384,12 @@ namespace BusinessLayer.Tables.Core.Directory
             {
                 // creates unique ids for parent dirs
                 string dirId = drive.Attribute("path").Value.Substring(0, 1).ToUpper() + "DRIVE";
-                string dirName = drive.Attribute("path").Value.Substring(0, 1).ToUpper() + "_DRIVE";
+                string propertyName = drive.Attribute("path").Value.Substring(0, 1).ToUpper() + "_DRIVE";
                 drive.Add(new XAttribute("Directory_id", dirId),
                           new XAttribute("Directory_Parent", string.Empty),
                           new XAttribute("DefaultDir", dirId),
                           new XAttribute("FullPath", drive.Attribute("id").Value.Contains("\\") ? drive.Attribute("id").Value : drive.Attribute("id").Value + "\\"),
-                          new XAttribute("PropertyName", dirName),
+                          new XAttribute("PropertyName", propertyName),
                           new XAttribute("PropertyValue", drive.Attribute("path").Value.Contains("\\") ? drive.Attribute("path").Value : drive.Attribute("path").Value + "\\")
                 );
                 uniqueIDs.Add(dirId.ToLowerInvariant());
