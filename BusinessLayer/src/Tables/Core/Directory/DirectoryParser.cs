@@ -397,7 +397,7 @@ namespace BusinessLayer.Tables.Core.Directory
 
             Logger.Log(LogLevel.Verbose, "Creating directory entries for non-MSI directories");
             // Snapshot of the issued-id count, used to detect a pass that stops adding ids.
-            int incrementUniqueIdAlways = uniqueIDs.Count;
+            int issuedIdCount = uniqueIDs.Count;
             
 
             // Descendants yields folders in document order, so a subfolder gets its id here before
@@ -483,22 +483,22 @@ namespace BusinessLayer.Tables.Core.Directory
                     // If folders still lack an id and no new id has been issued since the last
                     // check, parsing is treated as stuck. The unparsed folders are logged and this
                     // parent's loop ends.
-                    var stuckDebugDirs = localdrives.Descendants("dir").Any(dirE => dirE.Attribute("Directory_id") == null);                    
+                    var hasUnparsedDirs = localdrives.Descendants("dir").Any(dir => dir.Attribute("Directory_id") == null);                    
 
-                    if (stuckDebugDirs && uniqueIDs.Count == incrementUniqueIdAlways)
+                    if (hasUnparsedDirs && uniqueIDs.Count == issuedIdCount)
                     {
-                        Logger.Log(LogLevel.Verbose, "Stuck in parsing. Unparsed dirs = {0}", localdrives.Descendants("dir").Count(dirE => dirE.Attribute("Directory_id") == null));
+                        Logger.Log(LogLevel.Verbose, "Stuck in parsing. Unparsed dirs = {0}", localdrives.Descendants("dir").Count(dir => dir.Attribute("Directory_id") == null));
 
-                        foreach (var stuckDir in localdrives.Descendants("dir").Where(dirW => dirW.Attribute("Directory_id") == null))
+                        foreach (var stuckDir in localdrives.Descendants("dir").Where(dir => dir.Attribute("Directory_id") == null))
                         {
                             Logger.Log(LogLevel.Verbose, "Stuck in parsing. Unparsed dir: {0}", stuckDir.Attribute("path").Value);
                         }
 
                         break;
                     }
-                    else if(stuckDebugDirs && uniqueIDs.Count != incrementUniqueIdAlways)
+                    else if(hasUnparsedDirs && uniqueIDs.Count != issuedIdCount)
                     {
-                        incrementUniqueIdAlways = uniqueIDs.Count;
+                        issuedIdCount = uniqueIDs.Count;
                     }
                 }
             }
