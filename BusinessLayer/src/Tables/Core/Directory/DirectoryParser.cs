@@ -629,9 +629,9 @@ namespace BusinessLayer.Tables.Core.Directory
         {
             var dirId = new Identifier(dirName, "dir", false);
             string uniqueName = dirId.ToString();
-            string guid = uniqueName;
+            string baseName = uniqueName;
             int uniqueId = 0;
-            bool reassignUnique = false;
+            bool isUnique = false;
             // Keeps 71 characters plus one digit when a long name is cut. The value drops to 70
             // for two-digit suffixes and 69 for three, so 69 + "100" is still 72.
             int firstBite = 71;
@@ -648,7 +648,7 @@ namespace BusinessLayer.Tables.Core.Directory
                             firstBite--;
                         }
                     }
-                    uniqueName = guid.Substring(0, firstBite) + uniqueId;                    
+                    uniqueName = baseName.Substring(0, firstBite) + uniqueId;                    
                 }
 
                 // An id that clashes with a template spec gets a numeric suffix before the checks
@@ -658,7 +658,7 @@ namespace BusinessLayer.Tables.Core.Directory
                     Logger.Log(LogLevel.Verbose, "{0}: '{1}'", Messages.GetText("DIR_FOUND"), uniqueName);
                     uniqueId++;
                     // DirID must not exceed 72 characters
-                    if (guid.Length > 71)
+                    if (baseName.Length > 71)
                     {
                         if (uniqueId > 9)
                         {
@@ -668,11 +668,11 @@ namespace BusinessLayer.Tables.Core.Directory
                                 firstBite--;
                             }
                         }
-                        uniqueName = guid.Substring(0, firstBite) + uniqueId;
+                        uniqueName = baseName.Substring(0, firstBite) + uniqueId;
                     }
                     else
                     {
-                        uniqueName = guid + uniqueId;
+                        uniqueName = baseName + uniqueId;
                     }
                 }
 
@@ -696,13 +696,13 @@ namespace BusinessLayer.Tables.Core.Directory
                 if (isUniqueNameAndDirIdMsiTemplate || isUniqueNameAndPropertyMsiTemplate || uniqueIDs.Contains(dirCheck))
                 {
                     uniqueId++;
-                    uniqueName = guid + uniqueId;
+                    uniqueName = baseName + uniqueId;
                 }
                 else
                 {
-                    reassignUnique = true;
+                    isUnique = true;
                 }
-            } while (!reassignUnique);
+            } while (!isUnique);
 
             // Recorded so later calls in the same run cannot return this id again.
             uniqueIDs.Add(uniqueName.ToLowerInvariant());
