@@ -43,10 +43,10 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
             var dirsToCreate = from element in document.Root.Descendants("dir")
                               let incl = element.Attribute("incl")
                               let si = element.Attribute("si")
-                              let compile = element.Elements("file").Any(xElement => ((xElement.Attribute("incl") ?? new XAttribute("incl", "0")).Value == "1"))
-                              let FileSystem = element.Elements("dir").Any(xElement => ((xElement.Attribute("incl") ?? new XAttribute("incl", "0")).Value == "1"))
+                              let hasIncludedFiles = element.Elements("file").Any(xElement => ((xElement.Attribute("incl") ?? new XAttribute("incl", "0")).Value == "1"))
+                              let hasIncludedDirs = element.Elements("dir").Any(xElement => ((xElement.Attribute("incl") ?? new XAttribute("incl", "0")).Value == "1"))
                               where
-                                  incl != null && incl.Value == "1" && si != null && si.Value == "2" && !compile && !FileSystem
+                                  incl != null && incl.Value == "1" && si != null && si.Value == "2" && !hasIncludedFiles && !hasIncludedDirs
                               select element;
             Logger.Log(LogLevel.Debug, "--->>> after initialize dirsToCreate variable ------->>>>>>");
 
