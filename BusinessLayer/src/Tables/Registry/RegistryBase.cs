@@ -117,10 +117,10 @@ namespace BusinessLayer.Tables.Registry
                 }
                 else 
                 {
-                    var _component = msi.Components.FirstOrDefault(item => item.Name.Equals(component, StringComparison.InvariantCultureIgnoreCase));
-                    if (_component != null)
+                    var msiComponent = msi.Components.FirstOrDefault(item => item.Name.Equals(component, StringComparison.InvariantCultureIgnoreCase));
+                    if (msiComponent != null)
                     {
-                        componentAttributes = (ComponentAttributes)_component.Attributes;
+                        componentAttributes = (ComponentAttributes)msiComponent.Attributes;
                     }
                 }
 
@@ -421,8 +421,8 @@ namespace BusinessLayer.Tables.Registry
                     record.Key = new RegPath(@"SOFTWARE\Microsoft\Active Setup\Installed Components\[PackageCode]");
                     // Replaces the first braced GUID in the command line with [ProductCode]. The
                     // command must contain both braces, or Substring throws.
-                    var bStr = record.Value.ToString().Substring(0,record.Value.ToString().IndexOf("{")) + "[ProductCode]" + record.Value.ToString().Substring(record.Value.ToString().IndexOf("}") + 1);
-                    record.Value = new Formatted(bStr);
+                    var stubPath = record.Value.ToString().Substring(0,record.Value.ToString().IndexOf("{")) + "[ProductCode]" + record.Value.ToString().Substring(record.Value.ToString().IndexOf("}") + 1);
+                    record.Value = new Formatted(stubPath);
                     // A new component is created for each matching StubPath, and the record
                     // becomes its key path.
                     Identifier comp = DB.Component.AddRecord("ActiveSetup", new Identifier("TARGETDIR"), record.Registry);
@@ -430,9 +430,9 @@ namespace BusinessLayer.Tables.Registry
 
                     record.Component_ = comp;
                     foreach (var subrecord in this.Values.Where(
-                        record0 => (record0.Root == RegistryRoots.HKEY_LOCAL_MACHINE) &&
-                            record0.Key.ToString().CompareTo(key) == 0 &&
-                            record0.Name.ToString().ToUpper().CompareTo("STUBPATH") != 0))
+                        sibling => (sibling.Root == RegistryRoots.HKEY_LOCAL_MACHINE) &&
+                            sibling.Key.ToString().CompareTo(key) == 0 &&
+                            sibling.Name.ToString().ToUpper().CompareTo("STUBPATH") != 0))
                     {
                         // update the subkey for each subrecord
                         subrecord.Key = record.Key;
@@ -538,25 +538,25 @@ namespace BusinessLayer.Tables.Registry
                     }
                     else
                     {
-                        Int16 wntd = -1;
-                        Int16 avlbl = -1;
+                        Int16 wantedNumber = -1;
+                        Int16 availableNumber = -1;
                         try
                         {
-                            wntd = Convert.ToInt16(featureId.ToString().Replace("Complete", string.Empty).Replace("{", string.Empty).Replace("}", string.Empty));
+                            wantedNumber = Convert.ToInt16(featureId.ToString().Replace("Complete", string.Empty).Replace("{", string.Empty).Replace("}", string.Empty));
                         }
                         catch (Exception)
                         {
-                            wntd = -1;
+                            wantedNumber = -1;
                         }
                         try
                         {
-                            avlbl = Convert.ToInt16(item.Feature.ToString().Replace("Complete", string.Empty).Replace("{", string.Empty).Replace("}", string.Empty));
+                            availableNumber = Convert.ToInt16(item.Feature.ToString().Replace("Complete", string.Empty).Replace("{", string.Empty).Replace("}", string.Empty));
                         }
                         catch (Exception)
                         {
-                            avlbl = -1;
+                            availableNumber = -1;
                         }
-                        if (wntd < avlbl)
+                        if (wantedNumber < availableNumber)
                         {
                             featureId = item.Feature;
                         }
@@ -578,13 +578,13 @@ namespace BusinessLayer.Tables.Registry
         {
             RemoveMarked();
             foreach (var registry in Values.Where(rec => 
-                rec.ToRemove && DB.Component[rec.Component_].KeyPath == rec.Registry && Values.Any(rec1 => (rec1.Component_ == rec.Component_) && (!rec1.ToRemove)))
+                rec.ToRemove && DB.Component[rec.Component_].KeyPath == rec.Registry && Values.Any(other => (other.Component_ == rec.Component_) && (!other.ToRemove)))
                 )
             {
                 var cmp = registry.Component_;
                 if (DB.Component[cmp].KeyPath == registry.Registry)
                 {
-                    var regToSet = Values.FirstOrDefault(rec1 => (rec1.Component_ == cmp) && (!rec1.ToRemove));
+                    var regToSet = Values.FirstOrDefault(other => (other.Component_ == cmp) && (!other.ToRemove));
                     if (regToSet != null)
                         DB.Component[cmp].KeyPath = regToSet.Registry;
                 }
