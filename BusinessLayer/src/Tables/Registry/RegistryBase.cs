@@ -479,7 +479,7 @@ namespace BusinessLayer.Tables.Registry
                 ) 
                     return; //no changes are done to the user, active setup is not needed.
 
-            bool replaceTargetDir = false;
+            bool needsActiveSetup = false;
             string defReg = DB.Registry.GetDefaultRegistry();
             // An HKCR file extension whose component has a real, non-generated key path and is not
             // a "_files" component triggers the repair, and so do no shortcuts or any
@@ -487,17 +487,17 @@ namespace BusinessLayer.Tables.Registry
             // the method returns.
             if (DB.Registry.Values.Where(record => record.Root == RegistryRoots.HKEY_CLASSES_ROOT && record.Key.ToString().StartsWith(".") && !string.IsNullOrEmpty(DB.Component[record.Component_].KeyPath.ToString()) && !DB.Component[record.Component_].KeyPath.ToString().StartsWith(defReg) && !record.Component_.ToString().ToLower().EndsWith("_files") && !record.ToRemove).Count() > 0)
             {
-                replaceTargetDir = true;
+                needsActiveSetup = true;
             }
             if (!DB.Shortcut.Values.Any())
             {
-                replaceTargetDir = true;
+                needsActiveSetup = true;
             }
             else if (DB.Shortcut.Values.Count(lnk => lnk.IsAdv) < DB.Shortcut.Values.Count())
             {
-                replaceTargetDir = true;
+                needsActiveSetup = true;
             }
-            if (!replaceTargetDir) return;
+            if (!needsActiveSetup) return;
 
             const string activeSetupComponentName = "ActiveSetup";
             var activeSetupComponent = new Identifier(activeSetupComponentName);
@@ -750,11 +750,11 @@ namespace BusinessLayer.Tables.Registry
                         // single spaces after the quotes are removed, so "a  \"b c\"" becomes a b
                         // c.
                         Regex re = new Regex(@"("".*?"")|(\S+)");
-                        MatchCollection mc = re.Matches(arguments);
+                        MatchCollection matches = re.Matches(arguments);
                         arguments = string.Empty;
-                        for (int i = 0; i < mc.Count; i++)
+                        for (int i = 0; i < matches.Count; i++)
                         {
-                            var match = mc[i].Value;
+                            var match = matches[i].Value;
                             if (match.Contains('"'))
                             {
                                 match = match.Substring(1);
