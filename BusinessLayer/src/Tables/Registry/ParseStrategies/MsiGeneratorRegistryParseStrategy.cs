@@ -615,24 +615,24 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
                     if (valueType == "11")
                     {
                         valKind = RegistryValueKind.QWord;
-                        ulong entero;
+                        ulong qword;
                         // If the QWORD text does not parse, it becomes 0 and is written as eight
                         // zero bytes, low byte first, as BitConverter orders them on this
                         // platform.
-                        ulong.TryParse(realValue, out entero);
-                        bytes = BitConverter.GetBytes(entero);
+                        ulong.TryParse(realValue, out qword);
+                        bytes = BitConverter.GetBytes(qword);
                     }
 
-                    var sBuilder = new StringBuilder();
+                    var hex = new StringBuilder();
                     for (var i = 0; i < bytes.Length; i++)
                     {
-                        sBuilder.Append(bytes[i].ToString("x2"));
+                        hex.Append(bytes[i].ToString("x2"));
                     }
 
-                    val = "#x" + sBuilder;
+                    val = "#x" + hex;
                     // For binary and QWORD the caller's value becomes the bare hex text without
                     // "#x", and that text is used for later comparison.
-                    realValue = sBuilder.ToString();
+                    realValue = hex.ToString();
                     break;
 
                 default:
@@ -695,9 +695,9 @@ namespace BusinessLayer.Tables.Registry.ParseStrategies
         {
             // Existing records are loaded first so that captured values that are already present
             // can be matched and updated instead of duplicated.
-            foreach (var val in Values)
+            foreach (var record in Values)
             {
-                AddNewRecordToTempMap(val);
+                AddNewRecordToTempMap(record);
             }
         }
 
