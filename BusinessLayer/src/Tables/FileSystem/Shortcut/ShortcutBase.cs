@@ -86,22 +86,22 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut
                     // A SubDir directory must match the shortcut folder exactly. Any other
                     // directory matches as a path prefix, so "c:\app" matches "c:\app\sub". Both
                     // sides are lowercased.
-                    List<Tables.Core.Directory.DirectoryRecord> findedPath = DB.Directory.Values.Where(
+                    List<Tables.Core.Directory.DirectoryRecord> matchingDirs = DB.Directory.Values.Where(
 dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().CompareTo(shortcutDir) == 0) 
 || (dir.SubDir == false && shortcutDir.StartsWith(DB.Directory.GetPath(dir.DirectoryId).ToLower())))).ToList();
                     // Second chance is an exact, case-insensitive match on any of a directory's
                     // alternative paths.
-                    if (findedPath == null || !findedPath.Any())
+                    if (matchingDirs == null || !matchingDirs.Any())
                     {
-                        findedPath = DB.Directory.Values.Where(dir =>
+                        matchingDirs = DB.Directory.Values.Where(dir =>
                             dir.AllPaths != null && dir.AllPaths.Any(item =>
                                 item.Equals(shortcutDir, StringComparison.InvariantCultureIgnoreCase))).ToList();
                     }
 
-                    if (findedPath != null && findedPath.Any())
+                    if (matchingDirs != null && matchingDirs.Any())
                     {
                         // When several directories match, the first in table order wins.
-                        dirId = findedPath.FirstOrDefault().DirectoryId;
+                        dirId = matchingDirs.FirstOrDefault().DirectoryId;
                     }
                     else
                     {
@@ -700,13 +700,13 @@ dir => ((dir.SubDir == true && DB.Directory.GetPath(dir.DirectoryId).ToLower().C
         /// </summary>
         private Identifier GetOrCreateWorkDirId(string newWkDir, string shortcutName)
         {
-            var workDir = DB.Property.Values.FirstOrDefault(
+            var workDirProperty = DB.Property.Values.FirstOrDefault(
                 item => item.Value.Equals(newWkDir, StringComparison.OrdinalIgnoreCase) &&
                     !(item.PersistAction == RecordAction.Remove));
 
-            if (workDir != null)
+            if (workDirProperty != null)
             {
-                return workDir.Property;
+                return workDirProperty.Property;
             }
 
             if (newWkDir.StartsWith("\\\\"))
