@@ -48,10 +48,10 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
 
             foreach (var file in filesWithShortcut)
             {
-                var elm = file.Element("shortcut");
-                if (elm != null && elm.Attribute("target") != null)
+                var shortcutElement = file.Element("shortcut");
+                if (shortcutElement != null && shortcutElement.Attribute("target") != null)
                 {
-                    var target = elm.Attribute("target").Value;
+                    var target = shortcutElement.Attribute("target").Value;
                     // Entries with parsed equal to 2 are skipped, so only parsed values other than
                     // 0 and 2 produce a shortcut.
                     if (file.Attribute("parsed").Value.CompareTo("2") != 0)
@@ -63,13 +63,13 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
 
                         fullPath = fullPath.IndexOf(@".\") == 0 ? fullPath.Remove(0, 1).Insert(0, !string.IsNullOrEmpty(GeneralConfiguration.DiffFileLocation) ? ZlpPathHelper.GetDirectoryPathNameFromFilePath(GeneralConfiguration.DiffFileLocation) : ZlpPathHelper.Combine(AppDomain.CurrentDomain.BaseDirectory, "Packages")) : fullPath;
                         bool isAdv =  false;
-                        var advAttr = elm.Attribute("advertised");
+                        var advAttr = shortcutElement.Attribute("advertised");
                         bool? advertisedValue = null;
                         // A valid true or false advertised attribute always overrides the profile
                         // setting. Any other text falls back to the profile.
-                        if (advAttr != null && bool.TryParse(advAttr.Value, out bool advertisedValueL))
+                        if (advAttr != null && bool.TryParse(advAttr.Value, out bool parsedAdvertised))
                         {
-                            advertisedValue = advertisedValueL;
+                            advertisedValue = parsedAdvertised;
                         }
 
                         if (advertisedValue != null)
@@ -107,13 +107,13 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                         string folderPath = file.Parent.Attribute("FullPath").Value;
                         string arguments = string.Empty;
 
-                        var csp = new FormattedHelper(document.Root);
-                        if (elm.HasElements)
+                        var formattedHelper = new FormattedHelper(document.Root);
+                        if (shortcutElement.HasElements)
                         {
                             // Arguments are keyed by position, and a repeated pos throws on Add. A
                             // pos that is missing or not an integer is skipped.
                             Dictionary<int, ShortCutArgumentInfo> args = new Dictionary<int, ShortCutArgumentInfo>();
-                            foreach (var arg in elm.Elements("argument"))
+                            foreach (var arg in shortcutElement.Elements("argument"))
                             {
                                 var posAttr = arg.Attribute("pos");
                                 if (posAttr != null)
@@ -167,14 +167,14 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
 
 
                         Identifier folder;
-                        csp.SuppressCrossReferences = true;
+                        formattedHelper.SuppressCrossReferences = true;
                         // Cross references are suppressed while formatting.
                         // folder is set when the text resolves to a folder reference.
-                        arguments = csp.ParseString(arguments, null, false, out folder, isRegMultiString: false);
+                        arguments = formattedHelper.ParseString(arguments, null, false, out folder, isRegMultiString: false);
                         // File-key references of the form [# are rewritten only when a folder was
                         // resolved.
                         if ((arguments.Contains("[#")) && (folder != null))
-                            arguments = csp.ReplaceLongFileNameLink(arguments);
+                            arguments = formattedHelper.ReplaceLongFileNameLink(arguments);
 
 
                         string exeName;
@@ -194,7 +194,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                             exePath = string.Empty;
 
                         string workingDirectory;
-                        var workingDirectoryAttr = elm.Attribute("work_dir");
+                        var workingDirectoryAttr = shortcutElement.Attribute("work_dir");
                         if (workingDirectoryAttr != null && !string.IsNullOrEmpty(workingDirectoryAttr.Value))
                         {
                             // The working folder is stored as a full path, and an empty attribute
@@ -204,13 +204,13 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                         else
                             workingDirectory = string.Empty;
 
-                        var iconPath = elm.Attribute("icon_path");
+                        var iconPath = shortcutElement.Attribute("icon_path");
                         var icon = iconPath != null ? iconPath.Value : string.Empty;
 
                         //remove the index
                         var tempIcon = icon;
                         int index = 0;
-                        var iconExtracted = elm.Attribute("icon_extracted");
+                        var iconExtracted = shortcutElement.Attribute("icon_extracted");
                         string extraxtedIconPath = string.Empty;
                         if (iconExtracted != null && !string.IsNullOrEmpty(iconExtracted.Value))
                         {
@@ -232,7 +232,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                             index = Convert.ToInt32(icon.Substring(icon.IndexOf(",") + 1));
                         }
 
-                        var windowStyleAttr = elm.Attribute("wnd_style");
+                        var windowStyleAttr = shortcutElement.Attribute("wnd_style");
                         var showCmd = ShortCutShowCmd.msiShowCmdNormal;
                         if (windowStyleAttr != null)
                         {
