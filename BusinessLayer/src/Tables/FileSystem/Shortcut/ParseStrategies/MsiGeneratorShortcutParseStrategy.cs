@@ -307,10 +307,10 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
             // This must run after Shortcuts is assigned, because the folder choice reads the
             // shortcut targets. Arguments that still refer to the replaced directory are rewritten
             // afterwards.
-            var replaceDirsStr = InstallDirSet();
-            if (!string.IsNullOrEmpty(replaceDirsStr))
+            var replacedDirId = InstallDirSet();
+            if (!string.IsNullOrEmpty(replacedDirId))
             {
-                ReplaceInstallDir(replaceDirsStr);
+                ReplaceInstallDir(replacedDirId);
             }
             // SecureCustomProperties is added only when it is missing. An existing value is not
             // extended with INSTALLDIR. Records in Update state do not count.
@@ -391,7 +391,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
             }
 
             bool foundNewInstallDir = false;
-            string installDirOpt = null;
+            string replacedDirId = null;
             var fileswithShortcuts = new List<FileRecord>();
 
             if (Shortcuts != null)
@@ -461,7 +461,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                         {
                             dirRec = DB.Directory.Values.Where(dd => dd.DirectoryId == dirRec.Directory_Parent).FirstOrDefault();
                         }
-                        installDirOpt = dirRec.DirectoryId.ToString();
+                        replacedDirId = dirRec.DirectoryId.ToString();
                         var folder = DB.Directory.Values.FirstOrDefault(directory => directory.DirectoryId == Identifier.INSTALLDIR);
                         if (folder == null)
                         {
@@ -514,7 +514,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                         {
                             minDir = DB.Directory.Values.Where(dd => dd.DirectoryId == minDir.Directory_Parent).FirstOrDefault();
                         }
-                        installDirOpt = minDir.DirectoryId.ToString();
+                        replacedDirId = minDir.DirectoryId.ToString();
                         var folder = DB.Directory.Values.FirstOrDefault(directory => directory.DirectoryId == Identifier.INSTALLDIR);
                         if (folder == null)
                             InstallDirSet(minDir.DirectoryId);
@@ -544,7 +544,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                         {
                             minDir = DB.Directory.Values.Where(dd => dd.DirectoryId == minDir.Directory_Parent).FirstOrDefault();
                         }
-                        installDirOpt = minDir.DirectoryId.ToString();
+                        replacedDirId = minDir.DirectoryId.ToString();
                         var folder = DB.Directory.Values.FirstOrDefault(directory => directory.DirectoryId == Identifier.INSTALLDIR);
                         if (folder == null)
                             InstallDirSet(minDir.DirectoryId);
@@ -559,7 +559,7 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
             // the all-files fallback runs only for packages with no .exe.
             if ((foundNewInstallDir) || (countExes != 0))
             {
-                return installDirOpt;
+                return replacedDirId;
             }
 
 
