@@ -434,19 +434,19 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                 if (fileswithShortcuts.Count > 0)
                 {
                     FileRecord fileWithMaxSize = null;
-                    foreach (FileRecord temp in fileswithShortcuts)
+                    foreach (FileRecord file in fileswithShortcuts)
                     {
                         if (fileWithMaxSize == null)
                         {
-                            fileWithMaxSize = temp;
+                            fileWithMaxSize = file;
                         }
                         else
                         {
                             // A strict greater-than means that among files of equal size, the
                             // first one listed wins.
-                            if (temp.FileSize > fileWithMaxSize.FileSize)
+                            if (file.FileSize > fileWithMaxSize.FileSize)
                             {
-                                fileWithMaxSize = temp;
+                                fileWithMaxSize = file;
                             }
                         }
                     }
@@ -454,10 +454,10 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                     if (fileWithMaxSize != null)
                     {
                         var dirRec = DB.Directory[DB.Component[fileWithMaxSize.Component_].Directory];
-                        var dirDir = dirRec.DirRealName.ToLower();
+                        var dirName = dirRec.DirRealName.ToLower();
                         // A bin or binn folder is treated as a subfolder, so its parent becomes
                         // the install folder. For example, App\bin\tool.exe gives App.
-                        if (dirDir.CompareTo("bin") == 0 || dirDir.CompareTo("binn") == 0)
+                        if (dirName.CompareTo("bin") == 0 || dirName.CompareTo("binn") == 0)
                         {
                             dirRec = DB.Directory.Values.Where(dd => dd.DirectoryId == dirRec.Directory_Parent).FirstOrDefault();
                         }
@@ -477,9 +477,9 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                 if (!foundNewInstallDir)
                 {
                     var directories = new List<DirectoryRecord>();
-                    foreach (ShortCutInfo temp in Shortcuts.Where(sht => !string.IsNullOrEmpty(sht.ExePath)))
+                    foreach (ShortCutInfo shortcut in Shortcuts.Where(sht => !string.IsNullOrEmpty(sht.ExePath)))
                     {
-                        var exeDir = temp.ExePath.ToLower();
+                        var exeDir = shortcut.ExePath.ToLower();
 
                         var directoryIds = DB.Directory.Values.Where(dir => DB.Directory.GetPath(dir.DirectoryId).ToLower().CompareTo(exeDir) == 0);
                         if (directoryIds != null && directoryIds.Count() > 0)
@@ -509,8 +509,8 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
 
                     if (minDir != null)
                     {
-                        var dirDir = minDir.DirRealName.ToLower();
-                        if (dirDir.CompareTo("bin") == 0 || dirDir.CompareTo("binn") == 0)
+                        var dirName = minDir.DirRealName.ToLower();
+                        if (dirName.CompareTo("bin") == 0 || dirName.CompareTo("binn") == 0)
                         {
                             minDir = DB.Directory.Values.Where(dd => dd.DirectoryId == minDir.Directory_Parent).FirstOrDefault();
                         }
@@ -537,17 +537,17 @@ namespace BusinessLayer.Tables.FileSystem.Shortcut.ParseStrategies
                     {
                         // This takes the first File record whose size equals the largest .exe
                         // size.
-                        FileRecord elementExe = DB.File.Values.Where(fl => fl.FileSize == allExes.Max(f => f.FileSize)).FirstOrDefault();
-                        var minDir = DB.Directory[DB.Component[elementExe.Component_].Directory];
-                        var minDirName = minDir.DirRealName.ToLower();
-                        if (minDirName.CompareTo("bin") == 0 || minDirName.CompareTo("binn") == 0)
+                        FileRecord largestExe = DB.File.Values.Where(fl => fl.FileSize == allExes.Max(f => f.FileSize)).FirstOrDefault();
+                        var largestExeDir = DB.Directory[DB.Component[largestExe.Component_].Directory];
+                        var largestExeDirName = largestExeDir.DirRealName.ToLower();
+                        if (largestExeDirName.CompareTo("bin") == 0 || largestExeDirName.CompareTo("binn") == 0)
                         {
-                            minDir = DB.Directory.Values.Where(dd => dd.DirectoryId == minDir.Directory_Parent).FirstOrDefault();
+                            largestExeDir = DB.Directory.Values.Where(dd => dd.DirectoryId == largestExeDir.Directory_Parent).FirstOrDefault();
                         }
-                        replacedDirId = minDir.DirectoryId.ToString();
+                        replacedDirId = largestExeDir.DirectoryId.ToString();
                         var folder = DB.Directory.Values.FirstOrDefault(directory => directory.DirectoryId == Identifier.INSTALLDIR);
                         if (folder == null)
-                            InstallDirSet(minDir.DirectoryId);
+                            InstallDirSet(largestExeDir.DirectoryId);
 
                         foundNewInstallDir = true;
                     }
