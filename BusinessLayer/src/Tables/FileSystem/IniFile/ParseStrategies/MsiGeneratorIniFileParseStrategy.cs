@@ -257,7 +257,7 @@ namespace BusinessLayer.Tables.FileSystem.IniFile.ParseStrategies
 							appSetting = SnapshotConfiguration.CheckAppSettingRegExp(AppliedToTypeForAppSetting.Value, value.ToString());
 						}
 
-						var iniFileDirs = DB.Directory.GetDirectoriesByPath(ini.Path).Select(directoryRecord1 => directoryRecord1.DirectoryId).ToList();
+						var iniFileDirs = DB.Directory.GetDirectoriesByPath(ini.Path).Select(dir => dir.DirectoryId).ToList();
 
 						var iniFileInMsi = Values.FirstOrDefault(row => iniFileDirs.Any(identifier => identifier.Equals(row.DirProperty)) && row.FileName.Long.Equals(fileName.Long, StringComparison.InvariantCultureIgnoreCase) && row.Section.ToString().Equals(section.Name.ToString(), StringComparison.InvariantCultureIgnoreCase) && row.Key.ToString() == RemoveReservedSymbols(sectionKey.ToString()).ToString() && row.PersistAction == RecordAction.Drop);
 						if (appSetting && string.IsNullOrEmpty(value.ToString()) == false && DB.IsOptionApplied(TransformUpdate.Properties) && section.IsHardcodeReplaced == false)
