@@ -115,11 +115,11 @@ namespace BusinessLayer.Tables.Registry
                     shell = record.Key.ToString().Substring(0, shellIndex + 6).ToLower();
                     string defaultVerb = null;
 
-                    if (DB.Registry.Values.Where(record1 => record1.Root == RegistryRoots.InstallerClassesRootHklm
-                    && record1.Key.ToString().ToLower().CompareTo(shell) == 0 && string.IsNullOrEmpty(record1.Name.ToString()) && !string.IsNullOrEmpty(record1.Value.ToString())).Count() > 0)
+                    if (DB.Registry.Values.Where(shellRecord => shellRecord.Root == RegistryRoots.InstallerClassesRootHklm
+                    && shellRecord.Key.ToString().ToLower().CompareTo(shell) == 0 && string.IsNullOrEmpty(shellRecord.Name.ToString()) && !string.IsNullOrEmpty(shellRecord.Value.ToString())).Count() > 0)
                     {
-                        defaultVerb = DB.Registry.Values.Where(record1 => record1.Root == RegistryRoots.InstallerClassesRootHklm
-                        && record1.Key.ToString().ToLower().CompareTo(shell) == 0 && string.IsNullOrEmpty(record1.Name.ToString()) && !string.IsNullOrEmpty(record1.Value.ToString())).FirstOrDefault().Value.ToString();
+                        defaultVerb = DB.Registry.Values.Where(shellRecord => shellRecord.Root == RegistryRoots.InstallerClassesRootHklm
+                        && shellRecord.Key.ToString().ToLower().CompareTo(shell) == 0 && string.IsNullOrEmpty(shellRecord.Name.ToString()) && !string.IsNullOrEmpty(shellRecord.Value.ToString())).FirstOrDefault().Value.ToString();
                     }
 
                     // Only the verb named as the default under "<progId>\shell" gets sequence "0".
@@ -133,12 +133,12 @@ namespace BusinessLayer.Tables.Registry
                         record.ToRemove = true;
                         // After a successful add, the empty intermediate "<progId>\shell" and
                         // "<progId>\shell\<verb>" keys with no name and no value are removed too.
-                        foreach (var record1 in DB.Registry.Values.Where(record1 => record1.Root == RegistryRoots.InstallerClassesRootHklm
-                        && record1.Key.ToString().ToLower() == string.Format("{0}\\shell", progId).ToLower() && string.IsNullOrEmpty(record1.Name.ToString()) && string.IsNullOrEmpty(record1.Value.ToString())
-                        || record1.Root == RegistryRoots.InstallerClassesRootHklm
-                        && record1.Key.ToString().ToLower() == string.Format("{0}\\shell\\{1}", progId, verb).ToLower() && string.IsNullOrEmpty(record1.Name.ToString()) && string.IsNullOrEmpty(record1.Value.ToString())))
+                        foreach (var emptyKeyRecord in DB.Registry.Values.Where(emptyKeyRecord => emptyKeyRecord.Root == RegistryRoots.InstallerClassesRootHklm
+                        && emptyKeyRecord.Key.ToString().ToLower() == string.Format("{0}\\shell", progId).ToLower() && string.IsNullOrEmpty(emptyKeyRecord.Name.ToString()) && string.IsNullOrEmpty(emptyKeyRecord.Value.ToString())
+                        || emptyKeyRecord.Root == RegistryRoots.InstallerClassesRootHklm
+                        && emptyKeyRecord.Key.ToString().ToLower() == string.Format("{0}\\shell\\{1}", progId, verb).ToLower() && string.IsNullOrEmpty(emptyKeyRecord.Name.ToString()) && string.IsNullOrEmpty(emptyKeyRecord.Value.ToString())))
                         {
-                            record1.ToRemove = true;
+                            emptyKeyRecord.ToRemove = true;
                         }
                     }
                 }
@@ -382,10 +382,10 @@ namespace BusinessLayer.Tables.Registry
                     {
                         // The unnamed value of "<progId>\shell\<verb>", if present, becomes the
                         // command and is consumed.
-                        var verbRecord = DB.Registry.Values.FirstOrDefault(record1 =>
-                               record1.Root == RegistryRoots.InstallerClassesRootHklm &&
-                               record1.Key.ToString().Equals(progId + "\\shell\\" + verb, StringComparison.InvariantCultureIgnoreCase) &&
-                               record1.Name.ToString() == string.Empty);
+                        var verbRecord = DB.Registry.Values.FirstOrDefault(verbKeyRecord =>
+                               verbKeyRecord.Root == RegistryRoots.InstallerClassesRootHklm &&
+                               verbKeyRecord.Key.ToString().Equals(progId + "\\shell\\" + verb, StringComparison.InvariantCultureIgnoreCase) &&
+                               verbKeyRecord.Name.ToString() == string.Empty);
 
                         string command = string.Empty;
 
