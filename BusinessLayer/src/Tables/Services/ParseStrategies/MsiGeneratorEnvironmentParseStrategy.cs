@@ -94,9 +94,9 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                     var varType = variable.Attribute("si").Value;
                     // Picks which "case" child to read: "si" of 3 maps to case 2, 4 to case 4,
                     // anything else to case 1.
-                    var atr = varType == "3" ? "2" : varType == "4" ? "4" : "1";
+                    var caseSi = varType == "3" ? "2" : varType == "4" ? "4" : "1";
                     var elementNode = variable.Elements("case").FirstOrDefault(
-                         cv => cv.Attribute("si") != null && cv.Attribute("si").Value.CompareTo(atr) == 0);
+                         caseElement => caseElement.Attribute("si") != null && caseElement.Attribute("si").Value.CompareTo(caseSi) == 0);
 
                     if (elementNode != null)
                     {
@@ -117,27 +117,27 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                 {
                     // Each non-empty part becomes its own row, so "a;b" gives two rows with the
                     // same name, each carrying the same prefix and suffix.
-                    foreach (string t in val.Split(';'))
+                    foreach (string part in val.Split(';'))
                     {
-                        if (t.Contains("[~]") || string.IsNullOrEmpty(t))
+                        if (part.Contains("[~]") || string.IsNullOrEmpty(part))
                             continue;
-                        resultValue = prefix+ValReplacement(t) + suffix;
-                        Identifier idStr = NewUniqueKey(nodeId);
+                        resultValue = prefix+ValReplacement(part) + suffix;
+                        Identifier environmentId = NewUniqueKey(nodeId);
                         // "=-" sets on install and removes on uninstall; "*" marks a system
                         // variable for "machine" parents.
                         string name = (variable.Parent != null && variable.Parent.Name.ToString().Equals("machine")?"*=-":"=-")
                             + variable.Attribute("name").Value;
-                        DB.Environment.Add(idStr, new EnvironmentRecord(idStr, name,
+                        DB.Environment.Add(environmentId, new EnvironmentRecord(environmentId, name,
                             new Formatted(resultValue), componentId));
                     }
                 }
                 else
                 {
                     resultValue = prefix + ValReplacement(val) + suffix;
-                    Identifier idStr = NewUniqueKey(nodeId);
+                    Identifier environmentId = NewUniqueKey(nodeId);
                     string name = (variable.Parent != null && variable.Parent.Name.ToString().Equals("machine") ? "*=-" : "=-") 
                         + variable.Attribute("name").Value;
-                    DB.Environment.Add(idStr, new EnvironmentRecord(idStr, name,
+                    DB.Environment.Add(environmentId, new EnvironmentRecord(environmentId, name,
                         new Formatted(resultValue), componentId));
                 }
             }
