@@ -100,22 +100,22 @@ namespace BusinessLayer.Tables.Services
 				// unreadable or non-file path still falls back to the registry row's component.
 				try
 				{
-				    var f = new ZlpFileInfo(imagePath);
+				    var imageFile = new ZlpFileInfo(imagePath);
 
 					// The File table is only searched when the file exists on this machine.
-					if (f.Exists)
+					if (imageFile.Exists)
 					{
-						string filePath = f.DirectoryName.ToLower();
-						string fileName = f.Name.ToLower();
+						string fileFolder = imageFile.DirectoryName.ToLower();
+						string fileName = imageFile.Name.ToLower();
 
 						foreach (var dir in DB.Directory.Values
-							.Where(dir => dir.Path.ToLower().CompareTo(filePath) == 0))
+							.Where(dir => dir.Path.ToLower().CompareTo(fileFolder) == 0))
 						{
-							foreach (var comp_ in DB.Component.Values
-								.Where(comp_ => comp_.Directory == dir.DirectoryId))
+							foreach (var component in DB.Component.Values
+								.Where(component => component.Directory == dir.DirectoryId))
 							{
 								foreach (var file in DB.File.Values
-									.Where(file => file.Component_ == comp_.Component))
+									.Where(file => file.Component_ == component.Component))
 								{
 									string shortName = file.FileName.Short ?? string.Empty;
 									string longName = file.FileName.Long ?? string.Empty;
