@@ -500,13 +500,13 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
 
             if (spec.Count() > 0)
             {
-              DictionaryHolder.PreDefinedDirectories s = spec.FirstOrDefault();
+              DictionaryHolder.PreDefinedDirectories predefined = spec.FirstOrDefault();
 
               bool exit = false;
-              dirParent = new Identifier(s.DirectoryParent);
-              defaultDir = new DefaultDir(s.DefaultDir);
+              dirParent = new Identifier(predefined.DirectoryParent);
+              defaultDir = new DefaultDir(predefined.DefaultDir);
 
-              string ancestorId = s.DirectoryParent;
+              string ancestorId = predefined.DirectoryParent;
               // This walks up the predefined-directory chain, adding each missing ancestor, and
               // stops at the first one already in the table. An ancestor missing from Predefinded
               // makes FirstOrDefault return null.
@@ -582,13 +582,13 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
 
       if (specDir.Count() > 0)
       {
-        DictionaryHolder.PreDefinedDirectories s = specDir.FirstOrDefault();
+        DictionaryHolder.PreDefinedDirectories predefined = specDir.FirstOrDefault();
 
         bool exit = false;
-        dirParent = new Identifier(s.DirectoryParent);
-        leafDefaultDir = new DefaultDir(s.DefaultDir);
+        dirParent = new Identifier(predefined.DirectoryParent);
+        leafDefaultDir = new DefaultDir(predefined.DefaultDir);
 
-        string ancestorId = s.DirectoryParent;
+        string ancestorId = predefined.DirectoryParent;
         do
         {
           if (Keys.Contains(new Identifier(ancestorId)))
@@ -634,8 +634,8 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
 
       if (treeItem.Folders != null && treeItem.Folders.Count() > 0)
       {
-        foreach (TreeItem ti in treeItem.Folders.Values)
-          AddDirectory(ti, leafKey);
+        foreach (TreeItem child in treeItem.Folders.Values)
+          AddDirectory(child, leafKey);
       }
 
       if (treeItem.Files != null && treeItem.Files.Count() > 0)
@@ -1411,8 +1411,8 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
         path = path.Replace(itemToUse.Path, string.Empty).TrimStart("\\".ToCharArray());
         fullPathCheck = itemToUse.Path.ToLower();
       }
-      char[] mc = "\\".ToCharArray();
-      string[] dirs = path.Split(mc, StringSplitOptions.RemoveEmptyEntries);
+      char[] separators = "\\".ToCharArray();
+      string[] dirs = path.Split(separators, StringSplitOptions.RemoveEmptyEntries);
       foreach (string dirP in dirs)
       {
         bool found = false;
