@@ -344,54 +344,54 @@ namespace BusinessLayer.Tables
                 return;
             }
             
-            IntPtr view;
-            var err = MSIAPI.MsiOpenDatabase(FileSystemHelper.GetShortPathName(originalMsiPath), MSIDBOPEN.MSIDBOPEN_READONLY, out view);
+            IntPtr originalDatabase;
+            var err = MSIAPI.MsiOpenDatabase(FileSystemHelper.GetShortPathName(originalMsiPath), MSIDBOPEN.MSIDBOPEN_READONLY, out originalDatabase);
 
             if (err != MSIERROR.ERROR_SUCCESS)
             {
                 Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Error, string.Format(Messages.GetText("CAN_NOT_OPEN_FILE"), originalMsiPath), "", null));
-                MSIAPI.MsiCloseHandle(view);
+                MSIAPI.MsiCloseHandle(originalDatabase);
                 return;
             }
 
-            IntPtr tmpMsiView;
-            err = MSIAPI.MsiOpenDatabase(FileSystemHelper.GetShortPathName(tmpMsiFile), MSIDBOPEN.MSIDBOPEN_READONLY, out tmpMsiView);
+            IntPtr tmpMsiDatabase;
+            err = MSIAPI.MsiOpenDatabase(FileSystemHelper.GetShortPathName(tmpMsiFile), MSIDBOPEN.MSIDBOPEN_READONLY, out tmpMsiDatabase);
             if (err != MSIERROR.ERROR_SUCCESS)
             {
                 Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Error, string.Format(Messages.GetText("CAN_NOT_OPEN_FILE"), tmpMsiFile), "", null));
-                MSIAPI.MsiCloseHandle(view);
-                MSIAPI.MsiCloseHandle(tmpMsiView);
+                MSIAPI.MsiCloseHandle(originalDatabase);
+                MSIAPI.MsiCloseHandle(tmpMsiDatabase);
                 return;
             }
 
             // The new database is the changed side and the vendor package the reference.
             // ERROR_NO_DATA means there were no differences, which gets its own message.
-            err = MSIAPI.MsiDatabaseGenerateTransform(tmpMsiView, view, tmpFile, 0, 0);
+            err = MSIAPI.MsiDatabaseGenerateTransform(tmpMsiDatabase, originalDatabase, tmpFile, 0, 0);
             if (err == MSIERROR.ERROR_NO_DATA)    
             {
                 Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Error, string.Format(Messages.GetText("ERR_MST_NO_DATA")), "", null));
-                MSIAPI.MsiCloseHandle(view);
-                MSIAPI.MsiCloseHandle(tmpMsiView);
+                MSIAPI.MsiCloseHandle(originalDatabase);
+                MSIAPI.MsiCloseHandle(tmpMsiDatabase);
                 return;
             }
             if (err != MSIERROR.ERROR_SUCCESS)
             {
                 Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Error, string.Format(Messages.GetText("ERR_CREATE_MST")), "", null));
-                MSIAPI.MsiCloseHandle(view);
-                MSIAPI.MsiCloseHandle(tmpMsiView);
+                MSIAPI.MsiCloseHandle(originalDatabase);
+                MSIAPI.MsiCloseHandle(tmpMsiDatabase);
                 return;
             }
-            err = MSIAPI.MsiCreateTransformSummaryInfo(tmpMsiView, view, tmpFile, MsiTransformError.None, MsiTransformValidate.None);
+            err = MSIAPI.MsiCreateTransformSummaryInfo(tmpMsiDatabase, originalDatabase, tmpFile, MsiTransformError.None, MsiTransformValidate.None);
             if (err != MSIERROR.ERROR_SUCCESS)
             {
                 Messenger.Default.Send(new CreateMsiLogEvent(BasicLogEvent.LogType.Error, string.Format(Messages.GetText("ERR_CREATE_MST_SUMM")), "", null));
-                MSIAPI.MsiCloseHandle(view);
-                MSIAPI.MsiCloseHandle(tmpMsiView);
+                MSIAPI.MsiCloseHandle(originalDatabase);
+                MSIAPI.MsiCloseHandle(tmpMsiDatabase);
                 return;
             }
 
-            MSIAPI.MsiCloseHandle(view);
-            MSIAPI.MsiCloseHandle(tmpMsiView);
+            MSIAPI.MsiCloseHandle(originalDatabase);
+            MSIAPI.MsiCloseHandle(tmpMsiDatabase);
             ZlpIOHelper.DeleteFile(tmpMsiFile);
 
             // An existing output file is never overwritten; an error is reported and the generated
