@@ -56,8 +56,7 @@ namespace BusinessLayer.Tables.Core
             // Among the features at the lowest level, the one with the fewest components wins, so
             // it has the most room left before the 800 limit; ties keep the first in enumeration
             // order.
-            FeatureRecord result = (from el in tempCollection where el.Level == minLevel orderby el.ComponentCount select el).FirstOrDefault();
-            return result;
+            return (from el in tempCollection where el.Level == minLevel orderby el.ComponentCount select el).FirstOrDefault();
         }
 
         /// <summary>
