@@ -318,17 +318,17 @@ namespace BusinessLayer.Tables.Registry
                 var dataSourceName = reg.Key.ToString().Substring(KeyPrefix.Length);
                 var registration = reg.Root == RegistryRoots.HKCU ? ODBCDataSourceRegistration.User : ODBCDataSourceRegistration.Machine;
 
-                var view = this.Values.FirstOrDefault(item => item.Description.Equals(dataSourceName, StringComparison.InvariantCultureIgnoreCase));
+                var dataSource = this.Values.FirstOrDefault(item => item.Description.Equals(dataSourceName, StringComparison.InvariantCultureIgnoreCase));
 
                 // if data source already exists then it should be updated
-                if (view != null && view.PersistAction == RecordAction.Persist && DB.IsOptionApplied(TransformUpdate.UpdateRegistry))
+                if (dataSource != null && dataSource.PersistAction == RecordAction.Persist && DB.IsOptionApplied(TransformUpdate.UpdateRegistry))
                 {
-                    this.UpdateDataSource(view, registration);
+                    this.UpdateDataSource(dataSource, registration);
                 }
                 else
                 {
                     // need to add new row
-                    if (view == null && DB.IsOptionApplied(TransformUpdate.AddRegistry))
+                    if (dataSource == null && DB.IsOptionApplied(TransformUpdate.AddRegistry))
                     {
                         this.AddRecord(dataSourceName, registration, isX3264);
                     }
