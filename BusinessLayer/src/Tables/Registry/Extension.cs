@@ -79,11 +79,11 @@ namespace BusinessLayer.Tables.Registry
             {
                 // Drop the leading dot and anything after the first subkey separator, e.g.
                 // ".txt\ShellNew" gives "txt".
-                string p_ext = record.Key.ToString().Substring(1);
+                string extension = record.Key.ToString().Substring(1);
 
-                if (p_ext.Contains("\\"))
+                if (extension.Contains("\\"))
                 {
-                    p_ext = p_ext.Substring(0, p_ext.IndexOf("\\", StringComparison.Ordinal));
+                    extension = extension.Substring(0, extension.IndexOf("\\", StringComparison.Ordinal));
                 }
 
                 // Records without an HKLM component go to their own component, unless that
@@ -93,20 +93,20 @@ namespace BusinessLayer.Tables.Registry
                 {
                     if (!DB.Component[record.Component_].KeyPath.ToString().StartsWith(RegistryBase.DefaultRegistry))
                     {
-                        AddRecord(p_ext, record.Component_);
+                        AddRecord(extension, record.Component_);
                     }
                     else
                     {
                         Identifier id = null;
                         if (DB.Registry.GetHklmComponent(ref id))
                         {
-                            AddRecord(p_ext, id);
+                            AddRecord(extension, id);
                         }
                     }
                 }
                 else
                 {
-                    AddRecord(p_ext, record.HKLM_component);
+                    AddRecord(extension, record.HKLM_component);
                 }
             }
 
