@@ -73,11 +73,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
             ActiveXControlExtension existing = null;
             // Removal matches by Equals and removes the stored instance, not the argument.
-            foreach (var shellExtension in ActiveXControls)
+            foreach (var activeXControl in ActiveXControls)
             {
-                if (shellExtension.Equals(extension))
+                if (activeXControl.Equals(extension))
                 {
-                    existing = shellExtension;
+                    existing = activeXControl;
                     break;
                 }
             }
