@@ -95,11 +95,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
             BrowserPluginExtension existing = null;
             // Matching uses Equals against the stored clones.
-            foreach (var shellExtension in BrowserPlugins)
+            foreach (var browserPlugin in BrowserPlugins)
             {
-                if (shellExtension.Equals(extension))
+                if (browserPlugin.Equals(extension))
                 {
-                    existing = shellExtension;
+                    existing = browserPlugin;
                     break;
                 }
             }
