@@ -74,11 +74,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             SxSAssemblyExtension existing = null;
             // The loop searches the read-only view, and the stored instance that Equals matches is
             // the one removed.
-            foreach (var shellExtension in SxSAssemblies)
+            foreach (var sxsAssembly in SxSAssemblies)
             {
-                if (shellExtension.Equals(extension))
+                if (sxsAssembly.Equals(extension))
                 {
-                    existing = shellExtension;
+                    existing = sxsAssembly;
                     break;
                 }
             }
