@@ -60,7 +60,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                 if (!uint.TryParse(noExplorerDwordNode.InnerText, out noExplorerDword)) {
                     throw new InvalidAppxManifestElementDataException("NoExplorerDword", noExplorerDwordNode.InnerText);
                 }
-                this.DoNotRunInExplorer = new bool? (noExplorerDword == 1);
+                this.DoNotRunInExplorer = noExplorerDword == 1;
             }
             XmlNode noExplorerStrNode = node.SelectSingleNode("appv1.1:NoExplorerStr", manager);
             if (noExplorerStrNode != null) {
@@ -68,7 +68,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                 if (!uint.TryParse(noExplorerStrNode.InnerText, out noExplorerStr)) {
                     throw new InvalidAppxManifestElementDataException("NoExplorerStr", noExplorerStrNode.InnerText);
                 }
-                this.DoNotRunInExplorer = new bool? (noExplorerStr == 1);
+                this.DoNotRunInExplorer = noExplorerStr == 1;
                 this.SetUseStringFormat(true);
             }
             if (XmlHelper.HasAttribute(node, "Register")) {
