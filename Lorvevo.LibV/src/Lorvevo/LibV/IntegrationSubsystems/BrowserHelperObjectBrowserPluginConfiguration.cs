@@ -81,20 +81,20 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
         }
 
         internal XmlNode ToXmlNode(BrowserPluginBitness bitness, string nsPrefix = "appvsp2") {
-            XmlElement child = this.GetPackage().AppendElement((bitness == BrowserPluginBitness.Bitness32) ? "x86" : "x64", null, this.GetPackage().GetNamespaceMap()[nsPrefix], "appv");
-            XmlHelper.SetAttribute(child, "Register", this.Register ? "true" : "false", null);
+            XmlElement bitSpecificNode = this.GetPackage().AppendElement((bitness == BrowserPluginBitness.Bitness32) ? "x86" : "x64", null, this.GetPackage().GetNamespaceMap()[nsPrefix], "appv");
+            XmlHelper.SetAttribute(bitSpecificNode, "Register", this.Register ? "true" : "false", null);
             if (this.Name != null) {
-                this.GetPackage().AppendElement("Name", child, null, "appv").InnerText = this.Name;
+                this.GetPackage().AppendElement("Name", bitSpecificNode, null, "appv").InnerText = this.Name;
             }
             if (this.DoNotRunInExplorer.HasValue) {
                 if (this.GetUseStringFormat()) {
-                    this.GetPackage().AppendElement("NoExplorerStr", child, null, "appv").InnerText = (this.DoNotRunInExplorer.Value == true) ? "1" : "0";
+                    this.GetPackage().AppendElement("NoExplorerStr", bitSpecificNode, null, "appv").InnerText = (this.DoNotRunInExplorer.Value == true) ? "1" : "0";
                 }
                 else {
-                    this.GetPackage().AppendElement("NoExplorerDword", child, null, "appv").InnerText = (this.DoNotRunInExplorer.Value == true) ? "1" : "0";
+                    this.GetPackage().AppendElement("NoExplorerDword", bitSpecificNode, null, "appv").InnerText = (this.DoNotRunInExplorer.Value == true) ? "1" : "0";
                 }
             }
-            return child;
+            return bitSpecificNode;
         }
 
         internal bool GetUseStringFormat() {
