@@ -18,15 +18,15 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
 
         internal override XmlNode ToXml(string b = "appvsp2") {
             XmlElement element = (XmlElement) base.ToXml(b);
-            XmlNode node = element.SelectSingleNode("appvsp2:Registration", this.GetPackage().GetAttachedData());
-            XmlElement newChild = this.GetPackage().AppendElement("ExplorerBar", node, null, "appv");
+            XmlNode registrationNode = element.SelectSingleNode("appvsp2:Registration", this.GetPackage().GetAttachedData());
+            XmlElement explorerBarNode = this.GetPackage().AppendElement("ExplorerBar", registrationNode, null, "appv");
             ComGuid id = base.Id;
             if (id.IsEmptyGuid) {
                 throw new AppExtensionEncodingException("ExplorerBarBrowserPluginExtension requires a valid id!");
             }
-            XmlHelper.SetInnerText(this.GetPackage().AppendElement("Id", newChild, null, "appv"), base.Id.ToString());
+            XmlHelper.SetInnerText(this.GetPackage().AppendElement("Id", explorerBarNode, null, "appv"), base.Id.ToString());
             if ((this.Configuration32 != null) || (this.Configuration64 != null)) {
-                XmlElement locationNode = this.GetPackage().AppendElement("Location", newChild, null, "appv");
+                XmlElement locationNode = this.GetPackage().AppendElement("Location", explorerBarNode, null, "appv");
                 if (this.Configuration32 != null) {
                     XmlHelper.AppendChild(locationNode, this.Configuration32.ToXmlForBitness(BrowserPluginBitness.Bitness32, "appvsp2"), null, true);
                 }
