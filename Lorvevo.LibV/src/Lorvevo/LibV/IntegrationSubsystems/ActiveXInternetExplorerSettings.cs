@@ -13,29 +13,29 @@ namespace Lorvevo.LibV.IntegrationSubsystems
     {
         #region Properties
 
-        private IList<IELowRightsElevationPolicy> _lrPolicies;
+        private IList<IELowRightsElevationPolicy> _lowRightsElevationPolicies;
         public IList<IELowRightsElevationPolicy> LowRightsElevationPolicies
         {
             get
             {
-                return _lrPolicies;
+                return _lowRightsElevationPolicies;
             }
             private set
             {
-                _lrPolicies = value;
+                _lowRightsElevationPolicies = value;
             }
         }
 
-        private IList<ActiveXCompatibility> _acCompats;
+        private IList<ActiveXCompatibility> _activeXCompatibilities;
         public IList<ActiveXCompatibility> ActiveXCompatibilities
         {
             get
             {
-                return _acCompats;
+                return _activeXCompatibilities;
             }
             private set
             {
-                _acCompats = value;
+                _activeXCompatibilities = value;
             }
         }
         #endregion Properties
