@@ -88,11 +88,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
             // A clone is stored so the caller's instance is never aliased into the subsystem.
             var clone = extension.Clone(ConfigurationName);
-            foreach (var shortcutExtension in services)
+            foreach (var windowsServiceExtension in services)
             {
                 // An exact duplicate returns the stored instance instead of adding a second entry.
-                if (shortcutExtension.EqualsExact(clone))
-                    return shortcutExtension;
+                if (windowsServiceExtension.EqualsExact(clone))
+                    return windowsServiceExtension;
             }
 
             services.Add(clone);
