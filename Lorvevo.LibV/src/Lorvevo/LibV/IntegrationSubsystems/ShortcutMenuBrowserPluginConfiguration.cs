@@ -81,13 +81,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
       if (XmlHelper.HasAttribute(node, "Register"))
       {
-        bool flush;
-        if (!bool.TryParse(XmlHelper.GetAttribute(node, "Register", null), out flush))
+        bool register;
+        if (!bool.TryParse(XmlHelper.GetAttribute(node, "Register", null), out register))
         {
           throw new InvalidAppxManifestAttributeDataException("Register", XmlHelper.GetAttribute(node, "Register", null));
         }
 
-        Register = flush;
+        Register = register;
       }
     }
     /// <summary>
@@ -95,22 +95,22 @@ namespace Lorvevo.LibV.IntegrationSubsystems
     /// </summary>
     internal XmlNode BuildXmlNode(BrowserPluginBitness bitness, string alternateNamespace = "appvsp2")
     {
-      var targetChild = GetPackage().AppendElement((bitness == BrowserPluginBitness.X86) ? "x86" : "x64", null,
+      var bitSpecificNode = GetPackage().AppendElement((bitness == BrowserPluginBitness.X86) ? "x86" : "x64", null,
                                                    GetPackage().GetNamespaceMap()[alternateNamespace],
                                                    "appv");
       
-      XmlHelper.SetAttribute(targetChild, "Register", Register ? "true" : "false", null);
+      XmlHelper.SetAttribute(bitSpecificNode, "Register", Register ? "true" : "false", null);
 
       if (!Target.IsNull)
       {
-        var targetNode = GetPackage().AppendElement("Target", targetChild, null, "appv");
+        var targetNode = GetPackage().AppendElement("Target", bitSpecificNode, null, "appv");
 
         targetNode.InnerText = Target.Encoded;
       }
 
       if (Context != null)
       {
-        var contextNode = GetPackage().AppendElement("Contexts", targetChild, null, "appv");
+        var contextNode = GetPackage().AppendElement("Contexts", bitSpecificNode, null, "appv");
 
         contextNode.InnerText = ((uint)Context.Value).ToString(CultureInfo.InvariantCulture);
       }
@@ -119,11 +119,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
       {
         if (RunLikeShowModalDialog == true)
         {
-          var flagsNode = GetPackage().AppendElement("Flags", targetChild, null, "appv");
+          var flagsNode = GetPackage().AppendElement("Flags", bitSpecificNode, null, "appv");
           flagsNode.InnerText = "1";
         }
       }
-      return targetChild;
+      return bitSpecificNode;
     }
   }
 }
