@@ -95,9 +95,9 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// <returns>The node (and it's children) that represent this object</returns>
         internal XmlNode ToXmlNode(string appvExtNamespace = "appvsp2")
         {
-            XmlElement compatNode = GetPackage().AppendElement("Registration", null, GetPackage().GetNamespaceMap()[appvExtNamespace], "appv");
+            XmlElement registrationNode = GetPackage().AppendElement("Registration", null, GetPackage().GetNamespaceMap()[appvExtNamespace], "appv");
 
-            XmlHelper.SetInnerText(GetPackage().AppendElement("ClassId", compatNode, GetPackage().GetNamespaceMap()[appvExtNamespace], "appv"), this.ClassId.ToString());
+            XmlHelper.SetInnerText(GetPackage().AppendElement("ClassId", registrationNode, GetPackage().GetNamespaceMap()[appvExtNamespace], "appv"), this.ClassId.ToString());
 
             if (this.RegistrationData.Count > 0)
             {
@@ -118,16 +118,16 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
                 foreach(XmlNode x86 in x86Datas)
                 {
-                    XmlHelper.CreateAndAppendChild(compatNode, x86, null, true);
+                    XmlHelper.CreateAndAppendChild(registrationNode, x86, null, true);
                 }
                 foreach(XmlNode x64 in x64Datas)
                 {
-                    XmlHelper.CreateAndAppendChild(compatNode, x64, null, true);
+                    XmlHelper.CreateAndAppendChild(registrationNode, x64, null, true);
                 }
             }
 
 
-            return compatNode;
+            return registrationNode;
         }
         #endregion manifest generation
 
