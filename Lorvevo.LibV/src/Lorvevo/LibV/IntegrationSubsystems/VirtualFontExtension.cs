@@ -31,9 +31,9 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             }
 
             if (XmlHelper.HasAttribute(node, "DelayLoad")) {
-                var dl = XmlHelper.GetAttribute(node, "DelayLoad", null);
+                var delayLoad = XmlHelper.GetAttribute(node, "DelayLoad", null);
                 bool val;
-                if (!bool.TryParse(dl, out val)) {
+                if (!bool.TryParse(delayLoad, out val)) {
                     throw new Exceptions.InvalidAppxManifestAttributeDataException("DelayLoad");
                 }
                 IsDelayLoaded = val;
@@ -72,16 +72,16 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         static internal void LoadFonts(XmlNode node, XmlNamespaceManager ns, AppVPackage owner, FontsSubsystem ss, string sourceConfiguration = null)
         {
-            var vfontNodes = node.SelectNodes("appv:Fonts/*", ns);
-            if (vfontNodes == null || vfontNodes.Count == 0)
+            var fontNodes = node.SelectNodes("appv:Fonts/*", ns);
+            if (fontNodes == null || fontNodes.Count == 0)
             {
                 return;
             }
 
-            foreach (XmlNode vf in vfontNodes)
+            foreach (XmlNode fontNode in fontNodes)
             {
-                var nvf  = new VirtualFontExtension(owner, vf, ns, sourceConfiguration);
-                ss.Fonts.Add(nvf);
+                var font  = new VirtualFontExtension(owner, fontNode, ns, sourceConfiguration);
+                ss.Fonts.Add(font);
             }
         }
         #endregion
@@ -107,8 +107,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         public object Clone()
         {
-            var xf = ToXmlNode("appv");
-            return new VirtualFontExtension(GetPackage(), xf, GetPackage().GetAttachedData());
+            var fontNode = ToXmlNode("appv");
+            return new VirtualFontExtension(GetPackage(), fontNode, GetPackage().GetAttachedData());
         }
         #endregion
         #region object
