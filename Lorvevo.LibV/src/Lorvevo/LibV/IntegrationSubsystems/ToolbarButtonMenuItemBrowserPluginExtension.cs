@@ -91,19 +91,19 @@ namespace Lorvevo.LibV.IntegrationSubsystems
       XmlNode registration = exportRoot.SelectSingleNode("appvsp2:Registration", this.GetPackage().GetAttachedData());
 
       // Register the type...
-      XmlElement btb = this.GetPackage().AppendElement("BrowserExtension", registration, null, "appv");
+      XmlElement browserExtensionNode = this.GetPackage().AppendElement("BrowserExtension", registration, null, "appv");
 
       if (this.Id.IsEmptyGuid)
         throw new AppExtensionEncodingException("ToolbarButtonMenuItemBrowserPluginExtension requires a valid id!");
-      XmlHelper.SetInnerText(this.GetPackage().AppendElement("Id", btb, null, "appv"), Id.ToString());
+      XmlHelper.SetInnerText(this.GetPackage().AppendElement("Id", browserExtensionNode, null, "appv"), Id.ToString());
 
       if (this.Configuration32 != null || this.Configuration64 != null)
       {
-        XmlElement loc = this.GetPackage().AppendElement("Location", btb, null, "appv");
+        XmlElement locationNode = this.GetPackage().AppendElement("Location", browserExtensionNode, null, "appv");
         if (this.Configuration32 != null)
-          XmlHelper.AppendFragmentToNode(loc, this.Configuration32.ToXmlNode(BrowserPluginBitness.Bitness32, "appvsp2"), null, true);
+          XmlHelper.AppendFragmentToNode(locationNode, this.Configuration32.ToXmlNode(BrowserPluginBitness.Bitness32, "appvsp2"), null, true);
         if (this.Configuration64 != null)
-          XmlHelper.AppendFragmentToNode(loc, this.Configuration64.ToXmlNode(BrowserPluginBitness.Bitness64, "appvsp2"), null, true);
+          XmlHelper.AppendFragmentToNode(locationNode, this.Configuration64.ToXmlNode(BrowserPluginBitness.Bitness64, "appvsp2"), null, true);
       }
 
       return exportRoot;
