@@ -41,11 +41,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
             XmlElement node = (XmlElement)base.ToXml(schemaEntryForPackageXml);
             XmlNode regNode = node.SelectSingleNode(
                 "appvsp2:Registration", GetPackage().GetAttachedData());
-            XmlElement she = GetPackage().AppendElement("ShellExtensionHandler", regNode, null, "appv");
-            GetPackage().AppendElement("ClassId", she, null, "appv").InnerText =
+            XmlElement handlerNode = GetPackage().AppendElement("ShellExtensionHandler", regNode, null, "appv");
+            GetPackage().AppendElement("ClassId", handlerNode, null, "appv").InnerText =
                 ImplementingClass32 != null ? ImplementingClass32.Id.ToString() :
                 ImplementingClass64 != null ? ImplementingClass64.Id.ToString() : String.Empty;
-            XmlElement classesNode = GetPackage().AppendElement("Classes", she, null, "appv");
+            XmlElement classesNode = GetPackage().AppendElement("Classes", handlerNode, null, "appv");
             foreach (ShellExtensionHandlerRegistration handlerReg in this.Registrations) {
                 XmlHelper.InsertNode(classesNode, handlerReg.ToXmlNode(""), null, true);
             }
@@ -70,14 +70,14 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
             XmlNode regNode = node.SelectSingleNode("appv1.1:Registration", xnm);
             if (regNode == null)
                 throw new MissingAppxManifestElementException("Registration");
-            XmlNode shNode = regNode.SelectSingleNode("appv1.1:ShellExtensionHandler", xnm);
-            if (shNode == null)
+            XmlNode handlerNode = regNode.SelectSingleNode("appv1.1:ShellExtensionHandler", xnm);
+            if (handlerNode == null)
                 throw new MissingAppxManifestElementException("ShellExtensionHandler");
-            XmlNode clsidNode = shNode.SelectSingleNode("appv1.1:ClassId", xnm);
+            XmlNode clsidNode = handlerNode.SelectSingleNode("appv1.1:ClassId", xnm);
             if (clsidNode != null) {
                 ((ClassIdHolder)GetAttachedData()).ClassId = new ComGuid(clsidNode.InnerText);
             }
-            XmlNodeList handlerRegistrationNodes = shNode.SelectNodes(
+            XmlNodeList handlerRegistrationNodes = handlerNode.SelectNodes(
                 "appv1.1:Classes/appv1.1:Class", xnm);
             if (handlerRegistrationNodes != null && handlerRegistrationNodes.Count > 0) {
                 foreach (XmlNode classNode in handlerRegistrationNodes) {
