@@ -64,26 +64,26 @@ root, null, "appv").InnerText = this.Value;
             : this(p)
         {
 
-            foreach (XmlNode i in node.ChildNodes)
+            foreach (XmlNode childNode in node.ChildNodes)
             {
                 // Children are matched by local name; unrecognised ones are ignored, and a missing
                 // Index stays 0.
-                switch (i.LocalName)
+                switch (childNode.LocalName)
                 {
                     case "Index":
-                        long v = 0;
+                        long index = 0;
                         // Text that is not a valid signed 64-bit integer, for example "1.5" or an
                         // overflowing value, raises an error instead of defaulting to 0.
-                        if (!Int64.TryParse(i.InnerText, out v))
+                        if (!Int64.TryParse(childNode.InnerText, out index))
                         {
                             throw new InvalidAppxManifestElementDataException("appv:Index");
                         }
 
-                        this.Index = v;
+                        this.Index = index;
                         break;
 
                     case "Value":
-                        this.Value = i.InnerText;
+                        this.Value = childNode.InnerText;
                         break;
                 }
             }
@@ -135,13 +135,13 @@ root, null, "appv").InnerText = this.Value;
             GetPackage().AppendElement("Server", root, null, "appv").InnerText = this.ServerPath.Encoded;
             if (this.Verbs != null && this.Verbs.Count > 0)
             {
-                var vbs = GetPackage().AppendElement("Verbs",
+                var verbsNode = GetPackage().AppendElement("Verbs",
 root, null, "appv");
-                foreach (var i in this.Verbs)
+                foreach (var verb in this.Verbs)
                 {
                     // Each verb is written with the default "appv" prefix, not the v passed to
                     // this method.
-                    vbs.AppendChild(i.ToXmlNode());
+                    verbsNode.AppendChild(verb.ToXmlNode());
                 }
             }
             return root;
@@ -154,20 +154,20 @@ root, null, "appv");
             : this(p)
         {
             // A missing Server element leaves ServerPath at its empty default instead of failing.
-            var snode = node.SelectSingleNode("appv:Server", nsp);
-            if (snode != null)
+            var serverNode = node.SelectSingleNode("appv:Server", nsp);
+            if (serverNode != null)
             {
-                this.ServerPath.Encoded = snode.InnerText;
+                this.ServerPath.Encoded = serverNode.InnerText;
             }
             // Verbs must be nested under a Verbs element to be found; an absent or empty Verbs
             // list returns early, leaving the list empty.
             var verbs = node.SelectNodes("appv:Verbs/appv:Verb", nsp);
             if (verbs == null || verbs.Count == 0)
                 return;
-            foreach (XmlNode i in verbs)
+            foreach (XmlNode verbNode in verbs)
             {
-                var nVb = new OleVerb(p, i, nsp);
-                this.Verbs.Add(nVb);
+                var verb = new OleVerb(p, verbNode, nsp);
+                this.Verbs.Add(verb);
             }
         }
         #endregion
