@@ -43,11 +43,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         {
             var node = GetPackage().AppendElement("Variable", null, GetPackage().GetNamespaceMap()[@namespace], "appv");
 
-            var na = GetPackage().AppendAttribute("Name", node);
-            na.InnerText = Name;
+            var nameAttribute = GetPackage().AppendAttribute("Name", node);
+            nameAttribute.InnerText = Name;
 
-            var val = GetPackage().AppendAttribute("Value", node);
-            val.InnerText = Value.Encoded;
+            var valueAttribute = GetPackage().AppendAttribute("Value", node);
+            valueAttribute.InnerText = Value.Encoded;
 
            
             return node;
