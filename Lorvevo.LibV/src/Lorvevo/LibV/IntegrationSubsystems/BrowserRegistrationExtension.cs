@@ -181,9 +181,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             //       However, we set the XML used to create this object to be the current XML, so we should
             //       get the same results.
 
-            var newObj = new BrowserRegistrationExtension(currentXml, base.GetPackage().GetAttachedData(), base.GetPackage(), SourceConfiguration);
-
-            return newObj;
+            return new BrowserRegistrationExtension(currentXml, base.GetPackage().GetAttachedData(), base.GetPackage(), SourceConfiguration);
         }
 
         /// <summary>
