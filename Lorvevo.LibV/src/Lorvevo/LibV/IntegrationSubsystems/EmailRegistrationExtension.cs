@@ -244,9 +244,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 			//       However, we set the XML used to create this object to be the current XML, so we should
 			//       get the same results.
 
-			var newObj = new EmailRegistrationExtension(currentXml, GetPackage().GetAttachedData(), GetPackage(), SourceConfiguration);
-
-			return newObj;
+			return new EmailRegistrationExtension(currentXml, GetPackage().GetAttachedData(), GetPackage(), SourceConfiguration);
 		}
 
 		/// <summary>
