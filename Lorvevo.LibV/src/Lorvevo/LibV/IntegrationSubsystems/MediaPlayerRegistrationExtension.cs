@@ -24,10 +24,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		/// </summary>
 		internal override XmlNode ToXmlNode(string prefix = "appv")
 		{
-			XmlElement registrationNode = (XmlElement)base.ToXmlNode(prefix);
-			
-
-			return registrationNode;
+			return (XmlElement)base.ToXmlNode(prefix);
 		}
 
 		/// <summary>
@@ -136,9 +133,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 			//       However, we set the XML used to create this object to be the current XML, so we should
 			//       get the same results.
 
-			var newObj = new MediaPlayerRegistrationExtension(currentXml, GetPackage().GetAttachedData(), GetPackage(), SourceConfiguration);
-
-			return newObj;
+			return new MediaPlayerRegistrationExtension(currentXml, GetPackage().GetAttachedData(), GetPackage(), SourceConfiguration);
 		}
 
 		/// <summary>
