@@ -191,9 +191,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 throw new ArgumentException("Specified configuration is not loaded", "targetConfiguration");
 
             XmlNode fragment = ToXmlNode();
-            ApplicationPathExtension extension = ApplicationPathExtension.ParseAppPath(fragment, this.GetPackage().GetAttachedData(), this.GetPackage(), null, null, targetConfiguration);
-
-            return extension;
+            return ApplicationPathExtension.ParseAppPath(fragment, this.GetPackage().GetAttachedData(), this.GetPackage(), null, null, targetConfiguration);
         }
 
         object ICloneable.Clone()
