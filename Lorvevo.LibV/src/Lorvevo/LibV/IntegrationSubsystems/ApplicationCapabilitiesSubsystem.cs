@@ -55,8 +55,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         internal void EncodeDynamicConfiguration(XmlNode packageNode, XmlNamespaceManager manager)
         {
-            XmlNode objectsNode = packageNode.SelectSingleNode("appv:ApplicationCapabilities", manager);
-            EncodeConfiguration(objectsNode, manager);
+            XmlNode appCapNode = packageNode.SelectSingleNode("appv:ApplicationCapabilities", manager);
+            EncodeConfiguration(appCapNode, manager);
         }
 
         /// <summary>
