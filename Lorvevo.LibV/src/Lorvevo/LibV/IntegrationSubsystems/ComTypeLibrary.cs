@@ -77,9 +77,9 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 // Create the Versions node and add each version as a child
                 XmlElement versionsNode = GetPackage().AppendElement("Versions", typeLibraryNode, null, "appv");
 
-                foreach (ComTypeLibraryVersion tlVersion in Versions)
+                foreach (ComTypeLibraryVersion version in Versions)
                 {
-                    versionsNode.AppendChild(tlVersion.ToXml(targetNamespacePrefix));                
+                    versionsNode.AppendChild(version.ToXml(targetNamespacePrefix));                
                 }
             }
 
@@ -112,10 +112,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 return;
             }
 
-            foreach (XmlNode tlvNode in versionNodes)
+            foreach (XmlNode versionNode in versionNodes)
             {
-                var tlv = new ComTypeLibraryVersion(tlvNode, nsMgr, package);
-                Versions.Add(tlv);
+                var version = new ComTypeLibraryVersion(versionNode, nsMgr, package);
+                Versions.Add(version);
             }
         }
 
