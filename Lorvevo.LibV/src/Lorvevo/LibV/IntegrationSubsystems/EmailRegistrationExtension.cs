@@ -48,16 +48,16 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 			// Null or empty paths are left out of the XML rather than written as empty elements.
 			if (!string.IsNullOrEmpty(MapiLibraryPath.Encoded))
 			{
-				var iconPathNode = GetPackage().AppendElement("MAPILibrary", registrationNode, null, "appv");
+				var mapiLibraryNode = GetPackage().AppendElement("MAPILibrary", registrationNode, null, "appv");
 
-				iconPathNode.InnerText = MapiLibraryPath.Encoded;
+				mapiLibraryNode.InnerText = MapiLibraryPath.Encoded;
 			}
 
 			if (!string.IsNullOrEmpty(ExtendedMapiLibraryPath.Encoded))
 			{
-				var iconPathNode = GetPackage().AppendElement("ExtendedMAPILibrary", registrationNode, null, "appv");
+				var extendedMapiLibraryNode = GetPackage().AppendElement("ExtendedMAPILibrary", registrationNode, null, "appv");
 
-				iconPathNode.InnerText = ExtendedMapiLibraryPath.Encoded;
+				extendedMapiLibraryNode.InnerText = ExtendedMapiLibraryPath.Encoded;
 			}
 
 			// MailToProtocol is always written, even when empty, with the children Description,
