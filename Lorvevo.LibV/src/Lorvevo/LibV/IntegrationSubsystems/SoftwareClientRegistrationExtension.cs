@@ -138,9 +138,9 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 // InstallInformation is always created by the constructor, so this block and its
                 // RegistrationCommands, IconsVisible and OEMSettings elements are always written,
                 // even when all are empty.
-                var package = GetPackage().AppendElement("InstallationInformation", rootnode, null, "appv");
+                var installationInformationNode = GetPackage().AppendElement("InstallationInformation", rootnode, null, "appv");
 
-                var registrationCommands = GetPackage().AppendElement("RegistrationCommands", package, null, "appv");
+                var registrationCommands = GetPackage().AppendElement("RegistrationCommands", installationInformationNode, null, "appv");
 
                 if (!string.IsNullOrEmpty(InstallInformation.ReinstallCommand.Encoded))
                 {
@@ -160,13 +160,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     el.InnerText = InstallInformation.ShowIconsCommand.Encoded;
                 }
 
-                var iconsVisible = GetPackage().AppendElement("IconsVisible", package, null, "appv");
+                var iconsVisible = GetPackage().AppendElement("IconsVisible", installationInformationNode, null, "appv");
                 // Flags here are written as "1" and "0", not as "true" and "false" like
                 // MakeDefault.
                 iconsVisible.InnerText = (InstallInformation.IconsVisible ? "1" : "0");
 
                 XmlElement oemSettings;
-                oemSettings = GetPackage().AppendElement("OEMSettings", package, null, "appv");
+                oemSettings = GetPackage().AppendElement("OEMSettings", installationInformationNode, null, "appv");
                 if (InstallInformation.OemShowIcons != null)
                 {
                     var el = GetPackage().AppendElement("ShowIcons", oemSettings, null, "appv");
