@@ -21,31 +21,31 @@ namespace Lorvevo.LibV.IntegrationSubsystems
             SortedList<string, ProgrammaticIdentifier> localProgIdNamesList = new SortedList<string, ProgrammaticIdentifier>();
             XmlElement comGroup = null;
             SortedDictionary<ComGuid, XmlElement> clsIdListsByGuid = new SortedDictionary<ComGuid, XmlElement>();
-            SortedDictionary<ComGuid, List<string>> progIdListsByClassGuid = new SortedDictionary<ComGuid, List<string>>();
+            SortedDictionary<ComGuid, List<string>> appIdNamesListByClassGuid = new SortedDictionary<ComGuid, List<string>>();
             SortedDictionary<ComGuid, List<string>> localProgIdNamesListByClassGuid = new SortedDictionary<ComGuid, List<string>>();
             SortedDictionary<ComGuid, List<ComGuid>> lclTypeLibraryIdsListByClassGuid = new SortedDictionary<ComGuid, List<ComGuid>>();
 
-            foreach (ComClass clsid in comClasses)
+            foreach (ComClass comClass in comClasses)
             {
-                if (clsid != null)
+                if (comClass != null)
                 {
                     bool localClsIdIsNew = false;
-                    if (clsIdListsByGuid.ContainsKey(clsid.Id))
+                    if (clsIdListsByGuid.ContainsKey(comClass.Id))
                     {
-                        comGroup = clsIdListsByGuid[clsid.Id];
+                        comGroup = clsIdListsByGuid[comClass.Id];
                     }
                     else
                     {
                         comGroup = package.AppendElement("COM", null, package.GetNamespaceMap()["appvsp2"], "appv");
-                        clsIdListsByGuid.Add(clsid.Id, comGroup);
-                        progIdListsByClassGuid.Add(clsid.Id, new List<string>());
-                        localProgIdNamesListByClassGuid.Add(clsid.Id, new List<string>());
-                        lclTypeLibraryIdsListByClassGuid.Add(clsid.Id, new List<ComGuid>());
+                        clsIdListsByGuid.Add(comClass.Id, comGroup);
+                        appIdNamesListByClassGuid.Add(comClass.Id, new List<string>());
+                        localProgIdNamesListByClassGuid.Add(comClass.Id, new List<string>());
+                        lclTypeLibraryIdsListByClassGuid.Add(comClass.Id, new List<ComGuid>());
                         localClsIdIsNew = true;
                     }
 
-                    XmlNode singleClassNode = XmlHelper.SetNamespace(clsid.ToXmlNode("appv"), "appv", package.GetNamespaceMap()["appvsp2"]);
-                    switch (clsid.Bitness)
+                    XmlNode singleClassNode = XmlHelper.SetNamespace(comClass.ToXmlNode("appv"), "appv", package.GetNamespaceMap()["appvsp2"]);
+                    switch (comClass.Bitness)
                     {
                         case ComPlatform.Win32:
                             {
@@ -104,18 +104,18 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     // and take care, that no double entries are written out.
                     localProgIdNamesList.Clear();
 
-                    // First try to find prog ids with class ids fitting to clsid.
+                    // First try to find prog ids with class ids fitting to comClass.
                     foreach (ProgrammaticIdentifier progId in comSubsystem.ProgIds)
                     {
                         if (!progId.ClassId.HasValue) { continue; }
-                        if (clsid.Id.Equals(progId.ClassId.Value))
+                        if (comClass.Id.Equals(progId.ClassId.Value))
                         {
                             // we have found a class id fitting:
                             // is it already a prog id fitting to that class id, or part of a different appv package?
                             if (!localProgIdNamesList.ContainsKey(progId.Name) && progId.IsExternalToAppVPackage == false)
                             {
                                 // is it already contained in other entries with that very same class id?
-                                if (!localProgIdNamesListByClassGuid[clsid.Id].Contains(progId.Name))
+                                if (!localProgIdNamesListByClassGuid[comClass.Id].Contains(progId.Name))
                                 {
                                     // none of this, thus add it to our list with the other fitting prog ids.
                                     localProgIdNamesList.Add(progId.Name, progId);
@@ -125,23 +125,23 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     }
 
                     // second check, whether the ProgId of the current class is contained already.
-                    if (clsid.ProgId != null &&
-                        !localProgIdNamesList.ContainsKey(clsid.ProgId.Name) &&
-                        clsid.ProgId.IsExternalToAppVPackage == false &&
-                        !localProgIdNamesListByClassGuid[clsid.Id].Contains(clsid.ProgId.Name))
+                    if (comClass.ProgId != null &&
+                        !localProgIdNamesList.ContainsKey(comClass.ProgId.Name) &&
+                        comClass.ProgId.IsExternalToAppVPackage == false &&
+                        !localProgIdNamesListByClassGuid[comClass.Id].Contains(comClass.ProgId.Name))
                         // none of this, thus add it to our list with the other fitting prog ids.
                     {
-                        localProgIdNamesList.Add(clsid.ProgId.Name, clsid.ProgId);
+                        localProgIdNamesList.Add(comClass.ProgId.Name, comClass.ProgId);
                     }
 
                     // third check, whether the prog id without version number of the current classes prog id is contained.
-                    if (clsid.VersionIndependentProgId != null &&
-                        !localProgIdNamesList.ContainsKey(clsid.VersionIndependentProgId.Name) &&
-                        !clsid.VersionIndependentProgId.IsExternalToAppVPackage &&
-                        !localProgIdNamesListByClassGuid[clsid.Id].Contains(clsid.VersionIndependentProgId.Name))
+                    if (comClass.VersionIndependentProgId != null &&
+                        !localProgIdNamesList.ContainsKey(comClass.VersionIndependentProgId.Name) &&
+                        !comClass.VersionIndependentProgId.IsExternalToAppVPackage &&
+                        !localProgIdNamesListByClassGuid[comClass.Id].Contains(comClass.VersionIndependentProgId.Name))
                         // none of this, thus add it to our list with the other fitting prog ids.
                     {
-                        localProgIdNamesList.Add(clsid.VersionIndependentProgId.Name, clsid.VersionIndependentProgId);
+                        localProgIdNamesList.Add(comClass.VersionIndependentProgId.Name, comClass.VersionIndependentProgId);
                     }
                     
                     // Check now all our prog ids, whether there is a current version prog id that conforms to one of our Ids.
@@ -154,7 +154,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                                  additionalProgId.CurrentVersionProgId.Name.Equals(tempProgId.Name) &&
                                  !localProgIdNamesList.ContainsKey(additionalProgId.Name) &&
                                  additionalProgId.IsExternalToAppVPackage == false &&
-                                 !localProgIdNamesListByClassGuid[clsid.Id].Contains(additionalProgId.Name))
+                                 !localProgIdNamesListByClassGuid[comClass.Id].Contains(additionalProgId.Name))
                             {
                                 localProgIdNamesList.Add(additionalProgId.Name, additionalProgId);
                             }
@@ -168,28 +168,28 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                         foreach (ProgrammaticIdentifier progId in localProgIdNamesList.Values)
                         {
                             XmlHelper.InsertChild(progIdList, XmlHelper.SetNamespace(progId.ToXmlNode("appv", true), "appv", package.GetNamespaceMap()["appvsp2"]), null, true);
-                            localProgIdNamesListByClassGuid[clsid.Id].Add(progId.Name);
+                            localProgIdNamesListByClassGuid[comClass.Id].Add(progId.Name);
                         }
                     }
 
                     // insert the corresponding type library, if it is not part of a different appv package, and if it is not already
                     // contained into that list.
-                    if (clsid.TypeLibrary != null && clsid.TypeLibrary.IsExternalToAppVPackage == false && !lclTypeLibraryIdsListByClassGuid[clsid.Id].Contains(clsid.TypeLibrary.Id))
+                    if (comClass.TypeLibrary != null && comClass.TypeLibrary.IsExternalToAppVPackage == false && !lclTypeLibraryIdsListByClassGuid[comClass.Id].Contains(comClass.TypeLibrary.Id))
                     {
                         // add the current type library to the comGroups TypeLibraryList
                         XmlNode typeLibList = comGroup.SelectSingleNode("appvsp2:TypeLibraries", nsManager) ?? package.AppendElement("TypeLibraries", comGroup, package.GetNamespaceMap()["appvsp2"], "appv");
-                        XmlHelper.InsertChild(typeLibList, XmlHelper.SetNamespace(clsid.TypeLibrary.ToXmlNode("appv"), "appv", package.GetNamespaceMap()["appvsp2"]), null, true);
-                        lclTypeLibraryIdsListByClassGuid[clsid.Id].Add(clsid.TypeLibrary.Id);
+                        XmlHelper.InsertChild(typeLibList, XmlHelper.SetNamespace(comClass.TypeLibrary.ToXmlNode("appv"), "appv", package.GetNamespaceMap()["appvsp2"]), null, true);
+                        lclTypeLibraryIdsListByClassGuid[comClass.Id].Add(comClass.TypeLibrary.Id);
                     }
 
                     // insert the corresponding app id, if it is not part of a different appv package, and if it is not already
                     // contained into that list.
-                    if (clsid.AppId != null && clsid.AppId.IsExternalToAppVPackage == false && !progIdListsByClassGuid[clsid.Id].Contains(clsid.AppId.GetName()))
+                    if (comClass.AppId != null && comClass.AppId.IsExternalToAppVPackage == false && !appIdNamesListByClassGuid[comClass.Id].Contains(comClass.AppId.GetName()))
                     {
                         // add our appid
                         XmlNode appIdList = comGroup.SelectSingleNode("appvsp2:AppIds", nsManager) ?? package.AppendElement("AppIds", comGroup, package.GetNamespaceMap()["appvsp2"], "appv");
-                        XmlHelper.InsertChild(appIdList, XmlHelper.SetNamespace(clsid.AppId.ToXmlNode("appv"), "appv", package.GetNamespaceMap()["appvsp2"]), null, true);
-                        progIdListsByClassGuid[clsid.Id].Add(clsid.AppId.GetName());
+                        XmlHelper.InsertChild(appIdList, XmlHelper.SetNamespace(comClass.AppId.ToXmlNode("appv"), "appv", package.GetNamespaceMap()["appvsp2"]), null, true);
+                        appIdNamesListByClassGuid[comClass.Id].Add(comClass.AppId.GetName());
                     }
                 }
             }
