@@ -211,15 +211,15 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                 string menuCustomize;
                 if ((menuCustomize = menuCustomizeNode.InnerText) != null) {
                     if (menuCustomize == "help") {
-                        this.MenuItemPlacement = new MenuItemPlacement? (Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.HelpMenu);
+                        this.MenuItemPlacement = Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.HelpMenu;
                     }
                     else {
-                        this.MenuItemPlacement = new MenuItemPlacement? (Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.ToolsMenu);
+                        this.MenuItemPlacement = Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.ToolsMenu;
                         this.customMenuPlacement = menuCustomizeNode.InnerText;
                     }
                 }
                 else {
-                    this.MenuItemPlacement = new MenuItemPlacement? (Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.ToolsMenu);
+                    this.MenuItemPlacement = Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.ToolsMenu;
                     this.customMenuPlacement = menuCustomizeNode.InnerText;
                 }
             }
