@@ -267,56 +267,56 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
         }
 
         internal XmlNode ToXmlNode(BrowserPluginBitness bitness, string nsPrefix = "appvsp2") {
-            XmlElement child = this.GetPackage().AppendElement((bitness == BrowserPluginBitness.Bitness32) ? "x86" : "x64", null, this.GetPackage().GetNamespaceMap()[nsPrefix], "appv");
-            XmlHelper.SetAttribute(child, "Register", this.Register ? "true" : "false", null);
+            XmlElement bitSpecificNode = this.GetPackage().AppendElement((bitness == BrowserPluginBitness.Bitness32) ? "x86" : "x64", null, this.GetPackage().GetNamespaceMap()[nsPrefix], "appv");
+            XmlHelper.SetAttribute(bitSpecificNode, "Register", this.Register ? "true" : "false", null);
             if (this.Name != null) {
-                this.GetPackage().AppendElement("Name", child, null, "appv").InnerText = this.Name;
+                this.GetPackage().AppendElement("Name", bitSpecificNode, null, "appv").InnerText = this.Name;
             }
             switch (this.Action) {
                 case ToolbarButtonMenuItemActionType.OpenExplorerBar:
-                    this.GetPackage().AppendElement("ClassId", child, null, "appv").InnerText = ExplorerBarButtonClassId.ToString();
-                    this.GetPackage().AppendElement("BandClassId", child, null, "appv").InnerText = this.ExplorerBarClassId.ToString();
+                    this.GetPackage().AppendElement("ClassId", bitSpecificNode, null, "appv").InnerText = ExplorerBarButtonClassId.ToString();
+                    this.GetPackage().AppendElement("BandClassId", bitSpecificNode, null, "appv").InnerText = this.ExplorerBarClassId.ToString();
                     break;
                 case ToolbarButtonMenuItemActionType.RunScript:
-                    this.GetPackage().AppendElement("ClassId", child, null, "appv").InnerText = CommandButtonClassId.ToString();
-                    this.GetPackage().AppendElement("Script", child, null, "appv").InnerText = this.Target.Encoded ?? string.Empty;
+                    this.GetPackage().AppendElement("ClassId", bitSpecificNode, null, "appv").InnerText = CommandButtonClassId.ToString();
+                    this.GetPackage().AppendElement("Script", bitSpecificNode, null, "appv").InnerText = this.Target.Encoded ?? string.Empty;
                     break;
                 case ToolbarButtonMenuItemActionType.RunExecutable:
-                    this.GetPackage().AppendElement("ClassId", child, null, "appv").InnerText = CommandButtonClassId.ToString();
-                    this.GetPackage().AppendElement("Exec", child, null, "appv").InnerText = this.Target.Encoded ?? string.Empty;
+                    this.GetPackage().AppendElement("ClassId", bitSpecificNode, null, "appv").InnerText = CommandButtonClassId.ToString();
+                    this.GetPackage().AppendElement("Exec", bitSpecificNode, null, "appv").InnerText = this.Target.Encoded ?? string.Empty;
                     break;
                 case ToolbarButtonMenuItemActionType.InvokeCom:
-                    this.GetPackage().AppendElement("ClassId", child, null, "appv").InnerText = CommandButtonClassId.ToString();
-                    this.GetPackage().AppendElement("ClassIdExtension", child, null, "appv").InnerText = this.ComObjectId.ToString();
+                    this.GetPackage().AppendElement("ClassId", bitSpecificNode, null, "appv").InnerText = CommandButtonClassId.ToString();
+                    this.GetPackage().AppendElement("ClassIdExtension", bitSpecificNode, null, "appv").InnerText = this.ComObjectId.ToString();
                     break;
             }
             if (!string.IsNullOrEmpty(this.ButtonText)) {
-                this.GetPackage().AppendElement("ButtonText", child, null, "appv").InnerText = this.ButtonText;
+                this.GetPackage().AppendElement("ButtonText", bitSpecificNode, null, "appv").InnerText = this.ButtonText;
             }
             if (this.IsVisibleByDefault.HasValue) {
-                this.GetPackage().AppendElement("DefaultVisible", child, null, "appv").InnerText = this.IsVisibleByDefault.Value ? "Yes" : "No";
+                this.GetPackage().AppendElement("DefaultVisible", bitSpecificNode, null, "appv").InnerText = this.IsVisibleByDefault.Value ? "Yes" : "No";
             }
             if (!string.IsNullOrEmpty(this.Icon.Encoded)) {
-                this.GetPackage().AppendElement("Icon", child, null, "appv").InnerText = this.Icon.Encoded;
+                this.GetPackage().AppendElement("Icon", bitSpecificNode, null, "appv").InnerText = this.Icon.Encoded;
             }
             if (!string.IsNullOrEmpty(this.HotIcon.Encoded)) {
-                this.GetPackage().AppendElement("HotIcon", child, null, "appv").InnerText = this.HotIcon.Encoded;
+                this.GetPackage().AppendElement("HotIcon", bitSpecificNode, null, "appv").InnerText = this.HotIcon.Encoded;
             }
             if (!string.IsNullOrEmpty(this.MenuItemText)) {
-                this.GetPackage().AppendElement("MenuText", child, null, "appv").InnerText = this.MenuItemText;
+                this.GetPackage().AppendElement("MenuText", bitSpecificNode, null, "appv").InnerText = this.MenuItemText;
             }
             if (!string.IsNullOrEmpty(this.MenuStatusText)) {
-                this.GetPackage().AppendElement("MenuStatusBar", child, null, "appv").InnerText = this.MenuStatusText;
+                this.GetPackage().AppendElement("MenuStatusBar", bitSpecificNode, null, "appv").InnerText = this.MenuStatusText;
             }
             if (this.MenuItemPlacement.HasValue) {
                 if (this.MenuItemPlacement.Value == Lorvevo.LibV.IntegrationSubsystems.MenuItemPlacement.HelpMenu) {
-                    this.GetPackage().AppendElement("MenuCustomize", child, null, "appv").InnerText = "help";
+                    this.GetPackage().AppendElement("MenuCustomize", bitSpecificNode, null, "appv").InnerText = "help";
                 }
                 else if (!string.IsNullOrEmpty(this.customMenuPlacement)) {
-                    this.GetPackage().AppendElement("MenuCustomize", child, null, "appv").InnerText = this.customMenuPlacement;
+                    this.GetPackage().AppendElement("MenuCustomize", bitSpecificNode, null, "appv").InnerText = this.customMenuPlacement;
                 }
             }
-            return child;
+            return bitSpecificNode;
         }
     }
 }
