@@ -43,17 +43,17 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
         /// <value>The implementing class64.</value>
         public ComClass ImplementingClass64 { get; set; }
 
-        static XmlNode BuildExternalComclassContainer(AppVPackage package, XmlNamespaceManager xnm, ComSubsystem c, params ComClass[] classes) {
+        static XmlNode BuildExternalComclassContainer(AppVPackage package, XmlNamespaceManager xnm, ComSubsystem comSubsystem, params ComClass[] classes) {
             List<Guid> externalComClasses = new List<Guid>(classes.Length);
             List<Guid> externalTypeLibraries = new List<Guid>(classes.Length);
             List<string> externalAppIds = new List<string>(10);
-            SortedList<string, ProgrammaticIdentifier> ccProgIds = new SortedList<string,ProgrammaticIdentifier>();
-            XmlElement ecc = null;
+            SortedList<string, ProgrammaticIdentifier> comClassProgIds = new SortedList<string,ProgrammaticIdentifier>();
+            XmlElement comContainer = null;
             SortedDictionary<ComGuid, XmlElement> TracksExternalCC
                 = new SortedDictionary<ComGuid, XmlElement>();
             SortedDictionary<ComGuid, List<String>> TracksProgIds
                 = new SortedDictionary<ComGuid, List<String>>();
-            SortedDictionary<ComGuid, List<String>> TracksRelatedProgIds
+            SortedDictionary<ComGuid, List<String>> TracksAppIds
                 = new SortedDictionary<ComGuid, List<String>>();
             SortedDictionary<ComGuid, List<ComGuid>> TracksTypeLibIds
                 = new SortedDictionary<ComGuid, List<ComGuid>>();
@@ -62,152 +62,152 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
             //   2. per comclass
             //   3. acquiring external progids of form:
             //     a. specified by comclass
-            //     b. other version independent progids in c associated to comclass guid
-            //     c. all progids in c container, associated to comclass guid of form 
+            //     b. other version independent progids in comSubsystem associated to comclass guid
+            //     c. all progids in comSubsystem container, associated to comclass guid of form 
             //        VersionIndependentProgId.VersionProgId[].CurrentVersion
             //        as specified by 9.3.5.4 of OpenDocument.pdf and
             //        http://msdn.microsoft.com/en-us/library/windows/desktop/cc144066.aspx#registration_Element.
             // Added any app ids pertaining to comclass
             // Add any type libraries pertaining to comclass        
-            foreach (ComClass cc in classes) {
-                if (cc != null) {
+            foreach (ComClass comClass in classes) {
+                if (comClass != null) {
                     // Look for previously built comclass container
                     //   1. for first comclass, create one
                     //   2. for all proceeding comclass examine all comclasses in container if
                     //      already folded and only fold new bitness, 
                     //      else if folded but wrong bitness no problem
                     bool isNewContainer = false;
-                    if (TracksExternalCC.ContainsKey(cc.Id)) {
-                        ecc = TracksExternalCC[cc.Id];
+                    if (TracksExternalCC.ContainsKey(comClass.Id)) {
+                        comContainer = TracksExternalCC[comClass.Id];
                     }
                     else {
-                        ecc = package.AppendElement("COM", null, package.GetNamespaceMap()["appvsp2"], "appv");
-                        TracksExternalCC.Add(cc.Id, ecc);
-                        TracksProgIds.Add(cc.Id, new List<String>());
-                        TracksRelatedProgIds.Add(cc.Id, new List<String>());
-                        TracksTypeLibIds.Add(cc.Id, new List<ComGuid>());
+                        comContainer = package.AppendElement("COM", null, package.GetNamespaceMap()["appvsp2"], "appv");
+                        TracksExternalCC.Add(comClass.Id, comContainer);
+                        TracksProgIds.Add(comClass.Id, new List<String>());
+                        TracksAppIds.Add(comClass.Id, new List<String>());
+                        TracksTypeLibIds.Add(comClass.Id, new List<ComGuid>());
                         isNewContainer = true;
                     }
-                    XmlNode comClassNode = XmlHelper.ChangeNamespace(cc.ToXmlNode("appv"), "appv",
+                    XmlNode comClassNode = XmlHelper.ChangeNamespace(comClass.ToXmlNode("appv"), "appv",
                             package.GetNamespaceMap()["appvsp2"]);
-                    if (cc.Bitness == ComPlatform.Win32) {
-                        XmlNode n = package.AppendElement("x86", null, package.GetNamespaceMap()["appvsp2"], "appv");
-                        XmlHelper.InsertNode(n, comClassNode, null, true);
+                    if (comClass.Bitness == ComPlatform.Win32) {
+                        XmlNode bitnessNode = package.AppendElement("x86", null, package.GetNamespaceMap()["appvsp2"], "appv");
+                        XmlHelper.InsertNode(bitnessNode, comClassNode, null, true);
                         if (isNewContainer) {
-                            XmlHelper.InsertNode(ecc, n, null, true);
+                            XmlHelper.InsertNode(comContainer, bitnessNode, null, true);
                         }
                         else {
-                            XmlNode anchorNode = ecc.SelectSingleNode("appv:x64", xnm);
+                            XmlNode anchorNode = comContainer.SelectSingleNode("appv:x64", xnm);
                             if (anchorNode != null) {
-                                XmlHelper.InsertNode(ecc, n, anchorNode, false);
+                                XmlHelper.InsertNode(comContainer, bitnessNode, anchorNode, false);
                             }
                             else {
-                                XmlHelper.InsertNode(ecc, n, null, true);
+                                XmlHelper.InsertNode(comContainer, bitnessNode, null, true);
                             }
                         }
                     }
                     else {
-                        XmlNode n = package.AppendElement("x64", null, package.GetNamespaceMap()["appvsp2"], "appv");
-                        XmlHelper.InsertNode(n, comClassNode, null, true);
+                        XmlNode bitnessNode = package.AppendElement("x64", null, package.GetNamespaceMap()["appvsp2"], "appv");
+                        XmlHelper.InsertNode(bitnessNode, comClassNode, null, true);
                         if (isNewContainer) {
-                            XmlHelper.InsertNode(ecc, n, null, true);
+                            XmlHelper.InsertNode(comContainer, bitnessNode, null, true);
                         }
                         else {
                             // But we know the data is not messed up because we'll always build with
                             // x86 first then x64 so coming back here is going to be merging x64.
                             // In any case the code reflects this condition when coming in here.
-                            XmlNode anchorNode = ecc.SelectSingleNode("appv:x86", xnm);
+                            XmlNode anchorNode = comContainer.SelectSingleNode("appv:x86", xnm);
                             if (anchorNode != null) {
-                                XmlHelper.InsertNode(ecc, n, anchorNode, true);
+                                XmlHelper.InsertNode(comContainer, bitnessNode, anchorNode, true);
                             }
                             else {
-                                XmlHelper.InsertNode(ecc, n, null, true);
+                                XmlHelper.InsertNode(comContainer, bitnessNode, null, true);
                             }
                         }
                     }
                     // collect as many different progids as possible.
-                    ccProgIds.Clear();
+                    comClassProgIds.Clear();
                     // by adding specified progid to index
-                    foreach (ProgrammaticIdentifier pi in c.ProgIds) {
+                    foreach (ProgrammaticIdentifier pi in comSubsystem.ProgIds) {
                         if ((pi.ClassId != null) &&
-                            (cc.Id.Equals(pi.ClassId.Value)) &&
-                            (!ccProgIds.ContainsKey(pi.Name)) &&
+                            (comClass.Id.Equals(pi.ClassId.Value)) &&
+                            (!comClassProgIds.ContainsKey(pi.Name)) &&
                             (!pi.IsExternalToAppVPackage) &&
-                            (!TracksProgIds[cc.Id].Contains(pi.Name))) {
-                            ccProgIds.Add(pi.Name, pi);
+                            (!TracksProgIds[comClass.Id].Contains(pi.Name))) {
+                            comClassProgIds.Add(pi.Name, pi);
                         }
                     }
-                    if ((cc.ProgId != null) &&
-                        (!ccProgIds.ContainsKey(cc.ProgId.Name)) &&
-                        (!cc.ProgId.IsExternalToAppVPackage) &&
-                        (!TracksProgIds[cc.Id].Contains(cc.ProgId.Name))) {
-                        ccProgIds.Add(cc.ProgId.Name, cc.ProgId);
+                    if ((comClass.ProgId != null) &&
+                        (!comClassProgIds.ContainsKey(comClass.ProgId.Name)) &&
+                        (!comClass.ProgId.IsExternalToAppVPackage) &&
+                        (!TracksProgIds[comClass.Id].Contains(comClass.ProgId.Name))) {
+                        comClassProgIds.Add(comClass.ProgId.Name, comClass.ProgId);
                     }
                     // Add VI-ProgId:
                     // 1. if comclass has one
                     // 2. unless already added in (1)
                     // 3. unless skipping adding external references
-                    if ((cc.VersionIndependentProgId != null) &&
-                        (!ccProgIds.ContainsKey(cc.VersionIndependentProgId.Name)) &&
-                        (!cc.VersionIndependentProgId.IsExternalToAppVPackage) &&
-                        (!TracksProgIds[cc.Id].Contains(cc.VersionIndependentProgId.Name))) {
-                        ccProgIds.Add(cc.VersionIndependentProgId.Name, cc.VersionIndependentProgId);
+                    if ((comClass.VersionIndependentProgId != null) &&
+                        (!comClassProgIds.ContainsKey(comClass.VersionIndependentProgId.Name)) &&
+                        (!comClass.VersionIndependentProgId.IsExternalToAppVPackage) &&
+                        (!TracksProgIds[comClass.Id].Contains(comClass.VersionIndependentProgId.Name))) {
+                        comClassProgIds.Add(comClass.VersionIndependentProgId.Name, comClass.VersionIndependentProgId);
                     }
                     // by examining pis with VI IDs
-                    foreach (ProgrammaticIdentifier pi in new List<ProgrammaticIdentifier>(ccProgIds.Values)) {
-                        foreach (ProgrammaticIdentifier viPI in c.ProgIds) {
+                    foreach (ProgrammaticIdentifier pi in new List<ProgrammaticIdentifier>(comClassProgIds.Values)) {
+                        foreach (ProgrammaticIdentifier viPI in comSubsystem.ProgIds) {
                             if ((viPI.CurrentVersionProgId != null) &&
                                 (viPI.CurrentVersionProgId.Name.Equals(pi.Name)) &&
-                                (!ccProgIds.ContainsKey(viPI.Name)) &&
+                                (!comClassProgIds.ContainsKey(viPI.Name)) &&
                                 !viPI.IsExternalToAppVPackage &&
-                                !TracksProgIds[cc.Id].Contains(viPI.Name)) {
-                                ccProgIds.Add(viPI.Name, viPI);
+                                !TracksProgIds[comClass.Id].Contains(viPI.Name)) {
+                                comClassProgIds.Add(viPI.Name, viPI);
                             }
                         }
                     }
                     // Preserve progids that have already been added (because
                     // an element must be non-empty) from multiple executables
-                    if (ccProgIds.Count > 0) {
-                        XmlNode progIdsNode = ecc.SelectSingleNode("appv:ProgIds", xnm) ??
-                            package.AppendElement("ProgIds", ecc, package.GetNamespaceMap()["appvsp2"], "appv");
-                        foreach (ProgrammaticIdentifier pi in ccProgIds.Values) {
+                    if (comClassProgIds.Count > 0) {
+                        XmlNode progIdsNode = comContainer.SelectSingleNode("appv:ProgIds", xnm) ??
+                            package.AppendElement("ProgIds", comContainer, package.GetNamespaceMap()["appvsp2"], "appv");
+                        foreach (ProgrammaticIdentifier pi in comClassProgIds.Values) {
                             XmlHelper.InsertNode(progIdsNode, XmlHelper.ChangeNamespace(pi.ToXmlNode("appv", true), "appv",
                                 package.GetNamespaceMap()["appvsp2"]), null, true);
-                            TracksProgIds[cc.Id].Add(pi.Name);
+                            TracksProgIds[comClass.Id].Add(pi.Name);
                         }
                     }
                     // Next add typelibrary id if there is one and it is not external to the package:
                     // 1. and doesn't exists in list of id
-                    if (((cc.TypeLibrary != null) && (!cc.TypeLibrary.IsExternalToAppVPackage)) &&
-                        (!TracksTypeLibIds[cc.Id].Contains(cc.TypeLibrary.Id))) {
-                        XmlNode typelibsNode = ecc.SelectSingleNode("appv:TypeLibraries", xnm) ??
-                            package.AppendElement("TypeLibraries", ecc, package.GetNamespaceMap()["appvsp2"], "appv");
-                        XmlHelper.InsertNode(typelibsNode, XmlHelper.ChangeNamespace(cc.TypeLibrary.ToXmlNode("appv"), "appv",
+                    if (((comClass.TypeLibrary != null) && (!comClass.TypeLibrary.IsExternalToAppVPackage)) &&
+                        (!TracksTypeLibIds[comClass.Id].Contains(comClass.TypeLibrary.Id))) {
+                        XmlNode typelibsNode = comContainer.SelectSingleNode("appv:TypeLibraries", xnm) ??
+                            package.AppendElement("TypeLibraries", comContainer, package.GetNamespaceMap()["appvsp2"], "appv");
+                        XmlHelper.InsertNode(typelibsNode, XmlHelper.ChangeNamespace(comClass.TypeLibrary.ToXmlNode("appv"), "appv",
                             package.GetNamespaceMap()["appvsp2"]), null, true);
-                        TracksTypeLibIds[cc.Id].Add(cc.TypeLibrary.Id);
-                        if(cc.TypeLibrary.Id.IsValidGuid && (!externalTypeLibraries.Contains(cc.TypeLibrary.Id.GetValidGuid())))
-                            externalTypeLibraries.Add(cc.TypeLibrary.Id.GetValidGuid());
+                        TracksTypeLibIds[comClass.Id].Add(comClass.TypeLibrary.Id);
+                        if(comClass.TypeLibrary.Id.IsValidGuid && (!externalTypeLibraries.Contains(comClass.TypeLibrary.Id.GetValidGuid())))
+                            externalTypeLibraries.Add(comClass.TypeLibrary.Id.GetValidGuid());
                     }
                     // Lastly add AppId if there is one and if it is not external to the package:
                     // 2. and doesnt exist i entire list of added AppIds and
                     // 3. doesnt exist on this comclass container
-                    if ((cc.AppId != null) &&
-                        (!cc.AppId.IsExternalToAppVPackage) &&
-                        (!TracksRelatedProgIds[cc.Id].Contains(cc.AppId.GetManifestId()))) {
-                        XmlNode appIdsNode = ecc.SelectSingleNode("appv:AppIds", xnm) ??
-                            package.AppendElement("AppIds", ecc, package.GetNamespaceMap()["appvsp2"], "appv");
-                        XmlHelper.InsertNode(appIdsNode, XmlHelper.ChangeNamespace(cc.AppId.ToXmlNode("appv"), "appv",
+                    if ((comClass.AppId != null) &&
+                        (!comClass.AppId.IsExternalToAppVPackage) &&
+                        (!TracksAppIds[comClass.Id].Contains(comClass.AppId.GetManifestId()))) {
+                        XmlNode appIdsNode = comContainer.SelectSingleNode("appv:AppIds", xnm) ??
+                            package.AppendElement("AppIds", comContainer, package.GetNamespaceMap()["appvsp2"], "appv");
+                        XmlHelper.InsertNode(appIdsNode, XmlHelper.ChangeNamespace(comClass.AppId.ToXmlNode("appv"), "appv",
                             package.GetNamespaceMap()["appvsp2"]), null, true);
-                        TracksRelatedProgIds[cc.Id].Add(cc.AppId.GetManifestId());
-                        if (!externalAppIds.Contains(cc.AppId.GetManifestId()))
-                            externalAppIds.Add(cc.AppId.GetManifestId());
+                        TracksAppIds[comClass.Id].Add(comClass.AppId.GetManifestId());
+                        if (!externalAppIds.Contains(comClass.AppId.GetManifestId()))
+                            externalAppIds.Add(comClass.AppId.GetManifestId());
                     }
-                    if (cc.Id.IsValidGuid)
-                        if(!externalComClasses.Contains(cc.Id.GetValidGuid()))
-                            externalComClasses.Add(cc.Id.GetValidGuid());
+                    if (comClass.Id.IsValidGuid)
+                        if(!externalComClasses.Contains(comClass.Id.GetValidGuid()))
+                            externalComClasses.Add(comClass.Id.GetValidGuid());
                 }
             }
-            return ecc;
+            return comContainer;
         }
 
         /// <remarks>
