@@ -153,23 +153,23 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                             FriendlyTypeName.Encoded = childNode.InnerText;
                             break;
                         case "EditFlags":
-                            uint ef = 0;
-                            if (!uint.TryParse(childNode.InnerText, out ef))
+                            uint editFlags = 0;
+                            if (!uint.TryParse(childNode.InnerText, out editFlags))
                             {
                                 throw new InvalidAppxManifestElementDataException("appv:EditFlags");
                             }
-                            EditFlags = (FileTypeAttributeFlags)ef;
+                            EditFlags = (FileTypeAttributeFlags)editFlags;
                             break;
                         case "ShellCommands":
-                            var list = childNode.SelectNodes("appv:ShellCommand", ns);
+                            var shellCommandNodes = childNode.SelectNodes("appv:ShellCommand", ns);
                             var verbLookup = new Dictionary<string, UrlProtocolShellCommand>();
-                            if (list != null)
+                            if (shellCommandNodes != null)
                             {
-                                foreach (XmlNode verb in list)
+                                foreach (XmlNode shellCommandNode in shellCommandNodes)
                                 {
-                                    var v = new UrlProtocolShellCommand(owner, verb, ns, this.GetPackage().IntegrationSubsystems.ApplicationsSubsystem[sourceConfiguration]);
-                                    this.ShellCommands.Add(v);
-                                    verbLookup.Add(v.Name, v);
+                                    var shellCommand = new UrlProtocolShellCommand(owner, shellCommandNode, ns, this.GetPackage().IntegrationSubsystems.ApplicationsSubsystem[sourceConfiguration]);
+                                    this.ShellCommands.Add(shellCommand);
+                                    verbLookup.Add(shellCommand.Name, shellCommand);
                                 }
                             }
                             var defaultverbnode = childNode.SelectSingleNode("appv:DefaultCommand", ns);
@@ -197,21 +197,21 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                             ClassId = new ComGuid(childNode.InnerText);
                             break;
                         case "ExplorerFlags":
-                            uint ExplorerFlags;
-                            if (!uint.TryParse(childNode.InnerText, out ExplorerFlags))
+                            uint explorerFlags;
+                            if (!uint.TryParse(childNode.InnerText, out explorerFlags))
                             {
                                 throw new InvalidAppxManifestElementDataException("appv:ExplorerFlags");
 
                             }
-                            this.ExplorerFlags = ExplorerFlags;
+                            this.ExplorerFlags = explorerFlags;
                             break;
                         case "UseOriginalUrlEncoding":
-                            uint UseOriginalUrlEncoding;
-                            if (!uint.TryParse(childNode.InnerText, out UseOriginalUrlEncoding))
+                            uint useOriginalUrlEncoding;
+                            if (!uint.TryParse(childNode.InnerText, out useOriginalUrlEncoding))
                             {
                                 throw new InvalidAppxManifestElementDataException("appv:UseOriginalUrlEncoding");
                             }
-                            this.UseOriginalUrlEncoding = UseOriginalUrlEncoding == 1;
+                            this.UseOriginalUrlEncoding = useOriginalUrlEncoding == 1;
                             break;
                     }
                 }
@@ -541,8 +541,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 throw new MissingAppxManifestElementException("appv:URLProtocol");
             }
 
-            var v = new UrlProtocolExtension(owner, urlNode, ns, sourceConfiguration);
-            handlerSubsystem.UrlProtocolList.Add(v);
+            var urlProtocol = new UrlProtocolExtension(owner, urlNode, ns, sourceConfiguration);
+            handlerSubsystem.UrlProtocolList.Add(urlProtocol);
         }
 
         #endregion
