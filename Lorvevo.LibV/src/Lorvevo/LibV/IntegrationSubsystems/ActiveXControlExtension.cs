@@ -228,7 +228,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
     /// <returns></returns>
     internal virtual XmlNode BuildXmlNode(string alternateNamespace = "appvsp2")
     {
-      var comElement = GetPackage().AppendElement("ActiveX", null,
+      var activeXElement = GetPackage().AppendElement("ActiveX", null,
                                                   GetPackage().GetNamespaceMap()[alternateNamespace],
                                                   "appv");
 
@@ -238,24 +238,24 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         {
           var xmlnode = anotherRegistration.ToXmlNode("");
 
-          XmlHelper.InsertChild(comElement, xmlnode, null, true);
+          XmlHelper.InsertChild(activeXElement, xmlnode, null, true);
         }
       }
 
       if (ImplementingClass32 != null || ImplementingClass64 != null)
       {
-        XmlHelper.InsertChild(comElement,
+        XmlHelper.InsertChild(activeXElement,
                               ConstructComElement(GetPackage(), GetPackage().GetAttachedData(), GetPackage().IntegrationSubsystems.ComSubsystem.Internal,
                                                   ImplementingClass32, ImplementingClass64), null, true);
       }
 
       if (Application != null)
       {
-        var appRef = GetPackage().AppendElement("ApplicationId", comElement, null, "appv");
+        var appRef = GetPackage().AppendElement("ApplicationId", activeXElement, null, "appv");
         appRef.InnerText = Application.Id.Encoded;
       }
 
-      return comElement;
+      return activeXElement;
     }
 
     #region Constructors
