@@ -182,23 +182,23 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
 				if (!this.DefaultIcon.IsNull)
 				{
-					var defaultIcon = GetPackage().
+					var iconElement = GetPackage().
 						AppendElement("Icon", defaultIconElement);
-					defaultIcon.InnerText = this.DefaultIcon.Encoded ?? String.Empty;
+					iconElement.InnerText = this.DefaultIcon.Encoded ?? String.Empty;
 				}
 
 				if (!this.GrayIcon.IsNull)
 				{
-					var grayIcon = GetPackage().
+					var grayIconElement = GetPackage().
 						AppendElement("GrayIcon",  defaultIconElement);
-					grayIcon.InnerText = this.GrayIcon.Encoded ?? String.Empty;
+					grayIconElement.InnerText = this.GrayIcon.Encoded ?? String.Empty;
 				}
 
 				if (!this.HotIcon.IsNull)
 				{
-					var hotIcon = GetPackage().
+					var hotIconElement = GetPackage().
 						AppendElement("HotIcon", defaultIconElement);
-					hotIcon.InnerText = this.HotIcon.Encoded ?? String.Empty;
+					hotIconElement.InnerText = this.HotIcon.Encoded ?? String.Empty;
 				}
 			}
 
