@@ -26,7 +26,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
     /// </summary>
     public class LockedFileListWrapper : BasicWrapper
     {
-        private readonly TSerializer<DiffFile> srlzr = new TSerializer<DiffFile>();
+        private readonly TSerializer<DiffFile> serializer = new TSerializer<DiffFile>();
         public ObservableCollection<KeyValuePair<TFile, string>> Errlist = new ObservableCollection<KeyValuePair<TFile, string>>();
         private bool selectAll = true;
         private uint maxCount;
@@ -101,7 +101,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         }
         public void Save()
         {
-            srlzr.Save(diff, GeneralConfiguration.DiffFileLocation);
+            serializer.Save(diff, GeneralConfiguration.DiffFileLocation);
         }
         /// <summary>
         /// Returns true when at least one included file still fails, and false both when all
