@@ -124,7 +124,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             uint failed = 0;
             TLocalDrives.FilesProcessed_Reset();
             var wrapper = Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
-            var temps = new DispatchedObservableCollection<LockedFile>();
+            var resolvedFiles = new DispatchedObservableCollection<LockedFile>();
             foreach (LockedFile lockedFile in LockedFiles)
             {
                 if (bg != null && bg.CancellationPending)
@@ -143,7 +143,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     {
                         if (lockedFile.Retry())
                         {
-                            temps.Add(lockedFile);
+                            resolvedFiles.Add(lockedFile);
                         }
                         else
                         {
@@ -169,7 +169,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                             }
                             else
                             {
-                                temps.Add(lockedFile);
+                                resolvedFiles.Add(lockedFile);
                             }
                         }
                     }
@@ -178,7 +178,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 {
                     // Unticked files count as resolved and are removed along with the successful
                     // ones.
-                    temps.Add(lockedFile);
+                    resolvedFiles.Add(lockedFile);
                 }
                 if (lockedFileListForm != null)
                 {
@@ -187,7 +187,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             }
             // Removal is deferred until after the loop so LockedFiles is not changed while it is
             // being enumerated.
-            System.Action action = () => RemoveLockedFiles(temps);
+            System.Action action = () => RemoveLockedFiles(resolvedFiles);
             dispatcher.Invoke(action);
             if (failed == 0)
                 return false;
@@ -301,12 +301,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
             var action = args.Action;
             if (action != NotifyCollectionChangedAction.Add)
                 return;
-            var temps = sender as ObservableCollection<KeyValuePair<TFile, string>>;
-            if (temps == null)
+            var errorList = sender as ObservableCollection<KeyValuePair<TFile, string>>;
+            if (errorList == null)
                 return;
             // Walks from the first new index to the end of the list; with one item added per event
             // this adds exactly that item.
-            for (int i = args.NewStartingIndex; i < temps.Count; i++)
+            for (int i = args.NewStartingIndex; i < errorList.Count; i++)
             {
                 // The lambda captures the loop variable; it is safe only because Invoke runs it
                 // synchronously before i changes.
@@ -318,11 +318,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         {
             LockedFiles.Add(new LockedFile(item));
         }
-        private void RemoveLockedFiles(DispatchedObservableCollection<LockedFile> temps)
+        private void RemoveLockedFiles(DispatchedObservableCollection<LockedFile> resolvedFiles)
         {
-            foreach (LockedFile temp in temps)
+            foreach (LockedFile lockedFile in resolvedFiles)
             {
-                LockedFiles.Remove(temp);
+                LockedFiles.Remove(lockedFile);
             }
         }
     }
