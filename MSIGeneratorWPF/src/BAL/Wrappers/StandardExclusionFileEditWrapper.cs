@@ -98,7 +98,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                     }
                                 case "file":
                                     {
-                                        var directory = new ExcItem(
+                                        var file = new ExcItem(
                                             actionType,
                                             ResourceType.File,
                                             item.Attributes["location"].Value,
@@ -107,12 +107,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                             item.Attributes["location_text"].Value,
                                             item.Attributes["name_text"].Value,
                                             item.Attributes["value_text"].Value);
-                                        Files.Add(directory);
+                                        Files.Add(file);
                                         break;
                                     }
                                 case "registry":
                                     {
-                                        var directory = new ExcItem(
+                                        var registryItem = new ExcItem(
                                             actionType,
                                             ResourceType.Registry,
                                             item.Attributes["location"].Value,
@@ -121,12 +121,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                             item.Attributes["location_text"].Value,
                                             item.Attributes["name_text"].Value,
                                             item.Attributes["value_text"].Value);
-                                        Registry.Add(directory);
+                                        Registry.Add(registryItem);
                                         break;
                                     }
                                 case "variable":
                                     {
-                                        var directory = new ExcItem(
+                                        var variable = new ExcItem(
                                             actionType,
                                             ResourceType.Variable,
                                             item.Attributes["location"].Value,
@@ -135,7 +135,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                             item.Attributes["location_text"].Value,
                                             item.Attributes["name_text"].Value,
                                             item.Attributes["value_text"].Value);
-                                        EnvVars.Add(directory);
+                                        EnvVars.Add(variable);
                                         break;
                                     }
                                 // "driver" maps to NetworkDrive, not to a device driver.
@@ -143,7 +143,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                 // step.
                                 case "driver":
                                     {
-                                        var directory = new ExcItem(
+                                        var networkDrive = new ExcItem(
                                             actionType,
                                             ResourceType.NetworkDrive,
                                             item.Attributes["location"].Value,
@@ -152,12 +152,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                             item.Attributes["location_text"].Value,
                                             item.Attributes["name_text"].Value,
                                             item.Attributes["value_text"].Value);
-                                        Drivers.Add(directory);
+                                        Drivers.Add(networkDrive);
                                         break;
                                     }
                                 case "netobject":
                                     {
-                                        var directory = new ExcItem(
+                                        var networkConnection = new ExcItem(
                                             actionType,
                                             ResourceType.NetworkConnection,
                                             item.Attributes["location"].Value,
@@ -166,12 +166,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                             item.Attributes["location_text"].Value,
                                             item.Attributes["name_text"].Value,
                                             item.Attributes["value_text"].Value);
-                                        NetObjects.Add(directory);
+                                        NetObjects.Add(networkConnection);
                                         break;
                                     }
                                 case "service":
                                     {
-                                        var directory = new ExcItem(
+                                        var service = new ExcItem(
                                             actionType,
                                             ResourceType.Service,
                                             item.Attributes["location"].Value,
@@ -180,12 +180,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                             item.Attributes["location_text"].Value,
                                             item.Attributes["name_text"].Value,
                                             item.Attributes["value_text"].Value);
-                                        Services.Add(directory);
+                                        Services.Add(service);
                                         break;
                                     }
                                 case "printer":
                                     {
-                                        var directory = new ExcItem(
+                                        var printer = new ExcItem(
                                             actionType,
                                             ResourceType.Printer,
                                             item.Attributes["location"].Value,
@@ -194,7 +194,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                                             item.Attributes["location_text"].Value,
                                             item.Attributes["name_text"].Value,
                                             item.Attributes["value_text"].Value);
-                                        Printers.Add(directory);
+                                        Printers.Add(printer);
                                         break;
                                     }
                             }
