@@ -54,14 +54,14 @@ namespace MSIGeneratorWPF.UI.Settings
 		{
 			if (RegexpTextBox.HasError)
 				return;
-			var psWrapper = Pools.GetWrapper(FormName.ProfileSettings) as ProfileSettingsWrapper;
+			var profileSettingsWrapper = Pools.GetWrapper(FormName.ProfileSettings) as ProfileSettingsWrapper;
 			var configurationWrapper = Pools.GetWrapper(FormName.Configuration) as ConfigurationWrapper;
 			var listWrapper = Pools.GetWrapper(FormName.RegularExpressionList) as RegularExpressionListWrapper;
 			if (listWrapper != null)
 			{
-				var addRule = Pools.GetWrapper(FormName.RegularExpressionAddEdit) as RegularExpressionAddEditWrapper;
+				var addEditWrapper = Pools.GetWrapper(FormName.RegularExpressionAddEdit) as RegularExpressionAddEditWrapper;
 				// Whitespace-only patterns are refused as well as empty ones.
-				if (addRule != null && (String.IsNullOrEmpty(addRule.RegExp) || string.IsNullOrEmpty(addRule.RegExp.Trim())))
+				if (addEditWrapper != null && (String.IsNullOrEmpty(addEditWrapper.RegExp) || string.IsNullOrEmpty(addEditWrapper.RegExp.Trim())))
 				{
 					MsgBoxWPFWrapper.ShowMessage("No value name for RegExp", Messages.GetText("No_value_for_RegExp"));
 					return;
@@ -76,10 +76,10 @@ namespace MSIGeneratorWPF.UI.Settings
 							if (configurationWrapper != null) configurationWrapper.ConfigModel.AppSettingRegExps.Remove(listWrapper.SelectedRegExp);
 							break;
 						case RegExpType.AppInstallerFiles:
-							if (psWrapper != null) psWrapper.FileTypesRegExp.Remove(listWrapper.SelectedRegExp);
+							if (profileSettingsWrapper != null) profileSettingsWrapper.FileTypesRegExp.Remove(listWrapper.SelectedRegExp);
 							break;
 						case RegExpType.Shortcuts:
-							if (psWrapper != null) psWrapper.ShortcutRegExps.Remove(listWrapper.SelectedRegExp);
+							if (profileSettingsWrapper != null) profileSettingsWrapper.ShortcutRegExps.Remove(listWrapper.SelectedRegExp);
 							break;
 						case RegExpType.IniFile:
 							if (configurationWrapper != null) configurationWrapper.ConfigModel.IniFileRegExps.Remove(listWrapper.SelectedRegExp);
@@ -93,7 +93,7 @@ namespace MSIGeneratorWPF.UI.Settings
 					}
 				}
 
-				if (addRule != null)
+				if (addEditWrapper != null)
 				{
 					// Each combo's index is turned into the enum member name by value, so the
 					// combo order must match the enum values.
@@ -103,31 +103,31 @@ namespace MSIGeneratorWPF.UI.Settings
 							if (configurationWrapper != null)
 							{
 								configurationWrapper.ConfigModel.AppSettingRegExps.Add(
-									new RegularExpression((RegExpType)addRule.SelectedRegExpType,
-										Enum.GetName(typeof(ActionType), addRule.SelectedIncl),
-										Enum.GetName(typeof(AppliedToTypeForAppSetting), addRule.SelectedAppliedTo),
-										addRule.RegExp, addRule.Description));
+									new RegularExpression((RegExpType)addEditWrapper.SelectedRegExpType,
+										Enum.GetName(typeof(ActionType), addEditWrapper.SelectedIncl),
+										Enum.GetName(typeof(AppliedToTypeForAppSetting), addEditWrapper.SelectedAppliedTo),
+										addEditWrapper.RegExp, addEditWrapper.Description));
 							}
 							break;
 						case RegExpType.AppInstallerFiles:
-							if (psWrapper != null)
+							if (profileSettingsWrapper != null)
 							{
 								// This uses the overload without an action name, matching the
 								// hidden Action panel.
-								psWrapper.FileTypesRegExp.Add(
-									new RegularExpression((RegExpType)addRule.SelectedRegExpType,
-										Enum.GetName(typeof(AppliedToTypeForFileExtension), addRule.SelectedAppliedTo),
-										addRule.RegExp, addRule.Description));
+								profileSettingsWrapper.FileTypesRegExp.Add(
+									new RegularExpression((RegExpType)addEditWrapper.SelectedRegExpType,
+										Enum.GetName(typeof(AppliedToTypeForFileExtension), addEditWrapper.SelectedAppliedTo),
+										addEditWrapper.RegExp, addEditWrapper.Description));
 							}
 							break;
 						case RegExpType.Shortcuts:
-							if (psWrapper != null)
+							if (profileSettingsWrapper != null)
 							{
-								psWrapper.ShortcutRegExps.Add(
-									new RegularExpression((RegExpType)addRule.SelectedRegExpType,
-										Enum.GetName(typeof(ActionType), addRule.SelectedIncl),
-										Enum.GetName(typeof(AppliedToTypeForShotcuts), addRule.SelectedAppliedTo),
-										addRule.RegExp, addRule.Description));
+								profileSettingsWrapper.ShortcutRegExps.Add(
+									new RegularExpression((RegExpType)addEditWrapper.SelectedRegExpType,
+										Enum.GetName(typeof(ActionType), addEditWrapper.SelectedIncl),
+										Enum.GetName(typeof(AppliedToTypeForShotcuts), addEditWrapper.SelectedAppliedTo),
+										addEditWrapper.RegExp, addEditWrapper.Description));
 							}
 							break;
 						// INI and appended-file rules share the snap-file target enum.
@@ -135,20 +135,20 @@ namespace MSIGeneratorWPF.UI.Settings
 							if (configurationWrapper != null)
 							{
 								configurationWrapper.ConfigModel.IniFileRegExps.Add(
-									new RegularExpression((RegExpType)addRule.SelectedRegExpType,
-										Enum.GetName(typeof(ActionType), addRule.SelectedIncl),
-										Enum.GetName(typeof(AppliedToTypeForSnapFiles), addRule.SelectedAppliedTo),
-										addRule.RegExp, addRule.Description));
+									new RegularExpression((RegExpType)addEditWrapper.SelectedRegExpType,
+										Enum.GetName(typeof(ActionType), addEditWrapper.SelectedIncl),
+										Enum.GetName(typeof(AppliedToTypeForSnapFiles), addEditWrapper.SelectedAppliedTo),
+										addEditWrapper.RegExp, addEditWrapper.Description));
 							}
 							break;
 						case RegExpType.FileAppend:
 							if (configurationWrapper != null)
 							{
 								configurationWrapper.ConfigModel.AppendedFileRegExps.Add(
-									new RegularExpression((RegExpType)addRule.SelectedRegExpType,
-										Enum.GetName(typeof(ActionType), addRule.SelectedIncl),
-										Enum.GetName(typeof(AppliedToTypeForSnapFiles), addRule.SelectedAppliedTo),
-										addRule.RegExp, addRule.Description));
+									new RegularExpression((RegExpType)addEditWrapper.SelectedRegExpType,
+										Enum.GetName(typeof(ActionType), addEditWrapper.SelectedIncl),
+										Enum.GetName(typeof(AppliedToTypeForSnapFiles), addEditWrapper.SelectedAppliedTo),
+										addEditWrapper.RegExp, addEditWrapper.Description));
 							}
 							break;
 					}
