@@ -28,17 +28,17 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
             {
                 return;
             }
-            string orderType = string.Empty;
+            string headerType = string.Empty;
             GridViewColumnHeader clickedHeader = e.OriginalSource as GridViewColumnHeader;
             if (clickedHeader == null)
             {
                 return;
             }
-            Header ch = clickedHeader.Content as Header;
-            if (ch != null)
+            Header header = clickedHeader.Content as Header;
+            if (header != null)
             {
-                // orderType stays empty unless the header content is a Header.
-                orderType = ch.HeaderType.ToString();
+                // headerType stays empty unless the header content is a Header.
+                headerType = header.HeaderType.ToString();
             }
 
             if (clickedHeader.Column == null)
@@ -76,7 +76,7 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
             CreateMSIWrapper createMSIWrapper =
                 Pools.GetWrapper(FormName.CreateMSI) as CreateMSIWrapper;
             // Without the pooled CreateMSI wrapper, nothing sorts.
-            createMSIWrapper?.Sort(bindingPath, orderType);
+            createMSIWrapper?.Sort(bindingPath, headerType);
         }
 
         private void Item_PreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
