@@ -26,14 +26,14 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
 			// triggering a sort.
 			if (e.OriginalSource is ToggleButton) return;
 
-			string sort_header_type = string.Empty;
+			string headerType = string.Empty;
 			var headerClicked = e.OriginalSource as GridViewColumnHeader;
 			if (headerClicked == null) return;
 
 			// The header type reaches Sort only when the header content is a Header; otherwise it
 			// stays empty.
 			if (headerClicked.Content is Header)
-				sort_header_type = ((Header)headerClicked.Content).HeaderType.ToString();
+				headerType = ((Header)headerClicked.Content).HeaderType.ToString();
 
 			if (headerClicked.Column == null) return;
 
@@ -63,7 +63,7 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
 			// click does nothing.
 			if (!(Pools.GetWrapper(FormName.CreateMSI) is CreateMSIWrapper wrapper)) return;
 
-			wrapper.Sort(sortBy, sort_header_type);
+			wrapper.Sort(sortBy, headerType);
 		}
 
 		/// <summary>
