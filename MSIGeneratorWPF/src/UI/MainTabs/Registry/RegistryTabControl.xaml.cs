@@ -94,8 +94,8 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
 
         private void Item_ContextMenuOpening(object sender, System.Windows.Controls.ContextMenuEventArgs contextMenuEventArgs)
         {
-            FrameworkElement fe = contextMenuEventArgs.Source as FrameworkElement;
-            if (fe != null)
+            FrameworkElement element = contextMenuEventArgs.Source as FrameworkElement;
+            if (element != null)
             {
                 // DataContext must be a CreateMSIWrapper, otherwise this cast throws.
                 CreateMSIWrapper createMSI = (CreateMSIWrapper)DataContext;
@@ -104,8 +104,8 @@ namespace MSIGeneratorWPF.UI.MainTabs.Registry
                 contextMenuEventArgs.Handled = true;
                 ContextMenu contextMenu = new ContextMenu();
                 createMSI.DynamicContextMenuWrapper.GetMenuItems(contextMenu);
-                fe.ContextMenu = contextMenu;
-                fe.ContextMenu.IsOpen = true;
+                element.ContextMenu = contextMenu;
+                element.ContextMenu.IsOpen = true;
             }
         }
     }
