@@ -30,7 +30,6 @@ namespace MSIGeneratorWPF.UI.MainTabs.ShortcutsAndFTAs
             {
                 return;
             }
-            string orderType = string.Empty;
             GridViewColumnHeader clickedHeader = e.OriginalSource as GridViewColumnHeader;
             if (clickedHeader == null)
             {
