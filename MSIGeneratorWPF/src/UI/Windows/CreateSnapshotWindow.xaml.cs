@@ -16,8 +16,8 @@ namespace MSIGeneratorWPF.UI.Windows
 
             // The wrapper comes from a shared pool, so its state survives hiding and reshowing
             // this window.
-            var wrapp = Pools.GetWrapper(FormName.InstallationMonitoring) as InstallationMonitoringWrapper;
-            this.DataContext = wrapp;
+            var wrapper = Pools.GetWrapper(FormName.InstallationMonitoring) as InstallationMonitoringWrapper;
+            this.DataContext = wrapper;
 
             this.IsVisibleChanged += CreateSnapshotWindow_IsVisibleChanged;
             // A close while visible is cancelled and turned into a hide, so this instance can be
@@ -30,7 +30,7 @@ namespace MSIGeneratorWPF.UI.Windows
                     {
                         args.Cancel = true;
                     }
-                    wrapp.HideForm();
+                    wrapper.HideForm();
                 }
             };
         }
@@ -50,8 +50,8 @@ namespace MSIGeneratorWPF.UI.Windows
         protected override void OnClosing(CancelEventArgs e)
         {
            
-            var wrapp = Pools.GetWrapper(FormName.InstallationMonitoring) as InstallationMonitoringWrapper;
-            wrapp?.ActualizeSnapshotName();
+            var wrapper = Pools.GetWrapper(FormName.InstallationMonitoring) as InstallationMonitoringWrapper;
+            wrapper?.ActualizeSnapshotName();
 
             base.OnClosing(e);
         }
