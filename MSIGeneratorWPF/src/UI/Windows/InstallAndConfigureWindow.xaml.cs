@@ -13,17 +13,17 @@ namespace MSIGeneratorWPF.UI.Windows
 
             // The pooled wrapper keeps this window reachable through the PropertyChanged
             // subscription below for as long as the wrapper lives.
-            var wrapp = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
-            this.DataContext = wrapp;
+            var wrapper = Pools.GetWrapper(FormName.WaitingForUserAction) as WaitingForUserActionWrapper;
+            this.DataContext = wrapper;
 
             this.IsVisibleChanged += InstallAndConfigureWindow_IsVisibleChanged;
 
             this.Loaded += (sender, args) =>
             {
-                wrapp.WindowLoaded(sender, args);
+                wrapper.WindowLoaded(sender, args);
             };
 
-            wrapp.PropertyChanged += OnDataContextPropChange;
+            wrapper.PropertyChanged += OnDataContextPropChange;
 
             // Only a visible window hands the close to the wrapper, which gets the event args and
             // may cancel it.
@@ -31,7 +31,7 @@ namespace MSIGeneratorWPF.UI.Windows
             {
                 if (IsVisible)
                 {
-                    wrapp.BackToHomeScreen(args);
+                    wrapper.BackToHomeScreen(args);
                 }
             };
         }
