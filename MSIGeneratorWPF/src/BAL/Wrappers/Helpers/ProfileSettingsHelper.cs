@@ -12,35 +12,35 @@ namespace MSIGeneratorWPF.BAL.Wrappers.Helpers
         public static void SaveOneProperty(string profileConfigPath, string propertyName, string propertyValue)
         {
             try {
-                XmlDocument xCDoc = new XmlDocument();
+                XmlDocument profileDocument = new XmlDocument();
                 // A null resolver stops Load from fetching external DTDs or entities.
-                xCDoc.XmlResolver = null;
-                xCDoc.Load(profileConfigPath);
-                XmlNode xCDocNode;
-                XmlNodeList xmlNodeList = xCDoc.GetElementsByTagName("Profile");
-                if (xmlNodeList.Count == 0) {
+                profileDocument.XmlResolver = null;
+                profileDocument.Load(profileConfigPath);
+                XmlNode profileNode;
+                XmlNodeList profileNodes = profileDocument.GetElementsByTagName("Profile");
+                if (profileNodes.Count == 0) {
                     // Appending a second root to a document that already has one throws; the catch
                     // above hides that.
-                    XmlElement mainNode = xCDoc.CreateElement("Profile");
-                    xCDoc.AppendChild(mainNode);
-                    xCDocNode = mainNode;
+                    XmlElement mainNode = profileDocument.CreateElement("Profile");
+                    profileDocument.AppendChild(mainNode);
+                    profileNode = mainNode;
                 }
                 else {
-                    xCDocNode = xmlNodeList[0];
+                    profileNode = profileNodes[0];
                 }
                 // The search covers the whole document, not just the Profile node, so the first
                 // element with this name anywhere is the one updated.
-                XmlNodeList list = xCDoc.GetElementsByTagName(propertyName);
+                XmlNodeList propertyNodes = profileDocument.GetElementsByTagName(propertyName);
                 XmlNode propertyNode;
-                if (list.Count == 0) {
-                    propertyNode = xCDoc.CreateElement(propertyName);
-                    xCDocNode.AppendChild(propertyNode);
+                if (propertyNodes.Count == 0) {
+                    propertyNode = profileDocument.CreateElement(propertyName);
+                    profileNode.AppendChild(propertyNode);
                 }
                 else {
-                    propertyNode = list[0];
+                    propertyNode = propertyNodes[0];
                 }
                 propertyNode.InnerText = propertyValue;
-                xCDoc.Save(profileConfigPath);
+                profileDocument.Save(profileConfigPath);
             }
             catch { }
         }
