@@ -77,17 +77,17 @@ namespace MSIGeneratorWPF.BAL.ValidationRules
             }
 
             // value should not alredy exist in pool;
-            DispatchedObservableCollection<MsmPoolLocationItem> lst = new DispatchedObservableCollection<MsmPoolLocationItem>();
-            lst.AddRange(profileWrapper.MsmPoolList);
+            DispatchedObservableCollection<MsmPoolLocationItem> poolLocations = new DispatchedObservableCollection<MsmPoolLocationItem>();
+            poolLocations.AddRange(profileWrapper.MsmPoolList);
 
             // !!! If this is an EDIT operation, cur. edited value should be excluded from check list
             if (profileWrapper.SelectEditItem != null)
             {
-                lst.Remove(profileWrapper.SelectEditItem);
+                poolLocations.Remove(profileWrapper.SelectEditItem);
             }
 
             // The comparison ignores case, so "C:\Pool" and "c:\pool" count as the same path.
-            if (lst.Any(el => string.Equals(el.Path.ToLower(), curValue.ToLower())))
+            if (poolLocations.Any(el => string.Equals(el.Path.ToLower(), curValue.ToLower())))
             {
                 return new ValidationResult(false, Messages.GetText("This_value_already_existed_in_the_pool"));
             }
