@@ -36,10 +36,10 @@ namespace MSIGeneratorWPF.Configurations.Commands
             {
                 // With no OnExecute subscriber, this parses the diff file, fills the tables and
                 // writes the package to _msiPackagePath, in that order.
-                var tablesFill = new TablesManager();
-                tablesFill.Parse(_diffFilePath, applicationStrategy: null,backgroundWorker: null);
-                tablesFill.Fill(null, null);
-                tablesFill.Persist(_msiPackagePath, null, null, false);
+                var tablesManager = new TablesManager();
+                tablesManager.Parse(_diffFilePath, applicationStrategy: null,backgroundWorker: null);
+                tablesManager.Fill(null, null);
+                tablesManager.Persist(_msiPackagePath, null, null, false);
             }
 
             // Runs after either branch, but not if an earlier step throws.
