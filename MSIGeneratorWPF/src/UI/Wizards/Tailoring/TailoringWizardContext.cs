@@ -31,7 +31,7 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
             // their changes safely.
             BindingOperations.EnableCollectionSynchronization(_properties, _propertiesLock);
             BindingOperations.EnableCollectionSynchronization(_features, _featuresLock);
-            BindingOperations.EnableCollectionSynchronization(_directiries, _directiriesLock);
+            BindingOperations.EnableCollectionSynchronization(_directories, _directoriesLock);
             BindingOperations.EnableCollectionSynchronization(_allFeatures, _allFeaturesLock);
         }
 
@@ -71,10 +71,10 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
 
         public ObservableCollection<FeatureItem> Features => _features;
 
-        private readonly ObservableCollection<PropertyItem> _directiries = new ObservableCollection<PropertyItem>();
+        private readonly ObservableCollection<PropertyItem> _directories = new ObservableCollection<PropertyItem>();
 
-        private readonly object _directiriesLock = new object();
-        public ObservableCollection<PropertyItem> Directories => _directiries;
+        private readonly object _directoriesLock = new object();
+        public ObservableCollection<PropertyItem> Directories => _directories;
 
         private readonly ObservableCollection<FeatureItem> _allFeatures = new ObservableCollection<FeatureItem>();
 
