@@ -31,14 +31,14 @@ namespace MSIGeneratorWPF.BAL.DataModels
  
         public static ThinAppMaker GetInstance
         {
-            get { return instatnce.Value; }
+            get { return instance.Value; }
         }
 
         /// <summary>
         /// Lazy with the default mode creates the instance once, on first access, even with
         /// concurrent callers.
         /// </summary>
-        private static readonly Lazy<ThinAppMaker> instatnce =
+        private static readonly Lazy<ThinAppMaker> instance =
             new Lazy<ThinAppMaker>(()=>new ThinAppMaker());
 
         #endregion
@@ -150,9 +150,9 @@ namespace MSIGeneratorWPF.BAL.DataModels
                 ExecutableThinAppException resourceNotFoundException = exception as ExecutableThinAppException;
                 if (resourceNotFoundException != null)
                 {
-                    string exceptionMassage = string.Format(Messages.GetText(exception.TranslationId),
+                    string exceptionMessage = string.Format(Messages.GetText(exception.TranslationId),
                         resourceNotFoundException.FolderPath);
-                    logMessage.Append(exceptionMassage);
+                    logMessage.Append(exceptionMessage);
                 }
                 else
                 {
