@@ -36,7 +36,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         /// The combo's index maps into this list, so its order is the displayed order and it must
         /// match AppvVersionsList item for item.
         /// </summary>
-        List<AppVPackageVersion> appvVersionsEnyumItems = new List<AppVPackageVersion>()
+        List<AppVPackageVersion> appvVersionsEnumItems = new List<AppVPackageVersion>()
             { AppVPackageVersion.Appv5_1,AppVPackageVersion.Appv4_2,AppVPackageVersion.Appv4_6,AppVPackageVersion.Appv5,AppVPackageVersion.Appv5_0_1407,AppVPackageVersion.Appv5_0_1511};
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         public AppV5Wrapper(CreatePackageContext packageContext)
         {
             appvVersionsList = new DispatchedObservableCollection<string>();
-            foreach (var version in appvVersionsEnyumItems)
+            foreach (var version in appvVersionsEnumItems)
             {
                 appvVersionsList.Add(version.GetEnumDescription());
             }
@@ -66,9 +66,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
         public int SelectedAppvVersionIndex
         {
             // Returns -1 when the stored version is not in the list.
-            get { return appvVersionsEnyumItems.IndexOf(GeneralConfiguration.DiffFileModel.AppVGenerator.AppVFormatVersion); }
+            get { return appvVersionsEnumItems.IndexOf(GeneralConfiguration.DiffFileModel.AppVGenerator.AppVFormatVersion); }
             // An index outside the list throws ArgumentOutOfRangeException.
-            set { GeneralConfiguration.DiffFileModel.AppVGenerator.AppVFormatVersion = appvVersionsEnyumItems[value]; OnPropertyChanged(() => SelectedAppvVersionIndex); }
+            set { GeneralConfiguration.DiffFileModel.AppVGenerator.AppVFormatVersion = appvVersionsEnumItems[value]; OnPropertyChanged(() => SelectedAppvVersionIndex); }
         }
 
         public DispatchedObservableCollection<string> AppvVersionsList
