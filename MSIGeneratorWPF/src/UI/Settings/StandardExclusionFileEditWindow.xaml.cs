@@ -319,14 +319,14 @@ namespace MSIGeneratorWPF.UI.Settings
 
             bool expressionResult = false;
 
-            bool somthIsExcl = false;
-            bool somthIsIncl = false;
+            bool exclusionMatched = false;
+            bool inclusionMatched = false;
 
-            string MyFileName = "";
+            string fileName = "";
             // The file name is the text after the last backslash, e.g. "C:\Temp\a.txt" gives
             // "a.txt". A path ending in "\" or containing no "\" gives "".
             if (!txbTest.Text.Trim().EndsWith("\\") && txbTest.Text.Trim().Contains("\\"))
-                MyFileName = txbTest.Text.Trim().Substring(txbTest.Text.Trim().LastIndexOf("\\") + 1);
+                fileName = txbTest.Text.Trim().Substring(txbTest.Text.Trim().LastIndexOf("\\") + 1);
 
             UpdateActiveItems(tab.SelectedItem as TabItem);
            
@@ -339,7 +339,7 @@ namespace MSIGeneratorWPF.UI.Settings
                 ActionType expected = listSelectedItems[_activeListView][0].Action;
                 ResourcesSet(listSelectedItems[_activeListView][0].Resource);
                 // If ExpresionTest returns false, all result indicators stay collapsed.
-                if (!FilterManager.ExpresionTest(_usedLoc, listSelectedItems[_activeListView][0].Location, txbTest.Text.Trim(), _usedName, listSelectedItems[_activeListView][0].Name.ToLower(), MyFileName, ref expressionResult))
+                if (!FilterManager.ExpresionTest(_usedLoc, listSelectedItems[_activeListView][0].Location, txbTest.Text.Trim(), _usedName, listSelectedItems[_activeListView][0].Name.ToLower(), fileName, ref expressionResult))
                     return;
 
                 if (expected == ActionType.Inclusion && expressionResult == true)
@@ -377,11 +377,11 @@ namespace MSIGeneratorWPF.UI.Settings
             {
                 if (item.Action != ActionType.Inclusion)
                 {
-                    if (FilterManager.ExpresionTest(_usedLoc, item.Location, txbTest.Text.Trim(), _usedName, item.Name.ToLower(), MyFileName, ref expressionResult))
+                    if (FilterManager.ExpresionTest(_usedLoc, item.Location, txbTest.Text.Trim(), _usedName, item.Name.ToLower(), fileName, ref expressionResult))
                     {
                         if (expressionResult)
                         {
-                            somthIsExcl = true;
+                            exclusionMatched = true;
                             break;
                         }
                     }
@@ -393,37 +393,37 @@ namespace MSIGeneratorWPF.UI.Settings
             {
                 if (item.Action != ActionType.Exclusion)
                 {
-                    if (FilterManager.ExpresionTest(_usedLoc, item.Location, txbTest.Text.Trim(), _usedName, item.Name.ToLower(), MyFileName, ref expressionResult))
+                    if (FilterManager.ExpresionTest(_usedLoc, item.Location, txbTest.Text.Trim(), _usedName, item.Name.ToLower(), fileName, ref expressionResult))
                     {
                         if (expressionResult)
                         {
-                            somthIsIncl = true;
+                            inclusionMatched = true;
                             break;
                         }
                     }
                 }
             }
 
-            if (!somthIsExcl && !somthIsIncl)
+            if (!exclusionMatched && !inclusionMatched)
             {
                 tbOut.Visibility = System.Windows.Visibility.Visible;
                 return;
             }
 
-            if (somthIsExcl && !somthIsIncl)
+            if (exclusionMatched && !inclusionMatched)
             {
                 tbExcl.Visibility = System.Windows.Visibility.Visible;
                 return;
             }
 
-            if (!somthIsExcl && somthIsIncl)
+            if (!exclusionMatched && inclusionMatched)
             {
                 tbIncl.Visibility = System.Windows.Visibility.Visible;
                 return;
             }
 
             // When both an exclusion and an inclusion match, the result is shown as Included.
-            if (somthIsExcl && somthIsIncl)
+            if (exclusionMatched && inclusionMatched)
             {
                 tbIncl.Visibility = System.Windows.Visibility.Visible;
                 return;
