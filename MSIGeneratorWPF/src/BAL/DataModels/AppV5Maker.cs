@@ -88,8 +88,8 @@ namespace MSIGeneratorWPF.BAL.DataModels
             createPackageContext.CreatePackageIsRunning = false;
             DiffFile.IsChanged = false;
             // No sound location is set before Play.
-            var sp = new SoundPlayer();
-            sp.Play();
+            var sound = new SoundPlayer();
+            sound.Play();
         }
        
         static void MgpToAppVConverterOnConversionProgressChanged(object sender, ConversionProgressEventArgs conversionProgressEventArgs)
