@@ -93,12 +93,12 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
                     // gives A:"1", B:"x=y", C:null. Repeated names keep the first value. Quoted
                     // values containing spaces are split apart, and double spaces produce an
                     // empty-string key.
-                    var split = value
+                    var parameters = value
                         .Split(new[] { ' ', '\t' })
                         .Select(a => a.Split(new[] { '=' },2))
                         .GroupBy(a => a[0], a => { return a.Length != 2 ? null : a[1]; })
                         .ToDictionary(g => g.Key, g => g.FirstOrDefault());
-                    _context.MSIParams = split;
+                    _context.MSIParams = parameters;
                 }
                 // The raw text is kept separately so the box shows exactly what was typed, not the
                 // parsed dictionary.
