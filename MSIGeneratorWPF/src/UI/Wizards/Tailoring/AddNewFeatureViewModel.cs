@@ -122,7 +122,7 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
                 return;
             }
 
-            var value = new FeatureItem
+            var newItem = new FeatureItem
             {
                 CapturedState = ItemCapturedState.Captured,
                 Name = Item.Name,
@@ -133,11 +133,11 @@ namespace MSIGeneratorWPF.UI.Wizards.Tailoring
 
             // The item is added to the shared list before the window closes and before the
             // callback runs, so the callback can already find it in the list.
-            items.Add(value);
+            items.Add(newItem);
 
             CloseWindow(param);
 
-            selectItemAction(value);
+            selectItemAction(newItem);
         }
 
         private void CloseWindow(object param)
