@@ -42,9 +42,9 @@ namespace MSIGeneratorWPF.BAL.ValidationRules
             // ZetaLongPaths.
             try
             {
-                var file = new FileInfo(packageName);
+                new FileInfo(packageName);
             }
-            catch (PathTooLongException e)
+            catch (PathTooLongException)
             {
                 return new ValidationResult(true, null);
             }
