@@ -35,9 +35,9 @@ namespace MSIGeneratorWPF.BAL.ValidationRules
             // accepted, and any other exception marks the path as invalid.
             try
             {
-                FileInfo file = new FileInfo(path);
+                new FileInfo(path);
             }
-            catch (PathTooLongException e)
+            catch (PathTooLongException)
             {
                 return new ValidationResult(true, null);
             }
