@@ -404,10 +404,10 @@ namespace BusinessLayer.TreeProcessing.ImportExport
 
             // Shortcuts are linked to the application by target path, ignoring case; excluded
             // shortcuts with that target do not count.
-            var shortcutsExist = GetShortcuts().FirstOrDefault(shortcut => string.Equals(shortcut.Target, application.Path, StringComparison.OrdinalIgnoreCase)
+            var linkedShortcut = GetShortcuts().FirstOrDefault(shortcut => string.Equals(shortcut.Target, application.Path, StringComparison.OrdinalIgnoreCase)
                                                                   && shortcut.Included == IncExcl.Include);
 
-            if (shortcutsExist != null)
+            if (linkedShortcut != null)
             {
                 return true;
             }
