@@ -72,7 +72,7 @@ namespace BusinessLayer.Utils
             process.WaitForExit();
 
             // An exit code outside the enum maps to UnknownExitCode (-1).
-            var err = (SevenZipErrCodes)(Enum.IsDefined(typeof(SevenZipErrCodes), process.ExitCode) ? process.ExitCode : -1);
+            var err = (SevenZipErrCodes)(Enum.IsDefined(typeof(SevenZipErrCodes), process.ExitCode) ? process.ExitCode : (int)SevenZipErrCodes.UnknownExitCode);
             Logger.Log(LogLevel.Debug, "ZIP finished. Return code: {0}", err);
             return err;
         }
@@ -151,7 +151,7 @@ namespace BusinessLayer.Utils
 
             Logger.Log(LogLevel.Verbose, string.Format("Unzip file completed: {0}; Exit code: {1}", archive, process.ExitCode));
 
-            var err = (SevenZipErrCodes)(Enum.IsDefined(typeof(SevenZipErrCodes), process.ExitCode) ? process.ExitCode : -1);
+            var err = (SevenZipErrCodes)(Enum.IsDefined(typeof(SevenZipErrCodes), process.ExitCode) ? process.ExitCode : (int)SevenZipErrCodes.UnknownExitCode);
             if (err != SevenZipErrCodes.NoError)
             {
                 Logger.Log(LogLevel.Verbose, "Zip return code: {0}", err);
