@@ -35,31 +35,31 @@ namespace BusinessLayer.Tailoring
 
             // The number prefixes keep before and after dumps of the same kind side by side when
             // the files are sorted.
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_1_Properies_Before_Install.txt"),
                 package.GetProperties());
 
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_2_RuntimeProperies_Before_Install.txt"),
                 package.GetRuntimeProperties());
 
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_3_Feature_Before_Install.txt"),
                 package.GetFeatures());
 
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_4_Directoties_Before_Install.txt"),
                 package.GetDirectories());
 
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_5_Tables_Before_Install.txt"),
@@ -67,7 +67,7 @@ namespace BusinessLayer.Tailoring
 
             // The UI sequence dump is written only before the install, because the after-install
             // dump has no such file.
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_6_UISequence_Before_Install.txt"),
@@ -100,7 +100,7 @@ namespace BusinessLayer.Tailoring
                 throw new ArgumentException();
             }
 
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_2_RuntimeProperies_CostFinalise_Install.txt"),
@@ -129,31 +129,31 @@ namespace BusinessLayer.Tailoring
                 throw new ArgumentException();
             }
 
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_1_Properies_After_Install.txt"),
                 package.GetProperties());
 
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_2_RuntimeProperies_After_Install.txt"),
                 package.GetRuntimeProperties());
 
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_3_Feature_After_Install.txt"),
                 package.GetFeatures());
 
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_4_Directoties_After_Install.txt"),
                 package.GetDirectories());
 
-            WriteInitialProperites(
+            WriteItemsToFile(
                 Path.Combine(
                     Path.GetDirectoryName(msiFilePath),
                     Path.GetFileNameWithoutExtension(msiFilePath) + "_5_Tables_After_Install.txt"),
@@ -164,8 +164,8 @@ namespace BusinessLayer.Tailoring
         /// Writes and <see cref="IEnumerable{T}"/> of elements to a file, specified by <paramref name="targetFilePath"/>.
         /// </summary>
         /// <param name="targetFilePath">File path to write data to.</param>
-        /// <param name="properties"><see cref="IEnumerable{T}"/> to be written.</param>
-        private static void WriteInitialProperites(string targetFilePath, IEnumerable<object> properties)
+        /// <param name="items"><see cref="IEnumerable{T}"/> to be written.</param>
+        private static void WriteItemsToFile(string targetFilePath, IEnumerable<object> items)
         {
             // The old file is deleted first because FileMode.CreateNew throws when the file
             // already exists.
@@ -179,7 +179,7 @@ namespace BusinessLayer.Tailoring
                 using (StreamWriter streamWriter = new StreamWriter(fileStream))
                 {
                     // Each item is written with its ToString, one line per item.
-                    properties.ToList().ForEach(streamWriter.WriteLine);
+                    items.ToList().ForEach(streamWriter.WriteLine);
                 }
             }
         }
