@@ -42,35 +42,35 @@ namespace BusinessLayer.Utils
 
                     // Keeps the head up to and including the first divider at or after index 2,
                     // e.g. "C:\" from "C:\dir\sub\folder\file.txt".
-                    var p1 = Value.IndexOfAny(dividers, 2) + 1;
-                    var s1 = Value.Substring(0, p1) + "...";
+                    var headLength = Value.IndexOfAny(dividers, 2) + 1;
+                    var headWithEllipsis = Value.Substring(0, headLength) + "...";
 
 
                     // Chooses a cut point so that head, ellipsis and tail fit MaxLength. With that
-                    // 26-char path and MaxLength 20: p1 = 3, s1 = "C:\...", p2 = 26 - 20 + 6 = 12;
-                    // the next divider is at 17, giving "C:\...\file.txt".
-                    var p2 = Value.Length - MaxLength + s1.Length > p1 ? Value.Length - MaxLength + s1.Length : p1;
+                    // 26-char path and MaxLength 20: headLength = 3, headWithEllipsis = "C:\...",
+                    // cutPoint = 26 - 20 + 6 = 12; the next divider is at 17, giving "C:\...\file.txt".
+                    var cutPoint = Value.Length - MaxLength + headWithEllipsis.Length > headLength ? Value.Length - MaxLength + headWithEllipsis.Length : headLength;
 
                     // If no cut point is left, fall back to the plain tail with a leading
                     // ellipsis.
-                    if (p2 > Value.Length - 1)
+                    if (cutPoint > Value.Length - 1)
                     {
                         return "..." + Value.Substring(Value.Length - MaxLength + 3);
                     }
 
-                    var start = Value.IndexOfAny(dividers, p2);
+                    var start = Value.IndexOfAny(dividers, cutPoint);
                     // No divider after the cut point, so keep the last MaxLength - 3 characters.
                     if (start < 0)
                     {
                         return "..." + Value.Substring(Value.Length - MaxLength + 3);
                     }
 
-                    return Value.Substring(0, p1) + "..." + Value.Substring(start);
+                    return Value.Substring(0, headLength) + "..." + Value.Substring(start);
                 }
                 catch (ArgumentOutOfRangeException)
                 {
-                    // Bad substring bounds, e.g. IndexOfAny returning -1 so p1 is 0, show the full
-                    // text rather than failing.
+                    // Bad substring bounds, e.g. IndexOfAny returning -1 so headLength is 0, show the
+                    // full text rather than failing.
                     return Value;
                 }
             }
