@@ -14,13 +14,13 @@ namespace BusinessLayer.MsiParser
             if (this.FullMsiName.Contains(":"))
             {
                 // Only the first two pieces are used, so "a:b:c" gives target "a" and source "b".
-                this.Target = (MsiName)this.FullMsiName.Split(':')[0];
-                this.Source = (MsiName)this.FullMsiName.Split(':')[1];
+                this.Target = this.FullMsiName.Split(':')[0];
+                this.Source = this.FullMsiName.Split(':')[1];
             }
             else
             {
-                this.Target = (MsiName)this.FullMsiName;
-                this.Source = (MsiName)this.FullMsiName;
+                this.Target = this.FullMsiName;
+                this.Source = this.FullMsiName;
             }
         }
 
