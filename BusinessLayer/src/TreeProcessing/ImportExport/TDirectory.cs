@@ -427,9 +427,9 @@ namespace BusinessLayer.TreeProcessing.ImportExport
                 }
             }
 
-            foreach (var subds in SubDirectories)
+            foreach (var subdir in SubDirectories)
             {
-                subds.IncrementFilesInfo(ref filesInfo, type);
+                subdir.IncrementFilesInfo(ref filesInfo, type);
             }
         }
 
@@ -492,17 +492,17 @@ namespace BusinessLayer.TreeProcessing.ImportExport
             // Ancestors are included even when the add ends up keeping an existing file.
             IncludeDirectory();
 
-            foreach (TFile iterator in this.Files)
+            foreach (TFile existingFile in this.Files)
             {
                 // Names match case-insensitively; on a clash the shared Overwrite answer decides
                 // whether the old entry is kept and returned or replaced.
-                if (iterator.Name.ToLower() == file.Name.ToLower())
+                if (existingFile.Name.ToLower() == file.Name.ToLower())
                 {
                     if (!Overwrite)
-                        return iterator;
+                        return existingFile;
                     // Breaking right after Remove is required, since continuing the foreach over a
                     // modified list would throw.
-                    Files.Remove(iterator);
+                    Files.Remove(existingFile);
                     break;
                 }
             }
