@@ -75,8 +75,8 @@ namespace BusinessLayer.Utils.MsiTemplate
             {
                 try
                 {
-                    var reg = new Regex(vendorProperty.Regex, options);
-                    if (reg.IsMatch(text))
+                    var regex = new Regex(vendorProperty.Regex, options);
+                    if (regex.IsMatch(text))
                     {
                         return true;
                     }
