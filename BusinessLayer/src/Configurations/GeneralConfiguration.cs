@@ -1329,10 +1329,10 @@ namespace BusinessLayer.Configurations
                 return;
             }
 
-            foreach (XElement xElement in appSettings.Elements("add"))
+            foreach (XElement setting in appSettings.Elements("add"))
             {
-                XAttribute key = xElement.Attribute("key");
-                XAttribute value = xElement.Attribute("value");
+                XAttribute key = setting.Attribute("key");
+                XAttribute value = setting.Attribute("value");
 
                 // Entries with an empty value are skipped, so a blank value in the per-user file
                 // never clears a setting loaded from the machine config.
@@ -1529,25 +1529,25 @@ namespace BusinessLayer.Configurations
                 return false;
             }
 
-            var xDocument = new XDocument();
+            var resourceDoc = new XDocument();
             using (var reader = new XmlTextReader(resourceFile))
             {
                 // Clearing XmlResolver stops external entities or DTDs in the resource file from
                 // being fetched.
                 reader.XmlResolver = null;
-                xDocument = XDocument.Load(reader);
+                resourceDoc = XDocument.Load(reader);
                 reader.Close();
             }
 
-            if (xDocument.Root == null)
+            if (resourceDoc.Root == null)
             {
                 return false;
             }
 
-            foreach (XElement xElement in xDocument.Root.Elements("item"))
+            foreach (XElement item in resourceDoc.Root.Elements("item"))
             {
-                XAttribute id = xElement.Attribute("id");
-                XAttribute value = xElement.Attribute("value");
+                XAttribute id = item.Attribute("id");
+                XAttribute value = item.Attribute("value");
 
                 if (id == null || string.IsNullOrEmpty(id.Value))
                 {
