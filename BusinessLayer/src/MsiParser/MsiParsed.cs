@@ -654,16 +654,16 @@ namespace BusinessLayer.MsiParser
         /// </summary>
         private void ResolveIniFiles()
         {
-            MsiTable msiTable = Msi.GetTable("inifile");
+            MsiTable iniFileTable = Msi.GetTable("inifile");
 
-            if (msiTable == null)
+            if (iniFileTable == null)
             {
                 return;
             }
 
             var iniFiles = new List<MsiIniFileItem>();
 
-            foreach (MsiRow row in msiTable.Rows)
+            foreach (MsiRow row in iniFileTable.Rows)
             {
                 string iniFile = Convert.ToString(row["IniFile"]);
                 string fileName = Convert.ToString(row["FileName"]);
@@ -763,9 +763,9 @@ namespace BusinessLayer.MsiParser
             MsiTable registryTable = Msi.GetTable("registry");
             if (registryTable != null)
             {
-                foreach (MsiRow msiRow in registryTable.Rows)
+                foreach (MsiRow row in registryTable.Rows)
                 {
-                    string name = Convert.ToString(msiRow["Name"]);
+                    string name = Convert.ToString(row["Name"]);
                     switch (name)
                     {
                         // "-" as a name marks an entry this package removes, so it is not reported
@@ -782,14 +782,14 @@ namespace BusinessLayer.MsiParser
                             break;
                     }
 
-                    string component = Convert.ToString(msiRow["Component_"]);
-                    string regId = Convert.ToString(msiRow["Registry"]);
+                    string component = Convert.ToString(row["Component_"]);
+                    string regId = Convert.ToString(row["Registry"]);
                     RegistryRoots root = RegistryRoots.msidbRegistryRootNone;
                     // An unparsable root keeps RegistryRoots.msidbRegistryRootNone, since Enum.TryParse sets the
                     // default on failure.
-                    Enum.TryParse(Convert.ToString(msiRow["Root"]), out root);
-                    string key = Convert.ToString(msiRow["Key"]);
-                    string value = Convert.ToString(msiRow["Value"]);
+                    Enum.TryParse(Convert.ToString(row["Root"]), out root);
+                    string key = Convert.ToString(row["Key"]);
+                    string value = Convert.ToString(row["Value"]);
 
                     regList.Add(new MsiRegistryItem(regId, root, key, name, value, component));
                 }
