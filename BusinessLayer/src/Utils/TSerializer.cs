@@ -220,11 +220,11 @@ namespace BusinessLayer.Utils
         /// <returns>The object</returns>
         public SerialisableType GetObjModel(XmlNode node)
         {
-            var reader = new StringReader(node.OuterXml);
-            var r = XmlReader.Create(reader, readerSettings);
-            var obj = (SerialisableType)serializer.Deserialize(r);
-            r.Close();
-            reader.Close();
+            var textReader = new StringReader(node.OuterXml);
+            var xmlReader = XmlReader.Create(textReader, readerSettings);
+            var obj = (SerialisableType)serializer.Deserialize(xmlReader);
+            xmlReader.Close();
+            textReader.Close();
 
             var postDeserialize = obj as IPostDeserialize;
             if (postDeserialize != null)
@@ -255,11 +255,11 @@ namespace BusinessLayer.Utils
                     Logger.Log(LogLevel.Error, e, "GetObjModel: failed to convert node to string");
                 }
 
-                var reader = new StringReader(nodeData);
-                var r = XmlReader.Create(reader, readerSettings);
-                var obj = (SerialisableType)serializer.Deserialize(r);
-                r.Close();
-                reader.Close();
+                var textReader = new StringReader(nodeData);
+                var xmlReader = XmlReader.Create(textReader, readerSettings);
+                var obj = (SerialisableType)serializer.Deserialize(xmlReader);
+                xmlReader.Close();
+                textReader.Close();
 
                 var postDeserialize = obj as IPostDeserialize;
                 if (postDeserialize != null)
