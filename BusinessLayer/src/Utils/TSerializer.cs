@@ -181,10 +181,10 @@ namespace BusinessLayer.Utils
             var writer = XmlWriter.Create(sw, writerSettings);
             serializer.Serialize(writer, obj, emptyNamespaces);
             // Read before closing; ToString reflects whatever was written by then.
-            var str = sw.ToString();
+            var xml = sw.ToString();
             writer.Close();
             sw.Close();
-            return str;
+            return xml;
         }
 
         /// <summary>
