@@ -241,13 +241,13 @@ namespace BusinessLayer.Utils
         /// </summary>
         public static bool SetEnvToPath(string parsString, string env, ref string path, bool setDoubleQuotes)
         {
-            string strTmp = parsString.ToLower();
+            string parsStringLower = parsString.ToLower();
             string quote = setDoubleQuotes ? "\"" : string.Empty;
 
             string envVar = EnvironmentVariables.TryToExpandEnvVar(env);
 
-            if (!string.IsNullOrEmpty(envVar) && strTmp.StartsWith(envVar.ToLower()) &&
-                strTmp.CompareTo(envVar.ToLower()) != 0 && parsString.Length > envVar.Length)
+            if (!string.IsNullOrEmpty(envVar) && parsStringLower.StartsWith(envVar.ToLower()) &&
+                parsStringLower.CompareTo(envVar.ToLower()) != 0 && parsString.Length > envVar.Length)
             {
                 path =quote + "[" + env.Substring(0, env.Length - 1) + "]" +
                           parsString.Substring(envVar.Length + 1)
