@@ -71,16 +71,16 @@ namespace BusinessLayer.Utils
 
                     foreach (var file in dbFile)
                     {
-                        String shortFn = file.FileName.Short;
-                        if (shortFn == null)
-                            shortFn = String.Empty;
-                        String longFN = file.FileName.Long;
-                        if (longFN == null)
-                            longFN = String.Empty;
+                        String shortName = file.FileName.Short;
+                        if (shortName == null)
+                            shortName = String.Empty;
+                        String longName = file.FileName.Long;
+                        if (longName == null)
+                            longName = String.Empty;
 
                         // A file matches on either its short or its long name, case-insensitively.
                         // The first hit wins, and the result always uses the long name.
-                        if (shortFn.ToLower().CompareTo(uriFilename.ToLower()) == 0 || longFN.ToLower().CompareTo(uriFilename.ToLower()) == 0)
+                        if (shortName.ToLower().CompareTo(uriFilename.ToLower()) == 0 || longName.ToLower().CompareTo(uriFilename.ToLower()) == 0)
                         {
                             res = quoteString + "[" + DB.Component[file.Component_].Directory + "]" + file.FileName.Long + quoteString;
                             fileFound = true;
