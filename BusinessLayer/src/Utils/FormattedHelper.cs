@@ -502,10 +502,10 @@ namespace BusinessLayer.Utils
                         MachineDirectory defaultPath = defaultDirList.CustomDirectories.Find(defdir => defdir.FullPath.ToLower() + "\\" == searchString.ToLower());
                         if (defaultPath != null)
                         {
-                            var elements = SystemData.MsiTemplate.Descendants("msi_dir");
-                            foreach (XElement el in elements)
+                            var templateDirs = SystemData.MsiTemplate.Descendants("msi_dir");
+                            foreach (XElement templateDir in templateDirs)
                             {
-                                if (el.Attribute("Directory_id").Value.ToLower() == defaultPath.DirId.ToLower())
+                                if (templateDir.Attribute("Directory_id").Value.ToLower() == defaultPath.DirId.ToLower())
                                 {
                                     var id = new Identifier(defaultPath.DirId, false);
                                     // A known folder from the target configuration is added to the
@@ -515,9 +515,9 @@ namespace BusinessLayer.Utils
                                     {
                                         string parentDir = ZlpPathHelper.GetDirectoryPathNameFromFilePath(defaultPath.FullPath + "\\");
                                         string realDefault = parentDir.Substring(parentDir.LastIndexOf("\\") + 1);
-                                        DB.Directory.Add(id, new DirectoryRecord(id, new Identifier(el.Attribute("Directory_Parent").Value, false), new DefaultDir(el.Attribute("DefaultDir").Value, true), defaultPath.FullPath, isPerUser, realDefault, true));
+                                        DB.Directory.Add(id, new DirectoryRecord(id, new Identifier(templateDir.Attribute("Directory_Parent").Value, false), new DefaultDir(templateDir.Attribute("DefaultDir").Value, true), defaultPath.FullPath, isPerUser, realDefault, true));
                                     }
-                                    string dirParent = el.Attribute("Directory_Parent").Value;
+                                    string dirParent = templateDir.Attribute("Directory_Parent").Value;
                                     // Stops when the parent is present, empty, or no configured
                                     // template folder matches it.
                                     while (!DB.Directory.ContainsKey(new Identifier(dirParent, false)))
@@ -527,9 +527,9 @@ namespace BusinessLayer.Utils
                                         MachineDirectory defaultParentPath = defaultDirList.CustomDirectories.Find(defdir => defdir.DirId.ToLower() == dirParent.ToLower());
                                         if (defaultParentPath != null)
                                         {
-                                            foreach (XElement el2 in elements)
+                                            foreach (XElement parentTemplateDir in templateDirs)
                                             {
-                                                if (el2.Attribute("Directory_id").Value.ToLower() == dirParent.ToLower())
+                                                if (parentTemplateDir.Attribute("Directory_id").Value.ToLower() == dirParent.ToLower())
                                                 {
                                                     string parentDir = ZlpPathHelper.GetDirectoryPathNameFromFilePath(defaultParentPath.FullPath + "\\");
                                                     string realDefault = string.Empty;
@@ -537,8 +537,8 @@ namespace BusinessLayer.Utils
                                                     {
                                                         realDefault = parentDir.Substring(parentDir.LastIndexOf("\\") + 1);
                                                     }
-                                                    DB.Directory.Add(new Identifier(dirParent, false), new DirectoryRecord(new Identifier(dirParent, false), string.IsNullOrEmpty(el2.Attribute("Directory_Parent").Value) ? Identifier.NULL : new Identifier(el2.Attribute("Directory_Parent").Value, false), new DefaultDir(el2.Attribute("DefaultDir").Value, true), defaultParentPath.FullPath, isPerUser, realDefault, true));
-                                                    dirParent = el2.Attribute("Directory_Parent").Value;
+                                                    DB.Directory.Add(new Identifier(dirParent, false), new DirectoryRecord(new Identifier(dirParent, false), string.IsNullOrEmpty(parentTemplateDir.Attribute("Directory_Parent").Value) ? Identifier.NULL : new Identifier(parentTemplateDir.Attribute("Directory_Parent").Value, false), new DefaultDir(parentTemplateDir.Attribute("DefaultDir").Value, true), defaultParentPath.FullPath, isPerUser, realDefault, true));
+                                                    dirParent = parentTemplateDir.Attribute("Directory_Parent").Value;
                                                     break;
                                                 }
                                             }
