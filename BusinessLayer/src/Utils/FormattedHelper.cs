@@ -343,12 +343,12 @@ namespace BusinessLayer.Utils
                 {
                     // Check if file exist
                     List<string> filesSet = new List<string>();
-                    string pathT = workString.Substring(0, workString.LastIndexOf('\\') + 1).ToLower();
-                    pathT = pathT.TrimEnd('\\').Replace(@"\\", @"\");
+                    string folderPath = workString.Substring(0, workString.LastIndexOf('\\') + 1).ToLower();
+                    folderPath = folderPath.TrimEnd('\\').Replace(@"\\", @"\");
                     if (workString_isDirectoryPath)
                     {
                         filesSet.Add(tmpInfo.Name);
-                        pathT = tmpInfo.Directory.FullName.ToLower();
+                        folderPath = tmpInfo.Directory.FullName.ToLower();
                     }
                     else
                     {
@@ -362,10 +362,10 @@ namespace BusinessLayer.Utils
                             do
                             {
                                 tmp = tmp.Substring(0, tmp.LastIndexOf(' '));
-                                tmpInfo = new ZlpFileInfo(pathT + tmp);
+                                tmpInfo = new ZlpFileInfo(folderPath + tmp);
                                 workString_isFilePath = tmpInfo.Exists;
                                 if (workString_isFilePath)
-                                    pathT = tmpInfo.Directory.FullName.ToLower();
+                                    folderPath = tmpInfo.Directory.FullName.ToLower();
                                 filesSet.Add(tmp);
                             }
                             while (!workString_isFilePath && tmp.LastIndexOf(' ') > -1);
@@ -392,7 +392,7 @@ namespace BusinessLayer.Utils
                         {
                             // A record in the same folder is preferred; otherwise the first name
                             // match of fitting bitness anywhere is used.
-                            if (ZlpPathHelper.GetDirectoryPathNameFromFilePath(row.SetPath).Equals(pathT, StringComparison.InvariantCultureIgnoreCase))
+                            if (ZlpPathHelper.GetDirectoryPathNameFromFilePath(row.SetPath).Equals(folderPath, StringComparison.InvariantCultureIgnoreCase))
                             {
                                 // second condition needs for avoid crossreference to different components from [AppDataFolder], [DesktopFolder] folders
                                 if (isShared || row.IsX64 == is64)
