@@ -509,21 +509,21 @@ namespace BusinessLayer.Utils
         private static List<XElement> WriteAddedDeletedSection(List<IniContent> content, string name, string action, XContainer element)
         {
             var returnValues = new List<XElement>();
-            for (int firstCnt = 0; firstCnt < content.Count; firstCnt++)
+            for (int sectionIndex = 0; sectionIndex < content.Count; sectionIndex++)
             {
                 // The name is compared after brackets are added back, because stored section
                 // content keeps them.
-                if (content[firstCnt].Content == string.Format("[{0}]", name))
+                if (content[sectionIndex].Content == string.Format("[{0}]", name))
                 {
-                    for (int secondCnt = firstCnt + 1; secondCnt < content.Count; secondCnt++)
+                    for (int keyIndex = sectionIndex + 1; keyIndex < content.Count; keyIndex++)
                     {
-                        if (content[secondCnt].ContentType == IniElement.Section)
+                        if (content[keyIndex].ContentType == IniElement.Section)
                         {
                             break;
                         }
-                        if (content[secondCnt].ContentType != IniElement.Comment)
+                        if (content[keyIndex].ContentType != IniElement.Comment)
                         {
-                            returnValues.Add(DoWriteAddedDeletedKey(name, content[secondCnt].Content, action, element));
+                            returnValues.Add(DoWriteAddedDeletedKey(name, content[keyIndex].Content, action, element));
                         }
                     }
                 }
