@@ -448,14 +448,14 @@ namespace BusinessLayer.MsiParser
                     }
                     break;
                 case CustomActionType.SetProperty:
-                    string resolution2 = Formatter.Resolve(action.Target);
-                    if (String.IsNullOrEmpty(resolution2))
+                    string propertyValue = Formatter.Resolve(action.Target);
+                    if (String.IsNullOrEmpty(propertyValue))
                     {
                         Formatter.DeleteProp(action.Source);
                     }
                     else
                     {
-                        Formatter.SetProp(action.Source, resolution2);
+                        Formatter.SetProp(action.Source, propertyValue);
                     }
                     break;
                 // Directories must resolve before components and components before files, because
