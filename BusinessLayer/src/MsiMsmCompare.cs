@@ -48,7 +48,7 @@ namespace BusinessLayer
                 var effectiveFileCoincidence = msmPool.FindFiles(item => item.Name.ToLower() == file.Attribute("name").Value.ToLower());
 
                 if (effectiveFileCoincidence != null)
-                    foreach (var f in effectiveFileCoincidence)
+                    foreach (var pooledFile in effectiveFileCoincidence)
                     {
                         string path = String.Empty;
                         // The cp attribute locates the captured copy; without it the path stays
@@ -69,14 +69,14 @@ namespace BusinessLayer
                         // Files without a language resource compare as an empty string, so they
                         // only match pooled files whose language is also empty.
                         var fileLanguage = MSILayer.ColumnDataTypes.FileInfoWinAPI.GetFileLanguageLCIDString(fileInfo.FullName) ?? String.Empty;
-                        if (f.Version >= new MsiFileVersion(fileVersion.ToString()) && f.Language == fileLanguage)
+                        if (pooledFile.Version >= new MsiFileVersion(fileVersion.ToString()) && pooledFile.Language == fileLanguage)
                         {
                             // The item gets the installed path rebuilt from the dir/file nesting,
                             // while size, version and language come from the captured copy; the
                             // cast truncates lengths above UInt32.MaxValue.
                             var msiFileItem = new MsiFileItem(GetFullPathFromXElement(file), (UInt32) fileInfo.Length, fileVersion.ToString(),
                                                               fileLanguage);
-                            diffFileCoincidences.Add(new KeyValuePair<IFileItem, IMsiFileItem>(f, msiFileItem));
+                            diffFileCoincidences.Add(new KeyValuePair<IFileItem, IMsiFileItem>(pooledFile, msiFileItem));
                         }
                     }
             }
