@@ -53,9 +53,9 @@ namespace BusinessLayer
                         string path = String.Empty;
                         // The cp attribute locates the captured copy; without it the path stays
                         // empty.
-                        var att = file.Attribute("cp");
-                        if (att != null)
-                            path = att.Value;
+                        var sourcePathAttribute = file.Attribute("cp");
+                        if (sourcePathAttribute != null)
+                            path = sourcePathAttribute.Value;
                         // A path starting with "." is relative to the diff file's folder, so
                         // ".\a\b.dll" becomes "<diff dir>\a\b.dll" after dropping the dot.
                         if (path.StartsWith("."))
