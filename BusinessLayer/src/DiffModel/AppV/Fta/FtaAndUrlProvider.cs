@@ -355,11 +355,11 @@ namespace BusinessLayer.DiffModel.AppV.Fta
         /// </summary>
         private static string GetCurrentVersionName(string progId, Dictionary<string, TRegKey> classesRoot)
         {
-            TRegKey currenSubKey = GetKeySubKeyByName("CurVer", classesRoot[progId]);
-            if ((currenSubKey != null)
-                && (GetKeyValueByName(string.Empty, currenSubKey) is TRegValue strValue))
+            TRegKey curVerKey = GetKeySubKeyByName("CurVer", classesRoot[progId]);
+            if ((curVerKey != null)
+                && (GetKeyValueByName(string.Empty, curVerKey) is TRegValue curVerValue))
             {
-                return strValue.Text;
+                return curVerValue.Text;
             }
             TRegValue value = GetKeyValueByName("CurVer", classesRoot[progId]);
             if (value != null)
