@@ -355,7 +355,7 @@ namespace BusinessLayer.MsiParser
                         // Type 35 sets no bit that 51 lacks (35 = 0x23, 51 = 0x33), so any type
                         // matching 51 also matches 35; testing 51 first keeps property-setting
                         // actions from being taken as directory-setting ones.
-                        if ((type & 51) == 51)
+                        if ((type & (int)CustomActionType.SetProperty) == (int)CustomActionType.SetProperty)
                         {
                             resolvedActions.Add(new ResolvedCustomAction
                             {
@@ -365,7 +365,7 @@ namespace BusinessLayer.MsiParser
                                 Type = CustomActionType.SetProperty
                             });
                         }
-                        else if ((type & 35) == 35)
+                        else if ((type & (int)CustomActionType.SetDirectory) == (int)CustomActionType.SetDirectory)
                         {
                             resolvedActions.Add(new ResolvedCustomAction
                             {
