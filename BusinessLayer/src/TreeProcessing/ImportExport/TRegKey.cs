@@ -486,9 +486,9 @@ namespace BusinessLayer.TreeProcessing.ImportExport
                     {
                         subkey.AddValue(value);
                     }
-                    foreach (TRegKey subKey in key.SubKeys)
+                    foreach (TRegKey incomingSubkey in key.SubKeys)
                     {
-                        subkey.AddKey(subKey);
+                        subkey.AddKey(incomingSubkey);
                     }
                     return subkey;
                 }
