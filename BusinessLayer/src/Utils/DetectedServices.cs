@@ -21,14 +21,14 @@ namespace BusinessLayer.Utils
             {
 
                 System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(wmiNamespace, "SELECT * FROM AntivirusProduct");
-                foreach (System.Management.ManagementBaseObject o in searcher.Get())
+                foreach (System.Management.ManagementBaseObject antivirusProduct in searcher.Get())
                 {
-                    name = o.GetPropertyValue("displayName").ToString();
+                    name = antivirusProduct.GetPropertyValue("displayName").ToString();
                     // Tests bit 0x1000 of productState.
                     const int ProductEnabled = 4096; //determine if the antivirus is enabled or not
-                    string productState = o.GetPropertyValue("productState").ToString();
-                    Int32 ps = 0;
-                    if (Int32.TryParse(productState, out ps) && ((ps & ProductEnabled) != 0) && File.Exists(Environment.ExpandEnvironmentVariables(o.GetPropertyValue("pathToSignedProductExe").ToString())))
+                    string productState = antivirusProduct.GetPropertyValue("productState").ToString();
+                    Int32 productStateFlags = 0;
+                    if (Int32.TryParse(productState, out productStateFlags) && ((productStateFlags & ProductEnabled) != 0) && File.Exists(Environment.ExpandEnvironmentVariables(antivirusProduct.GetPropertyValue("pathToSignedProductExe").ToString())))
                         return true;//we got antivirus
                 }
 
