@@ -99,7 +99,7 @@ namespace BusinessLayer.MsiParser
             try
             {
                 string tempFile = Path.GetTempFileName();
-                string CP = String.Empty;
+                string codePageText = String.Empty;
                 var installer = WindowsInstaller.InstallerFactory.Create();
 
                 if (installer == null)
@@ -127,7 +127,7 @@ namespace BusinessLayer.MsiParser
                             {
                                 // Later lines overwrite earlier ones, so the first field of the
                                 // last non-empty line is parsed.
-                                CP = line.Split('\t', ' ')[0];
+                                codePageText = line.Split('\t', ' ')[0];
                             }
                         }
                     }
@@ -137,7 +137,7 @@ namespace BusinessLayer.MsiParser
                 WindowsInstaller.InstallerFactory.Release(installer);
 
                 // A missing or non-numeric value throws here and the catch below returns -1.
-                int codePage = Int32.Parse(CP);
+                int codePage = Int32.Parse(codePageText);
 
                 if (ZlpIOHelper.FileExists(tempFile))
                 {
