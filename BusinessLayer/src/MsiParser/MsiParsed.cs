@@ -989,11 +989,11 @@ namespace BusinessLayer.MsiParser
                 string Language = Convert.ToString(row["Language"]);
                 string component = Convert.ToString(row["Component_"]);
                 string versionVal = Convert.ToString(row["Version"]);
-                uint tmp = 0;
-                uint.TryParse(versionVal, out tmp);
+                uint packedVersion = 0;
+                uint.TryParse(versionVal, out packedVersion);
                 // The Version column packs major and minor into one integer, so 258 becomes "1.2"
                 // (258 / 256 = 1, 258 % 256 = 2); an unparsable value gives "0.0".
-                versionVal = (tmp / 256).ToString(CultureInfo.InvariantCulture) + "." + (tmp % 256).ToString(CultureInfo.InvariantCulture);
+                versionVal = (packedVersion / 256).ToString(CultureInfo.InvariantCulture) + "." + (packedVersion % 256).ToString(CultureInfo.InvariantCulture);
                 string description = Convert.ToString(row["Description"]);
                 string directory = Convert.ToString(row["Directory_"]);
 
