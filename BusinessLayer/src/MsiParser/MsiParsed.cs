@@ -831,7 +831,7 @@ namespace BusinessLayer.MsiParser
 
                 // A MIME row with no matching extension row, or one with no component, gets an
                 // empty component id.
-                var rowExtension = tableExt.Rows.FirstOrDefault(_row => Convert.ToString(_row["Extension"]).Equals(extension));
+                var rowExtension = tableExt.Rows.FirstOrDefault(extensionRow => Convert.ToString(extensionRow["Extension"]).Equals(extension));
                 if (rowExtension != null &&
                     !String.IsNullOrEmpty(Convert.ToString(rowExtension["Component_"])))
                 {
@@ -1102,7 +1102,7 @@ namespace BusinessLayer.MsiParser
 
                 MsiRegistryOrigin origin = new MsiRegistryOrigin(RegistrySourceType.VerbTable, new string[] { extension, verb });
 
-                var rowExtension = tableExt.Rows.FirstOrDefault(_row => Convert.ToString(_row["Extension"]) == extension);
+                var rowExtension = tableExt.Rows.FirstOrDefault(extensionRow => Convert.ToString(extensionRow["Extension"]) == extension);
 
                 if (rowExtension != null)
                 {
