@@ -615,9 +615,9 @@ namespace BusinessLayer.MsiParser
                             currpath = currpath + dirname.Target.Long + "\\";
                         }
                         Formatter.SetProp(dirId, currpath);
-                        LinkedListNode<MsiRow> next2 = rowNode.Next;
+                        LinkedListNode<MsiRow> nextNode = rowNode.Next;
                         linkedRows.Remove(rowNode);
-                        rowNode = next2;
+                        rowNode = nextNode;
                     }
                 }
             }
