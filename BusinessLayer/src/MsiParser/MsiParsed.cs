@@ -538,7 +538,7 @@ namespace BusinessLayer.MsiParser
 
             // TARGETDIR is added first because every other directory is attached by looking up its
             // parent among the ones already parsed.
-            ParsedDirectories.Add(new MsiDirectory("TARGETDIR", null, (MsiDirectoryName) machineConfig.GetTargetPath("TARGETDIR"), this,
+            ParsedDirectories.Add(new MsiDirectory("TARGETDIR", null, machineConfig.GetTargetPath("TARGETDIR"), this,
                                                    machineConfig) {ResolvedPath = Formatter.GetProp("ROOTDRIVE").TrimEnd('\\')});
 
             if (!Formatter.PropIsResolved("TARGETDIR"))
@@ -573,7 +573,7 @@ namespace BusinessLayer.MsiParser
                     }
 
                     //parent was found, create MsiDirectory and keep a reference to it
-                    MsiDirectory currentDirectory = new MsiDirectory(dirId, parent, (MsiDirectoryName) Convert.ToString(rowNode.Value["DefaultDir"]), this, machineConfig);
+                    MsiDirectory currentDirectory = new MsiDirectory(dirId, parent, Convert.ToString(rowNode.Value["DefaultDir"]), this, machineConfig);
 
                     ParsedDirectories.Add(currentDirectory);
 
