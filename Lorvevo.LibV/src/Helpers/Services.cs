@@ -38,13 +38,13 @@ namespace Helpers
         /// </summary>
         internal static void RemoveEmptyServices(XmlNode document, XmlNamespaceManager nsmgr, AppVPackage container, ServicesSubsystem servicesSubsystem, ApplicationsSubsystem applicationsSubsystem)
         {
-            var xmlElement = document.SelectSingleNode("appv:Services", nsmgr);
+            var servicesNode = document.SelectSingleNode("appv:Services", nsmgr);
             if (container.IntegrationSubsystems.ServicesSubsystem.Internal.Services.Count == 0)
             {
                 //delete empty content
-                if (xmlElement != null)
+                if (servicesNode != null)
                 {
-                    document.RemoveChild(xmlElement);
+                    document.RemoveChild(servicesNode);
                 }
             }
         }
@@ -187,28 +187,28 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         {
             var rootnode = base.GetPackage().AppendElement("Service", null, base.GetPackage().GetNamespaceMap()[prefix], "appv");
 
-            var el = base.GetPackage().AppendAttribute("Name", rootnode);
-            el.InnerText = Name;
+            var attribute = base.GetPackage().AppendAttribute("Name", rootnode);
+            attribute.InnerText = Name;
 
-            el = base.GetPackage().AppendAttribute("DisplayName", rootnode);
-            el.InnerText = DisplayName;
+            attribute = base.GetPackage().AppendAttribute("DisplayName", rootnode);
+            attribute.InnerText = DisplayName;
 
-            el = base.GetPackage().AppendAttribute("Description", rootnode);
-            el.InnerText = Description;
+            attribute = base.GetPackage().AppendAttribute("Description", rootnode);
+            attribute.InnerText = Description;
 
-            el = base.GetPackage().AppendAttribute("ImagePath", rootnode);
-            el.InnerText = ImagePath.Encoded;
+            attribute = base.GetPackage().AppendAttribute("ImagePath", rootnode);
+            attribute.InnerText = ImagePath.Encoded;
 
-            el = base.GetPackage().AppendAttribute("StartType", rootnode);
+            attribute = base.GetPackage().AppendAttribute("StartType", rootnode);
             // The start type is written by enum name and read back with Enum.Parse, while the
             // service type is written as its number.
-            el.InnerText = StartupType.ToString();
+            attribute.InnerText = StartupType.ToString();
 
-            el = base.GetPackage().AppendAttribute("ServiceType", rootnode);
-            el.InnerText = (( uint )ServiceType).ToString( CultureInfo.InvariantCulture );
+            attribute = base.GetPackage().AppendAttribute("ServiceType", rootnode);
+            attribute.InnerText = (( uint )ServiceType).ToString( CultureInfo.InvariantCulture );
 
-            el = base.GetPackage().AppendAttribute("ObjectName", rootnode);
-            el.InnerText = LogonAccount;
+            attribute = base.GetPackage().AppendAttribute("ObjectName", rootnode);
+            attribute.InnerText = LogonAccount;
 
             if (Security != null)
             {
@@ -216,14 +216,14 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 // again on read.
                 var security = Convert.ToBase64String(Security);
 
-                el = base.GetPackage().AppendAttribute("Security", rootnode);
-                el.InnerText = security;
+                attribute = base.GetPackage().AppendAttribute("Security", rootnode);
+                attribute.InnerText = security;
             }
 
             if (Group != null)
             {
-                el = base.GetPackage().AppendAttribute("Group", rootnode);
-                el.InnerText = Group;
+                attribute = base.GetPackage().AppendAttribute("Group", rootnode);
+                attribute.InnerText = Group;
             }
 
             // Wrapper elements are emitted only when a list has entries, so an empty list leaves
@@ -236,8 +236,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 {
                     var node = base.GetPackage().AppendElement("DependentService", parent, null, "appv");
 
-                    el = base.GetPackage().AppendAttribute("Name", node);
-                    el.InnerText = dependentServicesName;
+                    attribute = base.GetPackage().AppendAttribute("Name", node);
+                    attribute.InnerText = dependentServicesName;
                 }
             }
 
@@ -249,8 +249,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 {
                     var node = base.GetPackage().AppendElement("DependentGroup", parent, null, "appv");
 
-                    el = base.GetPackage().AppendAttribute("Name", node);
-                    el.InnerText = dependentGroupName;
+                    attribute = base.GetPackage().AppendAttribute("Name", node);
+                    attribute.InnerText = dependentGroupName;
                 }
             }
 
@@ -259,14 +259,14 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         private void InitializeDependentServicesNames(XmlNode node, XmlNamespaceManager nsmgr)
         {
-            var xmlNodeList = node.SelectNodes("appv:DependentService", nsmgr);
+            var dependentNodes = node.SelectNodes("appv:DependentService", nsmgr);
             // A wrapper with no children leaves the list unchanged.
-            if (xmlNodeList == null || xmlNodeList.Count == 0)
+            if (dependentNodes == null || dependentNodes.Count == 0)
             {
                 return;
             }
 
-            foreach (XmlNode dependentNode in xmlNodeList)
+            foreach (XmlNode dependentNode in dependentNodes)
             {
                 if (!XmlHelper.HasAttribute(dependentNode, "Name"))
                 {
@@ -282,13 +282,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         private void InitializeDependentGroupsNames(XmlNode node, XmlNamespaceManager nsmgr)
         {
-            var xmlNodeList = node.SelectNodes("appv:DependentGroup", nsmgr);
-            if (xmlNodeList == null || xmlNodeList.Count == 0)
+            var dependentNodes = node.SelectNodes("appv:DependentGroup", nsmgr);
+            if (dependentNodes == null || dependentNodes.Count == 0)
             {
                 return;
             }
 
-            foreach (XmlNode dependentNode in xmlNodeList)
+            foreach (XmlNode dependentNode in dependentNodes)
             {
                 if (!XmlHelper.HasAttribute(dependentNode, "Name"))
                 {
@@ -373,14 +373,14 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         internal static void RegisterFromNode(XmlNode document, XmlNamespaceManager nsmgr, AppVPackage package, ServicesSubsystem servicesSubsystem, string targetConfiguration = null)
         {
             // Only the first Service element under the node is read; any further ones are ignored.
-            var xmlNode = document.SelectSingleNode("appv:Service", nsmgr);
-            if (xmlNode == null)
+            var serviceNode = document.SelectSingleNode("appv:Service", nsmgr);
+            if (serviceNode == null)
             {
                 throw new MissingAppxManifestElementException("appv:Service");
             }
 
-            var subsystem = new WindowsServiceExtension(package, xmlNode, nsmgr, targetConfiguration);
-            servicesSubsystem.services.Add(subsystem);
+            var service = new WindowsServiceExtension(package, serviceNode, nsmgr, targetConfiguration);
+            servicesSubsystem.services.Add(service);
         }
 
         #region IComparable<WindowsServiceExtension> Members
