@@ -200,7 +200,7 @@ namespace Helpers
                 return;
             }
 
-            VirtualizedRegistryKey user =
+            VirtualizedRegistryKey registryRoot =
                 (context == DynamicConfigurationContext.DeploymentMachineConfiguration) ?
                 subsystem.MachineRoot : subsystem.UserRoot;
 
@@ -209,7 +209,7 @@ namespace Helpers
             {
                 foreach (XmlNode includeNode in includeNodes)
                 {
-                    ReadKey(includeNode, ns, user, false);
+                    ReadKey(includeNode, ns, registryRoot, false);
                 }
             }
 
@@ -218,7 +218,7 @@ namespace Helpers
             {
                 foreach (XmlNode deleteNode in excludeNodes)
                 {
-                    ReadKey(deleteNode, ns, user, true);
+                    ReadKey(deleteNode, ns, registryRoot, true);
                 }
             }
         }
