@@ -233,7 +233,7 @@ namespace Helpers
             bool inSelfKey = false;
 
             Stack<int> indexStack = new Stack<int>();
-            Stack<bool> isKeyStack = new Stack<bool>();
+            Stack<bool> inSelfKeyStack = new Stack<bool>();
 
             Stack<VirtualizedRegistryKey> parentKeyStack = new Stack<VirtualizedRegistryKey>();
 
@@ -246,7 +246,7 @@ namespace Helpers
 
                 if (nextKeyIndex < curKey.Keys.Count)
                 {
-                    isKeyStack.Push(true);
+                    inSelfKeyStack.Push(true);
                     parentKeyStack.Push(curKey);
 
                     indexStack.Push(nextKeyIndex);
@@ -257,7 +257,7 @@ namespace Helpers
                 }
                 else if (parentKeyStack.Count > 0)
                 {
-                    inSelfKey = isKeyStack.Pop();
+                    inSelfKey = inSelfKeyStack.Pop();
                     curKey = parentKeyStack.Pop();
 
                     nextKeyIndex = indexStack.Pop() + 1;
