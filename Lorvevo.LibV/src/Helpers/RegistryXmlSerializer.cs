@@ -398,23 +398,23 @@ namespace Helpers
 
                         foreach (VirtualizedRegistryValue value in values)
                         {
-                            XmlElement registryKeyValue = package.AppendElement("Value", includedRegistryKey, package.GetNamespaceMap()["appv"], "appv");
-                            registryKeyValue.SetAttributeString("Type", value.ValueType.ToString());
-                            registryKeyValue.SetAttributeString("Name", value.Name.Encoded ?? String.Empty);
+                            XmlElement valueElement = package.AppendElement("Value", includedRegistryKey, package.GetNamespaceMap()["appv"], "appv");
+                            valueElement.SetAttributeString("Type", value.ValueType.ToString());
+                            valueElement.SetAttributeString("Name", value.Name.Encoded ?? String.Empty);
                             switch (value.ValueType)
                             {
                                 case VirtualizedRegistryValueKind.REG_SZ:
                                 case VirtualizedRegistryValueKind.REG_EXPAND_SZ:
-                                    registryKeyValue.SetAttributeString("Data", ((ParseableString)value.Data).Encoded ?? String.Empty);
+                                    valueElement.SetAttributeString("Data", ((ParseableString)value.Data).Encoded ?? String.Empty);
                                     break;
                                 case VirtualizedRegistryValueKind.REG_DWORD:
-                                    registryKeyValue.SetAttributeString("Data", ((uint)value.Data).ToString(CultureInfo.InvariantCulture));
+                                    valueElement.SetAttributeString("Data", ((uint)value.Data).ToString(CultureInfo.InvariantCulture));
                                     break;
                                 case VirtualizedRegistryValueKind.REG_QWORD:
-                                    registryKeyValue.SetAttributeString("Data", ((ulong)value.Data).ToString(CultureInfo.InvariantCulture));
+                                    valueElement.SetAttributeString("Data", ((ulong)value.Data).ToString(CultureInfo.InvariantCulture));
                                     break;
                                 default:
-                                    registryKeyValue.SetAttributeString("Data", String.Empty);
+                                    valueElement.SetAttributeString("Data", String.Empty);
                                     break;
                             }
                         }
