@@ -338,9 +338,9 @@ namespace Helpers
 
                     while ((r = v.Fetch()) != null)
                     {
-                        string p = r.GetString("Property");
+                        string propertyName = r.GetString("Property");
 
-                        switch (p)
+                        switch (propertyName)
                         {
                             case ("ProductCode") :
                                 target.MsiProductCode = new Guid(r.GetString("Value").Trim(new char[] { '{', '}' }));
