@@ -7,13 +7,13 @@ namespace Helpers
 {
     internal static class ShellExtensionRegistrar
     {
-        static void ParseShellExtensionFromAppxManifest_ContextMenuHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_ContextMenuHandler(XmlNode shellExtensionNode,
                                                                            XmlNamespaceManager manager,
                                                                            AppVPackage package,
                                                                            ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                            string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new ShortcutMenuHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new ShortcutMenuHandlerShellExtension(shellExtensionNode,
                                                                        manager,
                                                                        package,
                                                                        sourceConfigurationGroupName);
@@ -22,13 +22,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_DragAndDropHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_DragAndDropHandler(XmlNode shellExtensionNode,
                                                                            XmlNamespaceManager manager,
                                                                            AppVPackage package,
                                                                            ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                            string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new DragAndDropHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new DragAndDropHandlerShellExtension(shellExtensionNode,
                                                                       manager,
                                                                       package,
                                                                       sourceConfigurationGroupName);
@@ -37,13 +37,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_ThumbnailImageHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_ThumbnailImageHandler(XmlNode shellExtensionNode,
                                                                               XmlNamespaceManager manager,
                                                                               AppVPackage package,
                                                                               ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                               string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new ThumbnailImageHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new ThumbnailImageHandlerShellExtension(shellExtensionNode,
                                                                          manager,
                                                                          package,
                                                                          sourceConfigurationGroupName);
@@ -52,13 +52,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_PropertySheetHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_PropertySheetHandler(XmlNode shellExtensionNode,
                                                                              XmlNamespaceManager manager,
                                                                              AppVPackage package,
                                                                              ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                              string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new PropertySheetHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new PropertySheetHandlerShellExtension(shellExtensionNode,
                                                                         manager,
                                                                         package,
                                                                         sourceConfigurationGroupName);
@@ -67,13 +67,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_CopyhookHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_CopyhookHandler(XmlNode shellExtensionNode,
                                                                         XmlNamespaceManager manager,
                                                                         AppVPackage package,
                                                                         ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                         string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new CopyhookHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new CopyhookHandlerShellExtension(shellExtensionNode,
                                                                    manager,
                                                                    package,
                                                                    sourceConfigurationGroupName);
@@ -82,13 +82,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_ColumnProviderHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_ColumnProviderHandler(XmlNode shellExtensionNode,
                                                                               XmlNamespaceManager manager,
                                                                               AppVPackage package,
                                                                               ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                               string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new ColumnProviderHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new ColumnProviderHandlerShellExtension(shellExtensionNode,
                                                                          manager,
                                                                          package,
                                                                          sourceConfigurationGroupName);
@@ -97,13 +97,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_ImageHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_ImageHandler(XmlNode shellExtensionNode,
                                                                      XmlNamespaceManager manager,
                                                                      AppVPackage package,
                                                                      ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                      string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new ImageHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new ImageHandlerShellExtension(shellExtensionNode,
                                                                 manager,
                                                                 package,
                                                                 sourceConfigurationGroupName);
@@ -112,13 +112,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_IconHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_IconHandler(XmlNode shellExtensionNode,
                                                                     XmlNamespaceManager manager,
                                                                     AppVPackage package,
                                                                     ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                     string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new IconHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new IconHandlerShellExtension(shellExtensionNode,
                                                                manager,
                                                                package,
                                                                sourceConfigurationGroupName);
@@ -127,13 +127,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_InfotipHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_InfotipHandler(XmlNode shellExtensionNode,
                                                                        XmlNamespaceManager manager,
                                                                        AppVPackage package,
                                                                        ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                        string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new InfotipHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new InfotipHandlerShellExtension(shellExtensionNode,
                                                                   manager,
                                                                   package,
                                                                   sourceConfigurationGroupName);
@@ -142,13 +142,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_PropertyStoreHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_PropertyStoreHandler(XmlNode shellExtensionNode,
                                                                              XmlNamespaceManager manager,
                                                                              AppVPackage package,
                                                                              ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                              string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new MetadataHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new MetadataHandlerShellExtension(shellExtensionNode,
                                                                    manager,
                                                                    package,
                                                                    sourceConfigurationGroupName);
@@ -157,13 +157,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_OverlayIconHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_OverlayIconHandler(XmlNode shellExtensionNode,
                                                                            XmlNamespaceManager manager,
                                                                            AppVPackage package,
                                                                            ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                            string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new IconOverlayHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new IconOverlayHandlerShellExtension(shellExtensionNode,
                                                                       manager,
                                                                       package,
                                                                       sourceConfigurationGroupName);
@@ -172,13 +172,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_StaticSearchHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_StaticSearchHandler(XmlNode shellExtensionNode,
                                                                             XmlNamespaceManager manager,
                                                                             AppVPackage package,
                                                                             ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                             string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new StaticSearchHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new StaticSearchHandlerShellExtension(shellExtensionNode,
                                                                        manager,
                                                                        package,
                                                                        sourceConfigurationGroupName);
@@ -187,13 +187,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_SearchHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_SearchHandler(XmlNode shellExtensionNode,
                                                                       XmlNamespaceManager manager,
                                                                       AppVPackage package,
                                                                       ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                       string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new SearchHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new SearchHandlerShellExtension(shellExtensionNode,
                                                                  manager,
                                                                  package,
                                                                  sourceConfigurationGroupName);
@@ -202,13 +202,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_DropTargetHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_DropTargetHandler(XmlNode shellExtensionNode,
                                                                           XmlNamespaceManager manager,
                                                                           AppVPackage package,
                                                                           ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                           string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new DropTargetHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new DropTargetHandlerShellExtension(shellExtensionNode,
                                                                      manager,
                                                                      package,
                                                                      sourceConfigurationGroupName);
@@ -217,13 +217,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_DataObjectHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_DataObjectHandler(XmlNode shellExtensionNode,
                                                                           XmlNamespaceManager manager,
                                                                           AppVPackage package,
                                                                           ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                           string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new DataObjectHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new DataObjectHandlerShellExtension(shellExtensionNode,
                                                                      manager,
                                                                      package,
                                                                      sourceConfigurationGroupName);
@@ -232,13 +232,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_ShellLinkAnsiHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_ShellLinkAnsiHandler(XmlNode shellExtensionNode,
                                                                              XmlNamespaceManager manager,
                                                                              AppVPackage package,
                                                                              ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                              string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new ShellLinkAnsiHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new ShellLinkAnsiHandlerShellExtension(shellExtensionNode,
                                                                         manager,
                                                                         package,
                                                                         sourceConfigurationGroupName);
@@ -247,13 +247,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_ShellLinkHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_ShellLinkHandler(XmlNode shellExtensionNode,
                                                                          XmlNamespaceManager manager,
                                                                          AppVPackage package,
                                                                          ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                          string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new ShellLinkHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new ShellLinkHandlerShellExtension(shellExtensionNode,
                                                                     manager,
                                                                     package,
                                                                     sourceConfigurationGroupName);
@@ -262,13 +262,13 @@ namespace Helpers
             shellExtensionsSubsystem.shellExtensions.Add(shellExtension);
         }
 
-        static void ParseShellExtensionFromAppxManifest_StructuredStorageHandler(XmlNode shellExtensionsNode,
+        static void ParseShellExtensionFromAppxManifest_StructuredStorageHandler(XmlNode shellExtensionNode,
                                                                                  XmlNamespaceManager manager,
                                                                                  AppVPackage package,
                                                                                  ShellExtensionsSubsystem shellExtensionsSubsystem,
                                                                                  string sourceConfigurationGroupName = null)
         {
-            var shellExtension = new StructuredStorageHandlerShellExtension(shellExtensionsNode,
+            var shellExtension = new StructuredStorageHandlerShellExtension(shellExtensionNode,
                                                                             manager,
                                                                             package,
                                                                             sourceConfigurationGroupName);
