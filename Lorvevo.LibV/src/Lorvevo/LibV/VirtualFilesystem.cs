@@ -19,9 +19,9 @@ namespace Lorvevo.LibV
         private string _rootPath;
         private string _rootPathShort;
 
-        private bool _isVerbose;
+        private bool _enableVfsWriteMode;
         
-        private bool _isVfsModeEnabled;
+        private bool _enableFullLoad;
 
         private HashAlgorithm _contentHasher;
 
@@ -71,10 +71,8 @@ namespace Lorvevo.LibV
         /// </summary>
         public bool EnableVfsWriteMode
         {
-            // This property is backed by _isVerbose; the backing names do not match the public
-            // names.
-            get { return _isVerbose; }
-            set { _isVerbose = value; }
+            get { return _enableVfsWriteMode; }
+            set { _enableVfsWriteMode = value; }
         }
 
         /// <summary>
@@ -82,8 +80,8 @@ namespace Lorvevo.LibV
         /// </summary>
         public bool EnableFullLoad
         {
-            get { return _isVfsModeEnabled; }
-            set { _isVfsModeEnabled = value; }
+            get { return _enableFullLoad; }
+            set { _enableFullLoad = value; }
         }
         #endregion
 
