@@ -38,7 +38,6 @@ using System.Xml; using System.Collections.Generic; using System.Collections.Obj
         }
         public Lorvevo.LibV.IntegrationSubsystems.ShortcutExtension AddShortcut(Lorvevo.LibV.IntegrationSubsystems.ShortcutExtension shortcutToAdd)
         {
-            Lorvevo.LibV.IntegrationSubsystems.ShortcutExtension result = null;
             foreach (var shortcut in base.GetPackage().IntegrationSubsystems.ShortcutsSubsystem[SourceConfiguration].Shortcuts)
             {
                 // Locations are compared case-insensitively on the encoded form, so "Foo.lnk" and
@@ -50,9 +49,7 @@ using System.Xml; using System.Collections.Generic; using System.Collections.Obj
             }
             // The shortcut is added to this application's own configuration only, even if it was
             // created for another one.
-            result = base.GetPackage().IntegrationSubsystems.ShortcutsSubsystem[SourceConfiguration].Add(shortcutToAdd);
-
-            return result;
+            return base.GetPackage().IntegrationSubsystems.ShortcutsSubsystem[SourceConfiguration].Add(shortcutToAdd);
         }
         /// <summary>
         /// When the ProgId has a CurrentVersionProgId, only its shell commands are checked and the
