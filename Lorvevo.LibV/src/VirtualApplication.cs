@@ -235,14 +235,14 @@ using System.Xml; using System.Collections.Generic; using System.Collections.Obj
             // reads as disabled.
             if (XmlHelper.HasAttribute(node, "Enabled"))
             {
-                bool isEnabledBool = false;
+                bool isEnabled = false;
                 // Anything bool.TryParse rejects, such as "yes" or "1", is reported as invalid
                 // configuration data.
-                if (!bool.TryParse(XmlHelper.Attr(node, "Enabled", null), out isEnabledBool))
+                if (!bool.TryParse(XmlHelper.Attr(node, "Enabled", null), out isEnabled))
                 {
                     throw new InvalidDynamicConfigurationAttributeDataException("Enabled");
                 }
-                Enabled = isEnabledBool;
+                Enabled = isEnabled;
             }
         }
 
