@@ -129,48 +129,48 @@ using System.Xml; using System.Collections.Generic; using System.Collections.Obj
             if (!string.IsNullOrEmpty(SourceConfiguration))
                 return BuildConfigurationNode(defaultNamespaceAlias);
 
-            var xmlNodeAppSpec = base.GetPackage().AppendElement("Application", null, base.GetPackage().GetNamespaceMap()[defaultNamespaceAlias], "appv");
-            base.GetPackage().AppendAttribute("Id", xmlNodeAppSpec).InnerText = Id.Encoded;
+            var applicationNode = base.GetPackage().AppendElement("Application", null, base.GetPackage().GetNamespaceMap()[defaultNamespaceAlias], "appv");
+            base.GetPackage().AppendAttribute("Id", applicationNode).InnerText = Id.Encoded;
             if (Origin != null)
             {
-                base.GetPackage().AppendAttribute("Origin", xmlNodeAppSpec).InnerText = Origin.Value.ToString();
+                base.GetPackage().AppendAttribute("Origin", applicationNode).InnerText = Origin.Value.ToString();
             }
             if (IsStoredInPackage != null)
             {
                 // bool.ToString gives "True"/"False"; the manifest is written in lower case, e.g.
                 // "true".
-                base.GetPackage().AppendAttribute("TargetInPackage", xmlNodeAppSpec).InnerText = IsStoredInPackage.Value.ToString(CultureInfo.InvariantCulture).ToLowerInvariant();
+                base.GetPackage().AppendAttribute("TargetInPackage", applicationNode).InnerText = IsStoredInPackage.Value.ToString(CultureInfo.InvariantCulture).ToLowerInvariant();
             }
 
-            base.GetPackage().AppendElement("Target", xmlNodeAppSpec, null, "appv").InnerText = Target.Encoded;
+            base.GetPackage().AppendElement("Target", applicationNode, null, "appv").InnerText = Target.Encoded;
 
-            var xmlNodeVisual = base.GetPackage().AppendElement("VisualElements", xmlNodeAppSpec, null, "appv");
+            var visualElementsNode = base.GetPackage().AppendElement("VisualElements", applicationNode, null, "appv");
             // Name is written even when null, which yields an empty Name element.
-            base.GetPackage().AppendElement("Name", xmlNodeVisual, null, "appv").InnerText = Name;
-            if (!string.IsNullOrEmpty(Version)) base.GetPackage().AppendElement("Version", xmlNodeVisual, null, "appv").InnerText = Version;
-            if (!string.IsNullOrEmpty(Icon.Encoded)) base.GetPackage().AppendElement("Icon", xmlNodeVisual, null, "appv").InnerText = Icon.Encoded;
-            if (!string.IsNullOrEmpty(Description)) base.GetPackage().AppendElement("Description", xmlNodeVisual, null, "appv").InnerText = Description;
+            base.GetPackage().AppendElement("Name", visualElementsNode, null, "appv").InnerText = Name;
+            if (!string.IsNullOrEmpty(Version)) base.GetPackage().AppendElement("Version", visualElementsNode, null, "appv").InnerText = Version;
+            if (!string.IsNullOrEmpty(Icon.Encoded)) base.GetPackage().AppendElement("Icon", visualElementsNode, null, "appv").InnerText = Icon.Encoded;
+            if (!string.IsNullOrEmpty(Description)) base.GetPackage().AppendElement("Description", visualElementsNode, null, "appv").InnerText = Description;
 
-            return xmlNodeAppSpec;
+            return applicationNode;
         }
 
         internal XmlNode BuildConfigurationNode(string defaultNamespaceAlias = "appv")
         {
-            var xmlNodeAppSpec = base.GetPackage().AppendElement("Application", null, base.GetPackage().GetNamespaceMap()[defaultNamespaceAlias], "appv");
-            base.GetPackage().AppendAttribute("Id", xmlNodeAppSpec).InnerText = Id.Encoded;
+            var applicationNode = base.GetPackage().AppendElement("Application", null, base.GetPackage().GetNamespaceMap()[defaultNamespaceAlias], "appv");
+            base.GetPackage().AppendAttribute("Id", applicationNode).InnerText = Id.Encoded;
             // Enabled is always written for configuration entries. It is false unless it was set
             // or read as true.
-            base.GetPackage().AppendAttribute("Enabled", xmlNodeAppSpec).InnerText = Enabled ? "true" : "false";
+            base.GetPackage().AppendAttribute("Enabled", applicationNode).InnerText = Enabled ? "true" : "false";
 
-            var appvNodeVisual = base.GetPackage().AppendElement("VisualElements", xmlNodeAppSpec, null, "appv");
-            base.GetPackage().AppendElement("Name", appvNodeVisual, null, "appv").InnerText = Name;
-            if (!string.IsNullOrEmpty(Version)) base.GetPackage().AppendElement("Version", appvNodeVisual, null, "appv").InnerText = Version;
-            if (!string.IsNullOrEmpty(Icon.Encoded)) base.GetPackage().AppendElement("Icon", appvNodeVisual, null, "appv").InnerText = Icon.Encoded;
-            else base.GetPackage().AppendElement("Icon", appvNodeVisual, null, "appv");
-            if (!string.IsNullOrEmpty(Description)) base.GetPackage().AppendElement("Description", appvNodeVisual, null, "appv").InnerText = Description;
-            else base.GetPackage().AppendElement("Description", appvNodeVisual, null, "appv");
+            var visualElementsNode = base.GetPackage().AppendElement("VisualElements", applicationNode, null, "appv");
+            base.GetPackage().AppendElement("Name", visualElementsNode, null, "appv").InnerText = Name;
+            if (!string.IsNullOrEmpty(Version)) base.GetPackage().AppendElement("Version", visualElementsNode, null, "appv").InnerText = Version;
+            if (!string.IsNullOrEmpty(Icon.Encoded)) base.GetPackage().AppendElement("Icon", visualElementsNode, null, "appv").InnerText = Icon.Encoded;
+            else base.GetPackage().AppendElement("Icon", visualElementsNode, null, "appv");
+            if (!string.IsNullOrEmpty(Description)) base.GetPackage().AppendElement("Description", visualElementsNode, null, "appv").InnerText = Description;
+            else base.GetPackage().AppendElement("Description", visualElementsNode, null, "appv");
 
-            return xmlNodeAppSpec;
+            return applicationNode;
         }
 
         private void ExtractVisualElements(XmlNode appNode, XmlNamespaceManager nsmgr)
