@@ -95,15 +95,15 @@ namespace Helpers
         }
 
         private static void Decode50SoftwareClientsInstantMessengerElements(
-            XmlNodeList im,
+            XmlNodeList instantMessengers,
             XmlNamespaceManager xmlNamespaceManager,
             AppVPackage appvPackage,
             SoftwareClientsSubsystem subsystem,
             string sourceXmlFileKey = null)
         {
-            if ((im != null) && (im.Count > 0))
+            if ((instantMessengers != null) && (instantMessengers.Count > 0))
             {
-                foreach (XmlNode node in im)
+                foreach (XmlNode node in instantMessengers)
                 {
                     // Every selected InstantMessaging element is added without validation.
                     var registration = new InstantMessagingRegistrationExtension(node, xmlNamespaceManager, appvPackage, sourceXmlFileKey)
@@ -160,8 +160,8 @@ namespace Helpers
             var mediaplayers = document.SelectNodes("appv:SoftwareClients/appv:MediaPlayer", xmlNamespaceManager);
             Decode50SoftwareClientsMediaPlayerElements(mediaplayers, xmlNamespaceManager, appvPackage, subsystem, sourceXmlFileKey);
 
-            var im = document.SelectNodes("appv:SoftwareClients/appv:InstantMessaging", xmlNamespaceManager);
-            Decode50SoftwareClientsInstantMessengerElements(im, xmlNamespaceManager, appvPackage, subsystem, sourceXmlFileKey);
+            var instantMessengers = document.SelectNodes("appv:SoftwareClients/appv:InstantMessaging", xmlNamespaceManager);
+            Decode50SoftwareClientsInstantMessengerElements(instantMessengers, xmlNamespaceManager, appvPackage, subsystem, sourceXmlFileKey);
 
             var javavms = document.SelectNodes("appv:SoftwareClients/appv:JavaVirtualMachine", xmlNamespaceManager);
             Decode50SoftwareClientsJavaVmElements(javavms, xmlNamespaceManager, appvPackage, subsystem, sourceXmlFileKey);
