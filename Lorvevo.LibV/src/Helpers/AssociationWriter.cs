@@ -27,25 +27,25 @@ namespace Helpers
             // when an extension looks one up.
             if (progIds != null)
             {
-                foreach(XmlNode progId in progIds)
+                foreach(XmlNode progIdNode in progIds)
                 {
                     // This constructor reads only Name. When that name is already registered, the
                     // registered object is reused and updated, so one ProgID shared by several FTA
                     // elements stays a single object.
-                    ProgrammaticIdentifier pID = new ProgrammaticIdentifier(package, progId, nameSpaceManager);
-                    if(package.IntegrationSubsystems.GetSubsystemRegistry()[sourceConfiguration ?? ""].ProgrammaticIdentifiers.ContainsKey(pID.Name.ToLowerInvariant()))
+                    ProgrammaticIdentifier progId = new ProgrammaticIdentifier(package, progIdNode, nameSpaceManager);
+                    if(package.IntegrationSubsystems.GetSubsystemRegistry()[sourceConfiguration ?? ""].ProgrammaticIdentifiers.ContainsKey(progId.Name.ToLowerInvariant()))
                     {
                         // This PID is already defined elsewhere, so update that one
-                        pID = package.IntegrationSubsystems.GetSubsystemRegistry()[sourceConfiguration ?? ""].ProgrammaticIdentifiers[pID.Name.ToLowerInvariant()];
+                        progId = package.IntegrationSubsystems.GetSubsystemRegistry()[sourceConfiguration ?? ""].ProgrammaticIdentifiers[progId.Name.ToLowerInvariant()];
                     }
-                    pID.LoadFromXml(package, progId, nameSpaceManager, appSubsys, sourceConfiguration);
-                    pID.SourceConfiguration = sourceConfiguration;
+                    progId.LoadFromXml(package, progIdNode, nameSpaceManager, appSubsys, sourceConfiguration);
+                    progId.SourceConfiguration = sourceConfiguration;
 
                     // Contains uses the Name-based Equals, so duplicate ProgIDs are added only
                     // once.
-                    if (!subsystem._ProgIds.Contains(pID)) 
+                    if (!subsystem._ProgIds.Contains(progId)) 
                     {
-                        subsystem._ProgIds.Add(pID);
+                        subsystem._ProgIds.Add(progId);
                     }
                 }
             }
