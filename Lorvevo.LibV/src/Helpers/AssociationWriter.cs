@@ -54,9 +54,9 @@ namespace Helpers
             XmlNodeList fileExtensions = node.SelectNodes("appv:FileTypeAssociation/appv:FileExtension", nameSpaceManager);
             if (fileExtensions != null)
             {
-                foreach (XmlNode fileExtensionStr in fileExtensions)
+                foreach (XmlNode fileExtensionNode in fileExtensions)
                 {
-                    FileExtension fileExtension = new FileExtension(package, fileExtensionStr, nameSpaceManager, "appv");
+                    FileExtension fileExtension = new FileExtension(package, fileExtensionNode, nameSpaceManager, "appv");
                     fileExtension.SourceConfiguration = sourceConfiguration;
                     subsystem._FileExtensions.Add(fileExtension);
                 }
@@ -88,8 +88,8 @@ namespace Helpers
                 XmlElement fta = package.AppendElement("FileTypeAssociation", associationElement, package.GetNamespaceMap()["appv"], "appv");
 
                 // Export the extension string
-                XmlNode e = extension.ToXmlNode("appv");
-                XmlHelper.AppendContent(fta, e, null, true);
+                XmlNode extensionNode = extension.ToXmlNode("appv");
+                XmlHelper.AppendContent(fta, extensionNode, null, true);
 
                 // Export the progId (to keep track of exported progIds as well) & write it out
                 if(extension.ProgId != null)
