@@ -142,21 +142,21 @@ namespace Helpers
             if (!subsystem.UseInternalSubsystemExtensionsOnEncoding)
             {
                 // Export the public collection
-                XmlElement FileExtensionsElement = package.AppendElement("Extensions", null, nameSpaceManager.LookupNamespace("appv"), String.Empty);
-                WriteAssociations(FileExtensionsElement, nameSpaceManager, package, subsystem, appSubsys);
+                XmlElement fileExtensionsElement = package.AppendElement("Extensions", null, nameSpaceManager.LookupNamespace("appv"), String.Empty);
+                WriteAssociations(fileExtensionsElement, nameSpaceManager, package, subsystem, appSubsys);
                 // The elements are built in the appv namespace and then converted before being
                 // appended under the existing FileTypeAssociations node. A null result from the
                 // lookup above would pass a null parent here.
-                XmlHelper.AppendContent(existingFTAs, XmlHelper.ConvertNamespace(FileExtensionsElement, String.Empty, nameSpaceManager.LookupNamespace("appv")), null, true);
+                XmlHelper.AppendContent(existingFTAs, XmlHelper.ConvertNamespace(fileExtensionsElement, String.Empty, nameSpaceManager.LookupNamespace("appv")), null, true);
             }
             else
             {
                 // Export the hidden collection
                 if (package.IntegrationSubsystems.FileTypeAssociationsSubsystem.Internal.FileExtensions.Count > 0 || package.IntegrationSubsystems.FileTypeAssociationsSubsystem.Internal.ProgIds.Count > 0)
                 {
-                    XmlElement FileExtensionsElement = package.AppendElement("Extensions", null, nameSpaceManager.LookupNamespace("appv"), String.Empty);
-                    WriteAssociations(FileExtensionsElement, nameSpaceManager, package, package.IntegrationSubsystems.FileTypeAssociationsSubsystem.Internal, package.IntegrationSubsystems.ApplicationsSubsystem.Internal);
-                    XmlHelper.AppendContent(existingFTAs, XmlHelper.ConvertNamespace(FileExtensionsElement, String.Empty, nameSpaceManager.LookupNamespace("appv")), null, true);
+                    XmlElement fileExtensionsElement = package.AppendElement("Extensions", null, nameSpaceManager.LookupNamespace("appv"), String.Empty);
+                    WriteAssociations(fileExtensionsElement, nameSpaceManager, package, package.IntegrationSubsystems.FileTypeAssociationsSubsystem.Internal, package.IntegrationSubsystems.ApplicationsSubsystem.Internal);
+                    XmlHelper.AppendContent(existingFTAs, XmlHelper.ConvertNamespace(fileExtensionsElement, String.Empty, nameSpaceManager.LookupNamespace("appv")), null, true);
                 }
             }
         }
