@@ -87,7 +87,7 @@ namespace Helpers
               "appv");
 
             //Generate the Objects element
-            XmlElement objectsElementGrp = package.AppendElement(
+            XmlElement objectsElement = package.AppendElement(
                 "Objects",
                 appvExtensibility,
                 package.GetNamespaceMap()["appv"],
@@ -97,12 +97,12 @@ namespace Helpers
             Nullable<bool> isolateLegacyInRoot = subsystem.GetIsolationFlag();
             if (isolateLegacyInRoot.HasValue)
             {
-                objectsElementGrp.SetAttributeString("IsolateLegacyListOfObjects", subsystem.GetIsolationFlag().Value ? "true" : "false");
+                objectsElement.SetAttributeString("IsolateLegacyListOfObjects", subsystem.GetIsolationFlag().Value ? "true" : "false");
             }
 
             XmlElement notVirtualizedElement = package.AppendElement(
                 "NotIsolate",
-                objectsElementGrp,
+                objectsElement,
                 package.GetNamespaceMap()["appv"],
                 "appv");
 
@@ -112,7 +112,7 @@ namespace Helpers
                 notVirtualizedElement.SetAttributeString("IsolateLegacyListOfObjects", subsystem.GetAttachedData().Value ? "true" : "false");
             }
 
-            foreach (string path in subsystem.NonIsolatedObjects)
+            foreach (string objectName in subsystem.NonIsolatedObjects)
             {
                 XmlElement objectElement = package.AppendElement(
                     "Object",
@@ -122,7 +122,7 @@ namespace Helpers
 
                 package.AppendAttribute(
                   "Name",
-                  objectElement).InnerText = path;
+                  objectElement).InnerText = objectName;
             }
 
             XmlHelper.SafeInsertNode(rootNode, appvExtensibility, null, true);
