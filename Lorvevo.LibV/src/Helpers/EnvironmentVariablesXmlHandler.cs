@@ -11,12 +11,12 @@ namespace Helpers
 		{
 			// Each child of Include becomes one variable. Parsing the element is left to the
 			// VirtualEnvironmentVariable constructor, which is passed the scope.
-			XmlNodeList xmlNodeList = parentNode.SelectNodes("appv:EnvironmentVariables/appv:Include/*", namespaceManager);
-			if (xmlNodeList != null)
+			XmlNodeList variableNodes = parentNode.SelectNodes("appv:EnvironmentVariables/appv:Include/*", namespaceManager);
+			if (variableNodes != null)
 			{
-				foreach (XmlNode xmlNode in xmlNodeList)
+				foreach (XmlNode variableNode in variableNodes)
 				{
-					VirtualEnvironmentVariable virtualEnvironmentVariable = new VirtualEnvironmentVariable(package, xmlNode, namespaceManager, scope);
+					VirtualEnvironmentVariable virtualEnvironmentVariable = new VirtualEnvironmentVariable(package, variableNode, namespaceManager, scope);
 					subsystem.Variables.Add(virtualEnvironmentVariable);
 				}
 			}
@@ -29,8 +29,8 @@ namespace Helpers
 					// not kept in DeletedVariables.
 					if (XmlHelper.HasAttribute(deletedNode, "Name"))
 					{
-						string value = XmlHelper.GetAttribute(deletedNode, "Name", null);
-						subsystem.DeletedVariables.Add(value);
+						string variableName = XmlHelper.GetAttribute(deletedNode, "Name", null);
+						subsystem.DeletedVariables.Add(variableName);
 					}
 				}
 			}
@@ -47,25 +47,25 @@ namespace Helpers
 			// The extension element is built fully before it is inserted under parentNode at the
 			// end, so the document never holds a partly filled extension.
 			XmlElement extensionElement = ManifestExtensionBase.CreateExtensionElement(namespaceManager, package, "AppV.EnvironmentVariables", AppVFormatVersion.Version50, "appv");
-			XmlElement xmlElement = package.AppendElement("EnvironmentVariables", extensionElement, package.GetNamespaceMap()["appv"], "appv");
+			XmlElement environmentVariablesElement = package.AppendElement("EnvironmentVariables", extensionElement, package.GetNamespaceMap()["appv"], "appv");
 			// Include and Delete are created only when they have entries, so an empty list gives
 			// no empty wrapper element.
 			if (subsystem.Variables.Count > 0)
 			{
-				XmlElement includeElement = package.AppendElement("Include", xmlElement, package.GetNamespaceMap()["appv"], "appv");
+				XmlElement includeElement = package.AppendElement("Include", environmentVariablesElement, package.GetNamespaceMap()["appv"], "appv");
 				foreach (VirtualEnvironmentVariable virtualEnvironmentVariable in subsystem.Variables)
 				{
-					XmlNode objectXml = virtualEnvironmentVariable.ToXmlNode("appv");
-					XmlHelper.InsertNode(includeElement, objectXml, null, true);
+					XmlNode variableNode = virtualEnvironmentVariable.ToXmlNode("appv");
+					XmlHelper.InsertNode(includeElement, variableNode, null, true);
 				}
 			}
 			if (subsystem.DeletedVariables.Count > 0)
 			{
-				XmlElement deleteElement = package.AppendElement("Delete", xmlElement, package.GetNamespaceMap()["appv"], "appv");
-				foreach (string value in subsystem.DeletedVariables)
+				XmlElement deleteElement = package.AppendElement("Delete", environmentVariablesElement, package.GetNamespaceMap()["appv"], "appv");
+				foreach (string variableName in subsystem.DeletedVariables)
 				{
 					XmlElement variableElement = package.AppendElement("Variable", deleteElement, package.GetNamespaceMap()["appv"], "appv");
-					package.AppendAttribute("Name", variableElement).InnerText = value;
+					package.AppendAttribute("Name", variableElement).InnerText = variableName;
 				}
 			}
 			XmlHelper.InsertNode(parentNode, extensionElement, null, true);
@@ -73,43 +73,43 @@ namespace Helpers
 
 		internal static void UpdateEnvironmentVariables(XmlNode parentNode, XmlNamespaceManager namespaceManager, AppVPackage package, EnvironmentVariableSubsystem subsystem, ApplicationsSubsystem applications)
 		{
-			XmlNode xmlNode = parentNode.SelectSingleNode("appv:EnvironmentVariables", namespaceManager);
+			XmlNode environmentVariablesNode = parentNode.SelectSingleNode("appv:EnvironmentVariables", namespaceManager);
 			// With both lists empty, the existing EnvironmentVariables node is removed and nothing
 			// more is done.
-			if (subsystem.Variables.Count == 0 && subsystem.DeletedVariables.Count == 0 && xmlNode != null)
+			if (subsystem.Variables.Count == 0 && subsystem.DeletedVariables.Count == 0 && environmentVariablesNode != null)
 			{
-				parentNode.RemoveChild(xmlNode);
+				parentNode.RemoveChild(environmentVariablesNode);
 				return;
 			}
-			if (xmlNode == null && (subsystem.Variables.Count > 0 || subsystem.DeletedVariables.Count > 0))
+			if (environmentVariablesNode == null && (subsystem.Variables.Count > 0 || subsystem.DeletedVariables.Count > 0))
 			{
 				XmlElement environmentElement = package.AppendElement("EnvironmentVariables", null, package.GetNamespaceMap()["appv"], "appv");
 				XmlHelper.InsertNode(parentNode, XmlHelper.RenameNamespace(environmentElement, string.Empty, namespaceManager.LookupNamespace("appv")), null, true);
-				xmlNode = parentNode.SelectSingleNode("appv:EnvironmentVariables", namespaceManager);
+				environmentVariablesNode = parentNode.SelectSingleNode("appv:EnvironmentVariables", namespaceManager);
 			}
 			if (subsystem.Variables.Count > 0)
 			{
 				// These elements are created without a parent. They are moved into the namespace
 				// that the manager maps to "appv" before they are inserted into the existing node.
-				XmlElement xmlElement = package.AppendElement("Include", null, package.GetNamespaceMap()["appv"], "appv");
+				XmlElement includeElement = package.AppendElement("Include", null, package.GetNamespaceMap()["appv"], "appv");
 				foreach (VirtualEnvironmentVariable virtualEnvironmentVariable in subsystem.Variables)
 				{
-					XmlNode objectXml = virtualEnvironmentVariable.ToXmlNode("appv");
-					XmlHelper.InsertNode(xmlElement, objectXml, null, true);
+					XmlNode variableNode = virtualEnvironmentVariable.ToXmlNode("appv");
+					XmlHelper.InsertNode(includeElement, variableNode, null, true);
 				}
 				// New Include content is inserted into the EnvironmentVariables node found above.
 				// Existing children of that node are left in place here.
-				XmlHelper.InsertNode(xmlNode, XmlHelper.RenameNamespace(xmlElement, string.Empty, namespaceManager.LookupNamespace("appv")), null, true);
+				XmlHelper.InsertNode(environmentVariablesNode, XmlHelper.RenameNamespace(includeElement, string.Empty, namespaceManager.LookupNamespace("appv")), null, true);
 			}
 			if (subsystem.DeletedVariables.Count > 0)
 			{
 				XmlElement deleteElement = package.AppendElement("Delete", null, package.GetNamespaceMap()["appv"], "appv");
-				foreach (string value in subsystem.DeletedVariables)
+				foreach (string variableName in subsystem.DeletedVariables)
 				{
 					XmlElement variableElement = package.AppendElement("Variable", deleteElement, package.GetNamespaceMap()["appv"], "appv");
-					package.AppendAttribute("Name", variableElement).InnerText = value;
+					package.AppendAttribute("Name", variableElement).InnerText = variableName;
 				}
-				XmlHelper.InsertNode(xmlNode, XmlHelper.RenameNamespace(deleteElement, string.Empty, namespaceManager.LookupNamespace("appv")), null, true);
+				XmlHelper.InsertNode(environmentVariablesNode, XmlHelper.RenameNamespace(deleteElement, string.Empty, namespaceManager.LookupNamespace("appv")), null, true);
 			}
 		}
 	}
