@@ -22,10 +22,10 @@ namespace Helpers
                 XmlElement shortcutExtensionElement =
                     ManifestExtensionBase.CreateExtensionElement(nmgr, container, "AppV.Shortcut", AppVFormatVersion.Version50, "appv");
 
-                XmlNode ourShortcut = shortcut.ToXmlNode("appv");
+                XmlNode shortcutNode = shortcut.ToXmlNode("appv");
 
                 // Transfer the properties of the AppV shortcut to the result
-                XmlHelper.ApplyTransferNode(shortcutExtensionElement, ourShortcut, null, true);
+                XmlHelper.ApplyTransferNode(shortcutExtensionElement, shortcutNode, null, true);
 
                 XmlHelper.ApplyTransferNode(rootNode, shortcutExtensionElement, null, true);
             }
