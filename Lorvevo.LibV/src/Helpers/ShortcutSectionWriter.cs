@@ -34,15 +34,15 @@ namespace Helpers
         internal static void WriteShortcutsSection(XmlNode rootNode, XmlNamespaceManager nmgr,
           AppVPackage container, ShortcutsSubsystem shortcuts, ApplicationsSubsystem applications)
         {
-            XmlNode prevExtensionsNode = rootNode.SelectSingleNode("appv:Shortcuts", nmgr);
+            XmlNode shortcutsNode = rootNode.SelectSingleNode("appv:Shortcuts", nmgr);
 
             // When both subsystems are empty, any existing Shortcuts element is removed and
             // nothing is written.
             if (container.IntegrationSubsystems.ShortcutsSubsystem.Internal.Shortcuts.Count == 0 && shortcuts.Shortcuts.Count == 0
-                && prevExtensionsNode != null)
+                && shortcutsNode != null)
             {
                 // Remove the shortcuts element
-                rootNode.RemoveChild(prevExtensionsNode);
+                rootNode.RemoveChild(shortcutsNode);
 
                 return;
             }
@@ -52,23 +52,23 @@ namespace Helpers
             if (!shortcuts.UseInternalSubsystemExtensionsOnEncoding)
             {
                 // Create the extensions XML graph
-                XmlElement shortcutsNode =
+                XmlElement extensionsElement =
                     container.AppendElement("Extensions", null, nmgr.LookupNamespace("appv"), string.Empty);
 
                 // The graph is built in a detached Extensions element, then stripped of the appv
-                // namespace and copied into prevExtensionsNode.
-                WriteShortcuts(shortcutsNode, nmgr, container, shortcuts, applications);
+                // namespace and copied into shortcutsNode.
+                WriteShortcuts(extensionsElement, nmgr, container, shortcuts, applications);
 
-                if (prevExtensionsNode == null)
+                if (shortcutsNode == null)
                 {
                     string appvNamespace = nmgr.LookupNamespace("appv");
-                    prevExtensionsNode = rootNode.AppendChild(rootNode.OwnerDocument.CreateElement(
+                    shortcutsNode = rootNode.AppendChild(rootNode.OwnerDocument.CreateElement(
                         rootNode.GetPrefixOfNamespace(appvNamespace), "Shortcuts", appvNamespace));
                 }
 
                 // Transfer the properties of the extension node to the active xml
-                XmlHelper.ApplyTransferNode(prevExtensionsNode,
-                    XmlHelper.Strip(shortcutsNode, string.Empty, nmgr.LookupNamespace("appv")), null, true);
+                XmlHelper.ApplyTransferNode(shortcutsNode,
+                    XmlHelper.Strip(extensionsElement, string.Empty, nmgr.LookupNamespace("appv")), null, true);
 
                 return;
             }
@@ -78,16 +78,16 @@ namespace Helpers
             if (container.IntegrationSubsystems.ShortcutsSubsystem.Internal.Shortcuts.Count > 0)
             {
                 // Create the extensions XML graph
-                XmlElement shortcutsNode =
+                XmlElement extensionsElement =
                     container.AppendElement("Extensions", null, nmgr.LookupNamespace("appv"), string.Empty);
 
 
-                WriteShortcuts(shortcutsNode, nmgr, container, container.IntegrationSubsystems.ShortcutsSubsystem.Internal, 
+                WriteShortcuts(extensionsElement, nmgr, container, container.IntegrationSubsystems.ShortcutsSubsystem.Internal, 
                     container.IntegrationSubsystems.ApplicationsSubsystem.Internal);
 
                 // Transfer the properties of the extension node to the active xml
-                XmlHelper.ApplyTransferNode(prevExtensionsNode,
-                    XmlHelper.Strip(shortcutsNode, string.Empty, nmgr.LookupNamespace("appv")), null, true);
+                XmlHelper.ApplyTransferNode(shortcutsNode,
+                    XmlHelper.Strip(extensionsElement, string.Empty, nmgr.LookupNamespace("appv")), null, true);
             }
 
         }
