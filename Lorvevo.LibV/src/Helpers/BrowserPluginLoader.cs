@@ -80,10 +80,10 @@ namespace Helpers
 
       foreach (BrowserPluginExtension browserPluginExtension in browserPluginsSubsystem.BrowserPlugins)
       {
-        var browserPluginNode = ManifestExtensionBase.CreateExtensionElement(xmlNsm, appVMasterDom, "AppV.BrowserPlugin", AppVFormatVersion.Version50Sp2, "appv");
-        var extensionNode = browserPluginExtension.ToXml("");
-        XmlHelper.AppendFragmentToNode(browserPluginNode, extensionNode, null, true);
-        XmlHelper.AppendFragmentToNode(parentElement, browserPluginNode, null, true);
+        var extensionElement = ManifestExtensionBase.CreateExtensionElement(xmlNsm, appVMasterDom, "AppV.BrowserPlugin", AppVFormatVersion.Version50Sp2, "appv");
+        var browserPluginNode = browserPluginExtension.ToXml("");
+        XmlHelper.AppendFragmentToNode(extensionElement, browserPluginNode, null, true);
+        XmlHelper.AppendFragmentToNode(parentElement, extensionElement, null, true);
       }
     }
     #endregion
