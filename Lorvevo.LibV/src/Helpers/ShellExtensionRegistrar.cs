@@ -386,16 +386,16 @@ namespace Helpers
 
             foreach (var shellExtension in shellExtensionsSubsystem.ShellExtensions)
             {
-                var shellExtensionNode = ManifestExtensionBase.CreateExtensionElement(manager,
-                                                                                      package,
-                                                                                      "AppV.ShellExtension",
-                                                                                      AppVFormatVersion.Version50Sp2,
-                                                                                      "appv");
+                var extensionElement = ManifestExtensionBase.CreateExtensionElement(manager,
+                                                                                    package,
+                                                                                    "AppV.ShellExtension",
+                                                                                    AppVFormatVersion.Version50Sp2,
+                                                                                    "appv");
 
-                var xmlNode = shellExtension.ToXml(string.Empty);
+                var shellExtensionNode = shellExtension.ToXml(string.Empty);
 
-                XmlHelper.AppendAppxChildNode(shellExtensionNode, xmlNode, null, true);
-                XmlHelper.AppendAppxChildNode(integrationNode, shellExtensionNode, null, true);
+                XmlHelper.AppendAppxChildNode(extensionElement, shellExtensionNode, null, true);
+                XmlHelper.AppendAppxChildNode(integrationNode, extensionElement, null, true);
             }
         }
     }
