@@ -12,27 +12,27 @@ namespace Helpers
     {
         internal static void WriteCapabilityExtensions(XmlNode node, XmlNamespaceManager nsMgr, AppVPackage package, ApplicationCapabilitiesSubsystem subsystem, ApplicationsSubsystem applications)
         {
-            foreach (var i in subsystem.ApplicationCapabilities)
+            foreach (var capability in subsystem.ApplicationCapabilities)
             {
                 // Each capability gets its own extension wrapper; they are not grouped under one
                 // element.
-                XmlElement extComps = ManifestExtensionBase.CreateExtensionElement(nsMgr, package, "AppV.ApplicationCapabilities", AppVFormatVersion.Version50, "appv");
-                var desNode = i.BuildXmlNode();
-                XmlHelper.AppendNode(extComps, desNode, null, true);
-                XmlHelper.AppendNode(node, extComps, null, true);
+                XmlElement extensionElement = ManifestExtensionBase.CreateExtensionElement(nsMgr, package, "AppV.ApplicationCapabilities", AppVFormatVersion.Version50, "appv");
+                var capabilityNode = capability.BuildXmlNode();
+                XmlHelper.AppendNode(extensionElement, capabilityNode, null, true);
+                XmlHelper.AppendNode(node, extensionElement, null, true);
             }
         }
         internal static void WriteCapabilitiesSection(XmlNode node, XmlNamespaceManager nsMgr, AppVPackage package, ApplicationCapabilitiesSubsystem subsystem, ApplicationsSubsystem applications)
         {
-            var sysNode = node.SelectSingleNode("appv:ApplicationCapabilities", nsMgr);
+            var capabilitiesNode = node.SelectSingleNode("appv:ApplicationCapabilities", nsMgr);
 
             // The section is removed only when both the internal model and this subsystem are
-            // empty and the node exists. If sysNode is null, the code below still runs.
+            // empty and the node exists. If capabilitiesNode is null, the code below still runs.
             if (package.IntegrationSubsystems.ApplicationCapabilitiesSubsystem.Internal.ApplicationCapabilities.Count == 0
                 && subsystem.ApplicationCapabilities.Count == 0
-                && sysNode != null)
+                && capabilitiesNode != null)
             {
-                node.RemoveChild(sysNode);
+                node.RemoveChild(capabilitiesNode);
                 return;
             }
 
@@ -41,23 +41,23 @@ namespace Helpers
             if (!subsystem.UseInternalSubsystemExtensionsOnEncoding)
             {
                 // encoding the subsystem's own capabilities
-                XmlElement tNode = package.AppendElement("Extensions", null, nsMgr.LookupNamespace("appv"), String.Empty);
-                WriteCapabilityExtensions(tNode, nsMgr, package, subsystem, applications);
+                XmlElement extensionsElement = package.AppendElement("Extensions", null, nsMgr.LookupNamespace("appv"), String.Empty);
+                WriteCapabilityExtensions(extensionsElement, nsMgr, package, subsystem, applications);
 
                 // The temporary Extensions element is created with an empty prefix and then
                 // re-namespaced into "appv" before being attached to the section.
-                XmlHelper.AppendNode(sysNode, XmlHelper.ChangeNamespace(tNode, String.Empty, nsMgr.LookupNamespace("appv")), null, true);
+                XmlHelper.AppendNode(capabilitiesNode, XmlHelper.ChangeNamespace(extensionsElement, String.Empty, nsMgr.LookupNamespace("appv")), null, true);
             }
             else
             {
                 // using internal model
                 if (package.IntegrationSubsystems.ApplicationCapabilitiesSubsystem.Internal.ApplicationCapabilities.Count > 0)
                 {
-                    XmlElement eNode = package.AppendElement("Extensions", null, nsMgr.LookupNamespace("appv"), String.Empty);
+                    XmlElement extensionsElement = package.AppendElement("Extensions", null, nsMgr.LookupNamespace("appv"), String.Empty);
 
-                    WriteCapabilityExtensions(eNode, nsMgr, package, package.IntegrationSubsystems.ApplicationCapabilitiesSubsystem.Internal,package.IntegrationSubsystems.ApplicationsSubsystem.Internal);
+                    WriteCapabilityExtensions(extensionsElement, nsMgr, package, package.IntegrationSubsystems.ApplicationCapabilitiesSubsystem.Internal,package.IntegrationSubsystems.ApplicationsSubsystem.Internal);
                     // attach the node to the package document
-                    XmlHelper.AppendNode(sysNode, XmlHelper.ChangeNamespace(eNode, String.Empty, nsMgr.LookupNamespace("appv")), null, true);
+                    XmlHelper.AppendNode(capabilitiesNode, XmlHelper.ChangeNamespace(extensionsElement, String.Empty, nsMgr.LookupNamespace("appv")), null, true);
                 }
             }
         }
