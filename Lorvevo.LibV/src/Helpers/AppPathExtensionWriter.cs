@@ -26,13 +26,13 @@ namespace Helpers
 
         internal static void WriteExtensionsSection(XmlNode extensionsNode, XmlNamespaceManager nsManager, AppVPackage package, AppPathSubsystem appPathSubsystem, ApplicationsSubsystem applicationsSubsystem)
         {
-            XmlNode existingLegacyExtensions = extensionsNode.SelectSingleNode("appv:AppPaths", nsManager);
+            XmlNode appPathsNode = extensionsNode.SelectSingleNode("appv:AppPaths", nsManager);
 
             // When no App Paths are left anywhere, the old AppPaths section is removed and nothing
             // new is written.
-            if (package.IntegrationSubsystems.AppPathSubsystem.Internal.AppPaths.Count == 0 && appPathSubsystem.AppPaths.Count == 0 && existingLegacyExtensions != null)
+            if (package.IntegrationSubsystems.AppPathSubsystem.Internal.AppPaths.Count == 0 && appPathSubsystem.AppPaths.Count == 0 && appPathsNode != null)
             {
-                extensionsNode.RemoveChild(existingLegacyExtensions);
+                extensionsNode.RemoveChild(appPathsNode);
                 return;
             }
 
@@ -43,8 +43,8 @@ namespace Helpers
             {
                 XmlElement tempExtensionsNode = package.AppendElement("Extensions", null, nsManager.LookupNamespace("appv"), String.Empty);
                 AppPathExtensionWriter.WriteAppPaths(tempExtensionsNode, nsManager, package, appPathSubsystem, applicationsSubsystem);
-                existingLegacyExtensions = existingLegacyExtensions ?? extensionsNode.AppendChild(extensionsNode.OwnerDocument.CreateElement("appv:AppPaths", nsManager.LookupNamespace("appv")));
-                XmlHelper.AppendNode(existingLegacyExtensions, XmlHelper.CreateFragmentNode(tempExtensionsNode, String.Empty, nsManager.LookupNamespace("appv")), null, true);
+                appPathsNode = appPathsNode ?? extensionsNode.AppendChild(extensionsNode.OwnerDocument.CreateElement("appv:AppPaths", nsManager.LookupNamespace("appv")));
+                XmlHelper.AppendNode(appPathsNode, XmlHelper.CreateFragmentNode(tempExtensionsNode, String.Empty, nsManager.LookupNamespace("appv")), null, true);
                 return;
             }
 
@@ -53,8 +53,8 @@ namespace Helpers
             {
                 XmlElement internalExtensionsNode = package.AppendElement("Extensions", null, nsManager.LookupNamespace("appv"), String.Empty);
                 AppPathExtensionWriter.WriteAppPaths(internalExtensionsNode, nsManager, package, package.IntegrationSubsystems.AppPathSubsystem.Internal, package.IntegrationSubsystems.ApplicationsSubsystem.Internal);
-                existingLegacyExtensions = existingLegacyExtensions ?? extensionsNode.AppendChild(extensionsNode.OwnerDocument.CreateElement("appv:AppPaths", nsManager.LookupNamespace("appv")));
-                XmlHelper.AppendNode(existingLegacyExtensions, XmlHelper.CreateFragmentNode(internalExtensionsNode, String.Empty, nsManager.LookupNamespace("appv")), null, true);
+                appPathsNode = appPathsNode ?? extensionsNode.AppendChild(extensionsNode.OwnerDocument.CreateElement("appv:AppPaths", nsManager.LookupNamespace("appv")));
+                XmlHelper.AppendNode(appPathsNode, XmlHelper.CreateFragmentNode(internalExtensionsNode, String.Empty, nsManager.LookupNamespace("appv")), null, true);
             }
         }
     }
