@@ -16,14 +16,14 @@ namespace Helpers
 
       foreach (var activeXControlExtension in activeXControls.ActiveXControls)
       {
-        var appxExtensions = ManifestExtensionBase.CreateExtensionElement(namespaceManager, package, "AppV.ActiveX",
+        var extensionElement = ManifestExtensionBase.CreateExtensionElement(namespaceManager, package, "AppV.ActiveX",
           AppVFormatVersion.Version50Sp2, "appv");
 
-        var virtual11Element = activeXControlExtension.BuildXmlNode("");
+        var activeXControlNode = activeXControlExtension.BuildXmlNode("");
 
-        XmlHelper.InsertChild(appxExtensions, virtual11Element, null, true);
+        XmlHelper.InsertChild(extensionElement, activeXControlNode, null, true);
 
-        XmlHelper.InsertChild(parentNode, appxExtensions, null, true);
+        XmlHelper.InsertChild(parentNode, extensionElement, null, true);
       }
     }
   }
