@@ -52,11 +52,10 @@ namespace Lorvevo.LibV
             // "User.xml".
             configFile.FileName = configurationName + ".xml";
 
-            DynamicConfigurationFile configFileRef = configFile;
-            this.dynamicConfigurations.Add(configurationName, configFileRef);
+            this.dynamicConfigurations.Add(configurationName, configFile);
             // Subsystems are registered only after the file is in the dictionary, so lookups by
             // name during registration find it.
-            configFileRef.RegisterSubsystems();
+            configFile.RegisterSubsystems();
         }
 
         public void RemoveConfiguration(string configurationName)
