@@ -36,12 +36,12 @@ namespace Lorvevo.LibV
         bool _Is3264BitHybridPackage;
         public bool Is3264BitHybridPackage { get { return _Is3264BitHybridPackage; } set { _Is3264BitHybridPackage = value; } }
 
-        bool? _HasWrapperMsiFile;
+        bool? _AppVInProcExt;
         /// <summary>
         /// The manifest's AppVInProcExt flag; null means the manifest does not give it.
         /// </summary>
-        internal bool? GetAppVInProcExt() { return _HasWrapperMsiFile; }
-        internal void SetInProcExtension(bool? value) { _HasWrapperMsiFile = value; }
+        internal bool? GetAppVInProcExt() { return _AppVInProcExt; }
+        internal void SetInProcExtension(bool? value) { _AppVInProcExt = value; }
 
         /// <summary>Whether the package is in the 5.0 SP2 (or later) format.</summary>
         internal bool IsFormatVersion2 { get { return FormatVersion >= AppVPackageFormatVersion.v5_Dash_2; } }
