@@ -240,27 +240,27 @@ namespace Helpers
             }
             // Most extension readers also get the application subsystem for this configuration, so
             // extensions can refer to applications registered from the same file.
-            var appSubsystem_host = package.IntegrationSubsystems.ApplicationsSubsystem[configPath];
+            var applicationsSubsystem = package.IntegrationSubsystems.ApplicationsSubsystem[configPath];
 
             switch (XmlHelper.GetAttribute(extensionNode, "Category"))
             {
                 case "AppV.AppPath":
-                    ApplicationPathExtension.ParseAppPaths(extensionNode, nsManager, package, package.IntegrationSubsystems.AppPathSubsystem[configPath], appSubsystem_host, configPath);
+                    ApplicationPathExtension.ParseAppPaths(extensionNode, nsManager, package, package.IntegrationSubsystems.AppPathSubsystem[configPath], applicationsSubsystem, configPath);
                     break;
                 case "AppV.COM":
-                    ComManifestLoader.ImportComExtension(extensionNode, nsManager, package, package.IntegrationSubsystems.ComSubsystem[configPath], appSubsystem_host, configPath, false);
+                    ComManifestLoader.ImportComExtension(extensionNode, nsManager, package, package.IntegrationSubsystems.ComSubsystem[configPath], applicationsSubsystem, configPath, false);
                     break;
                 case "AppV.FileTypeAssociation":
-                    AssociationWriter.ReadProgIds(extensionNode, nsManager, package, package.IntegrationSubsystems.FileTypeAssociationsSubsystem[configPath], appSubsystem_host, configPath);
+                    AssociationWriter.ReadProgIds(extensionNode, nsManager, package, package.IntegrationSubsystems.FileTypeAssociationsSubsystem[configPath], applicationsSubsystem, configPath);
                     break;
                 case "AppV.URLProtocol":
-                    UrlProtocolExtension.LoadUrlProtocol(extensionNode, nsManager, package, package.IntegrationSubsystems.UrlProtocolHandlerSubsystem[configPath], appSubsystem_host, configPath);
+                    UrlProtocolExtension.LoadUrlProtocol(extensionNode, nsManager, package, package.IntegrationSubsystems.UrlProtocolHandlerSubsystem[configPath], applicationsSubsystem, configPath);
                     break;
                 case "AppV.Service":
                     WindowsServiceExtension.RegisterFromNode(extensionNode, nsManager, package, package.IntegrationSubsystems.ServicesSubsystem[configPath], configPath);
                     break;
                 case "AppV.Shortcut":
-                    ShortcutExtension.AddShortcuts(extensionNode, nsManager, package, package.IntegrationSubsystems.ShortcutsSubsystem[configPath], appSubsystem_host, configPath);
+                    ShortcutExtension.AddShortcuts(extensionNode, nsManager, package, package.IntegrationSubsystems.ShortcutsSubsystem[configPath], applicationsSubsystem, configPath);
                     break;
                 case "AppV.Fonts":
                     VirtualFontExtension.LoadFonts(extensionNode, nsManager, package, package.IntegrationSubsystems.FontsSubsystem[configPath], configPath); 
