@@ -836,10 +836,9 @@ namespace Helpers
                 ReportProgress(progressCallback, 20, AppVPackageLoadPhase.SubsystemsParsingStart);
 
                 //Subsystems
-                var userConfigSubsystemXml = userConfigElem;
                 // Unlike a deployment file, a user file keeps its subsystems, scripts and managing
                 // authority directly under the root element.
-                if (!ReadConfigurationSubsystems(package, userConfigSubsystemXml, nsmgr,
+                if (!ReadConfigurationSubsystems(package, userConfigElem, nsmgr,
                     DynamicConfigurationContext.User, configPath))
                 {
                     throw new DynamicConfigurationDecodingException(
@@ -848,14 +847,14 @@ namespace Helpers
 
                 //Scripts
                 if (
-                    !ReadConfigurationScripts(package, userConfigSubsystemXml, nsmgr,
+                    !ReadConfigurationScripts(package, userConfigElem, nsmgr,
                                                      DynamicConfigurationContext.User, configPath))
                 {
                     throw new DynamicConfigurationDecodingException(
                         "App-V package scripts could not be decoded from manifest");
                 }
 
-                if (!ReadManagingAuthority(package, dynamicConfigurationFile, userConfigSubsystemXml, nsmgr))
+                if (!ReadManagingAuthority(package, dynamicConfigurationFile, userConfigElem, nsmgr))
                 {
                     throw new DynamicConfigurationDecodingException(
                         "App-V managing authority could not be decoded from manifest");
