@@ -20,11 +20,11 @@ namespace Helpers
 
         internal static void WriteOrRemoveUrlProtocols(XmlNode dom, XmlNamespaceManager ns, AppVPackage owner, UrlProtocolHandlerSubsystem ss, ApplicationsSubsystem appsub)
         {
-            var urlProtNode = dom.SelectSingleNode("appv:URLProtocols", ns);
+            var urlProtocolsNode = dom.SelectSingleNode("appv:URLProtocols", ns);
 
-            if (owner.IntegrationSubsystems.UrlProtocolHandlerSubsystem.Internal.UrlProtocols.Count == 0 && ss.UrlProtocols.Count == 0 && urlProtNode != null)
+            if (owner.IntegrationSubsystems.UrlProtocolHandlerSubsystem.Internal.UrlProtocols.Count == 0 && ss.UrlProtocols.Count == 0 && urlProtocolsNode != null)
             {
-                dom.RemoveChild(urlProtNode);
+                dom.RemoveChild(urlProtocolsNode);
                 return;
             }
 
@@ -33,7 +33,7 @@ namespace Helpers
                 var extensionsElement = owner.AppendElement("Extensions", null, ns.LookupNamespace("appv"), string.Empty);
 
                 WriteUrlProtocols(extensionsElement, ns, owner, ss, appsub);
-                XmlHelper.AppendImportedChild(urlProtNode, XmlHelper.ChangeNamespace(extensionsElement, string.Empty, ns.LookupNamespace("appv")), null, true);
+                XmlHelper.AppendImportedChild(urlProtocolsNode, XmlHelper.ChangeNamespace(extensionsElement, string.Empty, ns.LookupNamespace("appv")), null, true);
                 return;
             }
 
@@ -42,7 +42,7 @@ namespace Helpers
                 var extensionsElement = owner.AppendElement("Extensions", null, ns.LookupNamespace("appv"), string.Empty);
 
                 WriteUrlProtocols(extensionsElement, ns, owner, owner.IntegrationSubsystems.UrlProtocolHandlerSubsystem.Internal, owner.IntegrationSubsystems.ApplicationsSubsystem.Internal);
-                XmlHelper.AppendImportedChild(urlProtNode, XmlHelper.ChangeNamespace(extensionsElement, string.Empty, ns.LookupNamespace("appv")), null, true);
+                XmlHelper.AppendImportedChild(urlProtocolsNode, XmlHelper.ChangeNamespace(extensionsElement, string.Empty, ns.LookupNamespace("appv")), null, true);
             }
         }
     }
