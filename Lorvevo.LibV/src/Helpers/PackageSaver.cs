@@ -129,8 +129,8 @@ namespace Helpers
 
             ReportProgress(71, AppVPackageSavePhase.StreamEncodingStart);
 
-            VirtualizedFile file = package.VirtualEnvironment.Filesystem.Root.GetFile("StreamMap.xml");            
-            if (!PackageSaveExtensions.SaveStreamMap(package, file))
+            VirtualizedFile streamMapFile = package.VirtualEnvironment.Filesystem.Root.GetFile("StreamMap.xml");            
+            if (!PackageSaveExtensions.SaveStreamMap(package, streamMapFile))
             {
                 throw new EncodingException("Streaming information metadata encoding failed");
             }
