@@ -328,15 +328,15 @@ namespace Helpers
             if (!str.StartsWith("[{"))
                 return str;
 
-            // The first "}]" ends the alias, even though the variable is named lastClose.
-            var lastClose = str.IndexOf("}]", StringComparison.InvariantCultureIgnoreCase);
-            if (lastClose == -1)
+            // The first "}]" ends the alias.
+            var firstClose = str.IndexOf("}]", StringComparison.InvariantCultureIgnoreCase);
+            if (firstClose == -1)
                 return str;
 
             // Everything after "}]" becomes the rest of the path. For example,
             // "[{AppData}{/}]\Foo" gives a rest of "\Foo".
-            var rest = str.Length > lastClose + 1 ? str.Substring(lastClose + 2) : "";
-            str = str.Substring(0, lastClose + 2);
+            var rest = str.Length > firstClose + 1 ? str.Substring(firstClose + 2) : "";
+            str = str.Substring(0, firstClose + 2);
             str = str.Trim('[', ']');
 
             // "{AppData}{/}" splits into "{AppData" and "/}", and the loop below trims the braces.
@@ -396,18 +396,18 @@ namespace Helpers
             var res = 0;
             // The buffer capacity is passed as cchBuffer. A short form longer than this gives a
             // nonzero result but leaves the buffer unfilled.
-            var longPath = new StringBuilder(4048);
+            var shortPathBuilder = new StringBuilder(4048);
 
             if (!path.StartsWith(@"\\"))
-                res = GetShortPathNameW(@"\\?\" + path, longPath, longPath.Capacity);
+                res = GetShortPathNameW(@"\\?\" + path, shortPathBuilder, shortPathBuilder.Capacity);
             else
-                res = GetShortPathNameW(@"\\?\UNC" + path.Substring(1), longPath, longPath.Capacity);
+                res = GetShortPathNameW(@"\\?\UNC" + path.Substring(1), shortPathBuilder, shortPathBuilder.Capacity);
 
             // A zero result means the call failed. In that case the original path is returned
             // unchanged, including the case where the path does not exist.
             if (res != 0)
             {
-                var shortPath = longPath.ToString();
+                var shortPath = shortPathBuilder.ToString();
                 // The prefix added above is removed again. Substring(7) leaves "\server\share..."
                 // and one backslash is put back in front. Substring(4) drops "\\?\" from a drive
                 // path.
