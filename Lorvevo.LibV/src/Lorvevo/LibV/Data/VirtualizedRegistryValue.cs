@@ -658,7 +658,7 @@ namespace Lorvevo.LibV.Data
                     }
 
                     // The caller's array is stored itself, not a copy.
-                    _data = (byte[])value;
+                    _data = value;
                 }
                 else
                 {
