@@ -207,7 +207,6 @@ namespace Lorvevo.LibV.Data
         /// </summary>
         internal static PackageHistoryEntry Capture(AppVPackage package, bool inUpgrade, PackageHistoryEntry upgradingPackageHistoryEntry)
         {
-            PackageHistoryEntry result;
             var historyItem = new PackageHistoryEntry();
             // Stored as UTC, and the "o" format in ToXmlNode keeps the Utc kind.
             historyItem.Timestamp = DateTime.UtcNow;
@@ -500,8 +499,7 @@ namespace Lorvevo.LibV.Data
             // string.
             historyItem.Locale = CultureInfo.CurrentCulture.Name;
             historyItem.IsPackageUpgrade = inUpgrade;
-            result = historyItem;
-            return result;
+            return historyItem;
         }
     }
 }
