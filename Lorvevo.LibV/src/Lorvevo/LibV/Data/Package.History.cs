@@ -33,7 +33,7 @@ namespace Lorvevo.LibV.Data
         WindowsSystemType _systemType;
         string _processors;
         string _frameworkVersion;
-        string _iePath;
+        string _ieVersion;
         OperatingSystemBitness _OsBitness;
         string _packagingEngine;
         string _locale;
@@ -59,7 +59,7 @@ namespace Lorvevo.LibV.Data
         public WindowsSystemType SystemType { get { return _systemType; } set { _systemType = value; } }
         public string Processors { get { return _processors; } set { _processors = value; } }
         public string FrameworkVersion { get { return _frameworkVersion; } set { _frameworkVersion = value; } }
-        public string IEVersion { get { return _iePath; } set { _iePath = value; } }
+        public string IEVersion { get { return _ieVersion; } set { _ieVersion = value; } }
         public OperatingSystemBitness OsBitness { get { return _OsBitness; } set { _OsBitness = value; } }
         public string EngineName { get { return _packagingEngine; } set { _packagingEngine = value; } }
         public string Locale { get { return _locale; } set { _locale = value; } }
