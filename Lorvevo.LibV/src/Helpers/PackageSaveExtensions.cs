@@ -734,7 +734,7 @@ namespace Helpers
 
                 var directoryStack = new System.Collections.Generic.Stack<VirtualizedDirectory>();
                 var indexStack = new System.Collections.Generic.Stack<int>();
-                var flagStack = new System.Collections.Generic.Stack<bool>();
+                var skipFilesStack = new System.Collections.Generic.Stack<bool>();
 
                 do
                 {
@@ -880,7 +880,7 @@ namespace Helpers
                     // sibling that follows the one just finished.
                     if (childIndex < current.Directories.Count)
                     {
-                        flagStack.Push(true);
+                        skipFilesStack.Push(true);
                         directoryStack.Push(current);
                         indexStack.Push(childIndex);
 
@@ -894,7 +894,7 @@ namespace Helpers
                         // On the way back up, skipFiles is always restored to true because only
                         // true is ever pushed. A parent's files are therefore written only once,
                         // on the first visit before its first child is entered.
-                        skipFiles = flagStack.Pop();
+                        skipFiles = skipFilesStack.Pop();
                         current = directoryStack.Pop();
                         childIndex = indexStack.Pop() + 1;
                     }
