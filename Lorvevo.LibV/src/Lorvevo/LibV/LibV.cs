@@ -230,15 +230,15 @@ namespace Lorvevo.LibV
                     {
                         return;
                     }
-                    foreach (string s in filesToDestroy)
+                    foreach (string tempFile in filesToDestroy)
                     {
                         // Each delete is caught on its own so one locked file does not stop the
                         // rest; a file that fails to delete is still dropped from the ledger.
                         try
                         {
-                            if (System.IO.File.Exists(s))
+                            if (System.IO.File.Exists(tempFile))
                             {
-                                System.IO.File.Delete(s);
+                                System.IO.File.Delete(tempFile);
                             }
                         }
                         catch (Exception ex)
