@@ -198,50 +198,50 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         /// </summary>
         private static void Validate(DependencyObject dependencyObject)
         {
-            var currentTextBox = dependencyObject as CustomValidationComboBox;
-            if (currentTextBox == null)
+            var control = dependencyObject as CustomValidationComboBox;
+            if (control == null)
             {
                 return;
             }
 
-            currentTextBox.HasError = false;
-            currentTextBox.HasWarning = false;
-            currentTextBox.WarningToolTip = string.Empty;
+            control.HasError = false;
+            control.HasWarning = false;
+            control.WarningToolTip = string.Empty;
 
             // A disabled control never shows indicators. The flags cleared above stay false and no
             // rule runs.
-            if (!currentTextBox.IsEnabled)
+            if (!control.IsEnabled)
             {
                 return;
             }
 
-            if (currentTextBox.WarningValidationRules != null)
+            if (control.WarningValidationRules != null)
             {
-                var firstInvalidWarningValidationResult = currentTextBox.WarningValidationRules
-                    .Select(warningValidationRule => warningValidationRule.Validate(currentTextBox.MainText, System.Globalization.CultureInfo.CurrentCulture))
+                var firstInvalidWarningValidationResult = control.WarningValidationRules
+                    .Select(warningValidationRule => warningValidationRule.Validate(control.MainText, System.Globalization.CultureInfo.CurrentCulture))
                     .Where(result => !result.IsValid)
                     .FirstOrDefault();
 
                 if (firstInvalidWarningValidationResult != null)
                 {
-                    currentTextBox.HasWarning = !firstInvalidWarningValidationResult.IsValid;
-                    currentTextBox.WarningToolTip = firstInvalidWarningValidationResult.ErrorContent != null
+                    control.HasWarning = !firstInvalidWarningValidationResult.IsValid;
+                    control.WarningToolTip = firstInvalidWarningValidationResult.ErrorContent != null
                         ? firstInvalidWarningValidationResult.ErrorContent.ToString()
                         : string.Empty;
                 }
             }
 
-            if (currentTextBox.ErrorValidationRules != null)
+            if (control.ErrorValidationRules != null)
             {
-                var firstInvalidErrorValidationResult = currentTextBox.ErrorValidationRules
-                    .Select(errorValidationRules => errorValidationRules.Validate(currentTextBox.MainText, System.Globalization.CultureInfo.CurrentCulture))
+                var firstInvalidErrorValidationResult = control.ErrorValidationRules
+                    .Select(errorValidationRule => errorValidationRule.Validate(control.MainText, System.Globalization.CultureInfo.CurrentCulture))
                     .Where(result => !result.IsValid)
                     .FirstOrDefault();
 
                 if (firstInvalidErrorValidationResult != null)
                 {
-                    currentTextBox.HasError = !firstInvalidErrorValidationResult.IsValid;
-                    currentTextBox.ErrorToolTip = firstInvalidErrorValidationResult.ErrorContent != null
+                    control.HasError = !firstInvalidErrorValidationResult.IsValid;
+                    control.ErrorToolTip = firstInvalidErrorValidationResult.ErrorContent != null
                         ? firstInvalidErrorValidationResult.ErrorContent.ToString()
                         : string.Empty;
                 }
