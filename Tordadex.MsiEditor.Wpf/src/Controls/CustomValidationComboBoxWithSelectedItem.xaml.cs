@@ -198,10 +198,10 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             bool newValue;
             if (bool.TryParse(dependencyPropertyChangedEventArgs.NewValue.ToString(), out newValue) && newValue)
             {
-                CustomValidationComboBoxWithSelectedItem textbox = dependencyObject as CustomValidationComboBoxWithSelectedItem;
-                if (textbox != null)
+                CustomValidationComboBoxWithSelectedItem control = dependencyObject as CustomValidationComboBoxWithSelectedItem;
+                if (control != null)
                 {
-                    var bindingExpression = textbox.GetBindingExpression(ItemsSourceProperty);
+                    var bindingExpression = control.GetBindingExpression(ItemsSourceProperty);
                     if (bindingExpression != null)
                         bindingExpression.UpdateTarget();
                 }
@@ -225,12 +225,12 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         /// </summary>
         private static object CoerceValueCallback(DependencyObject dependencyObject, object value)
         {
-            if (!(dependencyObject is CustomValidationComboBoxWithSelectedItem currentTextBox))
+            if (!(dependencyObject is CustomValidationComboBoxWithSelectedItem control))
             {
                 return value;
             }
 
-            if (currentTextBox.ValidateIfValueNotChanged)
+            if (control.ValidateIfValueNotChanged)
             {
                 Validate(dependencyObject);
             }
@@ -244,51 +244,51 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         /// </summary>
         private static void Validate(DependencyObject dependencyObject)
         {
-            if (!(dependencyObject is CustomValidationComboBoxWithSelectedItem currentTextBox))
+            if (!(dependencyObject is CustomValidationComboBoxWithSelectedItem control))
             {
                 return;
             }
 
             // Flags are cleared before any rule runs, so a passing item hides icons left by an
             // earlier failure. A disabled control returns with them cleared.
-            currentTextBox.HasError = false;
-            currentTextBox.HasWarning = false;
-            currentTextBox.WarningToolTip = string.Empty;
+            control.HasError = false;
+            control.HasWarning = false;
+            control.WarningToolTip = string.Empty;
 
-            if (!currentTextBox.IsEnabled)
+            if (!control.IsEnabled)
             {
                 return;
             }
 
-            if (currentTextBox.WarningValidationRules != null)
+            if (control.WarningValidationRules != null)
             {
                 // Select and Where are lazy, so the break below stops at the first failing rule
                 // and later rules are not called. List order decides which message shows.
-                var validationWarningResults = currentTextBox.WarningValidationRules
-                                                        .Select(warningValidationRule => warningValidationRule.Validate(currentTextBox.SelectedItem, CultureInfo.CurrentCulture))
+                var validationWarningResults = control.WarningValidationRules
+                                                        .Select(warningValidationRule => warningValidationRule.Validate(control.SelectedItem, CultureInfo.CurrentCulture))
                                                         .Where(result => !result.IsValid);
 
                 foreach (var validationResult in validationWarningResults)
                 {
                     // Always true, since only invalid results get past the filter.
-                    currentTextBox.HasWarning = !validationResult.IsValid;
+                    control.HasWarning = !validationResult.IsValid;
                     // A failing result with null ErrorContent still shows the icon, with an empty
                     // tooltip.
-                    currentTextBox.WarningToolTip = validationResult.ErrorContent != null ? validationResult.ErrorContent.ToString() : string.Empty;
+                    control.WarningToolTip = validationResult.ErrorContent != null ? validationResult.ErrorContent.ToString() : string.Empty;
                     break;
                 }
             }
 
-            if (currentTextBox.ErrorValidationRules != null)
+            if (control.ErrorValidationRules != null)
             {
 
-                var validationResults = currentTextBox.ErrorValidationRules
-                                                        .Select(errorValidationRules => errorValidationRules.Validate(currentTextBox.SelectedItem, CultureInfo.CurrentCulture))
+                var validationResults = control.ErrorValidationRules
+                                                        .Select(errorValidationRule => errorValidationRule.Validate(control.SelectedItem, CultureInfo.CurrentCulture))
                                                         .Where(result => !result.IsValid);
                 foreach (var validationResult in validationResults)
                 {
-                    currentTextBox.HasError = !validationResult.IsValid;
-                    currentTextBox.ErrorToolTip = validationResult.ErrorContent != null ? validationResult.ErrorContent.ToString() : string.Empty;
+                    control.HasError = !validationResult.IsValid;
+                    control.ErrorToolTip = validationResult.ErrorContent != null ? validationResult.ErrorContent.ToString() : string.Empty;
                     break;
                 }
             }
