@@ -242,50 +242,50 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         /// </summary>
         private static void Validate(DependencyObject dependencyObject)
         {
-            if (!(dependencyObject is RegValueValidationControl currentTextBox))
+            if (!(dependencyObject is RegValueValidationControl control))
             {
                 return;
             }
 
             // Both flags and both tooltips are cleared first, so a passing value or a disabled
             // control shows no stale message.
-            currentTextBox.HasError = false;
-            currentTextBox.HasWarning = false;
-            currentTextBox.WarningToolTip = string.Empty;
-            currentTextBox.ErrorToolTip = string.Empty;
+            control.HasError = false;
+            control.HasWarning = false;
+            control.WarningToolTip = string.Empty;
+            control.ErrorToolTip = string.Empty;
 
-            if (!currentTextBox.IsEnabled)
+            if (!control.IsEnabled)
             {
                 return;
             }
 
             // validate multibinary
-            if (currentTextBox.RegType == RegType.MultiBinary && currentTextBox.BinaryValidationRules != null)
+            if (control.RegType == RegType.MultiBinary && control.BinaryValidationRules != null)
             {
                 // Select and Where are lazy, so leaving the loop after the first failure means
                 // later rules are not called. A rule returning null is skipped.
-                var validationResults = currentTextBox.BinaryValidationRules
-                                                      .Select(errorValidationRules => errorValidationRules.Validate(currentTextBox.MainText, CultureInfo.CurrentCulture))
+                var validationResults = control.BinaryValidationRules
+                                                      .Select(errorValidationRule => errorValidationRule.Validate(control.MainText, CultureInfo.CurrentCulture))
                                                       .Where(result => result != null && !result.IsValid);
                 foreach (var validationResult in validationResults)
                 {
-                    currentTextBox.HasError = !validationResult.IsValid;
-                    currentTextBox.ErrorToolTip = validationResult.ErrorContent != null ? validationResult.ErrorContent.ToString() : string.Empty;
+                    control.HasError = !validationResult.IsValid;
+                    control.ErrorToolTip = validationResult.ErrorContent != null ? validationResult.ErrorContent.ToString() : string.Empty;
                     break;
                 }
             }
 
             // validate dword
-            if (currentTextBox.RegType == RegType.Dword && currentTextBox.DwordValidationRules != null)
+            if (control.RegType == RegType.Dword && control.DwordValidationRules != null)
             {
 
-                var validationResults = currentTextBox.DwordValidationRules
-                                                      .Select(errorValidationRules => errorValidationRules.Validate(currentTextBox.MainText, CultureInfo.CurrentCulture))
+                var validationResults = control.DwordValidationRules
+                                                      .Select(errorValidationRule => errorValidationRule.Validate(control.MainText, CultureInfo.CurrentCulture))
                                                       .Where(result => result != null && !result.IsValid);
                 foreach (var validationResult in validationResults)
                 {
-                    currentTextBox.HasError = !validationResult.IsValid;
-                    currentTextBox.ErrorToolTip = validationResult.ErrorContent != null ? validationResult.ErrorContent.ToString() : string.Empty;
+                    control.HasError = !validationResult.IsValid;
+                    control.ErrorToolTip = validationResult.ErrorContent != null ? validationResult.ErrorContent.ToString() : string.Empty;
                    // RegType holds one value, so at most one of these blocks matches. Returning
                    // here or breaking has the same outcome.
                    return;
@@ -293,17 +293,17 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             }
 
             // validate multistring
-            if (currentTextBox.RegType == RegType.MultiString && currentTextBox.MultiLineWarningValidationRules != null)
+            if (control.RegType == RegType.MultiString && control.MultiLineWarningValidationRules != null)
             {
-                var validationWarningResults = currentTextBox.MultiLineWarningValidationRules
-                                        .Select(warningValidationRule => warningValidationRule.Validate(currentTextBox.MainText, CultureInfo.CurrentCulture))
+                var validationWarningResults = control.MultiLineWarningValidationRules
+                                        .Select(warningValidationRule => warningValidationRule.Validate(control.MainText, CultureInfo.CurrentCulture))
                                         .Where(result => result != null && !result.IsValid);
 
                 // Failures here show a warning only. HasError stays false for MultiString.
                 foreach (var validationResult in validationWarningResults)
                 {
-                    currentTextBox.HasWarning = !validationResult.IsValid;
-                    currentTextBox.WarningToolTip = validationResult.ErrorContent != null ? validationResult.ErrorContent.ToString() : string.Empty;
+                    control.HasWarning = !validationResult.IsValid;
+                    control.WarningToolTip = validationResult.ErrorContent != null ? validationResult.ErrorContent.ToString() : string.Empty;
                    return;
                 }
             }
@@ -359,12 +359,12 @@ namespace Tordadex.MsiEditor.Wpf.Controls
         /// </summary>
         private static object CoerceValueCallback(DependencyObject dependencyObject, object value)
         {
-            if (!(dependencyObject is RegValueValidationControl currentTextBox))
+            if (!(dependencyObject is RegValueValidationControl control))
             {
                 return value;
             }
 
-            if (value == null || currentTextBox.ValidateIfValueNotChanged)
+            if (value == null || control.ValidateIfValueNotChanged)
             {
                 Validate(dependencyObject);
             }
