@@ -237,47 +237,47 @@ namespace Tordadex.MsiEditor.Wpf.Controls
 
         private static void MainTextPropertyChangedCallback(DependencyObject dependencyObject, DependencyPropertyChangedEventArgs dependencyPropertyChangedEventArgs)
         {
-            var currentTextBox = dependencyObject as CaCustomValidationComboBox;
+            var control = dependencyObject as CaCustomValidationComboBox;
 
-            if (currentTextBox == null)
+            if (control == null)
             {
                 return;
             }
 
             // Clearing the flags first means text that passes every rule shows no icon.
-            currentTextBox.HasError = false;
-            currentTextBox.HasWarning = false;
-            currentTextBox.WarningToolTip = string.Empty;
+            control.HasError = false;
+            control.HasWarning = false;
+            control.WarningToolTip = string.Empty;
 
             // Check for error validation rules
-            if (currentTextBox.ErrorValidationRules != null)
+            if (control.ErrorValidationRules != null)
             {
                 // Select and Where are lazy, so the foreach with return stops at the first failing
                 // rule. Later rules are never validated. Error rules come first, and once one
                 // fails the warning rules are skipped, so HasWarning stays false and only the
                 // error image shows in the shared column.
-                var errorResults = currentTextBox.ErrorValidationRules
-                    .Select(errorValidationRules => errorValidationRules.Validate(currentTextBox.MainText, CultureInfo.CurrentCulture)).Where(result => !result.IsValid);
+                var errorResults = control.ErrorValidationRules
+                    .Select(errorValidationRule => errorValidationRule.Validate(control.MainText, CultureInfo.CurrentCulture)).Where(result => !result.IsValid);
                 foreach (ValidationResult tmpResult in errorResults)
                 {
                     // This is always true here, since Where keeps only failing results.
-                    currentTextBox.HasError = !tmpResult.IsValid;
+                    control.HasError = !tmpResult.IsValid;
                     // A failing result with null ErrorContent gives an empty tool tip.
-                    currentTextBox.ErrorToolTip = tmpResult.ErrorContent != null ? tmpResult.ErrorContent.ToString() : string.Empty;
+                    control.ErrorToolTip = tmpResult.ErrorContent != null ? tmpResult.ErrorContent.ToString() : string.Empty;
                     return;
                 }
             }
 
             // Then warning rules
-            if (currentTextBox.WarningValidationRules != null)
+            if (control.WarningValidationRules != null)
             {
-                var warningResults = currentTextBox.WarningValidationRules
-                    .Select(warningValidationRule => warningValidationRule.Validate(currentTextBox.MainText, CultureInfo.CurrentCulture)).Where(result => !result.IsValid);
+                var warningResults = control.WarningValidationRules
+                    .Select(warningValidationRule => warningValidationRule.Validate(control.MainText, CultureInfo.CurrentCulture)).Where(result => !result.IsValid);
                 foreach (ValidationResult tmpResult in warningResults)
                 {
-                    currentTextBox.HasWarning = !tmpResult.IsValid;
+                    control.HasWarning = !tmpResult.IsValid;
                     // Only the first failing warning rule's message is shown.
-                    currentTextBox.WarningToolTip = tmpResult.ErrorContent != null ? tmpResult.ErrorContent.ToString() : string.Empty;
+                    control.WarningToolTip = tmpResult.ErrorContent != null ? tmpResult.ErrorContent.ToString() : string.Empty;
                     return;
                 }
             }
