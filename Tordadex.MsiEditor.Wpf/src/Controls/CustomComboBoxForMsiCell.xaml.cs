@@ -219,7 +219,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             if (ErrorValidationRules != null)
             {
                 var firstInvalidErrorValidationResult = ErrorValidationRules
-                    .Select(errorValidationRules => errorValidationRules.Validate(MsiCellComboBoxControl.Text, System.Globalization.CultureInfo.CurrentCulture))
+                    .Select(errorValidationRule => errorValidationRule.Validate(MsiCellComboBoxControl.Text, System.Globalization.CultureInfo.CurrentCulture))
                     .Where(result => !result.IsValid)
                     .FirstOrDefault();
 
