@@ -15,7 +15,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.Core
             DataContextChanged += (s, e) =>
             {
                 if (e.NewValue is IRequestCloseViewModel model)
-                    model.RequestClose += (p1, p2) => Close();
+                    model.RequestClose += (sender, args) => Close();
             };
         }
     }
