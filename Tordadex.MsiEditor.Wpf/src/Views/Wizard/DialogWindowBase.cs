@@ -17,7 +17,7 @@ namespace Tordadex.MsiEditor.Wpf.Views.Wizard
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             if (e.NewValue is IRequestCloseViewModel)
-                ((IRequestCloseViewModel)e.NewValue).RequestClose += (p1, p2) => this.Close();
+                ((IRequestCloseViewModel)e.NewValue).RequestClose += (viewModel, args) => this.Close();
         }
     }
 }
