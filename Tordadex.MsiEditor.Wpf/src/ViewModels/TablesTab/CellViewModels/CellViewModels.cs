@@ -114,7 +114,7 @@ namespace Tordadex.MsiEditor.Wpf.ViewModels.TablesTab.CellViewModels
         }
 
         /// <summary>
-        /// Checks the new value by the column's soft-validation rule, as the first commit's CellControl does: a failed
+        /// Checks the new value by the column's soft-validation rule, as CellControl does: a failed
         /// check with a message marks the cell, another check clears the mark but in a row being added; a null cell
         /// (CellControl's "&lt;null&gt;") is not checked, its mark is left as it is.
         /// </summary>
