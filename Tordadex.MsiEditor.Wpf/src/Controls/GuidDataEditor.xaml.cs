@@ -82,7 +82,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 {
                     if (showToolTip)
                     {
-                        SetToolTipConten(ResxTranslationProvider.TranslateFromResource("ErrorValueIsRequired"));
+                        SetToolTipContent(ResxTranslationProvider.TranslateFromResource("ErrorValueIsRequired"));
                     }
                     return false;
                 }
@@ -94,7 +94,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
                 {
                     if (showToolTip)
                     {
-                        SetToolTipConten(ResxTranslationProvider.TranslateFromResource("ErrorValueIsNotGuid"));
+                        SetToolTipContent(ResxTranslationProvider.TranslateFromResource("ErrorValueIsNotGuid"));
                     }
                     return false;
                 }
@@ -102,7 +102,7 @@ namespace Tordadex.MsiEditor.Wpf.Controls
             return true;
         }
 
-        private void SetToolTipConten(string text)
+        private void SetToolTipContent(string text)
         {
             ToolTipText.Content = text;
             ToolTipText.IsOpen = true;
