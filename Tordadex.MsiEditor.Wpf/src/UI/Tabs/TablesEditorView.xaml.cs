@@ -149,20 +149,20 @@ namespace Tordadex.MsiEditor.Wpf.UI.Tabs
         private void ListViewTables_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var listView = (ListView)sender;
-            var selectedTableName = listView.SelectedItem;
-            if (selectedTableName == null)
+            var selectedTable = listView.SelectedItem;
+            if (selectedTable == null)
                 return;
-            if (ListViewTables.Items.Contains(selectedTableName))
+            if (ListViewTables.Items.Contains(selectedTable))
             {
                 // A KeyNotFoundException from the first scroll gets one retry; a second one
                 // propagates to the caller.
                 try
                 {
-                    ListViewTables.ScrollIntoView(selectedTableName);
+                    ListViewTables.ScrollIntoView(selectedTable);
                 }
                 catch (System.Collections.Generic.KeyNotFoundException)
                 {
-                    ListViewTables.ScrollIntoView(selectedTableName);
+                    ListViewTables.ScrollIntoView(selectedTable);
                 }
             }
 
