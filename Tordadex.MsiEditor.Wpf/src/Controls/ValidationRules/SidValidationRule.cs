@@ -19,8 +19,8 @@ namespace Tordadex.MsiEditor.Wpf.Controls.ValidationRules
                 // A null, non-string or malformed value throws here; the exception is swallowed
                 // and the result falls through to the failure below.
                 SecurityIdentifier securityIdentifier = new SecurityIdentifier((string)value);
-                var type = securityIdentifier.ToString();
-                if (type.Length > 0)
+                var sidText = securityIdentifier.ToString();
+                if (sidText.Length > 0)
                     return new ValidationResult(true, "");
             }
             catch (System.Exception)
