@@ -43,9 +43,9 @@ namespace Tordadex.MsiEditor.Wpf.Converters
 
             // A null or unset values[1] fails this cast, so the method returns null without
             // touching anything.
-            var filesTabViewModel = values[1] as SelectFileOrFolderDialogViewModel;
+            var dialogViewModel = values[1] as SelectFileOrFolderDialogViewModel;
 
-            if (filesTabViewModel == null)
+            if (dialogViewModel == null)
             {
                 return null;
             }
@@ -54,7 +54,7 @@ namespace Tordadex.MsiEditor.Wpf.Converters
             // assigned, so the selection is cleared.
             var selectedTagetTreeItem = values[0] as UITargetTreeItem;
 
-	        filesTabViewModel.SelectedTagetTreeItem = selectedTagetTreeItem;
+	        dialogViewModel.SelectedTagetTreeItem = selectedTagetTreeItem;
 
 	        return null;
 	    }
