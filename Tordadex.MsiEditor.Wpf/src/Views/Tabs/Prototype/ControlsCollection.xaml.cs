@@ -16,13 +16,13 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             "ControlCollection",
             typeof(IEnumerable<ICellViewModel>),
             typeof(ControlsCollection),
-            new PropertyMetadata(CallBackMethod));
+            new PropertyMetadata(OnControlCollectionChanged));
 
         /// <summary>
         /// Rebuilds the items whenever a new non-null collection is assigned. Assigning null leaves
         /// the previously generated items in place.
         /// </summary>
-        private static void CallBackMethod(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnControlCollectionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var controlsCollection = d as ControlsCollection;
             if (controlsCollection == null)
