@@ -27,13 +27,13 @@ namespace Tordadex.MsiEditor.Wpf.Views.Tabs.Prototype
             // first focusable child.
             ListBoxTemplatesControls.Focus();
 
-            var tRequest = new TraversalRequest(FocusNavigationDirection.Next);
+            var traversalRequest = new TraversalRequest(FocusNavigationDirection.Next);
             var focusedElement = Keyboard.FocusedElement as UIElement;
 
             // If nothing took focus, focus is not moved.
             if (focusedElement != null)
             {
-                focusedElement.MoveFocus(tRequest);
+                focusedElement.MoveFocus(traversalRequest);
             }
         }
     }
