@@ -25,10 +25,10 @@ namespace Tordadex.MsiEditor.Wpf.UI.Controls
         /// </summary>
         private static void OnIsFocusedPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var uie = (UIElement)d;
+            var element = (UIElement)d;
             if ((bool)e.NewValue)
             {
-                uie.Focus();
+                element.Focus();
             }
         }
     }
