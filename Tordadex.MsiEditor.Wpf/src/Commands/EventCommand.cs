@@ -161,17 +161,17 @@ namespace Tordadex.MsiEditor.Wpf.Commands
             {
                 if ((bool)e.NewValue)
                 {
-                    control.Drop += ControlEventArgs;
+                    control.Drop += OnControlDrop;
                     // Returning here keeps the handler that was just added from being removed
                     // straight away.
                     return;
                 }
-                control.Drop -= ControlEventArgs;
+                control.Drop -= OnControlDrop;
             }
         }
 
         // Making event args accessible from bound command
-        static void ControlEventArgs(object sender, EventArgs e)
+        static void OnControlDrop(object sender, EventArgs e)
         {
             // The sender is always the Control the handler was attached to, so this cast holds.
             SetEventArgs((DependencyObject)sender, e);
