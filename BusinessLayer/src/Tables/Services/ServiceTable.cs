@@ -96,7 +96,7 @@ namespace BusinessLayer.Tables.Services
                                     // Columns: ServiceControl, Name, Event, Arguments, Wait, Component_
                                     string serviceControl = GetStringValue(hRecord, 1);
                                     string name = GetStringValue(hRecord, 2);
-                                    int mevent = GetIntValue(hRecord, 3);
+                                    int controlEvent = GetIntValue(hRecord, 3);
                                     string arguments = GetStringValue(hRecord, 4);
                                     int wait = GetIntValue(hRecord, 5);
                                     string component = GetStringValue(hRecord, 6);
@@ -110,7 +110,7 @@ namespace BusinessLayer.Tables.Services
                                         {
                                             ServiceControl = new Identifier(serviceControl),
                                             Name = new Formatted(name),
-                                            Event = (short)mevent,
+                                            Event = (short)controlEvent,
                                             Arguments = new Formatted(arguments),
                                             Wait = (short)wait,
                                             Component_ = new Identifier(component)
@@ -451,7 +451,7 @@ namespace BusinessLayer.Tables.Services
                 {
                     string servicecontrol = msiRow[ColumnNames.ServiceControl] as string;
                     string name = msiRow[ColumnNames.Name] as string;
-                    int msievent = ParseMsiHelper.GetInteger(msiRow, svcCtrlTable.Columns[ColumnNames.Event]);
+                    int controlEvent = ParseMsiHelper.GetInteger(msiRow, svcCtrlTable.Columns[ColumnNames.Event]);
                     string arguments = msiRow[ColumnNames.Arguments] as string;
                     short? wait = msiRow[ColumnNames.Wait] as short?;
                     string component_ = msiRow[ColumnNames.Component_] as string;
@@ -460,7 +460,7 @@ namespace BusinessLayer.Tables.Services
                     {
                         ServiceControl = new Identifier(servicecontrol),
                         Name = name == null ? new Formatted(String.Empty) : new Formatted(name),
-                        Event = (short) msievent,
+                        Event = (short) controlEvent,
                         Arguments = arguments == null ? new Formatted(String.Empty) : new Formatted(arguments),
                         Wait = wait.HasValue ? wait.Value : (short) 0,
                         Component_ = new Identifier(component_),
