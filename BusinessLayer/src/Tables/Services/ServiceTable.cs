@@ -358,13 +358,13 @@ namespace BusinessLayer.Tables.Services
                 {
                     ZlpFileInfo fInfo = new ZlpFileInfo(imagePath);
                     string fileName = fInfo.Name; 
-                    string filePath = fInfo.DirectoryName;
+                    string folderPath = fInfo.DirectoryName;
                     string fileNameLower = fileName.ToLower();
-                    var filepath = filePath.ToLower();
+                    var folderPathLower = folderPath.ToLower();
 
                     // Directory, file short name and file long name are all matched without regard
                     // to case.
-                    foreach (DirectoryRecord dir in DB.Directory.Values.Where(dir => dir.Path.ToLower().CompareTo(filepath) == 0))
+                    foreach (DirectoryRecord dir in DB.Directory.Values.Where(dir => dir.Path.ToLower().CompareTo(folderPathLower) == 0))
                     {
 
                         foreach (var comp in DB.Component.Values.Where(comp => comp.Directory == dir.DirectoryId))
