@@ -322,17 +322,17 @@ namespace BusinessLayer.Tables.Services
                 bool isInstalled = IsServiceInstalled;
                 if (IsServiceStarted)
                 {
-                    return (short)0x000000A1; // Start the service        
+                    return 0x000000A1; // Start the service        
                 }
                 else
                 {
                     if (isInstalled)
                     {
-                        return (short)0x000000A2; // Stop the service
+                        return 0x000000A2; // Stop the service
                     }
                     else
                     {
-                        return (short)0x000000A0;
+                        return 0x000000A0;
                     }
                 }
             }
