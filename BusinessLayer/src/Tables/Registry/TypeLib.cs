@@ -387,7 +387,7 @@ namespace BusinessLayer.Tables.Registry
             {
                 // Characters 8 to 45 are the 38-character braced GUID after "typelib\"; a length
                 // of 46 means the key ends at the GUID and holds no version.
-                var keyWork = registryRecord.Key.ToString().Substring(8, 38);
+                var libId = registryRecord.Key.ToString().Substring(8, 38);
 
                 if (registryRecord.Key.ToString().Length != 46)
                 {
@@ -399,7 +399,7 @@ namespace BusinessLayer.Tables.Registry
 
                     version = GetVersionHex(version);
 
-                    var typeLibRecord = DB.TypeLib.Values.FirstOrDefault(item => item.PersistAction != RecordAction.Remove && string.Equals(item.LibID, keyWork, StringComparison.InvariantCultureIgnoreCase) && string.Equals(item.Version, version, StringComparison.InvariantCultureIgnoreCase));
+                    var typeLibRecord = DB.TypeLib.Values.FirstOrDefault(item => item.PersistAction != RecordAction.Remove && string.Equals(item.LibID, libId, StringComparison.InvariantCultureIgnoreCase) && string.Equals(item.Version, version, StringComparison.InvariantCultureIgnoreCase));
                     if (typeLibRecord != null)
                     {
                         if (UpdateTypeLibRecord(typeLibRecord, registryRecord))
