@@ -407,15 +407,15 @@ namespace BusinessLayer.Tables.CrossTablesObjects
                             {
                                 // comparing by path and name
                                 string directoryPath = ZlpPathHelper.GetDirectoryPathNameFromFilePath(fileOrDirPermission.Path);
-                                string ininFileName = ZlpPathHelper.GetFileNameFromFilePath(fileOrDirPermission.Path);
+                                string iniFileName = ZlpPathHelper.GetFileNameFromFilePath(fileOrDirPermission.Path);
 
                                 DirectoryRecord directoryRecord = DB.Directory.Values.FirstOrDefault(row => string.Equals(row.Path, directoryPath, StringComparison.InvariantCultureIgnoreCase));
 
                                 if (directoryRecord != null
                                     && DB.IniFile.Values.Any(row => directoryRecord.DirectoryId.Equals(row.DirProperty) 
-                                                                    && string.Equals(row.FileName.Long, ininFileName, StringComparison.InvariantCultureIgnoreCase)))
+                                                                    && string.Equals(row.FileName.Long, iniFileName, StringComparison.InvariantCultureIgnoreCase)))
                                 {
-                                    string infPath = string.Format("[{0}]{1}", directoryRecord.DirectoryId, ininFileName);
+                                    string infPath = string.Format("[{0}]{1}", directoryRecord.DirectoryId, iniFileName);
                                     infFileString = fileOrDirPermission.InfFileString.Replace(fileOrDirPermission.Expanded, infPath);
                                 }
                                 else
