@@ -322,11 +322,11 @@ namespace BusinessLayer.Tables.CrossTablesObjects
             {
                 throw new InvalidOperationException(customActionToInsertRunAction + " row has no Sequence value!");
             }
-            int runCommandPossition = customActionToInsertSeqRec.Sequence.Value - 1;
+            int runCommandPosition = customActionToInsertSeqRec.Sequence.Value - 1;
 
             // free position that will be used
-            FreeInstallExecuteSequencePosition(runCommandPossition);
-            DB.InstallExecuteSequence.Add(customActionRunSilentlyCommand, new InstallExecuteSequenceRecord(customActionRunSilentlyCommand, new Condition("Not Installed"), runCommandPossition));
+            FreeInstallExecuteSequencePosition(runCommandPosition);
+            DB.InstallExecuteSequence.Add(customActionRunSilentlyCommand, new InstallExecuteSequenceRecord(customActionRunSilentlyCommand, new Condition("Not Installed"), runCommandPosition));
         }
 
         /// <summary>
