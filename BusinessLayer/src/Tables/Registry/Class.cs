@@ -408,8 +408,8 @@ namespace BusinessLayer.Tables.Registry
 				select @record)
 			{
 				// Takes the 38 characters of a braced guid after "clsid\".
-				string keyWork = registryRecord.Key.ToString().Substring(6, 38);
-				ClassRecord classRecord = DB.Class.Values.FirstOrDefault((ClassRecord item) => item.PersistAction != RecordAction.Delete && item.CLSID.Equals(keyWork, StringComparison.InvariantCultureIgnoreCase));
+				string classGuid = registryRecord.Key.ToString().Substring(6, 38);
+				ClassRecord classRecord = DB.Class.Values.FirstOrDefault((ClassRecord item) => item.PersistAction != RecordAction.Delete && item.CLSID.Equals(classGuid, StringComparison.InvariantCultureIgnoreCase));
 				if (classRecord != null && UpdateClassRecord(classRecord, registryRecord))
 				{
 					DB.Registry[registryRecord.Registry].ToRemove = true;
