@@ -251,7 +251,7 @@ namespace BusinessLayer.Tables.Registry
 			}
 			foreach (MsiDataModel.MsiRow msiRow in msiTable.Rows)
 			{
-				string clsidS;
+				string clsid;
 				string context;
 				string component;
 				string progIdDefault;
@@ -266,7 +266,7 @@ namespace BusinessLayer.Tables.Registry
 				short? attributes;
 				try
 				{
-					clsidS = msiRow["CLSID"] as string;
+					clsid = msiRow["CLSID"] as string;
 					context = msiRow["Context"] as string;
 					component = msiRow["Component_"] as string;
 					progIdDefault = msiRow["ProgId_Default"] as string;
@@ -285,7 +285,7 @@ namespace BusinessLayer.Tables.Registry
 					// A missing column aborts the whole parse instead of skipping the row.
 					throw new MsiColumnNotFoundException(msi.Msi.FileName, "Class", string.Empty, "Table Class does not contains all necessary columns.", ex);
 				}
-				AddRecord(clsidS, new Identifier(context, false), new Identifier(component, false), progIdDefault, description, appId, fileTypeMask, new Identifier(icon, false), (iconIndex != null) ? iconIndex.Value.ToString(CultureInfo.InvariantCulture) : null, defInprocHandler, argument, new Identifier(feature, false), (attributes != null) ? attributes.Value.ToString(CultureInfo.InvariantCulture) : null).PersistAction = RecordAction.VerifyInsert;
+				AddRecord(clsid, new Identifier(context, false), new Identifier(component, false), progIdDefault, description, appId, fileTypeMask, new Identifier(icon, false), (iconIndex != null) ? iconIndex.Value.ToString(CultureInfo.InvariantCulture) : null, defInprocHandler, argument, new Identifier(feature, false), (attributes != null) ? attributes.Value.ToString(CultureInfo.InvariantCulture) : null).PersistAction = RecordAction.VerifyInsert;
 			}
 		}
 
