@@ -252,7 +252,7 @@ namespace BusinessLayer.Tables.Core.Directory
         {
             // The untouched input is kept so it can be returned when no directory key matches,
             // even after the root-drive substitution has rewritten path.
-            string tempPath = path;
+            string originalPath = path;
             // if it is Root Drive then the Code should change with respect to ROOTDRIVE_C:
             if (path.StartsWith("ROOTDRIVE_"))
             {
@@ -292,7 +292,7 @@ namespace BusinessLayer.Tables.Core.Directory
                 return ReplaceString(path, mostSpecificMsiDirValue, MsiDirs[mostSpecificMsiDirKey], path.IndexOf(mostSpecificMsiDirValue, 0, StringComparison.InvariantCultureIgnoreCase));
             }
 
-            return tempPath;
+            return originalPath;
         }
 
         /// <summary>
