@@ -269,7 +269,7 @@ namespace BusinessLayer.Tables.Core.Directory
             // because an expanded key can be much longer than its token form.
             var hits = _msiDirs.Keys.Where(key => (!key.Contains("%") && path.ToLower().StartsWith(key.ToLower())) || (key.Contains("%") && path.ToLower().StartsWith(EnvironmentVariables.TryToExpandEnvVar(key).ToLower()))).OrderBy(key => key.Length);
             string mostSpecificMsiDirKey = hits.LastOrDefault();
-            string mostSpecificMsiDirValue = (mostSpecificMsiDirKey != null && mostSpecificMsiDirKey.Contains("%") ? EnvironmentVariables.TryToExpandEnvVar(mostSpecificMsiDirKey) : mostSpecificMsiDirKey);
+            string mostSpecificMsiDirPath = (mostSpecificMsiDirKey != null && mostSpecificMsiDirKey.Contains("%") ? EnvironmentVariables.TryToExpandEnvVar(mostSpecificMsiDirKey) : mostSpecificMsiDirKey);
 
             // This re-picks the winner by expanded length. For example, "%WINDIR%\System32" is 17
             // characters raw but expands to a longer real path, so it must beat shorter literal
@@ -281,15 +281,15 @@ namespace BusinessLayer.Tables.Core.Directory
                 if (tempLength < keyLength)
                 {
                     mostSpecificMsiDirKey = key;
-                    mostSpecificMsiDirValue = (mostSpecificMsiDirKey.Contains("%") ? EnvironmentVariables.TryToExpandEnvVar(mostSpecificMsiDirKey) : mostSpecificMsiDirKey);
+                    mostSpecificMsiDirPath = (mostSpecificMsiDirKey.Contains("%") ? EnvironmentVariables.TryToExpandEnvVar(mostSpecificMsiDirKey) : mostSpecificMsiDirKey);
                 }
             }
             // If no key matched, the path is returned exactly as it was passed in.
-            if (mostSpecificMsiDirKey != null && !string.IsNullOrEmpty(mostSpecificMsiDirValue))
+            if (mostSpecificMsiDirKey != null && !string.IsNullOrEmpty(mostSpecificMsiDirPath))
             {
                 // The matched prefix is replaced by the directory identifier from MsiDirs. The
                 // search starts where the prefix is found, ignoring case.
-                return ReplaceString(path, mostSpecificMsiDirValue, MsiDirs[mostSpecificMsiDirKey], path.IndexOf(mostSpecificMsiDirValue, 0, StringComparison.InvariantCultureIgnoreCase));
+                return ReplaceString(path, mostSpecificMsiDirPath, MsiDirs[mostSpecificMsiDirKey], path.IndexOf(mostSpecificMsiDirPath, 0, StringComparison.InvariantCultureIgnoreCase));
             }
 
             return originalPath;
@@ -303,15 +303,15 @@ namespace BusinessLayer.Tables.Core.Directory
             // Here the match is on the dictionary values, which are directory identifiers, not on
             // the paths. Max() picks the key that sorts last by ordinal order, not the longest
             // one. It yields null when nothing matches.
-            string mostSpecificMsiDirKey = _msiDirs.Where(key => path.ToLower().StartsWith(key.Value.ToLower())).Select(key => key.Key).Max();
-            string matchingPackagerDir = (mostSpecificMsiDirKey == null ? "" : MsiDirs[mostSpecificMsiDirKey]);
-            string matchingMsiDir = (mostSpecificMsiDirKey == null ? "" : (mostSpecificMsiDirKey.Contains("%") ? EnvironmentVariables.TryToExpandEnvVar(mostSpecificMsiDirKey) : mostSpecificMsiDirKey));
+            string mostSpecificMsiDirKey = _msiDirs.Where(entry => path.ToLower().StartsWith(entry.Value.ToLower())).Select(entry => entry.Key).Max();
+            string matchingDirectoryId = (mostSpecificMsiDirKey == null ? "" : MsiDirs[mostSpecificMsiDirKey]);
+            string matchingDirectoryPath = (mostSpecificMsiDirKey == null ? "" : (mostSpecificMsiDirKey.Contains("%") ? EnvironmentVariables.TryToExpandEnvVar(mostSpecificMsiDirKey) : mostSpecificMsiDirKey));
             
             if (mostSpecificMsiDirKey != null)
             {
                 // This is the reverse of PackagerToMsi. The identifier text is replaced by the key
                 // path, which is expanded if it carries % tokens.
-                return ReplaceString(path, matchingPackagerDir, $"{matchingMsiDir}", path.IndexOf(matchingPackagerDir, 0, StringComparison.InvariantCultureIgnoreCase));
+                return ReplaceString(path, matchingDirectoryId, $"{matchingDirectoryPath}", path.IndexOf(matchingDirectoryId, 0, StringComparison.InvariantCultureIgnoreCase));
             }
             return path;
         }
