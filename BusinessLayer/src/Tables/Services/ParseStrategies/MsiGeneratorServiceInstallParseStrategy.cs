@@ -138,12 +138,12 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                         if (isInstall)
                         {
                             MarkRegistryToRemove(name);
-                            var insrRec = Values.FirstOrDefault(item => item.Name.ToString().Equals(name));
+                            var serviceInstallRecord = Values.FirstOrDefault(item => item.Name.ToString().Equals(name));
                             // The install is handled by the package, so an existing ServiceInstall
                             // row for it is left out of the update.
-                            if (insrRec != null && DB.IsOptionApplied(TransformUpdate.UpdateRegistry))
+                            if (serviceInstallRecord != null && DB.IsOptionApplied(TransformUpdate.UpdateRegistry))
                             {
-                                insrRec.PersistAction = RecordAction.ignore;
+                                serviceInstallRecord.PersistAction = RecordAction.ignore;
                             }
                         }
                     }
@@ -168,14 +168,14 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                         {
                             continue;
                         }
-                        var errCom = GetErrorControl(service.Attribute("errorControl") != null ? service.Attribute("errorControl").Value : string.Empty);
-                        if (errCom == -1)
+                        var errorControl = GetErrorControl(service.Attribute("errorControl") != null ? service.Attribute("errorControl").Value : string.Empty);
+                        if (errorControl == -1)
                         {
                             continue;
                         }
                         var displayName = service.Attribute("displayName") != null ? service.Attribute("displayName").Value : string.Empty;
                         var startName = service.Attribute("startName") != null ? service.Attribute("startName").Value : string.Empty;
-                        var descrip = service.Attribute("description") != null ? service.Attribute("description").Value : string.Empty;
+                        var description = service.Attribute("description") != null ? service.Attribute("description").Value : string.Empty;
                         var deps = service.Attribute("dependencies") != null ? service.Attribute("dependencies").Value : string.Empty;
                         // Arguments split from the image path take priority over those of the
                         // source control row.
@@ -183,14 +183,14 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                         var serviceInstallOld = Values.FirstOrDefault(row => row.Name.ToString().Equals(name));
                         if (serviceInstallOld != null)
                         {
-                            if (DB.IsOptionApplied(TransformUpdate.UpdateRegistry) && UpdateServiceInstallRecord(serviceInstallOld, displayName, svcType, startType, errCom, startName, descrip, deps))
+                            if (DB.IsOptionApplied(TransformUpdate.UpdateRegistry) && UpdateServiceInstallRecord(serviceInstallOld, displayName, svcType, startType, errorControl, startName, description, deps))
                             {
                                 serviceInstallOld.PersistAction = RecordAction.update;
                             }
                         }
                         else if (DB.IsOptionApplied(TransformUpdate.AddRegistry))
                         {
-                            AddRecord(name, displayName, svcType, startType, errCom, startName, descrip, imagePath, serviceArgument, deps);
+                            AddRecord(name, displayName, svcType, startType, errorControl, startName, description, imagePath, serviceArgument, deps);
                         }
                         MarkRegistryToRemove(name);
                     }
