@@ -38,8 +38,8 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
             // ignored.
             var allServiceInstallNeed = document.Root.Descendants("service").Where(element =>
             {
-                var xAttribute = element.Attribute("incl");
-                return xAttribute != null && xAttribute.Value == "1";
+                var includeAttribute = element.Attribute("incl");
+                return includeAttribute != null && includeAttribute.Value == "1";
             });
             var regParser = new MsiGeneratorSourceMsiParseStrategy();
             // The registry must be parsed first because the source service control reader reads
