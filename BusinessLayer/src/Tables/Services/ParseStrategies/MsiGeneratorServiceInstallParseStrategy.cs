@@ -352,10 +352,10 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                 {
                     // A quoted path splits into empty, path, rest; for "\"C:\a b\s.exe\" -x -y"
                     // path is C:\a b\s.exe and arguments become "-x[~]-y".
-                    var splt = value.Split(new[] { '"' }, 3);
+                    var split = value.Split(new[] { '"' }, 3);
                     //Check if there are arguments inside the path itself
-                    path = splt[1];
-                    arguments = splt[2].Trim();
+                    path = split[1];
+                    arguments = split[2].Trim();
                     if (arguments.Contains('"'))
                     {
                         // Quoted arguments are kept whole and lose their quotes, so "\"a b\" c"
@@ -404,9 +404,9 @@ namespace BusinessLayer.Tables.Services.ParseStrategies
                 {
                     // No dot, or the first space comes after it: the split is at the first space,
                     // so "s.exe -a -b" gives path s.exe and "-a[~]-b".
-                    var splitX = value.Split(new[] { ' ' }, 2);
-                    path = splitX[0];
-                    arguments = splitX[1].Replace(" ", "[~]");
+                    var split = value.Split(new[] { ' ' }, 2);
+                    path = split[0];
+                    arguments = split[1].Replace(" ", "[~]");
                     result = true;
                 }
             }
