@@ -160,31 +160,31 @@ namespace BusinessLayer.Tables.Registry
         /// </summary>
         public void ExtensionFKCheck()
         {
-            string mimeSting = string.Empty;
+            string mimeString = string.Empty;
             string extension = string.Empty;
 
             foreach (ExtensionRecord element in DB.Extension.Values.Where(item => item.PersistAction != RecordAction.NA))
             {
-                mimeSting = element.MIME_.Trim();
+                mimeString = element.MIME_.Trim();
                 extension = element.Extension;
 
-                Identifier indMime = new Identifier(mimeSting, false);
+                Identifier indMime = new Identifier(mimeString, false);
                 bool itExists = false;
 
-                if (!string.IsNullOrEmpty(mimeSting))
+                if (!string.IsNullOrEmpty(mimeString))
                 {
                     foreach (
-                        MIMERecord record in Values.Where(record => record.ContentType.CompareTo(mimeSting) == 0))
+                        MIMERecord record in Values.Where(record => record.ContentType.CompareTo(mimeString) == 0))
                     {
                         itExists = true;
                         string ext = record.ContentType;
 
-                        if (ext.CompareTo(mimeSting) == 0)
+                        if (ext.CompareTo(mimeString) == 0)
                             break;
 
                         if (string.IsNullOrEmpty(ext))
                         {
-                            this[indMime].ContentType = mimeSting;
+                            this[indMime].ContentType = mimeString;
                         }
                         else
                         {
@@ -192,10 +192,10 @@ namespace BusinessLayer.Tables.Registry
                             ext = DB.Extension.Values.First(item => item.__Extension == indExt).MIME_;
                             Identifier indExtMime = new Identifier(ext, false);
 
-                            if (ext.CompareTo(mimeSting) == 0 || !ContainsKey(indExtMime))
+                            if (ext.CompareTo(mimeString) == 0 || !ContainsKey(indExtMime))
                                 break;
 
-                            this[indMime].ContentType = mimeSting;
+                            this[indMime].ContentType = mimeString;
                         }
                         break;
                     }
@@ -215,10 +215,10 @@ namespace BusinessLayer.Tables.Registry
 
                 // A MIME row is created only when the content type is not found and both content
                 // type and extension are non-empty.
-                if (itExists || string.IsNullOrEmpty(mimeSting) || string.IsNullOrEmpty(extension))
+                if (itExists || string.IsNullOrEmpty(mimeString) || string.IsNullOrEmpty(extension))
                     continue;
 
-                MIMERecord tmpMIME = new MIMERecord(indMime, mimeSting, extension, string.Empty);
+                MIMERecord tmpMIME = new MIMERecord(indMime, mimeString, extension, string.Empty);
                 this[indMime] = tmpMIME;
             }
         }
