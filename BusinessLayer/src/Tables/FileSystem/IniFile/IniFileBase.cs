@@ -242,7 +242,7 @@ namespace BusinessLayer.Tables.FileSystem.IniFile
                 {
                     var iniFileIdStr = row["IniFile"] as String;
                     var fileName = new Filename(row["FileName"] as String, false);
-                    var dirPropeprtyStr = row["DirProperty"] as String;
+                    var dirPropertyStr = row["DirProperty"] as String;
                     var sectionStr = row["Section"] as String;
                     var keyStr = row["Key"] as String;
                     var valueStr = row["Value"] as String;
@@ -257,7 +257,7 @@ namespace BusinessLayer.Tables.FileSystem.IniFile
                         Action = (IniFileActions)actionInt
                     };
 
-                    IniFileRecord newRecord = new IniFileRecord(new Identifier(iniFileIdStr, false), fileName, new Identifier(dirPropeprtyStr, false), section.Name, section.Key, section.Value, section.Action, new Identifier(componentStr, false))
+                    IniFileRecord newRecord = new IniFileRecord(new Identifier(iniFileIdStr, false), fileName, new Identifier(dirPropertyStr, false), section.Name, section.Key, section.Value, section.Action, new Identifier(componentStr, false))
                     {
                         PersistAction = DataLayer.RecordAction.Ignore
                     };
