@@ -218,9 +218,9 @@ namespace BusinessLayer.Tables
             {
                 // When the table exists only in a template for a higher schema, the error names
                 // the schema needed, worded per package type.
-                SchemaInfo nonSchemaInfo = schemas.Schemas.FirstOrDefault(info => info.MinSchema >= schema && info.Tables.FirstOrDefault(table => string.Equals(table.Name.ToLower(), tableName.ToLower())) != null);
-                if (nonSchemaInfo != null)
-                    errorMessage = DB.PackageType == PackageType.Mst ? string.Format(Messages.GetText("CreateTableErrorSchemaMSTMessage"), tableName, schema, nonSchemaInfo.MinSchema) : string.Format(Messages.GetText("CreateTableErrorSchemaMSIMessage"), tableName, schema, nonSchemaInfo.MinSchema);
+                SchemaInfo neededSchemaInfo = schemas.Schemas.FirstOrDefault(info => info.MinSchema >= schema && info.Tables.FirstOrDefault(table => string.Equals(table.Name.ToLower(), tableName.ToLower())) != null);
+                if (neededSchemaInfo != null)
+                    errorMessage = DB.PackageType == PackageType.Mst ? string.Format(Messages.GetText("CreateTableErrorSchemaMSTMessage"), tableName, schema, neededSchemaInfo.MinSchema) : string.Format(Messages.GetText("CreateTableErrorSchemaMSIMessage"), tableName, schema, neededSchemaInfo.MinSchema);
                 return MSIERROR.ERROR_FUNCTION_FAILED;
             }
             string CreateTableSQL = tableInfo.CreateTableSQL;
