@@ -234,11 +234,11 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile
         /// </summary>
         private void SetOneComponentForAllRemoveFilesRecords()
         {
-            Identifier destinationName = new Identifier(string.Empty, false);
+            Identifier emptyComponentId = new Identifier(string.Empty, false);
             // The default name is replaced by a unique key so it cannot clash with an existing
             // component.
             this.removeFileComponent = this.NewUniqueKey((string)this.removeFileComponent);
-            Identifier registryId = DB.Registry.AddRecord(RegistryRoots.msidbRegistryRootLocalMachine, "Software\\[Manufacturer]\\[ProductName]\\RemoveFile", (string)Identifier.TARGETDIR, "1", destinationName);
+            Identifier registryId = DB.Registry.AddRecord(RegistryRoots.msidbRegistryRootLocalMachine, "Software\\[Manufacturer]\\[ProductName]\\RemoveFile", (string)Identifier.TARGETDIR, "1", emptyComponentId);
             Identifier componentId = DB.Component.AddRecord((string)this.removeFileComponent, Identifier.TARGETDIR, registryId, ComponentAttributes.msidbComponentAttributesRegistryKeyPath, true);
             // The registry row is created before the component exists, so its owning component is
             // filled in afterwards.
