@@ -217,14 +217,14 @@ namespace BusinessLayer.Tables.Core.Directory
       };
 
             // A transform package uses the record's own persist action; other package types derive
-            // the flag from whether the package type is nonzero.
+            // the flag from whether the package type is not Msi.
             if (DB.PackageType == PackageType.Mst)
             {
                 return DataHelper.SetData(hDatabase, "Directory", sqlData, PersistAction);
             }
             else
             {
-                return DataHelper.SetData(hDatabase, "Directory", sqlData, !(DB.PackageType == 0));
+                return DataHelper.SetData(hDatabase, "Directory", sqlData, !(DB.PackageType == PackageType.Msi));
             }
         }
 
