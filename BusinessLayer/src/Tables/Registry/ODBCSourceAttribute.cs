@@ -115,12 +115,12 @@ namespace BusinessLayer.Tables.Registry
                             "Table ODBCSourceAttribute does not contains all necessary columns.", exception);
                     }
                     var dataSourceId = new Identifier(dataSourceName, true);
-                    var keyValue = new ODBCSourceAttributeKey(dataSourceId, attribute);
+                    var key = new ODBCSourceAttributeKey(dataSourceId, attribute);
                     var rec = new ODBCSourceAttributeRecord(dataSourceId, attribute, new Formatted(value))
                     {
                         PersistAction = RecordAction.Original
                     };
-                    this[keyValue] = rec;
+                    this[key] = rec;
                 }
             }
         }
