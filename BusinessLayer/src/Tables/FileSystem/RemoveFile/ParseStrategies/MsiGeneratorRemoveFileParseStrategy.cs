@@ -30,7 +30,7 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile.ParseStrategies
                 // A directory counts when si="1", incl="1" and SubDir is absent or "1". FullPath,
                 // Directory_id, Directory_Parent and DefaultDir must be present, or reading them
                 // throws; the other attributes fall back to "". Only localdrives is searched here.
-                IEnumerable<DirInfo> persedDirs = document.Root.Element("localdrives").Descendants("dir")
+                IEnumerable<DirInfo> parsedDirs = document.Root.Element("localdrives").Descendants("dir")
                     .Select(dir => new { Dir = dir, SiAttr = dir.Attribute("si") })
                     .Select(a => new { a, InclAttr = a.Dir.Attribute("incl") })
                     .Select(a => new { a, SubDir = a.a.Dir.Attribute("SubDir") })
@@ -73,7 +73,7 @@ namespace BusinessLayer.Tables.FileSystem.RemoveFile.ParseStrategies
                     );
                 // The query is lazy. Attributes and GeneralConfiguration are read only when
                 // AddPersedDirs enumerates it.
-                AddPersedDirs(persedDirs);
+                AddPersedDirs(parsedDirs);
 
                 //Find specified empty directories
                 foreach (XElement dir in document.Root.Descendants("dir")
