@@ -39,12 +39,12 @@ namespace BusinessLayer.Tables.Registry
             string checkKey = keyPath.ToLowerInvariant().Replace("\\wow6432node\\", "\\");
 
             // The longest matching prefix wins, so a nested entry overrides its parent entry.
-            var attributes = specialKeys.Where(key => checkKey.StartsWith(key.Key, StringComparison.InvariantCultureIgnoreCase)).Select(key => new { key, len = key.Key.Length }).OrderByDescending(a => a.len).Select(a => a.key);
+            var matchingKeys = specialKeys.Where(key => checkKey.StartsWith(key.Key, StringComparison.InvariantCultureIgnoreCase)).Select(key => new { key, len = key.Key.Length }).OrderByDescending(a => a.len).Select(a => a.key);
 
-            var spesialKey = attributes.FirstOrDefault();
+            var specialKey = matchingKeys.FirstOrDefault();
 
             // Keys matching no entry count as shared.
-            return spesialKey == null || spesialKey.IsShared;
+            return specialKey == null || specialKey.IsShared;
         }
 
         public bool AddAs64BitRegistry { get; private set; }
