@@ -66,11 +66,11 @@ namespace BusinessLayer.Tables.Registry
             }
 
             AddAs64BitRegistry = true;
-            bool boolValue;
+            bool parsedAddAs64Bit;
             // A missing or unparsable attribute leaves the default of true.
             if (sharedKeysList.Attribute("add_as_x64_registry") != null &&
-                bool.TryParse(sharedKeysList.Attribute("add_as_x64_registry").Value, out boolValue))
-                AddAs64BitRegistry = boolValue;
+                bool.TryParse(sharedKeysList.Attribute("add_as_x64_registry").Value, out parsedAddAs64Bit))
+                AddAs64BitRegistry = parsedAddAs64Bit;
 
             foreach (var key in sharedKeysList.Elements("key"))
             {
