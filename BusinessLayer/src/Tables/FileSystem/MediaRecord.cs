@@ -32,7 +32,7 @@ namespace BusinessLayer.Tables.FileSystem
         #endregion
 
         #region constructor
-        public MediaRecord(int diskId, int lastSequence, string diskPrompt, Cabinet cabinet, string volumeLabel, Property source, RecordAction state = 0)
+        public MediaRecord(int diskId, int lastSequence, string diskPrompt, Cabinet cabinet, string volumeLabel, Property source, RecordAction state = RecordAction.Insert)
 		{
 			DiskId = diskId;
 			LastSequence = lastSequence;
