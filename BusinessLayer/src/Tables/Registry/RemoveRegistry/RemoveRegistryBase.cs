@@ -30,8 +30,8 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry
             var removeRegistryRecordKey = NewUniqueKey(removeRegistryKey);
 
 
-            var registryId = new Identifier("RemoveRegistry", false);
-            Identifier registryFeatureId = null;
+            var componentId = new Identifier("RemoveRegistry", false);
+            Identifier registryId = null;
 
             // A value-named HKLM entry under the shared "RemoveRegistry" component is added only
             // once for each key and name.
@@ -40,20 +40,20 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry
                 return record.Root == RegistryRoots.MsidbRegistryRootLocalMachine && record.Key.ToString().ToLower().CompareTo(regKey.ToLower()) == 0 && record.Value.ToString().ToLower().CompareTo(name.ToLower()) == 0;
             }))
             {
-                registryFeatureId = DB.Registry.AddRecord(RegistryRoots.MsidbRegistryRootLocalMachine, regKey, "RemoveRegistry", name, registryId);
+                registryId = DB.Registry.AddRecord(RegistryRoots.MsidbRegistryRootLocalMachine, regKey, "RemoveRegistry", name, componentId);
             }
 
             // A shared component is created on first use; its registry key path lets it install
             // without files.
-            if (!DB.Component.ContainsKey(registryId))
+            if (!DB.Component.ContainsKey(componentId))
             {
                 //Create new component.
-                registryId = DB.Component.AddRecord("RemoveRegistry", Identifier.TARGETDIR, registryFeatureId);
+                componentId = DB.Component.AddRecord("RemoveRegistry", Identifier.TARGETDIR, registryId);
                 DB.Component.AddedRecord.Attributes = ComponentAttributes.RegistryKeyPath;
             }
 
             //Finally add a record to the RemoveRegistry table.
-            this[removeRegistryRecordKey] = new RemoveRegistryRecord(removeRegistryRecordKey, root, new RegPath(regKey), new Formatted(name), registryId);
+            this[removeRegistryRecordKey] = new RemoveRegistryRecord(removeRegistryRecordKey, root, new RegPath(regKey), new Formatted(name), componentId);
 
             return removeRegistryRecordKey;
         }
