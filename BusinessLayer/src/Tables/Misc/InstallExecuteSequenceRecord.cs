@@ -58,9 +58,7 @@ namespace BusinessLayer.Tables.Misc
 
             // An UPDATE persist action overwrites the existing row keyed by Action; any other
             // action passes false to SetData.
-            MSIERROR error = DataLayer.DataHelper.SetData(hDatabase, "InstallExecuteSequence", msiRecord, PersistAction == RecordAction.UPDATE);
-            
-            return error;
+            return DataLayer.DataHelper.SetData(hDatabase, "InstallExecuteSequence", msiRecord, PersistAction == RecordAction.UPDATE);
         }
     }
 }
