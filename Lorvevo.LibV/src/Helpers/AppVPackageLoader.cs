@@ -1513,8 +1513,6 @@ namespace Helpers
             nsManager.AddNamespace("appv1.1", appv11UriString);
             nsManager.AddNamespace("appv1.2", appv12UriString);
 
-            package.SetDocument(packageManifestDocument.Clone() as XmlDocument);
-
             try
             {
                 using (Stream appxManStream = packageManifestFile.GetStream(FileAccess.Read))
@@ -1522,6 +1520,7 @@ namespace Helpers
                     packageManifestDocument.Load(appxManStream);
                     appxManStream.Close();
                 }
+                package.SetDocument(packageManifestDocument.Clone() as XmlDocument);
 
                 //Detect the package format version
                 if (packageManifestDocument.DocumentElement != null &&
