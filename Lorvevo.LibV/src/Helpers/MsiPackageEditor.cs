@@ -70,7 +70,7 @@ namespace Helpers
                 }
                 v.Close();
 
-                v = this.mMsiFile.OpenView(@"INSERT INTO Upgrade (UpgradeCode,VersionMin,VersionMax,Language,Attributes,Remove,ActionProperty) VALUES (?,?,NULL,NULL,513,NULL,'NEWPRODUCTFOUND')");
+                v = this.mMsiFile.OpenView(@"INSERT INTO Upgrade (UpgradeCode,VersionMin,VersionMax,Language,Attributes,Remove,ActionProperty) VALUES (?,?,NULL,NULL,515,NULL,'NEWPRODUCTFOUND')");
                 using (Record r = this.mMsiFile.CreateRecord(2))
                 {
                     r.SetString(1, "{" + msiUpgradeCode.ToString().ToUpperInvariant() + "}");
