@@ -33,6 +33,7 @@ namespace Helpers
                 var extensionsElement = owner.AppendElement("Extensions", null, ns.LookupNamespace("appv"), string.Empty);
 
                 WriteUrlProtocols(extensionsElement, ns, owner, ss, appsub);
+                urlProtocolsNode = urlProtocolsNode ?? dom.AppendChild(dom.OwnerDocument.CreateElement("appv:URLProtocols", ns.LookupNamespace("appv")));
                 XmlHelper.AppendImportedChild(urlProtocolsNode, XmlHelper.ChangeNamespace(extensionsElement, string.Empty, ns.LookupNamespace("appv")), null, true);
                 return;
             }
@@ -42,6 +43,7 @@ namespace Helpers
                 var extensionsElement = owner.AppendElement("Extensions", null, ns.LookupNamespace("appv"), string.Empty);
 
                 WriteUrlProtocols(extensionsElement, ns, owner, owner.IntegrationSubsystems.UrlProtocolHandlerSubsystem.Internal, owner.IntegrationSubsystems.ApplicationsSubsystem.Internal);
+                urlProtocolsNode = urlProtocolsNode ?? dom.AppendChild(dom.OwnerDocument.CreateElement("appv:URLProtocols", ns.LookupNamespace("appv")));
                 XmlHelper.AppendImportedChild(urlProtocolsNode, XmlHelper.ChangeNamespace(extensionsElement, string.Empty, ns.LookupNamespace("appv")), null, true);
             }
         }
