@@ -57,6 +57,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
       var progIdsProcessed = new SortedList<string, ProgrammaticIdentifier>();
 
       XmlElement comElement = null;
+      var comElements = package.GetDocument().CreateDocumentFragment();
       var coclassElements = new SortedDictionary<ComGuid, XmlElement>();
 
       var classProgIdsProcessed = new SortedDictionary<ComGuid, List<string>>();
@@ -79,6 +80,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         else
         {
           comElement = package.AppendElement("COM", null, package.GetNamespaceMap()["appvsp2"], "appv");
+          comElements.AppendChild(comElement);
           coclassElements.Add(comClass.Id, comElement);
           classProgIdsProcessed.Add(comClass.Id, new List<string>());
           classAppIdsProcessed.Add(comClass.Id, new List<string>());
@@ -219,7 +221,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         }
       }
 
-      return comElement;
+      return comElements;
     }
 
     /// <summary>
