@@ -49,6 +49,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
             List<string> externalAppIds = new List<string>(10);
             SortedList<string, ProgrammaticIdentifier> comClassProgIds = new SortedList<string,ProgrammaticIdentifier>();
             XmlElement comContainer = null;
+            XmlDocumentFragment comContainers = package.GetDocument().CreateDocumentFragment();
             SortedDictionary<ComGuid, XmlElement> TracksExternalCC
                 = new SortedDictionary<ComGuid, XmlElement>();
             SortedDictionary<ComGuid, List<String>> TracksProgIds
@@ -82,6 +83,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                     }
                     else {
                         comContainer = package.AppendElement("COM", null, package.GetNamespaceMap()["appvsp2"], "appv");
+                        comContainers.AppendChild(comContainer);
                         TracksExternalCC.Add(comClass.Id, comContainer);
                         TracksProgIds.Add(comClass.Id, new List<String>());
                         TracksAppIds.Add(comClass.Id, new List<String>());
@@ -207,7 +209,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                             externalComClasses.Add(comClass.Id.GetValidGuid());
                 }
             }
-            return comContainer;
+            return comContainers;
         }
 
         /// <remarks>
