@@ -20,6 +20,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         {
             SortedList<string, ProgrammaticIdentifier> localProgIdNamesList = new SortedList<string, ProgrammaticIdentifier>();
             XmlElement comGroup = null;
+            XmlDocumentFragment comGroups = package.GetDocument().CreateDocumentFragment();
             SortedDictionary<ComGuid, XmlElement> clsIdListsByGuid = new SortedDictionary<ComGuid, XmlElement>();
             SortedDictionary<ComGuid, List<string>> appIdNamesListByClassGuid = new SortedDictionary<ComGuid, List<string>>();
             SortedDictionary<ComGuid, List<string>> localProgIdNamesListByClassGuid = new SortedDictionary<ComGuid, List<string>>();
@@ -37,6 +38,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     else
                     {
                         comGroup = package.AppendElement("COM", null, package.GetNamespaceMap()["appvsp2"], "appv");
+                        comGroups.AppendChild(comGroup);
                         clsIdListsByGuid.Add(comClass.Id, comGroup);
                         appIdNamesListByClassGuid.Add(comClass.Id, new List<string>());
                         localProgIdNamesListByClassGuid.Add(comClass.Id, new List<string>());
@@ -194,7 +196,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                 }
             }
 
-            return comGroup;
+            return comGroups;
         }
 
         internal virtual XmlNode ToXml(String nsPrefix = "appvsp2")
