@@ -99,7 +99,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                             XmlHelper.InsertNode(comContainer, bitnessNode, null, true);
                         }
                         else {
-                            XmlNode anchorNode = comContainer.SelectSingleNode("appv:x64", xnm);
+                            XmlNode anchorNode = comContainer.SelectSingleNode("appvsp2:x64", xnm);
                             if (anchorNode != null) {
                                 XmlHelper.InsertNode(comContainer, bitnessNode, anchorNode, false);
                             }
@@ -118,7 +118,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                             // But we know the data is not messed up because we'll always build with
                             // x86 first then x64 so coming back here is going to be merging x64.
                             // In any case the code reflects this condition when coming in here.
-                            XmlNode anchorNode = comContainer.SelectSingleNode("appv:x86", xnm);
+                            XmlNode anchorNode = comContainer.SelectSingleNode("appvsp2:x86", xnm);
                             if (anchorNode != null) {
                                 XmlHelper.InsertNode(comContainer, bitnessNode, anchorNode, true);
                             }
@@ -170,7 +170,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                     // Preserve progids that have already been added (because
                     // an element must be non-empty) from multiple executables
                     if (comClassProgIds.Count > 0) {
-                        XmlNode progIdsNode = comContainer.SelectSingleNode("appv:ProgIds", xnm) ??
+                        XmlNode progIdsNode = comContainer.SelectSingleNode("appvsp2:ProgIds", xnm) ??
                             package.AppendElement("ProgIds", comContainer, package.GetNamespaceMap()["appvsp2"], "appv");
                         foreach (ProgrammaticIdentifier pi in comClassProgIds.Values) {
                             XmlHelper.InsertNode(progIdsNode, XmlHelper.ChangeNamespace(pi.ToXmlNode("appv", true), "appv",
@@ -182,7 +182,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                     // 1. and doesn't exists in list of id
                     if (((comClass.TypeLibrary != null) && (!comClass.TypeLibrary.IsExternalToAppVPackage)) &&
                         (!TracksTypeLibIds[comClass.Id].Contains(comClass.TypeLibrary.Id))) {
-                        XmlNode typelibsNode = comContainer.SelectSingleNode("appv:TypeLibraries", xnm) ??
+                        XmlNode typelibsNode = comContainer.SelectSingleNode("appvsp2:TypeLibraries", xnm) ??
                             package.AppendElement("TypeLibraries", comContainer, package.GetNamespaceMap()["appvsp2"], "appv");
                         XmlHelper.InsertNode(typelibsNode, XmlHelper.ChangeNamespace(comClass.TypeLibrary.ToXmlNode("appv"), "appv",
                             package.GetNamespaceMap()["appvsp2"]), null, true);
@@ -196,7 +196,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems {
                     if ((comClass.AppId != null) &&
                         (!comClass.AppId.IsExternalToAppVPackage) &&
                         (!TracksAppIds[comClass.Id].Contains(comClass.AppId.GetManifestId()))) {
-                        XmlNode appIdsNode = comContainer.SelectSingleNode("appv:AppIds", xnm) ??
+                        XmlNode appIdsNode = comContainer.SelectSingleNode("appvsp2:AppIds", xnm) ??
                             package.AppendElement("AppIds", comContainer, package.GetNamespaceMap()["appvsp2"], "appv");
                         XmlHelper.InsertNode(appIdsNode, XmlHelper.ChangeNamespace(comClass.AppId.ToXmlNode("appv"), "appv",
                             package.GetNamespaceMap()["appvsp2"]), null, true);
