@@ -87,7 +87,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
     #region IComparable<SxSAssemblyExtension> interface
 
     /// <summary>
-    /// Canonical XML text used for exact comparison and hashing.
+    /// Canonical XML text used for exact comparison.
     /// </summary>
     internal new String GetPackage()
     {
@@ -278,7 +278,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
     public override int GetHashCode()
     {
-      return this.GetPackage().GetHashCode();
+      return Name == null ? 0 : StringComparer.InvariantCulture.GetHashCode(Name);
     }
 
     public override bool Equals(object obj)
