@@ -158,7 +158,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// <inheritdoc/>
         public override int GetHashCode()
         {
-            return GetXmlString().GetHashCode();
+            return Name == null ? 0 : StringComparer.InvariantCulture.GetHashCode(Name);
         }
 
         /// <inheritdoc/>
