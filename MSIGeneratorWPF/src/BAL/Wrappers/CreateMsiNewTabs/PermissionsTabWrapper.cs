@@ -337,9 +337,12 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 					OverwritePrompt = true,
 					ValidateNames = true
 				};
-				saveFileDialog.ShowDialog();
-				// If the dialog is cancelled, FileName stays empty and InfPath keeps the path
-				// taken from the profile. The file is still written to that path.
+				// A cancelled dialog writes nothing, and InfPath keeps the path taken from the
+				// profile.
+				if (saveFileDialog.ShowDialog() != true)
+				{
+					return;
+				}
 				if (saveFileDialog.FileName != string.Empty)
 				{
 					// The .inf extension is added only when it is missing, and the check ignores
