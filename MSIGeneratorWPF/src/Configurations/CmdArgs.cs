@@ -153,7 +153,6 @@ namespace MSIGeneratorWPF.Configurations
                     string SnapShotFolder = SnapshotConfiguration.SnapShotFolder;
                     SnapshotConfiguration.SnapShotFolder = SnapShotFolder;
 
-                    GeneralConfiguration.CopyFiles = true;
                     // Picks a package name that does not already exist in the package folder. The
                     // .mgsn path below is built from it.
                     GeneralConfiguration.PackageName = BAL.Wrappers.Helper.DefaultNotExistingName(GeneralConfiguration.PackageFolder, GeneralConfiguration.PackageName, null);
