@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using BusinessLayer.Common.Configurations;
 using BusinessLayer.Configurations;
 using MSIGeneratorWPF;
 using MSIGeneratorWPF.BAL;
@@ -70,6 +71,23 @@ namespace MSIGenerator.Tests
             Assert.True(GeneralConfiguration.IsAccessDenied);
             Assert.Equal(missing, GeneralConfiguration.PathToFileIsAccessDenied);
             Assert.Throws<ArgumentOutOfRangeException>(() => CmdArgs.Parse(new[] { "-p", "a", "b", "c", "-s", "d" }));
+        }
+
+        [Fact]
+        public void SnapshotModeKeepsTheCopyOptionGiven()
+        {
+            SnapshotConfiguration.SnapShotFolder = Path.Combine(folder, "capture");
+            SnapshotConfiguration.SnapShotFolderSysTracer = Path.Combine(folder, "snapshots");
+            try
+            {
+                CmdArgs.Parse(new[] { "-snapshot", "false" });
+
+                Assert.False(GeneralConfiguration.CopyFiles);
+            }
+            finally
+            {
+                GeneralConfiguration.CopyFiles = true;
+            }
         }
 
         [Fact]
