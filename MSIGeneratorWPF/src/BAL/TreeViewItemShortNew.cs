@@ -934,12 +934,20 @@ namespace MSIGeneratorWPF.BAL
             // Children are evaluated after their parent. A visible child can then turn the parent
             // back on through the setter's upward walk, even when the parent's own state was
             // filtered out. Reversing this order would let the parent hide itself afterwards.
+            // A child that turns hidden recomputes the parent from its siblings only, so a parent
+            // whose own state qualified is shown again once its children are done.
+            bool ownVisibleExcl = this.IsVisibleExcl;
             if (this.Children != null)
             {
                 foreach (var child in this.Children)
                 {
                     child.TreeViewItemShortNewVisible(isCheckCreated, isCheckUpdated, isCheckDeleted, isInclude);
                 }
+            }
+
+            if (ownVisibleExcl && !this.IsVisibleExcl)
+            {
+                this.IsVisibleExcl = true;
             }
         }
 
