@@ -58,6 +58,24 @@ namespace MSIGenerator.Tests
             Assert.DoesNotContain(left, text);
         }
 
+        [Fact]
+        public void ExclusionSideKeepsAKeyItsOwnStateShowsWhenTheFilterHidesItsValue()
+        {
+            File.WriteAllText(GeneralConfiguration.DiffFileLocation = Path.Combine(folder, "excl.mgp"), "<diffFile machineArch='x86'><localdrives />" +
+                "<registry><key incl='1' path='HKEY_CURRENT_USER'><key incl='0' si='3' path='Vendor'>" +
+                "<value incl='0' si='2' name='Added' type='1'>new</value></key></key></registry></diffFile>");
+            var side = CreateMsiViewModelHelper.GetRegistryTreeViewItemsFromModel(PackageContextManager.Instance.GetContext().DiffModel.Registry.RootKeys);
+            var key = CreateMsiViewModelHelper.FindItemInTreeByPath("HKEY_CURRENT_USER\\Vendor", side);
+            side[0].TreeViewItemShortNewVisible(true, true, true, false);
+            Assert.True(Assert.Single(key.Children).IsVisibleExcl);
+
+            // the filter again without created items: the added value hides, the changed key stays
+            side[0].TreeViewItemShortNewVisible(false, true, true, false);
+
+            Assert.False(Assert.Single(key.Children).IsVisibleExcl);
+            Assert.True(key.IsVisibleExcl);
+        }
+
         [Theory]
         [InlineData("c:\\App\\a.exe", "\"c:\\App\\\",0", "a.exe")]
         [InlineData("HKEY_LOCAL_MACHINE\\SOFTWARE\\App", "\"c:\\App\\a.exe\",0", "MACHINE")]
