@@ -70,7 +70,7 @@ namespace LorveVo.LibV
         }
 
         /// <summary>
-        /// Leaves IsX64 unchanged when GetSystemInfo fails, so a failed query reads the same as
+        /// Leaves IsX64 unchanged when GetNativeSystemInfo fails, so a failed query reads the same as
         /// non-64-bit hardware. Processor types other than X64 also leave it unchanged.
         /// </summary>
         private static void DetectX64()
@@ -78,7 +78,7 @@ namespace LorveVo.LibV
             Win32Api.SYSTEM_INFO info;
             try
             {
-                Win32Api.GetSystemInfo(out info);
+                Win32Api.GetNativeSystemInfo(out info);
             }
             catch
             {
