@@ -159,8 +159,8 @@ namespace LorveVo.LibV.Metadata.Osd
 
             OsdDscCodebaseElement result = null;
 
-            // FILENAME and PARAMETERS are only marked as processed here, never copied into the new
-            // element. On output they are written only when Filename and Parameters are non-null.
+            // FILENAME and PARAMETERS are copied into the new element when present. On output they
+            // are written only when Filename and Parameters are non-null.
             XmlAttribute attrFilename = xmlElement.Attributes["FILENAME"];
             XmlAttribute attrParameters = xmlElement.Attributes["PARAMETERS"];
 
@@ -172,6 +172,8 @@ namespace LorveVo.LibV.Metadata.Osd
                     throw new OsdFileException("Cannot parse CODEBASE MANDATORY attribute as being valid boolean value.");
             }
             result = new OsdDscCodebaseElement(strHref, guid, sysguardFile, size, mandForDscVal);
+            result.Filename = (attrFilename == null) ? null : attrFilename.InnerText;
+            result.Parameters = (attrParameters == null) ? null : attrParameters.InnerText;
             result.BeginElementParsing(xmlElement);
 
 			// Each attribute read above must be marked processed, otherwise it would be added back
