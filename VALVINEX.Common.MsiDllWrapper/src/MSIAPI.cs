@@ -201,7 +201,7 @@ namespace VALVINEX.Common.MsiDllWrapper
         /// </summary>
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         public static extern UInt32 MsiGetComponentPath(
-            string szProduct, string szComponent, [MarshalAs(UnmanagedType.LPTStr), Out]string lpPathBuf, ref int pcchBuf);
+            string szProduct, string szComponent, [Out]char[] lpPathBuf, ref int pcchBuf);
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         public static extern MSIERROR MsiGetProductInfo(
