@@ -122,12 +122,12 @@ namespace VALVINEX.Common.MsiDllWrapper
         public static extern MSIERROR MsiViewClose(IntPtr hView);
 
         /// <summary>
-        /// The name buffer is declared as a string, so the native side cannot grow it; pcchBuf must
-        /// not be larger than the string passed in.
+        /// The native side cannot grow the name buffer; pcchBuf must not be larger than the
+        /// StringBuilder's capacity.
         /// </summary>
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         public static extern MSIERROR MsiViewGetError(
-            IntPtr hView, [MarshalAs(UnmanagedType.LPTStr), Out]string szColumnNameBuffer, ref uint pcchBuf);
+            IntPtr hView, StringBuilder szColumnNameBuffer, ref uint pcchBuf);
 
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         public static extern IntPtr MsiGetLastErrorRecord();
@@ -187,13 +187,13 @@ namespace VALVINEX.Common.MsiDllWrapper
         public static extern MSIERROR MsiSummaryInfoPersist(IntPtr hSummaryInfo);
 
         /// <summary>
-        /// String outputs are marshaled as immutable strings here; the overload below that takes
-        /// StringBuilder receives the results.
+        /// The outputs are written into the caller's char arrays, which need room for a GUID or a
+        /// feature name plus its terminator; the overload below takes StringBuilder instead.
         /// </summary>
         [DllImport("msi.dll", CharSet = CharSet.Unicode)]
         public static extern MSIERROR MsiGetShortcutTarget(
-            string szShortcutTarget, [MarshalAs(UnmanagedType.LPTStr), Out]string szProductCode,
-            [MarshalAs(UnmanagedType.LPTStr), Out]string szFeatureId, [MarshalAs(UnmanagedType.LPTStr), Out]string szComponentCode);
+            string szShortcutTarget, [Out]char[] szProductCode,
+            [Out]char[] szFeatureId, [Out]char[] szComponentCode);
 
         /// <summary>
         /// This overload returns the state as a raw number; the overload below returns the same
