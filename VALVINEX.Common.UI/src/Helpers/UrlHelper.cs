@@ -56,8 +56,15 @@ namespace VALVINEX.Common.UI.Helpers
             if (!url.StartsWith(@"http://") && !url.StartsWith(@"https://") && !url.StartsWith(@"mailto:"))
             {
                 // Relative paths resolve against the application folder, not the current working
-                // directory.
-                url = NormilizePath(url, string.Empty, AppDomain.CurrentDomain.BaseDirectory);
+                // directory. A path whose text the resolver rejects cannot exist either.
+                try
+                {
+                    url = NormilizePath(url, string.Empty, AppDomain.CurrentDomain.BaseDirectory);
+                }
+                catch (Exception ex) when (ex is ArgumentException || ex is NotSupportedException || ex is PathTooLongException)
+                {
+                    return false;
+                }
                 if (!File.Exists(url) && !Directory.Exists(url))
                 {
                     return false;
@@ -89,15 +96,21 @@ namespace VALVINEX.Common.UI.Helpers
             else if (!Path.IsPathRooted(path) && !path.StartsWith(@"\\"))
             {
                 // Path.GetFullPath resolves against the process working directory, so it is
-                // switched to the root for the call and restored afterwards. A throw from
-                // GetFullPath leaves the working directory changed.
+                // switched to the root for the call and restored afterwards, also when GetFullPath
+                // throws.
                 var savedCurrentDir = Environment.CurrentDirectory;
                 if (!string.IsNullOrEmpty(defaultRoot) && (Path.IsPathRooted(defaultRoot) || defaultRoot.StartsWith(@"\\")))
                 {
                     Environment.CurrentDirectory = defaultRoot;
                 }
-                path = Path.GetFullPath(path);
-                Environment.CurrentDirectory = savedCurrentDir;
+                try
+                {
+                    path = Path.GetFullPath(path);
+                }
+                finally
+                {
+                    Environment.CurrentDirectory = savedCurrentDir;
+                }
             }
             return path;
         }
