@@ -45,5 +45,23 @@ namespace VALVINEX.Common.UI.Tests
 
             Directory.Delete(root, true);
         }
+
+        [Fact]
+        public void OpenLinkIgnoresABlankRelativeLinkAndKeepsTheWorkingDirectory()
+        {
+            var saved = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            var start = Environment.CurrentDirectory;
+            try
+            {
+                UrlHelper.OpenLink("   ");
+                Assert.Equal(start, Environment.CurrentDirectory);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = saved;
+                Directory.Delete(start);
+            }
+        }
     }
 }
