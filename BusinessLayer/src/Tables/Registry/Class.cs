@@ -65,7 +65,7 @@ namespace BusinessLayer.Tables.Registry
 			// registry entry are left alone, since moving the entry would change the component's
 			// key path.
 			foreach (RegistryRecord registryRecord in from record in DB.Registry.Values
-				where record.PersistAction == RecordAction.Add && !record.ToRemove && record.Root == RegistryRoots.HKCR && record.Key.ToString().ToLower().StartsWith("clsid\\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace("clsid\\", string.Empty)).Success && DB.Component[record.Component_].Attributes != ComponentAttributes.RegistryKeyPath && DB.Component[record.Component_].Attributes != (ComponentAttributes.Permanent | ComponentAttributes.RegistryKeyPath)
+				where record.PersistAction == RecordAction.Add && !record.ToRemove && record.Root == RegistryRoots.HKCR && string.IsNullOrEmpty(record.Name.ToString()) && record.Key.ToString().ToLower().StartsWith("clsid\\") && RegistryBase.TestGuid.Match(record.Key.ToString().ToLower().Replace("clsid\\", string.Empty)).Success && DB.Component[record.Component_].Attributes != ComponentAttributes.RegistryKeyPath && DB.Component[record.Component_].Attributes != (ComponentAttributes.Permanent | ComponentAttributes.RegistryKeyPath)
 				select record)
 			{
 				// Substring(6) drops the "clsid\" prefix, leaving only the guid.
@@ -78,7 +78,7 @@ namespace BusinessLayer.Tables.Registry
 			// Second pass catches server subkeys whose bare clsid key had no entry; the sample
 			// guid string only supplies the fixed length of "clsid\{guid}\".
 			foreach (RegistryRecord serverRecord in from record in DB.Registry.Values
-				where record.PersistAction == RecordAction.Add && !record.ToRemove && record.Root == RegistryRoots.HKCR && (record.Key.ToString().ToLower().StartsWith("clsid\\{") && record.Key.ToString().ToLower().Length > "clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length) && (record.Key.ToString().ToLower().Substring("clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length).StartsWith("localserver") || record.Key.ToString().ToLower().Substring("clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length).StartsWith("inprocserver")) && DB.Component[record.Component_].Attributes != ComponentAttributes.RegistryKeyPath && DB.Component[record.Component_].Attributes != (ComponentAttributes.Permanent | ComponentAttributes.RegistryKeyPath)
+				where record.PersistAction == RecordAction.Add && !record.ToRemove && record.Root == RegistryRoots.HKCR && string.IsNullOrEmpty(record.Name.ToString()) && (record.Key.ToString().ToLower().StartsWith("clsid\\{") && record.Key.ToString().ToLower().Length > "clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length) && (record.Key.ToString().ToLower().Substring("clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length).StartsWith("localserver") || record.Key.ToString().ToLower().Substring("clsid\\{0bb68867-c992-44f3-846d-a47e834443ab}\\".Length).StartsWith("inprocserver")) && DB.Component[record.Component_].Attributes != ComponentAttributes.RegistryKeyPath && DB.Component[record.Component_].Attributes != (ComponentAttributes.Permanent | ComponentAttributes.RegistryKeyPath)
 				select record)
 			{
 				string classGuid = serverRecord.Key.ToString().Substring(6);
