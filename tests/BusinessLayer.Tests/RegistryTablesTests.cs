@@ -222,5 +222,21 @@ namespace BusinessLayer.Tests
                 Assert.True(facade.TablePersistent("RemoveRegistry"));
             Assert.Equal("SOFTWARE\\Vendor", Assert.Single(Rows(msi, "RemoveRegistry"), row => row["Name"] == "Old")["Key"]);
         }
+
+        [Fact]
+        public void ClsidValueTheClassRowDoesNotHoldStaysARegistryRow()
+        {
+            var classesRoot =
+                "<key incl='1' path='HKEY_CLASSES_ROOT'><key incl='1' path='CLSID'><key incl='1' path='" + Clsid + "'>" +
+                Value("@", "Vendor App Class") + Value("InfoTip", "Opens vendor documents") +
+                "<key incl='1' path='InprocServer32'>" + Value("@", "c:\\Program Files\\Vendor\\app.exe") + "</key></key></key></key>";
+
+            var msi = Build(Diff(Value("Path", "c:\\Program Files\\Vendor"), classesRoot), "infotip", PackageType.Basic);
+
+            Assert.Equal("Vendor App Class", Assert.Single(Rows(msi, "Class"))["Description"]);
+            Assert.Equal("Opens vendor documents", Assert.Single(Rows(msi, "Registry"), row => row["Name"] == "InfoTip")["Value"]);
+        }
+
+
     }
 }
