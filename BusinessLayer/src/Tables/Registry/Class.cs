@@ -129,6 +129,11 @@ namespace BusinessLayer.Tables.Registry
 				{
 					contextType = GetContextType(classGuid, registryRecord);
 					serverFound = true;
+					// A local server value may carry command-line arguments after the executable.
+					if (argumentsString == null && contextType.StartsWith("LocalServer", StringComparison.OrdinalIgnoreCase))
+					{
+						argumentsString = GetArgumentsString(registryRecord.Value.ToString());
+					}
 					DB.Registry[registryRecord.Registry].ToRemove = true;
 					component = ((registryRecord.HKLM_component == null) ? registryRecord.Component_ : registryRecord.HKLM_component);
 					break;
