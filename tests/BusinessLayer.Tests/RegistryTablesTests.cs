@@ -222,6 +222,20 @@ namespace BusinessLayer.Tests
                 Assert.True(facade.TablePersistent("RemoveRegistry"));
             Assert.Equal("SOFTWARE\\Vendor", Assert.Single(Rows(msi, "RemoveRegistry"), row => row["Name"] == "Old")["Key"]);
         }
+        [Fact]
+        public void LocalServerArgumentsReachTheClassRow()
+        {
+            var classesRoot =
+                "<key incl='1' path='HKEY_CLASSES_ROOT'><key incl='1' path='CLSID'><key incl='1' path='" + Clsid + "'>" +
+                Value("@", "Vendor App Class") +
+                "<key incl='1' path='LocalServer32'>" + Value("@", "\"c:\\Program Files\\Vendor\\app.exe\" /automation") + "</key></key></key></key>";
+
+            var msi = Build(Diff(Value("Path", "c:\\Program Files\\Vendor"), classesRoot), "localserver", PackageType.Basic);
+
+            var cls = Assert.Single(Rows(msi, "Class"));
+            Assert.Equal("LocalServer32", cls["Context"]);
+            Assert.Equal("/automation", cls["Argument"]);
+        }
 
         [Fact]
         public void ClsidValueTheClassRowDoesNotHoldStaysARegistryRow()
