@@ -109,27 +109,6 @@ namespace BusinessLayer.Tables.Registry
                 var registryRecord = dataSourcesRegistryCollection.First();
                 componentId = registryRecord.Component_;
 
-                // Only components keyed by a registry path, optionally Permanent or X64, are
-                // converted. The exact equality means any other flag combination leaves the
-                // component unchanged.
-                if (DB.Component[componentId].Attributes == ComponentAttributes.RegistryKeyPath
-                    || DB.Component[componentId].Attributes == (ComponentAttributes.RegistryKeyPath | ComponentAttributes.Permanent)
-                    || DB.Component[componentId].Attributes == (ComponentAttributes.RegistryKeyPath | ComponentAttributes.X64))
-                {
-                    // Assigning ODBCDataSource clears X64 and Permanent, so X64 is added back
-                    // below when the source is native 64-bit machine data.
-                    DB.Component[componentId].Attributes = ComponentAttributes.ODBCDataSource;
-                    DB.Component[componentId].KeyPath = dataSourceId;
-
-                    if (DB.IsSourceX64
-                        && !firstAvailableDataSourceRecord.IsUnderWow6432Node
-                        && firstAvailableDataSourceRecord.Root != RegistryRoots.HKCU
-                        && (DB.Component[componentId].Attributes & ComponentAttributes.X64) != ComponentAttributes.X64)
-                    {
-                        DB.Component[componentId].Attributes |= ComponentAttributes.X64;
-                    }
-                }
-
                 // Unreachable for a valid record, because componentId was taken from the registry
                 // row. It only stops when that row carries an empty component.
                 if (componentId == new Identifier(string.Empty, false))
@@ -176,6 +155,27 @@ namespace BusinessLayer.Tables.Registry
                 if (string.IsNullOrEmpty(driverName))
                 {
                     return;
+                }
+
+                // Only components keyed by a registry path, optionally Permanent or X64, are
+                // converted. The exact equality means any other flag combination leaves the
+                // component unchanged.
+                if (DB.Component[componentId].Attributes == ComponentAttributes.RegistryKeyPath
+                    || DB.Component[componentId].Attributes == (ComponentAttributes.RegistryKeyPath | ComponentAttributes.Permanent)
+                    || DB.Component[componentId].Attributes == (ComponentAttributes.RegistryKeyPath | ComponentAttributes.X64))
+                {
+                    // Assigning ODBCDataSource clears X64 and Permanent, so X64 is added back
+                    // below when the source is native 64-bit machine data.
+                    DB.Component[componentId].Attributes = ComponentAttributes.ODBCDataSource;
+                    DB.Component[componentId].KeyPath = dataSourceId;
+
+                    if (DB.IsSourceX64
+                        && !firstAvailableDataSourceRecord.IsUnderWow6432Node
+                        && firstAvailableDataSourceRecord.Root != RegistryRoots.HKCU
+                        && (DB.Component[componentId].Attributes & ComponentAttributes.X64) != ComponentAttributes.X64)
+                    {
+                        DB.Component[componentId].Attributes |= ComponentAttributes.X64;
+                    }
                 }
 
                 //Remove Driver and DriverId registries
