@@ -251,6 +251,18 @@ namespace BusinessLayer.Tests
             Assert.Equal("Opens vendor documents", Assert.Single(Rows(msi, "Registry"), row => row["Name"] == "InfoTip")["Value"]);
         }
 
+        [Fact]
+        public void DataSourceWithoutADriverNameKeepsItsRegistryKeyPath()
+        {
+            var dataSource = "<key incl='1' path='ODBC'><key incl='1' path='ODBC.INI'><key incl='1' path='VendorDsn'>" +
+                Value("Driver", "c:\\Program Files\\Vendor\\app.exe") + Value("Server", "db") + "</key></key></key>";
+
+            var msi = Build(Diff(Value("Path", "c:\\Program Files\\Vendor"), string.Empty, dataSource), "datasource", PackageType.Basic);
+
+            // no ODBCDataSource row is made, so the component stays keyed by one of its registry rows
+            var component = Assert.Single(Rows(msi, "Component"), row => row["Component"] == "VendorDsn");
+            Assert.Contains(Rows(msi, "Registry"), row => row["Registry"] == component["KeyPath"] && row["Component_"] == "VendorDsn");
+        }
 
     }
 }
