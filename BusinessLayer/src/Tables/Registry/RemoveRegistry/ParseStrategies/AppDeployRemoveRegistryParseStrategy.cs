@@ -78,15 +78,12 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                                             {
                                                 name = name.Replace("\"", "");
                                             }
-                                            // The row id is taken for every value, even when no
-                                            // row is added below.
+                                            // The row id is taken for every value.
                                             Identifier id = NewUniqueKey(DefaultRegistry);
 
                                             Identifier cmpId = new Identifier("RemoveRegistry");
-                                            // A row is added only while the RemoveRegistry
-                                            // component does not exist yet, so once it is created
-                                            // on the first value, later deleted values add no
-                                            // rows.
+                                            // The RemoveRegistry component is created on the
+                                            // first value; every deleted value adds a row to it.
                                             if (!DB.Component.ContainsKey(cmpId))
                                             {
                                                 // Before adding its own key-path registry row, look
@@ -112,9 +109,9 @@ namespace BusinessLayer.Tables.Registry.RemoveRegistry.ParseStrategies
                                                     cmpId = DB.Component.AddRecord("RemoveRegistry", new Identifier("TARGETDIR"), regId);
                                                     DB.Component[cmpId].Attributes = ComponentAttributes.Bitness_32;
                                                 }
-
-                                                this[id] = new RemoveRegistryRecord(id, root, new RegPath(key), new Formatted(name), cmpId);
                                             }
+
+                                            this[id] = new RemoveRegistryRecord(id, root, new RegPath(key), new Formatted(name), cmpId);
                                         }
                                     }
                                 }
