@@ -41,8 +41,8 @@ namespace MsiDataModel
         /// </summary>
         ~MsiReader()
         {
-            // Dispose(bool) ignores its flag, so the finalizer also releases the installer COM
-            // object.
+            // Dispose(bool) ignores its flag, so the finalizer also releases the database and
+            // installer COM objects.
             this.Dispose(false);
         }
 
@@ -229,11 +229,17 @@ namespace MsiDataModel
                 return;
             }
 
+            if (this.databaseObject != null)
+            {
+                InstallerFactory.Release(this.databaseObject);
+            }
+
             if (this.installerObject != null)
             {
                 InstallerFactory.Release(this.installerObject);
             }
 
+            this.databaseObject = null;
             this.installerObject = null;
             this.disposed = true;
         }
