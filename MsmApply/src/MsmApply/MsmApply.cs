@@ -178,16 +178,17 @@ namespace MsmApply
                 return null;
 
             merge.OpenModule(msm, (short)language);
+            if (!ZlpIOHelper.DirectoryExists(extractFilesDirectory))
+            {
+                ZlpIOHelper.CreateDirectory(extractFilesDirectory);
+            }
+
             // The cabinet is written to a fixed name inside the target folder and deleted after
             // unpacking, so running two extractions into one folder at the same time would
             // collide.
             var cabpath = extractFilesDirectory + "\\MergeModuleExtractedCAB.cab";
             merge.ExtractCAB(cabpath);
 
-            if (!ZlpIOHelper.DirectoryExists(extractFilesDirectory))
-            {
-                ZlpIOHelper.CreateDirectory(extractFilesDirectory);
-            }
             // Existing copies of the module's files are removed first so the unpacked files
             // replace them.
             foreach (string file in merge.ModuleFiles)
