@@ -39,12 +39,11 @@ namespace BusinessLayer.Tables.Wise
 
             timeOuter.Start();
 
-            // OneCab is always kept except in the uncompressed case, where the plain
-            // assignment drops it.
+            // OneCab is always kept and combined with where the files go.
             var att = WiseMediaAttributes.OneCab; 
             if (ProfileConfiguration.CurrentProfile.IsUncompressedFiles)
             {
-                att = WiseMediaAttributes.Uncompressed;
+                att |= WiseMediaAttributes.Uncompressed;
             }
             else if (ProfileConfiguration.CurrentProfile.IsCompress2ExternalCab)
             {
