@@ -127,6 +127,25 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
+        public void WiseMediaOfUncompressedFilesKeepsItsCabinetFlag()
+        {
+            ProfileConfiguration.CurrentProfile.IsUncompressedFiles = true;
+            DB.PackageType = PackageType.Wsi;
+            try
+            {
+                var media = new BusinessLayer.Tables.Wise.WiseReleaseMedia();
+                media.Fill();
+
+                Assert.Equal(VALVINEX.Common.MsiDllWrapper.WiseMediaAttributes.OneCab | VALVINEX.Common.MsiDllWrapper.WiseMediaAttributes.Uncompressed,
+                    Assert.Single(media.Values).Attributes);
+            }
+            finally
+            {
+                DB.PackageType = PackageType.Msi;
+            }
+        }
+
+        [Fact]
         public void ParseMsiReadsThePackageBackAsRowsNotToWriteAgain()
         {
             var msi = Build();
