@@ -13,12 +13,13 @@ namespace BusinessLayer.Tables.FileSystem
         }
 
         /// <summary>
-        /// Adding a second row for the same directory replaces the first, so each directory keeps
-        /// only its last component.
+        /// A second component for the same directory gets a row of its own under a new key; the
+        /// first row stays under the directory.
         /// </summary>
         public void AddRecord(Identifier directoryId, Identifier componentId)
         {
-            this[directoryId] = new CreateFolderRecord(directoryId, componentId);
+            var key = ContainsKey(directoryId) && this[directoryId].Component != componentId ? NewUniqueKey(directoryId.ToString()) : directoryId;
+            this[key] = new CreateFolderRecord(directoryId, componentId);
         }
     }
 }
