@@ -184,6 +184,18 @@ namespace BusinessLayer.Tests
         }
 
         [Fact]
+        public void TwoComponentsCreatingOneFolderKeepARowEach()
+        {
+            var createFolder = new BusinessLayer.Tables.FileSystem.CreateFolder();
+            var data = new MSILayer.ColumnDataTypes.Identifier("Data");
+
+            createFolder.AddRecord(data, new MSILayer.ColumnDataTypes.Identifier("First"));
+            createFolder.AddRecord(data, new MSILayer.ColumnDataTypes.Identifier("Second"));
+
+            Assert.Equal(new[] { "Data First", "Data Second" }, createFolder.Values.Select(row => row.ToString()).OrderBy(row => row));
+        }
+
+        [Fact]
         public void ShortNamesCollideIntoNumberedNamesPerFolder()
         {
             ShortNamesHelper.ResetShortFileNamesCounter();
