@@ -222,6 +222,7 @@ namespace BusinessLayer.Tests
                 Assert.True(facade.TablePersistent("RemoveRegistry"));
             Assert.Equal("SOFTWARE\\Vendor", Assert.Single(Rows(msi, "RemoveRegistry"), row => row["Name"] == "Old")["Key"]);
         }
+
         [Fact]
         public void LocalServerArgumentsReachTheClassRow()
         {
@@ -263,6 +264,5 @@ namespace BusinessLayer.Tests
             var component = Assert.Single(Rows(msi, "Component"), row => row["Component"] == "VendorDsn");
             Assert.Contains(Rows(msi, "Registry"), row => row["Registry"] == component["KeyPath"] && row["Component_"] == "VendorDsn");
         }
-
     }
 }

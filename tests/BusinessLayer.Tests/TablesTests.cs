@@ -129,6 +129,7 @@ namespace BusinessLayer.Tests
         [Fact]
         public void WiseMediaOfUncompressedFilesKeepsItsCabinetFlag()
         {
+            var uncompressed = ProfileConfiguration.CurrentProfile.IsUncompressedFiles;
             ProfileConfiguration.CurrentProfile.IsUncompressedFiles = true;
             DB.PackageType = PackageType.Wsi;
             try
@@ -141,6 +142,7 @@ namespace BusinessLayer.Tests
             }
             finally
             {
+                ProfileConfiguration.CurrentProfile.IsUncompressedFiles = uncompressed;
                 DB.PackageType = PackageType.Msi;
             }
         }
