@@ -1046,15 +1046,15 @@ namespace BusinessLayer.Tables.Registry
                 }
             }
 
-            // Due to the dot, the first alternative matches any first character, so this pattern
-            // matches every non-empty key. The !Match test below only passes for empty keys.
+            // Matches extension, CLSID, TypeLib and Interface keys; the !Match test below passes
+            // for the other keys, which are taken as ProgIDs.
             var parseForProgId = new Regex(
-                "^(.|CLSID|TypeLib|Interface).*$",
+                "^(\\.|CLSID|TypeLib|Interface).*$",
                 RegexOptions.Compiled | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase |
                     RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
-            // Matches any key of two or more characters; it does not require a leading dot.
+            // Matches a key that begins with a dot, e.g. ".txt".
             var parseExt = new Regex(
-                "^..*$",
+                "^\\..*$",
                 RegexOptions.Compiled | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase |
                     RegexOptions.IgnorePatternWhitespace | RegexOptions.CultureInvariant);
 
