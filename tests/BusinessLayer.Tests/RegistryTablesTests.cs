@@ -264,5 +264,16 @@ namespace BusinessLayer.Tests
             var component = Assert.Single(Rows(msi, "Component"), row => row["Component"] == "VendorDsn");
             Assert.Contains(Rows(msi, "Registry"), row => row["Registry"] == component["KeyPath"] && row["Component_"] == "VendorDsn");
         }
+
+        [Fact]
+        public void KeyUnderAProgIdWithoutItsOwnValueJoinsTheProgIdsComponent()
+        {
+            var classesRoot = "<key incl='1' path='HKEY_CLASSES_ROOT'><key incl='1' path='Vendor.Doc'>" +
+                "<key incl='1' path='Info'>" + Value("Kind", "document") + "</key></key></key>";
+
+            var msi = Build(Diff(Value("Path", "c:\\Program Files\\Vendor"), classesRoot), "progidkey", PackageType.Basic);
+
+            Assert.Equal("ProgID_Vendor.Doc", Assert.Single(Rows(msi, "Registry"), row => row["Name"] == "Kind")["Component_"]);
+        }
     }
 }
