@@ -76,8 +76,8 @@ namespace BusinessLayer.Tables.FileSystem.IniFile
 
         /// <summary>
         /// Returns the value unchanged unless it contains a drive-style ":\". An existing file
-        /// known to the File table becomes "[#FileId]". Otherwise the longest matching directory
-        /// prefix becomes "[DirId]" followed by the remaining tail.
+        /// that the File table holds in the same folder becomes "[#FileId]". Otherwise the
+        /// longest matching directory prefix becomes "[DirId]" followed by the remaining tail.
         /// </summary>
         public String StringParsing(String value)
         {
@@ -99,15 +99,17 @@ namespace BusinessLayer.Tables.FileSystem.IniFile
                 if (file.Exists)
                 {
                     String fileName = file.Name.ToLower();
+                    String folderPath = file.DirectoryName;
 
                     // File names are compared without regard to case against both the short and
-                    // long names, and the first match wins.
+                    // long names, and the first match in the same folder wins.
                     var fileObjects = DB.File.Values.Where(file_ =>
                                                            {
                                                                String fileNameShort = (file_.FileName.Short ?? String.Empty).ToLower();
                                                                String fileNameLong = (file_.FileName.Long ?? String.Empty).ToLower();
 
-                                                               return fileNameShort.Equals(fileName) || fileNameLong.Equals(fileName);
+                                                               return (fileNameShort.Equals(fileName) || fileNameLong.Equals(fileName)) &&
+                                                                      String.Equals(ZlpPathHelper.GetDirectoryPathNameFromFilePath(file_.SetPath), folderPath, StringComparison.InvariantCultureIgnoreCase);
                                                            });
 
                     if (fileObjects.Any())
