@@ -41,8 +41,8 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
     private static readonly Regex DriveRe = new Regex("^\\w:", RegexOptions.IgnoreCase);
     private static readonly Regex ShortNameInvalidCharsRe = new Regex(@"[+,;=\[\] .]");
 
-    private static readonly Dictionary<Identifier, string> PathCache = new Dictionary<Identifier, string>();
-    private static readonly Dictionary<Identifier, string> RootDrives = new Dictionary<Identifier, string>();
+    private readonly Dictionary<Identifier, string> PathCache = new Dictionary<Identifier, string>();
+    private readonly Dictionary<Identifier, string> RootDrives = new Dictionary<Identifier, string>();
 
     private const string CostFinalizeCustomActionKey = "CostFinalize";
 
@@ -152,8 +152,8 @@ namespace BusinessLayer.Tables.Core.Directory.ParseStrategies
     /// <returns>The full path to the directory pointer by dirId</returns>
     public string GetFullPath(Identifier dirId)
     {
-      // Resolved paths are cached in a static dictionary keyed by id. The cache is shared by all
-      // instances and is never cleared here, so a stale entry outlives changes to the table.
+      // Resolved paths are cached by id in this table, so the new table of each package starts
+      // empty. The cache is never cleared here, so a stale entry outlives changes to the table.
       if (PathCache.ContainsKey(dirId))
         return PathCache[dirId];
 
