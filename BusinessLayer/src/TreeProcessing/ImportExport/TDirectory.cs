@@ -44,9 +44,10 @@ namespace BusinessLayer.TreeProcessing.ImportExport
 
         /// <summary>
         /// Scans the folder on disk recursively; unreadable or too-long children are skipped
-        /// silently, so the tree may hold fewer entries than the disk.
+        /// silently, so the tree may hold fewer entries than the disk. A root scan passes null as
+        /// parentdir, since a lone string takes the name-only constructor above.
         /// </summary>
-        public TDirectory(string path, TDirectory parentdir = null) : this()
+        public TDirectory(string path, TDirectory parentdir) : this()
         {
             ParentDirectory = parentdir;
 
