@@ -374,5 +374,20 @@ namespace BusinessLayer.Tests
 
             Assert.Equal("+GroupA[~]+GroupB[~][~]", Row(msi, "ServiceInstall", "Name", "VendorSvc")["Dependencies"]);
         }
+
+        [Fact]
+        public void IniValueTakesTheKeyOfAPackagedFileOnlyInItsOwnFolder()
+        {
+            // an app.exe on this machine in a folder the package lacks; the folder "d:" gives the
+            // value the drive-style ":\" that the parsing looks for
+            Directory.CreateDirectory(Path.Combine(folder, "d:", "Other"));
+            File.WriteAllText(Path.Combine(folder, "d:", "Other", "app.exe"), "another program");
+            var msi = Build();
+
+            new TablesManager().ParseMsi(msi, null, null);
+
+            var value = Path.Combine(folder, "d:") + @"\Other\app.exe";
+            Assert.Equal(value, DB.IniFile.StringParsing(value));
+        }
     }
 }
