@@ -193,6 +193,11 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// </summary>
         int IComparable<ApplicationCapabilitiesExtension>.CompareTo(ApplicationCapabilitiesExtension other)
         {
+            if (other == null)
+            {
+                return 1;
+            }
+
             return String.Compare(
                 ApplicationRegistration.ProgId == null ? null : ApplicationRegistration.ProgId.Name,
                 other.ApplicationRegistration.ProgId == null ? null : other.ApplicationRegistration.ProgId.Name, StringComparison.InvariantCulture);

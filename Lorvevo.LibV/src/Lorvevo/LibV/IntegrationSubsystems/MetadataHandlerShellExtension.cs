@@ -52,6 +52,9 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 		/// <returns><see cref="int"/> indicating the result of the comparison.</returns>
 		public int CompareTo(MetadataHandlerShellExtension other)
         {
+            if (other == null)
+                return 1;
+
             return String.Compare(this.SerializedXml(),
                 other.SerializedXml(), StringComparison.InvariantCulture);
         }

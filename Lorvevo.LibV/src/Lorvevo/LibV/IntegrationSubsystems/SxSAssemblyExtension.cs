@@ -242,6 +242,8 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
     int IComparable<SxSAssemblyExtension>.CompareTo(SxSAssemblyExtension other)
     {
+      if (other == null)
+        return 1;
       return String.Compare(Name, other.Name, StringComparison.InvariantCulture);
     }
 

@@ -553,6 +553,10 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         int IComparable<UrlProtocolExtension>.CompareTo(UrlProtocolExtension other)
         {
+            if (other == null)
+            {
+                return 1;
+            }
             return String.Compare(Name, other.Name, StringComparison.InvariantCulture);
         }
 
