@@ -274,7 +274,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
     object ICloneable.Clone()
     {
-      return Clone(null);
+      return Clone(SourceConfiguration);
     }
     #endregion
 

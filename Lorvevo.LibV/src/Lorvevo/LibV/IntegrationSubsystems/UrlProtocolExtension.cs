@@ -595,7 +595,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
         object ICloneable.Clone()
         {
-            return Clone(null);
+            return Clone(SourceConfiguration);
         }
         #endregion
         #region object
