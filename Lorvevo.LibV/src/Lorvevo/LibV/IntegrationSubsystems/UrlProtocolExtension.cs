@@ -602,7 +602,7 @@ namespace Lorvevo.LibV.IntegrationSubsystems
         /// <inheritdoc/>
         public override int GetHashCode()
         {
-            return GetAttachedData().GetHashCode();
+            return Name == null ? 0 : StringComparer.InvariantCulture.GetHashCode(Name);
         }
 
         /// <inheritdoc/>
