@@ -278,40 +278,38 @@ namespace Lorvevo.LibV.IntegrationSubsystems
 
                 if (this.Configuration.MimeAssociations.Count > 0)
                 {
-                    // MIME mappings are re-added to FileAssociations, with Type placed in
-                    // Extension, so MimeAssociations ends up empty in the clone.
+                    // MIME mappings are rebuilt the same way, into MimeAssociations.
                     clone.Configuration.MimeAssociations.Clear();
                     foreach (var m in this.Configuration.MimeAssociations)
                     {
                         if (m.ProgId != null)
                         {
-                            var nm = new FileAssociationMapping(this.GetPackage())
+                            var nm = new MimeAssociationMapping(this.GetPackage())
                             {
-                                Extension = m.Type,
+                                Type = m.Type,
                                 ProgId = m.ProgId.Clone(targetConfiguration)
                             };
 
-                            clone.Configuration.FileAssociations.Add(nm);
+                            clone.Configuration.MimeAssociations.Add(nm);
                         }
                     }
                 }
 
                 if (this.Configuration.UrlAssociations.Count > 0)
                 {
-                    // URL mappings are likewise re-added to FileAssociations, with Scheme placed
-                    // in Extension, so UrlAssociations ends up empty in the clone.
+                    // URL mappings are likewise rebuilt into UrlAssociations.
                     clone.Configuration.UrlAssociations.Clear();
                     foreach (var m in this.Configuration.UrlAssociations)
                     {
                         if (m.ProgId != null)
                         {
-                            var nm = new FileAssociationMapping(this.GetPackage())
+                            var nm = new UrlAssociationMapping(this.GetPackage())
                             {
-                                Extension = m.Scheme,
+                                Scheme = m.Scheme,
                                 ProgId = m.ProgId.Clone(targetConfiguration)
                             };
 
-                            clone.Configuration.FileAssociations.Add(nm);
+                            clone.Configuration.UrlAssociations.Add(nm);
                         }
                     }
                 }
@@ -349,13 +347,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     {
                         if (m.ProgId != null)
                         {
-                            var nm = new FileAssociationMapping(this.GetPackage())
+                            var nm = new MimeAssociationMapping(this.GetPackage())
                             {
-                                Extension = m.Type,
+                                Type = m.Type,
                                 ProgId = m.ProgId.Clone(targetConfiguration)
                             };
 
-                            clone.ConfigurationWow64.FileAssociations.Add(nm);
+                            clone.ConfigurationWow64.MimeAssociations.Add(nm);
                         }
                     }
                 }
@@ -367,13 +365,13 @@ namespace Lorvevo.LibV.IntegrationSubsystems
                     {
                         if (m.ProgId != null)
                         {
-                            var nm = new FileAssociationMapping(this.GetPackage())
+                            var nm = new UrlAssociationMapping(this.GetPackage())
                             {
-                                Extension = m.Scheme,
+                                Scheme = m.Scheme,
                                 ProgId = m.ProgId.Clone(targetConfiguration)
                             };
 
-                            clone.ConfigurationWow64.FileAssociations.Add(nm);
+                            clone.ConfigurationWow64.UrlAssociations.Add(nm);
                         }
                     }
                 }
