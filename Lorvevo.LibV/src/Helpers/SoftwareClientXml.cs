@@ -254,7 +254,7 @@ namespace Helpers
         ApplicationsSubsystem appSubsystem)
         {
             // Null when the document has no SoftwareClients element yet. The removal branch below
-            // needs it to be non-null.
+            // needs it to be non-null; the writing branches create it.
             var subsystemNode = document.SelectSingleNode("appv:SoftwareClients", xmlNamespaceManager);
 
             // The section is removed only when the internal subsystem and the passed subsystem are
@@ -284,9 +284,10 @@ namespace Helpers
             if (!subsystem.UseInternalSubsystemExtensionsOnEncoding)
             {
                 // A detached Extensions element serves as scratch space. Only the matching child
-                // is copied into the existing section.
+                // is copied into the section.
                 var extension = appvPackage.AppendElement("Extensions", null, xmlNamespaceManager.LookupNamespace("appv"), string.Empty);
                 WriteSoftwareClientExtensions(extension, xmlNamespaceManager, appvPackage, subsystem, appSubsystem);
+                subsystemNode = subsystemNode ?? document.AppendChild(document.OwnerDocument.CreateElement("appv:SoftwareClients", xmlNamespaceManager.LookupNamespace("appv")));
                 // SelectMatchingNode with an empty name picks a node in the appv namespace from
                 // the scratch element. If WriteSoftwareClientExtensions returned early, the
                 // scratch element is empty.
@@ -306,6 +307,7 @@ namespace Helpers
                     // Uses both internal subsystems, so the subsystem and appSubsystem arguments
                     // are ignored on this path.
                     WriteSoftwareClientExtensions(extension, xmlNamespaceManager, appvPackage, appvPackage.IntegrationSubsystems.SoftwareClientsSubsystem.Internal, appvPackage.IntegrationSubsystems.ApplicationsSubsystem.Internal);
+                    subsystemNode = subsystemNode ?? document.AppendChild(document.OwnerDocument.CreateElement("appv:SoftwareClients", xmlNamespaceManager.LookupNamespace("appv")));
                     XmlHelper.AppendChildIfNotAlreadyPresent(subsystemNode, XmlHelper.SelectMatchingNode(extension, string.Empty, xmlNamespaceManager.LookupNamespace("appv")), null, true);
                 }
             }
