@@ -198,6 +198,17 @@ namespace Lorvevo.Tests
             Assert.Contains(new ApplicationCapabilitiesExtension(null), added);
         }
 
+        // A null extension sorts after any other and equals none.
+        [Fact]
+        public void NullExtensionSortsLastAndEqualsNone()
+        {
+            var metadataHandler = new MetadataHandlerShellExtension(null);
+            Assert.True(metadataHandler.CompareTo(null) > 0);
+            Assert.False(metadataHandler.Equals((MetadataHandlerShellExtension)null));
+            IComparable<ApplicationCapabilitiesExtension> capability = new ApplicationCapabilitiesExtension(null);
+            Assert.True(capability.CompareTo(null) > 0);
+        }
+
         // A dynamic configuration's registry key is read on a machine whose culture lowercases I
         // otherwise (Turkish): the \REGISTRY\MACHINE path is taken, not refused.
         [Fact]
