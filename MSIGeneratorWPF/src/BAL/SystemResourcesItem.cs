@@ -40,12 +40,11 @@ namespace MSIGeneratorWPF.BAL
             {
                 this.item = item;
                 Name = name;
-                // The constructor assigns through the Value setter rather than the field, so
-                // construction already runs the change logic. A non-null value sets
-                // IsValueChanged, notifies up the parent chain and calls item.Save with the item's
-                // current Type. The owning item therefore needs its Type, and unless it is top its
-                // parent, set before any Property is built.
-                Value = value;
+                // The constructor assigns the field rather than the Value setter, so a loaded row
+                // starts unchanged and construction runs no Save. Only a new item's rows are
+                // flagged below, which notifies up the parent chain, so such an item needs its
+                // parent set, unless it is top, before any Property is built.
+                val = value;
 
                 if (item.IsNew)
                 {
@@ -598,9 +597,8 @@ namespace MSIGeneratorWPF.BAL
         {
             // Clearing first lets Load rebuild the rows without duplicating them.
             Parametres.Clear();
-            // Type is set before the rows are built because each Property constructor calls
-            // Save(Type). The rows are not in Parametres yet at that point, so the count checks in
-            // Save skip the write-back.
+            // Type is set before the rows are built because each edit of a row's Value calls
+            // Save(Type), which picks the write-back branch by it.
             Type = SystemResourceType.Printer;
             Parametres.AddRange(new Property[]
             {
