@@ -482,13 +482,23 @@ namespace MSIGeneratorWPF.BAL
                                 service.Description = Parametres[1].Value;
                                 service.Path = Parametres[2].Value;
                                 // Start Type is held as invariant integer text. Text that is not
-                                // an integer makes int.Parse throw, and any integer is cast to
-                                // StartModeType even if the enum has no such member.
-                                service.StartMode = (BusinessLayer.DiffModel.Service.StartModeType)int.Parse(Parametres[3].Value);
+                                // an integer leaves the model's start mode as it was, and any
+                                // integer is cast to StartModeType even if the enum has no such
+                                // member.
+                                int startMode;
+                                if (int.TryParse(Parametres[3].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out startMode))
+                                {
+                                    service.StartMode = (BusinessLayer.DiffModel.Service.StartModeType)startMode;
+                                }
                                 service.StartName = Parametres[4].Value;
                                 // The int is narrowed to short before the enum cast, unchecked, so
-                                // values outside the short range wrap: 65537 becomes 1.
-                                service.Event = (BusinessLayer.DiffModel.Service.ServiceControlEvent)(short)int.Parse(Parametres[5].Value);
+                                // values outside the short range wrap: 65537 becomes 1. As with
+                                // Start Type, text that is not an integer leaves the event as it was.
+                                int serviceEvent;
+                                if (int.TryParse(Parametres[5].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out serviceEvent))
+                                {
+                                    service.Event = (BusinessLayer.DiffModel.Service.ServiceControlEvent)(short)serviceEvent;
+                                }
                             }
                         }
                         break;
