@@ -43,6 +43,11 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 
         #endregion Fields
 
+        /// <summary>
+        /// Environment variables added since the last save, which a cancel takes out again
+        /// </summary>
+        private readonly List<EnvironmentVariableItemWrapper> addedEnvVars = new List<EnvironmentVariableItemWrapper>();
+
         private string nameNewEnvVar;
 
         private bool newEnvVar;
@@ -347,6 +352,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
             {
                 diff.EnvironmentVariables.User.Add(envvar.ModelItem);
             }
+            addedEnvVars.Add(envvar);
 
             OnPropertyChanged("EnvVariables");
         }
@@ -400,7 +406,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
 
         /// <summary>
         /// Reverts every system resource to its stored state, then drops any environment variables
-        /// that were added in this session from both the tree and the model.
+        /// that were added since the last save from both the grid and the model.
         /// </summary>
         private void CancelChanges(object args)
         {
@@ -434,6 +440,17 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                     SystemResources.Remove(parent);
                 }
             }
+
+            // No EnvVar group is put in SystemResources: the variables are listed in EnvVariables,
+            // and RemoveFromModel takes each one out of whichever scope list holds it.
+            foreach (EnvironmentVariableItemWrapper item in addedEnvVars)
+            {
+                EnvVariables.Remove(item);
+                item.ModelItem.RemoveFromModel();
+            }
+            addedEnvVars.Clear();
+
+            OnPropertyChanged("EnvVariables");
         }
 
         private void CancelNewEnvVar(object args)
@@ -472,7 +489,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                 diff.EnvironmentVariables.User.Add(envvar);
             }
 
-            EnvVariables.Add(new EnvironmentVariableItemWrapper(envvar));
+            EnvironmentVariableItemWrapper item = new EnvironmentVariableItemWrapper(envvar);
+            EnvVariables.Add(item);
+            addedEnvVars.Add(item);
             CancelNewEnvVar(args);
 
             OnPropertyChanged("IsDataChanged");
@@ -645,6 +664,7 @@ namespace MSIGeneratorWPF.BAL.Wrappers.CreateMsiNewTabs
                 item.Save(item.Type);
                 item.RefreshChangedStatusDown();
             }
+            addedEnvVars.Clear();
 
             TSerializer<DiffFile> writer = new TSerializer<DiffFile>();
             writer.Save(diff, GeneralConfiguration.DiffFileLocation);
