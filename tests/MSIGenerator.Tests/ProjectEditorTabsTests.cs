@@ -123,5 +123,16 @@ namespace MSIGenerator.Tests
             created.ModelItem.RemoveFromModel(); // DeleteEnvVar's step for each row, past its grid and question (WPF)
             Assert.Single(diff.EnvironmentVariables.Machine);
         }
+
+        [Fact]
+        public void LoadedNetworkDriveIsNotReportedChanged()
+        {
+            File.WriteAllText(GeneralConfiguration.DiffFileLocation = Path.Combine(folder, "drive.mgp"), "<diffFile machineArch='x86'><localdrives /><registry />" +
+                "<mappedNetworkDrives><drive id='z' name='Z:' si='2' incl='1' location='\\\\server\\share' /></mappedNetworkDrives></diffFile>");
+            var tab = new SystemResourcesTabWrapper(PackageContextManager.Instance.GetContext().DiffModel);
+
+            Assert.Equal("\\\\server\\share", Assert.Single(Assert.Single(tab.SystemResources).Children).Parametres[0].Value);
+            Assert.False(tab.IsDataChanged);
+        }
     }
 }
