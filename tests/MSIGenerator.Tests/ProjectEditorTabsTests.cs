@@ -134,5 +134,23 @@ namespace MSIGenerator.Tests
             Assert.Equal("\\\\server\\share", Assert.Single(Assert.Single(tab.SystemResources).Children).Parametres[0].Value);
             Assert.False(tab.IsDataChanged);
         }
+
+        [Fact]
+        public void CancelTakesOutAVariableCreatedSinceTheLastSave()
+        {
+            File.WriteAllText(GeneralConfiguration.DiffFileLocation = Path.Combine(folder, "cancel.mgp"), "<diffFile machineArch='x86'><localdrives /><registry />" +
+                "<env_vars><machine><var id='kept' name='Kept' si='2' incl='1'><case si='1'>in</case></var></machine><user /></env_vars></diffFile>");
+            var diff = PackageContextManager.Instance.GetContext().DiffModel;
+            var tab = new SystemResourcesTabWrapper(diff);
+            tab.AddEnvVarCommand.Execute(null);
+            tab.NameNewEnvVar = "Added";
+            tab.ValueNewEnvVar = "new";
+            tab.CreateNewEnvVarCommand.Execute(null);
+
+            tab.CancelChangesCommand.Execute(null);
+
+            Assert.Equal("Kept", Assert.Single(tab.EnvVariables).Name);
+            Assert.Equal("Kept", Assert.Single(diff.EnvironmentVariables.Machine).Name);
+        }
     }
 }
