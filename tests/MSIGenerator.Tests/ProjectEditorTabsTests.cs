@@ -152,5 +152,25 @@ namespace MSIGenerator.Tests
             Assert.Equal("Kept", Assert.Single(tab.EnvVariables).Name);
             Assert.Equal("Kept", Assert.Single(diff.EnvironmentVariables.Machine).Name);
         }
+
+        [Fact]
+        public void ServiceStartTypeThatIsNotANumberLeavesTheStartModeAsItWas()
+        {
+            File.WriteAllText(GeneralConfiguration.DiffFileLocation = Path.Combine(folder, "service.mgp"), "<diffFile machineArch='x86'><localdrives /><registry />" +
+                "<services><service id='svc' name='Svc' si='2' incl='1' startMode='Manual' /></services></diffFile>");
+            var diff = PackageContextManager.Instance.GetContext().DiffModel;
+            var services = new SystemResourcesItem(SystemResourcesItem.SystemResourceType.Service, "Services", "Services", new SystemResourcesTabWrapper(diff))
+            {
+                Children = new MSIGeneratorWPF.Collections.DispatchedObservableCollection<SystemResourcesItem>()
+            };
+            var service = new SystemResourcesItem(diff.Services[0], services);
+            services.Children.Add(service);
+
+            service.Parametres[3].Value = "Auto";
+
+            Assert.Equal(BusinessLayer.DiffModel.Service.StartModeType.Manual, diff.Services[0].StartMode);
+            service.Parametres[3].Value = "2";
+            Assert.Equal(BusinessLayer.DiffModel.Service.StartModeType.Auto, diff.Services[0].StartMode);
+        }
     }
 }
