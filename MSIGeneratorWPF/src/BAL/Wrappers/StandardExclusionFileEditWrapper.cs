@@ -42,9 +42,9 @@ namespace MSIGeneratorWPF.BAL.Wrappers
         private string priority;
         public StandardExclusionFileEditWrapper()
         {
-            // Any missing element or attribute throws a NullReferenceException that is only
-            // logged. Items read before the failure stay in their collections, so the editor can
-            // open with part of the list.
+            // A missing element throws a NullReferenceException that is only logged. Items read
+            // before the failure stay in their collections, so the editor can open with part of
+            // the list.
             try
             {
                 Directories = new DispatchedObservableCollection<ExcItem>();
@@ -63,13 +63,18 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                     {
                         var xmlDocument = new XmlDocument();
                         xmlDocument.Load(SelectedExcList.Path);
-                        // The root "excl_incl" element must exist and carry "priority". Otherwise
-                        // indexing or Attributes returns null and the whole load falls into the
-                        // catch.
-                        priority = xmlDocument.GetElementsByTagName("excl_incl")[0].Attributes["priority"].Value;
+                        // The root "excl_incl" element must exist, or indexing returns null and
+                        // the whole load falls into the catch. A missing "priority" stays null and
+                        // Flush writes it empty.
+                        priority = xmlDocument.GetElementsByTagName("excl_incl")[0].Attributes["priority"]?.Value;
                         var items = xmlDocument.GetElementsByTagName("item");
                         foreach (XmlNode item in items)
                         {
+                            // A missing attribute reads as empty, as the capture's filter reads it,
+                            // so the item is kept and Flush writes it back with all eight.
+                            foreach (var attribute in new[] { "action", "resource", "location", "name", "value", "location_text", "name_text", "value_text" })
+                                if (item.Attributes[attribute] == null)
+                                    ((XmlElement)item).SetAttribute(attribute, string.Empty);
                             // Anything other than "exclusion", in any case, is treated as an
                             // inclusion. Flush writes Action.ToString(), so this case-insensitive
                             // check is what lets those values be read back.
@@ -82,8 +87,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                             {
                                 case "directory":
                                     {
-                                        // All eight attributes are required on every item. A
-                                        // missing one aborts the rest of the load.
+                                        // All eight attributes are read from every item, a
+                                        // missing one as empty.
                                         var directory = new ExcItem(
                                             actionType,
                                             ResourceType.Directory,
@@ -276,8 +281,8 @@ namespace MSIGeneratorWPF.BAL.Wrappers
                 writer.WriteEndAttribute();
                 writer.WriteStartElement("items");
 
-                // Each item is written with the same eight attributes the loader requires, so the
-                // output loads again without error.
+                // Each item is written with the same eight attributes the loader reads, so the
+                // output loads again as it was.
                 foreach (var item in itemsList)
                 {
                     writer.WriteStartElement("item");
