@@ -72,6 +72,32 @@ namespace MSIGenerator.Tests
         }
 
         [Fact]
+        public void ExclusionListEditorSavesEveryRuleOfTheList()
+        {
+            // The middle rule carries only the attributes the capture's filter reads (action, resource, location, name).
+            var list = Path.Combine(profiles, "base.exl");
+            File.WriteAllText(list, "<excl_incl priority='0'><items>" +
+                "<item action='Exclusion' resource='directory' location='c:\\temp' name='' value='' location_text='c:\\temp' name_text='' value_text='' />" +
+                "<item action='Exclusion' resource='file' location='.*' name='^Readme\\.TXT$' />" +
+                "<item action='Inclusion' resource='registry' location='HKEY_CURRENT_USER\\Software\\Vendor' name='' value='' location_text='HKEY_CURRENT_USER\\Software\\Vendor' name_text='' value_text='' />" +
+                "</items></excl_incl>");
+            Open(() => Pools.Create(FormName.Configuration));
+            var settings = Assert.IsType<ConfigurationWrapper>(Pools.GetWrapper(FormName.Configuration));
+            settings.ConfigModel.ExclusionFolder = profiles;
+            settings.ConfigModel.UpdateExcList();
+            settings.ConfigModel.SelectedExcList = settings.ConfigModel.ExcLists.Single();
+
+            Open(() => settings.EditExcCommand.Execute(null));
+            Open(() => Pools.Create(FormName.StandardExclusionFileAddEdit)); // what the command's Pools.Show does first
+            var editor = Assert.IsType<StandardExclusionFileEditWrapper>(Pools.GetWrapper(FormName.StandardExclusionFileAddEdit));
+            editor.Flush(); // the window's Save
+
+            var rules = System.Xml.Linq.XDocument.Load(list).Descendants("item");
+            Assert.Equal(new[] { "directory", "file", "registry" }, rules.Select(rule => (string)rule.Attribute("resource")));
+            Assert.Equal("^Readme\\.TXT$", (string)rules.ElementAt(1).Attribute("name"));
+        }
+
+        [Fact]
         public void MergeModuleCheckListsThePoolModuleHoldingACapturedFile()
         {
             // A pool folder holding shared.msm (msibuild), which installs app.dll; a project that captured app.dll.
