@@ -33,9 +33,9 @@ namespace VALVINEX.Common.MsiDllWrapper
                         case MSIColumnInfo.ColumnType.Integer:
                             {
                                 // A null integer comes back as MSI_NULL_INTEGER and is stored as
-                                // that number, not as null.
+                                // null.
                                 var data = MSIAPI.MsiRecordGetInteger(hRecord, fieldIndex);
-                                this[fieldName] = new MSIValueInt(data, fields[fieldName]);
+                                this[fieldName] = new MSIValueInt(data == MSIAPI.MSI_NULL_INTEGER ? (int?)null : data, fields[fieldName]);
                                 break;
                             }
                         default:
