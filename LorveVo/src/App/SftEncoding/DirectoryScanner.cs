@@ -76,7 +76,7 @@ namespace App.SftEncoding {
 				string[] files = System.IO.Directory.GetFiles(directory);
 				bool hasMatches = false;
 				for(int i = 0; i < files.Length; i++){
-					if(fileFilter.Ⴓ(files[i]) == false){
+					if(fileFilter.Matches(files[i]) == false){
 						// Nulling a non-matching entry marks it so the reporting loop below skips
 						// it.
 						files[i] = null;
@@ -127,7 +127,7 @@ namespace App.SftEncoding {
 						string subdirectory = directories[i];
 						// A null directory filter lets every subfolder through. The single-filter
 						// constructors leave it null.
-						if(directoryFilter == null || directoryFilter.Ⴓ(subdirectory)){
+						if(directoryFilter == null || directoryFilter.Matches(subdirectory)){
 							ScanDirectory(subdirectory, true);
 							if(alive == false){
 								break;
