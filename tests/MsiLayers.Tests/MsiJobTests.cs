@@ -155,6 +155,24 @@ namespace MsiLayers.Tests
         }
 
         [Fact]
+        public void FacadeSelectReadsANullNumberAsNull()
+        {
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiOpenDatabase(msi, MSIDBOPEN.MSIDBOPEN_TRANSACT, out IntPtr db));
+            Exec(db, "CREATE TABLE `Feature` (`Feature` CHAR(38) NOT NULL, `Display` SHORT, `Level` SHORT NOT NULL PRIMARY KEY `Feature`)");
+            Exec(db, "INSERT INTO `Feature` (`Feature`, `Level`) VALUES ('Main', 1)");
+            Assert.Equal(MSIERROR.ERROR_SUCCESS, MSIAPI.MsiDatabaseCommit(db));
+            MSIAPI.MsiCloseHandle(db);
+
+            using (var facade = Facade.CreateFacade(msi, true))
+            {
+                MSIRecord feature = Assert.Single(facade.Select("Feature"));
+                Assert.Null(feature["Display"].IntegerData);
+                Assert.Equal("", feature["Display"].StringData);
+                Assert.Equal("1", feature["Level"].StringData);
+            }
+        }
+
+        [Fact]
         public void ExecuteBinaryReportsANameAlreadyStored()
         {
             string icon = Path.GetTempFileName();
